@@ -1,0 +1,9 @@
+namespace CyviRel.Extensibility.Applications
+{
+	/// <summary>
+	/// A base interface for all services.
+	/// </summary>
+	public interface IService
+	{
+	}
+}

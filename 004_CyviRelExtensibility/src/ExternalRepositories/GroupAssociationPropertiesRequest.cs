@@ -1,0 +1,13 @@
+using System;
+
+namespace CyviRel.Extensibility.ExternalRepositories
+{
+	/// <summary>
+	/// Marker request part with no members of its own.
+	/// </summary>
+	[Serializable]
+	public class GroupAssociationPropertiesRequest : RequestPart
+	{
+
+	}
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace CyviRel.BatchProcessor.Components.State
+{
+	/// <summary>
+	/// Possible values for the run state
+	/// </summary>
+	[SuppressMessage("ReSharper", "InconsistentNaming")]
+	[Serializable]
+	public enum RunStateEnum
+	{
+		/// <summary>
+		/// This indicates that it will be set to running once the job starts
+		/// </summary>
+		NotSet,
+
+		/// <summary>
+		/// The run state was set by the user to be running.
+		/// </summary>
+		Running,
+
+		/// <summary>
+		/// The run state was set by the user to be paused.
+		/// </summary>
+		Paused,
+
+		/// <summary>
+		/// The job was paused due to a processing error, this lets us ignore other processing attempts that are already in process
+		/// </summary>
+		PausedDueToError,
+
+		/// <summary>
+		/// Indicates that the application is running in dry run mode.
+		/// </summary>
+		DryRun
+	}
+
+
+}

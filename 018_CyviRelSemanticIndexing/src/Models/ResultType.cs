@@ -1,0 +1,8 @@
+namespace CyviRel.SemanticIndexing.Models
+{
+    public enum ResultType
+    {
+        Result,
+        Answer
+    }
+}

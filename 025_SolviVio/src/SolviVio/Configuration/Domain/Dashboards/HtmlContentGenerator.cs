@@ -1,0 +1,9 @@
+using Serialization = System.Runtime.Serialization;
+
+namespace SolviVio.Configuration.Domain.Dashboards
+{
+    /// <summary>
+    /// Called with no input. It returns the HTML text to use.
+    /// </summary>
+    public delegate string HtmlContentGenerator();
+}

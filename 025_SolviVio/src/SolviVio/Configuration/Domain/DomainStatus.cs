@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace SolviVio.Configuration.Domain
+{
+    public enum DomainStatus
+    {
+		/// <summary>
+		/// Undefined is zero, which is the value of an unset status.
+		/// </summary>
+		Undefined,
+		Disabled,
+		Enabled,
+		Error,
+		Warning
+    }
+}

@@ -1,0 +1,12 @@
+namespace SolviVio.Configuration.JsonMapping
+{
+    public enum JsonListMappingMode
+    {
+        /// <summary>
+        /// Auto is zero, so it applies when no mode is set.
+        /// </summary>
+        Auto,
+        List,
+        Items
+    }
+}

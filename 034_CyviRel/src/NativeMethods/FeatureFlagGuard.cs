@@ -1,0 +1,6 @@
+namespace NativeMethods
+{
+    internal class FeatureFlagGuard
+    {
+    }
+}

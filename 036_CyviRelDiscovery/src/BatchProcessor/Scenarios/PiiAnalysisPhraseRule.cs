@@ -1,0 +1,13 @@
+using CyviRel.VAF.Configuration;
+using System;
+using System.Runtime.Serialization;
+
+namespace CyviRel.Discovery.BatchProcessor.Scenarios
+{
+    [Serializable]
+    [DataContract]
+    [JsonConfEditor(NameMember = "displayTitle")]
+    public class PiiAnalysisPhraseRule : BasePhraseRule
+    {
+    }
+}

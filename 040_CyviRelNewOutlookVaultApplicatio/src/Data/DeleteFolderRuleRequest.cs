@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace CyviRel.NewOutlook.VaultApplication.Data
+{
+    /// <summary>
+    /// Identifies the rule to delete together with the folder it belongs to.
+    /// </summary>
+    public class DeleteFolderRuleRequest
+    {
+        [DataMember(IsRequired = true)]
+        public Guid RuleId { get; set; }
+
+        [DataMember(IsRequired = true)]
+        public FolderDefinition FolderDefinition { get; set; }
+    }
+}

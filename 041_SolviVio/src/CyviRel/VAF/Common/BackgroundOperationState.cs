@@ -1,0 +1,21 @@
+namespace CyviRel.VAF.Common
+{
+    /// <summary>
+    /// State of a background operation.
+    /// </summary>
+    public enum BackgroundOperationState
+    {
+        /// <summary>
+        /// Idle.
+        /// </summary>
+        Idle = 0,
+        /// <summary>
+        /// Waiting.
+        /// </summary>
+        Waiting = 1,
+        /// <summary>
+        /// Running.
+        /// </summary>
+        Running = 2
+    }
+}

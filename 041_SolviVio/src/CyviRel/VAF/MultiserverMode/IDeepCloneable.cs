@@ -1,0 +1,14 @@
+namespace CyviRel.VAF.MultiserverMode
+{
+    /// <summary>
+    /// Supports deep cloning.
+    /// </summary>
+    public interface IDeepCloneable
+    {
+        /// <summary>
+        /// Creates a deep copy.
+        /// </summary>
+        /// <returns>Copy.</returns>
+        object DeepClone();
+    }
+}

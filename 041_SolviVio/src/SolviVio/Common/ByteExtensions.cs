@@ -1,0 +1,22 @@
+using System.Text;
+
+namespace SolviVio.Common
+{
+	/// <summary>
+	/// Extension methods for the byte[] type.
+	/// </summary>
+	public static class ByteExtensions
+	{
+		/// <summary>
+		/// Gets a string presentation of the given bytes.
+		/// </summary>
+		/// <param name="bytes">Bytes.</param>
+		/// <param name="encoding">Wanted string encoding.</param>
+		/// <returns>Resulting string.</returns>
+		public static string AsString(this byte[] bytes, Encoding encoding)
+		{
+			// No null check; the encoding's own GetString rules apply.
+			return encoding.GetString(bytes);
+		}
+	}
+}

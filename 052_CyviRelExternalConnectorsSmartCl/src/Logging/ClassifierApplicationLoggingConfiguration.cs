@@ -1,0 +1,75 @@
+using CyviRel.Extensibility.Applications;
+using CyviRel.VAF.Configuration;
+using CyviRel.VAF.Configuration.Logging;
+using CyviRel.VAF.Configuration.Logging.NLog;
+using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
+using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+
+namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
+{
+	/// <summary>
+	/// Application-wide logging setup holding one configuration per instance, keyed in Configs.
+	/// </summary>
+	[DataContract]
+	[UsesNLogResourceManager]
+	public class ClassifierApplicationLoggingConfiguration
+		: NLogLoggingConfiguration
+	{
+		public Dictionary<string, ClassifierInstanceLoggingConfiguration> Configs { get; set; } = new Dictionary<string, ClassifierInstanceLoggingConfiguration>();
+
+		/// <summary>
+		/// Returns the first target of each instance configuration
+		/// </summary>
+		public override IEnumerable<ILogTargetConfiguration> GetAllLogTargetConfigurations()
+		{
+			// Yields one entry per instance, which is null for an instance whose configuration has
+			// no targets.
+			foreach (var configPair in Configs)
+			{
+				yield return configPair.Value.GetAllLogTargetConfigurations().FirstOrDefault();
+			}
+		}
+
+		/// <summary>
+		/// Returns the enabled targets of all instance configurations
+		/// </summary>
+		public override IEnumerable<ILogTargetConfiguration> GetEnabledLoggingTargets()
+		{
+			foreach (var configPair in Configs)
+			{
+				// Null instance entries are skipped here, unlike in the method above.
+				if (configPair.Value != null)
+				{
+					foreach (var configValue in configPair.Value.GetEnabledLoggingTargets())
+					{
+						yield return configValue;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Framework loggers are limited to critical messages so they do not flood the instance
+		/// logs.
+		/// </summary>
+		public override IEnumerable<NLogLoggingExclusionRule> GetAllLoggingExclusionRules()
+		{
+			return new List<NLogLoggingExclusionRule>
+			{
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.VAF.*"},
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.Extensibility.*"}
+			};
+		}
+
+		public void UpdateLogConfiguration()
+		{
+			// Enables the configuration before handing it to the log manager so the targets take
+			// effect.
+			Enabled = true;
+			LogManager.UpdateConfiguration(this);
+		}
+	}
+}

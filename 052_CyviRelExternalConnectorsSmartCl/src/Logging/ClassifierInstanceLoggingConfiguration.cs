@@ -1,0 +1,62 @@
+using CyviRel.AIVaultAppFramework.Logging;
+using CyviRel.VAF.Configuration;
+using CyviRel.VAF.Configuration.Logging;
+using CyviRel.VAF.Configuration.Logging.NLog;
+using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
+using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
+{
+	/// <summary>
+	/// Logging for one classifier instance; both targets filter on the instance id so instances log
+	/// separately.
+	/// </summary>
+	[DataContract]
+	[UsesNLogResourceManager]
+	public class ClassifierInstanceLoggingConfiguration
+		: MultiInstanceNLogConfiguration
+	{
+		public ClassifierInstanceLoggingConfiguration(string instanceId)
+		{
+			DefaultTargetConfiguration.FilterString = instanceId;
+			DashboardTargetConfiguration.FilterString = instanceId;
+		}
+
+		public override IEnumerable<ILogTargetConfiguration> GetAllLogTargetConfigurations()
+		{
+			yield return DefaultTargetConfiguration;
+			yield return DashboardTargetConfiguration;
+		}
+
+		/// <summary>
+		/// Nothing is returned when the instance configuration is disabled, even for enabled
+		/// targets.
+		/// </summary>
+		public override IEnumerable<ILogTargetConfiguration> GetEnabledLoggingTargets()
+		{
+
+			if (Enabled)
+			{
+				if (DefaultTargetConfiguration.Enabled)
+				{
+					yield return DefaultTargetConfiguration;
+				}
+				if (DashboardTargetConfiguration.Enabled)
+				{
+					yield return DashboardTargetConfiguration;
+				}
+			}
+		}
+
+		public override IEnumerable<NLogLoggingExclusionRule> GetAllLoggingExclusionRules()
+		{
+			return new List<NLogLoggingExclusionRule>
+			{
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.VAF.*"},
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.Extensibility.*"}
+			};
+		}
+	}
+}

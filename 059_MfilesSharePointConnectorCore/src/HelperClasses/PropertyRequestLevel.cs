@@ -1,0 +1,13 @@
+namespace Mfiles.SharePoint.Connector.Core.HelperClasses
+{
+    /// <summary>
+    /// Ordered from least to most data requested.
+    /// </summary>
+    public enum PropertyRequestLevel
+    {
+        None,
+        OnlyDisplayName,
+        AllWithoutPermissions,
+        AllIncludingPermissions
+    }
+}
