@@ -8,8 +8,8 @@ using SubscriptionService.Contracts.Enums;
 using SubscriptionService.Contracts.Models;
 
 
-using ILogger = CyviRel.VAF.Configuration.Logging.ILogger;
-using LogManager = CyviRel.VAF.Configuration.Logging.LogManager;
+using ILogger = SolviVio.Configuration.Logging.ILogger;
+using LogManager = SolviVio.Configuration.Logging.LogManager;
 
 namespace CyviRel.Aino
 {

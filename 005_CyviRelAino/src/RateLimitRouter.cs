@@ -4,8 +4,8 @@ using CyviRel.Aino.Client;
 using SubscriptionClient.Interfaces;
 using SubscriptionService.Contracts.Models;
 
-using ILogger = CyviRel.VAF.Configuration.Logging.ILogger;
-using LogManager = CyviRel.VAF.Configuration.Logging.LogManager;
+using ILogger = SolviVio.Configuration.Logging.ILogger;
+using LogManager = SolviVio.Configuration.Logging.LogManager;
 
 namespace CyviRel.Aino
 {

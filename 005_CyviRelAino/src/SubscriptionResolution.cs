@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
 using SubscriptionClient.Interfaces;
-using ILogger = CyviRel.VAF.Configuration.Logging.ILogger;
-using LogManager = CyviRel.VAF.Configuration.Logging.LogManager;
+using ILogger = SolviVio.Configuration.Logging.ILogger;
+using LogManager = SolviVio.Configuration.Logging.LogManager;
 
 namespace CyviRel.Aino
 {

@@ -69,7 +69,7 @@ namespace CyviRel.Common.Types
             this.Version = new ObjVerVersion(source.Version);
         }
 
-        #region CyviRelAPI.Common.ObjVerVersion
+        #region MFilesAPI.Common.ObjVerVersion
 
         /// <summary>
         /// The internal version number (zero-based). It is 0 for the

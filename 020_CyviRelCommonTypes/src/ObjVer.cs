@@ -83,7 +83,7 @@ namespace CyviRel.Common.Types
         [NativeMember(Name = "Version")]
         public ObjVerVersion Version { get; set; } = new ObjVerVersion();
 
-        #region CyviRelAPI.Common.ObjVerVersion
+        #region MFilesAPI.Common.ObjVerVersion
 
         /// <summary>
         /// The internal version number (zero-based). It is 0 for the

@@ -24,7 +24,7 @@ namespace CyviRel.Discovery
 		/// Queue ID for the task queue.
 		/// </summary>
 		[TaskQueue( Behavior = MFTaskQueueProcessingBehavior.MFTaskQueueProcessingBehaviorNone )]
-		public const string BroadcastQueueId = "MFiles.Discovery.Task.Broadcast";
+		public const string BroadcastQueueId = "CyviRel.Discovery.Task.Broadcast";
 
 		/// <summary>
 		/// Broadcasts sent by this node are skipped, so only the other nodes act on a register

@@ -6,7 +6,7 @@ using System.Threading;
 using CyviRel.ExternalConnectors.Libs.EntityExtractors.Date;
 using CyviRel.ExternalConnectors.Libs.EntityExtractors.Model;
 using CyviRel.ExternalConnectors.Libs.EntityExtractors.Normalization;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 
 namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
 {

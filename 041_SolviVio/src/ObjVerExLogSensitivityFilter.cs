@@ -1,7 +1,7 @@
-using CyviRelAPI;
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRel.VAF.Configuration.Logging.SensitivityFilters;
+using MFilesAPI;
+using SolviVio.Common;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.SensitivityFilters;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using CyviRel.VAF.MetadataCache;
-using CyviRelAPI;
+using SolviVio.MetadataCache;
+using MFilesAPI;
 
 /// <summary>
 /// Items are kept in a private list and only reach the API through this indexer, Add, Remove and

@@ -1,6 +1,6 @@
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Framework.ExternalObjectTypes;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.JALMETRA.Salesforce
 {

@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.JALMETRA.Salesforce
 {

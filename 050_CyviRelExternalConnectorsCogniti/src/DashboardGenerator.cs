@@ -1,6 +1,6 @@
 using System;
 using System.Net;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 
 namespace CyviRel.ExternalConnectors.CognitiveServices
 {

@@ -16,41 +16,41 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// Unknown source types fall back to Text rather than failing, so this method always
         /// returns a value.
         /// </summary>
-        public static Datatype MapPropertyDataType(CyviRelAPI.MFDataType mfDataType)
+        public static Datatype MapPropertyDataType(MFilesAPI.MFDataType mfDataType)
         {
             switch (mfDataType)
             {
-                case CyviRelAPI.MFDataType.MFDatatypeText:
+                case MFilesAPI.MFDataType.MFDatatypeText:
                     return Datatype.Text;
-                case CyviRelAPI.MFDataType.MFDatatypeInteger:
+                case MFilesAPI.MFDataType.MFDatatypeInteger:
                     return Datatype.Integer;
-                case CyviRelAPI.MFDataType.MFDatatypeFloating:
+                case MFilesAPI.MFDataType.MFDatatypeFloating:
                     return Datatype.Floating;
-                case CyviRelAPI.MFDataType.MFDatatypeDate:
+                case MFilesAPI.MFDataType.MFDatatypeDate:
                     return Datatype.Date;
-                case CyviRelAPI.MFDataType.MFDatatypeTime:
+                case MFilesAPI.MFDataType.MFDatatypeTime:
                     return Datatype.Time;
-                case CyviRelAPI.MFDataType.MFDatatypeTimestamp:
+                case MFilesAPI.MFDataType.MFDatatypeTimestamp:
                     return Datatype.Timestamp;
-                case CyviRelAPI.MFDataType.MFDatatypeBoolean:
+                case MFilesAPI.MFDataType.MFDatatypeBoolean:
                     return Datatype.Boolean;
-                case CyviRelAPI.MFDataType.MFDatatypeLookup:
+                case MFilesAPI.MFDataType.MFDatatypeLookup:
                     return Datatype.Lookup;
-                case CyviRelAPI.MFDataType.MFDatatypeMultiSelectLookup:
+                case MFilesAPI.MFDataType.MFDatatypeMultiSelectLookup:
                     return Datatype.MultiSelectLookup;
-                case CyviRelAPI.MFDataType.MFDatatypeInteger64:
+                case MFilesAPI.MFDataType.MFDatatypeInteger64:
                     return Datatype.Integer64;
                 // Because of the .proto-file rules we need to omit one index here.
                 // Index 12 is reserved for the "FILETIME" type, but the parameter "mfDataType"
                 // doesn't have that type nor corresponding index.
-                case CyviRelAPI.MFDataType.MFDatatypeMultiLineText:
+                case MFilesAPI.MFDataType.MFDatatypeMultiLineText:
                     return Datatype.MultiLineText;
                 default:
                     return Datatype.Text;
             }
         }
 
-        public static ObjVer CreateObjVer(CyviRelAPI.ObjVer? source)
+        public static ObjVer CreateObjVer(MFilesAPI.ObjVer? source)
         {
             if (source == null)
             {
@@ -79,11 +79,11 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
             };
         }
 
-        public static List<PropertyValue> CreatePropertyValues(CyviRelAPI.PropertyValues source)
+        public static List<PropertyValue> CreatePropertyValues(MFilesAPI.PropertyValues source)
         {
             var sourcePropertyValues = new List<PropertyValue>();
 
-            foreach (CyviRelAPI.PropertyValue propertyValue in source)
+            foreach (MFilesAPI.PropertyValue propertyValue in source)
             {
                 Datatype? datatype = MapPropertyDataType(propertyValue.TypedValue.DataType);
                 // MapPropertyDataType here never returns null, so this branch never skips a
@@ -109,7 +109,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// Returns null only for types outside the listed cases, so callers must allow for a
         /// property with no value.
         /// </summary>
-        public static TypedValue? GetValue(CyviRelAPI.MFDataType type, CyviRelAPI.TypedValue typedValue)
+        public static TypedValue? GetValue(MFilesAPI.MFDataType type, MFilesAPI.TypedValue typedValue)
         {
             TypedValue tValue;
 
@@ -117,7 +117,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
 
             switch (type)
             {
-                case CyviRelAPI.MFDataType.MFDatatypeText:
+                case MFilesAPI.MFDataType.MFDatatypeText:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -126,7 +126,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeInteger:
+                case MFilesAPI.MFDataType.MFDatatypeInteger:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -135,7 +135,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeFloating:
+                case MFilesAPI.MFDataType.MFDatatypeFloating:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -144,7 +144,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeDate:
+                case MFilesAPI.MFDataType.MFDatatypeDate:
                     // An empty date leaves Data unset instead of writing a default timestamp, so
                     // the receiver can tell "no value" from a real date.
                     tValue = value is System.DBNull ? new TypedValue() : new TypedValue()
@@ -155,7 +155,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeTime:
+                case MFilesAPI.MFDataType.MFDatatypeTime:
                     tValue = value is System.DBNull ? new TypedValue() : new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -164,7 +164,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeTimestamp:
+                case MFilesAPI.MFDataType.MFDatatypeTimestamp:
                     tValue = value is System.DBNull ? new TypedValue() : new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -173,7 +173,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeBoolean:
+                case MFilesAPI.MFDataType.MFDatatypeBoolean:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -182,7 +182,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeLookup:
+                case MFilesAPI.MFDataType.MFDatatypeLookup:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -191,7 +191,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeMultiSelectLookup:
+                case MFilesAPI.MFDataType.MFDatatypeMultiSelectLookup:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -200,7 +200,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                         },
                     };
                     break;
-                case CyviRelAPI.MFDataType.MFDatatypeInteger64:
+                case MFilesAPI.MFDataType.MFDatatypeInteger64:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -211,7 +211,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                     break;
                 // Type 12 has been reserved for FILETIME, but as FILETIME is not supported by .NET,
                 // CyviRel API calls it just text type and processes normally as text type (like case 1).
-                case CyviRelAPI.MFDataType.MFDatatypeMultiLineText:
+                case MFilesAPI.MFDataType.MFDatatypeMultiLineText:
                     tValue = new TypedValue()
                     {
                         Data = new TypedValueUnion()
@@ -232,7 +232,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// <summary>
         /// Returns null for a null lookup, which the caller must accept.
         /// </summary>
-        private static CyviRel.Grpc.Lookup? ConvertLookup(CyviRelAPI.Lookup? lookupObject)
+        private static CyviRel.Grpc.Lookup? ConvertLookup(MFilesAPI.Lookup? lookupObject)
         {
             var source = lookupObject;
             if (source == null)
@@ -270,7 +270,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// A null typed value gives an empty lookup message, while a typed value holding no lookup
         /// gives null from ConvertLookup.
         /// </summary>
-        private static CyviRel.Grpc.Lookup GetLookUp(CyviRelAPI.ITypedValue tv)
+        private static CyviRel.Grpc.Lookup GetLookUp(MFilesAPI.ITypedValue tv)
         {
             if (tv != null)
             {
@@ -283,7 +283,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// <summary>
         /// With a null typed value, the result is an empty list of values rather than null.
         /// </summary>
-        private static MultiSelectLookup GetMultiSelectLookup(CyviRelAPI.ITypedValue? tv)
+        private static MultiSelectLookup GetMultiSelectLookup(MFilesAPI.ITypedValue? tv)
         {
             var multiSelectLookup = new MultiSelectLookup();
 
@@ -291,7 +291,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
             {
                 var lookupValues = tv.GetValueAsLookups();
 
-                foreach (CyviRelAPI.Lookup l in lookupValues)
+                foreach (MFilesAPI.Lookup l in lookupValues)
                 {
                     multiSelectLookup.Values.Add(ConvertLookup(l));
                 }
@@ -305,7 +305,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// Puts the version and the converted property values together into a single backend
         /// object.
         /// </summary>
-        public static CyviRel.ServerBackends.Common.VaultObj CreateVaultObject(CyviRelAPI.ObjVer objVer, CyviRelAPI.PropertyValues propValues)
+        public static CyviRel.ServerBackends.Common.VaultObj CreateVaultObject(MFilesAPI.ObjVer objVer, MFilesAPI.PropertyValues propValues)
         {
             var vaultObject = new CyviRel.ServerBackends.Common.VaultObj
             {

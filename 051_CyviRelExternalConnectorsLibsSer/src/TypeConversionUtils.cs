@@ -20,34 +20,34 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// Integer and Integer64 both map to Number, so the backend model cannot tell which one the
         /// source held.
         /// </summary>
-        public static PropertyDataType? MapPropertyDataType(CyviRelAPI.MFDataType mfDataType)
+        public static PropertyDataType? MapPropertyDataType(MFilesAPI.MFDataType mfDataType)
         {
             switch (mfDataType)
             {
-                case CyviRelAPI.MFDataType.MFDatatypeText:
+                case MFilesAPI.MFDataType.MFDatatypeText:
                     return PropertyDataType.String;
-                case CyviRelAPI.MFDataType.MFDatatypeInteger:
+                case MFilesAPI.MFDataType.MFDatatypeInteger:
                     return PropertyDataType.Number;
-                case CyviRelAPI.MFDataType.MFDatatypeFloating:
+                case MFilesAPI.MFDataType.MFDatatypeFloating:
                     return PropertyDataType.Float;
-                case CyviRelAPI.MFDataType.MFDatatypeDate:
+                case MFilesAPI.MFDataType.MFDatatypeDate:
                     return PropertyDataType.Date;
-                case CyviRelAPI.MFDataType.MFDatatypeTime:
+                case MFilesAPI.MFDataType.MFDatatypeTime:
                     return PropertyDataType.Time;
-                case CyviRelAPI.MFDataType.MFDatatypeTimestamp:
+                case MFilesAPI.MFDataType.MFDatatypeTimestamp:
                     return PropertyDataType.Timestamp;
-                case CyviRelAPI.MFDataType.MFDatatypeBoolean:
+                case MFilesAPI.MFDataType.MFDatatypeBoolean:
                     return PropertyDataType.Boolean;
-                case CyviRelAPI.MFDataType.MFDatatypeLookup:
+                case MFilesAPI.MFDataType.MFDatatypeLookup:
                     return PropertyDataType.Lookup;
-                case CyviRelAPI.MFDataType.MFDatatypeMultiSelectLookup:
+                case MFilesAPI.MFDataType.MFDatatypeMultiSelectLookup:
                     return PropertyDataType.MultiSelectLookup;
-                case CyviRelAPI.MFDataType.MFDatatypeInteger64:
+                case MFilesAPI.MFDataType.MFDatatypeInteger64:
                     return PropertyDataType.Number;
                 // Because of the .proto-file rules we needed to omit one index here.
                 // Index 12 is reserved for the "FILETIME" type, but the parameter "mfDataType"
                 // doesn't have that type nor corresponding index.
-                case CyviRelAPI.MFDataType.MFDatatypeMultiLineText:
+                case MFilesAPI.MFDataType.MFDatatypeMultiLineText:
                     return PropertyDataType.MultiLineText;
                 default:
                     return null; // Ignore. Note: We don't support MFDataTypeUninitialized and MFDataTypeAcl
@@ -59,17 +59,17 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// language; files with other extensions are skipped when a filter is given.
         /// </summary>
         public static VaultObject CreateVaultObject(
-            CyviRelAPI.ObjectVersionAndProperties objectToIndex,
+            MFilesAPI.ObjectVersionAndProperties objectToIndex,
             CyviRel.Extensibility.Applications.IApplicationContext appContext,
             ICollection<string> acceptedFileExtensions = null)
         {
-            CyviRelAPI.Vault vault = appContext.PermanentVault;
+            MFilesAPI.Vault vault = appContext.PermanentVault;
 
             ObjVer objVer = CreateObjVer(objectToIndex.ObjVer);
             List<PropertyValue> properties = CreatePropertyValues(objectToIndex.Properties);
 
             List<ObjectFile> files = new List<ObjectFile>();
-            CyviRelAPI.ObjectFiles currentObjectFiles = vault.ObjectFileOperations.GetFiles(objectToIndex.ObjVer);
+            MFilesAPI.ObjectFiles currentObjectFiles = vault.ObjectFileOperations.GetFiles(objectToIndex.ObjVer);
             // The vault file collection is indexed from 1, so the loop runs from 1 to Count
             // inclusive.
             for (int i = 1; i <= currentObjectFiles.Count; i++)
@@ -175,7 +175,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
         /// A null version gives Id and Version of -1 with no external repository, so receivers can
         /// spot a missing target.
         /// </summary>
-        public static CyviRel.ServerBackends.Common.Model.ObjVer CreateObjVer(CyviRelAPI.ObjVer? source)
+        public static CyviRel.ServerBackends.Common.Model.ObjVer CreateObjVer(MFilesAPI.ObjVer? source)
         {
             if (source == null)
             {
@@ -199,11 +199,11 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
             };
         }
 
-        private static List<PropertyValue> CreatePropertyValues(CyviRelAPI.PropertyValues source)
+        private static List<PropertyValue> CreatePropertyValues(MFilesAPI.PropertyValues source)
         {
             var sourcePropertyValues = new List<PropertyValue>();
 
-            foreach (CyviRelAPI.PropertyValue propertyValue in source)
+            foreach (MFilesAPI.PropertyValue propertyValue in source)
             {
                 PropertyDataType? propertyDataType = MapPropertyDataType(propertyValue.TypedValue.DataType);
 

@@ -11,11 +11,11 @@ using CyviRel.ExternalConnectors.SmartClassifier.Helpers;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer;
 using CyviRel.ExternalConnectors.SmartClassifier.Interactive;
 using CyviRel.ExternalConnectors.SmartClassifier.Logging;
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRel.VAF.Configuration.Logging.NLog;
-using CyviRelAPI;
+using SolviVio.Common;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.NLog;
+using MFilesAPI;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Text.RegularExpressions;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRelAPI;
+using SolviVio.Configuration.Logging;
+using MFilesAPI;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier
 {

@@ -6,7 +6,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
 
         public ModelNameResolver(CyviRel.Extensibility.Applications.IOperationContext operationContext)
         {
-            BaseName = ((CyviRelAPI.IVault)operationContext.TransactionVault).GetGUID();
+            BaseName = ((MFilesAPI.IVault)operationContext.TransactionVault).GetGUID();
         }
 
         /// <summary>

@@ -37,9 +37,9 @@ namespace CyviRel.ExternalConnectors.SmartMigration
         /// This is the queue id shared by every server. Both registration and the broadcast calls
         /// must use this same value.
         /// </summary>
-        internal static readonly string taskQueueId = "MFiles.SmartMigration.Task.Q";
+        internal static readonly string taskQueueId = "CyviRel.SmartMigration.Task.Q";
 
-        internal static readonly string componentId = "MFiles.ExternalConnectors.SmartMigration.BatchProcessor.SmartMigrationComponent";
+        internal static readonly string componentId = "CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.SmartMigrationComponent";
 
         /// <summary>
         /// Use this to check .NET Framework Runtime version. This can be used for accessing Framework specific features.

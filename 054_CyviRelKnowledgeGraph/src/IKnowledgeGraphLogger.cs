@@ -1,4 +1,4 @@
-using MFiles.SimpleLog;
+using CyviRel.SimpleLog;
 
 namespace CyviRel.KnowledgeGraph
 {

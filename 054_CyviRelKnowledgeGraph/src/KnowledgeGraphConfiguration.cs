@@ -1,6 +1,6 @@
 using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
 using CyviRel.SimpleLog;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using System;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;

@@ -1,5 +1,5 @@
 using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 using System;
 using System.Globalization;
 using System.IO;

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens;
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.ObjectIndexer;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.SimpleLog;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Common;
@@ -103,7 +103,7 @@ namespace CyviRel.KnowledgeGraph
 
         public Model.KnowledgeGraphSharedState KnowledgeGraphState { get; set; }
 
-        protected CyviRelAPI.Vault Vault { get => this.application.ApplicationContext.PermanentVault; }
+        protected MFilesAPI.Vault Vault { get => this.application.ApplicationContext.PermanentVault; }
 
         /// <summary>
         /// Takes effect as soon as it is constructed. The idle timer, network check, optional key

@@ -3,9 +3,9 @@ using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.Framework.ExternalRepositories;
 using CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration; 
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Domain.Dashboards;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -153,7 +153,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
             var baseCommands = base.GetServiceSubDomainCommands(instance);
             // The command's read source calls back into the RefreshDashboardAndStatus extension
             // method, which ExecuteCustomExtensionMethod routes to RefreshDashboardAndStatusImpl.
-            var showProgressMethodSource = new CyviRel.VAF.Configuration.Domain.ExtendedVaultExtensionMethodSource
+            var showProgressMethodSource = new SolviVio.Configuration.Domain.ExtendedVaultExtensionMethodSource
             {
                 Read = this.GetExtendedVaultExtensionMethodCall(instance, NetworkFolderConnectionCommands.RefreshDashboardAndStatus)
             };
@@ -161,7 +161,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
             var refreshCommand = new ConfigurationDomainCommand()
             {
                 ID = NetworkFolderConnectionCommands.RefreshDashboardAndStatus,
-                ExtensionMethod = new CyviRel.VAF.Configuration.Interfaces.Domain.MethodSourceDefinition(showProgressMethodSource),
+                ExtensionMethod = new SolviVio.Configuration.Interfaces.Domain.MethodSourceDefinition(showProgressMethodSource),
             };
 
             baseCommands.Add(refreshCommand);
@@ -184,7 +184,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
         /// </summary>
         public virtual string RefreshDashboardAndStatusImpl(IOperationContext operationContext, string instance)
         {
-            var commandResponse = new CyviRel.VAF.Configuration.Domain.ConfigurationDomainCommandResponse();
+            var commandResponse = new SolviVio.Configuration.Domain.ConfigurationDomainCommandResponse();
 
             var r = this.GetRepositoryConnectionStatus(operationContext, instance);
             // This dashboard is built without a refresh period or command.

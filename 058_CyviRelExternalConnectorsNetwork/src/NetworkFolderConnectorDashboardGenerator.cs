@@ -3,8 +3,8 @@ using CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration;
 using System.Collections.Generic;
 using System.Linq;
 using CyviRel.Extensibility.Framework.ExternalRepositories.Configuration;
-using CyviRel.VAF.Configuration.AdminConfigurations;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.AdminConfigurations;
+using SolviVio.Configuration.Domain.Dashboards;
 using System;
 using System.Text;
 using System.Net;
@@ -16,7 +16,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 	/// Override default behaviors in base class by overriding the appropriate CreateXXX/GetXXX methods.
     /// </summary>
 	/// <remarks>
-	/// For additional tools for this purpose, see the <see cref="CyviRel.VAF.Configuration.Domain.Dashboards.DashboardHelper"/> class.
+	/// For additional tools for this purpose, see the <see cref="SolviVio.Configuration.Domain.Dashboards.DashboardHelper"/> class.
 	/// </remarks>
     class NetworkFolderConnectorDashboardGenerator : RepositoryDashboardGenerator
     {

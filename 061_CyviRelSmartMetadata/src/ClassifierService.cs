@@ -9,7 +9,7 @@ using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.SimpleLog;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Configuration;
 
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.SmartMetadata.Analytics;
 using CyviRel.AIVaultAppFramework.Analytics;
 

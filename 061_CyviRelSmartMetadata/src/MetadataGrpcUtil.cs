@@ -14,7 +14,7 @@ namespace CyviRel.SmartMetadata
     public static class MetadataGrpcUtil
     {
         /// <summary>
-        /// Creates a metadata predictor <see cref="MFiles.ServerBackends.MetadataPredictor.Grpc.PredictRequest" /> for a given vault object based on an <see cref="IntelligenceRequest" />.
+        /// Creates a metadata predictor <see cref="CyviRel.ServerBackends.MetadataPredictor.Grpc.PredictRequest" /> for a given vault object based on an <see cref="IntelligenceRequest" />.
         /// </summary>
         /// <param name="request">The <see cref="IntelligenceRequest" /> to utilize.</param>
         /// <param name="vault">The <see cref="MFilesAPI.Vault" /> to utilize.</param>
@@ -83,7 +83,7 @@ namespace CyviRel.SmartMetadata
         }
 
         /// <summary>
-        /// Converts a <see cref="MFiles.ServerBackends.MetadataPredictor.Grpc.PredictReply.Types.PropertyValueSuggestion"/> to a <see cref="PropertyValueSuggestion" />.
+        /// Converts a <see cref="CyviRel.ServerBackends.MetadataPredictor.Grpc.PredictReply.Types.PropertyValueSuggestion"/> to a <see cref="PropertyValueSuggestion" />.
         /// </summary>
         /// <param name="suggestion">The reply data to convert.</param>
         /// <returns>The converted suggestion.</returns>

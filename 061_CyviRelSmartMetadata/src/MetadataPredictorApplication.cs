@@ -75,7 +75,7 @@ namespace CyviRel.SmartMetadata
         /// This queue id is used in the queue definition and must be the same for every component
         /// that adds tasks to this queue.
         /// </summary>
-        public static readonly string taskQueueId = "MFiles.SmartMetadata.Task.Q";
+        public static readonly string taskQueueId = "CyviRel.SmartMetadata.Task.Q";
 
         /// <summary>
         /// Producers must enqueue with exactly this string, or RunListSyncTask is never called for

@@ -1,7 +1,7 @@
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.IntelligenceServices;
-using MFiles.SimpleLog;
+using CyviRel.SimpleLog;
 using CyviRel.SmartMetadata.Dashboard;
 using CyviRel.SmartMetadata.Configuration;
 using CyviRel.SmartMetadata.Dashboard.Model;

@@ -15,12 +15,12 @@ using CyviRel.SmartMetadata.Analytics;
 using CyviRel.SmartMetadata.Configuration;
 using CyviRel.SmartMetadata.Dashboard;
 using CyviRel.SmartMetadata.Dashboard.Model;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Domain.ClientDirective;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
-using CyviRel.VAF.MultiserverMode;
-using CyviRelAPI;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.Domain.ClientDirective;
+using SolviVio.Configuration.Interfaces.Domain;
+using SolviVio.MultiserverMode;
+using MFilesAPI;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -30,7 +30,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MFModelId = CyviRel.ServerBackends.MetadataPredictor.Client.Model.ModelIdentifier;
-using MFConfig = CyviRel.VAF.Configuration;
+using MFConfig = SolviVio.Configuration;
 
 namespace CyviRel.SmartMetadata
 {

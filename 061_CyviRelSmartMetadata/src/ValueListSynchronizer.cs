@@ -1,7 +1,7 @@
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.IntelligenceServices;
-using MFiles.SimpleLog;
+using CyviRel.SimpleLog;
 using CyviRel.SmartMetadata.Configuration;
 using SolviVio.Common.ApplicationTaskQueue;
 using SolviVio.MultiserverMode;
@@ -554,7 +554,7 @@ namespace CyviRel.SmartMetadata
             }
         }
 
-        /// <summary>Finalizes an instance of the <see cref="T:MFiles.SmartMetadata.ValueListSynchronizer" /> class.</summary>
+        /// <summary>Finalizes an instance of the <see cref="T:CyviRel.SmartMetadata.ValueListSynchronizer" /> class.</summary>
         ~ValueListSynchronizer() => this.Dispose(false);
 
         /// <summary>Disposes the object.</summary>

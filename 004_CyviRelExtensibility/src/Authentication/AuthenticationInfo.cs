@@ -19,7 +19,7 @@ namespace CyviRel.Extensibility.Authentication
         /// </summary>
         /// <param name="name">The name of this authentication.</param>
         public BasicAuthenticationInfo(string name) :
-            base("MFiles.AuthenticationProviders.Basic", name)
+            base("CyviRel.AuthenticationProviders.Basic", name)
         { }
     }
 
@@ -61,7 +61,7 @@ namespace CyviRel.Extensibility.Authentication
         /// <summary>
         /// Constructor.
         /// </summary>
-        /// <param name="providerName">The authentication provider internal name (e.g. "MFiles.AuthenticationProviders.OAuth").</param>
+        /// <param name="providerName">The authentication provider internal name (e.g. "CyviRel.AuthenticationProviders.OAuth").</param>
         /// <param name="authenticationName">A unique authentication name.</param>
         public AuthenticationInfo(string providerName, string authenticationName)
         {
@@ -97,7 +97,7 @@ namespace CyviRel.Extensibility.Authentication
         /// </summary>
         /// <param name="name">The name of the authentication.</param>
         public OAuthAuthenticationInfo(string name)
-            : base("MFiles.AuthenticationProviders.OAuth", name)
+            : base("CyviRel.AuthenticationProviders.OAuth", name)
         { }
 
         /// <summary>

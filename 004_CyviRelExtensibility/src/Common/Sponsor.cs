@@ -12,7 +12,7 @@ namespace CyviRel.Extensibility.Common
     /// </summary>
     [Serializable]
     [EditorBrowsable(EditorBrowsableState.Never)]
-    [Obsolete("Deprecated, use 'MFiles.Extensibility.Framework.Common.Sponsor' instead.", true)]
+    [Obsolete("Deprecated, use 'CyviRel.Extensibility.Framework.Common.Sponsor' instead.", true)]
     public class Sponsor: ISponsor, IDisposable
     {
         /// <summary>

@@ -78,14 +78,14 @@ namespace CyviRel.Extensibility.ObjectIndexer
 		/// </summary>
 		/// <remarks>If this is not defined, the indexer uses folders that the
 		/// account of the vault extensibility server has access to.</remarks>
-		public virtual List<MFiles.Extensibility.ExternalRepositories.FolderInExternalRepository> ExternalRepositoryFolders { get; set; } = new List<MFiles.Extensibility.ExternalRepositories.FolderInExternalRepository>();
+		public virtual List<CyviRel.Extensibility.ExternalRepositories.FolderInExternalRepository> ExternalRepositoryFolders { get; set; } = new List<CyviRel.Extensibility.ExternalRepositories.FolderInExternalRepository>();
 
 		/// <summary>
 		/// Folders that are ignored from indexing, even if other settings would otherwise have included them.
 		/// </summary>
 		/// <remarks>As an example, if folder A is included in the indexing and protected, its subfolder
 		/// B could be explicitly excluded from the indexing, resulting in that only A is indexed.</remarks>
-		public virtual List<MFiles.Extensibility.ExternalRepositories.FolderInExternalRepository> ExternalRepositoryFoldersToExclude { get; set; } = new List<MFiles.Extensibility.ExternalRepositories.FolderInExternalRepository>();
+		public virtual List<CyviRel.Extensibility.ExternalRepositories.FolderInExternalRepository> ExternalRepositoryFoldersToExclude { get; set; } = new List<CyviRel.Extensibility.ExternalRepositories.FolderInExternalRepository>();
 
 		/// <summary>
 		/// Object types to include in the results from the indexer.

@@ -35,7 +35,7 @@ namespace CyviRel.Extensibility.Terminologies
     /// <summary>
     /// Allows you to map instance terms and attribute terms to values.
     /// </summary>
-    /// <remarks>Use this class as a child class of the intelligence service <see cref="MFiles.Extensibility.IntelligenceServices.MetadataSuggestionDeclaration"/> declaration. 
+    /// <remarks>Use this class as a child class of the intelligence service <see cref="CyviRel.Extensibility.IntelligenceServices.MetadataSuggestionDeclaration"/> declaration. 
     /// Do not use this class or derived classes directly inside this derived class. </remarks>
     public abstract class TermMap
         : MarshalByRefObject

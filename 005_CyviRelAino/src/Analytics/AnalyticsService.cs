@@ -1,7 +1,7 @@
 using CyviRel.AIVaultAppFramework.Analytics;
-using CyviRel.VAF;
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio;
+using SolviVio.Common;
+using SolviVio.Configuration.Logging;
 using System;
 using System.Collections.Generic;
 using MA = global::CyviRel.Analytics;

@@ -1,4 +1,4 @@
-using CyviRelAPI;
+using MFilesAPI;
 using System.Collections.Generic;
 
 namespace CyviRel.Aino.Analytics

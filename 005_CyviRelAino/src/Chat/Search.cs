@@ -11,14 +11,14 @@ using CyviRel.Aino.Model.Converters;
 using CyviRel.Aino.Model.VaultExtensions;
 using CyviRel.ServerBackends;
 using CyviRel.ServerBackends.Llm.Client.Chat;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Common;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRelAPI;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Common;
+using SolviVio.Configuration.Logging;
+using MFilesAPI;
 using CyviRel.ServerBackends.Common.Model;
 using CyviRel.SemanticIndexing.Models;
 
-using ILogger = CyviRel.VAF.Configuration.Logging.ILogger;
+using ILogger = SolviVio.Configuration.Logging.ILogger;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using CyviRel.Aino.Model.Extensions;
@@ -30,7 +30,7 @@ using CyviRel.Aino.Model.VaultApplication;
 using CyviRel.Aino.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using CyviRel.VAF.Extensions.Common;
+using SolviVio.Extensions.Common;
 using static CyviRel.Aino.Chat.SemanticIndexingMetadataFields;
 
 namespace CyviRel.Aino.Chat
@@ -39,7 +39,7 @@ namespace CyviRel.Aino.Chat
     {
         private readonly AinoLlmClient llmService;
         private readonly ILogger logger;
-        private readonly CyviRelAPI.IVault vault;
+        private readonly MFilesAPI.IVault vault;
 
         private readonly Dictionary<int, ObjType> objectTypesById = new Dictionary<int, ObjType>();
         private const int DefaultResultsCount = 10;
@@ -55,7 +55,7 @@ namespace CyviRel.Aino.Chat
         /// </summary>
         /// <param name="vault"></param>
         /// <param name="llmService"></param>
-        public Search(CyviRelAPI.IVault vault, AinoLlmClient llmService)
+        public Search(MFilesAPI.IVault vault, AinoLlmClient llmService)
         {
             this.vault = vault;
             this.llmService = llmService;

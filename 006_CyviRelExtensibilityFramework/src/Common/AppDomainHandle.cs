@@ -10,7 +10,7 @@ using System.Security.Permissions;
 namespace CyviRel.Extensibility.Framework.Common
 {
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	[Obsolete("Use implementation that is based on 'MFiles.Extensibility.Framework.Common.RemoteRef' instead.", error: true)]
+	[Obsolete("Use implementation that is based on 'CyviRel.Extensibility.Framework.Common.RemoteRef' instead.", error: true)]
 	public static class RemoteHandle
     {
 		public static RemoteHandle<TType> Wrap<TType>(TType reference)
@@ -258,7 +258,7 @@ namespace CyviRel.Extensibility.Framework.Common
 
 	[Serializable]
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	[Obsolete("Use implementation that is based on 'MFiles.Extensibility.Framework.Common.RemoteRef' instead.", error: true)]
+	[Obsolete("Use implementation that is based on 'CyviRel.Extensibility.Framework.Common.RemoteRef' instead.", error: true)]
 	public class Sponsor
         : ISponsor, IDisposable
     {

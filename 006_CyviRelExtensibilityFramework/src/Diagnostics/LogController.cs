@@ -46,7 +46,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             this.diagnostics = diagnostics;
 
             // Create the configuration manager.
-            var t_documentIdentifier = "MFiles.Extensibility.Framework.Logging." + diagnostics.Application.ApplicationContext.Guid.ToString("D");
+            var t_documentIdentifier = "CyviRel.Extensibility.Framework.Logging." + diagnostics.Application.ApplicationContext.Guid.ToString("D");
             var t_vaultSource = diagnostics.Application.ConfigurationManager as IConfigurationVaultSource;
             // When the configuration manager is not a vault source, the storage argument is null.
             this.ConfManager = new SecureConfigurationManager<TLoggingConfiguration>(t_vaultSource?.ConfigurationStorageInVault, t_documentIdentifier, "configuration", UserLevel.ConfigurationVaultServerStorage, null);

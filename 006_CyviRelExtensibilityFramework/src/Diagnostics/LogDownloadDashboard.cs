@@ -16,8 +16,8 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
 {
     public class LogDownloadDashboard
     {
-        const string DashboardResourceId = "MFiles.Extensibility.Framework.Diagnostics.DefaultLogDownloadDashboard.html";
-        const string DebugResourcePath = @"C:\GIT\m-files\src\ExternalConnectors\MFiles.JALMETRAPlugin.OleDb\Diagnostics\DefaultLogDownloadDashboard.html";
+        const string DashboardResourceId = "CyviRel.Extensibility.Framework.Diagnostics.DefaultLogDownloadDashboard.html";
+        const string DebugResourcePath = @"C:\GIT\m-files\src\ExternalConnectors\CyviRel.JALMETRAPlugin.OleDb\Diagnostics\DefaultLogDownloadDashboard.html";
 
         private readonly CustomDomainCommand showDashboardCmd;
         private readonly CustomDomainCommand downloadLogsCmd;

@@ -40,7 +40,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             /// for connection authentication data entry.
             /// </summary>
             /// <remarks>
-            /// This will be translated into uses of <see cref="MFiles.Extensibility.Authentication.ExtensionAuthenticationSpecialUserType"/> in plug-ins.
+            /// This will be translated into uses of <see cref="CyviRel.Extensibility.Authentication.ExtensionAuthenticationSpecialUserType"/> in plug-ins.
             /// </remarks>
             public const string Common = "common";
 
@@ -207,7 +207,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 opt.AssemblyName = info.ProviderName;
                 opt.IsDefault = info.IsDefault;
                 opt.IsScopeIndependent = false;
-                opt.BridgeClassName = "MFiles.AuthenticationProviders.AuthenticationBridges.AuthenticationBridge";
+                opt.BridgeClassName = "CyviRel.AuthenticationProviders.AuthenticationBridges.AuthenticationBridge";
                 if(info.Configuration != null)
                 {
                     foreach(var pair in info.Configuration)

@@ -91,7 +91,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// <summary>
 		/// Gets the supported authentications for the dynamically determined authentication settings.
 		/// </summary>
-		/// <param name="reason">The reason for which the supported authentications are requested. In case of being <see cref="F:MFiles.Extensibility.ExternalRepositories.AuthenticationReason.SettingsUpdate" />, the informed values are fully applied on the process, including the test of a specified custom URL address.</param>
+		/// <param name="reason">The reason for which the supported authentications are requested. In case of being <see cref="F:CyviRel.Extensibility.ExternalRepositories.AuthenticationReason.SettingsUpdate" />, the informed values are fully applied on the process, including the test of a specified custom URL address.</param>
 		/// <returns>
 		/// The dynamically determined supported authentications.
 		/// </returns>

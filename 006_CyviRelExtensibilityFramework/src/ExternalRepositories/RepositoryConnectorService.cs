@@ -288,7 +288,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                 authOptions.IsDefault = selectedInfo.IsDefault;
                 authOptions.IsScopeIndependent = false;
                 // All authentications use the same bridge, only the configuration stored on the server differs
-                authOptions.BridgeClassName = "MFiles.AuthenticationProviders.AuthenticationBridges.AuthenticationBridge";
+                authOptions.BridgeClassName = "CyviRel.AuthenticationProviders.AuthenticationBridges.AuthenticationBridge";
 
                 // Configuration
                 if (selectedInfo.Configuration != null)

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
 	/// <summary>
 	/// Contains the file versioning information.

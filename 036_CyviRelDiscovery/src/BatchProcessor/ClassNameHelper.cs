@@ -9,7 +9,7 @@ namespace CyviRel.Discovery.BatchProcessor
         /// Used both as the service extension name and as the named value storage namespace, so
         /// changing it loses saved state.
         /// </summary>
-        public const string ComponentClassName = "MFiles.Discovery.BatchProcessor.Component";
+        public const string ComponentClassName = "CyviRel.Discovery.BatchProcessor.Component";
 
     }
 }

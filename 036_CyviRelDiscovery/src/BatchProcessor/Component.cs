@@ -8,14 +8,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.Extensibility.ObjectIndexer;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.Framework.Applications;
 using System.Diagnostics;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.Extensibility;
-using CyviRel.VAF.Common;
+using SolviVio.Common;
 using System.Xml.Linq;
 using CyviRel.BatchProcessor.Components;
 

@@ -21,12 +21,12 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.IntelligenceServices;
-using CyviRel.VAF.AppTasks;
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.AdminConfigurations;
-using CyviRel.VAF.Configuration.JsonEditor;
-using CyviRelAPI;
+using SolviVio.AppTasks;
+using SolviVio.Common;
+using SolviVio.Configuration;
+using SolviVio.Configuration.AdminConfigurations;
+using SolviVio.Configuration.JsonEditor;
+using MFilesAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -35,7 +35,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ILogger = CyviRel.VAF.Configuration.Logging.ILogger;
+using ILogger = SolviVio.Configuration.Logging.ILogger;
 using ObjectType = CyviRel.BatchProcessor.Configuration.ObjectType;
 
 namespace CyviRel.Discovery.BatchProcessor
@@ -1655,7 +1655,7 @@ namespace CyviRel.Discovery.BatchProcessor
     {
       try
       {
-        var results = new List<CyviRel.VAF.Configuration.ValidationFinding>();
+        var results = new List<SolviVio.Configuration.ValidationFinding>();
 
         // A null configuration produces no findings.
         if (newConfiguration == null)
@@ -1670,7 +1670,7 @@ namespace CyviRel.Discovery.BatchProcessor
               && !currentDisplayName.Equals("<New Configuration>".ToLowerInvariant())
               && !currentDisplayName.Equals(newConfiguration.DisplayName.ToLowerInvariant()))
         {
-          results.Add(new CyviRel.VAF.Configuration.ValidationFinding(
+          results.Add(new SolviVio.Configuration.ValidationFinding(
             VAF.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
             "Declaration",
             "Display Name",
@@ -1686,7 +1686,7 @@ namespace CyviRel.Discovery.BatchProcessor
         if (string.IsNullOrEmpty(newConfiguration.DisplayName)
               || newConfiguration.DisplayName.Equals("<New Configuration>"))
         {
-          results.Add(new CyviRel.VAF.Configuration.ValidationFinding(
+          results.Add(new SolviVio.Configuration.ValidationFinding(
                 VAF.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
                 "Declaration",
                 "Instance Display Name",
@@ -1742,7 +1742,7 @@ namespace CyviRel.Discovery.BatchProcessor
     /// One command is added per configured command. The dictionary value becomes the confirmation
     /// message.
     /// </summary>
-    protected override void AddInstanceCommands(List<CyviRel.VAF.Configuration.Interfaces.Domain.IConfigurationDomainCommand> subDomainCommands, string instanceId)
+    protected override void AddInstanceCommands(List<SolviVio.Configuration.Interfaces.Domain.IConfigurationDomainCommand> subDomainCommands, string instanceId)
     {
       foreach (var command in CommandHelper.DiscoveryConfiguredCommands)
       {
@@ -1752,17 +1752,17 @@ namespace CyviRel.Discovery.BatchProcessor
 
     protected override VAF.Configuration.Interfaces.Domain.ConfigurationDomainCommand AddNewCommand(string command, string message, string instanceId)
     {
-      var extendedMethodSource = new CyviRel.VAF.Configuration.Domain.ExtendedVaultExtensionMethodSource
+      var extendedMethodSource = new SolviVio.Configuration.Domain.ExtendedVaultExtensionMethodSource
       {
         Read = GetExtendedVaultExtensionMethodCall(instanceId, CommandHelper.GetActionCommand(command), null)
       };
 
-      var domainCommand = new CyviRel.VAF.Configuration.Interfaces.Domain.ConfigurationDomainCommand
+      var domainCommand = new SolviVio.Configuration.Interfaces.Domain.ConfigurationDomainCommand
       {
         ID = CommandHelper.GetActionCommand(command),
-        ExtensionMethod = new CyviRel.VAF.Configuration.Interfaces.Domain.MethodSourceDefinition(extendedMethodSource),
+        ExtensionMethod = new SolviVio.Configuration.Interfaces.Domain.MethodSourceDefinition(extendedMethodSource),
         DisplayName = command,
-        Locations = new List<CyviRel.VAF.Configuration.Interfaces.Domain.ICommandLocation>(),
+        Locations = new List<SolviVio.Configuration.Interfaces.Domain.ICommandLocation>(),
       };
 
       // A command with an empty message gets no confirmation prompt.
@@ -2384,7 +2384,7 @@ namespace CyviRel.Discovery.BatchProcessor
                         CyviRel.Extensibility.Applications.IApplicationContext applicationContext,
                         IInstanceModel instanceModel,
                         IOperationContext operationContext,
-                        CyviRel.VAF.Configuration.Logging.ILoggingContext parentLoggingContext)
+                        SolviVio.Configuration.Logging.ILoggingContext parentLoggingContext)
     {
       if (!TryGetComponent(instanceModel.InstanceId, out DiscoveryComponent component))
         return false;

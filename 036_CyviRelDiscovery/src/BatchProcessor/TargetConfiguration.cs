@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using CyviRel.BatchProcessor.Configuration.Interfaces;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.Discovery.BatchProcessor
 {

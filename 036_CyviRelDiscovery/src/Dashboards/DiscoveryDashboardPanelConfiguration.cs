@@ -3,8 +3,8 @@ using CyviRel.BatchProcessor.PageRender.Models;
 using CyviRel.Discovery.BatchProcessor;
 using CyviRel.Discovery.BatchProcessor.Components;
 using CyviRel.Discovery.BatchProcessor.Configuration;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
-using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
+using SolviVio.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Logging.NLog.Configuration;
 using CyviRel.Extensibility.Framework.Applications;
 using System.Collections.Generic;
 
@@ -96,9 +96,9 @@ namespace CyviRel.Discovery.Dashboards
 
             // Initializing and failed domains are reported as disabled too, and then the
             // repository note is skipped.
-            if (domainStatusSummary.Status == global::CyviRel.VAF.Configuration.Domain.DomainStatus.DomainStatusDisabled ||
-                domainStatusSummary.Status == global::CyviRel.VAF.Configuration.Domain.DomainStatus.DomainStatusConfigurationFailed ||
-                domainStatusSummary.Status == global::CyviRel.VAF.Configuration.Domain.DomainStatus.DomainStatusInitializing)
+            if (domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.DomainStatusDisabled ||
+                domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.DomainStatusConfigurationFailed ||
+                domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.DomainStatusInitializing)
             {
                 configurationContent.Add("NOTE", "Instance is disabled");
             }

@@ -1,13 +1,13 @@
 namespace CyviRel.Discovery.Helpers
 {
    /// <summary>
-   /// Constants for class names used by the MFiles.Discovery.BatchProcessor application.
+   /// Constants for class names used by the CyviRel.Discovery.BatchProcessor application.
    /// </summary>
    public static class ClassNameHelper
    {
       /// <summary>
-      /// MFiles.Discovery.BatchProcessor.Component
+      /// CyviRel.Discovery.BatchProcessor.Component
       /// </summary>
-      public const string ComponentClassName = "MFiles.Discovery.BatchProcessor.Component";
+      public const string ComponentClassName = "CyviRel.Discovery.BatchProcessor.Component";
    }
 }

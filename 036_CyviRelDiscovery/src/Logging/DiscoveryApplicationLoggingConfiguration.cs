@@ -59,7 +59,7 @@ namespace CyviRel.Discovery.Logging
 			new NLogLoggingExclusionRule
 			{
 				MinimumLogLevelOverride = LogLevel.Info,
-				LoggerName = "MFiles.Extensibility.*"
+				LoggerName = "CyviRel.Extensibility.*"
 			},
 		};
 

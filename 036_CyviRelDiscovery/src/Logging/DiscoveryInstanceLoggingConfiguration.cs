@@ -56,7 +56,7 @@ namespace CyviRel.Discovery.Logging
 			new NLogLoggingExclusionRule
 			{
 				MinimumLogLevelOverride = LogLevel.Info,
-				LoggerName = "MFiles.Extensibility.*"
+				LoggerName = "CyviRel.Extensibility.*"
 			},
 		};
 	}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.Discovery.ObjectAnalyzer
 {

@@ -3,7 +3,7 @@ using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Terminologies;
 using CyviRel.Extensibility.Framework.Terminologies;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.Discovery.ObjectAnalyzer;
 using CyviRel.Extensibility.Framework.Applications;
 

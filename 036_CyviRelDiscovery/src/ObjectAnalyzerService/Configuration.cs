@@ -1,7 +1,7 @@
 using CyviRel.Discovery.ObjectAnalyzer;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using System.Runtime.Serialization;
 using System;
 

@@ -1,7 +1,7 @@
 using System;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.Applications;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.Extensibility.Framework.Applications;
 
 

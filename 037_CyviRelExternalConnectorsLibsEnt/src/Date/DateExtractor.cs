@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using CyviRel.ExternalConnectors.Libs.EntityExtractors.Model;
 using CyviRel.ExternalConnectors.Libs.StringUtilities.Extensions;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

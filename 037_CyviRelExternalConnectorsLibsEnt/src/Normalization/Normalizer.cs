@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;

@@ -1,6 +1,6 @@
 using CyviRel.ExternalConnectors.Libs.EntityExtractors.Model;
 using CyviRel.ExternalConnectors.Libs.EntityExtractors.Normalization;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 using System.Collections.Generic;
 
 namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Number

@@ -1,14 +1,14 @@
 using CyviRel.NewOutlook.VaultApplication.Configuration.EmailClasses;
 using CyviRel.NewOutlook.VaultApplication.Configuration.EmailPropertyMappings;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRel.VAF.Configuration.Logging.Targets;
-using CyviRel.VAF.Extensions;
-using CyviRel.VAF.Extensions.Configuration;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.Targets;
+using SolviVio.Extensions;
+using SolviVio.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using SecurityAttribute = CyviRel.VAF.Configuration.SecurityAttribute;
+using SecurityAttribute = SolviVio.Configuration.SecurityAttribute;
 
 namespace CyviRel.NewOutlook.VaultApplication.Configuration
 {

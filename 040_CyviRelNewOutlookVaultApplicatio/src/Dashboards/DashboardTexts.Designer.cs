@@ -26,7 +26,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Dashboards {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("MFiles.NewOutlook.VaultApplication.Dashboards.DashboardTexts", typeof(DashboardTexts).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyviRel.NewOutlook.VaultApplication.Dashboards.DashboardTexts", typeof(DashboardTexts).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -1,5 +1,5 @@
-using CyviRelAPI;
-using CyviRel.VAF.Configuration.Logging;
+using MFilesAPI;
+using SolviVio.Configuration.Logging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;

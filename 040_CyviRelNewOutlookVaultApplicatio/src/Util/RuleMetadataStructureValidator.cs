@@ -4,8 +4,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
-    using CyviRel.VAF.Common;
-    using CyviRel.VAF.Configuration.Logging;
+    using SolviVio.Common;
+    using SolviVio.Configuration.Logging;
     using CyviRel.NewOutlook.VaultApplication.JsonTypes;
 
     public static class RuleMetadataStructureValidator
@@ -43,7 +43,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
         }
 
         private static bool PropertyDefExists(
-            CyviRelAPI.Vault vault,
+            MFilesAPI.Vault vault,
             int propertyDefId)
         {
             // Only not-found errors mean "absent"; any other COM error propagates to the caller.
@@ -59,13 +59,13 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
         }
 
         private static bool HasAutomaticValue(
-            CyviRelAPI.Vault vault,
+            MFilesAPI.Vault vault,
             int propertyDefId)
         {
             // An unknown id throws here without the not-found filter, so the caller must only pass
             // ids taken from the class.
             var propertyDef = vault.PropertyDefOperations.GetPropertyDef(propertyDefId);
-            return propertyDef.AutomaticValueType != CyviRelAPI.MFAutomaticValueType.MFAutomaticValueTypeNone;
+            return propertyDef.AutomaticValueType != MFilesAPI.MFAutomaticValueType.MFAutomaticValueTypeNone;
         }
 
         public class ValidationResult
@@ -82,13 +82,13 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
         /// defs are treated as set by the save.
         /// </summary>
         public static ValidationResult Validate(
-            CyviRelAPI.Vault vault,
+            MFilesAPI.Vault vault,
             int emailClassId,
             PropertyValue[] storedPropertyValues,
             string ruleIdentifierForLogging,
             ISet<int> propertyDefsSetBySave = null)
         {
-            CyviRelAPI.ObjectClass objectClass;
+            MFilesAPI.ObjectClass objectClass;
             try
             {
                 objectClass = vault.ClassOperations.GetObjectClass(emailClassId);
@@ -101,7 +101,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
             }
 
             // Only document classes are accepted.
-            if (objectClass.ObjectType != CyviRelAPI.MFObjectType.MFObjectTypeDocument)
+            if (objectClass.ObjectType != MFilesAPI.MFObjectType.MFObjectTypeDocument)
             {
                 Logger.Warn($"Rule '{ruleIdentifierForLogging}': class {emailClassId} is not a document class.");
                 return new ValidationResult { IsValid = false };
@@ -109,7 +109,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
 
             var currentPropertyDefIds = new HashSet<int>();
             var currentRequiredPropertyDefIds = new List<int>();
-            foreach (CyviRelAPI.AssociatedPropertyDef apd in objectClass.AssociatedPropertyDefs)
+            foreach (MFilesAPI.AssociatedPropertyDef apd in objectClass.AssociatedPropertyDefs)
             {
                 currentPropertyDefIds.Add(apd.PropertyDef);
                 if (apd.Required)

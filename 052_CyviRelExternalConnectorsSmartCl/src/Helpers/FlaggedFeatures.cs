@@ -1,5 +1,5 @@
 using CyviRel.AIVaultAppFramework.Attributes;
-using CyviRelAPI;
+using MFilesAPI;
 using System.Linq;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier.Helpers

@@ -10,11 +10,11 @@ using CyviRel.AIVaultAppFramework.Analytics;
 using CyviRel.AIVaultAppFramework.Logging;
 using CyviRel.Extensibility.ObjectIndexer;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard;
-using CyviRel.VAF;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Logging;
-using M = CyviRelAPI;
-using CyviRelAPI;
+using SolviVio;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Logging;
+using M = MFilesAPI;
+using MFilesAPI;
 using CyviRel.ServerBackends.ClassifierClient;
 using System.Diagnostics;
 using CyviRel.SmartClassifier.Analytics;
@@ -65,7 +65,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         public double FMeasureThreshold { get; set; }
         public string Language { get; set; } = "en-US";
 
-        private CyviRelAPI.Vault Vault => (application).ApplicationContext.PermanentVault;
+        private MFilesAPI.Vault Vault => (application).ApplicationContext.PermanentVault;
         private CancellationTokenSource CancelTokenSource { get; set; }
         private readonly Task healthCheckTask;
         private readonly int healthCheckIntervalMs;
@@ -311,7 +311,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// <summary>
         /// Called when objects are indexed; requests a training run.
         /// </summary>
-        public virtual void IndexObjects(IOperationContext operationContext, CyviRelAPI.ObjectVersionAndPropertiesOfMultipleObjects objectsToIndex)
+        public virtual void IndexObjects(IOperationContext operationContext, MFilesAPI.ObjectVersionAndPropertiesOfMultipleObjects objectsToIndex)
         {
             // If it has been too soon to retrain the model, then no new training is triggered
             this.RequestTraining(operationContext);

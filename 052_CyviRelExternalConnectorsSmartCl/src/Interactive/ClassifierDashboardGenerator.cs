@@ -6,7 +6,7 @@ using CyviRel.AIVaultAppFramework.Models;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.SmartClassifier.PageRender;
 using CyviRel.SmartClassifier.PageRender.Models;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 {

@@ -1,6 +1,6 @@
 using System.Web.UI;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 {

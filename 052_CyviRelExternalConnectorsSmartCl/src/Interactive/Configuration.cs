@@ -2,7 +2,7 @@ using System;
 using System.IO.Compression;
 using System.Text;
 using CyviRel.ExternalConnectors.SmartClassifier.Logging;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using CyviRel.ExternalConnectors.SmartClassifier.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

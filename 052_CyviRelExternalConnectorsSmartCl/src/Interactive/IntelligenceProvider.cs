@@ -26,8 +26,8 @@ using CyviRel.ServerBackends.Common.Grpc;
 using CyviRel.ServerBackends.Common.Http;
 using CyviRel.ServerBackends.Common.Utils;
 using CyviRel.SmartClassifier.Analytics;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRelAPI;
+using SolviVio.Configuration.Logging;
+using MFilesAPI;
 using Newtonsoft.Json.Linq;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
@@ -56,7 +56,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
         /// </summary>
         private bool useGrpc;
         private AnalyticsService analyticsService;
-        private CyviRel.VAF.Configuration.Logging.ILogger logger;
+        private SolviVio.Configuration.Logging.ILogger logger;
         //list of class labels that should not be included for recommendation
         private HashSet<string> notRecommendedClassLabels = new HashSet<string>();
 

@@ -9,8 +9,8 @@ using CyviRel.Extensibility.Framework.Utilities;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Terminologies;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Domain;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Domain;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 {

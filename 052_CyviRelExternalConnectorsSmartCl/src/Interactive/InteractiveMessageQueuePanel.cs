@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Web.UI;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 
 namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 {

@@ -1,9 +1,9 @@
 using CyviRel.Extensibility.Applications;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Logging;
-using CyviRel.VAF.Configuration.Logging.NLog;
-using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.NLog;
+using SolviVio.Configuration.Logging.NLog.Configuration;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -59,7 +59,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
 		{
 			return new List<NLogLoggingExclusionRule>
 			{
-				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.VAF.*"},
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "SolviVio.*"},
 				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.Extensibility.*"}
 			};
 		}

@@ -114,7 +114,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
             }
         }
 
-        private const string ComponentClassName = "MFiles.ExternalConnectors.SmartMigration.BatchProcessor.SmartMigrationComponent";
+        private const string ComponentClassName = "CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.SmartMigrationComponent";
         /// <summary>
         /// Counts object indexers across all registered instances; returns zero when no host
         /// service has been set.
@@ -153,7 +153,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
             NamedValues namedValues = null;
             try
             {
-                namedValues = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSharedStorage, "MFiles.SmartMigration.BatchProcessor");
+                namedValues = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSharedStorage, "CyviRel.SmartMigration.BatchProcessor");
             }
             catch (Exception)
             {
@@ -177,7 +177,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
         {
             var namedValues = new NamedValues();
             namedValues.Value["StateOf" + instanceId] = null;
-            ApplicationContext.PermanentVault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedStorage, "MFiles.SmartMigration.BatchProcessor", namedValues);
+            ApplicationContext.PermanentVault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedStorage, "CyviRel.SmartMigration.BatchProcessor", namedValues);
         }
 
         /// <summary>

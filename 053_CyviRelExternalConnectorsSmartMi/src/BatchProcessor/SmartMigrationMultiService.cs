@@ -623,7 +623,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 				// throws.
 				JToken externalRepositoryId_keys_selectOptionProvider =
 					json2.SelectToken(
-						"editors['MFiles.ExternalConnectors.SmartMigration.Configuration.SmartMigrationExternalRepositoryIndexingConfiguration'].members.repositoryConnectionId" );
+						"editors['CyviRel.ExternalConnectors.SmartMigration.Configuration.SmartMigrationExternalRepositoryIndexingConfiguration'].members.repositoryConnectionId" );
 
 				List<FriendlyDisplayInConfigEditor> externalRepositoryIds = new List<FriendlyDisplayInConfigEditor>();
 
@@ -659,7 +659,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 
 				JToken reportClassSelector =
 					json2.SelectToken(
-						"editors['MFiles.BatchProcessor.Configuration.ReportCriteria'].members.reportClass" );
+						"editors['CyviRel.BatchProcessor.Configuration.ReportCriteria'].members.reportClass" );
 
 				// Only classes that belong to the Document object type are offered. Their GUID is
 				// stored, not their ID.

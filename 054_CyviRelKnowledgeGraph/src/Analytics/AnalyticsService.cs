@@ -1,7 +1,7 @@
 using CyviRel.AIVaultAppFramework.Analytics;
 using CyviRel.AIVaultAppFramework.Analytics.ApplicationInsights;
 using CyviRel.Extensibility.Applications;
-using MFiles.SimpleLog;
+using CyviRel.SimpleLog;
 using System;
 
 namespace CyviRel.KnowledgeGraph.Analytics

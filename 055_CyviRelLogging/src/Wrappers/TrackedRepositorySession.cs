@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Cyvirel.Connectors.Wrapping;
+using Mfiles.Connectors.Wrapping;
 using CyviRel.Extensibility.ExternalRepositories;
 
 namespace CyviRel.Logging.Wrappers

@@ -103,8 +103,8 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration
 		/// <param name="authData">Authentication data.</param>
 		/// <param name="locationSettings">Configured location settings.</param>
 		/// <returns>Resolved credentials.</returns>
-		/// <exception cref="MFiles.Extensibility.ExternalRepositories.Exceptions.ConnectorException">BackupFilePrefix cannot be empty if data integrity mechanism uses backups.</exception>
-		/// <exception cref="MFiles.Extensibility.ExternalRepositories.Exceptions.ConnectorException">The location cannot be accessed.</exception>
+		/// <exception cref="CyviRel.Extensibility.ExternalRepositories.Exceptions.ConnectorException">BackupFilePrefix cannot be empty if data integrity mechanism uses backups.</exception>
+		/// <exception cref="CyviRel.Extensibility.ExternalRepositories.Exceptions.ConnectorException">The location cannot be accessed.</exception>
 		public Credentials ValidateAndResolve(CyviRel.Extensibility.Authentication.AuthenticationData authData, LocationSettings locationSettings)
         {
 			// The backup prefix is checked first, before any location is touched or any logon is

@@ -2,7 +2,7 @@ using CyviRel.ExternalConnectors.NetworkFolderConnector;
 using CyviRel.ExternalConnectors.NetworkFolderConnector.FileImportExport;
 using CyviRel.ExternalConnectors.NetworkFolderConnector.LocationResolvers;
 using CyviRel.Extensibility.ExternalRepositories;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration
 {

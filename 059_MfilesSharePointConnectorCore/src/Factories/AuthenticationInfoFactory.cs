@@ -11,8 +11,8 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
 {
     public class AuthenticationInfoFactory
     {
-        public const string BasicProviderName = "MFiles.AuthenticationProviders.Basic";
-        public const string OAuthProviderName = "MFiles.AuthenticationProviders.OAuth";
+        public const string BasicProviderName = "CyviRel.AuthenticationProviders.Basic";
+        public const string OAuthProviderName = "CyviRel.AuthenticationProviders.OAuth";
         public const string BasicAuthenticationName = "SharePoint Basic";
         public const string OAuthAuthenticationWithSharePointName = "SharePoint OAuth";
         public const string OAuthAuthenticationWithAzureAdName = "Azure AD OAuth";

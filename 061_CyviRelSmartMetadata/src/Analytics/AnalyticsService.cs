@@ -1,8 +1,8 @@
 using System;
 using CyviRel.AIVaultAppFramework.Analytics;
 using CyviRel.Extensibility.Applications;
-using CyviRel.VAF.Common;
-using CyviRelAPI;
+using SolviVio.Common;
+using MFilesAPI;
 
 namespace CyviRel.SmartMetadata.Analytics
 {

@@ -11,8 +11,8 @@ using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.ExternalConnectors.Libs.ServerBackendsUtils;
 using CyviRel.ServerBackends.Common.Utils;
-using CyviRel.VAF.Configuration;
-using CyviRelAPI;
+using SolviVio.Configuration;
+using MFilesAPI;
 using PropertyContentType = CyviRel.ServerBackends.Common.Model.PropertyContentType;
 using PropertyDataType = CyviRel.ServerBackends.Common.Model.PropertyDataType;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using cl = CyviRel.ServerBackends.MetadataPredictor.Grpc.ConfigureRequest.Types.ClassifierConfiguration;
 using Metadata = CyviRel.ServerBackends.MetadataPredictor.Grpc.ConfigureRequest.Types.MetadataPredictorConfiguration;
 using tc = CyviRel.ServerBackends.MetadataPredictor.Grpc.ConfigureRequest.Types.TrainingPropertyConfiguration;

@@ -1,14 +1,14 @@
 using System.Runtime.Serialization;
 using System.ComponentModel;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Core;
+using SolviVio.Configuration;
+using SolviVio.Core;
 using System;
 using System.Text;
 using CyviRel.SimpleLog;
 using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
 using System.Collections.Generic;
 using CyviRel.Extensibility.Terminologies;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.SmartMetadata.Properties;
 
 namespace CyviRel.SmartMetadata.Configuration

@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.SmartMetadata.Configuration
 {

@@ -6,7 +6,7 @@ using CyviRel.ServerBackends.MetadataPredictor.Client;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Model;
 using CyviRel.SmartMetadata.Dashboard.Model;
 using CyviRel.SmartMetadata.Dashboard.Panel;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -202,12 +202,12 @@ namespace CyviRel.SmartMetadata.Dashboard
 				contents.Add(IntelligenceServiceDashboardGenerator.CreateWarningPanel(warning.ToString()));
 			}
 		}
-		private static CyviRel.VAF.Configuration.Domain.Dashboards.DashboardPanel CreateDescriptionPanel()
+		private static SolviVio.Configuration.Domain.Dashboards.DashboardPanel CreateDescriptionPanel()
 		{
-			return new CyviRel.VAF.Configuration.Domain.Dashboards.DashboardPanel()
+			return new SolviVio.Configuration.Domain.Dashboards.DashboardPanel()
 			{
 				Title = "Description",
-				InnerContent = new CyviRel.VAF.Configuration.Domain.Dashboards.DashboardCustomContent(
+				InnerContent = new SolviVio.Configuration.Domain.Dashboards.DashboardCustomContent(
 													 "<p>This intelligence service provides metadata suggestions based on document content analysis and previously entered metadata.</p>" +
 													 "<p>To set up the service, you first need to define how suggestions are mapped to your vault properties via the general settings section.</p>" +
 													 "<p>In addition to this, the M-Files Knowledge Graph must be installed and running.</p>" +

@@ -6,7 +6,7 @@ using System.Web;
 using System.Web.UI;
 using CyviRel.Extensibility.Framework;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 using Newtonsoft.Json.Linq;
 using static CyviRel.SmartMetadata.Dashboard.MetadataPredictorDashboardGenerator;
 using CyviRel.SmartMetadata.Dashboard.Panel;

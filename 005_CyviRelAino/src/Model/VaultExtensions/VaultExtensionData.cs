@@ -2,10 +2,10 @@ using CyviRel.Aino.Model.Grpc;
 using CyviRel.Grpc;
 using CyviRel.ServerBackends.Llm.Client;
 using CyviRel.ServerBackends.Llm.Client.Chat;
-using CyviRelAPI;
+using MFilesAPI;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using ObjectVersion = CyviRelAPI.ObjectVersion;
+using ObjectVersion = MFilesAPI.ObjectVersion;
 
 namespace CyviRel.Aino.Model.VaultExtensions
 {

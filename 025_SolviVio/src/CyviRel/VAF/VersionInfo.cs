@@ -1,4 +1,4 @@
-namespace CyviRel.VAF
+namespace SolviVio
 {
 	internal class VersionInfo
 	{

@@ -3,7 +3,7 @@ using MFilesAPI;
 
 namespace SolviVio.Configuration
 {
-	[Obsolete("Moved to MFiles.Extensibility.Framework.dll. This interface will be removed.")]
+	[Obsolete("Moved to CyviRel.Extensibility.Framework.dll. This interface will be removed.")]
 	public interface ILicensedApplication
 	{
 		void SetApplicationLicense(string license);

@@ -6,8 +6,8 @@ using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.Discovery.Helpers;
 using CyviRel.Extensibility.IntelligenceServices;
-using CyviRel.VAF.Common;
-using CyviRelAPI;
+using SolviVio.Common;
+using MFilesAPI;
 using Polly;
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using CyviRel.Extensibility.Applications;
-using M = CyviRelAPI;
+using M = MFilesAPI;
 
 namespace CyviRel.Discovery.BatchProcessor.Components
 {

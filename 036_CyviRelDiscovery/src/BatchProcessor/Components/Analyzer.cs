@@ -12,7 +12,7 @@ using CyviRel.Extensibility.Model.Common;
 using CyviRel.BatchProcessor.Configuration;
 using MFilesAPI;
 using CyviRel.BatchProcessor;
-using MFiles.Configuration;
+using CyviRel.Configuration;
 using System.Runtime.InteropServices;
 using MfOaBoolExpParser;
 using CyviRel.Discovery.Helpers;

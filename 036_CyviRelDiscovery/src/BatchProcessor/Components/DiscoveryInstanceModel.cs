@@ -38,8 +38,8 @@ namespace CyviRel.Discovery.BatchProcessor.Components
         /// itself starts with the concurrent prefix, so a check based only on the concurrent prefix
         /// would match both.
         /// </summary>
-        internal static string ConcurrentQueuePrefix { get; } = "MFiles.Discovery.Task.";
-        internal static string ExecQueuePrefix { get; } = "MFiles.Discovery.Task.Exec.";
+        internal static string ConcurrentQueuePrefix { get; } = "CyviRel.Discovery.Task.";
+        internal static string ExecQueuePrefix { get; } = "CyviRel.Discovery.Task.Exec.";
 
         /// <summary>
         /// Null when State is not a DiscoveryInstanceState, because the cast is done with "as".

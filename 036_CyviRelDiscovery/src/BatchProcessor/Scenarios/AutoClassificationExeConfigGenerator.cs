@@ -1,16 +1,16 @@
 using System;
 using System.Collections.Generic;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.MultiserverMode;
+using SolviVio.Configuration;
+using SolviVio.MultiserverMode;
 using CyviRel.AIVaultAppFramework.Helpers;
 using CyviRel.Extensibility.Applications;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Scenarios;
-using CyviRelAPI;
+using MFilesAPI;
 using Newtonsoft.Json;
 using CyviRel.BatchProcessor.ObjectAnalyzer;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 
 
 namespace CyviRel.Discovery.BatchProcessor.Scenarios

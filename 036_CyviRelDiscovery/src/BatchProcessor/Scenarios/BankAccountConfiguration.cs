@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 
 namespace CyviRel.Discovery.BatchProcessor.Scenarios
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
 using CyviRel.BatchProcessor.Scenarios;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using CyviRel.Discovery.ObjectAnalyzer;
 using MfOaBoolExpParser;
 
@@ -66,7 +66,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// Only VaultAppSelection is supported; any other selection type throws. Term names are
         /// resolved to numeric property IDs as strings.
         /// </summary>
-        private List<RequestTermSetting> GetPropertyDefList(ExtractMetadataSelection selection, CyviRelAPI.Vault vault)
+        private List<RequestTermSetting> GetPropertyDefList(ExtractMetadataSelection selection, MFilesAPI.Vault vault)
         {
             if (selection is VaultAppSelection)
             {
@@ -92,7 +92,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// Produces two actions in order: apply extraction rules first, then apply the resulting
         /// property value suggestions.
         /// </summary>
-        public CustomConfiguration CreateExecutableConfiguration(CyviRelAPI.Vault vault)
+        public CustomConfiguration CreateExecutableConfiguration(MFilesAPI.Vault vault)
         {
             // The generator is reused by ValidateConfiguration, so stale app names from an earlier
             // build must not carry over.
@@ -143,7 +143,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         {
                             sel.PropertiesAndStrategies.Add(new PropertyAndStrategySelection
                             {
-                                Term = new CyviRel.VAF.Configuration.MFIdentifier
+                                Term = new SolviVio.Configuration.MFIdentifier
                                 {
                                     ID = ResolvePropertyId(propertySelectionScenario.Property, vault),
                                 },
@@ -159,7 +159,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                                 {
                                     new PropertyAndStrategySelection
                                     {
-                                        Term = new CyviRel.VAF.Configuration.MFIdentifier
+                                        Term = new SolviVio.Configuration.MFIdentifier
                                         {
                                             ID = ResolvePropertyId(propertySelectionScenario.Property, vault),
                                         },
@@ -198,7 +198,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             // not just one.
             var m = new CyviRel.BatchProcessor.ObjectAnalyzer.Mapping
             {
-                MfProperty = (CyviRel.VAF.Configuration.MFIdentifier)26,
+                MfProperty = (SolviVio.Configuration.MFIdentifier)26,
                 SuggestionMappingTerm = "Value"
             };
             ba2.PropertyValueMappings.Add(m);
@@ -211,7 +211,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// emits one OnSuchItems per entry. When existing values must be kept, each entry skips
         /// objects that already have that property.
         /// </summary>
-        private List<string> GetBooleanExpressions(List<PropertyAndStrategySelection> properties, CyviRelAPI.Vault vault)
+        private List<string> GetBooleanExpressions(List<PropertyAndStrategySelection> properties, MFilesAPI.Vault vault)
         {
             if(!configuration.OverwriteExistingProperty &&  properties.Count > 0)
             {
@@ -236,7 +236,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// Order of lookup: GUID first, then an explicit ID, then alias. An ID of -1 with no
         /// available flag means unset and falls through to the alias.
         /// </summary>
-        private int ResolvePropertyId(MFIdentifier property, CyviRelAPI.Vault vault)
+        private int ResolvePropertyId(MFIdentifier property, MFilesAPI.Vault vault)
         {
             if (property.IsGuid)
                 return vault.PropertyDefOperations.GetPropertyDefIDByGUID(property.Guid);
@@ -251,7 +251,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// component, then adds one SuggestMetadata rule per boolean expression, each reading that
         /// variable with high confidence.
         /// </summary>
-        public void CreateScenarioConfiguration(CustomConfiguration cc, string vaultAppName, ExtractMetadataSelection selection, CyviRelAPI.Vault vault, List<string> booleanExpressions)
+        public void CreateScenarioConfiguration(CustomConfiguration cc, string vaultAppName, ExtractMetadataSelection selection, MFilesAPI.Vault vault, List<string> booleanExpressions)
         {
             
             var variable = new Variable();

@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

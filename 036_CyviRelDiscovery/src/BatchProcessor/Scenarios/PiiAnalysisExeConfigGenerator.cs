@@ -7,13 +7,13 @@ using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
 using CyviRel.BatchProcessor.ObjectAnalyzer;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.AIVaultAppFramework.Helpers;
-using CyviRel.VAF.Configuration;
+using SolviVio.Configuration;
 using System.Runtime.Serialization.Json;
 using System.IO;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.ExternalConnectors.InformationExtractor.Shared.Idol.Configuration;
 using CyviRel.Extensibility.Applications;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 using Action = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.Action;
 
 namespace CyviRel.Discovery.BatchProcessor.Scenarios
@@ -256,7 +256,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// Returns null when no target property is set; otherwise one extractor variable, one
         /// conditional item per enabled PII type or category, and a single refresh action.
         /// </summary>
-        public static CyviRel.BatchProcessor.Configuration.CustomConfiguration CreateExecutableConfiguration(PiiAnalysisScenarioConfiguration configuration, CyviRelAPI.Vault vault, ILogger logger)
+        public static CyviRel.BatchProcessor.Configuration.CustomConfiguration CreateExecutableConfiguration(PiiAnalysisScenarioConfiguration configuration, MFilesAPI.Vault vault, ILogger logger)
         {
             // if nothing to do => null
             var setBoolean = !configuration.IsSignificantBooleanPropertyId.IsEmpty;

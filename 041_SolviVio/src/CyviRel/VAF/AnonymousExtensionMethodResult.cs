@@ -1,8 +1,8 @@
-using CyviRelAPI;
+using MFilesAPI;
 using System;
 using System.Linq;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// Anonymous object wrapper for external classes and dlls to avoid versioning issues. 

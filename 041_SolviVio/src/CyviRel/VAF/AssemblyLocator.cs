@@ -3,7 +3,7 @@ using System.Linq;
 using System.IO;
 using System.Reflection;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// A class to resolve references between diffrent modules.

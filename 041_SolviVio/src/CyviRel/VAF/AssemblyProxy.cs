@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Policy;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// An assembly proxy class for managing diffrently compiled v21.3 and v25.6 assemblies referenced in version dependet projects.

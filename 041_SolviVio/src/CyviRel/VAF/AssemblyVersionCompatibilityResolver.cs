@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// A static class to provide assembly compatibility check based on assembly version.

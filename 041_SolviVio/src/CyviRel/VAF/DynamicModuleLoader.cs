@@ -1,7 +1,7 @@
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Module;
-using CyviRel.VAF.Resources;
-using CyviRelAPI;
+using SolviVio.Common;
+using SolviVio.Module;
+using SolviVio.Resources;
+using MFilesAPI;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,7 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Policy;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// Dynamic module loader for probing modules from a defined assembly folder.
@@ -139,9 +139,9 @@ namespace CyviRel.VAF
             }
             catch (Exception ex)
             {
-                // CyviRelAPI, etc. DLLs from the bin folder are try to load as modules -> throws and exception (if present in the dll's current folder).
+                // MFilesAPI, etc. DLLs from the bin folder are try to load as modules -> throws and exception (if present in the dll's current folder).
                 string msg = System.String.Format(TextResources.AssemblyProbingException, assemblyFile);
-                CyviRel.VAF.Common.SysUtils.ReportErrorToEventLog(this.manager.EventSourceIdentifier, msg, ex);
+                SolviVio.Common.SysUtils.ReportErrorToEventLog(this.manager.EventSourceIdentifier, msg, ex);
             }
 
             return result;
@@ -286,7 +286,7 @@ namespace CyviRel.VAF
                         }
                         else
                         {
-                            CyviRel.VAF.Common.SysUtils.ReportToEventLog(this.manager.EventSourceIdentifier, System.String.Format(TextResources.MultipleInstancesOfAssemblyFoundFromFolderException, assemblyDirectory, assembly.GetName().FullName), EventLogEntryType.Warning);
+                            SolviVio.Common.SysUtils.ReportToEventLog(this.manager.EventSourceIdentifier, System.String.Format(TextResources.MultipleInstancesOfAssemblyFoundFromFolderException, assemblyDirectory, assembly.GetName().FullName), EventLogEntryType.Warning);
                         }
 
                     }
@@ -297,7 +297,7 @@ namespace CyviRel.VAF
             {
                 // Any failure while setting up or scanning is logged and not rethrown, and modules
                 // found before the failure are kept.
-                CyviRel.VAF.Common.SysUtils.ReportErrorToEventLog(this.manager.EventSourceIdentifier, TextResources.ModuleLoadingException, e);
+                SolviVio.Common.SysUtils.ReportErrorToEventLog(this.manager.EventSourceIdentifier, TextResources.ModuleLoadingException, e);
             }
             finally
             {
@@ -355,7 +355,7 @@ namespace CyviRel.VAF
                         }
                         else
                         {
-                            CyviRel.VAF.Common.SysUtils.ReportToEventLog(this.manager.EventSourceIdentifier, System.String.Format(TextResources.MultipleInstancesOfAssemblyFoundFromFolderException, assemblyDirectory, assembly.GetName().FullName), EventLogEntryType.Warning);
+                            SolviVio.Common.SysUtils.ReportToEventLog(this.manager.EventSourceIdentifier, System.String.Format(TextResources.MultipleInstancesOfAssemblyFoundFromFolderException, assemblyDirectory, assembly.GetName().FullName), EventLogEntryType.Warning);
 
 
                         }
@@ -365,7 +365,7 @@ namespace CyviRel.VAF
             }
             catch (Exception e)
             {
-                CyviRel.VAF.Common.SysUtils.ReportErrorToEventLog(this.manager.EventSourceIdentifier, TextResources.ModuleLoadingException, e);
+                SolviVio.Common.SysUtils.ReportErrorToEventLog(this.manager.EventSourceIdentifier, TextResources.ModuleLoadingException, e);
             }
             finally
             {

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     using System.Diagnostics.Eventing; // required for EventProvider & EventDescriptor
     using System.Diagnostics.Eventing.Reader;
@@ -12,7 +12,7 @@ namespace CyviRel.VAF
     /// The event source name is what a trace session uses to enable this fallback source. Renaming
     /// it means every session that listens for it must change too.
     /// </summary>
-    [EventSource(Name = "CyviRel.VAF.Profiler")]
+    [EventSource(Name = "SolviVio.Profiler")]
     public class EventTracingForWindowsEventSource : EventSource
     {
         /// <summary>

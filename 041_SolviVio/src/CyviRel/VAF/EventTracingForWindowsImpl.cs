@@ -1,14 +1,14 @@
 using System;
 using System.Diagnostics.Tracing;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// Trace consumers subscribe by this provider name, and the provider GUID is derived from it,
     /// so renaming it silently detaches any existing trace sessions. Each traced activity is a
     /// Start/Stop pair sharing one Message, so tools can pair them into durations.
     /// </summary>
-    [EventSource(Name = "CyviRel.VAF.Profiler")]
+    [EventSource(Name = "SolviVio.Profiler")]
     public class EventTracingForWindowsImpl : EventSource
     {
         /// <summary>

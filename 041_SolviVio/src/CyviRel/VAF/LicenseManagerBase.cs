@@ -1,15 +1,15 @@
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Extensions;
-using CyviRel.VAF.Resources;
-using CyviRelAPI;
+using SolviVio.Common;
+using SolviVio.Configuration;
+using SolviVio.Extensions;
+using SolviVio.Resources;
+using MFilesAPI;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace CyviRel.VAF
+namespace SolviVio
 {
     /// <summary>
     /// <see cref="LicenseManagerBase{T}"/> provides an easy to use base structure for managing licensing. 

@@ -18,7 +18,7 @@ namespace SolviVio.Common
         /// <remarks>
         /// Previous version is fetched from vault.
         /// </remarks>
-        /// <param name="currentVersion">Current version, other version is automatically detected from MFiles.</param>
+        /// <param name="currentVersion">Current version, other version is automatically detected from CyviRel.</param>
         public ObjVerChanges(ObjVerEx currentVersion) : this(currentVersion, false)
         {
         }
@@ -29,7 +29,7 @@ namespace SolviVio.Common
         /// <remarks>
         /// Previous version is fetched from vault.
         /// </remarks>
-        /// <param name="currentVersion">Current version, other version is automatically detected from MFiles.</param>
+        /// <param name="currentVersion">Current version, other version is automatically detected from CyviRel.</param>
         /// <param name="caseSensitive">If true, comparison uses case sensitive comparison.</param>
         public ObjVerChanges(ObjVerEx currentVersion, bool caseSensitive)
         {

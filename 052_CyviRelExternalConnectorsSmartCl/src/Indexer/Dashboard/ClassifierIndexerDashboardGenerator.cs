@@ -1,5 +1,5 @@
 using CyviRel.Extensibility.Applications;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 using CyviRel.ServerBackends.ClassifierClient;
 using System;
 using System.Collections.Generic;
@@ -8,8 +8,8 @@ using System.Text;
 using CyviRel.Extensibility.Framework.Applications;
 using System.IO;
 using System.Web.UI;
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Helpers;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.Helpers;
 using System.Xml.Serialization;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.AIVaultAppFramework.Models;
@@ -377,7 +377,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
         /// now" command, the timing table, and the per-class training results or an explanation
         /// when there are none.
         /// </summary>
-        private static DashboardPanel CreateStatusPanelEnhanced(CyviRelAPI.Vault vault, IDashboardDataProvider component, ConfiguredInstanceData<ClassifierMultiIndexerConfiguration> instanceData)
+        private static DashboardPanel CreateStatusPanelEnhanced(MFilesAPI.Vault vault, IDashboardDataProvider component, ConfiguredInstanceData<ClassifierMultiIndexerConfiguration> instanceData)
         {
             var statusPanel = new DashboardPanel();
 

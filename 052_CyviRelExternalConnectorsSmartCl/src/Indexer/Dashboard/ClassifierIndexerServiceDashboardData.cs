@@ -1,6 +1,6 @@
 using CyviRel.AIVaultAppFramework;
 using CyviRel.ServerBackends.ClassifierClient;
-using CyviRel.VAF.Configuration.Domain;
+using SolviVio.Configuration.Domain;
 using NLog;
 using System;
 using System.ComponentModel;
@@ -18,7 +18,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
 		/// The vault used in the dashboard
 		/// </summary>
 		[XmlIgnore]
-		public CyviRelAPI.Vault Vault { get; }
+		public MFilesAPI.Vault Vault { get; }
 
 		/// <summary>
 		/// The instance id of the dashboard
@@ -30,7 +30,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
 		/// All properties below read and write through the vault's named value storage for this
 		/// instance, so each get or set is a storage round trip.
 		/// </summary>
-		public ClassifierIndexerServiceDashboardData(CyviRelAPI.Vault vault, string instanceId)
+		public ClassifierIndexerServiceDashboardData(MFilesAPI.Vault vault, string instanceId)
 		{
 			Vault = vault;
 			InstanceId = instanceId;

@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Domain.Dashboards;
 using System.Linq;
 using System;
 using System.Web.UI;

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
     /// <summary>
     /// A <see cref="JsonConverter"/> that serializes the <see cref="MFIdentifier"/> descendants correctly.

@@ -1,6 +1,6 @@
-using CyviRelAPI;
+using MFilesAPI;
 
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
 	/// <summary>
 	/// Attribute used to indicate whether or not we should restrict a reference (which will be a string)

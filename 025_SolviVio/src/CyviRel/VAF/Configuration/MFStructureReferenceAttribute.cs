@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
 	/// <summary>
 	/// Attribute used to describe how the mfstructure reference fields should work.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
     /// <summary>
     /// How to restrict a reference to substructures, e.g. property definitions being assigned to classes, etc.

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
     /// <summary>
     /// Represents a multiline text editor in the Object properties.

@@ -1,8 +1,8 @@
-using CyviRelAPI;
+using MFilesAPI;
 using System;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
     /// <summary>
     /// Attribute for a named value storage resource editor.

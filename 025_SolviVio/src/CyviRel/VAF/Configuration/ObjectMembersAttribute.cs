@@ -1,7 +1,7 @@
-using CyviRel.VAF.Configuration.JsonEditor;
+using SolviVio.Configuration.JsonEditor;
 using System;
 
-namespace CyviRel.VAF.Configuration
+namespace SolviVio.Configuration
 {
     /// <summary>
     /// Attribute used to represent the provider that will generate the 

@@ -88,7 +88,7 @@ namespace SolviVio.Configuration.Domain
 		{
 			// This is the default bridge class, used unless the caller overrides it. Because
 			// EmitDefaultValue is true, it is always serialized.
-			this.BridgeClassName = "MFiles.AuthenticationProviders.AuthenticationBridges.AuthenticationBridge";
+			this.BridgeClassName = "CyviRel.AuthenticationProviders.AuthenticationBridges.AuthenticationBridge";
 			// Configuration starts as an empty dictionary so callers can add entries without a
 			// null check. It is serialized as an empty object, not null.
 			this.Configuration = new System.Collections.Generic.Dictionary<string, string>();

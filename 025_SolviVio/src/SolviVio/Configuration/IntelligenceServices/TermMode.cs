@@ -6,7 +6,7 @@ namespace SolviVio.Configuration.IntelligenceServices
     /// <summary>
     /// Values are explicit, so stored numbers keep their meaning even if members are reordered.
     /// </summary>
-    [Obsolete("Moved to MFiles.Extensibility.Framework.dll. This enum will be removed.")]
+    [Obsolete("Moved to CyviRel.Extensibility.Framework.dll. This enum will be removed.")]
     [JsonConfEditor(ExtendsEditor = "TermMode")]
     public enum TermMode
 	{

@@ -14,7 +14,7 @@ namespace SolviVio.Configuration.IntelligenceServices
 	[Serializable]
 	[DataContract]
 	[JsonConfEditor(ExtendsEditor = "Term", NameMember = "term")]
-	[Obsolete("Moved to MFiles.Extensibility.Framework.dll. This class will be removed.")]
+	[Obsolete("Moved to CyviRel.Extensibility.Framework.dll. This class will be removed.")]
     public class ProviderTerm
     {
 		/// <summary>
@@ -72,7 +72,7 @@ namespace SolviVio.Configuration.IntelligenceServices
 	[Serializable]
 	[DataContract]
 	[JsonConfEditor(ExtendsEditor = "SubTermMap", NameMember = "termValue")]
-	[Obsolete("Moved to MFiles.Extensibility.Framework.dll. This class will be removed.")]
+	[Obsolete("Moved to CyviRel.Extensibility.Framework.dll. This class will be removed.")]
 	public class SubTermMap
 	{
 		/// <summary>
@@ -105,7 +105,7 @@ namespace SolviVio.Configuration.IntelligenceServices
 	[Serializable]
 	[DataContract]
 	[JsonConfEditor(ExtendsEditor = "TermMap", NameMember = "termValue")]
-	[Obsolete("Moved to MFiles.Extensibility.Framework.dll. This class will be removed.")]
+	[Obsolete("Moved to CyviRel.Extensibility.Framework.dll. This class will be removed.")]
 	public class TermMap
 	{
 		/// <summary>

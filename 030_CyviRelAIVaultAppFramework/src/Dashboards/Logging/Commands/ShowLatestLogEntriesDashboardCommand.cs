@@ -24,7 +24,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Logging.Commands
 		/// <summary>
 		/// The resource identifier for the dashboard HTML used in this command.
 		/// </summary>
-        private const string DashboardResourceId = "MFiles.AIVaultAppFramework.Dashboards.Resources.DisplayLatestLogEntries.html";
+        private const string DashboardResourceId = "CyviRel.AIVaultAppFramework.Dashboards.Resources.DisplayLatestLogEntries.html";
 
 		/// <summary>
 		/// The method that is called when the user asks for the latest log entries.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Interfaces.Domain
+namespace SolviVio.Configuration.Interfaces.Domain
 {
 	/// <summary>
 	/// Describes the various locations of commands.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Interfaces.Domain
+namespace SolviVio.Configuration.Interfaces.Domain
 {
 	using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
     /// <summary>
     /// Specifies which broadcasts are accepted, based on the server they were sent from.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
     /// <summary>
     /// Basic information about the received broadcast.
@@ -8,7 +8,7 @@ namespace CyviRel.VAF.AppTasks
         /// <summary>
         /// Application broadcast message received from another server.
         /// </summary>
-        CyviRelAPI.ApplicationBroadcastMessage Message { get; }
+        MFilesAPI.ApplicationBroadcastMessage Message { get; }
 
         /// <summary>
         /// Task directive to execute.

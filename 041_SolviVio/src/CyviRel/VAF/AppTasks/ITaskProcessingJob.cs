@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
-    using CyviRelAPI;
+    using MFilesAPI;
     using Newtonsoft.Json.Linq;
     using System;
     using System.Threading;

@@ -2,9 +2,9 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// Defines a task queue processor.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
     using System;
 

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
     /// <summary>
     /// This events are emitted by the task processing manager.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
     /// <summary>
     /// Task processing job result.

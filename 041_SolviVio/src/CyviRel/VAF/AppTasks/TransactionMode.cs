@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.AppTasks
+namespace SolviVio.AppTasks
 {
     /// <summary>
     /// Enumeration of available transaction modes that can be used while active task processing.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
     /// <summary>
     /// State of a background operation.

@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
-    using CyviRelAPI;
+    using MFilesAPI;
     using System;
 
     /// <summary>

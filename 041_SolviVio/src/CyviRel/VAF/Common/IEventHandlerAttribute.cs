@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// Provides a contract that a .NET method can fulfill to be

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
     using System;
     using System.Collections.Generic;

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
     /// <summary>
     /// Reports maturity (when a configuration might be published).

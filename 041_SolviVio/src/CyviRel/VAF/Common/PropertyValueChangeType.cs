@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
     /// <summary>
     /// Reports the change type for a property value.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Common
+namespace SolviVio.Common
 {
     /// <summary>
     /// Reports url platform type.

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using CyviRelAPI;
-using CyviRel.VAF.Common;
+using MFilesAPI;
+using SolviVio.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-namespace CyviRel.VAF.Core
+namespace SolviVio.Core
 {
     /// <summary>
     /// Preserves event handler execution order in hidden named vault values.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Core
+namespace SolviVio.Core
 {
     /// <summary>
     /// Specifies under which identity the vault is accessed in an event handler.

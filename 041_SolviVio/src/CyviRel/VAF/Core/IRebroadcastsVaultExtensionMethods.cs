@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Core
+namespace SolviVio.Core
 {
-    using CyviRelAPI;
+    using MFilesAPI;
     using System.Collections.Generic;
 
     /// <summary>

@@ -1,7 +1,7 @@
-namespace CyviRel.VAF.Core
+namespace SolviVio.Core
 {
-    using CyviRel.VAF.Common;
-    using CyviRelAPI;
+    using SolviVio.Common;
+    using MFilesAPI;
     using System;
 
     /// <summary>

@@ -1,14 +1,14 @@
-namespace CyviRel.VAF.Core
+namespace SolviVio.Core
 {
-    using CyviRel.VAF.Common;
-    using CyviRel.VAF.Common.ApplicationTaskQueue;
-    using CyviRel.VAF.Configuration;
-    using CyviRel.VAF.Configuration.AdminConfigurations;
-    using CyviRelAPI;
+    using SolviVio.Common;
+    using SolviVio.Common.ApplicationTaskQueue;
+    using SolviVio.Configuration;
+    using SolviVio.Configuration.AdminConfigurations;
+    using MFilesAPI;
     using System;
-    using CyviRel.VAF.MultiserverMode;
+    using SolviVio.MultiserverMode;
     using System.Linq;
-    using CyviRel.VAF.Resources;
+    using SolviVio.Resources;
 
     /// <summary>
     /// A base for legacy configurable vault applications.
@@ -150,7 +150,7 @@ namespace CyviRel.VAF.Core
         /// <param name="currentUserId">The user session the queue task creation must be spawned in.</param>
         /// <param name="vault">The current vault.</param>
         /// <param name="inputParams">Input parameters are currently restricted to string-only format.</param>
-        public void BroadcastVaultExtensionMethodCall(string vaultExtensionMethodProxyId, int currentUserId, CyviRelAPI.Vault vault, System.Collections.Generic.IEnumerable<string> inputParams)
+        public void BroadcastVaultExtensionMethodCall(string vaultExtensionMethodProxyId, int currentUserId, MFilesAPI.Vault vault, System.Collections.Generic.IEnumerable<string> inputParams)
         {
             // When rebroadcasting is unavailable the call does nothing and raises no error.
             if (CanRebroadcastVaultExtentionMethodCalls())

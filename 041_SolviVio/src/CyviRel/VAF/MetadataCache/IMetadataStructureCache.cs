@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.MetadataCache
+namespace SolviVio.MetadataCache
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// Provides a standardized interface for retrieving use-to-name mappings.

@@ -1,6 +1,6 @@
-using CyviRelAPI;
+using MFilesAPI;
 
-namespace CyviRel.VAF.MetadataCache
+namespace SolviVio.MetadataCache
 {
     /// <summary>
     /// Interface for updating the metadata.

@@ -1,8 +1,8 @@
-namespace CyviRel.VAF.Module
+namespace SolviVio.Module
 {
-    using CyviRel.VAF.Common;
-    using CyviRel.VAF.Configuration;
-    using CyviRelAPI;
+    using SolviVio.Common;
+    using SolviVio.Configuration;
+    using MFilesAPI;
 
     /// <summary>
     /// Defines an interface for a module.

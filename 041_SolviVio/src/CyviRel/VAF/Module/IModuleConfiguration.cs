@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Module
+namespace SolviVio.Module
 {
     using Configuration;
 

@@ -1,8 +1,8 @@
-using CyviRelAPI;
-using CyviRel.VAF.Configuration;
+using MFilesAPI;
+using SolviVio.Configuration;
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.Module
+namespace SolviVio.Module
 {
     internal interface IModuleConfigurationValidation
     {

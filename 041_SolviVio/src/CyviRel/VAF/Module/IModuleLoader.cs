@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Module
+namespace SolviVio.Module
 {
-    using CyviRelAPI;
+    using MFilesAPI;
     using System.Collections.Generic;
 
     /// <summary>

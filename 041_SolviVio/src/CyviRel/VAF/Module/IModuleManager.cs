@@ -1,8 +1,8 @@
-using CyviRel.VAF.AppTasks;
-using CyviRel.VAF.Common.ApplicationTaskQueue;
-using CyviRelAPI;
+using SolviVio.AppTasks;
+using SolviVio.Common.ApplicationTaskQueue;
+using MFilesAPI;
 
-namespace CyviRel.VAF.Module
+namespace SolviVio.Module
 {
     /// <summary>
     /// Defines a module manager.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.MultiserverMode
+namespace SolviVio.MultiserverMode
 {
     /// <summary>
     /// Produces updated data from the given data.

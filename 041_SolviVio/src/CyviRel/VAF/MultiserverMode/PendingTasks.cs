@@ -1,10 +1,10 @@
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Common.ApplicationTaskQueue;
+using SolviVio.Common;
+using SolviVio.Common.ApplicationTaskQueue;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.MultiserverMode
+namespace SolviVio.MultiserverMode
 {
 	/// <summary>
 	/// Holds pending tasks in two id-sorted queues so that broadcast messages can always be taken

@@ -1,7 +1,7 @@
-namespace CyviRel.VAF.MultiserverMode
+namespace SolviVio.MultiserverMode
 {
 	using System.Collections.Generic;
-	using CyviRel.VAF.Common;
+	using SolviVio.Common;
 
 	/// <summary>
 	/// Structure for processing status that can be used to report to the user interface.

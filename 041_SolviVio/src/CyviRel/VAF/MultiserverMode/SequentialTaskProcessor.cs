@@ -2,12 +2,12 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Common.ApplicationTaskQueue;
-using CyviRel.VAF.Resources;
-using CyviRelAPI;
+using SolviVio.Common;
+using SolviVio.Common.ApplicationTaskQueue;
+using SolviVio.Resources;
+using MFilesAPI;
 
-namespace CyviRel.VAF.MultiserverMode
+namespace SolviVio.MultiserverMode
 {
 	/// <summary>
 	/// A job processor base that processes jobs sequentially.

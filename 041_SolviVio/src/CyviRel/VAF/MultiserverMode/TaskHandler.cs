@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.MultiserverMode
+namespace SolviVio.MultiserverMode
 {
     /// <summary>
     /// Handler for a task processing job.

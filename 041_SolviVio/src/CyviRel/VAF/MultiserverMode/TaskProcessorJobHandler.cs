@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.MultiserverMode
+namespace SolviVio.MultiserverMode
 {
     /// <summary>
     /// Provides handler for <see cref="TaskProcessor"/> class based jobs.

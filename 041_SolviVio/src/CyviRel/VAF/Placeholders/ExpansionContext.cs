@@ -1,12 +1,12 @@
-using CyviRel.VAF.Configuration.Placeholders;
-using CyviRelAPI;
+using SolviVio.Configuration.Placeholders;
+using MFilesAPI;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     /// <summary>
     /// Generic implementation of an expansion list.

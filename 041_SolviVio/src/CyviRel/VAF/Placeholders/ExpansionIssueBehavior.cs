@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     using System;
 

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     /// <summary>
     /// Provides clonable functionality from <see cref="PlaceholderCommandHandler"/>.

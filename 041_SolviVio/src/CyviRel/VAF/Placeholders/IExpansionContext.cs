@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
-    using CyviRel.VAF.Configuration.Placeholders;
+    using SolviVio.Configuration.Placeholders;
     using System;
     using System.Collections;
     using System.Collections.Generic;

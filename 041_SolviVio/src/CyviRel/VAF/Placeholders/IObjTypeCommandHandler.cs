@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// <see cref="IPlaceholderCommandHandler.ContextType"/> is determined by

@@ -1,8 +1,8 @@
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
-    using CyviRel.VAF.Configuration;
-    using CyviRel.VAF.Configuration.Placeholders;
-    using CyviRelAPI;
+    using SolviVio.Configuration;
+    using SolviVio.Configuration.Placeholders;
+    using MFilesAPI;
     using System.Collections.Generic;
 
     /// <summary>

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     /// <summary>
     /// Provides handlers for commands that can be accessed in <see cref="PlaceholderCommand"/>

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using CyviRel.VAF.Common;
-using CyviRelAPI;
+using SolviVio.Common;
+using MFilesAPI;
 
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     /// <summary>
     /// Helper to cache object versions that are read during expansion.

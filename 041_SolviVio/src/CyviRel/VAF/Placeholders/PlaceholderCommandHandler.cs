@@ -1,13 +1,13 @@
-using CyviRel.VAF.Common;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Placeholders;
-using CyviRel.VAF.Placeholders.Issues;
-using CyviRelAPI;
+using SolviVio.Common;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Placeholders;
+using SolviVio.Placeholders.Issues;
+using MFilesAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     /// <summary>
     /// Base for command handlers: Init binds the handler to one level, validates it, then collects

@@ -1,7 +1,7 @@
-using CyviRel.VAF.Configuration.Placeholders;
+using SolviVio.Configuration.Placeholders;
 using System;
 
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
 	/// <summary>
 	/// Creates a new handler per GetHandler call, because a handler can be initialized only once.

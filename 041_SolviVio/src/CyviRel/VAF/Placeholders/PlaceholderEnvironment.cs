@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Placeholders;
-using CyviRelAPI;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Placeholders;
+using MFilesAPI;
 
-namespace CyviRel.VAF.Placeholders
+namespace SolviVio.Placeholders
 {
     /// <summary>
     /// Top-level MF class for custom environments.

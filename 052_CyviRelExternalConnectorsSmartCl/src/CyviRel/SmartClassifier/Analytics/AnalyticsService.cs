@@ -1,9 +1,9 @@
 using System;
 using CyviRel.Extensibility.Applications;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.AIVaultAppFramework.Analytics;
 using CyviRel.AIVaultAppFramework.Logging;
-using CyviRel.VAF.Configuration.Logging;
+using SolviVio.Configuration.Logging;
 
 namespace CyviRel.SmartClassifier.Analytics
 {

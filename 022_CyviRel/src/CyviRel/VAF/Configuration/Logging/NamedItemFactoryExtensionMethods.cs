@@ -1,14 +1,14 @@
-using CyviRel.VAF.Configuration.Logging.LayoutRenderers;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.LayoutRenderers;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog;
 using NLog.Config;
 using NLog.LayoutRenderers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyviRelAPI;
+using MFilesAPI;
 
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
 	/// <summary>
 	/// Contains extension methods for the <see cref="INamedItemFactory{TContext, TComparer}"/> type.
@@ -26,7 +26,7 @@ namespace CyviRel.VAF.Configuration.Logging
 		/// <typeparam name="T">The type of layout renderer to register the definition for.</typeparam>
 		/// <param name="factory">The layout renderer factory to configure.</param>
 		/// <param name="vault">The vault to use.</param>
-		public static INamedItemFactory<LayoutRenderer, Type> RegisterDefinition<T>(this INamedItemFactory<LayoutRenderer, Type> factory, CyviRelAPI.Vault vault)
+		public static INamedItemFactory<LayoutRenderer, Type> RegisterDefinition<T>(this INamedItemFactory<LayoutRenderer, Type> factory, MFilesAPI.Vault vault)
 			where T : LayoutRenderer
 		{
 			// The generic overload only resolves the type; all checks and the vault initialisation
@@ -41,7 +41,7 @@ namespace CyviRel.VAF.Configuration.Logging
 		/// <param name="factory">The layout renderer factory to configure.</param>
 		/// <param name="vault">The vault to use.</param>
 		/// <param name="types">The types to configure.</param>
-		public static INamedItemFactory<LayoutRenderer, Type> RegisterDefinitions(this INamedItemFactory<LayoutRenderer, Type> factory, CyviRelAPI.Vault vault, IEnumerable<Type> types)
+		public static INamedItemFactory<LayoutRenderer, Type> RegisterDefinitions(this INamedItemFactory<LayoutRenderer, Type> factory, MFilesAPI.Vault vault, IEnumerable<Type> types)
 		{
 			// A null list is treated as nothing to register, and the factory is still returned so
 			// calls can be chained.
@@ -60,7 +60,7 @@ namespace CyviRel.VAF.Configuration.Logging
 		/// <param name="factory">The layout renderer factory to configure.</param>
 		/// <param name="type">The layout renderer type to register the definition for.</param>
 		/// <param name="vault">The vault to use.</param>
-		public static INamedItemFactory<LayoutRenderer, Type> RegisterDefinition(this INamedItemFactory<LayoutRenderer, Type> factory, Type type, CyviRelAPI.Vault vault)
+		public static INamedItemFactory<LayoutRenderer, Type> RegisterDefinition(this INamedItemFactory<LayoutRenderer, Type> factory, Type type, MFilesAPI.Vault vault)
 		{
 			if (null == factory)
 				throw new ArgumentNullException(nameof(factory));

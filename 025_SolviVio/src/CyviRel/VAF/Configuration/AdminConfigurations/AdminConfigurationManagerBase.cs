@@ -1,12 +1,12 @@
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Interfaces.Domain;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.AdminConfigurations
+namespace SolviVio.Configuration.AdminConfigurations
 {
     /// <summary>
     /// Base class for implementing the backend of a VAF Configuration Domain.
@@ -30,7 +30,7 @@ namespace CyviRel.VAF.Configuration.AdminConfigurations
         /// The vault every registration and unregistration goes to; the constructor rejects null,
         /// so it is never null.
         /// </summary>
-        public CyviRelAPI.Vault Vault { get; private set; }
+        public MFilesAPI.Vault Vault { get; private set; }
         /// <summary>
         /// May be null or blank; then root nodes are kept locally but never registered with or
         /// removed from the vault.
@@ -45,7 +45,7 @@ namespace CyviRel.VAF.Configuration.AdminConfigurations
         public virtual string RootParentId => ConfigurationDomain.BuiltInDomainIds.FromNamespace(RegistrationNamespace);
         protected List<IConfigurationDomainNode> RootNodes { get; set; } = new List<IConfigurationDomainNode>();
 
-        public AdminConfigurationManagerBase(CyviRelAPI.Vault vault, string registrationNamespace)
+        public AdminConfigurationManagerBase(MFilesAPI.Vault vault, string registrationNamespace)
         {
             if (vault == null)
                 throw new ArgumentNullException(nameof(vault));

@@ -1,6 +1,6 @@
-using CyviRel.VAF.Configuration.JsonEditor;
+using SolviVio.Configuration.JsonEditor;
 
-namespace CyviRel.VAF.Configuration.AdminConfigurations
+namespace SolviVio.Configuration.AdminConfigurations
 {
     public abstract class AdminConfigurationPluginBase : IAdminConfigurationPlugin
     {

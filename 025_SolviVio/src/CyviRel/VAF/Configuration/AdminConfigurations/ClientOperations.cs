@@ -1,11 +1,11 @@
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Domain.Dashboards;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.Domain.Dashboards;
+using SolviVio.Configuration.Interfaces.Domain;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.AdminConfigurations
+namespace SolviVio.Configuration.AdminConfigurations
 {
     /// <summary>
     /// Helper class to manage and add valid items to <see cref="ClientDirective.BaseClientDirective.Method"/> client directives

@@ -1,8 +1,8 @@
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.Interfaces.Domain;
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.Configuration.AdminConfigurations
+namespace SolviVio.Configuration.AdminConfigurations
 {
     public static class CommandLocationListExtensionMethods
     {

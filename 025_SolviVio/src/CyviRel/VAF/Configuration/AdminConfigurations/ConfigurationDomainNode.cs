@@ -1,8 +1,8 @@
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.JsonEditor;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.JsonEditor;
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.Configuration.AdminConfigurations
+namespace SolviVio.Configuration.AdminConfigurations
 {
     /// <summary>
     /// Base class for a configuration domain implementation. 

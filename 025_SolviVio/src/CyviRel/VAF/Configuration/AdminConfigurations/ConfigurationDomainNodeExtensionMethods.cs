@@ -1,9 +1,9 @@
-using CyviRel.VAF.Configuration.Domain;
+using SolviVio.Configuration.Domain;
 using System;
 using System.Linq;
-using static CyviRel.VAF.Configuration.Domain.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.ConfigurationDomain;
 
-namespace CyviRel.VAF.Configuration.AdminConfigurations
+namespace SolviVio.Configuration.AdminConfigurations
 {
     public static class ConfigurationDomainNodeExtensionMethods
     {

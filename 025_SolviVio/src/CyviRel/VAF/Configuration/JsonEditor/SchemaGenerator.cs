@@ -5,13 +5,13 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Runtime.Serialization;
-using CyviRel.VAF.Configuration.AdminConfigurations;
-using CyviRel.VAF.Configuration.DynamicList;
-using CyviRel.VAF.Configuration.Resources;
-using CyviRel.VAF.Configuration.Validation;
+using SolviVio.Configuration.AdminConfigurations;
+using SolviVio.Configuration.DynamicList;
+using SolviVio.Configuration.Resources;
+using SolviVio.Configuration.Validation;
 using Newtonsoft.Json;
 
-namespace CyviRel.VAF.Configuration.JsonEditor
+namespace SolviVio.Configuration.JsonEditor
 {
 	public class SchemaGenerator
 	{

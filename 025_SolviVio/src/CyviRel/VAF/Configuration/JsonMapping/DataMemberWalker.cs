@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
     /// <summary>
     /// Shared by the whole walk, so Cancel set at any depth stops every level, while Skip is reset

@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
 	/// <summary>
 	/// Helper methods used in mapping / transforming.

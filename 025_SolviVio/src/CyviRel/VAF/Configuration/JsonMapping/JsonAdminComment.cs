@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
 	/// <summary>
 	/// Serialized as { "path", "comment" }. The path is a token path used to write the comment

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
 	/// <summary>
 	/// Defines a mapping for JSON. Use SetPathIndexes when auto-generating to get the correct path indexes.

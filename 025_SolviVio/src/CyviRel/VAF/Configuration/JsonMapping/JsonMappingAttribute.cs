@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json.Linq;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
 	/// <summary>
 	/// Specifies a path mapping.

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
 	/// <summary>
 	/// One copy rule from a source path to a target path, with an optional value converter.

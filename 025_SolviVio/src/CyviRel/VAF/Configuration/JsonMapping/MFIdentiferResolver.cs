@@ -1,15 +1,15 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
   /// <summary>
   /// Turns an MFIdentifier into its numeric ID within the given vault.
   /// </summary>
   public class MFIdentiferResolver : IMFIdentiferResolver
   {
-    public CyviRelAPI.Vault Vault { get; private set; }
+    public MFilesAPI.Vault Vault { get; private set; }
 
-    public MFIdentiferResolver(CyviRelAPI.Vault vault)
+    public MFIdentiferResolver(MFilesAPI.Vault vault)
     {
       if (vault == null)
         throw new ArgumentNullException(nameof(vault));

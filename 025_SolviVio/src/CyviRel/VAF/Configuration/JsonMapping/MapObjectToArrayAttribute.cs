@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping
+namespace SolviVio.Configuration.JsonMapping
 {
     /// <summary>
     /// Marks a member to be mapped between an object and an array. When Target is null or empty,

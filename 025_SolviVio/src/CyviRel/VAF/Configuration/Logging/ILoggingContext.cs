@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Represents a context for writing log messages.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// A sensitviity flag that should be used when considering what data to log.

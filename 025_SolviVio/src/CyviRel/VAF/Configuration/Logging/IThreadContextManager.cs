@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Provides information about scoped state values.

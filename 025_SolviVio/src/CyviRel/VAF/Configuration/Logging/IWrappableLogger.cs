@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Describes a logger that supports having its output wrapped for log File

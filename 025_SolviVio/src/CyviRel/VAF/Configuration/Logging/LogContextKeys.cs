@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Contains pre-knit context variable names
@@ -66,12 +66,12 @@ namespace CyviRel.VAF.Configuration.Logging
         public const string UserSession = "mf-user-session";
 
         /// <summary>
-        /// <see cref="CyviRelAPI.ObjVer"/> if known.
+        /// <see cref="MFilesAPI.ObjVer"/> if known.
         /// </summary>
         public const string ObjVer = "mf-objver";
 
         /// <summary>
-        /// <see cref="CyviRelAPI.ObjectVersion.ObjectID"/> of the object, if
+        /// <see cref="MFilesAPI.ObjectVersion.ObjectID"/> of the object, if
         /// known (and <see cref="ObjVer"/> is not provided).
         /// </summary>
         public const string ObjID = "mf-objid";

@@ -1,7 +1,7 @@
-using CyviRel.VAF.Configuration.Resources;
+using SolviVio.Configuration.Resources;
 using Newtonsoft.Json;
 
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Represents the log level to use for log messages created internally by the VAF.

@@ -1,9 +1,9 @@
 using System;
 using System.ComponentModel;
-using CyviRel.VAF.Configuration.Resources;
+using SolviVio.Configuration.Resources;
 using Newtonsoft.Json;
 
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Defines the kinds of messages to log.

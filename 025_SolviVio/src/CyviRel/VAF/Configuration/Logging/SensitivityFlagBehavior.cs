@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Logging
+namespace SolviVio.Configuration.Logging
 {
     /// <summary>
     /// Behavior of how to determine if a category meets the sensitivity requirement

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Placeholders
+namespace SolviVio.Configuration.Placeholders
 {
 	/// <summary>
 	/// Defines a placeholder command.
@@ -156,7 +156,7 @@ namespace CyviRel.VAF.Configuration.Placeholders
 		/// The structure type, if relevant.
 		/// </summary>
 		[DataMember(Name = "structType", EmitDefaultValue = false)]
-		public CyviRelAPI.MFMetadataStructureItem StructureType { get; set; }
+		public MFilesAPI.MFMetadataStructureItem StructureType { get; set; }
 
 		/// <summary>
 		/// Determines how the client should construct the command options.

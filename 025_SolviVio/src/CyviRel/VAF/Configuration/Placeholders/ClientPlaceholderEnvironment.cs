@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Placeholders
+namespace SolviVio.Configuration.Placeholders
 {
     /// <summary>
     /// Represents a placeholder environment

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Placeholders
+namespace SolviVio.Configuration.Placeholders
 {
     /// <summary>
     /// Describes the builtin ways to extend the <see cref="ClientPlaceholder"/>s

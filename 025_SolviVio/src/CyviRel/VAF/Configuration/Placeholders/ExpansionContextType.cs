@@ -1,10 +1,10 @@
-namespace CyviRel.VAF.Configuration.Placeholders
+namespace SolviVio.Configuration.Placeholders
 {
     /// <summary>
     /// Describes the types that are possible for <see cref="ClientPlaceholder"/>s.
     /// </summary>
     /// <remarks>
-    /// <para>Derived from <see cref="CyviRelAPI.MFDataType"/> with extensions.</para>
+    /// <para>Derived from <see cref="MFilesAPI.MFDataType"/> with extensions.</para>
     /// </remarks>
     public enum ExpansionContextType
     {
@@ -21,13 +21,13 @@ namespace CyviRel.VAF.Configuration.Placeholders
         /// <summary>
         /// Any type of item.
         /// </summary>
-        /// <remarks>Not included in <see cref="CyviRelAPI.MFDataType"/>.</remarks>
+        /// <remarks>Not included in <see cref="MFilesAPI.MFDataType"/>.</remarks>
         Any = 2,
 
         /// <summary>
         /// Use the last value.
         /// </summary>
-        /// <remarks>Not included in <see cref="CyviRelAPI.MFDataType"/>.</remarks>
+        /// <remarks>Not included in <see cref="MFilesAPI.MFDataType"/>.</remarks>
         PassThrough = 3,
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using CyviRel.VAF.Configuration.AdminConfigurations;
+using SolviVio.Configuration.AdminConfigurations;
 
-namespace CyviRel.VAF.Configuration.Placeholders
+namespace SolviVio.Configuration.Placeholders
 {
     /// <summary>
     /// A provider that supplies contents for ClientCommands.

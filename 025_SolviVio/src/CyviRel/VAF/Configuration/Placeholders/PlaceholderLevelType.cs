@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Placeholders
+namespace SolviVio.Configuration.Placeholders
 {
     /// <summary>
     /// PlaceholderLevel enumeration describes the nesting level of connected placeholder &lt;-&gt; options

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using CyviRel.VAF.Configuration.AdminConfigurations;
+using SolviVio.Configuration.AdminConfigurations;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// A handler for resources.

@@ -1,10 +1,10 @@
-using CyviRelAPI;
+using MFilesAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CyviRel.VAF.Configuration.SecurityAttribute;
+using static SolviVio.Configuration.SecurityAttribute;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Generic implementation of a resouce handler that stores resources to NVS.

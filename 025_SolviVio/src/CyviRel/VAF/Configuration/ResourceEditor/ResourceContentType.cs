@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Describes the content type for a resource representation.

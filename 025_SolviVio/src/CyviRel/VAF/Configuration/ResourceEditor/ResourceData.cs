@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Defines a represention of resource data.

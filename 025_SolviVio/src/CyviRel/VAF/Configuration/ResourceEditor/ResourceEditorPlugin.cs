@@ -1,9 +1,9 @@
-using CyviRel.VAF.Configuration.AdminConfigurations;
-using CyviRel.VAF.Configuration.JsonEditor;
+using SolviVio.Configuration.AdminConfigurations;
+using SolviVio.Configuration.JsonEditor;
 using System;
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Provides in-schema resource editing functionality.

@@ -1,9 +1,9 @@
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Interfaces.Domain;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Defines the settings of the resource editor.

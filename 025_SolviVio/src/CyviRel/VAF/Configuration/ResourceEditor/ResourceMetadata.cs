@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Defines resource metadata.

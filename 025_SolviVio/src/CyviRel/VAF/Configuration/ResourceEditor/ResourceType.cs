@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.ResourceEditor
+namespace SolviVio.Configuration.ResourceEditor
 {
     /// <summary>
     /// Defines a resource type definition.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Resources
+namespace SolviVio.Configuration.Resources
 {
     using System;
 
@@ -34,7 +34,7 @@ namespace CyviRel.VAF.Configuration.Resources
             {
                 if ((resourceMan == null))
                 {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyviRel.VAF.Configuration.Resources.ConfigurationTexts", typeof(ConfigurationTexts).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SolviVio.Configuration.Resources.ConfigurationTexts", typeof(ConfigurationTexts).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -1,7 +1,7 @@
 using System;
 using System.Resources;
 
-namespace CyviRel.VAF.Configuration.Resources
+namespace SolviVio.Configuration.Resources
 {
 	/// <summary>
 	/// Indicates that the decorated class is providing a resource manager that is e.g. used to determine the

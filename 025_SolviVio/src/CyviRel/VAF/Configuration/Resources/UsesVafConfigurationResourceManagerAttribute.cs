@@ -1,6 +1,6 @@
 using System.Resources;
 
-namespace CyviRel.VAF.Configuration.Resources
+namespace SolviVio.Configuration.Resources
 {
 	/// <summary>
 	/// Indicates that the decorated type uses VAF.Configuration resources.

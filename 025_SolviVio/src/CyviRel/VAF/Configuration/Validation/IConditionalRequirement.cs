@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Validation
+namespace SolviVio.Configuration.Validation
 {
     /// <summary>
     /// Provides information on conditional requirements required for the validation context.

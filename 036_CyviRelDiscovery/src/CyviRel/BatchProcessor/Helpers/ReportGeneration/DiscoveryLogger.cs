@@ -5,7 +5,7 @@ using CyviRel.BatchProcessor.Components;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
 using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
-using CyviRelAPI;
+using MFilesAPI;
 using CyviRel.Extensibility.Applications;
 using Polly;
 

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Threading;
 
-namespace CyviRel.VAF.Common.ApplicationTaskQueue
+namespace SolviVio.Common.ApplicationTaskQueue
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// Provides application task queue processing mechanism.

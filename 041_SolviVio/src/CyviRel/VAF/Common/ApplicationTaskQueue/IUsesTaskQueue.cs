@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Common.ApplicationTaskQueue
+namespace SolviVio.Common.ApplicationTaskQueue
 {
     /// <summary>
     /// Allows registration of task queues.

@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Module.ConfigurationUpgrader
+namespace SolviVio.Module.ConfigurationUpgrader
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// A single configuration upgrade step.

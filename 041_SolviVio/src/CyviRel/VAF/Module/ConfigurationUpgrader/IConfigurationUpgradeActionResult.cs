@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Module.ConfigurationUpgrader
+namespace SolviVio.Module.ConfigurationUpgrader
 {
     using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Module.ConfigurationUpgrader
+namespace SolviVio.Module.ConfigurationUpgrader
 {
     /// <summary>
     /// Overall result of a configuration upgrade.

@@ -1,6 +1,6 @@
-namespace CyviRel.VAF.Module.ConfigurationUpgrader
+namespace SolviVio.Module.ConfigurationUpgrader
 {
-    using CyviRelAPI;
+    using MFilesAPI;
 
     /// <summary>
     /// Upgrades configurations by running registered actions.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Module.ConfigurationUpgrader
+namespace SolviVio.Module.ConfigurationUpgrader
 {
     /// <summary>
     /// Specifies the result state of the configuration upgrade.

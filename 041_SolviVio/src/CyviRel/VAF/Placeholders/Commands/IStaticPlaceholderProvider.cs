@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Placeholders.Commands
+namespace SolviVio.Placeholders.Commands
 {
     /// <summary>
     /// Provides a command provider that should expose a set of "public" static data in the configuration.

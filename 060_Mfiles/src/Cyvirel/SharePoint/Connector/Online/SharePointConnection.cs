@@ -1,4 +1,4 @@
-namespace Cyvirel.SharePoint.Connector.Online
+namespace Mfiles.SharePoint.Connector.Online
 {
     using System;
     using System.Collections.Generic;
@@ -8,19 +8,19 @@ namespace Cyvirel.SharePoint.Connector.Online
     using static CyviRel.Extensibility.ExternalRepositories.RepositoryConnectorConfiguration;
     using CyviRel.Extensibility.ExternalRepositories.Exceptions;
     using CyviRel.Extensibility.ExternalRepositories;
-    using Cyvirel.SharePoint.Connector.Core;
-    using Cyvirel.SharePoint.Connector.Core.Adaptors.Cyvirel;
-    using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Helpers;
-    using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
-    using Cyvirel.SharePoint.Connector.Core.Factories;
-    using Cyvirel.SharePoint.Connector.Core.Pools;
-    using Cyvirel.SharePoint.Connector.Core.RepositorySessionConfiguration;
-    using Cyvirel.SharePoint.Connector.Online.ConnectorOperations;
-    using Cyvirel.SharePoint.Connector.Online.ConnectorOperations.TokenHelper;
-    using Cyvirel.SharePoint.Connector.Online.DeltaCrawler;
-    using Cyvirel.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler;
-    using Cyvirel.SharePoint.Connector.Online.ExceptionHandling;
-    using Cyvirel.SharePoint.Connector.Online.VaultAccess;
+    using Mfiles.SharePoint.Connector.Core;
+    using Mfiles.SharePoint.Connector.Core.Adaptors.Cyvirel;
+    using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
+    using Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
+    using Mfiles.SharePoint.Connector.Core.Factories;
+    using Mfiles.SharePoint.Connector.Core.Pools;
+    using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
+    using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
+    using Mfiles.SharePoint.Connector.Online.ConnectorOperations.TokenHelper;
+    using Mfiles.SharePoint.Connector.Online.DeltaCrawler;
+    using Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler;
+    using Mfiles.SharePoint.Connector.Online.ExceptionHandling;
+    using Mfiles.SharePoint.Connector.Online.VaultAccess;
     using CyviRel.Logging;
     using Azure.Identity;
 

@@ -1,11 +1,11 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
-using CyviRel.VAF.Configuration.Logging.NLog.Targets;
+using SolviVio.Configuration.Logging.NLog.Configuration;
+using SolviVio.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.NLog.Targets;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Logging.Configuration
+namespace SolviVio.Configuration.Logging.Configuration
 {
 	[DataContract]
 	[UsesNLogResourceManager]

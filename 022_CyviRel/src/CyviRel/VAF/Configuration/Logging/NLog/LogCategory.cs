@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog
+namespace SolviVio.Configuration.Logging.NLog
 {
 	/// <summary>
 	/// Describes a predefined level logging category
@@ -43,7 +43,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog
 		/// Views application life cycles events - when the vault application is started or shuts down, when events occur
 		/// </remarks>
 		public static readonly LogCategory LifeCycle = Define("LIFE_CYCLE", LogLevel.Warn,
-			new[] { "CyviRel.VAF.Core.VaultApplication", "CyviRel.VAF.Core.VaultApplicationBase", "CyviRel.VAF.Core.ModularVaultApplicationBase" });
+			new[] { "SolviVio.Core.VaultApplication", "SolviVio.Core.VaultApplicationBase", "SolviVio.Core.ModularVaultApplicationBase" });
 
 		/// <summary>
 		/// Script handlers
@@ -52,7 +52,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog
 		/// Views the handling of vault scripts
 		/// </remarks>
 		public static readonly LogCategory ScriptHandlers = Define("SCRIPT_HANDLERS", LogLevel.Warn,
-			new[] { "CyviRel.VAF.Core.ScriptEventScopeLogger" });
+			new[] { "SolviVio.Core.ScriptEventScopeLogger" });
 
 		/// <summary>
 		/// Task manager
@@ -61,7 +61,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog
 		/// Views task manager, queues and tasks
 		/// </remarks>
 		public static readonly LogCategory TaskManager = Define("TASK_MANAGER", LogLevel.Warn,
-			new[] { "CyviRel.VAF.AppTasks.*" });
+			new[] { "SolviVio.AppTasks.*" });
 
 		/// <summary>
 		/// Vault Application validation
@@ -220,7 +220,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog
 		/// </summary>
 		/// <remarks>
 		/// This uses NLog logger names. An asterisk can be used as a wildcard to match, for example,
-		/// all classes underneath a particular namespace, eg. 'CyviRel.VAF.Core.Hosting.*'
+		/// all classes underneath a particular namespace, eg. 'SolviVio.Core.Hosting.*'
 		/// </remarks>
 		public List<string> Loggers { get; } = new List<string>();
 		#endregion

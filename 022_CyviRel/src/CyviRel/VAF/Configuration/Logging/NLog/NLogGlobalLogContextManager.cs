@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NLog;
-namespace CyviRel.VAF.Configuration.Logging.NLog
+namespace SolviVio.Configuration.Logging.NLog
 {
 	/// <summary>
 	/// Thin pass-through to NLog's process-wide GlobalDiagnosticsContext; values set here are

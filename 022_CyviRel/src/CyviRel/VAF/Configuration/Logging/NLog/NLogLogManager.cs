@@ -1,8 +1,8 @@
-using CyviRel.VAF.Configuration.Logging.ExtensionMethods;
-using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
-using CyviRel.VAF.Configuration.Logging.NLog.Targets;
-using CyviRel.VAF.Configuration.Logging.Targets;
-using CyviRelAPI;
+using SolviVio.Configuration.Logging.ExtensionMethods;
+using SolviVio.Configuration.Logging.NLog.Configuration;
+using SolviVio.Configuration.Logging.NLog.Targets;
+using SolviVio.Configuration.Logging.Targets;
+using MFilesAPI;
 using NLog;
 using NLog.Targets;
 using System;
@@ -11,7 +11,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog
+namespace SolviVio.Configuration.Logging.NLog
 {
     /// <summary>
     /// Manages logging for NLog.
@@ -180,7 +180,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog
                 // By default, we hide any messages related to our normal internal messages.
                 exclusionRules.Add( new NLogLoggingExclusionRule()
                 {
-                    LoggerName = $"{nameof( CyviRel )}.{nameof( CyviRel.VAF )}.{nameof( CyviRel.VAF.Configuration )}.{nameof( CyviRel.VAF.Configuration.Logging )}.*",
+                    LoggerName = $"{nameof( CyviRel )}.{nameof( SolviVio )}.{nameof( SolviVio.Configuration )}.{nameof( SolviVio.Configuration.Logging )}.*",
                     MinimumLogLevelOverride = LogLevel.Off
                 } );
             }

@@ -1,10 +1,10 @@
-using CyviRel.VAF.Configuration.Logging.ExtensionMethods;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.ExtensionMethods;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog
+namespace SolviVio.Configuration.Logging.NLog
 {
 	public class NLogLogger
 		: LoggerBase, IWrappableLogger

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog
+namespace SolviVio.Configuration.Logging.NLog
 {
 	/// <summary>
 	/// Describes an exclusion from logging

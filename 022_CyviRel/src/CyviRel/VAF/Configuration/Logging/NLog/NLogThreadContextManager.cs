@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using NLog;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog
+namespace SolviVio.Configuration.Logging.NLog
 {
 	/// <summary>
 	/// Values are pushed onto NLog's ScopeContext and stay in effect until the returned IDisposable

@@ -1,10 +1,10 @@
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration;
+using SolviVio.Configuration.Logging.NLog.Resources;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
     /// <summary>
     /// Authentication types.

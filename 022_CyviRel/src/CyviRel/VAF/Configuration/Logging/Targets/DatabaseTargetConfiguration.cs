@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Layouts;
 using NLog.Targets;
 using System;
@@ -9,7 +9,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
 	/// <summary>
 	/// Contains configuration for the database target.

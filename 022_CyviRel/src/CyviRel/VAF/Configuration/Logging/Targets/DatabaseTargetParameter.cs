@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Layouts;
 using NLog.Targets;
 using System;
@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
 	/// <summary>
 	/// Contains the configuration for a database target parameter.

@@ -1,8 +1,8 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Configuration;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.NLog.Configuration;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
 	/// <summary>
 	/// Contains advanced configuration for a <see cref="DatabaseTargetParameter"/>.

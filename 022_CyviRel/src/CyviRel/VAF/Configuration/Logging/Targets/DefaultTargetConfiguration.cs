@@ -1,10 +1,10 @@
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
-	using CyviRel.VAF.Configuration;
-	using CyviRel.VAF.Configuration.Logging.LayoutRenderers;
-	using CyviRel.VAF.Configuration.Logging.LayoutRenderers.Application;
-	using CyviRel.VAF.Configuration.Logging.LayoutRenderers.Vault;
-	using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+	using SolviVio.Configuration;
+	using SolviVio.Configuration.Logging.LayoutRenderers;
+	using SolviVio.Configuration.Logging.LayoutRenderers.Application;
+	using SolviVio.Configuration.Logging.LayoutRenderers.Vault;
+	using SolviVio.Configuration.Logging.NLog.Resources;
 	using global::NLog.Targets;
 	using System;
 	using System.IO;
@@ -47,7 +47,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		/// Hidden from the editor and kept out of serialization, so the constructor's localized
 		/// name is always the one used.
 		/// </summary>
-		[CyviRel.VAF.Configuration.JsonConfEditor(Hidden = true)]
+		[SolviVio.Configuration.JsonConfEditor(Hidden = true)]
 		[System.Runtime.Serialization.IgnoreDataMember]
 		public new string Name
 		{
@@ -56,13 +56,13 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		}
 
 		[System.Runtime.Serialization.DataMember(Order = 1002)]
-		[CyviRel.VAF.Configuration.JsonConfEditor(
+		[SolviVio.Configuration.JsonConfEditor(
 			Label = "$$NLog_Targets_FileTarget_FileRotation_Label",
 			HelpText = "$$NLog_Targets_FileTarget_FileRotation_HelpText",
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
-		[CyviRel.VAF.Configuration.Security(
+		[SolviVio.Configuration.Security(
 			ChangeBy = SecurityAttribute.UserLevel.Administrator,
 			ViewBy = SecurityAttribute.UserLevel.Administrator
 		)]
@@ -75,13 +75,13 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 
 
 		[System.Runtime.Serialization.DataMember(Order = int.MaxValue)]
-		[CyviRel.VAF.Configuration.JsonConfEditor(
+		[SolviVio.Configuration.JsonConfEditor(
 			Label = "$$CyviRel_VaultApplications_Logging_Advanced_Label",
 			HelpText = "$$CyviRel_VaultApplications_Logging_Advanced_HelpText",
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
-		[CyviRel.VAF.Configuration.Security(
+		[SolviVio.Configuration.Security(
 			ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
 			ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
 		)]
@@ -157,12 +157,12 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		new public class AdvancedConfiguration : FileTargetConfigurationBase.AdvancedConfiguration
 		{
 			[System.Runtime.Serialization.DataMember(Order = 0)]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				DefaultValue = "${longdate}\\t(v${application-version})\\t${logger}\\t${log-context}\\t${level}:\\t${message}${onexception:${newline}${exception:format=ToString:innerformat=ToString:separator=\\r\\n}}",
 				Label = "$$NLog_Targets_DefaultTarget_Layout_Label",
 				HelpText = "$$NLog_Targets_DefaultTarget_Layout_HelpText\n\n$$DefaultValue_Label" + "${longdate}\\t(v${application-version})\\t${logger}\\t${log-context}\\t${level}:\\t${message}${onexception:${newline}${exception:format=ToString:innerformat=ToString:separator=\\r\\n}}" + "\n\n$$NLog_LayoutRenderers_HelpText"
 			)]
-			[CyviRel.VAF.Configuration.Security(
+			[SolviVio.Configuration.Security(
 				ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
 				ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
 			)]
@@ -173,12 +173,12 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember(Order = 1)]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				DefaultValue = true,
 				Label = "$$NLog_Targets_FileTarget_KeepFileOpen_Label",
 				HelpText = "$$NLog_Targets_FileTarget_KeepFileOpen_HelpText"
 			)]
-			[CyviRel.VAF.Configuration.Security(
+			[SolviVio.Configuration.Security(
 				ChangeBy = SecurityAttribute.UserLevel.Administrator,
 				ViewBy = SecurityAttribute.UserLevel.Administrator
 			)]
@@ -189,12 +189,12 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember(Order = 2)]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				DefaultValue = false,
 				Label = "$$NLog_Targets_FileTarget_AllowConcurrentWrites_Label",
 				HelpText = "$$NLog_Targets_FileTarget_AllowConcurrentWrites_HelpText"
 			)]
-			[CyviRel.VAF.Configuration.Security(
+			[SolviVio.Configuration.Security(
 				ChangeBy = SecurityAttribute.UserLevel.Administrator,
 				ViewBy = SecurityAttribute.UserLevel.Administrator
 			)]
@@ -224,7 +224,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			internal const FileTargetConfigurationBase.NumberingType DefaultNumberingType = FileTargetConfigurationBase.NumberingType.DateAndSequence;
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_ArchiveType_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_ArchiveType_HelpText",
 				DefaultValue = DefaultArchiveType
@@ -236,7 +236,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfIntegerEditor(
+			[SolviVio.Configuration.JsonConfIntegerEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_ArchiveAboveSize_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_ArchiveAboveSize_HelpText",
 				DefaultValue = DefaultArchiveAboveSize,
@@ -250,7 +250,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_FileName_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_FileName_HelpText\n\n$$DefaultValue_Label{#}.log\n\n$$NLog_LayoutRenderers_HelpText",
 				DefaultValue = "{#}.log",
@@ -263,7 +263,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_Numbering_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_Numbering_HelpText",
 				DefaultValue = DefaultNumberingType,
@@ -276,7 +276,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_CustomDateFormatString_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_CustomDateFormatString_HelpText",
 				Hidden = true,
@@ -289,7 +289,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfIntegerEditor(
+			[SolviVio.Configuration.JsonConfIntegerEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_MaxArchiveFiles_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_MaxArchiveFiles_HelpText",
 				DefaultValue = DefaultMaximumArchiveFiles,
@@ -303,7 +303,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			}
 
 			[System.Runtime.Serialization.DataMember]
-			[CyviRel.VAF.Configuration.JsonConfIntegerEditor(
+			[SolviVio.Configuration.JsonConfIntegerEditor(
 				Label = "$$NLog_Targets_FileTarget_FileRotationConfiguration_MaxArchiveDays_Label",
 				HelpText = "$$NLog_Targets_FileTarget_FileRotationConfiguration_MaxArchiveDays_HelpText",
 				DefaultValue = DefaultMaximumArchiveDays,

@@ -1,10 +1,10 @@
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
-	using CyviRel.VAF.Configuration;
-	using CyviRel.VAF.Configuration.Logging.LayoutRenderers;
-	using CyviRel.VAF.Configuration.Logging.LayoutRenderers.Application;
-	using CyviRel.VAF.Configuration.Logging.LayoutRenderers.Vault;
-	using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+	using SolviVio.Configuration;
+	using SolviVio.Configuration.Logging.LayoutRenderers;
+	using SolviVio.Configuration.Logging.LayoutRenderers.Application;
+	using SolviVio.Configuration.Logging.LayoutRenderers.Vault;
+	using SolviVio.Configuration.Logging.NLog.Resources;
 	using global::NLog.Targets;
 
 	[System.Runtime.Serialization.DataContract]
@@ -39,7 +39,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		public override string TypeName => "Windows Event Log";
 
 		[System.Runtime.Serialization.DataMember(Order = 1000)]
-		[CyviRel.VAF.Configuration.JsonConfEditor(
+		[SolviVio.Configuration.JsonConfEditor(
 			DefaultValue = DefaultMachineName,
 			Label = "$$NLog_Targets_EventLog_MachineName_Label",
 			HelpText = "$$NLog_Targets_EventLog_MachineName_HelpText\n\n$$NLog_LayoutRenderers_HelpText",
@@ -49,7 +49,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		public string MachineName { get; set; } = DefaultMachineName;
 
 		[System.Runtime.Serialization.DataMember(Order = 1000)]
-		[CyviRel.VAF.Configuration.JsonConfEditor(
+		[SolviVio.Configuration.JsonConfEditor(
 			DefaultValue = DefaultSource,
 			Label = "$$NLog_Targets_EventLog_Source_Label",
 			HelpText = "$$NLog_Targets_EventLog_Source_HelpText\n\n$$NLog_LayoutRenderers_HelpText",
@@ -59,7 +59,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		public string Source { get; set; } = DefaultSource;
 
 		[System.Runtime.Serialization.DataMember(Order = 1000)]
-		[CyviRel.VAF.Configuration.MultilineTextEditor(
+		[SolviVio.Configuration.MultilineTextEditor(
 			DefaultValue = DefaultLog,
 			Label = "$$NLog_Targets_EventLog_Log_Label",
 			HelpText = "$$NLog_Targets_EventLog_Log_HelpText\n\n$$DefaultValue_Label" + DefaultLog + "\n\n$$NLog_LayoutRenderers_HelpText",
@@ -74,7 +74,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		/// Kept as a layout string so each log event can supply its own id.
 		/// </summary>
 		[System.Runtime.Serialization.DataMember(Order = 1000)]
-		[CyviRel.VAF.Configuration.JsonConfEditor(
+		[SolviVio.Configuration.JsonConfEditor(
 			DefaultValue = DefaultEventId,
 			Label = "$$NLog_Targets_EventLog_EventId_Label",
 			HelpText = "$$NLog_Targets_EventLog_EventId_HelpText\n\n$$DefaultValue_Label" + DefaultEventId + "\n\n$$NLog_LayoutRenderers_HelpText",
@@ -84,13 +84,13 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 		public string EventId { get; set; } = DefaultEventId;
 
 		[System.Runtime.Serialization.DataMember(Order = int.MaxValue)]
-		[CyviRel.VAF.Configuration.JsonConfEditor(
+		[SolviVio.Configuration.JsonConfEditor(
 			Label = "$$CyviRel_VaultApplications_Logging_Advanced_Label",
 			HelpText = "$$CyviRel_VaultApplications_Logging_Advanced_HelpText",
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
-		[CyviRel.VAF.Configuration.Security(
+		[SolviVio.Configuration.Security(
 			ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
 			ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
 		)]
@@ -129,7 +129,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			internal const EventLogOverflowAction DefaultOverflowAction = EventLogOverflowAction.Truncate;
 
 			[System.Runtime.Serialization.DataMember(Order = 0)]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				DefaultValue = DefaultLayout,
 				Label = "$$NLog_Targets_EventLog_Layout_Label",
 				HelpText = "$$NLog_Targets_EventLog_Layout_HelpText\n\n$$DefaultValue_Label\n" + DefaultLayout + "\n\n$$NLog_LayoutRenderers_HelpText"
@@ -137,7 +137,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			new public string Layout { get; set; } = DefaultLayout;
 
 			[System.Runtime.Serialization.DataMember(Order = 1)]
-			[CyviRel.VAF.Configuration.JsonConfIntegerEditor(
+			[SolviVio.Configuration.JsonConfIntegerEditor(
 				DefaultValue = DefaultMaxMessageLength,
 				Label = "$$NLog_Targets_EventLog_MaxMessageLength_Label",
 				HelpText = "$$NLog_Targets_EventLog_MaxMessageLength_HelpText",
@@ -147,7 +147,7 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 			public long MaxMessageLength { get; set; } = DefaultMaxMessageLength;
 
 			[System.Runtime.Serialization.DataMember(Order = 2)]
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				DefaultValue = DefaultOverflowAction,
 				Label = "$$NLog_Targets_EventLog_OverflowAction_Label",
 				HelpText = "$$NLog_Targets_EventLog_OverflowAction_HelpText"
@@ -157,19 +157,19 @@ namespace CyviRel.VAF.Configuration.Logging.Targets
 
 		public enum EventLogOverflowAction
 		{
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_EventLog_EventLogOverflowAction_Truncate_Label",
 				HelpText = "$$NLog_Targets_EventLog_EventLogOverflowAction_Truncate_HelpText"
 			)]
 			Truncate,
 
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_EventLog_EventLogOverflowAction_Split_Label",
 				HelpText = "$$NLog_Targets_EventLog_EventLogOverflowAction_Split_HelpText"
 			)]
 			Split,
 
-			[CyviRel.VAF.Configuration.JsonConfEditor(
+			[SolviVio.Configuration.JsonConfEditor(
 				Label = "$$NLog_Targets_EventLog_EventLogOverflowAction_Discard_Label",
 				HelpText = "$$NLog_Targets_EventLog_EventLogOverflowAction_Discard_HelpText"
 			)]

@@ -1,10 +1,10 @@
-using CyviRel.VAF.Configuration.Logging.ExtensionMethods;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.ExtensionMethods;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Targets;
 using System.IO;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
 	/// <summary>
 	/// Configuration for the NLog file target type. Logs messages to a file.

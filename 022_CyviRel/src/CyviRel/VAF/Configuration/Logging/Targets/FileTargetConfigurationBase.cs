@@ -1,5 +1,5 @@
-using CyviRel.VAF.Configuration.Logging.ExtensionMethods;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.ExtensionMethods;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Targets;
 using System.Collections.Generic;
 using System.IO;
@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
 	/// <summary>
 	/// Configuration for the NLog file target type. Logs messages to a file.

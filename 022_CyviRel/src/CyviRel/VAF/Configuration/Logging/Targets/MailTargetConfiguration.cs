@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Targets;
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ using System.Net.Mail;
 using System.Runtime.Serialization;
 using System.Text;
 
-namespace CyviRel.VAF.Configuration.Logging.Targets
+namespace SolviVio.Configuration.Logging.Targets
 {
 
 	/// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Domain.AuthenticationProviderConfiguration
+namespace SolviVio.Configuration.Domain.AuthenticationProviderConfiguration
 {
     /// <summary>
     /// Root settings object: the default choice plus one optional basic provider and lists of the

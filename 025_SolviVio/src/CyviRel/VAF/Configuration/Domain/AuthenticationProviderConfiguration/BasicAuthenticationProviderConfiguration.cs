@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Domain.AuthenticationProviderConfiguration
+namespace SolviVio.Configuration.Domain.AuthenticationProviderConfiguration
 {
     /// <summary>
     /// Data contract for the single basic login provider; it is serialized by member name, so

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Domain.AuthenticationProviderConfiguration
+namespace SolviVio.Configuration.Domain.AuthenticationProviderConfiguration
 {
     /// <summary>
     /// Data contract for one OAuth provider; several can be listed in the providers configuration.

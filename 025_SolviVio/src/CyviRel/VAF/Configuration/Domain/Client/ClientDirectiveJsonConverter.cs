@@ -1,12 +1,12 @@
-using CyviRel.VAF.Configuration.Domain.ClientDirective;
-using CyviRel.VAF.Configuration.Domain.Common;
+using SolviVio.Configuration.Domain.ClientDirective;
+using SolviVio.Configuration.Domain.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.Domain.Client
+namespace SolviVio.Configuration.Domain.Client
 {
 	/// <summary>
 	/// Converts a JSON object into the correct <see cref="IClientDirective"/> implementation.

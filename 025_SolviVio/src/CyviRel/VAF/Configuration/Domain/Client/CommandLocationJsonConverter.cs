@@ -3,11 +3,11 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 
-namespace CyviRel.VAF.Configuration.Domain.Client
+namespace SolviVio.Configuration.Domain.Client
 {
-	using CyviRel.VAF.Configuration.Interfaces.Domain;
+	using SolviVio.Configuration.Interfaces.Domain;
 
-	using CommandContainer = CyviRel.VAF.Configuration.Interfaces.Domain.CommandContainer;
+	using CommandContainer = SolviVio.Configuration.Interfaces.Domain.CommandContainer;
 
 	/// <summary>
 	/// Converts a JSON object into the correct <see cref="ICommandLocation"/> implementation.

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 
-namespace CyviRel.VAF.Configuration.Domain.Client
+namespace SolviVio.Configuration.Domain.Client
 {
     /// <summary>
     /// Converts a JSON object into the correct <see cref="Interfaces.Domain.IConfigurationDomainCommand"/> implementation.

@@ -1,12 +1,12 @@
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Interfaces.Domain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 
-namespace CyviRel.VAF.Configuration.Domain.Client
+namespace SolviVio.Configuration.Domain.Client
 {
     /// <summary>
-    /// Converts a JSON file to the correct <see cref="CyviRel.VAF.Configuration.Interfaces.Domain.Source"/>-implementing type
+    /// Converts a JSON file to the correct <see cref="SolviVio.Configuration.Interfaces.Domain.Source"/>-implementing type
     /// </summary>
     public class SourceJsonConverter
 		: JsonConverter
@@ -17,9 +17,9 @@ namespace CyviRel.VAF.Configuration.Domain.Client
 		/// <inheritdoc />
 		public override bool CanConvert(Type objectType)
 		=>
-			typeof(CyviRel.VAF.Configuration.Interfaces.Domain.Source).IsAssignableFrom(objectType)
-			|| typeof(CyviRel.VAF.Configuration.Interfaces.Domain.SourceDefinition).IsAssignableFrom(objectType)
-			|| typeof(CyviRel.VAF.Configuration.Interfaces.Domain.MethodSourceDefinition).IsAssignableFrom(objectType);
+			typeof(SolviVio.Configuration.Interfaces.Domain.Source).IsAssignableFrom(objectType)
+			|| typeof(SolviVio.Configuration.Interfaces.Domain.SourceDefinition).IsAssignableFrom(objectType)
+			|| typeof(SolviVio.Configuration.Interfaces.Domain.MethodSourceDefinition).IsAssignableFrom(objectType);
 
 		/// <inheritdoc />
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
@@ -45,13 +45,13 @@ namespace CyviRel.VAF.Configuration.Domain.Client
 			{
 				// A Source target is the object itself; a definition wraps its source under the
 				// "source" property.
-				var sourceValue = typeof(CyviRel.VAF.Configuration.Interfaces.Domain.Source).IsAssignableFrom(objectType)
+				var sourceValue = typeof(SolviVio.Configuration.Interfaces.Domain.Source).IsAssignableFrom(objectType)
 					? jsonObject
 					: jsonObject.Value<JObject>("source");
 
 				// ToObject is called without the serializer, so the serializer's settings and
 				// converters are not applied to the nested source.
-				CyviRel.VAF.Configuration.Interfaces.Domain.Source source;
+				SolviVio.Configuration.Interfaces.Domain.Source source;
 
 				// The sourceType names are matched case-sensitively.
 				if (sourceType == "VaultExtensionMethod")
@@ -67,12 +67,12 @@ namespace CyviRel.VAF.Configuration.Domain.Client
 
 				// The result is shaped to the requested type, a bare Source or one of the
 				// definition wrappers.
-				if (typeof(CyviRel.VAF.Configuration.Interfaces.Domain.Source).IsAssignableFrom(objectType))
+				if (typeof(SolviVio.Configuration.Interfaces.Domain.Source).IsAssignableFrom(objectType))
 					return source;
-				else if(typeof(CyviRel.VAF.Configuration.Interfaces.Domain.MethodSourceDefinition) == objectType)
-					return new CyviRel.VAF.Configuration.Interfaces.Domain.MethodSourceDefinition((IMethodSource)source);
+				else if(typeof(SolviVio.Configuration.Interfaces.Domain.MethodSourceDefinition) == objectType)
+					return new SolviVio.Configuration.Interfaces.Domain.MethodSourceDefinition((IMethodSource)source);
 				// Any other definition type gets a plain SourceDefinition.
-				return new CyviRel.VAF.Configuration.Interfaces.Domain.SourceDefinition(source);
+				return new SolviVio.Configuration.Interfaces.Domain.SourceDefinition(source);
 			}
 
 			// Reached only when "sourceType" is absent or not a string value.

@@ -1,15 +1,15 @@
-using CyviRel.VAF.Configuration.Extensions;
-using CyviRel.VAF.Configuration.Interfaces.Application;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
-using CyviRelAPI;
+using SolviVio.Configuration.Extensions;
+using SolviVio.Configuration.Interfaces.Application;
+using SolviVio.Configuration.Interfaces.Domain;
+using MFilesAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CyviRel.VAF.Configuration.Domain.Client.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.Client.ConfigurationDomain;
 
-namespace CyviRel.VAF.Configuration.Domain.Client
+namespace SolviVio.Configuration.Domain.Client
 {
     /// <summary>
     /// Encapsulates configuration domain operations and allow configuration from the vault side.
@@ -345,7 +345,7 @@ namespace CyviRel.VAF.Configuration.Domain.Client
                         JsonConvert.SerializeObject(new[]
                         {
                             domainId,
-                            CyviRel.VAF.Configuration.AdminConfigurations.BuiltInDomainCommand.GetDomain.ToString()
+                            SolviVio.Configuration.AdminConfigurations.BuiltInDomainCommand.GetDomain.ToString()
                         }));
 
             return this.LoadDomain(json);
@@ -387,11 +387,11 @@ namespace CyviRel.VAF.Configuration.Domain.Client
         internal virtual string GetNvsRegistrationNamespace(ConfigurationDomainType type)
         {
             if (type == ConfigurationDomainType.Provider)
-                return CyviRel.VAF.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ProviderDomains;
+                return SolviVio.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ProviderDomains;
             if (type == ConfigurationDomainType.Connector)
-                return CyviRel.VAF.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ConnectorDomains;
+                return SolviVio.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ConnectorDomains;
             if (type == ConfigurationDomainType.Other)
-                return CyviRel.VAF.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ApplicationDomains;
+                return SolviVio.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ApplicationDomains;
             // Only Provider, Connector and Other have registration namespaces; any other type,
             // including None, throws.
             throw new ArgumentException($"No registration namespace for {type}.", "type");

@@ -1,10 +1,10 @@
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Interfaces.Domain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Domain.ClientDirective
+namespace SolviVio.Configuration.Domain.ClientDirective
 {
     /// <summary>
     /// Adds a new configuration domain, or updates an existing one.

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Domain.ClientDirective
+namespace SolviVio.Configuration.Domain.ClientDirective
 {
     /// <summary>
     /// Instructs the UI to load a domain's configuration from the server.

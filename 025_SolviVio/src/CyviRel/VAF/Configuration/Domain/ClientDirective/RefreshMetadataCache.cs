@@ -3,7 +3,7 @@ using Newtonsoft.Json.Converters;
 using System.Runtime.Serialization;
 using System;
 
-namespace CyviRel.VAF.Configuration.Domain.ClientDirective
+namespace SolviVio.Configuration.Domain.ClientDirective
 {
     /// <summary>
     /// Refreshes the local metadata structure cache.

@@ -1,12 +1,12 @@
-using CyviRel.VAF.Configuration.Domain;
-using CyviRel.VAF.Configuration.Interfaces.Domain;
+using SolviVio.Configuration.Domain;
+using SolviVio.Configuration.Interfaces.Domain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-namespace CyviRel.VAF.Configuration.Domain.ClientDirective
+namespace SolviVio.Configuration.Domain.ClientDirective
 {
     /// <summary>
     /// Refreshes the list of configuration domain commands.

@@ -3,9 +3,9 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using static CyviRel.VAF.Configuration.Domain.Client.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.Client.ConfigurationDomain;
 
-namespace CyviRel.VAF.Configuration.Domain.ClientDirective
+namespace SolviVio.Configuration.Domain.ClientDirective
 {
     /// <summary>
     /// Updates an existing domain's values.
@@ -54,7 +54,7 @@ namespace CyviRel.VAF.Configuration.Domain.ClientDirective
         /// Gets or sets the commands.
         /// </summary>
         [DataMember(Name = "commands")]
-        public List<CyviRel.VAF.Configuration.Interfaces.Domain.IConfigurationDomainCommand> Commands { get; set; }
+        public List<SolviVio.Configuration.Interfaces.Domain.IConfigurationDomainCommand> Commands { get; set; }
 
         /// <summary>
         /// Gets or sets a flag that instructs whether to force a reload of the client data.

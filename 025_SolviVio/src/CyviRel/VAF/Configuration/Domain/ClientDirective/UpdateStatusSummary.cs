@@ -2,9 +2,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Runtime.Serialization;
-using static CyviRel.VAF.Configuration.Domain.Client.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.Client.ConfigurationDomain;
 
-namespace CyviRel.VAF.Configuration.Domain.ClientDirective
+namespace SolviVio.Configuration.Domain.ClientDirective
 {
     /// <summary>
     /// Updates a domain's status summary.

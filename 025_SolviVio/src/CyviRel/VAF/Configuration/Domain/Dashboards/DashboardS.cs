@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 
-namespace CyviRel.VAF.Configuration.Domain.Dashboards
+namespace SolviVio.Configuration.Domain.Dashboards
 {
     /// <summary>
     /// Shows a status summary in the dashboard.

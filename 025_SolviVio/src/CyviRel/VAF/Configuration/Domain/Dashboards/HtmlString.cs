@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.Domain.Dashboards
+namespace SolviVio.Configuration.Domain.Dashboards
 {
     /// <summary>
     /// Provides an HTML expression that does not need to be encoded.

@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Domain.Dashboards
+namespace SolviVio.Configuration.Domain.Dashboards
 {
     /// <summary>
     /// A single command to be applied to elements in the dashboard.

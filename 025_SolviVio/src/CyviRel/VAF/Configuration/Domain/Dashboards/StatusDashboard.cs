@@ -1,7 +1,7 @@
 using System.IO;
 using System.Xml;
 
-namespace CyviRel.VAF.Configuration.Domain.Dashboards
+namespace SolviVio.Configuration.Domain.Dashboards
 {
     /// <summary>
     /// Dashboard for presenting the status summary.

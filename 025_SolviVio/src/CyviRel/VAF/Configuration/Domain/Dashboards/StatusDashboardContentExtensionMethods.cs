@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.Domain.Dashboards
+namespace SolviVio.Configuration.Domain.Dashboards
 {
     /// <summary>
     /// Extension methods for <see cref="StatusDashboard"/>.

@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.Domain.Dashboards
+namespace SolviVio.Configuration.Domain.Dashboards
 {
     /// <summary>
     /// Health report of the vault application on a single server.

@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Converters
+namespace SolviVio.Configuration.JsonMapping.Converters
 {
     /// <summary>
     /// Rebuilds an object from an array by placing the elements in data member order. An original

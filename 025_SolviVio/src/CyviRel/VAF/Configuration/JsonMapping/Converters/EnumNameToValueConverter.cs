@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Converters
+namespace SolviVio.Configuration.JsonMapping.Converters
 {
 	/// <summary>
 	/// Replaces an enum name string with its integer value. Names are matched without regard to

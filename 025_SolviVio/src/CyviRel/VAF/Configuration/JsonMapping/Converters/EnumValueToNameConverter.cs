@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Converters
+namespace SolviVio.Configuration.JsonMapping.Converters
 {
 	/// <summary>
 	/// Replaces an integer with its enum name. Values that have no name leave the target as it is.

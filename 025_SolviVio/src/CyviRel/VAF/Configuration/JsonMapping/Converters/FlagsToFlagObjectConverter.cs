@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Converters
+namespace SolviVio.Configuration.JsonMapping.Converters
 {
 	/// <summary>
 	/// Converts the given flags to the flags they represent ignoring the initial value.

@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Converters
+namespace SolviVio.Configuration.JsonMapping.Converters
 {
     /// <summary>
     /// The reverse of the ID mapping. It only restores references stored under
@@ -15,7 +15,7 @@ namespace CyviRel.VAF.Configuration.JsonMapping.Converters
 
         public bool WriteIdAsString { get; set; } = false;
 
-        public IDToMFIdentiferConverter(CyviRelAPI.Vault vault, Type type) : this(new MFIdentiferResolver(vault), type)
+        public IDToMFIdentiferConverter(MFilesAPI.Vault vault, Type type) : this(new MFIdentiferResolver(vault), type)
         { }
 
         public IDToMFIdentiferConverter(IMFIdentiferResolver resolver, Type type)

@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
+namespace SolviVio.Configuration.JsonMapping.Mappers
 {
 	/// <summary>
 	/// Handles plain enums by mapping names to numbers. Flag enums are left to the flags mappers.
@@ -25,7 +25,7 @@ namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
 		public JsonValueMapping CreateMapping(DataMemberInfo dm, JsonMappingAttribute mapAttr, JsonValueMapping mapping)
 		{
 			var converter = Activator.CreateInstance(typeof(Converters.EnumNameToValueConverter<>).MakeGenericType(dm.UnderlyingType));
-			mapping.Converter = (CyviRel.VAF.Configuration.JsonMapping.IJsonValueConverter)converter;
+			mapping.Converter = (SolviVio.Configuration.JsonMapping.IJsonValueConverter)converter;
 			return mapping;
 		}
 	}

@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
+namespace SolviVio.Configuration.JsonMapping.Mappers
 {
 	/// <summary>
 	/// Accepts a flag enum only when its JsonConverterAttribute names JsonConfFlagConverter. An
@@ -45,7 +45,7 @@ namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
             { }
 
 			var converter = Activator.CreateInstance(typeof(Converters.FlagObjectToFlagsConverter<>).MakeGenericType(dm.UnderlyingType), initialValue);
-			mapping.Converter = (CyviRel.VAF.Configuration.JsonMapping.IJsonValueConverter)converter;
+			mapping.Converter = (SolviVio.Configuration.JsonMapping.IJsonValueConverter)converter;
 			return mapping;
 		}
 	}

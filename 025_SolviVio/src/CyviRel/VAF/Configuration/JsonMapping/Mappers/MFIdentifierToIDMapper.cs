@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
+namespace SolviVio.Configuration.JsonMapping.Mappers
 {
 	/// <summary>
 	/// Maps members that refer to vault elements to numeric IDs, using the given resolver.
@@ -12,7 +12,7 @@ namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
 	{
 		public IMFIdentiferResolver Resolver { get; private set; }
 
-		public MFIdentifierToIDMapper(CyviRelAPI.Vault vault) : this(new MFIdentiferResolver(vault))
+		public MFIdentifierToIDMapper(MFilesAPI.Vault vault) : this(new MFIdentiferResolver(vault))
 		{ }
 
 		public MFIdentifierToIDMapper(IMFIdentiferResolver resolver)

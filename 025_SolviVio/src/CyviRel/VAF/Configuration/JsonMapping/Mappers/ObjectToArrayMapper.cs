@@ -1,6 +1,6 @@
 using System;
 
-namespace CyviRel.VAF.Configuration.JsonMapping.Mappers
+namespace SolviVio.Configuration.JsonMapping.Mappers
 {
 	/// <summary>
 	/// Converts an object member to an array when a MapObjectToArrayAttribute applies to this

@@ -2,24 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Client;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.SharePoint;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Helpers;
-using Cyvirel.SharePoint.Connector.Core.Factories;
-using Cyvirel.SharePoint.Connector.Core.RepositorySessionConfiguration;
-using Cyvirel.SharePoint.Connector.Online.Adaptors.AzureADAwareSharePoint;
-using Cyvirel.SharePoint.Connector.Online.Adaptors.AzureAD;
+using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
+using Mfiles.SharePoint.Connector.Core.Factories;
+using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
+using Mfiles.SharePoint.Connector.Online.Adaptors.AzureADAwareSharePoint;
+using Mfiles.SharePoint.Connector.Online.Adaptors.AzureAD;
 using CyviRel.Extensibility.ExternalRepositories.Authentication;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using Microsoft.SharePoint.Client.UserProfiles;
 using Microsoft.SharePoint.Client.Taxonomy;
 using CyviRel.Extensibility.ExternalRepositories;
 using Microsoft.SharePoint.Client.Search.Query;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Workflows;
-using Cyvirel.SharePoint.Connector.Core.MappingInformation;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Workflows;
+using Mfiles.SharePoint.Connector.Core.MappingInformation;
 using System.Diagnostics;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Operation context that resolves site principals through the cloud directory as well as the

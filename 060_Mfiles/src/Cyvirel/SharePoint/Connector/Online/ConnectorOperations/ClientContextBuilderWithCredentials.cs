@@ -4,13 +4,13 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.SharePoint.Client;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.Cyvirel;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Throttling;
-using Cyvirel.SharePoint.Connector.Core.Pools;
-using Cyvirel.SharePoint.Connector.Online.HelperClasses;
+using Mfiles.SharePoint.Connector.Core.Adaptors.Cyvirel;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
+using Mfiles.SharePoint.Connector.Core.Pools;
+using Mfiles.SharePoint.Connector.Online.HelperClasses;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Builds throttled client contexts signed in with a SharePoint user name and password.

@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.Cyvirel;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Throttling;
-using Cyvirel.SharePoint.Connector.Core.Pools;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
-using Cyvirel.SharePoint.Connector.Online.HelperClasses;
+using Mfiles.SharePoint.Connector.Core.Adaptors.Cyvirel;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
+using Mfiles.SharePoint.Connector.Core.Pools;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
+using Mfiles.SharePoint.Connector.Online.HelperClasses;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Builds throttled client contexts that send a bearer token from the access token collector on

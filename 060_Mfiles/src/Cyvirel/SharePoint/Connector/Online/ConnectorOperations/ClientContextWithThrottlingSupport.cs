@@ -3,9 +3,9 @@ using System.Linq;
 using System.Net;
 using Microsoft.SharePoint.Client;
 using CyviRel.Logging;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Throttling;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Client context class for SP API to support

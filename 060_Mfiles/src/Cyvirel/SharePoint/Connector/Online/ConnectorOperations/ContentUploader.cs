@@ -1,13 +1,13 @@
 using Microsoft.SharePoint.Client;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.Other;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Core.Adaptors.Other;
+using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using System;
 using System.IO;
 using CyviRel.Logging;
-using Cyvirel.SharePoint.Connector.Online.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Uploads a file into a document library folder, either in one request or as a chunked upload

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.Graph;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Holds a directory object along with its optionally loaded members and owners.

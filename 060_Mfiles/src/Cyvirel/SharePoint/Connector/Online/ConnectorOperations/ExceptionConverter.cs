@@ -1,12 +1,12 @@
 using System;
 using System.Net;
 using Microsoft.SharePoint.Client;
-using Cyvirel.SharePoint.Connector.Online.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Logging;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     internal class ExceptionConverter
     {

@@ -2,9 +2,9 @@ using Azure.Core;
 using Azure.Identity;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Logging;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Helpers;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Throttling;
-using Cyvirel.SharePoint.Connector.Core.RepositorySessionConfiguration;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
+using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
 using System;
@@ -14,11 +14,11 @@ using System.Net.Http;
 using System.Runtime.Caching;
 using System.Security.Cryptography.X509Certificates;
 using IoPath = System.IO.Path;
-using GraphException = Cyvirel.SharePoint.Connector.Online.Adaptors.AzureAD.GraphException;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations;
-using Cyvirel.SharePoint.Connector.Online.ConnectorOperations.TokenHelper;
+using GraphException = Mfiles.SharePoint.Connector.Online.Adaptors.AzureAD.GraphException;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Online.ConnectorOperations.TokenHelper;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Wraps the Graph client and caches found directory objects with a 5-minute sliding expiry,

@@ -1,10 +1,10 @@
-using Cyvirel.SharePoint.Connector.Online.Adaptors.AzureAD;
+using Mfiles.SharePoint.Connector.Online.Adaptors.AzureAD;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Extensibility.ExternalRepositories;
 using System;
 using CyviRel.Logging;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Maps Graph failures to connector exceptions.

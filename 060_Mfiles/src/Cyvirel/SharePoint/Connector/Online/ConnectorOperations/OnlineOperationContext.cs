@@ -6,20 +6,20 @@ using Microsoft.SharePoint.Client;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Extensibility.Logging;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Helpers;
-using Cyvirel.SharePoint.Connector.Core.RepositorySessionConfiguration;
-using Cyvirel.SharePoint.Connector.Online.Adaptors.SharePoint;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
+using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
+using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using System.Linq.Expressions;
-using Cyvirel.SharePoint.Connector.Core.Exceptions;
+using Mfiles.SharePoint.Connector.Core.Exceptions;
 using CyviRel.Extensibility.Logging.Extensions;
-using Cyvirel.SharePoint.Connector.Core.Factories;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.Other;
-using Cyvirel.SharePoint.Connector.Online.HelperClasses;
-using Cyvirel.SharePoint.Connector.Core.HelperClasses;
+using Mfiles.SharePoint.Connector.Core.Factories;
+using Mfiles.SharePoint.Connector.Core.Adaptors.Other;
+using Mfiles.SharePoint.Connector.Online.HelperClasses;
+using Mfiles.SharePoint.Connector.Core.HelperClasses;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// OnlineOperationContext is the class containing all the SharePoint Online specific operation methods like getting,

@@ -1,12 +1,12 @@
 using CyviRel.Logging;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations.Throttling;
-using Cyvirel.SharePoint.Connector.Online.ExtensionMethods;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
+using Mfiles.SharePoint.Connector.Online.ExtensionMethods;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     /// <summary>
     /// Charges Azure AD quota on every send and retries throttled responses up to 3 more times, so

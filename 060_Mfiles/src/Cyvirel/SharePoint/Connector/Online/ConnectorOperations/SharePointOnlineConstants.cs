@@ -1,4 +1,4 @@
-namespace Cyvirel.SharePoint.Connector.Online.ConnectorOperations
+namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
     public class SharePointOnlineConstants
     {

@@ -1,16 +1,16 @@
 using Microsoft.SharePoint.Client;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Logging;
-using Cyvirel.SharePoint.Connector.Core.Adaptors.SharePoint;
-using Cyvirel.SharePoint.Connector.Core.Factories;
-using Cyvirel.SharePoint.Connector.Online.Adaptors.SharePoint;
-using Cyvirel.SharePoint.Connector.Online.ConnectorOperations;
-using Cyvirel.SharePoint.Connector.Online.ExtensionMethods;
+using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Core.Factories;
+using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
+using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Online.ExtensionMethods;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
 	/// <summary>
 	/// Loads sites, libraries, files and folders named by change records; sites and libraries are

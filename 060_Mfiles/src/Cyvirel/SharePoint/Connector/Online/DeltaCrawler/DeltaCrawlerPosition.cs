@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using CyviRel.Extensibility.ExternalRepositories;
 using System.Linq;
-using Cyvirel.SharePoint.Connector.Core.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 using CyviRel.Logging;
 using System;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
     /// <summary>
     ///     Location inside a Sharepoint repository tree for delta crawling.

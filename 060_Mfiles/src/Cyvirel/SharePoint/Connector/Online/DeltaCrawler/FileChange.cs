@@ -1,7 +1,7 @@
 using System;
 using Microsoft.SharePoint.Client;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
     public class FileChange : Change
     {

@@ -1,7 +1,7 @@
 using CyviRel.Extensibility.ExternalRepositories;
 using System;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
     /// <summary>
     /// Equality and hashing use only FolderIdentity, so sets of wrappers dedupe by folder and

@@ -1,7 +1,7 @@
 using Microsoft.SharePoint.Client;
 using System;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
 	/// <summary>
 	/// A change to one library item, identified as web:list:item.

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyviRel.Extensibility.ExternalRepositories;
-using Cyvirel.SharePoint.Connector.Core.SystemConfiguration;
-using Cyvirel.Connectors.Functional.Structures;
+using Mfiles.SharePoint.Connector.Core.SystemConfiguration;
+using Mfiles.Connectors.Functional.Structures;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
     /// <summary>
     /// Reads role assignment and definition changes within a token range and turns them into

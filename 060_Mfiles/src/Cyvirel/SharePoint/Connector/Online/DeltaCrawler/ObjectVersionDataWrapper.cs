@@ -1,7 +1,7 @@
 using CyviRel.Extensibility.ExternalRepositories;
 using System;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
     /// <summary>
     /// Acts as a wrapper for object version data collector and change collector. Contains metadata

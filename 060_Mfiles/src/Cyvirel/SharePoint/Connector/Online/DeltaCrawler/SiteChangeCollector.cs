@@ -1,9 +1,9 @@
 using Microsoft.SharePoint.Client;
-using Cyvirel.SharePoint.Connector.Online.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Cyvirel.SharePoint.Connector.Online.DeltaCrawler
+namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 {
 	/// <summary>
 	/// Reads the site's change log and turns each entry into a Change record.

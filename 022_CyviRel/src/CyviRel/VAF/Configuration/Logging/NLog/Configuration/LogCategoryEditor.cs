@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
-using CyviRel.VAF.Configuration.JsonEditor;
-using CyviRel.VAF.Configuration.Logging.ExtensionMethods;
-using CyviRel.VAF.Configuration.Logging.NLog.Targets;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.JsonEditor;
+using SolviVio.Configuration.Logging.ExtensionMethods;
+using SolviVio.Configuration.Logging.NLog.Targets;
+using SolviVio.Configuration.Logging.NLog.Resources;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
+namespace SolviVio.Configuration.Logging.NLog.Configuration
 {
 	/// <summary>
 	/// A dynamic editor for log throttling categories.
@@ -80,7 +80,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
 		/// <inheritdoc />
 		public IEnumerable<ObjectEditorMember> GetMembers(
 			System.Type memberType, 
-			CyviRel.VAF.Configuration.AdminConfigurations.IConfigurationRequestContext context, 
+			SolviVio.Configuration.AdminConfigurations.IConfigurationRequestContext context, 
 			System.Resources.ResourceManager resourceManager)
 		{
 			// Only LogLevel-valued members are supported; any other member type is rejected.

@@ -1,11 +1,11 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Logging.NLog.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
+namespace SolviVio.Configuration.Logging.NLog.Configuration
 {
 	/// <summary>
 	/// Base class for a configuration.

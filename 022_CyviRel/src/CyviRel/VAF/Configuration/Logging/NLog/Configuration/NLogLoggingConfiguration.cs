@@ -3,12 +3,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.JsonEditor;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
-using SecurityAttribute = CyviRel.VAF.Configuration.SecurityAttribute;
+using SolviVio.Configuration;
+using SolviVio.Configuration.JsonEditor;
+using SolviVio.Configuration.Logging.NLog.Resources;
+using SecurityAttribute = SolviVio.Configuration.SecurityAttribute;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
+namespace SolviVio.Configuration.Logging.NLog.Configuration
 {
     /// <summary>
     /// Logging configuration that uses NLog for held configurations.

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using CyviRel.VAF.Configuration.JsonEditor;
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.JsonEditor;
+using SolviVio.Configuration.Logging.NLog.Resources;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
+namespace SolviVio.Configuration.Logging.NLog.Configuration
 {
     /// <summary>
     /// An editor for a sensitivity flag.
@@ -14,7 +14,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
         /// <inheritdoc />
         public IEnumerable<ObjectEditorMember> GetMembers(
             System.Type memberType,
-            CyviRel.VAF.Configuration.AdminConfigurations.IConfigurationRequestContext context,
+            SolviVio.Configuration.AdminConfigurations.IConfigurationRequestContext context,
             System.Resources.ResourceManager resourceManager)
         {
             // Sorted by label; a duplicate resolved label makes Add throw.

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using CyviRel.VAF.Configuration.AdminConfigurations;
-using CyviRel.VAF.Configuration.JsonEditor;
+using SolviVio.Configuration.AdminConfigurations;
+using SolviVio.Configuration.JsonEditor;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Configuration
+namespace SolviVio.Configuration.Logging.NLog.Configuration
 {
 	/// <summary>
 	/// A provider of text encoding options for the UI.

@@ -1,6 +1,6 @@
 #pragma warning disable 1591
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Resources {
+namespace SolviVio.Configuration.Logging.NLog.Resources {
     
     
     /// <summary>
@@ -30,7 +30,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog.Resources {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyviRel.VAF.Configuration.Logging.NLog.Resources.ConfigurationText", typeof(ConfigurationText).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SolviVio.Configuration.Logging.NLog.Resources.ConfigurationText", typeof(ConfigurationText).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

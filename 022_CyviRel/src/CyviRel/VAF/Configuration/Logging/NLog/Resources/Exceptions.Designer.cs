@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Logging.NLog.Resources {
+namespace SolviVio.Configuration.Logging.NLog.Resources {
     using System;
     
     
@@ -28,7 +28,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog.Resources {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyviRel.VAF.Configuration.Logging.NLog.Resources.Exceptions", typeof(Exceptions).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SolviVio.Configuration.Logging.NLog.Resources.Exceptions", typeof(Exceptions).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

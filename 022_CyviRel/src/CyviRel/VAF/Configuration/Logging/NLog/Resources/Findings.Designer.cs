@@ -1,4 +1,4 @@
-namespace CyviRel.VAF.Configuration.Logging.NLog.Resources {
+namespace SolviVio.Configuration.Logging.NLog.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -25,7 +25,7 @@ namespace CyviRel.VAF.Configuration.Logging.NLog.Resources {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CyviRel.VAF.Configuration.Logging.NLog.Resources.Findings", typeof(Findings).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("SolviVio.Configuration.Logging.NLog.Resources.Findings", typeof(Findings).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

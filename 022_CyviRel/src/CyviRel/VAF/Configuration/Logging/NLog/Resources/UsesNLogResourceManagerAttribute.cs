@@ -1,11 +1,11 @@
-using CyviRel.VAF.Configuration.Logging.NLog.Resources;
-using CyviRel.VAF.Configuration.Resources;
+using SolviVio.Configuration.Logging.NLog.Resources;
+using SolviVio.Configuration.Resources;
 using System.Resources;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Resources
+namespace SolviVio.Configuration.Logging.NLog.Resources
 {
     /// <summary>
-    /// An attribute used to mark classes which use configuration resources from CyviRel.VAF.Configuration.Logging.NLog.dll.
+    /// An attribute used to mark classes which use configuration resources from SolviVio.Configuration.Logging.NLog.dll.
     /// </summary>
     public class UsesNLogResourceManagerAttribute : ResourceManagerProviderAttribute
     {

@@ -1,6 +1,6 @@
-using CyviRel.VAF.Configuration.Logging.ExtensionMethods;
+using SolviVio.Configuration.Logging.ExtensionMethods;
 
-namespace CyviRel.VAF.Configuration.Logging.NLog.Targets
+namespace SolviVio.Configuration.Logging.NLog.Targets
 {
     /// <summary>
     /// Contains the level override details for a logger pattern.
