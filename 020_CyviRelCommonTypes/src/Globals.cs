@@ -353,7 +353,8 @@ namespace CyviRel.Common.Types
         FileValue,
         TypedValue,
         AnyField,
-        Permissions
+        Permissions,
+        AlwaysTrue
     }
 
     [NativeType("MF_Datatype")]
@@ -491,7 +492,8 @@ namespace CyviRel.Common.Types
         PropertyFolder = 3,
         TraditionalFolder = 4,
         SearchFolder = 5,
-        ExternalViewFolder = 6
+        ExternalViewFolder = 6,
+        DocumentFolder = 7
     }
 
 #pragma warning disable CS0419 // Ambiguous reference in cref attribute

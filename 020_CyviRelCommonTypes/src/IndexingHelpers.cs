@@ -520,18 +520,18 @@ namespace CyviRel.Common.Types
 		/// Determines whether a special user type represents a special user.
 		/// </summary>
 		/// <param name="userType">The type to examine.</param>
-		/// <returns><c>true</c> if <paramref name="userType"/> is not <see cref="ExtensionAuthenticationSpecialUserType.NotASpecialUser"/>, otherwise <c>false</c>.</returns>
+		/// <returns><c>true</c> if <paramref name="userType"/> is not <see cref="ExtensionAuthenticationSpecialUserType.None"/>, otherwise <c>false</c>.</returns>
 		public static bool IsSpecialUser(ExtensionAuthenticationSpecialUserType userType)
 		{
 			// Every known value is listed so that an unlisted value fails loudly instead of
 			// silently counting as non-special.
 			switch(userType)
 			{
-				case ExtensionAuthenticationSpecialUserType.NotASpecialUser:
+				case ExtensionAuthenticationSpecialUserType.None:
 					return false;
-				case ExtensionAuthenticationSpecialUserType.Anonymous:
-				case ExtensionAuthenticationSpecialUserType.Builtin:
-				case ExtensionAuthenticationSpecialUserType.Deleted:
+				case ExtensionAuthenticationSpecialUserType.Common:
+				case ExtensionAuthenticationSpecialUserType.Background:
+				case ExtensionAuthenticationSpecialUserType.Permissions:
 					return true;
 				default:
 					// Throws for any value outside the listed four, including values cast from

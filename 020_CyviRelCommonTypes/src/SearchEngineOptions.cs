@@ -16,9 +16,9 @@ namespace CyviRel.Common.Types {
         [DataMember]
         public EngineOptions EngineSpecificOptions {
             get {
-                // Default and DtSearch take no engine-specific options, so this returns null for
+                // Unspecified and DtSearch take no engine-specific options, so this returns null for
                 // them whatever was assigned.
-                if (this.Engine == SearchEngine.Default || this.Engine == SearchEngine.DtSearch)
+                if (this.Engine == SearchEngine.Unspecified || this.Engine == SearchEngine.DtSearch)
                     return null;
                 
                 // Other engines get an empty options object on first read.

@@ -1,7 +1,7 @@
 namespace CyviRel.Common.Types.Acl
 {
     using CyviRel.Common.Types.Attributes;
-    using CyviRel.Common.Types.Constants;
+    using static CyviRel.Common.Types.Constants;
     using System;
     using System.Diagnostics.CodeAnalysis;
 
