@@ -1,0 +1,54 @@
+using Newtonsoft.Json.Linq;
+using System.Collections.Generic;
+
+namespace CyviRel.Analytics
+{
+    /// <summary>
+    /// Reads the JSON that callers hand in: {"properties":[{"Name": "value"}, ...], "metrics":[{"Name": 1.5}, ...]}
+    /// (the form BuildInitializedEventJson and the applications' event builders write).
+    /// </summary>
+    public partial class Analytics
+    {
+        /// <summary>
+        /// Collects the "properties" pairs; the keys this plugin recognizes are pseudonymized.
+        /// </summary>
+        private IDictionary<string, string> ParseJsonProperties(string json)
+        {
+            var properties = new Dictionary<string, string>();
+            foreach (var pair in ReadJsonPairs(json, "properties"))
+            {
+                properties[pair.Name] = pair.Value.Type == JTokenType.Null ? null : pair.Value.ToString();
+            }
+            return PseudonymizeProperties(properties);
+        }
+
+        /// <summary>
+        /// Collects the "metrics" pairs as numbers.
+        /// </summary>
+        private IDictionary<string, double> ParseJsonMetrics(string json)
+        {
+            var metrics = new Dictionary<string, double>();
+            foreach (var pair in ReadJsonPairs(json, "metrics"))
+            {
+                metrics[pair.Name] = pair.Value.Value<double>();
+            }
+            return metrics;
+        }
+
+        private static IEnumerable<JProperty> ReadJsonPairs(string json, string section)
+        {
+            if (string.IsNullOrWhiteSpace(json))
+                yield break;
+            if (!(JObject.Parse(json)[section] is JArray items))
+                yield break;
+            foreach (var item in items)
+            {
+                if (item is JObject pairs)
+                {
+                    foreach (var pair in pairs.Properties())
+                        yield return pair;
+                }
+            }
+        }
+    }
+}
