@@ -63,7 +63,9 @@ namespace CyviRel.Native
             // The resolver is created before any native load.
             Resolver = new AssemblyResolver();
 
-            Mfc = NativeDll.Load("mfc140u.dll");
+            // The MFC runtime and the native exports exist on Windows only; elsewhere the managed
+            // stand-in of the helpers needs neither.
+            Mfc = Environment.OSVersion.Platform == PlatformID.Win32NT ? NativeDll.Load("mfc140u.dll") : null;
         }
 
         private NativeLoader(
@@ -76,7 +78,7 @@ namespace CyviRel.Native
 
             MFNativeHelpers.CLoader.Load();
 
-            int hr = InitializeMFNativeHelpers();
+            int hr = Environment.OSVersion.Platform == PlatformID.Win32NT ? InitializeMFNativeHelpers() : 0;
             // Any nonzero HRESULT is treated as failure. Lazy caches the exception, so every later
             // CurrentLoader access rethrows it.
             if (0 != hr)

@@ -61,15 +61,15 @@ namespace CyviRel.Common.Logging.Logw
             {
                 switch (logWriter.VerbosityLevel)
                 {
-                    case VerbosityLevel.ReportAsError:
+                    case VerbosityLevel.Default:
                         return LogLevel.Error;
-                    case VerbosityLevel.ReportAsWarning:
+                    case VerbosityLevel.Details:
                         return LogLevel.Warn;
-                    case VerbosityLevel.ReportAsInformation:
+                    case VerbosityLevel.Higher:
                         return LogLevel.Info;
-                    case VerbosityLevel.LogDebugMessages:
+                    case VerbosityLevel.SensitiveData:
                         return LogLevel.Debug;
-                    case VerbosityLevel.LogDebugMessagesWithExplanations:
+                    case VerbosityLevel.VeryHigh:
                         return LogLevel.Trace;
                     default:
                         return LogLevel.Trace;
@@ -112,7 +112,7 @@ namespace CyviRel.Common.Logging.Logw
                 }
                 var level = GetLogVerbosity(logEvent.Level);
                 string message = RenderLogEvent(this.Layout, logEvent);
-                logWriter.Write(MessageCategory.Class, level, message);
+                logWriter.Write(MessageCategory.Generic, level, message);
                 // Fatal messages are flushed at once so they are not lost if the process ends
                 // right after.
                 if (logEvent.Level == LogLevel.Fatal)
@@ -161,29 +161,29 @@ namespace CyviRel.Common.Logging.Logw
 
             private static VerbosityLevel GetLogVerbosity(LogLevel logLevel)
             {
-                // Fatal and Error both map to ReportAsError, so the native writer does not tell
+                // Fatal and Error both map to the Default level, so the native writer does not tell
                 // them apart.
                 if (logLevel == LogLevel.Fatal || logLevel == LogLevel.Error)
                 {
-                    return VerbosityLevel.ReportAsError;
+                    return VerbosityLevel.Default;
                 }
                 if (logLevel == LogLevel.Warn)
                 {
-                    return VerbosityLevel.ReportAsWarning;
+                    return VerbosityLevel.Details;
                 }
                 if (logLevel == LogLevel.Info)
                 {
-                    return VerbosityLevel.ReportAsInformation;
+                    return VerbosityLevel.Higher;
                 }
                 if (logLevel == LogLevel.Debug)
                 {
-                    return VerbosityLevel.LogDebugMessages;
+                    return VerbosityLevel.SensitiveData;
                 }
                 if (logLevel == LogLevel.Trace)
                 {
-                    return VerbosityLevel.LogDebugMessagesWithExplanations;
+                    return VerbosityLevel.VeryHigh;
                 }
-                return VerbosityLevel.LogDebugMessagesWithExplanations;
+                return VerbosityLevel.VeryHigh;
             }
         }
 }

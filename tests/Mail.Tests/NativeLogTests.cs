@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Linq;
+using CyviRel.Common.Logging;
+using Xunit;
+
+namespace Mail.Tests
+{
+	public class NativeLogTests
+	{
+		static string[] LinesOf( string component )
+		{
+			var path = Path.Combine( MFNativeHelpers.LogWriter.LogDirectory, component + ".log" );
+			return File.Exists( path ) ? File.ReadAllLines( path ) : new string[ 0 ];
+		}
+
+		[Fact]
+		public void MessagesThroughTheNLogTargetReachTheLogWriterAtTheMappedLevels()
+		{
+			var component = "MailTests-" + Guid.NewGuid().ToString( "N" );
+			using( var logger = NLogLoggers.CreateLogwLogger( component, "host\\user" ) )
+			{
+				// Default verbosity: only errors pass.
+				logger.Error( "e1" );
+				logger.Warn( "w1" );
+				Assert.Equal( new[] { "e1" }, LinesOf( component ).Select( l => l.Split( '\t' )[ 4 ].Split( ' ' )[ 0 ] ) );
+
+				// The settings change reaches the target, which opens its rule to every level.
+				MFNativeHelpers.LogWriter.ChangeSettings( component, true, 110 );
+				logger.Fatal( "f2" );
+				logger.Error( "e2" );
+				logger.Warn( "w2" );
+				logger.Info( "i2" );
+				logger.Debug( "d2" );
+				logger.Trace( "t2" );
+			}
+			var lines = LinesOf( component ).Skip( 1 ).Select( l => l.Split( '\t' ) ).ToArray();
+			Assert.Equal( new[] { "f2", "e2", "w2", "i2", "d2", "t2" }, lines.Select( l => l[ 4 ].Split( ' ' )[ 0 ] ) );
+			Assert.Equal( new[] { "0", "0", "1", "2", "100", "110" }, lines.Select( l => l[ 2 ] ) );
+			Assert.All( lines, l => Assert.Equal( "host\\user", l[ 3 ] ) );
+		}
+
+		[Fact]
+		public void ADisabledComponentWritesNothing()
+		{
+			var component = "MailTests-" + Guid.NewGuid().ToString( "N" );
+			MFNativeHelpers.LogWriter.ChangeSettings( component, false, 110 );
+			using( var logger = NLogLoggers.CreateLogwLogger( component, null ) )
+				logger.Fatal( "not written" );
+			Assert.Empty( LinesOf( component ) );
+		}
+	}
+}
