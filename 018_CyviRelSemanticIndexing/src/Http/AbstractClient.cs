@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace CyviRel.SemanticIndexing.Http
+namespace CyviRel.ServerBackends.Client.Http
 {
     /// <summary>
     /// Provides common functionality for accessing the Aino Cloud REST API.
@@ -100,7 +100,8 @@ namespace CyviRel.SemanticIndexing.Http
                     ? new Dictionary<string, string>()
                     : new Dictionary<string, string>(configuration.RequestHeaders),
                 SerialNumber = configuration.SerialNumber,
-                CloudManagementApiServerGuid = configuration.CloudManagementApiServerGuid
+                CloudManagementApiServerGuid = configuration.CloudManagementApiServerGuid,
+                LoginRequestBodyFormat = configuration.LoginRequestBodyFormat
             };
             // A new configuration may carry corrected credentials, so the flag that blocks every
             // call after a rejected login is cleared here.
@@ -250,6 +251,15 @@ namespace CyviRel.SemanticIndexing.Http
         /// <returns>Value returned from the <paramref name="responseTransformer"/>.</returns>
         protected async Task<T> GetAsync<T>(string path, Func<HttpResponseMessage, Task<T>> responseTransformer, CancellationToken cancellationToken)
         {
+            return await GetAsync<T>(path, responseTransformer, true, cancellationToken);
+        }
+
+        /// <summary>
+        /// Sends an HTTP GET request to the specified address. With <paramref name="throwException"/> false the
+        /// response is transformed even if its status was not successful.
+        /// </summary>
+        protected async Task<T> GetAsync<T>(string path, Func<HttpResponseMessage, Task<T>> responseTransformer, bool throwException, CancellationToken cancellationToken)
+        {
             if (!this.IsConfigured())
             {
                 throw new HttpClientException("Client has not been configured.");
@@ -261,6 +271,10 @@ namespace CyviRel.SemanticIndexing.Http
                 // endpoint or the path has to supply the separating slash.
                 using (HttpResponseMessage response = await this.Client.GetAsync(this.CloudEndpoint + path, cancellationToken))
                 {
+                    if (!throwException && response.StatusCode != HttpStatusCode.Unauthorized)
+                    {
+                        return await responseTransformer(response);
+                    }
                     try
                     {
                         // A status check that fails is rethrown as HttpClientException with the
@@ -289,24 +303,15 @@ namespace CyviRel.SemanticIndexing.Http
         /// <returns>The task object represending the async operation.</returns>
         protected async Task<bool> PostAsync(string path, Func<HttpContent> contentBuilder, CancellationToken cancellationToken)
         {
-            return await this.PostAsync<bool>(path, contentBuilder, response => Task.FromResult(true), false, cancellationToken);
+            return await this.PostAsync<bool>(path, contentBuilder, response => Task.FromResult(true), true, cancellationToken);
         }
 
         /// <summary>
-        /// Sends an HTTP POST request to the specified address. <paramref name="responseTransformer"/> is called after a succesfull
-        /// HTTP request. Authentication is automatically applied.
+        /// Sends an HTTP POST request to the specified address; an unsuccessful status is thrown as <see cref="HttpClientException"/>.
         /// </summary>
-        /// <typeparam name="T">The type the <paramref name="responseTransformer" /> returns.</typeparam>
-        /// <param name="path">The path to be appended to the <see cref="CloudEndpoint"/> path.</param>
-        /// <param name="contentBuilder">Function that creates content to be sent in the request.</param>
-        /// <param name="responseTransformer">Function that transforms the response to <typeparamref name="T" />.</param>
-        /// <param name="transformUnsuccessfulCalls">If true, the response is transformed even if the response status was not successful.</param>
-        /// <param name="cancellationToken">Token that can be used to cancel the operation.</param>
-        /// <exception cref="HttpClientException">Thrown with the StatusCode value set from the HTTP Response.EnsureSuccessStatusCode().</exception>
-        /// <returns>Value returned from the <paramref name="responseTransformer"/>.</returns>
-        protected async Task<T> PostAsync<T>(string path, Func<HttpContent> contentBuilder, Func<HttpResponseMessage, T> responseTransformer, bool transformUnsuccessfulCalls = false, CancellationToken cancellationToken = default(CancellationToken))
+        protected async Task<T> PostAsync<T>(string path, Func<HttpContent> contentBuilder, Func<HttpResponseMessage, Task<T>> responseTransformer, CancellationToken cancellationToken)
         {
-            return await this.PostAsync<T>(path, contentBuilder, response => Task.FromResult(responseTransformer(response)), transformUnsuccessfulCalls, cancellationToken);
+            return await this.PostAsync<T>(path, contentBuilder, responseTransformer, true, cancellationToken);
         }
 
         /// <summary>
@@ -317,11 +322,28 @@ namespace CyviRel.SemanticIndexing.Http
         /// <param name="path">The path to be appended to the <see cref="CloudEndpoint"/> path.</param>
         /// <param name="contentBuilder">Function that creates content to be sent in the request.</param>
         /// <param name="responseTransformer">Function that transforms the response to <typeparamref name="T" />.</param>
-        /// <param name="transformUnsuccessfulCalls">If true, the response is transformed even if the response status was not successful.</param>
+        /// <param name="throwException">If false, the response is transformed even if the response status was not successful.</param>
         /// <param name="cancellationToken">Token that can be used to cancel the operation.</param>
         /// <exception cref="HttpClientException">Thrown with the StatusCode value set from the HTTP Response.EnsureSuccessStatusCode().</exception>
         /// <returns>Value returned from the <paramref name="responseTransformer"/>.</returns>
-        protected async Task<T> PostAsync<T>(string path, Func<HttpContent> contentBuilder, Func<HttpResponseMessage, Task<T>> responseTransformer, bool transformUnsuccessfulCalls = false, CancellationToken cancellationToken = default(CancellationToken))
+        protected async Task<T> PostAsync<T>(string path, Func<HttpContent> contentBuilder, Func<HttpResponseMessage, T> responseTransformer, bool throwException = true, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            return await this.PostAsync<T>(path, contentBuilder, response => Task.FromResult(responseTransformer(response)), throwException, cancellationToken);
+        }
+
+        /// <summary>
+        /// Sends an HTTP POST request to the specified address. <paramref name="responseTransformer"/> is called after a succesfull
+        /// HTTP request. Authentication is automatically applied.
+        /// </summary>
+        /// <typeparam name="T">The type the <paramref name="responseTransformer" /> returns.</typeparam>
+        /// <param name="path">The path to be appended to the <see cref="CloudEndpoint"/> path.</param>
+        /// <param name="contentBuilder">Function that creates content to be sent in the request.</param>
+        /// <param name="responseTransformer">Function that transforms the response to <typeparamref name="T" />.</param>
+        /// <param name="throwException">If false, the response is transformed even if the response status was not successful.</param>
+        /// <param name="cancellationToken">Token that can be used to cancel the operation.</param>
+        /// <exception cref="HttpClientException">Thrown with the StatusCode value set from the HTTP Response.EnsureSuccessStatusCode().</exception>
+        /// <returns>Value returned from the <paramref name="responseTransformer"/>.</returns>
+        protected async Task<T> PostAsync<T>(string path, Func<HttpContent> contentBuilder, Func<HttpResponseMessage, Task<T>> responseTransformer, bool throwException = true, CancellationToken cancellationToken = default(CancellationToken))
         {
             if (!this.IsConfigured())
             {
@@ -334,8 +356,8 @@ namespace CyviRel.SemanticIndexing.Http
                 // request and cannot be sent a second time on retry.
                 using (HttpResponseMessage response = await this.Client.PostAsync(this.CloudEndpoint + path, contentBuilder(), cancellationToken))
                 {
-                    // 401 is thrown before the transformer, even when transformUnsuccessfulCalls
-                    // is set, so an expired token always triggers the login retry.
+                    // 401 is thrown before the transformer, even when throwException is false,
+                    // so an expired token always triggers the login retry.
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         throw new HttpClientException(HttpStatusCode.Unauthorized, "Unauthorized.");
@@ -344,7 +366,7 @@ namespace CyviRel.SemanticIndexing.Http
                     // A transformer failure is kept here so it can be reported with the response
                     // status code below.
                     Exception transformException = null;
-                    if (response.IsSuccessStatusCode || transformUnsuccessfulCalls)
+                    if (response.IsSuccessStatusCode || !throwException)
                     {
                         try
                         {
@@ -466,10 +488,20 @@ namespace CyviRel.SemanticIndexing.Http
                 }
 
                 string strBody = JsonConvert.SerializeObject(body);
+                HttpContent content = new StringContent(strBody, Encoding.UTF8, "application/json");
+                if (this.configuration.LoginRequestBodyFormat == RequestBodyFormat.FormEncodedString)
+                {
+                    var fields = new List<KeyValuePair<string, string>>();
+                    foreach (var property in body.Properties())
+                    {
+                        fields.Add(new KeyValuePair<string, string>(property.Name, (string)property.Value));
+                    }
+                    content = new FormUrlEncodedContent(fields);
+                }
                 try
                 {
                     string url = this.CloudEndpoint;
-                    using (HttpResponseMessage response = await client.PostAsync(url + "/login", new StringContent(strBody, Encoding.UTF8, "application/json"), cancellationToken))
+                    using (HttpResponseMessage response = await client.PostAsync(url + "/login", content, cancellationToken))
                     {
                         try
                         {

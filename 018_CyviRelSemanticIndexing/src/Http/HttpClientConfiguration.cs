@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyviRel.SemanticIndexing.Http
+namespace CyviRel.ServerBackends.Client.Http
 {
     /// <summary>
     /// Contains configuration for the HTTP client.
@@ -54,5 +54,10 @@ namespace CyviRel.SemanticIndexing.Http
         /// The Cloud Management Api Server GUID.
         /// </summary>
         public string CloudManagementApiServerGuid { get; set; }
+
+        /// <summary>
+        /// The body format of the login request.
+        /// </summary>
+        public RequestBodyFormat LoginRequestBodyFormat { get; set; }
     }
 }

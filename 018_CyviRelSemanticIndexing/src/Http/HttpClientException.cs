@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Runtime.Serialization;
 
-namespace CyviRel.SemanticIndexing.Http
+namespace CyviRel.ServerBackends.Client.Http
 {
     /// <summary>
     /// Represents an error that occurs when attempting to communicate with a remote service.

@@ -1,7 +1,7 @@
 using System;
 using System.Net.Http;
 
-namespace CyviRel.SemanticIndexing.Http
+namespace CyviRel.ServerBackends.Client.Http
 {
     /// <summary>
     /// Extension methods for <see cref="HttpRequestMessage"/>.

@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace CyviRel.SemanticIndexing.Http
+namespace CyviRel.ServerBackends.Client.Http
 {
     /// <summary>
     /// <see cref="HttpClient"/> handler that allows setting request timeouts.

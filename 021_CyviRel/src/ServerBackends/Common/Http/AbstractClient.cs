@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using CyviRel.ServerBackends.Client.Http;
@@ -15,6 +16,20 @@ namespace CyviRel.ServerBackends.Common.Http
             // This is a static, process-wide setting and affects every ServicePoint connection,
             // not just this client.
             System.Net.ServicePointManager.Expect100Continue = false;
+        }
+
+        public AbstractClient(string endpoint, string vaultGuid, uint timeoutInSeconds, string clientId, string clientSecret, string apiKey, Dictionary<string, string> requestHeaders)
+            : this(new HttpClientConfiguration
+            {
+                Endpoint = endpoint,
+                VaultGuid = vaultGuid,
+                Timeout = TimeSpan.FromSeconds(timeoutInSeconds),
+                ClientId = clientId,
+                ClientSecret = clientSecret,
+                ApiKey = apiKey,
+                RequestHeaders = requestHeaders
+            })
+        {
         }
 
         /// <summary>

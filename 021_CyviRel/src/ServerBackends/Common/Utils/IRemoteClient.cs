@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Common;
 
 namespace CyviRel.ServerBackends.Common.Utils
 {

@@ -6,10 +6,12 @@ using System.Globalization;
 
 namespace CyviRel.ServerBackends.Common.Utils
 {
+    using PropertyDataType = CyviRel.ServerBackends.Common.Model.PropertyDataType;
+
     /// <summary>
     /// Class with relevant extension methods for TypedValueUnion type.
     /// </summary>
-    public class TypedValueUnionExtensions
+    public static class TypedValueUnionExtensions
     {
         /// <summary>
         /// Converts a value to grpc representaton
@@ -17,7 +19,7 @@ namespace CyviRel.ServerBackends.Common.Utils
         /// <param name="type">Type of the value</param>
         /// <param name="value">Value to convert</param>
         /// <returns>TypedValueUnion representing the given value</returns>
-        public static TypedValueUnion GetTypedValueUnion(PropertyDataType type, object value)
+        public static TypedValueUnion GetTypedValueUnion(this PropertyDataType type, object value)
         {
             var valueUnion = new TypedValueUnion();
 
