@@ -23,7 +23,7 @@ namespace CyviRel.ServerBackends.Llm.Client
     /// type without calling the service when required input is missing; feedback and value-list
     /// indexing throw instead.
     /// </summary>
-    public class LlmClient : AbstractClient, ILlmService
+    public class LlmClient : CyviRel.ServerBackends.Common.Http.AbstractClient, ILlmService
     {
         public LlmClient(HttpClientConfiguration configuration) : base(configuration)
         {

@@ -1,4 +1,3 @@
-using CyviRel.ServerBackends.Llm.Client.Model;
 using CyviRel.ServerBackends.Llm.Client.RateLimit;
 using CyviRel.ServerBackends.Client.Http;
 using System;

@@ -1,4 +1,3 @@
-using CyviRel.ServerBackends.Llm.Client.Model;
 
 namespace CyviRel.ServerBackends.Llm.Client
 {

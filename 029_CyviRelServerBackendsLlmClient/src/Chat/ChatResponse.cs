@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using CyviRel.ServerBackends.Common.Model;
-using CyviRel.ServerBackends.Llm.Client.Model;
 
 namespace CyviRel.ServerBackends.Llm.Client.Chat
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using CyviRel.ServerBackends.Llm.Client.RateLimit;
 using System.Collections.Generic;
-using CyviRel.ServerBackends.Llm.Client.Model;
 
 namespace CyviRel.ServerBackends.Llm.Client.Extract
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CyviRel.ServerBackends.Llm.Client.Model;
 
 namespace CyviRel.ServerBackends.Llm.Client.Rank
 {

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using CyviRel.ServerBackends.Llm.Client.Model;
 
 namespace CyviRel.ServerBackends.Llm.Client.Summarize
 {
