@@ -224,7 +224,9 @@ namespace MFilesAPI
 		MFNamedValueTypeFile = 7,
 		MFNamedValueTypeVaultStructure = 8,
 		MFSystemConfigurationNamedValueType = 9,
-		MFSystemConfigurationCustomNamedValueType = 10
+		MFSystemConfigurationCustomNamedValueType = 10,
+		MFValueSettingMachine = 11,
+		MFRawBytes = 12
 	}
 
 	[Flags]
