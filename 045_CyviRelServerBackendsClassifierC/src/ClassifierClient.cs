@@ -1,5 +1,7 @@
 using CyviRel.ServerBackends.Common;
 using CyviRel.ServerBackends.Common.Http;
+using HttpClientConfiguration = CyviRel.ServerBackends.Client.Http.HttpClientConfiguration;
+using HttpClientException = CyviRel.ServerBackends.Client.Http.HttpClientException;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -17,7 +19,7 @@ namespace CyviRel.ServerBackends.ClassifierClient
 	/// <summary>
 	/// The document classifier service client.
 	/// </summary>
-	public sealed class ClassifierClient : AbstractClient, ITrainableClassifierService, IClassifierService
+	public sealed partial class ClassifierClient : AbstractClient, ITrainableClassifierService, IClassifierService
 	{
 		public static readonly string DefaultProperty = "Classification";
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace CyviRel.ServerBackends.ClassifierClient
 {
-	public sealed class ClassifierGrpcClient : AbstractGrpcClient, ITrainableClassifierService
+	public sealed partial class ClassifierGrpcClient : AbstractGrpcClient, ITrainableClassifierService
 	{
 		public static readonly string DefaultProperty = "Classification";
 
