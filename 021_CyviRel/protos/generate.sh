@@ -1,5 +1,5 @@
 #!/bin/sh
-# Regenerates the gRPC message and service classes of parts 021, 045 and 057 with protoc and the
+# Regenerates the gRPC message and service classes of parts 021, 045, 056 and 057 with protoc and the
 # gRPC C# plugin from the Grpc.Tools package. Where a part already holds the descriptor (the
 # *Reflection.cs files) it is used as the source, so the generated classes match it; the new
 # protos under this folder (common, structs) are compiled from source. strip.py then drops the
@@ -22,6 +22,10 @@ $P --descriptor_set_in=$W/common.pb:$W/mp.pb -I$I --plugin=protoc-gen-grpc=$G --
 $S $W/o/MfilesEnumsGenerated.cs 021_CyviRel/src/Grpc/CyvirelEnumsGenerated.g.cs -MfilesEnumsGeneratedReflection
 $S $W/o/MfilesStructsGenerated.cs 021_CyviRel/src/Grpc/CyvirelStructsGenerated.g.cs =MfilesStructsGeneratedReflection
 $S $W/o/Common.cs 021_CyviRel/src/ServerBackends/Common/Common.g.cs -PropertyDataType -PropertyContentType
+$P --descriptor_set_in=$W/common.pb -I056_CyviRelServerBackendsMatcherClie/protos -I$I --plugin=protoc-gen-grpc=$G --csharp_out=$W/o --grpc_out=$W/o \
+  matcher.proto
+$S $W/o/Matcher.cs 056_CyviRelServerBackendsMatcherClie/src/Matcher.g.cs
+$S $W/o/MatcherGrpc.cs 056_CyviRelServerBackendsMatcherClie/src/MatcherGrpc.g.cs
 $S $W/o/Classifier.cs 045_CyviRelServerBackendsClassifierC/src/Classifier.g.cs -ClassifierReflection -ClassReply -DeleteRequest
 $S $W/o/ClassifierGrpc.cs 045_CyviRelServerBackendsClassifierC/src/ClassifierGrpc.g.cs
 $S $W/o/Metadatapredictor.cs 057_CyviRelServerBackendsMetadataPre/src/Grpc/Metadatapredictor.g.cs -MetadatapredictorReflection -ClassReply

@@ -12,7 +12,7 @@ using Google.Protobuf.WellKnownTypes;
 
 namespace CyviRel.ServerBackends.MatcherClient
 {
-	public class MatcherGrpcClient : AbstractGrpcClient, IMatcherService, IDisposable
+	public partial class MatcherGrpcClient : AbstractGrpcClient, IMatcherService, IDisposable
 	{
 		private readonly string host;
 		private readonly int port;

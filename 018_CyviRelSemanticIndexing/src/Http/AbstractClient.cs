@@ -521,6 +521,7 @@ namespace CyviRel.ServerBackends.Client.Http
                         // The whole response body is used as the token as it is, without any JSON
                         // parsing.
                         string token = await response.Content.ReadAsStringAsync();
+                        await this.VerifyTokenAsync(token);
                         // The token is set on the shared Client's default headers, so every later
                         // call from this instance uses it.
                         this.Client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -541,6 +542,16 @@ namespace CyviRel.ServerBackends.Client.Http
             return result;
         }
 
+
+        /// <summary>
+        /// Checks a token received from the login endpoint before it is used; throws if it is not
+        /// to be trusted.
+        /// </summary>
+        /// <param name="token">The token.</param>
+        protected virtual Task VerifyTokenAsync(string token)
+        {
+            return Task.CompletedTask;
+        }
 
         /// <summary>
         /// Gets if the remote service is up.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using CyviRel.ServerBackends.Client.Http;
+using CyviRel.ServerBackends.Common.Grpc;
 using CyviRel.ServerBackends.Common.Model;
 using CyviRel.ServerBackends.Common.Utils;
 
@@ -44,6 +45,25 @@ namespace CyviRel.ServerBackends.Common.Http
             // The login must be form-encoded while other requests are JSON.
             configuration.LoginRequestBodyFormat = RequestBodyFormat.FormEncodedString;
             return configuration;
+        }
+
+        private KeyVerification keyVerification;
+
+        /// <summary>
+        /// Turns on the check of the token received at login (see <see cref="IGrpcClient.EnableKeyVerification"/>).
+        /// </summary>
+        public void EnableKeyVerification(string keyName, string keyVaultUri, string azureTenantId,
+            string keyVaultClientId, string keyVaultClientSecret, string issuer)
+        {
+            this.keyVerification = new KeyVerification(keyName, keyVaultUri, azureTenantId, keyVaultClientId, keyVaultClientSecret, issuer);
+        }
+
+        protected override async Task VerifyTokenAsync(string token)
+        {
+            if (this.keyVerification != null)
+            {
+                await this.keyVerification.VerifyAsync(token);
+            }
         }
 
         public async Task<NetworkTestResults> NetworkCheckAsync()
