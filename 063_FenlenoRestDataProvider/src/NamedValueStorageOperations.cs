@@ -35,7 +35,7 @@ namespace Fenleno.RestDataProvider
         // raised.
         var settings = vault?.NamedValueStorageOperations?.GetNamedValues(namedValueType, @namespace);
         if (settings?.Contains(key) == true)
-          vault?.NamedValueStorageOperations?.RemoveNamedValues(namedValueType, @namespace, settings.Names);
+          vault?.NamedValueStorageOperations?.RemoveNamedValues(namedValueType, @namespace, new StringsClass { { -1, key } });
       }
       catch(Exception ex)
       {

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using Fenleno.RestDataProvider.Exceptions;
-using Fenleno.RestDataProvider.Utilities;
 
 namespace Fenleno.RestDataProvider.Credentials
 {
@@ -233,9 +232,7 @@ namespace Fenleno.RestDataProvider.Credentials
                 {
                     return;
                 }
-                // This removal passes the raw bytes type, not the type the tokens are stored
-                // under.
-                NamedValueStorageOperations.TryRemoveValueFromNVS(vault, item.Key, out _, NvsNamespace, MFNamedValueType.MFRawBytes);
+                NamedValueStorageOperations.TryRemoveValueFromNVS(vault, item.Key, out _, NvsNamespace, NvsValueType);
             }
             catch (Exception)
             {
