@@ -1,6 +1,5 @@
 using Grpc.Core;
 using CyviRel.ServerBackends.Common;
-using CyviRel.ServerBackends.Configuration.Grpc;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Configuration;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Model;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Model.Request;
@@ -9,7 +8,7 @@ using CyviRel.ServerBackends.MetadataPredictor.Grpc;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using MClassifierGrpc = CyviRel.ServerBackends.Classifier.Grpc;
+using ModelIdentifier = CyviRel.ServerBackends.MetadataPredictor.Client.Model.ModelIdentifier;
 
 namespace CyviRel.ServerBackends.MetadataPredictor.Client
 {

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace CyviRel.ServerBackends.MetadataPredictor.Client
 {
-	public class MetadataPredictorClient : AbstractClient, IMetadataPredictorService
+	public partial class MetadataPredictorClient : AbstractClient, IMetadataPredictorService
 	{
 		public MetadataPredictorClient(string endpoint, string vaultGuid, uint timeoutInSeconds, string clientId, string clientSecret, string apiKey, Dictionary<string, string> requestHeaders)
 			: base(endpoint, vaultGuid, timeoutInSeconds, clientId, clientSecret, apiKey, requestHeaders)

@@ -9,8 +9,8 @@ using CyviRel.ServerBackends.MetadataPredictor.Client.Model.Response;
 using CyviRel.ServerBackends.MetadataPredictor.Grpc;
 using PropertyDataType = CyviRel.ServerBackends.Common.PropertyDataType;
 using PropertyContentType = CyviRel.ServerBackends.Common.PropertyContentType;
-using StatusType = CyviRel.ServerBackends.MetadataPredictor.Client.Model.StatusType;
-using ValidationStatusType = CyviRel.ServerBackends.MetadataPredictor.Client.Model.ValidationStatusType;
+using StatusType = CyviRel.ServerBackends.MetadataPredictor.Client.StatusType;
+using ValidationStatusType = CyviRel.ServerBackends.MetadataPredictor.Client.ValidationStatusType;
 
 namespace CyviRel.ServerBackends.MetadataPredictor.Client.Utils
 {
@@ -176,29 +176,29 @@ namespace CyviRel.ServerBackends.MetadataPredictor.Client.Utils
             {
                 PropertyDataType.Boolean => Common.Model.PropertyDataType.Boolean,
                 PropertyDataType.Date => Common.Model.PropertyDataType.Date,
-                PropertyDataType.Float => Common.Model.PropertyDataType.Float,
-                PropertyDataType.FreeFormText => Common.Model.PropertyDataType.FreeFormText,
+                PropertyDataType.Floating => Common.Model.PropertyDataType.Floating,
+                PropertyDataType.MultiLineText => Common.Model.PropertyDataType.MultiLineText,
                 PropertyDataType.Integer => Common.Model.PropertyDataType.Integer,
                 PropertyDataType.Lookup => Common.Model.PropertyDataType.Lookup,
                 PropertyDataType.MultiSelectLookup => Common.Model.PropertyDataType.MultiSelectLookup,
                 PropertyDataType.Timestamp => Common.Model.PropertyDataType.Timestamp,
-                PropertyDataType.Undefined => Common.Model.PropertyDataType.Undefined,
+                PropertyDataType.Text => Common.Model.PropertyDataType.Text,
                 PropertyDataType.Time => Common.Model.PropertyDataType.Time,
                 _ => throw new ArgumentException($"{src} is an invalid value.")
             };
 
         /// <summary>
-        /// Only Pattern and Content are accepted. Every other value falls out of the switch to the
+        /// Only Person and Organization are accepted. Every other value falls out of the switch to the
         /// throw below.
         /// </summary>
         public static Common.Model.PropertyContentType Convert(this PropertyContentType src)
         {
             switch (src)
             {
-                case PropertyContentType.Pattern:
-                    return Common.Model.PropertyContentType.Pattern;
-                case PropertyContentType.Content:
-                    return Common.Model.PropertyContentType.Content;
+                case PropertyContentType.Person:
+                    return Common.Model.PropertyContentType.Person;
+                case PropertyContentType.Organization:
+                    return Common.Model.PropertyContentType.Organization;
             }
             throw new ArgumentException($"{src} is an invalid value.");
         }
