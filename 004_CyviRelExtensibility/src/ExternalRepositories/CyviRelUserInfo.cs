@@ -14,7 +14,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>
 		/// Type of the M-Files user that has performed the operation.
 		/// </summary>
-		public CyviRelUserType UserType { get; }
+		public MFilesUserType UserType { get; }
 
 		/// <summary>
 		/// Id of the M-Files user.
@@ -24,7 +24,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>
 		/// Only the framework can create this; the values are fixed after construction.
 		/// </summary>
-		protected internal CyviRelUserInfo( CyviRelUserType userType, int userId )
+		protected internal CyviRelUserInfo( MFilesUserType userType, int userId )
 		{
 			this.UserType = userType;
 			this.UserId = userId;

@@ -21,5 +21,15 @@ namespace CyviRel.Extensibility.Common.ServerCapabilities
         /// Implementing <see cref="ExternalObjectTypes.IExternalObjectTypeExtensionBatched"/> and then using this would make the implementation less flexible.
         /// </remarks>
         public virtual bool BatchedRefresh => false;
+
+        /// <summary>
+        /// Return true if the host prefers the valid configuration instance of an object type.
+        /// </summary>
+        public virtual bool PreferValidConfigurationInstance => false;
+
+        /// <summary>
+        /// Return true if the host caches failed reference resolutions.
+        /// </summary>
+        public virtual bool CacheFailedReferenceResolutions => false;
     }
 }

@@ -1,0 +1,9 @@
+namespace CyviRel.Extensibility.IntelligenceServices
+{
+	/// <summary>
+	/// Base interface of the components an intelligence service is made of.
+	/// </summary>
+	public interface IIntelligenceComponent
+	{
+	}
+}
