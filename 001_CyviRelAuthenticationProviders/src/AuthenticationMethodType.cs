@@ -7,5 +7,9 @@ namespace CyviRel.AuthenticationProviders
     {
         SSO,
         Credentials,
+        // Names the SAML / AD FS and OAuth web handlers use for their sign-in methods.
+        Trusted,
+        UserAndPass,
+        Saml,
     }
 }

@@ -34,5 +34,10 @@ namespace CyviRel.AuthenticationProviders
         string GetValue(string key);
 
         string GetValueOrDefault(string key, string defaultValue);
+
+        /// <summary>
+        /// Null for a missing key.
+        /// </summary>
+        string GetValueOrDefault(string key);
     }
 }

@@ -90,6 +90,11 @@ namespace CyviRel.AuthenticationProviders
             return value;
         }
 
+        public string GetValueOrDefault(string key)
+        {
+            return GetValueOrDefault(key, null);
+        }
+
         static System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             // Resolve assembly using this path:

@@ -13,6 +13,7 @@ using ComponentSpace.SAML2;
 using ComponentSpace.SAML2.Protocols;
 using ComponentSpace.SAML2.Assertions;
 using CyviRel.AuthenticationProviders;
+using CyviRel.AuthenticationProviders.Common;
 using Microsoft.Win32;
 
 namespace CyviRel.SamlLoginHelper

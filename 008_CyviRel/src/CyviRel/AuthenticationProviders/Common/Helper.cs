@@ -114,7 +114,7 @@ namespace CyviRel.AuthenticationProviders.Common
 				return;
 			}
 
-			StringDictionary domainMappings = new StringDictionary();
+			System.Collections.Specialized.StringDictionary domainMappings = new System.Collections.Specialized.StringDictionary();
 
 			using(StringReader stringReader = new StringReader(domains))
 			{    

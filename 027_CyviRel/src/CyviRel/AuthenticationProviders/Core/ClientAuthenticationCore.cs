@@ -173,7 +173,7 @@ namespace CyviRel.AuthenticationProviders.Core
 
           // ParentHWND must be present and parse as a 32-bit integer, or int.Parse throws.
           // cancelledByUser is passed by ref so the dialog can report a closed login.
-          string identifierToken = CyviRel.SamlLoginHelper.SamlHelper.AuthenticateUser(new IntPtr(int.Parse(configuration.GetValue("ParentHWND"))),configuration, ref cancelledByUser);
+          string identifierToken = CyviRel.SamlLoginHelper.SamlHelper.AuthenticateUser(new IntPtr(int.Parse(configuration.GetValue("ParentHWND"))),configuration, out cancelledByUser);
 
           // A null or empty token, for example after cancellation, returns an empty dictionary
           // instead of throwing.

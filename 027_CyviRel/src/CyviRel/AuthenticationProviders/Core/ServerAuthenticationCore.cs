@@ -235,7 +235,7 @@ namespace CyviRel.AuthenticationProviders.Core
 				{
 					throw new System.ApplicationException("SAML2 authentication has been deprecated.");
 				}
-                SamlHelper.ReadConfigurationFromMetadata(Protocol.LoginProvider, configuration, out commonConfiguration, out serverConfiguration);
+                SamlHelper.ReadConfigurationFromMetadata(Protocol.SAML, configuration, out commonConfiguration, out serverConfiguration);
                 clientConfiguration = null;
             }
             else
