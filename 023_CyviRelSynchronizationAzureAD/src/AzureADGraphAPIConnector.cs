@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 
 using Microsoft.Azure.ActiveDirectory.GraphClient;
@@ -168,7 +169,7 @@ namespace CyviRel.Synchronization.AzureAD
             Dictionary<string, AzureAD.Group> dictionaryOfGroupsVisited = null;
             // The visited map exists only in recursive mode; when it is null, nested groups are
             // skipped and only direct user members are collected.
-            if (importMode == GroupImportMode.ImportGroupsRecursively)
+            if (importMode == GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers)
             {
                 dictionaryOfGroupsVisited = new Dictionary<string, AzureAD.Group>();
                 // Seeding the start group as visited keeps a group cycle that leads back to it

@@ -152,7 +152,7 @@ namespace CyviRel.Synchronization.AzureAD
             }
             else
             {
-                List<IUser> users = this.AzureADGraphAPIConnector.GetUsersOfGroup( groupName, maxCount, importMode );
+                List<IUser> users = this.AzureADGraphAPIConnector.GetUsersOfGroup( groupName, maxCount, importMode ).Cast<IUser>().ToList();
                 foreach ( IUser user in users )
                 {
                     string UserPrincipalName = user.UserPrincipalName;
