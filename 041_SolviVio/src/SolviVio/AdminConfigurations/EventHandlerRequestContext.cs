@@ -1,6 +1,6 @@
 using SolviVio.AdminConfigurations;
 using SolviVio.Common;
-using SolviVio.Configuration.AccountHelper;
+using static SolviVio.Configuration.AccountHelper;
 using System;
 using SolviVio.Configuration.AdminConfigurations;
 using MFilesAPI;

@@ -1,4 +1,3 @@
-using SolviVio.Common.ApplicationDefinitions;
 using System.IO;
 using System.Reflection;
 

@@ -6,7 +6,7 @@ namespace SolviVio.Common
 	/// Base class for all of the environment objects.
 	/// </summary>
 	public class EnvironmentBase
-		: Configuration.IEnvironment
+		: IEnvironment
 	{
 		/// <summary>
 		/// The object version.

@@ -9,7 +9,7 @@ namespace SolviVio.Common
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public class EventHandlerAttribute
 		: ScriptAttributeBase
-		, Configuration.IEventHandlerAttribute
+		, IEventHandlerAttribute
 	{
 		/// <summary>
 		/// Which M-Files event type the handler applies to.
@@ -26,7 +26,7 @@ namespace SolviVio.Common
 		/// </summary>
 		/// <param name="context">The context to use in the check.</param>
 		/// <returns>True if the context matches the attribute.</returns>
-		public bool MatchesEnvironment(Configuration.IEventHandlerEnvironment context)
+		public bool MatchesEnvironment(IEventHandlerEnvironment context)
 		{
 			// Match to our event type, but quit prior to other checks if already doesn't match.
 			if (context.EventType != this.EventType && context.EventType != MFEventHandlerType.MFEventHandlerAnyEvent)

@@ -10,7 +10,7 @@ namespace SolviVio.Common
 	/// </summary>
 	public class EventHandlerEnvironment
 		: EnvironmentBase
-		, Configuration.IEventHandlerEnvironment
+		, IEventHandlerEnvironment
 	{
 		/// <summary>
 		/// (Original) input file.

@@ -8,7 +8,7 @@ namespace SolviVio.Common
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public class PropertyAttribute
 		: ScriptAttributeBase
-		, Configuration.IPropertyAttribute
+		, IPropertyAttribute
 	{
 		/// <summary> The different types of property attributes. </summary>
 		public enum AttributeType
@@ -36,7 +36,7 @@ namespace SolviVio.Common
 		/// </summary>
 		/// <param name="context">The environment being checked.</param>
 		/// <returns>True if the environment passed has a matching property definition, object type and class.</returns>
-		public bool MatchesEnvironment(Configuration.IPropertyEnvironment context)
+		public bool MatchesEnvironment(IPropertyEnvironment context)
 		{
 			// Property definition must be a match.
 			this.PropertyDefinition.Resolve(context.Vault, typeof(MFilesAPI.PropertyDef));
@@ -87,7 +87,7 @@ namespace SolviVio.Common
 	/// </summary>
 	public class PropertyValueValidationAttribute
 		: PropertyAttribute
-		, Configuration.IPropertyAttribute
+		, IPropertyAttribute
 	{
 		/// <summary>
 		/// Constructor.
@@ -103,7 +103,7 @@ namespace SolviVio.Common
 	/// </summary>
 	public class PropertyAutomaticNumberingAttribute
 		: PropertyAttribute
-		, Configuration.IPropertyAttribute
+		, IPropertyAttribute
 	{
 		/// <summary>
 		/// Constructor.
@@ -119,7 +119,7 @@ namespace SolviVio.Common
 	/// </summary>
 	public class PropertyCustomValueAttribute
 		: PropertyAttribute
-		, Configuration.IPropertyAttribute
+		, IPropertyAttribute
 	{
 		/// <summary>
 		/// Constructor.

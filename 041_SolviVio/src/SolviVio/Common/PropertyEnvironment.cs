@@ -7,7 +7,7 @@ namespace SolviVio.Common
 	/// </summary>
 	public class PropertyEnvironment
 		: EnvironmentBase
-		, Configuration.IPropertyEnvironment
+		, IPropertyEnvironment
 	{
 		/// <summary>
 		/// The property definition.

@@ -9,7 +9,7 @@ namespace SolviVio.Common
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public class StateAttribute
 		: ScriptAttributeBase
-		, Configuration.IStateAttribute
+		, IStateAttribute
 	{
 		/// <summary> The different types of state attributes. </summary>
 		public enum AttributeType
@@ -37,7 +37,7 @@ namespace SolviVio.Common
 		/// </summary>
 		/// <param name="context">The environment being checked.</param>
 		/// <returns>True if the environment passed was an object event with a matching state, object version, and class.</returns>
-		public bool MatchesEnvironment(Configuration.IStateEnvironment context)
+		public bool MatchesEnvironment(IStateEnvironment context)
 		{
 			// State must be a match.
 			this.State.Resolve(context.Vault, typeof(MFilesAPI.State));

@@ -7,7 +7,7 @@ namespace SolviVio.Common
 	/// </summary>
 	public class StateEnvironment
 		: EnvironmentBase
-		, Configuration.IStateEnvironment
+		, IStateEnvironment
 	{
 		/// <summary>
 		/// The property values.

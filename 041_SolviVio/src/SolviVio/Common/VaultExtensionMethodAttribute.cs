@@ -8,7 +8,7 @@ namespace SolviVio.Common
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public class VaultExtensionMethodAttribute
 		: Attribute
-		, Configuration.IEventHandlerAttribute
+		, IEventHandlerAttribute
 	{
 		/// <summary>
 		/// The event type to apply to.
@@ -25,7 +25,7 @@ namespace SolviVio.Common
 		/// </summary>
 		/// <param name="context">Pass the event handler environment.</param>
 		/// <returns>True if the environment matches the expectations, false otherwise.</returns>
-		public bool MatchesEnvironment(Configuration.IEventHandlerEnvironment context)
+		public bool MatchesEnvironment(IEventHandlerEnvironment context)
 		{
 			// Filter set?
 			if (this.Filter == null)
@@ -47,6 +47,11 @@ namespace SolviVio.Common
 		/// The required vault access level.
 		/// </summary>
 		public MFilesAPI.MFVaultAccess RequiredVaultAccess { get; set; }
+
+		/// <summary>
+		/// The permission required to execute the method.
+		/// </summary>
+		public Core.MFExtensionPermission ExecutionPermission { get; set; }
 
 		/// <summary>
 		/// Whether the extension method has a separate event handler proxy.
@@ -82,7 +87,7 @@ namespace SolviVio.Common
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public class VaultAnonymousExtensionMethodAttribute
 		: Attribute
-		, Configuration.IEventHandlerAttribute
+		, IEventHandlerAttribute
 	{
 		/// <summary>
 		/// The event type to apply to.
@@ -99,7 +104,7 @@ namespace SolviVio.Common
 		/// </summary>
 		/// <param name="context">Pass the event handler environment.</param>
 		/// <returns>True if the environment matches the expectations, false otherwise.</returns>
-		public bool MatchesEnvironment(Configuration.IEventHandlerEnvironment context)
+		public bool MatchesEnvironment(IEventHandlerEnvironment context)
 		{
 			// This attribute cannot be matched through this interface. Any call to this method
 			// throws.

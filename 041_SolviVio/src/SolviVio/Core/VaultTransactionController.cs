@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using MFilesAPI;
 using SolviVio.Common;
-using static SolviVio.Core.VaultExtensionMethodInfo;
+using static SolviVio.VaultExtensionMethodInfo;
 
 namespace SolviVio.Core
 {

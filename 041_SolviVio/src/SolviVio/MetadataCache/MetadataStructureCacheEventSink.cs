@@ -25,14 +25,14 @@ namespace SolviVio.MetadataCache
 		/// Cache to be updated. Can be given via constructor or configured
 		/// later via SetTargetCache.
 		/// </summary>
-		protected Configuration.MetadataCache.IMetadataStructureCacheUpdate Cache
+		protected SolviVio.MetadataCache.IMetadataStructureCacheUpdate Cache
 		{ get; set; }
 
 		/// <summary>
 		/// Constructor.
 		/// </summary>
 		/// <param name="cache">Cache to be updated.</param>
-		public MetadataStructureCacheEventSink( Configuration.MetadataCache.IMetadataStructureCacheUpdate cache )
+		public MetadataStructureCacheEventSink( SolviVio.MetadataCache.IMetadataStructureCacheUpdate cache )
 		{
 			// A null cache is allowed here; every handler checks for null and then does nothing
 			// until SetTargetCache supplies one.
@@ -43,7 +43,7 @@ namespace SolviVio.MetadataCache
 		/// Replacing the target takes effect for the next event; no handler keeps its own copy of
 		/// the previous cache.
 		/// </summary>
-		public void SetTargetCache( Configuration.MetadataCache.IMetadataStructureCacheUpdate cache )
+		public void SetTargetCache( SolviVio.MetadataCache.IMetadataStructureCacheUpdate cache )
 		{
 			this.Cache = cache;
 		}

@@ -6,6 +6,7 @@ using MFilesAPI;
 using SolviVio.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using EventHandler = MFilesAPI.EventHandler;
 
 namespace SolviVio.Core
 {
