@@ -29,6 +29,14 @@ namespace MFilesAPI
 		MFBuiltInObjectTypeDocumentCollection = 9
 	}
 
+	public enum MFBuiltInDocumentClass { MFBuiltInDocumentClassUnclassifiedDocument = 0 }
+
+	public enum MFBuiltInObjectClass { MFBuiltInObjectClassGenericAssignment = -100 }
+
+	public enum MFBuiltInUserGroup { MFBuiltInUserGroupAllInternalAndExternalUsers = 1, MFBuiltInUserGroupAllInternalUsers = 2 }
+
+	public enum MFBuiltInView { MFBuiltInViewRecentlyAccessedByMe = 5 }
+
 	public enum MFBuiltInPropertyDef
 	{
 		MFBuiltInPropertyDefNameOrTitle = 0,
@@ -118,6 +126,7 @@ namespace MFilesAPI
 		MFEventHandlerAnyEvent = 1,
 		MFEventHandlerCreatingFolderObject = 2,
 		MFEventHandlerCreatingNewObjectFinalize = 3,
+		MFEventHandlerAfterCreateNewObjectFinalize = 6,
 		MFEventHandlerVaultExtensionMethod = 4,
 		MFEventHandlerAppExtensionMethod = 4,
 		MFEventHandlerVaultAnonymousExtensionMethod = 5,
@@ -155,6 +164,17 @@ namespace MFilesAPI
 		MFExprTypeAnyField = 6,
 		MFExpressionTypeObjectIDSegment = 7,
 		MFExprTypeObjectIDSegment = 7
+	}
+
+	public enum MFilesURLType
+	{
+		MFilesURLTypeDefault = 0,
+		MFURLType_Default = 0,
+		MFilesURLTypeShow = 1,
+		MFilesURLTypeView = 2,
+		MFilesURLTypeEdit = 3,
+		MFilesURLTypeOpen = 4,
+		MFilesURLTypeMetadataCard = 5
 	}
 
 	public enum MFExternalDBRefreshType { MFExternalDBRefreshTypeNone = 0 }

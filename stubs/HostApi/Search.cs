@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace MFilesAPI
 {
-	public class DataFunctionCall
+	public partial class DataFunctionCall
 	{
 		public MFDataFunction DataFunction { get; private set; } = MFDataFunction.MFDataFunctionNoOp;
 		public int Parameter { get; private set; }
@@ -23,22 +23,22 @@ namespace MFilesAPI
 		public void SetDataLeftChars( int chars ) { DataFunction = MFDataFunction.MFDataFunctionLeftChars; Parameter = chars; }
 	}
 
-	public class DataFunctionCallClass : DataFunctionCall { }
+	public partial class DataFunctionCallClass : DataFunctionCall { }
 
-	public class PropertyDefOrObjectType
+	public partial class PropertyDefOrObjectType
 	{
 		public bool PropertyDef { get; set; }
 		public int ID { get; set; }
 	}
 
-	public class PropertyDefOrObjectTypeClass : PropertyDefOrObjectType { }
+	public partial class PropertyDefOrObjectTypeClass : PropertyDefOrObjectType { }
 
-	public class PropertyDefOrObjectTypes : ApiCollection<PropertyDefOrObjectType> { }
+	public partial class PropertyDefOrObjectTypes : ApiCollection<PropertyDefOrObjectType> { }
 
-	public class PropertyDefOrObjectTypesClass : PropertyDefOrObjectTypes { }
+	public partial class PropertyDefOrObjectTypesClass : PropertyDefOrObjectTypes { }
 
 	/// <summary>The left side of a search condition: what of an object is compared.</summary>
-	public class Expression
+	public partial class Expression
 	{
 		public MFExpressionType Type { get; private set; } = MFExpressionType.MFExpressionTypeUninitialized;
 		public PropertyDefOrObjectTypes IndirectionLevels { get; set; } = new PropertyDefOrObjectTypes();
@@ -90,9 +90,9 @@ namespace MFilesAPI
 		}
 	}
 
-	public class ExpressionClass : Expression { }
+	public partial class ExpressionClass : Expression { }
 
-	public class SearchCondition
+	public partial class SearchCondition
 	{
 		public Expression Expression { get; set; } = new Expression();
 		public MFConditionType ConditionType { get; set; } = MFConditionType.MFConditionTypeEqual;
@@ -108,9 +108,9 @@ namespace MFilesAPI
 		public SearchCondition Clone() => new SearchCondition { Expression = Expression, ConditionType = ConditionType, TypedValue = TypedValue.Clone() };
 	}
 
-	public class SearchConditionClass : SearchCondition { }
+	public partial class SearchConditionClass : SearchCondition { }
 
-	public class SearchConditions : ApiCollection<SearchCondition>
+	public partial class SearchConditions : ApiCollection<SearchCondition>
 	{
 		public SearchConditions Clone()
 		{
@@ -121,15 +121,9 @@ namespace MFilesAPI
 		}
 	}
 
-	public class SearchConditionsClass : SearchConditions { }
+	public partial class SearchConditionsClass : SearchConditions { }
 
-	public interface IPropertyValue
-	{
-		int PropertyDef { get; set; }
-		TypedValue Value { get; set; }
-	}
-
-	public class PropertyValue : IPropertyValue
+	public partial class PropertyValue : IPropertyValue
 	{
 		public int PropertyDef { get; set; }
 		public TypedValue Value { get; set; } = new TypedValue();
@@ -139,9 +133,9 @@ namespace MFilesAPI
 		public string GetValueAsLocalizedText() => Value.GetValueAsLocalizedText();
 	}
 
-	public class PropertyValueClass : PropertyValue { }
+	public partial class PropertyValueClass : PropertyValue { }
 
-	public class PropertyValues : ApiCollection<PropertyValue>
+	public partial class PropertyValues : ApiCollection<PropertyValue>
 	{
 		/// <summary>The 1-based index of the value of the property definition, or -1.</summary>
 		public int IndexOf( int propertyDef )
@@ -169,5 +163,5 @@ namespace MFilesAPI
 		}
 	}
 
-	public class PropertyValuesClass : PropertyValues { }
+	public partial class PropertyValuesClass : PropertyValues { }
 }

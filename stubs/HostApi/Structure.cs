@@ -8,7 +8,7 @@ using System.Linq;
 namespace MFilesAPI
 {
 	/// <summary>Aliases of a structure item, kept as one ';'-separated text as the server does.</summary>
-	public class SemanticAliases
+	public partial class SemanticAliases
 	{
 		public string Value { get; set; } = "";
 
@@ -18,17 +18,17 @@ namespace MFilesAPI
 			( Value ?? "" ).Split( ';' ).Any( a => string.Equals( a.Trim(), alias.Trim(), StringComparison.OrdinalIgnoreCase ) );
 	}
 
-	public class SemanticAliasesClass : SemanticAliases { }
+	public partial class SemanticAliasesClass : SemanticAliases { }
 
-	public class AccessControlList
+	public partial class AccessControlList
 	{
 		public bool IsFullyAuthoritative { get; set; } = true;
 		public MFACLEnforcingMode EnforcingMode { get; set; } = MFACLEnforcingMode.MFACLEnforcingMode_Automatic;
 	}
 
-	public class AccessControlListClass : AccessControlList { }
+	public partial class AccessControlListClass : AccessControlList { }
 
-	public class ObjType
+	public partial class ObjType
 	{
 		public int ID { get; set; }
 		public string NameSingular { get; set; } = "";
@@ -45,21 +45,21 @@ namespace MFilesAPI
 		public AccessControlList AccessControlList { get; set; } = new AccessControlList();
 	}
 
-	public class ObjTypeClass : ObjType { }
+	public partial class ObjTypeClass : ObjType { }
 
-	public class ObjTypes : ApiCollection<ObjType> { }
+	public partial class ObjTypes : ApiCollection<ObjType> { }
 
-	public class ObjTypeAdmin
+	public partial class ObjTypeAdmin
 	{
 		public ObjType ObjectType { get; set; } = new ObjType();
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 	}
 
-	public class ObjTypeAdminClass : ObjTypeAdmin { }
+	public partial class ObjTypeAdminClass : ObjTypeAdmin { }
 
-	public class ObjTypesAdmin : ApiCollection<ObjTypeAdmin> { }
+	public partial class ObjTypesAdmin : ApiCollection<ObjTypeAdmin> { }
 
-	public class PropertyDef
+	public partial class PropertyDef
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -69,6 +69,7 @@ namespace MFilesAPI
 		public bool BasedOnValueList { get; set; }
 		public int ValueList { get; set; }
 		public int OwnerPropertyDef { get; set; }
+		public int ObjectType { get; set; }
 		public bool Predefined { get; set; }
 		public bool ThisIsConflictPD { get; set; }
 		public MFAutomaticValueType AutomaticValueType { get; set; } = MFAutomaticValueType.MFAutomaticValueTypeNone;
@@ -78,11 +79,11 @@ namespace MFilesAPI
 		public AccessControlList AccessControlList { get; set; } = new AccessControlList();
 	}
 
-	public class PropertyDefClass : PropertyDef { }
+	public partial class PropertyDefClass : PropertyDef { }
 
-	public class PropertyDefs : ApiCollection<PropertyDef> { }
+	public partial class PropertyDefs : ApiCollection<PropertyDef> { }
 
-	public class PropertyDefAdmin
+	public partial class PropertyDefAdmin
 	{
 		public PropertyDef PropertyDef { get; set; } = new PropertyDef();
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
@@ -90,19 +91,19 @@ namespace MFilesAPI
 		public string Validation { get; set; } = "";
 	}
 
-	public class PropertyDefAdminClass : PropertyDefAdmin { }
+	public partial class PropertyDefAdminClass : PropertyDefAdmin { }
 
-	public class PropertyDefsAdmin : ApiCollection<PropertyDefAdmin> { }
+	public partial class PropertyDefsAdmin : ApiCollection<PropertyDefAdmin> { }
 
-	public class AssociatedPropertyDef
+	public partial class AssociatedPropertyDef
 	{
 		public int PropertyDef { get; set; }
 		public bool Required { get; set; }
 	}
 
-	public class AssociatedPropertyDefs : ApiCollection<AssociatedPropertyDef> { }
+	public partial class AssociatedPropertyDefs : ApiCollection<AssociatedPropertyDef> { }
 
-	public class ObjectClass
+	public partial class ObjectClass
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -114,18 +115,18 @@ namespace MFilesAPI
 		public AccessControlList AccessControlList { get; set; } = new AccessControlList();
 	}
 
-	public class ObjectClasses : ApiCollection<ObjectClass> { }
+	public partial class ObjectClasses : ApiCollection<ObjectClass> { }
 
-	public class ObjectClassAdmin : ObjectClass
+	public partial class ObjectClassAdmin : ObjectClass
 	{
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 	}
 
-	public class ObjectClassAdminClass : ObjectClassAdmin { }
+	public partial class ObjectClassAdminClass : ObjectClassAdmin { }
 
-	public class ObjectClassesAdmin : ApiCollection<ObjectClassAdmin> { }
+	public partial class ObjectClassesAdmin : ApiCollection<ObjectClassAdmin> { }
 
-	public class ClassGroup
+	public partial class ClassGroup
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -133,11 +134,11 @@ namespace MFilesAPI
 		public IDs Members { get; set; } = new IDs();
 	}
 
-	public class ClassGroupClass : ClassGroup { }
+	public partial class ClassGroupClass : ClassGroup { }
 
-	public class ClassGroups : ApiCollection<ClassGroup> { }
+	public partial class ClassGroups : ApiCollection<ClassGroup> { }
 
-	public class ValueListItem
+	public partial class ValueListItem : IValueListItem
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -149,28 +150,25 @@ namespace MFilesAPI
 		public int ParentID { get; set; }
 		public bool Deleted { get; set; }
 		public string ItemGUID { get; set; } = Guid.NewGuid().ToString( "B" ).ToUpperInvariant();
+		public bool DisplayIDAvailable => !string.IsNullOrEmpty( DisplayID );
+		public ObjID ObjID => new ObjID { Type = ValueListID, ID = ID };
 	}
 
-	public interface IValueListItem
-	{
-		int ID { get; }
-		string Name { get; }
-	}
 
-	public class ValueListItemClass : ValueListItem { }
+	public partial class ValueListItemClass : ValueListItem { }
 
-	public class ValueListItems : ApiCollection<ValueListItem> { }
+	public partial class ValueListItems : ApiCollection<ValueListItem> { }
 
-	public class State
+	public partial class State
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
 		public string GUID { get; set; } = Guid.NewGuid().ToString( "B" ).ToUpperInvariant();
 	}
 
-	public class States : ApiCollection<State> { }
+	public partial class States : ApiCollection<State> { }
 
-	public class StateAdmin : State
+	public partial class StateAdmin : State
 	{
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 		public MFAutoStateTransitionMode AutomaticStateTransitionMode { get; set; }
@@ -178,11 +176,11 @@ namespace MFilesAPI
 		public bool ActionRunVBScript { get; set; }
 	}
 
-	public class StateAdminClass : StateAdmin { }
+	public partial class StateAdminClass : StateAdmin { }
 
-	public class StatesAdmin : ApiCollection<StateAdmin> { }
+	public partial class StatesAdmin : ApiCollection<StateAdmin> { }
 
-	public class StateTransition
+	public partial class StateTransition
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -192,11 +190,11 @@ namespace MFilesAPI
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 	}
 
-	public class StateTransitionClass : StateTransition { }
+	public partial class StateTransitionClass : StateTransition { }
 
-	public class StateTransitions : ApiCollection<StateTransition> { }
+	public partial class StateTransitions : ApiCollection<StateTransition> { }
 
-	public class Workflow
+	public partial class Workflow
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -204,11 +202,11 @@ namespace MFilesAPI
 		public int ObjectClass { get; set; }
 	}
 
-	public class WorkflowClass : Workflow { }
+	public partial class WorkflowClass : Workflow { }
 
-	public class Workflows : ApiCollection<Workflow> { }
+	public partial class Workflows : ApiCollection<Workflow> { }
 
-	public class WorkflowAdmin
+	public partial class WorkflowAdmin
 	{
 		public Workflow Workflow { get; set; } = new Workflow();
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
@@ -216,11 +214,11 @@ namespace MFilesAPI
 		public StateTransitions StateTransitions { get; set; } = new StateTransitions();
 	}
 
-	public class WorkflowAdminClass : WorkflowAdmin { }
+	public partial class WorkflowAdminClass : WorkflowAdmin { }
 
-	public class WorkflowsAdmin : ApiCollection<WorkflowAdmin> { }
+	public partial class WorkflowsAdmin : ApiCollection<WorkflowAdmin> { }
 
-	public class NamedACL
+	public partial class NamedACL
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -228,19 +226,19 @@ namespace MFilesAPI
 		public AccessControlList AccessControlList { get; set; } = new AccessControlList();
 	}
 
-	public class NamedACLClass : NamedACL { }
+	public partial class NamedACLClass : NamedACL { }
 
-	public class NamedACLAdmin
+	public partial class NamedACLAdmin
 	{
 		public NamedACL NamedACL { get; set; } = new NamedACL();
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 	}
 
-	public class NamedACLAdminClass : NamedACLAdmin { }
+	public partial class NamedACLAdminClass : NamedACLAdmin { }
 
-	public class NamedACLsAdmin : ApiCollection<NamedACLAdmin> { }
+	public partial class NamedACLsAdmin : ApiCollection<NamedACLAdmin> { }
 
-	public class View
+	public partial class View
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -250,17 +248,12 @@ namespace MFilesAPI
 		public SearchConditions SearchConditions { get; set; } = new SearchConditions();
 	}
 
-	public class ViewClass : View { }
+	public partial class ViewClass : View { }
 
-	public class Views : ApiCollection<View> { }
+	public partial class Views : ApiCollection<View> { }
 
-	public interface IUserAccount
-	{
-		int ID { get; }
-		string LoginName { get; }
-	}
 
-	public class UserAccount : IUserAccount
+	public partial class UserAccount : IUserAccount
 	{
 		public int ID { get; set; }
 		public string LoginName { get; set; } = "";
@@ -269,18 +262,12 @@ namespace MFilesAPI
 		public MFUserAccountVaultRole VaultRoles { get; set; }
 	}
 
-	public class UserAccountClass : UserAccount { }
+	public partial class UserAccountClass : UserAccount { }
 
-	public class UserAccounts : ApiCollection<UserAccount> { }
+	public partial class UserAccounts : ApiCollection<UserAccount> { }
 
-	public interface ILoginAccount
-	{
-		string AccountName { get; }
-		string UserName { get; }
-		string FullName { get; }
-	}
 
-	public class LoginAccount : ILoginAccount
+	public partial class LoginAccount : ILoginAccount
 	{
 		public string AccountName { get; set; } = "";
 		public string UserName { get; set; } = "";
@@ -291,13 +278,13 @@ namespace MFilesAPI
 		public MFLoginServerRole ServerRoles { get; set; }
 	}
 
-	public class LoginAccountClass : LoginAccount { }
+	public partial class LoginAccountClass : LoginAccount { }
 
-	public class LoginAccounts : ApiCollection<LoginAccount> { }
+	public partial class LoginAccounts : ApiCollection<LoginAccount> { }
 
-	public class LoginAccountsClass : LoginAccounts { }
+	public partial class LoginAccountsClass : LoginAccounts { }
 
-	public class UserGroup
+	public partial class UserGroup
 	{
 		public int ID { get; set; }
 		public string Name { get; set; } = "";
@@ -306,29 +293,29 @@ namespace MFilesAPI
 		public IDs Members { get; set; } = new IDs();
 	}
 
-	public class UserGroupClass : UserGroup { }
+	public partial class UserGroupClass : UserGroup { }
 
-	public class UserGroups : ApiCollection<UserGroup> { }
+	public partial class UserGroups : ApiCollection<UserGroup> { }
 
-	public class UserGroupAdmin
+	public partial class UserGroupAdmin
 	{
 		public UserGroup UserGroup { get; set; } = new UserGroup();
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 	}
 
-	public class UserGroupAdminClass : UserGroupAdmin { }
+	public partial class UserGroupAdminClass : UserGroupAdmin { }
 
-	public class UserGroupsAdmin : ApiCollection<UserGroupAdmin> { }
+	public partial class UserGroupsAdmin : ApiCollection<UserGroupAdmin> { }
 
-	public class UserOrUserGroupID
+	public partial class UserOrUserGroupID
 	{
 		public int UserOrGroupID { get; set; }
 		public MFUserOrUserGroupType UserOrGroupType { get; set; } = MFUserOrUserGroupType.MFUserOrUserGroupTypeUserAccount;
 	}
 
-	public class UserOrUserGroupIDClass : UserOrUserGroupID { }
+	public partial class UserOrUserGroupIDClass : UserOrUserGroupID { }
 
-	public class UserOrUserGroupIDs : ApiCollection<UserOrUserGroupID> { }
+	public partial class UserOrUserGroupIDs : ApiCollection<UserOrUserGroupID> { }
 
-	public class UserOrUserGroupIDsClass : UserOrUserGroupIDs { }
+	public partial class UserOrUserGroupIDsClass : UserOrUserGroupIDs { }
 }

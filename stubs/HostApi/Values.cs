@@ -9,7 +9,7 @@ using System.Linq;
 namespace MFilesAPI
 {
 	/// <summary>A 1-based collection as the API's collections are.</summary>
-	public class ApiCollection<T> : IEnumerable<T>, IEnumerable
+	public partial class ApiCollection<T> : IEnumerable<T>, IEnumerable
 	{
 		protected readonly List<T> items = new List<T>();
 
@@ -39,43 +39,60 @@ namespace MFilesAPI
 		IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
 	}
 
-	public class Strings : ApiCollection<string>
+	public partial class Strings : ApiCollection<string>
 	{
 		public int IndexOf( string value ) { var i = items.IndexOf( value ); return i < 0 ? -1 : i + 1; }
 	}
 
-	public class StringsClass : Strings { }
+	public partial class StringsClass : Strings { }
 
-	public class IDs : ApiCollection<int>
+	public partial class IDs : ApiCollection<int>
 	{
 		public int IndexOf( int value ) { var i = items.IndexOf( value ); return i < 0 ? -1 : i + 1; }
 	}
 
-	public class IDsClass : IDs { }
+	public partial class IDsClass : IDs { }
 
-	public class Timestamp
+	/// <summary>A point in time in UTC, in parts as the API keeps it (Fraction in nanoseconds).</summary>
+	public partial class Timestamp
 	{
-		public DateTime UtcValue { get; set; }
+		public uint Year { get; set; } = 1601;
+		public uint Month { get; set; } = 1;
+		public uint Day { get; set; } = 1;
+		public uint Hour { get; set; }
+		public uint Minute { get; set; }
+		public uint Second { get; set; }
+		public uint Fraction { get; set; }
 
-		public DateTime Value => UtcValue.ToLocalTime();
+		public DateTime UtcValue
+		{
+			get { return new DateTime( (int)Year, (int)Month, (int)Day, (int)Hour, (int)Minute, (int)Second, DateTimeKind.Utc ).AddTicks( Fraction / 100 ); }
+			set
+			{
+				var v = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value;
+				Year = (uint)v.Year; Month = (uint)v.Month; Day = (uint)v.Day;
+				Hour = (uint)v.Hour; Minute = (uint)v.Minute; Second = (uint)v.Second;
+				Fraction = (uint)( ( v.Ticks % TimeSpan.TicksPerSecond ) * 100 );
+			}
+		}
 
+		public DateTime GetValue() => UtcValue;
+		public void SetValue( DateTime value ) => UtcValue = value;
 		public DateTime UtcToLocalTime() => UtcValue.ToLocalTime();
-		public DateTime LocalTimeToUtc() => UtcValue;
-		public void SetValue( DateTime value ) => UtcValue = value.ToUniversalTime();
 	}
 
-	public class TimestampClass : Timestamp { }
+	public partial class TimestampClass : Timestamp { }
 
-	public interface IObjID
-	{
-		int Type { get; set; }
-		int ID { get; set; }
-	}
-
-	public class ObjID : IObjID
+	public partial class ObjID : IObjID
 	{
 		public int Type { get; set; }
 		public int ID { get; set; }
+
+		public string ExternalRepositoryName { get; set; } = "";
+		public string ExternalRepositoryObjectID { get; set; } = "";
+
+		/// <summary>True when the ID names an object in an external repository not managed by the vault.</summary>
+		public bool IsUnmanaged() => !string.IsNullOrEmpty( ExternalRepositoryName );
 
 		public void SetIDs( int objType, int id ) { Type = objType; ID = id; }
 
@@ -84,17 +101,9 @@ namespace MFilesAPI
 		public override string ToString() => Type + "-" + ID;
 	}
 
-	public class ObjIDClass : ObjID { }
+	public partial class ObjIDClass : ObjID { }
 
-	public interface IObjVer
-	{
-		int Type { get; }
-		int ID { get; }
-		int Version { get; set; }
-		ObjID ObjID { get; }
-	}
-
-	public class ObjVer : IObjVer
+	public partial class ObjVer : IObjVer
 	{
 		public int Type { get; set; }
 		public int ID { get; set; }
@@ -111,17 +120,17 @@ namespace MFilesAPI
 		public override string ToString() => Type + "-" + ID + "-" + Version;
 	}
 
-	public class ObjVerClass : ObjVer { }
+	public partial class ObjVerClass : ObjVer { }
 
-	public class ObjVers : ApiCollection<ObjVer> { }
+	public partial class ObjVers : ApiCollection<ObjVer> { }
 
-	public class ObjVersClass : ObjVers { }
+	public partial class ObjVersClass : ObjVers { }
 
-	public class ObjIDs : ApiCollection<ObjID> { }
+	public partial class ObjIDs : ApiCollection<ObjID> { }
 
-	public class ObjIDsClass : ObjIDs { }
+	public partial class ObjIDsClass : ObjIDs { }
 
-	public class FileVer
+	public partial class FileVer
 	{
 		public int ID { get; set; }
 		public int Version { get; set; } = -1;
@@ -129,18 +138,18 @@ namespace MFilesAPI
 		public void SetIDs( int id, int version ) { ID = id; Version = version; }
 	}
 
-	public class FileVerClass : FileVer { }
+	public partial class FileVerClass : FileVer { }
 
-	public class ObjOrFileVer
+	public partial class ObjOrFileVer
 	{
 		public ObjVer ObjVer { get; set; } = new ObjVer();
 		public FileVer FileVer { get; set; } = new FileVer();
 		public bool IsFile => FileVer != null && FileVer.ID > 0;
 	}
 
-	public class ObjOrFileVerClass : ObjOrFileVer { }
+	public partial class ObjOrFileVerClass : ObjOrFileVer { }
 
-	public class Lookup
+	public partial class Lookup : ILookup
 	{
 		public int Item { get; set; }
 		public int ObjectType { get; set; }
@@ -151,14 +160,24 @@ namespace MFilesAPI
 		public bool Deleted { get; set; }
 		public bool Hidden { get; set; }
 		public string ItemGUID { get; set; } = "";
-		public int ObjectFlags { get; set; }
+		public MFSpecialObjectFlag ObjectFlags { get; set; }
+
+		public string ExternalRepositoryName { get; set; } = "";
+		public string ExternalRepositoryObjectID { get; set; } = "";
+
+		/// <summary>True when the lookup points at an object in an external repository not managed by the vault.</summary>
+		public bool IsUnmanagedReference() => !string.IsNullOrEmpty( ExternalRepositoryName ) || ObjectFlags.HasFlag( MFSpecialObjectFlag.MFSpecialObjectFlagUnmanagedReference );
+
+		public string GetFormattedDisplayValue( bool includeDisplayID, bool includeVersion, bool includeDeletedMark ) =>
+			DisplayValue + ( includeDisplayID && DisplayIDAvailable ? " (" + DisplayID + ")" : "" ) +
+			( includeVersion && Version >= 0 ? " v" + Version : "" ) + ( includeDeletedMark && Deleted ? " (deleted)" : "" );
 
 		public Lookup Clone() => (Lookup)MemberwiseClone();
 	}
 
-	public class LookupClass : Lookup { }
+	public partial class LookupClass : Lookup { }
 
-	public class Lookups : ApiCollection<Lookup>
+	public partial class Lookups : ApiCollection<Lookup>, ILookups
 	{
 		public int GetLookupIndexByItem( int item )
 		{
@@ -175,17 +194,10 @@ namespace MFilesAPI
 		}
 	}
 
-	public class LookupsClass : Lookups { }
-
-	public interface ITypedValue
-	{
-		MFDataType DataType { get; }
-		object Value { get; }
-		string DisplayValue { get; }
-	}
+	public partial class LookupsClass : Lookups { }
 
 	/// <summary>A value of a given data type, as kept in properties and search conditions.</summary>
-	public class TypedValue : ITypedValue
+	public partial class TypedValue : ITypedValue
 	{
 		private object value;
 		private Lookups lookups;
@@ -295,7 +307,7 @@ namespace MFilesAPI
 
 		public int GetLookupID() => GetValueAsLookup().Item;
 
-		public Timestamp GetValueAsTimestamp() => new Timestamp { UtcValue = value is DateTime d ? d.ToUniversalTime() : default( DateTime ) };
+		public Timestamp GetValueAsTimestamp() => new Timestamp { UtcValue = value is DateTime d ? d : new DateTime( 1601, 1, 1, 0, 0, 0, DateTimeKind.Utc ) };
 
 		public string GetValueAsUnlocalizedText() => Format( CultureInfo.InvariantCulture );
 
@@ -361,12 +373,12 @@ namespace MFilesAPI
 		public override string ToString() => GetValueAsUnlocalizedText();
 	}
 
-	public class TypedValueClass : TypedValue { }
+	public partial class TypedValueClass : TypedValue { }
 
-	public class TypedValues : ApiCollection<TypedValue> { }
+	public partial class TypedValues : ApiCollection<TypedValue> { }
 
 	/// <summary>Named values: a set of string keys with values, as kept in named-value storage.</summary>
-	public class NamedValues : IEnumerable
+	public partial class NamedValues : IEnumerable
 	{
 		private readonly Dictionary<string, object> values = new Dictionary<string, object>( StringComparer.OrdinalIgnoreCase );
 		private readonly List<string> order = new List<string>();
@@ -421,9 +433,9 @@ namespace MFilesAPI
 		public IEnumerator GetEnumerator() => order.ToList().GetEnumerator();
 	}
 
-	public class NamedValuesClass : NamedValues { }
+	public partial class NamedValuesClass : NamedValues { }
 
-	public class NamedValueIndexer
+	public partial class NamedValueIndexer
 	{
 		private readonly NamedValues owner;
 		public NamedValueIndexer( NamedValues owner ) { this.owner = owner; }

@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 
 namespace MFilesAPI
 {
-	public class MFilesVersion
+	public partial class MFilesVersion
 	{
 		public int Major { get; set; }
 		public int Minor { get; set; }
@@ -19,7 +19,7 @@ namespace MFilesAPI
 	}
 
 	/// <summary>The server's licence state. This vault holds no server licence.</summary>
-	public class LicenseStatus
+	public partial class LicenseStatus
 	{
 		public string SerialNumber { get; set; } = "";
 		public int NumOfNamedUserLicenses { get; set; }
@@ -29,7 +29,7 @@ namespace MFilesAPI
 		public bool Valid => false;
 	}
 
-	public class SessionInfo
+	public partial class SessionInfo
 	{
 		public int UserID { get; set; } = 1;
 		public string AccountName { get; set; } = "admin";
@@ -40,15 +40,16 @@ namespace MFilesAPI
 		public bool CheckVaultAccess( MFVaultAccess access ) => ( VaultAccess & access ) == access;
 	}
 
-	public class SessionInfoClass : SessionInfo { }
+	public partial class SessionInfoClass : SessionInfo { }
 
-	public class VaultServerAttachment
+	public partial class VaultServerAttachment
 	{
 		public string ServerID { get; set; } = "";
 		public string ServerName { get; set; } = "";
+		public string HostName { get; set; } = "";
 	}
 
-	public class VaultServerAttachments : ApiCollection<VaultServerAttachment> { }
+	public partial class VaultServerAttachments : ApiCollection<VaultServerAttachment> { }
 
 	/// <summary>Raised as the server does for a missing item.</summary>
 	internal static class Errors
@@ -56,7 +57,7 @@ namespace MFilesAPI
 		public static COMException NotFound( string what ) => new COMException( "Not found. " + what + " (0x8004000B)", unchecked( (int)0x8004000B ) );
 	}
 
-	public class Vault
+	public partial class Vault : IVault
 	{
 		// The vault's contents.
 		internal readonly List<ObjTypeAdmin> objTypes = new List<ObjTypeAdmin>();
@@ -109,6 +110,19 @@ namespace MFilesAPI
 			this.managementOperations = new VaultManagementOperations { vault = this };
 			this.extensionMethodOperations = new VaultExtensionMethodOperations { vault = this };
 			this.SessionInfo.VaultGUID = this.guid;
+
+			// The built-in structure every vault has.
+			this.objTypes.Add( new ObjTypeAdmin { ObjectType = new ObjType { ID = 0, NameSingular = "Document", NamePlural = "Documents", RealObjectType = true } } );
+			foreach( var p in new[] {
+				Tuple.Create( MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, "Name or title", MFDataType.MFDatatypeText, 0 ),
+				Tuple.Create( MFBuiltInPropertyDef.MFBuiltInPropertyDefCreated, "Created", MFDataType.MFDatatypeTimestamp, 0 ),
+				Tuple.Create( MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModified, "Last modified", MFDataType.MFDatatypeTimestamp, 0 ),
+				Tuple.Create( MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow, "Workflow", MFDataType.MFDatatypeLookup, (int)MFBuiltInValueList.MFBuiltInValueListWorkflows ),
+				Tuple.Create( MFBuiltInPropertyDef.MFBuiltInPropertyDefState, "State", MFDataType.MFDatatypeLookup, (int)MFBuiltInValueList.MFBuiltInValueListStates ),
+				Tuple.Create( MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, "Class", MFDataType.MFDatatypeLookup, (int)MFBuiltInValueList.MFBuiltInValueListClasses ) } )
+				this.propertyDefs.Add( new PropertyDefAdmin { PropertyDef = new PropertyDef {
+					ID = (int)p.Item1, Name = p.Item2, DataType = p.Item3, BasedOnValueList = p.Item4 != 0, ValueList = p.Item4, Predefined = true } } );
+			this.classes.Add( new ObjectClassAdmin { ID = 0, Name = "Unclassified Document", ObjectType = 0 } );
 		}
 
 		private readonly string guid = Guid.NewGuid().ToString( "B" ).ToUpperInvariant();
@@ -143,6 +157,16 @@ namespace MFilesAPI
 
 		public virtual string GetGUID() => guid;
 
+		/// <summary>The vault's language.</summary>
+		public string LanguageCode { get; set; } = "en";
+
+		/// <summary>Per user, the users who substitute for them.</summary>
+		internal readonly Dictionary<int, List<int>> substitutes = new Dictionary<int, List<int>>();
+
+		private VaultUserSettingOperations userSettingOperations;
+
+		public virtual VaultUserSettingOperations UserSettingOperations => userSettingOperations ?? ( userSettingOperations = new VaultUserSettingOperations { vault = this } );
+
 		/// <summary>The version of the server this vault is on.</summary>
 		public MFilesVersion ServerVersion { get; set; } = new MFilesVersion { Major = 24, Minor = 1, Build = 13312, Patch = 1 };
 
@@ -156,7 +180,7 @@ namespace MFilesAPI
 		public virtual VaultServerAttachments GetVaultServerAttachments()
 		{
 			var a = new VaultServerAttachments();
-			a.Add( -1, new VaultServerAttachment { ServerID = Environment.MachineName, ServerName = Environment.MachineName } );
+			a.Add( -1, new VaultServerAttachment { ServerID = Environment.MachineName, ServerName = Environment.MachineName, HostName = Environment.MachineName } );
 			return a;
 		}
 
@@ -166,7 +190,23 @@ namespace MFilesAPI
 			Math.Max( first, items.Select( id ).DefaultIfEmpty( first - 1 ).Max() + 1 );
 	}
 
-	public class VaultObjectTypeOperations
+	public partial class VaultUserSettingOperations
+	{
+		internal Vault vault;
+
+		public virtual string GetVaultLanguageCode() => vault.LanguageCode;
+
+		/// <summary>The users the given user substitutes for.</summary>
+		public virtual IDs GetUsersBySubstituteUser( int substituteUserID )
+		{
+			var r = new IDs();
+			foreach( var kv in vault.substitutes.Where( kv => kv.Value.Contains( substituteUserID ) ) )
+				r.Add( -1, kv.Key );
+			return r;
+		}
+	}
+
+	public partial class VaultObjectTypeOperations
 	{
 		internal Vault vault;
 
@@ -202,7 +242,7 @@ namespace MFilesAPI
 
 		public virtual ObjTypeAdmin AddObjectTypeAdmin( ObjTypeAdmin objectType )
 		{
-			if( objectType.ObjectType.ID <= 0 && objectType.ObjectType.ID != 0 || vault.objTypes.Any( o => o.ObjectType.ID == objectType.ObjectType.ID ) )
+			if( objectType.ObjectType.ID <= 0 || vault.objTypes.Any( o => o.ObjectType.ID == objectType.ObjectType.ID ) )
 				objectType.ObjectType.ID = Vault.NextId( vault.objTypes, o => o.ObjectType.ID, 100 );
 			vault.objTypes.Add( objectType );
 			vault.StructureChanged();
@@ -219,7 +259,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultValueListOperations
+	public partial class VaultValueListOperations
 	{
 		internal Vault vault;
 
@@ -239,7 +279,7 @@ namespace MFilesAPI
 		public virtual ObjTypeAdmin AddValueListAdmin( ObjTypeAdmin valueList ) => vault.ObjectTypeOperations.AddObjectTypeAdmin( valueList );
 	}
 
-	public class VaultValueListItemOperations
+	public partial class VaultValueListItemOperations
 	{
 		internal Vault vault;
 
@@ -301,7 +341,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultPropertyDefOperations
+	public partial class VaultPropertyDefOperations
 	{
 		internal Vault vault;
 
@@ -337,7 +377,7 @@ namespace MFilesAPI
 
 		public virtual PropertyDefAdmin AddPropertyDefAdmin( PropertyDefAdmin propertyDefAdmin, TypedValue resetLastUsedValue = null )
 		{
-			if( propertyDefAdmin.PropertyDef.ID <= 0 && propertyDefAdmin.PropertyDef.ID != 0 || vault.propertyDefs.Any( p => p.PropertyDef.ID == propertyDefAdmin.PropertyDef.ID ) )
+			if( propertyDefAdmin.PropertyDef.ID <= 0 || vault.propertyDefs.Any( p => p.PropertyDef.ID == propertyDefAdmin.PropertyDef.ID ) )
 				propertyDefAdmin.PropertyDef.ID = Vault.NextId( vault.propertyDefs, p => p.PropertyDef.ID, 1000 );
 			vault.propertyDefs.Add( propertyDefAdmin );
 			vault.StructureChanged();
@@ -353,7 +393,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultClassOperations
+	public partial class VaultClassOperations
 	{
 		internal Vault vault;
 
@@ -397,7 +437,7 @@ namespace MFilesAPI
 
 		public virtual ObjectClassAdmin AddObjectClassAdmin( ObjectClassAdmin objectClass )
 		{
-			if( objectClass.ID <= 0 && objectClass.ID != 0 || vault.classes.Any( c => c.ID == objectClass.ID ) )
+			if( objectClass.ID <= 0 || vault.classes.Any( c => c.ID == objectClass.ID ) )
 				objectClass.ID = Vault.NextId( vault.classes, c => c.ID, 1 );
 			vault.classes.Add( objectClass );
 			vault.StructureChanged();
@@ -405,7 +445,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultClassGroupOperations
+	public partial class VaultClassGroupOperations
 	{
 		internal Vault vault;
 
@@ -423,7 +463,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultWorkflowOperations
+	public partial class VaultWorkflowOperations
 	{
 		internal Vault vault;
 
@@ -488,7 +528,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultNamedACLOperations
+	public partial class VaultNamedACLOperations
 	{
 		internal Vault vault;
 
@@ -521,7 +561,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultViewOperations
+	public partial class VaultViewOperations
 	{
 		internal Vault vault;
 
@@ -548,7 +588,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultUserOperations
+	public partial class VaultUserOperations
 	{
 		internal Vault vault;
 
@@ -585,7 +625,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class VaultLoginAccountOperations
+	public partial class VaultLoginAccountOperations
 	{
 		internal Vault vault;
 
@@ -598,7 +638,7 @@ namespace MFilesAPI
 		public virtual void AddLoginAccount( LoginAccount loginAccount ) => vault.loginAccounts.Add( loginAccount );
 	}
 
-	public class VaultUserGroupOperations
+	public partial class VaultUserGroupOperations
 	{
 		internal Vault vault;
 
@@ -650,7 +690,7 @@ namespace MFilesAPI
 	}
 
 	/// <summary>Named-value storage: per type and namespace, a set of named values.</summary>
-	public class VaultNamedValueStorageOperations
+	public partial class VaultNamedValueStorageOperations
 	{
 		internal Vault vault;
 
@@ -680,7 +720,7 @@ namespace MFilesAPI
 		}
 	}
 
-	public class EventHandler
+	public partial class EventHandler
 	{
 		public int ID { get; set; }
 		public string GUID { get; set; } = Guid.NewGuid().ToString( "B" ).ToUpperInvariant();
@@ -692,9 +732,9 @@ namespace MFilesAPI
 		public EventHandler Clone() => (EventHandler)MemberwiseClone();
 	}
 
-	public class EventHandlerClass : EventHandler { }
+	public partial class EventHandlerClass : EventHandler { }
 
-	public class EventHandlers : ApiCollection<EventHandler>
+	public partial class EventHandlers : ApiCollection<EventHandler>
 	{
 		public EventHandlers Clone()
 		{
@@ -705,9 +745,9 @@ namespace MFilesAPI
 		}
 	}
 
-	public class EventHandlersClass : EventHandlers { }
+	public partial class EventHandlersClass : EventHandlers { }
 
-	public class VaultManagementOperations
+	public partial class VaultManagementOperations
 	{
 		internal Vault vault;
 
@@ -727,7 +767,7 @@ namespace MFilesAPI
 	/// Runs a vault extension method: the active extension-method handler whose description is the
 	/// method's name is handed to the script runner that plays the server's script engine.
 	/// </summary>
-	public class VaultExtensionMethodOperations
+	public partial class VaultExtensionMethodOperations
 	{
 		internal Vault vault;
 
@@ -746,6 +786,8 @@ namespace MFilesAPI
 			return ScriptRunner( vault, handler, input );
 		}
 
-		public virtual string ExecuteVaultExtensionMethodEx( string methodIdentifier, string input ) => ExecuteVaultExtensionMethod( methodIdentifier, input );
+		/// <summary>Calls a method of an application's service; the method name picks the handler.</summary>
+		public virtual string ExecuteVaultExtensionMethodEx( string applicationGuid, string service, string instance, string methodIdentifier, string input ) =>
+			ExecuteVaultExtensionMethod( methodIdentifier, input );
 	}
 }

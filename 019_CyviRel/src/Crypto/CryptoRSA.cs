@@ -40,11 +40,11 @@ namespace CyviRel.Crypto {
 		public static string SignJson( string json, string privateSignKeyXML, string signatureField )
 		{
 			if ( string.IsNullOrWhiteSpace( json ) )
-				new System.ArgumentException( TextResource.ErrMissingArgument, "json" );
+				throw new System.ArgumentException( TextResource.ErrMissingArgument, "json" );
 			if ( string.IsNullOrWhiteSpace( privateSignKeyXML ) )
-				new System.ArgumentException( TextResource.ErrMissingArgument, "privateSignKeyXML" );
+				throw new System.ArgumentException( TextResource.ErrMissingArgument, "privateSignKeyXML" );
 			if ( string.IsNullOrWhiteSpace( signatureField ) )
-				new System.ArgumentException( TextResource.ErrMissingArgument, "signatureField" );
+				throw new System.ArgumentException( TextResource.ErrMissingArgument, "signatureField" );
 
 			// Verify that signature field exists.
 			Util.ReadJsonKeyStringValue( json, signatureField, true );

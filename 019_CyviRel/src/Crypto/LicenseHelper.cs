@@ -164,7 +164,7 @@ namespace CyviRel.Crypto {
 				return false;
 			}
 			catch ( System.Exception ex ) {
-				data = string.Format( TextResource.ErrIncorrectLicenseWithException, ex.Message );
+				data = string.Format( TextResource.ErrIncorrectLicenseWithException, ex.GetType().Name, ex.Message );
 				return false;
 			}
 		}
@@ -317,7 +317,7 @@ namespace CyviRel.Crypto {
 			}
 			catch ( Exception ex )
             {
-				data = string.Format( TextResource.ErrIncorrectLicenseWithException, ex.Message );
+				data = string.Format( TextResource.ErrIncorrectLicenseWithException, ex.GetType().Name, ex.Message );
                 return false;
             }
         }

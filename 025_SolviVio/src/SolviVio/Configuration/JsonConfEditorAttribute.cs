@@ -226,7 +226,7 @@ namespace SolviVio.Configuration
         /// Specify to provide a list of options (children) for a type/value object.
         /// </summary>
         /// <returns>When HasOptions() returns true, an expando object with the definition of the options.</returns>
-        public virtual object GetOptions()
+        public virtual dynamic GetOptions()
         {
             // Options must hold a JSON object; a JSON array or invalid text makes
             // DeserializeObject throw here.

@@ -1,5 +1,4 @@
 using MFilesAPI;
-using SolviVio.Extensions.MFilesAPI;
 using SolviVio.Configuration.Resources;
 using SolviVio.Configuration;
 

@@ -1,7 +1,6 @@
 using MFilesAPI;
 using System;
 using System.Runtime.Serialization;
-using SolviVio.Extensions.MFilesAPI;
 using SolviVio.Configuration.Resources;
 
 namespace SolviVio.Configuration

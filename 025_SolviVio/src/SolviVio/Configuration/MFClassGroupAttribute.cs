@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using MFilesAPI;
-using SolviVio.Extensions.MFilesAPI;
 using SolviVio.Configuration.Resources;
 
 namespace SolviVio.Configuration

@@ -1,6 +1,5 @@
 using MFilesAPI;
 using System;
-using SolviVio.Extensions.MFilesAPI;
 using SolviVio.Configuration.Resources;
 
 namespace SolviVio.Configuration

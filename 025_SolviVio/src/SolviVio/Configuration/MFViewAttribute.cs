@@ -1,6 +1,5 @@
 using System;
 using MFilesAPI;
-using SolviVio.Extensions.MFilesAPI;
 using SolviVio.Configuration.Resources;
 
 namespace SolviVio.Configuration

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Resources;
 using System.Web;
+using SolviVio.Configuration.JsonEditor.ResourceHandling;
 
 namespace SolviVio.Configuration
 {

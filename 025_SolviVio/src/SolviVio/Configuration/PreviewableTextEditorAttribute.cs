@@ -10,7 +10,6 @@ using System.Linq.Expressions;
 using SolviVio.Configuration;
 using Newtonsoft.Json.Bson;
 using System.Security.Principal;
-using SolviVio.Configuration.JsonAdaptation;
 
 namespace SolviVio.Configuration
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 
-using SolviVio.Configuration.JsonAdaptation;
 using SolviVio.Configuration.JsonEditor.ResourceHandling;
 
 namespace SolviVio.Configuration

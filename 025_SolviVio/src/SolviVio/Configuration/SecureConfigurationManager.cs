@@ -1,5 +1,4 @@
 using SolviVio.Configuration.AdminConfigurations;
-using SolviVio.Configuration.JsonAdaptation;
 using SolviVio.Configuration.JsonEditor;
 using SolviVio.Configuration.JsonEditor.ResourceHandling;
 using Newtonsoft.Json;

@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 
 namespace SolviVio.Configuration
 {
+#if OLD_TYPED_VALUE_SETTING_MODE // Older copy of TypedValueSettingMode; the build uses TypedValueSettingMode.cs (callers need SetToNULL).
 	/// <summary>
 	/// Possible value modes for the value setters.
 	/// </summary>
@@ -32,6 +33,7 @@ namespace SolviVio.Configuration
 		[StringValue("TranslatableContent")]
 		TranslatableContent
 	}
+#endif
 
 	/// <summary>
 	/// Configuration for a typed value setter value, which can set a property's value to a specific value

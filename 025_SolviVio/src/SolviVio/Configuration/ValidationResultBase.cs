@@ -521,7 +521,7 @@ namespace SolviVio.Configuration
         /// <param name="item">String identifier for the item which failed.</param>
         /// <param name="message">Message to show.</param>
         /// <param name="required">TRUE if the item was required.</param>
-        public virtual void ReportCustomFailure(IConfiguration configuration, string itemType, MFIdentifier item, string message, bool? required)
+        public virtual void ReportCustomFailure(IConfiguration configuration, string itemType, MFIdentifier item, string message, bool? required = null)
         {
         }
         /// <summary>
@@ -532,7 +532,7 @@ namespace SolviVio.Configuration
         /// <param name="item">String identifier for the item which failed.</param>
         /// <param name="message">Message to show.</param>
         /// <param name="required">TRUE if the item was required.</param>
-        public virtual void ReportCustomFailure(IConfiguration configuration, MFMetadataStructureItem itemType, MFIdentifier item, string message, bool? required)
+        public virtual void ReportCustomFailure(IConfiguration configuration, MFMetadataStructureItem itemType, MFIdentifier item, string message, bool? required = null)
         {
         }
         /// <summary>

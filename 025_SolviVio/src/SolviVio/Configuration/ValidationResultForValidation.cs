@@ -838,7 +838,7 @@ namespace SolviVio.Configuration
         /// <param name="item">Identifier of the item</param>
         /// <param name="message">The message for the failure</param>
         /// <param name="required">If the item was required or not</param>
-        public override void ReportCustomFailure(IConfiguration configuration, string itemType, MFIdentifier item, string message, bool? required)
+        public override void ReportCustomFailure(IConfiguration configuration, string itemType, MFIdentifier item, string message, bool? required = null)
         {
             // Custom failures are always recorded, because validate is passed as true.
             this.FailedItemAction(configuration, item, itemType, required, true, message);
@@ -852,7 +852,7 @@ namespace SolviVio.Configuration
         /// <param name="item">The failed item</param>
         /// <param name="message">The message for failure</param>
         /// <param name="required">If the item was required or not</param>
-        public override void ReportCustomFailure(IConfiguration configuration, MFMetadataStructureItem itemType, MFIdentifier item, string message, bool? required)
+        public override void ReportCustomFailure(IConfiguration configuration, MFMetadataStructureItem itemType, MFIdentifier item, string message, bool? required = null)
         {
             this.FailedItemAction(configuration, item, this.StructureItemName(itemType), required, true, message);
         }

@@ -1,5 +1,4 @@
 using System;
-using SolviVio.Configuration.ConfigurationStorage;
 using System.Linq;
 using MFilesAPI;
 

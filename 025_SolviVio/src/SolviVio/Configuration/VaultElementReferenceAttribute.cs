@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using SolviVio.Configuration.ConfigurationStorage;
 using System.Linq;
 using Newtonsoft.Json;
 using System.ComponentModel;

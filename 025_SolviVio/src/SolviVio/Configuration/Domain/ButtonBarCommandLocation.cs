@@ -15,11 +15,11 @@ namespace SolviVio.Configuration.Domain
 	{
 
 		/// <summary>
-		/// Command container - always <see cref="CommandContainer" />.<see cref="CommandContainer.Ribbon"/>.
+		/// Command container - always <see cref="CommandContainer" />.<see cref="CommandContainer.DomainButtonBar"/>.
 		/// </summary>
 		[System.Runtime.Serialization.DataMemberAttribute(Name = "container")]
 		[JsonConverter(typeof(StringEnumConverter))]
-		public CommandContainer Container => CommandContainer.Ribbon;
+		public CommandContainer Container => CommandContainer.DomainButtonBar;
 
 		/// <summary>
 		/// Priority of this command.

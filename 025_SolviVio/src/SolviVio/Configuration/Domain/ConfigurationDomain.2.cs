@@ -9,7 +9,7 @@ namespace SolviVio.Configuration.Domain
 	/// <summary>
 	/// Name value storage for either a value or value source.
 	/// </summary>
-	[JsonConverter(typeof(Interfaces.ValueOrValueSourceJsonConverter))]
+	[JsonConverter(typeof(ValueOrValueSourceJsonConverter))]
 	[Serializable]
 	[System.Runtime.Serialization.DataContract]
 	public class ConfigurationDomainOrSource
@@ -55,7 +55,7 @@ namespace SolviVio.Configuration.Domain
 	/// <summary>
 	/// Name value storage for either a value or value source.
 	/// </summary>
-	[JsonConverter(typeof(Interfaces.ValueOrValueSourceJsonConverter))]
+	[JsonConverter(typeof(ValueOrValueSourceJsonConverter))]
 	[Serializable]
 	[System.Runtime.Serialization.DataContract]
 	public class ConfigurationDomainsOrSource

@@ -17,7 +17,7 @@ namespace SolviVio.Configuration.Domain
 		/// An optional array of directives to provide specific information from a request to the user
 		/// </summary>
 		[System.Runtime.Serialization.DataMemberAttribute(Name = "directives", EmitDefaultValue = true)]
-		public List<Interfaces.Domain.IClientDirective> Directives { get; set; }
+		public List<IClientDirective> Directives { get; set; }
 
 		/// <summary>
 		/// Constructor which ensures the object has correct state.
@@ -26,7 +26,7 @@ namespace SolviVio.Configuration.Domain
 		{
 			// Directives starts as an empty list so it serializes as [] instead of null, since
 			// EmitDefaultValue is true.
-			this.Directives = new List<Interfaces.Domain.IClientDirective>();
+			this.Directives = new List<IClientDirective>();
 		}
 	}
 

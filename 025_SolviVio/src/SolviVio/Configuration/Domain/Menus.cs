@@ -12,7 +12,7 @@ namespace SolviVio.Configuration.Domain
         /// <summary>
         /// The container to show the menu in (domain).
         /// </summary>
-        public override CommandContainer Container => CommandContainer.DomainMenu;
+        public override CommandContainer Container => CommandContainer.DomainContextMenu;
         /// <summary>
         /// Constructor.
         /// </summary>
@@ -32,7 +32,7 @@ namespace SolviVio.Configuration.Domain
         /// <summary>
         /// The container to show the menu in (configuration page).
         /// </summary>
-        public override CommandContainer Container => CommandContainer.ConfigurationMenu;
+        public override CommandContainer Container => CommandContainer.ConfigurationContextMenu;
 
         /// <summary>
         /// Constructor.

@@ -1,6 +1,5 @@
 using SolviVio.Configuration.Domain.Dashboards;
 using SolviVio.Configuration.Interfaces.Domain;
-using SolviVio.Configuration.JsonEditor.Interop;
 using Newtonsoft.Json;
 using System;
 using System.Linq.Expressions;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Text;
+using SolviVio.Configuration.JsonEditor.ResourceHandling;
 
 namespace SolviVio.Configuration.JsonEditor
 {

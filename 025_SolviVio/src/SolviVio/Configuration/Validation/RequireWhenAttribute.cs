@@ -3,6 +3,7 @@ using System;
 
 namespace SolviVio.Configuration.Validation
 {
+#if OLD_CONDITIONAL_REQUIREMENT // Older copy of IConditionalRequirement; the build uses Validation/IConditionalRequirement.cs (callers need JsPath, IsRequired).
     /// <summary>
     /// Represents a condition that must be met for the field in question to be required.
     /// </summary>
@@ -14,6 +15,7 @@ namespace SolviVio.Configuration.Validation
         /// <param name="option">The option that describes our configuration.</param>
         bool IsSet(object option);
     }
+#endif
 
     /// <summary>
     /// An attribute that can be used to define whether a given field is actually optional when some other conditions are met.

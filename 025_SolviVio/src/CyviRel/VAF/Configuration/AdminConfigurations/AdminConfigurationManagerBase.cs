@@ -1,6 +1,7 @@
 using SolviVio.Configuration.Domain;
 using SolviVio.Configuration.Domain.Dashboards;
 using SolviVio.Configuration.Interfaces.Domain;
+using ClientDirective = SolviVio.Configuration.Domain.ClientDirective;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

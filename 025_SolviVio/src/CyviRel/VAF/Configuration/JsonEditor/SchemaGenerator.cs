@@ -10,6 +10,7 @@ using SolviVio.Configuration.DynamicList;
 using SolviVio.Configuration.Resources;
 using SolviVio.Configuration.Validation;
 using Newtonsoft.Json;
+using SolviVio.Configuration.JsonEditor.ResourceHandling;
 
 namespace SolviVio.Configuration.JsonEditor
 {

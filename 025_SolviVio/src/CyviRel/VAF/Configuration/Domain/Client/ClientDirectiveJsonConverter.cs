@@ -1,5 +1,4 @@
 using SolviVio.Configuration.Domain.ClientDirective;
-using SolviVio.Configuration.Domain.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

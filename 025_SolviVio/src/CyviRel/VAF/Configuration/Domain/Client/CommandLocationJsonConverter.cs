@@ -21,9 +21,9 @@ namespace SolviVio.Configuration.Domain.Client
 		public static IReadOnlyDictionary<CommandContainer, Type> ContainerTypeMap
             = new Dictionary<CommandContainer, Type>()
             {
-                { CommandContainer.ButtonBar, typeof(ButtonBarCommandLocation) },
-                { CommandContainer.DomainMenu, typeof(DomainMenuCommandLocation) },
-                { CommandContainer.ConfigurationMenu, typeof(ConfigurationMenuCommandLocation) },
+                { CommandContainer.DomainButtonBar, typeof(ButtonBarCommandLocation) },
+                { CommandContainer.DomainContextMenu, typeof(DomainMenuCommandLocation) },
+                { CommandContainer.ConfigurationContextMenu, typeof(ConfigurationMenuCommandLocation) },
             };
 
 		/// <inheritdoc />

@@ -1,5 +1,3 @@
-using SolviVio.Configuration.Extensions;
-using SolviVio.Configuration.Interfaces.Application;
 using SolviVio.Configuration.Interfaces.Domain;
 using MFilesAPI;
 using Newtonsoft.Json;
@@ -7,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SolviVio.Configuration.Domain.Client.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.ConfigurationDomain;
 
 namespace SolviVio.Configuration.Domain.Client
 {
@@ -372,9 +370,9 @@ namespace SolviVio.Configuration.Domain.Client
         /// <returns></returns>
         internal virtual MFNamedValueType GetNvsRegistrationType(ConfigurationDomainType type)
         {
-            // None is rejected here, while every other domain type uses the same named value type.
+            // Undefined is rejected here, while every other domain type uses the same named value type.
             // Which namespace applies is decided separately in GetNvsRegistrationNamespace.
-            if (type == ConfigurationDomainType.None)
+            if (type == ConfigurationDomainType.Undefined)
                 throw new ArgumentException($"{type}", "type");
             return MFNamedValueType.MFConfigurationValue;
         }

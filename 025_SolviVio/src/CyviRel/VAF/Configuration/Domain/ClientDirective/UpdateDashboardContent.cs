@@ -1,5 +1,4 @@
 using SolviVio.Configuration.Domain;
-using SolviVio.Configuration.Extensions;
 using SolviVio.Configuration.Interfaces.Domain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using static SolviVio.Configuration.Domain.Client.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.ConfigurationDomain;
 
 namespace SolviVio.Configuration.Domain.ClientDirective
 {

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Runtime.Serialization;
-using static SolviVio.Configuration.Domain.Client.ConfigurationDomain;
+using static SolviVio.Configuration.Domain.ConfigurationDomain;
 
 namespace SolviVio.Configuration.Domain.ClientDirective
 {
