@@ -39,13 +39,6 @@ namespace MFilesAPI
 
 	public partial class ApplicationBroadcastMessages : ApiCollection<ApplicationBroadcastMessage> { }
 
-	public static partial class TimestampExtensions
-	{
-		/// <summary>The timestamp as a date and time of the given kind.</summary>
-		public static DateTime ToDateTime( this Timestamp timestamp, DateTimeKind kind ) =>
-			kind == DateTimeKind.Local ? timestamp.UtcValue.ToLocalTime() : DateTime.SpecifyKind( timestamp.UtcValue, kind );
-	}
-
 	public partial class Vault
 	{
 		private VaultApplicationTaskOperations applicationTaskOperations;

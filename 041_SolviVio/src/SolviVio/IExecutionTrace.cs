@@ -10,23 +10,23 @@ namespace SolviVio
 		/// Error carries the failure text for that run.
 		/// </summary>
 		void TraceBeforeEvent(string ActivityID, string Name);
-		void TraceAfterEvent(string ActivityID, string Name, string Error);
+		void TraceAfterEvent(string ActivityID, string Name, string Error = null);
 		void TraceBeforeExtensionMethod(string ActivityID, string Name);
-		void TraceAfterExtensionMethod(string ActivityID, string Name, string Error);
+		void TraceAfterExtensionMethod(string ActivityID, string Name, string Error = null);
 		void TraceBeforePropertyCustomizedAutomaticNumbering(string ActivityID, string Name);
-		void TraceAfterPropertyCustomizedAutomaticNumbering(string ActivityID, string Name, string Error);
+		void TraceAfterPropertyCustomizedAutomaticNumbering(string ActivityID, string Name, string Error = null);
 		void TraceBeforePropertyCustomValueCalculation(string ActivityID, string Name);
-		void TraceAfterPropertyCustomValueCalculation(string ActivityID, string Name, string Error);
+		void TraceAfterPropertyCustomValueCalculation(string ActivityID, string Name, string Error = null);
 		void TraceBeforePropertyValueValidation(string ActivityID, string Name);
-		void TraceAfterPropertyValueValidation(string ActivityID, string Name, string Error);
+		void TraceAfterPropertyValueValidation(string ActivityID, string Name, string Error = null);
 		void TraceBeforeStateRunAction(string ActivityID, string Name);
-		void TraceAfterStateRunAction(string ActivityID, string Name, string Error);
+		void TraceAfterStateRunAction(string ActivityID, string Name, string Error = null);
 		void TraceBeforeAutomaticStateTransitionTrigger(string ActivityID, string Name);
-		void TraceAfterAutomaticStateTransitionTrigger(string ActivityID, string Name, string Error);
+		void TraceAfterAutomaticStateTransitionTrigger(string ActivityID, string Name, string Error = null);
 		void TraceBeforeStatePostConditions(string ActivityID, string Name);
-		void TraceAfterStatePostConditions(string ActivityID, string Name, string Error);
+		void TraceAfterStatePostConditions(string ActivityID, string Name, string Error = null);
 		void TraceBeforeStatePreConditions(string ActivityID, string Name);
-		void TraceAfterStatePreConditions(string ActivityID, string Name, string Error);
+		void TraceAfterStatePreConditions(string ActivityID, string Name, string Error = null);
 		/// <summary>
 		/// Custom events have only one call and no Error value, so they are not traced as a pair.
 		/// </summary>

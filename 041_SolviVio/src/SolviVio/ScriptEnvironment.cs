@@ -2,7 +2,6 @@ using SolviVio.Common;
 using System;
 using System.Runtime.InteropServices;
 
-using SolviVio.Extensions;
 using MFilesAPI;
 
 namespace SolviVio

@@ -2880,8 +2880,8 @@ namespace SolviVio
 					// fetches data when it is called instead of relying on events.
 					if (cache is MetadataStructureCache mscCache)
 						mscCache.SetOptions(vault, this.cacheEventSink == null
-							? MetadataStructureCache.OptionFlags.RetrieveDataWhenCalled
-							: MetadataStructureCache.OptionFlags.Default);
+							? MetadataStructureCache.OptionFlags.DisableEventDrivenCaches
+							: MetadataStructureCache.OptionFlags.None);
 				}
 			} // if
 			if (cacheEventSink != null)
@@ -3545,8 +3545,8 @@ namespace SolviVio
 		{
 			// Get the flags, which depend on whether or not we are user the event sink.
 			var options = (this.cacheEventSink == null 
-				? MetadataStructureCache.OptionFlags.RetrieveDataWhenCalled 
-				: MetadataStructureCache.OptionFlags.Default);
+				? MetadataStructureCache.OptionFlags.DisableEventDrivenCaches 
+				: MetadataStructureCache.OptionFlags.None);
 
 			// Return the vault cache.
 			return MetadataStructureCache.GetVaultCache(vault, refresh, options);
@@ -3832,17 +3832,17 @@ namespace SolviVio
 		#endregion Event handler proxy preservation
 
 		/// <summary>The transaction controller used in GetTransactionRunner().</summary>
-		private VAF.Core.VaultTransactionController transactionController = null;
+		private SolviVio.Core.VaultTransactionController transactionController = null;
 
 		/// <summary>
 		/// Gets a vault transaction runner.
 		/// </summary>
-		public virtual VAF.Core.IVaultTransactionRunner GetTransactionRunner()
+		public virtual SolviVio.Core.IVaultTransactionRunner GetTransactionRunner()
 		{
 			if (null == this.transactionController)
 			{
 				// The controller is created lazily and reused until StartOperations clears it.
-				this.transactionController = new VAF.Core.VaultTransactionController(
+				this.transactionController = new SolviVio.Core.VaultTransactionController(
 					this, "__InternalTransactionProxy");
 			}
 
@@ -3867,8 +3867,8 @@ namespace SolviVio
 		{
 			// The cache JSON is static, so it is shared by every cache in this process; the
 			// permanent wrapper is rebuilt so it picks up the new data.
-			VAF.MetadataCache.MetadataStructureCache.CacheJson = jsonCache;
-			(this.PermanentVault as VAF.MetadataCache.MetadataCacheVault)?.Rebuild();
+			SolviVio.MetadataCache.MetadataStructureCache.CacheJson = jsonCache;
+			(this.PermanentVault as SolviVio.MetadataCache.MetadataCacheVault)?.Rebuild();
 		}
 
 		/// <typeparam name="T">The type to sort.</typeparam>

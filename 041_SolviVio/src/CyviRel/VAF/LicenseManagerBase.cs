@@ -1,6 +1,5 @@
 using SolviVio.Common;
 using SolviVio.Configuration;
-using SolviVio.Extensions;
 using SolviVio.Resources;
 using MFilesAPI;
 using Newtonsoft.Json;

@@ -50,7 +50,7 @@ namespace SolviVio.AdminConfigurations
 		) : base
 		(
 			vaultApplication.PermanentVault,
-			registrationNamespace ?? VAF.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ApplicationDomains,
+			registrationNamespace ?? SolviVio.Configuration.Domain.ConfigurationDomain.DefaultNamespaces.ApplicationDomains,
 			rootNamespace ?? vaultApplication.GetType().Namespace,
 			vaultApplication.GetVaultExtensionMethodEventHandlerProxyName()
 		)
@@ -328,7 +328,7 @@ namespace SolviVio.AdminConfigurations
 		/// <param name="id">The id of the upload action.</param>
 		/// <param name="contentType">File content encoding type.</param>
 		/// <returns>The source definition.</returns>
-		public virtual VAF.Configuration.Interfaces.Domain.SourceDefinition GetFileUploadSource
+		public virtual SolviVio.Configuration.Interfaces.Domain.SourceDefinition GetFileUploadSource
 		(
 			DomainNodeLocation nodeLocation,
 			string id,
@@ -351,9 +351,9 @@ namespace SolviVio.AdminConfigurations
 			// Params fill positions 0 to 4: proxy, node reference, upload command, upload id and
 			// content type. The client puts the file name at position 5 and the content at
 			// position 6, matching what ProcessFileUploadRequest reads.
-			return new VAF.Configuration.Interfaces.Domain.SourceDefinition
+			return new SolviVio.Configuration.Interfaces.Domain.SourceDefinition
 			(
-				new VAF.Configuration.Domain.VaultExtensionMethodSource
+				new SolviVio.Configuration.Domain.VaultExtensionMethodSource
 				{
 					Write = new VaultExtensionMethodCall()
 					{
@@ -382,7 +382,7 @@ namespace SolviVio.AdminConfigurations
 		/// <param name="context">Context for the purposes of scoping the operation.</param>
 		/// <param name="nodeLocation">The UI node.</param>
 		/// <param name="inputArgs">Input call parameters (all server side passed ones).</param>
-		protected virtual VAF.Configuration.Domain.ConfigurationDomainCommandResponse ProcessFileUploadRequest
+		protected virtual SolviVio.Configuration.Domain.ConfigurationDomainCommandResponse ProcessFileUploadRequest
 		(
 			IConfigurationRequestContext context,
 			DomainNodeLocation nodeLocation,

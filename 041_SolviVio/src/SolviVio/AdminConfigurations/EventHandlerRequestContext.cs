@@ -47,7 +47,7 @@ namespace SolviVio.AdminConfigurations
 		/// Always ResolveLoginAccount.No, as the server provides no account information from the context
 		/// of an event handler.
 		/// </summary>
-		public ResolveLoginAccount ResolveLoginAccount
+		public SolviVio.Configuration.AccountHelper.ResolveLoginAccount ResolveLoginAccount
 		{
 			get
 			{

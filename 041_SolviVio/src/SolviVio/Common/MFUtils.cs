@@ -132,7 +132,7 @@ namespace SolviVio.Common
 		/// <summary>
 		/// The types of the assembly that can be loaded; types that fail to load are skipped.
 		/// </summary>
-		public static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+		public static IEnumerable<Type> GetLoadableTypes(this Assembly assembly)
 		{
 			try
 			{

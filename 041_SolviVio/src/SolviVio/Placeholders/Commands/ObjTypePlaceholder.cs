@@ -33,6 +33,8 @@ namespace SolviVio.Placeholders.Commands
 
         public override ExpansionContextType[] AcceptsContextTypes => new[] { ExpansionContextType.Object };
 
+        protected override PlaceholderLevelType[] SupportedTypes => new[] { PlaceholderLevelType.Simple, PlaceholderLevelType.Vaf };
+
 
         public override ExpandedLevel Expand(IExpansionContext context, ObjVerExReadCache cache)
         {
