@@ -414,7 +414,7 @@ namespace SolviVio.Configuration
             this.serverVersions = null;
             this.groups = null;
             this.isValid = false;
-            // IsEmpty starts true, so an instance that was never filled in counts as valid in
+            // IsEmpty starts true, so an instance that was never filled in is not valid in
             // IsConditionsOK and reports NotInstalled in LicenseStatus.
             this.IsEmpty = true;
             this.FormatError = false;
@@ -535,10 +535,9 @@ namespace SolviVio.Configuration
         /// <returns></returns>
         public virtual bool IsConditionsOK(Vault vault, LicenseStatus serverLicenseStatus, DateTime applicationDate, ref List<string> errors, ref List<string> infos)
         {
-            // An empty licence always counts as valid here. No date, vault or server check runs
-            // for it.
+            // An empty licence is never valid. No date, vault or server check runs for it.
             if (this.IsEmpty)
-                this.IsValid = true;
+                this.IsValid = false;
             else
             {
                 // IsValid is set true first and finally recomputed from the error list. Errors
@@ -770,18 +769,18 @@ namespace SolviVio.Configuration
         /// </value>
         public virtual MFApplicationLicenseStatus LicenseStatus
         {
-            // The order matters. Invalid wins over everything, then empty, then grace, then trial.
+            // The order matters. Empty wins over everything, then invalid, then grace, then trial.
             // So an expired trial reports Invalid, and a trial in its grace period reports
             // GracePeriod.
             get
             {
-                // Not valid?
-                if (false == this.IsValid)
-                    return MFApplicationLicenseStatus.MFApplicationLicenseStatusInvalid;
-
                 // Empty licenses (e.g. license block is required, but an .mflic is not supplied).
                 if (this.IsEmpty)
                     return MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled;
+
+                // Not valid?
+                if (false == this.IsValid)
+                    return MFApplicationLicenseStatus.MFApplicationLicenseStatusInvalid;
 
                 // Is in grace period?
                 if (this.inGrace)
