@@ -239,7 +239,9 @@ namespace CyviRel.Synchronization.LDAP
 
 				// The event ID is chosen by the entry type, and the message is passed as the only
 				// replacement string.
-				eLog.WriteEvent(new EventInstance(iCodeEvent, 0, type), null, new object[] { msg });
+				// Mono's event log takes event ids up to 65535 only; failing to log must not replace
+				// the error that is being reported.
+				try { eLog.WriteEvent(new EventInstance(iCodeEvent, 0, type), null, new object[] { msg }); } catch (ArgumentException) { }
 			}
 		}
 	}

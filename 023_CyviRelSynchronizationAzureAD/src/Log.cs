@@ -36,7 +36,9 @@ namespace CyviRel.Synchronization.AzureAD
                 {
                     eventId = 0x80040005;
                 }
-                log.WriteEvent(new EventInstance(eventId, 0, type), null, msg);
+                // Mono's event log takes event ids up to 65535 only; failing to log must not replace
+                // the error that is being reported.
+                try { log.WriteEvent(new EventInstance(eventId, 0, type), null, msg); } catch (ArgumentException) { }
             }
         }
     }

@@ -46,7 +46,9 @@ namespace CyviRel.Synchronization.Okta
                 var instance = new EventInstance(logEntry, 0, type);
                 // The message is passed as the single replacement string of the event's message
                 // resource.
-                log.WriteEvent(instance, null, new object[] { msg });
+                // Mono's event log takes event ids up to 65535 only; failing to log must not replace
+                // the error that is being reported.
+                try { log.WriteEvent(instance, null, new object[] { msg }); } catch (ArgumentException) { }
             }
         }
     }
