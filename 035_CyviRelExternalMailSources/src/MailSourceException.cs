@@ -1,5 +1,6 @@
 using CyviRel.Extensibility.Common.Exceptions;
 using CyviRel.Native;
+using LoggingHelper = CyviRel.Native.LoggingHelper;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
@@ -104,7 +105,7 @@ namespace CyviRel.ExternalMailSources
         }
 
         /// <summary>
-        /// Writes at General verbosity; with an inner exception its full ToString, stack included,
+        /// Writes at the Default (error) verbosity; with an inner exception its full ToString, stack included,
         /// goes into the log.
         /// </summary>
         private void LogError(MailSourceError error, string message, Exception innerException = null)
@@ -114,12 +115,12 @@ namespace CyviRel.ExternalMailSources
             if(innerException != null)
             {
                 innerErrorMsg = $"<Error> <Type = {error.ToString()}> {message} \n<Inner error stack = \n{innerException.ToString()}>";
-                Components.ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.General, innerErrorMsg);
+                Components.ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Default, innerErrorMsg);
             }
             else
             {
                 string errorMsg = $"<Error> <Type = {error.ToString()}> {message}";
-                Components.ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.General, errorMsg);
+                Components.ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Default, errorMsg);
             }
         }
 

@@ -86,10 +86,46 @@ namespace Aspose.Email
 
 		public string Name { get; }
 		public System.Net.Mime.ContentDisposition ContentDisposition { get; }
+		internal MimeEntity Part { get; set; }
 	}
 
-	public class AttachmentCollection : List<Attachment>
+	/// <summary>The attachments of a message; removing one removes it from the message.</summary>
+	public class AttachmentCollection : System.Collections.ObjectModel.Collection<Attachment>
 	{
+		private readonly MimeMessage message;
+
+		internal AttachmentCollection( MimeMessage message )
+		{
+			this.message = message;
+			foreach( var part in message.Attachments.OfType<MimePart>() )
+			{
+				using( var content = new MemoryStream() )
+				{
+					part.Content?.DecodeTo( content );
+					Items.Add( new Attachment( part.FileName, content.Length ) { Part = part } );
+				}
+			}
+		}
+
+		protected override void RemoveItem( int index )
+		{
+			Remove( message.Body, this[ index ].Part );
+			base.RemoveItem( index );
+		}
+
+		protected override void ClearItems()
+		{
+			foreach( var a in this )
+				Remove( message.Body, a.Part );
+			base.ClearItems();
+		}
+
+		private static bool Remove( MimeEntity entity, MimeEntity part )
+		{
+			if( !( entity is Multipart multipart ) )
+				return false;
+			return multipart.Remove( part ) || multipart.Any( child => Remove( child, part ) );
+		}
 	}
 
 	public class MailMessage : IDisposable
@@ -187,22 +223,9 @@ namespace Aspose.Email
 			}
 		}
 
-		public AttachmentCollection Attachments
-		{
-			get
-			{
-				var result = new AttachmentCollection();
-				foreach( var part in Mime.Attachments.OfType<MimePart>() )
-				{
-					using( var content = new MemoryStream() )
-					{
-						part.Content?.DecodeTo( content );
-						result.Add( new Attachment( part.FileName, content.Length ) );
-					}
-				}
-				return result;
-			}
-		}
+		public AttachmentCollection Attachments => attachments ?? ( attachments = new AttachmentCollection( Mime ) );
+
+		private AttachmentCollection attachments;
 
 		public void Save( string path, SaveOptions options )
 		{

@@ -103,14 +103,14 @@ namespace CyviRel.ExternalMailSources.Components
 						{
 							message.ClientSecret = message.ClientSecret.Substring(0, 3) + "*****";
 						}
-						ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Debug, "Configuration: " + JsonConvert.SerializeObject(message, Formatting.None), null);
+						ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Configuration: " + JsonConvert.SerializeObject(message, Formatting.None), null);
 					}
 					// Interactive sign-in starts from an empty token cache, so any token stored
 					// earlier cannot be reused.
 					mailSource.Oauth2.TokenCache = new Bytes();
 					var tokenCache = new TokenCacheGoogle(mailSource);
 
-					ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Info, "Authenticate.", null);
+					ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Authenticate.", null);
 
 					var authTask = AuthorizeAsync(true, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache);
 					// ShowDialog runs its own message loop on a thread-pool thread, so the wait
@@ -167,7 +167,7 @@ namespace CyviRel.ExternalMailSources.Components
 					{
 						message.ClientSecret = message.ClientSecret.Substring(0, 3) + "*****";
 					}
-					ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Debug, "Configuration: " + JsonConvert.SerializeObject(message, Formatting.None), null);
+					ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Configuration: " + JsonConvert.SerializeObject(message, Formatting.None), null);
 				}
 
 				// Silent sign-in needs a filled token cache; an empty one fails before any network
@@ -179,7 +179,7 @@ namespace CyviRel.ExternalMailSources.Components
 
 				var tokenCache = new TokenCacheGoogle(mailSource);
 
-				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Info, "Authenticate.", null);
+				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Authenticate.", null);
 				var authTask = AuthorizeAsync(false, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache);
 
 				// Task completed successfully.
@@ -260,8 +260,8 @@ namespace CyviRel.ExternalMailSources.Components
 
 		private string ProcessAuthenticationResult(UserCredential credential, ref MailSource mailSource )
 		{
-			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Info, "Process authentication result.", null);
-			ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Debug, "<Access token: " + MaskToken(credential.Token.AccessToken) + ">" + " <Refresh token: " + MaskToken(credential.Token.RefreshToken) + ">");
+			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Process authentication result.", null);
+			ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.SensitiveData, "<Access token: " + MaskToken(credential.Token.AccessToken) + ">" + " <Refresh token: " + MaskToken(credential.Token.RefreshToken) + ">");
 
 			string accessToken = credential.Token.AccessToken;
 			if (!string.IsNullOrEmpty(accessToken))
@@ -285,7 +285,7 @@ namespace CyviRel.ExternalMailSources.Components
 				throw new MailSourceException(MailSourceError.InvalidAccessToken, "Invalid access token received in interactive Google authentication.");
 			}
 
-			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Info, "Processed authentication result.", succeeded: true);
+			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Processed authentication result.", succeeded: true);
 			return accessToken;
 		}
 

@@ -1,5 +1,6 @@
 using CyviRel.ExternalMailSources.Types;
 using CyviRel.Native;
+using LoggingHelper = CyviRel.Native.LoggingHelper;
 using System;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
@@ -71,11 +72,11 @@ namespace CyviRel.ExternalMailSources.Components
 				System.Net.ServicePointManager.SecurityProtocol =
 					 System.Net.SecurityProtocolType.Tls12;
 
-				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Information, "Create the client application for authentication.");
+				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Create the client application for authentication.");
 				TokenCacheMicrosoft tokenCache = new TokenCacheMicrosoft(mailSource);
 				IConfidentialClientApplication app = CreateOAuth2ClientApp(mailSource, tokenCache);
 
-				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Information, "Authenticate.");
+				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Authenticate.");
 				Task<AuthenticationResult> at = app.AcquireTokenForClient(scopes: scopes).ExecuteAsync();
 				// The wait is in milliseconds; the message divides by 1000, so 30000 is reported
 				// as 30 seconds. On timeout the token task is not cancelled and keeps running.
@@ -137,7 +138,7 @@ namespace CyviRel.ExternalMailSources.Components
 				{
 					displayConf.ClientSecret = displayConf.ClientSecret.Substring(0, 3) + "*****";
 				}
-				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Trace, "Configuration: " +
+				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.VeryHigh, "Configuration: " +
 						JsonConvert.SerializeObject(displayConf, Formatting.None));
 			}
 
@@ -168,9 +169,9 @@ namespace CyviRel.ExternalMailSources.Components
 						.Build();
 			}
 
-			// App-level tokens from AcquireTokenForClient are stored in the app token cache, not
-			// the user token cache wired here.
-			tokenCache.EnableSerialization(app.UserTokenCache);
+			// AcquireTokenForClient keeps its app-level tokens in the app token cache, so that is the
+			// cache stored with the mail source.
+			tokenCache.EnableSerialization(app.AppTokenCache);
 
 			return app;
 		}
@@ -205,8 +206,8 @@ namespace CyviRel.ExternalMailSources.Components
 
 		private string ProcessAuthenticationResult(AuthenticationResult result, ref MailSource mailSource)
 		{
-			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Information, "Process authentication result.");
-			ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Trace, "<Access token length: " +
+			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Process authentication result.");
+			ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.VeryHigh, "<Access token length: " +
 							(result.AccessToken != null ? result.AccessToken.Length : 0).ToString() + ">");
 
 			string accessToken = result.AccessToken;
@@ -221,7 +222,7 @@ namespace CyviRel.ExternalMailSources.Components
 				throw new MailSourceException(MailSourceError.InvalidAccessToken, "No access token received in Microsoft authentication.");
 			}
 
-			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Information, "Processed authentication result.", true);
+			ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Processed authentication result.", true);
 			return accessToken;
 		}
 

@@ -1,7 +1,6 @@
 using Aspose.Email;
 using Aspose.Email.Clients;
 using Aspose.Email.Clients.Imap;
-using Aspose.Email.Clients.Pop3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,12 +13,13 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using CyviRel.ExternalMailSources.Types;
 using CyviRel.Native;
+using LoggingHelper = CyviRel.Native.LoggingHelper;
 using Newtonsoft.Json;
 using Microsoft.Graph;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
-using static CyviRel.ExternalMailSources.ExternalMailSourcesModule;
+using static CyviRel.ExternalMailSources.Components.ExternalMailSourcesModule;
 using Task = System.Threading.Tasks.Task;
 
 namespace CyviRel.ExternalMailSources.Components
@@ -68,7 +68,7 @@ namespace CyviRel.ExternalMailSources.Components
                 {
                     ExternalMailSourceLogger.Log(
                         this.mailSource,
-                        LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                        LoggingHelper.VerbosityLevel.SensitiveData,
                         $"CloseSession CurrentFolder: {this.imapClient.CurrentFolder.Name}");
 
                     // Nulling after Dispose lets IsLoggedIn report no session and lets OpenSession
@@ -101,7 +101,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"Begin DeleteMessage: {composedId}");
 
                 // Throws when the folder's validity ID or name no longer matches the composed ID,
@@ -124,7 +124,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"End DeleteMessage: {composedId} when uidplus = {this.imapClient.UidPlusSupported}");
             }
             catch (Exception e)
@@ -169,7 +169,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"Begin DownloadMessage: {composedId}");
 
                 var uid = this.GetMessageUIDFromComposedID(composedId);
@@ -204,7 +204,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"End DownloadMessage: {log}");
 
                 return;
@@ -249,7 +249,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"Begin GetMessageUIDs, CurrentFolder: {this.imapClient.CurrentFolder.Name}");
 
                 List<string> uids = new List<string>();
@@ -278,7 +278,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"End GetMessageUIDs, CurrentFolder: {this.imapClient.CurrentFolder.Name}");
             }
             catch (Exception e)
@@ -335,7 +335,7 @@ namespace CyviRel.ExternalMailSources.Components
             {
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"Begin OpenSession");
 
                 // The server always comes from the Google IMAP setting, whatever MailServer the
@@ -401,7 +401,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"End OpenSession");
             }
             catch (Exception e)
@@ -419,7 +419,7 @@ namespace CyviRel.ExternalMailSources.Components
                 // is reported as SelectFolder, not NoSession.
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"Begin SelectFolder, CurrentFolder: {this.imapClient.CurrentFolder.Name} ");
 
                 if(String.IsNullOrEmpty(folderName))
@@ -439,7 +439,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"End SelectFolder, CurrentFolder: {this.imapClient.CurrentFolder.Name} ");
             }
             catch (Exception e)
@@ -461,7 +461,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     "MarkMessageImported: " + composedId + ", Mark: " + vaultSpecificMark);
             }
             catch (Exception e)
@@ -485,7 +485,7 @@ namespace CyviRel.ExternalMailSources.Components
 
                 ExternalMailSourceLogger.Log(
                     this.mailSource,
-                    LoggingHelper.VerbosityLevel.DebugInternalFlow,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
                     $"IsMessageImported: {isImported}, ID: {composedId}, Mark: {vaultSpecificMark}, " +
                     $"Flags: {info.Flags}");
             }
@@ -493,6 +493,65 @@ namespace CyviRel.ExternalMailSources.Components
             {
                 throw new MailSourceException(MailSourceError.Generic, "Cannot check imported flag from message UID \"" + composedId + "\".", e);
             }
+        }
+
+        public override void UploadMessage(string messageFile, string mailboxFolder, string messageFlags, string serverDate, string messageUid)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// A message on an IMAP server cannot be changed in place: the message without its
+        /// attachments is appended to the folder with the same flags and date, and the original is
+        /// deleted.
+        /// </summary>
+        public override void RemoveAttachments(string composedId)
+        {
+            try
+            {
+                this.RenewTokenIfNeeded();
+
+                bool loggedIn = false;
+                this.IsLoggedIn(out loggedIn);
+                if (!loggedIn)
+                {
+                    throw new MailSourceException(MailSourceError.NoSession, "IMAP4 session is not valid in RemoveAttachments.");
+                }
+
+                ExternalMailSourceLogger.Log(
+                    this.mailSource,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
+                    $"Begin RemoveAttachments: {composedId}");
+
+                var uid = this.GetMessageUIDFromComposedID(composedId);
+                var message = this.imapClient.FetchMessage(uid);
+                var info = this.imapClient.ListMessage(uid);
+                if (message == null || info == null)
+                {
+                    throw new MailSourceException(MailSourceError.RemoveAttachments, "No message found with UID \"" + composedId + "\".");
+                }
+
+                message.Attachments.Clear();
+                this.imapClient.AppendMessage(this.imapClient.CurrentFolder.Name, message, info.Flags, info.InternalDate);
+                this.imapClient.DeleteMessage(uid, expunge: this.imapClient.UidPlusSupported);
+
+                ExternalMailSourceLogger.Log(
+                    this.mailSource,
+                    LoggingHelper.VerbosityLevel.SensitiveData,
+                    $"End RemoveAttachments: {composedId}");
+            }
+            catch (Exception e)
+            {
+                throw new MailSourceException(MailSourceError.RemoveAttachments, "", e);
+            }
+        }
+
+        /// <summary>
+        /// Mail is sent through Microsoft Graph only; an IMAP4 session cannot send.
+        /// </summary>
+        public override void SendMail(string toRecipients, string ccRecipients, string bccRecipients, string subject, string mailBody)
+        {
+            throw new NotSupportedException();
         }
 
         /// <summary>
@@ -511,10 +570,10 @@ namespace CyviRel.ExternalMailSources.Components
                 return;
             }
 
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Basic,
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher,
                                          "Begin token renewal.");
 
-            ExternalMailSource mailSourceAuth = new ExternalMailSourceAuthGoogle();
+            ExternalMailSourceAuth mailSourceAuth = new ExternalMailSourceAuthGoogle();
             // Passed by ref, so authentication may replace this.mailSource, for example with an
             // updated token cache.
             var token = ((IExternalMailSourceAuth)mailSourceAuth).AuthenticateSilent(ref this.mailSource);
@@ -524,7 +583,7 @@ namespace CyviRel.ExternalMailSources.Components
             int sessionCount;
             this.SelectFolder(this.mailSource.MailboxFolder, out sessionCount);
 
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Basic,
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher,
                                          "End token renewal.");
         }
 

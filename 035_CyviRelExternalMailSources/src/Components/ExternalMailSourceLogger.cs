@@ -32,7 +32,7 @@ namespace CyviRel.ExternalMailSources.Components
 			// Init may be called again by each component's Init, which replaces the logger each
 			// time.
 			logger = NLogLoggers.CreateLogwLogger("FenviLor", "");
-			Log(VerbosityLevel.ApplicationCriticalError, "Logging initialized. <Version: 26.11.16675.2>");
+			Log(VerbosityLevel.Default, "Logging initialized. <Version: 26.11.16675.2>");
 		}
 
 		/// <summary>
@@ -65,19 +65,19 @@ namespace CyviRel.ExternalMailSources.Components
 			// back to Trace, the lowest level.
 			switch (verbosityLevel)
 			{
-				case VerbosityLevel.ApplicationCriticalError:
+				case VerbosityLevel.Default:
 					logger.Error(message);
 					break;
-				case VerbosityLevel.AreaCriticalError:
+				case VerbosityLevel.Details:
 					logger.Warn(message);
 					break;
-				case VerbosityLevel.Info:
+				case VerbosityLevel.Higher:
 					logger.Info(message);
 					break;
-				case VerbosityLevel.Debug:
+				case VerbosityLevel.SensitiveData:
 					logger.Debug(message);
 					break;
-				case VerbosityLevel.Diagnostic:
+				case VerbosityLevel.VeryHigh:
 					logger.Trace(message);
 					break;
 				default:
@@ -93,7 +93,7 @@ namespace CyviRel.ExternalMailSources.Components
 		/// <param name="verbosityLevel">The severity of this log item (Native.LoggingHelper.VerbosityLevel).</param>
 		/// <param name="message">The log message.</param>
 		/// <param name="succeeded">Shows if the detected operation was succeeded.</param>
-		public static void Log(MailSource mailSource, VerbosityLevel verbosityLevel, string message, bool? succeeded)
+		public static void Log(MailSource mailSource, VerbosityLevel verbosityLevel, string message, bool? succeeded = null)
 		{
 			var text = "<{0}> <Server: {1}> <Protocol: {2}> <Type: {3}> <Status: {4}> <Authenticated user: {5}> <MailboxFolder: {6}>";
 

@@ -1,6 +1,7 @@
 using Aspose.Email;
 using CyviRel.Common.Definitions;
 using CyviRel.Native;
+using LoggingHelper = CyviRel.Native.LoggingHelper;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
 using MsGraph = Microsoft.Graph;
@@ -72,7 +73,7 @@ namespace CyviRel.ExternalMailSources.Components
         }
         public override void CloseSession()
         {
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.LowLevelDebug, "CloseSession");
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.SensitiveData, "CloseSession");
             // Only the client is released. The folder cache and the selected folder ID stay as
             // they are.
             this.graphClient = null;
@@ -91,7 +92,7 @@ namespace CyviRel.ExternalMailSources.Components
             {
                 RenewTokenIfNeeded();
 
-                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, "Begin DeleteMessage: " + messageUid, null);
+                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Begin DeleteMessage: " + messageUid, null);
                 
                 var deleteMessageRequest = this.graphClient.Users[this.userId].Messages[messageUid].Request();
                 // Every message request sends this Prefer header so the IDs sent and received are
@@ -104,7 +105,7 @@ namespace CyviRel.ExternalMailSources.Components
                     throw new MailSourceException(MailSourceError.DeleteMessage, "Deleting message: " + messageUid + " timed out.");
                 }
 
-                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, "End DeleteMessage: " + messageUid, null);
+                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "End DeleteMessage: " + messageUid, null);
             }
             catch (AggregateException ex)
             {
@@ -141,7 +142,7 @@ namespace CyviRel.ExternalMailSources.Components
             EmailLogEntry logEntry = new EmailLogEntry(null, messageUid);
             try
             {
-                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, "Begin DownloadMessage: " + messageUid, null);
+                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Begin DownloadMessage: " + messageUid, null);
 
                 RenewTokenIfNeeded();
                 
@@ -177,7 +178,7 @@ namespace CyviRel.ExternalMailSources.Components
                     throw new MailSourceException(MailSourceError.DownloadMessage, "Saving message file " + messageFile + " failed for message: " + logEntry);
                 }
 
-                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, $"End DownloadMessage: {logEntry}", null);
+                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, $"End DownloadMessage: {logEntry}", null);
             }
             catch (AggregateException ex)
             {
@@ -205,7 +206,7 @@ namespace CyviRel.ExternalMailSources.Components
                 throw new MailSourceException(MailSourceError.NoSession, "Invalid Exchange Online session.");
             }
 
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "Begin GetMessageUIDs.");
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "Begin GetMessageUIDs.");
 
             messageUids = "";
 
@@ -261,7 +262,7 @@ namespace CyviRel.ExternalMailSources.Components
                 }
 
                 messageUids = uids;
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "End GetMessageUIDs.");
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "End GetMessageUIDs.");
             }
             catch (Exception ex)
             {
@@ -343,7 +344,7 @@ namespace CyviRel.ExternalMailSources.Components
 
             try
             {
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "Begin OpenSession.");
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "Begin OpenSession.");
                 
                 string proxy = mailSource.Oauth2.ProxyAddress;
                 if (proxy == "")
@@ -379,7 +380,7 @@ namespace CyviRel.ExternalMailSources.Components
                         );
                 }
 
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "End OpenSession.");
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "End OpenSession.");
             }
             catch (Exception ex)
             {
@@ -400,7 +401,7 @@ namespace CyviRel.ExternalMailSources.Components
                 throw new MailSourceException(MailSourceError.NoSession, "Invalid Exchange Online session.");
             }
 
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "Begin SelectFolder.");
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "Begin SelectFolder.");
 
             messageCount = 0;
 
@@ -453,7 +454,7 @@ namespace CyviRel.ExternalMailSources.Components
                 messageCount = (int)totalItemCount;
             }
 
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, $"End SelectFolder: {folderName}, message count: {messageCount}.");
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, $"End SelectFolder: {folderName}, message count: {messageCount}.");
         }
 
         public override void UploadMessage(string messageFile, string mailboxFolder, string messageFlags, string serverDate, string messageUid)
@@ -517,7 +518,7 @@ namespace CyviRel.ExternalMailSources.Components
         {
             try
             {
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.LowLevelDebug,
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.SensitiveData,
                     "Begin MarkMessageImported: " + messageUid + ", mark: " + vaultSpecificMark + ".");
 
                 // Get previous values from Graph so we don't overwrite them but add the new value.
@@ -543,7 +544,7 @@ namespace CyviRel.ExternalMailSources.Components
                 {
                     throw new MailSourceException("Marking message: " + messageUid + " as imported timed out.");
                 }
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.LowLevelDebug,
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.SensitiveData,
                     "End MarkMessageImported: " + messageUid + ", mark: " + vaultSpecificMark + ".");
             }
             catch (AggregateException ex)
@@ -574,7 +575,7 @@ namespace CyviRel.ExternalMailSources.Components
                 isImported = true;
             }
 
-            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.LowLevelDebug, $"IsMessageImported: {messageUid}: {isImported}, mark: {vaultSpecificMark}.");
+            ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.SensitiveData, $"IsMessageImported: {messageUid}: {isImported}, mark: {vaultSpecificMark}.");
         }
 
         private List<string> GetMessageImportMarks(string messageUid)
@@ -740,7 +741,7 @@ namespace CyviRel.ExternalMailSources.Components
             //if it does, get a new token and reopen the session
             if ((DateTime.Now - tokenTimestamp).TotalMinutes >= 50)
             {
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "Begin token renewal.");
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "Begin token renewal.");
 
                 IExternalMailSourceAuth auth = new ExternalMailSourceAuthMicrosoft();
                 string tokenResult = auth.AuthenticateSilent(ref mailSource);
@@ -749,7 +750,7 @@ namespace CyviRel.ExternalMailSources.Components
                 // client, builds a new one and resets tokenTimestamp.
                 OpenSession(tokenResult);
 
-                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Info, "End token renewal.");
+                ExternalMailSourceLogger.Log(LoggingHelper.VerbosityLevel.Higher, "End token renewal.");
             }
         }
 
@@ -764,7 +765,7 @@ namespace CyviRel.ExternalMailSources.Components
 
             try
             {
-                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, "Begin SendMail ", null);
+                ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Begin SendMail ", null);
 
                 RenewTokenIfNeeded();
                 var toRecipientsList = ParseRecipients(toRecipients);
@@ -803,12 +804,12 @@ namespace CyviRel.ExternalMailSources.Components
 
                 if (!sentMailTask.Wait(TimeSpan.FromMilliseconds(ExternalMailSourcesModule.Configuration.MailServiceTimeout)))
                 {
-                    ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, "Sending mail timed out.", null);
+                    ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Sending mail timed out.", null);
                     throw new MailSourceException("Sending mail timed out.");
                 }
                 else
                 {
-                    ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.LowLevelDebug, "Mail sent successfully", null);
+                    ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.SensitiveData, "Mail sent successfully", null);
                 }
             }
             catch(AggregateException ex)

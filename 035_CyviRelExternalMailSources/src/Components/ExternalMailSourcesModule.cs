@@ -6,6 +6,7 @@ using System.Reflection;
 using CyviRel.Common.Definitions;
 using CyviRel.ExternalMailSources.Components;
 using CyviRel.ExternalMailSources.Types;
+using CyviRel.Native;
 using CyviRel.Native.LoggingHelper;
 
 namespace CyviRel.ExternalMailSources.Components
@@ -13,7 +14,7 @@ namespace CyviRel.ExternalMailSources.Components
 	/// <summary>
 	/// Implementation of Mail Source Module.
 	/// </summary>
-	public class ExternalMailSourcesModule
+	public class ExternalMailSourcesModule : IExternalMailSourcesModule
 	{
 		/// <summary>
 		/// Configuration settings for Mail Source Module.
@@ -53,6 +54,18 @@ namespace CyviRel.ExternalMailSources.Components
 			AssemblyResolver registerAssemblyResolver = new AssemblyResolver();
 		}
 
+		/// <inheritdoc/>
+		public void SetCommonConfiguration(ExternalMailSourcesCommonConf configuration)
+		{
+			Configuration = configuration;
+		}
+
+		/// <inheritdoc/>
+		public void InitLogging(string host)
+		{
+			ExternalMailSourceLogger.Init();
+		}
+
 		#region Event handler functions
 
 		/// <summary>
@@ -75,10 +88,10 @@ namespace CyviRel.ExternalMailSources.Components
 			
 			// Logged at the error level so the search still appears when lower levels are filtered
 			// out; nothing is written before the logger has been initialized.
-			ExternalMailSourceLogger.Log(VerbosityLevel.ApplicationCriticalError, "OnCurrentDomainAssemblyResolve searching for " + moduleFileName);
+			ExternalMailSourceLogger.Log(VerbosityLevel.Default, "OnCurrentDomainAssemblyResolve searching for " + moduleFileName);
 			string assemblySearchPath = Path.Combine(installPath, moduleFileName + ".dll");
 			var message = string.Format("OnCurrentDomainAssemblyResolve searching for {0}.", assemblySearchPath);
-			ExternalMailSourceLogger.Log(VerbosityLevel.ApplicationCriticalError, message);
+			ExternalMailSourceLogger.Log(VerbosityLevel.Default, message);
 			if (File.Exists(assemblySearchPath))
 				return Assembly.LoadFrom(assemblySearchPath);
 
@@ -87,7 +100,7 @@ namespace CyviRel.ExternalMailSources.Components
 			// other casing leaves the path unchanged.
 			assemblySearchPath = Path.Combine(Path.Combine(installPath.Replace("\\Bin\\anycpu", ""), "Common"), moduleFileName + ".dll");
 			message = string.Format("OnCurrentDomainAssemblyResolve searching for {0}.", assemblySearchPath);
-			ExternalMailSourceLogger.Log(VerbosityLevel.ApplicationCriticalError, message);
+			ExternalMailSourceLogger.Log(VerbosityLevel.Default, message);
 			if (File.Exists(assemblySearchPath))
 				return Assembly.LoadFrom(assemblySearchPath);
 
@@ -99,13 +112,13 @@ namespace CyviRel.ExternalMailSources.Components
 			assemblySearchPath = Path.Combine(Path.Combine(defaultInstallPath, "Bin\\anycpu"), moduleFileName + ".dll");
 			
 			message = string.Format("OnCurrentDomainAssemblyResolve searching for {0}.", assemblySearchPath);
-			ExternalMailSourceLogger.Log(VerbosityLevel.ApplicationCriticalError, message);
+			ExternalMailSourceLogger.Log(VerbosityLevel.Default, message);
 			if (File.Exists(assemblySearchPath))
 				return Assembly.LoadFrom(assemblySearchPath);
 
 			assemblySearchPath = Path.Combine(Path.Combine(defaultInstallPath, "Common"), moduleFileName + ".dll");
 			message = string.Format("OnCurrentDomainAssemblyResolve searching for {0}.", assemblySearchPath);
-			ExternalMailSourceLogger.Log(VerbosityLevel.ApplicationCriticalError, message);
+			ExternalMailSourceLogger.Log(VerbosityLevel.Default, message);
 			if (File.Exists(assemblySearchPath))
 				return Assembly.LoadFrom(assemblySearchPath);
 
@@ -125,7 +138,7 @@ namespace CyviRel.ExternalMailSources.Components
 			// Logged at the error level so that process shutdown is always recorded while logging
 			// is enabled.
 			var message = string.Format("Process exiting.");
-			ExternalMailSourceLogger.Log(VerbosityLevel.ApplicationCriticalError, message);
+			ExternalMailSourceLogger.Log(VerbosityLevel.Default, message);
 		}
 
 		#endregion Event handler functions

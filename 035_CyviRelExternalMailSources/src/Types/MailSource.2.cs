@@ -91,6 +91,7 @@ namespace CyviRel.ExternalMailSources.Types
 		MailStorageFormatRawEml = 3
 	}
 
+#if OLDER_GENERATION // The field-based MailSource of the older generation; MailSource.cs holds the one in use.
 	/// <summary>
 	/// All public fields are serialized to JSON for the COM and .NET interfaces, so renaming a
 	/// field breaks stored and passed settings.
@@ -167,6 +168,7 @@ namespace CyviRel.ExternalMailSources.Types
 		public int Dummy;
 		// All the fields has to be serialized to json by Init().
 	}
+#endif
 
     /// <summary>
     /// ProgId and Guid are the COM identity and must stay stable for registered clients.
