@@ -20,7 +20,7 @@ namespace SolviVio.Configuration.Logging.Targets
 		public LogSensitivity Sensitivity
 		{
 			// With no formatter this reports None, although the constructor always sets one.
-			get => LogSensitivityCustomFormatter?.SensitivityLevel ?? LogSensitivity.None;
+			get => LogSensitivityCustomFormatter?.SensitivityLevel ?? LogSensitivity.Minimum;
 		}
 
 		/// <summary>
@@ -60,7 +60,7 @@ namespace SolviVio.Configuration.Logging.Targets
 			(
 				sensitivityLevel: sensitivity,
 				customSensitivityFlags: new List<SensitivityFlag>(customSensitivityFlags ?? new SensitivityFlag[0]),
-				factory: null
+				logSensitivityValueProviderFactory: null
 			);
 
 			// Example: a wrapped target named "file" gives "file (wrapped by sensitivity-aware
@@ -103,7 +103,7 @@ namespace SolviVio.Configuration.Logging.Targets
 						if (!string.IsNullOrEmpty(formattedMessage))
 							contextMessages.Insert(0, formattedMessage);
 
-						context = context.Logger as ILoggingContext;
+						context = context.Logger as SolviVio.Configuration.Logging.NLog.NLogLogger.NLogContext;
 					}
 					// Stored as a read-only list of strings, which ContextLayoutRenderer joins
 					// with its separator.

@@ -86,7 +86,7 @@ namespace SolviVio.Configuration.Logging.NLog
 
             // If no settings are set, the sensitivity defaults to NotSensitive. The settings are
             // still read directly below, though.
-            var sensitivity = this.AttachedDebuggerLoggingSettings?.Sensitivity ?? LogSensitivity.NotSensitive;
+            var sensitivity = this.AttachedDebuggerLoggingSettings?.Sensitivity ?? LogSensitivity.Minimum;
 
             var debuggerTarget = new DebuggerTarget()
             {

@@ -8,6 +8,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
+using SolviVio.Configuration.Logging.ExtensionMethods;
 
 namespace SolviVio.Configuration.Logging.Targets
 {

@@ -3,7 +3,6 @@ namespace SolviVio.Configuration.Logging.Targets
 	using SolviVio.Configuration;
 	using SolviVio.Configuration.Logging.LayoutRenderers;
 	using SolviVio.Configuration.Logging.LayoutRenderers.Application;
-	using SolviVio.Configuration.Logging.LayoutRenderers.Vault;
 	using SolviVio.Configuration.Logging.NLog.Resources;
 	using global::NLog.Targets;
 	using System;
@@ -63,8 +62,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
 		[SolviVio.Configuration.Security(
-			ChangeBy = SecurityAttribute.UserLevel.Administrator,
-			ViewBy = SecurityAttribute.UserLevel.Administrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+			ViewBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public new FileRotationConfiguration FileRotation
 		{
@@ -82,8 +81,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
 		[SolviVio.Configuration.Security(
-			ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
-			ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+			ViewBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public new AdvancedConfiguration Advanced
 		{
@@ -163,8 +162,8 @@ namespace SolviVio.Configuration.Logging.Targets
 				HelpText = "$$NLog_Targets_DefaultTarget_Layout_HelpText\n\n$$DefaultValue_Label" + "${longdate}\\t(v${application-version})\\t${logger}\\t${log-context}\\t${level}:\\t${message}${onexception:${newline}${exception:format=ToString:innerformat=ToString:separator=\\r\\n}}" + "\n\n$$NLog_LayoutRenderers_HelpText"
 			)]
 			[SolviVio.Configuration.Security(
-				ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
-				ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
+				ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+				ViewBy = SecurityAttribute.UserLevel.SystemAdmin
 			)]
 			new public string Layout
 			{
@@ -179,8 +178,8 @@ namespace SolviVio.Configuration.Logging.Targets
 				HelpText = "$$NLog_Targets_FileTarget_KeepFileOpen_HelpText"
 			)]
 			[SolviVio.Configuration.Security(
-				ChangeBy = SecurityAttribute.UserLevel.Administrator,
-				ViewBy = SecurityAttribute.UserLevel.Administrator
+				ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+				ViewBy = SecurityAttribute.UserLevel.SystemAdmin
 			)]
 			new public bool KeepFileOpen
 			{
@@ -195,8 +194,8 @@ namespace SolviVio.Configuration.Logging.Targets
 				HelpText = "$$NLog_Targets_FileTarget_AllowConcurrentWrites_HelpText"
 			)]
 			[SolviVio.Configuration.Security(
-				ChangeBy = SecurityAttribute.UserLevel.Administrator,
-				ViewBy = SecurityAttribute.UserLevel.Administrator
+				ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+				ViewBy = SecurityAttribute.UserLevel.SystemAdmin
 			)]
 			new public bool ConcurrentWrites
 			{

@@ -3,7 +3,6 @@ namespace SolviVio.Configuration.Logging.Targets
 	using SolviVio.Configuration;
 	using SolviVio.Configuration.Logging.LayoutRenderers;
 	using SolviVio.Configuration.Logging.LayoutRenderers.Application;
-	using SolviVio.Configuration.Logging.LayoutRenderers.Vault;
 	using SolviVio.Configuration.Logging.NLog.Resources;
 	using global::NLog.Targets;
 
@@ -91,8 +90,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
 		[SolviVio.Configuration.Security(
-			ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
-			ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+			ViewBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		new public AdvancedConfiguration Advanced
 		{

@@ -1,3 +1,4 @@
+using VAFLogging = SolviVio.Configuration.Logging.NLog.Resources.ConfigurationText;
 using SolviVio.Configuration.Logging.ExtensionMethods;
 using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Targets;
@@ -71,7 +72,7 @@ namespace SolviVio.Configuration.Logging.Targets
 				+ "\n\n$$NLog_LayoutRenderers_HelpText",
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-		[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Admin, ChangeBy = SecurityAttribute.UserLevel.Admin)]
+		[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		public new string FolderName { get => base.FolderName; set => base.FolderName = value; }
 
 		/// <summary>
@@ -88,7 +89,7 @@ namespace SolviVio.Configuration.Logging.Targets
 				+ "\n\n$$NLog_LayoutRenderers_HelpText",
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-		[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Admin, ChangeBy = SecurityAttribute.UserLevel.Admin)]
+		[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		public new string FileName { get => base.FileName; set => base.FileName = value; }
 
 		/// <summary>
@@ -100,7 +101,7 @@ namespace SolviVio.Configuration.Logging.Targets
 			HelpText = "$$" + nameof(VAFLogging.NLog_Targets_FileTarget_FileRotation_HelpText),
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-		[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Admin, ChangeBy = SecurityAttribute.UserLevel.Admin)]
+		[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		public new FileRotationConfiguration FileRotation { get => base.FileRotation as FileRotationConfiguration; set => base.FileRotation = value; }
 
 		/// <inheritdoc cref="FileTargetConfigurationBase.Advanced" />
@@ -110,7 +111,7 @@ namespace SolviVio.Configuration.Logging.Targets
 			HelpText = "$$" + nameof(VAFLogging.CyviRel_VaultApplications_Logging_Advanced_HelpText),
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-		[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Admin, ChangeBy = SecurityAttribute.UserLevel.Admin)]
+		[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		public new AdvancedConfiguration Advanced { get => base.Advanced as AdvancedConfiguration; set => base.Advanced = value; }
 
 		/// <summary>
@@ -129,7 +130,7 @@ namespace SolviVio.Configuration.Logging.Targets
 				HelpText = "$$" + nameof(VAFLogging.NLog_Targets_FileTarget_Layout_HelpText)
 					+ "\n\n$$DefaultValue_Label" + "${longdate}\\t(v${application-version})\\t${logger}\\t${log-context}\\t${level}:\\t${message}${onexception:${newline}${exception:format=ToString:innerformat=ToString:separator=\\r\\n}}"
 					+ "\n\n$$NLog_LayoutRenderers_HelpText")]
-			[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Admin, ChangeBy = SecurityAttribute.UserLevel.Admin)]
+			[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 			public new string Layout { get => base.Layout; set => base.Layout = value; }
 
 			/// <inheritdoc cref="FileTargetConfigurationBase.AdvancedConfiguration.KeepFileOpen" />
@@ -138,7 +139,7 @@ namespace SolviVio.Configuration.Logging.Targets
 				DefaultValue = true,
 				Label = "$$" + nameof(VAFLogging.NLog_Targets_FileTarget_KeepFileOpen_Label),
 				HelpText = "$$" + nameof(VAFLogging.NLog_Targets_FileTarget_KeepFileOpen_HelpText))]
-			[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Vault, ChangeBy = SecurityAttribute.UserLevel.Vault)]
+			[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 			public new bool KeepFileOpen { get => base.KeepFileOpen; set => base.KeepFileOpen = value; }
 
 			/// <inheritdoc cref="FileTargetConfigurationBase.AdvancedConfiguration.ConcurrentWrites" />
@@ -147,7 +148,7 @@ namespace SolviVio.Configuration.Logging.Targets
 				DefaultValue = false,
 				Label = "$$" + nameof(VAFLogging.NLog_Targets_FileTarget_AllowConcurrentWrites_Label),
 				HelpText = "$$" + nameof(VAFLogging.NLog_Targets_FileTarget_AllowConcurrentWrites_HelpText))]
-			[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Vault, ChangeBy = SecurityAttribute.UserLevel.Vault)]
+			[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 			public new bool ConcurrentWrites { get => base.ConcurrentWrites; set => base.ConcurrentWrites = value; }
 		}
 

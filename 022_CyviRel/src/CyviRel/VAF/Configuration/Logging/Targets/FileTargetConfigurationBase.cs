@@ -1,3 +1,4 @@
+using VAFLogging = SolviVio.Configuration.Logging.NLog.Resources.ConfigurationText;
 using SolviVio.Configuration.Logging.ExtensionMethods;
 using SolviVio.Configuration.Logging.NLog.Resources;
 using NLog.Targets;
@@ -83,7 +84,7 @@ namespace SolviVio.Configuration.Logging.Targets
 			HelpText = "$$" + nameof(VAFLogging.CyviRel_VaultApplications_Logging_Advanced_HelpText),
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-		[Configuration.Security(ViewBy = SecurityAttribute.UserLevel.Admin, ChangeBy = SecurityAttribute.UserLevel.Admin)]
+		[SolviVio.Configuration.Security(ViewBy = SecurityAttribute.UserLevel.VaultAdmin, ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		public new AdvancedConfiguration Advanced { get => base.Advanced as AdvancedConfiguration; set => base.Advanced = value; }
 
 		/// <summary>

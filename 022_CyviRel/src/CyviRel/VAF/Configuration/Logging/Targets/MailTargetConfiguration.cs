@@ -19,7 +19,7 @@ namespace SolviVio.Configuration.Logging.Targets
 	/// http://nlog-project.org/documentation/v4.3.10/html/T_NLog_Targets_MailTarget.htm
 	/// </remarks>
 	[DataContract]
-	[Resources.UsesNLogResourceManager]
+	[NLog.Resources.UsesNLogResourceManager]
 	public class MailTargetConfiguration
 		: NLogLogTargetConfigurationBase
 	{
@@ -120,8 +120,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			, HelpText = "$$CyviRel_VaultApplications_Logging_Advanced_HelpText"
 			, Hidden = true
 			, ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-			, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+			, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public new AdvancedConfiguration Advanced
 		{
 			// The 'as' cast yields null if the base holds a different AdvancedConfiguration type,
@@ -221,7 +221,7 @@ namespace SolviVio.Configuration.Logging.Targets
 		}
 
 		[DataContract]
-		[Resources.UsesNLogResourceManager]
+		[NLog.Resources.UsesNLogResourceManager]
 		public class SmtpConfiguration
 		{
 
@@ -285,8 +285,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			[JsonConfEditor(Label = "$$NLog_Targets_Mail_Smtp_LocalPickupFolder_Label"
 				, HelpText = "$$NLog_Targets_Mail_Smtp_LocalPickupFolder_HelpText")]
 			[Validation.RequireWhen(true, typeof(RequireWhenMailDeliveredByPickupFolder))]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator
-				, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public string LocalPickupFolder { get; set; }
 
 			/// <summary>
@@ -335,8 +335,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			[JsonConfEditor(DefaultValue = false
 				, Label = "$$NLog_Targets_Mail_Smtp_UseLocalPickupFolder_Label"
 				, HelpText = "$$NLog_Targets_Mail_Smtp_UseLocalPickupFolder_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator
-				, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public bool UseLocalPickupFolder { get; set; } = false;
 
 			/// <summary>
@@ -379,7 +379,7 @@ namespace SolviVio.Configuration.Logging.Targets
 
 		[DataContract]
 		[JsonConfEditor(NameMember = nameof(DisplayName))]
-		[Resources.UsesNLogResourceManager]
+		[NLog.Resources.UsesNLogResourceManager]
 		public class EmailAddress
 		{
 
@@ -423,7 +423,7 @@ namespace SolviVio.Configuration.Logging.Targets
 		}
 
 		[DataContract]
-		[Resources.UsesNLogResourceManager]
+		[NLog.Resources.UsesNLogResourceManager]
 		public class Credentials
 		{
 
@@ -448,7 +448,7 @@ namespace SolviVio.Configuration.Logging.Targets
 		}
 
 		[DataContract]
-		[Resources.UsesNLogResourceManager]
+		[NLog.Resources.UsesNLogResourceManager]
 		public class AdvancedConfiguration
 			: NLogLogTargetConfigurationBase.AdvancedConfiguration
 		{
@@ -463,16 +463,16 @@ namespace SolviVio.Configuration.Logging.Targets
 				, HelpText = "$$NLog_Targets_Mail_Layout_Helptext"
 				+ "\n\n$$DefaultValue_Label${message}${newline}"
 				+ "\n\n$$NLog_LayoutRenderers_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public string Layout { get; set; } = "${message}${newline}";
 
 			[DataMember(Order = 1)]
 			[JsonConfEditor(DefaultValue = false
 				, Label = "$$NLog_Targets_Mail_Html_Label"
 				, HelpText = "$$NLog_Targets_Mail_Html_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public bool Html { get; set; } = false;
 
 			/// <summary>
@@ -485,8 +485,8 @@ namespace SolviVio.Configuration.Logging.Targets
 				, HelpText = "$$NLog_Targets_Mail_ReplaceNewlineWithBrTagInHtml_HelpText"
 				, Hidden = true
 				, ShowWhen = ".parent._children{ .key == 'Html' && .value === true }")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public bool ReplaceNewlineWithBrTagInHtml { get; set; } = false;
 
 			/// <summary>
@@ -499,22 +499,22 @@ namespace SolviVio.Configuration.Logging.Targets
 					DefaultValue = "UTF-8",
 					Label = "$$NLog_Targets_Mail_Encoding_Label",
 					HelpText = "$$NLog_Targets_Mail_Encoding_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public string Encoding { get; set; } = "UTF-8";
 
 			[DataMember(Order = 4)]
 			[MultilineTextEditor(Label = "$$NLog_Targets_Mail_Header_Label"
 				, HelpText = "$$NLog_Targets_Mail_Header_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public string Header { get; set; }
 
 			[DataMember(Order = 5)]
 			[MultilineTextEditor(Label = "$$NLog_Targets_Mail_Footer_Label"
 		, HelpText = "$$NLog_Targets_Mail_Footer_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public string Footer { get; set; }
 
 			/// <summary>
@@ -526,8 +526,8 @@ namespace SolviVio.Configuration.Logging.Targets
 				, Label = "$$NLog_Targets_Mail_AddNewLinesBetweenMessages_Label"
 				, HelpText = "$$NLog_Targets_Mail_AddNewLinesBetweenMessages_HelpText"
 				, Hidden = true)]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator
-				, ViewBy = SecurityAttribute.UserLevel.Administrator)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public bool AddNewLinesBetweenMessages { get; set; } = false;
 
 		}

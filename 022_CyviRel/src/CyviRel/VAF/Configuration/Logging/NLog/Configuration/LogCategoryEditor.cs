@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
 using SolviVio.Configuration.JsonEditor;
+using SolviVio.Configuration.JsonEditor.ResourceHandling;
 using SolviVio.Configuration.Logging.ExtensionMethods;
 using SolviVio.Configuration.Logging.NLog.Targets;
 using SolviVio.Configuration.Logging.NLog.Resources;

@@ -39,8 +39,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 			ShowWhen = ShowOnlyWhenEnabled
 			)]
 		[Security(
-			ViewBy = SecurityAttribute.UserLevel.Owner,
-			ChangeBy = SecurityAttribute.UserLevel.Owner)]
+			ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public LoggingConfigurationBase.AdvancedConfiguration Advanced { get; set; }
 
 		/// <inheritdoc />
@@ -85,7 +85,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 		/// The sensitivity level a framework is configured to.
 		/// </summary>
 		public LogSensitivity Sensitivity
-			=> this.Advanced?.Sensitivity ?? LogSensitivity.RelativelyInsensitive;
+			=> this.Advanced?.Sensitivity ?? LogSensitivity.Minimum;
 
 		/// <summary>
 		/// A set gathered from the custom logging sensitivity flags.
@@ -109,8 +109,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 			DefaultValue = false
 			)]
 		[Security(
-			ViewBy = SecurityAttribute.UserLevel.Owner,
-			ChangeBy = SecurityAttribute.UserLevel.Owner)]
+			ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public bool Enabled { get; set; } = false;
 		#endregion
 
@@ -150,8 +150,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 				DefaultValue = false
 				)]
 			[Security(
-				ViewBy = SecurityAttribute.UserLevel.Owner,
-				ChangeBy = SecurityAttribute.UserLevel.Owner)]
+				ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+				ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 			public bool RenderInternalLogMessages { get; set; } = false;
 
 			/// <summary>
@@ -159,11 +159,11 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 			/// </summary>
 			[DataMember(Order = int.MaxValue - 10)]
 			[JsonConfEditor(
-				DefaultValue = LogSensitivity.RelativelyInsensitive,
+				DefaultValue = LogSensitivity.Minimum,
 				Label = "$$CyviRel_VaultApplication_Logging_Sensitivity_Label",
 				HelpText = "$$CyviRel_VaultApplication_Logging_Sensitivity_HelpText"
 				)]
-			public LogSensitivity Sensitivity { get; set; } = LogSensitivity.RelativelyInsensitive;
+			public LogSensitivity Sensitivity { get; set; } = LogSensitivity.Minimum;
 		}
 	}
 }

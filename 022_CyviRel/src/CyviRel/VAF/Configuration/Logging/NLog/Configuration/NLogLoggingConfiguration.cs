@@ -27,7 +27,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             HelpText = "$$CyviRel_VaultApplications_Logging_Advanced_HelpText",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public new NLogLoggingConfiguration.AdvancedConfiguration Advanced
         {
             // The base property stores the value; when it holds an advanced configuration that is
@@ -50,8 +50,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }",
             DefaultValue = "(not configured, not enabled)")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
-        public Targets.DefaultTargetConfiguration DefaultTargetConfiguration { get; set; } = new Targets.DefaultTargetConfiguration()
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        public Logging.Targets.DefaultTargetConfiguration DefaultTargetConfiguration { get; set; } = new Logging.Targets.DefaultTargetConfiguration()
         {
             Enabled = false,
             MinimumLogLevel = LogLevel.Info,
@@ -68,8 +68,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_FileTargetConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdministrator, ViewBy = SecurityAttribute.UserLevel.VaultAdministrator)]
-        public List<Targets.FileTargetConfiguration> FileTargetConfigurations { get; set; } = new List<Targets.FileTargetConfiguration>();
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin, ViewBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        public List<Logging.Targets.FileTargetConfiguration> FileTargetConfigurations { get; set; } = new List<Logging.Targets.FileTargetConfiguration>();
 
         /// <summary>
         /// The target list for event log logging.
@@ -82,8 +82,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_EventLogConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdministrator, ViewBy = SecurityAttribute.UserLevel.VaultAdministrator)]
-        public List<Targets.EventLogTargetConfiguration> EventLogTargetConfigurations { get; set; } = new List<Targets.EventLogTargetConfiguration>();
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin, ViewBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        public List<Logging.Targets.EventLogTargetConfiguration> EventLogTargetConfigurations { get; set; } = new List<Logging.Targets.EventLogTargetConfiguration>();
 
         /// <summary>
         /// The target list for database logging.
@@ -96,8 +96,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_DatabaseTargetConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
-        public List<Targets.DatabaseTargetConfiguration> DatabaseTargetConfigurations { get; set; } = new List<Targets.DatabaseTargetConfiguration>();
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        public List<Logging.Targets.DatabaseTargetConfiguration> DatabaseTargetConfigurations { get; set; } = new List<Logging.Targets.DatabaseTargetConfiguration>();
 
         /// <summary>
         /// The target list for email logging.
@@ -110,8 +110,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_MailTargetConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
-        public List<Targets.MailTargetConfiguration> MailTargetConfiguration { get; set; } = new List<Targets.MailTargetConfiguration>();
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        public List<Logging.Targets.MailTargetConfiguration> MailTargetConfiguration { get; set; } = new List<Logging.Targets.MailTargetConfiguration>();
 
         /// <inheritdoc />
         public override IEnumerable<ILogTargetConfiguration> GetAllLogTargetConfigurations()
@@ -197,7 +197,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
                 Label = "$$NLog_LoggingExclusions_Label",
                 HelpText = "$$NLog_LoggingExclusions_HelpText",
                 ChildName = "$$NLog_LoggingExclusions_ChildName")]
-            [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+            [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
             public List<NLogLoggingExclusionRule> LoggingExclusions { get; set; } = new List<NLogLoggingExclusionRule>();
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using SolviVio.Configuration.JsonEditor;
+using SolviVio.Configuration.JsonEditor.ResourceHandling;
 using SolviVio.Configuration.Logging.NLog.Resources;
 
 namespace SolviVio.Configuration.Logging.NLog.Configuration
