@@ -73,9 +73,10 @@ namespace BackendServers.Http
 		private readonly HttpListener listener = new HttpListener();
 		private readonly HashSet<string> tokens = new HashSet<string>();
 
-		protected StandInHttpServer(string apiKey)
+		protected StandInHttpServer(string apiKey, string basePath = "")
 		{
 			ApiKey = apiKey;
+			BasePath = basePath;
 			Port = FreePort();
 			listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
 			listener.Start();
@@ -89,7 +90,12 @@ namespace BackendServers.Http
 
 		public int Port { get; }
 
-		public string Endpoint => $"http://127.0.0.1:{Port}";
+		/// <summary>
+		/// The path under which the service answers, as in its published address.
+		/// </summary>
+		public string BasePath { get; }
+
+		public string Endpoint => $"http://127.0.0.1:{Port}{BasePath}";
 
 		/// <summary>
 		/// The logins made, successful or not, with the body format they came in.
@@ -143,7 +149,7 @@ namespace BackendServers.Http
 				var request = new StandInRequest
 				{
 					Method = context.Request.HttpMethod,
-					Path = context.Request.Url.AbsolutePath,
+					Path = context.Request.Url.AbsolutePath.StartsWith(BasePath + "/") ? context.Request.Url.AbsolutePath.Substring(BasePath.Length) : context.Request.Url.AbsolutePath,
 					Query = HttpUtility.ParseQueryString(context.Request.Url.Query),
 					ContentType = context.Request.ContentType,
 					Body = body.ToArray()
