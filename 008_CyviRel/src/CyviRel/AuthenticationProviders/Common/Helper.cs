@@ -583,7 +583,15 @@ namespace CyviRel.AuthenticationProviders.Common
 					eventLogId = 0x80040005;
 				}
 
-				log.WriteEvent(new EventInstance(eventLogId, 0, type), null, msg);
+				try
+				{
+					log.WriteEvent(new EventInstance(eventLogId, 0, type), null, msg);
+				}
+				catch(ArgumentException)
+				{
+					// Event logs that take only 16-bit event IDs (Mono's) get the code part of the ID.
+					log.WriteEvent(new EventInstance(eventLogId & 0xFFFF, 0, type), null, msg);
+				}
 			}
 		}
 

@@ -144,59 +144,8 @@ namespace CyviRel.AuthenticationProviders.Core
                 }
                 else if (authService == AuthenticationService.ADFS)
                 {
-
-                    // Required configuration
-                    string adfsRPID = configuration.GetValueOrDefault("RPID", "http://m-files.com/MFServer");
-                    // With the empty default subject, TrustedIssuerNameRegistry rejects every
-                    // token, so ADFSCertSubject is required in practice.
-                    string adfsCertSubject = configuration.GetValueOrDefault("ADFSCertSubject", "");
-                    // An empty thumbprint turns the thumbprint check in TrustedIssuerNameRegistry
-                    // off.
-                    string adfsCertThumbprint = Helper.CleanUpCertificateSNOrThumbprint(configuration.GetValueOrDefault("ADFSCertThumbprint", ""), true, true);
-
-                    // Get the SAML response
-                    string adfsToken = authdata.GetValue("Token");
-
-                    // Create SAML2 Security Token Handler
-                    var strHandler = new SecurityTokenHandlerCollection(new SecurityTokenHandler[] { new SamlSecurityTokenHandler(), new CyviRelSaml2SecurityTokenHandler() });
-                    // A fresh restriction, so the relying-party identifier added below is the only
-                    // accepted audience. A malformed RPID value makes new Uri throw
-                    // UriFormatException.
-                    strHandler.Configuration.AudienceRestriction = new System.IdentityModel.Tokens.AudienceRestriction();
-
-
-                    // Allow the relying party identifier as the audience
-                    strHandler.Configuration.AudienceRestriction.AllowedAudienceUris.Add(new Uri(adfsRPID));
-
-                    // Must be PeerOrChainTrust - otherwise the subject name will not match any further.
-                    if (strHandler.Configuration.CertificateValidationMode != X509CertificateValidationMode.PeerOrChainTrust)
-						throw new ApplicationException("CertificateValidationMode is not 'PeerOrChainTrust'.");
-
-                    // Set issuer name registry holding the certificate validation logic
-                    TrustedIssuerNameRegistry trustedIssuerRegistry = new TrustedIssuerNameRegistry(adfsCertSubject, adfsCertThumbprint);
-					// The registry decides whether the signing certificate is accepted. When it
-					// throws, ValidateToken fails.
-					strHandler.Configuration.IssuerNameRegistry = trustedIssuerRegistry;
-                    
-                    // DTD processing is prohibited, so parsing the token cannot load document type
-                    // definitions or expand their entities.
-                    SecurityToken SAMLSecurityToken = strHandler.ReadToken(new XmlTextReader(new StringReader(adfsToken)) { DtdProcessing = DtdProcessing.Prohibit });
-                    // ValidateToken throws when the signature, audience, issuer or time checks
-                    // fail. Only the first identity it returns is used.
-                    var ClaimsPrincipal = new ClaimsPrincipal(strHandler.ValidateToken(SAMLSecurityToken).First());
-
-
-                    // Repeated claim types are merged into one entry with newline-separated
-                    // values, the same as in the SAML parsers.
-                    foreach (var claim in ClaimsPrincipal.Claims)
-                    {
-                        if (authResult.Contains(claim.Type))
-                            authResult[claim.Type] += "\n" + claim.Value;
-                        else
-                            authResult.Add(claim.Type, claim.Value);
-                    }
-
-                    Helper.LogClaims(configuration, authResult, "Trusted claims");
+                    // In a method of its own, so the SAML path runs where the WIF token handlers are absent (Mono).
+                    ValidateADFSToken(authdata, configuration, authResult);
                 }
                 else
                 {
@@ -248,6 +197,68 @@ namespace CyviRel.AuthenticationProviders.Core
         }
 
         #region Private methods
+
+        /// <summary>
+        /// Validates an AD FS token with the WIF token handlers and adds its claims to authResult.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ValidateADFSToken(IStringDictionary authdata, IStringDictionary configuration, IStringDictionary authResult)
+        {
+
+                // Required configuration
+                string adfsRPID = configuration.GetValueOrDefault("RPID", "http://m-files.com/MFServer");
+                // With the empty default subject, TrustedIssuerNameRegistry rejects every
+                // token, so ADFSCertSubject is required in practice.
+                string adfsCertSubject = configuration.GetValueOrDefault("ADFSCertSubject", "");
+                // An empty thumbprint turns the thumbprint check in TrustedIssuerNameRegistry
+                // off.
+                string adfsCertThumbprint = Helper.CleanUpCertificateSNOrThumbprint(configuration.GetValueOrDefault("ADFSCertThumbprint", ""), true, true);
+
+                // Get the SAML response
+                string adfsToken = authdata.GetValue("Token");
+
+                // Create SAML2 Security Token Handler
+                var strHandler = new SecurityTokenHandlerCollection(new SecurityTokenHandler[] { new SamlSecurityTokenHandler(), new CyviRelSaml2SecurityTokenHandler() });
+                // A fresh restriction, so the relying-party identifier added below is the only
+                // accepted audience. A malformed RPID value makes new Uri throw
+                // UriFormatException.
+                strHandler.Configuration.AudienceRestriction = new System.IdentityModel.Tokens.AudienceRestriction();
+
+
+                // Allow the relying party identifier as the audience
+                strHandler.Configuration.AudienceRestriction.AllowedAudienceUris.Add(new Uri(adfsRPID));
+
+                // Must be PeerOrChainTrust - otherwise the subject name will not match any further.
+                if (strHandler.Configuration.CertificateValidationMode != X509CertificateValidationMode.PeerOrChainTrust)
+						throw new ApplicationException("CertificateValidationMode is not 'PeerOrChainTrust'.");
+
+                // Set issuer name registry holding the certificate validation logic
+                TrustedIssuerNameRegistry trustedIssuerRegistry = new TrustedIssuerNameRegistry(adfsCertSubject, adfsCertThumbprint);
+					// The registry decides whether the signing certificate is accepted. When it
+					// throws, ValidateToken fails.
+					strHandler.Configuration.IssuerNameRegistry = trustedIssuerRegistry;
+                
+                // DTD processing is prohibited, so parsing the token cannot load document type
+                // definitions or expand their entities.
+                SecurityToken SAMLSecurityToken = strHandler.ReadToken(new XmlTextReader(new StringReader(adfsToken)) { DtdProcessing = DtdProcessing.Prohibit });
+                // ValidateToken throws when the signature, audience, issuer or time checks
+                // fail. Only the first identity it returns is used.
+                var ClaimsPrincipal = new ClaimsPrincipal(strHandler.ValidateToken(SAMLSecurityToken).First());
+
+
+                // Repeated claim types are merged into one entry with newline-separated
+                // values, the same as in the SAML parsers.
+                foreach (var claim in ClaimsPrincipal.Claims)
+                {
+                    if (authResult.Contains(claim.Type))
+                        authResult[claim.Type] += "\n" + claim.Value;
+                    else
+                        authResult.Add(claim.Type, claim.Value);
+                }
+
+                Helper.LogClaims(configuration, authResult, "Trusted claims");
+        }
+
 
         /// <summary>
         /// Parses the SAML v1.1 response, verifies the SAML assertion signature, and extracts the SAML v1.1 assertion

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Web;
+
+namespace CyviRel.Host.Auth
+{
+	/// <summary>
+	/// The web server's side of one request to an authentication web handler: carries the URL,
+	/// method, headers and form body in, and collects the status, headers and body that go out.
+	/// </summary>
+	public class HostWorkerRequest : HttpWorkerRequest
+	{
+		private readonly Uri url;
+		private readonly string method;
+		private readonly byte[] body;
+		private readonly IDictionary<string, string> requestHeaders;
+		private readonly MemoryStream output = new MemoryStream();
+
+		public HostWorkerRequest( string method, string url, string formBody = null, IDictionary<string, string> headers = null )
+		{
+			this.method = method;
+			this.url = new Uri( url );
+			this.body = formBody == null ? new byte[ 0 ] : Encoding.UTF8.GetBytes( formBody );
+			this.requestHeaders = new Dictionary<string, string>( headers ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase );
+			if( formBody != null )
+				this.requestHeaders[ "Content-Type" ] = "application/x-www-form-urlencoded";
+			this.requestHeaders[ "Host" ] = this.url.Authority;
+		}
+
+		public int Status { get; private set; } = 200;
+		public IDictionary<string, string> ResponseHeaders { get; } = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
+		public string ResponseBody => Encoding.UTF8.GetString( output.ToArray() );
+
+		public HttpContext CreateContext() => new HttpContext( this );
+
+		public override string GetUriPath() => url.AbsolutePath;
+		public override string GetQueryString() => url.Query.TrimStart( '?' );
+		public override string GetRawUrl() => url.PathAndQuery;
+		public override string GetHttpVerbName() => method;
+		public override string GetHttpVersion() => "HTTP/1.1";
+		public override string GetRemoteAddress() => "127.0.0.1";
+		public override int GetRemotePort() => 0;
+		public override string GetLocalAddress() => "127.0.0.1";
+		public override int GetLocalPort() => url.Port;
+		public override string GetServerName() => url.Host;
+		public override string GetProtocol() => url.Scheme;
+		public override bool IsSecure() => url.Scheme == "https";
+		public override string GetFilePath() => url.AbsolutePath;
+		public override string GetAppPath() => "/";
+		public override string GetAppPathTranslated() => AppDomain.CurrentDomain.BaseDirectory;
+		public override string GetFilePathTranslated() => AppDomain.CurrentDomain.BaseDirectory;
+		public override string GetPathInfo() => "";
+		public override byte[] GetPreloadedEntityBody() => body;
+		public override int GetPreloadedEntityBodyLength() => body.Length;
+		public override int GetTotalEntityBodyLength() => body.Length;
+		public override bool IsEntireEntityBodyIsPreloaded() => true;
+		public override int ReadEntityBody( byte[] buffer, int size ) => 0;
+
+		public override string GetKnownRequestHeader( int index )
+		{
+			requestHeaders.TryGetValue( GetKnownRequestHeaderName( index ), out var value );
+			if( index == HeaderContentLength )
+				return body.Length.ToString();
+			return value;
+		}
+
+		public override string GetUnknownRequestHeader( string name )
+		{
+			requestHeaders.TryGetValue( name, out var value );
+			return value;
+		}
+
+		public override string[][] GetUnknownRequestHeaders()
+		{
+			var list = new List<string[]>();
+			foreach( var header in requestHeaders )
+				if( GetKnownRequestHeaderIndex( header.Key ) < 0 )
+					list.Add( new[] { header.Key, header.Value } );
+			return list.ToArray();
+		}
+
+		public override void SendStatus( int statusCode, string statusDescription ) { Status = statusCode; }
+		public override void SendKnownResponseHeader( int index, string value ) { ResponseHeaders[ GetKnownResponseHeaderName( index ) ] = value; }
+		public override void SendUnknownResponseHeader( string name, string value ) { ResponseHeaders[ name ] = value; }
+		public override void SendResponseFromMemory( byte[] data, int length ) { output.Write( data, 0, length ); }
+		public override void SendResponseFromFile( string filename, long offset, long length ) { }
+		public override void SendResponseFromFile( IntPtr handle, long offset, long length ) { }
+		public override void FlushResponse( bool finalFlush ) { }
+		public override void EndOfRequest() { }
+	}
+}
