@@ -30,6 +30,18 @@ namespace SolviVio.Configuration.Logging.NLog
 		}
 		#endregion
 
+		#region Fields
+		/// <summary>
+		/// Keyed by upper-cased id, so lookups must upper-case too, making ids case-insensitive
+		/// ("life_cycle" finds LIFE_CYCLE).
+		/// </summary>
+		private static readonly Dictionary<string, LogCategory> definedCategories
+			= new Dictionary<string, LogCategory>();
+
+		private static readonly System.Threading.ReaderWriterLockSlim rwlock
+			= new ReaderWriterLockSlim();
+		#endregion
+
 		#region Inbuilt categories
 		/// <summary>
 		/// Application logging
@@ -69,17 +81,6 @@ namespace SolviVio.Configuration.Logging.NLog
 		public static readonly LogCategory Validation = Define("VALIDATION", LogLevel.Warn);
 		#endregion
 
-		#region Fields
-		/// <summary>
-		/// Keyed by upper-cased id, so lookups must upper-case too, making ids case-insensitive
-		/// ("life_cycle" finds LIFE_CYCLE).
-		/// </summary>
-		private static readonly Dictionary<string, LogCategory> definedCategories
-			= new Dictionary<string, LogCategory>();
-
-		private static readonly System.Threading.ReaderWriterLockSlim rwlock
-			= new ReaderWriterLockSlim();
-		#endregion
 
 		#region Methods
 		/// <summary>
