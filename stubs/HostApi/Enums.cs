@@ -26,7 +26,8 @@ namespace MFilesAPI
 	{
 		MFBuiltInObjectTypeSysAnyObjectType = -1,
 		MFBuiltInObjectTypeDocument = 0,
-		MFBuiltInObjectTypeDocumentCollection = 9
+		MFBuiltInObjectTypeDocumentCollection = 9,
+		MFBuiltInObjectTypeReport = 15
 	}
 
 	public enum MFBuiltInDocumentClass { MFBuiltInDocumentClassUnclassifiedDocument = 0 }
@@ -205,7 +206,7 @@ namespace MFilesAPI
 		MFFullTextSearchFlagsTypeAllWords = 16
 	}
 
-	public enum MFLoginServerRole { MFLoginServerRoleNone = 0, MFLoginServerRoleAdministrator = 1 }
+	public enum MFLoginServerRole { MFLoginServerRoleNone = 0, MFLoginServerRoleAdministrator = 1, MFLoginServerRoleSystemAdministrator = 1 }
 
 	public enum MFMetadataStructureItem
 	{
@@ -325,7 +326,7 @@ namespace MFilesAPI
 		MFTaskStatePaused = 6
 	}
 
-	public enum MFUserAccountVaultRole { MFUserAccountVaultRoleNone = 0, MFUserAccountVaultRoleAdministrator = 1 }
+	public enum MFUserAccountVaultRole { MFUserAccountVaultRoleNone = 0, MFUserAccountVaultRoleAdministrator = 1, MFUserAccountVaultRoleFullControl = 1 }
 
 	public enum MFUserOrUserGroupType
 	{

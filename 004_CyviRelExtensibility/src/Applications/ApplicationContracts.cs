@@ -143,6 +143,8 @@ namespace CyviRel.Extensibility.Applications
 	public interface IExternalObjectTypeAccess
 	{
 		void NotifyVaultStructureChange(string connectionId);
+
+		bool IsExtensionAuthenticationSet(string connectionId, ExtensionAuthenticationSpecialUserType specialUserType);
 	}
 
 	public interface IObjectIndexAccess

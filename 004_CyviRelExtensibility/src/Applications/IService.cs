@@ -5,5 +5,14 @@ namespace CyviRel.Extensibility.Applications
 	/// </summary>
 	public interface IService
 	{
+		/// <summary>
+		/// Name of the service.
+		/// </summary>
+		string Name { get; }
+
+		/// <summary>
+		/// Identifies the service within its application.
+		/// </summary>
+		System.Guid Guid { get; }
 	}
 }

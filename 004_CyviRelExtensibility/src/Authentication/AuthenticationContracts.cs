@@ -6,6 +6,7 @@ namespace CyviRel.Extensibility.Authentication
 	public enum ExtensionAuthenticationSpecialUserType
 	{
 		CommonAccount,
+		Common = CommonAccount,
 		IndexAccount,
 		PermissionsAccount
 	}

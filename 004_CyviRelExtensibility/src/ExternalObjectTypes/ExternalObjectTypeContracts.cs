@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CyviRel.Extensibility.Applications;
 
 namespace CyviRel.Extensibility.ExternalObjectTypes
 {
@@ -36,6 +37,7 @@ namespace CyviRel.Extensibility.ExternalObjectTypes
 		DBTime = 134,
 		DBTimeStamp = 135,
 		Timestamp = DBTimeStamp,
+		DBTime2 = 145,
 		VarNumeric = 139
 	}
 
@@ -88,6 +90,20 @@ namespace CyviRel.Extensibility.ExternalObjectTypes
 		public abstract bool Insert { get; set; }
 
 		public abstract int Ordinal { get; set; }
+
+		/// <summary>
+		/// Copies the values of another mapping.
+		/// </summary>
+		public virtual void CopyFrom(ColumnMapping columnMapping)
+		{
+			this.SourceColumnName = columnMapping.SourceColumnName;
+			this.SourceType = columnMapping.SourceType;
+			this.MappingType = columnMapping.MappingType;
+			this.TargetPropertyDefId = columnMapping.TargetPropertyDefId;
+			this.Update = columnMapping.Update;
+			this.Insert = columnMapping.Insert;
+			this.Ordinal = columnMapping.Ordinal;
+		}
 	}
 
 	/// <summary>
@@ -143,7 +159,7 @@ namespace CyviRel.Extensibility.ExternalObjectTypes
 	/// <summary>
 	/// A connection to a data source of an external object type, as the server uses it.
 	/// </summary>
-	public interface IExternalObjectTypeConnection
+	public interface IExternalObjectTypeConnection : IDisposable
 	{
 		List<ColumnDefinition> GetAvailableColumns();
 
@@ -194,5 +210,13 @@ namespace CyviRel.Extensibility.ExternalObjectTypes
 		bool ValidateDeleteStatement(ColumnDefinition extidColumn);
 
 		void DeleteItem(ColumnValue extid);
+	}
+
+	/// <summary>
+	/// A service that serves the data of external object types.
+	/// </summary>
+	public interface IExternalObjectTypeService
+	{
+		IEnumerable<string> GetConnectionIds(IOperationContext operationContext, bool refresh);
 	}
 }

@@ -163,13 +163,13 @@ namespace CyviRel.Extensibility.Framework.Applications
 			// applies.
 			foreach (var declaration in this.extractor.Declaration.Suggestions)
 			{
-				if (declaration.Mode == CyviRel.Extensibility.Terminologies.TermMode.Term && declaration.Term == suggestion.Type)
+				if (declaration.Mode == CyviRel.Extensibility.Terminologies.TermMode.SpecificPropertyMode && declaration.Term == suggestion.Type)
 				{
 					// A term declaration that matches the suggestion type must carry a property
 					// definition ID, or reading Value throws.
 					return declaration.PropertyDefId.Value.ToString();
 				}
-				else if (declaration.Mode == CyviRel.Extensibility.Terminologies.TermMode.VaultReference)
+				else if (declaration.Mode == CyviRel.Extensibility.Terminologies.TermMode.AnyPropertyMode)
 				{
 					// For vault references we've declared the type of the object.
 					if(declaration.TypeId.HasValue && 

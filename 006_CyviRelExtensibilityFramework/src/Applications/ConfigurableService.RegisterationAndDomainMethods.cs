@@ -75,7 +75,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 };
             }
 
-            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.MetadataManagement))
+            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.Configuration))
             {
                 var ventMethodGetConfiguration = new ExtendedVaultExtensionMethodSource();
                 ventMethodGetConfiguration.Read = this.GetExtendedVaultExtensionMethodCall(
@@ -97,7 +97,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 configurationDomain.Configuration = new SourceDefinition(ventMethodGetConfiguration);
             }
 
-            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.DomainLevelCommands))
+            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.Commands))
             {
                 var ventExtension = new ExtendedVaultExtensionMethodSource();
                 // The empty instance makes GetCommands return the service-level commands.
@@ -127,7 +127,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 configurationDomain.Validation = new SourceDefinition(ventMethodValidateConfiguration);
             }
 
-            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.Dashboard))
+            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.StatusDashboard))
             {
                 var ventMethodDashboard = new ExtendedVaultExtensionMethodSource();
                 ventMethodDashboard.Read =
@@ -250,7 +250,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 subDomain.DisplayName = subDomainName;
             }
 
-            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.MetadataManagement))
+            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.Configuration))
             {
                 var ventMethodGetConfiguration = new ExtendedVaultExtensionMethodSource();
                 ventMethodGetConfiguration.Read = GetExtendedVaultExtensionMethodCall(
@@ -291,14 +291,14 @@ namespace CyviRel.Extensibility.Framework.Applications
                 subDomain.Validation = new SourceDefinition(ventMethodValidateConfiguration);
             }
 
-            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.SubDomainCommands))
+            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.Commands))
             {
                 var ventExtension = new ExtendedVaultExtensionMethodSource();
                 ventExtension.Read = GetExtendedVaultExtensionMethodCall(subDomainName, ConfigurationMethods.GetCommands, null);
                 subDomain.Commands = new SourceDefinition(ventExtension);
             }
 
-            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.Dashboard))
+            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.StatusDashboard))
             {
                 var ventMethodDashboard = new ExtendedVaultExtensionMethodSource();
                 ventMethodDashboard.Read =
@@ -372,7 +372,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                     DisplayName = this.ShowApplicationdiagnosticsLabel,
                     Locations = new List<ICommandLocation>()
                     {
-                        new DomainMenuCommandLocation(existingCommandPriority: -100, icon: null, isSingleUse: false, isSecure: false),
+                        new DomainMenuCommandLocation(priority: -100, icon: null, separatorBefore: false, noSeparatorAfter: false),
                     },
                     ExtensionMethod = new MethodSourceDefinition(
                         new ExtendedVaultExtensionMethodSource()
@@ -409,7 +409,7 @@ namespace CyviRel.Extensibility.Framework.Applications
         /// <param name="method">Method to get the extension method for</param>
         /// <param name="input">Input values to pass to the extension method</param>
         /// <returns></returns>
-        public virtual ExtendedVaultExtensionMethodCall GetExtendedVaultExtensionMethodCall(string instance, string method, Dictionary<string, object> input)
+        public virtual ExtendedVaultExtensionMethodCall GetExtendedVaultExtensionMethodCall(string instance, string method, Dictionary<string, object> input = null)
         {
             return new ExtendedVaultExtensionMethodCall()
             {
@@ -481,7 +481,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 DisplayName = "Load Default Configuration",
                 Locations = new List<ICommandLocation>()
                 {
-                    new ConfigurationMenuCommandLocation(placementPriority: 71, icon:"arrowreturnthick-1-w", isSingleUse: true, isSecure:true)
+                    new ConfigurationMenuCommandLocation(priority: 71, icon:"arrowreturnthick-1-w", separatorBefore: true, noSeparatorAfter:true)
                 }
             };
         }

@@ -1,7 +1,7 @@
 using SolviVio.Configuration.AdminConfigurations;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility;
-using SolviVio.Configuration.AccountHelper;
+using static SolviVio.Configuration.AccountHelper;
 using MFilesAPI;
 
 namespace CyviRel.Extensibility.Framework.Applications
@@ -49,15 +49,8 @@ namespace CyviRel.Extensibility.Framework.Applications
             this.CurrentUserSessionInfo = operationContext.TransactionVault.SessionInfo;
             this.CurrentUserID = this.CurrentUserSessionInfo.UserID;
             this.ApplicationContext = applicationContext;
-            // A null login resolves to null without building the account tool; otherwise the
-            // password and login are passed through unchanged with the last argument false.
-            this.ResolveLoginAccount = (con, login, password) =>
-            {
-                if (login == null)
-                    return null;
-                UserAccessMgmtTool accounts = new UserAccessMgmtTool(con);
-                return accounts.GetUserAccountVaultUserId(login, password, false);
-            };
+            // Login accounts are resolved starting from the vault.
+            this.ResolveLoginAccount = ResolveLoginAccount.StartingFromVault;
         }
     }
 }

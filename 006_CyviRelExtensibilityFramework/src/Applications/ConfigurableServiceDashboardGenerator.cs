@@ -220,7 +220,7 @@ namespace CyviRel.Extensibility.Framework.Applications
             var configurationPanel = new DashboardPanel
             {
                 Title = this.ConfigurationLocationPanelHeader,
-                Background = PanelBackground.Header1,
+                Background = PanelBackground.Primary,
                 Commands =
                 {
                     // Create the "remove configuration" commnand.

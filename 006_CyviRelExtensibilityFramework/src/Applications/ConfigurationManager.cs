@@ -22,7 +22,7 @@ namespace CyviRel.Extensibility.Framework.Applications
         /// </summary>
         private VaultApplication VaultApplication { get; set; }
         // Where to store the settings
-        private MFNamedValueType storageType = MFNamedValueType.MFBuiltInConfigurationTypeObjectVersion;
+        private MFNamedValueType storageType = MFNamedValueType.MFConfigurationValue;
         /// <summary>
         /// Defaults to object version storage; SetConfigurationVault replaces both the storage type
         /// and this helper together.
@@ -274,7 +274,7 @@ namespace CyviRel.Extensibility.Framework.Applications
             foreach (var finding in result.SearchResults.Details)
             {
                 string message = finding.Message;
-                ValidationFindingType findingType = ValidationFindingType.Information;
+                ValidationFindingType findingType = ValidationFindingType.Info;
                 if (finding.Error)
                 {
                     findingType = ValidationFindingType.Error;
@@ -385,8 +385,8 @@ namespace CyviRel.Extensibility.Framework.Applications
 
             // Switching to an alternate vault changes storage to object values with dot joined
             // namespaces, so data saved before the switch is not read afterwards.
-            this.storageType = MFNamedValueType.MFObjectValueType;
-            this.storage = new ConfigurationStorageInVault(this.storageType, null, ConfigurationStorageInVault.ConfigurationIDCombiningMode.NamespaceWithDots);
+            this.storageType = MFNamedValueType.MFConfigurationValue;
+            this.storage = new ConfigurationStorageInVault(this.storageType, null, ConfigurationStorageInVault.ConfigurationIDCombiningMode.ConfigNamespaceAndConfigKeyCombinedAsID);
             this.ConfigurationVault = vault;
         }
 

@@ -1,6 +1,6 @@
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Applications;
-using SolviVio.Configuration.AccountHelper;
+using static SolviVio.Configuration.AccountHelper;
 using SolviVio.Configuration.AdminConfigurations;
 using System.Collections.Generic;
 

@@ -55,7 +55,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 // values.
                 if ( this.licenseDecoder == null )
                 {
-                    this.licenseDecoder = new LicenseDecoder( LicenseDecoder.EncMode.RsaDualKeyWithFingerprint );
+                    this.licenseDecoder = new LicenseDecoder( LicenseDecoder.EncMode.TwoKey );
 
                     this.DecryptionKeys( out string mainKey, out string altKey );
                     this.licenseDecoder.MainKey = mainKey;
@@ -119,8 +119,8 @@ namespace CyviRel.Extensibility.Framework.Applications
                 return this.TryNewLicense( license ).LicenseStatus;
             else if ( this.License != null )
                 return this.License.LicenseStatus;
-            // With no license evaluated and none given, the status reports OK.
-            return MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusOK;
+            // With no license evaluated and none given, no license is installed.
+            return MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled;
         }
 
         /// <summary>
@@ -197,9 +197,8 @@ namespace CyviRel.Extensibility.Framework.Applications
                     {
                         try
                         {
-                            var decoded = license;
-                            if ( this.Decoder != null ) // Support just loading it as GET - but do note that users can make their own licenses in this format :-)
-                                decoded = this.Decoder.Decode(license);
+                            // Only a decoded license is accepted; without a decoder this throws and the license is refused.
+                            var decoded = this.Decoder.Decode(license);
 
                             licenseObject = this.Deserialize( decoded, true );
 
@@ -287,12 +286,12 @@ namespace CyviRel.Extensibility.Framework.Applications
 
             this.InitLicense();
 
-            // A non-proxy with a license that is not expired, not in license or not yet valid
-            // returns without base initialization; all other cases go on to it.
+            // A non-proxy whose license is not valid, in trial or in grace period (none, empty,
+            // forged, expired) returns without base initialization, so no services are created.
             if ( this.IsGroundLinkProxy == false &&
-                this.License.LicenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusExpired &&
-                this.License.LicenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInLicense &&
-                this.License.LicenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusNotYet )
+                this.License.LicenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusValid &&
+                this.License.LicenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusTrial &&
+                this.License.LicenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusGracePeriod )
                 return;
 
             base.Initialize( operationContext, applicationContext );

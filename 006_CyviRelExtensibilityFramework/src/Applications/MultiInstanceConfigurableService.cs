@@ -164,9 +164,9 @@ namespace CyviRel.Extensibility.Framework.Applications
         /// Defines the capabilities of the service domain.
         /// </summary>
         protected virtual ConfigurationDomain.Capabilities ServiceDomainCapabilities
-            => ConfigurationDomain.Capabilities.HasEnabledState |
-               ConfigurationDomain.Capabilities.HasStatusDashboard |
-               ConfigurationDomain.Capabilities.HasStatusSummary;
+            => ConfigurationDomain.Capabilities.SubDomains |
+               ConfigurationDomain.Capabilities.StatusDashboard |
+               ConfigurationDomain.Capabilities.StatusSummary;
 
         /// <summary>
 		/// Registers the service domain.
@@ -203,11 +203,11 @@ namespace CyviRel.Extensibility.Framework.Applications
         public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities()
 		{
 			return
-				ConfigurationDomain.Capabilities.CanRefreshService |
-				ConfigurationDomain.Capabilities.HasStatusDashboard |
-				ConfigurationDomain.Capabilities.CanEditConfiguration |
-				ConfigurationDomain.Capabilities.IsCacheable |
-				ConfigurationDomain.Capabilities.HasStatusSummary;
+				ConfigurationDomain.Capabilities.Commands |
+				ConfigurationDomain.Capabilities.StatusDashboard |
+				ConfigurationDomain.Capabilities.Configuration | ConfigurationDomain.Capabilities.Schema | ConfigurationDomain.Capabilities.Validation |
+				ConfigurationDomain.Capabilities.None |
+				ConfigurationDomain.Capabilities.StatusSummary;
 		}
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 ConfirmMessage = this.AddConfigurationConfirmationMessage,
                 Locations = new List<ICommandLocation>()
                 {
-                    new DomainMenuCommandLocation(_DomainMenuCommandLocationOrderValue.Main, "plus", true, false),
+                    new DomainMenuCommandLocation(0, "plus", true, false),
                 }
             };
             commands.Add(addConfigurationCommand);
@@ -321,7 +321,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 ConfirmMessage = this.RemoveConfigurationConfirmationInstanceMessage,
                 Locations = new List<ICommandLocation>()
                 {
-                    new DomainMenuCommandLocation(_DomainMenuCommandLocationOrderValue.Destructive, "minus", true, false),
+                    new DomainMenuCommandLocation(100, "minus", true, false),
                 }
             };
             // Add load default command which allows for setting the configurable
@@ -784,7 +784,7 @@ namespace CyviRel.Extensibility.Framework.Applications
 
             if (preparedConfiguration == null)
             {
-                status.Status = DomainStatus.Red;
+                status.Status = DomainStatus.Error;
                 status.Label = "Error";
                 status.Description = "There is a syntax error in the configuration.";
                 return new ConfiguredInstanceData<TConfig>(instanceId, null, status);
@@ -794,14 +794,14 @@ namespace CyviRel.Extensibility.Framework.Applications
             if (!preparedConfiguration.Enabled)
             {
                 // This serves a status for a disabled service.
-                status.Status = DomainStatus.Grey;
+                status.Status = DomainStatus.Disabled;
                 status.Label = "Disabled";
                 status.Description = "The configuration is disabled.";
                 return new ConfiguredInstanceData<TConfig>(instanceId, preparedConfiguration, status);
             }
 
             // If we are enabled, are we operational?
-            status.Status = DomainStatus.Green;
+            status.Status = DomainStatus.Enabled;
             status.Label = "Active";
 
             var findings = this.ValidateConfiguration(operationContext, instanceId, preparedConfiguration);
@@ -811,7 +811,7 @@ namespace CyviRel.Extensibility.Framework.Applications
 
             if (firstWarning != null)
             {
-                status.Status = DomainStatus.Red;
+                status.Status = DomainStatus.Error;
                 status.Label = "Error";
                 status.Description = firstWarning.Description;
                 return new ConfiguredInstanceData<TConfig>(instanceId, preparedConfiguration, status);
@@ -820,7 +820,7 @@ namespace CyviRel.Extensibility.Framework.Applications
             var firstError = findings.FirstOrDefault(p => p.Type == ValidationFindingType.Error);
             if (firstError != null)
             {
-                status.Status = DomainStatus.Red;
+                status.Status = DomainStatus.Error;
                 status.Label = "Error";
                 status.Description = firstError.Description;
                 return new ConfiguredInstanceData<TConfig>(instanceId, preparedConfiguration, status);

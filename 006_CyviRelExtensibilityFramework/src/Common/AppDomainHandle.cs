@@ -90,7 +90,7 @@ namespace CyviRel.Extensibility.Framework.Common
 	/// </summary>
 	internal static class RemoteRef
     {
-		public static RemoteRef<TType> Wrap<TType>(TType reference)
+		public static RemoteRef<TType> Wrap<TType>(this TType reference)
 			where TType : class
 		{
 			return new RemoteRef<TType>(reference);

@@ -49,13 +49,13 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             var t_documentIdentifier = "CyviRel.Extensibility.Framework.Logging." + diagnostics.Application.ApplicationContext.Guid.ToString("D");
             var t_vaultSource = diagnostics.Application.ConfigurationManager as IConfigurationVaultSource;
             // When the configuration manager is not a vault source, the storage argument is null.
-            this.ConfManager = new SecureConfigurationManager<TLoggingConfiguration>(t_vaultSource?.ConfigurationStorageInVault, t_documentIdentifier, "configuration", UserLevel.ConfigurationVaultServerStorage, null);
+            this.ConfManager = new SecureConfigurationManager<TLoggingConfiguration>(t_vaultSource?.ConfigurationStorageInVault, t_documentIdentifier, "configuration", SecurityAttribute.UserLevel.SystemAdmin, null);
 
             // Load the configuration.
             TLoggingConfiguration t_config = LoadConfiguration(operationContext);
-            if (VAF.Configuration.Logging.LogManager.Current == null || VAF.Configuration.Logging.LogManager.Current is NullLogger)
+            if (SolviVio.Configuration.Logging.LogManager.Current == null || SolviVio.Configuration.Logging.LogManager.Current is NullLogger)
                 throw new ApplicationException("LogManager.Current is not set.");
-            VAF.Configuration.Logging.LogManager.Initialize(this.diagnostics.Application.ApplicationContext.PermanentVault, t_config);
+            SolviVio.Configuration.Logging.LogManager.Initialize(this.diagnostics.Application.ApplicationContext.PermanentVault, t_config);
         }
 
         #region Configuration Loading/Saving.
@@ -110,7 +110,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                 diagnostics.Application.ApplicationContext.ServerAccess.RequestVaultApplicationRestart();
 
                 // Tell the logger to load up the configuration.
-                VAF.Configuration.Logging.LogManager.UpdateConfiguration(t_newConfiguration);
+                SolviVio.Configuration.Logging.LogManager.UpdateConfiguration(t_newConfiguration);
             }
         }
 
@@ -133,7 +133,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             {
                 // Create a lock for changing the log configuration.
                 lock (logConfLock)
-                    VAF.Configuration.Logging.LogManager.UpdateConfiguration(LoadConfiguration(operationContext));
+                    SolviVio.Configuration.Logging.LogManager.UpdateConfiguration(LoadConfiguration(operationContext));
             }
             catch (Exception t_deserializationException)
             {
@@ -143,7 +143,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
 
         public void Shutdown()
         {
-            VAF.Configuration.Logging.LogManager.Shutdown();
+            SolviVio.Configuration.Logging.LogManager.Shutdown();
         }
 
         #endregion LogManager Methods

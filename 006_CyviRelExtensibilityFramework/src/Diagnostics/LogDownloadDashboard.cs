@@ -7,10 +7,8 @@ using SolviVio.Configuration.AdminConfigurations;
 using System.Text.RegularExpressions;
 using CyviRel.Extensibility.Framework.Applications;
 using System.Runtime.Serialization;
-using SolviVio.Configuration.JsonSerialization;
 using System.Reflection;
 using Newtonsoft.Json;
-using SolviVio.Configuration.Interfaces.ExtensionMethods;
 
 namespace CyviRel.Extensibility.Framework.Diagnostics
 {
@@ -38,8 +36,8 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                 ID = "__ShowSelectLogDownloadDashboard",
                 DisplayName = "Download Logs",
                 Execute = this.ShowLogSelectionDashboard,
-                Locations = new List<VAF.Configuration.Interfaces.Domain.ICommandLocation>() {
-                    new VAF.Configuration.Domain.DomainMenuCommandLocation()
+                Locations = new List<SolviVio.Configuration.Interfaces.Domain.ICommandLocation>() {
+                    new SolviVio.Configuration.Domain.DomainMenuCommandLocation()
                 }
             };
             this.downloadLogsCmd = new CustomDomainCommand()
@@ -126,7 +124,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             }
 
             var directories = clientOps.Directives;
-            directories.Add(new VAF.Configuration.Domain.ClientDirective.PromptDownloadFile
+            directories.Add(new SolviVio.Configuration.Domain.ClientDirective.PromptDownloadFile
             {
                 Name = $"{context.Vault.Name}_{application.ApplicationContext.Name}_Logs_{DateTime.UtcNow.ToString("yyyyMMdd_HHmmss")}Z.zip",
                 Content = content64,
@@ -174,12 +172,12 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                     ServerId = a.ServerID,
                     IsCurrent = a.IsCurrent
                 }).ToArray(),
-                Source = ((VAF.Configuration.Interfaces.Domain.SourceDefinition)clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, downloadLogsCmd.ID)).Source
+                Source = ((SolviVio.Configuration.Interfaces.Domain.SourceDefinition)clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, downloadLogsCmd.ID)).Source
             });
 
             string output = html.Replace("%DATA%", data);
 
-            clientOps.Directives.Add(new VAF.Configuration.Domain.ClientDirective.ShowModalDashboard()
+            clientOps.Directives.Add(new SolviVio.Configuration.Domain.ClientDirective.ShowModalDashboard()
             {
                 Content = output
             });
@@ -217,7 +215,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             public System.Collections.Generic.IEnumerable<ServerInfo> Attachments { get; set; }
 
             [DataMember(Name = "source")]
-            public VAF.Configuration.Interfaces.Domain.Source Source { get; set; }
+            public SolviVio.Configuration.Interfaces.Domain.Source Source { get; set; }
 
             [DataMember(Name = "text")]
             public System.Collections.Generic.Dictionary<string, string> Text { get; set; } = new System.Collections.Generic.Dictionary<string, string>

@@ -75,9 +75,9 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
         public override ConfigurationDomain.Capabilities GetCapabilities()
         {
             return
-                ConfigurationDomain.Capabilities.OffersConfiguration |
-                ConfigurationDomain.Capabilities.HasDashboard |
-                ConfigurationDomain.Capabilities.HasCommands;
+                ConfigurationDomain.Capabilities.Configuration |
+                ConfigurationDomain.Capabilities.StatusDashboard |
+                ConfigurationDomain.Capabilities.Commands;
         }
 
         public override string GetID()
@@ -131,7 +131,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                 StatusSummary = new DomainStatusSummary()
                 {
                     Label = Configuration?.Enabled ?? false ? "Enabled" : "Disabled",
-                    Status = Configuration?.Enabled ?? false ? DomainStatus.OK : DomainStatus.Disabled
+                    Status = Configuration?.Enabled ?? false ? DomainStatus.Enabled : DomainStatus.Disabled
                 }
             };
             
@@ -266,7 +266,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
 
             if (Configuration?.Enabled ?? false)
             {
-                status.Status = DomainStatus.OK;
+                status.Status = DomainStatus.Enabled;
                 status.Label = "Enabled";
             }
             else

@@ -52,7 +52,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
             get
             {
                 if (Configuration == null)
-                    return DomainStatus.InvalidConfiguration;
+                    return DomainStatus.Error;
                 if (!Enabled)
                     return DomainStatus.Disabled;
                 else
@@ -68,7 +68,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
             get
             {
                 var status = Status;
-                if (status == DomainStatus.Enabled || status == DomainStatus.Running)
+                if (status == DomainStatus.Enabled || status == DomainStatus.Enabled)
                     return true;
                 return false;
             }

@@ -109,11 +109,11 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
             };
 
             string text;
-            if (instanceStatus.Status == DomainStatus.Enabled || instanceStatus.Status == DomainStatus.Running)
+            if (instanceStatus.Status == DomainStatus.Enabled || instanceStatus.Status == DomainStatus.Enabled)
                 text = "This connection is <span class='status-ok'>active</span>.";
             else if (instanceStatus.Status == DomainStatus.Disabled)
                 text = "This connection is <span class='status-disabled'>disabled</span>.";
-            else if (instanceStatus.Status == DomainStatus.InvalidConfiguration)
+            else if (instanceStatus.Status == DomainStatus.Error)
                 text = "The connection is <span class='status-error'>not active</span> due to one or more issues.";
             else
                 throw new System.NotSupportedException();
@@ -133,7 +133,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
             var panel = new DashboardPanel
             {
                 Title = "Connection",
-                Background = PanelBackground.Light,
+                Background = PanelBackground.None,
                 Commands = {DashboardHelper.CreateDomainCommand("Remove Connection", "RemoveConfiguration")}
             };
 
@@ -158,9 +158,9 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
                     return "Active";
                 case DomainStatus.Disabled:
                     return "Disabled";
-                case DomainStatus.Running:
+                case DomainStatus.Enabled:
                     return "Active";
-                case DomainStatus.InvalidConfiguration:
+                case DomainStatus.Error:
                     return "Error";
                 default:
                     return "Unknown";

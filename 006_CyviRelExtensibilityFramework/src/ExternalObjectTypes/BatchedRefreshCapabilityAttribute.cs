@@ -25,7 +25,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         /// </summary>
         /// <param name="member">The member.</param>
         /// <param name="configurationRequestContext">The request context.</param>
-        public bool CanGenerateMember(System.Reflection.MemberInfo member, VAF.Configuration.AdminConfigurations.IConfigurationRequestContext configurationRequestContext)
+        public bool CanGenerateMember(System.Reflection.MemberInfo member, SolviVio.Configuration.AdminConfigurations.IConfigurationRequestContext configurationRequestContext)
         {
             // Any other context type yields null here, which makes the member unavailable.
             var context = configurationRequestContext as ConfigurableServiceConfigurationRequestContext;

@@ -12,7 +12,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
     /// </summary>
     [System.Serializable()]
     [System.Runtime.Serialization.DataContract]
-    [VAF.Configuration.PreviewableTextEditor
+    [SolviVio.Configuration.PreviewableTextEditor
     (
         NameMember = "sourceColumnName",
         PreviewSources = new string[] { "._children{ .key == 'objectTypeMappingType' }", "._children{ .key == 'valueListMappingType' }", "._children{ .key == 'targetProperty' }" },
@@ -30,16 +30,16 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         /// The name of the source column for the mapping.
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "sourceColumnName", IsRequired = false, EmitDefaultValue = false, Order = 1)]
-        [VAF.Configuration.JsonConfEditor(Label = "Source Column", IsRequired = true, HelpText = "Specify the name of the column to be mapped to M-Files.")]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.JsonConfEditor(Label = "Source Column", IsRequired = true, HelpText = "Specify the name of the column to be mapped to M-Files.")]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public override string SourceColumnName { get; set; }
 
         /// <summary>
         /// The type of the source column for the mapping.
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "sourceType", IsRequired = false, EmitDefaultValue = false, Order = 2)]
-        [VAF.Configuration.JsonConfEditor(Label = "Source Type", Hidden = true)]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.JsonConfEditor(Label = "Source Type", Hidden = true)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public override int SourceType { get; set; }
 
         /// <summary>
@@ -141,9 +141,9 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 // The object-type mapping type wins when both are set. When neither is set, the
                 // result is Ignore.
                 if (ObjectTypeMappingType.HasValue)
-                    return ObjectTypeMappingType.Value;
+                    return (ColumnMappingType)ObjectTypeMappingType.Value;
                 if (ValueListMappingType.HasValue)
-                    return ValueListMappingType.Value;
+                    return (ColumnMappingType)ValueListMappingType.Value;
                 return ColumnMappingType.Ignore;
             }
             set
@@ -175,7 +175,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             " - Ignore: The source column is not mapped.\n" +
             " - Object ID: The source column is mapped as the external object ID.\n" +
             " - Property: The source column is mapped as an M-Files property. To use this mapping type, specify the \"Target Property\" setting.")]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal ObjectTypeColumnMappingType? ObjectTypeMappingType { get; set; }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             " - Name or Title: The source column is mapped as the name of the value list item.\n" +
             " - Owner: The source column is mapped as the ID of the owner value list item. You can use this mapping type if the value list has hierarchical relationships to another value lists.\n" +
             " - Parent: The source column is mapped as the ID of the value list's parent item. You can use this mapping type if the value list has internal hierarchy.")]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal ValueListColumnMappingType? ValueListMappingType { get; set; }
 
         /// <summary>
@@ -209,8 +209,8 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         [System.Runtime.Serialization.DataMember(Name = "targetProperty", IsRequired = false, EmitDefaultValue = false, Order = 4)]
         [JsonConfEditor(Label = "Target Property", Hidden = true, ShowWhen = ".parent._children{ .key == 'objectTypeMappingType' && .value == 'Property' }",
             Options = "{ 'liveDatatype': { 'id': 'target', args: [ 'sourceColumnName' ] } }")]
-        [VAF.Configuration.MFPropertyDef(AllowEmpty = true, Required = false)]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.MFPropertyDef(AllowEmpty = true, Required = false)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public virtual MFIdentifier TargetProperty { get; set; }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         [System.Runtime.Serialization.DataMember(Name = "update", IsRequired = false, EmitDefaultValue = false, Order = 5)]
         [JsonConfEditor(Label = "Use in Update Operation", HelpText = "If this is set to \"Yes\", this mapping is used in update operations.",
             DefaultValue = false, Hidden = true, ShowWhen = ".parent._children{ .key == 'objectTypeMappingType' && .value == 'Property' }")]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public override bool Update { get; set; }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         [System.Runtime.Serialization.DataMember(Name = "insert", IsRequired = false, EmitDefaultValue = false, Order = 6)]
         [JsonConfEditor(Label = "Use in Insert Operation", HelpText = "If this is set to \"Yes\", this mapping is used in insert operations.",
             DefaultValue = false, Hidden = true, ShowWhen = ".parent._children{ ( .key == 'objectTypeMappingType' && .value == 'Property' ) || ( .key == 'valueListMappingType' && .value == 'NameOrTitle' || .value == 'Owner' || .value == 'Parent' ) }")]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public override bool Insert { get; set; }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "ordinal", IsRequired = false, EmitDefaultValue = true, Order = 7)]
         [JsonConfEditor(Label = "Ordinal", Hidden = true)]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public override int Ordinal { get; set; }
 
         /// <summary>

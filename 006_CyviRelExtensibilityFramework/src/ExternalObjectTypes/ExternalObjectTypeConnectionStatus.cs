@@ -20,7 +20,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         /// <param name="objectTypeId">If known, what the assigned object type is.</param>
         /// <param name="isFull">if known, whether the results are full entries only.</param>
         public ExternalObjectTypeConnectionStatus(string instance, string domainID, string name,
-            ExternalObjectTypeConfiguration configuration, List<VAF.Configuration.ValidationFinding> findings,
+            ExternalObjectTypeConfiguration configuration, List<SolviVio.Configuration.ValidationFinding> findings,
             int objectTypeId, bool? isFull)
             :base(instance, configuration, null)
         {
@@ -68,7 +68,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         /// <summary>
         /// The validation errors (if any).
         /// </summary>
-        public List<VAF.Configuration.ValidationFinding> Findings
+        public List<SolviVio.Configuration.ValidationFinding> Findings
         {
             get;
             private set;
@@ -120,7 +120,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 // True for every enabled configuration; it does not check whether anything is
                 // executing.
                 if(status == DomainStatus.Enabled
-                    || status == DomainStatus.Running)
+                    || status == DomainStatus.Enabled)
                 {
                     return true;
                 }

@@ -108,7 +108,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             var infoPanel = new DashboardPanel()
             {
                 Title = "External object type source",
-                Background = PanelBackground.Default,
+                Background = PanelBackground.None,
                 Commands =
                 {
                     DashboardHelper.CreateDomainCommand("Remove", "RemoveConfiguration")
@@ -130,7 +130,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         {
             switch (status)
             {
-                case DomainStatus.OK:
+                case DomainStatus.Enabled:
                     return "Enabled";
                 case DomainStatus.Disabled:
                     return "Disabled";

@@ -114,7 +114,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             return new DashboardPanel()
             {
                 Title = "Authentication",
-                Background = PanelBackground.Light,
+                Background = PanelBackground.Standard,
                 InnerContent = new DashboardCustomContent(new XmlContentGenerator((xml) =>
                 {
                     var xmlContent = xml.CreateDocumentFragment();
@@ -172,7 +172,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             var objectTypePanel = new DashboardPanel()
             {
                 Title = this.ConfigurationLocationPanelHeader,
-                Background = PanelBackground.Light,
+                Background = PanelBackground.Standard,
                 Commands =
                 {
                     DashboardHelper.CreateDomainCommand(this.ConfigurableService.RemoveConfigurationLabel, "RemoveConfiguration", "")

@@ -50,10 +50,10 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 		protected override string ConfigurationEditorNamespace => ConfigurationDomain.DefaultNamespaces.ConnectorDomains;
 
 		protected override ConfigurationDomain.Capabilities ServiceDomainCapabilities =>
-			base.ServiceDomainCapabilities | ConfigurationDomain.Capabilities.ConnectorDomain;
+			base.ServiceDomainCapabilities | ConfigurationDomain.Capabilities.None;
 
 		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities() =>
-			base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Connection;
+			base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.None;
 
 		public override string AddConfigurationLabel => "Add Connection";
 		public override string RemoveConfigurationLabel => "Remove";
@@ -218,14 +218,14 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 				{
 					config.DeclarationData.ObjectTypeData = otId;
 					config.DeclarationData.ObjectTypeData.Resolve(operationContext.TransactionVault,
-						typeof(ObjType), throwOnInvalid: false);
+						typeof(ObjType));
 
 				}
 				else
 				{
 					config.DeclarationData.ValueListData = otId;
 					config.DeclarationData.ValueListData.Resolve(operationContext.TransactionVault,
-						typeof(ObjType), throwOnInvalid: false);
+						typeof(ObjType));
 				}
 				displayName = ExternalObjectTypeConfigurationManager.GetNameForTargetConfig(ot);
 				config.DeclarationData.DisplayNameData = displayName;
@@ -312,7 +312,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 			bool? usedBy = this.IsServiceUsedBy(objTypeAdmin);
 			// Only a definite "in use" blocks removal. An unknown result (null) allows it.
 			if (usedBy == true)
-				throw new Exception(CyviRel.Extensibility.Framework.ExternalObjectTypes.ErrorStrings.Jalmetra_CannotRemoveServiceInUse);
+				throw new Exception(CyviRel.Extensibility.Framework.ErrorStrings.Jalmetra_CannotRemoveServiceInUse);
 
 			return base.RemoveConfigurationExtensionMethodImpl(operationContext, instanceId, inputs);
 		}
@@ -747,7 +747,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 			// Problems block running only while the configuration is enabled. Otherwise they are
 			// reported as warnings.
 			var failureType = newConfiguration.Enabled ?
-				ValidationFindingType.WouldFailToRun : ValidationFindingType.Warning;
+				ValidationFindingType.Error : ValidationFindingType.Warning;
 
 			foreach (var mm in base.RunCustomValidation(operationContext, instance, newConfiguration))
 				yield return mm;
@@ -755,16 +755,16 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 			// Get original config to resolve original OT.
 			var oldconfig = ConfigurationManager.LoadConfiguration<TConfig>(operationContext, this, instance);
 			// Throws if the stored object type cannot be resolved, which ends validation there.
-			oldconfig.DeclarationData?.ObjectTypeData?.Resolve(operationContext.TransactionVault, typeof(MFilesAPI.ObjType), throwOnInvalid: true);
+			oldconfig.DeclarationData?.ObjectTypeData?.Resolve(operationContext.TransactionVault, typeof(MFilesAPI.ObjType));
 
 			// Check we have an object type
 			if (oldconfig.Declaration?.ObjectTypeId != null && oldconfig.Declaration?.ObjectTypeId != newConfiguration.Declaration.ObjectTypeId)
 			{
-				yield return NewConfigFinding(ValidationFindingType.WouldFailToRun, ErrorStrings.Jalmetra_CannotBeChanged, "Target Object Type");
+				yield return NewConfigFinding(ValidationFindingType.Error, ErrorStrings.Jalmetra_CannotBeChanged, "Target Object Type");
 			}
 			else if (newConfiguration.Declaration.ObjectTypeId == null)
 			{
-				yield return NewConfigFinding(ValidationFindingType.WouldFailToRun, ErrorStrings.Jalmetra_OTMustBeDefined, "Target Object Type");
+				yield return NewConfigFinding(ValidationFindingType.Error, ErrorStrings.Jalmetra_OTMustBeDefined, "Target Object Type");
 			}
 
 			// Get the object type, for which we will do all of our validation
@@ -965,7 +965,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 			// Check our checkbox for a failed resolve from load
 			if (newConfiguration.ObjectTypeConflict)
 			{
-				yield return NewConfigFinding(ValidationFindingType.ResaveNeeded, ErrorStrings.Jalmetra_ResaveNeeded);
+				yield return NewConfigFinding(ValidationFindingType.Warning, ErrorStrings.Jalmetra_ResaveNeeded);
 			}
 		}
 
@@ -1014,7 +1014,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 		{
 			if (refresh)
 				base.RefreshCachedConfigurationInfo(operationContext);
-			return GetConfigurationInstanceIds(operationContext, refreshCache: false);
+			return GetConfigurationInstanceIds(operationContext, refresh: false);
 		}
 
 		public IEnumerable<int> GetConfiguredObjectTypeIds()
@@ -1045,7 +1045,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 				// Rebuilt without validation to keep the full refresh cheap. A single-instance
 				// refresh validates.
 				configuredConnectionStatuses.Clear();
-				foreach (var instanceId in GetConfigurationInstanceIds(operationContext, refreshCache: false))
+				foreach (var instanceId in GetConfigurationInstanceIds(operationContext, refresh: false))
 				{
 					var status = GetConnectionStatus(operationContext, instanceId, false);
 					configuredConnectionStatuses.Add(status);
@@ -1059,7 +1059,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 
 			// A removed instance is left in the list here, and entries for it are only cleared by
 			// OnConfigurationRemove or a full refresh.
-			if (!GetConfigurationInstanceIds(operationContext, refreshCache: false).Contains(instance))
+			if (!GetConfigurationInstanceIds(operationContext, refresh: false).Contains(instance))
 			{
 				// Configuration was removed, the connection state is cleared when dashboard is refreshed
 				return;
@@ -1352,7 +1352,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 				}
 
 				var finding = ValidateConfiguration(operationContext, instanceId, config)
-					.Find(f => f.Type == ValidationFindingType.WouldFailToRun || f.Type == ValidationFindingType.Error);
+					.Find(f => f.Type == ValidationFindingType.Error || f.Type == ValidationFindingType.Error);
 				failureReason = finding?.Description ?? "the configuration has validation errors";
 				return false;
 			}

@@ -6,16 +6,13 @@ using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Authentication;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalObjectTypes;
-using CyviRel.Extensibility.SessionEvents;
 using System.Threading;
 
 using System.Diagnostics;
 using SolviVio.Configuration;
 using SolviVio.Configuration.Domain;
-using SolviVio.Configuration.Domain.Updates;
 using SolviVio.Configuration.Logging;
 using SolviVio.Configuration.Domain.ClientDirective;
-using SolviVio.Configuration.Domain.ExternalObjectTypes;
 using SolviVio.Configuration.Interfaces.Domain;
 using CyviRel.Extensibility.Framework.Common;
 
@@ -87,14 +84,14 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 
             var sourceCommon = new ExtendedVaultExtensionMethodSource
             {
-                Read = this.GetExtendedVaultExtensionMethodCall(instance, nameof(AuthenticateCommon), null)
+                Read = this.GetExtendedVaultExtensionMethodCall(instance, "AuthenticateCommon", null)
             };
 
             // The ID must match the method name checked in ExecuteCustomExtensionMethod, otherwise
             // invoking the command falls through to the base handler.
             var commandAuthenticationCommon = new ConfigurationDomainCommand
             {
-                ID = nameof(AuthenticateCommon),
+                ID = "AuthenticateCommon",
                 ExtensionMethod = new MethodSourceDefinition(sourceCommon),
                 DisplayName = "Authenticate Common User",
                 HelpText = "",
@@ -137,7 +134,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         /// <inheritdoc />
         public override string ExecuteCustomExtensionMethod(IOperationContext operationContext, string instance, string method, Dictionary<string, object> inputs)
         {
-            // A string literal equal to nameof(AuthenticateCommon), the command ID registered in
+            // A string literal equal to "AuthenticateCommon", the command ID registered in
             // GetServiceSubDomainCommands.
             if (method == "AuthenticateCommon")
             {

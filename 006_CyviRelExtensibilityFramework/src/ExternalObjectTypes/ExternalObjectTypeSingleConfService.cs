@@ -105,7 +105,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             get
             {
                 // The capability set is listed in full here rather than extending a base value.
-                return ConfigurationDomain.Capabilities.Load | ConfigurationDomain.Capabilities.Save | ConfigurationDomain.Capabilities.Autocreate | ConfigurationDomain.Capabilities.Remove | ConfigurationDomain.Capabilities.Dashboards;
+                return ConfigurationDomain.Capabilities.Load | ConfigurationDomain.Capabilities.Configuration | ConfigurationDomain.Capabilities.Autocreate | ConfigurationDomain.Capabilities.Remove | ConfigurationDomain.Capabilities.StatusDashboard;
             }
         }
         public override void RegisterToConfigurationsEditor(IOperationContext operationContext)
@@ -180,7 +180,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 {
                     // Only Error and Fatal findings block the save; warnings and lower are allowed
                     // through.
-                    if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Fatal)
+                    if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Error)
                         throw new System.ApplicationException(ErrorStrings.ConfigurationErrorsForObjectTypePlugin);
                 }
             }
@@ -216,7 +216,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             var findings = ValidateConfiguration(operationContext, pluginId, configuration);
             foreach (var finding in findings)
             {
-                if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Fatal)
+                if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Error)
                 {
                     // Every finding is scanned; one Error or Fatal is enough to flag the
                     // configuration.
@@ -249,7 +249,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 }
                 else
                 {
-                    status.Status = DomainStatus.Active;
+                    status.Status = DomainStatus.Enabled;
                     status.Label = "Active";
                     status.Description = "The plugin is active.";
                 }

@@ -119,7 +119,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                     var temp = new MFIdentifier().Set(identifier);
                     // Started under the lock so that concurrent callers for one key share a single
                     // task; it is awaited outside the lock.
-                    resolvedTask = System.Threading.Tasks.Task.Run(() => temp.Resolve(context.TransactionVault, type, errorIfNotFound: false));
+                    resolvedTask = System.Threading.Tasks.Task.Run(() => temp.Resolve(context.TransactionVault, type));
                     this.refCache[cacheKey] = resolvedTask;
                 }
             }
@@ -166,7 +166,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 {
                     // Unlike legacy mode, this resolves the caller's own identifier and caches the
                     // task even if it faults.
-                    task = System.Threading.Tasks.Task.Run(() => identifier.Resolve(context.TransactionVault, type, errorIfNotFound: false));
+                    task = System.Threading.Tasks.Task.Run(() => identifier.Resolve(context.TransactionVault, type));
                     this.refCache[key] = task;
                 }
             }

@@ -7,6 +7,8 @@ using System.Xml.Serialization;
 using SolviVio.Configuration;
 using CyviRel.Extensibility.ExternalRepositories;
 
+using LoginGroupAssociationData = CyviRel.Extensibility.ExternalRepositories.LoginGroupAssociation;
+using NamedAclUsageData = CyviRel.Extensibility.ExternalRepositories.NamedAclUsage;
 namespace CyviRel.Extensibility.Framework.ExternalRepositories
 {
 	/// <summary>
@@ -24,7 +26,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "trackFiles", Order = 1)]
 		[JsonConfEditor(Label = "Track Files", DefaultValue = false)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal bool TrackFilesData { get; set; } = false;
 
 		/// <inheritdoc />
@@ -34,7 +36,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "fastFolderCrawlerRefresh", Order = 2)]
 		[JsonConfEditor(Label = "Fast Folder Crawler Refresh", DefaultValue = false)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal bool FastFolderCrawlerRefreshData { get; set; } = false;
 
 		/// <inheritdoc />
@@ -45,7 +47,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "showErrorsInsteadOfIncompleteMetadata", Order = 3)]
 		[JsonConfEditor(Label = "Show Errors Instead of Incomplete Metadata", DefaultValue = false)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal bool ShowErrorsInsteadOfIncompleteMetadataData { get; set; } = false;
 
 		/// <inheritdoc />
@@ -56,7 +58,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "reportMissingPermissionsWhenRetrievingFolderContents", Order = 4)]
 		[JsonConfEditor(Label = "Report Missing Permissions to the Event Log when Retrieving Folder Contents", DefaultValue = false)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal bool ReportMissingPermissionsWhenRetrievingFolderContentsData { get; set; } = false;
 
 		/// <inheritdoc />
@@ -66,7 +68,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "treatAllErrorsAsGeneric", Order = 5)]
 		[JsonConfEditor(Label = "Treat All Errors as \"Generic\"", DefaultValue = false)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal bool TreatAllErrorsAsGenericData { get; set; } = false;
 
         /// <inheritdoc />
@@ -79,7 +81,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Responsiveness Check",
 			HelpText = "If the connection becomes unresponsive M-Files may temporarily disable the connection. These options control how this check is executed and how M-Files recovers the connection if it was temporarily disabled."
 		)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal ResponsivenessCheckOptionsData ResponsivenessCheckData { get; set; }
 
         /// <inheritdoc />
@@ -89,7 +91,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "logging", Order = 7)]
 		[JsonConfEditor(Label = "Logging Support")]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal LoggingOptions LoggingOptionsData { get; set; }
 
         /// <summary>
@@ -123,7 +125,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "enabled", Order = 1)]
         [JsonConfEditor(Label = "Enabled", DefaultValue = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool EnabledData { get; set; } = true;
 
         /// <inheritdoc />
@@ -133,7 +135,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "verbosityLevel", Order = 2)]
         [JsonConfEditor(Label = "Verbosity Level", DefaultValue = ErrorReportingLevel.Debug)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal ErrorReportingLevel LoggingLevelData { get; set; } = ErrorReportingLevel.Debug;
 
         /// <inheritdoc />
@@ -143,7 +145,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "sensitivityLevel", Order = 3)]
         [JsonConfEditor(Label = "Sensitivity Level", DefaultValue = LoggingSensitivityLevel.Low)]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal LoggingSensitivityLevel SensitivityLevelData { get; set; } = LoggingSensitivityLevel.Low;
     }
 
@@ -176,7 +178,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             HelpText = "Defines how often the objects in the external repository are scanned for changes. The version information of only the objects that have been modified after the last refresh operation is sent to the indexer service. The value must be lower than that of \"Interval for Checking New Objects in Hours\".",
             DefaultValue = FolderCrawlerOptionsData.DefaultRefreshPeriodInHours
         )]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal int RefreshPeriodInHoursData { get; set; } = FolderCrawlerOptionsData.DefaultRefreshPeriodInHours;
         /// <summary>
         /// Passes the stored value through unchecked. Zero, negative, or out-of-order values reach
@@ -193,7 +195,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "Defines how often the objects in the external repository are scanned for changes. The version information of all the objects in the external repository is sent to the indexer service. The value must be higher than that of \"Refresh Interval in Hours\".",
 			DefaultValue = FolderCrawlerOptionsData.DefaultNewObjectCheckInHours
 		)]
-		[Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal int NewObjectCheckPeriodInHoursData { get; set; } = FolderCrawlerOptionsData.DefaultNewObjectCheckInHours;
 		/// <summary>
 		/// Passes the stored value through unchecked, like RefreshPeriodInHours. Nothing here
@@ -210,7 +212,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             HelpText = "Defines whether external repository folders represented in M-Files as objects are indexed.",
             DefaultValue = true
         )]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		internal bool IndexObjectDataAssociatedWithFoldersData { get; set; } = true;
         public override bool IndexObjectDataAssociatedWithFolders => this.IndexObjectDataAssociatedWithFoldersData;
     }
@@ -230,7 +232,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "enforceAcls", Order = 2)]
         [JsonConfEditor(Label = "Enforce ACLs", DefaultValue = true, Hidden = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool EnforceAclsData { get; set; } = true;
         public override bool EnforceAcls => this.EnforceAclsData;
 
@@ -239,7 +241,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "enforceAclsForFolderContents", Order = 6)]
         [JsonConfEditor(Label = "Enforce ACLs for Contents when Navigating to a Folder", DefaultValue = true, Hidden = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool EnforceAclsForFolderContentsData { get; set; } = true;
         public override bool EnforceAclsForFolderContents => this.EnforceAclsForFolderContentsData;
 
@@ -257,7 +259,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                 + "As fallback: The M-Files NACL is applied if the connector is not able to provide any ACL for an object.\n\n"
                 + "Always: The M-Files NACL is always applied.",
             DefaultValue = NamedAclUsageData.Never)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal NamedAclUsageData NamedAclUsageData { get; set; }
         public override NamedAclUsage NamedAclUsage => this.NamedAclUsageData;
 
@@ -272,7 +274,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             ShowWhen = ".parent._children{.key == 'naclUsage' && .value != 'Never' && .value != 0 }"
             )]
         [MFNamedACL(Required = false, AllowEmpty = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal MFIdentifier NamedAclData { get; set; }
         /// <summary>
         /// Yields null both when no NACL is selected and when the stored identifier cannot be
@@ -293,7 +295,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             DefaultValue = false,
             Hidden = true
         )]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool IndependentAclForManagedObjectsData { get; set; } = false;
         public override bool IndependentAclForManagedObjects => this.IndependentAclForManagedObjectsData;
     }
@@ -356,7 +358,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "enabled", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Enabled", DefaultValue = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool EnabledData { get; set; } = true;
         public override bool Enabled => this.EnabledData;
 
@@ -369,21 +371,21 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             Label = "Folder Indexing Options",
             HelpText = "Options for defining how often indexing is carried out and whether folders that are represented in M-Files as objects are indexed. These options apply only if the connector does not carry out indexing independently of M-Files."
         )]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal FolderCrawlerOptionsData FolderCrawlerOptionsData { get; set; } = new FolderCrawlerOptionsData();
         public override FolderCrawlerOptions FolderCrawlerOptions => this.FolderCrawlerOptionsData;
 
         /// <inheritdoc cref="NotifyServerAboutChangesDuringIndexing" />
         [DataMember(Name = "notifyServerAboutChangesInIndexing", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Update Managed Objects with External Changes", HelpText = "If this is set to \"Yes\", indexing the external repository allows M-Files Server to update managed objects in the vault with any changes to their corresponding objects in the external repository. Otherwise, the changes are taken into account only after the corresponding M-Files objects have been accessed at least once.", DefaultValue = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool NotifyServerAboutChangesDuringIndexingData { get; set; } = true;
         public override bool NotifyServerAboutChangesDuringIndexing => this.NotifyServerAboutChangesDuringIndexingData;
 
         /// <inheritdoc cref="ParallelIndexing" />
         [DataMember(Name = "parallelIndexing", IsRequired = false, Order = 2)]
         [JsonConfEditor(Label = "Parallel Indexing")]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ParallelIndexingOptionsData ParallelIndexingData { get; set; } = new ParallelIndexingOptionsData();
         public override ParallelIndexingOptions ParallelIndexing => this.ParallelIndexingData;
     }
@@ -398,7 +400,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
     {
         [DataMember(Name = "enabled", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Enabled", DefaultValue = true)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool EnabledData { get; set; } = true;
         public override bool Enabled => this.EnabledData;
 
@@ -407,14 +409,14 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             Label = "Folder Indexing Options",
             HelpText = "Options for defining how often indexing is carried out and whether folders that are represented in M-Files as objects are indexed. These options apply only if the connector does not carry out indexing independently of M-Files."
         )]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal FolderCrawlerOptionsData FolderCrawlerOptionsData { get; set; } = new FolderCrawlerOptionsData();
         public override FolderCrawlerOptions FolderCrawlerOptions => this.FolderCrawlerOptionsData;
 
         /// <inheritdoc cref="NotifyServerAboutChangesDuringIndexing" />
         [DataMember(Name = "notifyServerAboutChangesInIndexing", IsRequired = false, Order = 3)]
         [JsonConfEditor(Label = "Update Managed Objects with External Changes", HelpText = "If this is set to \"Yes\", indexing the external repository allows M-Files Server to update managed objects in the vault with any changes to their corresponding objects in the external repository. Otherwise, the changes are taken into account only after the corresponding M-Files objects have been accessed at least once.", DefaultValue = false)]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal bool NotifyServerAboutChangesDuringIndexingData { get; set; }
         public override bool NotifyServerAboutChangesDuringIndexing => this.NotifyServerAboutChangesDuringIndexingData;
     }
@@ -433,14 +435,14 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// ACI ports below compare against this member.
         /// </summary>
         [DataMember(Name = "idolVersion", IsRequired = false, Order = 1)]
-        [JsonConfEditor(Label = "IDOL Server Version", DefaultValue = IdolVersion.Legacy)]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [JsonConfEditor(Label = "IDOL Server Version", DefaultValue = IdolVersion.V10)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal IdolVersion VersionData { get; set; }
         public override IdolVersion Version => this.VersionData;
 
         [DataMember(Name = "hostname", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "IDOL Server Hostname", DefaultValue = "localhost")]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal string HostnameData { get; set; } = "localhost";
         public override string Hostname => this.HostnameData;
 
@@ -453,7 +455,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             Label = "Index Name",
             HelpText = "The name of the index on the IDOL server. If no value is set, the connection ID is used as the name of the index."
         )]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal string IndexNameOverrideData { get; set; } = null;
         public override string IndexNameOverride => this.IndexNameOverrideData;
 
@@ -462,19 +464,19 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "serverIndexingPort", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Server Indexing Port", HelpText = "The indexing port that the IDOL server listens to.", DefaultValue = 9001)]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ushort ServerIndexingPortData { get; set; } = 9001;
         public override ushort ServerIndexingPort => this.ServerIndexingPortData;
 
         [DataMember(Name = "serverAciPort", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Server ACI Port", HelpText = "The ACI port that the IDOL server listens to.", DefaultValue = 9000)]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ushort ServerAciPortData { get; set; } = 9000;
         public override ushort ServerAciPort => this.ServerAciPortData;
 
         [DataMember(Name = "distributedIndexingPort", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Distributed Indexing Port", HelpText = "The indexing port of the Distributed Action Handler (DAH) server.", DefaultValue = 19001)]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ushort DistributedIndexingPortData { get; set; } = 19001;
         public override ushort DistributedIndexingPort => this.DistributedIndexingPortData;
 
@@ -484,7 +486,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "distributedAciPort", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Distributed ACI Port", HelpText = "The ACI port of the Distributed Action Handler (DAH) server.", DefaultValue = 19000, ShowWhen = ".parent._children{.key == 'idolVersion' && .value == 'V10' && .value != 0 }")]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ushort DistributedAciPortData { get; set; } = 19000;
         public override ushort DistributedAciPort => this.DistributedAciPortData;
 
@@ -494,7 +496,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "distributedAciPortForDah", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Distributed ACI Port for DAH", HelpText = "The ACI port of the Distributed Action Handler (DAH) server.", DefaultValue = 19000, ShowWhen = ".parent._children{.key == 'idolVersion' && .value != 'V10' && .value != 0 }")]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ushort DistributedAciPortForDahData { get; set; } = 19000;
         public override ushort DistributedAciPortForDah => this.DistributedAciPortForDahData;
 
@@ -504,7 +506,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "distributedAciPortForDih", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Distributed ACI Port for DIH", HelpText = "The ACI port of the Distributed Index Handler (DIH) server.", DefaultValue = 19100, ShowWhen = ".parent._children{.key == 'idolVersion' && .value != 'V10' && .value != 0 }")]
-        [Security(ChangeBy = Security.UserLevel.Administrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal ushort DistributedAciPortForDihData { get; set; } = 19100;
         public override ushort DistributedAciPortForDih => this.DistributedAciPortForDihData;
 
@@ -515,7 +517,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "supplementaryOptions", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Additional IDOL Settings", HelpText = "Additional options for IDOL, such as size limits for the indexed content.")]
-        [Security(ChangeBy = Security.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal SupplementaryIdolOptionsData SupplementaryOptionsData { get; set; } = new SupplementaryIdolOptionsData();
         public override SupplementaryIdolOptions SupplementaryOptions => this.SupplementaryOptionsData;
     }

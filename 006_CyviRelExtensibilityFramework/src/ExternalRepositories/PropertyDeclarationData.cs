@@ -7,6 +7,7 @@ using CyviRel.Extensibility.ExternalRepositories;
 using SolviVio.Configuration;
 using MFilesAPI;
 
+using MetadataSynchronizationModeData = CyviRel.Extensibility.ExternalRepositories.MetadataSynchronizationMode;
 namespace CyviRel.Extensibility.Framework.ExternalRepositories
 {
 	/// <summary>
@@ -23,7 +24,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "externalProperty", IsRequired = false, Order = 2)]
         [JsonConfEditor(Label = "External Property", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal string ExternalPropertyData { get; set; } = "";
 
         /// <summary>
@@ -65,7 +66,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         [DataMember(Name = "propertyDefinition", IsRequired = false, Order = 1)]
         [MFPropertyDef(Required = true)]
         [JsonConfEditor(Label = "M-Files Property", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal MFIdentifier PropertyDefData { get; set; }
         
         /// <summary>
@@ -83,7 +84,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "metadataSynchronizationMode", IsRequired = false, Order = 3)]
         [JsonConfEditor(Label = "Managed Metadata Synchronization", DefaultValue = MetadataSynchronizationModeData.MigrateForManagedObjects, Hidden = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal MetadataSynchronizationModeData MetadataSynchronizationModeData { get; set; }
 
         /// <summary>
@@ -139,7 +140,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                         "Declaration",
                         propertyDecl.PropertyDefData.ToString(),
                         "Configuration",
-                        string.Format(ErrorStrings.MFilesPropertyMappedMoreThanOnce, propertyDecl.PropertyDefData.ID)));
+                        string.Format(ErrorStrings.CyviRelPropertyMappedMoreThanOnce, propertyDecl.PropertyDefData.ID)));
                 }
 
                 // This is reached even when PropertyDefData is null or unresolved; the vault

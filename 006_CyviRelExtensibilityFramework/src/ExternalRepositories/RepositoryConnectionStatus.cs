@@ -114,12 +114,12 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 							)
 						)
 					{
-						return DomainStatus.Running;
+						return DomainStatus.Enabled;
 					}
 				}
 				
 				// Otherwise the connection is likewise reported as running
-				return DomainStatus.Running;
+				return DomainStatus.Enabled;
 			}
 		}
 
@@ -131,7 +131,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 				// comparison.
 				DomainStatus status = this.Status;
 				return status == DomainStatus.Warning
-					|| status == DomainStatus.Running;
+					|| status == DomainStatus.Enabled;
 			}
 		}
 

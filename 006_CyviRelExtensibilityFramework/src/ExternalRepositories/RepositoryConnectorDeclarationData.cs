@@ -8,7 +8,6 @@ using System.Runtime.Serialization;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
 using SolviVio.Configuration.Logging;
-using SolviVio.Configuration.Logging.EventLogTrace;
 using CyviRel.Extensibility.Framework.ExternalRepositories;
 using CyviRel.Extensibility.Framework.Common;
 
@@ -32,7 +31,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Enabled",
 			DefaultValue = false
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal bool EnabledData { get; set; } = false;
 
 		public override string DisplayName => DisplayNameData;
@@ -43,17 +42,17 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			DefaultValue = "",
 			MaxLength = 100
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal string DisplayNameData { get; set; } = "";
 
-		public override ExtensionAuthenticationMode AuthenticationMode => AuthenticationModeData;
+		public override ExtensionAuthenticationMode AuthenticationMode => (ExtensionAuthenticationMode)AuthenticationModeData;
 
 		[DataMember(Name = "authenticationType", Order = 3)]
 		[JsonConfEditor(
 			Label = "Authentication",
 			DefaultValue = ExtensionAuthenticationModeData.Anonymous
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal ExtensionAuthenticationModeData AuthenticationModeData { get; set; } = ExtensionAuthenticationModeData.Anonymous;
 
 		public override AclOptions AclOptions => AclOptionsData;
@@ -62,7 +61,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Permissions"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal AclOptionsData AclOptionsData { get; set; } = new AclOptionsData();
 
 		public override AssociationOptions AssociationOptions => AssociationOptionsData;
@@ -71,14 +70,14 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Automatic Association"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal AssociationOptionsData AssociationOptionsData { get; set; } = new AssociationOptionsData();
 
 		[DataMember(Name = "mappingOptions", Order = 6)]
 		[JsonConfEditor(
 			Label = "Mapping"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal MappingOptionsData MappingOptions { get; set; } = new MappingOptionsData();
         public override IEnumerable<ObjectTypeDeclaration> ObjectTypes => new List<ObjectTypeDeclaration>(MappingOptions.ObjectTypes);
 
@@ -86,7 +85,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Search Indexing"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         internal SearchIndexOptionsData SearchIndexOptionsData { get; set; } = new SearchIndexOptionsData();
 
 		public override SearchIndexOptions SearchIndexOptions => SearchIndexOptionsData;
@@ -96,7 +95,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Debug Options",
 			Hidden = true
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal DebugOptionsDeclarationData DebugOptionsData { get; set; } = new DebugOptionsDeclarationData();
 
 		public override DebugOptionsDeclaration DebugOptions => DebugOptionsData;
@@ -107,7 +106,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = true
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal bool RemoveInvalidCredentialsData { get; set; } = true;
 
         public override bool RemoveInvalidCredentials => RemoveInvalidCredentialsData;
@@ -117,7 +116,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = false
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal bool TruncateTooLongTextsData { get; set; } = false;
 
 		public override bool TruncateTooLongTexts => TruncateTooLongTextsData;
@@ -127,7 +126,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = 0
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
 		internal int MaxCachedSessionAgeInMinutesData { get; set; } = 0;
 
 		public override int MaxCachedSessionAgeInMinutes => MaxCachedSessionAgeInMinutesData;
@@ -189,13 +188,13 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			var results = new List<SolviVio.Configuration.ValidationFinding>();
 
 			if (this.AclOptionsData != null &&
-				(this.AclOptionsData).NamedAclUsage != NamedAclUsage.None)
+				(this.AclOptionsData).NamedAclUsage != NamedAclUsage.Never)
 			{
 				// A named ACL is required only when NamedAclUsage is not None.
 				if (MFIdentifier.IsNullOrUnresolved(this.AclOptionsData.NamedAclData))
 				{
 					results.Add(new ValidationFinding(
-						VAF.Configuration.ValidationFindingType.Error,
+						SolviVio.Configuration.ValidationFindingType.Error,
 						"aclOptions",
 						"M-Files NACL",
 						"Configuration",
@@ -209,7 +208,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 					if((namedAcl?.AccessControlList?.CustomComponent)?.HasPseudoUsers == true)
 					{
 						results.Add(new ValidationFinding(
-							VAF.Configuration.ValidationFindingType.Error,
+							SolviVio.Configuration.ValidationFindingType.Error,
 							"aclOptions",
 							"M-Files NACL",
 							"Configuration",
@@ -236,7 +235,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 						// Ensure that the external type name is not empty.
 						if (string.IsNullOrEmpty(objectTypeDecl.ExternalTypeData))
 							results.Add(new ValidationFinding(
-								VAF.Configuration.ValidationFindingType.Error,
+								SolviVio.Configuration.ValidationFindingType.Error,
 								"Declaration",
 								"",
 								"Configuration",
@@ -244,7 +243,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 						// Ensure that only one M-Files class is mapped to an external type.
 						else if (validExternalTypes.Any((otherObjectTypeDecl) => otherObjectTypeDecl.ExternalTypeData == objectTypeDecl.ExternalTypeData))
 							results.Add(new ValidationFinding(
-								VAF.Configuration.ValidationFindingType.Error,
+								SolviVio.Configuration.ValidationFindingType.Error,
 								"Declaration",
 								objectTypeDecl.ExternalTypeData,
 								"Configuration",
@@ -254,7 +253,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 							foreach (var filteringProp in objectTypeDecl.FilteringOptionsData)
 								if (filteringProp?.ExtensionData?.StartsWith(".") == true)
 									results.Add(new ValidationFinding(
-											VAF.Configuration.ValidationFindingType.Error,
+											SolviVio.Configuration.ValidationFindingType.Error,
 											"Declaration",
 											"File Extension",
 											"Configuration",

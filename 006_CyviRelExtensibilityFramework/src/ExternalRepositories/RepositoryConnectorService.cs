@@ -1,14 +1,13 @@
 using CyviRel.Extensibility.ExternalRepositories;
 using SolviVio.Configuration;
+using ClientDirective = SolviVio.Configuration.Domain.ClientDirective;
 using SolviVio.Configuration.Domain;
 using SolviVio.Configuration.Domain.Dashboards;
-using SolviVio.Configuration.Interfaces.DomainServices;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Applications;
 using System.Collections.Generic;
 using System;
 using System.Linq;
-using SolviVio.Configuration.Logic;
 using SolviVio.Configuration.Interfaces.Domain;
 using CyviRel.Extensibility.Authentication;
 
@@ -60,7 +59,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         protected override ConfigurationDomain.Capabilities ServiceDomainCapabilities =>
 			base.ServiceDomainCapabilities |
-			ConfigurationDomain.Capabilities.Dashboard;
+			ConfigurationDomain.Capabilities.StatusDashboard;
     
         #endregion Overridden From ConfigurableService<TConfig>
 
@@ -97,7 +96,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// Controls the general capabilities of the service subdomain.
 		/// </summary>
 		/// <remarks>This is defined to control the general capabilities of the connector instances, for example if they have dashboards.</remarks>
-		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities() => base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Custom;
+		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities() => base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Commands;
 
         public override string AddConfigurationLabel => "Add Connection";
 
@@ -598,7 +597,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             // message even when a reason is present.
             if (result.State == ConnectionState.Enabled)
             {
-                summary.Status = DomainStatus.Ok;
+                summary.Status = DomainStatus.Enabled;
                 summary.Label = "Active";
                 summary.Description = "The connection is active.";
             }

@@ -191,11 +191,11 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             string desc;
             // Any status outside these four throws NotSupportedException. GetStatusText handles
             // the same case by falling back to "Unknown".
-            if (instanceStatus.Status == DomainStatus.Enabled || instanceStatus.Status == DomainStatus.EnabledWithIssues)
+            if (instanceStatus.Status == DomainStatus.Enabled || instanceStatus.Status == DomainStatus.Warning)
                 desc = "This connection is <span class='status-ok'>active</span>.";
             else if (instanceStatus.Status == DomainStatus.Disabled)
                 desc = "This connection is <span class='status-disabled'>disabled</span>.";
-            else if (instanceStatus.Status == DomainStatus.IssuesPreventDomainOperation)
+            else if (instanceStatus.Status == DomainStatus.Error)
                 desc = "The connection is <span class='status-error'>not active</span> due to one or more issues.";
             else
                 throw new NotSupportedException();
@@ -216,7 +216,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             var result = new DashboardPanel()
             {
                 Title = "Connection",
-                Background = PanelBackground.Inset1,
+                Background = PanelBackground.Standard,
                 Commands =
                 {
                     DashboardHelper.CreateDomainCommand("Remove Connection", "RemoveConfiguration", ""),
@@ -241,7 +241,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             return new DashboardPanel()
             {
                 Title = "Authentication",
-                Background = PanelBackground.Inset1,
+                Background = PanelBackground.Standard,
                 InnerContent = new DashboardCustomContent(new XmlContentGenerator((xml) =>
                 {
 
@@ -342,11 +342,11 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             switch (status)
             {
                 case DomainStatus.Enabled:
-                case DomainStatus.EnabledWithIssues:
+                case DomainStatus.Warning:
                     return "Active";
                 case DomainStatus.Disabled:
                     return "Disabled";
-                case DomainStatus.IssuesPreventDomainOperation:
+                case DomainStatus.Error:
                     return "Error";
                 default:
                     return "Unknown";

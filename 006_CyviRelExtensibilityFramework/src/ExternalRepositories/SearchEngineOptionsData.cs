@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Runtime.Serialization;
 
+using SearchEngineData = CyviRel.Extensibility.ExternalRepositories.SearchEngine;
 namespace CyviRel.Extensibility.Framework.ExternalRepositories
 {
 	/// <summary>
@@ -23,9 +24,9 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[SolviVio.Configuration.JsonConfEditor(
 			Label = "Search Engine",
 			HelpText = "The search engine to be used for indexing and searching the repository.",
-			DefaultValue = SearchEngine.BuiltIn
+			DefaultValue = SearchEngine.DtSearch
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdministrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdmin)]
 		internal SearchEngineData EngineData { get; set; } = default;
 
 		public override IdolOptions Idol => IdolData;
@@ -39,7 +40,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "Settings for the IDOL search engine.",
 			ShowWhen = ".parent._children{.key == 'engine' && .value == 'Idol' && .value != 0 }"
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdministrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdmin)]
 		internal IdolOptionsData IdolData { get; set; } = new IdolOptionsData();
 	}
 }

@@ -38,7 +38,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Search Engine"
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.SystemAdministrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdmin)]
 		public SearchEngineOptionsData SearchEngineOptionsData { get; set; } = new SearchEngineOptionsData();
 
 		public override MetadataIndexingOptions MetadataIndexingOptions => MetadataIndexingOptionsData;
@@ -47,7 +47,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Metadata"
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal MetadataIndexingOptionsData MetadataIndexingOptionsData { get; set; }= new MetadataIndexingOptionsData();
 
 		public override FiledataIndexingOptions FiledataIndexingOptions => FiledataIndexingOptionsData;
@@ -56,7 +56,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "File Data"
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal FiledataIndexingOptionsData FiledataIndexingOptionsData { get; set; } = new FiledataIndexingOptionsData();
 
 		public override CombinedIndexingOptions CombinedIndexingOptions => CombinedIndexingOptionsData;
@@ -65,7 +65,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Combined: Metadata and File Data"
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal CombinedIndexingOptionsData CombinedIndexingOptionsData { get; set; } = new CombinedIndexingOptionsData();
 
 		public override bool ReactToChangesInObjects => ReactToChangesInObjectsData;
@@ -76,7 +76,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "Defines whether object information is updated in the index upon accessing the object in M-Files if the corresponding object in the external repository is of a newer version.",
 			DefaultValue = true
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal bool ReactToChangesInObjectsData { get; set; } = true;
 
 		public override bool EnforceVersionVisibilityToUserInSearches => EnforceVersionVisibilityToUserInSearchesData;
@@ -91,7 +91,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "If this option is enabled, when the user performs a search, object availability is verified by checking, for example, whether the objects found via the search still exist and whether the user still has the appropriate access rights to them in the external repository. Objects that are no longer available to the user are not displayed in the search results either.",
 			DefaultValue = false
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal bool EnforceVersionVisibilityToUserInSearchesData { get; set; } = false;
 
 		public override int ErrorLimitInOneBatch => ErrorLimitInOneBatchData;
@@ -104,7 +104,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Maximum Number of Errors Reported During an Indexing Batch",
 			DefaultValue = 20
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal int ErrorLimitInOneBatchData { get; set; } = 20;
 
         public override bool IndexAccessControlLists => IndexAccessControlListsData;
@@ -118,7 +118,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = true
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal bool IndexAccessControlListsData { get; set; } = true;
 
         public override ErrorReportingLevel ErrorReportingLevel => ErrorReportingLevelData;
@@ -129,7 +129,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = ErrorReportingLevel.Info
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal ErrorReportingLevel ErrorReportingLevelData { get; set; } = ErrorReportingLevel.Info;
 
         public override UInt32 IndexJobBatchSize => IndexJobBatchSizeData;
@@ -145,7 +145,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			DefaultValue = 0,
 			Min = 0
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.Administrator)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
 		internal UInt32 IndexJobBatchSizeData { get; set; } = 0;
 	}
 }

@@ -67,7 +67,7 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices {
     /// service-specific configuration object.</remarks>
     [Serializable]
     [System.Runtime.Serialization.DataContract]
-    [VAF.Configuration.JsonConfEditor(UseNonPublicMembers = true)]
+    [SolviVio.Configuration.JsonConfEditor(UseNonPublicMembers = true)]
 	public class IntelligenceServiceConfiguration
 	{
         /// <summary>
@@ -79,9 +79,9 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices {
         /// The declaration.
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "declaration", Order = 1)]
-        [VAF.Configuration.JsonConfEditor(Label = "General Settings")]
-        [VAF.Configuration.Security(
-            ChangeBy = VAF.Configuration.SecurityAttribute.UserLevel.SystemAdmin
+        [SolviVio.Configuration.JsonConfEditor(Label = "General Settings")]
+        [SolviVio.Configuration.Security(
+            ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdmin
         )]
         internal IntelligenceServiceDeclarationData DeclarationData { get; set; } = new IntelligenceServiceDeclarationData();
     }

@@ -6,9 +6,10 @@ using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Terminologies;
 using SolviVio.Configuration;
-using SolviVio.Configuration.Domain.ConfigurationDomain;
+using ClientDirective = SolviVio.Configuration.Domain.ClientDirective;
+using static SolviVio.Configuration.Domain.ConfigurationDomain;
 using SolviVio.Configuration.Domain.Dashboards;
-using SolviVio.Configuration.Domain.Updates;
+using SolviVio.Configuration.Domain;
 using SolviVio.Configuration.Interfaces.Domain;
 using SolviVio.Configuration.JsonEditor;
 using MFilesAPI;
@@ -91,9 +92,9 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices
         {
             // Register with the configuration editor.
             ConfigurationDomain.Capabilities capabilities = 
-                ConfigurationDomain.Capabilities.Validate
-                | ConfigurationDomain.Capabilities.Save
-                | ConfigurationDomain.Capabilities.Status
+                ConfigurationDomain.Capabilities.Validation
+                | ConfigurationDomain.Capabilities.Configuration
+                | ConfigurationDomain.Capabilities.StatusSummary
                 | ConfigurationDomain.Capabilities.Schema;
 
             // Validate and Save make the editor call the validation and save methods below; Status
@@ -372,7 +373,7 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices
                 else
                 {
                     // Enabled and free of findings.
-                    statusSummary.Status = DomainStatus.Running;
+                    statusSummary.Status = DomainStatus.Enabled;
                     statusSummary.Label = "Active";
                     statusSummary.Description = "The metadata provider is active.";
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Permissions;
+using SecurityAttribute = SolviVio.Configuration.SecurityAttribute;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Terminologies;

@@ -11,6 +11,8 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices
     using System.Collections.Generic;
     using System.Runtime.Serialization;
     using System.Security.Permissions;
+    using TermModeData = CyviRel.Extensibility.Terminologies.TermMode;
+    using SecurityAttribute = SolviVio.Configuration.SecurityAttribute;
 
     /// <summary>
     /// The declaration containing the MFiles Object and File data validators/mappers and housekeeping.

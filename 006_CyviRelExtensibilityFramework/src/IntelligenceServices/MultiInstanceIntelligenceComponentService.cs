@@ -1,7 +1,8 @@
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
-using SolviVio.Configuration.Domain.ConfigurationDomain;
+using SolviVio.Configuration.Domain;
+using static SolviVio.Configuration.Domain.ConfigurationDomain;
 using System;
 using System.Collections.Generic;
 

@@ -3,10 +3,6 @@ using CyviRel.Extensibility.Terminologies;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TermName = CyviRel.Extensibility.Framework.Terminologies.Name.Term;
-using TermClassName = CyviRel.Extensibility.Framework.Terminologies.Name.Class;
-using TypeName = CyviRel.Extensibility.Framework.Terminologies.Name.Type;
-using AttrName = CyviRel.Extensibility.Framework.Terminologies.Name.Attribute;
 
 namespace CyviRel.Extensibility.Framework.Terminologies
 {
@@ -42,7 +38,7 @@ namespace CyviRel.Extensibility.Framework.Terminologies
         public void AddRootTerms(params Term[] terms) {
             // Root terms become instances of the top Term node. An empty array adds nothing to the
             // graph.
-            Graph.AddTermRelations(TermFactory.CreateTerm(TermName.Id.Value, displayName: TermName.DisplayName.Value), Relation.HasInstance.Value, terms);
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Term.Id.Value, displayName: Name.Term.DisplayName.Value), Relation.HasInstance.Value, terms);
         }
 
         /// <summary>
@@ -68,8 +64,8 @@ namespace CyviRel.Extensibility.Framework.Terminologies
         public void AddRootTermsAsClasses(params Term[] terms) {
             // Links the terms to Class and makes Class a specialisation of Term. Unlike
             // AddRootTermsAsTypes, this still adds the Class link to Term when no terms are given.
-            Graph.AddTermRelations(TermFactory.CreateTerm(TermClassName.Id.Value, displayName: TermClassName.DisplayName.Value), Relation.HasInstance.Value, terms);
-            Graph.AddTermRelations(TermFactory.CreateTerm(TermName.Id.Value, displayName: TermName.DisplayName.Value), Relation.HasSpecialization.Value, TermFactory.CreateTerm(TermClassName.Id.Value, displayName: TermClassName.DisplayName.Value));
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Class.Id.Value, displayName: Name.Class.DisplayName.Value), Relation.HasInstance.Value, terms);
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Term.Id.Value, displayName: Name.Term.DisplayName.Value), Relation.HasSpecialization.Value, TermFactory.CreateTerm(Name.Class.Id.Value, displayName: Name.Class.DisplayName.Value));
         }
 
         public void AddRootTermsAsClasses(IEnumerable<string> terms) {
@@ -86,8 +82,8 @@ namespace CyviRel.Extensibility.Framework.Terminologies
                 return;
             }
 
-            Graph.AddTermRelations(TermFactory.CreateTerm(TypeName.Id.Value, displayName: TypeName.DisplayName.Value), Relation.HasInstance.Value, terms);
-            Graph.AddTermRelations(TermFactory.CreateTerm(TermName.Id.Value, displayName: TermName.DisplayName.Value), Relation.HasSpecialization.Value, TermFactory.CreateTerm(TypeName.Id.Value, displayName: TypeName.DisplayName.Value));
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Type.Id.Value, displayName: Name.Type.DisplayName.Value), Relation.HasInstance.Value, terms);
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Term.Id.Value, displayName: Name.Term.DisplayName.Value), Relation.HasSpecialization.Value, TermFactory.CreateTerm(Name.Type.Id.Value, displayName: Name.Type.DisplayName.Value));
         }
 
         public void AddRootTermsAsTypes(IEnumerable<string> terms) {
@@ -139,8 +135,8 @@ namespace CyviRel.Extensibility.Framework.Terminologies
             // node, which itself becomes a specialisation of Term.
             Graph.AddTermRelations(TermFactory.CreateTerm(term), Relation.HasAttribute.Value, terms);
 
-            Graph.AddTermRelations(TermFactory.CreateTerm(TermName.Id.Value, displayName: TermName.DisplayName.Value), Relation.HasSpecialization.Value, TermFactory.CreateTerm(AttrName.Id.Value, displayName: AttrName.DisplayName.Value));
-            Graph.AddTermRelations(TermFactory.CreateTerm(AttrName.Id.Value, displayName: AttrName.DisplayName.Value), Relation.HasInstance.Value, terms);
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Term.Id.Value, displayName: Name.Term.DisplayName.Value), Relation.HasSpecialization.Value, TermFactory.CreateTerm(Name.Attribute.Id.Value, displayName: Name.Attribute.DisplayName.Value));
+            Graph.AddTermRelations(TermFactory.CreateTerm(Name.Attribute.Id.Value, displayName: Name.Attribute.DisplayName.Value), Relation.HasInstance.Value, terms);
         }
         public void AddAttributeTerms(string term, IEnumerable<string> terms) {
             AddAttributeTerms(term, TermFactory.CreateTerms(terms));
@@ -193,10 +189,10 @@ namespace CyviRel.Extensibility.Framework.Terminologies
         public IEnumerable<Term> RootTerms {
             get {
                 var result = new List<Term>();
-                foreach (var term in GetSubTerms(TermName.Id.Value)) {
+                foreach (var term in GetSubTerms(Name.Term.Id.Value)) {
                     result.Add(term);
                 }
-                foreach (var term in GetInstanceTerms(TermName.Id.Value)) {
+                foreach (var term in GetInstanceTerms(Name.Term.Id.Value)) {
                     result.Add(term);
                 }
 

@@ -9,7 +9,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories.Declaration
     /// </summary>
     [System.Serializable()]
     [System.Runtime.Serialization.DataContract]
-    [VAF.Configuration.JsonConfEditor(UseNonPublicMembers = true)]
+    [SolviVio.Configuration.JsonConfEditor(UseNonPublicMembers = true)]
     public class ObjectFilteringOptionData
         : ObjectFilteringOption
     {
@@ -23,8 +23,8 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories.Declaration
         /// The extension for the objects.
         /// </summary>
         [System.Runtime.Serialization.DataMember(Name = "extension", IsRequired = false, Order = 2)]
-        [VAF.Configuration.JsonConfEditor(Label = "File Extension", IsRequired = true, HelpText = "External repository objects that represent this extension are not listed in the vault. Enter the value without a preceding period.")]
-        [VAF.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [SolviVio.Configuration.JsonConfEditor(Label = "File Extension", IsRequired = true, HelpText = "External repository objects that represent this extension are not listed in the vault. Enter the value without a preceding period.")]
+        [SolviVio.Configuration.Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string ExtensionData { get; set; } = "";
 
         /// <summary>
