@@ -27,7 +27,8 @@ namespace GraphMailStandIn
 
 	public class Mailbox
 	{
-		internal readonly List<MailFolder> Folders = new List<MailFolder>();
+		public readonly List<MailFolder> Folders = new List<MailFolder>();
+		internal readonly Dictionary<string, string> WellKnownFolders = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
 		internal readonly List<StoredMessage> Messages = new List<StoredMessage>();
 
 		public string User { get; internal set; }
@@ -93,7 +94,7 @@ namespace GraphMailStandIn
 		{
 			var mailbox = new Mailbox { User = user };
 			foreach( var name in new[] { "Inbox", "Drafts", "Sent Items", "Deleted Items" } )
-				mailbox.AddFolder( null, name );
+				mailbox.WellKnownFolders[ name.Replace( " ", "" ) ] = mailbox.AddFolder( null, name ).Id;
 			lock( Mailboxes )
 				Mailboxes[ user ] = mailbox;
 			return mailbox;
@@ -245,24 +246,19 @@ namespace GraphMailStandIn
 				foreach( var address in mime.To.Mailboxes.Concat( mime.Cc.Mailboxes ).Concat( mime.Bcc.Mailboxes ) )
 				{
 					var target = address.Address == sender.User ? sender : ExchangeOnline.Find( address.Address );
-					target?.Messages.Add( new StoredMessage { Id = ExchangeOnline.NewId( "msg" ), FolderId = target.Folder( "Inbox" ).Id, Received = DateTimeOffset.UtcNow, Mime = mime } );
+					target?.Messages.Add( new StoredMessage { Id = ExchangeOnline.NewId( "msg" ), FolderId = target.WellKnownFolders[ "Inbox" ], Received = DateTimeOffset.UtcNow, Mime = mime } );
 				}
 				if( save )
-					sender.Messages.Add( new StoredMessage { Id = ExchangeOnline.NewId( "msg" ), FolderId = sender.Folder( "Sent Items" ).Id, Received = DateTimeOffset.UtcNow, Mime = mime } );
+					sender.Messages.Add( new StoredMessage { Id = ExchangeOnline.NewId( "msg" ), FolderId = sender.WellKnownFolders[ "SentItems" ], Received = DateTimeOffset.UtcNow, Mime = mime } );
 				return new HttpResponseMessage( HttpStatusCode.Accepted );
 			}
 		}
 
+		/// <summary>A folder by id or by its well-known name (inbox, sentitems, drafts, deleteditems), whatever it is called.</summary>
 		private static MailFolder FindFolder( Mailbox mailbox, string idOrWellKnownName )
 		{
-			switch( idOrWellKnownName.ToLowerInvariant() )
-			{
-				case "inbox": return mailbox.Folder( "Inbox" );
-				case "sentitems": return mailbox.Folder( "Sent Items" );
-				case "drafts": return mailbox.Folder( "Drafts" );
-				case "deleteditems": return mailbox.Folder( "Deleted Items" );
-			}
-			return mailbox.Folders.FirstOrDefault( f => f.Id == idOrWellKnownName );
+			var id = mailbox.WellKnownFolders.TryGetValue( idOrWellKnownName, out var wellKnown ) ? wellKnown : idOrWellKnownName;
+			return mailbox.Folders.FirstOrDefault( f => f.Id == id );
 		}
 
 		private static object FolderJson( Mailbox mailbox, MailFolder f )
