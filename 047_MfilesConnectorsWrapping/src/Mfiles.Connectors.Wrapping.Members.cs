@@ -40,6 +40,13 @@ namespace Mfiles.Connectors.Wrapping
 	}
 
 	/// <summary>
+	/// A connector's crawler: crawls the whole repository from the first position and its changes from the latest.
+	/// </summary>
+	public interface IConnectorCrawler : IFullCrawler, IDeltaCrawler
+	{
+	}
+
+	/// <summary>
 	/// Forwarding half of the crawler wrapper: the members that the declared half leaves out.
 	/// </summary>
 	public abstract partial class ConnectorCrawlerWrapper

@@ -58,6 +58,20 @@ namespace CyviRel.Tests.Common.Logging
             public AuthorizationInformation AuthorizationInformation { get; set; }
         }
 
+        /// <summary>A connector's crawler whose batches fail.</summary>
+        class Crawler : Mfiles.Connectors.Wrapping.IConnectorCrawler
+        {
+            public string Position = "start";
+            public bool HasMoreObjects => true;
+            public bool CanReturnRemovedObjects => false;
+            public bool MoveToPosition(string position) { Position = position; return true; }
+            public string GetCurrentPositionAsString() => Position;
+            public CrawlerResponse GetNextBatch(int preferredBatchSize) => throw new TimeoutException("repository did not answer");
+            public void MoveToFirstPosition() => Position = "first";
+            public void MoveToLatestPosition() => Position = "latest";
+            public void Dispose() { }
+        }
+
         /// <summary>The session information the framework hands to a connection.</summary>
         class SessionInformation : RepositorySessionInformation
         {
@@ -137,6 +151,23 @@ namespace CyviRel.Tests.Common.Logging
             Assert.Contains("Ping", usage);
             Assert.Contains("[SessionInfo: Online - client-7]", usage);
             Assert.DoesNotContain("Finished execution", usage);
+        }
+
+        [Fact]
+        public void ExceptionLoggingCrawlerForwardsCallsAndLogsFailures()
+        {
+            var crawler = new Crawler();
+            var wrapped = new ExceptionLoggingCrawlerExtended(crawler);
+
+            wrapped.MoveToLatestPosition();
+            Assert.Equal("latest", wrapped.GetCurrentPositionAsString());
+            Assert.True(wrapped.MoveToPosition("p-7"));
+            Assert.Equal("p-7", crawler.Position);
+            using (new LoggingScope(new ConnectionLoggingInfo("conn1")))
+                Assert.Throws<TimeoutException>(() => wrapped.GetNextBatch(10));
+
+            Assert.Null(wrapped.AuthorizationInformation);
+            Assert.Contains("repository did not answer", Read("conn1/conn1_Errors.log"));
         }
 
         [Fact]
