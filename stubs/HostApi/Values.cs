@@ -257,7 +257,7 @@ namespace MFilesAPI
 				case MFDataType.MFDatatypeDate:
 				case MFDataType.MFDatatypeTime:
 				case MFDataType.MFDatatypeTimestamp:
-					this.value = Convert.ToDateTime( value, CultureInfo.InvariantCulture );
+					this.value = value is Timestamp timestamp ? timestamp.UtcValue : Convert.ToDateTime( value, CultureInfo.InvariantCulture );
 					break;
 				case MFDataType.MFDatatypeText:
 				case MFDataType.MFDatatypeMultiLineText:
