@@ -88,7 +88,7 @@ namespace MFilesAPI
 		public PropertyDef PropertyDef { get; set; } = new PropertyDef();
 		public SemanticAliases SemanticAliases { get; set; } = new SemanticAliases();
 		public string AutomaticValueDefinition { get; set; } = "";
-		public string Validation { get; set; } = "";
+		public PropertyDefValidation Validation { get; set; } = new PropertyDefValidation();
 	}
 
 	public partial class PropertyDefAdminClass : PropertyDefAdmin { }

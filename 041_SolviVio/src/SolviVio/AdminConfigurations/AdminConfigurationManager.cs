@@ -167,7 +167,7 @@ namespace SolviVio.AdminConfigurations
 				if (ApplicationDefinition.MultiServerCompatible)
 				{
 					// On Save command specifically, rebroadcast it to the other servers as well.
-					if (domainCommand == BuiltInDomainCommand.Save.ToString())
+					if (domainCommand == BuiltInDomainCommand.SaveConfiguration.ToString())
 					{
 						// Is this a rebroadcast-enabled application?
 						if

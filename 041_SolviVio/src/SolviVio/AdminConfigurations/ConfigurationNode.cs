@@ -209,9 +209,7 @@ namespace SolviVio.AdminConfigurations
 			// Validate using the standard mechanisms.
 			this.MetadataStructureValidator.ValidateItem(
 				vault, configuration.GetType().FullName, configuration, result,
-				null,
-				Configuration.ValidationFlags.RequiredMetadata |
-				Configuration.ValidationFlags.StrictPropertyTypes);
+				null);
 
 			// Return our validation findings.
 			return result;
@@ -228,9 +226,9 @@ namespace SolviVio.AdminConfigurations
 			// capabilities are always added.
 			return
 				base.GetCapabilities()
-				| ConfigurationDomain.Capabilities.HasJSONConfiguration
-				| ConfigurationDomain.Capabilities.HasJSONConfigurationSchema
-				| ConfigurationDomain.Capabilities.HasJSONConfigurationValidation;
+				| ConfigurationDomain.Capabilities.Configuration
+				| ConfigurationDomain.Capabilities.Schema
+				| ConfigurationDomain.Capabilities.Validation;
 		}
 
 		/// <summary>
@@ -357,9 +355,7 @@ namespace SolviVio.AdminConfigurations
 				CurrentConfiguration.GetType().FullName,
 				CurrentConfiguration,
 				CurrentValidationResults,
-				null,
-				Configuration.ValidationFlags.RequiredMetadata |
-				Configuration.ValidationFlags.StrictPropertyTypes);
+				null);
 		}
 	}
 }

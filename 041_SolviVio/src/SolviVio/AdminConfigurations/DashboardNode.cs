@@ -83,10 +83,10 @@ namespace SolviVio.AdminConfigurations
 			// Capabilities are worked out on each call, so they follow the generator and subnode
 			// list as they are now.
 			if (null != DashboardGenerator)
-				result = result | Capabilities.HasDashboard;
+				result = result | Capabilities.StatusDashboard;
 
 			if (this.subNodes.Count > 0)
-				result = result | Capabilities.HasSubDomainNodes;
+				result = result | Capabilities.SubDomains;
 
 			return result;
 		}
@@ -124,7 +124,7 @@ namespace SolviVio.AdminConfigurations
 		public override string GetDashboardContent(IConfigurationRequestContext context)
 		{
 			// Ensure we have a dashboard generator.
-			this.AssertCapable(Capabilities.HasDashboard);
+			this.AssertCapable(Capabilities.StatusDashboard);
 
 			// Return the content.
 			return this.DashboardGenerator();
@@ -138,7 +138,7 @@ namespace SolviVio.AdminConfigurations
 		public override IEnumerable<IConfigurationDomainNode> GetSubDomainNodes(IConfigurationRequestContext context)
 		{
 			// Ensure we have children.
-			this.AssertCapable(Capabilities.HasSubDomainNodes);
+			this.AssertCapable(Capabilities.SubDomains);
 
 			// Return the sub-nodes.
 			return this.SubNodes;

@@ -53,7 +53,7 @@ namespace SolviVio.AdminConfigurations
 			{
 				// Because the value is always No, consumers must not expect login account details
 				// from this context.
-				return ResolveLoginAccount.No;
+				return SolviVio.Configuration.AccountHelper.ResolveLoginAccount.AtServerOnly;
 			}
 		}
 

@@ -525,7 +525,7 @@ namespace SolviVio.Common
             // with false and leave the result unchanged. Other finding types are ignored.
             foreach (var result in scja.Validate(vault, item))
             {
-                if (result.Type == Configuration.ValidationFindingType.Failure)
+                if (result.Type == Configuration.ValidationFindingType.Error)
                 {
                     isSuccess = false;
                     validationResult.ReportCustomFailure(configuration, itemType, result.Reference, result.Description, true);

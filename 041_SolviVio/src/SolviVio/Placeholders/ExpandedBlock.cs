@@ -28,7 +28,7 @@ namespace SolviVio.Placeholders
             Block source,
             IExpansionContext context,
             List<ExpandedPlaceholderTemplateNode> expandedChildNodes,
-            List<PlaceholderExpansionIssue> issues
+            List<PlaceholderExpansionIssue> issues = null
         ) : base(source, context, expandedChildNodes, issues)
         {
         }

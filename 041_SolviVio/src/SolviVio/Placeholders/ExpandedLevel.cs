@@ -76,8 +76,8 @@ namespace SolviVio.Placeholders
 			PlaceholderLevel source,
 			IExpansionContext context,
 			IExpansionContext results,
-			List<ExpandedPlaceholderTemplateNode> expandedChildNodes,
-			List<PlaceholderExpansionIssue> issues
+			List<ExpandedPlaceholderTemplateNode> expandedChildNodes = null,
+			List<PlaceholderExpansionIssue> issues = null
 		) : base(source, context, expandedChildNodes, issues)
 		{
 			// Results may be null; both Text and GetExpandedValues handle that case.

@@ -24,7 +24,7 @@ namespace SolviVio.Placeholders
             PlaceholderTemplate source,
             IExpansionContext context,
             List<ExpandedPlaceholderTemplateNode> expandedChildNodes,
-            List<PlaceholderExpansionIssue> issues
+            List<PlaceholderExpansionIssue> issues = null
         )
             : base(source, context, expandedChildNodes, issues)
         { }

@@ -79,7 +79,7 @@ namespace SolviVio.Placeholders
             PlaceholderTemplateNode source,
             IExpansionContext context,
             List<ExpandedPlaceholderTemplateNode> expandedChildNodes,
-            List<PlaceholderExpansionIssue> issues)
+            List<PlaceholderExpansionIssue> issues = null)
         {
             if (source == null)
             {

@@ -123,7 +123,113 @@ namespace SolviVio.Placeholders
 		/// <summary>
 		/// Used internally for restrictions.
 		/// </summary>
-		PropertyValue = 16
+		PropertyValue = 16,
+
+		/// <summary>
+		/// Array.
+		/// </summary>
+		Array = 17,
+
+		/// <summary>
+		/// Empty.
+		/// </summary>
+		Empty = 18,
+
+		/// <summary>
+		/// Float collection.
+		/// </summary>
+		FloatCollection = 19,
+
+		/// <summary>
+		/// Integer collection.
+		/// </summary>
+		IntegerCollection = 20,
+
+		/// <summary>
+		/// Lookup item context.
+		/// </summary>
+		LookupItemContext = 21,
+
+		/// <summary>
+		/// Normal text.
+		/// </summary>
+		NormalText = 22,
+
+		/// <summary>
+		/// Object collection.
+		/// </summary>
+		ObjectCollection = 23,
+
+		/// <summary>
+		/// Object context.
+		/// </summary>
+		ObjectContext = 24,
+
+		/// <summary>
+		/// Object reference.
+		/// </summary>
+		ObjectReference = 25,
+
+		/// <summary>
+		/// Objects.
+		/// </summary>
+		Objects = 26,
+
+		/// <summary>
+		/// Objver.
+		/// </summary>
+		Objver = 27,
+
+		/// <summary>
+		/// Parameterless.
+		/// </summary>
+		Parameterless = 28,
+
+		/// <summary>
+		/// String.
+		/// </summary>
+		String = 29,
+
+		/// <summary>
+		/// Typed value.
+		/// </summary>
+		TypedValue = 30,
+
+		/// <summary>
+		/// Unexpandable.
+		/// </summary>
+		Unexpandable = 31,
+
+		/// <summary>
+		/// Unformatted integer.
+		/// </summary>
+		UnformattedInteger = 32,
+
+		/// <summary>
+		/// Unique value.
+		/// </summary>
+		UniqueValue = 33,
+
+		/// <summary>
+		/// User reference.
+		/// </summary>
+		UserReference = 34,
+
+		/// <summary>
+		/// Value list.
+		/// </summary>
+		ValueList = 35,
+
+		/// <summary>
+		/// Vault.
+		/// </summary>
+		Vault = 36,
+
+		/// <summary>
+		/// Zero context.
+		/// </summary>
+		ZeroContext = 37
+
 	}
 
 	/// <summary>
@@ -150,6 +256,67 @@ namespace SolviVio.Placeholders
 		/// <summary>
 		/// {ValueList.Property.ExpansionContext}
 		/// </summary>
-		ComplexCurly = 3
+		ComplexCurly = 3,
+
+		/// <summary>
+		/// Command.
+		/// </summary>
+		Command = 4,
+
+		/// <summary>
+		/// Complex string.
+		/// </summary>
+		ComplexString = 5,
+
+		/// <summary>
+		/// Indexed.
+		/// </summary>
+		Indexed = 6,
+
+		/// <summary>
+		/// Input.
+		/// </summary>
+		Input = 7,
+
+		/// <summary>
+		/// Parameter.
+		/// </summary>
+		Parameter = 8,
+
+		/// <summary>
+		/// Property.
+		/// </summary>
+		Property = 9,
+
+		/// <summary>
+		/// Resolved.
+		/// </summary>
+		Resolved = 10,
+
+		/// <summary>
+		/// Simple without qualifier.
+		/// </summary>
+		SimpleWithoutQualifier = 11,
+
+		/// <summary>
+		/// String parameter.
+		/// </summary>
+		StringParameter = 12,
+
+		/// <summary>
+		/// Vaf.
+		/// </summary>
+		Vaf = 13,
+
+		/// <summary>
+		/// With qualifier delimited.
+		/// </summary>
+		WithQualifierDelimited = 14,
+
+		/// <summary>
+		/// With qualifier no delimiter.
+		/// </summary>
+		WithQualifierNoDelimiter = 15
+
 	}
 }

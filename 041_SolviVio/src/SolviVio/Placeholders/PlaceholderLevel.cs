@@ -25,13 +25,13 @@ namespace SolviVio.Placeholders
                 System.Guid g;
                 // A parameter in braced GUID form is written without extra braces; the constructor
                 // adds braces to hyphenated GUIDs, so both forms round-trip as %CMD_{guid}.
-                if (this.LevelType == Configuration.Placeholders.PlaceholderLevelType.WithQualifierNoDelimiter
+                if (this.LevelType == PlaceholderLevelType.WithQualifierNoDelimiter
                     || Guid.TryParseExact(this.Parameter, "B", out g))
                 {
                     // %<COMMAND>_<IDENTIFIER/> e.g. %P_844
                     return this.Command + "_" + this.Parameter;
                 }
-                else if (this.LevelType == Configuration.Placeholders.PlaceholderLevelType.WithQualifierDelimited)
+                else if (this.LevelType == PlaceholderLevelType.WithQualifierDelimited)
                 {
                     // %<COMMAND>_{<IDENTIFIER/>} e.g. %P_{p844}
                     return this.Command + "_{" + this.Parameter + "}";
@@ -50,7 +50,7 @@ namespace SolviVio.Placeholders
         /// <summary>
         /// Gets expansion ContextTypes that this node accepts.
         /// </summary>
-        public Configuration.Placeholders.ExpansionContextType[] AcceptsContextTypes { get => this.Handler.AcceptsContextTypes; }
+        public ExpansionContextType[] AcceptsContextTypes { get => this.Handler.AcceptsContextTypes; }
 
         /// <summary>
         /// Gets parent placeholder node.
@@ -60,7 +60,7 @@ namespace SolviVio.Placeholders
         /// <summary>
         /// Gets the placeholder level type.
         /// </summary>
-        public Configuration.Placeholders.PlaceholderLevelType LevelType { get; private set; }
+        public PlaceholderLevelType LevelType { get; private set; }
 
         /// <summary>
         /// Gets the command parsed from the placeholder part.
@@ -75,7 +75,7 @@ namespace SolviVio.Placeholders
         /// <summary>
         /// Gets the context type of the command.
         /// </summary>
-		public Configuration.Placeholders.ExpansionContextType ContextType { get => this.Handler.ContextType; }
+		public ExpansionContextType ContextType { get => this.Handler.ContextType; }
 
         /// <summary>
         /// Gets the placeholder command handler.
@@ -90,7 +90,7 @@ namespace SolviVio.Placeholders
         /// <param name="levelType">Level type.</param>
         /// <param name="command">Command.</param>
         /// <param name="param">Parameter.</param>
-        public PlaceholderLevel(Placeholder placeholder, PlaceholderCommandHandler handler, Configuration.Placeholders.PlaceholderLevelType levelType, string command, string param = null) : base(placeholder)
+        public PlaceholderLevel(Placeholder placeholder, PlaceholderCommandHandler handler, PlaceholderLevelType levelType, string command, string param = null) : base(placeholder)
         {
             if (handler == null)
             {
@@ -138,7 +138,7 @@ namespace SolviVio.Placeholders
             {
                 var issues = new List<PlaceholderExpansionIssue>();
                 // A zero context means there is nothing to expand, so no issue is reported for it.
-                if (context.ContextType != Configuration.Placeholders.ExpansionContextType.ZeroContext)
+                if (context.ContextType != ExpansionContextType.ZeroContext)
                 {
                     // The context is not supported by this level. Report an issue.
                     issues.Add(
@@ -199,9 +199,9 @@ namespace SolviVio.Placeholders
             }
 
             // Context types on which a placeholder level cannot be expanded.
-            if (context.ContextType == Configuration.Placeholders.ExpansionContextType.ObjectContext
-                || context.ContextType == Configuration.Placeholders.ExpansionContextType.LookupItemContext
-                || context.ContextType == default(Configuration.Placeholders.ExpansionContextType))
+            if (context.ContextType == ExpansionContextType.ObjectContext
+                || context.ContextType == ExpansionContextType.LookupItemContext
+                || context.ContextType == default(ExpansionContextType))
             {
                 return false;
             }
@@ -210,8 +210,8 @@ namespace SolviVio.Placeholders
             return
                 this.AcceptsContextTypes == null
                 || this.AcceptsContextTypes.Length == 0
-                || this.AcceptsContextTypes.Contains(Configuration.Placeholders.ExpansionContextType.ObjectContext)
-                || this.AcceptsContextTypes.Contains(Configuration.Placeholders.ExpansionContextType.ZeroContext)
+                || this.AcceptsContextTypes.Contains(ExpansionContextType.ObjectContext)
+                || this.AcceptsContextTypes.Contains(ExpansionContextType.ZeroContext)
                 || this.AcceptsContextTypes.Contains(context.ContextType);
         }
     }

@@ -213,19 +213,19 @@ namespace SolviVio.Placeholders
                 // a plain command.
                 if (cmdD.Success && qD.Success)
                 {
-                    level.Type = Configuration.Placeholders.PlaceholderLevelType.WithQualifierNoDelimiter;
+                    level.Type = PlaceholderLevelType.WithQualifierNoDelimiter;
                     level.Command = cmdD.Value;
                     level.Parameter = qD.Value;
                 }
                 else if (cmdC.Success && qC.Success)
                 {
-                    level.Type = Configuration.Placeholders.PlaceholderLevelType.WithQualifierDelimited;
+                    level.Type = PlaceholderLevelType.WithQualifierDelimited;
                     level.Command = cmdC.Value;
                     level.Parameter = qC.Value;
                 }
                 else if (cmdS.Success)
                 {
-                    level.Type = Configuration.Placeholders.PlaceholderLevelType.SimpleWithoutQualifier;
+                    level.Type = PlaceholderLevelType.SimpleWithoutQualifier;
                     level.Command = cmdS.Value;
                 }
                 levels.Add(level);
@@ -237,7 +237,7 @@ namespace SolviVio.Placeholders
             if (levels.Count == 0)
             {
                 var level = new LevelInfo();
-                level.Type = Configuration.Placeholders.PlaceholderLevelType.SimpleWithoutQualifier;
+                level.Type = PlaceholderLevelType.SimpleWithoutQualifier;
                 level.Command = text.Trim(new char[] { '%' });
                 levels.Add(level);
             }
@@ -264,7 +264,7 @@ namespace SolviVio.Placeholders
     /// </summary>
     public class LevelInfo
     {
-        public Configuration.Placeholders.PlaceholderLevelType Type;
+        public PlaceholderLevelType Type;
         public string Command;
         public string Parameter;
         public PlaceholderCommandHandler Handler;

@@ -46,9 +46,9 @@ namespace SolviVio.Placeholders.Commands
 			}
 			return new ExpandedLevel
 				(
-					level: this.Level,
-					inputContext: context,
-					outputContext: output
+					source: this.Level,
+					context: context,
+					results: output
 				);
 		}
 

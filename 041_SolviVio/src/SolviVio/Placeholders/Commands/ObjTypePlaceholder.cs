@@ -82,7 +82,7 @@ namespace SolviVio.Placeholders.Commands
             var objTypePropDefs = propDefIdsByVaultGuidAndObjTypeId[Vault.GetGUID()][ObjType.ID];
 
             // For each expanded object..
-            foreach (var expandedObject in cache.Resolve(context as ObjectContext, Settings.UserSession, convertToPrimary: true))
+            foreach (var expandedObject in cache.Resolve(context as ObjectContext, Settings.UserSession, true))
             {
                 // Get each valid property value that is based on a value list.
                 foreach (PropertyValue pv in expandedObject.Properties)

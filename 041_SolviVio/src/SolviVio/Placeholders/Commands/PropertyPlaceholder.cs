@@ -38,7 +38,7 @@ namespace SolviVio.Placeholders.Commands
             var outContext = ExpansionContext.Factory(this.ContextType);
             // Objects are read in the user session and converted to primary, so hidden or
             // alternate versions do not leak values.
-            foreach (var expandedObject in cache.Resolve(context as ObjectContext, Settings.UserSession, convertToPrimary: true))
+            foreach (var expandedObject in cache.Resolve(context as ObjectContext, Settings.UserSession, true))
             {
                 // Does the object have the given property?
                 PropertyValue propertyValue = null;
