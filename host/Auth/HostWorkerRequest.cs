@@ -35,6 +35,15 @@ namespace CyviRel.Host.Auth
 
 		public HttpContext CreateContext() => new HttpContext( this );
 
+		/// <summary>Runs the handler on this request and sends the response.</summary>
+		public HostWorkerRequest Process( IHttpHandler handler )
+		{
+			var context = CreateContext();
+			handler.ProcessRequest( context );
+			context.Response.Flush();
+			return this;
+		}
+
 		public override string GetUriPath() => url.AbsolutePath;
 		public override string GetQueryString() => url.Query.TrimStart( '?' );
 		public override string GetRawUrl() => url.PathAndQuery;

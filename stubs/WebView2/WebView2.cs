@@ -145,8 +145,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
 	public class WebView2 : Control, ISupportInitialize
 	{
-		private SynchronizationContext context;
-
 		public CoreWebView2 CoreWebView2 { get; private set; }
 		public CoreWebView2CreationProperties CreationProperties { get; set; }
 		public Color DefaultBackgroundColor { get; set; }
@@ -160,17 +158,27 @@ namespace Microsoft.Web.WebView2.WinForms
 		public void BeginInit() { }
 		public void EndInit() { }
 
-		/// <summary>Initialization completes through the thread's message loop, as the real control's does.</summary>
+		/// <summary>
+		/// Initialization completes through the message loop of the control's thread once its
+		/// window exists, as the real control's does.
+		/// </summary>
 		public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
 		{
-			context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
 			CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment());
 			var done = new TaskCompletionSource<bool>();
-			context.Post(_ =>
+			MethodInvoker complete = () =>
 			{
 				CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null));
 				done.TrySetResult(true);
-			}, null);
+			};
+			if (IsHandleCreated)
+				BeginInvoke(complete);
+			else
+			{
+				EventHandler created = null;
+				created = (s, e) => { HandleCreated -= created; BeginInvoke(complete); };
+				HandleCreated += created;
+			}
 			return done.Task;
 		}
 
@@ -178,9 +186,14 @@ namespace Microsoft.Web.WebView2.WinForms
 
 		internal void OnUiThread(Action action)
 		{
-			if (IsDisposed)
+			if (IsDisposed || !IsHandleCreated)
 				return;
-			context.Send(_ => { if (!IsDisposed) action(); }, null);
+			try
+			{
+				Invoke((MethodInvoker)(() => { if (!IsDisposed) action(); }));
+			}
+			catch (ObjectDisposedException) { }
+			catch (InvalidOperationException) { }
 		}
 
 		internal void RaiseNavigationStarting(CoreWebView2NavigationStartingEventArgs e) => NavigationStarting?.Invoke(this, e);
