@@ -76,7 +76,7 @@ namespace BackendServers.Llm
 				case "/ask":
 				{
 					var json = request.Json;
-					var question = Words((string)json["Question"]);
+					var question = new HashSet<string>(Words((string)json["Question"]).Where(w => w.Length > 3));
 					var best = Texts(json).SelectMany(Sentences).OrderByDescending(s => Words(s).Count(question.Contains)).FirstOrDefault();
 					if (best == null || Words(best).Count(question.Contains) == 0)
 						return Json(Error("answer", "The answer was not found in the text.", 10));
