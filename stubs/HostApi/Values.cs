@@ -166,7 +166,7 @@ namespace MFilesAPI
 		public string ExternalRepositoryObjectID { get; set; } = "";
 
 		/// <summary>True when the lookup points at an object in an external repository not managed by the vault.</summary>
-		public bool IsUnmanagedReference() => !string.IsNullOrEmpty( ExternalRepositoryName ) || ObjectFlags.HasFlag( MFSpecialObjectFlag.MFSpecialObjectFlagUnmanagedReference );
+		public bool IsUnmanagedReference() => !string.IsNullOrEmpty( ExternalRepositoryName );
 
 		public string GetFormattedDisplayValue( bool includeDisplayID, bool includeVersion, bool includeDeletedMark ) =>
 			DisplayValue + ( includeDisplayID && DisplayIDAvailable ? " (" + DisplayID + ")" : "" ) +
