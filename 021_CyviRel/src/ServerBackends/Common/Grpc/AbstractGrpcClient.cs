@@ -52,7 +52,7 @@ namespace CyviRel.ServerBackends.Common.Grpc
             var channel = new Channel(GetHost(endpoint), port, port == 443 ? new SslCredentials() : ChannelCredentials.Insecure);
             try
             {
-                await CheckHealthAsync(channel, string.Empty, DateTime.UtcNow.AddSeconds(10), CancellationToken.None).ConfigureAwait(false);
+                await CheckHealthAsync(channel, string.Empty, DateTime.UtcNow.AddSeconds(5), CancellationToken.None).ConfigureAwait(false);
                 return true;
             }
             catch (RpcException ex)
