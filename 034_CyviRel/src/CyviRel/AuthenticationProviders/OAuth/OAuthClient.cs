@@ -1,5 +1,4 @@
 using CyviRel.AuthenticationProviders.Common;
-using CyviRel.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -549,7 +548,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 
                 // Before Windows 11, the hidden off-screen dialog is shown and closed to let this
                 // process take foreground activation so the login form can come to the front.
-                if (!CyviRel.Common.SystemHelper.IsWindows11OrLater())
+                if (!SystemEnvironmentHelper.IsWindows11OrLater())
                 {
                     using (var activateForm = new ActivateForm()
                     {

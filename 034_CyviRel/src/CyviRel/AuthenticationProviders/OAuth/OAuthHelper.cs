@@ -74,6 +74,18 @@ namespace CyviRel.AuthenticationProviders.OAuth
 			return d;
 		}
 
+		/// <summary>
+		///     Reads a JSON object (e.g. a user info response) into claim names and values. Values
+		///     that are not strings keep their JSON text.
+		/// </summary>
+		public static IDictionary<string, string> DeserializeObject( string json )
+		{
+			var d = new Dictionary<string, string>();
+			foreach ( var property in Newtonsoft.Json.Linq.JObject.Parse( json ).Properties() )
+				d.Add( property.Name, property.Value.Type == Newtonsoft.Json.Linq.JTokenType.String ? ( string ) property.Value : property.Value.ToString( Newtonsoft.Json.Formatting.None ) );
+			return d;
+		}
+
 		private static string B64UrlEncode( byte[] bytes )
 		{
 			return Convert

@@ -124,10 +124,10 @@ namespace CyviRel.AuthenticationProviders.OAuth
 						// the real validation below raises its own error.
 						try
 						{
-							var jwt = handler.ReadJwtToken(token);
+							var unverifiedJwt = handler.ReadJwtToken(token);
 
 							IStringDictionary unverifiedClaims = new StringDictionary();
-                            AddClaimsToStringDictionary(jwt, unverifiedClaims);
+                            AddClaimsToStringDictionary(unverifiedJwt, unverifiedClaims);
 
                             Common.Helper.LogClaims(configuration, unverifiedClaims, "OAuth\n\nUnverified claims (before token validation)");
 						}
@@ -496,7 +496,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 				{
 					Common.Helper.WriteToApplicationLog(string.Format("OAuth\n\nThe \"IdentityProviderMetadata\" value \"{0}\" refers to XML metadata, most likely SAML V2.0 identity provider metadata. It is recommended that you modify the \"IdentityProviderMetadata\" setting to refer to the OpenID Provider metadata URI instead. The OpenID Provider metadata URI typically ends with \"/.well-known/openid-configuration\" instead of \"/federationmetadata/2007-06/federationmetadata.xml\".", identityProviderMetadata), System.Diagnostics.EventLogEntryType.Warning, enableLogging);
 				}
-				SamlHelper.ReadConfigurationFromMetadata(Protocol.SAML_V2_0, configuration, ref commonConfiguration, ref serverConfiguration);
+				SamlHelper.ReadConfigurationFromMetadata(Protocol.OAuth, configuration, out commonConfiguration, out serverConfiguration);
 				clientConfiguration = null;
 				return;
 			}
