@@ -98,13 +98,19 @@ namespace CyviRel.Extensibility.ExternalRepositories
 	[Serializable]
 	public enum ExtensionAuthenticationMode
 	{
+		/// <summary>Anonymous access; the indexer needs no account of its own either.</summary>
 		NoAuthentication = 0,
-		UseCommonAuthentication,
-		UseUserAuthentication,
-		CommonUser,
-		CommonAccount,
-		CommonIndexer,
-		UsingOtherCredentials,
+		CommonIndexer = NoAuthentication,
+
+		/// <summary>Everyone uses the common account, which must be signed in.</summary>
+		UseCommonAuthentication = 1,
+		CommonUser = UseCommonAuthentication,
+		CommonAccount = UseCommonAuthentication,
+
+		/// <summary>Each user signs in; the indexer signs in with an account of its own.</summary>
+		UseUserAuthentication = 2,
+		UsingOtherCredentials = UseUserAuthentication,
+
 		Basic,
 		Windows,
 		ActiveDirectory,

@@ -50,7 +50,7 @@ namespace CyviRel.Extensibility.Framework.Applications
             this.CurrentUserID = this.CurrentUserSessionInfo.UserID;
             this.ApplicationContext = applicationContext;
             // Login accounts are resolved starting from the vault.
-            this.ResolveLoginAccount = ResolveLoginAccount.StartingFromVault;
+            this.ResolveLoginAccount = SolviVio.Configuration.AccountHelper.ResolveLoginAccount.StartingFromVault;
         }
     }
 }

@@ -95,7 +95,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 				}
 
 				// ERROR - Fatal error in host
-				if (null != this.StatusInHost && this.StatusInHost.State != CyviRel.Extensibility.ExternalRepositories.ConnectionState.NoConfiguration)
+				if (null != this.StatusInHost && this.StatusInHost.State != CyviRel.Extensibility.ExternalRepositories.ConnectionState.Enabled)
 				{
 					return DomainStatus.Error;
 				}

@@ -575,8 +575,8 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                 configuration,
                 this.GetConnectionStatusInHost(instanceId),
                 configurationValidationResults,
-                indexer,
                 common,
+                indexer,
                 permissions,
                 false);
         }

@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CyviRel.Extensibility.Applications;
+using CyviRel.Extensibility.Authentication;
+using CyviRel.Extensibility.Framework.Applications;
+using CyviRel.Extensibility.Framework.ExternalObjectTypes;
+using CyviRel.Extensibility.Framework.Terminologies;
+using CyviRel.Extensibility.Framework.Utilities;
+using CyviRel.Host.Extensibility;
+using MFilesAPI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SolviVio.Configuration;
+using Xunit;
+
+namespace Extensibility.Tests
+{
+	/// <summary>
+	/// The extensibility framework as the server drives it: an application is loaded with the
+	/// server's contexts and its services answer the admin configuration extension methods.
+	/// </summary>
+	public class ExtensibilityTests : IDisposable
+	{
+		private readonly string root = Path.Combine( Path.GetTempPath(), "ext-tests-" + Guid.NewGuid().ToString( "N" ) );
+		private readonly Vault vault = HostVault.Create();
+		private HostApplicationContext context;
+
+		private IOperationContext Operation => new HostOperationContext( this.vault );
+
+		public void Dispose()
+		{
+			if( Directory.Exists( this.root ) )
+				Directory.Delete( this.root, true );
+		}
+
+		private T Load<T>( string licence = null ) where T : IApplication, new()
+		{
+			var app = new T();
+			this.context = new HostApplicationContext( this.vault, Guid.NewGuid(), typeof( T ).Name, licence, this.root );
+			app.Initialize( this.Operation, this.context );
+			return app;
+		}
+
+		private static string Call( IService service, IOperationContext operation, string method, string instance, object input = null ) =>
+			( (IExtensionMethodTarget)service ).ExecuteExtensionMethod( operation, instance, method, JsonConvert.SerializeObject( input ?? new { } ) );
+
+		private static string Text( object configuration ) => JsonConvert.SerializeObject( new { text = JsonConvert.SerializeObject( configuration ) } );
+
+		private static string Call( IService service, IOperationContext operation, string method, string instance, string rawInput ) =>
+			( (IExtensionMethodTarget)service ).ExecuteExtensionMethod( operation, instance, method, rawInput );
+
+		[Fact]
+		public void ConfigurationIsStoredAndReadPerInstanceInNamedValueStorage()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+			var folder = Directory.CreateDirectory( Path.Combine( this.root, "watched" ) ).FullName;
+			Call( service, this.Operation, "AddConfiguration", "first" );
+			Call( service, this.Operation, "AddConfiguration", "second" );
+
+			Call( service, this.Operation, "SaveConfiguration", "first", Text( new { enabled = true, displayName = "First", folder } ) );
+
+			// The server's named-value storage holds each instance under the application's and the service's namespace.
+			var ns = this.context.Guid.ToString( "N" ) + "." + service.Guid.ToString( "N" );
+			var first = this.vault.NamedValueStorageOperations.GetNamedValues( MFNamedValueType.MFConfigurationValue, ns + ".first" );
+			var second = this.vault.NamedValueStorageOperations.GetNamedValues( MFNamedValueType.MFConfigurationValue, ns + ".second" );
+			Assert.Contains( "First", (string)first[ "active" ] );
+			Assert.DoesNotContain( "First", (string)second[ "active" ] );
+
+			var loaded = app.ConfigurationManager.LoadConfiguration<SampleConfiguration>( this.Operation, service, "first" );
+			Assert.Equal( folder, loaded.Folder );
+			Assert.True( loaded.Enabled );
+			Assert.Equal( folder, (string)JObject.Parse( Call( service, this.Operation, "GetConfiguration", "first" ) )[ "folder" ] );
+		}
+
+		[Fact]
+		public void AConfigurationThatFailsValidationIsNotSaved()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+			Call( service, this.Operation, "AddConfiguration", "main" );
+
+			var missing = Path.Combine( this.root, "missing" );
+			var findings = Call( service, this.Operation, "ValidateConfiguration", "main", Text( new { displayName = "Main", folder = missing } ) );
+			Assert.Contains( "The folder does not exist", findings );
+			Assert.ThrowsAny<Exception>( () => Call( service, this.Operation, "SaveConfiguration", "main", Text( new { displayName = "Main", folder = missing } ) ) );
+
+			Assert.Equal( "", app.ConfigurationManager.LoadConfiguration<SampleConfiguration>( this.Operation, service, "main" ).Folder );
+		}
+
+		[Fact]
+		public void InstancesAreAddedAndRemoved()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+
+			Call( service, this.Operation, "AddConfiguration", "one" );
+			Call( service, this.Operation, "AddConfiguration", "two" );
+			Assert.Equal( new[] { "one", "two" }, app.ConfigurationManager.GetAvailableConfigurations( this.Operation, service ).OrderBy( i => i ) );
+			Assert.Throws<ArgumentException>( () => Call( service, this.Operation, "AddConfiguration", "one" ) );
+
+			Call( service, this.Operation, "RemoveConfiguration", "one" );
+
+			Assert.Equal( new[] { "two" }, app.ConfigurationManager.GetAvailableConfigurations( this.Operation, service ) );
+			Assert.Equal( new[] { "two" }, service.GetConfigurationInstanceIds( this.Operation, true ) );
+		}
+
+		[Fact]
+		public void AdminCommandsAreDispatchedToTheirHandlers()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+			Call( service, this.Operation, "AddConfiguration", "main" );
+
+			var commands = JArray.Parse( Call( service, this.Operation, "GetCommands", "" ) ).Select( c => (string)c[ "id" ] ).ToList();
+			Assert.Contains( "AddConfiguration", commands );
+
+			Assert.Contains( "folder", Call( service, this.Operation, "GetSchema", "main" ) );
+			Assert.Contains( "\"type\":\"LoadConfiguration\"", Call( service, this.Operation, "LoadDefaultConfiguration", "main" ) );
+			Assert.NotEmpty( Call( service, this.Operation, "GetStatusSummary", "main" ) );
+			Assert.Throws<NotImplementedException>( () => Call( service, this.Operation, "NoSuchMethod", "main" ) );
+		}
+
+		[Fact]
+		public void ValidationFindingsAreCachedByContent()
+		{
+			Load<SampleApplication>();
+			var cache = new ValidationFindingCache<ExternalObjectTypeConfiguration>();
+			var runs = 0;
+			Func<List<ValidationFinding>> validator = () => { runs++; return new List<ValidationFinding>(); };
+			var config = new ExternalObjectTypeConfiguration();
+
+			cache.GetFindings( this.Operation, "a", "{\"x\":1}", config, validator );
+			cache.GetFindings( this.Operation, "b", "{\"x\":1}", config, validator );
+			Assert.Equal( 1, runs );
+
+			cache.GetFindings( this.Operation, "a", "{\"x\":2}", config, validator );
+			Assert.Equal( 2, runs );
+
+			// A change of the metadata structure makes cached findings stale.
+			this.vault.ObjectTypeOperations.AddObjectTypeAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = "Customer", RealObjectType = true } } );
+			cache.GetFindings( this.Operation, "a", "{\"x\":2}", config, validator );
+			Assert.Equal( 3, runs );
+		}
+
+		[Fact]
+		public void ConnectorAuthenticationIsKeptPerSpecialUser()
+		{
+			var app = Load<SampleApplication>();
+			var connector = app.Services.OfType<SampleConnectorService>().Single();
+			Call( connector, this.Operation, "AddConfiguration", "repo" );
+			Call( connector, this.Operation, "SaveConfiguration", "repo", Text( new { declaration = new { enabled = true, displayName = "Repo", authenticationType = "CommonAccount" }, customConfiguration = new { folder = this.root } } ) );
+
+			// Each special user is asked to sign in with what the connection supports for its reason.
+			var indexer = JObject.Parse( Call( connector, this.Operation, "AuthenticateIndexer", "repo" ) ).SelectToken( "directives[0].authenticationOptions[0]" );
+			Assert.Equal( "indexer", (string)indexer[ "accountIdentifier" ] );
+			Assert.Equal( "Sample OAuth", (string)indexer[ "name" ] );
+			var common = JObject.Parse( Call( connector, this.Operation, "AuthenticateCommon", "repo" ) ).SelectToken( "directives[0].authenticationOptions[0]" );
+			Assert.Equal( "common", (string)common[ "accountIdentifier" ] );
+			Assert.Equal( "Sample sign-in", (string)common[ "name" ] );
+
+			// The server keeps what the common user signed in with; the dashboard tells the users apart.
+			this.context.Authentications[ Tuple.Create( "repo", ExtensionAuthenticationSpecialUserType.CommonAccount ) ] =
+				new AuthenticationData( "Sample sign-in", new AuthenticationProperties( new Dictionary<string, string> { { "username", "svc" } } ) );
+			var dashboard = Call( connector, this.Operation, "GetDashboard", "repo" );
+			Assert.Contains( "The common user is <span class=\"status-ok\">authenticated", dashboard );
+			Assert.Contains( "The indexer user is <span class=\"status-error\">not authenticated", dashboard );
+		}
+
+		[Fact]
+		public void TheEmbeddedTerminologyFormsAThesaurus()
+		{
+			var terminology = new TerminologyResourceFileJson( new Dictionary<string, string>
+				{ { TerminologyResourceFileJson.ConfigurationSettings.FileName, "CyviRel.Extensibility.Framework.Terminologies.DefaultTerminology.json" } } );
+			var thesaurus = terminology.Thesaurus;
+
+			Assert.Equal( "Default terminology", thesaurus.DisplayName );
+			Assert.Equal( new[] { "Invoice" }, thesaurus.GetSubTerms( "urn:term:document" ).Select( t => t.DisplayName ) );
+			Assert.Equal( new[] { "Document" }, thesaurus.GetSuperTerms( "urn:term:invoice" ).Select( t => t.DisplayName ) );
+			Assert.Equal( new[] { "Bill" }, thesaurus.GetSynonymTerms( "urn:term:invoice" ).Select( t => t.DisplayName ) );
+			// Synonyms go both ways.
+			Assert.Equal( new[] { "Invoice" }, thesaurus.GetSynonymTerms( "urn:term:bill" ).Select( t => t.DisplayName ) );
+		}
+
+		[Theory]
+		[InlineData( null )]
+		[InlineData( "" )]
+		[InlineData( "{\"LicenseStatus\":2,\"IsValid\":true,\"Application\":\"00000000-0000-0000-0000-000000000000\"}" )]
+		public void ALicensedApplicationRunsNoServicesWithoutAValidLicence( string licence )
+		{
+			var app = Load<SampleLicensedApplication>( licence );
+
+			Assert.Empty( app.Services );
+			var status = app.GetApplicationLicenseStatus();
+			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusValid, status );
+			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusTrial, status );
+			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusGracePeriod, status );
+			// The same application without a licence check runs its services.
+			Assert.NotEmpty( Load<SampleApplication>().Services );
+		}
+	}
+}
