@@ -53,7 +53,8 @@ namespace MFilesAPI
 		MFBuiltInPropertyDefObjectChanged = 89,
 		MFBuiltInPropertyDefSizeOnServerThisVersion = 31,
 		MFBuiltInPropertyDefSizeOnServerAllVersions = 32,
-		MFBuiltInPropertyDefClass = 100
+		MFBuiltInPropertyDefClass = 100,
+		MFBuiltInPropertyDefIsTemplate = 37
 	}
 
 	public enum MFBuiltInValueList

@@ -7,6 +7,10 @@ namespace MFilesAPI
 	public interface IVault
 	{
 		VaultUserOperations UserOperations { get; }
+		VaultUserGroupOperations UserGroupOperations { get; }
+		void DisconnectDevice( string deviceToken );
+		string DetachSession();
+		int GetMetadataStructureItemIDByAlias( MFMetadataStructureItem metadataStructureItemType, string alias, bool raiseErrorIfMultipleMatchesFound );
 	}
 
 	public interface IObjID
@@ -54,6 +58,7 @@ namespace MFilesAPI
 		bool IsUninitialized();
 		Lookups GetValueAsLookups();
 		string GetValueAsLocalizedText();
+		void SetValueToLookup( Lookup lookup );
 	}
 
 	public interface IPropertyValue

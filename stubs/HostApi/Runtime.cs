@@ -97,6 +97,17 @@ namespace MFilesAPI
 		}
 	}
 
+	public partial class VaultObjectOperations
+	{
+		public virtual bool MatchesSearchConditions( ObjVer objVer, SearchConditions searchConditions ) =>
+			MatchesSearchConditionsEx( GetObjectInfo( objVer, false ), searchConditions );
+
+		/// <summary>A link to the object or to one of its files, to the version or to the latest.</summary>
+		public virtual string GetLinkURLForObjectOrFile( ObjOrFileVer objOrFileVer, bool specificVersion, MFilesURLType urlType ) =>
+			GetMFilesURLForObject( objOrFileVer.ObjVer.ObjID, objOrFileVer.ObjVer.Version, specificVersion, urlType )
+			+ ( objOrFileVer.IsFile ? "/" + objOrFileVer.FileVer.ID : "" );
+	}
+
 	public partial class VaultObjectPropertyOperations
 	{
 		public virtual PropertyValuesOfMultipleObjects GetPropertiesOfMultipleObjects( ObjVers objectVersions )
@@ -258,6 +269,127 @@ namespace MFilesAPI
 			RemoveAll();
 			foreach( var p in source )
 				Add( -1, p.Clone() );
+		}
+	}
+}
+
+namespace MFilesAPI
+{
+	public interface IStrings : System.Collections.IEnumerable
+	{
+		int Count { get; }
+		void Remove( int index );
+		void Add( int index, string item );
+	}
+
+	public partial class Strings : IStrings { }
+
+	public partial class ObjectClass
+	{
+		public string ItemGUID => GUID;
+	}
+
+	/// <summary>A file of an object version as a list of files shows it.</summary>
+	public partial class FileClass
+	{
+		public int ID { get; set; }
+		public string DisplayName { get; set; } = "";
+	}
+
+	/// <summary>
+	/// Reads the metadata structure snapshot that the server can hand to an application. This
+	/// in-memory server hands none, so there is nothing to read: the caller then reads the vault.
+	/// </summary>
+	public partial class DeserializerClass
+	{
+		public void SetJson( string json ) => throw new System.NotSupportedException( "This server hands no metadata structure snapshot." );
+		public ObjTypesAdmin GetObjectTypesAdmin() => throw new System.NotSupportedException();
+		public ObjectClasses GetObjectClasses() => throw new System.NotSupportedException();
+		public ObjectClassesAdmin GetObjectClassesAdmin() => throw new System.NotSupportedException();
+		public PropertyDefsAdmin GetPropertyDefsAdmin() => throw new System.NotSupportedException();
+		public WorkflowsAdmin GetWorkflowsAdmin() => throw new System.NotSupportedException();
+		public ValueListItems GetWorkflowGuids() => throw new System.NotSupportedException();
+		public NamedACLsAdmin GetNaclsAdmin() => throw new System.NotSupportedException();
+	}
+}
+
+namespace MFilesAPI
+{
+	public interface IVaultClassOperations
+	{
+		ObjectClassAdmin AddObjectClassAdmin( ObjectClassAdmin objectClass );
+		ObjectClasses GetAllObjectClasses();
+		ObjectClassesAdmin GetAllObjectClassesAdmin();
+		ObjectClasses GetObjectClasses( int objectType );
+		ObjectClassesAdmin GetObjectClassesAdmin( int objectType );
+		void RemoveObjectClassAdmin( int objectClassID );
+		void UpdateObjectClassAdmin( ObjectClassAdmin objectClass );
+		void UpdateObjectNames( int objectClassID );
+	}
+
+	public interface IVaultObjectPropertyOperations { }
+	public interface IVaultObjectTypeOperations { }
+	public interface IVaultPropertyDefOperations { }
+	public interface IVaultUserGroupOperations { }
+	public interface IVaultUserOperations { }
+	public interface IVaultWorkflowOperations { }
+
+	public partial class VaultClassOperations : IVaultClassOperations
+	{
+		public virtual ObjectClassesAdmin GetObjectClassesAdmin( int objectType )
+		{
+			var r = new ObjectClassesAdmin();
+			foreach( var c in vault.classes.Where( c => c.ObjectType == objectType ) )
+				r.Add( -1, c );
+			return r;
+		}
+
+		public virtual void RemoveObjectClassAdmin( int objectClassID )
+		{
+			if( vault.classes.RemoveAll( c => c.ID == objectClassID ) == 0 )
+				throw Errors.NotFound( "Class " + objectClassID );
+			vault.StructureChanged();
+		}
+
+		public virtual void UpdateObjectClassAdmin( ObjectClassAdmin objectClass )
+		{
+			var i = vault.classes.FindIndex( c => c.ID == objectClass.ID );
+			if( i < 0 ) throw Errors.NotFound( "Class " + objectClass.ID );
+			vault.classes[ i ] = objectClass;
+			vault.StructureChanged();
+		}
+
+		/// <summary>Object names are kept as set; nothing is derived from the class's name property here.</summary>
+		public virtual void UpdateObjectNames( int objectClassID ) => GetObjectClass( objectClassID );
+	}
+}
+
+namespace MFilesAPI
+{
+	public partial class Vault
+	{
+		/// <summary>Devices are not connected to this in-process vault.</summary>
+		public virtual void DisconnectDevice( string deviceToken ) => throw new NotSupportedException( "No devices are connected to the in-memory vault." );
+
+		/// <summary>Sessions of this in-process vault cannot be detached.</summary>
+		public virtual string DetachSession() => throw new NotSupportedException( "Sessions of the in-memory vault cannot be detached." );
+
+		/// <summary>The ID of the structure item with the alias, or -1.</summary>
+		public virtual int GetMetadataStructureItemIDByAlias( MFMetadataStructureItem metadataStructureItemType, string alias, bool raiseErrorIfMultipleMatchesFound )
+		{
+			switch( metadataStructureItemType )
+			{
+				case MFMetadataStructureItem.MFMetadataStructureItemObjectType:
+				case MFMetadataStructureItem.MFMetadataStructureItemValueList: return ObjectTypeOperations.GetObjectTypeIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemPropertyDef: return PropertyDefOperations.GetPropertyDefIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemClass: return ClassOperations.GetObjectClassIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemWorkflow: return WorkflowOperations.GetWorkflowIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemState: return WorkflowOperations.GetWorkflowStateIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemStateTransition: return WorkflowOperations.GetWorkflowStateTransitionIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemNamedACL: return NamedACLOperations.GetNamedACLIDByAlias( alias );
+				case MFMetadataStructureItem.MFMetadataStructureItemUserGroup: return UserGroupOperations.GetUserGroupIDByAlias( alias );
+				default: return -1;
+			}
 		}
 	}
 }

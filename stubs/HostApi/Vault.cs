@@ -197,11 +197,11 @@ namespace MFilesAPI
 		public virtual string GetVaultLanguageCode() => vault.LanguageCode;
 
 		/// <summary>The users the given user substitutes for.</summary>
-		public virtual IDs GetUsersBySubstituteUser( int substituteUserID )
+		public virtual UserOrUserGroupIDs GetUsersBySubstituteUser( int substituteUserID )
 		{
-			var r = new IDs();
+			var r = new UserOrUserGroupIDs();
 			foreach( var kv in vault.substitutes.Where( kv => kv.Value.Contains( substituteUserID ) ) )
-				r.Add( -1, kv.Key );
+				r.Add( -1, new UserOrUserGroupID { UserOrGroupID = kv.Key } );
 			return r;
 		}
 	}
@@ -519,12 +519,13 @@ namespace MFilesAPI
 			return workflow;
 		}
 
-		public virtual void UpdateWorkflowAdmin( WorkflowAdmin workflow )
+		public virtual WorkflowAdmin UpdateWorkflowAdmin( WorkflowAdmin workflow )
 		{
 			var i = vault.workflows.FindIndex( w => w.Workflow.ID == workflow.Workflow.ID );
 			if( i < 0 ) throw Errors.NotFound( "Workflow " + workflow.Workflow.ID );
 			vault.workflows[ i ] = workflow;
 			vault.StructureChanged();
+			return workflow;
 		}
 	}
 

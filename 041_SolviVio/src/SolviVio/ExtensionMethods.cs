@@ -137,6 +137,38 @@ namespace SolviVio
 		}
 
 		/// <summary>
+		/// Adds a lookup to the property, creating a multi-select lookup value when the property is not there.
+		/// </summary>
+		public static bool AddLookup(this PropertyValues propertyValues, int propertyDef, int item, int version = -1)
+		{
+			var property = propertyValues.GetProperty(propertyDef);
+			if (property == null)
+			{
+				property = new PropertyValue { PropertyDef = propertyDef };
+				property.Value.SetValue(MFDataType.MFDatatypeMultiSelectLookup, new Lookups());
+				propertyValues.Add(-1, property);
+			}
+			return property.AddLookup(item, version);
+		}
+
+		/// <summary>
+		/// Adds a lookup to the object version's object, to that version when <paramref name="exactVersion"/> is set, else to the latest.
+		/// </summary>
+		public static bool AddLookup(this PropertyValues propertyValues, int propertyDef, ObjVer item, bool exactVersion)
+		{
+			return propertyValues.AddLookup(propertyDef, item.ID, exactVersion ? item.Version : -1);
+		}
+
+		/// <summary>
+		/// Removes a lookup from the property; false when the property or the lookup is not there.
+		/// </summary>
+		public static bool RemoveLookup(this PropertyValues propertyValues, int propertyDef, int item)
+		{
+			var property = propertyValues.GetProperty(propertyDef);
+			return property != null && property.RemoveLookup(item);
+		}
+
+		/// <summary>
 		/// The values as readable text: one "property: value" per line.
 		/// </summary>
 		public static string ToStringEx(this PropertyValues propertyValues)

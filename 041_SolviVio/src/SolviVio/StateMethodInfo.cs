@@ -98,7 +98,7 @@ namespace SolviVio
 					this.runActionMethod(environment);
 
 					trace?.TraceAfterStateRunAction(environment.ActivityID.DisplayValue, methodStateVer);
-					this.log?.Trace("State action complete.");
+					this.log?.Trace($"State action complete.");
 					// True is returned even though the action produces no value; callers read it
 					// as "this method handled the state".
 					return true;
@@ -106,7 +106,7 @@ namespace SolviVio
 				catch (ScriptCancellationException)
 				{
 					trace?.TraceAfterStateRunAction(environment.ActivityID.DisplayValue, methodStateVer, "State action was cancelled.");
-					this.log?.Trace("State action was cancelled.");
+					this.log?.Trace($"State action was cancelled.");
 					throw;
 				}
 				catch (Exception e)
@@ -159,7 +159,7 @@ namespace SolviVio
 				catch (ScriptCancellationException)
 				{
 					trace?.TraceAfterStatePreConditions(environment.ActivityID.DisplayValue, methodStateVer, "State pre-conditions check was cancelled.");
-					this.log?.Trace("State pre-conditions check was cancelled.");
+					this.log?.Trace($"State pre-conditions check was cancelled.");
 					throw;
 				}
 				catch (Exception e)
@@ -209,7 +209,7 @@ namespace SolviVio
 				catch (ScriptCancellationException)
 				{
 					trace?.TraceAfterStatePostConditions(environment.ActivityID.DisplayValue, methodStateVer, "State post-conditions check was cancelled.");
-					this.log?.Trace("State post-conditions check was cancelled.");
+					this.log?.Trace($"State post-conditions check was cancelled.");
 					throw;
 				}
 				catch (Exception e)

@@ -66,7 +66,7 @@ namespace SolviVio
 				catch (ScriptCancellationException)
 				{
 					trace?.TraceAfterAutomaticStateTransitionTrigger(environment.ActivityID.DisplayValue, methodStmtVer, "State transition was cancelled.");
-					this.log?.Trace("State transition was cancelled.");
+					this.log?.Trace($"State transition was cancelled.");
 					throw;
 				}
 				catch (Exception e)

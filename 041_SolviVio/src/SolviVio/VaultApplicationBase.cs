@@ -3390,7 +3390,7 @@ namespace SolviVio
 			return new SolviVio.Configuration.ConfigurationStorageInVault(
 				MFilesAPI.MFNamedValueType.MFAdminConfiguration,
 				null,
-				SolviVio.Configuration.ConfigurationStorageInVault.ConfigurationIDCombiningMode.Combine); 
+				SolviVio.Configuration.ConfigurationStorageInVault.ConfigurationIDCombiningMode.ConfigNamespaceAndConfigKeyCombinedAsID); 
 		} // CreateConfigurationStorage
 
 		/// <summary>

@@ -316,7 +316,8 @@ namespace SolviVio.AdminConfigurations
 				(
 					GetType().GetMethod(nameof(RouteRequest)),	// The function to call
 					this,									// The instance of the class to call for
-					MFVaultAccess.MFVaultAccessNone				// Required access (special case MFVaultAccessNone)
+					MFVaultAccess.MFVaultAccessNone,			// Required access (special case MFVaultAccessNone)
+					false
 				)
 			);
 		}

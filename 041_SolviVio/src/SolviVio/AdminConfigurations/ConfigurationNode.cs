@@ -209,7 +209,7 @@ namespace SolviVio.AdminConfigurations
 			// Validate using the standard mechanisms.
 			this.MetadataStructureValidator.ValidateItem(
 				vault, configuration.GetType().FullName, configuration, result,
-				null);
+				containingAssemblies: null);
 
 			// Return our validation findings.
 			return result;
@@ -355,7 +355,7 @@ namespace SolviVio.AdminConfigurations
 				CurrentConfiguration.GetType().FullName,
 				CurrentConfiguration,
 				CurrentValidationResults,
-				null);
+				containingAssemblies: null);
 		}
 	}
 }

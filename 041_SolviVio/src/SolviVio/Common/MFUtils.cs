@@ -114,7 +114,7 @@ namespace SolviVio.Common
 		/// <summary>
 		/// True when the exception tells that access was denied.
 		/// </summary>
-		public static bool IsMFilesAccessDeniedError(Exception ex)
+		public static bool IsMFilesAccessDeniedError(this Exception ex)
 		{
 			return IsMFilesError(ex, MFErrorCodes.AccessDenied) || IsMFilesError(ex, MFErrorCodes.AccessDenied2);
 		}

@@ -132,6 +132,14 @@ namespace SolviVio.Common
 		{
 			return this.info != null ? this.info.Title : this.ObjVer.ToString(true);
 		}
+
+		/// <summary>
+		/// The title, or with <paramref name="parsable"/> the object version as "(type-id-version)".
+		/// </summary>
+		public string ToString(bool parsable)
+		{
+			return parsable ? this.ObjVer.ToString(true) : this.ToString();
+		}
 		#endregion Identity
 
 		#region Loading
@@ -258,6 +266,9 @@ namespace SolviVio.Common
 		/// <summary> The workflow state of the object, or -1 when it has none. </summary>
 		public int State => this.GetLookupID((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState);
 
+		/// <summary> True when the object is of the object type. </summary>
+		public bool IsType(int objectType) => this.Type == objectType;
+
 		/// <summary> True when the object is a document template. </summary>
 		public bool IsTemplate => this.GetBool((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefIsTemplate);
 
@@ -295,6 +306,65 @@ namespace SolviVio.Common
 		{
 			var index = this.Properties.IndexOf(propertyDef);
 			return index == -1 ? null : this.Properties[index];
+		}
+
+		/// <summary>
+		/// The value of a built-in property, or null when the object has none.
+		/// </summary>
+		public PropertyValue GetProperty(MFBuiltInPropertyDef propertyDef)
+		{
+			return this.GetProperty((int)propertyDef);
+		}
+
+		/// <summary>
+		/// True when the object has a value (possibly empty) for the property.
+		/// </summary>
+		public bool HasProperty(int propertyDef)
+		{
+			return this.GetProperty(propertyDef) != null;
+		}
+
+		/// <summary>
+		/// Gets the property value; false when the object has none for the property.
+		/// </summary>
+		public bool TryGetProperty(int propertyDef, out PropertyValue propertyValue)
+		{
+			propertyValue = this.GetProperty(propertyDef);
+			return propertyValue != null;
+		}
+
+		/// <summary>
+		/// The objects this object refers to (from) and the objects that refer to it (to).
+		/// </summary>
+		public List<ObjVerEx> Relationships(MFRelationshipsMode mode)
+		{
+			var result = new List<ObjVerEx>();
+			if ((mode & MFRelationshipsMode.MFRelationshipsModeFrom) != 0)
+			{
+				foreach (PropertyValue property in this.Properties)
+				{
+					if (property.Value.DataType != MFDataType.MFDatatypeLookup && property.Value.DataType != MFDataType.MFDatatypeMultiSelectLookup)
+						continue;
+					var definition = this.Vault.PropertyDefOperations.GetPropertyDef(property.PropertyDef);
+					if (!definition.BasedOnValueList || !this.Vault.ObjectTypeOperations.GetObjectType(definition.ValueList).RealObjectType)
+						continue;
+					foreach (Lookup lookup in property.Value.GetValueAsLookups())
+						result.Add(new ObjVerEx(this.Vault, lookup));
+				}
+			}
+			if ((mode & MFRelationshipsMode.MFRelationshipsModeTo) != 0)
+			{
+				foreach (ObjectVersion other in this.Vault.ObjectSearchOperations.SearchForObjectsByConditionsEx(new SearchConditions(), MFSearchFlags.MFSearchFlagNone, false))
+				{
+					var otherEx = new ObjVerEx(this.Vault, other);
+					var refers = otherEx.Properties.Cast<PropertyValue>().Any(p =>
+						(p.Value.DataType == MFDataType.MFDatatypeLookup || p.Value.DataType == MFDataType.MFDatatypeMultiSelectLookup)
+						&& p.Value.GetValueAsLookups().Cast<Lookup>().Any(l => l.ObjectType == this.Type && l.Item == this.ID));
+					if (refers)
+						result.Add(otherEx);
+				}
+			}
+			return result;
 		}
 
 		/// <summary>

@@ -314,12 +314,12 @@ namespace SolviVio.Core
 		public virtual ConfigurationDomain.Capabilities GetCapabilities()
 		{
 			return
-				ConfigurationDomain.Capabilities.HasDashboard
-				| ConfigurationDomain.Capabilities.HasEditableConfiguration
-				| ConfigurationDomain.Capabilities.HasValidate
-				| ConfigurationDomain.Capabilities.IsValidatable
-				| ConfigurationDomain.Capabilities.HasStatusSummary
-				| ConfigurationDomain.Capabilities.HasCustomCommands
+				ConfigurationDomain.Capabilities.StatusDashboard
+				| ConfigurationDomain.Capabilities.Configuration
+				| ConfigurationDomain.Capabilities.Validation
+				| ConfigurationDomain.Capabilities.Schema
+				| ConfigurationDomain.Capabilities.StatusDashboard
+				| ConfigurationDomain.Capabilities.Commands
 				;
 		}
 
@@ -542,7 +542,7 @@ namespace SolviVio.Core
 			var result = new DomainStatusSummary();
 			if( !this.IsValid( context.Vault ) )
 			{
-				result.Status = DomainStatus.Problem;
+				result.Status = DomainStatus.Error;
 				result.Label = "Error";
 			}
 

@@ -47,8 +47,8 @@ namespace SolviVio.Placeholders
 					Command = commandName,
 					Name = displayName,
 					CommandTypes = ClientPlaceholderCommand.Types.Simple,
-					InputTypes = handler.AcceptsContextTypes,
-					OutputType = handler.ContextType
+					InputTypes = handler.AcceptsContextTypes.Select(t => (SolviVio.Configuration.Placeholders.ExpansionContextType)t).ToArray(),
+					OutputType = (SolviVio.Configuration.Placeholders.ExpansionContextType)handler.ContextType
 				};
 			}
 			// Every level type above Simple is grouped into one definition; a handler supporting
@@ -59,9 +59,9 @@ namespace SolviVio.Placeholders
 				{
 					Command = commandName,
 					Name = displayName,
-					CommandTypes = cmdTypes.Where(t => t > PlaceholderLevelType.Simple).ToList(),
-					InputTypes = handler.AcceptsContextTypes,
-					OutputType = handler.ContextType
+					CommandTypes = cmdTypes.Where(t => t > PlaceholderLevelType.Simple).Select(t => (SolviVio.Configuration.Placeholders.PlaceholderLevelType)t).ToList(),
+					InputTypes = handler.AcceptsContextTypes.Select(t => (SolviVio.Configuration.Placeholders.ExpansionContextType)t).ToArray(),
+					OutputType = (SolviVio.Configuration.Placeholders.ExpansionContextType)handler.ContextType
 				};
 			}
 		}

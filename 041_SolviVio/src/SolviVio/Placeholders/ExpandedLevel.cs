@@ -67,21 +67,21 @@ namespace SolviVio.Placeholders
 		/// <summary>
 		/// Constructor.
 		/// </summary>
-		/// <param name="source">Source placeholder level expanded.</param>
-		/// <param name="context">Context placeholder level expanded with.</param>
-		/// <param name="results">Results returned from the expansion.</param>
+		/// <param name="level">Source placeholder level expanded.</param>
+		/// <param name="inputContext">Context placeholder level expanded with.</param>
+		/// <param name="outputContext">Results returned from the expansion.</param>
 		/// <param name="expandedChildNodes">Expanded child nodes.</param>
 		/// <param name="issues">Issues encountered during expansion.</param>
 		public ExpandedLevel(
-			PlaceholderLevel source,
-			IExpansionContext context,
-			IExpansionContext results,
+			PlaceholderLevel level,
+			IExpansionContext inputContext,
+			IExpansionContext outputContext,
 			List<ExpandedPlaceholderTemplateNode> expandedChildNodes = null,
 			List<PlaceholderExpansionIssue> issues = null
-		) : base(source, context, expandedChildNodes, issues)
+		) : base(level, inputContext, expandedChildNodes, issues)
 		{
 			// Results may be null; both Text and GetExpandedValues handle that case.
-			this.Results = results;
+			this.Results = outputContext;
 		}
 
     }

@@ -149,7 +149,7 @@ namespace SolviVio.Placeholders
                     );
                 }
 
-                return new ExpandedLevel(this, context, ExpansionContext.None, expansionIssues: issues);
+                return new ExpandedLevel(this, context, ExpansionContext.None, issues: issues);
             }
 
             // Only a valid context reaches the handler, and the handler builds the expanded node

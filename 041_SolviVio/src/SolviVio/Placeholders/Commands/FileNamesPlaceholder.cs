@@ -46,9 +46,9 @@ namespace SolviVio.Placeholders.Commands
 			}
 			return new ExpandedLevel
 				(
-					source: this.Level,
-					context: context,
-					results: output
+					level: this.Level,
+					inputContext: context,
+					outputContext: output
 				);
 		}
 

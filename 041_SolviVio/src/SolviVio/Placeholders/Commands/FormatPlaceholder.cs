@@ -85,7 +85,7 @@ namespace SolviVio.Placeholders.Commands
 			foreach ( var clientDefinition in base.GetClientDefinitions( commandName, displayName ) )
 			{
 				// Change the option constructor.
-				clientDefinition.OptionConstructor = ClientPlaceholderOptionConstructor.Placeholders;
+				clientDefinition.OptionConstructor = ClientPlaceholderOptionConstructor.UserString;
 
 				yield return clientDefinition;
 			}

@@ -205,7 +205,7 @@ namespace SolviVio.Placeholders.Commands
                     Command = commandName,
                     CommandTypes = ClientPlaceholderCommand.Types.Simple,
                     InputTypes = ClientPlaceholderCommand.Inputs.Object,
-                    OutputType = ExpansionContextType.Text,
+                    OutputType = SolviVio.Configuration.Placeholders.ExpansionContextType.Text,
                     Name = displayName,
                     Obsolete = true
                 };
@@ -217,7 +217,7 @@ namespace SolviVio.Placeholders.Commands
                 Command = commandName,
                 CommandTypes = ClientPlaceholderCommand.Types.Simple,
                 InputTypes = ClientPlaceholderCommand.Inputs.Object,
-                OutputType = ExpansionContextType.Text,
+                OutputType = SolviVio.Configuration.Placeholders.ExpansionContextType.Text,
                 Name = displayName
             };
 
@@ -229,8 +229,8 @@ namespace SolviVio.Placeholders.Commands
                 CommandTypes = ClientPlaceholderCommand.Types.Complex,
                 StructureType = MFMetadataStructureItem.MFMetadataStructureItemObjectType,
                 InputTypes = ClientPlaceholderCommand.Inputs.Object,
-                OutputType = ExpansionContextType.Unexpandable,
-                OptionConstructor = ClientPlaceholderOptionConstructor.PlaceholderClientPlaceholderOptionConstructorObjectType,
+                OutputType = SolviVio.Configuration.Placeholders.ExpansionContextType.None,
+                OptionConstructor = ClientPlaceholderOptionConstructor.ObjTypes,
                 SuggestOptions = true,
                 Name = displayName,
                 ValueFormat = ClientPlaceholderCommand.Formats.ParamOnly,

@@ -102,7 +102,7 @@ namespace SolviVio.Placeholders.Commands
             foreach (var baseDefn in base.GetClientDefinitions(commandName, displayName))
             {
                 baseDefn.StructureType = MFMetadataStructureItem.MFMetadataStructureItemPropertyDef;
-                baseDefn.OptionConstructor = ClientPlaceholderOptionConstructor.PlaceholderClientPlaceholderOptionConstructorProperty;
+                baseDefn.OptionConstructor = ClientPlaceholderOptionConstructor.PropertyDefs;
                 baseDefn.SuggestOptions = true;
                 baseDefn.ValueFormat = ClientPlaceholderCommand.Formats.ParamOnly;
                 baseDefn.LabelFormat = ClientPlaceholderCommand.Formats.ParamOnly;

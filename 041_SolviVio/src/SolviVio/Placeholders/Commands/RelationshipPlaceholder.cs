@@ -242,14 +242,14 @@ namespace SolviVio.Placeholders.Commands
 				if ( this.FilterType == typeof( ObjType ) )
 				{
 					clientDefinition.StructureType = MFMetadataStructureItem.MFMetadataStructureItemObjectType;
-					clientDefinition.OptionConstructor = ClientPlaceholderOptionConstructor.ObjectType;
+					clientDefinition.OptionConstructor = ClientPlaceholderOptionConstructor.ObjTypes;
 					clientDefinition.LabelFormat = ClientPlaceholderCommand.Formats.ParamOnly;
 					clientDefinition.RealObjectsOnly = true;
 				}
 				else if ( this.FilterType == typeof( ObjectClass ) )
 				{
 					clientDefinition.StructureType = MFMetadataStructureItem.MFMetadataStructureItemClass;
-					clientDefinition.OptionConstructor = ClientPlaceholderOptionConstructor.Class;
+					clientDefinition.OptionConstructor = ClientPlaceholderOptionConstructor.ObjClasses;
 					clientDefinition.LabelFormat = ClientPlaceholderCommand.Formats.ParamOnly;
 				}
 				yield return clientDefinition;

@@ -100,7 +100,7 @@ namespace SolviVio.Placeholders.Commands
                 // The client picks a workflow state as the option for this command and labels it
                 // in workflow-state format.
                 def.StructureType = MFMetadataStructureItem.MFMetadataStructureItemState;
-                def.OptionConstructor = ClientPlaceholderOptionConstructor.StateValueListType;
+                def.OptionConstructor = ClientPlaceholderOptionConstructor.WorkflowStates;
                 def.LabelFormat = ClientPlaceholderCommand.Formats.WorkflowState; 
                 yield return def;
             }
