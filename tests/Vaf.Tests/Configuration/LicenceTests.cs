@@ -24,6 +24,9 @@ namespace Vaf.Tests.Configuration
 			var refused = Assert.ThrowsAny<Exception>( () => decoder.Decode( Forged ) );
 			Assert.Equal( "License decoding failed.", refused.Message );
 
+			var twoKeys = new LicenseDecoder( LicenseDecoder.EncMode.TwoKey ) { MainKey = UnknownIssuerKey, AltKey = UnknownIssuerKey };
+			Assert.Equal( "License decoding failed.", Assert.ThrowsAny<Exception>( () => twoKeys.Decode( Forged ) ).Message );
+
 			Assert.False( LicenseHelper.ReadLicenseSharedSecret( Forged, UnknownIssuerKey, "secret", out var reason ) );
 			Assert.StartsWith( "Could not read license.", reason );
 			Assert.False( LicenseHelper.ReadLicenseSharedSecret( "not a licence at all", UnknownIssuerKey, "secret", out reason ) );
