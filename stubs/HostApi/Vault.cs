@@ -186,6 +186,15 @@ namespace MFilesAPI
 
 		internal void StructureChanged() => metadataStructureVersion++;
 
+		/// <summary>The one ID an alias names, -1 when none; an alias shared by several items is an error as on the server.</summary>
+		internal static int ByAlias( IEnumerable<int> matches, string alias )
+		{
+			var ids = matches.Distinct().Take( 2 ).ToList();
+			if( ids.Count > 1 )
+				throw new COMException( "Multiple items have the alias \"" + alias + "\". (0x800408F3)", unchecked( (int)0x800408F3 ) );
+			return ids.Count == 1 ? ids[ 0 ] : -1;
+		}
+
 		internal static int NextId<T>( IEnumerable<T> items, Func<T, int> id, int first = 1000 ) =>
 			Math.Max( first, items.Select( id ).DefaultIfEmpty( first - 1 ).Max() + 1 );
 	}
@@ -218,7 +227,7 @@ namespace MFilesAPI
 		public virtual ObjTypeAdmin GetObjectTypeAdmin( int objectType ) => Find( objectType );
 
 		public virtual int GetObjectTypeIDByAlias( string alias ) =>
-			vault.objTypes.Where( o => o.SemanticAliases.Has( alias ) ).Select( o => o.ObjectType.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.objTypes.Where( o => o.SemanticAliases.Has( alias ) ).Select( o => o.ObjectType.ID ), alias );
 
 		public virtual int GetObjectTypeIDByGUID( string objectTypeGuid ) =>
 			vault.objTypes.FirstOrDefault( o => string.Equals( o.ObjectType.GUID, objectTypeGuid, StringComparison.OrdinalIgnoreCase ) )?.ObjectType.ID
@@ -353,7 +362,7 @@ namespace MFilesAPI
 		public virtual PropertyDefAdmin GetPropertyDefAdmin( int propertyDef ) => Find( propertyDef );
 
 		public virtual int GetPropertyDefIDByAlias( string alias ) =>
-			vault.propertyDefs.Where( p => p.SemanticAliases.Has( alias ) ).Select( p => p.PropertyDef.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.propertyDefs.Where( p => p.SemanticAliases.Has( alias ) ).Select( p => p.PropertyDef.ID ), alias );
 
 		public virtual int GetPropertyDefIDByGUID( string propertyDefGuid ) =>
 			vault.propertyDefs.FirstOrDefault( p => string.Equals( p.PropertyDef.GUID, propertyDefGuid, StringComparison.OrdinalIgnoreCase ) )?.PropertyDef.ID
@@ -405,7 +414,7 @@ namespace MFilesAPI
 		public virtual ObjectClassAdmin GetObjectClassAdmin( int objectClass ) => Find( objectClass );
 
 		public virtual int GetObjectClassIDByAlias( string alias ) =>
-			vault.classes.Where( c => c.SemanticAliases.Has( alias ) ).Select( c => c.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.classes.Where( c => c.SemanticAliases.Has( alias ) ).Select( c => c.ID ), alias );
 
 		public virtual int GetObjectClassIDByGUID( string classGuid ) =>
 			vault.classes.FirstOrDefault( c => string.Equals( c.GUID, classGuid, StringComparison.OrdinalIgnoreCase ) )?.ID
@@ -486,21 +495,21 @@ namespace MFilesAPI
 			vault.ValueListItemOperations.GetValueListItems( (int)MFBuiltInValueList.MFBuiltInValueListWorkflows );
 
 		public virtual int GetWorkflowIDByAlias( string alias ) =>
-			vault.workflows.Where( w => w.SemanticAliases.Has( alias ) ).Select( w => w.Workflow.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.workflows.Where( w => w.SemanticAliases.Has( alias ) ).Select( w => w.Workflow.ID ), alias );
 
 		public virtual int GetWorkflowIDByGUID( string workflowGuid ) =>
 			vault.workflows.FirstOrDefault( w => string.Equals( w.Workflow.GUID, workflowGuid, StringComparison.OrdinalIgnoreCase ) )?.Workflow.ID
 			?? throw Errors.NotFound( "Workflow " + workflowGuid );
 
 		public virtual int GetWorkflowStateIDByAlias( string alias ) =>
-			vault.workflows.SelectMany( w => w.States ).Where( s => s.SemanticAliases.Has( alias ) ).Select( s => s.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.workflows.SelectMany( w => w.States ).Where( s => s.SemanticAliases.Has( alias ) ).Select( s => s.ID ), alias );
 
 		public virtual int GetWorkflowStateIDByGUID( string stateGuid ) =>
 			vault.workflows.SelectMany( w => w.States ).FirstOrDefault( s => string.Equals( s.GUID, stateGuid, StringComparison.OrdinalIgnoreCase ) )?.ID
 			?? throw Errors.NotFound( "State " + stateGuid );
 
 		public virtual int GetWorkflowStateTransitionIDByAlias( string alias ) =>
-			vault.workflows.SelectMany( w => w.StateTransitions ).Where( t => t.SemanticAliases.Has( alias ) ).Select( t => t.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.workflows.SelectMany( w => w.StateTransitions ).Where( t => t.SemanticAliases.Has( alias ) ).Select( t => t.ID ), alias );
 
 		public virtual int GetWorkflowStateTransitionIDByGUID( string transitionGuid ) =>
 			vault.workflows.SelectMany( w => w.StateTransitions ).FirstOrDefault( t => string.Equals( t.GUID, transitionGuid, StringComparison.OrdinalIgnoreCase ) )?.ID
@@ -540,7 +549,7 @@ namespace MFilesAPI
 			vault.namedACLs.FirstOrDefault( n => n.NamedACL.ID == namedACL ) ?? throw Errors.NotFound( "Named ACL " + namedACL );
 
 		public virtual int GetNamedACLIDByAlias( string alias ) =>
-			vault.namedACLs.Where( n => n.SemanticAliases.Has( alias ) ).Select( n => n.NamedACL.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.namedACLs.Where( n => n.SemanticAliases.Has( alias ) ).Select( n => n.NamedACL.ID ), alias );
 
 		public virtual int GetNamedACLIDByGUID( string namedACLGuid ) =>
 			vault.namedACLs.FirstOrDefault( n => string.Equals( n.NamedACL.GUID, namedACLGuid, StringComparison.OrdinalIgnoreCase ) )?.NamedACL.ID
@@ -651,7 +660,7 @@ namespace MFilesAPI
 		public virtual UserGroupAdmin GetUserGroupAdmin( int userGroupID ) => Find( userGroupID );
 
 		public virtual int GetUserGroupIDByAlias( string alias ) =>
-			vault.userGroups.Where( g => g.SemanticAliases.Has( alias ) ).Select( g => g.UserGroup.ID ).DefaultIfEmpty( -1 ).First();
+			Vault.ByAlias( vault.userGroups.Where( g => g.SemanticAliases.Has( alias ) ).Select( g => g.UserGroup.ID ), alias );
 
 		public virtual int GetUserGroupIDByGUID( string userGroupGuid ) =>
 			vault.userGroups.FirstOrDefault( g => string.Equals( g.UserGroup.GUID, userGroupGuid, StringComparison.OrdinalIgnoreCase ) )?.UserGroup.ID

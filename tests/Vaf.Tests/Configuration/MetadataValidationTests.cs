@@ -87,6 +87,23 @@ namespace Vaf.Tests.Configuration
 		}
 
 		[Fact]
+		public void AnAliasSharedByTwoItemsIsReported()
+		{
+			var sample = new SampleVault();
+			sample.Vault.PropertyDefOperations.AddPropertyDefAdmin( new MFilesAPI.PropertyDefAdmin
+			{
+				PropertyDef = new MFilesAPI.PropertyDef { Name = "Client" },
+				SemanticAliases = new MFilesAPI.SemanticAliases { Value = "PD.Client" }
+			} );
+			var result = new ValidationResultForValidation();
+
+			var valid = new MetadataStructureValidator().ValidateItem( sample.Vault, "Sample", new References { ByAlias = "PD.Client" }, result );
+
+			Assert.False( valid );
+			Assert.Contains( result.SearchResults.Details, d => d.Error && d.Message.Contains( "PD.Client" ) );
+		}
+
+		[Fact]
 		public void AStateMustBelongToItsWorkflow()
 		{
 			var sample = new SampleVault();
