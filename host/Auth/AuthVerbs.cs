@@ -22,6 +22,8 @@ namespace CyviRel.Host.Auth
 		private static StringDictionary configuration = new StringDictionary();
 		private static IdentityProviderServer idp;
 		private static string[] dialogAnswer;
+		private static IStringDictionary lastClientResult;
+		private static System.Web.SessionState.HttpSessionStateContainer webSession = HostWorkerRequest.NewSession();
 
 		public static AuthenticationBridge Bridge => bridge;
 		public static StringDictionary Configuration => configuration;
@@ -44,7 +46,7 @@ namespace CyviRel.Host.Auth
 			Console.WriteLine( "closed" );
 		}
 
-		[Verb( "auth-config", "key=value ...: set configuration values ({idp} is the identity provider's address, {idp-cert} its certificate)" )]
+		[Verb( "auth-config", "key=value ...: set configuration values ({idp} is the identity provider's address, {idp-cert} its certificate, {client:KEY} a value the last auth-client returned)" )]
 		static void Config( string[] args )
 		{
 			foreach( var pair in Pairs( args ) )
@@ -114,6 +116,7 @@ namespace CyviRel.Host.Auth
 			try
 			{
 				var result = bridge.ClientRole.Authenticate( credentials, configuration, out var cancelled );
+				lastClientResult = result;
 				Console.WriteLine( "cancelled by user: " + cancelled );
 				Print( "result", result );
 			}
@@ -135,6 +138,29 @@ namespace CyviRel.Host.Auth
 			}
 			else
 				( (Button)form.Controls.Find( "cancelButton", true ).Single() ).PerformClick();
+		}
+
+		private static Form mainWindow;
+
+		[Verb( "auth-window", "the client's main window: its handle is what ParentHWND passes to the login windows" )]
+		static void Window( string[] args )
+		{
+			if( mainWindow == null )
+			{
+				mainWindow = new Form { Text = "Client", ShowInTaskbar = false };
+				mainWindow.CreateControl();
+			}
+			configuration[ "ParentHWND" ] = mainWindow.Handle.ToInt32().ToString();
+			Console.WriteLine( "client window ready" );
+		}
+
+		[Verb( "auth-consent", "the client asks an administrator's consent through the loaded provider" )]
+		static void Consent( string[] args )
+		{
+			bridge.ClientRole.GetAdminConsent( new StringDictionary(), configuration, out var cancelled );
+			Console.WriteLine( "cancelled by user: " + cancelled );
+			if( idp != null )
+				Console.WriteLine( "identity provider consents: " + idp.AdminConsentCount );
 		}
 
 		[Verb( "auth-server", "key=value ...: the server's Validate of the given authentication data" )]
@@ -194,44 +220,34 @@ namespace CyviRel.Host.Auth
 			Console.WriteLine( "  logout " + ( web.GetLogoutEndpoint( configuration, args[ 0 ] ) ?? "(none)" ) );
 		}
 
-		[Verb( "auth-web", "GET|POST url [key=value form] [X-Action=...]: one request to the provider's web handler" )]
+		[Verb( "auth-web", "GET|POST url [key=value form] [X-Action=... Authorization=...]: one request to the provider's web handler" )]
 		static void Web( string[] args )
 		{
 			var request = WebRequest( args[ 0 ], args[ 1 ], Pairs( args.Skip( 2 ) ).ToDictionary( p => p.Key, p => p.Value ) );
 			Console.WriteLine( $"  status {request.Status}" + ( request.ResponseHeaders.TryGetValue( "Location", out var location ) ? " location " + Shorten( location ) : "" ) );
 		}
 
-		[Verb( "auth-web-signin", "endpoint: a browser signs in through the web handler and the identity provider" )]
+		[Verb( "auth-web-signin", "endpoint path: a browser opens the web handler's sign-in path and follows it through the identity provider" )]
 		static void WebSignIn( string[] args )
 		{
 			var endpoint = args[ 0 ];
-			var start = WebRequest( "GET", endpoint + "/sso?attempt=web-1", new Dictionary<string, string>() );
-			var location = start.ResponseHeaders[ "Location" ];
-			Console.WriteLine( "  redirected to the identity provider: " + Shorten( location ) );
-			using( var client = new HttpClient() )
-			{
-				var page = client.GetStringAsync( location ).Result;
-				var action = HttpUtility.HtmlDecode( Regex.Match( page, "action=\"([^\"]*)\"" ).Groups[ 1 ].Value );
-				var form = Regex.Matches( page, "name=\"([^\"]*)\" value=\"([^\"]*)\"" ).Cast<Match>()
-					.ToDictionary( m => m.Groups[ 1 ].Value, m => HttpUtility.HtmlDecode( m.Groups[ 2 ].Value ) );
-				Console.WriteLine( "  the identity provider posts the response to " + action );
-				var back = WebRequest( "POST", action, form );
-				Console.WriteLine( $"  status {back.Status}" );
-			}
+			var browser = new HostBrowser( endpoint, () => WebRole().CreateHandler( "vault", configuration, endpoint, new ServerCommunication( bridge, configuration ) ) ) { Session = webSession };
+			var last = browser.Open( endpoint + "/" + args[ 1 ] + ( args[ 1 ].Contains( "?" ) ? "&" : "?" ) + "attempt=web-1" );
+			foreach( var visit in browser.Visited )
+				Console.WriteLine( "  browser: " + Shorten( visit ) );
+			Console.WriteLine( $"  status {last?.Status}" );
 		}
 
 		private static HostWorkerRequest WebRequest( string method, string url, IDictionary<string, string> values )
 		{
-			var headers = values.Where( v => v.Key.StartsWith( "X-" ) ).ToDictionary( v => v.Key, v => v.Value );
-			var form = values.Where( v => !v.Key.StartsWith( "X-" ) ).ToList();
+			Func<string, bool> isHeader = key => key.StartsWith( "X-" ) || key == "Authorization";
+			var headers = values.Where( v => isHeader( v.Key ) ).ToDictionary( v => v.Key, v => v.Value );
+			var form = values.Where( v => !isHeader( v.Key ) ).ToList();
 			var body = method == "POST" ? string.Join( "&", form.Select( v => HttpUtility.UrlEncode( v.Key ) + "=" + HttpUtility.UrlEncode( v.Value ) ) ) : null;
-			var request = new HostWorkerRequest( method, url, body, headers );
-			var context = request.CreateContext();
-			var endpoint = url.Substring( 0, url.LastIndexOf( '/' ) );
+			var endpoint = url.Split( '?' )[ 0 ];
+			endpoint = endpoint.Substring( 0, endpoint.LastIndexOf( '/' ) );
 			var handler = WebRole().CreateHandler( "vault", configuration, endpoint, new ServerCommunication( bridge, configuration ) );
-			handler.ProcessRequest( context );
-			context.Response.Flush();
-			return request;
+			return new HostWorkerRequest( method, url, body, headers ) { Session = webSession }.Process( handler );
 		}
 
 		private static string Shorten( string url ) => url.Length > 100 ? url.Substring( 0, 100 ) + "..." : url;
@@ -246,6 +262,7 @@ namespace CyviRel.Host.Auth
 				var value = arg.Substring( i + 1 ).Replace( "\\n", "\n" );
 				if( idp != null )
 					value = value.Replace( "{idp-cert}", idp.CertificateBase64 ).Replace( "{idp}", idp.BaseUrl );
+				value = Regex.Replace( value, @"\{client:([^}]*)\}", m => lastClientResult?.GetValueOrDefault( m.Groups[ 1 ].Value, "" ) ?? "" );
 				yield return new KeyValuePair<string, string>( arg.Substring( 0, i ), value );
 			}
 		}

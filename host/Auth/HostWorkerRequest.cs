@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Web;
+using System.Web.SessionState;
 
 namespace CyviRel.Host.Auth
 {
@@ -33,14 +34,45 @@ namespace CyviRel.Host.Auth
 		public IDictionary<string, string> ResponseHeaders { get; } = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
 		public string ResponseBody => Encoding.UTF8.GetString( output.ToArray() );
 
-		public HttpContext CreateContext() => new HttpContext( this );
+		/// <summary>The browser's session on the web server, when the handler keeps one.</summary>
+		public HttpSessionStateContainer Session { get; set; }
+
+		static HostWorkerRequest()
+		{
+			// The web application's root, as the web server's hosting sets it before any request.
+			if( AppDomain.CurrentDomain.GetData( ".appVPath" ) == null )
+			{
+				AppDomain.CurrentDomain.SetData( ".appVPath", "/" );
+				AppDomain.CurrentDomain.SetData( ".appPath", AppDomain.CurrentDomain.BaseDirectory );
+			}
+		}
+
+		public HttpContext CreateContext()
+		{
+			var context = new HttpContext( this );
+			if( Session != null )
+				SessionStateUtility.AddHttpSessionStateToContext( context, Session );
+			HttpContext.Current = context;
+			return context;
+		}
+
+		public static HttpSessionStateContainer NewSession() =>
+			new HttpSessionStateContainer( Guid.NewGuid().ToString( "N" ), new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false );
 
 		/// <summary>Runs the handler on this request and sends the response.</summary>
 		public HostWorkerRequest Process( IHttpHandler handler )
 		{
 			var context = CreateContext();
-			handler.ProcessRequest( context );
-			context.Response.Flush();
+			try
+			{
+				handler.ProcessRequest( context );
+				context.Response.Flush();
+			}
+			finally
+			{
+				// Only for the request: the web configuration it brings along must not stay for other code.
+				HttpContext.Current = null;
+			}
 			return this;
 		}
 
@@ -61,6 +93,8 @@ namespace CyviRel.Host.Auth
 		public override string GetAppPathTranslated() => AppDomain.CurrentDomain.BaseDirectory;
 		public override string GetFilePathTranslated() => AppDomain.CurrentDomain.BaseDirectory;
 		public override string GetPathInfo() => "";
+		public override string MapPath( string virtualPath ) =>
+			Path.Combine( AppDomain.CurrentDomain.BaseDirectory, ( virtualPath ?? "" ).TrimStart( '~', '/' ).Replace( '/', Path.DirectorySeparatorChar ) );
 		public override byte[] GetPreloadedEntityBody() => body;
 		public override int GetPreloadedEntityBodyLength() => body.Length;
 		public override int GetTotalEntityBodyLength() => body.Length;
