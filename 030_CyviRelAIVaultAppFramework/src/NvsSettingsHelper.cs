@@ -29,7 +29,7 @@ namespace CyviRel.AIVaultAppFramework
             {
                 // The read side always adds ".SharedSettings", so values written with
                 // includeQueueAffix false cannot be read back through Get.
-                NamedValues settings = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFNamedValueTypeVaultExtensionMethod, $"{queueId}.SharedSettings");
+                NamedValues settings = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}.SharedSettings");
 
                 // A missing property, a storage failure or a value that fails to deserialize all
                 // yield defaultValue; callers cannot tell these cases apart.
@@ -57,7 +57,7 @@ namespace CyviRel.AIVaultAppFramework
 
                 string queueAffix = includeQueueAffix ? ".SharedSettings" : string.Empty;
 
-                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFNamedValueTypeVaultExtensionMethod, $"{queueId}{queueAffix}", co);
+                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}{queueAffix}", co);
 
                 return true;
             }
@@ -82,7 +82,7 @@ namespace CyviRel.AIVaultAppFramework
 
                 string queueAffix = includeQueueAffix ? ".SharedSettings" : string.Empty;
 
-                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFNamedValueTypeVaultExtensionMethod, $"{queueId}{queueAffix}", co);
+                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}{queueAffix}", co);
 
                 return true;
             }

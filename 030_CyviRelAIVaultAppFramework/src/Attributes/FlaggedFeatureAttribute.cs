@@ -39,7 +39,7 @@ namespace CyviRel.AIVaultAppFramework.Attributes
                 return false;
             // The decision depends on the vault's server version string together with the flag
             // name, looked up under the server feature-flag path.
-            return SolviVio.Common.FlaggedFeatureHelper.AckMode(vault.GetServerVersionOfVault().Display, featureFlag, "\\Server\\FeatureFlags");
+            return SolviVio.FlaggedFeatureHelper.AckMode(vault.GetServerVersionOfVault().Display, featureFlag, "\\Server\\FeatureFlags");
         }
     }
 }

@@ -28,10 +28,10 @@ namespace CyviRel.AIVaultAppFramework.Helpers
             {
                 // The settings are expected to sit under the "configuration" value of this named
                 // value set.
-                var namedValue = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFNamedValueTypeNone, "M-Files.Settings");
+                var namedValue = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemConfigurationCustomNamedValueType, "M-Files.Settings");
                 if (namedValue.Contains("configuration"))
                 {
-                    logger?.Trace("Start Configuration Resolver.");
+                    logger?.Trace($"Start Configuration Resolver.");
                     var config = JObject.Parse((string)namedValue["configuration"]);
                     var apiKey = config.SelectToken("MFServer.AIServices.AinoApiKey");
                     if (apiKey != null)
@@ -75,13 +75,13 @@ namespace CyviRel.AIVaultAppFramework.Helpers
                 }
                 else
                 {
-                    logger?.Error("Failed to find Aino configuration from AVS.");
+                    logger?.Error($"Failed to find Aino configuration from AVS.");
                     return false;
                 }
             }
             catch
             {
-                logger?.Error("Failed to resolve Aino configuration from AVS.");
+                logger?.Error($"Failed to resolve Aino configuration from AVS.");
                 return false;
             }
 
@@ -99,7 +99,7 @@ namespace CyviRel.AIVaultAppFramework.Helpers
             results.ExtractUri = results.ExtractUri?.TrimEnd('/');
             results.MetadataBulkUri = results.MetadataBulkUri?.TrimEnd('/');
 
-            logger?.Trace("Configuration Resolved.");
+            logger?.Trace($"Configuration Resolved.");
 
             return true;
         }

@@ -4,7 +4,6 @@ using SolviVio.Configuration;
 using SolviVio.Configuration.Logging.Targets;
 using SolviVio.Configuration.Logging.NLog.Configuration;
 using SolviVio.Configuration.Logging.NLog.Resources;
-using SolviVio.Extensions;
 
 using Newtonsoft.Json;
 

@@ -6,7 +6,6 @@ using SolviVio.Configuration.Logging.LayoutRenderers.Application;
 using SolviVio.Configuration.Logging.NLog.Configuration;
 using SolviVio.Configuration.Logging.NLog.Resources;
 using SolviVio.Configuration.Logging.Targets;
-using SolviVio.Extensions;
 
 using Newtonsoft.Json;
 

@@ -52,13 +52,13 @@ namespace CyviRel.AIVaultAppFramework.Logging
                 new InstanceDefaultTargetConfiguration();
 
             defaultConfig.Enabled = false;
-            defaultConfig.MinimumLogLevel = LogLevel.Warning;
+            defaultConfig.MinimumLogLevel = LogLevel.Warn;
 
             DashboardTargetConfiguration =
                 new FilteredMemoryTargetConfiguration()
                 {
                     Enabled = false,
-                    MinimumLogLevel = LogLevel.Warning
+                    MinimumLogLevel = LogLevel.Warn
                 };
         }
 
@@ -73,8 +73,8 @@ namespace CyviRel.AIVaultAppFramework.Logging
         ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }",
         DefaultValue = "(not configured, not enabled)")]
         [Security(
-        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions,
-        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions)]
+        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin,
+        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
         new public InstanceDefaultTargetConfiguration DefaultTargetConfiguration
         {
             get; set;
@@ -88,8 +88,8 @@ namespace CyviRel.AIVaultAppFramework.Logging
         ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }",
         DefaultValue = "(not configured, not enabled)")]
         [Security(
-        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions,
-        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions)]
+        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin,
+        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
         new public FilteredMemoryTargetConfiguration DashboardTargetConfiguration
         {
             get; set;

@@ -21,7 +21,7 @@ namespace CyviRel.AIVaultAppFramework.Logging
                     return NLog.LogLevel.Debug;
                 case LogLevel.Info:
                     return NLog.LogLevel.Info;
-                case LogLevel.Warning:
+                case LogLevel.Warn:
                     return NLog.LogLevel.Warn;
                 case LogLevel.Error:
                     return NLog.LogLevel.Error;

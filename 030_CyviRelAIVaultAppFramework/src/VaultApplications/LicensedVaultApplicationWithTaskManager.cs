@@ -4,7 +4,6 @@ using SolviVio.AppTasks;
 using SolviVio.Common;
 using SolviVio.Common.ApplicationTaskQueue;
 using SolviVio.Configuration;
-using SolviVio.Extensions;
 
 namespace CyviRel.AIVaultAppFramework.VaultApplications
 {

@@ -3,7 +3,6 @@ using CyviRel.Extensibility.Applications;
 using SolviVio.AppTasks;
 using SolviVio.Common;
 using SolviVio.Common.ApplicationTaskQueue;
-using SolviVio.Extensions;
 
 namespace CyviRel.AIVaultAppFramework.VaultApplications
 {

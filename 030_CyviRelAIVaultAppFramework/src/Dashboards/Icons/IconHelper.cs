@@ -10,7 +10,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Icons
         {
             // Icon file names, such as those in Icons, are resolved relative to
             // Dashboards/Resources/Images.
-            return ImlDashboardHelpers.ImageFileToDataUri($"Dashboards/Resources/Images/{iconFileName}");
+            return SolviVio.Configuration.Domain.Dashboards.DashboardHelper.ImageFileToDataUri($"Dashboards/Resources/Images/{iconFileName}");
         }
 
         public static HtmlString GetIconAsHtml(string iconFileName)

@@ -46,7 +46,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Logging
                 // shows the same "none configured" text.
                 if (!loggingConfiguration.GetAllLogTargetConfigurations().Any(filter))
                 {
-                    rows.Add(
+                    rows.Add((TableRow)
                         new TableRow
                         {
                             Cells = new List<TableCell>
@@ -117,7 +117,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Logging
                                     };
                                 }
 
-                                return new TableRow
+                                return (TableRow)new TableRow
                                 {
                                     Cells = new List<TableCell>
                                     {

@@ -3,8 +3,6 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
 using SolviVio.Configuration.Interfaces;
 using SolviVio.Configuration.Interfaces.Domain;
-using SolviVio.Extensibility;
-using SolviVio.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,7 +73,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Logging.Commands
                 var commandResponse = command.ExecuteCommand(service.ApplicationContext, operationContext, inputs);
                 output = service.ConfigurationManager.SerializeObject(
                     service,
-                    new VAF.Configuration.Domain.ConfigurationDomainCommandResponse
+                    new SolviVio.Configuration.Domain.ConfigurationDomainCommandResponse
                     {
                         Directives = commandResponse.ToList()
                     }
