@@ -147,7 +147,7 @@ namespace IdentityProvider
 				"<md:SingleSignOnService Binding=\"urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST\" Location=\"" + SamlSsoUrl + "\"/>" +
 				"</md:IDPSSODescriptor></md:EntityDescriptor>");
 			SAMLMetadataSignature.Generate(doc.DocumentElement, Certificate.PrivateKey, Certificate);
-			return doc.OuterXml;
+			return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + doc.OuterXml;
 		}
 
 		/// <summary>Answers an authentication request with a page that posts the signed response to the consumer URL.</summary>
