@@ -13,6 +13,11 @@ BASE="dc=example,dc=test"
 URL="ldap://127.0.0.1:$PORT"
 SLAPD="$(command -v slapd || echo /usr/sbin/slapd)"
 
+# One caller at a time (tests of several projects may call this together).
+mkdir -p "$DIR"
+exec 9>"$DIR/start.lock"
+flock 9
+
 running() { ldapsearch -x -H "$URL" -b "$BASE" -s base dn >/dev/null 2>&1; }
 
 if running; then
@@ -36,7 +41,7 @@ directory $DIR/data
 maxsize 104857600
 access to * by * read
 CONF
-	"$SLAPD" -f "$DIR/slapd.conf" -h "$URL/" || { echo "slapd did not start" >&2; exit 1; }
+	"$SLAPD" -f "$DIR/slapd.conf" -h "$URL/" 9>&- || { echo "slapd did not start" >&2; exit 1; }
 	for i in $(seq 1 50); do
 		ldapsearch -x -H "$URL" -b "" -s base >/dev/null 2>&1 && break
 		sleep 0.2
