@@ -57,7 +57,7 @@ namespace MFilesAPI
 				int I( int i ) => int.Parse( p[ i ], CultureInfo.InvariantCulture );
 				var dataType = signatures.First( kv => kv.Value == p[ 0 ][ 1 ] ).Key;
 				var text = p[ 0 ].Substring( 2 );
-				var tv = new TypedValue();
+				var tv = new TypedValueClass();
 				if( text == "~" )
 					tv.SetValueToNULL( dataType );
 				else

@@ -40,6 +40,19 @@ namespace Vaf.Tests.Configuration
 		}
 
 		[Fact]
+		public void AStaticValueSetterGivesTheValueWrittenInConfiguration()
+		{
+			var setter = JsonConvert.DeserializeObject<SolviVio.Configuration.TypedValueSetter>(
+				"{\"Mode\":\"Static\",\"TypedValue\":{\"dataType\":\"integer\",\"value\":{\"integer\":5}}}" );
+
+			TypedValueClass value = setter;
+
+			Assert.Equal( SolviVio.Configuration.TypedValueSettingMode.Static, setter.Mode );
+			Assert.Equal( MFDataType.MFDatatypeInteger, value.DataType );
+			Assert.Equal( 5, value.Value );
+		}
+
+		[Fact]
 		public void DatesSurviveTheRoundTripThroughConfiguration()
 		{
 			var when = new DateTime( 2026, 3, 4, 5, 6, 7, DateTimeKind.Utc );

@@ -152,7 +152,7 @@ namespace SolviVio.Configuration.JsonAdaptor
 		/// <returns>The resulting <see cref="TypedValue"/>.</returns>
 		public TypedValue ToApiObject(Vault vault, bool negateGroups)
 		{
-			var typedValue = new TypedValue();
+			TypedValue typedValue = new TypedValueClass();
 
 			// An uninitialized type gives back an empty TypedValue and ignores any stored Value.
 			if(this.DataType == MFDataType.MFDatatypeUninitialized)
