@@ -400,7 +400,7 @@ namespace MfOaBoolExpParser
             }
 
             // Useful for debugging:
-            parentLoggingContext?.Trace("Combinations:");
+            parentLoggingContext?.Trace($"Combinations:");
             foreach (var variableAssignments in variableValues)
             {
                 foreach (var v in variableAssignments.assignments)

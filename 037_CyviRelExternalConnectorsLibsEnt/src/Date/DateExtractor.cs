@@ -216,7 +216,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Date
 			foreach (string localized in localizedMonths.Keys)
 			{
 				int numberOfReplacements = 0;
-				string modifiedText = localized.ReplaceDiacritics(DiacriticsExtensions.Iso8859CodePage.Undefined, ref numberOfReplacements);
+				string modifiedText = localized.ReplaceDiacritics(DiacriticsExtensions.Iso8859CodePage.Latin1, out numberOfReplacements);
 				if (numberOfReplacements > 0)
 				{
 					extraLocalizations.Add(modifiedText, localizedMonths[localized]);
@@ -233,7 +233,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Date
 			foreach (string localized in localizedShortMonths.Keys)
 			{
 				int numberOfReplacements = 0;
-				string modifiedText = localized.ReplaceDiacritics(DiacriticsExtensions.Iso8859CodePage.Undefined, ref numberOfReplacements);
+				string modifiedText = localized.ReplaceDiacritics(DiacriticsExtensions.Iso8859CodePage.Latin1, out numberOfReplacements);
 				if (numberOfReplacements > 0)
 				{
 					extraShortLocalizations.Add(modifiedText, localizedShortMonths[localized]);
