@@ -68,6 +68,8 @@ namespace CyviRel.Host.Extensibility
 			this.services.Clear();
 			this.services.Add( new SampleService( operationContext, this ) );
 			this.services.Add( new SampleConnectorService( operationContext, this ) );
+			this.services.Add( new SampleIntelligenceService( operationContext, this ) );
+			this.services.Add( new SampleIndexerService() );
 		}
 	}
 }
@@ -88,6 +90,26 @@ namespace CyviRel.Host.Extensibility
 		{
 			this.services.Clear();
 			this.services.Add( new SampleService( operationContext, this ) );
+		}
+	}
+}
+
+namespace CyviRel.Host.Extensibility
+{
+	/// <summary>
+	/// The sample data source application: external object types need the framework's external
+	/// object type application, whose configuration manager keeps the vault's object types in step.
+	/// </summary>
+	public class SampleDataSourceApplication : CyviRel.Extensibility.Framework.ExternalObjectTypes.ExternalObjectTypeApplication
+	{
+		private readonly List<IService> services = new List<IService>();
+
+		public override IEnumerable<IService> Services => this.services;
+
+		protected override void CreateServices( IOperationContext operationContext )
+		{
+			this.services.Clear();
+			this.services.Add( new SampleObjectTypeService( operationContext, this ) );
 		}
 	}
 }

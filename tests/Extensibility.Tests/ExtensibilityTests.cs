@@ -170,6 +170,40 @@ namespace Extensibility.Tests
 		}
 
 		[Fact]
+		public void AnExternalObjectTypeConnectionReadsAndWritesItsItems()
+		{
+			var app = Load<SampleDataSourceApplication>();
+			var service = app.Services.OfType<SampleObjectTypeService>().Single();
+			var list = this.vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin
+			{
+				ObjectType = new ObjType { NameSingular = "Customer", RealObjectType = false, External = true },
+				ConnectionString = "Service=" + service.Guid.ToString( "B" )
+			} );
+			var configuration = new
+			{
+				declaration = new { enabled = true, displayName = "Customers", valueList = list.ObjectType.ID },
+				columnMapping = new[] { new { sourceColumnName = "Id", valueListMappingType = 2, insert = false, update = false }, new { sourceColumnName = "Name", valueListMappingType = 4, insert = true, update = true } }
+			};
+			Call( service, this.Operation, "AddConfiguration", "customers", Text( configuration ) );
+			Call( service, this.Operation, "SaveConfiguration", "customers", Text( configuration ) );
+
+			// Saving writes the column mappings to the vault's object type.
+			list = this.vault.ObjectTypeOperations.GetObjectTypeAdmin( list.ObjectType.ID );
+			Assert.Equal( new[] { "Id", "Name" }, list.ColumnMappings.Select( m => m.SourceField ) );
+			Assert.Equal( new[] { false, true }, list.ColumnMappings.Select( m => m.PartOfInsert ) );
+
+			using( var connection = service.OpenConnection( this.Operation, list.ObjectType.ID, list.ConnectionString ) )
+			{
+				connection.SetColumnsToRetrieve( new[] { 0, 1 } );
+				connection.PrepareForDataRetrieval();
+				var id = connection.InsertItem( new List<CyviRel.Extensibility.ExternalObjectTypes.ColumnValue> { new CyviRel.Extensibility.ExternalObjectTypes.ColumnValue { Definition = connection.GetAvailableColumns()[ 1 ], Value = "Gamma Oy" } } );
+				var rows = connection.GetFirstItems( 10, out var more ).Select( i => string.Join( "|", i.GetValues( new[] { 0, 1 } ) ) ).ToList();
+				Assert.Contains( id + "|Gamma Oy", rows );
+				Assert.False( more );
+			}
+		}
+
+		[Fact]
 		public void TheEmbeddedTerminologyFormsAThesaurus()
 		{
 			var terminology = new TerminologyResourceFileJson( new Dictionary<string, string>
