@@ -66,7 +66,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                         .FirstOrDefault(p => p?.IsCurrent ?? false)?.ServerID
                         ).ToString("D").ToUpper();
 
-                var t_regex = new Regex($@"\\Applogs\\{t_applicationId}\\{t_serverId}\\\d+\\$");
+                var t_regex = new Regex($@"[\\/]Applogs[\\/]{t_applicationId}[\\/]{t_serverId}[\\/]\d+[\\/]$");
 
                 if (t_regex.IsMatch(t_appLogRoot))
                 {
@@ -197,7 +197,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                 result.Add(new LogFileInfo
                 {
                     Size = fileInfo.Length,
-                    RelativePath = file.Substring(rootPath.Length).Trim('\\'),
+                    RelativePath = file.Substring(rootPath.Length).Trim('\\', '/'),
                     Created = fileInfo.CreationTimeUtc,
                     Modified = fileInfo.LastWriteTimeUtc
                 });
