@@ -282,7 +282,7 @@ namespace MFilesAPI
 	}
 
 	[Flags]
-	public enum MFSearchFlags { MFSearchFlagNone = 0, MFSearchFlagReturnLatestVisibleVersion = 1 }
+	public enum MFSearchFlags { MFSearchFlagNone = 0, MFSearchFlagReturnLatestVisibleVersion = 1, MFSearchFlagDisableRelevancyRanking = 2 }
 
 	[Flags]
 	public enum MFSpecialObjectFlag { MFSpecialObjectFlagNone = 0, MFSpecialObjectFlagUnmanagedReference = 1 }

@@ -221,7 +221,8 @@ namespace MFilesAPI
 			this.DataType = dataType;
 			this.lookups = null;
 			this.value = null;
-			if( value == null || value is DBNull )
+			// An empty string is the empty value of every data type.
+			if( value == null || value is DBNull || ( value is string empty && empty.Length == 0 ) )
 				return;
 			switch( dataType )
 			{
