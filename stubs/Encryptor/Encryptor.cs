@@ -1,6 +1,7 @@
 // Stands in for EncryptorLib, the library the product uses to keep stored passwords (such as the
 // LDAP synchronization's LdapPassword setting) encrypted. Encrypt gives the text to store; Decrypt
 // turns it back. AES-256 in CBC mode with a fresh IV per value, prefixed to the cipher text, Base64.
+// To store a password: run the host's "sync-encrypt PASSWORD" and put the printed text in the setting.
 using System;
 using System.IO;
 using System.Security.Cryptography;

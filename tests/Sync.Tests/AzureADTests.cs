@@ -131,9 +131,10 @@ namespace Sync.Tests
 		}
 
 		[Fact]
-		public void AWrongClientSecretGetsNoToken()
+		public void AnApplicationWithoutTheTenantsCredentialsGetsNoToken()
 		{
-			Assert.ThrowsAny<Exception>( () => provider.GetAllDomains( Settings( "ClientSecret", "wrong" ) ) );
+			// Another client id, so that no token of the tenant's application is taken from the sign-in library's cache.
+			Assert.ThrowsAny<Exception>( () => provider.GetAllDomains( Settings( "ClientId", "unknown-app", "ClientSecret", "wrong" ) ) );
 		}
 	}
 }
