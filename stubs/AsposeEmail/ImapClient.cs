@@ -257,8 +257,7 @@ namespace Aspose.Email.Clients.Imap
 			var target = client.GetFolder( folderName );
 			var request = new AppendRequest( message.Mime, flags?.SystemFlags ?? MessageFlags.None, new DateTimeOffset( date ) );
 			if( flags != null )
-				foreach( var keyword in flags.Keywords )
-					request.Keywords.Add( keyword );
+				request.Keywords = new HashSet<string>( flags.Keywords );
 			return target.Append( request )?.Id.ToString();
 		}
 

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Mail.Tests
 {
-	[Collection( "mail sources" )]
+	[Collection( "exchange" )]
 	public class ExchangeOnlineTests
 	{
 		const string ClientId = "6731de76-14a6-49ae-97bc-6eba6914391e";
