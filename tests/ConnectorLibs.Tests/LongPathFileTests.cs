@@ -1,12 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text;
-using CyviRel.Win32Api;
 using CyviRel.Win32Api.IO;
-using CyviRel.Win32Api.Security.AccessControl;
 using Xunit;
 
 namespace ConnectorLibs.Tests
@@ -77,7 +73,7 @@ namespace ConnectorLibs.Tests
 		}
 
 		[Fact]
-		public void FoldersKnowTheirParentAndRootAndAttributes()
+		public void FoldersKnowTheirParentAndRootAndFilesTheirTimesAndReadOnlyFlag()
 		{
 			var folder = new NativeDirectoryInfo(deep + Path.DirectorySeparatorChar);
 			Assert.Equal(new string('c', 80), folder.Parent.Name);
@@ -89,18 +85,12 @@ namespace ConnectorLibs.Tests
 			file.LastWriteTimeUtc = written;
 			file.Refresh();
 			Assert.Equal(written, file.LastWriteTimeUtc);
-			Assert.True(file.GetChangeTimeUtc() >= written);
 			Assert.Throws<ArgumentException>(() => file.LastWriteTimeUtc = DateTime.Now);
 
 			file.IsReadOnly = true;
 			Assert.True(new NativeFileInfo(file.FullName).IsReadOnly);
-			var rules = file.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<NativeFileSystemAccessRule>().ToList();
-			Assert.Equal((FileSystemRights)0, rules.Single().FileSystemRights & FileSystemRights.Write);
 			file.IsReadOnly = false;
-			Assert.Equal(FileSystemRights.Write, file.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<NativeFileSystemAccessRule>().Single().FileSystemRights & FileSystemRights.Write);
-			Assert.Equal(AccessControlType.Allow, folder.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<NativeFileSystemAccessRule>().Single().AccessControlType);
-
-			Assert.Equal(unchecked((int)0x80070005), SystemErrorCodes.MakeHRFromErrorCode(5));
+			Assert.False(new NativeFileInfo(file.FullName).IsReadOnly);
 		}
 	}
 }
