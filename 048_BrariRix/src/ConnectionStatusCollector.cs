@@ -86,12 +86,10 @@ namespace BrariRix
         private AuthenticationStatus ResolveAuthenticationStatus(string instanceId)
         {
             var commonUserAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.Common);
-            var permissionsRetrieverAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.PermissionsRetriever);
-            var indexerUserAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.Indexer);
+            var permissionsRetrieverAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.PermissionsAccount);
+            var indexerUserAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.IndexAccount);
 
-            // The constructor takes indexer before permissions retriever, unlike
-            // AuthenticationStatus, whose constructor expects permissions retriever second.
-            return new AuthenticationStatus(commonUserAuthenticated, indexerUserAuthenticated, permissionsRetrieverAuthenticated);
+            return new AuthenticationStatus(commonUserAuthenticated, permissionsRetrieverAuthenticated, indexerUserAuthenticated);
         }
 
         private List<ValidationFinding> GetInstanceValidationFindings(IOperationContext operationContext, string instanceId, TConfig conf)

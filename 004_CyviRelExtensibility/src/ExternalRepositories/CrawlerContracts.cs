@@ -18,7 +18,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 	/// <summary>
 	/// Enumerates the objects of a repository in batches from a stored position.
 	/// </summary>
-	public interface IConnectorCrawler : IDisposable
+	public interface ICrawler : IDisposable
 	{
 		bool HasMoreObjects { get; }
 
@@ -34,7 +34,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 	/// <summary>
 	/// A crawler over the whole repository.
 	/// </summary>
-	public interface IFullCrawler : IConnectorCrawler
+	public interface IFullCrawler : ICrawler
 	{
 		void MoveToFirstPosition();
 	}
@@ -42,7 +42,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 	/// <summary>
 	/// A crawler over the changes since a position.
 	/// </summary>
-	public interface IDeltaCrawler : IConnectorCrawler
+	public interface IDeltaCrawler : ICrawler
 	{
 		void MoveToLatestPosition();
 	}

@@ -59,7 +59,7 @@ namespace BrariRix.DashboardGeneration
                     Title = "Indexer user not authenticated",
                     StatusSummary = new DomainStatusSummary
                     {
-                        Status = DomainStatus.Indexing
+                        Status = DomainStatus.Warning
                     }
                 });
             }

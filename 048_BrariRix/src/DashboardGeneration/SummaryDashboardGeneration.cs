@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using BrariRix.DataStructures;
+using SolviVio.Configuration.Domain;
 using SolviVio.Configuration.Domain.Dashboards;
 
 namespace BrariRix.DashboardGeneration
@@ -110,12 +111,12 @@ namespace BrariRix.DashboardGeneration
         {
             switch (status)
             {
-                case SolviVio.Configuration.Domain.DomainStatus.Active:
+                case SolviVio.Configuration.Domain.DomainStatus.Enabled:
                     return "Active";
                 case SolviVio.Configuration.Domain.DomainStatus.Disabled:
                     return "Disabled";
                 // Indexing is shown to users as Active, because the connection is still running.
-                case SolviVio.Configuration.Domain.DomainStatus.Indexing:
+                case SolviVio.Configuration.Domain.DomainStatus.Warning:
                     return "Active";
                 case SolviVio.Configuration.Domain.DomainStatus.Error:
                     return "Error";

@@ -70,16 +70,16 @@ namespace BrariRix.DataStructures
                 }
                 if (Findings != null && Findings.Any(f => f.Type == ValidationFindingType.Warning))
                 {
-                    return DomainStatus.Indexing;
+                    return DomainStatus.Warning;
                 }
                 // Missing indexer authentication only degrades to Indexing, which still counts as
                 // running.
                 if (IndexerUserAuthenticationRequired && !IndexerUserAuthenticated)
                 {
-                    return DomainStatus.Indexing;
+                    return DomainStatus.Warning;
                 }
 
-                return DomainStatus.Active;
+                return DomainStatus.Enabled;
             }
         }
 
@@ -91,7 +91,7 @@ namespace BrariRix.DataStructures
             get
             {
                 var status = Status;
-                if (status == DomainStatus.Active || status == DomainStatus.Indexing)
+                if (status == DomainStatus.Enabled || status == DomainStatus.Warning)
                 {
                     return true;
                 }
