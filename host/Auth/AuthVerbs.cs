@@ -87,7 +87,7 @@ namespace CyviRel.Host.Auth
 			idp = null;
 		}
 
-		[Verb( "auth-dialog", "fill USER PASSWORD | cancel: how the user answers the next login dialog" )]
+		[Verb( "auth-dialog", "fill USER PASSWORD | cancel | close: how the user answers the next login dialog" )]
 		static void Dialog( string[] args )
 		{
 			dialogAnswer = args;
@@ -127,10 +127,13 @@ namespace CyviRel.Host.Auth
 			}
 		}
 
-		/// <summary>Plays the user: fills the dialog's text boxes and presses OK, or presses Cancel.</summary>
+		/// <summary>Plays the user: fills the dialog's text boxes and presses OK, presses Cancel, or closes the window.</summary>
 		public static void AnswerDialog( Form form, string[] reply )
 		{
-			if( reply[ 0 ] == "fill" )
+			Console.WriteLine( $"  the user sees the dialog \"{form.Text}\" ({form.GetType().FullName})" );
+			if( reply[ 0 ] == "close" )
+				form.Close();
+			else if( reply[ 0 ] == "fill" )
 			{
 				form.Controls.Find( "usernameTextBox", true ).Single().Text = reply.Length > 1 ? reply[ 1 ] : "";
 				form.Controls.Find( "passwordTextBox", true ).Single().Text = reply.Length > 2 ? reply[ 2 ] : "";

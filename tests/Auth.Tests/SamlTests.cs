@@ -200,3 +200,44 @@ namespace Auth.Tests
 		}
 	}
 }
+
+namespace Auth.Tests
+{
+	public class SamlDialogTests
+	{
+		/// <summary>
+		/// The SAML dialog's embedded browser has no engine under Mono, so the sign-in itself cannot
+		/// run here: the user closes the dialog, which counts as a cancel.
+		/// </summary>
+		[Fact]
+		public void TheSamlDialogOpensForTheConsumerAddressAndClosingItCancels()
+		{
+			var owner = new System.Windows.Forms.Form { ShowInTaskbar = false };
+			owner.CreateControl();
+			var configuration = Support.Dict("AuthenticationService", "SAML", "ServiceProviderEntityID", "urn:vault:sp", "ParentHWND", owner.Handle.ToInt32().ToString(),
+				"AssertionConsumerServiceUrl", "https://vault.example.test/vault/read", "AuthenticationPurpose", "ElectronicSignature");
+			string consumer = null;
+			bool cancelled = false;
+			var result = Support.WithDialogAnswer(f =>
+				{
+					consumer = ((CyviRel.SamlLoginHelper.AuthenticationForm)f).AssertionConsumerServiceUrl;
+					f.Close();
+				},
+				() => Support.Load("").ClientRole.Authenticate(Support.Dict(), configuration, out cancelled));
+			Assert.True(cancelled);
+			Assert.Equal(0, result.Count);
+			// An electronic signature is consumed at "/esign" instead of "/read".
+			Assert.Equal("https://vault.example.test/vault/esign", consumer);
+			owner.Dispose();
+		}
+
+		[Fact]
+		public void SamlWithoutInteractionAndUnknownServicesAreRefused()
+		{
+			var client = Support.Load("").ClientRole;
+			Assert.Throws<ApplicationException>(() => client.Authenticate(Support.Dict(), Support.Dict("AuthenticationService", "SAML", "AllowInteractive", "false"), out _));
+			Assert.Throws<ApplicationException>(() => client.Authenticate(Support.Dict(), Support.Dict("AuthenticationService", "Kerberos"), out _));
+			Assert.Throws<InvalidDataException>(() => client.Authenticate(Support.Dict(), Support.Dict(), out _));
+		}
+	}
+}

@@ -187,6 +187,32 @@ namespace CyviRel.AuthenticationProviders.Core
         // AD FS authentication.
 		else if (authenticationService == AuthenticationService.ADFS)
 		{
+			// In a method of its own, so the SAML path runs where the WCF WS-Trust client is absent (Mono).
+			AuthenticateWithADFS(credentials, configuration, allowInteractive, authenticationToken);
+          }
+          else
+          {
+            // Not supported yet.
+            throw new NotSupportedException();
+          }
+      }
+      catch (Exception e)
+      {
+        Helper.WriteToApplicationLog("Authentication failed:\n\n" + e, EventLogEntryType.Warning, enableLogging);
+        Helper.ProcessKnownExceptions(e);
+        throw;
+      }
+
+      // For SAML this can be empty when no token came back.
+      return authenticationToken;
+    }
+
+    /// <summary>
+    /// Gets a token from AD FS with a WS-Trust 1.3 Issue request and adds it to authenticationToken.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void AuthenticateWithADFS(IStringDictionary credentials, IStringDictionary configuration, bool allowInteractive, IStringDictionary authenticationToken)
+    {
 			WSTrustChannelFactory factory = null;
 			WSTrustChannel channel = null;
 
@@ -329,22 +355,6 @@ namespace CyviRel.AuthenticationProviders.Core
               // when an exception struck before the close above.
               if (factory != null) factory.Abort();
             }
-          }
-          else
-          {
-            // Not supported yet.
-            throw new NotSupportedException();
-          }
-      }
-      catch (Exception e)
-      {
-        Helper.WriteToApplicationLog("Authentication failed:\n\n" + e, EventLogEntryType.Warning, enableLogging);
-        Helper.ProcessKnownExceptions(e);
-        throw;
-      }
-
-      // For SAML this can be empty when no token came back.
-      return authenticationToken;
     }
 
 	/// <summary>
