@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using MFilesAPI;
+using SolviVio;
+using SolviVio.AppTasks;
+using SolviVio.Common;
+using SolviVio.Configuration;
+using SolviVio.Core;
+
+namespace CyviRel.Host.Vaf
+{
+	/// <summary>The sample application's configuration: a property reference, a text and a secret.</summary>
+	[DataContract]
+	public class SampleConfiguration
+	{
+		/// <summary>The property the application stamps on new objects.</summary>
+		[DataMember]
+		[MFPropertyDef( Required = true )]
+		public MFIdentifier StampProperty { get; set; } = "PD.Stamp";
+
+		/// <summary>The text the stamp carries.</summary>
+		[DataMember]
+		public string StampText { get; set; } = "stamped";
+
+		/// <summary>A secret only system administrators see.</summary>
+		[DataMember]
+		[Security( IsPassword = true, ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin )]
+		public string ApiKey { get; set; }
+	}
+
+	/// <summary>
+	/// A small vault application on the framework's base classes: an event handler, a vault
+	/// extension method, a state action and a task queue.
+	/// </summary>
+	public class SampleVaultApplication : ConfigurableVaultApplicationBase<SampleConfiguration>
+	{
+		/// <summary>What the application did, in order.</summary>
+		public static readonly List<string> Journal = new List<string>();
+
+		/// <summary>The application's task queue.</summary>
+		[TaskQueue]
+		public const string QueueId = "CyviRel.Host.Vaf.SampleVaultApplication.Queue";
+
+		/// <summary>The task type that writes the journal.</summary>
+		public const string TaskType = "Sample.Journal";
+
+		/// <summary>Event tracing for Windows is not there off Windows: no execution tracer.</summary>
+		protected override IExecutionTrace CreateExecutionTracer() => null;
+
+		[EventHandler( MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize )]
+		public void Stamp( EventHandlerEnvironment env )
+		{
+			var stamp = this.Configuration.StampProperty;
+			Journal.Add( $"created {env.ObjVerEx.Title}" );
+			if( !stamp.IsResolved )
+				return;
+			var value = new PropertyValue { PropertyDef = stamp.ID };
+			value.Value.SetValue( MFDataType.MFDatatypeText, this.Configuration.StampText );
+			env.Vault.ObjectPropertyOperations.SetProperty( env.ObjVer, value );
+		}
+
+		[VaultExtensionMethod( "Sample.Echo", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone )]
+		public string Echo( EventHandlerEnvironment env )
+		{
+			return "echo: " + env.Input;
+		}
+
+		[VaultExtensionMethod( "Sample.Queue", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone )]
+		public string Queue( EventHandlerEnvironment env )
+		{
+			return this.TaskManager.AddTask( env.Vault, QueueId, TaskType, new TaskDirective { UserId = env.CurrentUserID } );
+		}
+
+		[TaskProcessor( QueueId, TaskType )]
+		public void ProcessJournal( ITaskProcessingJob<TaskDirective> job )
+		{
+			Journal.Add( $"task {job.TaskInfo.TaskID} processed for user {job.Directive.UserId}" );
+		}
+	}
+}
