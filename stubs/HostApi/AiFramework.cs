@@ -34,3 +34,15 @@ namespace MFilesAPI
 
 	public partial class StateTransitionsForClient : ApiCollection<StateTransition> { }
 }
+
+namespace MFilesAPI
+{
+	public partial class VaultExtensionMethodOperations
+	{
+		/// <summary>
+		/// Runs a method of a loaded application's service (application GUID, service GUID,
+		/// instance, method, input) and returns its output; set by the host that loaded the application.
+		/// </summary>
+		public Func<string, string, string, string, string, string> ServiceMethodRunner { get; set; }
+	}
+}

@@ -798,6 +798,7 @@ namespace MFilesAPI
 
 		/// <summary>Calls a method of an application's service; the method name picks the handler.</summary>
 		public virtual string ExecuteVaultExtensionMethodEx( string applicationGuid, string service, string instance, string methodIdentifier, string input ) =>
+			ServiceMethodRunner != null ? ServiceMethodRunner( applicationGuid, service, instance, methodIdentifier, input ) :
 			ExecuteVaultExtensionMethod( methodIdentifier, input );
 	}
 }

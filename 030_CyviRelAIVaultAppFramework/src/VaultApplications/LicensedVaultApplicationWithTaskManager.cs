@@ -38,6 +38,15 @@ namespace CyviRel.AIVaultAppFramework.VaultApplications
         {
             base.Initialize(operationContext, applicationContext);
 
+            // The base returns without creating services when the licence is not in force; the
+            // task queues are then not set up either, so none of the application's tasks run.
+            var licenseStatus = this.License?.LicenseStatus;
+            if (this.IsGroundLinkProxy == false &&
+                licenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusValid &&
+                licenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusTrial &&
+                licenseStatus != MFilesAPI.MFApplicationLicenseStatus.MFApplicationLicenseStatusGracePeriod)
+                return;
+
             // Vault server doesn't like the original PermanentVault being shared across threads, so have a seperate one
             vaultTransactionRunner = new VaultTransactionRunner(ApplicationContext.PermanentVault, ApplicationContext.Guid.ToString());
 
