@@ -30,16 +30,22 @@ namespace IdentityProvider
 		private IdentityProviderServer(int port)
 		{
 			BaseUrl = "http://127.0.0.1:" + port;
-			using (var stream = typeof(IdentityProviderServer).Assembly.GetManifestResourceStream("IdentityProvider.idp-signing.pfx"))
-			{
-				var bytes = new byte[stream.Length];
-				stream.Read(bytes, 0, bytes.Length);
-				Certificate = new X509Certificate2(bytes, "idp-test", X509KeyStorageFlags.Exportable);
-			}
+			Certificate = LoadCertificate();
 			listener.Prefixes.Add(BaseUrl + "/");
 			listener.Start();
 			thread = new Thread(Serve) { IsBackground = true, Name = "identity provider" };
 			thread.Start();
+		}
+
+		/// <summary>The provider's test signing certificate, with its private key.</summary>
+		public static X509Certificate2 LoadCertificate()
+		{
+			using (var stream = typeof(IdentityProviderServer).Assembly.GetManifestResourceStream("IdentityProvider.idp-signing.pfx"))
+			{
+				var bytes = new byte[stream.Length];
+				stream.Read(bytes, 0, bytes.Length);
+				return new X509Certificate2(bytes, "idp-test", X509KeyStorageFlags.Exportable);
+			}
 		}
 
 		/// <summary>Starts the server on a free port of 127.0.0.1.</summary>

@@ -53,11 +53,28 @@ namespace Auth.Tests
 		}
 
 		[Fact]
-		public void SslToAPlainLdapPortFails()
+		public void SslBindsOverTlsAndChecksTheServerCertificateUnlessTurnedOff()
 		{
 			var server = Support.Load("CyviRel.AuthenticationProviders.LDAP").ServerRole;
-			var e = Assert.Throws<LdapException>(() => server.Validate(Support.Dict("UserName", "carol", "Password", "carol-pass"), Configuration("UseSSL", "true")));
-			Assert.Equal(81, e.ErrorCode);
+			using (var ldaps = new LdapsProxy(IdentityProvider.IdentityProviderServer.LoadCertificate()))
+			{
+				var port = ldaps.Port.ToString();
+				var claims = server.Validate(Support.Dict("UserName", "carol", "Password", "carol-pass"),
+					Configuration("UseSSL", "true", "LDAPServerPort", port, "VerifyServerCertificate", "false", "Domain", "EXAMPLE"));
+				Assert.Equal("EXAMPLE\\carol", claims[Account]);
+
+				// The proxy's certificate is self-signed, so the chain check refuses it.
+				var e = Assert.ThrowsAny<Exception>(() => server.Validate(Support.Dict("UserName", "carol", "Password", "carol-pass"),
+					Configuration("UseSSL", "true", "LDAPServerPort", port)));
+				var messages = "";
+				for (var x = e; x != null; x = x.InnerException)
+					messages += x.Message + "\n";
+				Assert.Contains("The verification of the LDAP server certificate failed.", messages);
+			}
+
+			// TLS to the plain LDAP port cannot start.
+			var plain = Assert.Throws<LdapException>(() => server.Validate(Support.Dict("UserName", "carol", "Password", "carol-pass"), Configuration("UseSSL", "true")));
+			Assert.Equal(81, plain.ErrorCode);
 		}
 
 		[Theory]
