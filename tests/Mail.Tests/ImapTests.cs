@@ -86,7 +86,7 @@ namespace Mail.Tests
 			{
 				client.Connect( "127.0.0.1", dovecot.Port, SecureSocketOptions.None );
 				client.Authenticate( new SaslMechanismOAuth2( email, issued.AccessToken ) );
-				client.Inbox.Append( m );
+				client.Inbox.Append( new AppendRequest( m, MessageFlags.None ) );
 				client.Disconnect( true );
 			}
 		}
