@@ -248,7 +248,10 @@ namespace MFilesAPI
 		MFSystemConfigurationNamedValueType = 9,
 		MFSystemConfigurationCustomNamedValueType = 10,
 		MFValueSettingMachine = 11,
-		MFRawBytes = 12
+		MFRawBytes = 12,
+		MFNamedValueTypeNone = 13,
+		MFConfidentialNamedValues = 14,
+		MFSystemTemporaryForVault = 15
 	}
 
 	[Flags]

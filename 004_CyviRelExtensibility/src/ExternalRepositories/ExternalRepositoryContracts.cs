@@ -89,7 +89,11 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		CommonAccountUse,
 		Indexing,
 		Permissions,
-		SettingsUpdate
+		SettingsUpdate,
+		BackgroundOperation,
+		UserCredentialsIsCommonUser,
+		UserCredentialsIsNotCommonUser,
+		CookieManagement
 	}
 
 	/// <summary>

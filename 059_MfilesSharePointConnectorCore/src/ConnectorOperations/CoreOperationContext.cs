@@ -4,13 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CyviRel.Extensibility.Exceptions;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
-using CyviRel.Extensibility.ExternalRepositories.Original;
 using CyviRel.Extensibility.Framework.ExternalRepositories;
 using CyviRel.Extensibility.Hosting.ExternalRepositories;
-using CyviRel.Extensibility.Hosting.ExternalRepositories.Original;
 using CyviRel.Logging;
 using Mfiles.SharePoint.Connector.Core.Adaptors.Other;
 using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
@@ -20,7 +17,6 @@ using Mfiles.SharePoint.Connector.Core.HelperClasses;
 using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls;
 using Mfiles.SharePoint.Connector.Core.ExtensionMethods;
-using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Identities;
 
 namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 {
@@ -293,7 +289,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
                     HostObjectVersionDataRequest request = new HostObjectVersionDataRequest(new RepositoryConnectorConfiguration<Configuration>().Declaration, new List<string>().AsReadOnly(), new List<string>().AsReadOnly());
                     // Only the location part is requested, because the path, name and icon are all
                     // this method reads from the container.
-                    request.SetLocationRequest(RequestPartUsage.Needed);
+                    request.SetLocationRequest(RequestPartUsage.Required);
                     
                     IContainer containerWithLocation = GetContainer(identity, request, null, false, CancellationTokenSource.Token);
 
@@ -353,7 +349,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
             HostFolderDataRequest hostFolderDataRequest = new HostFolderDataRequest(repConncfg.Declaration);
             hostFolderDataRequest.SetPermissionsRequest(request.Permissions.Usage);
 
-            hostFolderDataRequest.SetObjectDataRequest(RequestPartUsage.Needed, (HostObjectVersionDataRequest)request);
+            hostFolderDataRequest.SetObjectDataRequest(RequestPartUsage.Required, (HostObjectVersionDataRequest)request);
 
             FolderDataResponse folderDataResponse = GetFolderData(IdentityConversion.AsFolderIdentity(connectorIdentity), hostFolderDataRequest);
 
@@ -703,9 +699,9 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 
                 if (fileIdentity.FileVersionIdentity.IsLatest)
                 {
-                    // Latest versions are resolved through Latest instead of carrying a version id
-                    // and sort key.
-                    objectIdentity = Latest.ObjectVersionIdentity(fileIdentity.ObjectIdentity.Type, fileIdentity.Id);
+                    // Latest versions carry the current UTC time instead of a version id and sort key,
+                    // as in GetFileContent.
+                    objectIdentity = new ObjectVersionIdentity(fileIdentity.ObjectIdentity.Type, fileIdentity.Id, DateTime.UtcNow);
                 }
                 else
                 {

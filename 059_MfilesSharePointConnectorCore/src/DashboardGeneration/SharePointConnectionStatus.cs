@@ -1,5 +1,6 @@
 using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 using BrariRix.DataStructures;
+using ConnectionStatus = BrariRix.DataStructures.ConnectionStatus;
 using CyviRel.Extensibility.ExternalRepositories;
 using SolviVio.Configuration;
 using System.Collections.Generic;

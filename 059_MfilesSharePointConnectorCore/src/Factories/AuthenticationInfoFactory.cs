@@ -86,7 +86,7 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
         public static AuthenticationInfo CreateOAuthAuthenticationInfo(Configuration config, string siteRealm)
         {
             UserAuthorizationSettings oAuthConfig = config.OAuthAuthorization;
-            if (oAuthConfig.ApplicationType == AADApplicationType.SharePoint)
+            if (oAuthConfig.ApplicationType == ApplicationType.SharePoint)
             {
                 return CreateOAuthAuthenticationInfoForSharePointApp(oAuthConfig, siteRealm, config.Location);
             }

@@ -22,7 +22,7 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
             // changed by callers.
             UserGroupSubject siteAdministrationGroup = Subject.Group(SiteAdminGroupId, SiteAdminGroupTitle);
             _siteAdminGroupObjectPermissions = new ObjectPermissions(siteAdministrationGroup);
-            _siteAdminGroupObjectPermissions.SetAllPermissions(PermissionType.Granted);
+            _siteAdminGroupObjectPermissions.SetAllPermissions(PermissionType.Allow);
             _siteAdminGroupFolderPermissions = new FolderPermissions(_siteAdminGroupObjectPermissions);
             _disableSharingLink = disableSharingLink;
             _getAadObjectIdByPrincipalIdOnSite = getAadObjectIdByPrincipalIdOnSite;
@@ -102,11 +102,11 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
                 // objects only.
                 if (basePermissions.Has(PermissionKind.ViewListItems))
                 {
-                    permissions.See = PermissionType.Granted;
+                    permissions.See = PermissionType.Allow;
                 }
                 if (basePermissions.Has(PermissionKind.OpenItems))
                 {
-                    permissions.Read = PermissionType.Granted;
+                    permissions.Read = PermissionType.Allow;
                 }
             }
 
@@ -127,23 +127,23 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
                 var basePermissions = roleDefinition.BasePermissions;
                 if (basePermissions.Has(PermissionKind.ViewListItems))
                 {
-                    permissions.See = PermissionType.Granted;
+                    permissions.See = PermissionType.Allow;
                 }
                 if (basePermissions.Has(PermissionKind.OpenItems))
                 {
-                    permissions.Read = PermissionType.Granted;
+                    permissions.Read = PermissionType.Allow;
                 }
                 if (basePermissions.Has(PermissionKind.EditListItems))
                 {
-                    permissions.Edit = PermissionType.Granted;
+                    permissions.Edit = PermissionType.Allow;
                 }
                 if (basePermissions.Has(PermissionKind.DeleteListItems))
                 {
-                    permissions.Delete = PermissionType.Granted;
+                    permissions.Delete = PermissionType.Allow;
                 }
                 if (basePermissions.Has(PermissionKind.ManagePermissions))
                 {
-                    permissions.ChangePermissions = PermissionType.Granted;
+                    permissions.ChangePermissions = PermissionType.Allow;
                 }
             }
 

@@ -166,7 +166,7 @@ namespace Mfiles.SharePoint.Connector.Core.HelperClasses
             var folderIdentity = parentIdentity.With(folder.ServerUrl);
             if (isWeb)
             {
-                folderIdentity = folderIdentity.With(webUrl: folder.ServerUrl);
+                folderIdentity = folderIdentity.With(nearestWebUrl: folder.ServerUrl);
             }
 
             return _folderDataFactory.CreateFolderData(folder, folderDataRequest, folderIdentity);

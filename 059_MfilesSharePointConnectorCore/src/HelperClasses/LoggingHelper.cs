@@ -1,5 +1,6 @@
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 using Newtonsoft.Json;
+using TokenHelper = Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
 using System;
 
 namespace Mfiles.SharePoint.Connector.Core.HelperClasses

@@ -9,7 +9,7 @@ namespace Mfiles.SharePoint.Connector.Core.Adaptors.Mfiles
     {
         IAuthenticationDataAdaptor AuthenticationData { get; }
         IAuthenticationDataStore AuthenticationDataStore { get; }
-        MFilesUserInfo MFilesUser { get; }
+        CyviRelUserInfo MFilesUser { get; }
         AuthenticationReason AuthenticationReason { get; }
     }
 }

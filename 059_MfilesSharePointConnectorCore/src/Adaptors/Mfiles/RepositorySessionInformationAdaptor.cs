@@ -19,7 +19,7 @@ namespace Mfiles.SharePoint.Connector.Core.Adaptors.Mfiles
 
         public IAuthenticationDataStore AuthenticationDataStore => _wrapped.AuthenticationDataStore;
 
-        public MFilesUserInfo MFilesUser => _wrapped.MFilesUser;
+        public CyviRelUserInfo MFilesUser => _wrapped.CyviRelUser;
 
         public AuthenticationReason AuthenticationReason => _wrapped.AuthenticationReason;
 

@@ -17,7 +17,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers
 
         public static ObjectOperationResult CreateObjectOperationResultForSuccessfulOperation(List<UpdatedObjectVersionDataResponse> updatedResponse)
         {
-            return new ObjectOperationResult(updatedResponse);
+            return new ObjectOperationResult(updatedResponse, null);
         }
     }
 }
