@@ -48,7 +48,7 @@ namespace Mail.Tests
 			MailServiceDownloadTimeout = 30 * 1000
 		};
 
-		string Json( byte[] tokenCache ) => new JObject
+		string Json( byte[] tokenCache, string proxy = "" ) => new JObject
 		{
 			[ "mailProtocol" ] = 5,
 			[ "mailServer" ] = "imap.gmail.com",
@@ -58,7 +58,8 @@ namespace Mail.Tests
 			{
 				[ "type" ] = 2,
 				[ "configuration" ] = new JObject { [ "client_id" ] = ClientId, [ "client_secret" ] = ClientSecret }.ToString(),
-				[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( tokenCache ) }
+				[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( tokenCache ) },
+				[ "proxyAddress" ] = proxy
 			}
 		}.ToString();
 
@@ -170,6 +171,38 @@ namespace Mail.Tests
 			Assert.NotSame( before, client.GetValue( source ) );
 			source.IsMessageImported( uids, "{A}", out var imported );
 			Assert.True( imported );
+		}
+
+		[Fact]
+		public void RefreshesAnExpiredGoogleTokenAtTheTokenServiceBehindTheProxy()
+		{
+			Deliver( "one" );
+			using( var proxy = GoogleOAuthProxy.Start() )
+			{
+				var json = Json( CachedToken( DateTime.UtcNow.AddHours( -2 ) ), proxy.Address );
+				var auth = ( (IExternalMailSourceAuthFactoryJson)new ExternalMailSourceAuthFactory() ).CreateMailSourceAuth( json );
+				auth.Init( Configuration );
+				var token = auth.AuthenticateSilent( ref json );
+				Assert.Equal( 1, proxy.TokenRequests );
+				Assert.NotEqual( issued.AccessToken, token );
+				Assert.Equal( email, GoogleAccounts.EmailOf( token ) );
+				var cached = JObject.Parse( Encoding.UTF8.GetString( Convert.FromBase64String( (string)JObject.Parse( json )[ "mailSourceOauth2" ][ "tokenCache" ][ "base64" ] ) ) );
+				Assert.Equal( token, (string)cached[ "access_token" ] );
+
+				// The session goes through the same proxy to the mail server.
+				var source = ( (IExternalMailSourceFactoryJson)new ExternalMailSourceFactory() ).CreateMailSource( json );
+				source.OpenSession( token );
+				source.SelectFolder( "INBOX", out var count );
+				Assert.Equal( 1, count );
+				source.CloseSession();
+
+				var revoked = JObject.Parse( Json( CachedToken( DateTime.UtcNow.AddHours( -2 ) ), proxy.Address ) );
+				var cache = JObject.Parse( Encoding.UTF8.GetString( Convert.FromBase64String( (string)revoked[ "mailSourceOauth2" ][ "tokenCache" ][ "base64" ] ) ) );
+				cache[ "refresh_token" ] = "1//revoked";
+				revoked[ "mailSourceOauth2" ][ "tokenCache" ][ "base64" ] = Convert.ToBase64String( Encoding.UTF8.GetBytes( cache.ToString() ) );
+				var revokedJson = revoked.ToString();
+				Assert.Equal( MailSourceError.AuthenticationFailed, Assert.Throws<MailSourceException>( () => auth.AuthenticateSilent( ref revokedJson ) ).ErrorType );
+			}
 		}
 
 		[Fact]
