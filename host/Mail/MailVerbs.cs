@@ -33,6 +33,7 @@ namespace CyviRel.Host.Mail
 
 		static readonly HashSet<string> appTokens = new HashSet<string>();
 		static Dovecot dovecot;
+		static GoogleOAuthProxy googleProxy;
 		static string json;
 		static string token;
 		static IExternalMailSource source;
@@ -85,7 +86,7 @@ namespace CyviRel.Host.Mail
 			Console.WriteLine( $"account {args[ 0 ]}: IMAP on 127.0.0.1:{dovecot.Port}, 2 messages in INBOX" );
 		}
 
-		[Verb( "mail-source", "exchange USER/FOLDER | imap EMAIL FOLDER | basic: the mail source JSON the importer keeps, with the token the last sign-in left in its cache" )]
+		[Verb( "mail-source", "exchange USER/FOLDER | imap EMAIL FOLDER [expired] | basic: the mail source JSON the importer keeps, with the token the last sign-in left in its cache (an expired one is refreshed at the token service behind the proxy setting)" )]
 		static void Source( string[] args )
 		{
 			var mailSource = new JObject { [ "mailServer" ] = "", [ "mailSourceAuthType" ] = 2 };
@@ -107,7 +108,14 @@ namespace CyviRel.Host.Mail
 					mailSource[ "mailboxFolder" ] = args[ 2 ];
 					oauth2[ "type" ] = 2;
 					oauth2[ "configuration" ] = new JObject { [ "client_id" ] = GoogleClientId, [ "client_secret" ] = GoogleClientSecret }.ToString( Formatting.None );
-					var cached = new JObject { [ "access_token" ] = issued.AccessToken, [ "refresh_token" ] = issued.RefreshToken, [ "token_type" ] = "Bearer", [ "expires_in" ] = 3600, [ "IssuedUtc" ] = DateTime.UtcNow };
+					var expired = args.Length > 3 && args[ 3 ] == "expired";
+					if( expired && googleProxy == null )
+					{
+						googleProxy = GoogleOAuthProxy.Start();
+						AppDomain.CurrentDomain.ProcessExit += ( s, e ) => googleProxy?.Dispose();
+					}
+					oauth2[ "proxyAddress" ] = expired ? googleProxy.Address : "";
+					var cached = new JObject { [ "access_token" ] = issued.AccessToken, [ "refresh_token" ] = issued.RefreshToken, [ "token_type" ] = "Bearer", [ "expires_in" ] = 3600, [ "IssuedUtc" ] = expired ? DateTime.UtcNow.AddHours( -2 ) : DateTime.UtcNow };
 					oauth2[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( Encoding.UTF8.GetBytes( cached.ToString( Formatting.None ) ) ) };
 					break;
 				default:
@@ -117,7 +125,7 @@ namespace CyviRel.Host.Mail
 			}
 			mailSource[ "mailSourceOauth2" ] = oauth2;
 			json = mailSource.ToString( Formatting.None );
-			Console.WriteLine( $"mail source: protocol {mailSource[ "mailProtocol" ]}, folder {mailSource[ "mailboxFolder" ]}, auth type {mailSource[ "mailSourceAuthType" ]}, {( (string)oauth2[ "tokenCache" ]?[ "base64" ] ?? "" ).Length} characters of token cache" );
+			Console.WriteLine( $"mail source: protocol {mailSource[ "mailProtocol" ]}, folder {mailSource[ "mailboxFolder" ]}, auth type {mailSource[ "mailSourceAuthType" ]}, {( (string)oauth2[ "tokenCache" ]?[ "base64" ] ?? "" ).Length} characters of token cache" + ( string.IsNullOrEmpty( (string)oauth2[ "proxyAddress" ] ) ? "" : ", proxy " + oauth2[ "proxyAddress" ] ) );
 		}
 
 		/// <summary>An app token cache in MSAL's V3 format, as the client credentials sign-in leaves it.</summary>
@@ -157,7 +165,7 @@ namespace CyviRel.Host.Mail
 			auth.Init( Configuration );
 			token = args.Length > 0 && args[ 0 ] == "interactive" ? auth.AuthenticateInterActive( ref json ) : auth.AuthenticateSilent( ref json );
 			var oauth2 = JObject.Parse( json )[ "mailSourceOauth2" ];
-			Console.WriteLine( $"status {oauth2[ "status" ]}, user \"{oauth2[ "userInfo" ]}\", token {Mask( token )}" );
+			Console.WriteLine( $"status {oauth2[ "status" ]}, user \"{oauth2[ "userInfo" ]}\", token {Mask( token )}" + ( googleProxy == null ? "" : $", {googleProxy.TokenRequests} requests at the token service" ) );
 		}
 
 		[Verb( "mail-open", "creates the mail source from its JSON through the factory and opens a session with the token" )]
