@@ -57,7 +57,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			get
 			{
 				// Valid only in single location mode; throws when the list is empty.
-				if ( LocationMode != LocationMode.SingleLocation )
+				if ( LocationMode != LocationMode.Single )
 					throw new InvalidOperationException();
 				else
 					return this.Locations.First();
@@ -82,7 +82,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		{
 			this.configuration = configuration;
 			this.Locations = PrivateLocations.AsReadOnly();
-			if ( configuration.CustomConfiguration.LocationMode == LocationMode.SingleLocation )
+			if ( configuration.CustomConfiguration.LocationMode == LocationMode.Single )
 			{
 				// Single location mode always adds exactly one entry with an empty identity, even
 				// when the path is empty.
@@ -153,7 +153,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		public void Validate()
 		{
 			// Only single location mode is checked; other modes pass with any number of locations.
-			if ( LocationMode == LocationMode.SingleLocation )
+			if ( LocationMode == LocationMode.Single )
 			{
 				// Single location -mode.
 				if ( Locations.Count == 0 )

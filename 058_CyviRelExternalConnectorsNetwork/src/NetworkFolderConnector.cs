@@ -189,11 +189,11 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
             var r = this.GetRepositoryConnectionStatus(operationContext, instance);
             // This dashboard is built without a refresh period or command.
             var dashboardObj = this.RepositoryDashboardGenerator.CreateInstanceDashboard(r);
-            commandResponse.Directives.Add(new VAF.Configuration.Domain.ClientDirective.UpdateDashboardContent() { Content = dashboardObj.ToString() });
+            commandResponse.Directives.Add(new SolviVio.Configuration.Domain.ClientDirective.UpdateDashboardContent() { Content = dashboardObj.ToString() });
             
             var summary = this.GetServiceSubDomainStatus(operationContext, instance);
 
-            commandResponse.Directives.Add(new VAF.Configuration.Domain.ClientDirective.UpdateStatusSummary()
+            commandResponse.Directives.Add(new SolviVio.Configuration.Domain.ClientDirective.UpdateStatusSummary()
             {
                 StatusSummary = summary
             });

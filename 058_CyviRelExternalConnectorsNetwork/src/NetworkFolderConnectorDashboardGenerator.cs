@@ -2,7 +2,6 @@ using CyviRel.Extensibility.Framework.ExternalRepositories;
 using CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration;
 using System.Collections.Generic;
 using System.Linq;
-using CyviRel.Extensibility.Framework.ExternalRepositories.Configuration;
 using SolviVio.Configuration.AdminConfigurations;
 using SolviVio.Configuration.Domain.Dashboards;
 using System;
@@ -90,12 +89,12 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
             // Set the panel title.
             var locations = GetLocations(instanceStatus);
             panel.Title = locations.Count > 1 ? "Locations" : "Location";
-            panel.Background = PanelBackground.Light;
+            panel.Background = PanelBackground.Standard;
 
             // Add a command (button to open dialog, or a link to trigger a JS call).
             panel.Commands.Add(DashboardHelper.CreateDomainCommand(
                 "Remove Connection",
-                nameof(IConnectorConfigurationController.RemoveConfiguration),
+                "RemoveConfiguration",
                 ""));   // Command to send
 
             string locationInformation;

@@ -9,6 +9,7 @@ using CyviRel.ExternalConnectors.NetworkFolderConnector.Properties;
 using CyviRel.Win32Api;
 using CyviRel.Win32Api.IO;
 using CyviRel.Win32Api.Security.AccessControl;
+using Mfiles.Connectors.Wrapping;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
@@ -184,15 +185,11 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					}
 
 					// The stream now belongs to fileContent, so result is set to null to keep
-					// finally from disposing it; the wrapper is disposed when fileContent is
-					// disposed.
-					var fileContent = new FileContent(objectInfo, objectFile.Identity, result.FileStream, FileContent.StreamOwnership.PassOwnershipOfTheStreamToCallee);
+					// finally from disposing it; the wrapper is disposed when the content stream is
+					// closed.
 					FileStreamForReading fsForDispose = result;
+					var fileContent = new FileContent(objectInfo, objectFile.Identity, new ContentStream(result.FileStream, fsForDispose.Dispose));
 					result = null;
-					fileContent.Disposed += (object source, EventArgs args) =>
-					{
-						fsForDispose.Dispose();
-					};
 					return fileContent;
 				}
 				finally
@@ -217,7 +214,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				if (this.LocationSettings.LocationMode == LocationMode.Multiple && FolderItemUtilities.DoesIdentityRepresentRoot(providedIdentity.Id))
 				{
 					var commonLocationData = new Dictionary<FolderIdentity, Location>();
-					if (objectDataRequest.Location.Usage != RequestPartUsage.None)
+					if (objectDataRequest.Location.Usage != RequestPartUsage.Ignored)
 					{
 						commonLocationData.Add(providedIdentity, this.GetFolderAsLocation(providedIdentity));
 					}
@@ -292,15 +289,15 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					if (FolderItemUtilities.DoesIdentityRepresentRoot(folderIdentity.Id))
 					{
 						var data = new FolderData(folderIdentity);
-						if (request.FolderInfo.Usage == RequestPartUsage.Read)
+						if (request.FolderInfo.Usage == RequestPartUsage.Required)
 						{
 							data.FolderInfo = FolderInfo.CreateRootFolder(new FolderIdentity("D:"), "network-folder");
 						}
-						if (request.Permissions.Usage == RequestPartUsage.Read)
+						if (request.Permissions.Usage == RequestPartUsage.Required)
 						{
 							// The virtual root grants every permission to all internal and
 							// external users, as there are no access rules to read.
-							var permissions = new ObjectPermissions(CyviRelUserGroupSubject.AllInternalAndExternalUsers);
+							var permissions = new ObjectPermissions(MFilesUserGroupSubject.AllInternalAndExternalUsers);
 							permissions.SetAllPermissions(PermissionType.Allow);
 							data.Permissions = new FolderPermissionsCollection(new ObjectPermissionsCollection() { permissions });
 						}
@@ -322,17 +319,17 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		internal FolderDataResponse GetFolderData(FolderIdentity identity, FolderItem folderItem, FolderDataRequest request, Dictionary<FolderIdentity, Location> commonLocationData)
 		{
 			var folderContents = new FolderData(identity);
-			if (request.FolderInfo.Usage == RequestPartUsage.Read)
+			if (request.FolderInfo.Usage == RequestPartUsage.Required)
 			{
 				folderContents.FolderInfo = folderItem.GetAsFolderInfo();
 			}
 
-			if (request.Permissions.Usage == RequestPartUsage.Read)
+			if (request.Permissions.Usage == RequestPartUsage.Required)
 			{
 				folderContents.Permissions = new FolderPermissionsCollection(this.GetItemPermissions(folderItem, request.Permissions));
 			}
 
-			if (request.ObjectData.Usage == RequestPartUsage.Read && !folderItem.IsLocationRoot())
+			if (request.ObjectData.Usage == RequestPartUsage.Required && !folderItem.IsLocationRoot())
 			{
 				var objectDataResponse = GetObjectDataResponse(folderItem.GetObjectVersionIdentity(), folderItem, request.ObjectData.Request, commonLocationData);
 				if (objectDataResponse.Error != null)
@@ -398,12 +395,12 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		{
 			ObjectVersionData data = new ObjectVersionData(item.GetObjectVersionIdentity());
 
-			if (request.ObjectVersionInfo.Usage == RequestPartUsage.Read)
+			if (request.ObjectVersionInfo.Usage == RequestPartUsage.Required)
 			{
 				data.ObjectVersionInfo = this.GetObjectInfo(item, request.ObjectVersionInfo);
 			}
 
-			if (request.Location.Usage != RequestPartUsage.None)
+			if (request.Location.Usage != RequestPartUsage.Ignored)
 			{
 				var parentFolder = item.GetParentFolderIdentity();
 				Location commonLocationForFolder;
@@ -413,7 +410,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				{
 					data.Location = commonLocationForFolder;
 				}
-				else if (request.Location.Usage == RequestPartUsage.Read)
+				else if (request.Location.Usage == RequestPartUsage.Required)
 				{
 					data.Location = GetFolderAsLocation(parentFolder);
 					commonLocationData.Add(parentFolder, data.Location);
@@ -422,21 +419,21 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 
 			// With OptimizeForHighLatency, properties and indexing info are read only when
 			// explicitly requested for Read, not for weaker usages.
-			if (request.Properties.Usage == RequestPartUsage.Read ||
+			if (request.Properties.Usage == RequestPartUsage.Required ||
 				(!this.CustomConfiguration.OptimizeForHighLatency &&
-				request.Properties.Usage != RequestPartUsage.None))
+				request.Properties.Usage != RequestPartUsage.Ignored))
 			{
 				data.Properties = GetObjectProperties(item);
 			}
 
-			if (request.Permissions.Usage == RequestPartUsage.Read)
+			if (request.Permissions.Usage == RequestPartUsage.Required)
 			{
 				data.Permissions = this.GetItemPermissions(item, request.Permissions);
 			}
 
-			if (request.IndexingInfo.Usage == RequestPartUsage.Read ||
+			if (request.IndexingInfo.Usage == RequestPartUsage.Required ||
 				(!this.CustomConfiguration.OptimizeForHighLatency &&
-				request.IndexingInfo.Usage != RequestPartUsage.None))
+				request.IndexingInfo.Usage != RequestPartUsage.Ignored))
 			{
 				data.IndexingInfo = this.GetIndexingInfo(item, request.IndexingInfo);
 			}
@@ -492,7 +489,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					// needs only ReadData, which is also the list-directory bit.
 					switch (this.CustomConfiguration.FolderReadAccessRule)
 					{
-						case FolderReadAccessRule.Traverse:
+						case FolderReadAccessRule.Read:
 							if ((rule.FileSystemRights & FileSystemRights.Read) == FileSystemRights.Read)
 							{
 								permissions.Read = permission;
@@ -559,11 +556,11 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			Subject subject = null;
 			if (this.CustomConfiguration.AuthenticatedUsersOverride?.IsIDAvailable == true && sid == "S-1-5-11")
 			{
-				subject = new CyviRelUserGroupSubject(this.CustomConfiguration.AuthenticatedUsersOverride.ID);
+				subject = new MFilesUserGroupSubject(this.CustomConfiguration.AuthenticatedUsersOverride.ID);
 			}
 			else if (this.CustomConfiguration.EveryoneOverride?.IsIDAvailable == true && sid == "S-1-1-0")
 			{
-				subject = new CyviRelUserGroupSubject(this.CustomConfiguration.EveryoneOverride.ID);
+				subject = new MFilesUserGroupSubject(this.CustomConfiguration.EveryoneOverride.ID);
 			}
 			else
 			{
@@ -1033,7 +1030,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 						}
 						else
 						{
-							objectUpdateInfos.Add(new UpdatedObjectVersionDataResponse(requestedObjectVersion, UnavailabilityReason.RemovedFromView));
+							objectUpdateInfos.Add(new UpdatedObjectVersionDataResponse(requestedObjectVersion, UnavailabilityReason.Deleted));
 						}
 					}
 					catch (Exception ex)
@@ -1197,7 +1194,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 							throw new AccessDeniedException();
 						}
 
-						objectUpdateInfos.Add(new UpdatedObjectVersionDataResponse(requestedObjectVersion, UnavailabilityReason.RemovedFromView));
+						objectUpdateInfos.Add(new UpdatedObjectVersionDataResponse(requestedObjectVersion, UnavailabilityReason.Deleted));
 					}
 					catch (Exception ex)
 					{
@@ -1552,7 +1549,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					(ex.HResult == SystemErrorCodes.MakeHRFromErrorCode(1938)))
 				{
 					// Unlikely that the retry could help in this case:
-					throw new AuthenticationFailedException(ex, AuthenticationFailureKind.AccountLocked);
+					throw new AuthenticationFailedException(ex, AuthenticationFailureKind.Fatal);
 				}
 				// Any other IOException, such as a sharing violation, passes through unchanged.
 				throw;
@@ -1635,12 +1632,12 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 
 				var result = new UserData(new UserIdentity(identity.Sid.Value));
 
-				if (request.UserInfo.Usage != RequestPartUsage.None)
+				if (request.UserInfo.Usage != RequestPartUsage.Ignored)
 				{
 					result.UserInfo = new UserInfo(result.Identity, identity.Name ?? identity.Sid.Value);
 				}
 
-				if (request.Memberships.Usage != RequestPartUsage.None)
+				if (request.Memberships.Usage != RequestPartUsage.Ignored)
 				{
 					// A specific domain controller is used only when configured and the context is
 					// not the local machine; it must then be named.
@@ -1739,7 +1736,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				{
 					var data = new UserData(identity);
 
-					if (request.AssociationProperties.Usage != RequestPartUsage.None)
+					if (request.AssociationProperties.Usage != RequestPartUsage.Ignored)
 					{
 						data.AssociationProperties = new SubjectAssociationPropertyCollection();
 
@@ -1864,7 +1861,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			foreach (var group in groups)
 			{
 				var data = new UserGroupData(group);
-				if (request.AssociationProperties.Usage != RequestPartUsage.None)
+				if (request.AssociationProperties.Usage != RequestPartUsage.Ignored)
 				{
 					data.AssociationProperties = new SubjectAssociationPropertyCollection();
 					try
@@ -1898,7 +1895,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			var children = dirInfo.EnumerateFileSystemInfos();
 			var folderContents = new FolderContents();
 			var commonLocationData = new Dictionary<FolderIdentity, Location>();
-			if (objectDataRequest.Location.Usage != RequestPartUsage.None)
+			if (objectDataRequest.Location.Usage != RequestPartUsage.Ignored)
 			{
 				var folderID = requestedFolder.GetFolderIdentity();
 				commonLocationData.Add(folderID, GetFolderAsLocation(folderID));

@@ -1,6 +1,4 @@
 using CyviRel.ExternalConnectors.NetworkFolderConnector;
-using CyviRel.ExternalConnectors.NetworkFolderConnector.FileImportExport;
-using CyviRel.ExternalConnectors.NetworkFolderConnector.LocationResolvers;
 using CyviRel.Extensibility.ExternalRepositories;
 using SolviVio.Configuration;
 using System;
