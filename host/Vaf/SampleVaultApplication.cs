@@ -60,6 +60,35 @@ namespace CyviRel.Host.Vaf
 			env.Vault.ObjectPropertyOperations.SetProperty( env.ObjVer, value );
 		}
 
+		[PropertyValueValidation( "PD.Stamp" )]
+		public bool ValidateStamp( PropertyEnvironment env, out string message )
+		{
+			message = "The stamp cannot be empty.";
+			return !string.IsNullOrEmpty( env.PropertyValue.Value.DisplayValue );
+		}
+
+		[PropertyAutomaticNumbering( "PD.Number" )]
+		public TypedValue NextNumber( PropertyEnvironment env )
+		{
+			var next = new TypedValue();
+			var last = env.LastUsed == null || env.LastUsed.IsNULL() ? 0 : (int)env.LastUsed.Value;
+			next.SetValue( MFDataType.MFDatatypeInteger, last + 1 );
+			return next;
+		}
+
+		[StatePreConditions( "ST.Approved" )]
+		public bool CanApprove( StateEnvironment env, out string message )
+		{
+			message = "Only stamped objects can be approved.";
+			return env.ObjVerEx.HasValue( this.Configuration.StampProperty.ID );
+		}
+
+		[StateAction( "ST.Approved" )]
+		public void Approved( StateEnvironment env )
+		{
+			Journal.Add( $"approved {env.ObjVerEx.Title}" );
+		}
+
 		[VaultExtensionMethod( "Sample.Echo", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone )]
 		public string Echo( EventHandlerEnvironment env )
 		{
@@ -75,7 +104,7 @@ namespace CyviRel.Host.Vaf
 		[TaskProcessor( QueueId, TaskType )]
 		public void ProcessJournal( ITaskProcessingJob<TaskDirective> job )
 		{
-			Journal.Add( $"task {job.TaskInfo.TaskID} processed for user {job.Directive.UserId}" );
+			job.Commit( vault => Journal.Add( $"task {job.TaskInfo.TaskID} processed for user {job.Directive.UserId}" ) );
 		}
 	}
 }

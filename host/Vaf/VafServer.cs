@@ -36,6 +36,8 @@ namespace CyviRel.Host.Vaf
 				ServerRoles = MFLoginServerRole.MFLoginServerRoleSystemAdministrator } );
 			var user = vault.UserOperations.AddUserAccount( new UserAccount { LoginName = "admin", VaultRoles = MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl } );
 			vault.SessionInfo.UserID = user.ID;
+			// The administrator has every vault access right.
+			vault.SessionInfo.VaultAccess = (MFVaultAccess)int.MaxValue;
 			vault.ObjectTypeOperations.AddObjectTypeAdmin( new ObjTypeAdmin { ObjectType = new ObjType { ID = 0, NameSingular = "Document", NamePlural = "Documents", RealObjectType = true } } );
 			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 0, Name = "Name or title", DataType = MFDataType.MFDatatypeText, Predefined = true } } );
 			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 100, Name = "Class", DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = 1, Predefined = true } } );
@@ -44,6 +46,15 @@ namespace CyviRel.Host.Vaf
 				PropertyDef = new PropertyDef { Name = "Stamp", DataType = MFDataType.MFDatatypeText },
 				SemanticAliases = new SemanticAliases { Value = "PD.Stamp" }
 			} );
+			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin
+			{
+				PropertyDef = new PropertyDef { Name = "Number", DataType = MFDataType.MFDatatypeInteger },
+				SemanticAliases = new SemanticAliases { Value = "PD.Number" }
+			} );
+			var workflow = new WorkflowAdmin { Workflow = new Workflow { Name = "Approval" } };
+			workflow.States.Add( -1, new StateAdmin { Name = "Draft" } );
+			workflow.States.Add( -1, new StateAdmin { Name = "Approved", SemanticAliases = new SemanticAliases { Value = "ST.Approved" } } );
+			vault.WorkflowOperations.AddWorkflowAdmin( workflow );
 			vault.ClassOperations.AddObjectClassAdmin( new ObjectClassAdmin { Name = "Memo", ObjectType = 0, NamePropertyDef = 0 } );
 			return vault;
 		}

@@ -47,7 +47,13 @@ namespace MFilesAPI
 		public MFFileValueType DataFileValueType { get; private set; }
 		public int DataObjectIDSegmentSegmentSize { get; private set; }
 		public MFPermissionsExpressionType DataPermissionsType { get; private set; }
-		public int DataPropertyValuePropertyDef { get; set; }
+		/// <summary>Setting the property definition makes this a property value expression, as in the server's API.</summary>
+		public int DataPropertyValuePropertyDef
+		{
+			get { return dataPropertyValuePropertyDef; }
+			set { dataPropertyValuePropertyDef = value; Type = MFExpressionType.MFExpressionTypePropertyValue; }
+		}
+		private int dataPropertyValuePropertyDef;
 		public MFParentChildBehavior DataPropertyValueParentChildBehavior { get; private set; }
 		public MFDataFunction DataPropertyValueDataFunction { get; private set; }
 		public MFStatusType DataStatusValueType { get; private set; }

@@ -126,74 +126,74 @@ namespace SolviVio.Placeholders
 		PropertyValue = 16,
 
 		/// <summary>
-		/// Array.
+		/// The same as Any.
 		/// </summary>
-		Array = 17,
+		Array = Any,
 
 		/// <summary>
-		/// Empty.
+		/// The same as None.
 		/// </summary>
-		Empty = 18,
+		Empty = None,
 
 		/// <summary>
-		/// Float collection.
+		/// The same as Float.
 		/// </summary>
-		FloatCollection = 19,
+		FloatCollection = Float,
 
 		/// <summary>
-		/// Integer collection.
+		/// The same as Integer.
 		/// </summary>
-		IntegerCollection = 20,
+		IntegerCollection = Integer,
 
 		/// <summary>
 		/// Lookup item context.
 		/// </summary>
-		LookupItemContext = 21,
+		LookupItemContext = 29,
 
 		/// <summary>
-		/// Normal text.
+		/// The same as Text.
 		/// </summary>
-		NormalText = 22,
+		NormalText = Text,
 
 		/// <summary>
-		/// Object collection.
+		/// The same as Object.
 		/// </summary>
-		ObjectCollection = 23,
+		ObjectCollection = Object,
 
 		/// <summary>
 		/// Object context.
 		/// </summary>
-		ObjectContext = 24,
+		ObjectContext = 30,
 
 		/// <summary>
-		/// Object reference.
+		/// The same as Object.
 		/// </summary>
-		ObjectReference = 25,
+		ObjectReference = Object,
 
 		/// <summary>
-		/// Objects.
+		/// The same as Object.
 		/// </summary>
-		Objects = 26,
+		Objects = Object,
 
 		/// <summary>
-		/// Objver.
+		/// The same as Object.
 		/// </summary>
-		Objver = 27,
+		Objver = Object,
 
 		/// <summary>
-		/// Parameterless.
+		/// The same as None.
 		/// </summary>
-		Parameterless = 28,
+		Parameterless = None,
 
 		/// <summary>
-		/// String.
+		/// The same as Text.
 		/// </summary>
-		String = 29,
+		String = Text,
 
 		/// <summary>
-		/// Typed value.
+		/// The same as PropertyValue.
 		/// </summary>
-		TypedValue = 30,
+		TypedValue = PropertyValue,
 
 		/// <summary>
 		/// Unexpandable.
@@ -201,34 +201,34 @@ namespace SolviVio.Placeholders
 		Unexpandable = 31,
 
 		/// <summary>
-		/// Unformatted integer.
+		/// The same as Integer.
 		/// </summary>
-		UnformattedInteger = 32,
+		UnformattedInteger = Integer,
 
 		/// <summary>
-		/// Unique value.
+		/// The same as Text.
 		/// </summary>
-		UniqueValue = 33,
+		UniqueValue = Text,
 
 		/// <summary>
-		/// User reference.
+		/// The same as UserAccount.
 		/// </summary>
-		UserReference = 34,
+		UserReference = UserAccount,
 
 		/// <summary>
-		/// Value list.
+		/// The same as ValueListItem.
 		/// </summary>
-		ValueList = 35,
+		ValueList = ValueListItem,
 
 		/// <summary>
-		/// Vault.
+		/// The same as Any.
 		/// </summary>
-		Vault = 36,
+		Vault = Any,
 
 		/// <summary>
-		/// Zero context.
+		/// The same as None.
 		/// </summary>
-		ZeroContext = 37
+		ZeroContext = None
 
 	}
 
@@ -259,64 +259,64 @@ namespace SolviVio.Placeholders
 		ComplexCurly = 3,
 
 		/// <summary>
-		/// Command.
+		/// The level of no qualifier, e.g. %OBJTITLE% (the same as Simple).
 		/// </summary>
-		Command = 4,
+		Command = Simple,
 
 		/// <summary>
-		/// Complex string.
+		/// The level of a qualifier in braces, e.g. %PROPERTY_{PD.Stamp}% (the same as ComplexCurly).
 		/// </summary>
-		ComplexString = 5,
+		ComplexString = ComplexCurly,
 
 		/// <summary>
-		/// Indexed.
+		/// The level of a qualifier without braces, e.g. %PROPERTY_1002% (the same as ComplexDigit).
 		/// </summary>
-		Indexed = 6,
+		Indexed = ComplexDigit,
 
 		/// <summary>
-		/// Input.
+		/// The level of a qualifier in braces, e.g. %PROPERTY_{PD.Stamp}% (the same as ComplexCurly).
 		/// </summary>
-		Input = 7,
+		Input = ComplexCurly,
 
 		/// <summary>
-		/// Parameter.
+		/// The level of a qualifier without braces, e.g. %PROPERTY_1002% (the same as ComplexDigit).
 		/// </summary>
-		Parameter = 8,
+		Parameter = ComplexDigit,
 
 		/// <summary>
-		/// Property.
+		/// The level of a qualifier without braces, e.g. %PROPERTY_1002% (the same as ComplexDigit).
 		/// </summary>
-		Property = 9,
+		Property = ComplexDigit,
 
 		/// <summary>
-		/// Resolved.
+		/// The level of a qualifier in braces, e.g. %PROPERTY_{PD.Stamp}% (the same as ComplexCurly).
 		/// </summary>
-		Resolved = 10,
+		Resolved = ComplexCurly,
 
 		/// <summary>
-		/// Simple without qualifier.
+		/// The level of no qualifier, e.g. %OBJTITLE% (the same as Simple).
 		/// </summary>
-		SimpleWithoutQualifier = 11,
+		SimpleWithoutQualifier = Simple,
 
 		/// <summary>
-		/// String parameter.
+		/// The level of a qualifier in braces, e.g. %PROPERTY_{PD.Stamp}% (the same as ComplexCurly).
 		/// </summary>
-		StringParameter = 12,
+		StringParameter = ComplexCurly,
 
 		/// <summary>
-		/// Vaf.
+		/// The level of no qualifier, e.g. %OBJTITLE% (the same as Simple).
 		/// </summary>
-		Vaf = 13,
+		Vaf = Simple,
 
 		/// <summary>
-		/// With qualifier delimited.
+		/// The level of a qualifier in braces, e.g. %PROPERTY_{PD.Stamp}% (the same as ComplexCurly).
 		/// </summary>
-		WithQualifierDelimited = 14,
+		WithQualifierDelimited = ComplexCurly,
 
 		/// <summary>
-		/// With qualifier no delimiter.
+		/// The level of a qualifier without braces, e.g. %PROPERTY_1002% (the same as ComplexDigit).
 		/// </summary>
-		WithQualifierNoDelimiter = 15
+		WithQualifierNoDelimiter = ComplexDigit
 
 	}
 }
