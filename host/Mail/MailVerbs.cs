@@ -14,6 +14,7 @@ using MailKit.Security;
 using MimeKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SignInStandIn;
 
 namespace CyviRel.Host.Mail
 {
@@ -33,7 +34,7 @@ namespace CyviRel.Host.Mail
 
 		static readonly HashSet<string> appTokens = new HashSet<string>();
 		static Dovecot dovecot;
-		static GoogleOAuthProxy googleProxy;
+		static SignInProxy signInProxy;
 		static string json;
 		static string token;
 		static IExternalMailSource source;
@@ -56,7 +57,7 @@ namespace CyviRel.Host.Mail
 		[Verb( "mail-exchange", "USER: an Exchange Online mailbox for USER holding samples/report.eml and a plain message" )]
 		static void Exchange( string[] args )
 		{
-			ExchangeOnline.TokenValidator = t => appTokens.Contains( t );
+			ExchangeOnline.TokenValidator = t => appTokens.Contains( t ) || ExchangeOnline.IsAppToken( t );
 			var mailbox = ExchangeOnline.AddMailbox( args[ 0 ] );
 			mailbox.AddFolder( "Inbox", "Projects" );
 			mailbox.Deliver( "Inbox", MimeMessage.Load( Path.Combine( Samples, "report.eml" ) ), DateTimeOffset.UtcNow.AddMinutes( -5 ) );
@@ -86,7 +87,7 @@ namespace CyviRel.Host.Mail
 			Console.WriteLine( $"account {args[ 0 ]}: IMAP on 127.0.0.1:{dovecot.Port}, 2 messages in INBOX" );
 		}
 
-		[Verb( "mail-source", "exchange USER/FOLDER | imap EMAIL FOLDER [expired] | basic: the mail source JSON the importer keeps, with the token the last sign-in left in its cache (an expired one is refreshed at the token service behind the proxy setting)" )]
+		[Verb( "mail-source", "exchange USER/FOLDER [sign-in] | imap EMAIL FOLDER [expired] | basic: the mail source JSON the importer keeps, with the token the last sign-in left in its cache; with sign-in (an empty cache) or expired, the sign-in services are reached through the proxy setting" )]
 		static void Source( string[] args )
 		{
 			var mailSource = new JObject { [ "mailServer" ] = "", [ "mailSourceAuthType" ] = 2 };
@@ -94,13 +95,16 @@ namespace CyviRel.Host.Mail
 			switch( args[ 0 ] )
 			{
 				case "exchange":
+					var signIn = args.Length > 2 && args[ 2 ] == "sign-in";
 					var appToken = "eyJ0eXAi." + Random();
 					appTokens.Add( appToken );
+					ExchangeOnline.AddApplication( AppTenant, AppClientId, "app-secret" );
 					mailSource[ "mailProtocol" ] = 4;
 					mailSource[ "mailboxFolder" ] = args[ 1 ];
 					oauth2[ "type" ] = 1;
 					oauth2[ "configuration" ] = new JObject { [ "client_id" ] = AppClientId, [ "tenant_id" ] = AppTenant, [ "client_secret" ] = "app-secret" }.ToString( Formatting.None );
-					oauth2[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( MsalAppCache( appToken ) ) };
+					oauth2[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( signIn ? new byte[ 0 ] : MsalAppCache( appToken ) ) };
+					oauth2[ "proxyAddress" ] = signIn ? StartSignInProxy() : "";
 					break;
 				case "imap":
 					var issued = GoogleAccounts.Issue( args[ 1 ], GoogleClientId );
@@ -109,12 +113,7 @@ namespace CyviRel.Host.Mail
 					oauth2[ "type" ] = 2;
 					oauth2[ "configuration" ] = new JObject { [ "client_id" ] = GoogleClientId, [ "client_secret" ] = GoogleClientSecret }.ToString( Formatting.None );
 					var expired = args.Length > 3 && args[ 3 ] == "expired";
-					if( expired && googleProxy == null )
-					{
-						googleProxy = GoogleOAuthProxy.Start();
-						AppDomain.CurrentDomain.ProcessExit += ( s, e ) => googleProxy?.Dispose();
-					}
-					oauth2[ "proxyAddress" ] = expired ? googleProxy.Address : "";
+					oauth2[ "proxyAddress" ] = expired ? StartSignInProxy() : "";
 					var cached = new JObject { [ "access_token" ] = issued.AccessToken, [ "refresh_token" ] = issued.RefreshToken, [ "token_type" ] = "Bearer", [ "expires_in" ] = 3600, [ "IssuedUtc" ] = expired ? DateTime.UtcNow.AddHours( -2 ) : DateTime.UtcNow };
 					oauth2[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( Encoding.UTF8.GetBytes( cached.ToString( Formatting.None ) ) ) };
 					break;
@@ -126,6 +125,16 @@ namespace CyviRel.Host.Mail
 			mailSource[ "mailSourceOauth2" ] = oauth2;
 			json = mailSource.ToString( Formatting.None );
 			Console.WriteLine( $"mail source: protocol {mailSource[ "mailProtocol" ]}, folder {mailSource[ "mailboxFolder" ]}, auth type {mailSource[ "mailSourceAuthType" ]}, {( (string)oauth2[ "tokenCache" ]?[ "base64" ] ?? "" ).Length} characters of token cache" + ( string.IsNullOrEmpty( (string)oauth2[ "proxyAddress" ] ) ? "" : ", proxy " + oauth2[ "proxyAddress" ] ) );
+		}
+
+		static string StartSignInProxy()
+		{
+			if( signInProxy == null )
+			{
+				signInProxy = SignInProxy.Start();
+				AppDomain.CurrentDomain.ProcessExit += ( s, e ) => signInProxy?.Dispose();
+			}
+			return signInProxy.Address;
 		}
 
 		/// <summary>An app token cache in MSAL's V3 format, as the client credentials sign-in leaves it.</summary>
@@ -165,7 +174,7 @@ namespace CyviRel.Host.Mail
 			auth.Init( Configuration );
 			token = args.Length > 0 && args[ 0 ] == "interactive" ? auth.AuthenticateInterActive( ref json ) : auth.AuthenticateSilent( ref json );
 			var oauth2 = JObject.Parse( json )[ "mailSourceOauth2" ];
-			Console.WriteLine( $"status {oauth2[ "status" ]}, user \"{oauth2[ "userInfo" ]}\", token {Mask( token )}" + ( googleProxy == null ? "" : $", {googleProxy.TokenRequests} requests at the token service" ) );
+			Console.WriteLine( $"status {oauth2[ "status" ]}, user \"{oauth2[ "userInfo" ]}\", token {Mask( token )}" + ( signInProxy == null ? "" : $", {signInProxy.TokenRequests} token requests at the sign-in services so far" ) );
 		}
 
 		[Verb( "mail-open", "creates the mail source from its JSON through the factory and opens a session with the token" )]

@@ -89,6 +89,36 @@ namespace GraphMailStandIn
 
 		internal static string NewId( string kind ) => $"AAMk{kind}{Interlocked.Increment( ref lastId ):D6}";
 
+		private static readonly Dictionary<string, string> Applications = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
+		private static readonly Dictionary<string, DateTime> AppTokens = new Dictionary<string, DateTime>();
+
+		/// <summary>Registers an application of a tenant with its client secret, for the client credentials grant.</summary>
+		public static void AddApplication( string tenant, string clientId, string clientSecret )
+		{
+			lock( Applications )
+				Applications[ tenant + "|" + clientId ] = clientSecret;
+		}
+
+		/// <summary>An access token (valid for an hour) for a registered application and its secret, else null.</summary>
+		public static string IssueAppToken( string tenant, string clientId, string clientSecret )
+		{
+			lock( Applications )
+			{
+				if( !Applications.TryGetValue( tenant + "|" + clientId, out var secret ) || secret != clientSecret )
+					return null;
+				var token = "eyJ0eXAiOiJKV1QifQ." + NewId( "app" ) + "." + Guid.NewGuid().ToString( "N" );
+				AppTokens[ token ] = DateTime.UtcNow.AddHours( 1 );
+				return token;
+			}
+		}
+
+		/// <summary>True for an application token issued here that has not expired.</summary>
+		public static bool IsAppToken( string token )
+		{
+			lock( Applications )
+				return token != null && AppTokens.TryGetValue( token, out var expires ) && expires > DateTime.UtcNow;
+		}
+
 		/// <summary>Creates (or empties) the mailbox of a user, with the well-known folders.</summary>
 		public static Mailbox AddMailbox( string user )
 		{

@@ -7,6 +7,7 @@ using CyviRel.ExternalMailSources.Components;
 using GraphMailStandIn;
 using MimeKit;
 using Newtonsoft.Json.Linq;
+using SignInStandIn;
 using Xunit;
 
 namespace Mail.Tests
@@ -95,6 +96,40 @@ namespace Mail.Tests
 			Assert.Equal( "Report", sent.Subject );
 			Assert.Equal( user, sent.From.Mailboxes.Single().Address );
 			Assert.Empty( mailbox.MessagesIn( "Sent Items" ) );
+		}
+
+		[Fact]
+		public void SignsInWithTheAppCredentialsAtTheSignInServiceBehindTheProxyAndKeepsTheTokenInTheCache()
+		{
+			var message = mailbox.Deliver( "Inbox", Mail( "through the proxy" ) );
+			ExchangeOnline.AddApplication( TenantId, ClientId, "secret-value" );
+			using( var proxy = SignInProxy.Start() )
+			{
+				var json = MailSourceJson.Exchange( user + "/Inbox", ClientId, TenantId, null, proxy.Address );
+				var auth = ( (IExternalMailSourceAuthFactoryJson)new ExternalMailSourceAuthFactory() ).CreateMailSourceAuth( json );
+				var token = auth.AuthenticateSilent( ref json );
+				Assert.True( ExchangeOnline.IsAppToken( token ) );
+				Assert.Equal( 1, proxy.TokenRequests );
+				Assert.NotEmpty( Convert.FromBase64String( (string)JObject.Parse( json )[ "mailSourceOauth2" ][ "tokenCache" ][ "base64" ] ) );
+
+				// The next sign-in takes the token from the cache the mail source keeps.
+				Assert.Equal( token, auth.AuthenticateSilent( ref json ) );
+				Assert.Equal( 1, proxy.TokenRequests );
+
+				// Graph is reached through the same proxy.
+				var source = ( (IExternalMailSourceFactoryJson)new ExternalMailSourceFactory() ).CreateMailSource( json );
+				source.OpenSession( token );
+				source.SelectFolder( user + "/Inbox", out var count );
+				Assert.Equal( 1, count );
+				source.GetMessageUIDs( out var uids );
+				Assert.Equal( message.Id, uids );
+				source.DownloadMessage( "test", uids, out var succeeded, out var file, out _, out _ );
+				Assert.Equal( "through the proxy", MimeMessage.Load( file ).Subject );
+				File.Delete( file );
+
+				var wrong = MailSourceJson.Exchange( user + "/Inbox", ClientId, TenantId, null, proxy.Address, "wrong-secret" );
+				Assert.Equal( MailSourceError.AuthenticationFailed, Assert.Throws<MailSourceException>( () => auth.AuthenticateSilent( ref wrong ) ).ErrorType );
+			}
 		}
 
 		[Fact]

@@ -12,6 +12,7 @@ using MailKit.Security;
 using MimeKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SignInStandIn;
 using Xunit;
 
 namespace Mail.Tests
@@ -177,7 +178,7 @@ namespace Mail.Tests
 		public void RefreshesAnExpiredGoogleTokenAtTheTokenServiceBehindTheProxy()
 		{
 			Deliver( "one" );
-			using( var proxy = GoogleOAuthProxy.Start() )
+			using( var proxy = SignInProxy.Start() )
 			{
 				var json = Json( CachedToken( DateTime.UtcNow.AddHours( -2 ) ), proxy.Address );
 				var auth = ( (IExternalMailSourceAuthFactoryJson)new ExternalMailSourceAuthFactory() ).CreateMailSourceAuth( json );

@@ -7,7 +7,7 @@ namespace Mail.Tests
 	/// <summary>The mail source JSON the importer hands to the plug-in.</summary>
 	static class MailSourceJson
 	{
-		public static string Exchange( string mailboxFolder, string clientId, string tenantId, byte[] tokenCache ) => new JObject
+		public static string Exchange( string mailboxFolder, string clientId, string tenantId, byte[] tokenCache, string proxy = "", string secret = "secret-value" ) => new JObject
 		{
 			[ "mailProtocol" ] = 4,
 			[ "mailServer" ] = "outlook.office365.com",
@@ -16,8 +16,9 @@ namespace Mail.Tests
 			[ "mailSourceOauth2" ] = new JObject
 			{
 				[ "type" ] = 1,
-				[ "configuration" ] = new JObject { [ "client_id" ] = clientId, [ "tenant_id" ] = tenantId, [ "client_secret" ] = "secret-value" }.ToString(),
-				[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( tokenCache ?? new byte[ 0 ] ) }
+				[ "configuration" ] = new JObject { [ "client_id" ] = clientId, [ "tenant_id" ] = tenantId, [ "client_secret" ] = secret }.ToString(),
+				[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( tokenCache ?? new byte[ 0 ] ) },
+				[ "proxyAddress" ] = proxy
 			}
 		}.ToString();
 
