@@ -54,7 +54,9 @@ namespace MFilesAPI
 		MFBuiltInPropertyDefSizeOnServerThisVersion = 31,
 		MFBuiltInPropertyDefSizeOnServerAllVersions = 32,
 		MFBuiltInPropertyDefClass = 100,
-		MFBuiltInPropertyDefIsTemplate = 37
+		MFBuiltInPropertyDefIsTemplate = 37,
+		MFBuiltInPropertyDefOriginalPath = 75,
+		MFBuiltInPropertyDefStateTransition = 99
 	}
 
 	public enum MFBuiltInValueList
@@ -251,7 +253,11 @@ namespace MFilesAPI
 		MFRawBytes = 12,
 		MFNamedValueTypeNone = 13,
 		MFConfidentialNamedValues = 14,
-		MFSystemTemporaryForVault = 15
+		MFSystemTemporaryForVault = 15,
+		// Names the batch processor uses for system settings, shared settings and annotations.
+		MFSystemSettings = MFSystemAdminConfiguration,
+		MFSharedValue = MFSharedNamedValues,
+		MFNamedValueTypeAnnotations = 100
 	}
 
 	[Flags]
@@ -285,7 +291,7 @@ namespace MFilesAPI
 	}
 
 	[Flags]
-	public enum MFSearchFlags { MFSearchFlagNone = 0, MFSearchFlagReturnLatestVisibleVersion = 1, MFSearchFlagDisableRelevancyRanking = 2 }
+	public enum MFSearchFlags { MFSearchFlagNone = 0, MFSearchFlagReturnLatestVisibleVersion = 1, MFSearchFlagDisableRelevancyRanking = 2, MFSearchFlagIncludeUnmanagedObjects = 4 }
 
 	[Flags]
 	public enum MFSpecialObjectFlag { MFSpecialObjectFlagNone = 0, MFSpecialObjectFlagUnmanagedReference = 1 }

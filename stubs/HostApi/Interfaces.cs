@@ -8,6 +8,7 @@ namespace MFilesAPI
 	{
 		VaultUserOperations UserOperations { get; }
 		VaultUserGroupOperations UserGroupOperations { get; }
+		VaultApplicationTaskOperations ApplicationTaskOperations { get; }
 		void DisconnectDevice( string deviceToken );
 		string DetachSession();
 		int GetMetadataStructureItemIDByAlias( MFMetadataStructureItem metadataStructureItemType, string alias, bool raiseErrorIfMultipleMatchesFound );

@@ -91,7 +91,7 @@ namespace CyviRel.BatchProcessor.Components
             }
             else
             {
-                parentLoggingContext?.Debug("Skipping: 0 properties to stage.");
+                parentLoggingContext?.Debug($"Skipping: 0 properties to stage.");
             }
             
             return null;
@@ -131,7 +131,7 @@ namespace CyviRel.BatchProcessor.Components
                 // success with a null ovap.
                 if (propertyValues.Count == 0)
                 {
-                    loggingContext?.Debug("No properties to update, skipping");
+                    loggingContext?.Debug($"No properties to update, skipping");
                     return true;
                 }
                 else
@@ -152,7 +152,7 @@ namespace CyviRel.BatchProcessor.Components
 
                     var checkedOutObjVersion = vault.ObjectOperations.CheckOut(objVer.ObjID);
                     checkedOutObjVer = checkedOutObjVersion.ObjVer;
-                    loggingContext?.Trace("Check out complete.");
+                    loggingContext?.Trace($"Check out complete.");
 
                     // With overwrite on, SetAllPropertiesEx replaces the whole property set of the
                     // checked-out version. With it off, SetPropertiesEx changes only the listed
@@ -199,12 +199,12 @@ namespace CyviRel.BatchProcessor.Components
                             if (setPropFailed)
                             {
                                 vault.ObjectOperations.UndoCheckout(checkedOutObjVer);
-                                loggingContext?.Debug("Undo checkout complete.");
+                                loggingContext?.Debug($"Undo checkout complete.");
                             }
                             else
                             {
                                 CheckIn(vault, ovap, checkedOutObjVer);
-                                loggingContext?.Debug("Check in complete.");
+                                loggingContext?.Debug($"Check in complete.");
                             }
                         }
                         catch (Exception exc)
@@ -222,7 +222,7 @@ namespace CyviRel.BatchProcessor.Components
                                 try
                                 {
                                     vault.ObjectOperations.UndoCheckout(checkedOutObjVer);
-                                    loggingContext?.Debug("Fallback undo checkout complete.");
+                                    loggingContext?.Debug($"Fallback undo checkout complete.");
                                 }
                                 catch (Exception e)
                                 {
@@ -308,7 +308,7 @@ namespace CyviRel.BatchProcessor.Components
             IInstanceModel instanceModel,
             ILoggingContext loggingContext)
         {
-            loggingContext?.Trace("Overwrite enabled, updating all properties.");
+            loggingContext?.Trace($"Overwrite enabled, updating all properties.");
             
             if (instanceModel.CancellationTokenSource.Token.IsCancellationRequested)
             {
@@ -327,7 +327,7 @@ namespace CyviRel.BatchProcessor.Components
             // partialSuccessAllowed lets the server accept the values even when required metadata
             // is incomplete, following AllowIncompleteMetadata.
             var ovProperties = vault.ObjectPropertyOperations.SetAllPropertiesEx(checkedOutObjVer, true, partialSuccessAllowed, propertyValues);
-            loggingContext?.Trace("SetAllPropertiesEx attempt complete.");
+            loggingContext?.Trace($"SetAllPropertiesEx attempt complete.");
             return ovProperties;
         }
 
@@ -338,7 +338,7 @@ namespace CyviRel.BatchProcessor.Components
             IInstanceModel instanceModel,
             ILoggingContext loggingContext)
         {
-            loggingContext?.Debug("Setting new properties only.");
+            loggingContext?.Debug($"Setting new properties only.");
             
             if (instanceModel.CancellationTokenSource.Token.IsCancellationRequested)
             {
@@ -358,7 +358,7 @@ namespace CyviRel.BatchProcessor.Components
                 checkedOutObjVer, 
                 propertyValues, 
                 partialSuccessAllowed);
-            loggingContext?.Debug("SetPropertiesEx attempt complete.");
+            loggingContext?.Debug($"SetPropertiesEx attempt complete.");
             return ovProperties;
         }
         
@@ -460,7 +460,7 @@ namespace CyviRel.BatchProcessor.Components
             }
 
 
-            parentLoggingContext?.Info("Queued metdata update task.");
+            parentLoggingContext?.Info($"Queued metdata update task.");
             
         }
         

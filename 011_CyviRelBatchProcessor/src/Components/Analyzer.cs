@@ -1,7 +1,6 @@
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Helpers;
 using CyviRel.BatchProcessor.Models;
-using CyviRel.BatchProcessor.Models.EngineWrappers;
 using CyviRel.BatchProcessor.ObjectAnalyzer;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
 using CyviRel.AIVaultAppFramework.Logging;
@@ -337,15 +336,15 @@ namespace CyviRel.BatchProcessor.Components
                         // failure comes next, and everything else is logged generically.
                         if (accessor.ErrorInReadingFileContent)
                         {
-                            parentLoggingContext?.Error(e, "Could not access associated file \"{0}\" for this object.", accessor.Filename);
+                            parentLoggingContext?.ErrorFormat(e, "Could not access associated file \"{0}\" for this object.", accessor.Filename);
                         }
                         else if (e is System.Runtime.Remoting.RemotingException)
                         {
-                            parentLoggingContext?.Error(e, "Could not access remote object for file \"{0}\"", accessor.Filename);
+                            parentLoggingContext?.ErrorFormat(e, "Could not access remote object for file \"{0}\"", accessor.Filename);
                         }
                         else
                         {
-                            parentLoggingContext?.Error(e, "Error processing \"{0}\"", accessor.Filename);
+                            parentLoggingContext?.ErrorFormat(e, "Error processing \"{0}\"", accessor.Filename);
                         }
                     }
                 }

@@ -1,6 +1,5 @@
 using CyviRel.AIVaultAppFramework.Helpers;
 using CyviRel.BatchProcessor.Components.Interfaces;
-using CyviRel.BatchProcessor.Helpers.Converters;
 using CyviRel.BatchProcessor.Helpers.Directives;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;

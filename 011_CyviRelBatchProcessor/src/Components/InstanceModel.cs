@@ -7,7 +7,6 @@ namespace CyviRel.BatchProcessor.Components
     using System.Threading.Tasks;
     using CyviRel.AIVaultAppFramework.Logging;
     using CyviRel.AIVaultAppFramework.Models;
-    using CyviRel.BatchProcessor.ApplicationConfiguration;
     using CyviRel.BatchProcessor.Components.ExecutionMode;
     using CyviRel.BatchProcessor.Components.Interfaces;
     using CyviRel.BatchProcessor.Components.State;
@@ -18,7 +17,6 @@ namespace CyviRel.BatchProcessor.Components
     using CyviRel.Extensibility.Applications;
     using CyviRel.Extensibility.Framework;
     using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
-    using CyviRel.Extensibility.Framework.Requests;
     using SolviVio.AppTasks;
     using SolviVio.Configuration;
     using SolviVio.Configuration.Logging;

@@ -9,7 +9,6 @@ namespace CyviRel.BatchProcessor.Components
     using CyviRel.BatchProcessor.Configuration.Interfaces;
     using CyviRel.Extensibility.Applications;
     using SolviVio.AppTasks;
-    using SolviVio.Configuration.Data;
     using SolviVio.Configuration.Domain;
     using MFilesAPI;
 

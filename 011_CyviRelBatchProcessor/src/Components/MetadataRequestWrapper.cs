@@ -4,10 +4,7 @@ namespace CyviRel.BatchProcessor.Components
     using System.Security.Cryptography;
     using CyviRel.BatchProcessor.Components.State;
     using CyviRel.BatchProcessor.Configuration.Interfaces;
-    using CyviRel.BatchProcessor.Connectivity;
     using CyviRel.BatchProcessor.Helpers.Directives;
-    using CyviRel.BatchProcessor.Processing;
-    using CyviRel.BatchProcessor.Writers;
     using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
     using SolviVio.Configuration;
 

@@ -61,6 +61,13 @@ public class ExternalRepositoryIndexingConfiguration : IndexingConfiguration
     public override List<string> IndexedRepositoryIds => new List<string> { RepositoryConnectionId };
 
     /// <summary>
+    /// An outside repository is crawled, not searched in the vault: no vault search filter, default segment size.
+    /// </summary>
+    public override VaultSearchFilterCriteria VaultSearchFilterCriteria { get; set; } = new VaultSearchFilterCriteria();
+
+    public override uint SegmentSize { get; set; } = 100;
+
+    /// <summary>
     /// Crawler filtering criteria for an external repository.
     /// </summary>
     [System.Runtime.Serialization.DataMember(Name = "repositoryFilterCriteria")]

@@ -1,4 +1,6 @@
+using CyviRel.AIVaultAppFramework.Helpers;
 using CyviRel.BatchProcessor.Components;
+using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Helpers;
 using MFilesAPI;
 using CyviRel.Extensibility.Applications;

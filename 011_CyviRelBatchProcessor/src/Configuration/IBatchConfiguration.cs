@@ -7,7 +7,6 @@ using SolviVio.Common;
 using static CyviRel.Extensibility.Applications.PropertyValueExtensions;
 using SolviVio;
 using CyviRel.BatchProcessor.Helpers;
-using SolviVio.Extensions;
 using SolviVio.Configuration.Logging;
 using SolviVio.Configuration.Logging.AdminConfigurations;
 using SolviVio.Configuration.AdminConfigurations.Licensing;

@@ -1,4 +1,3 @@
-using CyviRel.AIVaultAppFramework.Configuration.Conversions;
 using CyviRel.AIVaultAppFramework.Configuration.PropertyAndValueDtos;
 using SolviVio.Configuration;
 using System;
@@ -26,7 +25,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// The data type of the property to filter by
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "dataTypeofPropertyDefinitonToUse", EmitDefaultValue = false, Order = 0 )]
         [JsonConfEditor( Label = "Data Type", HelpText = "The Data Type of the property. This setting controls which properties you can select in the Property Details." ,IsRequired = true)]
         public ConfigurableMFDataType PropertyDatatype { get; set; }
@@ -38,7 +37,7 @@ namespace CyviRel.BatchProcessor.Configuration
         [JsonConfEditor( Label = "Use Regular Expression", HelpText = 	"If this is set to Yes, the service processes the value given in \"Property Details > Property Value\" as a regular expression. When this is set to No, the service processes the value as normal text.\n\n" +
                                                                         "Note: When this is set to Yes, the setting \"Process Property Value Contents\" is not used.",
                                                                         IsRequired = false, TypeEditor = "bool", DefaultValue = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' &&( .value == 'Text' || .value == 'MultiLineText' ) )}" )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public bool UseRegex { get; set; }
 
         /// <summary>
@@ -47,7 +46,7 @@ namespace CyviRel.BatchProcessor.Configuration
         [DataMember( Name = "ignoreCase", IsRequired = false, Order = 2 )]
         [JsonConfEditor( Label = "Ignore Case Sensitivity", HelpText = 	"If this is set to Yes, the service processes uppercase and lowercase letters equally in the vallue given in \"Property Details > Property Value\". When this is set to No, the service defferentiates between uppercase and lowercase letters.",
                                                                         IsRequired = false, TypeEditor = "bool", DefaultValue = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' &&( .value == 'Text' || .value == 'MultiLineText' ) )}" )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public bool IgnoreCase { get; set; }
 
         /// <summary>
@@ -57,7 +56,7 @@ namespace CyviRel.BatchProcessor.Configuration
         [JsonConfEditor( Label = "Process Property Value Contents", HelpText =  "If this is set to Yes, the service uses all the separate words of the value given in \"Property Details > Property Value\" to search for matches. When this is set to No, the entire value given in \"Property Details > Property Value\" must match the property value in the object metadata for the object to be included in the analysis.\n\n" +
                                                                                 "Note: This option is not used if Use Regular Expression is set to Yes.",
                                                                                 IsRequired = false, TypeEditor = "bool", DefaultValue = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' &&( .value == 'Text' || .value == 'MultiLineText' ) )}" )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public bool CheckContents { get; set; }
 
         /// <summary>
@@ -65,7 +64,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// both Text and MultiLineText. All typed sets share Order = 4 and differ only by their
         /// DataMember name.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterText", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Specifies the property and optionally the property value to use for filtering.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' &&( .value == 'Text' ) )}" )]
         public HashSet<PropertyAndValueText> TextPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueText>();
@@ -74,7 +73,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// Shown only for the MultiLineText data type; the set kept for Text is separate, so
         /// switching the type does not move entries between them.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterMLText", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' &&( .value == 'MultiLineText' ) )}" )]
         public HashSet<PropertyAndValueMultiLineText> MultiLineTextPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueMultiLineText>();
@@ -83,7 +82,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// Shown only for the Integer data type. Being a HashSet, duplicates are dropped according
         /// to the equality that PropertyAndValueInteger defines.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterInt", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( ( .value == 'Integer' ) && .key == 'dataTypeofPropertyDefinitonToUse' )}" )]
         public HashSet<PropertyAndValueInteger> IntPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueInteger>();
@@ -91,7 +90,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the Floating data type.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterReal", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'Floating' )}" )]
         public HashSet<PropertyAndValueFloat> FloatPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueFloat>();
@@ -99,7 +98,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the Boolean data type.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterBool", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'Boolean' )}" )]
         public HashSet<PropertyAndValueBoolean> BooleanPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueBoolean>();
@@ -107,7 +106,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the Date data type, kept apart from the Time and Timestamp sets.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterDate", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'Date' )}" )]
         public HashSet<PropertyAndValueDate> DatePropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueDate>();
@@ -115,7 +114,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the Time data type.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterTime", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'Time' )}" )]
         public HashSet<PropertyAndValueTime> TimePropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueTime>();
@@ -123,7 +122,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the Timestamp data type.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterTimestamp", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'Timestamp' )}" )]
         public HashSet<PropertyAndValueTimestamp> TimestampPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueTimestamp>();
@@ -131,7 +130,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the Lookup data type. Multi-select lookups use their own set below.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterLookup", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'Lookup' )}" )]
         public HashSet<PropertyAndValueLookup> LookupPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueLookup>();
@@ -139,7 +138,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// <summary>
         /// Shown only for the MultiSelectLookup data type.
         /// </summary>
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [DataMember( Name = "propertyDefinitionFilterMultiSelectLookup", EmitDefaultValue = false, Order = 4 )]
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'MultiSelectLookup' )}" )]
         public HashSet<PropertyAndValueMultiSelectLookup> MultiSelectLookupPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueMultiSelectLookup>();

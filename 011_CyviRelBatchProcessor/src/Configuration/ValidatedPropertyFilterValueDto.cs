@@ -10,7 +10,6 @@ using CyviRel.AIVaultAppFramework.Configuration.PropertyAndValueDtos;
 using SolviVio.Configuration.Logging;
 using SolviVio.Configuration;
 
-using BaseConfiguration = SolviVio.Configuration.BaseConfiguration;
 using ValidationFinding = SolviVio.Configuration.ValidationFinding;
 
 using CyviRel.AIVaultAppFramework.Helpers;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using CyviRel.Extensibility.Framework.Applications;
-using CyviRel.Extensibility.Framework.Operations;
 using CyviRel.Extensibility.Applications;
 
 namespace CyviRel.BatchProcessor.Configuration
@@ -27,7 +26,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "vaultFilterCriteria" )]
         [JsonConfEditor( Label = "Filtering Criteria", HideWhen = ".parent._children{ .key == 'managedRetrievalMechanism' && .value == 'SearchOperations' }" )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public override CrawlerFilterCriteria CrawlerFilterCriteria { get; set; } = new CrawlerFilterCriteria();
 
         /// <summary>
@@ -36,7 +35,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "vaultSearchFilterCriteria" )]
         [JsonConfEditor( Label = "Filtering Criteria", ShowWhen = ".parent._children{ .key == 'managedRetrievalMechanism' && .value == 'SearchOperations' }" )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public override VaultSearchFilterCriteria VaultSearchFilterCriteria { get; set; } = new VaultSearchFilterCriteria();
 
         /// <summary>
@@ -74,7 +73,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "vaultScanEnabled" )]
 		[JsonConfEditor( Label = "Enabled", DefaultValue = false )]
-		[Security( ChangeBy = Security.UserLevel.Admin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
 		public virtual bool VaultScanEnabled { get; set; } = false;
 
         /// <summary>
@@ -92,7 +91,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "skipObjectVersionsCreatedByServer" )]
         [JsonConfEditor( Label = "Skip Server Generated Object Versions", HelpText = "Specify whether to process server generated object versions", DefaultValue = true )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public override bool SkipObjectVersionsCreatedByServer
         {
             get { return skipObjectVersionsCreatedByServer; }
@@ -115,7 +114,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "managedRetrievalMechanism" )]
         [JsonConfEditor( Label = "Managed object retrieval mechanism", Hidden = true, HelpText = "Determines how managed objects are fetched from the vault." )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public VaultObjectRetrievalMechanism VaultRetrievalMechanism 
         { 
             get 
@@ -134,7 +133,7 @@ namespace CyviRel.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "segmentSize")]
         [JsonConfEditor( Label = "Segment size", Hidden = true, HelpText = "Determines how many objects are fetched at a time in a segmented search." )]
-        [Security( ChangeBy = Security.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public override uint SegmentSize { get; set; } = 100;
 
         /// <summary>

@@ -1,6 +1,5 @@
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.Extensibility.Applications;
-using CyviRel.Extensibility.Framework.Configuration;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.Framework.Utilities;
 using SolviVio.Configuration.Domain.Dashboards;

@@ -1,7 +1,7 @@
+using CyviRel.AIVaultAppFramework.Helpers;
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Models;
 using SolviVio.Configuration;
-using SolviVio.Extensions;
 using MFilesAPI;
 
 namespace CyviRel.BatchProcessor.Helpers
@@ -57,7 +57,7 @@ namespace CyviRel.BatchProcessor.Helpers
                 this.PropertyDef = propertyValue.PropertyDef;
 
                 // Transform the value of typedValue to type typedValueJA.
-                this.TypedValue = new VAF.Configuration.JsonAdaptor.TypedValueJA(propertyValue.TypedValue);
+                this.TypedValue = new SolviVio.Configuration.JsonAdaptor.TypedValueJA(propertyValue.TypedValue);
 
                 // This is a struct and "this" is a copy inside the method. Callers must use the
                 // returned value, because the caller's own variable may not show the change when

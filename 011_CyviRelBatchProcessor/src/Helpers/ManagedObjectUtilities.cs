@@ -1,5 +1,4 @@
 using MFilesAPI;
-using CyviRel.BatchProcessor.ManagedTaskProcessing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,14 +71,14 @@ namespace CyviRel.BatchProcessor.Helpers
                     {
                         using (var loggingContext = instanceModel.Logger?.BeginLoggingContext($"[Connector {connectorGuid}]"))
                         {
-                            loggingContext?.Trace("Connector is enabled.");
+                            loggingContext?.Trace($"Connector is enabled.");
 
                             var stateCollection = isEvaluation ? instanceModel.State.EvaluationState.TargetStates : instanceModel.State.ScenarioState.TargetStates;
                             var targetState = stateCollection.GetTarget(connectorGuid);
 
                             if (targetState == null)
                             {
-                                loggingContext?.Trace("Couldn't get target state.");
+                                loggingContext?.Trace($"Couldn't get target state.");
                                 return;
                             }
 
@@ -121,7 +120,7 @@ namespace CyviRel.BatchProcessor.Helpers
                                     break;
                                 }
 
-                                loggingContext?.Debug("Retrieved {0} external managed results", results.Count);
+                                loggingContext?.DebugFormat("Retrieved {0} external managed results", results.Count);
 
                                 // Each page is recorded in the state first, then handed to the
                                 // scenario action as one batch.
@@ -178,7 +177,7 @@ namespace CyviRel.BatchProcessor.Helpers
 
             if (targetState == null)
             {
-                instanceModel.Logger?.Trace("Couldn't get target state for vault.");
+                instanceModel.Logger?.Trace($"Couldn't get target state for vault.");
                 return;
             }
 
@@ -190,7 +189,7 @@ namespace CyviRel.BatchProcessor.Helpers
 
             if (targetConfig.VaultConfiguration.Enabled)
             {
-                instanceModel.Logger?.Trace("Vault scan is enabled.");
+                instanceModel.Logger?.Trace($"Vault scan is enabled.");
                 var indexingVaultConfig = targetConfig.VaultConfiguration;
                 var criteria = indexingVaultConfig.VaultSearchFilterCriteria.GetSearchConditions(vault, processEmptyFiles, processMdfs);                
                 // The segmented search resumes from the segment stored in the state, so a
@@ -220,7 +219,7 @@ namespace CyviRel.BatchProcessor.Helpers
                     // remaining 234 go through the final flush below.
                     if (currentSegmentOvaps.Count == indexingVaultConfig.SegmentSize)
                     {
-                        instanceModel.Logger?.Debug("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
+                        instanceModel.Logger?.DebugFormat("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
 
                         var ovapsSeenList = processObjectVersions(currentSegmentOvaps, applicationContext, instanceModel, isEvaluation, skipAddingAnalyzed, processEmptyFiles);
                         scenarioActionDelegate.Invoke(ovapsSeenList, operationContext, instanceModel, applicationContext, isEvaluation);
@@ -240,7 +239,7 @@ namespace CyviRel.BatchProcessor.Helpers
                 // Flushes the last segment, which is smaller than SegmentSize.
                 if (currentSegmentOvaps.Count > 0)
                 {
-                    instanceModel.Logger?.Debug("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
+                    instanceModel.Logger?.DebugFormat("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
 
                     var ovapsSeenList = processObjectVersions(currentSegmentOvaps, applicationContext, instanceModel, isEvaluation, skipAddingAnalyzed, processEmptyFiles);
                     scenarioActionDelegate.Invoke(ovapsSeenList, operationContext, instanceModel, applicationContext, isEvaluation);
@@ -284,7 +283,7 @@ namespace CyviRel.BatchProcessor.Helpers
 
             if (targetState == null)
             {
-                instanceModel.Logger?.Trace("Couldn't get target state for vault.");
+                instanceModel.Logger?.Trace($"Couldn't get target state for vault.");
                 return;
             }
 
@@ -296,7 +295,7 @@ namespace CyviRel.BatchProcessor.Helpers
 
             if (targetConfig.VaultConfiguration.Enabled)
             {
-                instanceModel.Logger?.Trace("Vault scan is enabled.");
+                instanceModel.Logger?.Trace($"Vault scan is enabled.");
                 var indexingVaultConfig = targetConfig.VaultConfiguration;
                 var criteria = indexingVaultConfig.VaultSearchFilterCriteria.GetSearchConditions(vault, processEmptyFiles, processMdfs);
                 var segmentedSearchHelper = new SegmentedSearchHelper(indexingVaultConfig.SegmentSize, instanceModel.State.CurrentSegment);
@@ -330,7 +329,7 @@ namespace CyviRel.BatchProcessor.Helpers
                     currentSegmentOvaps.Add(objVerEnumerator.Current.ObjVer);
                     if (currentSegmentOvaps.Count == indexingVaultConfig.SegmentSize)
                     {
-                        instanceModel.Logger?.Debug("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
+                        instanceModel.Logger?.DebugFormat("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
 
                         var ovapsSeenList = processObjectVersions(currentSegmentOvaps, applicationContext, instanceModel, isEvaluation, skipAddingAnalyzed, processEmptyFiles);
                         scenarioActionDelegate.Invoke(ovapsSeenList, operationContext, instanceModel, application, isEvaluation);
@@ -348,7 +347,7 @@ namespace CyviRel.BatchProcessor.Helpers
 
                 if (currentSegmentOvaps.Count > 0)
                 {
-                    instanceModel.Logger?.Debug("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
+                    instanceModel.Logger?.DebugFormat("Retrieved {0} vault managed results.", currentSegmentOvaps.Count);
 
                     var ovapsSeenList = processObjectVersions(currentSegmentOvaps, applicationContext, instanceModel, isEvaluation, skipAddingAnalyzed, processEmptyFiles);
                     scenarioActionDelegate.Invoke(ovapsSeenList, operationContext, instanceModel, application, isEvaluation);
@@ -451,7 +450,7 @@ namespace CyviRel.BatchProcessor.Helpers
             {
                 // Errors are logged and swallowed. The versions collected before the failure are
                 // still returned and handed on, even if they were not recorded in the state.
-                parentLoggingContext?.Error(e, "Could not process object id pairs. {0}", e);
+                parentLoggingContext?.ErrorFormat(e, "Could not process object id pairs. {0}", e);
             }
 
             return objVersionList;
@@ -505,7 +504,7 @@ namespace CyviRel.BatchProcessor.Helpers
             {
                 // Failures are logged only. The caller still receives the versions collected so
                 // far.
-                instanceModel.Logger?.Error(e, "ManagedObjectUtilities: Could not process managed objects.");
+                instanceModel.Logger?.Error(e, $"ManagedObjectUtilities: Could not process managed objects.");
             }
 
             return objVersionList;
@@ -534,7 +533,7 @@ namespace CyviRel.BatchProcessor.Helpers
                 }
                 catch (Exception e)
                 {
-                    parentLoggingContext?.Error(e, "Error occured when performing filtering logic, assuming will be filtered: {0}", e.Message);
+                    parentLoggingContext?.ErrorFormat(e, "Error occured when performing filtering logic, assuming will be filtered: {0}", e.Message);
                     return false;
                 }
             }
@@ -580,7 +579,7 @@ namespace CyviRel.BatchProcessor.Helpers
             {
                 // Size errors are logged and ignored, so the data counter is not updated for that
                 // object.
-                parentLoggingContext.Error(e, "Could not determine file size.");
+                parentLoggingContext.Error(e, $"Could not determine file size.");
             }
         }
 

@@ -1,6 +1,7 @@
+using CyviRel.BatchProcessor.Components.Interfaces;
+using CyviRel.BatchProcessor.Scenarios.Configuration;
 using CyviRel.BatchProcessor.ObjectAnalyzer;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
-using MFResult = CyviRel.BatchProcessor.ObjectAnalyzer.MFResult;
 using CyviRel.Extensibility.IntelligenceServices;
 using System;
 using MFilesAPI;
@@ -8,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolviVio.Common;
 using CyviRel.Extensibility.Applications;
-using CyviRel.Extensibility.Structure;
 using Polly;
 using CyviRel.BatchProcessor.Scenarios;
 using CyviRel.BatchProcessor.Components;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyviRel.Extensibility.IntelligenceServices;
-using CyviRel.BatchProcessor.Extensions;
 using CyviRel.BatchProcessor.ObjectAnalyzer;
 using SolviVio.Common;
 /// <summary>

@@ -219,7 +219,7 @@ namespace CyviRel.BatchProcessor.Helpers
 						{
 							multiTextSuggestions.Add(((TextValueMetadataSuggestion)suggestion, mappingProperty));
 						}
-						else if (convertedType is TextValueMetadataSuggestion && mappingProperty.DataType == MFDataType.MFDatatypeMultiText)
+						else if (convertedType is TextValueMetadataSuggestion && mappingProperty.DataType == MFDataType.MFDatatypeMultiLineText)
 						{
 							multiTextSuggestions.Add(((TextValueMetadataSuggestion)suggestion, mappingProperty));
 						}
@@ -238,10 +238,10 @@ namespace CyviRel.BatchProcessor.Helpers
 				{
 					TextValueMetadataSuggestion suggestion = suggestionAndDefinition.suggestion;
 					PropertyDef mappingProperty = suggestionAndDefinition.mappingProperty;
-					if (mappingProperty.DataType == MFDataType.MFDatatypeMultiText
+					if (mappingProperty.DataType == MFDataType.MFDatatypeMultiLineText
 						|| mappingProperty.DataType == MFDataType.MFDatatypeMultiSelectLookup)
 					{
-						if (mappingProperty.DataType == MFDataType.MFDatatypeMultiText)
+						if (mappingProperty.DataType == MFDataType.MFDatatypeMultiLineText)
 						{
 							// Now we need to check whether the property already exists on this object.
 							PropertyValueWithMetadata foundPropertyValue = null;

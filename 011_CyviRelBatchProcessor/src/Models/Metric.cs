@@ -1,4 +1,3 @@
-using CyviRel.BatchProcessor.Enums;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

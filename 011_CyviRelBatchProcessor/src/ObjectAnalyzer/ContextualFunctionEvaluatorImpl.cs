@@ -89,7 +89,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			if (args[1].Type == LiteralSpecialOrMdsValueType.MetadataSuggestion && args[1].MetadataSuggestionValue.GetType() == typeof(TextValueMetadataSuggestion)) {
 				pattern = ((TextValueMetadataSuggestion)args[1].MetadataSuggestionValue).DisplayValue;
 			}
-			else if (args[1].Type == LiteralSpecialOrMdsValueType.LiteralString) {
+			else if (args[1].Type == LiteralSpecialOrMdsValueType.StringLiteral) {
 				pattern = args[1].StringLiteralValue;
 			}
 			else {
@@ -98,7 +98,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			// The optional third argument must be a literal integer string such as "500", and any
 			// conversion failure is reported as a parser error.
 			if (args.Count == 3) {
-				if (args[2].Type == LiteralSpecialOrMdsValueType.LiteralString) {
+				if (args[2].Type == LiteralSpecialOrMdsValueType.StringLiteral) {
 					try {
 						timeoutInMs = Convert.ToInt32(args[2].StringLiteralValue);
 					}
@@ -121,7 +121,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			if (args[0].Type == LiteralSpecialOrMdsValueType.MetadataSuggestion && args[0].MetadataSuggestionValue.GetType() == typeof(TextValueMetadataSuggestion)) {
 				languageCode = ((TextValueMetadataSuggestion)args[0].MetadataSuggestionValue).DisplayValue;
 			}
-			else if (args[0].Type  == LiteralSpecialOrMdsValueType.LiteralString) {
+			else if (args[0].Type  == LiteralSpecialOrMdsValueType.StringLiteral) {
 				languageCode = args[0].StringLiteralValue;
 			}
 			else {
@@ -178,7 +178,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			if (args[0].Type == LiteralSpecialOrMdsValueType.MetadataSuggestion && args[0].MetadataSuggestionValue.GetType() == typeof(TextValueMetadataSuggestion)) {
 				propertyDefAsString = ((TextValueMetadataSuggestion)args[0].MetadataSuggestionValue).DisplayValue;
 			}
-			else if (args[0].Type == LiteralSpecialOrMdsValueType.LiteralString) {
+			else if (args[0].Type == LiteralSpecialOrMdsValueType.StringLiteral) {
 				propertyDefAsString = args[0].StringLiteralValue;
 			}
 			else {

@@ -1,7 +1,6 @@
 using CyviRel.BatchProcessor.Configuration;
 using SolviVio.Configuration;
 using SolviVio.Core;
-using SolviVio.Extensions;
 using MFilesAPI;
 using System;
 

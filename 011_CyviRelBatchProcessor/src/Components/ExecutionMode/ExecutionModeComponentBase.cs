@@ -6,10 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components.State;
-using CyviRel.BatchProcessor.Constants;
 using CyviRel.BatchProcessor.Helpers.Directives;
 using CyviRel.BatchProcessor.Models;
-using CyviRel.BatchProcessor.Utilities;
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
@@ -19,9 +17,7 @@ using MFilesAPI;
 using CyviRel.BatchProcessor.Helpers;
 using Ex = System.Runtime.CompilerServices.ExtensionAttribute;
 using NLog;
-using CyviRel.BatchProcessor.Extensions;
 using SolviVio.AppTasks;
-using SyncMessagingApp;
 
 namespace CyviRel.BatchProcessor.Components.ExecutionMode
 {
@@ -439,7 +435,7 @@ namespace CyviRel.BatchProcessor.Components.ExecutionMode
                             // check if it's not a search resume
                             if (evaluationState.ManagedRetrievalCompletionTime > DateTime.MinValue)
                             {
-                                instanceModel.Logger?.Debug("Resetting state values, resume in progress.");
+                                instanceModel.Logger?.Debug($"Resetting state values, resume in progress.");
                                 state.EvaluationState.ClearScenario();
                             }
                         }
@@ -448,7 +444,7 @@ namespace CyviRel.BatchProcessor.Components.ExecutionMode
                             // check if it's not a search resume
                             if (scenarioState.ManagedRetrievalCompletionTime > DateTime.MinValue)
                             {
-                                instanceModel.Logger?.Debug("Resetting state values, resume in progress.");
+                                instanceModel.Logger?.Debug($"Resetting state values, resume in progress.");
                                 state.ScenarioState.ClearScenario();
                             }
                         }
@@ -512,7 +508,7 @@ namespace CyviRel.BatchProcessor.Components.ExecutionMode
                         // does not skip re-registering.
                         if (!await instanceModel.UnregisterProcessorsAsync(false))
                         {
-                            instanceModel.Logger?.Warn("Failed to unregister processors, forcing re-registration.");
+                            instanceModel.Logger?.Warn($"Failed to unregister processors, forcing re-registration.");
                             lock (instanceModel.LockObject)
                             {
                                 instanceModel.AreConcurrentProcessorsRegistered = false;

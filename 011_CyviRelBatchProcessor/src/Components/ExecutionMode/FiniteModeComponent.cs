@@ -12,7 +12,6 @@ using CyviRel.BatchProcessor.Helpers;
 using Ex = System.Runtime.CompilerServices.ExtensionAttribute;
 using NLog;
 using CyviRel.BatchProcessor.Helpers.Directives;
-using CyviRel.BatchProcessor.Constants;
 
 namespace CyviRel.BatchProcessor.Components.ExecutionMode
 {

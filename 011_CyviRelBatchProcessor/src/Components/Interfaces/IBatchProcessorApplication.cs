@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using CyviRel.BatchProcessor.Helpers.Directives;
 using CyviRel.Extensibility.Applications;
-using CyviRel.Extensibility.Framework.Utilities.DotNetFrameworkDetection;
 using DotNetVersion = CyviRel.Extensibility.Framework.Utilities.DotNetFrameworkDetection.DotNetVersion;
 
 namespace CyviRel.BatchProcessor.Components.Interfaces

@@ -1,3 +1,5 @@
+using CyviRel.BatchProcessor.Components.State;
+using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Components;
 using SolviVio.Configuration;
@@ -94,7 +96,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			}
 
 
-			var state = instanceModel.State as InstanceState;
+			var state = instanceModel.State as CommonInstanceState;
 			// The link uses the version from creation, which is the checked-out version, not the
 			// one returned by check-in.
 			if (isEvaluation)
@@ -141,7 +143,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			vault.ObjectFileOperations.UploadFileCommitEx(uploadId, reportOvp.ObjVer.ObjID, objectFile, offset);
 		}
 
-		private PropertyValues CreatePropertyValues(VAF.Configuration.MFIdentifier reportClass)
+		private PropertyValues CreatePropertyValues(SolviVio.Configuration.MFIdentifier reportClass)
 		{
 			PropertyValues propertyValues = new PropertyValuesClass();
 			var propValue = new PropertyValueClass();

@@ -1,3 +1,5 @@
+using CyviRel.BatchProcessor.Components.State;
+using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using MFilesAPI;
 using System;
@@ -41,7 +43,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 
             // Runs on a timer thread, so every Elapsed tick repeats the full check-in until
             // success.
-            var state = (InstanceState)(object)retryReportData.InstanceModel.State;
+            var state = (CommonInstanceState)(object)retryReportData.InstanceModel.State;
 
             try
             {
@@ -70,7 +72,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
             }
         }
 
-        private static void UpdateReportLink(ObjectVersionAndProperties ovp, InstanceState state, bool isEvaluation)
+        private static void UpdateReportLink(ObjectVersionAndProperties ovp, CommonInstanceState state, bool isEvaluation)
         {
             if (isEvaluation)
             {

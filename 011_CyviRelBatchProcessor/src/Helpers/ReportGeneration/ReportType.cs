@@ -1,4 +1,3 @@
-using SolviVio.Extensions;
 using MFilesAPI;
 
 namespace CyviRel.BatchProcessor.Helpers.ReportGeneration

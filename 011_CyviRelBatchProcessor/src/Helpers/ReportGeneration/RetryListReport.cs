@@ -1,3 +1,4 @@
+using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using MFilesAPI;
 using System;

@@ -15,19 +15,19 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
 		/// Request Term.
 		/// </summary>
 		[JsonConfEditor( Label = "Request Term" )]
-		[Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
 		RequestTerm,
 		/// <summary>
 		/// Timeout Suggestion.
 		/// </summary>
 		[JsonConfEditor( Label = "Timeout Suggestion" )]
-		[Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
 		TimeoutSuggestion,
 		/// <summary>
 		/// Custom Setting.
 		/// </summary>
 		[JsonConfEditor( Label = "Custom Setting" )]
-		[Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
 		CustomSetting
 	}
 }
