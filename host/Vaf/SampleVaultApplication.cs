@@ -45,6 +45,10 @@ namespace CyviRel.Host.Vaf
 		/// <summary>The task type that writes the journal.</summary>
 		public const string TaskType = "Sample.Journal";
 
+		/// <summary>Keeps the metadata structure cache fresh from the user and group events.</summary>
+		protected override IMetadataStructureCacheEventSink CreateMetadataStructureCacheEventSink( Vault vault, SolviVio.MetadataCache.IMetadataStructureCacheUpdate cache )
+			=> new SolviVio.MetadataCache.MetadataStructureCacheEventSink( cache );
+
 		/// <summary>Event tracing for Windows is not there off Windows: no execution tracer.</summary>
 		protected override IExecutionTrace CreateExecutionTracer() => null;
 
@@ -58,6 +62,12 @@ namespace CyviRel.Host.Vaf
 			var value = new PropertyValue { PropertyDef = stamp.ID };
 			value.Value.SetValue( MFDataType.MFDatatypeText, this.Configuration.StampText );
 			env.Vault.ObjectPropertyOperations.SetProperty( env.ObjVer, value );
+		}
+
+		[EventHandler( MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, Class = "CL.Memo" )]
+		public void MemoCreated( EventHandlerEnvironment env )
+		{
+			Journal.Add( $"memo {env.ObjVerEx.Title}" );
 		}
 
 		[PropertyValueValidation( "PD.Stamp" )]
@@ -99,6 +109,37 @@ namespace CyviRel.Host.Vaf
 		public string Queue( EventHandlerEnvironment env )
 		{
 			return this.TaskManager.AddTask( env.Vault, QueueId, TaskType, new TaskDirective { UserId = env.CurrentUserID } );
+		}
+
+		/// <summary>Attempts of flaky tasks by task ID.</summary>
+		private readonly Dictionary<string, int> attempts = new Dictionary<string, int>();
+
+		/// <summary>Fails twice with a retry request, then succeeds.</summary>
+		[TaskProcessor( QueueId, "Sample.Flaky" )]
+		public void ProcessFlaky( ITaskProcessingJob<TaskDirective> job )
+		{
+			lock( this.attempts )
+			{
+				this.attempts.TryGetValue( job.TaskInfo.TaskID, out var count );
+				this.attempts[ job.TaskInfo.TaskID ] = ++count;
+				if( count < 3 )
+					throw new AppTaskException( TaskProcessingJobResult.Retry );
+				job.Commit( vault => Journal.Add( $"flaky task {job.TaskInfo.TaskID} done after {count} attempts" ) );
+			}
+		}
+
+		/// <summary>Fails for good.</summary>
+		[TaskProcessor( QueueId, "Sample.Fail" )]
+		public void ProcessFail( ITaskProcessingJob<TaskDirective> job )
+		{
+			throw new AppTaskException( TaskProcessingJobResult.Fatal );
+		}
+
+		/// <summary>Receives the broadcasts every server gets.</summary>
+		[BroadcastProcessor( "Sample.Hello" )]
+		public void Hello( IBroadcastProcessingJob<BroadcastDirective> job )
+		{
+			Journal.Add( $"broadcast received: {job.Messages.Count}" );
 		}
 
 		[TaskProcessor( QueueId, TaskType )]

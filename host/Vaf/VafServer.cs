@@ -55,7 +55,7 @@ namespace CyviRel.Host.Vaf
 			workflow.States.Add( -1, new StateAdmin { Name = "Draft" } );
 			workflow.States.Add( -1, new StateAdmin { Name = "Approved", SemanticAliases = new SemanticAliases { Value = "ST.Approved" } } );
 			vault.WorkflowOperations.AddWorkflowAdmin( workflow );
-			vault.ClassOperations.AddObjectClassAdmin( new ObjectClassAdmin { Name = "Memo", ObjectType = 0, NamePropertyDef = 0 } );
+			vault.ClassOperations.AddObjectClassAdmin( new ObjectClassAdmin { Name = "Memo", ObjectType = 0, NamePropertyDef = 0, SemanticAliases = new SemanticAliases { Value = "CL.Memo" } } );
 			return vault;
 		}
 
@@ -105,13 +105,34 @@ namespace CyviRel.Host.Vaf
 
 		private void RaiseObjectEvent( Vault vault, MFEventHandlerType type, ObjectVersionAndProperties saved )
 		{
-			foreach( var handler in vault.ManagementOperations.GetEventHandlers().Where( h => h.Active && h.EventType == type ) )
+			this.Raise( type, env =>
 			{
-				var env = this.NewEnvironment( type );
 				env.ObjVer = saved.ObjVer;
 				env.ObjID = saved.ObjVer.ObjID;
 				env.PropertyValues = saved.Properties;
 				env.DisplayID = saved.ObjVer.ID;
+			} );
+		}
+
+		/// <summary>Creates a user group, then raises the event that follows it.</summary>
+		public UserGroupAdmin CreateUserGroup( string name, string alias )
+		{
+			var group = this.Vault.UserGroupOperations.AddUserGroupAdmin( new UserGroupAdmin
+			{
+				UserGroup = new UserGroup { Name = name },
+				SemanticAliases = new SemanticAliases { Value = alias ?? "" }
+			} );
+			this.Raise( MFEventHandlerType.MFEventHandlerAfterCreateUserGroup, env => env.UserGroupAdmin = group );
+			return group;
+		}
+
+		/// <summary>Runs every active event handler of the type with the event's environment.</summary>
+		public void Raise( MFEventHandlerType type, Action<ScriptEnvironment> describe )
+		{
+			foreach( var handler in this.Vault.ManagementOperations.GetEventHandlers().Where( h => h.Active && h.EventType == type ) )
+			{
+				var env = this.NewEnvironment( type );
+				describe( env );
 				var result = this.Call( handler, env );
 				// An error in an event handler cancels the operation, as the server does.
 				if( result != null && result.Error )

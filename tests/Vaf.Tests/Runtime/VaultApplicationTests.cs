@@ -68,6 +68,20 @@ namespace Vaf.Tests.Runtime
 		}
 
 		[Fact]
+		public void EventHandlersWithAClassFilterRunOnlyForThatClass()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				var memo = new MFPropertyValuesBuilder( app.Vault ).SetClass( "CL.Memo" ).SetTitle( "Classed" ).Values;
+				app.Vault.ObjectOperations.CreateNewObjectEx( 0, memo, null, false, true );
+				app.Create( "Unclassed" );
+				Assert.Contains( "memo Classed", SampleVaultApplication.Journal );
+				Assert.DoesNotContain( "memo Unclassed", SampleVaultApplication.Journal );
+				Assert.Contains( "created Unclassed", SampleVaultApplication.Journal );
+			}
+		}
+
+		[Fact]
 		public void VaultExtensionMethodsReachTheirMethodAndUnknownOnesFail()
 		{
 			using( var app = new LoadedApplication() )
@@ -182,6 +196,55 @@ namespace Vaf.Tests.Runtime
 				app.Application.TaskManager.Poll( true );
 				Assert.True( SpinWait.SpinUntil( () => TaskHelper.GetTask( app.Vault, taskId ).State == MFTaskState.MFTaskStateCompleted, TimeSpan.FromSeconds( 10 ) ) );
 				Assert.Contains( SampleVaultApplication.Journal, l => l.StartsWith( "task " + taskId + " processed" ) );
+			}
+		}
+
+		[Fact]
+		public void TasksAreRetriedOrFailedAsTheirProcessorsSay()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				var manager = app.Application.TaskManager;
+				var flaky = manager.AddTask( app.Vault, SampleVaultApplication.QueueId, "Sample.Flaky" );
+				var failing = manager.AddTask( app.Vault, SampleVaultApplication.QueueId, "Sample.Fail" );
+				manager.Poll( true );
+				manager.Poll( true );
+				Assert.True( SpinWait.SpinUntil( () => TaskHelper.GetTask( app.Vault, flaky ).State == MFTaskState.MFTaskStateCompleted
+					&& TaskHelper.GetTask( app.Vault, failing ).State == MFTaskState.MFTaskStateFailed, TimeSpan.FromSeconds( 10 ) ) );
+				Assert.Contains( $"flaky task {flaky} done after 3 attempts", SampleVaultApplication.Journal );
+			}
+		}
+
+		[Fact]
+		public void BroadcastsReachTheirProcessor()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				app.Application.TaskManager.SendBroadcast( app.Vault, "Sample.Hello" );
+				app.Application.TaskManager.Poll( true );
+				Assert.True( SpinWait.SpinUntil( () => SampleVaultApplication.Journal.Contains( "broadcast received: 1" ), TimeSpan.FromSeconds( 10 ) ) );
+			}
+		}
+
+		[Fact]
+		public void MetadataCacheResolvesAliasesAndIsKeptFreshByGroupEvents()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				var cache = SolviVio.MetadataCache.MetadataStructureCache.GetVaultCache( app.Vault );
+				var stamp = app.Vault.PropertyDefOperations.GetPropertyDef( app.Id( typeof( PropertyDef ), "PD.Stamp" ) );
+				Assert.Equal( stamp.ID, cache.GetPropertyDefIdByAlias( app.Vault, "PD.Stamp" ) );
+				Assert.Equal( stamp.ID, cache.GetPropertyDefIdByGuid( app.Vault, stamp.GUID ) );
+
+				// Both aliases are unknown at first; the cache keeps that answer.
+				Assert.Equal( -1, cache.GetUserGroupIdByAlias( app.Vault, "UG.Silent" ) );
+				Assert.Equal( -1, cache.GetUserGroupIdByAlias( app.Vault, "UG.Reviewers" ) );
+
+				// A group added without its event stays unknown to the cache; the event makes it known.
+				app.Vault.UserGroupOperations.AddUserGroupAdmin( new UserGroupAdmin { UserGroup = new UserGroup { Name = "Silent" }, SemanticAliases = new SemanticAliases { Value = "UG.Silent" } } );
+				Assert.Equal( -1, cache.GetUserGroupIdByAlias( app.Vault, "UG.Silent" ) );
+				var reviewers = app.Server.CreateUserGroup( "Reviewers", "UG.Reviewers" );
+				Assert.Equal( reviewers.UserGroup.ID, cache.GetUserGroupIdByAlias( app.Vault, "UG.Reviewers" ) );
 			}
 		}
 
