@@ -13,7 +13,7 @@ using SolviVio.Configuration;
 using SolviVio.Configuration.AdminConfigurations;
 using SolviVio.Configuration.Domain.Dashboards;
 using SolviVio.Configuration.Logging;
-using SolviVio.Extensions;
+using SolviVio.Core;
 using MFilesAPI;
 using Newtonsoft.Json;
 using Extensions = CyviRel.NewOutlook.VaultApplication.Util.Extensions;
@@ -269,7 +269,7 @@ namespace CyviRel.NewOutlook.VaultApplication
         /// </summary>
         /// <param name="context"> request context </param>
         /// <returns> List of dashboards </returns>
-        public override IEnumerable<IDashboardContent> GetStatusDashboardRootItems(IConfigurationRequestContext context)
+        public virtual IEnumerable<IDashboardContent> GetStatusDashboardRootItems(IConfigurationRequestContext context)
         {
             yield return GetFederatedAuthenticationScopeDashboardContext(context);
             yield return GetAddInSettingsDashboardContent(context);
@@ -348,7 +348,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                         {
                             // The new value is set on the loaded property and then written back
                             // explicitly, because the value came back read only.
-                            conversationIdProperty.Value.Value = guid;
+                            conversationIdProperty.Value.SetValue(MFDataType.MFDatatypeText, guid);
                             // Update conversation id property value manually because it is loaded as read only from API values
                             env.Vault.ObjectPropertyOperations.SetProperty(env.ObjVer, conversationIdProperty);
                             // Set the "ConversationID" custom text property to the same value as the previous system field so that we can use it for the search mechanism
@@ -477,7 +477,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                 {
                     // One failed cancellation is logged and the loop goes on to the remaining
                     // tasks.
-                    TaskManager.CancelWaitingTask(this.PermanentVault, task.TaskId);
+                    this.PermanentVault.ApplicationTaskOperations.UpdateTask(task.TaskId, MFTaskState.MFTaskStateCanceled, "");
                 }
                 catch (Exception e)
                 {

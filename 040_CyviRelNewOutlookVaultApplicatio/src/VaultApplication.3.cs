@@ -1,25 +1,18 @@
 using SolviVio;
 using SolviVio.AppTasks;
 using SolviVio.Common;
-using SolviVio.Common.FileHandling;
 using SolviVio.Configuration;
 using SolviVio.Core;
-using SolviVio.Extensions;
-using SolviVio.Extensions.MultiserverMode;
 using SolviVio.MultiserverMode;
-using SolviVio.MultiserverMode.Idle;
 using CyviRel.NewOutlook.VaultApplication.Configuration;
+using CyviRel.NewOutlook.VaultApplication.Data;
 using MFilesAPI;
-using SolviVio.Common.Licensing;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using SolviVio.Configuration.AdminConfigurations;
-using SolviVio.Configuration.JsonAdapter;
 using SolviVio.Configuration.Logging;
 using Newtonsoft.Json;
-using Settings = CyviRel.NewOutlook.VaultApplication.Configuration.Settings;
-using CyviRel.NewOutlook.VaultApplication.Data.RecordActionSaving;
 using Microsoft.Graph.Models;
 using System.Linq;
 using System.Threading;
@@ -28,31 +21,18 @@ using ODataError = Microsoft.Graph.Models.ODataErrors.ODataError;
 using CyviRel.NewOutlook.VaultApplication.Data.AutomaticFolderSaving;
 using System.Web;
 using CyviRel.NewOutlook.VaultApplication.Util;
-using CyviRel.NewOutlook.VaultApplication.Services.RecordSaving.GraphMessage;
 using Subscription = Microsoft.Graph.Models.Subscription;
-using CyviRel.NewOutlook.VaultApplication.Services.RecordSaving.AttachmentServices;
 using Environment = System.Environment;
 using SolviVio.Configuration.Logging.NLog;
 using System.Text.RegularExpressions;
 using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions;
-using SolviVio.Extensions.MetadataStructureCache;
-using SolviVio.Extensions.Configuration;
-using CyviRel.NewOutlook.VaultApplication.Services.RecordSaving;
-using CyviRel.NewOutlook.VaultApplication.Models;
-using CyviRel.NewOutlook.VaultApplication.Data.LicenseHandling;
-using SolviVio.Extensions.CommonMethodsLogging;
-using CyviRel.AIVaultAppFramework.Logging.Structured;
-using CyviRel.Analytics.Common.Clients;
 using CyviRel.NewOutlook.VaultApplication.Analytics;
-using CyviRel.Analytics.Common.Domains;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Azure.Identity;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
 using Microsoft.Graph.Users.Item.Messages;
-using SolviVio.AppTasks.WorkBus;
-using SolviVio.AppTasks.WorkBusQueueManagers;
 using NLog;
 
 namespace CyviRel.NewOutlook.VaultApplication
@@ -200,7 +180,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                         continue;
                     }
 
-                    if (message.ContainsMfilesCategory() && message.ContainsObjectIdProperty())
+                    if (message.ContainsCyvirelCategory() && message.ContainsObjectIdProperty())
                     {
                         success = true;
                     }
@@ -269,7 +249,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                 var msgCopy = newMessage;
                 var needsPatch = false;
 
-                if (!msgCopy.ContainsMfilesCategory())
+                if (!msgCopy.ContainsCyvirelCategory())
                 {
                     msgCopy.Categories.Add(SavedToMFilesCategory);
                     needsPatch = true;
@@ -295,7 +275,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                     var patched = await graphClient.Users[mailbox].Messages[message.Id].PatchAsync(msgCopy);
                     // Success depends on the category coming back on the patched message; the
                     // object id property is not checked here.
-                    if(!patched.ContainsMfilesCategory())
+                    if(!patched.ContainsCyvirelCategory())
                     {
                         return success;
                     }
@@ -321,8 +301,8 @@ namespace CyviRel.NewOutlook.VaultApplication
         /// </summary>
         /// <param name="job">The background job details.</param>
         [TaskProcessor(
-            taskQueueID: "NewOutlook.VaultApplication.SubscriptionValidation",
-            taskType: "ValidateSubscription"
+            queueId: "NewOutlook.VaultApplication.SubscriptionValidation",
+            type: "ValidateSubscription"
         )]
         public void ProcessSubscriptionsValidationTask(ITaskProcessingJob<TaskDirective> job)
         {
@@ -332,7 +312,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             var subscriptions = NamedValueStorageHelper.GetAllSubscriptions(job.Vault.NamedValueStorageOperations);
             var subscriptionNames = subscriptions.Names;
 
-            var baseUrl = UrlHelper.GetBaseUrlForVnextWebAccess(job.Vault);
+            var baseUrl = SolviVio.Common.UrlHelper.GetBaseUrlForVnextWebAccess(job.Vault);
 
             foreach (string subscriptionId in subscriptionNames)
             {
@@ -381,8 +361,8 @@ namespace CyviRel.NewOutlook.VaultApplication
         }
 
         [TaskProcessor(
-           taskQueueID: "NewOutlook.VaultApplication.LifeCycleNotifications",
-           taskType: "LifeCycleNotifications"
+           queueId: "NewOutlook.VaultApplication.LifeCycleNotifications",
+           type: "LifeCycleNotifications"
          )]
         public void ProcessLifeCycleNotificationsTask(ITaskProcessingJob<GenericTaskDirective<List<CustomLifeCycleNotification>>> job)
         {
@@ -427,8 +407,8 @@ namespace CyviRel.NewOutlook.VaultApplication
         }
 
         [TaskProcessor(
-            taskQueueID: NotificationHandlingQueueId,
-            taskType: NotificationHandlingTaskType
+            queueId: NotificationHandlingQueueId,
+            type: NotificationHandlingTaskType
         )]
         public void ProcessLifeCycleNotificationTask(ITaskProcessingJob<GenericTaskDirective<TaskProcessorNotification>> job)
         {
@@ -445,7 +425,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                     break;
 
                 case LifecycleEventType.SubscriptionRemoved:
-                    string baseUrl = UrlHelper.GetBaseUrlForVnextWebAccess(job.Vault);
+                    string baseUrl = SolviVio.Common.UrlHelper.GetBaseUrlForVnextWebAccess(job.Vault);
 
                     // A removed subscription cannot be renewed, so a new one is created with a new
                     // secret.
@@ -464,8 +444,8 @@ namespace CyviRel.NewOutlook.VaultApplication
         }
 
         [TaskProcessor(
-           taskQueueID: "NewOutlook.VaultApplication.MessageNotifications",
-           taskType: "MessageNotifications"
+           queueId: "NewOutlook.VaultApplication.MessageNotifications",
+           type: "MessageNotifications"
          )]
         public void ProcessMessageNotificationsTask(ITaskProcessingJob<GenericTaskDirective<List<CustomMessageNotification>>> job)
         {
@@ -579,8 +559,8 @@ namespace CyviRel.NewOutlook.VaultApplication
         }
 
         [TaskProcessor(
-            taskQueueID: MessageSavingQueueId,
-            taskType: MessageSavingTaskType
+            queueId: MessageSavingQueueId,
+            type: MessageSavingTaskType
         )]
         private void ProcessMessageSavingTask(ITaskProcessingJob<GenericTaskDirective<NewMessage>> job)
         {

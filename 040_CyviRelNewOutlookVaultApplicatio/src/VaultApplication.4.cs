@@ -7,7 +7,6 @@ using SolviVio.AppTasks;
 using SolviVio.Common;
 using SolviVio.Configuration;
 using SolviVio.Configuration.Logging.NLog;
-using SolviVio.Extensions;
 using SolviVio;
 using System.Net.Mail;
 using MFilesAPI;
@@ -16,7 +15,6 @@ using CyviRel.NewOutlook.VaultApplication.Util;
 using Microsoft.Graph;
 using Microsoft.Graph.Users;
 using System.Linq;
-using CyviRel.NewOutlook.VaultApplication.Data.NamedValueStorage;
 using CyviRel.NewOutlook.VaultApplication.Data.ConversationSaving;
 using CyviRel.NewOutlook.VaultApplication.Data.AutomaticFolderSaving;
 using Microsoft.Graph.Models;
@@ -25,12 +23,8 @@ using System.Text.Json;
 using Attachment = Microsoft.Graph.Models.Attachment;
 using FileAttachment = Microsoft.Graph.Models.FileAttachment;
 using ItemAttachment = Microsoft.Graph.Models.ItemAttachment;
-using User = CyviRel.NewOutlook.VaultApplication.Data.NamedValueStorage.User;
 using PropertyValue = CyviRel.NewOutlook.VaultApplication.JsonTypes.PropertyValue;
-using CyviRel.NewOutlook.VaultApplication.Data.DataQuery;
 using CyviRel.NewOutlook.VaultApplication.JsonTypes;
-using CyviRel.NewOutlook.VaultApplication.Data.Get;
-using SolviVio.Extensions.Dashboards;
 
 namespace CyviRel.NewOutlook.VaultApplication
 {
@@ -147,8 +141,8 @@ namespace CyviRel.NewOutlook.VaultApplication
             propertyValueBuilder.Add(new MFIdentifier(emailClass.NamePropertyDef), namePropertyDef.DataType, title);
             propertyValueBuilder.SetClass(new MFIdentifier(emailClassId));
             propertyValueBuilder.SetSFD(isSfd);
-            propertyValueBuilder.SetLookup(new MFIdentifier((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedByUser), mfilesUserId);
-            propertyValueBuilder.SetLookup(new MFIdentifier((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedByUser), mfilesUserId);
+            propertyValueBuilder.SetLookup(new MFIdentifier((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefCreatedBy), mfilesUserId);
+            propertyValueBuilder.SetLookup(new MFIdentifier((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy), mfilesUserId);
 
             var emailIdsToUpdate = new List<string>();
 
@@ -213,7 +207,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                 var conversations = NamedValueStorageHelper.GetAllConversations(job.Vault.NamedValueStorageOperations);
                 if (conversations == null)
                 {
-                    Logger.Info("No conversations found.");
+                    Logger.Info($"No conversations found.");
                     return;
                 }
 
@@ -229,10 +223,10 @@ namespace CyviRel.NewOutlook.VaultApplication
         {
             try
             {
-                if (job?.Directive?.Directive == null) { return; }
+                if (job?.Directive?.Item1 == null) { return; }
 
-                var userId = job.Directive.Directive.UserId;
-                var conversationGuid = job.Directive.Directive.ConversationGuid;
+                var userId = job.Directive.Item1.UserId;
+                var conversationGuid = job.Directive.Item1.ConversationGuid;
                 
                 var messages = await graphClient.Users[userId].MailFolders["sentitems"].Messages.GetAsync(config =>
                 {
@@ -241,19 +235,19 @@ namespace CyviRel.NewOutlook.VaultApplication
                 
                 await ProcessMessages(messages, userId);
 
-                if (messages?.NextLink == null)
+                if (messages?.OdataNextLink == null)
                 {
                     NamedValueStorageHelper.RemoveConversation(job.Vault, conversationGuid);
                 }
 
-                while(messages?.NextLink != null)
+                while(messages?.OdataNextLink != null)
                 {
-                    var nextLink = messages.NextLink;
+                    var nextLink = messages.OdataNextLink;
                     messages = await ((BaseGraphServiceClient)graphClient).Users[userId].MailFolders["sentitems"].Messages.WithUrl(nextLink).GetAsync();
 
                     await ProcessMessages(messages, userId);
 
-                    if (messages?.NextLink == null)
+                    if (messages?.OdataNextLink == null)
                     {
                         NamedValueStorageHelper.RemoveConversation(job.Vault, conversationGuid);
                     }
@@ -265,7 +259,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [VaultExtensionMethod("create_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.ApplicationIdentityIfAvailable)]
+        [VaultExtensionMethod("create_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
         private string CreateFolderRule (EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: create_folder_rule");

@@ -6,7 +6,6 @@ using SolviVio.Configuration;
 using SolviVio.Configuration.Domain;
 using SolviVio.Core;
 using SolviVio.AppTasks;
-using SolviVio.Extensions;
 using MFilesAPI;
 using SolviVio.Common;
 using CyviRel.NewOutlook.VaultApplication.Configuration;
@@ -14,7 +13,6 @@ using SolviVio.Configuration.Logging;
 using SolviVio.Configuration.Logging.NLog;
 using SolviVio.Configuration.JsonAdaptor;
 using System.Xml.XPath;
-using CyviRel.NewOutlook.VaultApplication.VEObjects;
 using CyviRel.NewOutlook.VaultApplication.Data;
 using Microsoft.Graph.Models;
 using Microsoft.Graph;
@@ -30,7 +28,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 {
     public partial class VaultApplication : ConfigurableVaultApplicationBase<VaultAppConfiguration>
     {
-        [VaultExtensionMethod("create_folder_rule_with_subscription", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
+        [VaultExtensionMethod("create_folder_rule_with_subscription", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
         private string CreateFolderRuleWithSubscription(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: create_folder_rule_with_subscription");
@@ -132,7 +130,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             {
                 runner.RunNested(
                     PermanentVault,
-                    action: transactionalVault =>
+                    callback: transactionalVault =>
                     {
                         var ruleDefinition = new RuleDefinition(
                             request.RuleDefinition.PropertyValues,
@@ -203,7 +201,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [VaultExtensionMethod("update_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
+        [VaultExtensionMethod("update_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
         private string UpdateFolderRule(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: update_folder_rule");
@@ -259,7 +257,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             {
                 runner.RunNested(
                     PermanentVault,
-                    action: transactionalVault =>
+                    callback: transactionalVault =>
                     {
                         // If not OBO we validate MFilesUserId. Otherwise we check the subscription.
                         var storedRule = NamedValueStorageHelper.GetFolderRule(request.RuleId.ToString(), request.FolderDefinition.UserId, transactionalVault.NamedValueStorageOperations);
@@ -335,7 +333,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [VaultExtensionMethod("get_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
+        [VaultExtensionMethod("get_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
         private string GetFolderRule(EventHandlerEnvironment env)
         {
             if (!ValidLicense)
@@ -380,7 +378,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             });
         }
 
-        [VaultExtensionMethod("get_folder_rules", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
+        [VaultExtensionMethod("get_folder_rules", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
         private string GetFolderRules(EventHandlerEnvironment env)
         {
             if (!ValidLicense)

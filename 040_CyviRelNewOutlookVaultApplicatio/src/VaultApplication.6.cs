@@ -3,26 +3,18 @@ namespace CyviRel.NewOutlook.VaultApplication
     using Azure.Core;
     using Azure.Identity;
     using CyviRel.NewOutlook.VaultApplication.Analytics;
-    using CyviRel.NewOutlook.VaultApplication.Configuration.Authentication;
     using CyviRel.NewOutlook.VaultApplication.Configuration.EmailClasses;
     using CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticationConfigurations;
     using CyviRel.NewOutlook.VaultApplication.Data;
     using CyviRel.NewOutlook.VaultApplication.Data.AutomaticFolderSaving;
     using CyviRel.NewOutlook.VaultApplication.Data.ConversationSaving;
-    using CyviRel.NewOutlook.VaultApplication.Entities;
-    using CyviRel.NewOutlook.VaultApplication.Extensions;
     using CyviRel.NewOutlook.VaultApplication.Factory;
-    using CyviRel.NewOutlook.VaultApplication.FaultTolerantDownloader.Builders;
-    using CyviRel.NewOutlook.VaultApplication.FaultTolerantDownloader.Downloaders;
-    using CyviRel.NewOutlook.VaultApplication.MessagesProcessors;
-    using CyviRel.NewOutlook.VaultApplication.Services;
     using CyviRel.NewOutlook.VaultApplication.Util;
     using SolviVio;
     using SolviVio.AppTasks;
     using SolviVio.Common;
     using SolviVio.Configuration;
     using SolviVio.Core;
-    using SolviVio.Extensions;
     using MFilesAPI;
     using Microsoft.Graph;
     using Microsoft.Graph.Models;
@@ -41,7 +33,7 @@ namespace CyviRel.NewOutlook.VaultApplication
     {
         private AnalyticsService analyticsService = new AnalyticsService(null);
 
-        [VaultExtensionMethod("delete_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
+        [VaultExtensionMethod("delete_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
         private string DeleteFolderRule(EventHandlerEnvironment env)
         {
             if (!ValidLicense)
@@ -193,7 +185,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return JsonSerializer.Deserialize<T>(env.Input);
         }
 
-        [VaultExtensionMethod("start_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
+        [VaultExtensionMethod("start_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
         private string StartConversationSaving(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: start_conversation_saving");
@@ -233,7 +225,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return response;
         }
 
-        [VaultExtensionMethod("stop_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
+        [VaultExtensionMethod("stop_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
         private string StopConversationSaving(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: stop_conversation_saving");
@@ -281,7 +273,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return response;
         }
 
-        [VaultExtensionMethod("get_conversation_saving_status", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
+        [VaultExtensionMethod("get_conversation_saving_status", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
         private string GetConversationSavingStatus(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: get_conversation_saving");
@@ -308,7 +300,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return JsonSerializer.Serialize(new GetConversationSavingStatusResponse() { SavingEnabled = false });
         }
 
-        [VaultExtensionMethod("get_expired_user_conversations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
+        [VaultExtensionMethod("get_expired_user_conversations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
         private string GetExpiredUserConversations(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: get_expired_user_conversations.");

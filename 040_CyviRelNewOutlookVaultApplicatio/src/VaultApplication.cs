@@ -7,45 +7,27 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Graph;
-using CyviRel.NewOutlook.VaultApplication.Client.Operations;
 using CyviRel.NewOutlook.VaultApplication.Configuration;
-using CyviRel.NewOutlook.VaultApplication.Configuration.Validation;
 using CyviRel.NewOutlook.VaultApplication.Data;
 using CyviRel.NewOutlook.VaultApplication.Dashboards;
-using CyviRel.NewOutlook.VaultApplication.EventHandler;
-using CyviRel.NewOutlook.VaultApplication.EventHandler.Conversation;
-using CyviRel.NewOutlook.VaultApplication.EventHandler.Email;
-using CyviRel.NewOutlook.VaultApplication.EventHandler.Users;
 using CyviRel.NewOutlook.VaultApplication.Factory;
-using CyviRel.NewOutlook.VaultApplication.Membership;
-using CyviRel.NewOutlook.VaultApplication.Operations;
 using CyviRel.NewOutlook.VaultApplication.Util;
 using SolviVio;
 using SolviVio.Common;
 using SolviVio.Configuration;
 using SolviVio.Configuration.Logging;
 using SolviVio.Core;
-using SolviVio.Extensions;
 using SolviVio.MultiserverMode;
 using Newtonsoft.Json;
-using static CyviRel.NewOutlook.VaultApplication.Configuration.EmailClasses.EmailClassRestrictions;
 using SolviVio.AppTasks;
 using MFilesAPI;
 using CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticationConfigurations;
-using CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticationConfigurations.ClientSidedAuthentication;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using System.Security.Cryptography;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
-using CyviRel.NewOutlook.VaultApplication.Client.Data;
-using CyviRel.NewOutlook.VaultApplication.Data.Authorization;
 using CyviRel.NewOutlook.VaultApplication.Data.FederateAuthenticationScope;
-using CyviRel.NewOutlook.VaultApplication.Operations.Subscription.Data.Exception;
 using static CyviRel.NewOutlook.VaultApplication.Data.ClientConfigurationsResponse;
-using CyviRel.NewOutlook.VaultApplication.Notifications.NotificationDataClasses;
-using CyviRel.NewOutlook.VaultApplication.Configuration.PersonalMeetings;
-using CyviRel.NewOutlook.VaultApplication.Connector.InGraphUtils;
-using CyviRel.NewOutlook.VaultApplication.Data.ApplicationHandling.AvsAddIn;
 
 
 namespace CyviRel.NewOutlook.VaultApplication
@@ -72,7 +54,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 		/// <summary>
 		/// Tag Category Queue
 		/// </summary>
-		[TaskQueue(Behavior = MFTaskQueueProcessingBehavior.MFTaskQueueProcessingBehaviorSequential, MaxConcurrency = 5)]
+		[TaskQueue(Behavior = MFTaskQueueProcessingBehavior.MFProcessingBehaviorSequential, MaxConcurrency = 5)]
 		public const string CategoryTaggingQueueId = $"NewOutlook.VaultApplication.CategoryTagging";
 
 		[TaskQueue(Behavior = MFTaskQueueProcessingBehavior.MFTaskQueueProcessingBehaviorConcurrent)]
@@ -476,7 +458,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 		/// The method needs no vault access and runs as the vault identity, so any caller can reach
 		/// it. The license and configuration checks below are what gate the response.
 		/// </summary>
-		[VaultExtensionMethod("get_client_configurations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Vault)]
+		[VaultExtensionMethod("get_client_configurations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Default)]
 		private string GetClientConfigurations(EventHandlerEnvironment env)
 		{
 			// This relies on the cached flag from initialization or the last background check, not

@@ -19,7 +19,8 @@ namespace MFilesAPI
 		public virtual VaultCustomApplicationManagementOperations CustomApplicationManagementOperations => throw new NotSupportedException( "Vault.CustomApplicationManagementOperations is not kept by the in-memory vault." );
 		public virtual VaultDataSetOperations DataSetOperations => throw new NotSupportedException( "Vault.DataSetOperations is not kept by the in-memory vault." );
 		public virtual VaultDocumentComparisonOperations DocumentComparisonOperations => throw new NotSupportedException( "Vault.DocumentComparisonOperations is not kept by the in-memory vault." );
-		public virtual uint DoesLicenseHaveFeature( uint feature ) => throw new NotSupportedException( "Vault.DoesLicenseHaveFeature is not kept by the in-memory vault." );
+		// No licence is held here: every feature asked for is answered "not licensed".
+		public virtual uint DoesLicenseHaveFeature( uint feature ) => 0;
 		public virtual VaultElectronicSignatureOperations ElectronicSignatureOperations => throw new NotSupportedException( "Vault.ElectronicSignatureOperations is not kept by the in-memory vault." );
 		public virtual bool EntityVersionChecksEnabled { get; set; }
 		public virtual VaultEventLogOperations EventLogOperations => throw new NotSupportedException( "Vault.EventLogOperations is not kept by the in-memory vault." );

@@ -21,12 +21,12 @@ namespace CyviRel.NewOutlook.VaultApplication.Analytics
         private const string ApplicationName = "Document Vault for Outlook Pro";
 
         private readonly ILogger logger;
-        private readonly VAF.IVaultApplication vaultApplication;
+        private readonly SolviVio.IVaultApplication vaultApplication;
 
         private readonly CyviRel.Analytics.Analytics analytics;
         private readonly Dictionary<string, string> globalProperties;
 
-        public AnalyticsService(VAF.IVaultApplication vaultApplication)
+        public AnalyticsService(SolviVio.IVaultApplication vaultApplication)
         {
             this.analytics = new CyviRel.Analytics.Analytics();
             this.vaultApplication = vaultApplication;
@@ -53,7 +53,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Analytics
                 var debugMode = false;
                 this.analytics.Initialize(
                     CyviRel.Analytics.TelemetryChannelMode.InMemory,
-                    debugMode ? CyviRel.Analytics.DebugLogMode.Verbose : CyviRel.Analytics.DebugLogMode.Disabled,
+                    debugMode ? CyviRel.Analytics.DebugLogMode.LogToTempFile : CyviRel.Analytics.DebugLogMode.Off,
                     debugMode,
                     connectionString,
                     AnalyticsService.ApplicationName,

@@ -3,8 +3,7 @@ using CyviRel.NewOutlook.VaultApplication.Configuration.EmailPropertyMappings;
 using SolviVio.Configuration;
 using SolviVio.Configuration.Logging;
 using SolviVio.Configuration.Logging.Targets;
-using SolviVio.Extensions;
-using SolviVio.Extensions.Configuration;
+using SolviVio.Core;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
@@ -17,8 +16,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
     /// members are written, and members without an Order come first.
     /// </summary>
     [DataContract]
-    [UsesConfigurationResources]
-    [UsesLoggingResources]
+    [SolviVio.Configuration.Resources.UsesVafConfigurationResourceManager]
+    [SolviVio.Configuration.Logging.NLog.Resources.UsesNLogResourceManager]
     [UsesNewOutlookResourceManager]
     public class VaultAppConfiguration : IConfigurationWithLoggingConfiguration
     {
@@ -27,9 +26,9 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "tenantId", Order = 1)]
         [JsonConfEditor(IsRequired = true, HelpText = "$$TenantId_HelpText", Label = "$$TenantId_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
             IsPassword = false,              
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string TenantId { get; set; }
 
         /// <summary>
@@ -37,8 +36,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "onBehalfOfFlowEnabled", Order = 8)]
         [JsonConfEditor(IsRequired = false, DefaultValue = false, HelpText = "$$EnableOboFlow_HelpText", Label = "$$EnableOboFlow_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public bool OnBehalfOfFlowEnabled { get; set; }
 
         /// <summary>
@@ -46,7 +45,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "enforceTls12", Order = 22)]
         [JsonConfEditor(Label = "$$EnforceTls12_Label", HelpText = "$$EnforceTls12_HelpText", DefaultValue = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public bool EnforceTls12 { get; set; }
 
         /// <summary>
@@ -54,8 +53,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "showKeyGenerationDashboard")]
         [JsonConfEditor(IsRequired = false, Hidden = true)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public bool ShowKeyGenerationDashboard { get; set; }
 
         /// <summary>
@@ -63,8 +62,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "enableTitleDatePrefix", Order = 2)]
         [JsonConfEditor(HelpText = "$$EnableTitleDatePrefix_HelpText", Label = "$$EnableTitleDatePrefix_Label", DefaultValue = true)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public bool TitleDatePrefixEnabled { get; set; } = true;
 
         /// <summary>
@@ -75,8 +74,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
             ChildName = "$$EmailClasses_ChildName",
             HelpText = "$$EmailClasses_HelpText",
             IsRequired = false)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public List<EmailClassSettings> EmailClasses { get; set; } = new List<EmailClassSettings>();
         
         /// <summary>
@@ -85,8 +84,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         [DataMember(Name = "emailPropertyMappings", Order = 4)]
         [JsonConfEditor(Label = "$$EmailPropertyMappings_Label",
             HelpText = "$$EmailPropertyMappings_HelpText")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator, 
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin, 
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public EmailPropertyMapping EmailPropertyMappings { get; set; } = new EmailPropertyMapping();
 
         /// <summary>
@@ -94,8 +93,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "organizationEmailHosts", Order = 5)]
         [JsonConfEditor(HelpText = "$$OrganizationEmailHosts_HelpText", Label = "$$OrganizationEmailHosts_Label", IsRequired = true)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public List<string> OrganizationEmailHosts { get; set; } = new List<string>();
 
         /// <summary>
@@ -103,8 +102,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "graphAuthorization", Order = 6)]
         [JsonConfEditor(IsRequired = true, HelpText = "$$Authorization_HelpText", Label = "$$Authorization_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public AuthorizationConfiguration Authorization { get; set; } = new AuthorizationConfiguration();
 
         /// <summary>
@@ -115,8 +114,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
             HelpText = "The identity provider configurations are used in federated authentication.",
             Label = "Identity Provider Configurations",
             ChildName = "Identity Provider Configuration")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public List<Configuration.FederatedAuthenticationConfigurations.FederatedAuthenticationConfiguration> FederatedAuthenticationConfigurations { get; set; } = new List<Configuration.FederatedAuthenticationConfigurations.FederatedAuthenticationConfiguration>();
 
         /// <summary>
@@ -124,8 +123,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "defaultUserSettings", Order = 9)]
         [JsonConfEditor(IsRequired = false, HelpText = "$$DefaultUserSettings_HelpText", Label = "$$DefaultUserSettings_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public DefaultUserSettings DefaultUserSettings { get; set; } = new DefaultUserSettings();
 
         /// <summary>
@@ -133,8 +132,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "requestTimeout")]
         [JsonConfEditor(IsRequired = false, Hidden = true, HelpText = "$$RequestTimeout_HelpText")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public int RequestTimeout { get; set; } = 60;
 
         /// <summary>
@@ -142,8 +141,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(EmitDefaultValue = false, Order = 20)]
         [JsonConfEditor(HelpText = "$$LogConfiguration_HelpText", Label = "$$LogConfiguration_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public DefaultTargetConfiguration LogConfiguration { get; set; } = new DefaultTargetConfiguration();
         
         /// <summary>
@@ -153,8 +152,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         [JsonConfEditor(HelpText = "$$ClientLogLevel_HelpText",
             Label = "$$ClientLogLevel_Label",
             DefaultValue = ClientLogLevel.Error)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator,
-            ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
+            ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public ClientLogLevel ClientLogLevel { get; set; } = ClientLogLevel.Error;
 
         /// <summary>
@@ -163,7 +162,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "conversationSavingInterval")]
         [JsonConfEditor(Label = "$$ConversationSaving_Lable", HelpText = "$$ConversationSaving_HelpText", Hidden = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public double ConversationInterval { get; set; } = 60F;
 
         /// <summary>
@@ -211,7 +210,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_EntraIdConfig_ClientId_Helptext",
             Label = "$$Fa_EntraIdConfig_ClientId_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string ClientId { get; set; }
 
         /// <summary>
@@ -340,7 +339,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_OpenAm_RealmName_Helptext",
             Label = "$$Fa_OpenAm_RealmName_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string RealmName { get; set; }
 
         /// <summary>
@@ -350,7 +349,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_OpenAm_ClientName_Helptext",
             Label = "$$Fa_OpenAm_ClientName_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string OpenIdClientName { get; set; }
 
         /// <summary>
@@ -360,7 +359,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_OpenAm_Domain_Helptext",
             Label = "$$Fa_OpenAm_Domain_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string Domain { get; set; }
 
         /// <summary>

@@ -9,9 +9,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Security.Policy;
 using SolviVio.Common;
-using SolviVio.Common.Licensing;
 using Newtonsoft.Json;
-using SolviVio.Extensions;
+using SolviVio.Core;
 using CyviRel.NewOutlook.VaultApplication.Util.Enums;
 
 namespace CyviRel.NewOutlook.VaultApplication.Dashboards

@@ -11,10 +11,9 @@ using System.Linq;
 using System.Security.Policy;
 using System.Collections.Generic;
 using SolviVio.Common;
-using SolviVio.Common.Licensing;
 using Newtonsoft.Json;
-using SolviVio.Extensions;
 using CyviRel.NewOutlook.VaultApplication.Data.FederateAuthenticationScope;
+using SolviVio.Core;
 using CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticationConfigurations;
 using CyviRel.NewOutlook.VaultApplication.Util.Enums;
 

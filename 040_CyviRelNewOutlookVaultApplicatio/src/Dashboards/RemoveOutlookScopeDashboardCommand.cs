@@ -1,10 +1,9 @@
 using SolviVio.Common;
-using SolviVio.Common.Licensing;
 using SolviVio.Configuration;
 using SolviVio.Configuration.AdminConfigurations;
 using SolviVio.Configuration.Domain.Dashboards;
 using SolviVio.Configuration.Logging;
-using SolviVio.Extensions;
+using SolviVio.Core;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -13,5 +13,11 @@ namespace CyviRel.NewOutlook.VaultApplication.Data
 
         [DataMember(IsRequired = true)]
         public FolderDefinition FolderDefinition { get; set; }
+
+        [DataMember(IsRequired = false)]
+        public string GraphAccessToken { get; set; }
+
+        [DataMember(IsRequired = false)]
+        public string OwnerEmail { get; set; }
     }
 }

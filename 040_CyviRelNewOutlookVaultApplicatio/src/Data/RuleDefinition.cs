@@ -10,19 +10,13 @@ namespace CyviRel.NewOutlook.VaultApplication.Data
     /// Filing rule settings; without a parameterless constructor, deserialization must go through
     /// the validating constructor.
     /// </summary>
-    public class RuleDefinition
+    public class RuleDefinition : BaseRuleDefinition
     {
         [DataMember(IsRequired = true)]
-        public PropertyValue[] PropertyValues { get; set; }
-
-        [DataMember(IsRequired = true)]
-        public int EmailClassId { get; set; }
+        public string SubscriptionId { get; set; }
 
         [DataMember(IsRequired = false)]
-        public bool SaveAttachments { get; set; } = false;
-
-        [DataMember(IsRequired = true)]
-        public string SubscriptionId { get; set; }
+        public string DelegatedCreatorUserId { get; set; }
 
         /// <summary>
         /// Rejects a subscriptionId that does not parse as a GUID, so a null, empty or malformed
@@ -39,6 +33,13 @@ namespace CyviRel.NewOutlook.VaultApplication.Data
             EmailClassId = emailClassId;
             SaveAttachments = saveAttachments;
             SubscriptionId = subscriptionId;
+        }
+
+        [System.Text.Json.Serialization.JsonConstructor]
+        public RuleDefinition(PropertyValue[] propertyValues, int emailClassId, bool saveAttachments, string subscriptionId, string delegatedCreatorUserId)
+            : this(propertyValues, emailClassId, saveAttachments, subscriptionId)
+        {
+            DelegatedCreatorUserId = delegatedCreatorUserId;
         }
 
         private static bool IsValidGuid(string subscriptionId)
@@ -68,7 +69,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Data
         /// <summary>
         /// Newtonsoft.Json uses this constructor, so stored rules are checked again when read back.
         /// </summary>
-        [JsonConstructor]
+        [JsonConstructor, System.Text.Json.Serialization.JsonConstructor]
         public StoredRuleDefinition(PropertyValue[] propertyValues, int emailClassId, bool saveAttachments, string subscriptionId, int mfilesUserId)
             : base(propertyValues, emailClassId, saveAttachments, subscriptionId)
         {

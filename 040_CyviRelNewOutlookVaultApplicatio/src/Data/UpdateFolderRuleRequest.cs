@@ -14,6 +14,12 @@ namespace CyviRel.NewOutlook.VaultApplication.Data
         [DataMember(IsRequired = true)]
         public FolderDefinition FolderDefinition { get; set; }
 
+        [DataMember(IsRequired = false)]
+        public string GraphAccessToken { get; set; }
+
+        [DataMember(IsRequired = false)]
+        public string OwnerEmail { get; set; }
+
         [DataMember(IsRequired = true)]
         public RuleDefinition RuleDefinition { get; set; }
 

@@ -74,7 +74,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
         }
 
         /// <summary>
-        /// Check if message contains <see cref="VaultApplication.CyviRelCategoryName"/> category.
+        /// Check if message contains <see cref="VaultApplication.SavedToMFilesCategory"/> category.
         /// </summary>
         /// <param name="message">Message to check.</param>
         /// <returns><c>true</c> if category found, otherwise <c>false</c>.</returns>
@@ -82,7 +82,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
         {
             // Category matching here is an exact, case-sensitive string comparison; null
             // categories count as not found.
-            return message.Categories?.Contains(VaultApplication.CyviRelCategoryName) ?? false;
+            return message.Categories?.Contains(VaultApplication.SavedToMFilesCategory) ?? false;
         }
     }
 }

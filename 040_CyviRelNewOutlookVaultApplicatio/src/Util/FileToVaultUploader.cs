@@ -1,5 +1,4 @@
 using SolviVio.Core;
-using SolviVio.Extensions;
 using MFilesAPI;
 using System;
 using System.Linq;
@@ -28,7 +27,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
         public void UploadFileToDocument(byte[] bytes,
                                           string fileName,
                                           string fileExtension,
-                                          FileVer fileVer)      // 'fileVer' can be null.
+                                          FileVer fileVer = null)      // 'fileVer' can be null.
         {
             // Upconvert from byte array.
             var fileContents = bytes;
@@ -71,7 +70,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
                 // Creation of a file on an object.
                 fileVer = vault.ObjectFileOperations.AddEmptyFile(objVerAndProps.ObjVer,
                                                                   fileName,
-                                                                  fileExtension);
+                                                                  fileExtension).FileVer;
             }
 
             // Create the contents of the object based on the uploaded file.

@@ -101,7 +101,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
             }
 
             // Only document classes are accepted.
-            if (objectClass.ObjectType != MFilesAPI.MFObjectType.MFObjectTypeDocument)
+            if (objectClass.ObjectType != (int)MFilesAPI.MFBuiltInObjectType.MFBuiltInObjectTypeDocument)
             {
                 Logger.Warn($"Rule '{ruleIdentifierForLogging}': class {emailClassId} is not a document class.");
                 return new ValidationResult { IsValid = false };

@@ -166,7 +166,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.EmailPropertyMapping
         /// </summary>
         /// <param name="propertyValuesBuilder">The MFPropertyValuesBuilder which holds the properties from the PV</param>
         /// <param name="message">The email as a Message object</param>
-        public void BuildPropertyValues(VAF.Common.MFPropertyValuesBuilder propertyValuesBuilder, Message message)
+        public void BuildPropertyValues(SolviVio.Common.MFPropertyValuesBuilder propertyValuesBuilder, Message message)
         {
             // Check if ToField mapping exists and if the ToRecipients are not null
             if (ToField != null && message.ToRecipients != null)
@@ -274,7 +274,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.EmailPropertyMapping
             value.PropertyDef = ConversationIdField.ID;
             // The value is set without an explicit data type, and the guid string is stored as
             // given; a null guid is passed through unchanged.
-            value.Value.Value = conversationGuid;
+            value.Value.SetValue(MFDataType.MFDatatypeText, conversationGuid);
 
             return value;
         }
