@@ -1,5 +1,5 @@
 // Stands in for the server's host-side request objects (extensibility hosting library): the object
-// version, folder and user data requests the server fills in before it calls a connector session.
+// version, folder, user and user group data requests the server fills in before it calls a connector session.
 // The request parts' setters are the contracts' internal ones, which the server sets as their
 // friend assembly does; here they are set through reflection.
 using System.Collections.Generic;
@@ -73,6 +73,13 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
 	/// The data the server asks of a user.
 	/// </summary>
 	public class HostUserDataRequest : UserDataRequest
+	{
+	}
+
+	/// <summary>
+	/// The data the server asks of a user group.
+	/// </summary>
+	public class HostUserGroupDataRequest : UserGroupDataRequest
 	{
 	}
 }
