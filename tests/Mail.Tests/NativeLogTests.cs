@@ -2,13 +2,15 @@ using System;
 using System.IO;
 using System.Linq;
 using CyviRel.Common.Logging;
+using CyviRel.ExternalMailSources.Components;
+using CyviRel.Native.LoggingHelper;
 using Xunit;
 
 namespace Mail.Tests
 {
 	public class NativeLogTests
 	{
-		static string[] LinesOf( string component )
+		internal static string[] LinesOf( string component )
 		{
 			var path = Path.Combine( MFNativeHelpers.LogWriter.LogDirectory, component + ".log" );
 			return File.Exists( path ) ? File.ReadAllLines( path ) : new string[ 0 ];
@@ -48,6 +50,26 @@ namespace Mail.Tests
 			using( var logger = NLogLoggers.CreateLogwLogger( component, null ) )
 				logger.Fatal( "not written" );
 			Assert.Empty( LinesOf( component ) );
+		}
+	}
+
+	/// <summary>In the collection of the IMAP tests, whose sign-ins set up the module's logger too.</summary>
+	[Collection( "mail sources" )]
+	public class MailSourceLogTests
+	{
+		[Fact]
+		public void TheMailSourceModuleLogsThroughTheTargetAtTheMappedLevels()
+		{
+			IExternalMailSourcesModule module = new ExternalMailSourcesModule();
+			module.SetCommonConfiguration( new ExternalMailSourcesCommonConf { AuthenticationTimeout = 1000, MailServiceTimeout = 1000, MailServiceDownloadTimeout = 1000 } );
+			module.InitLogging( "host" );
+			MFNativeHelpers.LogWriter.ChangeSettings( "FenviLor", true, 2 );
+			var marker = Guid.NewGuid().ToString( "N" );
+			foreach( var level in new[] { VerbosityLevel.Default, VerbosityLevel.Details, VerbosityLevel.Higher, VerbosityLevel.SensitiveData, VerbosityLevel.VeryHigh } )
+				ExternalMailSourceLogger.Log( level, marker + " " + level );
+			var lines = NativeLogTests.LinesOf( "FenviLor" ).Where( l => l.Contains( marker ) ).Select( l => l.Split( '\t' ) ).ToArray();
+			Assert.Equal( new[] { "Default", "Details", "Higher" }, lines.Select( l => l[ 4 ].Split( ' ' )[ 1 ] ) );
+			Assert.Equal( new[] { "0", "1", "2" }, lines.Select( l => l[ 2 ] ) );
 		}
 	}
 }
