@@ -21,8 +21,8 @@ namespace MFilesAPI
 		public MFObjVerVersionType Type { get; set; } = MFObjVerVersionType.MFObjVerVersionTypeSpecific;
 		public int Version { get; set; } = -1;
 		public string ExternalRepositoryVersionID { get; set; } = "";
-		public string ExternalRepositoryVersionSortKey { get; set; } = "";
-		public string ExternalRepositoryVersionSortKeyAsString => ExternalRepositoryVersionSortKey;
+		public long ExternalRepositoryVersionSortKey { get; set; }
+		public string ExternalRepositoryVersionSortKeyAsString => ExternalRepositoryVersionSortKey.ToString();
 	}
 
 	public partial class ObjVer
@@ -39,7 +39,12 @@ namespace MFilesAPI
 
 	public partial class ObjectFile
 	{
-		public long LogicalSizeEx => LogicalSize;
+		public FileSize LogicalSizeEx => new FileSize { Size = LogicalSize };
+	}
+
+	public partial class FileSize
+	{
+		public long Size { get; set; }
 	}
 
 	public partial class ObjectVersion

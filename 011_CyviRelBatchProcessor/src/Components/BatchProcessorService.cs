@@ -1,3 +1,4 @@
+using ClientDirective = SolviVio.Configuration.Domain.ClientDirective;
 using CyviRel.AIVaultAppFramework.Helpers;
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Helpers.Directives;
@@ -137,7 +138,7 @@ namespace CyviRel.BatchProcessor.Components
         public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities()
         {
             return base.GetServiceSubDomainCapabilities()
-                   | ConfigurationDomain.Capabilities.SupportsStatusSummaryRequestProcessing;
+                   | ConfigurationDomain.Capabilities.StatusSummary;
         }
 
         #endregion Configuration

@@ -760,7 +760,7 @@ namespace CyviRel.BatchProcessor.Helpers
 				{
 					retVal.Suggestions.Add(suggestions[key][0]);
 				}
-				else if (batchAction.DealWithMultipleValues == DealWithMultipleValuesType.LeaveUnresolved)
+				else if (batchAction.DealWithMultipleValues == DealWithMultipleValuesType.DoNotSetMetadata)
 				{
 					// Under this policy the whole group is dropped and no value is set for it.
 					messageSink.ReportDiagnosticsMessage("Found 2 or more metadata suggestions for this object, skipping due to set policy.", objId);

@@ -202,13 +202,13 @@ namespace CyviRel.BatchProcessor.Models
 		public string ToJsonMinimal()
 		{
 			//Uses NewtonSoft, in case the API no longer has a 200 Character limit for JSON Data, as it doesn't use Nullvalues
-			return JsonConvert.SerializeObject(this, JsonSerializerSettings);
+			return JsonConvert.SerializeObject(this, Helpers.JsonStateHelpers.JsonSerializerSettings);
 		}
 
 		public static ObjectReference FromJsonMinimal(string json)
 		{
 			//Uses NewtonSoft, in case the API no longer has a 200 Character limit for JSON Data, as it doesn't use Nullvalues
-			return JsonConvert.DeserializeObject<ObjectReference>(json, JsonSerializerSettings);
+			return JsonConvert.DeserializeObject<ObjectReference>(json, Helpers.JsonStateHelpers.JsonSerializerSettings);
 		}
 	}
 }

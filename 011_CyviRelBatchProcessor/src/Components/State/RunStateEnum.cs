@@ -33,7 +33,12 @@ namespace CyviRel.BatchProcessor.Components.State
 		/// <summary>
 		/// Indicates that the application is running in dry run mode.
 		/// </summary>
-		DryRun
+		DryRun,
+
+		/// <summary>
+		/// The run was stopped by the user.
+		/// </summary>
+		Stopped
 	}
 
 

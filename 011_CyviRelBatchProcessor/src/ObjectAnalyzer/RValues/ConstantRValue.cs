@@ -39,8 +39,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             (
                 new BooleanValueMetadataSuggestion
                 (
-                    valueRef: value,
-                    metadataRef: metadataTerm,
+                    booleanValue: value,
+                    type: metadataTerm,
                     confidence: DefaultConfidence(confidence)
                 )
             );
@@ -59,8 +59,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             (
                 new TextValueMetadataSuggestion
                 (
-                    valueRef: value ?? "",
-                    metadataRef: metadataTerm,
+                    displayValue: value ?? "",
+                    type: metadataTerm,
                     confidence: DefaultConfidence(confidence)
                 )
             );
@@ -83,8 +83,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                 (
                     new TextValueMetadataSuggestion
                     (
-                        valueRef: textValue ?? "",
-                        metadataRef: metadataTerm,
+                        displayValue: textValue ?? "",
+                        type: metadataTerm,
                         confidence: DefaultConfidence(confidence)
                     )
                 );
@@ -112,7 +112,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                     month: (ushort)date.Month,
                     day: (ushort)date.Day,
                     confidence: DefaultConfidence(confidence),
-                    metadataRef: metadataTerm
+                    type: metadataTerm
                 )
             );
         }
@@ -127,8 +127,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             (
                 new IntValueMetadataSuggestion
                 (
-                    valueRef: value,
-                    metadataRef: metadataTerm,
+                    integerValue: value,
+                    type: metadataTerm,
                     confidence: DefaultConfidence(confidence)
                 )
             );
@@ -144,8 +144,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             (
                 new DoubleValueMetadataSuggestion
                 (
-                    valueRef: value,
-                    metadataRef: metadataTerm,
+                    doubleValue: value,
+                    type: metadataTerm,
                     confidence: DefaultConfidence(confidence)
                 )
             );
@@ -161,8 +161,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             (
                 new VaultReferenceMetadataSuggestion
                 (
-                    valueRef: value,
-                    metadataRef: metadataTerm,
+                    objid: value,
+                    type: metadataTerm,
                     confidence: DefaultConfidence(confidence)
                 )
             );
@@ -185,8 +185,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                 (
                     new VaultReferenceMetadataSuggestion
                     (
-                        valueRef: value,
-                        metadataRef: metadataTerm,
+                        objid: value,
+                        type: metadataTerm,
                         confidence: DefaultConfidence(confidence)
                     )
                 );

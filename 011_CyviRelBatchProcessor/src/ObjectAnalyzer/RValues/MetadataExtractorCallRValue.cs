@@ -154,7 +154,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                         var noticeObjectVer = metadataRequest.TargetObject;
                         var noticeObjId = new ObjectReference
                         (
-                            objId: noticeObjectVer.ObjID,
+                            objID: noticeObjectVer.ObjID,
                             isManaged: noticeObjectVer.ObjID.IsManaged()
                         );
 

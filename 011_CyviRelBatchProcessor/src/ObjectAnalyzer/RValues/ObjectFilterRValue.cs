@@ -56,8 +56,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             (
                 new BooleanValueMetadataSuggestion
                 (
-                    valueRef: matchesSearchCondition,
-                    metadataRef: "",
+                    booleanValue: matchesSearchCondition,
+                    type: "",
                     confidence: 1.0
                 )
             );

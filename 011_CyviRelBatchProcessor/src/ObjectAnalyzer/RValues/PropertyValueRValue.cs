@@ -58,8 +58,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                         (
                             new TextValueMetadataSuggestion
                             (
-                                valueRef: (string)propertyValue.Value.Value,
-                                metadataRef: "",
+                                displayValue: (string)propertyValue.Value.Value,
+                                type: "",
                                 confidence: 1.0
                             )
                         );
@@ -71,8 +71,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                         (
                             new IntValueMetadataSuggestion
                             (
-                                valueRef: (int)propertyValue.Value.Value,
-                                metadataRef: "",
+                                integerValue: (int)propertyValue.Value.Value,
+                                type: "",
                                 confidence: 1.0
                             )
                         );
@@ -84,8 +84,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                         (
                             new DoubleValueMetadataSuggestion
                             (
-                                valueRef: (double)propertyValue.Value.Value,
-                                metadataRef: "",
+                                doubleValue: (double)propertyValue.Value.Value,
+                                type: "",
                                 confidence: 1.0
                             )
                         );
@@ -103,7 +103,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                                 year: (ushort)timeStamp.Year,
                                 month: (ushort)timeStamp.Month,
                                 day: (ushort)timeStamp.Day,
-                                metadataRef: "",
+                                type: "",
                                 confidence: 1.0
                             )
                         );
@@ -115,8 +115,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                         (
                             new BooleanValueMetadataSuggestion
                             (
-                                valueRef: (bool)propertyValue.Value.Value,
-                                metadataRef: "",
+                                booleanValue: (bool)propertyValue.Value.Value,
+                                type: "",
                                 confidence: 1.0
                             )
                         );
@@ -135,8 +135,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                             (
                                 new VaultReferenceMetadataSuggestion
                                 (
-                                    valueRef: lookup.GetAsObjVer().ObjID,
-                                    metadataRef: "",
+                                    objid: lookup.GetAsObjVer().ObjID,
+                                    type: "",
                                     confidence: 1.0
                                 )
                             );

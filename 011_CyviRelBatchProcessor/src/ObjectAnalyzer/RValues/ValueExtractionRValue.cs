@@ -174,8 +174,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                     {
                         return new BooleanValueMetadataSuggestion
                         (
-                            valueRef: true,
-                            metadataRef: metadataTerm,
+                            booleanValue: true,
+                            type: metadataTerm,
                             confidence: 1.0
                         );
                     }
@@ -185,8 +185,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                     {
                         return new BooleanValueMetadataSuggestion
                         (
-                            valueRef: false,
-                            metadataRef: metadataTerm,
+                            booleanValue: false,
+                            type: metadataTerm,
                             confidence: 1.0
                         );
                     }
@@ -223,7 +223,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                             year: (ushort)metadataDate.Year,
                             month: (ushort)metadataDate.Month,
                             day: (ushort)metadataDate.Day,
-                            metadataRef: metadataTerm,
+                            type: metadataTerm,
                             confidence: 1.0
                         );
                     }
@@ -242,8 +242,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
 
                     return new IntValueMetadataSuggestion
                     (
-                        valueRef: parsedInt,
-                        metadataRef: metadataTerm,
+                        integerValue: parsedInt,
+                        type: metadataTerm,
                         confidence: 1.0
                     );
                 }
@@ -258,8 +258,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
 
                     return new DoubleValueMetadataSuggestion
                     (
-                        valueRef: parsedInt,
-                        metadataRef: metadataTerm,
+                        doubleValue: parsedInt,
+                        type: metadataTerm,
                         confidence: 1.0
                     );
                 }
@@ -268,8 +268,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                 {
                     return new TextValueMetadataSuggestion
                     (
-                        valueRef: text,
-                        metadataRef: metadataTerm,
+                        displayValue: text,
+                        type: metadataTerm,
                         confidence: 1.0
                     );
                 }
