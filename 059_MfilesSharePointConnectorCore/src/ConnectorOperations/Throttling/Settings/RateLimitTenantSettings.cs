@@ -9,6 +9,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling.Settin
     /// Tenant and user limits for one tenant. Defaults are 1200 for the tenant and 1300 for each
     /// user.
     /// </summary>
+    [DataContract]
     public class RateLimitTenantSettings
     {
         [DataMember(Name = "tenantRateLimit")]
