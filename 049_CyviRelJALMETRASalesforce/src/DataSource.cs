@@ -1,5 +1,6 @@
 using CyviRel.Extensibility.Authentication;
-using CyviRel.Extensibility.Constants;
+using CyviRel.Extensibility.Applications;
+using CyviRel.Extensibility.ExternalObjectTypes;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Framework.ExternalObjectTypes;
 using SolviVio.Configuration.Logging;
@@ -25,7 +26,9 @@ namespace CyviRel.JALMETRA.Salesforce
         /// </summary>
         public override Guid Guid => new Guid("{6C39E75C-259D-41B4-8E40-E5DEE55D342E}");
 
-        public override CyviRel.Extensibility.ExternalObjectTypes.UserLevel SetupUserLevel => Extensibility.ExternalObjectTypes.UserLevel.VaultAdmin;
+        // The framework's UserLevel names only the setup levels that need a system administrator
+        // (NamedUser, SingleUser); the vault administrator level is the value after them.
+        public override CyviRel.Extensibility.Framework.ExternalObjectTypes.UserLevel SetupUserLevel => (Extensibility.Framework.ExternalObjectTypes.UserLevel)2;
 
         public DataSource(IOperationContext operationContext, VaultApplication vaultApplication)
             : base(operationContext, vaultApplication)

@@ -180,7 +180,7 @@ namespace CyviRel.JALMETRA.Salesforce
 		{
 			try
 			{
-				this.LoggingContext.Info("Getting items.");
+				this.LoggingContext.Info($"Getting items.");
 
 				this.ValidateContext();
 
@@ -206,12 +206,12 @@ namespace CyviRel.JALMETRA.Salesforce
 				{
 					if (Config.CustomConfiguration.ForceRefreshAllItems)
 					{
-						this.LoggingContext.Debug("Forced to get all objects of the type.");
+						this.LoggingContext.Debug($"Forced to get all objects of the type.");
 					}
 
 					if (!Context.RangeMinSpecified)
 					{
-						this.LoggingContext.Debug("Getting all objects of the type because min. time range is not specified.");
+						this.LoggingContext.Debug($"Getting all objects of the type because min. time range is not specified.");
 					}
 
 					if (Context.MaxItemsToRetrieve != -1)
@@ -232,13 +232,13 @@ namespace CyviRel.JALMETRA.Salesforce
 					return items;
 				}
 
-				this.LoggingContext.Info("Getting items by time range.");
+				this.LoggingContext.Info($"Getting items by time range.");
 
 				// With filters set, the time range goes into the query itself rather than through
 				// the update-only retrieval below.
 				if (hasFilters)
 				{
-					this.LoggingContext.Info("Applying item filter.");
+					this.LoggingContext.Info($"Applying item filter.");
 					var query = this.Context.Dao.BuildSalesforceQuery(Context.CurrentEntity, Context.RequestedColumns, null,
 						Context.MaxItemsToRetrieve, Context.RangeMinSpecified, Context.RangeMinUTC, Context.RangeMaxSpecified, Context.RangeMaxUTC, false, Context.Filter);
 
@@ -272,7 +272,7 @@ namespace CyviRel.JALMETRA.Salesforce
 				this.Context.Dao.Dispose();
 			this.Context.Dao = null;
 			this.Context = null;
-			this.LoggingContext.Info("Connection closed.");
+			this.LoggingContext.Info($"Connection closed.");
 		}
 
 		/// <summary>

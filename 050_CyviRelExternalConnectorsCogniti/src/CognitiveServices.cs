@@ -610,9 +610,9 @@ namespace CyviRel.ExternalConnectors.CognitiveServices
         /// or "ocr?..." after a slash.
         /// </summary>
         [DataMember(Name = "uriBase")]
-        [JsonConfEditor(Label = "URI Base", HelpText = "The address of the related cloud service. Free MS Computer Vision trial subscription keys are generated in the westcentralus region, so if you are using a free trial subscription key, you should not need to change this region.", DefaultValue = "https://westcentralus.api.cognitive.microsoft.com/vision/v1.0/analyze")]
+        [JsonConfEditor(Label = "URI Base", HelpText = "The address of the related cloud service. Free MS Computer Vision trial subscription keys are generated in the westcentralus region, so if you are using a free trial subscription key, you should not need to change this region.", DefaultValue = "https://westcentralus.api.cognitive.microsoft.com/vision/v1.0/")]
         [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
-        public string UriBase { get; set; } = "https://westcentralus.api.cognitive.microsoft.com/vision/v1.0/analyze";
+        public string UriBase { get; set; } = "https://westcentralus.api.cognitive.microsoft.com/vision/v1.0/";
 
         [DataMember(Name = "analyzeEnabled")]
         [JsonConfEditor(Label = "Analyze Enabled", HelpText = "Extract categories, description, tags, and faces from images. (Creates a separete MS Computer Vision API request.)", DefaultValue = true)]
