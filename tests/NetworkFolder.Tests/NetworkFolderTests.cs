@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using CyviRel.Extensibility.Authentication;
+using CyviRel.Extensibility.ExternalRepositories;
+using CyviRel.Extensibility.ExternalRepositories.Exceptions;
+using CyviRel.Extensibility.Framework.ExternalRepositories;
+using CyviRel.Extensibility.Hosting.ExternalRepositories;
+using CyviRel.ExternalConnectors.NetworkFolderConnector;
+using CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration;
+using Newtonsoft.Json;
+using SolviVio.Configuration;
+using Xunit;
+
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
+namespace NetworkFolder.Tests
+{
+	/// <summary>
+	/// The connector over a folder the test makes: a connection opens a session as a local account
+	/// (the process's own, or daemon when the tests run as the superuser, which then owns the folder),
+	/// and the session browses, reads, downloads and changes files as that account.
+	/// </summary>
+	public class NetworkFolderTests : IDisposable
+	{
+		private readonly string root = Path.Combine( Path.GetTempPath(), "netfolder-tests", Guid.NewGuid().ToString( "N" ) ).ToLowerInvariant();
+
+		private static string LocalUser => Environment.UserName == "root" ? "daemon" : Environment.UserName;
+
+		public NetworkFolderTests()
+		{
+			Directory.CreateDirectory( Path.Combine( this.root, "docs" ) );
+			File.WriteAllText( Path.Combine( this.root, "readme.txt" ), "original text" );
+			File.WriteAllText( Path.Combine( this.root, "~mf~old.txt" ), "a backup file" );
+			File.WriteAllText( Path.Combine( this.root, "docs", "plan.txt" ), "plan" );
+			Process.Start( "chown", $"-R {LocalUser} \"{this.root}\"" ).WaitForExit();
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete( this.root, true );
+		}
+
+		private NetworkFolderConnection Connection( string customConfiguration = null )
+		{
+			var json = "{\"declaration\":{\"enabled\":true,\"displayName\":\"Share\",\"authenticationType\":\"UserAccount\"},\"customConfiguration\":"
+				+ ( customConfiguration ?? "{\"locationMode\":\"Single\",\"location\":\"" + this.root + "\",\"deleteBehavior\":\"HiddenFile\"}" ) + "}";
+			var configuration = JsonConvert.DeserializeObject<RepositoryConnectorConfiguration<ConfigurationRoot>>( json );
+			return new NetworkFolderConnection( null,
+				new RepositoryConnectionParameters<RepositoryConnectorConfiguration<ConfigurationRoot>>( configuration, false, Path.GetTempPath(), "share" ),
+				CancellationToken.None );
+		}
+
+		private static RepositorySessionInformation SignIn( string user ) =>
+			new SessionInformation( new AuthenticationData( ConfigurationRoot.AuthenticationProviderName,
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", "" } } ) ) );
+
+		private NetworkFolderSession Open() => (NetworkFolderSession)this.Connection().Open( SignIn( LocalUser ) );
+
+		private static HostObjectVersionDataRequest Request( NetworkFolderSession session )
+		{
+			var request = new HostObjectVersionDataRequest( null, null, null );
+			request.SetObjectInfoRequest( RequestPartUsage.Required );
+			request.SetPermissionsRequest( RequestPartUsage.Required );
+			return request;
+		}
+
+		private static ObjectVersionData Read( NetworkFolderSession session, string id ) =>
+			session.GetObjectData( new[] { new ObjectVersionIdentity( "file", id, new DateTime( 0, DateTimeKind.Utc ) ) }, Request( session ) ).Single().Result;
+
+		private static string Download( NetworkFolderSession session, string id )
+		{
+			using( var content = session.DownloadFile( new ObjectIdentity( "file", id ), new FileVersionIdentity( id ), null ).Content )
+			using( var reader = new StreamReader( content ) )
+				return reader.ReadToEnd();
+		}
+
+		[Fact]
+		public void SignInOpensASessionForALocalAccountAndRefusesAnUnknownOne()
+		{
+			Assert.Throws<AuthenticationFailedException>( () => this.Connection().Open( SignIn( "no-such-user" ) ) );
+			using( var session = this.Open() )
+				Assert.Equal( "S-1-22-1", session.GetCurrentUserData( new HostUserDataRequest() ).Identity.Id.Substring( 0, 8 ) );
+		}
+
+		[Fact]
+		public void BrowsingListsFoldersAndFilesButNoBackupFiles()
+		{
+			using( var session = this.Open() )
+			{
+				var request = Request( session );
+				var contents = session.GetFolderContents( new FolderIdentity( "D:" ), new FolderContentsRequest(), request, new HostFolderDataRequest( null ) );
+				Assert.Equal( new[] { "D:docs" }, contents.Folders.Select( f => f.Identity.Id ) );
+				Assert.Equal( new[] { "F:readme.txt" }, contents.Objects.Select( o => o.Identity.Id ) );
+			}
+		}
+
+		[Fact]
+		public void ReadingAnObjectGivesItsNameFileAndAccessRulesAndAMissingOneIsNotFound()
+		{
+			using( var session = this.Open() )
+			{
+				var data = Read( session, "F:readme.txt" );
+				Assert.Equal( "readme", data.ObjectVersionInfo.Name );
+				Assert.Equal( 13, data.ObjectVersionInfo.Files.Single().Size );
+				Assert.Contains( data.Permissions, p => p.Subject.Identity.Id == "S-1-1-0" && p.Read == PermissionType.Allow );
+				var missing = session.GetObjectData( new[] { new ObjectVersionIdentity( "file", "F:missing.txt", new DateTime( 0, DateTimeKind.Utc ) ) }, Request( session ) ).Single();
+				Assert.Equal( ErrorType.NotFound, missing.Error.Type );
+			}
+		}
+
+		[Fact]
+		public void DownloadGivesTheFileContent()
+		{
+			using( var session = this.Open() )
+				Assert.Equal( "original text", Download( session, "F:readme.txt" ) );
+		}
+
+		[Fact]
+		public void UndoingACheckOutRestoresTheContentAndVersionFromTheBackup()
+		{
+			using( var session = this.Open() )
+			{
+				var original = Read( session, "F:readme.txt" ).Identity;
+				var checkOut = session.CheckOut( new[] { original }, true, Request( session ) );
+				Assert.Null( checkOut.Exception );
+				Assert.IsType<AlreadyLockedException>( session.CheckOut( new[] { original }, true, Request( session ) ).Exception );
+
+				session.UploadFile( original, new FileVersionIdentity( "F:readme.txt" ), new MemoryStream( Encoding.UTF8.GetBytes( "changed" ) ) );
+				Assert.Equal( "changed", Download( session, "F:readme.txt" ) );
+
+				var changed = Read( session, "F:readme.txt" ).Identity;
+				Assert.Null( session.UndoCheckout( new[] { changed }, false, true, Request( session ) ).Exception );
+				Assert.Equal( "original text", Download( session, "F:readme.txt" ) );
+				// The file system keeps write times to the microsecond.
+				var restored = DateTime.Parse( Read( session, "F:readme.txt" ).Identity.VersionId ) - DateTime.Parse( original.VersionId );
+				Assert.True( Math.Abs( restored.TotalMilliseconds ) < 1 );
+				Assert.False( File.Exists( Path.Combine( this.root, "~mf~readme.txt" ) ) );
+			}
+		}
+
+		[Fact]
+		public void CheckingInKeepsTheUploadedContentAndRefusesAFileThatChangedSinceTheCheckOut()
+		{
+			using( var session = this.Open() )
+			{
+				var original = Read( session, "F:readme.txt" ).Identity;
+				session.CheckOut( new[] { original }, true, Request( session ) );
+				session.UploadFile( original, new FileVersionIdentity( "F:readme.txt" ), new MemoryStream( Encoding.UTF8.GetBytes( "new text" ) ) );
+				Assert.IsType<LockOverriddenException>( session.CheckIn( new[] { original }, true, Request( session ) ).Exception );
+
+				var uploaded = Read( session, "F:readme.txt" ).Identity;
+				Assert.Null( session.CheckIn( new[] { uploaded }, true, Request( session ) ).Exception );
+				Assert.Equal( "new text", Download( session, "F:readme.txt" ) );
+			}
+		}
+
+		[Fact]
+		public void RenamingKeepsTheExtensionAndRefusesFolders()
+		{
+			using( var session = this.Open() )
+			{
+				var renamed = session.RenameObject( Read( session, "F:readme.txt" ).Identity, "guide", Request( session ) );
+				Assert.Equal( "F:guide.txt", renamed.Identity.Id );
+				Assert.True( File.Exists( Path.Combine( this.root, "guide.txt" ) ) );
+				Assert.Throws<ConnectorException>( () => session.RenameObject( new ObjectVersionIdentity( "folder", "D:docs", new DateTime( 0, DateTimeKind.Utc ) ), "papers", Request( session ) ) );
+			}
+		}
+
+		[Fact]
+		public void ValidationReportsBadLocationsIdentitiesAndBackupPrefix()
+		{
+			var configuration = JsonConvert.DeserializeObject<ConfigurationRoot>(
+				"{\"locationMode\":\"Multiple\",\"locations\":[{\"identity\":\"a\",\"path\":\"" + this.root + "\"},{\"identity\":\"A\",\"path\":\"relative/path\"},{\"identity\":\" b\",\"path\":\"" + this.root + "/docs\"}],"
+				+ "\"dataIntegrityProtection\":{\"protectionMode\":\"UseBackupFile\",\"backupFilePrefix\":\"\"}}" );
+			var findings = ConfigurationValidator.ValidateConfiguration( null, configuration, null ).ToList();
+			Assert.All( findings, f => Assert.Equal( ValidationFindingType.Error, f.Type ) );
+			Assert.Equal( 4, findings.Count );
+			Assert.Contains( findings, f => f.Description.Contains( "not in an acceptable format" ) );
+			Assert.Contains( findings, f => f.Description.Contains( "specified twice ('A')" ) );
+			Assert.Contains( findings, f => f.Description.Contains( "starts or ends with whitespace" ) );
+			Assert.Contains( findings, f => f.Description.Contains( "Backup file prefix can't be an empty string" ) );
+		}
+
+		private class SessionInformation : RepositorySessionInformation
+		{
+			public SessionInformation( AuthenticationData data ) : base( data, AuthenticationReason.Default, null, null ) { }
+		}
+	}
+}
