@@ -220,3 +220,13 @@ namespace MFilesAPI
 		public bool IsCurrent => string.Equals( ServerID, System.Environment.MachineName, System.StringComparison.OrdinalIgnoreCase );
 	}
 }
+
+namespace MFilesAPI
+{
+	public partial class ApplicationTaskInfosClass : ApplicationTaskInfos { }
+
+	public partial class Timestamp
+	{
+		public Timestamp Clone() => new Timestamp { UtcValue = UtcValue };
+	}
+}

@@ -169,6 +169,17 @@ namespace SolviVio
 		}
 
 		/// <summary>
+		/// The texts as a host API string collection.
+		/// </summary>
+		public static Strings ToStrings(this System.Collections.Generic.IEnumerable<string> texts)
+		{
+			var strings = new Strings();
+			foreach (var text in texts)
+				strings.Add(-1, text);
+			return strings;
+		}
+
+		/// <summary>
 		/// The values as readable text: one "property: value" per line.
 		/// </summary>
 		public static string ToStringEx(this PropertyValues propertyValues)

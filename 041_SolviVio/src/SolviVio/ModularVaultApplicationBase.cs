@@ -3,7 +3,6 @@ using MFilesAPI;
 using SolviVio.Common;
 using SolviVio.Configuration;
 using SolviVio.Core;
-using SolviVio.Extensions;
 using SolviVio.Module;
 using SolviVio.MultiserverMode;
 

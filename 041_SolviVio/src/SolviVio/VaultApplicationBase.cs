@@ -3665,7 +3665,7 @@ namespace SolviVio
 		/// If it IS not stable, application was likely idle, stopped, uninitializing, ...
 		/// If the application is not running then exception
 		/// </summary>
-		protected virtual void AssertApplicationInStableState(SolviVio.Common.EnvironmentBase env)
+		protected virtual void AssertApplicationInStableState(SolviVio.Common.EnvironmentBase env = null)
 		{
 			// Uninitializing is accepted, so handlers invoked while shutdown is in progress still
 			// run. Every other state throws OperationCanceledException before any handler code is

@@ -8,6 +8,14 @@ namespace SolviVio.Common
 	public static class ByteExtensions
 	{
 		/// <summary>
+		/// The bytes as UTF-8 text, the encoding the directives are stored in.
+		/// </summary>
+		public static string AsString(this byte[] bytes)
+		{
+			return bytes.AsString(Encoding.UTF8);
+		}
+
+		/// <summary>
 		/// Gets a string presentation of the given bytes.
 		/// </summary>
 		/// <param name="bytes">Bytes.</param>

@@ -75,7 +75,7 @@ namespace SolviVio.Common
 		/// <summary>
 		/// True when the version is the given one or later; -1 in a part matches any value.
 		/// </summary>
-		public static bool IsAtleast(MFilesVersion version, int major, int minor, int build, int patch)
+		public static bool IsAtleast(this MFilesVersion version, int major, int minor, int build, int patch = 0)
 		{
 			var actual = new[] { version.Major, version.Minor, version.Build, version.Patch };
 			var wanted = new[] { major, minor, build, patch };

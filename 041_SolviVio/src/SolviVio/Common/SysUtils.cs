@@ -325,7 +325,7 @@ namespace SolviVio.Common
 		/// Reports an exception to the default event log.
 		/// </summary>
 		/// <param name="ex">The exception to include in the description.</param>
-		public static void ReportErrorToEventLog(Exception ex)
+		public static void ReportErrorToEventLog(this Exception ex)
 		{
 			ReportErrorToEventLog(DefaultEventSourceIdentifier, "", ex);
 		}

@@ -47,7 +47,7 @@ namespace SolviVio.MultiserverMode
 			// messages this server sent itself.
 			VaultExtMethodCallerDirective directive = new VaultExtMethodCallerDirective()
 			{
-				UserID = currentUserId,
+				UserId = currentUserId,
 				GeneratedFromMachineName = Environment.MachineName,
 				GeneratedFromGuid = AppTaskUpdateInfo.GetCurrentVaultServerAttachment(attachments).ServerID,
 				Input = inputParams.ToArray()

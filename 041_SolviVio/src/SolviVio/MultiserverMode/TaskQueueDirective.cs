@@ -40,7 +40,7 @@ namespace SolviVio.MultiserverMode
 	/// Broadcast payload for relaying a vault extension method call; Input holds the parameters
 	/// passed on to the proxy method.
 	/// </summary>
-	public class VaultExtMethodCallerDirective : BroadcastDirective
+	public class VaultExtMethodCallerDirective : AppTasks.BroadcastDirective
 	{
 		public string[] Input { get; set; }
 	}

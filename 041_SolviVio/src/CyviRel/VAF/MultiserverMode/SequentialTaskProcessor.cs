@@ -169,11 +169,11 @@ namespace SolviVio.MultiserverMode
 				// can fire before they exist.
 				job.ProcessingCompleted += (object sender, AsyncProcessingOperationArgs<ApplicationTask> op) =>
 				{
-					this.UpdateCompletedJobInTaskQueue(job);
+					this.UpdateCompletedJobInTaskQueue(job, string.Empty);
 				};
 				job.CancellationRequested += (object sender, CancellableOperationArgs<ApplicationTask> op) =>
 				{
-					this.UpdateCancelledJobInTaskQueue(job);
+					this.UpdateCancelledJobInTaskQueue(job, string.Empty);
 				};
 				job.ProcessingFailed += (object sender, FailedArgs<AsyncProcessingOperationArgs<ApplicationTask>> args) =>
 				{
