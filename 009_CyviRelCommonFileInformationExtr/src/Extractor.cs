@@ -38,12 +38,22 @@ namespace CyviRel.Common.FileInformationExtractor
         }
 
         /// <summary>
-        /// Uses the path as given, without the long-path prefix, so a file that CanExtract found
-        /// may still be reported missing here.
+        /// Takes the long-path prefix as CanExtract does, so a file that CanExtract found is found
+        /// here too.
         /// </summary>
         public static IInformationExtractor Create(string path)
         {
-            var file = new FileInfo(path);
+            string extPath = string.Empty;
+            try
+            {
+                extPath = Helper.EnsureLongPathPrefix(path);
+            }
+            catch(Exception)
+            {
+                extPath = path;
+            }
+
+            var file = new FileInfo(extPath);
 
             if (!file.Exists)
                 throw new FileNotFoundException();

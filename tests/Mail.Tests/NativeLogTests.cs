@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using CyviRel.Common.Logging;
+using CyviRel.ExternalMailSources;
 using CyviRel.ExternalMailSources.Components;
 using CyviRel.Native.LoggingHelper;
 using Xunit;
@@ -70,6 +72,18 @@ namespace Mail.Tests
 			var lines = NativeLogTests.LinesOf( "FenviLor" ).Where( l => l.Contains( marker ) ).Select( l => l.Split( '\t' ) ).ToArray();
 			Assert.Equal( new[] { "Default", "Details", "Higher" }, lines.Select( l => l[ 4 ].Split( ' ' )[ 1 ] ) );
 			Assert.Equal( new[] { "0", "1", "2" }, lines.Select( l => l[ 2 ] ) );
+		}
+
+		[Fact]
+		public void AnUnreadableMicrosoftTokenCacheIsLoggedAsATokenCacheReadError()
+		{
+			const string entry = "<Type = TokenCacheDeserialization> Error while converting internal token cache to Microsoft tokens.";
+			var json = MailSourceJson.Exchange( "someone@contoso.com/Inbox", "client", "tenant", Encoding.UTF8.GetBytes( "{ not a token cache" ) );
+			var auth = ( (IExternalMailSourceAuthFactoryJson)new ExternalMailSourceAuthFactory() ).CreateMailSourceAuth( json );
+			auth.Init( new ExternalMailSourcesCommonConf { AuthenticationTimeout = 30000, MailServiceTimeout = 1000, MailServiceDownloadTimeout = 1000 } );
+			var before = NativeLogTests.LinesOf( "FenviLor" ).Count( l => l.Contains( entry ) );
+			Assert.Equal( MailSourceError.AuthenticationFailed, Assert.Throws<MailSourceException>( () => auth.AuthenticateSilent( ref json ) ).ErrorType );
+			Assert.Equal( before + 1, NativeLogTests.LinesOf( "FenviLor" ).Count( l => l.Contains( entry ) ) );
 		}
 	}
 }

@@ -51,9 +51,8 @@ namespace CyviRel.ExternalMailSources.Components
 				}
 				catch (Exception ex)
 				{
-					// Failure here is reading stored bytes into MSAL, yet it is reported with the
-					// serialization error code.
-					throw new MailSourceException(MailSourceError.TokenCacheSerialization, "Error while converting internal token cache to Microsoft tokens.", ex);
+					// Failure here is reading the stored bytes into MSAL.
+					throw new MailSourceException(MailSourceError.TokenCacheDeserialization, "Error while converting internal token cache to Microsoft tokens.", ex);
 				}
 			}
 		}
@@ -83,9 +82,8 @@ namespace CyviRel.ExternalMailSources.Components
 					}
 					catch(Exception ex)
 					{
-						// Failure here is writing MSAL state out, yet it is reported with the
-						// deserialization error code.
-						throw new MailSourceException(MailSourceError.TokenCacheDeserialization, "Error while converting Microsoft tokens to internal token cache.", ex);
+						// Failure here is writing the MSAL state out.
+						throw new MailSourceException(MailSourceError.TokenCacheSerialization, "Error while converting Microsoft tokens to internal token cache.", ex);
 					}
 				}
 			}
