@@ -1,6 +1,7 @@
 // Stands in for the document server API members the batch processor calls: external-repository
 // parts of object versions, file upload in blocks and text content of files, value list item
-// search, task IDs of a queue, session capabilities and licence type (the stand-in has no licence).
+// search, task IDs of a queue, session language, capabilities and licence type (the stand-in has no
+// licence).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -92,8 +93,20 @@ namespace MFilesAPI
 		public bool DetectTextLanguageSupported { get; set; }
 	}
 
+	public partial class Language
+	{
+		public int ID { get; set; }
+		public string Name { get; set; } = "";
+		public string LanguageCode { get; set; } = "";
+	}
+
+	public partial class Languages : ApiCollection<Language> { }
+
 	public partial class SessionInfo
 	{
+		/// <summary>The user's language (ID of a vault language).</summary>
+		public int Language { get; set; }
+
 		public ServerVaultCapabilities ServerVaultCapabilities { get; set; } = new ServerVaultCapabilities();
 
 		/// <summary>The stand-in server holds no licence.</summary>

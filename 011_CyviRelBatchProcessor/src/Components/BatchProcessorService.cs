@@ -344,6 +344,14 @@ namespace CyviRel.BatchProcessor.Components
                 });
         }
 
+        /// <summary>
+        /// Writes a diagnostic message to the instance's log; unknown instances are ignored.
+        /// </summary>
+        public void AddMsg(string instanceId, string msg)
+        {
+            InstanceModelManager.GetInstanceModel(instanceId)?.Logger?.Warn($"{msg}");
+        }
+
         protected void LogException(string instanceId, Exception exception, string message)
         {
             // Returns quietly when the instance is unknown, so exceptions for removed instances

@@ -517,7 +517,7 @@ namespace CyviRel.BatchProcessor.Configuration
 
             // Values are validated against the vault only when at least one entry has a property
             // data type selected. The default single empty entry skips this step.
-            if (AcceptedPropertyIdentifiersWithValues.Any(x => x.PropertyDatatype != PropertyDatatypeSelection.NoPropertyAvailable))
+            if (AcceptedPropertyIdentifiersWithValues.Any(x => x.PropertyDatatype != default(ConfigurableMFDataType)))
             {
                 // Besides validating, this call repopulates the shared filter state. Running
                 // validation therefore also refreshes the state used during filtering.

@@ -255,7 +255,7 @@ namespace CyviRel.BatchProcessor.Configuration
             acceptedPropertyDefIdAndValues.Clear();
             if (AcceptedPropertyIdentifiersWithValues.Any())
             {
-                MFIdentifierHelper.CreateCachedPropertyDefIds(vault);
+                MFIdentifierHelper.CreateCachedPropertyDefs(vault);
 
                 if (AcceptedPropertyIdentifiersWithValues.First().PropertyIdentifier.IsIDAvailable)
                 {

@@ -2,6 +2,7 @@ using CyviRel.AIVaultAppFramework.Configuration.PropertyAndValueDtos;
 using SolviVio.Configuration;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace CyviRel.BatchProcessor.Configuration
@@ -143,5 +144,19 @@ namespace CyviRel.BatchProcessor.Configuration
         [JsonConfEditor( Label = PropertyDetailsLabel, ChildName = PropertyDetailLabel, HelpText = "Allows filtering by property definition and, optionally, by property definition value.", IsRequired = false, ShowWhen = ".parent._children{( .key == 'dataTypeofPropertyDefinitonToUse' && .value == 'MultiSelectLookup' )}" )]
         public HashSet<PropertyAndValueMultiSelectLookup> MultiSelectLookupPropertyAndValueSelections { get; set; } = new HashSet<PropertyAndValueMultiSelectLookup>();
 
+        /// <summary>
+        /// The text property the object filter (FilterCriteria) matches: the property of the first
+        /// text or multi-line text entry.
+        /// </summary>
+        public MFIdentifier PropertyIdentifier => TextEntries().Select(x => x.PropertyIdentifier).FirstOrDefault() ?? new MFIdentifier();
+
+        /// <summary>
+        /// The accepted values of that property.
+        /// </summary>
+        public HashSet<string> ValueSet => new HashSet<string>(TextEntries().Where(x => x.PropertyIdentifier == PropertyIdentifier).Select(x => x.Value));
+
+        private IEnumerable<IPropertyAndValueDto<string>> TextEntries() =>
+            (TextPropertyAndValueSelections ?? new HashSet<PropertyAndValueText>()).Cast<IPropertyAndValueDto<string>>()
+            .Concat((MultiLineTextPropertyAndValueSelections ?? new HashSet<PropertyAndValueMultiLineText>()).Cast<IPropertyAndValueDto<string>>());
     }
 }

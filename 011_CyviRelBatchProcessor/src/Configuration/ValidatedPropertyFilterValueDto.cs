@@ -58,7 +58,7 @@ namespace CyviRel.BatchProcessor.Configuration
 				// The data type is marked as active on the first sighting of a property ID, even
 				// if no value is added afterwards. The property is then present with an empty
 				// value set.
-				CurrentDataTypes[dataType] = true;
+				CurrentDataTypes[(MFDataType)dataType] = true;
 			}
 			if (dataType == ConfigurableMFDataType.Lookup || dataType == ConfigurableMFDataType.MultiSelectLookup)
 				ProcessValueListItem(propDefId, (ILookupBasedPropertyAndValue)propertyAndValue, vault);
@@ -89,17 +89,17 @@ namespace CyviRel.BatchProcessor.Configuration
 			{
 				// The flag starts out false. FillValuesByPropId sets it to true only once at least
 				// one property of that type has been registered.
-				if (selection.PropertyDatatype != MFDataType.MFDatatypeUninitialized && !CurrentDataTypes.ContainsKey(selection.PropertyDatatype))
-					CurrentDataTypes.Add(selection.PropertyDatatype, false);
+				if ((MFDataType)selection.PropertyDatatype != MFDataType.MFDatatypeUninitialized && !CurrentDataTypes.ContainsKey((MFDataType)selection.PropertyDatatype))
+					CurrentDataTypes.Add((MFDataType)selection.PropertyDatatype, false);
 
 				if (selection.PropertyDatatype == ConfigurableMFDataType.Text || selection.PropertyDatatype == ConfigurableMFDataType.MultiLineText)
 				{
-					UseRegexByDataType.Add(selection.PropertyDatatype, selection.UseRegex);
-					IgnoreCaseByDataType.Add(selection.PropertyDatatype, selection.IgnoreCase);
-					CheckContentsByDataType.Add(selection.PropertyDatatype, selection.CheckContents);
+					UseRegexByDataType.Add((MFDataType)selection.PropertyDatatype, selection.UseRegex);
+					IgnoreCaseByDataType.Add((MFDataType)selection.PropertyDatatype, selection.IgnoreCase);
+					CheckContentsByDataType.Add((MFDataType)selection.PropertyDatatype, selection.CheckContents);
 				}
 
-				switch (selection.PropertyDatatype)
+				switch ((MFDataType)selection.PropertyDatatype)
 				{
 					case MFDataType.MFDatatypeText:
 						foreach (PropertyAndValueText mfPropertyAndValue in selection.TextPropertyAndValueSelections)

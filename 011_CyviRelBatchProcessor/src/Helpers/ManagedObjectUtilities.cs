@@ -526,7 +526,7 @@ namespace CyviRel.BatchProcessor.Helpers
                     // A new accessor is created per file, so a rejection returns the accessor of
                     // the file that failed.
                     accessor = new VaultObjectFileAccessor(applicationContext, ovap, file, filterCriteria.UnpackContainerFiles, null);
-                    if (!filterCriteria.PassesFilteringRules(instanceModel, accessor, includeFilenames: true, vault, parentLoggingContext))
+                    if (!filterCriteria.PassesFilteringRules(instanceModel, accessor, indexingConfigurationEnabled: true, vault, parentLoggingContext))
                     {
                         return false;
                     }

@@ -1,6 +1,3 @@
-using CyviRel.BatchProcessor.Configuration.Interfaces;
-using CyviRel.BatchProcessor.Components.State;
-using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.Extensibility.Applications;
@@ -23,7 +20,7 @@ namespace CyviRel.BatchProcessor.Helpers
         /// and the duplicate check. Results from all repositories are concatenated, so the same
         /// object can appear more than once.
         /// </summary>
-        public static List<ObjectVersionAndProperties> GetManagedObjects(Vault vault, IApplicationContext applicationContext, IInstanceModel instanceModel, bool shouldStoreObjId, Func<ObjectVersionAndProperties, ITargetConfiguration, CommonInstanceState, bool, bool> passesDuplicateCheckFunction,
+        public static List<ObjectVersionAndProperties> GetManagedObjects(Vault vault, IApplicationContext applicationContext, IInstanceModel instanceModel, bool shouldStoreObjId, Func<ObjectVersionAndProperties, ITargetConfiguration, InstanceState, bool, bool> passesDuplicateCheckFunction,
             bool skipAddingAnalyzed = false)
         {
             List<ObjectVersionAndProperties> listOfObjects = new List<ObjectVersionAndProperties>();
@@ -59,14 +56,14 @@ namespace CyviRel.BatchProcessor.Helpers
         /// Handles one page. A failure while loading or checking any object in the page drops that
         /// whole page and only adds a dashboard message.
         /// </summary>
-        private static List<ObjectVersionAndProperties> ProcessObjectIdPairs(ObjIDPairs results, Vault vault, IApplicationContext applicationContext, IInstanceModel instanceModel, FilterCriteria filterCriteria, bool isEvaluation, Func<ObjectVersionAndProperties, ITargetConfiguration, CommonInstanceState, bool, bool> passesDuplicateCheckFunction,
+        private static List<ObjectVersionAndProperties> ProcessObjectIdPairs(ObjIDPairs results, Vault vault, IApplicationContext applicationContext, IInstanceModel instanceModel, FilterCriteria filterCriteria, bool isEvaluation, Func<ObjectVersionAndProperties, ITargetConfiguration, InstanceState, bool, bool> passesDuplicateCheckFunction,
             bool skipAddingAnalyzed)
         {
             List<ObjectVersionAndProperties> listOfObjects = new List<ObjectVersionAndProperties>();
             // An empty page returns an empty list without reading instance state.
             if (results.Count > 0)
             {
-                var state = (CommonInstanceState)instanceModel.State;
+                var state = (InstanceState)instanceModel.State;
                 var globalConfiguration = instanceModel.Configuration;
                 var targetConfiguration = globalConfiguration.TargetConfiguration;
 

@@ -18,6 +18,11 @@ namespace CyviRel.BatchProcessor.Components.Interfaces
 		IInstanceModelManager InstanceModelManager { get; set; }
 
 		/// <summary>
+		/// Adds a diagnostic message for the instance.
+		/// </summary>
+		void AddMsg(string instanceId, string msg);
+
+		/// <summary>
 		/// Call back from M-Files to save configuration, this receives all instances configured
 		/// </summary>
 		string SaveConfigurationExtensionMethodImpl(IOperationContext operationContext, string instanceId, Dictionary<string, object> inputs);

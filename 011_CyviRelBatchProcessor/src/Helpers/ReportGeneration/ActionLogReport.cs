@@ -1,5 +1,3 @@
-using CyviRel.BatchProcessor.Components.State;
-using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using MFilesAPI;
 using System;
@@ -17,7 +15,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 
 		public override string GenerateReportContent(IInstanceModel instanceModel, bool isEvaluation)
 		{
-			var state = instanceModel.State as CommonInstanceState;
+			var state = instanceModel.State as InstanceState;
 			// An empty string makes the logger skip this file, so no empty action log is attached.
 			if (state.LogDataEntries.Count == 0)
 				return string.Empty;

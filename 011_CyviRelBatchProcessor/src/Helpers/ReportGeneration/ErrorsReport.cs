@@ -1,5 +1,3 @@
-using CyviRel.BatchProcessor.Components.State;
-using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using System;
 using System.IO;
@@ -17,7 +15,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 
 		public override string GenerateReportContent(IInstanceModel instanceModel, bool isEvaluation)
 		{
-			var state = instanceModel.State as CommonInstanceState;
+			var state = instanceModel.State as InstanceState;
 			var writer = new StringWriter();
 			// Errors are written only for real runs. Evaluation or no errors yields an empty
 			// string, and no file is added.

@@ -1,5 +1,3 @@
-using CyviRel.BatchProcessor.Components.State;
-using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Components;
 using SolviVio.Configuration;
@@ -96,7 +94,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			}
 
 
-			var state = instanceModel.State as CommonInstanceState;
+			var state = instanceModel.State as InstanceState;
 			// The link uses the version from creation, which is the checked-out version, not the
 			// one returned by check-in.
 			if (isEvaluation)
@@ -143,7 +141,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			vault.ObjectFileOperations.UploadFileCommitEx(uploadId, reportOvp.ObjVer.ObjID, objectFile, offset);
 		}
 
-		private PropertyValues CreatePropertyValues(SolviVio.Configuration.MFIdentifier reportClass)
+		private PropertyValues CreatePropertyValues(VAF.Configuration.MFIdentifier reportClass)
 		{
 			PropertyValues propertyValues = new PropertyValuesClass();
 			var propValue = new PropertyValueClass();

@@ -1,5 +1,3 @@
-using CyviRel.BatchProcessor.Components.State;
-using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using MFilesAPI;
 using System;
@@ -43,7 +41,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 
             // Runs on a timer thread, so every Elapsed tick repeats the full check-in until
             // success.
-            var state = (CommonInstanceState)(object)retryReportData.InstanceModel.State;
+            var state = (InstanceState)(object)retryReportData.InstanceModel.State;
 
             try
             {
@@ -72,7 +70,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
             }
         }
 
-        private static void UpdateReportLink(ObjectVersionAndProperties ovp, CommonInstanceState state, bool isEvaluation)
+        private static void UpdateReportLink(ObjectVersionAndProperties ovp, InstanceState state, bool isEvaluation)
         {
             if (isEvaluation)
             {

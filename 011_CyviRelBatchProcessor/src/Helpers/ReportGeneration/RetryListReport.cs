@@ -1,4 +1,3 @@
-using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components;
 using MFilesAPI;
 using System;

@@ -66,8 +66,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                 .InstallApplicationExtensionSetterByAlias<IMetadataExtractorComponent>
                 (
                     metadataExtractorComponentAlias,
-                    configuration,
-                    SetMetadataExtractorComponent
+                    configuration?.ToString(),
+                    component => SetMetadataExtractorComponent(new RemoteRef<IMetadataExtractorComponent>(component))
                 );
         }
 
@@ -210,7 +210,8 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
             var metadataRequest = MetadataRequest.Rephrase
             (
                 runtimeEnvironment.OriginalMetadataRequest,
-                null
+                null,
+                runtimeEnvironment.OriginalMetadataRequest.CustomData
             );
 
             // On first use this only starts the connection. If the component has not been set when
