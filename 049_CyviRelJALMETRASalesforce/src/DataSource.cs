@@ -230,7 +230,7 @@ namespace CyviRel.JALMETRA.Salesforce
             {
                 if (newConfiguration.ColumnMapping.Any(cm =>cm.Insert))
                 {
-                    yield return new SolviVio.Configuration.ValidationFinding(SolviVio.Configuration.ValidationFindingType.Error, Resources.PicklistInsertAndUpdateRestricted, "Target Object Type");
+                    yield return new SolviVio.Configuration.ValidationFinding(SolviVio.Configuration.ValidationFindingType.Error, "Target Object Type", Resources.PicklistInsertAndUpdateRestricted);
                 }
             }
         }
