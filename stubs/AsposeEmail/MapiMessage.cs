@@ -1,5 +1,6 @@
 // Stand-in for the paid mail library's Outlook message reader (Aspose.Email.Mapi.MapiMessage):
-// reads the MAPI properties of a .msg file (an OLE compound file) through OpenMcdf.
+// reads the MAPI properties of a .msg file (an OLE compound file) through OpenMcdf, and of an .eml
+// file through MimeKit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,6 +40,8 @@ namespace Aspose.Email.Mapi
 			var copy = new MemoryStream();
 			stream.CopyTo( copy );
 			copy.Position = 0;
+			if( !IsCompoundFile( copy.ToArray() ) )
+				return FromMime( MailMessage.Load( copy ).Mime );
 			using( var root = RootStorage.Open( copy ) )
 			{
 				var recipients = new List<Dictionary<ushort, object>>();
@@ -46,6 +49,19 @@ namespace Aspose.Email.Mapi
 					recipients.Add( ReadProperties( root.OpenStorage( entry.Name ), 8 ) );
 				return new MapiMessage( ReadProperties( root, 32 ), recipients );
 			}
+		}
+
+		/// <summary>A MIME message (.eml) read as MAPI properties: subject and sender.</summary>
+		private static MapiMessage FromMime( MimeMessage mime )
+		{
+			var properties = new Dictionary<ushort, object> { { 0x0037, mime.Subject } };
+			var sender = mime.From.Mailboxes.FirstOrDefault();
+			if( sender != null )
+			{
+				properties[ 0x0C1A ] = sender.Name;
+				properties[ 0x5D01 ] = sender.Address;
+			}
+			return new MapiMessage( properties, new List<Dictionary<ushort, object>>() );
 		}
 
 		/// <summary>Variable-size values are streams named by tag; fixed-size ones sit in the property stream after its header.</summary>

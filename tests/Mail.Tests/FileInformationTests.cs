@@ -78,8 +78,9 @@ namespace Mail.Tests
 		public void AMessageWithoutOptionalHeadersGivesEmptyIdsNormalImportanceAndNoSensitivity()
 		{
 			var path = Path.Combine( folder, "plain.eml" );
-			File.WriteAllText( path, "From: ann@example.org\r\nTo: bob@example.com\r\nSubject: hi\r\nX-Priority: 5\r\n\r\nBody\r\n" );
+			File.WriteAllText( path, "To: bob@example.com\r\nSubject: hi\r\nX-Priority: 5\r\n\r\nBody\r\n" );
 			var info = new CoFileInformationExtractor().ExtractFromFile( path );
+			Assert.Equal( "", info.GetValueOfField( FieldType.From ) );
 			Assert.Equal( "", info.GetValueOfField( FieldType.MessageID ) );
 			Assert.DoesNotContain( FieldType.InReplyTo, info.Fields );
 			Assert.Equal( EmailImportance.Low, info.GetValueOfField( FieldType.Importance ) );
