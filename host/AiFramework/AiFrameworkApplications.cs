@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using CyviRel.AIVaultAppFramework.Dashboards.Logging.Commands;
+using CyviRel.AIVaultAppFramework.Logging;
 using CyviRel.AIVaultAppFramework.VaultApplications;
 using CyviRel.Extensibility.Applications;
+using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Host.Extensibility;
 using MFilesAPI;
 using SolviVio.AppTasks;
@@ -39,9 +43,47 @@ namespace CyviRel.Host.AiFramework
 		}
 	}
 
+	/// <summary>Configuration of one instance of the sample logging service: its per-instance logging.</summary>
+	[DataContract]
+	public class SampleLoggingConfiguration : IInstanceConfiguration
+	{
+		[DataMember( Name = "enabled" )]
+		public bool Enabled { get; set; } = true;
+
+		[DataMember( Name = "displayName" )]
+		public string DisplayName { get; set; } = "<New Configuration>";
+
+		[DataMember( Name = "description" )]
+		public string Description { get; set; } = "";
+
+		[DataMember( Name = "logging" )]
+		public MultiInstanceNLogConfiguration Logging { get; set; } = new MultiInstanceNLogConfiguration();
+	}
+
+	/// <summary>
+	/// A configurable service whose admin dashboard offers the log commands: download the logs,
+	/// show and retrieve the latest entries.
+	/// </summary>
+	public class SampleLoggingService : MultiInstanceConfigurableService<SampleLoggingConfiguration>
+	{
+		public SampleLoggingService( IOperationContext operationContext, VaultApplication vaultApplication )
+			: base( operationContext, vaultApplication ) { }
+
+		public override string Name => "Sample logging";
+
+		public override Guid Guid => new Guid( "0f6c1f5e-2a7b-4c43-9d0e-3b51a7c2e802" );
+
+		public LoggingDashboardCommandProvider<SampleLoggingConfiguration> LogCommands => new LoggingDashboardCommandProvider<SampleLoggingConfiguration>( this );
+
+		public override string ExecuteCustomExtensionMethod( IOperationContext operationContext, string instance, string method, Dictionary<string, object> inputs ) =>
+			this.LogCommands.TryExecuteLoggingExtensionMethod( operationContext, instance, method, inputs, out var output )
+				? output
+				: base.ExecuteCustomExtensionMethod( operationContext, instance, method, inputs );
+	}
+
 	/// <summary>
 	/// An application on the task-managing base: one task queue with a task and a broadcast
-	/// processor that write a journal; the transaction runner is one of its services.
+	/// processor that write a journal; its services are the transaction runner and a logging service.
 	/// </summary>
 	public class SampleTaskApplication : VaultApplicationWithTaskManager
 	{
@@ -55,9 +97,11 @@ namespace CyviRel.Host.AiFramework
 
 		public const string BroadcastType = "Sample.Refresh";
 
-		public override IEnumerable<IService> Services => this.vaultTransactionRunner == null ? null : new IService[] { this.vaultTransactionRunner };
+		private SampleLoggingService loggingService;
 
-		protected override void CreateServices( IOperationContext operationContext ) { }
+		public override IEnumerable<IService> Services => this.vaultTransactionRunner == null ? null : new IService[] { this.vaultTransactionRunner, this.loggingService };
+
+		protected override void CreateServices( IOperationContext operationContext ) => this.loggingService = new SampleLoggingService( operationContext, this );
 
 		[TaskProcessor( QueueId, TaskType )]
 		public void Index( ITaskProcessingJob<TaskDirective> job )

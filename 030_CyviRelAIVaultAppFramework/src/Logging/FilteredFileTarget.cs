@@ -55,16 +55,9 @@ namespace CyviRel.AIVaultAppFramework.Logging
             // An empty filter string drops every message instead of passing all of them.
             if (string.IsNullOrEmpty(FilterString) || !logEvent.Message.StartsWith(FilterString)) return;
 
-            // Prefixed events may carry their format parts in a FormattableStringMessage property;
-            // the prefix is stripped there too through reflection.
-            if (logEvent.GetType().GetProperty("FormattableStringMessage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?
-                .GetValue(logEvent) is FormattableString[] formattableStringMessage)
-            {
-                NLogHelpers.Replace(formattableStringMessage, FilterString, string.Empty);
-            }
-
-            // Replace removes every occurrence of the prefix, not only the leading one.
-            logEvent.Message = logEvent.Message.Replace(FilterString, string.Empty);
+            // The event is shared with the other targets (the dashboard's filters on the same
+            // prefix), so it is left as it is; RenderFormattedMessage strips the prefix from
+            // what this file gets.
             base.Write(logEvent);
         }
 
@@ -77,14 +70,6 @@ namespace CyviRel.AIVaultAppFramework.Logging
             {
                 if (string.IsNullOrEmpty(FilterString) || !logEventInfo.LogEvent.Message.StartsWith(FilterString)) continue;
 
-                if (logEventInfo.LogEvent.GetType().GetProperty("FormattableStringMessage",
-                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(logEventInfo.LogEvent)
-                    is FormattableString[] formattableStringMessage)
-                {
-                    NLogHelpers.Replace(formattableStringMessage, FilterString, string.Empty);
-                }
-
-                logEventInfo.LogEvent.Message = logEventInfo.LogEvent.Message.Replace(FilterString, string.Empty);
                 filteredLogInfos.Add(logEventInfo);
             }
 

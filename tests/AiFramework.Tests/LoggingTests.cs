@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using CyviRel.AIVaultAppFramework.Logging;
+using MFilesAPI;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.NLog;
+using Xunit;
+
+namespace CyviRel.Tests.AiFramework
+{
+	/// <summary>The process-wide log manager is set here, so these tests run alone.</summary>
+	[CollectionDefinition( "Process-wide logging", DisableParallelization = true )]
+	public class ProcessWideLogging { }
+
+	/// <summary>Per-instance logging: each instance's messages reach only its own dashboard buffer and file.</summary>
+	[Collection( "Process-wide logging" )]
+	public class LoggingTests : IDisposable
+	{
+		readonly string folder = Path.Combine( Path.GetTempPath(), "ai-logs-" + Guid.NewGuid().ToString( "N" ) );
+		readonly NLogLogManager manager = new NLogLogManager();
+
+		public LoggingTests()
+		{
+			Environment.SetEnvironmentVariable( "MFAPPLOGDIR", folder );
+			LogManager.Current = manager;
+		}
+
+		public void Dispose()
+		{
+			manager.Shutdown();
+			LogManager.Current = null;
+			Environment.SetEnvironmentVariable( "MFAPPLOGDIR", null );
+			if( Directory.Exists( folder ) )
+				Directory.Delete( folder, true );
+		}
+
+		[Fact]
+		public void InstanceLoggersWriteToTheirOwnDashboardBufferAndFile()
+		{
+			var configuration = new MultiInstanceNLogConfiguration { Enabled = true };
+			configuration.DefaultTargetConfiguration.Enabled = true;
+			configuration.DefaultTargetConfiguration.InstanceId = "alpha";
+			configuration.DefaultTargetConfiguration.MinimumLogLevel = SolviVio.Configuration.Logging.LogLevel.Info;
+			configuration.DashboardTargetConfiguration.Enabled = true;
+			configuration.DashboardTargetConfiguration.FilterString = "alpha";
+			configuration.DashboardTargetConfiguration.MinimumLogLevel = SolviVio.Configuration.Logging.LogLevel.Info;
+			LogManager.Initialize( new Vault(), configuration );
+
+			InstanceLoggerFactory.CreateLogger<LoggingTests>( "alpha" ).Info( $"indexed 3 objects" );
+			InstanceLoggerFactory.CreateLogger<LoggingTests>( "beta" ).Info( $"beta is not shown" );
+			InstanceLoggerFactory.CreateLogger<LoggingTests>( "alpha" ).Debug( $"below the minimum level" );
+			NLog.LogManager.Flush();
+
+			// The targets are written from a background writer.
+			var dashboard = (FilteredMemoryTarget)configuration.DashboardTargetConfiguration.AsNLogTarget();
+			var file = Path.Combine( folder, "alpha", "current.log" );
+			for( var i = 0; i < 50 && ( !dashboard.Logs.Any() || !File.Exists( file ) ); i++ )
+				System.Threading.Thread.Sleep( 100 );
+			NLog.LogManager.Flush();
+			var entry = Assert.Single( dashboard.GetDashboardLogs() );
+			Assert.Equal( "indexed 3 objects", entry.Message );
+			Assert.Equal( NLog.LogLevel.Info, entry.Level );
+
+			Assert.True( File.Exists( file ), string.Join( ", ", Directory.GetFiles( folder, "*", SearchOption.AllDirectories ) ) );
+			var text = File.ReadAllText( file );
+			Assert.Contains( "indexed 3 objects", text );
+			Assert.DoesNotContain( "beta", text );
+			Assert.DoesNotContain( "alphaindexed", text );
+		}
+	}
+}
