@@ -6,6 +6,9 @@ using SolviVio;
 using SolviVio.AppTasks;
 using SolviVio.Common;
 using SolviVio.Configuration;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.NLog;
+using SolviVio.Configuration.Logging.NLog.Configuration;
 using SolviVio.Core;
 
 namespace CyviRel.Host.Vaf
@@ -27,6 +30,10 @@ namespace CyviRel.Host.Vaf
 		[DataMember]
 		[Security( IsPassword = true, ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin )]
 		public string ApiKey { get; set; }
+
+		/// <summary>Where and what the application logs.</summary>
+		[DataMember]
+		public NLogLoggingConfiguration Logging { get; set; } = new NLogLoggingConfiguration();
 	}
 
 	/// <summary>
@@ -45,6 +52,21 @@ namespace CyviRel.Host.Vaf
 		/// <summary>The task type that writes the journal.</summary>
 		public const string TaskType = "Sample.Journal";
 
+		/// <summary>Logging starts with the application, from its configuration.</summary>
+		protected override void StartApplication()
+		{
+			LogManager.Current = new NLogLogManager();
+			LogManager.Initialize( this.PermanentVault, this.Configuration.Logging );
+			base.StartApplication();
+		}
+
+		/// <summary>A saved configuration changes the logging too.</summary>
+		protected override void OnConfigurationUpdated( SampleConfiguration oldConfiguration, bool isValid, bool updateExternals )
+		{
+			base.OnConfigurationUpdated( oldConfiguration, isValid, updateExternals );
+			LogManager.UpdateConfiguration( this.Configuration.Logging );
+		}
+
 		/// <summary>Keeps the metadata structure cache fresh from the user and group events.</summary>
 		protected override IMetadataStructureCacheEventSink CreateMetadataStructureCacheEventSink( Vault vault, SolviVio.MetadataCache.IMetadataStructureCacheUpdate cache )
 			=> new SolviVio.MetadataCache.MetadataStructureCacheEventSink( cache );
@@ -57,6 +79,7 @@ namespace CyviRel.Host.Vaf
 		{
 			var stamp = this.Configuration.StampProperty;
 			Journal.Add( $"created {env.ObjVerEx.Title}" );
+			LogManager.GetLogger( this.GetType() ).Info( $"Stamping {env.ObjVerEx.Title}" );
 			if( !stamp.IsResolved )
 				return;
 			var value = new PropertyValue { PropertyDef = stamp.ID };

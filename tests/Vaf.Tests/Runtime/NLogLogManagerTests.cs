@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Vaf.Tests.Runtime
 {
+	[Collection( "vault application" )]
 	public class NLogLogManagerTests
 	{
 		[Fact]

@@ -113,6 +113,45 @@ namespace Vaf.Tests.Runtime
 		}
 
 		[Fact]
+		public void TheApplicationLogsToTheFileTargetOfItsSavedConfiguration()
+		{
+			var folder = System.IO.Path.Combine( System.IO.Path.GetTempPath(), "vaf-app-log-" + Guid.NewGuid().ToString( "N" ) );
+			try
+			{
+				using( var app = new LoadedApplication() )
+				{
+					var configuration = new JObject
+					{
+						[ "StampText" ] = "logged",
+						[ "Logging" ] = new JObject
+						{
+							[ "Enabled" ] = true,
+							[ "FileTargetConfigurations" ] = new JArray( new JObject
+							{
+								[ "Name" ] = "app",
+								[ "Enabled" ] = true,
+								[ "MinimumLogLevel" ] = "Info",
+								[ "FolderName" ] = folder,
+								[ "FileName" ] = "app.log"
+							} )
+						}
+					};
+					app.Admin( "SaveConfiguration", configuration.ToString() );
+					app.Create( "Logged memo" );
+					SolviVio.Configuration.Logging.LogManager.Current.Shutdown();
+				}
+				var files = System.IO.Directory.GetFiles( folder, "*", System.IO.SearchOption.AllDirectories );
+				Assert.Contains( "Stamping Logged memo", string.Join( "\n", files.Select( System.IO.File.ReadAllText ) ) );
+			}
+			finally
+			{
+				SolviVio.Configuration.Logging.LogManager.Current = null;
+				if( System.IO.Directory.Exists( folder ) )
+					System.IO.Directory.Delete( folder, true );
+			}
+		}
+
+		[Fact]
 		public void MalformedConfigurationIsRefusedAndTheStoredOneStays()
 		{
 			using( var app = new LoadedApplication() )
