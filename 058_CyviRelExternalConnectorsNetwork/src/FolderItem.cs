@@ -72,7 +72,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 
                 // Split always returns at least one element, even for an empty string, so the
                 // check below only guards against an empty array.
-                string[] parts = pathWithoutPrefix.Split(Path.DirectorySeparatorChar);
+                string[] parts = pathWithoutPrefix.Split(CanonicalPathSeparator);
                 if (!parts.Any())
                     throw new ArgumentException(nameof(providedId));
 
@@ -91,7 +91,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
                 // An empty path gives the location root itself.
                 path = locationSettings.LocationSingle.Path;
                 if (pathWithoutPrefix.Length > 0)
-                    path += Path.DirectorySeparatorChar + pathWithoutPrefix;
+                    path += Path.DirectorySeparatorChar + pathWithoutPrefix.Replace(CanonicalPathSeparator, Path.DirectorySeparatorChar);
             }
 
             // Validation sees both the ID path and the resolved absolute path, and it runs before

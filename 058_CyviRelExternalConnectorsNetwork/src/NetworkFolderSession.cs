@@ -223,7 +223,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					{
 						try
 						{
-							var item = this.GetFolderItem(Path.Combine("D:", locationInfo.Identity));
+							var item = this.GetFolderItem(FolderItem.RootFolderId + locationInfo.Identity);
 							folderContents.TryAddFolder(item.AsDirectory(), folderDataRequest, this, commonLocationData);
 						}
 						catch (UnauthorizedAccessException)
@@ -802,7 +802,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					{
 						try
 						{
-							if (!this.GetFolderItem(Path.Combine("D:", locationInfo.Identity)).Exists)
+							if (!this.GetFolderItem(FolderItem.RootFolderId + locationInfo.Identity).Exists)
 							{
 								ConnectorDiagnostics.ReportTextWithSensitivity($"The location could not be accessed: {locationInfo.Identity}", locationInfo.Path);
 								ConnectorDiagnostics.Flush();

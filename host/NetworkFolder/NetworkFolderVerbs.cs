@@ -48,7 +48,7 @@ namespace CyviRel.Host.NetworkFolder
 
 		static readonly Dictionary<string, string> configurations = new Dictionary<string, string>();
 
-		[Verb( "nf-share", "copy a folder to a new temporary location and save it as a connection's single location: CONNECTION FOLDER" )]
+		[Verb( "nf-share", "copy a folder to a new temporary location and save it as a connection's single location: CONNECTION FOLDER [None|HiddenFile|Destructive]" )]
 		static void Share( string[] args )
 		{
 			// Location paths are compared in lower case, so the copy lies on a lower-case path.
@@ -62,7 +62,7 @@ namespace CyviRel.Host.NetworkFolder
 			// The signed-in local user owns the copy, so its own rights apply to it.
 			System.Diagnostics.Process.Start( "chown", $"-R {LocalUser( "-" )} \"{target}\"" ).WaitForExit();
 			var configuration = "{\"declaration\":{\"enabled\":true,\"displayName\":\"Share\",\"authenticationType\":\"UserAccount\"},"
-				+ "\"customConfiguration\":{\"locationMode\":\"Single\",\"location\":\"" + target + "\",\"deleteBehavior\":\"HiddenFile\"}}";
+				+ "\"customConfiguration\":{\"locationMode\":\"Single\",\"location\":\"" + target + "\",\"deleteBehavior\":\"" + ( args.Length > 2 ? args[ 2 ] : "HiddenFile" ) + "\"}}";
 			var input = "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString( configuration ) + "}";
 			configurations[ args[ 0 ] ] = configuration;
 			Console.WriteLine( $"connection {args[ 0 ]} serves a copy of {args[ 1 ]}" );
@@ -147,6 +147,15 @@ namespace CyviRel.Host.NetworkFolder
 				Console.WriteLine( $"{args[ 0 ]}: {reader.ReadToEnd().Trim()}" );
 		}
 
+		[Verb( "nf-access", "check whether the signed-in user sees an object's version and may read its file: ID" )]
+		static void Access( string[] args )
+		{
+			var current = Current( args[ 0 ] );
+			var visibility = session.GetVersionVisibilityToUser( new[] { current } ).Single();
+			var access = session.GetFileReadAccessForUser( new[] { new ObjectFileVersionIdentity( current, new FileVersionIdentity( args[ 0 ] ) ) } ).Single();
+			Console.WriteLine( $"{args[ 0 ]}: visible {visibility.Visible}, file readable {access.ReadAccessAllowed}" );
+		}
+
 		[Verb( "nf-checkout", "check a file out (it turns read-only): ID" )]
 		static void CheckOut( string[] args ) => Print( "check out", session.CheckOut( new[] { Current( args[ 0 ] ) }, true, ObjectRequest() ) );
 
@@ -229,7 +238,8 @@ namespace CyviRel.Host.NetworkFolder
 		{
 			foreach( var item in result.ObjectVersionData )
 				Console.WriteLine( $"{operation} {item.RequestedIdentity.Id}: " + ( item.Error != null ? "error " + item.Error.Type
-					: item.Result != null ? $"\"{item.Result.ObjectVersionInfo?.Name}\"" + ( item.Result.ObjectVersionInfo?.IsDeleted == true ? " (deleted)" : "" ) : item.UnavailabilityReason.ToString() ) );
+					: item.UnavailabilityReason != UnavailabilityReason.Available ? item.UnavailabilityReason.ToString()
+					: $"\"{item.Result?.ObjectVersionInfo?.Name}\"" + ( item.Result?.ObjectVersionInfo?.IsDeleted == true ? " (deleted)" : "" ) ) );
 			if( result.Exception != null )
 				Console.WriteLine( $"{operation} refused: {result.Exception.GetType().Name}: {result.Exception.Message}" );
 		}

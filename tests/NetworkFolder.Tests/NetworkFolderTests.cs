@@ -59,7 +59,7 @@ namespace NetworkFolder.Tests
 			new SessionInformation( new AuthenticationData( ConfigurationRoot.AuthenticationProviderName,
 				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", "" } } ) ) );
 
-		private NetworkFolderSession Open() => (NetworkFolderSession)this.Connection().Open( SignIn( LocalUser ) );
+		private NetworkFolderSession Open( string customConfiguration = null ) => (NetworkFolderSession)this.Connection( customConfiguration ).Open( SignIn( LocalUser ) );
 
 		private static HostObjectVersionDataRequest Request( NetworkFolderSession session )
 		{
@@ -114,10 +114,43 @@ namespace NetworkFolder.Tests
 		}
 
 		[Fact]
-		public void DownloadGivesTheFileContent()
+		public void BrowsingSeveralLocationsShowsEachAsAFolderOfTheRoot()
+		{
+			Directory.CreateDirectory( Path.Combine( this.root, "other" ) );
+			var locations = "{\"locationMode\":\"Multiple\",\"locations\":[{\"identity\":\"Plans\",\"path\":\"" + this.root + "/docs\"},{\"identity\":\"Other\",\"path\":\"" + this.root + "/other\"}]}";
+			using( var session = this.Open( locations ) )
+			{
+				var root = session.GetFolderContents( new FolderIdentity( "D:" ), new FolderContentsRequest(), Request( session ), new HostFolderDataRequest( null ) );
+				Assert.Equal( new[] { "D:other", "D:plans" }, root.Folders.Select( f => f.Identity.Id ).OrderBy( id => id ) );
+				var plans = session.GetFolderContents( new FolderIdentity( "D:plans" ), new FolderContentsRequest(), Request( session ), new HostFolderDataRequest( null ) );
+				Assert.Equal( "F:plans\\plan.txt", plans.Objects.Single().Identity.Id );
+				Assert.Equal( "plan", Download( session, "F:plans\\plan.txt" ) );
+			}
+		}
+
+		[Fact]
+		public void DownloadGivesTheFileContentAlsoInASubfolder()
 		{
 			using( var session = this.Open() )
+			{
 				Assert.Equal( "original text", Download( session, "F:readme.txt" ) );
+				Assert.Equal( "plan", Download( session, "F:docs\\plan.txt" ) );
+			}
+		}
+
+		[Fact]
+		public void AccessChecksShowTheLatestVersionAndAMissingObjectAsNotVisible()
+		{
+			using( var session = this.Open() )
+			{
+				var current = Read( session, "F:readme.txt" ).Identity;
+				var missing = new ObjectVersionIdentity( "file", "F:missing.txt", new DateTime( 0, DateTimeKind.Utc ) );
+				var visibility = session.GetVersionVisibilityToUser( new[] { current, missing } ).ToList();
+				Assert.True( visibility[ 0 ].Visible );
+				Assert.False( visibility[ 1 ].Visible );
+				var access = session.GetFileReadAccessForUser( new[] { new ObjectFileVersionIdentity( current, new FileVersionIdentity( "F:readme.txt" ) ) } ).Single();
+				Assert.True( access.ReadAccessAllowed );
+			}
 		}
 
 		[Fact]
@@ -168,6 +201,33 @@ namespace NetworkFolder.Tests
 				Assert.Equal( "F:guide.txt", renamed.Identity.Id );
 				Assert.True( File.Exists( Path.Combine( this.root, "guide.txt" ) ) );
 				Assert.Throws<ConnectorException>( () => session.RenameObject( new ObjectVersionIdentity( "folder", "D:docs", new DateTime( 0, DateTimeKind.Utc ) ), "papers", Request( session ) ) );
+			}
+		}
+
+		[Fact]
+		public void DestructiveDeleteRemovesTheFileAndRefusesFolders()
+		{
+			using( var session = this.Open( "{\"locationMode\":\"Single\",\"location\":\"" + this.root + "\",\"deleteBehavior\":\"Destructive\"}" ) )
+			{
+				var result = session.DeleteObjects( new[] { Read( session, "F:readme.txt" ).Identity }, true, Request( session ) );
+				Assert.Equal( UnavailabilityReason.Deleted, result.ObjectVersionData.Single().UnavailabilityReason );
+				Assert.False( File.Exists( Path.Combine( this.root, "readme.txt" ) ) );
+				var folder = new ObjectVersionIdentity( "folder", "D:docs", new DateTime( 0, DateTimeKind.Utc ) );
+				Assert.IsType<ConnectorException>( session.DeleteObjects( new[] { folder }, true, Request( session ) ).Exception );
+			}
+		}
+
+		[Fact]
+		public void TheUserAndTheGroupsComeFromTheAccountsOfThisComputer()
+		{
+			using( var session = this.Open() )
+			{
+				var request = new HostUserDataRequest();
+				typeof( RequestPart ).GetProperty( nameof( RequestPart.Usage ) ).SetValue( request.Memberships, RequestPartUsage.Required );
+				var user = session.GetCurrentUserData( request );
+				var group = user.Memberships.UserGroups.First();
+				var groups = session.GetAllUserGroupData( (UserGroupDataRequest)Activator.CreateInstance( typeof( UserGroupDataRequest ), true ) );
+				Assert.Contains( groups, g => g.Identity.Id == group.Identity.Id && g.Members.Users.Any( u => u.Identity.Id == user.Identity.Id ) );
 			}
 		}
 
