@@ -195,11 +195,11 @@ namespace SolviVio
 
                     try
                     {
-                        string decodedLicense = this.rawLicense;
-                        if (this.Decoder != null)
-                        {
-                            decodedLicense = this.Decoder.Decode(this.rawLicense);
-                        }
+                        // Without a decoder the license cannot be verified; it is refused as a
+                        // format error rather than read as plain text.
+                        if (this.Decoder == null)
+                            throw new InvalidOperationException(TextResources.LicenseDecodingFailed);
+                        string decodedLicense = this.Decoder.Decode(this.rawLicense);
 
                         // Deserialization is asked to rethrow, so bad JSON reaches the catch below
                         // and is recorded as a format error. JSON text of null yields null
