@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
+using CyviRel.Extensibility.Framework.Applications;
+using CyviRel.Host.Extensibility;
+using CyviRel.ServerBackends.Common.Utils;
+using MFilesAPI;
+using Xunit;
+
+namespace CyviRel.Tests.AiFramework
+{
+	/// <summary>The small libraries the connector applications share.</summary>
+	public class LibraryTests
+	{
+		[Fact]
+		public void FeaturesAreOffUnlessTheServerTurnsThemOnAndHideTheirConfiguration()
+		{
+			var vault = HostVault.Create();
+			var root = Path.Combine( Path.GetTempPath(), "ai-flags-" + Guid.NewGuid().ToString( "N" ) );
+			var context = new HostApplicationContext( vault, Guid.NewGuid(), "Flags", null, root );
+			try
+			{
+				var features = new ApplicationFlaggedFeatures( context );
+				Assert.False( features.V69710_CustomerKeyVaultInKnowledgeGraph );
+				Assert.False( features.F46393_VaultAppDependencies );
+
+				var request = new ConfigurableServiceConfigurationRequestContext( new HostOperationContext( vault ), context );
+				Assert.False( new FeatureAttribute( "V69710_CustomerKeyVaultInKnowledgeGraph" ).CanGenerateMember( null, request ) );
+			}
+			finally
+			{
+				Directory.Delete( root, true );
+			}
+		}
+
+		[Fact]
+		public async Task AsyncLazyCreatesItsValueOnceWhenFirstAwaited()
+		{
+			var created = 0;
+			var lazy = new AsyncLazy<string>( async () =>
+			{
+				Interlocked.Increment( ref created );
+				await Task.Delay( 10 );
+				return "client";
+			} );
+			Assert.False( lazy.IsValueCreated );
+			Assert.Equal( 0, created );
+
+			var results = await Task.WhenAll( Task.Run( async () => await lazy ), Task.Run( async () => await lazy ) );
+
+			Assert.Equal( new[] { "client", "client" }, results );
+			Assert.Equal( 1, created );
+			Assert.True( lazy.IsValueCreated );
+		}
+	}
+}
