@@ -130,6 +130,7 @@ namespace DataSources.Tests
 				Assert.Equal( 1200000.0, items[ 0 ].GetValue( 4 ) );
 				Assert.Null( items[ 1 ].GetValue( 4 ) );
 				Assert.False( connection.IsPartialResultSet() );
+				Assert.Equal( "Beta Bank", connection.GetOneItem( 1, this.beta ).GetValue( 2 ) );
 			}
 		}
 
