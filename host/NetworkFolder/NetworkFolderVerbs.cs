@@ -18,23 +18,6 @@ using Mfiles.Connectors.Wrapping;
 namespace CyviRel.Host.NetworkFolder
 {
 	/// <summary>
-	/// The vault application the server installs the network folder connector with: the part has no
-	/// application of its own, so the host's runs the connector as its one service.
-	/// </summary>
-	public class NetworkFolderApplication : VaultApplication
-	{
-		private readonly List<IService> services = new List<IService>();
-
-		public override IEnumerable<IService> Services => this.services;
-
-		protected override void CreateServices( IOperationContext operationContext )
-		{
-			this.services.Clear();
-			this.services.Add( new NetworkFolderConnector( operationContext, this ) );
-		}
-	}
-
-	/// <summary>
 	/// Network folder connector (058): the server opens a connection with a user's sign-in, browses
 	/// the folders, reads objects with their permissions, downloads, checks out, uploads, checks in,
 	/// renames and deletes files, and reads the user and the groups. Load the application with
