@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using MFilesAPI;
 using SolviVio;
@@ -51,6 +52,17 @@ namespace CyviRel.Host.Vaf
 
 		/// <summary>The task type that writes the journal.</summary>
 		public const string TaskType = "Sample.Journal";
+
+		/// <summary>The admin tool's command on the application: tells how many objects it stamped.</summary>
+		public override IEnumerable<SolviVio.Configuration.AdminConfigurations.CustomDomainCommand> GetCommands( SolviVio.Configuration.AdminConfigurations.IConfigurationRequestContext context )
+		{
+			yield return new SolviVio.Configuration.AdminConfigurations.CustomDomainCommand
+			{
+				ID = "Sample.CountStamped",
+				DisplayName = "Count stamped objects",
+				Execute = ( requestContext, client ) => client.ShowMessage( $"{Journal.Count( l => l.StartsWith( "created " ) )} objects stamped" )
+			};
+		}
 
 		/// <summary>Logging starts with the application, from its configuration.</summary>
 		protected override void StartApplication()

@@ -163,13 +163,18 @@ namespace Vaf.Tests.Runtime
 		}
 
 		[Fact]
-		public void AdminTreeShowsTheApplicationsDomainAndDashboard()
+		public void AdminTreeShowsTheApplicationsDomainDashboardAndCommands()
 		{
 			using( var app = new LoadedApplication() )
 			{
 				var domain = JObject.Parse( app.Admin( "GetDomain" ) );
 				Assert.Equal( "Sample vault application", (string)domain[ "displayName" ] );
 				Assert.Contains( "Sample vault application", app.Admin( "GetDashboard" ) );
+
+				// The application's own command is listed and runs.
+				Assert.Contains( "Sample.CountStamped", app.Admin( "GetCommands" ) );
+				app.Create( "Counted" );
+				Assert.Contains( "1 objects stamped", app.Admin( "Sample.CountStamped" ) );
 			}
 		}
 
