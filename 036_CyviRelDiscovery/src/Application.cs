@@ -23,7 +23,7 @@ namespace CyviRel.Discovery
 		/// <summary>
 		/// Queue ID for the task queue.
 		/// </summary>
-		[TaskQueue( Behavior = MFTaskQueueProcessingBehavior.MFTaskQueueProcessingBehaviorNone )]
+		[TaskQueue( Behavior = MFTaskQueueProcessingBehavior.MFProcessingBehaviorConcurrent )]
 		public const string BroadcastQueueId = "CyviRel.Discovery.Task.Broadcast";
 
 		/// <summary>
@@ -31,28 +31,28 @@ namespace CyviRel.Discovery
 		/// request; the sending node handles its own queues directly.
 		/// </summary>
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.RegisterTaskQueues,
-			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
+			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
 		internal void RegisterTaskQueues( IBroadcastProcessingJob<InstanceDirective> job )
 		{
 			BatchProcessor.RegisterTaskQueuesTask( job );
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.UnregisterTaskQueues,
-			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
+			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
 		internal void UnregisterTaskQueues( IBroadcastProcessingJob<InstanceDirective> job )
 		{
 			BatchProcessor.UnregisterTaskQueuesTask( job );
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.CancelInstanceToken,
-			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
+			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
 		internal void CancelInstanceTokenTask( IBroadcastProcessingJob<InstanceDirective> job )
 		{
 			BatchProcessor.CancelInstanceTokenTask( job );
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.StatusReport,
-			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
+			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
 		internal void HandleStatusReportBroadcast( IBroadcastProcessingJob<StatusBroadcastDirective> job )
 		{
 			// A status report only refreshes the stored view of other nodes; it never triggers a
@@ -61,7 +61,7 @@ namespace CyviRel.Discovery
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.StatusRequest,
-			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
+			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
 		internal void HandleStatusRequestBroadcast( IBroadcastProcessingJob<StatusBroadcastDirective> job )
 		{
 			// A request is answered with this node's own report, after recording the latest SentAt

@@ -23,14 +23,22 @@ namespace MFilesAPI
 		public int Version { get; set; } = -1;
 		public string ExternalRepositoryVersionID { get; set; } = "";
 		public long ExternalRepositoryVersionSortKey { get; set; }
-		public string ExternalRepositoryVersionSortKeyAsString => ExternalRepositoryVersionSortKey.ToString();
+		public string ExternalRepositoryVersionSortKeyAsString { get; set; } = "";
 	}
+
+	public partial class ObjVerVersionClass : ObjVerVersion { }
 
 	public partial class ObjVer
 	{
 		public string ExternalRepositoryName { get; set; } = "";
 		public string ExternalRepositoryObjectID { get; set; } = "";
-		public ObjVerVersion VersionEx => new ObjVerVersion { Version = Version, Type = Version < 0 ? MFObjVerVersionType.MFObjVerVersionTypeLatest : MFObjVerVersionType.MFObjVerVersionTypeSpecific };
+		private ObjVerVersion versionEx;
+
+		public ObjVerVersion VersionEx
+		{
+			get => versionEx ?? new ObjVerVersion { Version = Version, Type = Version < 0 ? MFObjVerVersionType.MFObjVerVersionTypeLatest : MFObjVerVersionType.MFObjVerVersionTypeSpecific };
+			set => versionEx = value;
+		}
 	}
 
 	public partial class ObjID

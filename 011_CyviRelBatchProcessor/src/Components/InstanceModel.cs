@@ -117,6 +117,25 @@ namespace CyviRel.BatchProcessor.Components
         public Procedure ProcedureInstruction { get; set; }
 
         /// <summary>
+        /// Creates the model of one instance: its saved state (through the state factory), its
+        /// configuration and its task processors.
+        /// </summary>
+        protected InstanceModel(string instanceId, IInstanceModelManager instanceModelManager, IBatchConfiguration configuration, Vault vault)
+        {
+            this.InstanceId = instanceId;
+            this.InstanceModelManager = instanceModelManager;
+            this.ConfigCanBeNull = configuration;
+            this.InstanceState = new TStateFactory().Create(vault, instanceId);
+            this.DashboardLogMemory = new MemoryTarget(instanceId);
+            this.SetupTaskProcessors(vault);
+        }
+
+        /// <summary>
+        /// Creates the task processors of the instance; they are registered with its queues later.
+        /// </summary>
+        public abstract void SetupTaskProcessors(Vault vault);
+
+        /// <summary>
         /// Schedules a set metadata directive for processing.
         /// </summary>
         /// <param name="job">Task processing job.</param>

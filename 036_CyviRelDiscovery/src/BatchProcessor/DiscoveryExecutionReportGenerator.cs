@@ -1,3 +1,4 @@
+using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Components;
 using MFilesAPI;
@@ -5,12 +6,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using SolviVio.Extensions;
 using CyviRel.BatchProcessor.Helpers;
 using System.Runtime.ExceptionServices;
-using InteropHelpers = SolviVio.MultiserverMode.InteropHelpers;
 
-using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
 
 
 namespace CyviRel.Discovery.BatchProcessor

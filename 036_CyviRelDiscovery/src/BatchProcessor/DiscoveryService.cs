@@ -11,6 +11,7 @@ using CyviRel.BatchProcessor.Models;
 using CyviRel.BatchProcessor.Scenarios;
 using CyviRel.BatchProcessor.Scenarios.Configuration;
 using CyviRel.Discovery.Analytics;
+using AnalyticsService = CyviRel.BatchProcessor.Analytics.AnalyticsService;
 using CyviRel.Discovery.BatchProcessor.Components;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.Discovery.BatchProcessor.Scenarios;
@@ -721,7 +722,7 @@ namespace CyviRel.Discovery.BatchProcessor
         // Run the internal validations
         foreach (var finding in this.ValidateConfiguration(operationContext, instanceId, ConfigurationNew))
         {
-          if (finding.Type == VAF.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == VAF.Configuration.ValidationFindingType.Error)
+          if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
             throw new ApplicationException($"Configuration has errors: {finding.Description}");
         }
 
@@ -744,19 +745,19 @@ namespace CyviRel.Discovery.BatchProcessor
         this.OnConfigurationChange(operationContext, instanceId, configurationNew);
 
         // Return with refreshed configuration
-        var response = new VAF.Configuration.Domain.ConfigurationDomainCommandResponse()
+        var response = new SolviVio.Configuration.Domain.ConfigurationDomainCommandResponse()
         {
-          Directives = new List<VAF.Configuration.Domain.IClientDirective>()
+          Directives = new List<SolviVio.Configuration.Domain.IClientDirective>()
         };
 
         var serviceStatusSummary = this.GetServiceSubDomainStatus(operationContext, instanceId);
 
-        response.Directives.Add(new VAF.Configuration.Domain.ClientDirective.UpdateStatusSummary()
+        response.Directives.Add(new SolviVio.Configuration.Domain.ClientDirective.UpdateStatusSummary()
         {
           StatusSummary = serviceStatusSummary
         });
 
-        response.Directives.Add(new VAF.Configuration.Domain.ClientDirective.UpdateDomain()
+        response.Directives.Add(new SolviVio.Configuration.Domain.ClientDirective.UpdateDomain()
         {
           DisplayName = newDisplayName,
         });
@@ -785,7 +786,7 @@ namespace CyviRel.Discovery.BatchProcessor
       this.ValidateBusinessScenarioConfiguration(model2, configuration);
       foreach (var finding in this.GetValidationFindings(operationContext, instanceId, configuration))
       {
-        if (finding.Type == VAF.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == VAF.Configuration.ValidationFindingType.Error)
+        if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
           throw new ApplicationException($"Configuration error: {finding.Description}");
       }
       // State is reset only after every validation has passed, so a rejected configuration leaves
@@ -1650,7 +1651,7 @@ namespace CyviRel.Discovery.BatchProcessor
     /// <summary>
     /// Validates a new configuration.
     /// </summary>
-    public override IEnumerable<VAF.Configuration.ValidationFinding> GetValidationFindings(
+    public override IEnumerable<SolviVio.Configuration.ValidationFinding> GetValidationFindings(
                         IOperationContext operationContext, string instanceId, DiscoveryConfiguration newConfiguration)
     {
       try
@@ -1671,7 +1672,7 @@ namespace CyviRel.Discovery.BatchProcessor
               && !currentDisplayName.Equals(newConfiguration.DisplayName.ToLowerInvariant()))
         {
           results.Add(new SolviVio.Configuration.ValidationFinding(
-            VAF.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
+            SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
             "Declaration",
             "Display Name",
             "Configuration",
@@ -1687,7 +1688,7 @@ namespace CyviRel.Discovery.BatchProcessor
               || newConfiguration.DisplayName.Equals("<New Configuration>"))
         {
           results.Add(new SolviVio.Configuration.ValidationFinding(
-                VAF.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
+                SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
                 "Declaration",
                 "Instance Display Name",
                 "Configuration",
@@ -1750,7 +1751,7 @@ namespace CyviRel.Discovery.BatchProcessor
       }
     }
 
-    protected override VAF.Configuration.Interfaces.Domain.ConfigurationDomainCommand AddNewCommand(string command, string message, string instanceId)
+    protected override SolviVio.Configuration.Interfaces.Domain.ConfigurationDomainCommand AddNewCommand(string command, string message, string instanceId)
     {
       var extendedMethodSource = new SolviVio.Configuration.Domain.ExtendedVaultExtensionMethodSource
       {
@@ -2607,6 +2608,22 @@ namespace CyviRel.Discovery.BatchProcessor
     #endregion Protected Methods
 
     #region Task Implementation
+    /// <summary>
+    /// Writes queued values that carry metadata (who set them and why) to the object.
+    /// </summary>
+    public override void SetMetadataWithMetametadataTask(ITaskProcessingJob<SetMetadataWithMetametadataDirective> job)
+    {
+      var payload = job.Directive;
+      var instanceModel = this.InstanceModelManager.GetInstanceModel(payload.InstanceId) as DiscoveryInstanceModel;
+      if (instanceModel == null)
+      {
+        return;
+      }
+      var values = payload.ChangedPropertyValues.Select(x => x.Deserialize()).ToList();
+      var actor = new ActorWithMetametadata(instanceModel, this.Application, MFIdentifierHelper.CachedPropertyDefs, MFIdentifierHelper.CachedClassWorkflowIds);
+      actor.SetMetadata(this.ApplicationContext.PermanentVault, instanceModel, MFUtils.ParseObjVerString(payload.ObjVerString), values, payload.IsOverwrite, null, out _);
+    }
+
     public override void SetMetadataTask(ITaskProcessingJob<SetMetadataDirective> job)
     {
       var payload = job.Directive;

@@ -112,7 +112,7 @@ namespace CyviRel.Discovery.Dashboards
                 {
                     // Only one note fits under the "NOTE" key, so the processing-mode note appears
                     // only when repositories exist.
-                    if (instanceData.Configuration.ExecutionMode == ExecutionModeType.ManyBatchesAfterAnalysisIsComplete)
+                    if (instanceData.Configuration.ExecutionMode == ExecutionModeType.RunIndefinitely)
                     {
                         configurationContent.Add("NOTE", "If you use the processing mode \"Monitor for new items after analysis is complete\", stop the service to get an updated report.");
                     }
@@ -126,7 +126,7 @@ namespace CyviRel.Discovery.Dashboards
                 configurationContent.Add("WARNING", "Logging is disabled.");
             }
 
-            if (instanceData.Configuration.ExecutionMode == ExecutionModeType.ManyBatchesAfterAnalysisIsComplete)
+            if (instanceData.Configuration.ExecutionMode == ExecutionModeType.RunIndefinitely)
             {
                 configurationContent.Add("Execution mode", "Monitor for new items");
             }

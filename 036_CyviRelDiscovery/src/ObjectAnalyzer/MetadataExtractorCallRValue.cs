@@ -1,6 +1,5 @@
 using CyviRel.BatchProcessor.Helpers;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
-using CyviRel.Discovery.Configuration;
 using CyviRel.Discovery.Configuration.ObjectAnalyzer;
 using CyviRel.Discovery.Configuration.ObjectAnalyzer.MetadataExtractor;
 using CyviRel.Extensibility;

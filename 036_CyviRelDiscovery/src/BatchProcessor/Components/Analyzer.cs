@@ -1,4 +1,3 @@
-using CyviRel.Discovery.Configuration;
 using SolviVio.Configuration.Logic.ConfigurationStorage;
 using System;
 using System.Collections.Generic;

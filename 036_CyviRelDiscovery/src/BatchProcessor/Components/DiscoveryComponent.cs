@@ -1,4 +1,3 @@
-using MaintenanceProcessor.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Components;
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components.State;
@@ -7,11 +6,8 @@ using CyviRel.BatchProcessor.Configuration.Interfaces;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.Discovery.Helpers;
 using CyviRel.Discovery.Logging;
-using CyviRel.Discovery.Registry;
-using CyviRel.Discovery.Registry.Status;
 using SolviVio.AppTasks;
 using SolviVio.Configuration;
-using SolviVio.Configuration.JsonAdapter;
 using SolviVio.Configuration.Logging;
 using SolviVio.Core;
 using MFilesAPI;

@@ -1,4 +1,3 @@
-using MaintenanceProcessor.BatchProcessor.Configuration;
 using CyviRel.AIVaultAppFramework.Logging;
 using CyviRel.BatchProcessor;
 using CyviRel.BatchProcessor.Components;
@@ -9,8 +8,6 @@ using CyviRel.BatchProcessor.Helpers.Directives;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.Discovery.BatchProcessor.Scenarios;
 using CyviRel.Discovery.Logging;
-using CyviRel.Discovery.Registry;
-using CyviRel.Discovery.Registry.Status;
 using CyviRel.Extensibility.Applications;
 using SolviVio.AppTasks;
 using SolviVio.Common;

@@ -33,7 +33,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 		/// </summary>
 		[DataMember(Name = "documentClassesOfInterestForAutoClassification", IsRequired = false)]
 		[MFValueListItem(
-			ValueList = MFBuiltInValueList.MFBuiltInValueListDocumentClasses,
+			ValueList = MFBuiltInValueList.MFBuiltInValueListClasses,
 			Required = false,
 			AllowEmpty = true
 		)]
@@ -45,7 +45,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 				".parent._children{ .key == 'targetPropertyValueForAutoClassification' && .value == '100' || .value == '{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}' }" // Value 100 has been replaced with {CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7} (mf_AutoClassification_TargetProperty_DocumentClass).
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public List<MFIdentifier> DocumentClassesOfInterestForAutoClassification { get; set; } = new List<MFIdentifier>();
 
@@ -60,14 +60,14 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			ShowWhen = ".parent._children{ .key == 'targetPropertyValueForAutoClassification' && .value == '100' || .value == '{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}' }" // Value 100 has been replaced with {CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7} (mf_AutoClassification_TargetProperty_DocumentClass).
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public ClassNameOptions UseAllClasses { get; set; }
 
 		/// <summary>
 		/// The target value list that defines the metadata card property to be set automatically.
 		/// </summary>
-		internal MFIdentifier TargetValueList { get; set; } = MFBuiltInValueList.MFBuiltInValueListDocumentClasses;
+		internal MFIdentifier TargetValueList { get; set; } = MFBuiltInValueList.MFBuiltInValueListClasses;
 
 		/// <summary>
 		/// Target property.
@@ -88,7 +88,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			HelpText = @"Specify the property to be set. This property must have a property definition set to the ""Classes"" value list."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public MFIdentifier TargetPropertyId
 		{
@@ -109,7 +109,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 					this.targetPropertyId = value;
 
 					// If the target property does not use the classes value list, then we don't want to use any value list items.
-					if (this.targetPropertyId.ValueList != (int)MFBuiltInValueList.MFBuiltInValueListDocumentClasses)
+					if (this.targetPropertyId.ValueList != (int)MFBuiltInValueList.MFBuiltInValueListClasses)
 					{
 						// Clearing here during deserialization depends on member order. If the
 						// subset is deserialized before the target property, it can be wiped.
@@ -125,7 +125,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 		/// </summary>
 		[DataMember(Name = "defaultValueForAutoClassification", IsRequired = false)]
 		[MFValueListItem(
-			ValueList = MFBuiltInValueList.MFBuiltInValueListDocumentClasses,
+			ValueList = MFBuiltInValueList.MFBuiltInValueListClasses,
 			Required = false,
 			AllowEmpty = true
 		)]
@@ -136,7 +136,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			ShowWhen = ".parent._children{ .key == 'targetPropertyValueForAutoClassification' && .value == '100' || .value == '{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}' }" // Value 100 has been replaced with {CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7} (mf_AutoClassification_TargetProperty_DocumentClass).
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public MFIdentifier DefaultValue { get; set; } = new MFIdentifier();
 		
@@ -146,11 +146,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 		[DataMember(Name = "threshold", IsRequired = false, EmitDefaultValue = true)]
 		[JsonConfEditor(
 			Label = "Confidence Threshold",
-			DefaultValue = ConfidenceThreshold.Medium,
+			DefaultValue = ConfidenceThreshold.AcceptModerateOrHigherConfidence,
 			HelpText = "Each extracted finding has a confidence rating. This setting specifies the minimum rating the finding must have to be automatically added as a value for the selected target property."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public ConfidenceThreshold Threshold { get; set; } = ConfidenceThreshold.Medium;
 

@@ -1,4 +1,6 @@
-using CyviRel.Discovery.ObjectAnalyzer;
+using CyviRel.BatchProcessor.ObjectAnalyzer;
+using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
+using CyviRel.BatchProcessor.Configuration;
 using MfOaBoolExpParser;
 using System;
 using System.Collections.Generic;

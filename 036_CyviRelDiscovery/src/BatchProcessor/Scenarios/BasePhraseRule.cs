@@ -20,7 +20,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [DataMember(Name = "applyNotOperator", IsRequired = false)]
         [JsonConfEditor(Label = "Inverted Match", DefaultValue = false, HelpText = "Specify whether to invert the rule logic by applying a \"NOT\" operator.\r\n" +
             "For example, when inverted, a rule with the text phrase \"memo\" would match on content which does NOT include the phrase \"memo\".")]
-        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
+        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
         public bool ApplyNotOperator { get; set; } = false;
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "displayTitle", IsRequired = false)]
         [JsonConfEditor(Label = "Display Title", DefaultValue = "", IsRequired = true, HelpText = "Informative display title used to make the configuration more readable.")]
-        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
+        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
         public string DisplayTitle { get; set; } = "";
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [DataMember(Name = "phraseIsRegex", IsRequired = false)]
         [JsonConfEditor(Label = "Type of Rule", DefaultValue = PhraseRule.CaseSensitiveMatch, HelpText = "Specify whether the rule is a plain text phrase or a regular expression.\r\n" +
             "For matching a text phrase, the letter case, white space, and line breaks are all significant.\r\nThe regular expression syntax used follows the specification of.NET Regular Expressions.")]
-        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
+        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
         public PhraseRule PhraseRuleSelection { get; set; } = PhraseRule.CaseSensitiveMatch;
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "phraseString", IsRequired = false)]
         [MultilineTextEditor(Label = "Rule", IsRequired = true, HelpText = "Specify a case-sensitive text phrase such as \"Work Agreement\", or a regular expression such as \"(?i)(work|non-disclosure)\\s+agreement\".", DefaultValue = "", MaxRowHeight = 3)]
-        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
+        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
         public string PhraseString { get; set; } = "";
 
         /// <summary>
@@ -68,10 +68,10 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// rule.
         /// </summary>
         [DataMember(Name = "targetDocPart", IsRequired = false)]
-        [JsonConfEditor(Label = "Perform Analysis on", DefaultValue = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.CustomRuleType.BODY, HelpText = "Specify which parts of the document to analyze. If \"All\" is selected, the rule is satisfied if one of the parts matches.\r\n" +
+        [JsonConfEditor(Label = "Perform Analysis on", DefaultValue = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.CustomRuleType.AnalyzeObjectFileContent, HelpText = "Specify which parts of the document to analyze. If \"All\" is selected, the rule is satisfied if one of the parts matches.\r\n" +
             "Note that \"File Path\" might not be available for all kinds of external repository connectors.")]
-        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
-        public CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.CustomRuleType TargetDocPart { get; set; } = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.CustomRuleType.BODY;
+        [Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+        public CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.CustomRuleType TargetDocPart { get; set; } = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.CustomRuleType.AnalyzeObjectFileContent;
 
     }
 }

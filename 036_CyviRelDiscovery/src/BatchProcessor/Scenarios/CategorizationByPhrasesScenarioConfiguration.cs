@@ -26,7 +26,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			HelpText = @"Do not use, needs to be removed, does nothing."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public bool OverwriteExistingProperty { get; set; } = false;
 		
@@ -42,7 +42,7 @@ The target categories are specified by individual value list values. All these v
 Each category is then associated with one or more rules for finding phrases.Each rule consists of either literal or regular expression matching."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public List<CategorizationByPhrasesCategory> Categories { get; set; } = new List<CategorizationByPhrasesCategory>();
 
@@ -59,7 +59,7 @@ Each category is then associated with one or more rules for finding phrases.Each
 			HelpText = "Specify the property to be set automatically, which accepts the category specified for the rules."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public MFIdentifier TargetPropertyId { get; set; } = new MFIdentifier();
 	}

@@ -32,7 +32,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
             switch (customRuleType)
             {
-                case CustomRuleType.DocumentPath:
+                case CustomRuleType.AnalyzeObjectFilepathIfAvailable:
                     return new Variable
                     {
                         Type = VariableItemType.CustomRule,
@@ -40,11 +40,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         CustomRuleValue = new CustomRuleValue
                         {
                             MfDatatype = MfPlainDataType.Text,
-                            Type = CustomRuleType.DocumentPath,
+                            Type = CustomRuleType.AnalyzeObjectFilepathIfAvailable,
                             CustomRule = "(?<value>.*)"
                         }
                     };
-                case CustomRuleType.DocumentTitle:
+                case CustomRuleType.AnalyzeObjectTitle:
                     return new Variable
                     {
                         Type = VariableItemType.CustomRule,
@@ -52,11 +52,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         CustomRuleValue = new CustomRuleValue
                         {
                             MfDatatype = MfPlainDataType.Text,
-                            Type = CustomRuleType.DocumentTitle,
+                            Type = CustomRuleType.AnalyzeObjectTitle,
                             CustomRule = "(?<value>.*)"
                         }
                     };
-                case CustomRuleType.DocumentContent:
+                case CustomRuleType.AnalyzeObjectFileContent:
                     return new Variable
                     {
                         Type = VariableItemType.CustomRule,
@@ -64,11 +64,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         CustomRuleValue = new CustomRuleValue
                         {
                             MfDatatype = MfPlainDataType.Text,
-                            Type = CustomRuleType.DocumentContent,
+                            Type = CustomRuleType.AnalyzeObjectFileContent,
                             CustomRule = "(?<value>.*)"
                         }
                     };
-                case CustomRuleType.DocumentAll:
+                case CustomRuleType.AnalyzeAll:
                     return new Variable
                     {
                         Type = VariableItemType.CustomRule,
@@ -76,7 +76,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         CustomRuleValue = new CustomRuleValue
                         {
                             MfDatatype = MfPlainDataType.Text,
-                            Type = CustomRuleType.DocumentAll,
+                            Type = CustomRuleType.AnalyzeAll,
                             CustomRule = "(?<value>.*)"
                         }
                     };
@@ -88,7 +88,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         CustomRuleValue = new CustomRuleValue
                         {
                             MfDatatype = MfPlainDataType.Text,
-                            Type = CustomRuleType.DocumentAll,
+                            Type = CustomRuleType.AnalyzeAll,
                             CustomRule = "(?<value>.*)"
                         }
                     };
@@ -118,7 +118,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
             switch (phraseRule.TargetDocPart)
             {
-                case CustomRuleType.DocumentContent:
+                case CustomRuleType.AnalyzeObjectFileContent:
 
                     if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
                     {
@@ -132,7 +132,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         expression = notOperator + "MatchesLiteral($DocumentContent,\"" + first + "\")";
                     }
                     break;
-                case CustomRuleType.DocumentTitle:
+                case CustomRuleType.AnalyzeObjectTitle:
                     if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
                     {
                         ValidateRegex(first);
@@ -143,7 +143,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         expression = notOperator + "MatchesLiteral($DocumentTitle,\"" + first + "\")";
                     }
                     break;
-                case CustomRuleType.DocumentPath:
+                case CustomRuleType.AnalyzeObjectFilepathIfAvailable:
                     if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
                     {
                         ValidateRegex(first);
@@ -154,7 +154,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         expression = notOperator + "MatchesLiteral($DocumentPath,\"" + first + "\")";
                     }
                     break;
-                case CustomRuleType.DocumentAll:
+                case CustomRuleType.AnalyzeAll:
 
                     if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
                     {

@@ -1,3 +1,4 @@
+using CyviRel.BatchProcessor.Scenarios.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -5,7 +6,9 @@ using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
 using CyviRel.BatchProcessor.Scenarios;
 using SolviVio.Configuration;
-using CyviRel.Discovery.ObjectAnalyzer;
+using CyviRel.BatchProcessor.ObjectAnalyzer;
+using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
+using CyviRel.BatchProcessor.Configuration;
 using MfOaBoolExpParser;
 
 namespace CyviRel.Discovery.BatchProcessor.Scenarios

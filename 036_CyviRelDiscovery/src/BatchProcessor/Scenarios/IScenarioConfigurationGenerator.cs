@@ -5,7 +5,6 @@ using SolviVio.Configuration.Domain.Dashboards;
 using SolviVio.Configuration.JsonAdaptor;
 using Newtonsoft.Json;
 using SolviVio.Configuration.AdminConfigurations;
-using CyviRel.Discovery.Configuration;
 using SolviVio.Common;
 
 namespace CyviRel.Discovery.BatchProcessor.Scenarios

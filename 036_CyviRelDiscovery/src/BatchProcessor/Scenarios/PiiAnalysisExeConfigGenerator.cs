@@ -160,18 +160,18 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                             Enabled = true
                         };
                         // set pattern strings as requested
-                        if (rule.TargetDocPart == CustomRuleType.ALL ||
-                            rule.TargetDocPart == CustomRuleType.BODY)
+                        if (rule.TargetDocPart == CustomRuleType.AnalyzeAll ||
+                            rule.TargetDocPart == CustomRuleType.AnalyzeObjectFileContent)
                             map.DocumentContentPattern = boolStr;
 
-                        if (rule.TargetDocPart == CustomRuleType.ALL ||
-                            rule.TargetDocPart == CustomRuleType.FILEPATH)
+                        if (rule.TargetDocPart == CustomRuleType.AnalyzeAll ||
+                            rule.TargetDocPart == CustomRuleType.AnalyzeObjectFilepathIfAvailable)
                             map.FilePathPattern = boolStr;
 
                         // TITLE fills the file name pattern; ALL fills all three patterns with the
                         // same regex.
-                        if (rule.TargetDocPart == CustomRuleType.ALL ||
-                            rule.TargetDocPart == CustomRuleType.TITLE)
+                        if (rule.TargetDocPart == CustomRuleType.AnalyzeAll ||
+                            rule.TargetDocPart == CustomRuleType.AnalyzeObjectTitle)
                             map.FilenamePattern = boolStr;
 
                         // Append

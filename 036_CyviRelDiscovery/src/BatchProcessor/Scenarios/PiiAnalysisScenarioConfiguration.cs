@@ -26,7 +26,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public NinConfiguration NinPersonConfiguration { get; set; } = new NinConfiguration();
 
@@ -39,7 +39,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			HelpText = "Checks if credit card numbers are present.\r\nThe supported credit card number schemas are listed in the M-Files Information Extractor documentation."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public CreditCardConfiguration CreditCardConfiguration { get; set; } = new CreditCardConfiguration();
 
@@ -52,7 +52,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			HelpText = "Checks if International Bank Account Numbers (IBAN) are present.\r\nThe supported IBAN schemas are listed in the M-Files Information Extractor documentation."
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public BankAccountConfiguration BankAccountConfiguration { get; set; } = new BankAccountConfiguration();
 
@@ -68,7 +68,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			Hidden = false
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public List<PiiAnalysisEvidenceCategory> CustomCategories { get; set; } = new List<PiiAnalysisEvidenceCategory>();
 
@@ -91,7 +91,7 @@ Note that the built-in rule for bank accounts (for detecting IBAN) is by default
 			Hidden = true
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public string CustomConditionalBoolExpression { get; set; } = "";
 
@@ -114,7 +114,7 @@ Note that the built-in rule for bank accounts (for detecting IBAN) is by default
 			}
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public MFIdentifier IsSignificantBooleanPropertyId { get; set; } = new MFIdentifier();
 
@@ -138,7 +138,7 @@ Note that the built-in rule for bank accounts (for detecting IBAN) is by default
 			}
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public MFIdentifier PiiEvidencePropertyDefId { get; set; } = new MFIdentifier();
 
@@ -160,7 +160,7 @@ Note that the built-in rule for bank accounts (for detecting IBAN) is by default
 			}
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public MFIdentifier PiiValuePropertyDefId { get; set; } = new MFIdentifier();
 
@@ -175,7 +175,7 @@ Note that the built-in rule for bank accounts (for detecting IBAN) is by default
 			HelpText = ""
 		)]
 		[Security(
-			ChangeBy = PermissionLevel.SystemAdministrator
+			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
 		public TriggerWorkflow TriggerWorkflow { get; set; } = new TriggerWorkflow();
 

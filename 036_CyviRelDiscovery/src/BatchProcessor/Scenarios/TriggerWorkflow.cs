@@ -14,7 +14,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember( IsRequired = false )]
         [JsonConfEditor(Label = "Workflow", IsRequired = true, HelpText = "")]
-        [Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         [MFValueListItem( ValueList = MFilesAPI.MFBuiltInValueList.MFBuiltInValueListWorkflows, AllowEmpty = true )]
         public MFIdentifier WorkflowList { get; set; } = new MFIdentifier();
 
@@ -23,9 +23,9 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// workflow.
         /// </summary>
         [DataMember( Name = "workflowState", IsRequired = false )]
-        [MFValueListItem( ValueList = MFilesAPI.MFBuiltInValueList.MFBuiltInValueListWorkflowStates, AllowEmpty = true )]
+        [MFValueListItem( ValueList = MFilesAPI.MFBuiltInValueList.MFBuiltInValueListStates, AllowEmpty = true )]
         [JsonConfEditor(Label = "Workflow State", IsRequired = true, HelpText = "")]
-        [Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
         public MFIdentifier WorkflowState { get; set; } = new MFIdentifier();
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "workflowTrigger", IsRequired = false, Order = 60)]
         [JsonConfEditor(Label = "Trigger Workflow", DefaultValue = EnableSetting.Enabled, HelpText = "")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         public EnableSetting WorkflowTrigger { get; set; } = EnableSetting.Enabled;
 
         public enum EnableSetting

@@ -4,7 +4,6 @@ using System.IO;
 using CyviRel.BatchProcessor.Components;
 using CyviRel.Discovery.BatchProcessor.Configuration;
 using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
-using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
 using MFilesAPI;
 using CyviRel.Extensibility.Applications;
 using Polly;
