@@ -88,6 +88,24 @@ namespace CyviRel.Host.Vaf
 			SampleVaultApplication.Journal.Clear();
 		}
 
+		[Verb( "vaf-placeholder", "expand placeholder text for a document: ID TEXT (e.g. %PROPERTY_{PD.Stamp}%)" )]
+		static void Placeholder( string[] args )
+		{
+			var text = Program.Rest.Substring( args[ 0 ].Length ).Trim();
+			var target = new SolviVio.Common.ObjVerEx( server.Vault, 0, int.Parse( args[ 0 ] ), -1 );
+			Console.WriteLine( new SolviVio.Placeholders.PlaceholderTextEx<SolviVio.Placeholders.DefaultPlaceholderEnvironment, SolviVio.Placeholders.TemplateContext>( text )
+				.ExpandText( new SolviVio.Placeholders.TemplateContext( server.Vault, target ) ) );
+		}
+
+		[Verb( "vaf-group", "create a user group with an alias (raises its event) and resolve the alias through the metadata cache: NAME ALIAS" )]
+		static void Group( string[] args )
+		{
+			var cache = SolviVio.MetadataCache.MetadataStructureCache.GetVaultCache( server.Vault );
+			Console.WriteLine( $"before: {args[ 1 ]} -> {cache.GetUserGroupIdByAlias( server.Vault, args[ 1 ] )}" );
+			var group = server.CreateUserGroup( args[ 0 ], args[ 1 ] );
+			Console.WriteLine( $"created group {group.UserGroup.ID}; {args[ 1 ]} -> {cache.GetUserGroupIdByAlias( server.Vault, args[ 1 ] )}" );
+		}
+
 		[Verb( "vaf-unload", "uninitialize the application" )]
 		static void Unload( string[] args )
 		{
