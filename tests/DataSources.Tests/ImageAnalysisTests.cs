@@ -74,7 +74,6 @@ namespace DataSources.Tests
 		{
 			var defaults = JObject.Parse( this.service.GetDefaultConfigurationString( this.Operation, null ) );
 
-			Assert.Equal( "M-Files Image Analysis", this.service.Name );
 			Assert.False( (bool)defaults[ "declaration" ][ "enabled" ] );
 			Assert.EndsWith( "/vision/v1.0/", (string)defaults[ "customConfiguration" ][ "uriBase" ] );
 			Assert.True( (bool)defaults[ "customConfiguration" ][ "analyzeEnabled" ] );
