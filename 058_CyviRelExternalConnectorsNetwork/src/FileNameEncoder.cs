@@ -7,7 +7,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 	/// <summary>
 	/// Converts object names that hold characters a file name cannot hold into file names and
 	/// back: each such character, and a trailing space or period, is written as "{XX}" (its
-	/// character code in hexadecimal), e.g. "a?b " becomes "a{3F}b{20}".
+	/// character code in hexadecimal), e.g. "a?b " becomes "a{3f}b{20}"; the hexadecimal digits are lower case, as identities are.
 	/// </summary>
 	public class FileNameEncoder
 	{
@@ -43,7 +43,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				bool separator = isPath && ( c == '\\' || c == '/' );
 				bool trailing = ( c == ' ' || c == '.' ) && name.Substring( i ).Trim( ' ', '.' ).Length == 0;
 				if ( !separator && ( c < 32 || InvalidCharacters.IndexOf( c ) >= 0 || trailing ) )
-					result.Append( "{" ).Append( ( (int)c ).ToString( "X2" ) ).Append( "}" );
+					result.Append( "{" ).Append( ( (int)c ).ToString( "x2" ) ).Append( "}" );
 				else
 					result.Append( c );
 			}

@@ -193,13 +193,18 @@ namespace NetworkFolder.Tests
 		}
 
 		[Fact]
-		public void RenamingKeepsTheExtensionAndRefusesFolders()
+		public void RenamingKeepsTheExtensionEncodesInvalidCharactersAndRefusesFolders()
 		{
 			using( var session = this.Open() )
 			{
 				var renamed = session.RenameObject( Read( session, "F:readme.txt" ).Identity, "guide", Request( session ) );
 				Assert.Equal( "F:guide.txt", renamed.Identity.Id );
 				Assert.True( File.Exists( Path.Combine( this.root, "guide.txt" ) ) );
+				// A name with characters no file name holds is stored encoded and shown as given.
+				var encoded = session.RenameObject( renamed.Identity, "guide: v2?", Request( session ) );
+				Assert.Equal( "guide: v2?", encoded.ObjectVersionInfo.Name );
+				Assert.True( File.Exists( Path.Combine( this.root, "guide{3a} v2{3f}.txt" ) ) );
+				Assert.Equal( "guide: v2?", Read( session, encoded.Identity.Id ).ObjectVersionInfo.Name );
 				Assert.Throws<ConnectorException>( () => session.RenameObject( new ObjectVersionIdentity( "folder", "D:docs", new DateTime( 0, DateTimeKind.Utc ) ), "papers", Request( session ) ) );
 			}
 		}
