@@ -7,7 +7,8 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 	/// <summary>
 	/// Converts object names that hold characters a file name cannot hold into file names and
 	/// back: each such character, and a trailing space or period, is written as "{XX}" (its
-	/// character code in hexadecimal), e.g. "a?b " becomes "a{3f}b{20}"; the hexadecimal digits are lower case, as identities are.
+	/// character code in lower-case hexadecimal, as identities are lower case), e.g. "a?b " becomes
+	/// "a{3f}b{20}".
 	/// </summary>
 	public class FileNameEncoder
 	{
