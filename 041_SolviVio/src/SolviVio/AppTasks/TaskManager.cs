@@ -187,11 +187,16 @@ namespace SolviVio.AppTasks
 		}
 
 		/// <summary>
-		/// The queue-level exception behavior for an exception no processor resolved.
+		/// How the manager treats exceptions that neither the task processor nor the queue resolved.
+		/// </summary>
+		public TaskExceptionSettings ExceptionSettings { get; set; } = new TaskExceptionSettings();
+
+		/// <summary>
+		/// The manager-level exception behavior for an exception no processor or queue resolved.
 		/// </summary>
 		public TaskProcessingJobResult ResolveExceptionBehavior(Exception exception)
 		{
-			return new TaskExceptionSettings().ResolveBehavior(exception);
+			return this.ExceptionSettings?.ResolveBehavior(exception) ?? TaskProcessingJobResult.Undefined;
 		}
 		#endregion Tasks and broadcasts
 
@@ -210,7 +215,15 @@ namespace SolviVio.AppTasks
 				this.TriggerQueueEvent(TaskManagerEventType.ProcessLoopStarting, null);
 				while (!this.IsShuttingDown)
 				{
-					this.Poll();
+					try
+					{
+						this.Poll();
+					}
+					catch (Exception e)
+					{
+						// The loop goes on; the next round polls again.
+						this.TriggerTaskEvent(new TaskManagerEventArgs(TaskManagerEventType.ProcessLoopFailed, exception: e));
+					}
 					try
 					{
 						await Task.Delay(this.ProcessingInterval, this.ShutdownToken);
