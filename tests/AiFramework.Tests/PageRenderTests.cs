@@ -3,6 +3,8 @@ using CyviRel.AIVaultAppFramework.Models;
 using Xunit;
 using BatchModels = CyviRel.BatchProcessor.PageRender.Models;
 using BatchRender = CyviRel.BatchProcessor.PageRender.DashboardRender;
+using AinoModels = CyviRel.Aino.PageRender.Models;
+using AinoRender = CyviRel.Aino.PageRender.DashboardRender;
 
 namespace CyviRel.Tests.AiFramework
 {
@@ -37,6 +39,31 @@ namespace CyviRel.Tests.AiFramework
 			Assert.Contains( "Execution queue: registered", cluster );
 			Assert.Contains( "server-2", cluster );
 			Assert.Contains( "Execution queue: not registered", cluster );
+		}
+
+		[Fact]
+		public void AssistantPanelsShowTheirModels()
+		{
+			var info = AinoRender.RenderSystemInfoView( new AinoModels.SystemInfoModel
+			{
+				ConnectionStatus = AinoModels.ConnectionStatus.OnlineNotAuthenticated,
+				ConnectionStatusText = "Invalid API Key",
+				ServerVersion = "24.1",
+				IsAinoInsightsLicensed = false
+			} );
+			Assert.Contains( "Invalid API Key", info );
+			Assert.Contains( "Not licensed", info );
+
+			var progress = AinoRender.RenderOverallProgressView( new AinoModels.OverallProgressModel
+			{
+				LastUpdatedHumanized = "2 hours ago",
+				RequestsPerDayExceptToday = new List<(string, int)> { ( "Yesterday", 4 ) },
+				RequestsPerDayToday = ( "Today", 7 )
+			} );
+			Assert.Contains( "<td>Yesterday</td><td>4</td>", progress );
+			Assert.Contains( "<td>Today</td><td>7</td>", progress );
+
+			Assert.Contains( "Unknown", AinoRender.RenderEmbeddingStatusView( new AinoModels.EmbeddingStatusModel() ) );
 		}
 	}
 }
