@@ -217,7 +217,10 @@ namespace MFilesAPI
 	public partial class VaultServerAttachment
 	{
 		/// <summary>True for the attachment of the server this process runs on.</summary>
-		public bool IsCurrent => string.Equals( ServerID, System.Environment.MachineName, System.StringComparison.OrdinalIgnoreCase );
+		public bool IsCurrent => string.Equals( ServerID, CurrentServerID, System.StringComparison.OrdinalIgnoreCase );
+
+		/// <summary>The id of the server this process runs on: a GUID, as the server gives it, made from the machine name.</summary>
+		public static string CurrentServerID => new System.Guid( System.Security.Cryptography.MD5.Create().ComputeHash( System.Text.Encoding.UTF8.GetBytes( System.Environment.MachineName ) ) ).ToString( "B" ).ToUpperInvariant();
 	}
 }
 

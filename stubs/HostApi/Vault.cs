@@ -180,7 +180,7 @@ namespace MFilesAPI
 		public virtual VaultServerAttachments GetVaultServerAttachments()
 		{
 			var a = new VaultServerAttachments();
-			a.Add( -1, new VaultServerAttachment { ServerID = Environment.MachineName, ServerName = Environment.MachineName, HostName = Environment.MachineName } );
+			a.Add( -1, new VaultServerAttachment { ServerID = VaultServerAttachment.CurrentServerID, ServerName = Environment.MachineName, HostName = Environment.MachineName } );
 			return a;
 		}
 
