@@ -97,9 +97,9 @@ namespace CyviRel.Aino
                 return;
             }
 
-            // Usage is reported only for responses that came back with ErrorCode.Ok; a null or
+            // Usage is reported only for responses that came back with ErrorCode.None; a null or
             // failed response reports nothing.
-            if (response == null || response.ErrorCode != ErrorCode.Ok)
+            if (response == null || response.ErrorCode != ErrorCode.None)
             {
                 return;
             }

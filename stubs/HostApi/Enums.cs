@@ -89,6 +89,10 @@ namespace MFilesAPI
 		MFConditionTypeStartsWithAtWordBoundary = 15,
 		MFConditionTypeContainsAnyBitwise = 16,
 		MFConditionTypeDoesNotContainAnyBitwise = 17
+		,
+		// Names the AI assistant's search-condition conversion uses.
+		MFConditionTypeNotContains = MFConditionTypeDoesNotContain,
+		MFConditionTypeEndsWith = 18
 	}
 
 	public enum MFDataFunction
@@ -103,6 +107,15 @@ namespace MFilesAPI
 		MFDataFunctionLeftChars = 7,
 		MFDataFunctionInitialCharGroup = 8,
 		MFDataFunctionIntegerSegment = 9
+		,
+		// Names the AI assistant's folder filters use.
+		MFDataFunctionNoFunction = MFDataFunctionNoOp,
+		MFDataFunctionYearMonthDay = MFDataFunctionDate,
+		MFDataFunctionGroupABCSum = 10,
+		MFDataFunctionGroupABCAverage = 11,
+		MFDataFunctionGroupABCVariance = 12,
+		MFDataFunctionGroupABCStandardDeviation = 13,
+		MFDataFunctionExpandCollapse = 14
 	}
 
 	public enum MFDataType
@@ -168,6 +181,11 @@ namespace MFilesAPI
 		MFExprTypeAnyField = 6,
 		MFExpressionTypeObjectIDSegment = 7,
 		MFExprTypeObjectIDSegment = 7
+		,
+		// Names the AI assistant's search-condition conversion uses.
+		MFExpressionTypeProperty = 1,
+		MFExpressionTypeStatus = 2,
+		MFExpressionTypeIndeterminate = 8
 	}
 
 	public enum MFilesURLType
@@ -258,6 +276,12 @@ namespace MFilesAPI
 		MFSystemSettings = MFSystemAdminConfiguration,
 		MFSharedValue = MFSharedNamedValues,
 		MFNamedValueTypeAnnotations = 100
+		,
+		// Names the AI assistant uses for the server's advanced vault settings and the settings shared by all servers.
+		MFNamedValueTypeVaultApplication = 101,
+		MFSharedSettingsNamedValues = MFSharedNamedValues,
+		MFUserNamedValueStorage = MFUserDefinedValue,
+		MFVaultNamedValueStorage = MFConfigurationValue
 	}
 
 	[Flags]

@@ -15,7 +15,6 @@ namespace MFilesAPI
 		public virtual Vault CloneForParallelActivity(  ) => throw new NotSupportedException( "Vault.CloneForParallelActivity is not kept by the in-memory vault." );
 		public virtual void CloneFrom( Vault vaultSource ) => throw new NotSupportedException( "Vault.CloneFrom is not kept by the in-memory vault." );
 		public virtual VaultCloudManagementApiOperations CloudManagementApiOperations => throw new NotSupportedException( "Vault.CloudManagementApiOperations is not kept by the in-memory vault." );
-		public virtual VaultConversationOperations ConversationOperations => throw new NotSupportedException( "Vault.ConversationOperations is not kept by the in-memory vault." );
 		public virtual VaultCustomApplicationManagementOperations CustomApplicationManagementOperations => throw new NotSupportedException( "Vault.CustomApplicationManagementOperations is not kept by the in-memory vault." );
 		public virtual VaultDataSetOperations DataSetOperations => throw new NotSupportedException( "Vault.DataSetOperations is not kept by the in-memory vault." );
 		public virtual VaultDocumentComparisonOperations DocumentComparisonOperations => throw new NotSupportedException( "Vault.DocumentComparisonOperations is not kept by the in-memory vault." );

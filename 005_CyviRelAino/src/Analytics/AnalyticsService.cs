@@ -94,8 +94,8 @@ namespace CyviRel.Aino.Analytics
 #endif
 
             analytics.Initialize(
-                MA.TelemetryChannelMode.Local,
-                debugLogsEnabled ? MA.DebugLogMode.Verbose : MA.DebugLogMode.None,
+                MA.TelemetryChannelMode.ServerMode,
+                debugLogsEnabled ? MA.DebugLogMode.LogToTempFile : MA.DebugLogMode.Off,
                 debugLogsEnabled,
                 connectionString,
                 ApplicationName,

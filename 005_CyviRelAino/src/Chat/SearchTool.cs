@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MFiles;
 
 using SolviVio.Configuration.Logging;
 

@@ -84,26 +84,44 @@ namespace CyviRel.Aino.Client
         public async Task ProvideFeedbackAsync(FeedbackRequest request, CancellationToken cancellationToken)
         {
             // Feedback calls log only that they were sent and completed, with no request details.
-            logger.Info("Sending feedback request.");
+            logger.Info($"Sending feedback request.");
             await this.llmClient.ProvideFeedbackAsync(request, cancellationToken);
-            logger.Info("Feedback request sent.");
+            logger.Info($"Feedback request sent.");
         }
 
         /// <inheritdoc />
         public async Task ProvideSaveMetadataFeedbackAsync(SaveMetadataFeedbackRequest request, CancellationToken cancellationToken)
         {
-            logger.Info("Sending save as metadata feedback request.");
+            logger.Info($"Sending save as metadata feedback request.");
             await this.llmClient.ProvideSaveMetadataFeedbackAsync(request, cancellationToken);
-            logger.Info("Save as metadata feedback request sent.");
+            logger.Info($"Save as metadata feedback request sent.");
+        }
+
+        /// <inheritdoc />
+        public async Task<int> StartValueListIndexOperationAsync(CancellationToken cancellationToken)
+        {
+            logger.Info($"Starting value list index operation.");
+            var operationId = await this.llmClient.StartValueListIndexOperationAsync(cancellationToken);
+            logger.Info($"Value list index operation {operationId} started.");
+            return operationId;
+        }
+
+        /// <inheritdoc />
+        public async Task<ValueListIndexResponse> ValueListIndexAsync(ValueListIndexRequest request, CancellationToken cancellationToken)
+        {
+            logger.Info($"Sending value list index request.");
+            var response = await this.llmClient.ValueListIndexAsync(request, cancellationToken);
+            logger.Info($"Value list index request sent.");
+            return response;
         }
 
         /// <inheritdoc />
         public async Task<RankResponse> RankAsync(RankRequest request, CancellationToken cancellationToken)
         {
-            logger.Info("Sending rank request.");
+            logger.Info($"Sending rank request.");
             logger.Trace($"Sending rank request for user (Id = {request.UserId}).");
             var response = await this.llmClient.RankAsync(request, cancellationToken);
-            logger.Info("Rank request sent.");
+            logger.Info($"Rank request sent.");
             if (request != null)
             {
                 logger.Trace($"Rank request sent for user (Id = {request.UserId}).");
@@ -153,7 +171,7 @@ namespace CyviRel.Aino.Client
             logger.Info($"{AinoRequestType.Chat} response received in {response.RequestTimeMillis}ms");
             // A service error does not throw. The response is still returned, so callers must
             // check ErrorCode themselves.
-            if (response.ErrorCode != ErrorCode.NoError)
+            if (response.ErrorCode != ErrorCode.None)
             {
                 logger.Error($"{AinoRequestType.Chat} response has error code {response.ErrorCode}");
                 if (!string.IsNullOrEmpty(response.ErrorMessage))
@@ -249,10 +267,10 @@ namespace CyviRel.Aino.Client
         /// <param name="cancellationToken">Token for cancelling.</param>
         public async Task<Tuple<bool, string>> HealthCheckAsync(CancellationToken cancellationToken)
         {
-            logger.Trace("Sending health check request.");
+            logger.Trace($"Sending health check request.");
             // Health and network checks go through the IRemoteClient view of the wrapped service.
             var response = await (this.llmClient as IRemoteClient).HealthCheckAsync(cancellationToken);
-            logger.Trace("Health check response received.");
+            logger.Trace($"Health check response received.");
             return response;
         }
 
@@ -263,20 +281,20 @@ namespace CyviRel.Aino.Client
         /// <returns>Count of embeddings waiting to be embedded in the API.</returns>
         public async Task<Tuple<long?, DateTimeOffset?>> GetEmbeddingInfoAsync(CancellationToken cancellationToken)
         {
-            logger.Trace("Sending embedding count request.");
+            logger.Trace($"Sending embedding count request.");
             var response = await this.searchClient.GetEmbeddingStatusAsync(this.indexName, cancellationToken);
             // The count of waiting embeddings and the oldest pending timestamp are returned as a
             // pair. Either value may be null.
             var tuple = new Tuple<long?, DateTimeOffset?>(response.WaitingTotal, response.OldestTimestamp);
-            logger.Trace("Embedding count  response received.");
+            logger.Trace($"Embedding count  response received.");
             return tuple;
         }
 
         public async Task<NetworkTestResults> NetworkCheckAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            logger.Trace("Sending network check request.");
+            logger.Trace($"Sending network check request.");
             var response = await (this.llmClient as IRemoteClient).NetworkCheckAsync(cancellationToken);
-            logger.Trace("Network check response received.");
+            logger.Trace($"Network check response received.");
             return response;
         }
 
@@ -300,9 +318,9 @@ namespace CyviRel.Aino.Client
         /// <inheritdoc />
         public async Task<SearchResponse> SearchAsync(SearchRequest searchRequest, CancellationToken cancellationToken)
         {
-            logger.Trace("Sending search request.");
+            logger.Trace($"Sending search request.");
             var response = await this.searchClient.SearchAsync(this.indexName, searchRequest, cancellationToken);
-            logger.Trace("Search response received.");
+            logger.Trace($"Search response received.");
             return response;
         }
 
@@ -314,30 +332,30 @@ namespace CyviRel.Aino.Client
             if (this.configuration.EnableCache)
             {
                 // use cache
-                this.logger.Trace("Checking cache for indexer settings.");
+                this.logger.Trace($"Checking cache for indexer settings.");
                 var cachedSettings = vaultCachedData.Get(IndexerCacheKey);
                 // An entry of another type under the same key is ignored, and fresh settings are
                 // fetched.
                 if (cachedSettings != null && cachedSettings is SettingsResponse)
                 {
-                    this.logger.Trace("Using cached indexer settings.");
+                    this.logger.Trace($"Using cached indexer settings.");
                     return cachedSettings as SettingsResponse;
                 }
             }
 
             try
             {
-                logger.Trace("Sending get settings request.");
+                logger.Trace($"Sending get settings request.");
                 var response = await this.searchClient.GetSettingsAsync(this.indexName, cancellationToken);
                 // Settings are stored only after a successful fetch, so a failure never fills the
                 // cache.
                 if (this.configuration.EnableCache)
                 {
-                    this.logger.Trace("Adding indexer settings to cache.");
+                    this.logger.Trace($"Adding indexer settings to cache.");
                     vaultCachedData.Set(IndexerCacheKey, response, DateTimeOffset.UtcNow.AddMinutes(IndexerCacheExpiryInMinutes));
                 }
 
-                logger.Trace("Get settings response received.");
+                logger.Trace($"Get settings response received.");
                 return response;
             }
             catch (Exception ex)
@@ -357,23 +375,20 @@ namespace CyviRel.Aino.Client
         {
             if (request is null || response is null || request.ObjVer is null)
             {
-                logger.Error("Invalid request or response. Unable to log the response.");
+                logger.Error($"Invalid request or response. Unable to log the response.");
                 return;
             }
 
-            logger.Info($"{type} response for object {request.ObjVer} received " +
-                $"in {response.RequestTimeMillis}ms");
-            if (response.ErrorCode != ErrorCode.NoError)
+            logger.Info($"{type} response for object {request.ObjVer} received in {response.RequestTimeMillis}ms");
+            if (response.ErrorCode != ErrorCode.None)
             {
                 logger.Error($"{type} response for object {request.ObjVer} has error code {response.ErrorCode}");
                 if (!string.IsNullOrEmpty(response.ErrorMessage))
                 {
-                    logger.Error($"{type} response for object {request.ObjVer} has error " +
-                        $"message {response.ErrorMessage}");
+                    logger.Error($"{type} response for object {request.ObjVer} has error message {response.ErrorMessage}");
                 }
             }
-            logger.Trace($"{type} response for object {request.ObjVer} has HTTP status" +
-                $" code {response.HttpStatusCode}");
+            logger.Trace($"{type} response for object {request.ObjVer} has HTTP status code {response.HttpStatusCode}");
         }
 
         /// <summary>
@@ -384,7 +399,7 @@ namespace CyviRel.Aino.Client
         {
             if (request is null)
             {
-                logger.Error("Invalid request. Unable to log the request.");
+                logger.Error($"Invalid request. Unable to log the request.");
                 return;
             }
 

@@ -6,6 +6,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using MFilesAPI;
 using SolviVio.Configuration.Logging;
+using ObjVer = CyviRel.ServerBackends.Common.Model.ObjVer;
+using ObjectFile = CyviRel.ServerBackends.Common.Model.ObjectFile;
 
 namespace CyviRel.Aino.Helpers
 {
@@ -26,7 +28,7 @@ namespace CyviRel.Aino.Helpers
                     return PropertyDataType.Integer;
 
                 case MFDataType.MFDatatypeFloating:
-                    return PropertyDataType.FloatingPoint;
+                    return PropertyDataType.Floating;
 
                 case MFDataType.MFDatatypeDate:
                     return PropertyDataType.Date;

@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using SolviVio.Configuration.Logging;
 using SolviVio.Configuration;
+using ObjectFile = MFilesAPI.ObjectFile;
 
 namespace CyviRel.Aino.Helpers
 {

@@ -55,7 +55,14 @@ namespace CyviRel.Grpc {
             "CzITLk1GaWxlcy5HcnBjLkZpbGVJRBIYChBpbnRlcm5hbF92ZXJzaW9uGAIg",
             "ASgFEhgKEGV4dGVybmFsX3ZlcnNpb24YAyABKAkiXgoERmlsZRImCghmaWxl",
             "X3ZlchgBIAEoCzIULk1GaWxlcy5HcnBjLkZpbGVWZXISDQoFdGl0bGUYAiAB",
-            "KAkSEQoJZXh0ZW5zaW9uGAMgASgJEgwKBHNpemUYBCABKANiBnByb3RvMw=="));
+            "KAkSEQoJZXh0ZW5zaW9uGAMgASgJEgwKBHNpemUYBCABKAMiiwEKCkV4cHJl",
+            "c3Npb24SKQoEdHlwZRgBIAEoDjIbLk1GaWxlcy5HcnBjLkV4cHJlc3Npb25U",
+            "eXBlEhQKDHByb3BlcnR5X2RlZhgCIAEoBRIoCglkYXRhX3R5cGUYAyABKA4y",
+            "FS5NRmlsZXMuR3JwYy5EYXRhdHlwZRISCgp2YWx1ZV9saXN0GAQgASgFIqAB",
+            "Cg9TZWFyY2hDb25kaXRpb24SMgoOY29uZGl0aW9uX3R5cGUYASABKA4yGi5N",
+            "RmlsZXMuR3JwYy5Db25kaXRpb25UeXBlEisKCmV4cHJlc3Npb24YAiABKAsy",
+            "Fy5NRmlsZXMuR3JwYy5FeHByZXNzaW9uEiwKC3R5cGVkX3ZhbHVlGAMgASgL",
+            "MhcuTUZpbGVzLkdycGMuVHlwZWRWYWx1ZWIGcHJvdG8z"));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { global::Google.Protobuf.WellKnownTypes.TimestampReflection.Descriptor, global::CyviRel.Grpc.CyvirelEnumsGeneratedReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
@@ -72,7 +79,9 @@ namespace CyviRel.Grpc {
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.PropertyValue), global::CyviRel.Grpc.PropertyValue.Parser, new[]{ "PropertyDef", "Value" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.FileID), global::CyviRel.Grpc.FileID.Parser, new[]{ "InternalId", "ExternalId" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.FileVer), global::CyviRel.Grpc.FileVer.Parser, new[]{ "FileId", "InternalVersion", "ExternalVersion" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.File), global::CyviRel.Grpc.File.Parser, new[]{ "FileVer", "Title", "Extension", "Size" }, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.File), global::CyviRel.Grpc.File.Parser, new[]{ "FileVer", "Title", "Extension", "Size" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.Expression), global::CyviRel.Grpc.Expression.Parser, new[]{ "Type", "PropertyDef", "DataType", "ValueList" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.SearchCondition), global::CyviRel.Grpc.SearchCondition.Parser, new[]{ "ConditionType", "Expression", "TypedValue" }, null, null, null, null)
           }));
     }
     #endregion
@@ -4156,6 +4165,609 @@ namespace CyviRel.Grpc {
           }
           case 32: {
             Size = input.ReadInt64();
+            break;
+          }
+        }
+      }
+    }
+    #endif
+
+  }
+
+  /// <summary>
+  /// A search condition as the client sends it in a chat context (part 005): the expression, the
+  /// condition type and the value compared with.
+  /// </summary>
+  [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+  public sealed partial class Expression : pb::IMessage<Expression>
+  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      , pb::IBufferMessage
+  #endif
+  {
+    private static readonly pb::MessageParser<Expression> _parser = new pb::MessageParser<Expression>(() => new Expression());
+    private pb::UnknownFieldSet _unknownFields;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pb::MessageParser<Expression> Parser { get { return _parser; } }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pbr::MessageDescriptor Descriptor {
+      get { return global::CyviRel.Grpc.CyvirelStructsGeneratedReflection.Descriptor.MessageTypes[14]; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    pbr::MessageDescriptor pb::IMessage.Descriptor {
+      get { return Descriptor; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public Expression() {
+      OnConstruction();
+    }
+
+    partial void OnConstruction();
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public Expression(Expression other) : this() {
+      type_ = other.type_;
+      propertyDef_ = other.propertyDef_;
+      dataType_ = other.dataType_;
+      valueList_ = other.valueList_;
+      _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public Expression Clone() {
+      return new Expression(this);
+    }
+
+    /// <summary>Field number for the "type" field.</summary>
+    public const int TypeFieldNumber = 1;
+    private global::CyviRel.Grpc.ExpressionType type_ = global::CyviRel.Grpc.ExpressionType.Uninitialized;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public global::CyviRel.Grpc.ExpressionType Type {
+      get { return type_; }
+      set {
+        type_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "property_def" field.</summary>
+    public const int PropertyDefFieldNumber = 2;
+    private int propertyDef_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public int PropertyDef {
+      get { return propertyDef_; }
+      set {
+        propertyDef_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "data_type" field.</summary>
+    public const int DataTypeFieldNumber = 3;
+    private global::CyviRel.Grpc.Datatype dataType_ = global::CyviRel.Grpc.Datatype.Uninitialized;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public global::CyviRel.Grpc.Datatype DataType {
+      get { return dataType_; }
+      set {
+        dataType_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "value_list" field.</summary>
+    public const int ValueListFieldNumber = 4;
+    private int valueList_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public int ValueList {
+      get { return valueList_; }
+      set {
+        valueList_ = value;
+      }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override bool Equals(object other) {
+      return Equals(other as Expression);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool Equals(Expression other) {
+      if (ReferenceEquals(other, null)) {
+        return false;
+      }
+      if (ReferenceEquals(other, this)) {
+        return true;
+      }
+      if (Type != other.Type) return false;
+      if (PropertyDef != other.PropertyDef) return false;
+      if (DataType != other.DataType) return false;
+      if (ValueList != other.ValueList) return false;
+      return Equals(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override int GetHashCode() {
+      int hash = 1;
+      if (Type != global::CyviRel.Grpc.ExpressionType.Uninitialized) hash ^= Type.GetHashCode();
+      if (PropertyDef != 0) hash ^= PropertyDef.GetHashCode();
+      if (DataType != global::CyviRel.Grpc.Datatype.Uninitialized) hash ^= DataType.GetHashCode();
+      if (ValueList != 0) hash ^= ValueList.GetHashCode();
+      if (_unknownFields != null) {
+        hash ^= _unknownFields.GetHashCode();
+      }
+      return hash;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override string ToString() {
+      return pb::JsonFormatter.ToDiagnosticString(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void WriteTo(pb::CodedOutputStream output) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      output.WriteRawMessage(this);
+    #else
+      if (Type != global::CyviRel.Grpc.ExpressionType.Uninitialized) {
+        output.WriteRawTag(8);
+        output.WriteEnum((int) Type);
+      }
+      if (PropertyDef != 0) {
+        output.WriteRawTag(16);
+        output.WriteInt32(PropertyDef);
+      }
+      if (DataType != global::CyviRel.Grpc.Datatype.Uninitialized) {
+        output.WriteRawTag(24);
+        output.WriteEnum((int) DataType);
+      }
+      if (ValueList != 0) {
+        output.WriteRawTag(32);
+        output.WriteInt32(ValueList);
+      }
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(output);
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      if (Type != global::CyviRel.Grpc.ExpressionType.Uninitialized) {
+        output.WriteRawTag(8);
+        output.WriteEnum((int) Type);
+      }
+      if (PropertyDef != 0) {
+        output.WriteRawTag(16);
+        output.WriteInt32(PropertyDef);
+      }
+      if (DataType != global::CyviRel.Grpc.Datatype.Uninitialized) {
+        output.WriteRawTag(24);
+        output.WriteEnum((int) DataType);
+      }
+      if (ValueList != 0) {
+        output.WriteRawTag(32);
+        output.WriteInt32(ValueList);
+      }
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(ref output);
+      }
+    }
+    #endif
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public int CalculateSize() {
+      int size = 0;
+      if (Type != global::CyviRel.Grpc.ExpressionType.Uninitialized) {
+        size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Type);
+      }
+      if (PropertyDef != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeInt32Size(PropertyDef);
+      }
+      if (DataType != global::CyviRel.Grpc.Datatype.Uninitialized) {
+        size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) DataType);
+      }
+      if (ValueList != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeInt32Size(ValueList);
+      }
+      if (_unknownFields != null) {
+        size += _unknownFields.CalculateSize();
+      }
+      return size;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(Expression other) {
+      if (other == null) {
+        return;
+      }
+      if (other.Type != global::CyviRel.Grpc.ExpressionType.Uninitialized) {
+        Type = other.Type;
+      }
+      if (other.PropertyDef != 0) {
+        PropertyDef = other.PropertyDef;
+      }
+      if (other.DataType != global::CyviRel.Grpc.Datatype.Uninitialized) {
+        DataType = other.DataType;
+      }
+      if (other.ValueList != 0) {
+        ValueList = other.ValueList;
+      }
+      _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(pb::CodedInputStream input) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      input.ReadRawMessage(this);
+    #else
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
+            break;
+          case 8: {
+            Type = (global::CyviRel.Grpc.ExpressionType) input.ReadEnum();
+            break;
+          }
+          case 16: {
+            PropertyDef = input.ReadInt32();
+            break;
+          }
+          case 24: {
+            DataType = (global::CyviRel.Grpc.Datatype) input.ReadEnum();
+            break;
+          }
+          case 32: {
+            ValueList = input.ReadInt32();
+            break;
+          }
+        }
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+            break;
+          case 8: {
+            Type = (global::CyviRel.Grpc.ExpressionType) input.ReadEnum();
+            break;
+          }
+          case 16: {
+            PropertyDef = input.ReadInt32();
+            break;
+          }
+          case 24: {
+            DataType = (global::CyviRel.Grpc.Datatype) input.ReadEnum();
+            break;
+          }
+          case 32: {
+            ValueList = input.ReadInt32();
+            break;
+          }
+        }
+      }
+    }
+    #endif
+
+  }
+
+  [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+  public sealed partial class SearchCondition : pb::IMessage<SearchCondition>
+  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      , pb::IBufferMessage
+  #endif
+  {
+    private static readonly pb::MessageParser<SearchCondition> _parser = new pb::MessageParser<SearchCondition>(() => new SearchCondition());
+    private pb::UnknownFieldSet _unknownFields;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pb::MessageParser<SearchCondition> Parser { get { return _parser; } }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public static pbr::MessageDescriptor Descriptor {
+      get { return global::CyviRel.Grpc.CyvirelStructsGeneratedReflection.Descriptor.MessageTypes[15]; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    pbr::MessageDescriptor pb::IMessage.Descriptor {
+      get { return Descriptor; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public SearchCondition() {
+      OnConstruction();
+    }
+
+    partial void OnConstruction();
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public SearchCondition(SearchCondition other) : this() {
+      conditionType_ = other.conditionType_;
+      expression_ = other.expression_ != null ? other.expression_.Clone() : null;
+      typedValue_ = other.typedValue_ != null ? other.typedValue_.Clone() : null;
+      _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public SearchCondition Clone() {
+      return new SearchCondition(this);
+    }
+
+    /// <summary>Field number for the "condition_type" field.</summary>
+    public const int ConditionTypeFieldNumber = 1;
+    private global::CyviRel.Grpc.ConditionType conditionType_ = global::CyviRel.Grpc.ConditionType.Uninitialized;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public global::CyviRel.Grpc.ConditionType ConditionType {
+      get { return conditionType_; }
+      set {
+        conditionType_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "expression" field.</summary>
+    public const int ExpressionFieldNumber = 2;
+    private global::CyviRel.Grpc.Expression expression_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public global::CyviRel.Grpc.Expression Expression {
+      get { return expression_; }
+      set {
+        expression_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "typed_value" field.</summary>
+    public const int TypedValueFieldNumber = 3;
+    private global::CyviRel.Grpc.TypedValue typedValue_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public global::CyviRel.Grpc.TypedValue TypedValue {
+      get { return typedValue_; }
+      set {
+        typedValue_ = value;
+      }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override bool Equals(object other) {
+      return Equals(other as SearchCondition);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool Equals(SearchCondition other) {
+      if (ReferenceEquals(other, null)) {
+        return false;
+      }
+      if (ReferenceEquals(other, this)) {
+        return true;
+      }
+      if (ConditionType != other.ConditionType) return false;
+      if (!object.Equals(Expression, other.Expression)) return false;
+      if (!object.Equals(TypedValue, other.TypedValue)) return false;
+      return Equals(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override int GetHashCode() {
+      int hash = 1;
+      if (ConditionType != global::CyviRel.Grpc.ConditionType.Uninitialized) hash ^= ConditionType.GetHashCode();
+      if (expression_ != null) hash ^= Expression.GetHashCode();
+      if (typedValue_ != null) hash ^= TypedValue.GetHashCode();
+      if (_unknownFields != null) {
+        hash ^= _unknownFields.GetHashCode();
+      }
+      return hash;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public override string ToString() {
+      return pb::JsonFormatter.ToDiagnosticString(this);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void WriteTo(pb::CodedOutputStream output) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      output.WriteRawMessage(this);
+    #else
+      if (ConditionType != global::CyviRel.Grpc.ConditionType.Uninitialized) {
+        output.WriteRawTag(8);
+        output.WriteEnum((int) ConditionType);
+      }
+      if (expression_ != null) {
+        output.WriteRawTag(18);
+        output.WriteMessage(Expression);
+      }
+      if (typedValue_ != null) {
+        output.WriteRawTag(26);
+        output.WriteMessage(TypedValue);
+      }
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(output);
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      if (ConditionType != global::CyviRel.Grpc.ConditionType.Uninitialized) {
+        output.WriteRawTag(8);
+        output.WriteEnum((int) ConditionType);
+      }
+      if (expression_ != null) {
+        output.WriteRawTag(18);
+        output.WriteMessage(Expression);
+      }
+      if (typedValue_ != null) {
+        output.WriteRawTag(26);
+        output.WriteMessage(TypedValue);
+      }
+      if (_unknownFields != null) {
+        _unknownFields.WriteTo(ref output);
+      }
+    }
+    #endif
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public int CalculateSize() {
+      int size = 0;
+      if (ConditionType != global::CyviRel.Grpc.ConditionType.Uninitialized) {
+        size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ConditionType);
+      }
+      if (expression_ != null) {
+        size += 1 + pb::CodedOutputStream.ComputeMessageSize(Expression);
+      }
+      if (typedValue_ != null) {
+        size += 1 + pb::CodedOutputStream.ComputeMessageSize(TypedValue);
+      }
+      if (_unknownFields != null) {
+        size += _unknownFields.CalculateSize();
+      }
+      return size;
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(SearchCondition other) {
+      if (other == null) {
+        return;
+      }
+      if (other.ConditionType != global::CyviRel.Grpc.ConditionType.Uninitialized) {
+        ConditionType = other.ConditionType;
+      }
+      if (other.expression_ != null) {
+        if (expression_ == null) {
+          Expression = new global::CyviRel.Grpc.Expression();
+        }
+        Expression.MergeFrom(other.Expression);
+      }
+      if (other.typedValue_ != null) {
+        if (typedValue_ == null) {
+          TypedValue = new global::CyviRel.Grpc.TypedValue();
+        }
+        TypedValue.MergeFrom(other.TypedValue);
+      }
+      _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void MergeFrom(pb::CodedInputStream input) {
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+      input.ReadRawMessage(this);
+    #else
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
+            break;
+          case 8: {
+            ConditionType = (global::CyviRel.Grpc.ConditionType) input.ReadEnum();
+            break;
+          }
+          case 18: {
+            if (expression_ == null) {
+              Expression = new global::CyviRel.Grpc.Expression();
+            }
+            input.ReadMessage(Expression);
+            break;
+          }
+          case 26: {
+            if (typedValue_ == null) {
+              TypedValue = new global::CyviRel.Grpc.TypedValue();
+            }
+            input.ReadMessage(TypedValue);
+            break;
+          }
+        }
+      }
+    #endif
+    }
+
+    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+      uint tag;
+      while ((tag = input.ReadTag()) != 0) {
+      if ((tag & 7) == 4) {
+        // Abort on any end group tag.
+        return;
+      }
+      switch(tag) {
+          default:
+            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+            break;
+          case 8: {
+            ConditionType = (global::CyviRel.Grpc.ConditionType) input.ReadEnum();
+            break;
+          }
+          case 18: {
+            if (expression_ == null) {
+              Expression = new global::CyviRel.Grpc.Expression();
+            }
+            input.ReadMessage(Expression);
+            break;
+          }
+          case 26: {
+            if (typedValue_ == null) {
+              TypedValue = new global::CyviRel.Grpc.TypedValue();
+            }
+            input.ReadMessage(TypedValue);
             break;
           }
         }

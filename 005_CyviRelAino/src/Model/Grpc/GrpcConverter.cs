@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Type = System.Type;
 
 namespace CyviRel.Aino.Model.Grpc
 {

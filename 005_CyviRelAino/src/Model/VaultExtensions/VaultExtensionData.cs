@@ -6,6 +6,8 @@ using MFilesAPI;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using ObjectVersion = MFilesAPI.ObjectVersion;
+using TypedValue = CyviRel.Grpc.TypedValue;
+using SearchCondition = CyviRel.Grpc.SearchCondition;
 
 namespace CyviRel.Aino.Model.VaultExtensions
 {
