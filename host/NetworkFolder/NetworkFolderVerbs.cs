@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Authentication;
@@ -13,7 +12,6 @@ using CyviRel.Extensibility.Hosting.ExternalRepositories;
 using CyviRel.ExternalConnectors.NetworkFolderConnector;
 using CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration;
 using CyviRel.Host.Extensibility;
-using Mfiles.Connectors.Wrapping;
 
 namespace CyviRel.Host.NetworkFolder
 {
@@ -47,19 +45,20 @@ namespace CyviRel.Host.NetworkFolder
 			var configuration = "{\"declaration\":{\"enabled\":true,\"displayName\":\"Share\",\"authenticationType\":\"UserAccount\"},"
 				+ "\"customConfiguration\":{\"locationMode\":\"Single\",\"location\":\"" + target + "\",\"deleteBehavior\":\"" + ( args.Length > 2 ? args[ 2 ] : "HiddenFile" ) + "\"}}";
 			var input = "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString( configuration ) + "}";
-			configurations[ args[ 0 ] ] = configuration;
 			Console.WriteLine( $"connection {args[ 0 ]} serves a copy of {args[ 1 ]}" );
 			var service = (IExtensionMethodTarget)ExtensibilityVerbs.FindService( "Network Folder" );
 			try
 			{
 				Console.WriteLine( service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, args[ 0 ], "SaveConfiguration", input ) );
+				configurations.Remove( args[ 0 ] );
 			}
 			catch( Exception ex )
 			{
 				// The framework's declaration offers no Windows sign-in, which the connector's own
-				// validation asks for, so the save is refused; nf-open hands the connection this
-				// configuration directly.
+				// validation asks for, so the save is refused; nf-open then hands the connection
+				// this configuration directly.
 				Console.WriteLine( $"save refused: {ex.Message}" );
+				configurations[ args[ 0 ] ] = configuration;
 			}
 		}
 
@@ -69,11 +68,14 @@ namespace CyviRel.Host.NetworkFolder
 		[Verb( "nf-open", "open a connection of the network folder connector and a session as a local user (- for this process's user, daemon for the superuser): CONNECTION USER [PASSWORD]" )]
 		static void Open( string[] args )
 		{
-			// The connection gets the configuration nf-share made, as the server hands it a loaded one.
-			var configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<RepositoryConnectorConfiguration<ConfigurationRoot>>( configurations[ args[ 0 ] ] );
-			var connection = new NetworkFolderConnection( ExtensibilityVerbs.Context,
-				new RepositoryConnectionParameters<RepositoryConnectorConfiguration<ConfigurationRoot>>( configuration, false, ExtensibilityVerbs.Context.TempPath, args[ 0 ] ),
-				System.Threading.CancellationToken.None );
+			// A saved connection comes from the service; one whose save was refused gets the
+			// configuration nf-share made, as the server hands a connection a loaded one.
+			var connection = configurations.TryGetValue( args[ 0 ], out var json )
+				? new NetworkFolderConnection( ExtensibilityVerbs.Context,
+					new RepositoryConnectionParameters<RepositoryConnectorConfiguration<ConfigurationRoot>>(
+						Newtonsoft.Json.JsonConvert.DeserializeObject<RepositoryConnectorConfiguration<ConfigurationRoot>>( json ), false, ExtensibilityVerbs.Context.TempPath, args[ 0 ] ),
+					System.Threading.CancellationToken.None )
+				: (NetworkFolderConnection)( (IRepositoryConnectorService)ExtensibilityVerbs.FindService( "Network Folder" ) ).CreateRepositoryConnection( ExtensibilityVerbs.Operation, args[ 0 ] );
 			Console.WriteLine( $"connection {args[ 0 ]}: can open sessions: {connection.CanOpenSessions}" );
 			Console.WriteLine( "supported authentication: " + string.Join( ", ", connection.GetSupportedAuthentications( AuthenticationReason.Default ).Select( a => a.Name ) ) );
 			declaration = connection.Configuration.Declaration;
