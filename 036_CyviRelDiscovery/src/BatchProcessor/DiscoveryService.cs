@@ -1,3 +1,4 @@
+using CommandHelper = CyviRel.Discovery.Helpers.CommandHelper;
 using CyviRel.AIVaultAppFramework.Helpers;
 using CyviRel.BatchProcessor.Analytics;
 using CyviRel.BatchProcessor.Components;
@@ -76,19 +77,19 @@ namespace CyviRel.Discovery.BatchProcessor
       {
         return base.ExecuteCustomExtensionMethod(operationContext, instanceId, method, inputs);
       }
-      else if (!this.TryGetComponent<DiscoveryComponent>(instanceId, out var discoveryComponent))
+      if (!this.TryGetComponent<DiscoveryComponent>(instanceId, out var discoveryComponent))
       {
         return string.Empty;
       }
-      else if (!(this.InstanceModelManager.GetInstanceModel(instanceId) is DiscoveryInstanceModel instanceModel))
+      if (!(this.InstanceModelManager.GetInstanceModel(instanceId) is DiscoveryInstanceModel instanceModel))
       {
         return string.Empty;
       }
-      else if (!(instanceModel.ConfigCanBeNull is DiscoveryConfiguration configurationMaybeNull))
+      if (!(instanceModel.ConfigCanBeNull is DiscoveryConfiguration configurationMaybeNull))
       {
         return string.Empty;
       }
-      else if (!(instanceModel.InstanceState is DiscoveryInstanceState discoveryInstanceState))
+      if (!(instanceModel.InstanceState is DiscoveryInstanceState discoveryInstanceState))
       {
         return string.Empty;
       }
@@ -122,7 +123,7 @@ namespace CyviRel.Discovery.BatchProcessor
         if (isNotClusteredEnvOrIsMain)
         {
           // Under normal circumstances the evaluation shouldn't still be running when a new one is started.
-          if (instanceModel.State.RunState != RunStateEnum.Evaluating)
+          if (instanceModel.State.RunState != RunStateEnum.DryRun)
           {
             // A true result means an indexer will run, so indexers are recreated and the state is
             // applied at the end of the method. A false result means managed retrieval alone
@@ -139,14 +140,14 @@ namespace CyviRel.Discovery.BatchProcessor
           {
             // Passing true resets the indexer state, so an evaluation always starts from scratch.
             discoveryComponent.CreateIndexers(true, "");
-            appRunStateNew = RunStateEnum.Evaluating;
+            appRunStateNew = RunStateEnum.DryRun;
             appStateToBeSet = true;
           }
           else
           {
             lock (instanceModel.LockObject)
             {
-              instanceModel.State.RunState = RunStateEnum.Evaluating;
+              instanceModel.State.RunState = RunStateEnum.DryRun;
             }
           }
         }
@@ -256,7 +257,7 @@ namespace CyviRel.Discovery.BatchProcessor
             if (appStarted)
             {
               // Indexers are reset only in MonitorWaitThenOver mode.
-              discoveryComponent.CreateIndexers(configurationMaybeNull.ExecutionMode == ExecutionModeType.MonitorWaitThenOver, "");
+              discoveryComponent.CreateIndexers(configurationMaybeNull.ExecutionMode == ExecutionModeType.RunIndefinitely, "");
               appStateToBeSet = true;
               appRunStateNew = RunStateEnum.Running;
             }
@@ -294,7 +295,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
               if (appStarted)
               {
-                discoveryComponent.CreateIndexers(configurationMaybeNull.ExecutionMode == ExecutionModeType.MonitorWaitThenOver, "");
+                discoveryComponent.CreateIndexers(configurationMaybeNull.ExecutionMode == ExecutionModeType.RunIndefinitely, "");
                 appStateToBeSet = true;
                 appRunStateNew = RunStateEnum.Running;
               }
@@ -339,7 +340,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
               // The non-short-circuit & means both operands are always evaluated. The result is
               // the same as with &&.
-              var isMonitorOverWait = instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.MonitorWaitThenOver;
+              var isMonitorOverWait = instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.RunIndefinitely;
               if (instanceModel.State.ScenarioState.ManagedRetrievalCompletionTime == DateTime.MinValue & isMonitorOverWait)
               {
                 instanceModel.RegisterConcurrentProcessors(this.ApplicationContext, 0);
@@ -352,7 +353,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
               // With the app-task mechanism, vault retrieval is resumed explicitly below. Other
               // mechanisms rely on the indexers instead.
-              var vaultScanMechanism = configuration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.UseAppTask;
+              var vaultScanMechanism = configuration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
 
               // keep state coherancy between processes
               if (instanceModel.State.IndexerCount > 0)
@@ -636,7 +637,7 @@ namespace CyviRel.Discovery.BatchProcessor
             var runState = this.InstanceModelManager.GetInstanceModel(instanceId).State.RunState;
 
             if (runState == RunStateEnum.Running
-              || runState == RunStateEnum.Evaluating)
+              || runState == RunStateEnum.DryRun)
             {
               if (this.ComponentsByInstance != null
                 && this.TryGetComponent<DiscoveryComponent>(instanceId, out var component))
@@ -699,7 +700,7 @@ namespace CyviRel.Discovery.BatchProcessor
         var instanceState = (this.InstanceModelManager.GetInstanceModel(instanceId) as DiscoveryInstanceModel).InstanceState;
         var runState = instanceState.RunState;
 
-        if (runState == RunStateEnum.Evaluating || runState == RunStateEnum.Running)
+        if (runState == RunStateEnum.DryRun || runState == RunStateEnum.Running)
         {
           // Cannot modify the configuration while it's being run.
           throw new Exception("Cannot change settings. Currently running scenario or evaluation.");
@@ -722,7 +723,7 @@ namespace CyviRel.Discovery.BatchProcessor
         // Run the internal validations
         foreach (var finding in this.ValidateConfiguration(operationContext, instanceId, ConfigurationNew))
         {
-          if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
+          if (finding.Type == SolviVio.Configuration.ValidationFindingType.Error || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
             throw new ApplicationException($"Configuration has errors: {finding.Description}");
         }
 
@@ -786,7 +787,7 @@ namespace CyviRel.Discovery.BatchProcessor
       this.ValidateBusinessScenarioConfiguration(model2, configuration);
       foreach (var finding in this.GetValidationFindings(operationContext, instanceId, configuration))
       {
-        if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
+        if (finding.Type == SolviVio.Configuration.ValidationFindingType.Error || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
           throw new ApplicationException($"Configuration error: {finding.Description}");
       }
       // State is reset only after every validation has passed, so a rejected configuration leaves
@@ -1030,20 +1031,20 @@ namespace CyviRel.Discovery.BatchProcessor
 
         // Bring back to actual state.
         if (instanceModel.State.RunState == RunStateEnum.Running
-              || instanceModel.State.RunState == RunStateEnum.Evaluating)
+              || instanceModel.State.RunState == RunStateEnum.DryRun)
         {
-          var vaultScanMechanism = (config.TargetConfiguration as TargetConfiguration).VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.UseAppTask;
+          var vaultScanMechanism = (config.TargetConfiguration as TargetConfiguration).VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
 
           // If the vault object retrieval is implemented as app task, it is not started at this point,
           // no need to resume.
-          var isEvaluation = instanceModel.State.RunState == RunStateEnum.Evaluating;
+          var isEvaluation = instanceModel.State.RunState == RunStateEnum.DryRun;
 
           appIsRunning = true;
           // App-task retrieval is resumed by the vault-resume timer instead, and evaluations
           // re-register nothing here.
           if (!isEvaluation && !vaultScanMechanism)
           {
-            var isMonitorOverWait = instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.MonitorWaitThenOver;
+            var isMonitorOverWait = instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.RunIndefinitely;
 
             if (instanceModel.State.ScenarioState.ManagedRetrievalCompletionTime == DateTime.MinValue)
             {
@@ -1110,7 +1111,7 @@ namespace CyviRel.Discovery.BatchProcessor
             continue;
           }
 
-          if (instanceModel.State.RunState != RunStateEnum.Running && instanceModel.State.RunState != RunStateEnum.Evaluating)
+          if (instanceModel.State.RunState != RunStateEnum.Running && instanceModel.State.RunState != RunStateEnum.DryRun)
           {
             continue;
           }
@@ -1118,7 +1119,7 @@ namespace CyviRel.Discovery.BatchProcessor
           // A fresh token source is created so that the resumed work is not seen as already
           // cancelled.
           instanceModel.CancellationTokenSource = new CancellationTokenSource();
-          var vaultScanMechanism = (configuration.TargetConfiguration as TargetConfiguration).VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.UseAppTask;
+          var vaultScanMechanism = (configuration.TargetConfiguration as TargetConfiguration).VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
 
           if (!vaultScanMechanism)
           {
@@ -1235,8 +1236,8 @@ namespace CyviRel.Discovery.BatchProcessor
 
             var configuredTargetConfiguration = configuration.TargetConfiguration as TargetConfiguration;
 
-            var useManagedCrawler = configuredTargetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.ManagedCrawler;
-            var useAppTask = configuredTargetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.UseAppTask;
+            var useManagedCrawler = configuredTargetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.RepositoryCrawler;
+            var useAppTask = configuredTargetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
 
             // In crawler mode only the main node with live indexers can judge completion.
             if (useManagedCrawler)
@@ -1262,12 +1263,12 @@ namespace CyviRel.Discovery.BatchProcessor
               continue;
             }
 
-            var isEvaluation = instanceModelProperties.RunState == RunStateEnum.Evaluating;
+            var isEvaluation = instanceModelProperties.RunState == RunStateEnum.DryRun;
             // A scenario in MonitorLoop never finishes, so it is skipped. An evaluation is always
             // checked.
-            var indexerRunsForever = !isEvaluation && configuration.ExecutionMode == ExecutionModeType.MonitorLoop;
+            var indexerRunsForever = !isEvaluation && configuration.ExecutionMode == ExecutionModeType.RunIndefinitely;
 
-            if (instanceModelProperties.RunState != RunStateEnum.Evaluating
+            if (instanceModelProperties.RunState != RunStateEnum.DryRun
                   && instanceModelProperties.RunState != RunStateEnum.Running)
             {
               instanceModel.Logger?.Trace($"Skip status check: ignored run state.");
@@ -1420,7 +1421,7 @@ namespace CyviRel.Discovery.BatchProcessor
       switch (instanceModel.State.RunState)
       {
         case RunStateEnum.Running:
-        case RunStateEnum.Evaluating:
+        case RunStateEnum.DryRun:
           break;
         default:
           instanceModel.Logger?.Trace($"Instance not active (runState={instanceModel.State.RunState}); skipping.");
@@ -1583,7 +1584,7 @@ namespace CyviRel.Discovery.BatchProcessor
     {
       var instanceState = instanceModel.InstanceState;
       var scenarioState = instanceState.ScenarioState as DiscoveryScenarioState;
-      var appIsEvaluatingCompleted = instanceState.RunState == RunStateEnum.Evaluating;
+      var appIsEvaluatingCompleted = instanceState.RunState == RunStateEnum.DryRun;
       var appIsRunningCompleted = instanceState.RunState == RunStateEnum.Running;
 
       instanceModel.Logger?.Trace($"FinishScenario started...");
@@ -1672,7 +1673,7 @@ namespace CyviRel.Discovery.BatchProcessor
               && !currentDisplayName.Equals(newConfiguration.DisplayName.ToLowerInvariant()))
         {
           results.Add(new SolviVio.Configuration.ValidationFinding(
-            SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
+            SolviVio.Configuration.ValidationFindingType.Error,
             "Declaration",
             "Display Name",
             "Configuration",
@@ -1688,7 +1689,7 @@ namespace CyviRel.Discovery.BatchProcessor
               || newConfiguration.DisplayName.Equals("<New Configuration>"))
         {
           results.Add(new SolviVio.Configuration.ValidationFinding(
-                SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved,
+                SolviVio.Configuration.ValidationFindingType.Error,
                 "Declaration",
                 "Instance Display Name",
                 "Configuration",
@@ -1915,7 +1916,7 @@ namespace CyviRel.Discovery.BatchProcessor
       lock (instanceModel.LockObject)
       {
         instanceModel.ResetInstanceState();
-        instanceModel.State.PauseOrigin = RunStateEnum.Evaluating;
+        instanceModel.State.PauseOrigin = RunStateEnum.DryRun;
         instanceModel.State.EvaluationState.StartTime = DateTime.UtcNow;
       }
 
@@ -1960,7 +1961,7 @@ namespace CyviRel.Discovery.BatchProcessor
       }
 
       // Processors are registered before Run, so objects queued by retrieval have somewhere to go.
-      if (instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.MonitorWaitThenOver)
+      if (instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.RunIndefinitely)
       {
         instanceModel.RegisterConcurrentProcessors(this.ApplicationContext, 0);
       }
@@ -2035,10 +2036,10 @@ namespace CyviRel.Discovery.BatchProcessor
             .Send();
 
       var useTask = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism ==
-                      VaultObjectRetrievalMechanism.UseAppTask;
+                      VaultObjectRetrievalMechanism.SearchOperations;
 
       var useManaged = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism ==
-                       VaultObjectRetrievalMechanism.ManagedCrawler;
+                       VaultObjectRetrievalMechanism.RepositoryCrawler;
 
       var vaultScanEnabled = targetConfiguration.VaultIndexingConfiguration.VaultScanEnabled;
 
@@ -2077,7 +2078,7 @@ namespace CyviRel.Discovery.BatchProcessor
         {
           lock (instanceModel.LockObject)
           {
-            instanceState.RunState = RunStateEnum.Evaluating;
+            instanceState.RunState = RunStateEnum.DryRun;
           }
         }
         else if (!indexerWillRun)
@@ -2121,7 +2122,7 @@ namespace CyviRel.Discovery.BatchProcessor
         {
           lock (instanceModel.LockObject)
           {
-            instanceState.RunState = RunStateEnum.Evaluating;
+            instanceState.RunState = RunStateEnum.DryRun;
           }
         }
         else if (!indexerWillRun)
@@ -2245,14 +2246,14 @@ namespace CyviRel.Discovery.BatchProcessor
       }
 
       // target scenario
-      var runStateWasEvaluation = instanceModel.State.RunState == RunStateEnum.Evaluating;
+      var runStateWasEvaluation = instanceModel.State.RunState == RunStateEnum.DryRun;
 
       var instanceState = instanceModel.InstanceState;
 
       var targetConfiguration = configuration.TargetConfiguration as TargetConfiguration;
 
-      var useTask = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.UseAppTask;
-      var useManaged = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.ManagedCrawler;
+      var useTask = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
+      var useManaged = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.RepositoryCrawler;
 
 
       var vaultScanEnabled = targetConfiguration.VaultIndexingConfiguration.VaultScanEnabled;
@@ -2273,7 +2274,7 @@ namespace CyviRel.Discovery.BatchProcessor
       // Processors are registered only for scenarios. Evaluations queue no analysis.
       if (!runStateWasEvaluation)
       {
-        var isMonitorOverWait = instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.MonitorWaitThenOver;
+        var isMonitorOverWait = instanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.RunIndefinitely;
 
         if (instanceModel.State.ScenarioState.ManagedRetrievalCompletionTime == DateTime.MinValue
             && isMonitorOverWait)
@@ -2524,7 +2525,7 @@ namespace CyviRel.Discovery.BatchProcessor
           var strategy = configuration.ScenarioExtractMetadataConfiguration.VaultAppOrProperty;
           switch (strategy)
           {
-            case ExtractMetadataScenario.PROPERTY_VALUE_SELECTION:
+            case ExtractMetadataScenario.Property:
               foreach (var propertySelection in configuration.ScenarioExtractMetadataConfiguration.PropertySelectionScenario)
               {
                 foreach (var vaultAppSelection in propertySelection.VaultApps)
@@ -2534,7 +2535,7 @@ namespace CyviRel.Discovery.BatchProcessor
                 }
               }
               break;
-            case ExtractMetadataScenario.VAULT_APP_PROPERTY_SELECTION:
+            case ExtractMetadataScenario.VaultApplication:
               foreach (var vaultAppSelection in configuration.ScenarioExtractMetadataConfiguration.VaultAppScenario)
               {
                 vaultAppGuids.Add(WellKnownVaultApps.GetGuidByVaultAppIdentifier(vaultAppSelection.VaultAppName));

@@ -90,7 +90,7 @@ namespace CyviRel.Discovery.BatchProcessor
                 || ObjectType == CyviRel.BatchProcessor.Configuration.ObjectType.Both)
                 && ( VaultConfiguration.Enabled
                         && (VaultConfiguration as CyviRel.BatchProcessor.Configuration.VaultIndexingConfiguration).VaultRetrievalMechanism == 
-                            CyviRel.BatchProcessor.Configuration.VaultObjectRetrievalMechanism.Crawler))
+                            CyviRel.BatchProcessor.Configuration.VaultObjectRetrievalMechanism.RepositoryCrawler))
             {
                 return true;
             }
@@ -113,7 +113,7 @@ namespace CyviRel.Discovery.BatchProcessor
             if (ObjectType == CyviRel.BatchProcessor.Configuration.ObjectType.Unspecified)
             {
                 yield return new ValidationFinding(
-                    ValidationFindingType.InvalidConfiguration,
+                    ValidationFindingType.Error,
                     "Declaration",
                     "Target Repository",
                     "Configuration",

@@ -1,3 +1,4 @@
+using CommandHelper = CyviRel.Discovery.Helpers.CommandHelper;
 using CyviRel.AIVaultAppFramework.Models;
 using CyviRel.BatchProcessor.Components.Interfaces;
 using CyviRel.BatchProcessor.Components.State;
@@ -161,7 +162,7 @@ namespace CyviRel.Discovery.Dashboards
 							current += $" (Started at {startTimeStr})";
 						}
 						break;
-					case RunStateEnum.Error:
+					case RunStateEnum.PausedDueToError:
 						current += "Stopped (Error)";
 						break;
 					case RunStateEnum.Running:

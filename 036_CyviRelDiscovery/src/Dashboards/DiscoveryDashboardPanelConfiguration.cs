@@ -96,9 +96,9 @@ namespace CyviRel.Discovery.Dashboards
 
             // Initializing and failed domains are reported as disabled too, and then the
             // repository note is skipped.
-            if (domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.DomainStatusDisabled ||
-                domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.DomainStatusConfigurationFailed ||
-                domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.DomainStatusInitializing)
+            if (domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.Disabled ||
+                domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.Error ||
+                domainStatusSummary.Status == global::SolviVio.Configuration.Domain.DomainStatus.Warning)
             {
                 configurationContent.Add("NOTE", "Instance is disabled");
             }

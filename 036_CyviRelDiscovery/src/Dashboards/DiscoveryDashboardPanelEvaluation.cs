@@ -47,7 +47,7 @@ namespace CyviRel.Discovery.Dashboards
             // While the evaluation is working, the only button is Cancel. Otherwise there is
             // always exactly one Start button, enabled or not.
             var buttons = new List<ActionButtonModel>();
-            if (dState.RunState == RunStateEnum.Working)
+            if (dState.RunState == RunStateEnum.Running)
                 buttons.Add(new ActionButtonModel { Class = "command", Command = CommandHelper.GetActionCommand("StopEvaluation"), Label = "Cancel" });
             else
             {
@@ -57,9 +57,9 @@ namespace CyviRel.Discovery.Dashboards
                 if ((dState.RunState == RunStateEnum.Running              ||
                     dState.RunState == RunStateEnum.Paused                ||
                     dState.RunState == RunStateEnum.Interrupted           ||
-                    domainStatus.Status == DomainStatus.Faulted           ||
+                    domainStatus.Status == DomainStatus.Error           ||
                     domainStatus.Status == DomainStatus.Disabled          ||
-                    domainStatus.Status == DomainStatus.AwaitingConfig)   ||
+                    domainStatus.Status == DomainStatus.Warning)   ||
                     configHasErrors                                       ||
                     !atLeastOneRepoIsActive                               ||
                     crawlerCantRun)
@@ -73,7 +73,7 @@ namespace CyviRel.Discovery.Dashboards
             // evaluation reads as not applicable.
             if (!enabled || dState.RunState == RunStateEnum.Running || dState.RunState == RunStateEnum.Paused)
                 circleClass += "circle-grey";
-            else if (dState.RunState == RunStateEnum.Working)
+            else if (dState.RunState == RunStateEnum.Running)
                 circleClass += "circle-blue";
             else
             {
@@ -98,7 +98,7 @@ namespace CyviRel.Discovery.Dashboards
             var evaluationStateMessages = new Dictionary<string, string>();
             // A faulted domain overrides every other status line, and the error description is
             // appended verbatim.
-            if (domainStatus.Status == DomainStatus.Faulted)
+            if (domainStatus.Status == DomainStatus.Error)
                 evaluationStateMessages.Add("Status", "Check configuration and/or log messages for errors. Reported error: " + domainStatus.Description);
             else if (eState.StartTime == DateTime.MinValue)
                 evaluationStateMessages.Add("Status", "Click Start to create a preliminary evaluation of the source files.");
@@ -106,7 +106,7 @@ namespace CyviRel.Discovery.Dashboards
             {
                 // The completed summary is shown only when no evaluation is in progress, so
                 // re-running replaces it with the spinner.
-                if (dState.RunState != RunStateEnum.Working && eState.CompletionTime != DateTime.MinValue)
+                if (dState.RunState != RunStateEnum.Running && eState.CompletionTime != DateTime.MinValue)
                 {
                     var startOverMessage = "Evaluation completed";
                     startOverMessage += $" ({eState.Count} found, ";
@@ -123,7 +123,7 @@ namespace CyviRel.Discovery.Dashboards
 
                     // Started but not yet Working means the evaluation has been requested and not
                     // picked up, so a plain message replaces the spinner.
-                    if (dState.RunState != RunStateEnum.Working)
+                    if (dState.RunState != RunStateEnum.Running)
                         evaluationStateMessages.Add("Status", "Starting the evaluation..." ?? "");
                     else
                     {

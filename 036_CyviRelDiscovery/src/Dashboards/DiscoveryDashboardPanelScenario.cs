@@ -1,3 +1,5 @@
+using FormatHelper = CyviRel.Discovery.Helpers.FormatHelper;
+using CommandHelper = CyviRel.Discovery.Helpers.CommandHelper;
 using System.Collections.Generic;
 using CyviRel.Discovery.BatchProcessor.Components;
 using CyviRel.Discovery.Helpers;
@@ -47,7 +49,7 @@ namespace CyviRel.Discovery.Dashboards
             // A completed evaluation that found nothing does not count as post-evaluation, so no
             // "x / 0" fraction is shown.
             bool postEvaluation = dState.EvaluationState.CompletionTime != System.DateTime.MinValue && processedObjectCount > 0;
-            bool isEvaluation = instanceModel.State.RunState == RunStateEnum.Working ? true : false;
+            bool isEvaluation = instanceModel.State.RunState == RunStateEnum.Running ? true : false;
 
             // A missing configuration is treated as run-indefinitely, which hides the rate line
             // below.
@@ -65,9 +67,9 @@ namespace CyviRel.Discovery.Dashboards
             var buttons = new List<ActionButtonModel>();
             // Health and configuration problems reduce the controls to a single inert Start
             // button, whatever the run state.
-            if (domainStatus.Status == DomainStatus.Faulted            ||
+            if (domainStatus.Status == DomainStatus.Error            ||
                 domainStatus.Status == DomainStatus.Disabled           ||
-                domainStatus.Status == DomainStatus.AwaitingConfig     ||
+                domainStatus.Status == DomainStatus.Warning     ||
                 configHasErrors					                       ||
 				!atLeastOneRepoIsActive                                ||
                 crawlerCantRun)
@@ -110,7 +112,7 @@ namespace CyviRel.Discovery.Dashboards
                         break;
                     // During an evaluation the scenario cannot be started, so Start is shown
                     // inert.
-                    case RunStateEnum.Working:
+                    case RunStateEnum.Running:
                         buttons.Add(new ActionButtonModel { Class = "", Command = null, Label = "Start" });
                         break;
                     default:
@@ -136,7 +138,7 @@ namespace CyviRel.Discovery.Dashboards
             // create info for the main status
             string error = null;
             var scenarioStateMessages = new Dictionary<string, string>();
-            if (instanceData.DomainStatusSummary.Status == DomainStatus.Faulted)
+            if (instanceData.DomainStatusSummary.Status == DomainStatus.Error)
                 error = instanceData.DomainStatusSummary.Description;
             else
             {

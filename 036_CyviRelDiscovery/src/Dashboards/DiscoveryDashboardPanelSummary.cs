@@ -1,3 +1,5 @@
+using FormatHelper = CyviRel.Discovery.Helpers.FormatHelper;
+using CommandHelper = CyviRel.Discovery.Helpers.CommandHelper;
 using Discovery.PageRender;
 using Discovery.PageRender.Models;
 using CyviRel.BatchProcessor.Components.Interfaces;
@@ -33,7 +35,7 @@ namespace CyviRel.Discovery.Dashboards
             var scState = dState.ScenarioState as DiscoveryScenarioState;
             if (instanceModel != null)
             {
-                isEvaluation = dState.RunState == RunStateEnum.Working ? true : false;
+                isEvaluation = dState.RunState == RunStateEnum.Running ? true : false;
                 postEvaluation = dState.EvaluationState.CompletionTime != DateTime.MinValue ? true : false;
             }
 
@@ -49,11 +51,11 @@ namespace CyviRel.Discovery.Dashboards
                 case DomainStatus.Disabled:
                     circleClass += "circle-grey";
                     break;
-                case DomainStatus.Faulted:
+                case DomainStatus.Error:
                     circleClass += "circle-red";
                     error = instanceData.DomainStatusSummary.Description;
                     break;
-                case DomainStatus.NotConfigured:
+                case DomainStatus.Warning:
                 default:
                     circleClass += "circle-green";
                     enabled = true;
@@ -62,7 +64,7 @@ namespace CyviRel.Discovery.Dashboards
 
             // Removal is offered only when nothing is in progress. A completed Running job is
             // treated as removable.
-            bool runIndefinitely = dState.RunState == RunStateEnum.Working ||
+            bool runIndefinitely = dState.RunState == RunStateEnum.Running ||
                                    (dState.RunState == RunStateEnum.Running && !dState.JobComplete) ||
                                    dState.RunState == RunStateEnum.Paused;
 
@@ -77,7 +79,7 @@ namespace CyviRel.Discovery.Dashboards
             bool scenarioIsActive = !dState.JobComplete && (scenarioIsRunning || scenarioIsPaused);
 
             // This reads the state through IInstanceModel.State rather than dState.
-            bool showEvaluationSpinner = instanceModel.State.RunState == RunStateEnum.Working ? true : false;
+            bool showEvaluationSpinner = instanceModel.State.RunState == RunStateEnum.Running ? true : false;
 
             bool tasksBeingWorked = dState.TasksRemaining != 0 ? true : false;
 

@@ -38,7 +38,37 @@ namespace CyviRel.BatchProcessor.Components.State
 		/// <summary>
 		/// The run was stopped by the user.
 		/// </summary>
-		Stopped
+		Stopped,
+
+		/// <summary>
+		/// The run is starting up.
+		/// </summary>
+		Initializing,
+
+		/// <summary>
+		/// The run was cut off before it completed (for example by a restart).
+		/// </summary>
+		Interrupted,
+
+		/// <summary>
+		/// Processing is switched off on this node.
+		/// </summary>
+		Off,
+
+		/// <summary>
+		/// This node runs the instance's processing (the main node).
+		/// </summary>
+		NODE_ACTIVE,
+
+		/// <summary>
+		/// Another node runs the instance's processing.
+		/// </summary>
+		NODE_INACTIVE,
+
+		/// <summary>
+		/// This node runs the instance's processing when asked to.
+		/// </summary>
+		NODE_ON_DEMAND
 	}
 
 

@@ -50,7 +50,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                 case BatchScenarioType.ScenarioType.CategorizationByPhrases:
                     // Phrase matching has no scenario-specific filter. Its suggestions are only
                     // cut at the Low confidence threshold.
-                    return SuggestionFilteringHelper.FilterByConfidenceThreshold( vault, metadataResult, ovaps, ConfidenceThreshold.Low );
+                    return SuggestionFilteringHelper.FilterByConfidenceThreshold( vault, metadataResult, ovaps, ConfidenceThreshold.AcceptAnyConfidence );
 
                 // PiiAnalysis, None and Custom get no filtering, and every suggestion passes
                 // through.

@@ -67,19 +67,19 @@ namespace CyviRel.Discovery.BatchProcessor.Components
 
             //Check if the config is asking for a Vault (Custom) Indexer
             var targetConfiguration = configuration.TargetConfiguration as TargetConfiguration;
-            bool managedContentIndexer = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.NodeAgnostic;
-            bool unmanagedContentIndexer = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SingleNodeOnly;
+            bool managedContentIndexer = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.RepositoryCrawler;
+            bool unmanagedContentIndexer = targetConfiguration.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
 
             var externalRepositoryIndexingConfigurations = targetConfiguration.ExternalRepositoryIndexingConfigurations;
-            bool vaultIndexerNeeded = (targetConfiguration.VaultIndexingConfiguration.VaultScanEnabled && targetConfiguration.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.OnlyExternalFiles) && managedContentIndexer;
+            bool vaultIndexerNeeded = (targetConfiguration.VaultIndexingConfiguration.VaultScanEnabled && targetConfiguration.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.Unmanaged) && managedContentIndexer;
             // Empty object sets are reported only for on-demand runs, whether on-demand comes from
             // the node state or from the execution mode.
-            bool notifyEmptyObjectSets = discoveryInstanceModel.State.RunState == RunStateEnum.NODE_ON_DEMAND || discoveryInstanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.OnDemand;
+            bool notifyEmptyObjectSets = discoveryInstanceModel.State.RunState == RunStateEnum.NODE_ON_DEMAND || discoveryInstanceModel.ConfigCanBeNull.ExecutionMode == ExecutionModeType.PauseAfterAnalyzingCurrentBatch;
 
             bool managedRepositoryIndexerNeeded = externalRepositoryIndexingConfigurations.Any
             (
                 extRepIndexingConf => extRepIndexingConf?.ScanEnabled == true
-                && targetConfiguration.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.OnlyManagedContent
+                && targetConfiguration.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.Managed
             );
 
             // Precedence is (vaultIndexerNeeded && !unmanagedContentIndexer) ||
@@ -244,7 +244,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                     var targetConfig = config.TargetConfiguration as TargetConfiguration;
 
                     //One Vault indexer if vault scan enabled.
-                    if (targetConfig.VaultIndexingConfiguration.VaultScanEnabled && targetConfig.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.OnlyExternalFiles)
+                    if (targetConfig.VaultIndexingConfiguration.VaultScanEnabled && targetConfig.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.Unmanaged)
                     {
                         var indexerId = $"{InstanceId}_{indexerCounter++}";
                         instanceModel.Logger?.Trace($"Creating vault indexer {indexerId} for managed content.");
@@ -259,7 +259,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                         Indexers.Add(vaultIndexer);
                     }
                     //One repository indexer per repository defined in the config.
-                    if (targetConfig.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.OnlyManagedContent)
+                    if (targetConfig.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.Managed)
                     {
                         foreach (var currentExternalRepositoryConfig in targetConfig.ExternalRepositoryIndexingConfigurations)
                         {

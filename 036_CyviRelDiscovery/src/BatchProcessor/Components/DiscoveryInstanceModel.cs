@@ -423,8 +423,8 @@ namespace CyviRel.Discovery.BatchProcessor.Components
             bool isVaultScanEnabled = targetConfig.VaultIndexingConfiguration.VaultScanEnabled;
 
             //Check if indexing and scanning should occur on a single, designated server (Default: NodeAgnostic)
-            bool isVaultSingleNodeOnly = targetConfig.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SingleNodeOnly;
-            bool isVaultNodeAgnostic = targetConfig.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.NodeAgnostic;
+            bool isVaultSingleNodeOnly = targetConfig.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.SearchOperations;
+            bool isVaultNodeAgnostic = targetConfig.VaultIndexingConfiguration.VaultRetrievalMechanism == VaultObjectRetrievalMechanism.RepositoryCrawler;
 
             //Check if the server that we are in is the main node (or not).
             if (isVaultSingleNodeOnly)

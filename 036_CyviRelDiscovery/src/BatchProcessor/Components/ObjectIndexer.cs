@@ -168,7 +168,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
             return;
          }
 
-         bool isEvaluating = instanceModel.State.RunState == RunStateEnum.Evaluating;
+         bool isEvaluating = instanceModel.State.RunState == RunStateEnum.DryRun;
          // The target is looked up by TargetName in the target states of the phase that is
          // running; an unknown target ignores the batch.
          var targetState = (isEvaluating ? instanceModel.State.EvaluationState.TargetStates : instanceModel.State.ScenarioState.TargetStates).GetTarget(TargetName);
@@ -275,7 +275,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
 
                      // Automatic classification handles only single-file documents; multi-file
                      // ones are skipped but, unlike filtered objects, are not recorded.
-                     if (!objEntry.VersionData.SingleFile && config.Scenario == BatchScenarioType.ScenarioType.Automatic)
+                     if (!objEntry.VersionData.SingleFile && config.Scenario == BatchScenarioType.ScenarioType.AutoClassification)
                      {
                         innerLogContext?.Info($"Skipping: Auto classification for multi-file document");
                         continue;
@@ -422,7 +422,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
             else
             {
                // Reevaluate if we were evaluating
-               if (instanceState.PauseOrigin == RunStateEnum.Evaluating)
+               if (instanceState.PauseOrigin == RunStateEnum.DryRun)
                {
                   // A pause that came from evaluation restarts evaluation instead of setting the
                   // resume flag.

@@ -112,7 +112,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     {
                         new Variable()
                         {
-                            Type = VariableItemType.AIMetadataExtractorComponentInvocation,
+                            Type = VariableItemType.RequestedValuesFromOtherService,
                             VariableName = "$Classification",
                             MetadataExtractorComponentAlias = "MF_SMART_CLASSIFIER",
                             ProviderInvokeConfigurationItems = new List<RequestTermSetting>() { request }
@@ -182,11 +182,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         new CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.Action
                         {
                             // An asserted value is added to a property value
-                            Type = ActionItemType.AssertValue,
+                            Type = ActionItemType.SuggestMetadata,
                             // The asserted value is read from the result of the Smart Classifier (predicted class)
-                            MetadataValue = new VariableValue() { Type = MfVariableOrDataType.AIResult, SettingReferenceValue = "$Classification" },
+                            MetadataValue = new VariableValue() { Type = MfVariableOrDataType.ValuesOfExistingVariable, SettingReferenceValue = "$Classification" },
                             // The confidence used on the new suggestion, typically certain
-                            MetadataValueConfidence = AssertedConfidence.Certain,
+                            MetadataValueConfidence = AssertedConfidence.FactConfidence,
                             // A temporary suggestion is made that can later be used as a property value
                             MetadataTerm = string.Format("PredictedClass{0}", propDefId)
                         }
@@ -214,11 +214,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         new CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.Action
                         {
                             // An asserted value is added to a property value
-                            Type = ActionItemType.AssertValue,
+                            Type = ActionItemType.SuggestMetadata,
                             // The asserted value is the configured default value list item
-                            MetadataValue = new VariableValue() { Type = MfVariableOrDataType.ValueListItem, ValueList = new ValueListSelection() { ValueList = valueListId, ValueListItems = new List<MFIdentifier>() { defaultPredictResult.ID } } },
+                            MetadataValue = new VariableValue() { Type = MfVariableOrDataType.StaticValueListValues, ValueList = new ValueListSelection() { ValueList = valueListId, ValueListItems = new List<MFIdentifier>() { defaultPredictResult.ID } } },
                             // The confidence used on the new suggestion
-                            MetadataValueConfidence = AssertedConfidence.Assumption,
+                            MetadataValueConfidence = AssertedConfidence.ModerateConfidence,
                             // A temporary suggestion is made that can later be used as a property value
                             MetadataTerm = string.Format("{0}{1}", DefaultPredictedClass, propDefId)
                         }
@@ -235,9 +235,9 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             BatchAction batchAction = new BatchAction
             {
                 // Properties will be asserted
-                Type = BatchActionType.WriteObject,
+                Type = BatchActionType.SetMetadata,
                 // If a suggestion already exists what should the system do?
-                DealWithMultipleValues = DealWithMultipleValuesType.Add,
+                DealWithMultipleValues = DealWithMultipleValuesType.SetAllValuesWhenApplicableWithoutDuplicates,
                 PropertyValueMappings = new List<Mapping>()
                                 {
                                     // Assert the value to the specified property using the pre-defined suggestion

@@ -152,7 +152,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 		[Security(
 			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
 		)]
-		public ConfidenceThreshold Threshold { get; set; } = ConfidenceThreshold.Medium;
+		public ConfidenceThreshold Threshold { get; set; } = ConfidenceThreshold.AcceptModerateOrHigherConfidence;
 
 		/// <summary>
 		/// Filter the suggestions to throw away 
@@ -184,7 +184,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 					// helper calls can read them back through the TryGet methods.
 					suggestion.CustomData["PropertyDefId"] = propDef.ID.ToString();
 					suggestion.CustomData["PropertyDefType"] = ((int)propDef.DataType).ToString();
-					suggestion.CustomData["MultipleSuggestionsStrategy"] = ((int)MultipleSuggestionsStrategy.LimitCount).ToString();
+					suggestion.CustomData["MultipleSuggestionsStrategy"] = ((int)MultipleSuggestionsStrategy.ShowBest).ToString();
 					suggestionChoices = SuggestionFilteringHelper.AddCustomDataType(propDef, suggestion, suggestionChoices);
 				}
 
@@ -200,7 +200,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 					// above.
 					suggestion.CustomData["PropertyDefId"] = classPropertyDefId.ToString();
 					suggestion.CustomData["PropertyDefType"] = ((int)propDef.DataType).ToString();
-					suggestion.CustomData["MultipleSuggestionsStrategy"] = ((int)MultipleSuggestionsStrategy.LimitCount).ToString();
+					suggestion.CustomData["MultipleSuggestionsStrategy"] = ((int)MultipleSuggestionsStrategy.ShowBest).ToString();
 					suggestionChoices = SuggestionFilteringHelper.AddCustomDataType(propDef, suggestion, suggestionChoices);
 				}
 			}

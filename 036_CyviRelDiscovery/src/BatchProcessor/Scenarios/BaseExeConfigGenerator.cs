@@ -109,7 +109,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             switch (phraseRule.TargetDocPart)
             {
                 case CustomRuleType.AnalyzeObjectFileContent:
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(phraseString);
                         // For example, a negated regex rule on content with phrase abc yields
@@ -124,7 +124,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     // variable below is still registered.
                     break;
                 case CustomRuleType.AnalyzeObjectTitle:
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(phraseString);
                         customBoolExpAndTerms.Add(signNot + "Matches($DocumentTitle,\"" + phraseString + "\")");
@@ -135,7 +135,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     }
                     break;
                 case CustomRuleType.AnalyzeObjectFilepathIfAvailable:
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(phraseString);
                         customBoolExpAndTerms.Add(signNot + "Matches($DocumentPath,\"" + phraseString + "\")");
@@ -146,7 +146,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     }
                     break;
                 case CustomRuleType.AnalyzeAll:
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(phraseString);
                         customBoolExpAndTerms.Add(signNot + "Matches($DocumentAll,\"" + phraseString + "\")");

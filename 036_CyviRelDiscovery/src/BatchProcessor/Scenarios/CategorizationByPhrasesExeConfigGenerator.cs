@@ -140,17 +140,17 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
 					var assignVariableCategory = new global::CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.Action
 					{
-						Type = ActionItemType.AddMetadataValue,
+						Type = ActionItemType.SuggestMetadata,
 						MetadataValue = new VariableValue
 						{
-							Type = MfVariableOrDataType.MF_MultiSelectLookup,
+							Type = MfVariableOrDataType.StaticValueListValues,
 							ValueList = new ValueListSelection
 							{
 								ValueList = targetValueList,
 								ValueListItems = new List<MFIdentifier> { resolvedCategoryValueListItemId },
 							},
 						},
-						MetadataValueConfidence = AssertedConfidence.Confident,
+						MetadataValueConfidence = AssertedConfidence.HighConfidence,
 						MetadataTerm = "Category",
 					};
 					thenItems.ThenItem.Actions.Add(assignVariableCategory);
@@ -164,10 +164,10 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 			var batchAction = new global::CyviRel.BatchProcessor.ObjectAnalyzer.BatchAction();
 			bpConfiguration.Actions.Add(batchAction);
 
-			batchAction.Type = BatchActionType.AddOrAlterMetadata;
+			batchAction.Type = BatchActionType.SetMetadata;
 			// With a multi-select target, matches from several categories are added to the
 			// existing values rather than replacing them.
-			batchAction.DealWithMultipleValues = DealWithMultipleValuesType.ExtendValueListWithValues;
+			batchAction.DealWithMultipleValues = DealWithMultipleValuesType.SetAllValuesWhenApplicableWithoutDuplicates;
 			batchAction.PropertyValueMappings = new List<Mapping>();
 			// "Category" ties three places together: the action's MetadataTerm, this precondition
 			// and the mapping's SuggestionMappingTerm. Renaming one without the others breaks the

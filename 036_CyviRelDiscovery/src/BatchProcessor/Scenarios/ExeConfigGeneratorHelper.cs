@@ -35,7 +35,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 case CustomRuleType.AnalyzeObjectFilepathIfAvailable:
                     return new Variable
                     {
-                        Type = VariableItemType.CustomRule,
+                        Type = VariableItemType.CustomInformationExtractionRulesSpecifiedLocally,
                         VariableName = "$DocumentPath",
                         CustomRuleValue = new CustomRuleValue
                         {
@@ -47,7 +47,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 case CustomRuleType.AnalyzeObjectTitle:
                     return new Variable
                     {
-                        Type = VariableItemType.CustomRule,
+                        Type = VariableItemType.CustomInformationExtractionRulesSpecifiedLocally,
                         VariableName = "$DocumentTitle",
                         CustomRuleValue = new CustomRuleValue
                         {
@@ -59,7 +59,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 case CustomRuleType.AnalyzeObjectFileContent:
                     return new Variable
                     {
-                        Type = VariableItemType.CustomRule,
+                        Type = VariableItemType.CustomInformationExtractionRulesSpecifiedLocally,
                         VariableName = "$DocumentContent",
                         CustomRuleValue = new CustomRuleValue
                         {
@@ -71,7 +71,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 case CustomRuleType.AnalyzeAll:
                     return new Variable
                     {
-                        Type = VariableItemType.CustomRule,
+                        Type = VariableItemType.CustomInformationExtractionRulesSpecifiedLocally,
                         VariableName = "$DocumentAll",
                         CustomRuleValue = new CustomRuleValue
                         {
@@ -83,7 +83,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 default:
                     return new Variable
                     {
-                        Type = VariableItemType.CustomRule,
+                        Type = VariableItemType.CustomInformationExtractionRulesSpecifiedLocally,
                         VariableName = "$DocumentAll",
                         CustomRuleValue = new CustomRuleValue
                         {
@@ -120,7 +120,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             {
                 case CustomRuleType.AnalyzeObjectFileContent:
 
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         // Validation throws ApplicationException, so a bad pattern stops
                         // generation before any expression is returned.
@@ -133,7 +133,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     }
                     break;
                 case CustomRuleType.AnalyzeObjectTitle:
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(first);
                         expression = notOperator + "Matches($DocumentTitle,\"" + first + "\")";
@@ -144,7 +144,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     }
                     break;
                 case CustomRuleType.AnalyzeObjectFilepathIfAvailable:
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(first);
                         expression = notOperator + "Matches($DocumentPath,\"" + first + "\")";
@@ -156,7 +156,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     break;
                 case CustomRuleType.AnalyzeAll:
 
-                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.Regex)
+                    if (phraseRule.PhraseRuleSelection == BasePhraseRule.PhraseRule.RegexMatch)
                     {
                         ValidateRegex(first);
                         expression = notOperator + "Matches($DocumentAll,\"" + first + "\")";

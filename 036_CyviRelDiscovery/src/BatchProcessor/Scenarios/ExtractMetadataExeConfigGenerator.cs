@@ -110,11 +110,11 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
             var ba = new CyviRel.BatchProcessor.ObjectAnalyzer.BatchAction();
             cc.Actions.Add(ba);
-            ba.Type = BatchActionType.ApplyInformationExtractionRules;
+            ba.Type = BatchActionType.SetMetadata;
 
             // In vault-app mode, a name listed twice is added to RequiredVaultApps twice and gets
             // two variables with the same name.
-            if (configuration.VaultAppOrProperty == ExtractMetadataScenario.VaultApp)
+            if (configuration.VaultAppOrProperty == ExtractMetadataScenario.VaultApplication)
             {
                 foreach (VaultAppSelection selection in configuration.VaultAppScenario)
                 {
@@ -191,8 +191,8 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
             var ba2 = new CyviRel.BatchProcessor.ObjectAnalyzer.BatchAction();
             cc.Actions.Add(ba2);
-            ba2.Type = BatchActionType.ApplyPropertyValueSuggestions;
-            ba2.DealWithMultipleValues = DealWithMultipleValuesType.AllValues;
+            ba2.Type = BatchActionType.SetMetadata;
+            ba2.DealWithMultipleValues = DealWithMultipleValuesType.SetAllValuesWhenApplicableWithoutDuplicates;
             ba2.PropertyValueMappings = new List<CyviRel.BatchProcessor.ObjectAnalyzer.Mapping>();
             // Precondition and mapping term both use "Value", the MetadataTerm set by the
             // SuggestMetadata actions.

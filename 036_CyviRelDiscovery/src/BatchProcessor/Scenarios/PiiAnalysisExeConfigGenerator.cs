@@ -77,35 +77,35 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                         {
                             // The "Value" action below refers to "$Extractor", which must match
                             // the variable name added in CreateExecutableConfiguration.
-                            Type = ActionItemType.ON,
+                            Type = ActionItemType.SuggestMetadata,
                             MetadataValue = new VariableValue()
                             {
-                                Type = MfVariableOrDataType.StringValue,
+                                Type = MfVariableOrDataType.StaticTextValue,
                                 FixedStringValue = evidenceDescription
                             },
-                            MetadataValueConfidence = AssertedConfidence.SECONDARY_CONFIDENCE,
+                            MetadataValueConfidence = AssertedConfidence.ModerateConfidence,
                             MetadataTerm = "Evidence"
                         },
                         new Action()
                          {
-                            Type = ActionItemType.ON,
+                            Type = ActionItemType.SuggestMetadata,
                             MetadataValue = new VariableValue()
                             {
-                                Type = MfVariableOrDataType.NamedVariableReference,
+                                Type = MfVariableOrDataType.ValuesOfExistingVariable,
                                 SettingReferenceValue = "$Extractor"
                             },
-                            MetadataValueConfidence = AssertedConfidence.SECONDARY_CONFIDENCE,
+                            MetadataValueConfidence = AssertedConfidence.ModerateConfidence,
                             MetadataTerm = "Value"
                         },
                         new Action()
                         {
-                            Type = ActionItemType.ON,
+                            Type = ActionItemType.SuggestMetadata,
                             MetadataValue = new VariableValue()
                             {
-                                Type = MfVariableOrDataType.BoolValue,
+                                Type = MfVariableOrDataType.StaticBooleanValue,
                                 FixedBoolValue = true
                             },
-                            MetadataValueConfidence = AssertedConfidence.SECONDARY_CONFIDENCE,
+                            MetadataValueConfidence = AssertedConfidence.ModerateConfidence,
                             MetadataTerm = "True"
                         }
                     }
@@ -288,13 +288,13 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 customConfiguration.ParametrizedAnalysisItem.AnalysisItem.OnSuchItems.Add(PiiAddItem("PII(\"Number/Ibands\")", configuration.BankAccountConfiguration.Description));
                 reqSettings.Add(new RequestTermSetting()
                 {
-                    ConfidenceThreshold = ConfidenceThreshold.MEDIUM,
+                    ConfidenceThreshold = ConfidenceThreshold.AcceptModerateOrHigherConfidence,
                     TermName = "Number/Ibandn"
                 });
 
                 reqSettings.Add(new RequestTermSetting()
                 {
-                    ConfidenceThreshold = ConfidenceThreshold.MEDIUM,
+                    ConfidenceThreshold = ConfidenceThreshold.AcceptModerateOrHigherConfidence,
                     TermName = "Number/Ibands"
                 });
             }
@@ -306,7 +306,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                    PiiAddItem("PII(\"Number/CreditCard\")", configuration.CreditCardConfiguration.Description));
                 reqSettings.Add(new RequestTermSetting()
                 {
-                    ConfidenceThreshold = ConfidenceThreshold.MEDIUM,
+                    ConfidenceThreshold = ConfidenceThreshold.AcceptModerateOrHigherConfidence,
                     TermName = "Number/CreditCard"
                 });
             }
@@ -318,7 +318,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                    PiiAddItem("PII(\"Code/NationalIdentificationNumber\")", configuration.NinPersonConfiguration.Description));
                 reqSettings.Add(new RequestTermSetting()
                 {
-                    ConfidenceThreshold = ConfidenceThreshold.MEDIUM,
+                    ConfidenceThreshold = ConfidenceThreshold.AcceptModerateOrHigherConfidence,
                     TermName = "Code/NationalIdentificationNumber"
                 });
             }
@@ -369,7 +369,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                     // base custom extraction
                     reqSettings.Add(new RequestTermSetting()
                     {
-                        ConfidenceThreshold = ConfidenceThreshold.MEDIUM,
+                        ConfidenceThreshold = ConfidenceThreshold.AcceptModerateOrHigherConfidence,
                         TermName = category.EvidenceLabel
                     });
                 }
@@ -381,7 +381,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             // PiiAddItem.
             customConfiguration.ParametrizedAnalysisItem.AnalysisItem.Variables.Add(new Variable()
             {
-                Type = VariableItemType.ProviderCallVariable,
+                Type = VariableItemType.RequestedValuesFromOtherService,
                 VariableName = "$Extractor",
                 MetadataExtractorComponentAlias = "MF_CUSTOM_ENTITY_EXTRACTOR",
                 ProviderConfiguration = jsonConfig,
@@ -396,8 +396,8 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 // Refresh metadata card
                 var actionOnFacts = new BatchAction()
                 {
-                    Type = BatchActionType.REFRESH_METADATA_CARD,
-                    DealWithMultipleValues = DealWithMultipleValuesType.REPLACE_WITH_LATEST_FACT,
+                    Type = BatchActionType.SetMetadata,
+                    DealWithMultipleValues = DealWithMultipleValuesType.SetOnlyOneWithHighestConfidence,
                     PropertyValueMappings = new List<Mapping>(),
                     Precondition = "Evidence"
                 };
