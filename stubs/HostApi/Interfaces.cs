@@ -4,7 +4,7 @@ using System.Collections;
 
 namespace MFilesAPI
 {
-	public interface IVault
+	public partial interface IVault
 	{
 		VaultUserOperations UserOperations { get; }
 		VaultUserGroupOperations UserGroupOperations { get; }
