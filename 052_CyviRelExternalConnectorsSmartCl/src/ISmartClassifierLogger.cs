@@ -13,6 +13,6 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
         /// <param name="message">Message to add</param>
         /// <param name="verbosityOfThisMsg">Verbosity option to set as log level</param>
         /// <param name="addToDashboard">True if to add to dashboard, false if not</param>
-        void AddMsg(string message, VerbosityOptions verbosityOfThisMsg = VerbosityOptions.Errors, bool addToDashboard = false);
+        void AddMsg(string message, VerbosityOptions verbosityOfThisMsg = VerbosityOptions.Error, bool addToDashboard = false);
     }
 }

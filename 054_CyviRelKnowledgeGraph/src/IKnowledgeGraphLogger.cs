@@ -7,6 +7,6 @@ namespace CyviRel.KnowledgeGraph
 		/// <summary>
 		/// Dashboard verbosity defaults to null, left for the implementation to resolve.
 		/// </summary>
-		void AddMsg(string msg, VerbosityOptions logVerbosity = VerbosityOptions.BasicInfo, VerbosityOptions? dashboardVerbosity = null);
+		void AddMsg(string msg, VerbosityOptions logVerbosity = VerbosityOptions.Info, VerbosityOptions? dashboardVerbosity = null);
 	}
 }

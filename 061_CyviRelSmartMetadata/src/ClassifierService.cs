@@ -199,11 +199,11 @@ namespace CyviRel.SmartMetadata
 							{
 								// Text suggestions are logged as errors and are never picked as
 								// the class.
-								this.logger.AddMsg("Smart Classifier returned an outdated TextValueMetadataSuggestion", VerbosityOptions.Errors);
+								this.logger.AddMsg("Smart Classifier returned an outdated TextValueMetadataSuggestion", VerbosityOptions.Error);
 							}
 							else
 							{
-								this.logger.AddMsg("Smart Classifier returned an invalid suggestion type: " + metadataSuggestion.GetType()?.ToString(), VerbosityOptions.Errors);
+								this.logger.AddMsg("Smart Classifier returned an invalid suggestion type: " + metadataSuggestion.GetType()?.ToString(), VerbosityOptions.Error);
 							}
 						}
 
@@ -231,17 +231,17 @@ namespace CyviRel.SmartMetadata
                 // failure reason sent with the analytics event.
                 if (ex is InvalidComObjectException)
                 {
-					this.logger.AddExceptionMsg("COM error.", ex, VerbosityOptions.Debug, VerbosityOptions.Information);
+					this.logger.AddExceptionMsg("COM error.", ex, VerbosityOptions.Debug, VerbosityOptions.Info);
 					failureReason = "COM Error";
                 }
 				else if (ex is Extensibility.IntelligenceServices.Exceptions.IntelligenceServiceConfigurationException)
                 {
-					this.logger.AddMsg("Couldn't find class for object. Smart Classifier Background Tasks not configured.", VerbosityOptions.Information);
+					this.logger.AddMsg("Couldn't find class for object. Smart Classifier Background Tasks not configured.", VerbosityOptions.Info);
 					failureReason = "Class not found";
 				}
                 else
                 {
-					this.logger.AddExceptionMsg("Couldn't find class for object.", ex, VerbosityOptions.Information, VerbosityOptions.Information);
+					this.logger.AddExceptionMsg("Couldn't find class for object.", ex, VerbosityOptions.Info, VerbosityOptions.Info);
 					failureReason = "Class not found";
                 }
 				analyticsService.CreateEvent(AnalyticsEvents.InvokeClassifierFailure)

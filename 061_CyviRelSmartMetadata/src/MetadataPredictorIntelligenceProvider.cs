@@ -139,8 +139,8 @@ namespace CyviRel.SmartMetadata
             classifierService = new ClassifierService(application, this, this.analyticsService);
             valueListSynchronizer = new ValueListSynchronizer(this.parentService.ApplicationContext.PermanentVault, this.structureConfig, AddMsg, application);
 
-            AddMsg($"Instance name: {Name}", VerbosityOptions.Level1);
-            AddMsg("Created M-Files Smart Metadata provider.", VerbosityOptions.Level2);
+            AddMsg($"Instance name: {Name}", VerbosityOptions.Debug);
+            AddMsg("Created M-Files Smart Metadata provider.", VerbosityOptions.Info);
         }
 
         /// <summary>
@@ -246,12 +246,12 @@ namespace CyviRel.SmartMetadata
                 // Reported only now because the log object did not exist when the probe failed.
                 if (!string.IsNullOrWhiteSpace(pathSettingsIssue))
                 {
-                    AddDashboardMsg(pathSettingsIssue, VerbosityOptions.Level4);
-                    log.AddMsg(pathSettingsIssue, VerbosityOptions.Level4);
+                    AddDashboardMsg(pathSettingsIssue, VerbosityOptions.Error);
+                    log.AddMsg(pathSettingsIssue, VerbosityOptions.Error);
                 }
 
-                AddDashboardMsg("Logging to " + log.LogFilename, VerbosityOptions.Level2);
-                log.AddMsg("Logging to " + log.LogFilename, VerbosityOptions.Level2);
+                AddDashboardMsg("Logging to " + log.LogFilename, VerbosityOptions.Info);
+                log.AddMsg("Logging to " + log.LogFilename, VerbosityOptions.Info);
             }
             else
             {
@@ -269,7 +269,7 @@ namespace CyviRel.SmartMetadata
         {
             if (!string.IsNullOrEmpty(result.SystemError))
             {
-                AddMsg($"Smart Metadata Health Status: {result.SystemError}", VerbosityOptions.Level4);
+                AddMsg($"Smart Metadata Health Status: {result.SystemError}", VerbosityOptions.Error);
                 return;
             }
 
@@ -288,14 +288,14 @@ namespace CyviRel.SmartMetadata
             builder.AppendLine("M-Files Host Lookup: " + result.DnsStatus);
             builder.AppendLine("M-Files Test Response: " + result.RequestStatus);
 
-            var verbosity = VerbosityOptions.Level2;
+            var verbosity = VerbosityOptions.Info;
             if (result.PingStatus != "OK" || result.DnsStatus != "OK" || result.RequestStatus != "OK")
             {
-                verbosity = VerbosityOptions.Level4;
+                verbosity = VerbosityOptions.Error;
             }
             else if (result.PingRoundtripTime > 500)
             {
-                verbosity = VerbosityOptions.Level3;
+                verbosity = VerbosityOptions.Warning;
             }
 
             AddMsg(builder.ToString(), verbosity);
@@ -328,14 +328,14 @@ namespace CyviRel.SmartMetadata
             if (!CanExtractMetadata)
             {
                 string message = $"Metadata could not be automatically extracted. The M-Files Smart Metadata intelligence service is disabled or has an invalid configuration. Please use the M-Files Admin tool to review and correct the configuration in the vault {this.parentService.ApplicationContext.PermanentVault.Name} ({this.parentService.ApplicationContext.PermanentVault.GetGUID()}). Note that configuration issues may also result from changes in the vault metadata structure.";
-                AddMsg(message, VerbosityOptions.Level4);
+                AddMsg(message, VerbosityOptions.Error);
                 throw new ApplicationException(message);
             }
 
             if (!remoteService.IsAuthenticated)
             {
                 string message = "Metadata could not be automatically extracted. The M-Files Smart Metadata cloud service could not be reached. It is either offline or the service configuration is invalid.";
-                AddMsg(message, VerbosityOptions.Level4);
+                AddMsg(message, VerbosityOptions.Error);
                 throw new ApplicationException(message);
             }
 
@@ -345,7 +345,7 @@ namespace CyviRel.SmartMetadata
 
             try
             {
-                AddMsg("Checking existing metadata for class", VerbosityOptions.Level0);
+                AddMsg("Checking existing metadata for class", VerbosityOptions.Trace);
                 var remoteConfiguration = this.parentService.GetConfigurationMonitor(Name).ActiveRemoteConfiguration;
                 // Falls back to a conversion of the local configuration when the monitor has no
                 // active remote configuration yet.
@@ -376,7 +376,7 @@ namespace CyviRel.SmartMetadata
                 // cost.
                 var elapsed = stopwatch.Elapsed;
 
-                AddExceptionMsg("Extract metadata failed", ex, VerbosityOptions.Level4, VerbosityOptions.Level4);
+                AddExceptionMsg("Extract metadata failed", ex, VerbosityOptions.Error, VerbosityOptions.Error);
                 result.Cacheable = false;
 
                 analyticsService.CreateEvent(AnalyticsEvents.PredictFailure)
@@ -390,7 +390,7 @@ namespace CyviRel.SmartMetadata
             stopwatch.Stop();
             // Milliseconds are converted to seconds; for example 1500 ms is recorded as 1.5.
             DashboardData.UpdateAvgDuration(((double)stopwatch.ElapsedMilliseconds) / 1000.0);
-            AddMsg($"ExtractMetadata took {stopwatch.ElapsedMilliseconds}ms", VerbosityOptions.Level1);
+            AddMsg($"ExtractMetadata took {stopwatch.ElapsedMilliseconds}ms", VerbosityOptions.Debug);
 
             return result;
         }
@@ -406,7 +406,7 @@ namespace CyviRel.SmartMetadata
         /// </summary>
         private Dictionary<int, MetadataSuggestionDeclaration> GetMappingsByPropertyId()
         {
-            AddMsg("Determining valid property mappings.", VerbosityOptions.Level0);
+            AddMsg("Determining valid property mappings.", VerbosityOptions.Trace);
 
             var mappingsByPropertyId = new Dictionary<int, MetadataSuggestionDeclaration>();
             foreach (var mapping in Configuration.Declaration.Suggestions)
@@ -418,11 +418,11 @@ namespace CyviRel.SmartMetadata
                 }
                 else
                 {
-                    AddMsg($"Invalid property mapping: {mapping.Term}", VerbosityOptions.Level3);
+                    AddMsg($"Invalid property mapping: {mapping.Term}", VerbosityOptions.Warning);
                 }
             }
 
-            AddMsg($"{mappingsByPropertyId.Count} valid property mappings found.", VerbosityOptions.Level0);
+            AddMsg($"{mappingsByPropertyId.Count} valid property mappings found.", VerbosityOptions.Trace);
 
             return mappingsByPropertyId;
         }
@@ -434,11 +434,11 @@ namespace CyviRel.SmartMetadata
         private MetadataSuggestion CreateMetadataSuggestion(ServerBackends.MetadataPredictor.Client.Model.PropertyValueSuggestion predictedSuggestion, Dictionary<int, MetadataSuggestionDeclaration> mappingsByPropertyId, Vault vault)
         {
             AddMsg("Converting prediction into metadata suggestion for property " +
-                $"(ID={predictedSuggestion.PropertyDef}).", VerbosityOptions.Level0);
+                $"(ID={predictedSuggestion.PropertyDef}).", VerbosityOptions.Trace);
             if (!mappingsByPropertyId.TryGetValue(predictedSuggestion.PropertyDef, out var mapping))
             {
                 AddMsg($"Could not convert prediction for property (ID={predictedSuggestion.PropertyDef}) " +
-                    "into metadata suggestion", VerbosityOptions.Level3);
+                    "into metadata suggestion", VerbosityOptions.Warning);
                 return null;
             }
 
@@ -451,7 +451,7 @@ namespace CyviRel.SmartMetadata
                 try
                 {
                     AddMsg($"Converting {predictedSuggestion.PropertyDataType} prediction into " +
-                        $"DateValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Level0);
+                        $"DateValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Trace);
 
                     // Text dates must be exactly yyyy-MM-dd with the invariant culture; for
                     // example "2021-03-07" becomes year 2021, month 3, day 7.
@@ -463,7 +463,7 @@ namespace CyviRel.SmartMetadata
                 }
                 catch (FormatException ex)
                 {
-                    AddExceptionMsg($"Failed to normalize a date", ex, VerbosityOptions.Level4, VerbosityOptions.Level4);
+                    AddExceptionMsg($"Failed to normalize a date", ex, VerbosityOptions.Error, VerbosityOptions.Error);
                 }
             }
             else if (predictedSuggestion.PropertyDataType ==
@@ -472,7 +472,7 @@ namespace CyviRel.SmartMetadata
                 try
                 {
                     AddMsg($"Converting {predictedSuggestion.PropertyDataType} prediction into " +
-                        $"DoubleValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Level0);
+                        $"DoubleValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Trace);
 
                     // A value already typed as double is used as is; text is parsed with the
                     // invariant culture, so "1.5" is read as 1.5 whatever the server locale is.
@@ -483,7 +483,7 @@ namespace CyviRel.SmartMetadata
                 }
                 catch (FormatException ex)
                 {
-                    AddExceptionMsg($"Failed to normalize a floating point number", ex, VerbosityOptions.Level4, VerbosityOptions.Level4);
+                    AddExceptionMsg($"Failed to normalize a floating point number", ex, VerbosityOptions.Error, VerbosityOptions.Error);
                 }
             }
             else if (predictedSuggestion.PropertyDataType ==
@@ -492,7 +492,7 @@ namespace CyviRel.SmartMetadata
                 try
                 {
                     AddMsg($"Converting {predictedSuggestion.PropertyDataType} prediction into " +
-                        $"IntValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Level0);
+                        $"IntValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Trace);
 
                     // A long outside the int range is rejected instead of wrapped. Text accepts
                     // thousands separators, e.g. "1,234" gives 1234, but int.TryParse fails on
@@ -515,12 +515,12 @@ namespace CyviRel.SmartMetadata
                     }
                     else
                     {
-                        AddMsg($"Failed to normalize an integer number", VerbosityOptions.Level4);
+                        AddMsg($"Failed to normalize an integer number", VerbosityOptions.Error);
                     }
                 }
                 catch (FormatException ex)
                 {
-                    AddExceptionMsg($"Failed to normalize an integer number", ex, VerbosityOptions.Level4, VerbosityOptions.Level4);
+                    AddExceptionMsg($"Failed to normalize an integer number", ex, VerbosityOptions.Error, VerbosityOptions.Error);
                 }
             }
 
@@ -533,7 +533,7 @@ namespace CyviRel.SmartMetadata
                 {
 
                     AddMsg($"Converting {predictedSuggestion.PropertyDataType} prediction into " +
-                    $"VaultReferenceMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Level0);
+                    $"VaultReferenceMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Trace);
                     var lookupPropertyDef = vault.PropertyDefOperations.GetPropertyDef(predictedSuggestion.PropertyDef);
 
                     // Throws if the item does not exist; ExtractMetadata catches it and the whole
@@ -545,7 +545,7 @@ namespace CyviRel.SmartMetadata
                 else
                 {
                     AddMsg($"Converting {predictedSuggestion.PropertyDataType} prediction into " +
-                    $"TextValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Level0);
+                    $"TextValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Trace);
                     result = new TextValueMetadataSuggestion(mapping.Term, value,
                             predictedSuggestion.Confidence);
                 }
@@ -554,7 +554,7 @@ namespace CyviRel.SmartMetadata
             else
             {
                 AddMsg($"Converting {predictedSuggestion.PropertyDataType} prediction into " +
-                    $"TextValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Level0);
+                    $"TextValueMetadataSuggestion for {mapping.Term}.", VerbosityOptions.Trace);
                 result = new TextValueMetadataSuggestion(mapping.Term, value,
                     predictedSuggestion.Confidence);
             }
@@ -562,7 +562,7 @@ namespace CyviRel.SmartMetadata
             return result;
         }
 
-        public void AddMsg(string msg, VerbosityOptions verbosityOfThisMsg = VerbosityOptions.Level1)
+        public void AddMsg(string msg, VerbosityOptions verbosityOfThisMsg = VerbosityOptions.Debug)
         {
             AddMsg(msg, verbosityOfThisMsg, verbosityOfThisMsg);
         }
@@ -571,13 +571,13 @@ namespace CyviRel.SmartMetadata
         /// The dashboard gets its own verbosity, so a message can be detailed in the file log but
         /// kept off the dashboard.
         /// </summary>
-        public void AddMsg(string msg, VerbosityOptions logVerbosity, VerbosityOptions dashboardVerbosity = VerbosityOptions.Level1)
+        public void AddMsg(string msg, VerbosityOptions logVerbosity, VerbosityOptions dashboardVerbosity = VerbosityOptions.Debug)
         {
             AddDashboardMsg(msg, dashboardVerbosity);
             this.log.AddMsg(msg, logVerbosity);
         }
 
-        public void AddExceptionMsg(string msg, Exception exception, VerbosityOptions logVerbosity = VerbosityOptions.Level4, VerbosityOptions dashboardVerbosity = VerbosityOptions.Level4)
+        public void AddExceptionMsg(string msg, Exception exception, VerbosityOptions logVerbosity = VerbosityOptions.Error, VerbosityOptions dashboardVerbosity = VerbosityOptions.Error)
         {
             msg = msg + Environment.NewLine + exception.Message + Environment.NewLine + exception.StackTrace;
             AddDashboardMsg(msg, dashboardVerbosity);
@@ -588,9 +588,9 @@ namespace CyviRel.SmartMetadata
         /// Only Level2 and above reach the dashboard, which is capped by the configured queue
         /// length.
         /// </summary>
-        private void AddDashboardMsg(string msg, VerbosityOptions verbosityOfThisMsg = VerbosityOptions.Level1)
+        private void AddDashboardMsg(string msg, VerbosityOptions verbosityOfThisMsg = VerbosityOptions.Debug)
         {
-            var verbosityOfDashboardMsgs = VerbosityOptions.Level2;
+            var verbosityOfDashboardMsgs = VerbosityOptions.Info;
             if (verbosityOfThisMsg >= verbosityOfDashboardMsgs)
             {
                 this.DashboardData.AddMsg(msg, CustomConfiguration.DashboardMsgQueueLength);
@@ -651,20 +651,20 @@ namespace CyviRel.SmartMetadata
                         var suggestion = CreateMetadataSuggestion(responseSuggestion, mappingsByPropertyId, transactionVault);
                         if (suggestion != null)
                         {
-                            AddMsg($"Got a suggestion for property (ID={responseSuggestion.PropertyDef})", VerbosityOptions.Level0);
+                            AddMsg($"Got a suggestion for property (ID={responseSuggestion.PropertyDef})", VerbosityOptions.Trace);
                             metadataResult.Suggestions.Add(suggestion);
                         }
                     }
                     else
                     {
                         AddMsg($"Property (ID={responseSuggestion.PropertyDef}) already exists in current metadata " +
-                            "with the same value.", VerbosityOptions.Level0);
+                            "with the same value.", VerbosityOptions.Trace);
                     }
                 }
             }
             else
             {
-                AddMsg("Invalid prediction response received: null", VerbosityOptions.Level3);
+                AddMsg("Invalid prediction response received: null", VerbosityOptions.Warning);
                 metadataResult.Cacheable = false;
             }
         }
@@ -713,8 +713,8 @@ namespace CyviRel.SmartMetadata
 
             if (disposing)
             {
-                AddMsg($"Disposing MetadataPredictorIntelligenceProvider: {Name}", VerbosityOptions.Level0);
-                AddMsg("Cancelling pending tasks.", VerbosityOptions.Level1);
+                AddMsg($"Disposing MetadataPredictorIntelligenceProvider: {Name}", VerbosityOptions.Trace);
+                AddMsg("Cancelling pending tasks.", VerbosityOptions.Debug);
                 cancellationTokenSource.Cancel();
                 cancellationTokenSource.Dispose();
                 valueListSynchronizer.Dispose();

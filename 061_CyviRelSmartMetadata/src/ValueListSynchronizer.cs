@@ -71,7 +71,7 @@ namespace CyviRel.SmartMetadata
             CyviRel.ServerBackends.MatcherClient.IMatcherService matcherService ;
             if (useGrpc)
             {
-                this.addMsg.Invoke($"Connecting to {endpoint} using gRPC. ", VerbosityOptions.Information);
+                this.addMsg.Invoke($"Connecting to {endpoint} using gRPC. ", VerbosityOptions.Info);
                 matcherService = new CyviRel.ServerBackends.MatcherClient.MatcherGrpcClient(endpoint, vault.GetGUID(), MetadataPredictorApplication.clientId, MetadataPredictorApplication.clientSecret, CustomConfiguration.ApiKey, CyviRel.SmartMetadata.Configuration.MetadataPredictorConfiguration.GetHeaders(), CustomConfiguration.Port);
             }
             else
@@ -79,14 +79,14 @@ namespace CyviRel.SmartMetadata
                 // The HTTP client addresses the matcher under a "/matcher" path. The gRPC client
                 // uses the bare endpoint together with the port.
                 endpoint = endpoint + "/matcher";
-                this.addMsg.Invoke($"Connecting to {endpoint} using HTTP.", VerbosityOptions.Information);
+                this.addMsg.Invoke($"Connecting to {endpoint} using HTTP.", VerbosityOptions.Info);
                 matcherService = new CyviRel.ServerBackends.MatcherClient.MatcherClient(endpoint, vault.GetGUID(), CustomConfiguration.HttpTimeout, MetadataPredictorApplication.clientId, MetadataPredictorApplication.clientSecret, CustomConfiguration.ApiKey, CyviRel.SmartMetadata.Configuration.MetadataPredictorConfiguration.GetHeaders());
             }
             // Token verification is enabled only for the HTTP client. The cast returns null for
             // any other implementation, and the call is then skipped.
             if (features.CanVerifyTokens && !useGrpc)
             {
-                this.addMsg.Invoke("Enabled JWT signature check.", VerbosityOptions.Information);
+                this.addMsg.Invoke("Enabled JWT signature check.", VerbosityOptions.Info);
                 (matcherService as MatcherClient)?.EnableKeyVerification(CustomConfiguration.KeyName[1], CustomConfiguration.KeyServer, CustomConfiguration.KeyTenantId, CustomConfiguration.KeyClientId, CustomConfiguration.KeyClientSecret, MetadataPredictorApplication.matcherServerId);
             }
 
@@ -119,12 +119,12 @@ namespace CyviRel.SmartMetadata
 
             // The first run is scheduled two minutes from now in UTC.
             batchProcessor.CreateApplicationTaskSafe(true, MetadataPredictorApplication.taskQueueId, MetadataPredictorApplication.taskTypeValueListSync, null, DateTime.UtcNow.AddMinutes(2));
-            addMsg.Invoke("Queuing initial job for 2 minutes before next value list data transmission.", VerbosityOptions.Verbose);
+            addMsg.Invoke("Queuing initial job for 2 minutes before next value list data transmission.", VerbosityOptions.Debug);
         }
 
         public async System.Threading.Tasks.Task RunTaskAsync(AppTaskBatchProcessor batchProcessor, TaskProcessorJob job)
         {
-            this.addMsg.Invoke($"Processing job id {job.AppTaskId} for value list data transmission.", VerbosityOptions.Verbose);
+            this.addMsg.Invoke($"Processing job id {job.AppTaskId} for value list data transmission.", VerbosityOptions.Debug);
             // The follow-up job is queued when processing completes, so the timer chain continues
             // even after a failed run. The interval is read at completion time, so configuration
             // changes take effect on the next scheduling.
@@ -133,7 +133,7 @@ namespace CyviRel.SmartMetadata
                 batchProcessor.CreateApplicationTaskSafe(true, MetadataPredictorApplication.taskQueueId, MetadataPredictorApplication.taskTypeValueListSync, null, DateTime.UtcNow.AddMinutes((double)ValueListSyncConfig.UpdateTimeInterval));
             };
             this.addMsg.Invoke($"Queuing next job for {ValueListSyncConfig.UpdateTimeInterval} minutes before next " +
-                               "value list data transmission.", VerbosityOptions.Generic);
+                               "value list data transmission.", VerbosityOptions.Info);
             // Checked before the job is marked as assigned, so a job cancelled while waiting is
             // not claimed.
             job.ThrowIfCancellationRequested();
@@ -150,7 +150,7 @@ namespace CyviRel.SmartMetadata
 
             var matcherService = await matcherServiceLazy;
             var stopWatch = Stopwatch.StartNew();
-            this.addMsg.Invoke("MetadataPredictor is building the cloud data set.", VerbosityOptions.Verbose);
+            this.addMsg.Invoke("MetadataPredictor is building the cloud data set.", VerbosityOptions.Debug);
             ObjTypesAdmin objectTypeAdmins = this.vault.ValueListOperations.GetValueListsAdmin();
             Dictionary<int, string> valueListGuidsById = new Dictionary<int, string>();
             // Every value list ID is mapped to its GUID and sent with the training data. Add
@@ -172,7 +172,7 @@ namespace CyviRel.SmartMetadata
                 if (!mapping.PropertyDefId.HasValue)
                 {
                     this.addMsg.Invoke("Value list synchronizer skipping mapping (" + mapping.Term +
-                                       ") as it is not mapped to a specific property.", VerbosityOptions.Generic);
+                                       ") as it is not mapped to a specific property.", VerbosityOptions.Info);
                 }
                 else
                 {
@@ -181,7 +181,7 @@ namespace CyviRel.SmartMetadata
                     if (!propertyDef.BasedOnValueList)
                     {
                         this.addMsg.Invoke($"Value list synchronizer skipping property (ID={propertyDef.ID}) as it is not " +
-                                           "based on a value list.", VerbosityOptions.Generic);
+                                           "based on a value list.", VerbosityOptions.Info);
                     }
                     else
                     {
@@ -190,7 +190,7 @@ namespace CyviRel.SmartMetadata
                         if (valueListId == -1)
                         {
                             this.addMsg.Invoke($"Value list synchronizer skipping property (ID={propertyDef.ID}) as it is " +
-                                               "configured to use an invalid value list (ID=-1).", VerbosityOptions.Generic);
+                                               "configured to use an invalid value list (ID=-1).", VerbosityOptions.Info);
                         }
                         else
                         {
@@ -200,10 +200,10 @@ namespace CyviRel.SmartMetadata
                             // because later adds are capped at MaxNumberOfPatterns.
                             uint maxNumberOfItemsToRetrieve = this.ValueListSyncConfig.MaxNumberOfPatterns - (uint) termIdsByTermsToSend.Count<KeyValuePair<string, IEnumerable<TermId>>>();
                             this.addMsg.Invoke($"Fetching up to {maxNumberOfItemsToRetrieve} value list items for property " +
-                                               $"(ID={propertyDef.ID}).", VerbosityOptions.Generic);
+                                               $"(ID={propertyDef.ID}).", VerbosityOptions.Info);
                             List<MFilesAPI.ValueListItem> itemsInBatchingManner = this.GetAllValueListItemsInBatchingManner(mapping, vault, cancellationToken, 1000U, maxNumberOfItemsToRetrieve);
                             this.addMsg.Invoke($"{itemsInBatchingManner.Count()} value list items retrieved for property " +
-                                               $"(ID={propertyDef.ID}).", VerbosityOptions.Generic);
+                                               $"(ID={propertyDef.ID}).", VerbosityOptions.Info);
                             bool isRealObject = this.vault.ValueListOperations.GetValueList(valueListId).RealObjectType;
                             foreach (MFilesAPI.ValueListItem valueListItem in itemsInBatchingManner)
                             {
@@ -239,10 +239,10 @@ namespace CyviRel.SmartMetadata
             // so the next run still gets scheduled.
             if (termIdsByTermsToSend.Count > 0)
             {
-                this.addMsg.Invoke("Done building the cloud data set. Sending now.", VerbosityOptions.Verbose);
+                this.addMsg.Invoke("Done building the cloud data set. Sending now.", VerbosityOptions.Debug);
                 try
                 {
-                    this.addMsg.Invoke("Issuing the value list training request.", VerbosityOptions.Generic);
+                    this.addMsg.Invoke("Issuing the value list training request.", VerbosityOptions.Info);
                     if (useGrpc)
                     {
                         var request = new CyviRel.ServerBackends.Matcher.Grpc.TrainRequest
@@ -281,7 +281,7 @@ namespace CyviRel.SmartMetadata
             }
             else
             {
-                this.addMsg.Invoke("No value list synchronization required.", VerbosityOptions.Information);
+                this.addMsg.Invoke("No value list synchronization required.", VerbosityOptions.Info);
             }
         }
 
@@ -536,7 +536,7 @@ namespace CyviRel.SmartMetadata
                 logMessage.AppendLine($"M-Files Host Lookup: {result.DnsStatus}");
                 logMessage.AppendLine($"M-Files Test Response: {result.RequestStatus}");
 
-                VerbosityOptions verbosity = VerbosityOptions.Verbose;
+                VerbosityOptions verbosity = VerbosityOptions.Debug;
 
                 // Any non-OK step makes the whole report an error. With everything OK, a ping
                 // round trip over 500 ms gives a warning, and anything else is logged verbosely.
@@ -574,7 +574,7 @@ namespace CyviRel.SmartMetadata
                 return;
             if (disposing)
             {
-                this.addMsg.Invoke("Cancelling value list synchronization task.", VerbosityOptions.Information);
+                this.addMsg.Invoke("Cancelling value list synchronization task.", VerbosityOptions.Info);
 
                 // Cancelling first stops any running gather loop before the token source is
                 // disposed.

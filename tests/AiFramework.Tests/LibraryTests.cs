@@ -6,6 +6,7 @@ using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Host.Extensibility;
 using CyviRel.ServerBackends.Common.Utils;
+using CyviRel.SimpleLog;
 using MFilesAPI;
 using Xunit;
 
@@ -53,6 +54,35 @@ namespace CyviRel.Tests.AiFramework
 			Assert.Equal( new[] { "client", "client" }, results );
 			Assert.Equal( 1, created );
 			Assert.True( lazy.IsValueCreated );
+		}
+	
+		[Fact]
+		public void SimpleLogWritesTheMessagesAtOrAboveItsVerbosity()
+		{
+			var file = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText( file, "earlier run" + Environment.NewLine );
+				var log = new Log( file, LogOptions.Append | LogOptions.Multithreaded, VerbosityOptions.Info ) { EnableLogRollover = true };
+				log.AddMsg( "connected", VerbosityOptions.Info );
+				log.AddMsg( "request body", VerbosityOptions.Debug );
+				log.AddMsg( "service down", VerbosityOptions.Error );
+
+				var lines = File.ReadAllLines( file );
+				Assert.Equal( 3, lines.Length );
+				Assert.Equal( "earlier run", lines[ 0 ] );
+				Assert.EndsWith( "[Info] connected", lines[ 1 ] );
+				Assert.EndsWith( "[Error] service down", lines[ 2 ] );
+
+				// Without Append the file starts empty; a log without a file writes nowhere.
+				new Log( file, LogOptions.Multithreaded, VerbosityOptions.Trace ).AddMsg( "fresh", VerbosityOptions.Trace );
+				Assert.Single( File.ReadAllLines( file ) );
+				new Log().AddMsg( "nowhere", VerbosityOptions.Error );
+			}
+			finally
+			{
+				File.Delete( file );
+			}
 		}
 	}
 }

@@ -100,7 +100,7 @@ namespace CyviRel.SmartMetadata.Remote
                     remoteConfiguration.Port))
                 {
                     logger.AddMsg("Metadata Predictor service does not support gRPC; falling back to HTTP client",
-                        VerbosityOptions.Normal);
+                        VerbosityOptions.Info);
                 }
                 else
                 {
@@ -112,7 +112,7 @@ namespace CyviRel.SmartMetadata.Remote
 
             if (useGrpc)
             {
-                logger.AddMsg($"Connecting to {remoteConfiguration.Endpoint} using gRPC.", VerbosityOptions.Verbose);
+                logger.AddMsg($"Connecting to {remoteConfiguration.Endpoint} using gRPC.", VerbosityOptions.Debug);
 
                 service = new MetadataPredictorGrpcClient(remoteConfiguration.Endpoint,
                     remoteConfiguration.VaultGuid,
@@ -125,7 +125,7 @@ namespace CyviRel.SmartMetadata.Remote
             else
             {
                 string url = remoteConfiguration.Endpoint + "/metadatapredictor";
-                logger.AddMsg("Connecting to " + url + " using HTTP.", VerbosityOptions.Verbose);
+                logger.AddMsg("Connecting to " + url + " using HTTP.", VerbosityOptions.Debug);
 
                 service = new MetadataPredictorClient(url,
                     remoteConfiguration.VaultGuid,
@@ -140,7 +140,7 @@ namespace CyviRel.SmartMetadata.Remote
             // because useGrpc is false here, so service is always a MetadataPredictorClient.
             if (remoteConfiguration.VerifyTokens && !useGrpc)
             {
-                logger.AddMsg("Enabled JWT signature check.", VerbosityOptions.Verbose);
+                logger.AddMsg("Enabled JWT signature check.", VerbosityOptions.Debug);
                 ((MetadataPredictorClient)service).EnableKeyVerification(remoteConfiguration.KeyName,
                     remoteConfiguration.KeyServer,
                     remoteConfiguration.KeyTenantId,
@@ -235,7 +235,7 @@ namespace CyviRel.SmartMetadata.Remote
                 var (healthy, message) = await predictorService.HealthCheckAsync(cancellationToken);
                 if (!healthy)
                 {
-                    logger.AddMsg($"We couldn't connect to Smart Metadata Cloud Service. Please review your configuration. {message}", VerbosityOptions.Normal);
+                    logger.AddMsg($"We couldn't connect to Smart Metadata Cloud Service. Please review your configuration. {message}", VerbosityOptions.Info);
                     ServerConnectionStatus = ServerConnectionStatus.Offline;
                     return false;
                 }
@@ -295,7 +295,7 @@ namespace CyviRel.SmartMetadata.Remote
                 if (e is COMException)
                 {
                     // Validation failed. Propagate message for back-end logging and notification.
-                    logger.AddMsg("Configuration could not be converted: " + e.Message, VerbosityOptions.Verbose);
+                    logger.AddMsg("Configuration could not be converted: " + e.Message, VerbosityOptions.Debug);
                 }
                 else
                 {
@@ -307,7 +307,7 @@ namespace CyviRel.SmartMetadata.Remote
 
             try
             {
-                logger.AddMsg("Checking for configuration changes.", VerbosityOptions.Verbose);
+                logger.AddMsg("Checking for configuration changes.", VerbosityOptions.Debug);
 
                 // The sync is skipped when the monitor reports no change, so repeat calls with the
                 // same configuration cost no network round trip.
@@ -340,7 +340,7 @@ namespace CyviRel.SmartMetadata.Remote
                             if (configurationRequestAttempts < maxConfigurationRequestAttempts)
                             {
                                 logger.AddMsg($"Retrying configuration request in " +
-                                              $"{Math.Round(healthCheckIntervalMs / 1000.0)} seconds.", VerbosityOptions.Information);
+                                              $"{Math.Round(healthCheckIntervalMs / 1000.0)} seconds.", VerbosityOptions.Info);
                                 // The retry delay reuses the health-check interval, 10 000 ms,
                                 // which is logged as "10 seconds". This delay is not given the
                                 // cancellation token, so a cancel takes effect only after the wait
@@ -358,7 +358,7 @@ namespace CyviRel.SmartMetadata.Remote
                 }
                 else
                 {
-                    logger.AddMsg("Configuring remote service not required; no changes detected.", VerbosityOptions.Verbose);
+                    logger.AddMsg("Configuring remote service not required; no changes detected.", VerbosityOptions.Debug);
                 }
             }
             finally
@@ -384,7 +384,7 @@ namespace CyviRel.SmartMetadata.Remote
             CyviRel.ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration newConfiguration,
             CancellationToken cancellationToken)
         {
-            logger.AddMsg("Configuring remote service.", VerbosityOptions.Information);
+            logger.AddMsg("Configuring remote service.", VerbosityOptions.Info);
             var processingTimeStopwatch = Stopwatch.StartNew();
             try
             {
@@ -431,7 +431,7 @@ namespace CyviRel.SmartMetadata.Remote
                 OnRaiseRequestStatusChangedEvent(new RequestEventArgs
                     { RequestType = RequestType.Configure, RequestStatus = RequestStatus.Success });
 
-                logger.AddMsg("Remote service successfully configured.", VerbosityOptions.Information);
+                logger.AddMsg("Remote service successfully configured.", VerbosityOptions.Info);
                 return ConfigurationStatus.Success;
             }
             catch (Exception e)
@@ -487,7 +487,7 @@ namespace CyviRel.SmartMetadata.Remote
         {
             if (disposed || cancellationToken.IsCancellationRequested) return null;
             
-            logger.AddMsg("Status update requested.", VerbosityOptions.Verbose);
+            logger.AddMsg("Status update requested.", VerbosityOptions.Debug);
 
             if (ServerConnectionStatus == ServerConnectionStatus.OnlineNotAuthenticated)
             {
@@ -533,7 +533,7 @@ namespace CyviRel.SmartMetadata.Remote
                 {
                     Model.Response.StatusResponse status = null;
 
-                    logger.AddMsg("Issuing status update request.", VerbosityOptions.Verbose);
+                    logger.AddMsg("Issuing status update request.", VerbosityOptions.Debug);
                     OnRaiseRequestStatusChangedEvent(new RequestEventArgs
                         { RequestType = RequestType.Status, RequestStatus = RequestStatus.Sent });
 
@@ -667,7 +667,7 @@ namespace CyviRel.SmartMetadata.Remote
 
                     analyticsEventBuilder.Send();
 
-                    logger.AddMsg($"{status?.ModelStatuses?.Count()} statuses retrieved.", VerbosityOptions.Verbose);
+                    logger.AddMsg($"{status?.ModelStatuses?.Count()} statuses retrieved.", VerbosityOptions.Debug);
                     
                     ServerConnectionStatus = ServerConnectionStatus.Online;
                     lastSuccessfulRequest = DateTime.Now;
@@ -748,7 +748,7 @@ namespace CyviRel.SmartMetadata.Remote
                 {
                     var service = await predictorServiceLazy;
 
-                    logger.AddMsg($"Issuing training request for model ({modelId}).", VerbosityOptions.Information);
+                    logger.AddMsg($"Issuing training request for model ({modelId}).", VerbosityOptions.Info);
 
                     if (useGrpc)
                     {
@@ -796,7 +796,7 @@ namespace CyviRel.SmartMetadata.Remote
             else
             {
                 logger.AddMsg($"Training request for model ({modelId}) failed. We couldn't connect to Smart " +
-                              "Metadata Cloud Service.", VerbosityOptions.Normal);
+                              "Metadata Cloud Service.", VerbosityOptions.Info);
             }
         }
 
@@ -1034,15 +1034,15 @@ namespace CyviRel.SmartMetadata.Remote
             }
             else if (e is OperationCanceledException operationCanceledException)
             {
-                logger.AddMsg($"{logMsgPrefix}: {operationCanceledException.Message}", VerbosityOptions.Normal);
+                logger.AddMsg($"{logMsgPrefix}: {operationCanceledException.Message}", VerbosityOptions.Info);
             }
             else if (e is TimeoutException timeoutException)
             {
-                logger.AddMsg($"{logMsgPrefix}: {timeoutException.Message}", VerbosityOptions.Normal);
+                logger.AddMsg($"{logMsgPrefix}: {timeoutException.Message}", VerbosityOptions.Info);
             }
             else if (e is RpcException)
             {
-                logger.AddMsg($"{logMsgPrefix}: Request exceeded the set deadline.", VerbosityOptions.Normal);
+                logger.AddMsg($"{logMsgPrefix}: Request exceeded the set deadline.", VerbosityOptions.Info);
             }
             else
             {

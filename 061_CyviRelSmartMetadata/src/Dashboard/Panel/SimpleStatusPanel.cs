@@ -382,7 +382,7 @@ namespace CyviRel.SmartMetadata.Dashboard.Panel
                 component.AddMsg(
                     $"\"Train Now\" button is disabled for {className} ({languageId}) because " +
                     $"the state of the /status " +
-                    $"request is {requestStatus}.", SimpleLog.VerbosityOptions.Verbose);
+                    $"request is {requestStatus}.", SimpleLog.VerbosityOptions.Debug);
                 return false;
             }
 
@@ -395,7 +395,7 @@ namespace CyviRel.SmartMetadata.Dashboard.Panel
                     component.AddMsg(
                         $"\"Train Now\" button is disabled for {className} ({languageId}) " +
                         $"because the state of a model ({status.GetAsModelIdentifier()}) is {status.Status}.",
-                        SimpleLog.VerbosityOptions.Verbose);
+                        SimpleLog.VerbosityOptions.Debug);
                     return false;
                 }
 
@@ -416,7 +416,7 @@ namespace CyviRel.SmartMetadata.Dashboard.Panel
                             $"\"Train Now\" button is disabled for {className} ({languageId}) " +
                             $"because the last trained date of a model ({status.GetAsModelIdentifier()}) is " +
                             $"prior to the last triggered date: {status.LastTrained} < {lastTrainTriggerTime}.",
-                            SimpleLog.VerbosityOptions.Verbose);
+                            SimpleLog.VerbosityOptions.Debug);
                         return false;
                     }
                 }
