@@ -100,6 +100,21 @@ namespace NetworkFolder.Tests
 		}
 
 		[Fact]
+		public void TheConnectionAndItsFoldersHaveIconsAndAnUnknownIconIsRefused()
+		{
+			var connection = this.Connection();
+			using( var icon = connection.GetConnectionIcon() )
+				Assert.Equal( 16, icon.Icon.Width );
+			using( var session = (NetworkFolderSession)connection.Open( SignIn( LocalUser ) ) )
+			{
+				var icons = session.GetIcons( new[] { "network-folder", "network-folder-subfolder" } ).ToList();
+				Assert.Equal( new[] { "network-folder", "network-folder-subfolder" }, icons.Select( i => i.IconId ) );
+				Assert.All( icons, i => Assert.NotNull( i.Icon ) );
+				Assert.Throws<FileNotFoundException>( () => session.GetIcons( new[] { "network-folder", "no-such-icon" } ) );
+			}
+		}
+
+		[Fact]
 		public void ReadingAnObjectGivesItsNameFileAndAccessRulesAndAMissingOneIsNotFound()
 		{
 			using( var session = this.Open() )
