@@ -16,7 +16,11 @@ namespace Mfiles.SharePoint.Connector.Core
             {Icons.ConnectorIcon, new RepositoryIcon(Icons.ConnectorIcon.ToString(),Resources.SharePointIcon) },
             {Icons.WebIcon, new RepositoryIcon(Icons.WebIcon.ToString(), Resources.SharePointIcon)},
             {Icons.FolderIcon, new RepositoryIcon(Icons.FolderIcon.ToString(), Resources.FolderIcon)},
-            {Icons.ObjectIcon, new RepositoryIcon(Icons.ObjectIcon.ToString(),Resources.SharePointIcon) }
+            {Icons.ObjectIcon, new RepositoryIcon(Icons.ObjectIcon.ToString(),Resources.SharePointIcon) },
+            {Icons.SPOnline, new RepositoryIcon(Icons.SPOnline.ToString(), Resources.SharePointIcon) },
+            {Icons.File, new RepositoryIcon(Icons.File.ToString(), Resources.SharePointIcon) },
+            {Icons.Folder, new RepositoryIcon(Icons.Folder.ToString(), Resources.FolderIcon) },
+            {Icons.IconFolder, new RepositoryIcon(Icons.IconFolder.ToString(), Resources.FolderIcon) }
         };
 
         public static Dictionary<Icons, RepositoryIcon> IconDictionary
@@ -31,7 +35,11 @@ namespace Mfiles.SharePoint.Connector.Core
             ConnectorIcon,
             FolderIcon,
             ObjectIcon,
-            WebIcon
+            WebIcon,
+            SPOnline,
+            File,
+            Folder,
+            IconFolder
         }
     }
 }

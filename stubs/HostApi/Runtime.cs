@@ -330,7 +330,7 @@ namespace MFilesAPI
 	public interface IVaultObjectPropertyOperations { }
 	public interface IVaultObjectTypeOperations { }
 	public interface IVaultPropertyDefOperations { }
-	public interface IVaultUserGroupOperations { }
+	public partial interface IVaultUserGroupOperations { }
 	public interface IVaultUserOperations { }
 	public interface IVaultWorkflowOperations { }
 

@@ -72,7 +72,7 @@ namespace Microsoft.Graph
 		public string Value { get; }
 	}
 
-	public class ServiceException : Exception
+	public partial class ServiceException : Exception
 	{
 		public ServiceException( HttpStatusCode statusCode, string message ) : base( message )
 		{
@@ -82,7 +82,7 @@ namespace Microsoft.Graph
 		public HttpStatusCode StatusCode { get; }
 	}
 
-	public class GraphServiceClient
+	public partial class GraphServiceClient
 	{
 		public GraphServiceClient( string baseUrl, IAuthenticationProvider authenticationProvider, IHttpProvider httpProvider = null )
 		{

@@ -93,7 +93,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		BackgroundOperation,
 		UserCredentialsIsCommonUser,
 		UserCredentialsIsNotCommonUser,
-		CookieManagement
+		CookieManagement,
+		OpenNewRepositoryConnection
 	}
 
 	/// <summary>

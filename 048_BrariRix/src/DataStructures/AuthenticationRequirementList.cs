@@ -11,6 +11,9 @@ namespace BrariRix.DataStructures
         None = 0b0,
         CommonUserAuthenticationRequired = 0b1,
         PermissionsRetrieverAuthenticationRequired = 0b10,
-        IndexerUserAuthenticationRequired = 0b100
+        IndexerUserAuthenticationRequired = 0b100,
+        Common = CommonUserAuthenticationRequired,
+        Personal = 0b1000,
+        OnlinePersonal = 0b10000
     }
 }

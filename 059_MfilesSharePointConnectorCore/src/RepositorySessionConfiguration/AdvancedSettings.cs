@@ -33,8 +33,8 @@ namespace Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration
         public bool ShowLocationAsServerPath { get; set; }
 
         /// <summary>
-        /// The same number is read in seconds when debugging is on and in hours otherwise; the
-        /// default of 60 gives 60 hours normally and 60 seconds in debug.
+        /// The number is read in minutes, or in seconds when debugging is on; the default of 60
+        /// gives an hour normally and a minute in debug.
         /// </summary>
         public TimeSpan AuthenticationSyncPeriod
         {
@@ -44,7 +44,7 @@ namespace Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration
                 {
                         return TimeSpan.FromSeconds(AuthenticationSyncPeriodInMinutes);
                 }
-                return TimeSpan.FromHours(AuthenticationSyncPeriodInMinutes);
+                return TimeSpan.FromMinutes(AuthenticationSyncPeriodInMinutes);
             }
         }
 
@@ -52,8 +52,8 @@ namespace Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration
         public bool EnableDebug { get; set; }
 
         /// <summary>
-        /// The name says minutes, but AuthenticationSyncPeriod reads it as hours or seconds; the
-        /// minimum of 1 keeps the period above zero.
+        /// Read in minutes (seconds in debug) by AuthenticationSyncPeriod; the minimum of 1 keeps
+        /// the period above zero.
         /// </summary>
         [DataMember(Name = "authenticationUpdatePeriodInMinutes"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin), JsonConfIntegerEditor(Hidden = true, DefaultValue = 60, Min = 1)]
         public int AuthenticationSyncPeriodInMinutes { get; set; } = 60;

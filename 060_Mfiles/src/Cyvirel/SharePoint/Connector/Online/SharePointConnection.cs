@@ -5,11 +5,10 @@ namespace Mfiles.SharePoint.Connector.Online
     using System.Diagnostics;
     using CyviRel.Extensibility.Authentication;
     using static CyviRel.Extensibility.ExternalRepositories.AuthenticationReason;
-    using static CyviRel.Extensibility.ExternalRepositories.RepositoryConnectorConfiguration;
     using CyviRel.Extensibility.ExternalRepositories.Exceptions;
     using CyviRel.Extensibility.ExternalRepositories;
     using Mfiles.SharePoint.Connector.Core;
-    using Mfiles.SharePoint.Connector.Core.Adaptors.Cyvirel;
+    using Mfiles.SharePoint.Connector.Core.Adaptors.Mfiles;
     using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
     using Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
     using Mfiles.SharePoint.Connector.Core.Factories;
@@ -182,7 +181,7 @@ namespace Mfiles.SharePoint.Connector.Online
                 // OAuth is offered only when opening a new connection. Every other reason falls
                 // back to basic authentication, even with OAuth enabled.
                 if (Configuration.CustomConfiguration.EnableOauth &&
-                    authenticationReason == OpenNewRepositoryConnection)
+                    authenticationReason == AuthenticationReason.OpenNewRepositoryConnection)
                     supportedAuthentications.Add(this._authInfoDictionary["CyviRel.AuthenticationProviders.OAuth"].Value);
                 else
                     supportedAuthentications.Add(_authInfoDictionary["CyviRel.AuthenticationProviders.Basic"].Value);
@@ -246,7 +245,7 @@ namespace Mfiles.SharePoint.Connector.Online
             if (sessionInformation.AuthenticationData == null || useAppPrincipalForSessionAuthorization)
             {
                 if (!useAppPrincipalForSessionAuthorization)
-                    throw new AuthenticationFailedException();
+                    throw new CyviRel.Extensibility.ExternalRepositories.Exceptions.AuthenticationFailedException();
 
                 // The token collector, and so the certificate load and expiry check, runs each
                 // time the builder is created, not once per connection. The tokenCollector

@@ -21,8 +21,8 @@ using Mfiles.SharePoint.Connector.Core.Pools;
 using Mfiles.SharePoint.Connector.Online.VaultAccess;
 using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
-using Mfiles.SharePoint.Connector.Core.ExtensionMethods.StringExtensions;
-using Mfiles.SharePoint.Connector.Core.ExtensionMethods.ClientContextExtensions;
+using Mfiles.SharePoint.Connector.Core.ExtensionMethods;
+using RepositorySessionConfiguration = Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 
 namespace Mfiles.SharePoint.Connector.Online
 {
@@ -50,6 +50,33 @@ namespace Mfiles.SharePoint.Connector.Online
         public AuthenticationRequirementList AuthenticationRequirementList;
 
         private readonly ServicePool<ClientContextWithThrottlingSupport> clientContextPool;
+
+        /// <summary>
+        /// The connector service of the application: personal, common and app-only authentication,
+        /// one client context pool and one dashboard for all its connections.
+        /// </summary>
+        public RepositoryConnectionFactory(IOperationContext operationContext, Application application)
+            : base(operationContext, application)
+        {
+            ConnectionIdByDisplayName = new Dictionary<string, string>();
+            _supportedAuthenticationModes = new[]
+            {
+                ExtensionAuthenticationMode.UseUserAuthentication,
+                ExtensionAuthenticationMode.UseCommonAuthentication,
+                ExtensionAuthenticationMode.AppOnlyPrincipal
+            };
+            _userGroupCollector = new UserGroupCollector(ApplicationContext.PermanentVault.UserGroupOperations);
+            clientContextPool = new ServicePool<ClientContextWithThrottlingSupport>();
+            _dashboardGenerator = new SharePointDashboardGenerator(
+                ConfigurationManager,
+                this,
+                GetDomainId,
+                ValidateConfiguration,
+                (instance, specialUser) => ApplicationContext.ServerAccess.RepositoryConnectors.IsExtensionAuthenticationSet(instance, specialUser),
+                true,
+                AuthenticationRequirementList,
+                new DataCollectorFromNvscs(ApplicationContext.PermanentVault.NamedValueStorageOperations));
+        }
 
 
         public override List<IConfigurationDomainCommand> GetServiceSubDomainCommands(string instance)
@@ -205,7 +232,7 @@ namespace Mfiles.SharePoint.Connector.Online
                 connectionPool = clientContextPool.GetOrCreateConnectionPool(
                     connectionId: connectionId,
                     maxClientContextAge: customConfiguration.AdvancedSettings.MaxClientContextAge,
-                    syncPeriod: customConfiguration.AdvancedSettings.AuthenticationSyncPeriod);
+                    authenticationSyncPeriod: customConfiguration.AdvancedSettings.AuthenticationSyncPeriod);
                 
             }
 
@@ -347,7 +374,7 @@ namespace Mfiles.SharePoint.Connector.Online
             {
                 const string field = nameof(newConfiguration.CustomConfiguration.Location);
                 const string message = "You can't change the value of the Location setting after it has been saved. Please create a new connection.";
-                yield return new ValidationFinding(ValidationFindingType.Failure, field, message);
+                yield return new ValidationFinding(ValidationFindingType.Error, field, message);
             }
 
             // Check the authentication mode type.
@@ -361,7 +388,7 @@ namespace Mfiles.SharePoint.Connector.Online
                 string message =
                     $"The authentication type {authenticationMode} is not supported. " +
                     "Use Personal or Common authentication instead.";
-                yield return new ValidationFinding(ValidationFindingType.Failure, field, message);
+                yield return new ValidationFinding(ValidationFindingType.Error, field, message);
             }
 
             var isUserAuthorizationEnabled = newConfiguration.CustomConfiguration?.EnableOauth ?? false;
@@ -371,13 +398,13 @@ namespace Mfiles.SharePoint.Connector.Online
                 var oAuthAuthorization = newConfiguration.CustomConfiguration.OAuthAuthorization;
                 // Only checked when user authorization is enabled. A forced Azure AD setting with
                 // another application type is rejected.
-                if (oAuthAuthorization.ForceAzureAdApplicationUsage && oAuthAuthorization.ApplicationType != ApplicationType.Office365 )
+                if (oAuthAuthorization.ForceAzureAdApplicationUsage && oAuthAuthorization.ApplicationType != ApplicationType.AzureAd )
                 {
                     const string field = "User Authorization";
                     string message =
                         $"The application type \"{oAuthAuthorization.ApplicationType}\" can't be used for a new connection configuration. " + 
                         "Please register an application in Azure AD and then select \"Azure AD\" as the value of the Application Type setting.";
-                    yield return new ValidationFinding(ValidationFindingType.Failure, field, message);
+                    yield return new ValidationFinding(ValidationFindingType.Error, field, message);
                 }
 
                 // Check that all required OAuth 2.0 settings are valid.
@@ -385,7 +412,7 @@ namespace Mfiles.SharePoint.Connector.Online
                 {
                     const string field = "User Authorization";
                     const string message = "The OAuth 2.0 settings for user authorization are invalid.";
-                    yield return new ValidationFinding(ValidationFindingType.Failure, field, message);
+                    yield return new ValidationFinding(ValidationFindingType.Error, field, message);
                 }
             }
 
@@ -409,17 +436,17 @@ namespace Mfiles.SharePoint.Connector.Online
             var loginGroupAssociation = newConfiguration.Declaration.AssociationOptions.LoginGroupAssociation;
 
             // Warn that session authorization AzureAD application can't be used when LoginGroupAssociation is not "None"
-            if (isAzureAdAwareApp && loginGroupAssociation != LoginGroupAssociation.None)
+            if (isAzureAdAwareApp && loginGroupAssociation != LoginGroupAssociation.No)
             {
                 const string field = "Login Group Association";
                 const string message = "\"User Association with User Group during Login\" in General Settings > Automatic Association must be disabled for Azure AD aware configurations. Otherwise, the user can be removed from populated Azure AD user groups, which can cause limited access to documents in the external repository.";
-                yield return new ValidationFinding(ValidationFindingType.Failure, field, message);
+                yield return new ValidationFinding(ValidationFindingType.Error, field, message);
             } // Warn that session authorization AzureAD application will not be used when LoginGroupAssociation is not "Create groups"
-            else if (loginGroupAssociation != LoginGroupAssociation.CreateGroups && !appPrincipalSettings.IsConfigured && !appPrincipalSettings.ForceAzureADAppPrincipalUsage)
+            else if (loginGroupAssociation != LoginGroupAssociation.Yes && !appPrincipalSettings.IsConfigured && !appPrincipalSettings.ForceAzureADAppPrincipalUsage)
             {
                 const string field = "Login Group Association";
                 const string message = "'User Association with User Group during Login' must be enabled when application authorization is not configured. Otherwise, groups skipped during synchronzation, would not be created to M-Files when user logs into the external repository. This could cause limited access to some documents in the external repository.";
-                yield return new ValidationFinding(ValidationFindingType.Notification, field, message);
+                yield return new ValidationFinding(ValidationFindingType.Info, field, message);
             }            
         }
 
@@ -487,7 +514,7 @@ namespace Mfiles.SharePoint.Connector.Online
             {   // If instance is not configured...
 
                 // Create suggested configuration name.
-                var connectionDisplayNames = this.GetRepositoryConnectionIds(operationContext).Select(connectionId =>
+                var connectionDisplayNames = this.GetRepositoryConnectionIds(operationContext, false).Select(connectionId =>
                     GetDisplayName(operationContext, connectionId).ToLower()).ToList();
                 // Starts at 1 and counts up to the first free name. With "SharePoint Online (1)"
                 // taken, the suggestion is "SharePoint Online (2)". The compare is
@@ -627,11 +654,11 @@ namespace Mfiles.SharePoint.Connector.Online
         {
             switch (azureAdAwareness)
             {
-                case AzureAdAwareness.AutoDetect:
+                case AzureAdAwareness.Unknown:
                     return null;
-                case AzureAdAwareness.AadAware:
+                case AzureAdAwareness.AzureADAware:
                     return true;
-                case AzureAdAwareness.NotAadAware:
+                case AzureAdAwareness.NotAwareOfAzureAD:
                     return false;
             }
             throw new ArgumentException(nameof(azureAdAwareness));

@@ -8,14 +8,8 @@ using Mfiles.SharePoint.Connector.Core.Factories;
 using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 using Mfiles.SharePoint.Connector.Online.Adaptors.AzureADAwareSharePoint;
 using Mfiles.SharePoint.Connector.Online.Adaptors.AzureAD;
-using CyviRel.Extensibility.ExternalRepositories.Authentication;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
-using Microsoft.SharePoint.Client.UserProfiles;
-using Microsoft.SharePoint.Client.Taxonomy;
 using CyviRel.Extensibility.ExternalRepositories;
-using Microsoft.SharePoint.Client.Search.Query;
-using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Workflows;
-using Mfiles.SharePoint.Connector.Core.MappingInformation;
 using System.Diagnostics;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 
@@ -25,7 +19,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
     /// Operation context that resolves site principals through the cloud directory as well as the
     /// SharePoint site, expanding domain groups into their nested directory groups.
     /// </summary>
-    public class AzureADAwareOnlineOperationContext : OnlineOperationContext
+    public partial class AzureADAwareOnlineOperationContext : OnlineOperationContext
     {
         private readonly IGraphClient _graphClient;
         /// <summary>
@@ -90,7 +84,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
         {
             var web = this._sharePointOnlineClient.Web;
 
-            var groupProperties = AzureADAwareOnlinePrincipalAdaptor.GetGroupPropertiesToLoad(includeMemberships: false);
+            var groupProperties = AzureADAwareOnlinePrincipalAdaptor.GetGroupPropertiesToLoad(includeGroupMembers: false);
             var memberProperties = AzureADAwareOnlinePrincipalAdaptor.GetUserPropertiesToLoad(includeGroupMemberships: false);
 
             LoadSiteGroups(web, request, groupProperties, memberProperties);

@@ -4,7 +4,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.SharePoint.Client;
-using Mfiles.SharePoint.Connector.Core.Adaptors.Cyvirel;
+using Mfiles.SharePoint.Connector.Core.Adaptors.Mfiles;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
 using Mfiles.SharePoint.Connector.Core.Pools;
 using Mfiles.SharePoint.Connector.Online.HelperClasses;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
-using Mfiles.SharePoint.Connector.Core.Adaptors.Cyvirel;
+using Mfiles.SharePoint.Connector.Core.Adaptors.Mfiles;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
 using Mfiles.SharePoint.Connector.Core.Pools;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;

@@ -134,7 +134,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             try
             {
                 /// Ensure a request is possible
-                RateLimiter.ConsumeServiceQuota(Core.ConnectorOperations.Throttling.Limits.Service.DirectApi);
+                RateLimiter.ConsumeServiceQuota(Core.ConnectorOperations.Throttling.Limits.Service.SharePointService);
 
                 /// Execute the request
                 base.ExecuteQuery();

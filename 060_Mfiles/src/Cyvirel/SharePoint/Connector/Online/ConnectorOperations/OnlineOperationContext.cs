@@ -5,15 +5,12 @@ using System.Threading;
 using Microsoft.SharePoint.Client;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
-using CyviRel.Extensibility.Logging;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
 using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using System.Linq.Expressions;
-using Mfiles.SharePoint.Connector.Core.Exceptions;
-using CyviRel.Extensibility.Logging.Extensions;
 using Mfiles.SharePoint.Connector.Core.Factories;
 using Mfiles.SharePoint.Connector.Core.Adaptors.Other;
 using Mfiles.SharePoint.Connector.Online.HelperClasses;
@@ -25,7 +22,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
     /// OnlineOperationContext is the class containing all the SharePoint Online specific operation methods like getting,
     /// updating, creating and deleting.
     /// </summary>
-    public class OnlineOperationContext : CoreOperationContext
+    public partial class OnlineOperationContext : CoreOperationContext
     {
         protected readonly ISharePointClientOnline _sharePointOnlineClient;
 
@@ -56,6 +53,25 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             ConnectorIdentity connectorIdentity = FactoryComplex.ConnectorIdentityFactory.BuildConnectorIdentityFromIdentity(folderIdentity);
 
             return GetContainer(connectorIdentity, objectDataRequest, folderDataRequest, includeChildren, cancellationToken);
+        }
+
+        public override IRecycleBinAdaptor GetRecycleBin(string webUrl = null)
+        {
+            // The site's recycle bin, or the one of the web at the given server-relative URL.
+            var recycleBin = webUrl == null
+                ? _sharePointOnlineClient.Web.RecycleBin
+                : _sharePointOnlineClient.OpenWebUsingPath(ResourcePath.FromDecodedUrl(webUrl)).RecycleBin;
+            _sharePointOnlineClient.Load(recycleBin);
+            ExecuteQuery();
+            return new OnlineRecycleBinAdaptor(recycleBin);
+        }
+
+        protected override IEnumerable<IPrincipalAdaptor> GetSiteAdministrators()
+        {
+            var siteUsers = _sharePointOnlineClient.Web.SiteUsers;
+            _sharePointOnlineClient.Load(siteUsers);
+            ExecuteQuery();
+            return siteUsers.Where(u => u.IsSiteAdmin).Select(u => new OnlinePrincipalAdaptor(u)).ToList();
         }
 
         protected override IPrincipalAdaptor GetCurrentUser(bool includeGroupMemberships = false)

@@ -70,7 +70,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             {
 
                 // Quota is consumed before each attempt, retries included.
-                RateLimiter.ConsumeServiceQuota(Limits.Service.AZUREAD);
+                RateLimiter.ConsumeServiceQuota(Limits.Service.GraphIdentityAndAccessService);
 
                 HttpResponseMessage httpResponseMessage = await base.SendAsync(httpRequestMessage, cancellationToken);
 

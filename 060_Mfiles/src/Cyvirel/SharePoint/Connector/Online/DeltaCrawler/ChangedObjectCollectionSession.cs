@@ -5,6 +5,7 @@ using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Core.Factories;
 using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
+using DisplayNameCache = Mfiles.SharePoint.Connector.Online.ConnectorOperations.DisplayNameCache;
 using Mfiles.SharePoint.Connector.Online.ExtensionMethods;
 using System;
 using System.Collections.Generic;

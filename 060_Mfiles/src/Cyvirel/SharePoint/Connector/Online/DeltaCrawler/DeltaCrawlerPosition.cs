@@ -133,7 +133,9 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
             {
                 // A trailing slash keeps a sibling with a longer name from matching as a child,
                 // e.g. ".../Docs2/" does not start with ".../Docs/".
-                string aNodeUri = aNode.FolderIdentity.ToConnectorIdentity().SharePointUrl.Value + "/";
+                // Only how the paths nest matters here, so they are read relative to "/" and not
+                // to the site.
+                string aNodeUri = aNode.FolderIdentity.ToConnectorIdentity("/").SharePointUrl.Value + "/";
 
                 foreach (var bNode in _nodesToCrawl)
                 {
@@ -142,7 +144,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
                         continue;
                     }
 
-                    string bNodeUri = bNode.FolderIdentity.ToConnectorIdentity().SharePointUrl.Value + "/";
+                    string bNodeUri = bNode.FolderIdentity.ToConnectorIdentity("/").SharePointUrl.Value + "/";
 
                     // StartsWith here is culture-sensitive and case-sensitive. Two nodes with the
                     // same URL would each be seen as inside the other and both removed.

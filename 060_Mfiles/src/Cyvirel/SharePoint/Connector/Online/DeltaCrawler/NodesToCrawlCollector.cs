@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyviRel.Extensibility.ExternalRepositories;
-using Mfiles.SharePoint.Connector.Core.SystemConfiguration;
 using Mfiles.Connectors.Functional.Structures;
 
 namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler

@@ -1,16 +1,11 @@
 using Microsoft.SharePoint.Client;
 using CyviRel.Extensibility.ExternalRepositories;
-using CyviRel.Extensibility.ExternalRepositories.AccessData.UsernameAndPassword;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
-using CyviRel.Extensibility.ExternalRepositories.Populator.LoginCache;
-using CyviRel.Extensibility.ServiceModel;
 using Mfiles.SharePoint.Connector.Core.Adaptors.Mfiles;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
-using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Authentication;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls;
-using Mfiles.SharePoint.Connector.Core.MFiles;
 using Mfiles.SharePoint.Connector.Core.Pools;
 using Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration;
 using Mfiles.SharePoint.Connector.Online.ConnectorOperations.DisplayNameCache;
@@ -26,7 +21,6 @@ using System.Text;
 using FieldUserValue = Microsoft.SharePoint.Client.FieldUserValue;
 using User = Microsoft.SharePoint.Client.User;
 using ClientContext = Microsoft.SharePoint.Client.ClientContext;
-using CyviRel.Extensibility.ExternalRepositories.DomainLogin;
 
 namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 {
@@ -476,7 +470,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 
         #region Private methods
 
-        private static string CreateMfilesPincipalId(MFilesUserInfo mfilesUserInfo)
+        private static string CreateMfilesPincipalId(CyviRelUserInfo mfilesUserInfo)
         {
             if (mfilesUserInfo == null)
             {
@@ -488,7 +482,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 
             // Only MFiles users are told apart by id; every other user type maps to one key per
             // type.
-            if (mfilesUserInfo.UserType == MFilesUserType.MFiles)
+            if (mfilesUserInfo.UserType == MFilesUserType.NormalUser)
             {
                 sb.Append('|');
                 sb.Append(mfilesUserInfo.UserId.ToString());

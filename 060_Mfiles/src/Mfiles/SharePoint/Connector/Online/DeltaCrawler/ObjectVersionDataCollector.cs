@@ -244,8 +244,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 
             // Folders are indexed as containers and everything else as documents. The identity is
             // rooted at the web's URL.
-            var type = file.IsFolder ? ItemType.Container : ItemType.Document;
-            return id.With(file.ServerUrl, type: type);
+            var type = file.IsFolder ? ItemType.Folder : ItemType.Object;
+            return id.With(file.ServerUrl, itemType: type);
         }
 
         private ConnectorIdentity GetConnectorIdentityFromWeb(Guid webId, IObjectCollectionSession session)

@@ -409,8 +409,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
                     objectVersionData.IndexingInfo = new IndexingInfo { LastChange = currentTime };
                 }
 
-                compResponse.NewAndModifiedObjects = compResponse.NewAndModifiedObjects.Concat(response.NewAndModifiedObjects).ToList().AsReadOnly();
-                compResponse.NewAndModifiedObjectsData = compResponse.NewAndModifiedObjectsData.Concat(response.NewAndModifiedObjectsData).ToList().AsReadOnly();
+                compResponse.NewAndModifiedObjects = compResponse.NewAndModifiedObjects.Concat(response.NewAndModifiedObjects).ToList();
+                compResponse.NewAndModifiedObjectsData = compResponse.NewAndModifiedObjectsData.Concat(response.NewAndModifiedObjectsData).ToList();
                 // Availability and iteration take the values from the last inner round only.
                 compResponse.MoreDataAvailable = response.MoreDataAvailable;
                 compResponse.Iteration = response.Iteration;
@@ -482,11 +482,11 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
                 {
                     // A trailing slash is appended before the prefix test, so "/a/b" does not
                     // match "/a/bc".
-                    var idStr = data.ObjectVersionData.Identity.ToConnectorIdentity().SharePointUrl.Value + "/";
+                    var idStr = data.ObjectVersionData.Identity.ToConnectorIdentity(_client.Root.Value).SharePointUrl.Value + "/";
                     var skip = false;
                     foreach (var node in CrawlerPosition.NodesToCrawl)
                     {
-                        var nodeIdStr = node.FolderIdentity.ToConnectorIdentity().SharePointUrl.Value + "/";
+                        var nodeIdStr = node.FolderIdentity.ToConnectorIdentity(_client.Root.Value).SharePointUrl.Value + "/";
                         if (idStr.StartsWith(nodeIdStr))
                         {
                             // The queued folder itself is kept only for a role assignment or
@@ -527,9 +527,9 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 
             var newAndModified = newAndModifiedObjectsData.Select(d => d.Identity).ToList();
 
-            response.NewAndModifiedObjects = response.NewAndModifiedObjects.Concat(newAndModified).ToList().AsReadOnly();
-            response.NewAndModifiedObjectsData = response.NewAndModifiedObjectsData.Concat(newAndModifiedObjectsData).ToList().AsReadOnly();
-            response.Iteration = CrawlerResponse.CrawlerIteration.Iteration1;
+            response.NewAndModifiedObjects = response.NewAndModifiedObjects.Concat(newAndModified).ToList();
+            response.NewAndModifiedObjectsData = response.NewAndModifiedObjectsData.Concat(newAndModifiedObjectsData).ToList();
+            response.Iteration = CrawlerResponse.CrawlerIteration.Iteration;
         }
 
         private void ReportFailedCollectionResults(IEnumerable<Exception> exceptionsFromFailedCollections, string collectionPosition)

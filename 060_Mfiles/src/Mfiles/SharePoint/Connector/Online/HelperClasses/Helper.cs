@@ -8,8 +8,6 @@ using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
-using Mfiles.SharePoint.Connector.Core.SharePointWrappers;
-using Microsoft.SharePoint.Client.Utilities;
 using System;
 
 namespace Mfiles.SharePoint.Connector.Online.HelperClasses

@@ -6,7 +6,6 @@ using Mfiles.SharePoint.Connector.Core.HelperClasses;
 using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Utilities;
 using System.Linq.Expressions;
 
 namespace Mfiles.SharePoint.Connector.Online.HelperClasses
@@ -47,7 +46,7 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
 
             // Minimum level loads only the title; other levels load the full set, with permissions
             // only at Permissions level.
-            if (request.RequestLevel == PropertyRequestLevel.Minimum)
+            if (request.RequestLevel == PropertyRequestLevel.OnlyDisplayName)
             {
                 _client.Load<List>(sharePointList.List, p => p.Title);
             }
@@ -66,7 +65,7 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
 
             // Minimum level loads only the name, and the children and parent-name flags are then
             // ignored.
-            if (folderPropertiesRequest.RequestLevel == PropertyRequestLevel.Minimum)
+            if (folderPropertiesRequest.RequestLevel == PropertyRequestLevel.OnlyDisplayName)
             {
                 _client.Load<Folder>(sharePointFolder.Folder, f => f.Name);
             }
@@ -75,14 +74,28 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
                 bool permissionsNeeded = PermissionsNeeded(folderPropertiesRequest);
                 bool objectPermissionsNeeded = PermissionsNeeded(objectPropertiesRequest);
                 var loadedProperties = OnlineFolderAdaptor.GetPropertiesToLoad(permissionsNeeded, objectPermissionsNeeded, 
-                    includeChildren, includeParentFolderName, blockBlackListedChildren: false, _blacklist);
+                    includeChildren, includeParentFolderName, isListFolder: false, _blacklist);
                 _client.Load(sharePointFolder.Folder, loadedProperties);
+            }
+        }
+
+        public void SetWebPropertiesUpToBeLoaded(IWebAdaptor website, PropertyRequest propertiesRequest, bool includeChildren)
+        {
+            var sharePointWeb = website as OnlineWebAdaptor;
+
+            if (propertiesRequest.RequestLevel == PropertyRequestLevel.OnlyDisplayName)
+            {
+                _client.Load<Web>(sharePointWeb.Web, w => w.Title);
+            }
+            else
+            {
+                _client.Load(sharePointWeb.Web, OnlineWebAdaptor.GetPropertiesToLoad(PermissionsNeeded(propertiesRequest), includeChildren, _blacklist));
             }
         }
 
         private bool PermissionsNeeded(PropertyRequest request)
         {
-            return request.RequestLevel == PropertyRequestLevel.Permissions;
+            return request.RequestLevel == PropertyRequestLevel.AllIncludingPermissions;
         }
     }
 }

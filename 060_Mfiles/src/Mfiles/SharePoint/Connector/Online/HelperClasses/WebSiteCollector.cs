@@ -1,6 +1,5 @@
 using Microsoft.SharePoint.Client;
 using Mfiles.SharePoint.Connector.Core.HelperClasses;
-using Mfiles.SharePoint.Connector.Core.SharePointWrappers;
 using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.ConnectorOperations;

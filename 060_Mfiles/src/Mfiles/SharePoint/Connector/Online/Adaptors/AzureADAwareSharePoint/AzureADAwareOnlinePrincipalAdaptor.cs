@@ -1,4 +1,3 @@
-using Microsoft.SharePoint.Client.Utilities;
 using System;
 using System.Collections.Generic;
 using Mfiles.SharePoint.Connector.Online.Adaptors.AzureAD;
@@ -52,7 +51,7 @@ namespace Mfiles.SharePoint.Connector.Online.Adaptors.AzureADAwareSharePoint
         /// as a User for them too. For SharePoint groups this returns null.
         /// </summary>
         public bool? IsSiteAdmin => (IsUser || IsDomainGroup) ? (_principal as User ?? throw new Exception("Cannot convert principal to user.")).IsSiteAdmin : (bool?)null;
-        public string GetSecurityGroupNameForAssociation(Dictionary<string, string> knownSecurityGroups) => RepositorySessionConfiguration.SecurityGroup.KnownGroupNameForAssociation(_principal.LoginName, knownSecurityGroups);
+        public string GetSecurityGroupNameForAssociation(Dictionary<string, string> knownSecurityGroups) => Core.RepositorySessionConfiguration.SecurityGroup.KnownGroupNameForAssociation(_principal.LoginName, knownSecurityGroups);
 
         /// <summary>
         /// Id for principal

@@ -1,5 +1,4 @@
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Utilities;
 using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Online.Adaptors.AzureAD;
 using Mfiles.SharePoint.Connector.Online.Adaptors.AzureADAwareSharePoint;

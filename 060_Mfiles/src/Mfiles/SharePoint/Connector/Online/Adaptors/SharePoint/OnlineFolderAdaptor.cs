@@ -4,7 +4,7 @@ using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls;
 using Mfiles.SharePoint.Connector.Core.Factories;
 using CyviRel.Extensibility.ExternalRepositories;
-using Mfiles.SharePoint.Connector.Core.IconManager;
+using static Mfiles.SharePoint.Connector.Core.IconManager;
 using Mfiles.SharePoint.Connector.Online.ExtensionMethods;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls;
 using Mfiles.SharePoint.Connector.Core.Factories;
 using CyviRel.Extensibility.ExternalRepositories;
-using Mfiles.SharePoint.Connector.Core.IconManager;
+using static Mfiles.SharePoint.Connector.Core.IconManager;
 using Mfiles.SharePoint.Connector.Online.ExtensionMethods;
 using System;
 using System.Collections.Generic;
@@ -58,7 +58,7 @@ namespace Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint
         /// </summary>
         public IEnumerable<IFieldValueAdaptor> Properties => new OnlineListItemAdaptor(List.RootFolder.ListItemAllFields, _hasAzureADAwareness, _siteId).FieldValues.Values;
 
-        public Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint.ListBaseType BaseType => List.BaseType;
+        public Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint.ListBaseType BaseType => (Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint.ListBaseType)List.BaseType;
 
         public bool Hidden => List.Hidden;
 

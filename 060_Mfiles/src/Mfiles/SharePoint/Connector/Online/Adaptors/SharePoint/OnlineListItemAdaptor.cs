@@ -90,7 +90,7 @@ namespace Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint
         public void SetUpForGettingItemVisibilityToUser()
         {
             var viewItems = new BasePermissions();
-            viewItems.Set(PermissionKind.ViewListItems);
+            viewItems.Set(Microsoft.SharePoint.Client.PermissionKind.ViewListItems);
 
             _canViewListItems = _item.ParentList.ParentWeb.DoesUserHavePermissions(viewItems);
         }

@@ -2,7 +2,6 @@ using CyviRel.Extensibility.ExternalRepositories;
 using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

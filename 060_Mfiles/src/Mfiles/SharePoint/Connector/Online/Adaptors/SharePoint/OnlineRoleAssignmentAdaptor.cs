@@ -1,5 +1,4 @@
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Utilities;
 using Mfiles.SharePoint.Connector.Core.Adaptors.SharePoint;
 using System;
 using System.Collections.Generic;

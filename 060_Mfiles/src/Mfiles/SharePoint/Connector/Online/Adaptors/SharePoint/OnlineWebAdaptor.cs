@@ -5,7 +5,7 @@ using Mfiles.SharePoint.Connector.Core.Factories;
 using Mfiles.SharePoint.Connector.Online.ExtensionMethods;
 using Microsoft.SharePoint.Client;
 using CyviRel.Extensibility.ExternalRepositories;
-using Mfiles.SharePoint.Connector.Core.IconManager;
+using static Mfiles.SharePoint.Connector.Core.IconManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;

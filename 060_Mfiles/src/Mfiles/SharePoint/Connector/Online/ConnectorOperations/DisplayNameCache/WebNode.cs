@@ -1,5 +1,4 @@
 using Microsoft.SharePoint.Client;
-using Mfiles.Connectors.Functional.SharePoints.v1;
 using System;
 using System.Collections.Generic;
 

@@ -67,13 +67,13 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations.TokenHelper
             // GetAccessToken is about to request a new token.
             if (_tokenStorage.IsAccessTokenExpired(TimeSpan.FromMinutes(10))) {
                 Core.ConnectorOperations.Throttling.RateLimiterGlobalStorage.GetRateLimiter("__TENANT_WIDE__", TenantId)
-                    .ConsumeServiceQuota(Core.ConnectorOperations.Throttling.Limits.Service.TokenAquisition);
+                    .ConsumeServiceQuota(Core.ConnectorOperations.Throttling.Limits.Service.Unknown);
             }
             GetAccessToken();
             forcePrincipalPoolCleaning = false;
         }
         public string GetAccessToken() {
-            if (!_tokenStorage.IsAccessTokenExpired(minimumExpirationTime: TimeSpan.FromMinutes(10))) {
+            if (!_tokenStorage.IsAccessTokenExpired(buffer: TimeSpan.FromMinutes(10))) {
                 return _tokenStorage.AccessTokenRaw;
             }
             // Blocks synchronously; CancellationToken.None means the call cannot be cancelled.

@@ -97,7 +97,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
 			objectVersionDataRequest.SetPropertiesRequest(RequestPartUsage.Required);
 			// Permissions are not asked for on each object when named ACLs are required together
 			// with the permission request.
-			objectVersionDataRequest.SetPermissionsRequest(_namedAclUsage == NamedAclUsage.RequireWithPermissionsRequest ? RequestPartUsage.NotRequired : RequestPartUsage.Required);
+			objectVersionDataRequest.SetPermissionsRequest(_namedAclUsage == NamedAclUsage.Always ? RequestPartUsage.Ignored : RequestPartUsage.Required);
 			objectVersionDataRequest.SetIndexingInfoRequest(RequestPartUsage.Required);
 			objectVersionDataRequest.SetObjectInfoRequest(RequestPartUsage.Required);
 			objectVersionDataRequest.SetLocationRequest(RequestPartUsage.Required);
