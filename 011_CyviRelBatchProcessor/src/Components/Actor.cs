@@ -97,6 +97,20 @@ namespace CyviRel.BatchProcessor.Components
             return null;
         }
 
+        /// <summary>
+        /// Promotes an object of an external repository to a managed object by writing the given
+        /// values to it (all values overwritten); false when the values could not be written.
+        /// </summary>
+        public virtual bool PromoteWithMetadata(
+            Vault vault,
+            IInstanceModel instanceModel,
+            ObjVer objVer,
+            List<PropertyValue> changedPropertyValues,
+            out ObjectVersionAndProperties ovap)
+        {
+            return SetMetadata(vault, instanceModel, objVer, changedPropertyValues, true, null, out ovap);
+        }
+
         public virtual bool SetMetadata(
             Vault vault,
             IInstanceModel instanceModel,

@@ -186,6 +186,19 @@ public static class SuggestionFilteringHelper
     /// Reads the ID stored by GroupSuggestionsByTerm; a suggestion without that entry or with a
     /// value that does not parse as an integer yields false and -1.
     /// </summary>
+    /// <summary>
+    /// Adds the suggestion to the suggestions of its property definition and returns the grouping.
+    /// </summary>
+    public static Dictionary<int, List<MetadataSuggestion>> AddCustomDataType(MFilesAPI.PropertyDef propertyDef, MetadataSuggestion suggestion, Dictionary<int, List<MetadataSuggestion>> suggestionsByPropertyDef)
+    {
+        if (!suggestionsByPropertyDef.TryGetValue(propertyDef.ID, out var suggestions))
+        {
+            suggestionsByPropertyDef[propertyDef.ID] = suggestions = new List<MetadataSuggestion>();
+        }
+        suggestions.Add(suggestion);
+        return suggestionsByPropertyDef;
+    }
+
     public static bool TryGetPropertyDefId(MetadataSuggestion suggestion, out int propertyDefId)
     {
         propertyDefId = -1;

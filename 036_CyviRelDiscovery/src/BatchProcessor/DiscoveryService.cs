@@ -29,6 +29,7 @@ using SolviVio.Configuration;
 using SolviVio.Configuration.AdminConfigurations;
 using SolviVio.Configuration.JsonEditor;
 using MFilesAPI;
+using PropertyValue = MFilesAPI.PropertyValue;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -262,7 +262,7 @@ namespace CyviRel.Discovery.Dashboards
 				);
 
 			// Determine whether the configuration has errors or warnings.
-			var configCanBeEdited = service.GetValidationFindings(operationContext: operationContext, instanceId: instanceId, config: instanceModel.ConfigCanBeNull as DiscoveryConfiguration)
+			var configCanBeEdited = service.GetValidationFindings(operationContext: operationContext, instanceId: instanceId, newConfiguration: instanceModel.ConfigCanBeNull as DiscoveryConfiguration)
 				.Any(x => x.Type == ValidationFindingType.Error || x.Type == ValidationFindingType.Warning)
 				&&
 				state.IsMainNode;

@@ -47,7 +47,7 @@ namespace CyviRel.Discovery.Dashboards
             // While the evaluation is working, the only button is Cancel. Otherwise there is
             // always exactly one Start button, enabled or not.
             var buttons = new List<ActionButtonModel>();
-            if (dState.RunState == RunStateEnum.Running)
+            if (dState.RunState == RunStateEnum.Working)
                 buttons.Add(new ActionButtonModel { Class = "command", Command = CommandHelper.GetActionCommand("StopEvaluation"), Label = "Cancel" });
             else
             {
@@ -73,7 +73,7 @@ namespace CyviRel.Discovery.Dashboards
             // evaluation reads as not applicable.
             if (!enabled || dState.RunState == RunStateEnum.Running || dState.RunState == RunStateEnum.Paused)
                 circleClass += "circle-grey";
-            else if (dState.RunState == RunStateEnum.Running)
+            else if (dState.RunState == RunStateEnum.Working)
                 circleClass += "circle-blue";
             else
             {
@@ -106,7 +106,7 @@ namespace CyviRel.Discovery.Dashboards
             {
                 // The completed summary is shown only when no evaluation is in progress, so
                 // re-running replaces it with the spinner.
-                if (dState.RunState != RunStateEnum.Running && eState.CompletionTime != DateTime.MinValue)
+                if (dState.RunState != RunStateEnum.Working && eState.CompletionTime != DateTime.MinValue)
                 {
                     var startOverMessage = "Evaluation completed";
                     startOverMessage += $" ({eState.Count} found, ";
@@ -123,7 +123,7 @@ namespace CyviRel.Discovery.Dashboards
 
                     // Started but not yet Working means the evaluation has been requested and not
                     // picked up, so a plain message replaces the spinner.
-                    if (dState.RunState != RunStateEnum.Running)
+                    if (dState.RunState != RunStateEnum.Working)
                         evaluationStateMessages.Add("Status", "Starting the evaluation..." ?? "");
                     else
                     {

@@ -49,7 +49,7 @@ namespace CyviRel.Discovery.Dashboards
             // A completed evaluation that found nothing does not count as post-evaluation, so no
             // "x / 0" fraction is shown.
             bool postEvaluation = dState.EvaluationState.CompletionTime != System.DateTime.MinValue && processedObjectCount > 0;
-            bool isEvaluation = instanceModel.State.RunState == RunStateEnum.Running ? true : false;
+            bool isEvaluation = instanceModel.State.RunState == RunStateEnum.Working ? true : false;
 
             // A missing configuration is treated as run-indefinitely, which hides the rate line
             // below.
@@ -112,7 +112,7 @@ namespace CyviRel.Discovery.Dashboards
                         break;
                     // During an evaluation the scenario cannot be started, so Start is shown
                     // inert.
-                    case RunStateEnum.Running:
+                    case RunStateEnum.Working:
                         buttons.Add(new ActionButtonModel { Class = "", Command = null, Label = "Start" });
                         break;
                     default:

@@ -35,7 +35,7 @@ namespace CyviRel.Discovery.Dashboards
             var scState = dState.ScenarioState as DiscoveryScenarioState;
             if (instanceModel != null)
             {
-                isEvaluation = dState.RunState == RunStateEnum.Running ? true : false;
+                isEvaluation = dState.RunState == RunStateEnum.Working ? true : false;
                 postEvaluation = dState.EvaluationState.CompletionTime != DateTime.MinValue ? true : false;
             }
 
@@ -64,7 +64,7 @@ namespace CyviRel.Discovery.Dashboards
 
             // Removal is offered only when nothing is in progress. A completed Running job is
             // treated as removable.
-            bool runIndefinitely = dState.RunState == RunStateEnum.Running ||
+            bool runIndefinitely = dState.RunState == RunStateEnum.Working ||
                                    (dState.RunState == RunStateEnum.Running && !dState.JobComplete) ||
                                    dState.RunState == RunStateEnum.Paused;
 
@@ -79,7 +79,7 @@ namespace CyviRel.Discovery.Dashboards
             bool scenarioIsActive = !dState.JobComplete && (scenarioIsRunning || scenarioIsPaused);
 
             // This reads the state through IInstanceModel.State rather than dState.
-            bool showEvaluationSpinner = instanceModel.State.RunState == RunStateEnum.Running ? true : false;
+            bool showEvaluationSpinner = instanceModel.State.RunState == RunStateEnum.Working ? true : false;
 
             bool tasksBeingWorked = dState.TasksRemaining != 0 ? true : false;
 

@@ -37,5 +37,25 @@ namespace CyviRel.Discovery.Helpers
 		/// <param name="command"></param>
 		/// <returns></returns>
 		public static string GetActionCommand( string command ) => "Action" + command + "Cmd";
+
+		/// <summary>
+		/// The names of the commands above.
+		/// </summary>
+		public static class Commands
+		{
+			public const string Play = "Play";
+			public const string Pause = "Pause";
+			public const string Restart = "Restart";
+			public const string Start = "Start";
+			public const string Evaluate = "Evaluate";
+			public const string StopEvaluation = "StopEvaluation";
+			public const string StopScenario = "StopScenario";
+			public const string Refresh = "Refresh";
+			public const string ResetState = "ResetState";
+			public const string AnalyzeObject = "AnalyzeObject";
+			public const string ResumeVaultSearch = "ResumeVaultSearch";
+			public const string ResetMetrics = "ResetMetrics";
+			public const string ReRegisterQueues = "ReRegisterQueues";
+		}
 	}
 }

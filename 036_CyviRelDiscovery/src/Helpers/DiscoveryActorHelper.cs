@@ -34,30 +34,30 @@ namespace CyviRel.Discovery.Helpers
 			// only the metadata path checks for it.
 			if( isPromotion )
 			{
-				parentLoggingContext?.Debug( "Promoting object." );
+				parentLoggingContext?.Debug($"Promoting object.");
 				success = actor.PromoteWithMetadata( vault, instanceModel, objVer, changedPropertyValues, out output );
 			}
 			else
 			{
-				parentLoggingContext?.Debug( "Setting metadata." );
+				parentLoggingContext?.Debug($"Setting metadata.");
 				if( actor != null )
 				{
 					success = actor.SetMetadata( vault, instanceModel, objVer, changedPropertyValues, ovewriteExistingValues, parentLoggingContext, out output );
 				}
-				else parentLoggingContext?.Trace( "Actor is not set up." );
+				else parentLoggingContext?.Trace($"Actor is not set up.");
 			}
 
 			// A null return covers both a failed call and a success that produced no output;
 			// callers cannot tell the two apart.
 			if( !success )
 			{
-				parentLoggingContext?.Error( "Failed to set metadata." );
+				parentLoggingContext?.Error($"Failed to set metadata.");
 				return null;
 			}
 
 			if( output != null )
 			{
-				parentLoggingContext?.Debug( "Metadata updated successfully." );
+				parentLoggingContext?.Debug($"Metadata updated successfully.");
 				return output;
 			}
 			else

@@ -41,6 +41,11 @@ namespace CyviRel.BatchProcessor.Components.State
 		Stopped,
 
 		/// <summary>
+		/// An evaluation is being worked on.
+		/// </summary>
+		Working,
+
+		/// <summary>
 		/// The run is starting up.
 		/// </summary>
 		Initializing,

@@ -155,7 +155,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                         Logger?.Warn(exception, $"{message}");
                     });
 
-            Logger?.Trace("Attempting to register sequential processors.");
+            Logger?.Trace($"Attempting to register sequential processors.");
             try
             {
                 policy.Execute(() =>
@@ -193,7 +193,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
             }
             catch (Exception ex)
             {
-                Logger?.Error(ex, "Failed to register sequential processors after retries.");
+                Logger?.Error(ex, $"Failed to register sequential processors after retries.");
                 // Rethrows after logging, so the caller sees the final failure and
                 // AreSequentialProcessorsRegistered stays false.
                 throw;
@@ -208,7 +208,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
             {
                 if (AreConcurrentProcessorsRegistered)
                 {
-                    Logger?.Trace("Processor is already registered.");
+                    Logger?.Trace($"Processor is already registered.");
                     return;
                 }
 
@@ -269,7 +269,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                 }
                 catch(Exception ex)
                 {
-                    Logger?.Error(ex, "Failed to register concurrent processor after retries.");
+                    Logger?.Error(ex, $"Failed to register concurrent processor after retries.");
                     throw;
                 }
             }

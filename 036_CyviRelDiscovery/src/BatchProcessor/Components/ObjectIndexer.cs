@@ -215,7 +215,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                   // reports success.
                   Task.Run(async () =>
                   {
-                     if (await instanceModel.UnregisterProcessorsAsync(waitForCompletion: false))
+                     if (await instanceModel.UnregisterProcessorsAsync(destroy: false))
                      {
                         instanceModel.RegisterConcurrentProcessors(this.Application.ApplicationContext);
                      }
@@ -234,7 +234,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                return;
             }
             
-            methodLoggingContext?.Trace("Received IndexObjects call for indexer.");
+            methodLoggingContext?.Trace($"Received IndexObjects call for indexer.");
 
             var objectsFilteredByFilterCriteria = new List<ObjID>();
             var discoveredObjectsList = new List<ObjectReference>();
@@ -426,7 +426,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                {
                   // A pause that came from evaluation restarts evaluation instead of setting the
                   // resume flag.
-                  clusterMaster.RunEvaluation(instanceModel);
+                  clusterMaster.RunEvaluation(instanceModel, null);
                }
                else
                {

@@ -59,7 +59,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 throw new ApplicationException("Configuring this Discovery business scenario requires that M-Files Smart Classifier is installed. " + "\r\n\r\n" + "Please check that M-Files Smart Classifier vault application is installed with a proper license." + "\r\n" + "(In the meantime, you might wish to consider removing this incomplete " + "\r\n" + "Discovery configuration instance using the (parent) service's dashboard.");
             }
 
-            var propDef = configuration.TargetPropertyId.ResolvePropertyDef(applicationContext.PermanentVault);
+            var propDef = MFIdentifierHelper.ResolvePropertyDef(configuration.TargetPropertyId, applicationContext.PermanentVault);
 
             if (propDef.DataType != MFDataType.MFDatatypeLookup)
             {
@@ -130,7 +130,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
                 logger.Trace($"Target Property ID: {configuration.TargetPropertyId}");
             }
 
-            var propDef = configuration.TargetPropertyId.ResolvePropertyDef(vault);
+            var propDef = MFIdentifierHelper.ResolvePropertyDef(configuration.TargetPropertyId, vault);
             int propDefId = propDef.ID;
             int valueListId = propDef.ValueList;
 
