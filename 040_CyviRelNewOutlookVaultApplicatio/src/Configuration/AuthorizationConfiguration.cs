@@ -125,6 +125,9 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
     /// </summary>
     public class UsesNewOutlookResourceManagerAttribute : SolviVio.Configuration.Resources.ResourceManagerProviderAttribute
     {
-        public override System.Resources.ResourceManager ResourceManager => Dashboards.DashboardTexts.ResourceManager;
+        private static readonly System.Resources.ResourceManager Texts = new System.Resources.ResourceManager(
+            "CyviRel.NewOutlook.VaultApplication.Configuration.ConfigurationTexts", typeof(UsesNewOutlookResourceManagerAttribute).Assembly);
+
+        public override System.Resources.ResourceManager ResourceManager => Texts;
     }
 }

@@ -59,7 +59,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Dashboards
                 // The stored app configuration holds its JSON under the "configuration" key. A
                 // missing value passes null to Deserialize, which throws, and the catch below
                 // handles it.
-                VaultAppConfiguration vaultAppConfig = System.Text.Json.JsonSerializer.Deserialize<VaultAppConfiguration>(Util.NamedValueStorageHelper.GetVaultAppConfiguration(context.Vault.NamedValueStorageOperations).Value["configuration"]?.ToString());
+                VaultAppConfiguration vaultAppConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<VaultAppConfiguration>(Util.NamedValueStorageHelper.GetVaultAppConfiguration(context.Vault.NamedValueStorageOperations).Value["configuration"]?.ToString());
 
                 List<Data.FederateAuthenticationScope.Configuration> allMappedConfigs = new List<Data.FederateAuthenticationScope.Configuration>();
                 List<Data.FederateAuthenticationScope.Configuration> outlookConfigs = new List<Data.FederateAuthenticationScope.Configuration>();

@@ -53,7 +53,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Dashboards
                 MFilesAPI.NamedValues namedValues = Util.NamedValueStorageHelper.GetVaultAppConfiguration(context.Vault.NamedValueStorageOperations);
                 // Reads the "configuration" JSON from the stored app configuration. A null value
                 // makes Deserialize throw, which the catch below handles.
-                VaultAppConfiguration vaultAppConfig = System.Text.Json.JsonSerializer.Deserialize<VaultAppConfiguration>(namedValues.Value["configuration"]?.ToString());
+                VaultAppConfiguration vaultAppConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<VaultAppConfiguration>(namedValues.Value["configuration"]?.ToString());
 
                 List<Data.FederateAuthenticationScope.Configuration> outlookConfigs = new List<Data.FederateAuthenticationScope.Configuration>();
                 List<Data.FederateAuthenticationScope.Configuration> allMappedConfigs = new List<Data.FederateAuthenticationScope.Configuration>();

@@ -36,10 +36,10 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
                 forceUpdate ||
                 DateTime.Now - FederatedAuthenticationScopeDashboardContentRenderer.FaLatestStateRefresh > FederatedAuthenticationScopeDashboardContentRenderer.FaRefreshInterval)
             {
-                // Reads the app configuration from the "configuration" named value as JSON; a
-                // missing value gives a null string, which the deserializer rejects with an
-                // exception.
-                var configuration = System.Text.Json.JsonSerializer.Deserialize<VaultAppConfiguration>(NamedValueStorageHelper.GetVaultAppConfiguration(vaultNamedValueStorageOperations).Value["configuration"]?.ToString());
+                // Reads the app configuration from the "configuration" named value as JSON, by its
+                // data member names; a missing value reads as an empty configuration, as the
+                // framework reads it.
+                var configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<VaultAppConfiguration>(NamedValueStorageHelper.GetVaultAppConfiguration(vaultNamedValueStorageOperations).Value["configuration"]?.ToString() ?? "{}");
                 List<FederateAuthenticationScope.Configuration> outlookConfigs = new List<FederateAuthenticationScope.Configuration>();
                 List<FederateAuthenticationScope.Configuration>  vaultAppConfigs = new List<FederateAuthenticationScope.Configuration>();
                 List<FederateAuthenticationScope.Configuration> convertedStaleConfigs = new List<FederateAuthenticationScope.Configuration>();
