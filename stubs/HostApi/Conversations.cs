@@ -34,6 +34,9 @@ namespace MFilesAPI
 		VaultPropertyDefOperations PropertyDefOperations { get; }
 		VaultValueListItemOperations ValueListItemOperations { get; }
 		int CurrentLoggedInUserID { get; }
+		VaultViewOperations ViewOperations { get; }
+		VaultObjectSearchOperations ObjectSearchOperations { get; }
+		VaultObjectTypeOperations ObjectTypeOperations { get; }
 	}
 
 	public partial class Vault

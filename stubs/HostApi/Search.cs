@@ -55,7 +55,7 @@ namespace MFilesAPI
 		}
 		private int dataPropertyValuePropertyDef;
 		public MFParentChildBehavior DataPropertyValueParentChildBehavior { get; private set; }
-		public MFDataFunction DataPropertyValueDataFunction { get; private set; }
+		public MFDataFunction DataPropertyValueDataFunction { get; set; }
 		public MFStatusType DataStatusValueType { get; private set; }
 		public MFDataFunction DataStatusValueDataFunction { get; private set; }
 		public MFDataType DataTypedValueDatatype { get; private set; }

@@ -8,6 +8,7 @@ using CyviRel.Aino.Client;
 using CyviRel.Aino.Exceptions;
 using CyviRel.Aino.Helpers;
 using CyviRel.Aino.Model.VaultExtensions;
+using CyviRel.Aino.Model.Extensions;
 using CyviRel.ServerBackends;
 using CyviRel.ServerBackends.Llm.Client.Chat;
 using SolviVio.Configuration;
@@ -17,6 +18,7 @@ using CyviRel.ServerBackends.Common.Model;
 using CyviRel.SemanticIndexing.Models;
 
 using ILogger = SolviVio.Configuration.Logging.ILogger;
+using SearchCondition = MFilesAPI.SearchCondition;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -165,7 +167,7 @@ namespace CyviRel.Aino.Chat
                 logger?.Warn(ex, $"Could not perform search: {ex.Message}");
             }
 
-            searchResponse.ResultType = SearchToolResponse.SearchResultType.StandardResult;
+            searchResponse.ResultType = SearchToolResponse.SearchResultType.Chunk;
             sw.Stop();
             logger.Debug($"SearchAsync runtime (ms): {sw.ElapsedMilliseconds}");
 
@@ -181,7 +183,7 @@ namespace CyviRel.Aino.Chat
                 return string.Empty;
             }
 
-            logger.Info("Creating a metadata search expression.");
+            logger.Info($"Creating a metadata search expression.");
 
             var delimiter = ",";
             // Only values under the keys person_name, business_entity and document_class are used;
@@ -190,7 +192,7 @@ namespace CyviRel.Aino.Chat
 
             if (!metaDataEntities.Any())
             {
-                logger.Debug("No metadata entities were found.");
+                logger.Debug($"No metadata entities were found.");
 
                 return string.Empty;
             }
@@ -204,7 +206,7 @@ namespace CyviRel.Aino.Chat
             metadataExpressionStopwatch.Stop();
             logger.Debug($"BuildMetadataExpression runtime (ms): {metadataExpressionStopwatch.ElapsedMilliseconds}");
 
-            logger.Debug("Metadata search expression created.");
+            logger.Debug($"Metadata search expression created.");
 
             return expression;
         }
@@ -216,7 +218,7 @@ namespace CyviRel.Aino.Chat
         /// <returns></returns>
         internal string BuildFilters(ChatTurnContext context, IEnumerable<string> fieldList)
         {
-            logger.Debug("Generating object filters.");
+            logger.Debug($"Generating object filters.");
 
             var sw = Stopwatch.StartNew();
             string filterFuncType;

@@ -204,20 +204,20 @@ namespace CyviRel.Aino.Chat
             // throws before reaching this check.
             if (parsedParams != null)
             {
-                // A missing response context or category falls back to Default, which takes the
-                // content search path like FileContentQuery.
-                var queryType = chatResponseContext?.QueryCategory ?? ChatInputCategory.Default;
+                // A missing response context or category falls back to Other, which takes the
+                // content search path like DocumentContentQueries.
+                var queryType = chatResponseContext?.QueryCategory ?? ChatInputCategory.Other;
                 logger.Info($"Question category is {queryType}.");
 
                 switch (queryType)
                 {
-                    case ChatInputCategory.FileContentQuery:
+                    case ChatInputCategory.DocumentContentQueries:
                         return await DocumentContentQueryAsync(parsedParams.Text, chatResponseContext, cancellationToken);
 
                     case ChatInputCategory.Summarization:
                         return await SummarizationQueryAsync(parsedParams.Text, chatResponseContext, cancellationToken);
 
-                    case ChatInputCategory.FileQuery:
+                    case ChatInputCategory.DocumentRetrieval:
                         return await DocumentQueryAsync(parsedParams.Text, chatResponseContext, cancellationToken);
 
                     default:
@@ -238,7 +238,7 @@ namespace CyviRel.Aino.Chat
         private async Task<string> DocumentQueryAsync(string query, ChatResponseContext chatResponseContext, CancellationToken cancellationToken)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            logger.Info("Running document search.");
+            logger.Info($"Running document search.");
             SearchToolResponse searchResponse = await search.SearchAsync(
                 query,
                 chatTurnContext,
@@ -246,9 +246,9 @@ namespace CyviRel.Aino.Chat
                 this.searchResultsCount,
                 cancellationToken);
 
-            searchResponse.QueryCategory = ChatInputCategory.FileQuery;
+            searchResponse.QueryCategory = ChatInputCategory.DocumentRetrieval;
 
-            logger.Debug("Processing search results.");
+            logger.Debug($"Processing search results.");
             // Dedup keeps the first of each ObjVer/file pair in the order the search returned
             // them, so ranking is preserved. A null SearchResults list throws here, unlike the
             // summarization path.
@@ -261,7 +261,7 @@ namespace CyviRel.Aino.Chat
                 })
                 .ToList();
             sw.Stop();
-            logger.Info("Returning search tool response.");
+            logger.Info($"Returning search tool response.");
             logger.Info($"DocumentQueryAsync runtime (ms): {sw.ElapsedMilliseconds}");
             return JsonConvert.SerializeObject(searchResponse, new JsonSerializerSettings()
             {
@@ -279,7 +279,7 @@ namespace CyviRel.Aino.Chat
         private async Task<string> SummarizationQueryAsync(string query, ChatResponseContext chatResponseContext, CancellationToken cancellationToken)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            logger.Info("Running summarization query.");
+            logger.Info($"Running summarization query.");
             long currentSize = 0;
             // 10 * 2^20 = 10,485,760 bytes. The cast to long is applied to the Math.Pow result
             // before multiplying.
@@ -324,12 +324,12 @@ namespace CyviRel.Aino.Chat
                     .Select(x => x.SearchResult)
                     .ToList();
                 // Create the metadata search answer using the chat response structure.
-                logger.Debug("Creating search tool response object.");
+                logger.Debug($"Creating search tool response object.");
                 // SearchTime measures only the direct file retrieval, not index search time, since
                 // no index search ran on this path.
                 SearchToolResponse response = new SearchToolResponse()
                 {
-                    ResultType = SearchToolResponse.SearchResultType.MetadataSearch,
+                    ResultType = SearchToolResponse.SearchResultType.FullText,
                     SearchResults = result,
                     SearchTime = swObjFiles.ElapsedMilliseconds,
                     QueryCategory = ChatInputCategory.Summarization,
@@ -344,15 +344,15 @@ namespace CyviRel.Aino.Chat
             }
             else
             {
-                logger.Debug("Searching the index.");
+                logger.Debug($"Searching the index.");
                 SearchToolResponse response = await search.SearchAsync(
                     query: query,
-                    chatTurnContext: chatTurnContext,
+                    chatRequestContext: chatTurnContext,
                     chatResponseContext: chatResponseContext,
                     searchResultsCount,
                     cancellationToken);
 
-                logger.Debug("Retrieving text of objects returned from the search using M-Files API.");
+                logger.Debug($"Retrieving text of objects returned from the search using M-Files API.");
                 Stopwatch sw3 = Stopwatch.StartNew();
 
                 // A null SearchResults yields null here because of the ?. operator, and that null
@@ -384,11 +384,11 @@ namespace CyviRel.Aino.Chat
                     .SelectMany(x => x.Select(i => i.SearchResult))
                     .ToList();
 
-                logger.Debug("Preparing a search tool response object.");
+                logger.Debug($"Preparing a search tool response object.");
                 // Unlike the other paths, QueryCategory is not set on this response.
                 SearchToolResponse searchToolResponse = new SearchToolResponse()
                 {
-                    ResultType = SearchToolResponse.SearchResultType.MetadataSearch,
+                    ResultType = SearchToolResponse.SearchResultType.FullText,
                     SearchResults = results,
                     SearchTime = response.SearchTime + sw3.ElapsedMilliseconds
                 };
@@ -411,7 +411,7 @@ namespace CyviRel.Aino.Chat
         private async Task<string> DocumentContentQueryAsync(string query, ChatResponseContext chatResponseContext, CancellationToken cancellationToken)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            logger.Info("Running document content search.");
+            logger.Info($"Running document content search.");
             SearchToolResponse searchResponse = await search.SearchAsync(
                     query,
                     chatTurnContext,
@@ -419,9 +419,9 @@ namespace CyviRel.Aino.Chat
                     this.searchResultsCount,
                     cancellationToken);
 
-            searchResponse.QueryCategory = ChatInputCategory.FileContentQuery;
+            searchResponse.QueryCategory = ChatInputCategory.DocumentContentQueries;
 
-            logger.Debug("Processing search results.");
+            logger.Debug($"Processing search results.");
 
             // No deduplication on this path; ToList only copies the list, and throws if
             // SearchResults is null.

@@ -55,14 +55,15 @@ namespace CyviRel.Grpc {
             "CzITLk1GaWxlcy5HcnBjLkZpbGVJRBIYChBpbnRlcm5hbF92ZXJzaW9uGAIg",
             "ASgFEhgKEGV4dGVybmFsX3ZlcnNpb24YAyABKAkiXgoERmlsZRImCghmaWxl",
             "X3ZlchgBIAEoCzIULk1GaWxlcy5HcnBjLkZpbGVWZXISDQoFdGl0bGUYAiAB",
-            "KAkSEQoJZXh0ZW5zaW9uGAMgASgJEgwKBHNpemUYBCABKAMiiwEKCkV4cHJl",
-            "c3Npb24SKQoEdHlwZRgBIAEoDjIbLk1GaWxlcy5HcnBjLkV4cHJlc3Npb25U",
-            "eXBlEhQKDHByb3BlcnR5X2RlZhgCIAEoBRIoCglkYXRhX3R5cGUYAyABKA4y",
-            "FS5NRmlsZXMuR3JwYy5EYXRhdHlwZRISCgp2YWx1ZV9saXN0GAQgASgFIqAB",
-            "Cg9TZWFyY2hDb25kaXRpb24SMgoOY29uZGl0aW9uX3R5cGUYASABKA4yGi5N",
-            "RmlsZXMuR3JwYy5Db25kaXRpb25UeXBlEisKCmV4cHJlc3Npb24YAiABKAsy",
-            "Fy5NRmlsZXMuR3JwYy5FeHByZXNzaW9uEiwKC3R5cGVkX3ZhbHVlGAMgASgL",
-            "MhcuTUZpbGVzLkdycGMuVHlwZWRWYWx1ZWIGcHJvdG8z"));
+            "KAkSEQoJZXh0ZW5zaW9uGAMgASgJEgwKBHNpemUYBCABKAMimgEKGVNlYXJj",
+            "aENvbmRpdGlvbkV4cHJlc3Npb24SKQoEdHlwZRgBIAEoDjIbLk1GaWxlcy5H",
+            "cnBjLkV4cHJlc3Npb25UeXBlEhQKDHByb3BlcnR5X2RlZhgCIAEoBRIoCglk",
+            "YXRhX3R5cGUYAyABKA4yFS5NRmlsZXMuR3JwYy5EYXRhdHlwZRISCgp2YWx1",
+            "ZV9saXN0GAQgASgFIq8BCg9TZWFyY2hDb25kaXRpb24SMgoOY29uZGl0aW9u",
+            "X3R5cGUYASABKA4yGi5NRmlsZXMuR3JwYy5Db25kaXRpb25UeXBlEjoKCmV4",
+            "cHJlc3Npb24YAiABKAsyJi5NRmlsZXMuR3JwYy5TZWFyY2hDb25kaXRpb25F",
+            "eHByZXNzaW9uEiwKC3R5cGVkX3ZhbHVlGAMgASgLMhcuTUZpbGVzLkdycGMu",
+            "VHlwZWRWYWx1ZWIGcHJvdG8z"));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { global::Google.Protobuf.WellKnownTypes.TimestampReflection.Descriptor, global::CyviRel.Grpc.CyvirelEnumsGeneratedReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
@@ -80,7 +81,7 @@ namespace CyviRel.Grpc {
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.FileID), global::CyviRel.Grpc.FileID.Parser, new[]{ "InternalId", "ExternalId" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.FileVer), global::CyviRel.Grpc.FileVer.Parser, new[]{ "FileId", "InternalVersion", "ExternalVersion" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.File), global::CyviRel.Grpc.File.Parser, new[]{ "FileVer", "Title", "Extension", "Size" }, null, null, null, null),
-            new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.Expression), global::CyviRel.Grpc.Expression.Parser, new[]{ "Type", "PropertyDef", "DataType", "ValueList" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.SearchConditionExpression), global::CyviRel.Grpc.SearchConditionExpression.Parser, new[]{ "Type", "PropertyDef", "DataType", "ValueList" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::CyviRel.Grpc.SearchCondition), global::CyviRel.Grpc.SearchCondition.Parser, new[]{ "ConditionType", "Expression", "TypedValue" }, null, null, null, null)
           }));
     }
@@ -4179,16 +4180,16 @@ namespace CyviRel.Grpc {
   /// condition type and the value compared with.
   /// </summary>
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
-  public sealed partial class Expression : pb::IMessage<Expression>
+  public sealed partial class SearchConditionExpression : pb::IMessage<SearchConditionExpression>
   #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
   #endif
   {
-    private static readonly pb::MessageParser<Expression> _parser = new pb::MessageParser<Expression>(() => new Expression());
+    private static readonly pb::MessageParser<SearchConditionExpression> _parser = new pb::MessageParser<SearchConditionExpression>(() => new SearchConditionExpression());
     private pb::UnknownFieldSet _unknownFields;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public static pb::MessageParser<Expression> Parser { get { return _parser; } }
+    public static pb::MessageParser<SearchConditionExpression> Parser { get { return _parser; } }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -4204,7 +4205,7 @@ namespace CyviRel.Grpc {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public Expression() {
+    public SearchConditionExpression() {
       OnConstruction();
     }
 
@@ -4212,7 +4213,7 @@ namespace CyviRel.Grpc {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public Expression(Expression other) : this() {
+    public SearchConditionExpression(SearchConditionExpression other) : this() {
       type_ = other.type_;
       propertyDef_ = other.propertyDef_;
       dataType_ = other.dataType_;
@@ -4222,8 +4223,8 @@ namespace CyviRel.Grpc {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public Expression Clone() {
-      return new Expression(this);
+    public SearchConditionExpression Clone() {
+      return new SearchConditionExpression(this);
     }
 
     /// <summary>Field number for the "type" field.</summary>
@@ -4277,12 +4278,12 @@ namespace CyviRel.Grpc {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public override bool Equals(object other) {
-      return Equals(other as Expression);
+      return Equals(other as SearchConditionExpression);
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public bool Equals(Expression other) {
+    public bool Equals(SearchConditionExpression other) {
       if (ReferenceEquals(other, null)) {
         return false;
       }
@@ -4394,7 +4395,7 @@ namespace CyviRel.Grpc {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public void MergeFrom(Expression other) {
+    public void MergeFrom(SearchConditionExpression other) {
       if (other == null) {
         return;
       }
@@ -4548,10 +4549,10 @@ namespace CyviRel.Grpc {
 
     /// <summary>Field number for the "expression" field.</summary>
     public const int ExpressionFieldNumber = 2;
-    private global::CyviRel.Grpc.Expression expression_;
+    private global::CyviRel.Grpc.SearchConditionExpression expression_;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    public global::CyviRel.Grpc.Expression Expression {
+    public global::CyviRel.Grpc.SearchConditionExpression Expression {
       get { return expression_; }
       set {
         expression_ = value;
@@ -4686,7 +4687,7 @@ namespace CyviRel.Grpc {
       }
       if (other.expression_ != null) {
         if (expression_ == null) {
-          Expression = new global::CyviRel.Grpc.Expression();
+          Expression = new global::CyviRel.Grpc.SearchConditionExpression();
         }
         Expression.MergeFrom(other.Expression);
       }
@@ -4721,7 +4722,7 @@ namespace CyviRel.Grpc {
           }
           case 18: {
             if (expression_ == null) {
-              Expression = new global::CyviRel.Grpc.Expression();
+              Expression = new global::CyviRel.Grpc.SearchConditionExpression();
             }
             input.ReadMessage(Expression);
             break;
@@ -4758,7 +4759,7 @@ namespace CyviRel.Grpc {
           }
           case 18: {
             if (expression_ == null) {
-              Expression = new global::CyviRel.Grpc.Expression();
+              Expression = new global::CyviRel.Grpc.SearchConditionExpression();
             }
             input.ReadMessage(Expression);
             break;
