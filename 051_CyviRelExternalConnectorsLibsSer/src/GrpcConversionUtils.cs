@@ -25,7 +25,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                 case MFilesAPI.MFDataType.MFDatatypeInteger:
                     return Datatype.Integer;
                 case MFilesAPI.MFDataType.MFDatatypeFloating:
-                    return Datatype.Floating;
+                    return Datatype.RealNumber;
                 case MFilesAPI.MFDataType.MFDatatypeDate:
                     return Datatype.Date;
                 case MFilesAPI.MFDataType.MFDatatypeTime:

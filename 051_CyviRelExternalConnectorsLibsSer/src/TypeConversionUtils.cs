@@ -2,6 +2,8 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.ServerBackends.Common;
 using CyviRel.ServerBackends.Common.Model;
+using PropertyDataType = CyviRel.ServerBackends.Common.Model.PropertyDataType;
+using ObjectFile = CyviRel.ServerBackends.Common.Model.ObjectFile;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +19,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
 
         #region Document Utils
         /// <summary>
-        /// Integer and Integer64 both map to Number, so the backend model cannot tell which one the
+        /// Integer and Integer64 both map to Integer, so the backend model cannot tell which one the
         /// source held.
         /// </summary>
         public static PropertyDataType? MapPropertyDataType(MFilesAPI.MFDataType mfDataType)
@@ -25,11 +27,11 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
             switch (mfDataType)
             {
                 case MFilesAPI.MFDataType.MFDatatypeText:
-                    return PropertyDataType.String;
+                    return PropertyDataType.Text;
                 case MFilesAPI.MFDataType.MFDatatypeInteger:
-                    return PropertyDataType.Number;
+                    return PropertyDataType.Integer;
                 case MFilesAPI.MFDataType.MFDatatypeFloating:
-                    return PropertyDataType.Float;
+                    return PropertyDataType.Floating;
                 case MFilesAPI.MFDataType.MFDatatypeDate:
                     return PropertyDataType.Date;
                 case MFilesAPI.MFDataType.MFDatatypeTime:
@@ -43,7 +45,7 @@ namespace CyviRel.ExternalConnectors.Libs.ServerBackendsUtils
                 case MFilesAPI.MFDataType.MFDatatypeMultiSelectLookup:
                     return PropertyDataType.MultiSelectLookup;
                 case MFilesAPI.MFDataType.MFDatatypeInteger64:
-                    return PropertyDataType.Number;
+                    return PropertyDataType.Integer;
                 // Because of the .proto-file rules we needed to omit one index here.
                 // Index 12 is reserved for the "FILETIME" type, but the parameter "mfDataType"
                 // doesn't have that type nor corresponding index.

@@ -57,6 +57,7 @@ namespace MFilesAPI
 		object Value { get; }
 		bool IsNULL();
 		bool IsUninitialized();
+		Lookup GetValueAsLookup();
 		Lookups GetValueAsLookups();
 		string GetValueAsLocalizedText();
 		void SetValueToLookup( Lookup lookup );
