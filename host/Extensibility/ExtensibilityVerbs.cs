@@ -27,7 +27,9 @@ namespace CyviRel.Host.Extensibility
 		static void Load( string[] args )
 		{
 			var type = ResolveType( args[ 0 ] );
-			var root = Path.Combine( Path.GetTempPath(), "cyvirel-host-apps", Guid.NewGuid().ToString( "N" ) );
+			// Laid out as on the server (server, vaults, vault, applications, application), where
+			// applications find their log folder a fixed number of levels above their temp folder.
+			var root = Path.Combine( Path.GetTempPath(), "cyvirel-host-apps", Guid.NewGuid().ToString( "N" ), "Vaults", "Sample", "Apps" );
 			Application = (IApplication)Activator.CreateInstance( type );
 			Context = new HostApplicationContext( Vault, StableGuid( type.FullName ), type.Name, args.Length > 1 ? args[ 1 ] : null, root );
 			Application.Initialize( Operation, Context );

@@ -21,6 +21,9 @@ namespace CyviRel.Host.SharePoint
 
 		static RepositorySession Session => session ?? throw new InvalidOperationException( "open the site first (sp-open)" );
 
+		[Verb( "sp-app", "name the connector application's type, which ext-load loads with the server's contexts" )]
+		static void App( string[] args ) => Console.WriteLine( "application type: " + typeof( Mfiles.SharePoint.Connector.Online.Application ).FullName );
+
 		[Verb( "sp-open", "make the in-memory team site and open the connector engine's session on it" )]
 		static void Open( string[] args )
 		{
