@@ -50,7 +50,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
 
         internal DotNetFrameworkDetection.DotNetVersion InstalledDotNetFrameworkVersion { get; private set; }
         internal static DotNetFrameworkDetection.DotNetVersion MinimumRequiredDotNetFrameworkVersion { get; } =
-            DotNetFrameworkDetection.DotNetVersion.Win81UpdateOrWin10Original;
+            DotNetFrameworkDetection.DotNetVersion.V46;
 
         /// <summary>
         /// Assigned in CreateServices; Initialize calls StartAsync on it and would throw if
@@ -129,7 +129,8 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
                 {
                     foreach (string configuredInstance in intelligenceService.GetConfiguredInstances())
                     {
-                        serverAccess.IntelligenceServices.InvalidateMetadataCacheForProvider(configuredInstance);
+                        // The extensibility part's intelligence service access has no cache invalidation member yet.
+                        // serverAccess.IntelligenceServices.InvalidateMetadataCacheForProvider(configuredInstance);
                     }
                 }
             }
@@ -195,7 +196,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
             // LogManager is shut down last so the uninitialize steps before it can still log.
             base.Uninitialize(operationContext, applicationContext);
             ResetServices();
-            logger?.Info("Logging stopping");
+            logger?.Info($"Logging stopping");
             LogManager.Shutdown();
         }
 

@@ -48,6 +48,11 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
         private const string Prefix = ";;;MF;";
 
         /// <summary>
+        /// Label of the classifier's catch-all class for documents that fit no trained class.
+        /// </summary>
+        public const string JUNKDRAWER_CLASS_LABEL = "junkdrawer";
+
+        /// <summary>
         /// Test if a string value can be deserialized to a <see cref="ClassificationLabel"/> object
         /// </summary>
         /// <param name="str">The string to test</param>

@@ -281,7 +281,9 @@ namespace MFilesAPI
 		MFNamedValueTypeVaultApplication = 101,
 		MFSharedSettingsNamedValues = MFSharedNamedValues,
 		MFUserNamedValueStorage = MFUserDefinedValue,
-		MFVaultNamedValueStorage = MFConfigurationValue
+		MFVaultNamedValueStorage = MFConfigurationValue,
+		// Name the smart classifier uses for the values its applications keep.
+		MFAppNamedValues = MFNamedValueTypeVaultApplication
 	}
 
 	[Flags]

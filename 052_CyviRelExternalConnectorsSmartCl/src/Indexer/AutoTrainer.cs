@@ -316,7 +316,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 					}
 				}
 
-				foreach (var itemVersion in Utilities.GetValueListItemsInBatchingManner(Vault, classValueListId, batchSize: 1000, delayBetweenBatchesMs: 2000,
+				foreach (var itemVersion in Utilities.GetValueListItemsInBatchingManner(Vault, classValueListId, batchSize: 1000, maxNumberOfItemsToRetrieve: 2000,
 																					   parentLoggingContext, searchConditions: searchConditions, CancelTokenSource.Token))
 				{
 					// Excluded classes are matched by item name, exactly as they were written in
@@ -790,10 +790,11 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 							file.FileVer,
 							new ContentExtractionOptions
 							{
-								EnableLogging = false,
-								AllowOnDemandGeneration = true,
-								AllowQueueGeneration = false,
-								FallbackToThumbnail = false,
+								// The framework's extraction options have no logging, generation or thumbnail switches.
+								// EnableLogging = false,
+								// AllowOnDemandGeneration = true,
+								// AllowQueueGeneration = false,
+								// FallbackToThumbnail = false,
 							}
 						);
 					}
@@ -868,7 +869,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 				status.Classes.ForEach(x =>
 				{
 					ClassificationLabel deserializedLabel;
-					bool deserializeSuccess = ClassificationLabelSerializer.TryDeserialize(x.ClassLabel, ensureValueListItemExists: true,
+					bool deserializeSuccess = ClassificationLabelSerializer.TryDeserialize(x.ClassLabel, rehydrate: true,
 															this.Vault,
 															parentLoggingText,
 															out deserializedLabel);

@@ -3,8 +3,6 @@ using System.Data;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using CyviRel.Extensibility.Framework.Applications;
-using CyviRel.Extensibility.Framework.Compat;
-using CyviRel.Extensibility.Framework.Attributes;
 using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
 using CyviRel.ExternalConnectors.SmartClassifier.Logging;
 using CyviRel.ExternalConnectors.SmartClassifier.Properties;
@@ -42,7 +40,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// Classification approach related setting
         /// </summary>
         [JsonConfEditor(Label = "Enabled", DefaultValue = false, IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         [DataMember(Name = "enabled")]
         public bool Enabled { set; get; }
 
@@ -52,7 +50,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         [JsonConfEditor(Label = "Classification Property", TypeEditor = "MFPropertyDefReference", IsRequired = true, HelpText = "The single-select value list based property for which to provide the classification suggestions. In most cases, the \"Class\" property should be used. If any other property is used, it should be based on a value list with relatively few items.")]
         [MFPropertyDef(Datatypes = new MFDataType[] { MFDataType.MFDatatypeLookup }, ObjectType = MFBuiltInObjectType.MFBuiltInObjectTypeDocument, AllowEmpty = false)]
         [DataMember(Name = "property", Order = 3)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         internal MFIdentifier PropertyData { get; set; }
 
         /// <summary>
@@ -75,7 +73,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// The API key for the classifier service (currently for the MFiles Cloud service as we support only that).
         /// </summary>
         [JsonConfEditor(Label = "API Key", IsRequired = false, HelpText = "The API key for the M-Files Cloud Service.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, IsPassword = true)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, IsPassword = true)]
         [DataMember(Name = "apiKey", Order = 6)]
         public string ApiKey { get; set; }
 
@@ -83,7 +81,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// Logging configuration.
         /// </summary>
         [JsonConfEditor(Label = "Logging", HelpText = "The configuration to use for logging.", IsRequired = false, Hidden = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         [DataMember(Name = "logConfig", IsRequired = false, Order =  7)]
         public ClassifierInstanceLoggingConfiguration LogConfig { get; set; }
 
@@ -91,7 +89,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// Debug logging.
         /// </summary>
         [JsonConfEditor(DefaultValue = false, Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         [MFDeprecated( Message = "Use the logConfig property instead.") ]
         [DataMember(Name = "debugLog")]
         public bool DebugLog { get; set; }
@@ -101,7 +99,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "displayName", IsRequired = false, Order = 2)]
         [TextEditor(Label = "Display Name", DefaultValue = "<New Configuration>", MaxLength = 100, IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string DisplayName { get; set; } = "<New Configuration>";
 
         /// <summary>
@@ -109,7 +107,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [JsonConfEditor(Label = "Classifier Service Host", DefaultValue = "westeurope.ai.m-files.com", HelpText = "The Hostname of the server running the classifier service.", IsRequired = true)]
         [DataMember(Name = "endpoint", Order = 4)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string Endpoint { get; set; } = "westeurope.ai.m-files.com";
 
         /// <summary>
@@ -117,7 +115,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [JsonConfEditor(Label = "Classes to be Excluded from Training", DefaultValue = "", IsRequired = false, HelpText = "The names of the document classes that should not be used for training the classification models. Separate the classes with semicolons.")]
         [DataMember(Name = "classesToBeExcluded", Order = 5)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string ClassesToBeExcluded { get; set; } = "";
 
         /// <summary>
@@ -125,7 +123,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [TextEditor(Label = "Description", DefaultValue = "", Hidden = true)]
         [DataMember(Name = "description", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string Description { get; set; } = "";
 
         /// <summary>
@@ -133,7 +131,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [TextEditor(Label = "Alias Name", DefaultValue = "", Hidden = true)]
         [DataMember(Name = "alias", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string Alias { get; set; } = "";
 
         /// <summary>
@@ -141,7 +139,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "serviceProvider")]
         [JsonConfEditor(DefaultValue = "MFilesCloud", IsRequired = false, Hidden = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public string ServiceProvider { get; set; } = "MFilesCloud";
 
         /// <summary>
@@ -150,7 +148,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "port")]
         [JsonConfEditor(Label = "Classifier Service port", DefaultValue = "443", HelpText = "The port of the classifier service.", Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public int Port { get; set; } = 443;
 
         /// <summary>
@@ -159,7 +157,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "retrainIntervalInDays")]
         [JsonConfIntegerEditor(Label = "Dynamic Retrain Interval in Days", DefaultValue = 14, Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public uint RetrainIntervalInDays { get; set; } = 14;
 
         /// <summary>
@@ -168,7 +166,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "httpTimeout")]
         [JsonConfIntegerEditor(Label = "HTTP Timeout for calls to the cloud service.", DefaultValue = 2400, Min = 0, Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public uint HttpTimeout { get; set; } = 2400;
 
         /// <summary>
@@ -177,7 +175,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [JsonConfFloatEditor(Min = 0.0, Max = 1.0, Hidden = true, IsRequired = false)]
         [DataMember(Name = "fMeasure")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         public double FMeasure { get; set; } = 0.7;
     }
 }

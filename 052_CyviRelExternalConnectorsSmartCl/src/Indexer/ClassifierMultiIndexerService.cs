@@ -1,6 +1,5 @@
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.IntelligenceServices.Exceptions;
-using CyviRel.Extensibility.Security;
 using CyviRel.ExternalConnectors.SmartClassifier.Analytics;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard;
 using CyviRel.SmartClassifier.Analytics;
@@ -143,7 +142,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         {
             // Adding the refresh capability lets the client show a refresh action for each
             // instance.
-            return base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.CommandRefresh;
+            return base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Commands;
         }
 
         public override string GetDashboardContent(CyviRel.Extensibility.Applications.IOperationContext operationContext, string instanceId)
@@ -419,7 +418,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
             foreach (var validationState in ValidateConfiguration(operationContext, instance, configuration))
             {
                 // Errors and Critical findings block the save, while Warnings are allowed through.
-                if (validationState.Type == ValidationFindingType.Error || validationState.Type == ValidationFindingType.Critical)
+                if (validationState.Type == ValidationFindingType.Error || validationState.Type == ValidationFindingType.Exception)
                     throw new ApplicationException("Configuration error.");
             }
 
@@ -571,7 +570,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
                     var classProperty = new MFIdentifier((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass);
                     // Resolution failure does not throw here; the unresolved identifier is still
                     // used as PropertyData.
-                    classProperty.Resolve(ClassifierApplication.ApplicationContext.PermanentVault, typeof(MFilesAPI.MFDataType), throwOnResolveFailure: false);
+                    classProperty.Resolve(ClassifierApplication.ApplicationContext.PermanentVault, typeof(MFilesAPI.MFDataType));
                     var configuration = new ClassifierMultiIndexerConfiguration
                     {
                         Enabled = true,

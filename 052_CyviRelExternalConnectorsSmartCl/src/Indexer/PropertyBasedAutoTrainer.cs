@@ -18,8 +18,9 @@ using MFilesAPI;
 using CyviRel.ServerBackends.ClassifierClient;
 using System.Diagnostics;
 using CyviRel.SmartClassifier.Analytics;
-using Utilities = CyviRel.ExternalConnectors.SmartClassifier.Utilities;
+using Utilities = CyviRel.ExternalConnectors.SmartClassifier.Indexer.Utilities;
 using CyviRel.ServerBackends.Common.Http;
+using HttpClientConfiguration = CyviRel.ServerBackends.Client.Http.HttpClientConfiguration;
 using CyviRel.ServerBackends.Common.Utils;
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Applications;
@@ -385,7 +386,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
             }
 
             // At most 2000 value list items are read, fetched in batches of 1000.
-            var valueListItems = Utilities.GetValueListItemsInBatchingManner(this.Vault, valueListId, batchSize: 1000, maxNumItems: 2000, loggingContext: loggingContext, conditions: searchConditions, cancellationToken: CancelTokenSource.Token);
+            var valueListItems = Utilities.GetValueListItemsInBatchingManner(this.Vault, valueListId, batchSize: 1000, maxNumberOfItemsToRetrieve: 2000, loggingContext: loggingContext, searchConditions: searchConditions, cancellationToken: CancelTokenSource.Token);
             foreach (var valueListItem in valueListItems)
             {
                 // Deleted and excluded items are skipped, so they never get a training folder.

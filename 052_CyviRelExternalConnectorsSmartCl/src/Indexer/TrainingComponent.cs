@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MFilesAPI;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard;
-using CyviRel.ExternalConnectors.SmartClassifier.Rdka.Exceptions;
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ObjectIndexer;
@@ -16,12 +15,10 @@ using SolviVio.Configuration;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using SolviVio.Configuration.AdminConfigurations;
-using static CyviRel.ExternalConnectors.SmartClassifier.Indexer.ClassifierMultiIndexerApp;
 using System.Web.UI;
 using SolviVio.Configuration.JsonAdaptor;
 using SolviVio.Configuration.Domain.Dashboards;
 using SolviVio.Configuration.Logging;
-using SolviVio.Configuration.Domain.Views;
 using System.Security.Policy;
 using SolviVio.Configuration.Domain;
 using System.Runtime.CompilerServices;
@@ -152,7 +149,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 			{
 				// Each instance's log targets are filtered by its own instance id so several
 				// instances can share one logging configuration.
-				configuration.LogConfig.DefaultTargetConfiguration.FilterString = instanceId;
+				configuration.LogConfig.DefaultTargetConfiguration.InstanceId = instanceId;
 				configuration.LogConfig.DashboardTargetConfiguration.FilterString = instanceId ?? "";
 			}
 			// The entry for this instance is written even when LogConfig is null, which replaces
@@ -466,7 +463,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 				var hasWarning = findings.Any(x => x.Type == ValidationFindingType.Warning);
 				if (hasError)
 				{
-					return DomainStatus.Failed;
+					return DomainStatus.Error;
 				}
 				if (hasWarning)
 				{
@@ -474,12 +471,12 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 				}
 				else
 				{
-					return DomainStatus.Active;
+					return DomainStatus.Enabled;
 				}
 			}
 			else
 			{
-				return DomainStatus.Inactive;
+				return DomainStatus.Disabled;
 			}
 		}
 

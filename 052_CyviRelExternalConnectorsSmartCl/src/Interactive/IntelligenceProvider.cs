@@ -11,8 +11,6 @@ using CyviRel.AIVaultAppFramework.Analytics;
 using CyviRel.AIVaultAppFramework.Logging;
 using CyviRel.ExternalConnectors.SmartClassifier.Analytics;
 using CyviRel.ExternalConnectors.SmartClassifier.Helpers;
-using CyviRel.ExternalConnectors.SmartClassifier.Indexer.Constants;
-using CyviRel.ExternalConnectors.SmartClassifier.Utilities;
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Common;
@@ -21,9 +19,9 @@ using CyviRel.Extensibility.Framework;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.ServerBackends.ClassifierClient;
-using CyviRel.ServerBackends.Common.Configuration;
 using CyviRel.ServerBackends.Common.Grpc;
 using CyviRel.ServerBackends.Common.Http;
+using HttpClientConfiguration = CyviRel.ServerBackends.Client.Http.HttpClientConfiguration;
 using CyviRel.ServerBackends.Common.Utils;
 using CyviRel.SmartClassifier.Analytics;
 using SolviVio.Configuration.Logging;
@@ -141,12 +139,12 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
             if (useGrpc)
             {
                 classifierClient = new ClassifierGrpcClient(
-                    url: CustomConfiguration.EndPoint,
-                    instance: IntelligenceServiceApplication.ApplicationContext.PermanentVault.GetGUID(),
+                    host: CustomConfiguration.EndPoint,
+                    vaultGuid: IntelligenceServiceApplication.ApplicationContext.PermanentVault.GetGUID(),
                     clientId: Application.clientId,
                     clientSecret: Application.clientSecret,
                     apiKey: CustomConfiguration.ApiKey,
-                    headers: headers,
+                    requestHeaders: headers,
                     port: CustomConfiguration.Port);
                 logger?.Info($"Using gRPC client.");
             }
@@ -330,12 +328,12 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
                                 // example, a TimeoutInSeconds of 30 gives a time limit of 30000
                                 // ms.
                                 response = ClassifyAsync(fileInfo, "txt", fileContents.GetAsText(Int32.MaxValue),
-                                    structureConfig.Declaration.TimeoutInSeconds * 1000, "en-US", operationContext, loggingContext).GetAwaiter().GetResult();
+                                    (int)structureConfig.Declaration.TimeoutInSeconds * 1000, "en-US", operationContext, loggingContext).GetAwaiter().GetResult();
                             }
                             else
                             {
                                 response = ClassifyAsync(filePath,
-                                    structureConfig.Declaration.TimeoutInSeconds * 1000, "en-US", operationContext, loggingContext).GetAwaiter().GetResult();
+                                    (int)structureConfig.Declaration.TimeoutInSeconds * 1000, "en-US", operationContext, loggingContext).GetAwaiter().GetResult();
                             }
                             // If the service reported errors, the result is not cached, so the
                             // document is classified again on a later request.
@@ -486,7 +484,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
                         result.Cacheable = false;
                         // A COM exception ends processing of all remaining files. Other errors
                         // only skip the current file.
-                        if (ex is InvalidComObjectException || ex is CyviRelComException)
+                        if (ex is InvalidComObjectException || ex is MFilesComException)
                         {
                             loggingContext?.Debug(ex, $"COM exception");
                             break;

@@ -63,7 +63,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 			{
 				s_AdditionalContent = Name + " requires Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredVersion) +
 					" or later. The newest version found on this computer is " +
-					(foundVersion == DotNetFrameworkDetection.DotNetVersion.None ?
+					(foundVersion == DotNetFrameworkDetection.DotNetVersion.Unknown ?
 					"older than Microsoft .NET Framework 4.5. " : "Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(foundVersion) + ". ") +
 					"Please refer to the \"" + Name + " - Getting Started\" document on how to upgrade.";
 			}
@@ -108,7 +108,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 			{
 				// Both log targets are filtered by the provider name, which is also the key under
 				// which this configuration is stored below.
-				customConfiguration.LogConfig.DefaultTargetConfiguration.FilterString = activeProviderCanBeNull.Name;
+				customConfiguration.LogConfig.DefaultTargetConfiguration.InstanceId = activeProviderCanBeNull.Name;
 				customConfiguration.LogConfig.DashboardTargetConfiguration.FilterString = activeProviderCanBeNull.Name;
 				((object)VaultApplication as Application).CurrentLoggingConfig.Configs[activeProviderCanBeNull.Name] = customConfiguration.LogConfig;
 				((object)VaultApplication as Application).CurrentLoggingConfig.UpdateLogConfiguration();

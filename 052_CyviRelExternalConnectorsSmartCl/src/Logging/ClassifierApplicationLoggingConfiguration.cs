@@ -59,8 +59,8 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
 		{
 			return new List<NLogLoggingExclusionRule>
 			{
-				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "SolviVio.*"},
-				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.Extensibility.*"}
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Fatal, LoggerName = "SolviVio.*"},
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Fatal, LoggerName = "CyviRel.Extensibility.*"}
 			};
 		}
 

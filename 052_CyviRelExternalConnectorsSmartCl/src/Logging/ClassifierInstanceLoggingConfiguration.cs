@@ -20,7 +20,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
 	{
 		public ClassifierInstanceLoggingConfiguration(string instanceId)
 		{
-			DefaultTargetConfiguration.FilterString = instanceId;
+			DefaultTargetConfiguration.InstanceId = instanceId;
 			DashboardTargetConfiguration.FilterString = instanceId;
 		}
 
@@ -54,8 +54,8 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
 		{
 			return new List<NLogLoggingExclusionRule>
 			{
-				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "SolviVio.*"},
-				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Critical, LoggerName = "CyviRel.Extensibility.*"}
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Fatal, LoggerName = "SolviVio.*"},
+				new NLogLoggingExclusionRule{MinimumLogLevelOverride = LogLevel.Fatal, LoggerName = "CyviRel.Extensibility.*"}
 			};
 		}
 	}

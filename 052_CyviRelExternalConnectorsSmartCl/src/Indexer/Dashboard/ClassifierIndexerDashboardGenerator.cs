@@ -9,7 +9,6 @@ using CyviRel.Extensibility.Framework.Applications;
 using System.IO;
 using System.Web.UI;
 using SolviVio.Configuration.Domain;
-using SolviVio.Configuration.Helpers;
 using System.Xml.Serialization;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.AIVaultAppFramework.Models;
@@ -426,7 +425,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
 
                 if (instanceData.Configuration.Enabled)
                 {
-                    if (component_statusCode == DomainStatus.Ready || component_statusCode == DomainStatus.Warning)
+                    if (component_statusCode == DomainStatus.Enabled || component_statusCode == DomainStatus.Warning)
                     {
                         // "Start now" is offered only for enabled instances in Ready or Warning
                         // state, and only when no training is recorded as started or in progress.
@@ -816,7 +815,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
         {
             var statusCode = dashboardData.StatusCode;
 
-            if (statusCode == DomainStatus.Ready || statusCode == DomainStatus.Warning)
+            if (statusCode == DomainStatus.Enabled || statusCode == DomainStatus.Warning)
             {
                 if (!string.IsNullOrWhiteSpace(dashboardData.ErrorMessage))
                 {
@@ -917,14 +916,14 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
             if (installedDotNetFrameworkVersion < requiredDotNetFrameworkVersion)
             {
                 string dotNetFrameworkWarningString =
-                    application.DisplayName
+                    SolviVio.Common.ApplicationDefinition.Name
                     + " requires "
-                    + Utilities.DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredDotNetFrameworkVersion)
+                    + Extensibility.Framework.Utilities.DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredDotNetFrameworkVersion)
                     + " or later. The newest version found on this computer is "
-                    + (installedDotNetFrameworkVersion == Utilities.DotNetFrameworkDetection.DotNetVersion.NotInstalled
+                    + (installedDotNetFrameworkVersion == Extensibility.Framework.Utilities.DotNetFrameworkDetection.DotNetVersion.Unknown
                         ? "older than Microsoft .NET Framework 4.5. "
-                        : (Utilities.DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetFrameworkVersion) + ". "))
-                    + "Please refer to the \"" + application.DisplayName + " - Getting Started\" document on"
+                        : (Extensibility.Framework.Utilities.DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetFrameworkVersion) + ". "))
+                    + "Please refer to the \"" + SolviVio.Common.ApplicationDefinition.Name + " - Getting Started\" document on"
                     + " how to upgrade.";
 
                 contents.Add(
