@@ -1,0 +1,46 @@
+using CyviRel.AIVaultAppFramework.VaultApplications;
+using CyviRel.Aino.Client;
+using CyviRel.Aino.Configuration;
+using CyviRel.Aino.Dashboard;
+using CyviRel.Extensibility.Applications;
+using CyviRel.SemanticIndexing;
+using CyviRel.ServerBackends.Client.Http;
+using CyviRel.ServerBackends.Llm.Client;
+
+namespace CyviRel.Aino
+{
+    /// <summary>
+    /// The AI assistant vault application. It starts only under a licence in force: otherwise the
+    /// base class returns from Initialize before any service is created. Started, it resolves its
+    /// configuration over the server's advanced settings, builds the client of the language-model
+    /// and semantic index services and starts the service monitor that keeps the dashboard status.
+    /// </summary>
+    public class AinoVaultApplication : LicensedVaultApplicationWithTaskManager
+    {
+        public AinoConfiguration Configuration { get; set; } = new AinoConfiguration();
+
+        public AinoLlmClient LlmClient { get; private set; }
+
+        public AinoDashboardData DashboardData { get; private set; }
+
+        public ServiceMonitor ServiceMonitor { get; private set; }
+
+        protected override void CreateServices(IOperationContext operationContext)
+        {
+            var vault = this.ApplicationContext.PermanentVault;
+            var resolved = ConfigurationResolver.GetAinoAdvancedVaultSettings(vault, this.Configuration);
+            var vaultGuid = vault.GetGUID();
+
+            this.LlmClient = new AinoLlmClient(
+                new LlmClient(new HttpClientConfiguration { Endpoint = resolved.ChatUri, VaultGuid = vaultGuid, ApiKey = resolved.ApiKey }),
+                new AinoSearchClient(new HttpClientConfiguration { Endpoint = resolved.SearchUri, VaultGuid = vaultGuid, ApiKey = resolved.ApiKey }),
+                resolved.IndexName,
+                this.Configuration);
+            this.DashboardData = new AinoDashboardData(vault, typeof(AinoVaultApplication).Namespace);
+
+            // The Insights checks run only under the Insights licence feature, which is not held here.
+            this.ServiceMonitor = new ServiceMonitor(this.LlmClient, vault, this.DashboardData, resolved, false);
+            this.ServiceMonitor.Start(this.StopToken);
+        }
+    }
+}
