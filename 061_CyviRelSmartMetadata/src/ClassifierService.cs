@@ -186,7 +186,7 @@ namespace CyviRel.SmartMetadata
 									currentMaxConfidence = (double)vrsuggestion.Confidence;
 								}
 								else if (suggestionWithMaxConfidence == null &&
-									vrsuggestion.ObjId.Type == (int)MFBuiltInValueListType.MFBuiltInValueListTypeClasses &&
+									vrsuggestion.ObjId.Type == (int)MFBuiltInValueList.MFBuiltInValueListClasses &&
 									vrsuggestion.ObjId.ID == Constants.UnclassifiedClassValueListItem)
                                 {
 									// if we didn't find anything else as good as 0.85,

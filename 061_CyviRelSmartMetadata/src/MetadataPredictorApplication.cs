@@ -15,7 +15,6 @@ namespace CyviRel.SmartMetadata
     using SolviVio.MultiserverMode;
 
     using Newtonsoft.Json.Linq;
-    using MFilesAPI = Interop.MFilesAPI;
 
     /// <summary>
     /// The vault application that hosts the metadata predictor services.
@@ -143,9 +142,9 @@ namespace CyviRel.SmartMetadata
             // factory would get null.
             this.factory = new MetadataPredictorIntelligenceService(operationContext, this, this.BatchProcessor);
 
-            // Polling is enabled last because RunListSyncTask forwards to the factory. A task
+            // The queues are polled last because RunListSyncTask forwards to the factory. A task
             // picked up before the factory is assigned would hit a null reference.
-            taskQueueManager.EnableTaskPolling(true);
+            taskQueueManager.TriggerPolling();
         }
 
         /// <summary>

@@ -467,7 +467,7 @@ namespace CyviRel.SmartMetadata
                 }
             }
             else if (predictedSuggestion.PropertyDataType ==
-                ServerBackends.Common.Model.PropertyDataType.FloatingPointNumber)
+                ServerBackends.Common.Model.PropertyDataType.Floating)
             {
                 try
                 {

@@ -1,13 +1,11 @@
 using CyviRel.Extensibility;
 using CyviRel.Extensibility.Applications;
-using CyviRel.Extensibility.Dashboards;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.Terminologies;
 using CyviRel.Extensibility.Framework.Terminologies;
 using CyviRel.ServerBackends.Common.Model;
-using CyviRel.ServerBackends.Common.Platform;
 using CyviRel.ServerBackends.MetadataPredictor.Client;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Model;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Utils;
@@ -109,7 +107,7 @@ namespace CyviRel.SmartMetadata
 			this.BatchProcessor = batchProcessor;
 			this.configurationMonitorByProviderId = new Dictionary<string, ConfigurationMonitor>();
 			// Analytics starts without a logger. One is attached when a provider is constructed.
-			this.analyticsService = new AnalyticsService(application.ApplicationContext);
+			this.analyticsService = new AnalyticsService(application.ApplicationContext, null);
 		}
 
 		/// <summary>
@@ -338,7 +336,7 @@ namespace CyviRel.SmartMetadata
 					var propertyDef = operationContext.TransactionVault.PropertyDefOperations.GetPropertyDefAdmin(duplicateMetadataDeclaration.Key.Value);
 
 					yield return new ValidationFinding(
-						ValidationFindingType.WARNING,
+						ValidationFindingType.Warning,
 						$"MetadataSuggestionDeclaration",
 						propertyDef.SemanticAliases.Value,
 						"Property Definition",
@@ -382,7 +380,7 @@ namespace CyviRel.SmartMetadata
 				if (!isClassifierConfigured)
 				{
 					yield return new ValidationFinding(
-						ValidationFindingType.WARNING,
+						ValidationFindingType.Warning,
 						instance,
 						"Classification Property",
 						"Classification Property",
@@ -404,7 +402,7 @@ namespace CyviRel.SmartMetadata
 				foreach (var duplicateMetadataDeclaration in duplicateMandatoryConfigurations)
 				{
 					yield return new ValidationFinding(
-						ValidationFindingType.WARNING,
+						ValidationFindingType.Warning,
 						$"AdditionalPropertyConfiguration",
 						duplicateMetadataDeclaration.FirstOrDefault().Property.Alias,
 						"Additional property configuration",
@@ -429,7 +427,7 @@ namespace CyviRel.SmartMetadata
 							!dataType.Equals(MFDataType.MFDatatypeMultiSelectLookup))
 						{
 							yield return new ValidationFinding(
-								ValidationFindingType.WARNING,
+								ValidationFindingType.Warning,
 								instance,
 								property.ToString(),
 								"Additional property configuration",
@@ -454,7 +452,7 @@ namespace CyviRel.SmartMetadata
 						if (regexError != null)
 						{
 							yield return new ValidationFinding(
-								ValidationFindingType.WARNING,
+								ValidationFindingType.Warning,
 								instance,
 								property.Alias,
 								"Additional property configuration",
@@ -465,7 +463,7 @@ namespace CyviRel.SmartMetadata
 						else if (pattern.IndexOf("(?<value>") < 0)
 						{
 							yield return new ValidationFinding(
-								ValidationFindingType.WARNING,
+								ValidationFindingType.Warning,
 								instance,
 								property.Alias,
 								"Additional property configuration",
@@ -502,7 +500,7 @@ namespace CyviRel.SmartMetadata
 							if (valueListItemIsResolved)
 							{
 								yield return new ValidationFinding(
-									ValidationFindingType.WARNING,
+									ValidationFindingType.Warning,
 									instance,
 									mfid.ToString(),
 									"Additional property configuration - Class Restrictions",
@@ -598,7 +596,7 @@ namespace CyviRel.SmartMetadata
 			// Any warning blocks the sync, not only errors. Every finding raised in
 			// RunCustomValidation is a warning, so any of them keeps the backend on its previous
 			// settings.
-			if (!this.ValidateConfiguration(operationContext, instance, currentConfig).Any(x => x.Type == ValidationFindingType.ERROR || x.Type == ValidationFindingType.WARNING) &&
+			if (!this.ValidateConfiguration(operationContext, instance, currentConfig).Any(x => x.Type == ValidationFindingType.Error || x.Type == ValidationFindingType.Warning) &&
 				this.activeProviderCanBeNull != null)
 			{
 				this.activeProviderCanBeNull.ConfigureRemoteServiceAsync(currentConfig).GetAwaiter().GetResult();

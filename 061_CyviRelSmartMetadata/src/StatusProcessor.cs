@@ -48,9 +48,9 @@ namespace CyviRel.SmartMetadata
                     return ClassifierModelRetrievalState.Success;
                 case ModelRetrievalStatus.Error:
                     return ClassifierModelRetrievalState.Error;
-                case ModelRetrievalStatus.CanNotBeResolved:
+                case ModelRetrievalStatus.CannotBeResolved:
                     return ClassifierModelRetrievalState.CanNotBeResolved;
-                case ModelRetrievalStatus.NoModelAvaliable:
+                case ModelRetrievalStatus.NoModelAvailable:
                     return ClassifierModelRetrievalState.NoModelAvaliable;
                 // Any unmapped retrieval status becomes Unknown.
                 default:
@@ -154,22 +154,22 @@ namespace CyviRel.SmartMetadata
                         var propertyId = expectedModelId.PropertyId.Value;
                         var classId = expectedModelId.ClassId.Value;
                         var localStatusType = LocalStatusType.ModelUnavailable;
-                        var statusType = StatusType.NotEnoughData;
+                        var statusType = StatusType.NotEnoughSamples;
                         // A property queued for indexing takes precedence over any training
                         // trigger time.
                         if (queuedPropertyIds.Contains(propertyId))
                         {
                             localStatusType = LocalStatusType.AwaitingReindexing;
-                            statusType = StatusType.ReindexingRequired;
+                            statusType = StatusType.Queued;
                         }
                         else if (DashboardData.LastTrainTriggerTime.TryGetValue(expectedModelId, out var lastTriggerTime))
                         {
                             // When the service reported no statuses at all and training was
-                            // triggered under a minute ago, the row is shown as CodeCheckNeeded
-                            // with ReindexingRequired. Otherwise it is ModelUnavailable with
-                            // NotEnoughData.
-                            localStatusType = retrievedStatuses.Count == 0 && (DateTime.UtcNow - lastTriggerTime).TotalMinutes < 1 ? LocalStatusType.CodeCheckNeeded : LocalStatusType.ModelUnavailable;
-                            statusType = localStatusType == LocalStatusType.ModelUnavailable ? StatusType.NotEnoughData : StatusType.ReindexingRequired;
+                            // triggered under a minute ago, the row is shown as QueuedOrTraining
+                            // with Queued. Otherwise it is ModelUnavailable with
+                            // NotEnoughSamples.
+                            localStatusType = retrievedStatuses.Count == 0 && (DateTime.UtcNow - lastTriggerTime).TotalMinutes < 1 ? LocalStatusType.QueuedOrTraining : LocalStatusType.ModelUnavailable;
+                            statusType = localStatusType == LocalStatusType.ModelUnavailable ? StatusType.NotEnoughSamples : StatusType.Queued;
                         }
                         else
                         {
@@ -177,8 +177,8 @@ namespace CyviRel.SmartMetadata
                             // This applies the same one-minute rule, but it is measured from the
                             // last successful configuration update, for models with no recorded
                             // training trigger.
-                            localStatusType = retrievedStatuses.Count == 0 && (DateTime.UtcNow - lastConfigUpdateTime).TotalMinutes < 1 ? LocalStatusType.CodeCheckNeeded : LocalStatusType.ModelUnavailable;
-                            statusType = localStatusType == LocalStatusType.ModelUnavailable ? StatusType.NotEnoughData : StatusType.ReindexingRequired;
+                            localStatusType = retrievedStatuses.Count == 0 && (DateTime.UtcNow - lastConfigUpdateTime).TotalMinutes < 1 ? LocalStatusType.QueuedOrTraining : LocalStatusType.ModelUnavailable;
+                            statusType = localStatusType == LocalStatusType.ModelUnavailable ? StatusType.NotEnoughSamples : StatusType.Queued;
                         }
 
                         UpdatePropertyAndClassNames(propertyId, classId, ValueListId);
@@ -235,7 +235,7 @@ namespace CyviRel.SmartMetadata
                         ClassPropertyId = cpid,
                         ClassId = cid,
                         LanguageId = lang,
-                        ValidationStatus = ValidationStatusType.Checking
+                        ValidationStatus = ValidationStatusType.NotValidated
                     }};
                     }
                     dashboardModelStatus.PatternStatuses.AddRange(matchingPatternStatuses);
@@ -378,9 +378,9 @@ namespace CyviRel.SmartMetadata
                 .SelectMany(classGroup =>
                 {
                     var classId = classGroup.Key;
-                    // When every row of a class has zero documents and NotEnoughData, the class
+                    // When every row of a class has zero documents and NotEnoughSamples, the class
                     // collapses to one universal-language row per property.
-                    if (classGroup.All(x => x.DocumentCount == 0 && x.Status == StatusType.NotEnoughData))
+                    if (classGroup.All(x => x.DocumentCount == 0 && x.Status == StatusType.NotEnoughSamples))
                     {
                         return classGroup
                              .GroupBy(x => x.PropertyId)
@@ -398,7 +398,7 @@ namespace CyviRel.SmartMetadata
                                      ClassName = first.ClassName,
                                      LanguageId = ModelIdentifier.UniversalLanguageId,
                                      LocalStatus = LocalStatusType.ModelUnavailable,
-                                     Status = StatusType.NotEnoughData,
+                                     Status = StatusType.NotEnoughSamples,
                                      LastModified = x.Max(y => y.LastModified),
                                      LastTrained = x.Max(y => y.LastTrained),
                                      ClassPropertyId = first.ClassPropertyId
@@ -410,11 +410,11 @@ namespace CyviRel.SmartMetadata
                     else
                     {
                         // Otherwise a language group is kept only if at least one of its rows has
-                        // documents or a status other than NotEnoughData. Language groups with no
+                        // documents or a status other than NotEnoughSamples. Language groups with no
                         // data are dropped.
                         return classGroup
                             .GroupBy(s => s.LanguageId)
-                            .Where(grp => grp.Any(x => x.Status != StatusType.NotEnoughData || x.DocumentCount > 0))
+                            .Where(grp => grp.Any(x => x.Status != StatusType.NotEnoughSamples || x.DocumentCount > 0))
                             .SelectMany(grp => grp);
                     }
                 })
@@ -444,9 +444,9 @@ namespace CyviRel.SmartMetadata
                     return yDocCount.CompareTo(xDocCount);
                 }
 
-                // A Classified status ranks as if its score were 0.75, regardless of its F1Score.
-                var xF0 = x.Status == StatusType.Classified ? 0.75 : x.F1Score;
-                var yF0 = y.Status == StatusType.Classified ? 0.75 : y.F1Score;
+                // A Rule status ranks as if its score were 0.75, regardless of its F1Score.
+                var xF0 = x.Status == StatusType.Rule ? 0.75 : x.F1Score;
+                var yF0 = y.Status == StatusType.Rule ? 0.75 : y.F1Score;
                 // Scores within 0.000001 of each other count as equal and fall through to the next
                 // key.
                 if (Math.Abs(xF0 - yF0) > 0.000001)
@@ -467,14 +467,13 @@ namespace CyviRel.SmartMetadata
             {
                 switch (statusType)
                 {
-                    // ExclusionsApplied and Classified share the top priority.
-                    case StatusType.ExclusionsApplied: return 1;
-                    case StatusType.Classified: return 1;
+                    // Classified (rule) models have the top priority.
+                    case StatusType.Rule: return 1;
                     case StatusType.Training: return 2; //Training before Trained
-                    case StatusType.ReindexingRequired: return 3; //Queued before Trained.
-                    case StatusType.Trained: return 4;
-                    case StatusType.NotEnoughData: return 5;
-                    case StatusType.Failed: return 6;
+                    case StatusType.Queued: return 3; //Queued before Trained.
+                    case StatusType.Success: return 4;
+                    case StatusType.NotEnoughSamples: return 5;
+                    case StatusType.Error: return 6;
                     // Status values not listed here sort after all known ones.
                     default: return int.MaxValue;
                 }

@@ -499,7 +499,7 @@ namespace CyviRel.SmartMetadata
             // list. An empty or null set disables the filter.
             if (flag1 && flag2)
             {
-                if (mapping.Mode == CyviRel.Extensibility.Terminologies.TermMode.Focused)
+                if (mapping.Mode == CyviRel.Extensibility.Terminologies.TermMode.SpecificPropertyMode)
                 {
                     if (mapping.PropertyDefId.HasValue && this.helper.IsPropertyDefSearchable(mapping.PropertyDefId.Value))
                         source = new HashSet<int>()

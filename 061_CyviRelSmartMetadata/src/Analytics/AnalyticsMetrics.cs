@@ -22,8 +22,10 @@ namespace CyviRel.SmartMetadata.Analytics
         /// Taken from the shared AI analytics metrics so both libraries report protocol under the
         /// same key.
         /// </summary>
-        public static readonly string CommunicationProtocol = AIAnalyticsMetrics.CommunicationProtocol;
+        public static readonly string CommunicationProtocol = AIAnalyticsProperties.CommunicationProtocol;
         public static readonly string Retryable = "Retryable";
+        public static readonly string Yes = "Yes";
+        public static readonly string No = "No";
         public static readonly string HttpStatusCode = "HttpStatusCode";
 
         #region Model recreation analytics
@@ -62,8 +64,8 @@ namespace CyviRel.SmartMetadata.Analytics
         /// </summary>
         public static class CommunicationProtocols
         {
-            public static readonly string Grpc = AIAnalyticsMetrics.CommunicationProtocols.Grpc;
-            public static readonly string Http = AIAnalyticsMetrics.CommunicationProtocols.Http;
+            public static readonly string Grpc = AIAnalyticsProperties.CommunicationProtocols.Grpc;
+            public static readonly string Http = AIAnalyticsProperties.CommunicationProtocols.Http;
         }
     }
 }

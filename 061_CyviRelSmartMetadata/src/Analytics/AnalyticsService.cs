@@ -62,7 +62,7 @@ namespace CyviRel.SmartMetadata.Analytics
 			// decides when and whether the vault is queried.
 			return AnalyticsEventBuilder
 				.CreateBuilder(
-					applicationContext,
+					new ExternalConnectorHostAnalyticsService(applicationContext),
 					eventName,
 					AnalyticsCategory,
 					Logger == null? null: new Action<string, Exception>(LogAnalyticsException))

@@ -59,8 +59,8 @@ namespace CyviRel.SmartMetadata.Configuration
             {
                 Enabled = declaration.Enabled,
                 Properties = Convert(declaration.Suggestions, customConfiguration),
-                DefaultDateFormat = customConfiguration.DefaultDateFormat,
-                Strategy = customConfiguration.Strategy,
+                DefaultDateFormat = (PredictorConfiguration.DefaultDayMonthOrder)customConfiguration.DefaultDateFormat,
+                Strategy = (PredictorConfiguration.OptimizationStrategy)customConfiguration.Strategy,
                 DefaultClassifierConfiguration = this.Convert(customConfiguration.DefaultClassifierConfiguration),
                 ClassPropertyId = customConfiguration.ClassificationProperty.ID,
                 ClassValueListId = vault.PropertyDefOperations.GetPropertyDef(customConfiguration.ClassificationProperty.ID).ValueList

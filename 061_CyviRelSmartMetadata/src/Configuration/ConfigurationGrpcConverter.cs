@@ -146,38 +146,38 @@ namespace CyviRel.SmartMetadata.Configuration
         {
             switch (input)
             {
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.Fpr1:
-                    return rt.ModelValidationMetric.Fpr1;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.AreaUnderRocCurve:
+                    return rt.ModelValidationMetric.AreaUnderRocCurve;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.Fpr4:
-                    return rt.ModelValidationMetric.Fpr4;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.Accuracy:
+                    return rt.ModelValidationMetric.Accuracy;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.Fpr8:
-                    return rt.ModelValidationMetric.Fpr8;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.PositivePrecision:
+                    return rt.ModelValidationMetric.PositivePrecision;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.F1:
-                    return rt.ModelValidationMetric.F1;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.PositiveRecall:
+                    return rt.ModelValidationMetric.PositiveRecall;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.F2:
-                    return rt.ModelValidationMetric.F2;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.NegativePrecision:
+                    return rt.ModelValidationMetric.NegativePrecision;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.F3:
-                    return rt.ModelValidationMetric.F3;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.NegativeRecall:
+                    return rt.ModelValidationMetric.NegativeRecall;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.BalancedAccuracy:
-                    return rt.ModelValidationMetric.BalancedAccuracy;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.F1Score:
+                    return rt.ModelValidationMetric.F1Score;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.DocumentCount:
-                    return rt.ModelValidationMetric.DocumentCount;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.AreaUnderPrecisionRecallCurve:
+                    return rt.ModelValidationMetric.AreaUnderPrecisionRecallCurve;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.InstanceCount:
-                    return rt.ModelValidationMetric.InstanceCount;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.LogLoss:
+                    return rt.ModelValidationMetric.LogLoss;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.PositiveInstanceCount:
-                    return rt.ModelValidationMetric.PositiveInstanceCount;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.LogLossReduction:
+                    return rt.ModelValidationMetric.LogLossReduction;
 
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.NegativeInstanceCount:
-                    return rt.ModelValidationMetric.NegativeInstanceCount;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationMetric.Entropy:
+                    return rt.ModelValidationMetric.Entropy;
 
                 default:
                     // A plain Exception rather than ArgumentException, so callers that catch only
@@ -195,8 +195,8 @@ namespace CyviRel.SmartMetadata.Configuration
         {
             switch (input)
             {
-                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationOperation.Equals:
-                    return rt.ModelValidationOperation.Equals;
+                case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationOperation.Equal:
+                    return rt.ModelValidationOperation.Equal;
                 case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationOperation.GreaterThan:
                     return rt.ModelValidationOperation.GreaterThan;
                 case ServerBackends.MetadataPredictor.Client.Configuration.ModelValidationOperation.GreaterThanOrEqual:
@@ -218,48 +218,48 @@ namespace CyviRel.SmartMetadata.Configuration
         {
             switch (src)
             {
-                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.DefaultDayMonthOrder.System:
-                    return rt.DefaultDayMonthOrder.System;
-                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.DefaultDayMonthOrder.DayFirst:
-                    return rt.DefaultDayMonthOrder.DayFirst;
-                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.DefaultDayMonthOrder.MonthFirst:
-                    return rt.DefaultDayMonthOrder.MonthFirst;
+                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.DefaultDayMonthOrder.Undefined:
+                    return rt.DefaultDayMonthOrder.Undefined;
+                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.DefaultDayMonthOrder.DayBeforeMonth:
+                    return rt.DefaultDayMonthOrder.DayBeforeMonth;
+                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.DefaultDayMonthOrder.MonthBeforeDay:
+                    return rt.DefaultDayMonthOrder.MonthBeforeDay;
                 default:
                     throw new ArgumentException(src.ToString() + " is an invalid value.");
             }
         }
 
         /// <summary>
-        /// Only F1, F2 and F3 are accepted as strategies. Any other value, including a cast integer
+        /// Only Balanced, Precision and Recall are accepted as strategies. Any other value, including a cast integer
         /// outside the enum, throws ArgumentException.
         /// </summary>
         public static rt.OptimizationStrategy Convert(this CyviRel.ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy src)
         {
             switch (src)
             {
-                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy.F1:
-                    return rt.OptimizationStrategy.F1;
-                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy.F2:
-                    return rt.OptimizationStrategy.F2;
-                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy.F3:
-                    return rt.OptimizationStrategy.F3;
+                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy.Balanced:
+                    return rt.OptimizationStrategy.Balanced;
+                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy.Precision:
+                    return rt.OptimizationStrategy.Precision;
+                case ServerBackends.MetadataPredictor.Client.Configuration.MetadataPredictorConfiguration.OptimizationStrategy.Recall:
+                    return rt.OptimizationStrategy.Recall;
                 default:
                     throw new ArgumentException(src.ToString() + " is an invalid value.");
             }
         }
 
         /// <summary>
-        /// Only Ocr and TextLayer are mapped. Any other content type throws and aborts conversion
+        /// Only Person and Organization are mapped. Any other content type throws and aborts conversion
         /// of the whole request.
         /// </summary>
         public static CyviRel.ServerBackends.Common.PropertyContentType Convert(this CyviRel.ServerBackends.Common.Model.PropertyContentType contentType)
         {
             switch (contentType)
             {
-                case CyviRel.ServerBackends.Common.Model.PropertyContentType.Ocr:
-                    return CyviRel.ServerBackends.Common.PropertyContentType.Ocr;
-                case CyviRel.ServerBackends.Common.Model.PropertyContentType.TextLayer:
-                    return CyviRel.ServerBackends.Common.PropertyContentType.TextLayer;
+                case CyviRel.ServerBackends.Common.Model.PropertyContentType.Person:
+                    return CyviRel.ServerBackends.Common.PropertyContentType.Person;
+                case CyviRel.ServerBackends.Common.Model.PropertyContentType.Organization:
+                    return CyviRel.ServerBackends.Common.PropertyContentType.Organization;
                 default:
                     throw new System.ArgumentException(contentType.ToString() + " is an invalid value.");
             }
@@ -275,18 +275,18 @@ namespace CyviRel.SmartMetadata.Configuration
             {
                 case CyviRel.ServerBackends.Common.Model.PropertyDataType.Date:
                     return CyviRel.ServerBackends.Common.PropertyDataType.Date;
-                case CyviRel.ServerBackends.Common.Model.PropertyDataType.Enum:
-                    return CyviRel.ServerBackends.Common.PropertyDataType.Enum;
+                case CyviRel.ServerBackends.Common.Model.PropertyDataType.Timestamp:
+                    return CyviRel.ServerBackends.Common.PropertyDataType.Timestamp;
                 case CyviRel.ServerBackends.Common.Model.PropertyDataType.Integer:
                     return CyviRel.ServerBackends.Common.PropertyDataType.Integer;
                 case CyviRel.ServerBackends.Common.Model.PropertyDataType.MultiSelectLookup:
                     return CyviRel.ServerBackends.Common.PropertyDataType.MultiSelectLookup;
-                case CyviRel.ServerBackends.Common.Model.PropertyDataType.MultiSelectLookupAndText:
-                    return CyviRel.ServerBackends.Common.PropertyDataType.MultiSelectLookupAndText;
-                case CyviRel.ServerBackends.Common.Model.PropertyDataType.Real:
-                    return CyviRel.ServerBackends.Common.PropertyDataType.Real;
-                case CyviRel.ServerBackends.Common.Model.PropertyDataType.String:
-                    return CyviRel.ServerBackends.Common.PropertyDataType.String;
+                case CyviRel.ServerBackends.Common.Model.PropertyDataType.MultiLineText:
+                    return CyviRel.ServerBackends.Common.PropertyDataType.MultiLineText;
+                case CyviRel.ServerBackends.Common.Model.PropertyDataType.Floating:
+                    return CyviRel.ServerBackends.Common.PropertyDataType.Floating;
+                case CyviRel.ServerBackends.Common.Model.PropertyDataType.Text:
+                    return CyviRel.ServerBackends.Common.PropertyDataType.Text;
                 case CyviRel.ServerBackends.Common.Model.PropertyDataType.Time:
                     return CyviRel.ServerBackends.Common.PropertyDataType.Time;
                 case CyviRel.ServerBackends.Common.Model.PropertyDataType.Boolean:

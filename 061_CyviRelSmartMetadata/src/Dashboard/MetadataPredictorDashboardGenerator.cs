@@ -42,7 +42,7 @@ namespace CyviRel.SmartMetadata.Dashboard
 			// Warn about the .NET version used.
 			DotNetFrameworkDetection.DotNetVersion requiredDotNetVersion = MetadataPredictorApplication.MinimumRequiredDotNetFrameworkVersion;
 			DotNetFrameworkDetection.DotNetVersion installedDotNetVersion = application.InstalledDotNetFrameworkVersion;
-			// Relies on the DotNetVersion enum being ordered oldest to newest; NotFoundRequired
+			// Relies on the DotNetVersion enum being ordered oldest to newest; Unknown
 			// must sort below every real version to trigger this warning.
 			if (installedDotNetVersion < requiredDotNetVersion)
 			{
@@ -50,7 +50,7 @@ namespace CyviRel.SmartMetadata.Dashboard
 				statusDashboard.Contents.Add(
 					IntelligenceServiceDashboardGenerator.CreateWarningPanel(
 						$"{friendlyName} requires Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredDotNetVersion)} or later. The newest version found on this computer is "
-						+ (installedDotNetVersion == DotNetFrameworkDetection.DotNetVersion.NotFoundRequired ? "older than Microsoft .NET Framework 4.5. " : $"Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetVersion)}. ")
+						+ (installedDotNetVersion == DotNetFrameworkDetection.DotNetVersion.Unknown ? "older than Microsoft .NET Framework 4.5. " : $"Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetVersion)}. ")
 						+ "Please refer to the \"" + friendlyName + " - Getting Started\" document on how to upgrade."));
 			}
 
@@ -135,8 +135,8 @@ namespace CyviRel.SmartMetadata.Dashboard
 		}
 
 		/// <summary>
-		/// Says how many statuses are hidden when the table is capped, split into trained (Trained,
-		/// Reindexed) and not trained (Failed, NoData, ThresholdNotMet).
+		/// Says how many statuses are hidden when the table is capped, split into trained (Success,
+		/// Rule) and not trained (Error, NotEnoughSamples, Invalid).
 		/// </summary>
 		private static void WarnStatusThresholdExceededIfNecessary(IDashboardDataProvider provider, DashboardContentCollection contents)
 		{
@@ -149,7 +149,7 @@ namespace CyviRel.SmartMetadata.Dashboard
 
 				int trainedCount = 0;
 				int notTrainedCount = 0;
-				// Queued and InProgress statuses fall through the switch and go into neither
+				// Queued and Training statuses fall through the switch and go into neither
 				// count.
 				if (provider != null && provider.DashboardData?.HiddenStatuses != null)
 				{
@@ -157,13 +157,13 @@ namespace CyviRel.SmartMetadata.Dashboard
 					{
 						switch (status.Status)
 						{
-							case StatusType.Trained:
-							case StatusType.Reindexed:
+							case StatusType.Success:
+							case StatusType.Rule:
 								trainedCount++;
 								break;
-							case StatusType.Failed:
-							case StatusType.NoData:
-							case StatusType.ThresholdNotMet:
+							case StatusType.Error:
+							case StatusType.NotEnoughSamples:
+							case StatusType.Invalid:
 								notTrainedCount++;
 								break;
 						}

@@ -106,13 +106,13 @@ namespace CyviRel.SmartMetadata.Dashboard
                 var showTrainingValues = false;
                 var showModelValues = false;
 
-                // Scheduled and Started share the in-progress text. A Scheduled model with earlier
+                // Queued and Training share the in-progress text. A Queued model with earlier
                 // results is a retrain of an existing model, so its previous training figures are
                 // still worth showing.
-                if( modelStatus.Status == StatusType.Scheduled
-                    || modelStatus.Status == StatusType.Started )
+                if( modelStatus.Status == StatusType.Queued
+                    || modelStatus.Status == StatusType.Training )
                 {
-                    if( modelStatus.Status == StatusType.Scheduled )
+                    if( modelStatus.Status == StatusType.Queued )
                     {
                         // Did we skip training?
                         showTrainingValues = modelStatus.DocumentCount > 0;
@@ -134,14 +134,14 @@ namespace CyviRel.SmartMetadata.Dashboard
                     showTrainingValues = true;
                     WriteNotEnoughSamplesDetails( html, modelStatus, className, propertyName, propertyConfig );
                 }
-                else if( modelStatus.Status == StatusType.InvalidMetric )
+                else if( modelStatus.Status == StatusType.Invalid )
                 {
                     showTrainingValues = true;
                     showModelValues = true;
                     WriteInvalidMetricDetails( html, modelStatus, className, propertyName, propertyConfig );
                 }
                 else if( modelStatus.Status == StatusType.Success
-                    || modelStatus.Status == StatusType.SuccessSkipped )
+                    || modelStatus.Status == StatusType.Rule )
                 {
                     showTrainingValues = true;
                     showModelValues = true;
@@ -184,10 +184,10 @@ namespace CyviRel.SmartMetadata.Dashboard
         {
             string status;
 
-            // AwaitingReindexing takes precedence over both Scheduled and Started in the wording.
+            // AwaitingReindexing takes precedence over both Queued and Training in the wording.
             if( modelStatus.LocalStatus == LocalStatusType.AwaitingReindexing )
                 status = "is preparing to train";
-            else if( modelStatus.Status == StatusType.Scheduled )
+            else if( modelStatus.Status == StatusType.Queued )
                 status = "has scheduled a task to train";
             else
                 status = "is currently training";
@@ -232,7 +232,7 @@ namespace CyviRel.SmartMetadata.Dashboard
             writer.RenderEndTag();
 
             // if the model was retrained (i.e. we skipped training), then write those details
-            if( modelStatus.Status == StatusType.Scheduled
+            if( modelStatus.Status == StatusType.Queued
                 && modelStatus.DocumentCount > 0 )
             {
                 writer.RenderBeginTag( HtmlTextWriterTag.P );
@@ -712,7 +712,7 @@ namespace CyviRel.SmartMetadata.Dashboard
                             writer.RenderBeginTag( HtmlTextWriterTag.Td );
 
                             // A skipped retrain did not train, so it has no duration to report.
-                            if( modelStatus.Status == StatusType.SuccessSkipped )
+                            if( modelStatus.Status == StatusType.Rule )
                             {
                                 writer.WriteEncodedText( "-" );
                             }
@@ -784,11 +784,11 @@ namespace CyviRel.SmartMetadata.Dashboard
 
                                     switch( entry.ValidationStatus )
                                     {
-                                        case ValidationStatusType.ErrorInvalidPattern:
+                                        case ValidationStatusType.InvalidSyntax:
                                             status = "Invalid syntax";
                                             break;
 
-                                        case ValidationStatusType.ErrorMissingValueGroup:
+                                        case ValidationStatusType.MissingValueGroup:
                                             status = "Missing \"value\" group";
                                             break;
 
@@ -797,7 +797,7 @@ namespace CyviRel.SmartMetadata.Dashboard
                                             isError = false;
                                             break;
 
-                                        case ValidationStatusType.NotEnoughData:
+                                        case ValidationStatusType.NotEnoughDataForValidation:
                                             status = "Not enough data for validation";
                                             break;
 
@@ -944,7 +944,7 @@ namespace CyviRel.SmartMetadata.Dashboard
 
         /// <summary>
         /// Returns the accuracy figure shown to users as a fraction between 0 and 1. For
-        /// SuccessSkipped it is derived from the instance counts instead of the stored F1Score.
+        /// Rule it is derived from the instance counts instead of the stored F1Score.
         /// Callers multiply it by 100 for display.
         /// </summary>
         private static double GetF1ForDisplay( DashboardModelStatus modelStatus )
@@ -953,7 +953,7 @@ namespace CyviRel.SmartMetadata.Dashboard
             // this and the last iteration - which will make folks think the model isn't doing
             // as well as it is.
             // most folks don't know what F1 means, so we'll fudge it for display purposes here
-            if( modelStatus.Status == StatusType.SuccessSkipped )
+            if( modelStatus.Status == StatusType.Rule )
             {
                 // With no positives the ratio would be 0 anyway, or 0/0 = NaN when there are also
                 // no negatives. Returning 0 early keeps NaN out of the popup.

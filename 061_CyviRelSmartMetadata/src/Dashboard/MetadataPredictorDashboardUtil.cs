@@ -26,7 +26,7 @@ namespace CyviRel.SmartMetadata.Dashboard
 		{
 			// Local statuses take priority over the remote training status: a model still waiting
 			// locally shows its local stage, whatever the server reports.
-			if (status.LocalStatus == LocalStatusType.ShouldBeTrained)
+			if (status.LocalStatus == LocalStatusType.Configured)
 			{
 				return "Configured";
 			}
@@ -42,13 +42,13 @@ namespace CyviRel.SmartMetadata.Dashboard
 		{
 			switch (status.Status)
 			{
-				case StatusType.Failed:
+				case StatusType.Error:
 					return "An error occurred while training";
-				case StatusType.ThresholdNotMet:
+				case StatusType.Invalid:
 					return "Below the performance threshold.";
-				case StatusType.NoData:
+				case StatusType.NotEnoughSamples:
 					return "Too few samples for training.";
-				case StatusType.Trained:
+				case StatusType.Success:
 					// F1Score bands: 0.9 and up is very high, 0.75 to 0.9 high, 0.5 to 0.75
 					// moderate, below 0.5 low; e.g. 0.8 gives "High accuracy".
 					if (status.F1Score >= 0.9)
@@ -59,12 +59,12 @@ namespace CyviRel.SmartMetadata.Dashboard
 						return "Moderate accuracy";
 					else
 						return "Low accuracy";
-				// Reindexed models are labeled high accuracy without checking F1Score.
-				case StatusType.Reindexed:
+				// Rule models are labeled high accuracy without checking F1Score.
+				case StatusType.Rule:
 					return "High accuracy";
 				case StatusType.Queued:
 					return "Queued";
-				case StatusType.InProgress:
+				case StatusType.Training:
 					return "In progress";
 				// Any other status shows an empty cell.
 				default:

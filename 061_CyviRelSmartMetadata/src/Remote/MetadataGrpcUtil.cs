@@ -118,7 +118,7 @@ namespace CyviRel.SmartMetadata.Remote
                     // Integer64.
                     return (long)data.Integer;
 
-                case Datatype.FloatingPoint:
+                case Datatype.RealNumber:
                     return data.RealNumber;
 
                 case Datatype.Date:

@@ -14,6 +14,7 @@ using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.ServerBackends.ClassifierClient;
 using CyviRel.ServerBackends.Common.Grpc;
 using CyviRel.ServerBackends.Common.Http;
+using CyviRel.ServerBackends.Client.Http;
 using CyviRel.ServerBackends.Common.Utils;
 using CyviRel.ServerBackends.MetadataPredictor.Client;
 using CyviRel.ServerBackends.MetadataPredictor.Client.Configuration;
@@ -398,7 +399,7 @@ namespace CyviRel.SmartMetadata.Remote
                 // Properties uses ?. but ClassPropertyId on the same object does not. A null
                 // newConfiguration would therefore throw before the count is read.
                 analyticsService.CreateEvent(AnalyticsEvents.ConfigureRequest)
-                    .WithProperty(AnalyticsMetrics.IsCustomClassificationProperty, newConfiguration.ClassPropertyId != (int)Model.MfProperty.MFBuiltInPropertyDefIDClass ? "Yes" : "No" )
+                    .WithProperty(AnalyticsMetrics.IsCustomClassificationProperty, newConfiguration.ClassPropertyId != (int)MFilesAPI.MFBuiltInPropertyDef.MFBuiltInPropertyDefClass ? "Yes" : "No" )
                     .WithMetric(AnalyticsMetrics.PropertiesCount, newConfiguration?.Properties?.Count() ?? 0)
                     .WithProperty(AnalyticsMetrics.CommunicationProtocol, useGrpc ? AnalyticsMetrics.CommunicationProtocols.Grpc : AnalyticsMetrics.CommunicationProtocols.Http)
                     .Send();
@@ -836,7 +837,7 @@ namespace CyviRel.SmartMetadata.Remote
                         PropertyDef = classPropertyId.Value,
                         Value = new CyviRel.Grpc.TypedValue
                         {
-                            Type = CyviRel.Grpc.Datatype.Mfdatatypelookup,
+                            Type = CyviRel.Grpc.Datatype.Lookup,
                             Data = new CyviRel.Grpc.TypedValueUnion
                             {
                                 Lookup = new CyviRel.Grpc.Lookup
@@ -880,7 +881,7 @@ namespace CyviRel.SmartMetadata.Remote
                             new CyviRel.ServerBackends.Common.Model.PropertyValue
                             {
                                 PropertyDataType =
-                                    CyviRel.ServerBackends.Common.Model.PropertyDataType.DatatypeMFModel,
+                                    CyviRel.ServerBackends.Common.Model.PropertyDataType.Lookup,
                                 PropertyDef = classPropertyId.Value,
                                 Value = new object[]
                                 {
@@ -982,7 +983,7 @@ namespace CyviRel.SmartMetadata.Remote
             // Suggestions can be null when the response or its list is null. For gRPC the result
             // is a deferred Select, so every Count, Any, Max, Min and Average below re-runs the
             // conversion.
-            var suggestions = !useGrpc ? variableInMemoryPredictionResponse?.Suggestions : variableInMemoryPredictionResponseGrpc?.Suggestions?.Select(x => x.ToValueSuggetion());
+            var suggestions = !useGrpc ? variableInMemoryPredictionResponse?.Suggestions : variableInMemoryPredictionResponseGrpc?.Suggestions?.Select(x => MetadataGrpcUtil.ToValueSuggetion(x));
 
             var analyticsEventBuilder = analyticsService.CreateEvent(AnalyticsEvents.PredictSuccess)
                 .WithProperty(AnalyticsMetrics.CommunicationProtocol,

@@ -76,20 +76,20 @@ namespace CyviRel.SmartMetadata.Dashboard.Model
             this.Entropy = source.Entropy;
 
             // Groups server training states into the few local states the dashboard shows, for
-            // example TRAINING_FAILED becomes ModelUnavailable.
+            // example Error becomes ModelUnavailable.
             switch (source.Status)
             {
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.TRAINED:
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.TRAINED_NO_NEGATIVES:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.Success:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.Rule:
                     this.LocalStatus = LocalStatusType.ModelAvailable;
                     break;
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.TRAINING_FAILED:
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.NO_TRAINING_DATA:
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.NO_SPECIFIC_DATA:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.Error:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.NotEnoughSamples:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.Invalid:
                     this.LocalStatus = LocalStatusType.ModelUnavailable;
                     break;
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.QUEUED_FOR_TRAINING:
-                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.TRAINING:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.Queued:
+                case CyviRel.ServerBackends.MetadataPredictor.Client.StatusType.Training:
                     this.LocalStatus = LocalStatusType.QueuedOrTraining;
                     break;
                 // Any server status not listed above, including ones added later, is shown as

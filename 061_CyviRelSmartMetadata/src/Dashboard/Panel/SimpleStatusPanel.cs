@@ -66,7 +66,7 @@ namespace CyviRel.SmartMetadata.Dashboard.Panel
                     iconClass += "circle-red";
                     message = "Error";
                 }
-                else if (provider.DashboardData.ServerStatus == ServerConnectionStatus.Connecting)
+                else if (provider.DashboardData.ServerStatus == ServerConnectionStatus.Unknown)
                 {
                     iconClass += "circle-grey";
                     message = "Connecting";
