@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using CyviRel.AIVaultAppFramework.Analytics;
+using CyviRel.AIVaultAppFramework.Logging;
 using CyviRel.Host.Extensibility;
 using MFilesAPI;
 
@@ -100,6 +101,33 @@ namespace CyviRel.Host.AiFramework
 			foreach( var m in ExtensibilityVerbs.Context.Messages.Where( m => m.StartsWith( "analytics " ) ) )
 				Console.WriteLine( m );
 			ExtensibilityVerbs.Context.Messages.RemoveAll( m => m.StartsWith( "analytics " ) );
+		}
+
+		static SolviVio.Configuration.Logging.NLog.NLogLogManager logManager;
+
+		[Verb( "ai-log", "log a message through an instance's logger into the application's log folder: INSTANCE MESSAGE" )]
+		static void Log( string[] args )
+		{
+			var context = ExtensibilityVerbs.Context;
+			if( logManager == null )
+			{
+				// The default target writes under the log folder the server gives the application.
+				Environment.SetEnvironmentVariable( "MFAPPLOGDIR", context.LogPath );
+				logManager = new SolviVio.Configuration.Logging.NLog.NLogLogManager();
+				SolviVio.Configuration.Logging.LogManager.Current = logManager;
+			}
+			var configuration = new MultiInstanceNLogConfiguration { Enabled = true };
+			configuration.DefaultTargetConfiguration.Enabled = true;
+			configuration.DefaultTargetConfiguration.InstanceId = args[ 0 ];
+			configuration.DefaultTargetConfiguration.MinimumLogLevel = SolviVio.Configuration.Logging.LogLevel.Info;
+			SolviVio.Configuration.Logging.LogManager.Initialize( context.PermanentVault, configuration );
+			var message = Program.Rest.Substring( args[ 0 ].Length ).Trim();
+			InstanceLoggerFactory.CreateLogger<SampleTaskApplication>( args[ 0 ] ).Info( $"{message}" );
+			NLog.LogManager.Flush();
+			var file = System.IO.Path.Combine( context.LogPath, args[ 0 ], "current.log" );
+			for( var i = 0; i < 50 && !System.IO.File.Exists( file ); i++ )
+				Thread.Sleep( 100 );
+			Console.WriteLine( "logged to " + file.Substring( context.LogPathRoot.Length ).TrimStart( '/', '\\' ) );
 		}
 
 		static string[] Journal()
