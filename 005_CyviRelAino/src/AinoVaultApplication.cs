@@ -30,10 +30,11 @@ namespace CyviRel.Aino
             var vault = this.ApplicationContext.PermanentVault;
             var resolved = ConfigurationResolver.GetAinoAdvancedVaultSettings(vault, this.Configuration);
             var vaultGuid = vault.GetGUID();
+            var clientId = this.ApplicationContext.Guid.ToString();
 
             this.LlmClient = new AinoLlmClient(
-                new LlmClient(new HttpClientConfiguration { Endpoint = resolved.ChatUri, VaultGuid = vaultGuid, ApiKey = resolved.ApiKey }),
-                new AinoSearchClient(new HttpClientConfiguration { Endpoint = resolved.SearchUri, VaultGuid = vaultGuid, ApiKey = resolved.ApiKey }),
+                new LlmClient(new HttpClientConfiguration { Endpoint = resolved.ChatUri, VaultGuid = vaultGuid, ClientId = clientId, ClientSecret = resolved.ApiKey, ApiKey = resolved.ApiKey }),
+                new AinoSearchClient(new HttpClientConfiguration { Endpoint = resolved.SearchUri, VaultGuid = vaultGuid, ClientId = clientId, ClientSecret = resolved.ApiKey, ApiKey = resolved.ApiKey }),
                 resolved.IndexName,
                 this.Configuration);
             this.DashboardData = new AinoDashboardData(vault, typeof(AinoVaultApplication).Namespace);

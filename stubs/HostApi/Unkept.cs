@@ -183,7 +183,6 @@ namespace MFilesAPI
 	public partial class VaultUserGroupOperations
 	{
 		public virtual UserGroupAdmin AddOrUndeleteUserGroup( UserGroupAdmin UserGroup ) => throw new NotSupportedException( "VaultUserGroupOperations.AddOrUndeleteUserGroup is not kept by the in-memory vault." );
-		public virtual UserGroups GetGroupsOfUserOrGroup( int UserOrGroupID, bool IsGroup ) => throw new NotSupportedException( "VaultUserGroupOperations.GetGroupsOfUserOrGroup is not kept by the in-memory vault." );
 		public virtual UserGroupsAdmin GetUserContainersAdmin(  ) => throw new NotSupportedException( "VaultUserGroupOperations.GetUserContainersAdmin is not kept by the in-memory vault." );
 		public virtual KeyNamePairs GetUserGroupList(  ) => throw new NotSupportedException( "VaultUserGroupOperations.GetUserGroupList is not kept by the in-memory vault." );
 	}

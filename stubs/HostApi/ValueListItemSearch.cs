@@ -1,7 +1,7 @@
 // Stands in for members of the document server's API (namespace MFilesAPI) that the AI assistant
 // calls: the value-list item search (conditions on an item's name or deleted flag, look-up by
 // display ID, whether the session may add items), named values set only if unmodified, whether a
-// version has its own permissions, and the licence type of a login account.
+// version has its own permissions, the licence type of a login account and the groups of a user.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -105,5 +105,18 @@ namespace MFilesAPI
 	public partial class LoginAccount
 	{
 		public MFLicenseType LicenseType { get; set; } = MFLicenseType.MFLicenseTypeNamedUserLicense;
+	}
+
+	public partial class VaultUserGroupOperations
+	{
+		/// <summary>The groups that hold the user (or, with isGroup, the group: a negative member ID) directly as a member.</summary>
+		public virtual UserGroups GetGroupsOfUserOrGroup( int userOrGroupID, bool isGroup )
+		{
+			var member = isGroup ? -userOrGroupID : userOrGroupID;
+			var result = new UserGroups();
+			foreach( var group in vault.userGroups.Where( g => g.UserGroup.Members.Cast<int>().Contains( member ) ) )
+				result.Add( -1, group.UserGroup );
+			return result;
+		}
 	}
 }

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BackendServers.Llm;
+using BackendServers.SemanticIndex;
+using CyviRel.Aino.Chat;
+using CyviRel.Aino.Client;
+using CyviRel.Aino.Configuration;
+using CyviRel.Aino.Model.VaultExtensions;
+using CyviRel.Host.Extensibility;
+using CyviRel.SemanticIndexing;
+using CyviRel.ServerBackends.Client.Http;
+using CyviRel.ServerBackends.Llm.Client;
+using CyviRel.ServerBackends.Llm.Client.Chat;
+using MFilesAPI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Aino.Tests
+{
+	public class ChatTests : IDisposable
+	{
+		private const string Key = "aino-key";
+		private readonly ToolArgumentLlmServer llm = new ToolArgumentLlmServer(Key);
+		private readonly FilteredSemanticIndexServer index = new FilteredSemanticIndexServer(Key);
+		private readonly Vault vault = HostVault.Create();
+		private readonly AinoLlmClient client;
+
+		public ChatTests()
+		{
+			client = new AinoLlmClient(
+				new LlmClient(new HttpClientConfiguration { Endpoint = llm.Endpoint, VaultGuid = "{vault}", ClientId = "client", ClientSecret = "secret", ApiKey = Key }),
+				new AinoSearchClient(new HttpClientConfiguration { Endpoint = index.Endpoint, VaultGuid = "{vault}", ClientId = "client", ClientSecret = "secret", ApiKey = Key }),
+				"vault",
+				new AinoConfiguration());
+			string user = "u" + vault.SessionInfo.UserID;
+			index.AddDocument("vault", new JObject { ["Id"] = "0-1", ["ObjectId"] = "1", ["ObjectType"] = "0", ["FileId"] = "1", ["Title"] = "Service contract", ["Content"] = "The service contract with ACME runs until May.", ["acl"] = new JArray(user) });
+			index.AddDocument("vault", new JObject { ["Id"] = "0-2", ["ObjectId"] = "2", ["ObjectType"] = "0", ["FileId"] = "1", ["Title"] = "Board contract", ["Content"] = "The secret board contract runs until June.", ["acl"] = new JArray("u999") });
+			index.EmbedPending();
+		}
+
+		public void Dispose()
+		{
+			client.Dispose();
+			llm.Dispose();
+			index.Dispose();
+		}
+
+		private async Task<ChatResponse> AskAsync(ChatTurnContext context, string question)
+		{
+			var tool = new SearchTool(client, context, vault, vault, 10);
+			var request = new ChatRequest
+			{
+				Messages = new List<ChatMessage> { new ChatMessage { Role = ChatRole.User, Content = question } },
+				Tools = new List<ChatToolDefinition> { tool.Definition }
+			};
+			return await client.ChatAsync(request, new IChatToolImplementation[] { tool }, CancellationToken.None);
+		}
+
+		[Fact]
+		public async Task AChatTurnSearchesTheVaultWithTheToolAndAnswersFromWhatTheUserMaySee()
+		{
+			var response = await AskAsync(new ChatTurnContext(), "contract");
+
+			var answer = response.Messages.Last();
+			Assert.Equal(ChatRole.Assistant, answer.Role);
+			Assert.Contains("ACME runs until May", answer.Content);
+			Assert.DoesNotContain("board", answer.Content);
+			Assert.StartsWith("acl/any(a: search.in(a, 'u" + vault.SessionInfo.UserID, index.Filters.Single());
+		}
+	}
+}
