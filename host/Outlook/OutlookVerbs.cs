@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Reflection.Emit;
 using CyviRel.Host.Vaf;
 using MFilesAPI;
 using Newtonsoft.Json;
@@ -68,7 +66,7 @@ namespace CyviRel.Host.Outlook
 		{
 			ApplicationDefinition.LoadFromAppDef( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "appdef.xml" ) );
 			server = new VafServer( VafServer.CreateVault() );
-			server.Load( CreateApplication() );
+			server.Load( HostedOutlookApplication.Create() );
 			var vault = server.Vault;
 			Console.WriteLine( $"loaded {ApplicationDefinition.Name}: status {server.Application.ApplicationRunningStatus}" );
 			Console.WriteLine( $"  licence answer for the Outlook feature: {vault.DoesLicenseHaveFeature( 1024 )}" );
@@ -103,53 +101,6 @@ namespace CyviRel.Host.Outlook
 		{
 			server.Unload();
 			Console.WriteLine( "uninitialized" );
-		}
-
-		/// <summary>
-		/// The application as this host runs it. The framework's execution tracer rests on Windows
-		/// event tracing, which this platform has not, so the application is made through a
-		/// subclass of the same name that makes no tracer (as the sample application does). The
-		/// subclass hands the framework the handler methods of the application class itself, as
-		/// the framework finds them when the server loads that class, and it is made at run time
-		/// so that it stands alone in its assembly (the framework checks every class there).
-		/// </summary>
-		public static VaultApplicationBase CreateApplication()
-		{
-			var baseType = typeof( CyviRel.NewOutlook.VaultApplication.VaultApplication );
-			var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly( new AssemblyName( "CyviRel.Host.OutlookApplication" ), AssemblyBuilderAccess.Run );
-			var type = assembly.DefineDynamicModule( "OutlookApplication" ).DefineType( baseType.FullName, TypeAttributes.Public | TypeAttributes.Class, baseType );
-
-			var tracer = baseType.GetMethod( "CreateExecutionTracer", BindingFlags.Instance | BindingFlags.NonPublic );
-			var noTracer = type.DefineMethod( tracer.Name, MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig, tracer.ReturnType, Type.EmptyTypes );
-			var il = noTracer.GetILGenerator();
-			il.Emit( OpCodes.Ldnull );
-			il.Emit( OpCodes.Ret );
-			type.DefineMethodOverride( noTracer, tracer );
-
-			var lookup = typeof( MethodSource ).GetMethod( nameof( MethodSource.GetMethodsByAttribute ) );
-			var handlers = type.DefineMethod( lookup.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig );
-			var attribute = handlers.DefineGenericParameters( "T" )[ 0 ];
-			attribute.SetBaseTypeConstraint( typeof( Attribute ) );
-			handlers.SetReturnType( lookup.ReturnType );
-			handlers.SetParameters( typeof( bool ) );
-			il = handlers.GetILGenerator();
-			il.Emit( OpCodes.Ldarg_1 );
-			il.Emit( OpCodes.Call, typeof( OutlookServer ).GetMethod( nameof( ApplicationMethods ) ).MakeGenericMethod( attribute ) );
-			il.Emit( OpCodes.Ret );
-			type.DefineMethodOverride( handlers, lookup );
-
-			type.DefineDefaultConstructor( MethodAttributes.Public );
-			return (VaultApplicationBase)Activator.CreateInstance( type.CreateType() );
-		}
-
-		/// <summary>The application class's own methods with the attribute, as the framework lists them for that class.</summary>
-		public static System.Collections.Generic.IEnumerable<MethodInfo> ApplicationMethods<T>( bool unused ) where T : Attribute
-		{
-			if( unused )
-				return new MethodInfo[ 0 ];
-			return typeof( CyviRel.NewOutlook.VaultApplication.VaultApplication )
-				.GetMethods( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance )
-				.Where( method => method.IsDefined( typeof( T ), true ) );
 		}
 
 		private static void Print( Func<string> call )
