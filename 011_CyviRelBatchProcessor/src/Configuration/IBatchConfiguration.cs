@@ -4,25 +4,18 @@ using SolviVio.Configuration.AdminConfigurations;
 using System.ComponentModel.DataAnnotations;
 using SolviVio.Core;
 using SolviVio.Common;
-using static CyviRel.Extensibility.Applications.PropertyValueExtensions;
 using SolviVio;
 using CyviRel.BatchProcessor.Helpers;
 using SolviVio.Configuration.Logging;
-using SolviVio.Configuration.Logging.AdminConfigurations;
-using SolviVio.Configuration.AdminConfigurations.Licensing;
 using SolviVio.Configuration.JsonAdaptor;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using SolviVio.Configuration.JsonEditor;
 using CyviRel.Extensibility.Applications;
-using SolviVio.Extensions.MFSQL;
-using SolviVio.Extensions.Dashboards;
 using MFilesAPI;
 using CyviRel.Extensibility.Framework.Applications;
-using SolviVio.Configuration.Domain.AdminConfigurations;
 using System.Security;
 using CyviRel.BatchProcessor.Scenarios;
-using CyviRel.BatchProcessor.Helpers.ExtractMetadata;
 
 namespace CyviRel.BatchProcessor.Configuration
 {

@@ -8,8 +8,8 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
 using CyviRel.ExternalConnectors.Libs.FlaggedFeatures;
-using CyviRel.ExternalConnectors.SmartMigration.Properties;
 using SolviVio.Configuration;
+using CyviRel.ExternalConnectors.SmartMigration.Properties;
 
 namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 {
@@ -28,7 +28,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// Specifies whether user configuration is enabled (TRUE) or not (FALSE).
 		/// </summary>
 		[DataMember(Name = "enabled", IsRequired = false), JsonConfEditor(Label = "Enabled", DefaultValue = false),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public bool Enabled { get; set; } = false;
 
 		/// <summary>
@@ -39,8 +39,8 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(
 			Label = "Processing Mode",
 			HelpText = "Specifies what the application does after all current files have been processed.\r\nStop after analysis is complete: You must start each processing round manually.\r\nMonitor for new items after analysis is complete: The application starts a new processing round automatically if new or modified objects are available.",
-			DefaultValue = ExecutionModeType.StopAfterCurrentRound),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+			DefaultValue = ExecutionModeType.PauseAfterAnalyzingCurrentBatch),
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public ExecutionModeType ExecutionMode { get; set; }
 
 		/// <summary>
@@ -53,7 +53,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			DefaultValue = 22,
 			IsRequired = false,
 			ShowWhen = ".parent._children{.key == 'executionMode' && .value == 'RunIndefinitely'}"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public uint ChangeCheckIntervalInHours { get; set; } = 22u;
 
 		/// <summary>
@@ -66,7 +66,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			DefaultValue = 300,
 			IsRequired = false,
 			ShowWhen = ".parent._children{.key == 'executionMode' && .value == 'RunIndefinitely'}"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public uint FullReEvaluationIntervalInHours { get; set; } = 300u;
 
 		/// <summary>
@@ -76,7 +76,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(
 			Label = "Report Settings",
 			HelpText = "Specify how the report should run."),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public ReportCriteria ReportCriteria { get; set; } = new ReportCriteria();
 
 		/// <summary>
@@ -89,7 +89,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// <inheritdoc />
 		[DataMember(Name = "migrationConfiguration"),
 		 JsonConfEditor(Label = "Migration Settings"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public MigrationConfiguration MigrationConfiguration { get; set; } = new MigrationConfiguration();
 
 		/// <summary>
@@ -101,7 +101,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			MaxLength = 100, HelpText = "An informative display name for this configuration instance. It will be displayed in the list of configured instances.",
 			IsRequired = true)]
 		
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public string DisplayName { get; set; } = "<New Configuration>";
 
 		/// <summary>
@@ -110,7 +110,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		[DataMember(Name = "description", IsRequired = false)]
 		[MultilineTextEditor(Label = "Description", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'Custom' }",
 			MaxRowHeight = 5, DefaultValue = "")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public string Description { get; set; } = "";
 
 		/// <summary>
@@ -119,7 +119,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		[DataMember(Name = "enableDiagnosticLogging", IsRequired = false),
 		 JsonConfEditor(Label = "Enable Diagnostics Logging", DefaultValue = true, Hidden = true,
 			HelpText = "If enabled, diagnostics messages are logged to a local file."),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public bool EnableDiagnosticLogging { get; set; } = true;
 
 		/// <summary>
@@ -129,7 +129,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(Label = "Allow Incomplete Metadata", DefaultValue = false,
 			HelpText = "If this is set to Yes, the service can change the object's class even when this causes the metadata to have empty values for required properties. Normally, metadata changes cannot be saved if properties that are required do not have a value. If the service causes an object to have these empty values, a user must enter the values the next time they edit the object metadata."),
 		 Feature("f52888_RequiredProperties_VaultApps"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public bool AllowIncompleteMetadata { get; set; } = false;
 
 		/// <summary>
@@ -139,7 +139,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(Label = "Approximate Batch Size", Hidden = true,
 			HelpText = "This setting defines the approximate number of objects processed in a batch.\r\nThe smallest specific batch size is established by the implementation technology and is around 20 items.",
 			DefaultValue = DefaultBatchSize),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public int BatchSize { get; set; } = DefaultBatchSize;
 
 		/// <summary>
@@ -147,7 +147,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// </summary>
 		[DataMember(Name = "alias", IsRequired = false),
 		 TextEditor(Label = "Alias Name", DefaultValue = "", Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public string Alias { get; set; } = "";
 
 		/// <summary>
@@ -155,7 +155,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// </summary>
 		[DataMember(Name = "trackFileSize", IsRequired = false),
 		 JsonConfEditor(Label = "Track File Size", DefaultValue = true, Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
 		public bool TrackFileSize { get; set; } = true;
 
         /// <inheritdoc/>

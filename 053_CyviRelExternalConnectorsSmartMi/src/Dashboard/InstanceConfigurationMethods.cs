@@ -1,5 +1,3 @@
-using CyviRel.ExternalConnectors.SmartMigration.Migration.Configuration;
-using CyviRel.ExternalConnectors.SmartMigration.Migration.Management;
 using SolviVio;
 using SolviVio.Common;
 using SolviVio.Configuration;

@@ -12,8 +12,6 @@ using SolviVio.Configuration.Domain.Dashboards;
 using CyviRel.ExternalConnectors.SmartMigration.Configuration;
 using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
 using CyviRel.BatchProcessor.Helpers;
-using CyviRel.BatchProcessor.ProgressBar;
-using CyviRel.ExternalConnectors.SmartMigration.ProgressBar;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.IntelligenceServices;
 using CyviRel.Extensibility.Framework.Applications;

@@ -141,7 +141,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			vault.ObjectFileOperations.UploadFileCommitEx(uploadId, reportOvp.ObjVer.ObjID, objectFile, offset);
 		}
 
-		private PropertyValues CreatePropertyValues(VAF.Configuration.MFIdentifier reportClass)
+		private PropertyValues CreatePropertyValues(SolviVio.Configuration.MFIdentifier reportClass)
 		{
 			PropertyValues propertyValues = new PropertyValuesClass();
 			var propValue = new PropertyValueClass();

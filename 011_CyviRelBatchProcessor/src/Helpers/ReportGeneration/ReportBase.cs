@@ -48,7 +48,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			return inputString;
 		}
 
-		public abstract string GenerateReportContent(Components.Interfaces.IInstanceModel instanceModel, bool isEvaluation);
+		public abstract string GenerateReportContent(Components.IInstanceModel instanceModel, bool isEvaluation);
 
 		public static long GetFileSize(ObjectVersion objectVersion)
 		{

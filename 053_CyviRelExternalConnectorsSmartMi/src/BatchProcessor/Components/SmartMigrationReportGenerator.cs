@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CyviRel.BatchProcessor.Helpers;
-using CyviRel.BatchProcessor.Arguments;
 using CyviRel.BatchProcessor.Components;
 using SolviVio.Common;
 using SolviVio.Configuration;
-using SolviVio.Extensions;
 using MFilesAPI;
-using MFilesMetaDataStructureManager.Helpers;
 using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor;
 using CyviRel.ExternalConnectors.SmartMigration.Configuration;
 

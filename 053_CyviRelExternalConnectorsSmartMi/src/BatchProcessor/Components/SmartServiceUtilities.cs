@@ -12,6 +12,7 @@ using CyviRel.Extensibility.IntelligenceServices;
 using SolviVio.Configuration;
 using MFilesAPI;
 using System;
+using CyviRel.BatchProcessor.Scenarios.Configuration;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
