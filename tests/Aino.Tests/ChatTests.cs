@@ -36,8 +36,9 @@ namespace Aino.Tests
 				"vault",
 				new AinoConfiguration());
 			string user = "u" + vault.SessionInfo.UserID;
-			index.AddDocument("vault", new JObject { ["Id"] = "0-1", ["ObjectId"] = "1", ["ObjectType"] = "0", ["FileId"] = "1", ["Title"] = "Service contract", ["Content"] = "The service contract with ACME runs until May.", ["acl"] = new JArray(user) });
-			index.AddDocument("vault", new JObject { ["Id"] = "0-2", ["ObjectId"] = "2", ["ObjectType"] = "0", ["FileId"] = "1", ["Title"] = "Board contract", ["Content"] = "The secret board contract runs until June.", ["acl"] = new JArray("u999") });
+			index.AddDocument("vault", new JObject { ["Id"] = "0-1", ["ObjectId"] = "1", ["ObjectType"] = "0", ["FileId"] = "1", ["object_id"] = "1", ["object_type"] = "0", ["Title"] = "Service contract", ["Content"] = "The service contract with ACME runs until May.", ["acl"] = new JArray(user) });
+			index.AddDocument("vault", new JObject { ["Id"] = "0-2", ["ObjectId"] = "2", ["ObjectType"] = "0", ["FileId"] = "1", ["object_id"] = "2", ["object_type"] = "0", ["Title"] = "Board contract", ["Content"] = "The secret board contract runs until June.", ["acl"] = new JArray("u999") });
+			index.AddDocument("vault", new JObject { ["Id"] = "0-3", ["ObjectId"] = "3", ["ObjectType"] = "0", ["FileId"] = "1", ["object_id"] = "3", ["object_type"] = "0", ["Title"] = "Cleaning contract", ["Content"] = "The cleaning contract with Initech runs until July.", ["acl"] = new JArray(user) });
 			index.EmbedPending();
 		}
 
@@ -69,6 +70,22 @@ namespace Aino.Tests
 			Assert.Contains("ACME runs until May", answer.Content);
 			Assert.DoesNotContain("board", answer.Content);
 			Assert.StartsWith("acl/any(a: search.in(a, 'u" + vault.SessionInfo.UserID, index.Filters.Single());
+		}
+	
+		[Fact]
+		public async Task WithObjectsSelectedTheToolSearchesOnlyThoseObjects()
+		{
+			var context = new ChatTurnContext
+			{
+				ContextMode = ClientSideContextMode.SelectedObjects,
+				SelectedObjectContext = new SelectedObjectContextData { SelectedObjectInfo = new List<ObjectData> { new ObjectData { Type = 0, Id = 3, HasFiles = true } } }
+			};
+
+			var answer = (await AskAsync(context, "contract")).Messages.Last().Content;
+
+			Assert.Contains("Initech", answer);
+			Assert.DoesNotContain("ACME", answer);
+			Assert.StartsWith("((object_type eq '0' and search.in(object_id, '3', ','))) and acl/any(", index.Filters.Single());
 		}
 	}
 }
