@@ -105,7 +105,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration
         ///<inheritdoc/>
         protected override void CreateServices(IOperationContext operationContext)
         {
-            this.SmartMigrationBatchProcessor = new SmartMigrationMultiService(operationContext, this, new InstanceModelManager(this.ApplicationContext));
+            this.SmartMigrationBatchProcessor = new SmartMigrationMultiService(operationContext, this, new BatchProcessor.InstanceModelManager(this.ApplicationContext));
 
             // The instance model manager is created before its host service exists, so the host is
             // linked here, after construction.

@@ -466,7 +466,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                         if (state.ObjectsAnalyzedInCurrentBatch + state.ErrorsDuringScenario.Keys.Count >= state.ObjectsToEvaluateCount)
                         {
                             //Repeated execution needed to complete remaining batch
-                            if (instanceModel.Configuration.ExecutionMode == ExecutionModeType.Continuous)
+                            if (instanceModel.Configuration.ExecutionMode == ExecutionModeType.RunIndefinitely)
                             {
                                 return;
                             }
@@ -490,7 +490,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                             if (state.CompletionTime == DateTime.MinValue) return;
 
                             // Repeated execution will complete remaining batch - not needed
-                            if (instanceModel.Configuration.ExecutionMode == ExecutionModeType.Continuous)
+                            if (instanceModel.Configuration.ExecutionMode == ExecutionModeType.RunIndefinitely)
                             {
                                 return;
                             }

@@ -64,8 +64,8 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
         {
             reports = new Dictionary<ReportType, ReportBase>
             {
-                { ReportType.Main, new SmartMigrationMainReport(reportCriteria.HidePii, skipDuplicates, GetReportFileName) },
-                { ReportType.Error, new ErrorsReport(GetReportFileName) }
+                { ReportType.MainReport, new SmartMigrationMainReport(reportCriteria.HidePii, skipDuplicates, GetReportFileName) },
+                { ReportType.ErrorRepot, new ErrorsReport(GetReportFileName) }
             };
         }
     }

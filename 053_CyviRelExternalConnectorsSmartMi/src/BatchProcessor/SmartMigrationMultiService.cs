@@ -7,6 +7,7 @@ using CyviRel.BatchProcessor.Components;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Helpers;
 using CyviRel.BatchProcessor.Scenarios;
+using CyviRel.BatchProcessor.Scenarios.Configuration;
 using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
 using CyviRel.ExternalConnectors.SmartMigration.Configuration;
 using CyviRel.ExternalConnectors.SmartMigration.Dashboard;
@@ -1101,7 +1102,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 			// Scenarios other than the two listed contribute no apps.
 			switch ( configuration.IntelligenceServicesConfiguration.VaultAppOrProperty )
 			{
-				case ExtractMetadataScenario.PropertySelectionScenario:
+				case ExtractMetadataScenario.Property:
 					{
 						foreach ( PropertySelection propertySelection in configuration
 							.IntelligenceServicesConfiguration
@@ -1115,7 +1116,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 
 						break;
 					}
-				case ExtractMetadataScenario.VaultAppScenario:
+				case ExtractMetadataScenario.VaultApplication:
 					{
 						foreach ( VaultAppSelection vaultAppSelection in configuration
 							.IntelligenceServicesConfiguration.VaultAppScenario )

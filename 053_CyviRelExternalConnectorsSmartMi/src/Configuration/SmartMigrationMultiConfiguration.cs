@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using CyviRel.BatchProcessor.Configuration;
 using CyviRel.BatchProcessor.Scenarios;
+using CyviRel.BatchProcessor.Scenarios.Configuration;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.Extensibility.Framework.IntelligenceServices.Declaration;
@@ -278,13 +279,13 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			{
 				// In property mode, every vault app from every property selection entry is
 				// required.
-				case ExtractMetadataScenario.PropertyValue:
+				case ExtractMetadataScenario.Property:
 					// This throws if PropertySelectionScenario or any entry's VaultApps is null.
 					vaultAppsRequired.UnionWith(intelligenceServices.PropertySelectionScenario.SelectMany(x => x.VaultApps.Select(y => y.VaultAppName)));
 					break;
 
 				// In vault app mode, each scenario entry names one required app directly.
-				case ExtractMetadataScenario.VaultApp:
+				case ExtractMetadataScenario.VaultApplication:
 					// This throws if VaultAppScenario is null.
 					vaultAppsRequired.UnionWith(intelligenceServices.VaultAppScenario.Select(x => x.VaultAppName));
 					break;

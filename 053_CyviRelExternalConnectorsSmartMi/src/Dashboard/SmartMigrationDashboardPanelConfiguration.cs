@@ -171,11 +171,11 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Dashboard
 
             // Any ObjectType value other than the three listed, including one added later, is
             // shown as "Not selected".
-            if (configuration.MigrationConfiguration.ObjectType == ObjectType.ManagedOnly)
+            if (configuration.MigrationConfiguration.ObjectType == ObjectType.Managed)
             {
                 content.Add("Object type: Migrate managed objects");
             }
-            else if (configuration.MigrationConfiguration.ObjectType == ObjectType.UnmanagedOnly)
+            else if (configuration.MigrationConfiguration.ObjectType == ObjectType.Unmanaged)
             {
                 content.Add("Object type: Migrate unmanaged objects");
             }

@@ -174,7 +174,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 							{
 								// The path property is removed first so that the object ends up
 								// with a single value for it.
-								VAF.Common.PropertyValuesExtensionMethods.RemoveProperty(propsToUpdate, config.MigrationConfiguration.PathProperty.ID);
+								SolviVio.ExtensionMethods.RemoveProperty(propsToUpdate, config.MigrationConfiguration.PathProperty.ID);
 								propsToUpdate.Add(-1, oldPaths[i]);
 								objectPromoted = true;
 							}

@@ -117,7 +117,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 		{
 			Dictionary<string, List<MFIdentifier>> filteredSelections = new Dictionary<string, List<MFIdentifier>>();
 			MetadataResult filteredResults = new MetadataResult();
-			if(scenarioConfiguration.VaultAppOrProperty == ExtractMetadataScenario.SelectByVaultApp)
+			if(scenarioConfiguration.VaultAppOrProperty == ExtractMetadataScenario.VaultApplication)
 			{
 				foreach(VaultAppSelection cs in scenarioConfiguration.VaultAppScenario)
 				{
@@ -129,7 +129,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 					filteredSelections.Add(cs.VaultAppName, properties);
 				}
 			}
-			else if(scenarioConfiguration.VaultAppOrProperty == ExtractMetadataScenario.SelectByProperty)
+			else if(scenarioConfiguration.VaultAppOrProperty == ExtractMetadataScenario.Property)
 			{
 				foreach(PropertySelection ps in scenarioConfiguration.PropertySelectionScenario)
 				{
