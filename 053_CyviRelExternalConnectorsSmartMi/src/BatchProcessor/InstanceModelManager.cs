@@ -153,7 +153,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
             NamedValues namedValues = null;
             try
             {
-                namedValues = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSharedStorage, "CyviRel.SmartMigration.BatchProcessor");
+                namedValues = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSharedNamedValues, "CyviRel.SmartMigration.BatchProcessor");
             }
             catch (Exception)
             {
@@ -177,7 +177,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
         {
             var namedValues = new NamedValues();
             namedValues.Value["StateOf" + instanceId] = null;
-            ApplicationContext.PermanentVault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedStorage, "CyviRel.SmartMigration.BatchProcessor", namedValues);
+            ApplicationContext.PermanentVault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, "CyviRel.SmartMigration.BatchProcessor", namedValues);
         }
 
         /// <summary>

@@ -17,5 +17,15 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 
             return result;
         }
+
+        /// <summary>
+        /// Splits a hash string of HashLength hex digits into its lower and higher 64-bit halves.
+        /// </summary>
+        public static void ConvertHash(string hash, out long low, out long high)
+        {
+            byte[] bytes = GetHexStringAsBytes(hash.Substring(0, HashLength));
+            low = BitConverter.ToInt64(bytes, 0);
+            high = BitConverter.ToInt64(bytes, 8);
+        }
     }
 }
