@@ -75,5 +75,37 @@ namespace CyviRel.Tests.Batch
 
 			Assert.Equal( new[] { Item( "Contract" ) }, suggested );
 		}
+
+		[Fact]
+		public void PhraseRulesMatchLiterallyOrAsPatternsAndCanBeNegated()
+		{
+			// A literal phrase is case-sensitive; a regular expression with a backslash reaches the matcher intact.
+			Assert.Empty( Suggest( "This CONTRACT is signed.", Category( "Contract", "contract" ) ) );
+			Assert.Equal( new[] { Item( "Invoice" ) }, Suggest( "Invoice no. 4711", Category( "Invoice", @"no\. \d+", BasePhraseRule.PhraseRule.RegexMatch ) ) );
+
+			// A negated rule suggests the category only when the phrase is absent.
+			var notAnInvoice = Category( "Contract", "invoice" );
+			notAnInvoice.PhraseRules[ 0 ].ApplyNotOperator = true;
+			Assert.Equal( new[] { Item( "Contract" ) }, Suggest( "Terms of the agreement", notAnInvoice ) );
+			Assert.Empty( Suggest( "Terms of the invoice", notAnInvoice ) );
+		}
+
+		[Fact]
+		public void DisabledCategoriesSuggestNothingAndCategoriesMustShareTheirValueList()
+		{
+			var disabled = Category( "Contract", "contract" );
+			disabled.Enabled = false;
+			Assert.Empty( Suggest( "This contract is signed.", disabled ) );
+
+			var otherList = vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = "Other", RealObjectType = false } } ).ObjectType.ID;
+			var other = vault.ValueListItemOperations.AddValueListItem( otherList, new ValueListItem { Name = "Other" } );
+			var elsewhere = new CategorizationByPhrasesCategory
+			{
+				TargetValueList = new MFIdentifier( otherList ),
+				ValueListItem = new MFIdentifier( other.ID ),
+				PhraseRules = { new CategorizationByPhrasesPhraseRule { PhraseString = "x" } }
+			};
+			Assert.Throws<CyviRel.Discovery.BatchProcessor.BatchProcessorException>( () => Suggest( "x", Category( "Contract", "contract" ), elsewhere ) );
+		}
 	}
 }

@@ -17,7 +17,25 @@ namespace CyviRel.BatchProcessor.Components
         Running,
         Paused,
         PausedDueToError,
-        DryRun
+        DryRun,
+        // The run states the smart migration application (053) keeps: requests (Run, Stop,
+        // Pause), the phase being run and its end states.
+        Undefined,
+        Default,
+        Idle,
+        Run,
+        Stop,
+        Stopped,
+        Pause,
+        PauseError,
+        Error,
+        InvalidState,
+        Evaluating,
+        RunningDryRun,
+        RunningTest,
+        Migrating,
+        RunningMigration,
+        RunningMigrationDeletion
     }
     /// <summary>
     /// Persisted state of one batch job instance, keyed by vault and instance id, holding run

@@ -17,6 +17,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 	/// </summary>
 	internal class ContextualFunctionEvaluatorImpl: IContextualFunctionEvaluator
 	{
+		private const string FunctionMatches = "Matches";
 		private const string FunctionMatchesLiteral = "MatchesLiteral";
 		private const string FunctionLang = "Lang";
 		private const string FunctionHasSomePropertyValue = "HasSomePropertyValue";
@@ -37,6 +38,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			// Names are matched exactly and case-sensitively, and any unknown name throws instead
 			// of evaluating to false.
 			switch (functionName) {
+				case FunctionMatches: { return Matches(functionName, arguments); }
 				case FunctionMatchesLiteral: { return MatchesLiteral(functionName, arguments); }
 				case FunctionLang: { return Lang(functionName, arguments); }
 				case FunctionHasSomePropertyValue: { return HasSomePropertyValue(functionName, arguments); }
@@ -59,6 +61,17 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 				}
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// Regular expression test of the text; the optional third argument bounds the match in
+		/// milliseconds, otherwise the evaluator's regex timeout does.
+		/// </summary>
+		public bool Matches(string functionName, List<LiteralSpecialOrMdsValue> args)
+		{
+			ParseVariablesAndTimeoutForMatchesImpls(functionName, args, out string source, out string pattern, out int timeoutInMs);
+			var timeout = timeoutInMs > 0 ? TimeSpan.FromMilliseconds(timeoutInMs) : TimeSpan.FromSeconds(regexTimeout);
+			return Regex.IsMatch(source, pattern, RegexOptions.None, timeout);
 		}
 
 		public bool MatchesLiteral(string functionName, List<LiteralSpecialOrMdsValue> args)
