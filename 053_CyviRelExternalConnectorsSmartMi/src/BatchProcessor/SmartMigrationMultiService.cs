@@ -23,6 +23,7 @@ using MFilesAPI;
 using CyviRel.ExternalConnectors.SmartMigration.Analytics;
 using SolviVio.Configuration.AdminConfigurations;
 using SolviVio.Configuration.Domain;
+using ClientDirective = SolviVio.Configuration.Domain.ClientDirective;
 using SolviVio.Configuration.Interfaces.Domain;
 using SolviVio.Configuration.JsonEditor;
 using Newtonsoft.Json;
