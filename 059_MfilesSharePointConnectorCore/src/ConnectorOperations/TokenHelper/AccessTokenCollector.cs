@@ -52,7 +52,8 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper
             var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, tokenEndpoint);
             httpRequestMessage.Content = httpContent;
             var httpResponseMessage = _httpClient.Send(httpRequestMessage);
-
+            // Read before the status check, which disposes the content of a failed response.
+            var responseText = httpResponseMessage.Content.ReadAsStringAsync().Result;
 
             try
             {
@@ -69,7 +70,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper
 
                 if (httpResponseMessage.StatusCode == HttpStatusCode.BadRequest)
                 {
-                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(httpResponseMessage.Content.ReadAsStringAsync().Result);
+                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(responseText);
                     // Only an invalid_grant that carries error code 50173 is turned into an
                     // authentication failure. Any other 400 rethrows the original HTTP exception.
                     if (errorResponse != null &&
@@ -91,7 +92,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.TokenHelper
             MfLog.Trace("Succesful response. Start parsing.");
             // A success response with an empty access or refresh token makes the token
             // constructors throw.
-            var refreshResponse = JsonConvert.DeserializeObject<RefreshResponse>(httpResponseMessage.Content.ReadAsStringAsync().Result);
+            var refreshResponse = JsonConvert.DeserializeObject<RefreshResponse>(responseText);
          
             var accessToken = new AccessToken(refreshResponse.access_token);
             // The issue time is the local UTC clock at the moment the response arrives, not a
