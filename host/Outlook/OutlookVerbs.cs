@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using CyviRel.Host.Vaf;
 using MFilesAPI;
 using Newtonsoft.Json;
@@ -48,6 +49,20 @@ namespace CyviRel.Host.Outlook
 		[Verb( "outlook-admin", "send an admin request to the application's configuration domain: COMMAND [ARGUMENT], e.g. GetDashboardContent, GetCommands, SaveConfiguration {json}" )]
 		static void Admin( string[] args ) => Server.Admin( args[ 0 ], Program.Rest.Substring( args[ 0 ].Length ).Trim() );
 
+		[Verb( "outlook-webhook", "call an anonymous extension method as Microsoft Graph calls the webhook: NAME QUERY-STRING [BODY]" )]
+		static void Webhook( string[] args )
+		{
+			var query = args.Length > 1 ? args[ 1 ] : "";
+			var body = Program.Rest.Substring( Program.Rest.IndexOf( query, args[ 0 ].Length, StringComparison.Ordinal ) + query.Length ).Trim();
+			Server.Webhook( args[ 0 ], query, body );
+		}
+
+		[Verb( "outlook-email", "save an email document as the server does when a mail is saved: INTERNET-MESSAGE-ID CONVERSATION-INDEX [RECIPIENTS;...] (fires the application's event handler)" )]
+		static void Email( string[] args ) => Server.Email( args[ 0 ], args[ 1 ], args.Length > 2 ? args[ 2 ] : null );
+
+		[Verb( "outlook-tasks", "process the application's queued tasks and print how they ended" )]
+		static void Tasks( string[] args ) => Server.Tasks();
+
 		[Verb( "outlook-settings", "print the server settings the application keeps: add-in settings and federated authentication scopes" )]
 		static void Settings( string[] args ) => Server.Settings();
 
@@ -65,9 +80,13 @@ namespace CyviRel.Host.Outlook
 		public void Load()
 		{
 			ApplicationDefinition.LoadFromAppDef( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "appdef.xml" ) );
-			server = new VafServer( VafServer.CreateVault() );
+			var vault = VafServer.CreateVault();
+			// The server's email properties the application writes and reads: conversation,
+			// recipients, internet message id.
+			foreach( var (id, name) in new[] { ( 112, "Conversation ID" ), ( 114, "Recipients" ), ( 115, "Internet message ID" ) } )
+				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = id, Name = name, DataType = MFDataType.MFDatatypeMultiLineText } } );
+			server = new VafServer( vault );
 			server.Load( HostedOutlookApplication.Create() );
-			var vault = server.Vault;
 			Console.WriteLine( $"loaded {ApplicationDefinition.Name}: status {server.Application.ApplicationRunningStatus}" );
 			Console.WriteLine( $"  licence answer for the Outlook feature: {vault.DoesLicenseHaveFeature( 1024 )}" );
 			var methods = vault.ManagementOperations.GetEventHandlers().Cast<MFilesAPI.EventHandler>()
@@ -83,6 +102,59 @@ namespace CyviRel.Host.Outlook
 				.Concat( argument.Length > 0 ? new[] { argument } : new string[ 0 ] ).ToArray();
 			var proxy = server.Application.GetVaultExtensionMethodEventHandlerProxyName();
 			Print( () => server.Vault.ExtensionMethodOperations.ExecuteVaultExtensionMethod( proxy, JsonConvert.SerializeObject( parts ) ) );
+		}
+
+		public void Webhook( string name, string query, string body )
+		{
+			var env = server.NewEnvironment( MFEventHandlerType.MFEventHandlerVaultAnonymousExtensionMethod );
+			env.VaultExtensionMethodName = name;
+			env.InputQueryString = query;
+			env.InputBytes = Encoding.UTF8.GetBytes( body );
+			var output = server.Application.ExecuteAnonymousVaultExtensionMethod( env ).VaultAnonymousExtensionMethodOutput;
+			Console.WriteLine( output?.OutputBytesValue == null ? "(empty answer)" : Encoding.UTF8.GetString( output.OutputBytesValue ) );
+			PrintTasks( CyviRel.NewOutlook.VaultApplication.VaultApplication.MessageNotificationsQueueId, CyviRel.NewOutlook.VaultApplication.VaultApplication.MessageNotificationsTaskType );
+		}
+
+		public void Email( string internetMessageId, string conversationIndex, string recipients )
+		{
+			var values = new PropertyValues();
+			foreach( var (id, text) in new[] { ( 0, "Email " + internetMessageId ), ( 115, internetMessageId ), ( 112, conversationIndex ), ( 114, recipients ) } )
+			{
+				if( text == null )
+					continue;
+				var value = new PropertyValue { PropertyDef = id };
+				value.Value.SetValue( id == 0 ? MFDataType.MFDatatypeText : MFDataType.MFDatatypeMultiLineText, text );
+				values.Add( -1, value );
+			}
+			var saved = server.Vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, values, null, false, true );
+			var properties = server.Vault.ObjectPropertyOperations.GetProperties( saved.ObjVer );
+			Console.WriteLine( $"object {saved.ObjVer.Type}-{saved.ObjVer.ID}" );
+			foreach( var id in new[] { 115, 112, 114 } )
+				Console.WriteLine( $"  {server.Vault.PropertyDefOperations.GetPropertyDef( id ).Name}: {( properties.IndexOf( id ) < 0 ? "(none)" : properties.SearchForProperty( id ).Value.DisplayValue )}" );
+			PrintTasks( CyviRel.NewOutlook.VaultApplication.VaultApplication.ResolveGroupsAsRecipientQueueId, CyviRel.NewOutlook.VaultApplication.VaultApplication.ResolveGroupsAsRecipientTask );
+		}
+
+		public void Tasks()
+		{
+			var application = (CyviRel.NewOutlook.VaultApplication.VaultApplication)server.Application;
+			var kinds = new[] {
+				( CyviRel.NewOutlook.VaultApplication.VaultApplication.ResolveGroupsAsRecipientQueueId, CyviRel.NewOutlook.VaultApplication.VaultApplication.ResolveGroupsAsRecipientTask ),
+				( CyviRel.NewOutlook.VaultApplication.VaultApplication.CategoryTaggingQueueId, CyviRel.NewOutlook.VaultApplication.VaultApplication.UpdateEmailCategoryTagTaskType ) };
+			var waiting = kinds.SelectMany( k => application.FindTasks( k.Item1, k.Item2, MFTaskState.MFTaskStateWaiting ) ).Select( t => t.TaskId ).ToList();
+			var manager = server.Application.TaskManager;
+			manager.Poll( true );
+			foreach( var queue in manager.GetQueues() )
+				System.Threading.SpinWait.SpinUntil( () => queue.GetActiveTaskIds().Length == 0, TimeSpan.FromSeconds( 10 ) );
+			foreach( var task in kinds.SelectMany( k => application.FindTasks( k.Item1, k.Item2, MFTaskState.MFTaskStateCompleted, MFTaskState.MFTaskStateFailed ) ).Where( t => waiting.Contains( t.TaskId ) ) )
+				Console.WriteLine( $"  {task.TaskType}: {task.State} {( task.Status == null ? null : (string)Newtonsoft.Json.Linq.JObject.FromObject( task.Status )[ "ErrorMessage" ] )}" );
+		}
+
+		private void PrintTasks( string queueId, string taskType )
+		{
+			var tasks = ( (CyviRel.NewOutlook.VaultApplication.VaultApplication)server.Application ).FindTasks( queueId, taskType, MFTaskState.MFTaskStateWaiting );
+			Console.WriteLine( $"  {tasks.Count} task(s) waiting in {queueId}" );
+			foreach( var task in tasks )
+				Console.WriteLine( $"    {task.ToJson()}" );
 		}
 
 		public void Settings()

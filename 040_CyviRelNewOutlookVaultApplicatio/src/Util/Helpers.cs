@@ -160,12 +160,14 @@ namespace CyviRel.NewOutlook.VaultApplication
     }
 
     /// <summary>
-    /// Ids of the built-in email property definitions the application saves with.
+    /// Ids of the built-in email property definitions the application saves with; they are the
+    /// properties its event handler for new emails reads back (recipients 114, internet message id
+    /// 115, conversation 112, see VaultApplication.2.cs).
     /// </summary>
     public static class PropertyDef
     {
-        public const int EmailUsed = 116;
+        public const int EmailUsed = 114;
         public const int EmailMessageId = 115;
-        public const int EmailInReplyTo = 113;
+        public const int EmailInReplyTo = 112;
     }
 }
