@@ -15,7 +15,7 @@ namespace Aino.Tests
 	public class QuotaTests
 	{
 		/// <summary>A quota service that answers with a set status, or fails, and keeps the usage reported to it.</summary>
-		private class QuotaService : IQuotaClient, ISubscriptionResolver
+		internal class QuotaService : IQuotaClient, ISubscriptionResolver
 		{
 			public QuotaStatus? Status { get; set; } = QuotaStatus.Allowed;
 			public List<UsageReport> Reports { get; } = new List<UsageReport>();
