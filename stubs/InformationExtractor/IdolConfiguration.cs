@@ -63,7 +63,7 @@ namespace CyviRel.ExternalConnectors.InformationExtractor.Shared.Idol.Configurat
 					TargetName = target,
 					GrammarFileMappings = { new GrammarFileMapping { EntityID = target.ToLowerInvariant() + "/builtin" } }
 				} );
-			return new JObject { [ "CustomConfiguration" ] = JObject.FromObject( configuration ) }.ToString( Formatting.None );
+			return new JObject { [ "customConfiguration" ] = JObject.FromObject( configuration ) }.ToString( Formatting.None );
 		}
 	}
 }
