@@ -90,12 +90,14 @@ namespace CyviRel.Host.SharePoint
 
 		/// <summary>
 		/// Opens the engine's repository session on this site, with a connection configuration
-		/// whose location is the site's URL, as the connection does when the server opens it.
+		/// whose location is the site's URL (and what the caller sets), as the connection does when
+		/// the server opens it.
 		/// </summary>
-		public RepositorySession OpenSession()
+		public RepositorySession OpenSession( Action<Configuration> configure = null )
 		{
 			var config = new RepositoryConnectorConfiguration<Configuration>();
 			config.CustomConfiguration.Location = this.AbsoluteUrl;
+			configure?.Invoke( config.CustomConfiguration );
 			this.Configuration = config.CustomConfiguration;
 			var factories = FactoryComplex.FromConfiguration( config.CustomConfiguration, new Dictionary<string, string>(), principalId => null );
 			return new RepositorySession( this, config, null, factories );

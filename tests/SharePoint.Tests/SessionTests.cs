@@ -163,6 +163,19 @@ namespace SharePoint.Tests
 		}
 
 		[Fact]
+		public void GroupNamesCarryTheMappedDirectoryDomainWhenAsked()
+		{
+			var session = this.site.OpenSession( c =>
+			{
+				c.AdvancedSettings.AppendDomainToGroupName = true;
+				c.AdvancedSettings.AADDomainNameMappingRule = "contoso.onmicrosoft.com:contoso.com";
+			} );
+			Assert.Equal( "contoso.com\\Team Members", session.GetAllUserGroupData( new HostUserGroupDataRequest() ).First().UserGroupInfo.Name );
+			var unmapped = this.site.OpenSession( c => c.AdvancedSettings.AppendDomainToGroupName = true );
+			Assert.Equal( "contoso.onmicrosoft.com\\Team Members", unmapped.GetAllUserGroupData( new HostUserGroupDataRequest() ).First().UserGroupInfo.Name );
+		}
+
+		[Fact]
 		public void VisibilityAndReadAccessFollowTheUsersPermissions()
 		{
 			this.site.FindFile( "/sites/team/Shared Documents/readme.txt" ).HiddenFrom.Add( "i:0#.f|membership|alice@contoso.com" );

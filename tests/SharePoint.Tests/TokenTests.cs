@@ -54,6 +54,15 @@ namespace SharePoint.Tests
 				HttpListenerContext context;
 				try { context = await this.listener.GetContextAsync(); }
 				catch { return; }
+				if( context.Request.Url.AbsolutePath.EndsWith( "/_vti_bin/client.svc" ) )
+				{
+					// SharePoint names its realm to a bearer request without a token; an unknown site has none.
+					if( context.Request.Url.AbsolutePath.StartsWith( "/sites/team/" ) && context.Request.Headers[ "Authorization" ]?.Trim() == "Bearer" )
+						context.Response.AddHeader( "WWW-Authenticate", $"Bearer realm=\"{Realm}\",client_id=\"00000003-0000-0ff1-ce00-000000000000\"" );
+					context.Response.StatusCode = 401;
+					context.Response.Close();
+					continue;
+				}
 				var form = new StreamReader( context.Request.InputStream ).ReadToEnd();
 				var fields = System.Web.HttpUtility.ParseQueryString( form );
 				int status = 200;
@@ -117,6 +126,15 @@ namespace SharePoint.Tests
 			Assert.Equal( "The code has already been redeemed.", used.Message );
 			// Any other refusal is the endpoint's own error.
 			Assert.ThrowsAny<HttpRequestException>( () => Redeem( ( "grant_type", "authorization_code" ), ( "client_id", "someone-else" ), ( "code", "x" ) ) );
+		}
+
+		[Fact]
+		public void TheSiteRealmIsReadFromTheSitesBearerChallenge()
+		{
+			var site = new Uri( this.endpoint ).GetLeftPart( UriPartial.Authority );
+			Assert.Equal( Realm, new SiteRealmCollector( null, site + "/sites/team" ).GetSiteRealm() );
+			Assert.Equal( "configured", new SiteRealmCollector( "configured", site + "/sites/team" ).GetSiteRealm() );
+			Assert.Throws<Exception>( () => new SiteRealmCollector( null, site + "/sites/other" ).GetSiteRealm() );
 		}
 
 		[Fact]
