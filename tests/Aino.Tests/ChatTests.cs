@@ -87,5 +87,29 @@ namespace Aino.Tests
 			Assert.DoesNotContain("ACME", answer);
 			Assert.StartsWith("((object_type eq '0' and search.in(object_id, '3', ','))) and acl/any(", index.Filters.Single());
 		}
+	
+		[Fact]
+		public async Task WithinSearchResultsSentByTheClientTheToolSearchesTheObjectsTheConditionsFind()
+		{
+			foreach (var title in new[] { "Service contract", "Board contract", "Cleaning contract" })
+			{
+				var values = new PropertyValues();
+				var name = new PropertyValue { PropertyDef = 0 };
+				name.Value.SetValue(MFDataType.MFDatatypeText, title);
+				values.Add(-1, name);
+				vault.ObjectOperations.CreateNewObjectEx(0, values, null, false, true);
+			}
+			// The client sends the search conditions as protobuf JSON messages.
+			var context = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatTurnContext>(@"{
+				""ContextMode"": ""SearchResults"",
+				""SearchResultsContext"": { ""SearchConditions"": { ""conditions"": [
+					{ ""condition_type"": 1, ""expression"": { ""type"": 1, ""property_def"": 0 }, ""typed_value"": { ""type"": 1, ""data"": { ""text"": ""Cleaning contract"" } } } ] } } }");
+
+			var answer = (await AskAsync(context, "contract")).Messages.Last().Content;
+
+			Assert.Contains("Initech", answer);
+			Assert.DoesNotContain("ACME", answer);
+			Assert.StartsWith("((object_type eq '0' and search.in(object_id, '3', ','))) and acl/any(", index.Filters.Single());
+		}
 	}
 }
