@@ -30,6 +30,13 @@ namespace MFilesAPI
 	{
 		public TypedValueMetadata Metadata { get; set; } = new TypedValueMetadata();
 
+		/// <summary>The display ID; without one given, that of the item (or external object) the lookup points at.</summary>
+		public new string DisplayID
+		{
+			get => !string.IsNullOrEmpty( base.DisplayID ) ? base.DisplayID : IsUnmanagedReference() ? ExternalRepositoryObjectID : Item.ToString();
+			set => base.DisplayID = value;
+		}
+
 		/// <summary>The same lookup with empty metadata.</summary>
 		public static LookupWithMetadata From( Lookup lookup )
 		{
