@@ -19,10 +19,11 @@ namespace MFilesAPI
 		MFFolderDefTypePropertyFolder = 2,
 		MFFolderDefTypeTraditionalFolder = 3,
 		MFFolderDefTypeSearchFolder = 4,
-		MFFolderDefTypeView = 5,
-		MFFolderDefTypeProperty = 6,
-		MFFolderDefTypeTraditional = 7,
-		MFFolderDefTypeExternalRepository = 8
+		MFFolderDefTypeExternalRepository = 5,
+		// The shorter names the AI assistant's folder context uses.
+		MFFolderDefTypeView = MFFolderDefTypeViewFolder,
+		MFFolderDefTypeProperty = MFFolderDefTypePropertyFolder,
+		MFFolderDefTypeTraditional = MFFolderDefTypeTraditionalFolder
 	}
 
 	public partial interface IVault

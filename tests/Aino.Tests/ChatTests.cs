@@ -60,6 +60,19 @@ namespace Aino.Tests
 			return await client.ChatAsync(request, new IChatToolImplementation[] { tool }, CancellationToken.None);
 		}
 
+		/// <summary>The documents of the index, in the vault under the same IDs.</summary>
+		private void CreateDocuments()
+		{
+			foreach (var title in new[] { "Service contract", "Board contract", "Cleaning contract" })
+			{
+				var values = new PropertyValues();
+				var name = new PropertyValue { PropertyDef = 0 };
+				name.Value.SetValue(MFDataType.MFDatatypeText, title);
+				values.Add(-1, name);
+				vault.ObjectOperations.CreateNewObjectEx(0, values, null, false, true);
+			}
+		}
+
 		[Fact]
 		public async Task AChatTurnSearchesTheVaultWithTheToolAndAnswersFromWhatTheUserMaySee()
 		{
@@ -91,14 +104,7 @@ namespace Aino.Tests
 		[Fact]
 		public async Task WithinSearchResultsSentByTheClientTheToolSearchesTheObjectsTheConditionsFind()
 		{
-			foreach (var title in new[] { "Service contract", "Board contract", "Cleaning contract" })
-			{
-				var values = new PropertyValues();
-				var name = new PropertyValue { PropertyDef = 0 };
-				name.Value.SetValue(MFDataType.MFDatatypeText, title);
-				values.Add(-1, name);
-				vault.ObjectOperations.CreateNewObjectEx(0, values, null, false, true);
-			}
+			CreateDocuments();
 			// The client sends the search conditions as protobuf JSON messages.
 			var context = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatTurnContext>(@"{
 				""ContextMode"": ""SearchResults"",
@@ -110,6 +116,29 @@ namespace Aino.Tests
 			Assert.Contains("Initech", answer);
 			Assert.DoesNotContain("ACME", answer);
 			Assert.StartsWith("((object_type eq '0' and search.in(object_id, '3', ','))) and acl/any(", index.Filters.Single());
+		}
+	
+		[Fact]
+		public async Task InAViewTheToolSearchesTheObjectsOfTheView()
+		{
+			CreateDocuments();
+			var view = new View { Name = "Service contracts" };
+			var condition = new SearchCondition();
+			condition.Expression.SetPropertyValueExpression(0, MFParentChildBehavior.MFParentChildBehaviorNone);
+			condition.TypedValue.SetValue(MFDataType.MFDatatypeText, "Service contract");
+			view.SearchConditions.Add(-1, condition);
+			view = vault.ViewOperations.AddView(view);
+			var context = new ChatTurnContext
+			{
+				ContextMode = ClientSideContextMode.ViewOrFolder,
+				FolderContext = new FolderContextData { FolderType = MFFolderDefType.MFFolderDefTypeView, ViewData = new FolderInfoData.FolderInfoViewData { Id = view.ID } }
+			};
+
+			var answer = (await AskAsync(context, "contract")).Messages.Last().Content;
+
+			Assert.Contains("ACME", answer);
+			Assert.DoesNotContain("Initech", answer);
+			Assert.Contains("search.in(object_id, '1', ',')", index.Filters.Single());
 		}
 	}
 }
