@@ -25,7 +25,7 @@ namespace BackendServers.Classifier
 	{
 		private readonly Dictionary<string, Tuple<TextModel, ModelStatus>> models = new Dictionary<string, Tuple<TextModel, ModelStatus>>();
 
-		public ClassifierServer(string apiKey) : base(apiKey)
+		public ClassifierServer(string apiKey, string basePath = "") : base(apiKey, basePath)
 		{
 			Grpc = new StandInGrpcHost(apiKey);
 			Grpc.Start(Authentication.BindService(new AuthenticationService(Grpc)), CyviRel.ServerBackends.ClassifierClient.Classifier.BindService(new ClassifierService(this)));
