@@ -150,6 +150,28 @@ namespace Outlook.Tests
 			Assert.Equal( -1, Vault.ObjectPropertyOperations.GetProperties( saved.ObjVer ).IndexOf( 112 ) );
 		}
 
+		[Fact]
+		public void GraphWebhook_EchoesTheValidationToken_AndWithoutLicenceQueuesNoNotification()
+		{
+			Assert.Equal( "Validation: Testing client", CallWebhook( "new_message_notification", "/webhook/new_message_notification?validationToken=Validation%3A+Testing+client", "" ) );
+
+			var answer = CallWebhook( "new_message_notification", "/webhook/new_message_notification",
+				@"{""value"":[{""subscriptionId"":""5f1c3a4e-0b7d-4c2e-9a8f-1d2e3f4a5b6c"",""clientState"":""secret"",""resource"":""Users/user-1/Messages/m1""}]}" );
+
+			Assert.Null( answer );
+			Assert.Empty( ( (OutlookApplication)server.Application ).FindTasks( OutlookApplication.MessageNotificationsQueueId, OutlookApplication.MessageNotificationsTaskType, MFTaskState.MFTaskStateWaiting ) );
+		}
+
+		private string CallWebhook( string name, string query, string body )
+		{
+			var env = server.NewEnvironment( MFEventHandlerType.MFEventHandlerVaultAnonymousExtensionMethod );
+			env.VaultExtensionMethodName = name;
+			env.InputQueryString = query;
+			env.InputBytes = System.Text.Encoding.UTF8.GetBytes( body );
+			var output = server.Application.ExecuteAnonymousVaultExtensionMethod( env ).VaultAnonymousExtensionMethodOutput;
+			return output?.OutputBytesValue == null ? null : System.Text.Encoding.UTF8.GetString( output.OutputBytesValue );
+		}
+
 		private ObjectVersionAndProperties CreateEmail( string internetMessageId, string conversationIndex, string recipients )
 		{
 			var values = new PropertyValues();
