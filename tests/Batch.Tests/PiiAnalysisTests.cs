@@ -50,9 +50,16 @@ namespace CyviRel.Tests.Batch
 		}
 
 		[Fact]
-		public void WithoutATargetPropertyThereIsNothingToRun()
+		public void TheScenarioNeedsATargetPropertyAndTheInformationExtractor()
 		{
-			Assert.Null( PiiAnalysisExeConfigGenerator.CreateExecutableConfiguration( new PiiAnalysisScenarioConfiguration(), vault, null ) );
+			var context = new HostApplicationContext( vault, CyviRel.Discovery.Application.AppGuid, "Discovery", null, System.IO.Path.GetTempPath() );
+			var scenario = new PiiAnalysisScenarioConfiguration();
+			Assert.Null( PiiAnalysisExeConfigGenerator.CreateExecutableConfiguration( scenario, vault, null ) );
+			Assert.Contains( "target property", Assert.Throws<System.ApplicationException>( () => PiiAnalysisExeConfigGenerator.ValidateConfiguration( scenario, context ) ).Message );
+
+			// The host runs no information extractor application beside Discovery.
+			scenario.IsSignificantBooleanPropertyId = new MFIdentifier( Property( "Has PII", MFDataType.MFDatatypeBoolean ) );
+			Assert.Contains( "Information Extractor is installed", Assert.Throws<System.ApplicationException>( () => PiiAnalysisExeConfigGenerator.ValidateConfiguration( scenario, context ) ).Message );
 		}
 	}
 }
