@@ -78,6 +78,15 @@ namespace CyviRel.Host.Extensibility
 			Console.WriteLine( output );
 		}
 
+		[Verb( "ext-applog", "write a line to a log file in the loaded application's log folder, as its log output goes there: FILE TEXT" )]
+		static void AppLog( string[] args )
+		{
+			var path = Path.Combine( Context.LogPath, args[ 0 ] );
+			Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+			File.AppendAllText( path, Program.Rest.Substring( Program.Rest.IndexOf( args[ 0 ], StringComparison.Ordinal ) + args[ 0 ].Length ).Trim() + Environment.NewLine );
+			Console.WriteLine( "log " + path.Substring( Context.LogPathRoot.Length ) );
+		}
+
 		[Verb( "ext-messages", "print what the application told the server (event log, notices) and clear them" )]
 		static void Messages( string[] args )
 		{

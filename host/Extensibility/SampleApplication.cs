@@ -5,7 +5,11 @@ using System.Linq;
 using System.Runtime.Serialization;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
+using CyviRel.Extensibility.Framework.Diagnostics;
 using SolviVio.Configuration;
+using SolviVio.Configuration.Logging;
+using SolviVio.Configuration.Logging.NLog;
+using SolviVio.Configuration.Logging.NLog.Configuration;
 
 namespace CyviRel.Host.Extensibility
 {
@@ -70,6 +74,10 @@ namespace CyviRel.Host.Extensibility
 			this.services.Add( new SampleConnectorService( operationContext, this ) );
 			this.services.Add( new SampleIntelligenceService( operationContext, this ) );
 			this.services.Add( new SampleIndexerService() );
+
+			// Diagnostics (logging settings, log download) bind to the logging manager, as in the applications.
+			LogManager.Current = new NLogLogManager();
+			this.Diagnostics = new VaultApplicationDiagnostics<NLogLoggingConfiguration>( operationContext, this );
 		}
 	}
 }

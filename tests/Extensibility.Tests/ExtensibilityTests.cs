@@ -218,6 +218,35 @@ namespace Extensibility.Tests
 			Assert.Equal( new[] { "Invoice" }, thesaurus.GetSynonymTerms( "urn:term:bill" ).Select( t => t.DisplayName ) );
 		}
 
+		[Fact]
+		public void TheLogDownloadZipsTheSelectedLogFilesAndRefusesOthers()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+			File.WriteAllText( Path.Combine( this.context.LogPath, "app.log" ), "started" );
+			File.WriteAllText( Path.Combine( this.context.LogPath, "other.log" ), "other" );
+			File.WriteAllText( Path.Combine( this.context.LogPath, "settings.txt" ), "settings" );
+			File.WriteAllText( Path.Combine( this.root, "outside.log" ), "outside" );
+			// The dashboard's paths are relative to Applogs/<application>/: <server>/<n>/<file>.
+			var folders = this.context.LogPath.Split( new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries ).Reverse().Take( 2 ).Reverse();
+			var relative = string.Join( "/", folders ) + "/";
+			var logs = this.context.Guid.ToString( "N" ) + ".Diagnostics.Logging";
+
+			var dashboard = Call( service, this.Operation, "__ShowSelectLogDownloadDashboard", logs );
+			Assert.Contains( relative + "other.log", dashboard );
+			Assert.DoesNotContain( "settings.txt", dashboard );
+
+			var download = JObject.Parse( Call( service, this.Operation, "__DownloadSelectedLogs", logs, new { files = new[] { relative + "app.log" } } ) );
+			using( var zip = new System.IO.Compression.ZipArchive( new MemoryStream( Convert.FromBase64String( (string)download[ "directives" ][ 0 ][ "content" ] ) ) ) )
+			{
+				Assert.Equal( new[] { relative + "app.log" }, zip.Entries.Select( e => e.FullName ) );
+				using( var reader = new StreamReader( zip.Entries[ 0 ].Open() ) )
+					Assert.Equal( "started", reader.ReadToEnd() );
+			}
+			Assert.Throws<FileNotFoundException>( () => Call( service, this.Operation, "__DownloadSelectedLogs", logs, new { files = new[] { "../../outside.log" } } ) );
+			Assert.Throws<FileNotFoundException>( () => Call( service, this.Operation, "__DownloadSelectedLogs", logs, new { files = new[] { relative + "settings.txt" } } ) );
+		}
+
 		[Theory]
 		[InlineData( null )]
 		[InlineData( "" )]
