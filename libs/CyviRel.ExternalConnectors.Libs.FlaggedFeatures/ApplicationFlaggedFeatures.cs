@@ -26,6 +26,8 @@ namespace CyviRel.ExternalConnectors.Libs.FlaggedFeatures
 
         public bool V39169_Smart_Metadata_gRPC => IsEnabled(nameof(V39169_Smart_Metadata_gRPC));
 
+        public bool V54770_Log_Retry_Mechanism => IsEnabled(nameof(V54770_Log_Retry_Mechanism));
+
         public bool V56766_SmartMetadataAnyClassificationProperty => IsEnabled(nameof(V56766_SmartMetadataAnyClassificationProperty));
 
         public bool V69710_CustomerKeyVaultInKnowledgeGraph => IsEnabled(nameof(V69710_CustomerKeyVaultInKnowledgeGraph));

@@ -1,6 +1,11 @@
 // Stands in for the members of the document server's API (namespace MFilesAPI) that the smart
-// migration application calls: the policy for the source object of a migrated external object.
+// migration application calls: the policy for the source object of a migrated external object and
+// the migration calls and results (external objects are not kept by the in-memory vault), value
+// list items read with their refresh options, vault files found by the two 64-bit halves of the
+// MD5 digest of their contents, and custom event log entries.
 using System;
+using System.Linq;
+using System.Security.Cryptography;
 
 namespace MFilesAPI
 {
@@ -10,5 +15,66 @@ namespace MFilesAPI
 		MFMigrationSourceObjectPolicyKeep = 1,
 		MFMigrationSourceObjectPolicyDelete = 2,
 		MFMigrationSourceObjectPolicyDestroy = 3
+	}
+
+	public partial class MigrateObjectParams
+	{
+		public ObjID ObjID { get; set; }
+		public PropertyValues PropertyValuesToSet { get; set; }
+		public MFMigrationSourceObjectPolicy MigrationSourceObjectPolicy { get; set; }
+	}
+
+	public partial class MigrateObjectParamsOfMultipleObjects : ApiCollection<MigrateObjectParams> { }
+
+	public partial class MigrationResult
+	{
+		public ObjVer ObjVer { get; set; }
+		public PropertyValues Properties { get; set; }
+		public bool MigrationSourceObjectPolicyFulfilled { get; set; }
+		public int ErrorCode { get; set; }
+	}
+
+	public partial class MigrationResults : ApiCollection<MigrationResult> { }
+
+	public partial class VaultExternalObjectOperations
+	{
+		public virtual MigrationResults MigrateObjects( MigrateObjectParamsOfMultipleObjects migrateObjectParams ) => throw new NotSupportedException( "VaultExternalObjectOperations.MigrateObjects is not kept by the in-memory vault." );
+
+		public virtual MigrationResults MigrateObjectsEx( MigrateObjectParamsOfMultipleObjects migrateObjectParams, bool allowIncompleteMetadata ) => throw new NotSupportedException( "VaultExternalObjectOperations.MigrateObjectsEx is not kept by the in-memory vault." );
+
+		public virtual ObjID ResolveManagedIDOfPromotedObject( ObjID unmanagedObjID ) => throw new NotSupportedException( "VaultExternalObjectOperations.ResolveManagedIDOfPromotedObject is not kept by the in-memory vault." );
+	}
+
+	public partial class VaultValueListItemOperations
+	{
+		public virtual ValueListItems GetValueListItemsEx2( int valueList, bool updateFromServer, MFExternalDBRefreshType refreshTypeIfExternalValueList, bool replaceCurrentUserWithCallersIdentity ) =>
+			GetValueListItems( valueList, updateFromServer, refreshTypeIfExternalValueList );
+	}
+
+	public partial class VaultObjectFileOperations
+	{
+		/// <summary>The objects with a file whose content has this MD5 digest (its first and second 8 bytes).</summary>
+		public virtual ObjIDs FindFilesByChecksumWithNumericalDigests( long low, long high, bool latestVersionsOnly )
+		{
+			var r = new ObjIDs();
+			using( var md5 = MD5.Create() )
+			{
+				foreach( var o in vault.objects.Where( x => !x.Deleted ) )
+				{
+					var versions = latestVersionsOnly ? new[] { o.Latest } : o.Versions.ToArray();
+					bool match = versions.SelectMany( v => v.VersionData.Files.Cast<ObjectFile>() )
+						.Select( f => md5.ComputeHash( f.Content ?? new byte[ 0 ] ) )
+						.Any( d => BitConverter.ToInt64( d, 0 ) == low && BitConverter.ToInt64( d, 8 ) == high );
+					if( match )
+						r.Add( -1, o.ObjID );
+				}
+			}
+			return r;
+		}
+	}
+
+	public partial class VaultEventLogOperations
+	{
+		public virtual void AddCustomEventEntry( string eventType, string message ) => throw new NotSupportedException( "VaultEventLogOperations.AddCustomEventEntry is not kept by the in-memory vault." );
 	}
 }

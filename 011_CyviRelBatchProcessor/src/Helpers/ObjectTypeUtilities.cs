@@ -130,7 +130,7 @@ namespace CyviRel.BatchProcessor.Helpers
         {
             foreach (ObjectFile objectFile in ovap.VersionData.Files)
             {
-                VaultObjectFileAccessor accessor = new VaultObjectFileAccessor(applicationContext, vault, ovap, objectFile, filterCriteria.UnpackContainerFiles);
+                VaultObjectFileAccessor accessor = new VaultObjectFileAccessor(applicationContext, ovap, objectFile, filterCriteria.UnpackContainerFiles);
 
                 // ---------------------------------------------------------------
                 // Metadata filters (object and version)

@@ -1,4 +1,4 @@
-using CyviRel.BatchProcessor.Components.Interfaces;
+using CyviRel.BatchProcessor.Components;
 using CyviRel.BatchProcessor.Scenarios.Configuration;
 using CyviRel.BatchProcessor.ObjectAnalyzer;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;

@@ -43,7 +43,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Analytics
 		{
 			return
 				AnalyticsEventBuilder
-					.CreateBuilder(this.applicationContext, eventName, AnalyticsCategory, null)
+					.CreateBuilder(new ExternalConnectorHostAnalyticsService(this.applicationContext), eventName, AnalyticsCategory, null)
 					.WithProperty(AIAnalyticsProperties.VaultGuid, this.vaultGuidLazy);
 		}
 	}

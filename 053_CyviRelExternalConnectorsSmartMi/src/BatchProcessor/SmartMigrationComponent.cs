@@ -135,8 +135,9 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                 {
                     if (wellKnownRequiredVaultApps.Contains(vaultApp))
                     { // only well-known vault apps are cached
-                        var matchingExtension = this.application.ApplicationContext.ServerAccess
-                        .ApplicationExtensions.GetApplicationExtensionByAlias<IMetadataExtractorComponent>(vaultApp);
+                        IMetadataExtractorComponent matchingExtension = null;
+                        this.application.ApplicationContext.ServerAccess
+                        .ApplicationExtensions.InstallApplicationExtensionSetterByAlias<IMetadataExtractorComponent>(vaultApp, null, extension => matchingExtension = extension);
                         if (matchingExtension == null)
                         {
                             // First() cannot throw here because the alias was just checked against
@@ -197,14 +198,14 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                     var indexId = this.InstanceId + "_1".ToString();
                     this.indexers.Add(new ObjectIndexer(
                         id: indexId,
-                        migrationConfiguration: configuration,
-                        repositoryConfiguration: configuration.ExternalRepository,
+                        targetConfiguration: configuration,
+                        indexingConfiguration: configuration.ExternalRepository,
                         application: this.application,
                         this.instanceModel,
                         this,
                         changeCheckIntervalInHours: base.Configuration.ChangeCheckIntervalInHours,
                         fullReEvaluationIntervalInHours: base.Configuration.FullReEvaluationIntervalInHours,
-                        base.Configuration.ExecutionMode != ExecutionModeType.Migration,
+                        base.Configuration.ExecutionMode != ExecutionModeType.RunIndefinitely,
                         base.Configuration.AllowIncompleteMetadata));
                     // IndexerIds is never cleared, so each rebuild adds the same id again.
                     this.IndexerIds.Add(indexId);

@@ -288,7 +288,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities()
 		{
 			return base.GetServiceSubDomainCapabilities()
-								| ConfigurationDomain.Capabilities.Dashboard;
+								| ConfigurationDomain.Capabilities.StatusDashboard;
 		}
 
 
@@ -1420,7 +1420,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 			// received. The requested value reaches the indexers only through
 			// GetIndexerIdsByInstanceId.
 			this.Application.BroadcastResetAndRefreshIndexers(
-				instanceId, notifyEmptyObjectSets: false );
+				instanceId, notifyEmptyObjectsSet: false );
 		}
 
 		/// <summary>
@@ -1506,7 +1506,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 						//notify empty object sets unless only one object is migrated.
 						StartIndexer(
 							currentInstanceModel,
-							notifyEmptyObjectSets: configuration.ExecutionMode != ExecutionModeType.OneObjectOnly );
+							notifyEmptyObjectSets: configuration.ExecutionMode != ExecutionModeType.RunIndefinitely );
 					}
 					else //finish up with the current management action and migration.
 					{
@@ -1545,7 +1545,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					//notify empty object sets unless only one object is migrated.
 					StartIndexer(
 						currentInstanceModel,
-						notifyEmptyObjectSets: configuration.ExecutionMode != ExecutionModeType.OneObjectOnly );
+						notifyEmptyObjectSets: configuration.ExecutionMode != ExecutionModeType.RunIndefinitely );
 				}
 			}
 			catch ( Exception ex )

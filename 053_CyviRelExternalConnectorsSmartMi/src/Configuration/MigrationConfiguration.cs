@@ -149,7 +149,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 				var vault = operationContext.TransactionVault;
 				// When SetPathProperty is on but PathProperty cannot be resolved, this may throw
 				// or return null. Nothing here checks for that before DataType is read.
-				var propertyDef = PathProperty.ResolvePropertyDef(vault);
+				var propertyDef = CyviRel.AIVaultAppFramework.Helpers.MFIdentifierHelper.ResolvePropertyDef(PathProperty, vault);
 				// Only single-line and multi-line text properties are accepted, since the source
 				// path is stored as text.
 				if (propertyDef.DataType != MFilesAPI.MFDataType.MFDatatypeText &&

@@ -42,7 +42,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Dashboard
                 RefreshInterval = 10
             };
 
-            BatchProcessorDashboardGeneratorHelper.AddDotNetFrameworkWarningIfNecessary(migrationApplication, dashboard.Contents);
+            AddDotNetFrameworkWarningIfNecessary(migrationApplication, dashboard.Contents);
 
             dashboard.Contents.Add(CreateSummaryHeader());
 
@@ -445,10 +445,10 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Dashboard
             };
 
             // Add the .NET warning, if any.
-            BatchProcessorDashboardGeneratorHelper.AddDotNetFrameworkWarningIfNecessary(smartMigrationApplication, dashboard.Contents);
+            AddDotNetFrameworkWarningIfNecessary(smartMigrationApplication, dashboard.Contents);
 
             // Add the outdated Smart Migration vault applications warning, if any.
-            BatchProcessorDashboardGeneratorHelper.AddOutdatedApplicationsWarningsIfNecessary(dashboard.Contents, "M-Files Smart Migration", instanceState.OutdatedApplications, applicationContext, instanceState.SuccessfullyRetrievedInstalledVaultApps);
+            BatchProcessorDashboardGeneratorHelper.AddOutdatedApplicationsWarningsIfNecessary(dashboard.Contents, "M-Files Smart Migration", instanceState.OutdatedApplications, applicationContext, instanceState.SuccessfullyRetrievedInstalledVaultApps, "RefreshDashboardAndCommands");
 
             // Add warning or error messages being retrieved from dashboard data.
             // Only show either error or warning message at once to save space...
@@ -719,6 +719,27 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Dashboard
             }
 
             return displayString;
+        }
+
+        /// <summary>
+        /// Adds a warning panel when the installed .NET Framework is older than the 4.7.2 the
+        /// application needs.
+        /// </summary>
+        private static void AddDotNetFrameworkWarningIfNecessary(IBatchProcessorApplication application, DashboardContentCollection contents)
+        {
+            var requiredVersion = Extensibility.Framework.Utilities.DotNetFrameworkDetection.DotNetVersion.V472;
+            var installedVersion = application.InstalledDotNetFrameworkVersion;
+            if (installedVersion < requiredVersion)
+            {
+                contents.Add(IntelligenceServiceDashboardGenerator.CreateWarningPanel(
+                    "M-Files Smart Migration requires Microsoft .NET Framework "
+                    + Extensibility.Framework.Utilities.DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredVersion)
+                    + " or later. The newest version found on this computer is "
+                    + (installedVersion == Extensibility.Framework.Utilities.DotNetFrameworkDetection.DotNetVersion.Unknown
+                        ? "older than Microsoft .NET Framework 4.5. "
+                        : ("Microsoft .NET Framework " + Extensibility.Framework.Utilities.DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedVersion) + ". "))
+                    + "Please refer to the \"M-Files Smart Migration - Getting Started\" document on how to upgrade."));
+            }
         }
     }
 }

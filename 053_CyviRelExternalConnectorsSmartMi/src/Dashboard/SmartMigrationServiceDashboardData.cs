@@ -41,7 +41,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Dashboard
         /// </summary>
         internal void AddMsg( string msg )
         {
-            MsgQueue.Enqueue(new IntelligenceServiceDashboardMessage(message: msg, messageTime: DateTime.Now));
+            MsgQueue.Enqueue(new IntelligenceServiceDashboardMessage(message: msg, dateTime: DateTime.Now));
             // Trimming is not atomic with the enqueue. If several threads add at once, the queue
             // can hold more than QueueLength for a short time, and more items than needed may be
             // dequeued. A QueueLength of 0 empties the queue right away.

@@ -30,7 +30,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 				// batch rather than once per object.
 				if(config.MigrationConfiguration.SetPathProperty)
 				{
-					pathDataType = config.MigrationConfiguration.PathProperty.ResolvePropertyDefDataType(vault);
+					pathDataType = CyviRel.AIVaultAppFramework.Helpers.MFIdentifierHelper.ResolvePropertyDefDataType(config.MigrationConfiguration.PathProperty, vault);
 				}
 				MFilesAPI.MigrateObjectParamsOfMultipleObjects migrateObjectParamsOfMultipleObjects = new MFilesAPI.MigrateObjectParamsOfMultipleObjects();
 				foreach(MFilesAPI.ObjectVersionAndProperties ovap in ovaps)
@@ -116,8 +116,8 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 				// This action maps the "Classification" suggestion to the class property and the
 				// "GUID" suggestion to property 0. Values already on the object are kept.
 				CyviRel.BatchProcessor.ObjectAnalyzer.BatchAction actionGUID = new CyviRel.BatchProcessor.ObjectAnalyzer.BatchAction {
-						Type = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.BatchActionType.UpdateMetadata,
-						DealWithMultipleValues = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.DealWithMultipleValuesType.SkipExistingValues,
+						Type = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.BatchActionType.SetMetadata,
+						DealWithMultipleValues = CyviRel.BatchProcessor.ObjectAnalyzer.Configuration.DealWithMultipleValuesType.DoNotSetMetadata,
 						PropertyValueMappings = new List<CyviRel.BatchProcessor.ObjectAnalyzer.Mapping>(),
 						Precondition = "Classification"
 					};
@@ -165,7 +165,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 								objectPromoted = true;
 							}
 
-							objectPromoted |= CyviRel.BatchProcessor.Helpers.WorkflowHelper.AddWorkflowPropertyIfNecessary(vault, component.LogEvent, migrationResult.ObjVer, ref propsToUpdate);
+							objectPromoted |= CyviRel.BatchProcessor.Helpers.WorkflowHelper.AddWorkflowPropertyIfNecessary(vault, migrationResult.ObjVer, null, ref propsToUpdate);
 
 							// addOldPath holds whatever the last object of the loop above set, not
 							// this object's value. oldPaths[i] throws when this object had no

@@ -299,7 +299,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
             }
             else
             {
-                state.MigrationReportLink = vault.ObjectOperations.GetMFilesURLForObject(objVerAndProp.ObjVer.ObjID, objVerAndProp.ObjVer.Version);
+                state.ScenarioReportLink = vault.ObjectOperations.GetMFilesURLForObject(objVerAndProp.ObjVer.ObjID, objVerAndProp.ObjVer.Version);
             }
         }
 
@@ -322,7 +322,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
                 TextWriter writer = new StreamWriter(fileBytes);
                 if (isException && !isEvaluation)
                 {
-                    writer.Write(ReportHelper.GenerateExceptionCsv(state.ErrorsDuringMigration));
+                    writer.Write(GenerateExceptionCsv(state.ErrorsDuringScenario));
                 }
                 else
                 {
@@ -359,6 +359,20 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
             var fileVersion = vault.ObjectFileOperations.AddEmptyFile(ovp.ObjVer, reportName, "csv");
             vault.ObjectFileOperations.
                 UploadFileCommitEx(uploadId, ovp.ObjVer.ObjID, fileVersion, fileSize); 
+        }
+
+        /// <summary>
+        /// The errors of a migration as CSV: a header and one row of object ID and message for each.
+        /// </summary>
+        private static string GenerateExceptionCsv(Dictionary<ObjID, Exception> errors)
+        {
+            var csv = new System.Text.StringBuilder("Object ID,Exception\r\n");
+            foreach (var error in errors)
+            {
+                csv.Append(error.Key.ID.ToString() + "," + ReportHelper.EscapeStringForCsv(error.Value.Message) + "\r\n");
+            }
+
+            return csv.ToString();
         }
     }
 }

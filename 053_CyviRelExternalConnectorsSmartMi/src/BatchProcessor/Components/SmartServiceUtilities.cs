@@ -66,14 +66,14 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 			{
 				ObjVer objVer = ovap.ObjVer;
 				ObjID objID = objVer.ObjID;
-				VaultObjectFileAccessor fa = new CyviRel.BatchProcessor.Components.VaultObjectFileAccessor(appContext, appContext.PermanentVault, ovap, file, unpackContainerFiles);
+				CyviRel.BatchProcessor.Helpers.VaultObjectFileAccessor fa = new CyviRel.BatchProcessor.Helpers.VaultObjectFileAccessor(appContext, ovap, file, unpackContainerFiles);
 				// GetTempFileName creates the file, so it is deleted in finally even when writing
 				// or extraction fails.
 				string localPathTemp = Path.GetTempFileName();
 				try
 				{
 					// Write the file content to a temporary file.
-					File.WriteAllText(localPathTemp, fa.GetFileContent());
+					File.WriteAllText(localPathTemp, fa.GetFileContentAsync(appContext.PermanentVault, true).GetAwaiter().GetResult());
 					FileContentSourceCollection sources = new FileContentSourceCollection
 						{
 							new CyviRel.BatchProcessor.Components.FileContentSourceWrapper(appContext.ServerAccess, fa, localPathTemp)
@@ -124,7 +124,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 					List<MFIdentifier> properties = new List<MFIdentifier>();
 					foreach(PropertyAndStrategySelection ps in cs.PropertiesAndStrategies)
 					{
-						properties.Add(ps.Term);
+						properties.Add(ps.Property);
 					}
 					filteredSelections.Add(cs.VaultAppName, properties);
 				}
@@ -162,7 +162,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 				{
 					foreach(MFIdentifier mfi in filteredSelections[vaultAppId])
 					{
-						if(mfi.ResolvePropertyDefId(vault).ToString() == type)
+						if(CyviRel.AIVaultAppFramework.Helpers.MFIdentifierHelper.ResolvePropertyDefId(mfi, vault).ToString() == type)
 						{
 							filteredResults.Suggestions.Add(suggestion);
 						}

@@ -122,6 +122,18 @@ namespace SolviVio.Common.ApplicationTaskQueue
 		}
 
 		/// <summary>
+		/// Starts or stops polling the open queues at the polling interval; polling and event
+		/// handling share the one timer here either way.
+		/// </summary>
+		public void EnableTaskPolling(bool enable, bool segregatePollingFromEventHandling = false)
+		{
+			if (enable)
+				this.timer.Change(this.PollingInterval, this.PollingInterval);
+			else
+				this.timer.Change(Timeout.Infinite, Timeout.Infinite);
+		}
+
+		/// <summary>
 		/// Polls every open queue now; false when polling has stopped.
 		/// </summary>
 		public bool TriggerPolling()
