@@ -90,7 +90,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                 var data = TryGettingSerializedComponentModelFromNvs(instanceId);
                 if (data != null)
                 {
-                    var state = InstanceModel<MigrationInstanceState, C.MigrationInstanceStateFactory>.DeserializeState(data);
+                    var state = C.InstanceModel<MigrationInstanceState, C.MigrationInstanceStateFactory>.DeserializeState(data);
                     if (state != null)
                     {
                         model.SetState((MigrationInstanceState)state);
@@ -216,7 +216,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
             {
                 model = (C.MigrationInstanceModel)CreateInstanceModel(instanceId, configuration);
                 var data = TryGettingSerializedComponentModelFromNvs(instanceId);
-                var state = InstanceModel<MigrationInstanceState, C.MigrationInstanceStateFactory>.DeserializeState(data);
+                var state = C.InstanceModel<MigrationInstanceState, C.MigrationInstanceStateFactory>.DeserializeState(data);
                 if (state != null)
                 {
                     model.SetState((MigrationInstanceState)state);

@@ -416,7 +416,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 				// A default class is required whenever objects are not existing vault objects,
 				// i.e. when new objects must be created in the vault.
 				if ( newConfiguration.MigrationConfiguration.ObjectType
-					!= ObjectType.VaultObject
+					!= ObjectType.Managed
 					&& newConfiguration.MigrationConfiguration.DefaultClass.IsEmpty )
 				{
 					results.Add( new ValidationFinding(
@@ -1265,7 +1265,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 
 			var configuration = ( MigrationConfiguration ) currentInstanceModel.Configuration.TargetConfiguration;
 
-			if ( configuration.ObjectType == ObjectType.VaultObject )
+			if ( configuration.ObjectType == ObjectType.Managed )
 			{
 				SmartMigrationComponent component = ComponentsByInstance[ instanceId ];
 				//capture a list of all the managed object versions
@@ -1274,7 +1274,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					state.Vault,
 					this.Application.ApplicationContext,
 					currentInstanceModel,
-					isDryRun: true,
+					shouldStoreObjId: true,
 					(
 						ObjectVersionAndProperties ovap,
 						ITargetConfiguration configuration,
@@ -1339,7 +1339,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 				currentInstanceModel.CleanUpEvaluation();
 			}
 
-			else if ( configuration.ObjectType == ObjectType.ExternalRepositoryObject )
+			else if ( configuration.ObjectType == ObjectType.Both )
 			{
 				//capture a list of all the managed object versions
 
@@ -1347,7 +1347,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					state.Vault,
 					this.Application.ApplicationContext,
 					currentInstanceModel,
-					isDryRun: true,
+					shouldStoreObjId: true,
 					(
 						ObjectVersionAndProperties ovap,
 						ITargetConfiguration configuration,
@@ -1458,15 +1458,15 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 
 				// Vault objects are migrated entirely within this call. External-repository
 				// objects also start indexers, and cleanup follows when indexing completes.
-				if ( migrationConfiguration.ObjectType == ObjectType.VaultObject
-					|| migrationConfiguration.ObjectType == ObjectType.ExternalRepositoryObject )
+				if ( migrationConfiguration.ObjectType == ObjectType.Managed
+					|| migrationConfiguration.ObjectType == ObjectType.Both )
 				{
 					//capture a list of all the managed object versions
 					List<ObjectVersionAndProperties> dryRunManagedObjectVersions = ObjectTypeUtilities.GetManagedObjects(
 						state.Vault,
 						this.Application.ApplicationContext,
 						currentInstanceModel,
-						isDryRun: false,
+						shouldStoreObjId: false,
 						(
 							ObjectVersionAndProperties ovap,
 							ITargetConfiguration configuration,
@@ -1495,7 +1495,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					}
 
 					// Start indexing procedure only for external repository objects. Clean up will be invoked when all indexer operations complete.
-					if ( migrationConfiguration.ObjectType == ObjectType.ExternalRepositoryObject )
+					if ( migrationConfiguration.ObjectType == ObjectType.Both )
 					{
 						lock ( currentInstanceModel )
 						{

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using CyviRel.BatchProcessor.Components;
 using CyviRel.BatchProcessor.Configuration;
 using MFilesAPI;
@@ -45,6 +47,25 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
         public bool IsMonitoring => this.Configuration != null &&
             this.Configuration.ExecutionMode == ExecutionModeType.RunIndefinitely &&
             this.State.CompletionTime != DateTime.MinValue;
+
+        /// <summary>
+        /// Reads a state saved as XML by an earlier version; null when there is none or it
+        /// cannot be read.
+        /// </summary>
+        public static TState DeserializeState(string data)
+        {
+            if (string.IsNullOrEmpty(data))
+                return null;
+            try
+            {
+                using (var reader = new StringReader(data))
+                    return (TState)new XmlSerializer(typeof(TState)).Deserialize(reader);
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
 
         public void SetState(TState state)
         {
