@@ -1,5 +1,5 @@
-// Stands in for the information extractor vault application's configuration (the model another
-// application reads): custom regular-expression mappings and the built-in grammar files grouped by
+// The information extractor vault application's configuration (the model another application
+// reads): custom regular-expression mappings and the built-in grammar files grouped by
 // target term, with the application's default configuration.
 using System.Collections.Generic;
 using System.Linq;
