@@ -388,12 +388,19 @@ namespace CyviRel.Host.SharePoint
 			return list;
 		}
 
-		/// <summary>As on the server, asking for a file that is not there fails the next query with "file not found".</summary>
+		/// <summary>
+		/// As on the server, asking for a file that is not there fails the next query with "file not
+		/// found", and one the signed-in user may not see with "access denied".
+		/// </summary>
 		public IFileAdaptor PrepareCollectionOfFileByUrl( SharePointUrl url, Func<string> parentNameCollectorFunction )
 		{
-			if( this.Site.FindFile( url.Value ) is SiteFile file )
+			var file = this.Site.FindFile( url.Value );
+			if( file != null && file.IsVisibleToCurrentUser )
 				return file;
-			this.Site.Queue( () => throw new ConnectorException( ErrorType.FileNotFound, "File Not Found." ) );
+			if( file != null )
+				this.Site.Queue( () => throw new ConnectorException( ErrorType.Forbidden, "Access denied." ) );
+			else
+				this.Site.Queue( () => throw new ConnectorException( ErrorType.FileNotFound, "File Not Found." ) );
 			return new SiteFile( this.Site, null, url.Value ) { Missing = true };
 		}
 
@@ -432,7 +439,7 @@ namespace CyviRel.Host.SharePoint
 		public List<SiteFolder> SiteFolders { get; } = new List<SiteFolder>();
 		public List<SiteFile> SiteFiles { get; } = new List<SiteFile>();
 		public IEnumerable<IFolderAdaptor> Folders => this.SiteFolders;
-		public IEnumerable<IFileAdaptor> Files => this.SiteFiles;
+		public IEnumerable<IFileAdaptor> Files => this.SiteFiles.Where( f => f.IsVisibleToCurrentUser );
 		string IFolderAdaptor.Name => this.Name;
 		public override FileContainerType FileContainerType => FileContainerType.Folder;
 		public override IconManager.Icons Icon => IconManager.Icons.FolderIcon;
@@ -475,6 +482,7 @@ namespace CyviRel.Host.SharePoint
 		public byte[] Draft { get; private set; }
 		public SitePrincipal CheckedOutBy { get; private set; }
 		public HashSet<string> HiddenFrom { get; } = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+		internal bool IsVisibleToCurrentUser => !this.HiddenFrom.Contains( this.Site.CurrentUser.LoginName );
 
 		public override string DisplayName => this.title ?? Path.GetFileNameWithoutExtension( this.Name );
 		public override FileContainerType FileContainerType => FileContainerType.SingleDocument;
@@ -590,7 +598,7 @@ namespace CyviRel.Host.SharePoint
 
 		public void SetUpForGettingItemVisibilityToUser() { }
 
-		public bool GetIsVisibleToCurrentUserResult() => !this.file.HiddenFrom.Contains( this.file.Site.CurrentUser.LoginName );
+		public bool GetIsVisibleToCurrentUserResult() => this.file.IsVisibleToCurrentUser;
 
 		public void Update() => this.file.Site.Queue( this.file.ApplyTitle );
 	}

@@ -55,7 +55,7 @@ namespace CyviRel.Host.SharePoint
 			return connector( url ) + "|" + connector( web ) + "|" + ( folder ? "F" : "O" );
 		}
 
-		static ObjectVersionIdentity Latest( string path ) => new ObjectVersionIdentity( "Document", Id( path, false ), DateTime.UtcNow );
+		static ObjectVersionIdentity Latest( string path ) => CyviRel.Extensibility.ExternalRepositories.Latest.ObjectVersionIdentity( "Document", Id( path, false ) );
 
 		static HostObjectVersionDataRequest ObjectRequest()
 		{

@@ -38,7 +38,7 @@ namespace SharePoint.Tests
 
 		static HostFolderDataRequest FolderRequest() => new HostFolderDataRequest( null );
 
-		static ObjectVersionIdentity Latest( string id ) => new ObjectVersionIdentity( "Document", id, DateTime.UtcNow );
+		static ObjectVersionIdentity Latest( string id ) => CyviRel.Extensibility.ExternalRepositories.Latest.ObjectVersionIdentity( "Document", id );
 
 		ObjectVersionData Read( string id ) => this.session.GetObjectData( new[] { Latest( id ) }, ObjectRequest() ).Single().Result;
 
@@ -178,9 +178,14 @@ namespace SharePoint.Tests
 		[Fact]
 		public void VisibilityAndReadAccessFollowTheUsersPermissions()
 		{
+			var latestFile = new ObjectFileVersionIdentity( new ObjectIdentity( "Document", Readme ), new FileVersionIdentity( Readme ) );
+			var access = this.session.GetFileReadAccessForUser( new[] { latestFile } ).Single();
+			Assert.True( access.ReadAccessAllowed );
+			Assert.True( this.session.GetVersionVisibilityToUser( new[] { Latest( Readme ) } ).Single().Visible );
+
 			this.site.FindFile( "/sites/team/Shared Documents/readme.txt" ).HiddenFrom.Add( "i:0#.f|membership|alice@contoso.com" );
-			var visibility = this.session.GetVersionVisibilityToUser( new[] { Latest( Readme ) } ).Single();
-			Assert.False( visibility.Visible );
+			Assert.False( this.session.GetVersionVisibilityToUser( new[] { Latest( Readme ) } ).Single().Visible );
+			Assert.False( this.session.GetFileReadAccessForUser( new[] { latestFile } ).Single().ReadAccessAllowed );
 		}
 
 		[Fact]

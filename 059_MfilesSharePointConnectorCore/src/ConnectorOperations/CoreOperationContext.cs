@@ -699,9 +699,9 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 
                 if (fileIdentity.FileVersionIdentity.IsLatest)
                 {
-                    // Latest versions carry the current UTC time instead of a version id and sort key,
-                    // as in GetFileContent.
-                    objectIdentity = new ObjectVersionIdentity(fileIdentity.ObjectIdentity.Type, fileIdentity.Id, DateTime.UtcNow);
+                    // Latest versions are resolved through Latest instead of carrying a version id
+                    // and sort key.
+                    objectIdentity = Latest.ObjectVersionIdentity(fileIdentity.ObjectIdentity.Type, fileIdentity.Id);
                 }
                 else
                 {
