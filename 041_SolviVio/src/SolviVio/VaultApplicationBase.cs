@@ -3413,9 +3413,20 @@ namespace SolviVio
 		/// <returns>New tool object.</returns>
 		protected virtual IExecutionTrace CreateExecutionTracer()
 		{
-			// Create the tracing tool
-			return new EventTracingForWindows();
+			// Create the tracing tool; where the runtime has no event tracing (its EventProvider type
+			// does not load), there is no tracer, as building a tracer must never throw.
+			try
+			{
+				return NewEventTracingForWindows();
+			}
+			catch( TypeLoadException )
+			{
+				return null;
+			}
 		} // CreateExecutionTracer
+
+		[System.Runtime.CompilerServices.MethodImpl( System.Runtime.CompilerServices.MethodImplOptions.NoInlining )]
+		private static IExecutionTrace NewEventTracingForWindows() => new EventTracingForWindows();
 
 		/// <summary>
 		/// Creates a new instance of the admin configuration manager.
