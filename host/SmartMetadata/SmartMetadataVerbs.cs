@@ -5,8 +5,11 @@ using System.Linq;
 using BackendServers.Matcher;
 using BackendServers.Predictor;
 using CyviRel.Extensibility.Applications;
+using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Host.Extensibility;
 using CyviRel.SmartMetadata;
+using CyviRel.SmartMetadata.Dashboard.Model;
+using CyviRel.SmartMetadata.Remote;
 using MFilesAPI;
 using Newtonsoft.Json.Linq;
 
@@ -20,6 +23,8 @@ namespace CyviRel.Host.SmartMetadata
 	static class SmartMetadataVerbs
 	{
 		const string ApiKey = "host-api-key";
+		/// <summary>The built-in unclassified document class.</summary>
+		const int UnclassifiedClass = 0;
 		static PredictorServer predictor;
 		static MatcherServer matcher;
 
@@ -79,6 +84,41 @@ namespace CyviRel.Host.SmartMetadata
 			var service = (IExtensionMethodTarget)ExtensibilityVerbs.FindService( "MetadataPredictorIntelligenceService" );
 			Console.WriteLine( "validation: " + service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, args[ 0 ], "ValidateConfiguration", input.ToString() ) );
 			Console.WriteLine( service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, args[ 0 ], "SaveConfiguration", input.ToString() ) );
+			// As the server does after a save, the provider of the instance is constructed.
+			var provider = ( (IIntelligenceService)service ).CreateProvider( ExtensibilityVerbs.Operation, args[ 0 ] );
+			// The provider configures its service in the background; the dashboard shows when that succeeded.
+			var data = ( provider as MetadataPredictorIntelligenceProvider )?.DashboardData;
+			for( var i = 0; i < 300 && data?.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success && data?.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Error; i++ )
+				System.Threading.Thread.Sleep( 100 );
+			Console.WriteLine( "configuration sent: " + data?.ConfigState.Status + " " + data?.ConfigState.ErrorMessage );
+		}
+	
+		[Verb( "sm-suggest", "a user saves an unclassified document with a text file; the provider of an instance suggests its property values: INSTANCE TEXT" )]
+		static void Suggest( string[] args )
+		{
+			var vault = ExtensibilityVerbs.Vault;
+			var path = Path.Combine( Path.GetTempPath(), "smartmetadata-" + Guid.NewGuid().ToString( "N" ) + ".txt" );
+			File.WriteAllText( path, string.Join( " ", args.Skip( 1 ) ) );
+			var props = new PropertyValues();
+			props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, UnclassifiedClass ) );
+			props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, MFDataType.MFDatatypeText, "Document" ) );
+			var files = new SourceObjectFiles();
+			files.Add( -1, new SourceObjectFile { SourceFilePath = path, Title = "Document", Extension = "txt" } );
+			var saved = vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, files, true, true );
+			File.Delete( path );
+			var service = (IIntelligenceService)ExtensibilityVerbs.FindService( "MetadataPredictorIntelligenceService" );
+			var provider = service.CreateProvider( ExtensibilityVerbs.Operation, args[ 0 ] );
+			var result = provider.ExtractMetadata( ExtensibilityVerbs.Operation, new HostTextMetadataRequest( saved, string.Join( " ", args.Skip( 1 ) ) ) );
+			foreach( var suggestion in result.Suggestions )
+				Console.WriteLine( $"suggestion {suggestion.Type}: {( suggestion as TextValueMetadataSuggestion )?.DisplayValue ?? suggestion.ToString()} ({suggestion.Confidence:0.00})" );
+			Console.WriteLine( $"{result.Suggestions.Count} suggestions" );
+		}
+
+		static PropertyValue Value( int propertyDef, MFDataType type, object value )
+		{
+			var pv = new PropertyValue { PropertyDef = propertyDef };
+			pv.Value.SetValue( type, value );
+			return pv;
 		}
 	}
 }
