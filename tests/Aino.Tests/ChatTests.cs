@@ -30,11 +30,7 @@ namespace Aino.Tests
 
 		public ChatTests()
 		{
-			client = new AinoLlmClient(
-				new LlmClient(new HttpClientConfiguration { Endpoint = llm.Endpoint, VaultGuid = "{vault}", ClientId = "client", ClientSecret = "secret", ApiKey = Key }),
-				new AinoSearchClient(new HttpClientConfiguration { Endpoint = index.Endpoint, VaultGuid = "{vault}", ClientId = "client", ClientSecret = "secret", ApiKey = Key }),
-				"vault",
-				new AinoConfiguration());
+			client = Client("vault");
 			string user = "u" + vault.SessionInfo.UserID;
 			index.AddDocument("vault", new JObject { ["Id"] = "0-1", ["ObjectId"] = "1", ["ObjectType"] = "0", ["FileId"] = "1", ["object_id"] = "1", ["object_type"] = "0", ["Title"] = "Service contract", ["Content"] = "The service contract with ACME runs until May.", ["acl"] = new JArray(user) });
 			index.AddDocument("vault", new JObject { ["Id"] = "0-2", ["ObjectId"] = "2", ["ObjectType"] = "0", ["FileId"] = "1", ["object_id"] = "2", ["object_type"] = "0", ["Title"] = "Board contract", ["Content"] = "The secret board contract runs until June.", ["acl"] = new JArray("u999") });
@@ -49,8 +45,15 @@ namespace Aino.Tests
 			index.Dispose();
 		}
 
-		private async Task<ChatResponse> AskAsync(ChatTurnContext context, string question)
+		private AinoLlmClient Client(string indexName) => new AinoLlmClient(
+			new LlmClient(new HttpClientConfiguration { Endpoint = llm.Endpoint, VaultGuid = "{vault}", ClientId = "client", ClientSecret = "secret", ApiKey = Key }),
+			new AinoSearchClient(new HttpClientConfiguration { Endpoint = index.Endpoint, VaultGuid = "{vault}", ClientId = "client", ClientSecret = "secret", ApiKey = Key }),
+			indexName,
+			new AinoConfiguration());
+
+		private async Task<ChatResponse> AskAsync(ChatTurnContext context, string question, AinoLlmClient client = null)
 		{
+			client = client ?? this.client;
 			var tool = new SearchTool(client, context, vault, vault, 10);
 			var request = new ChatRequest
 			{
@@ -139,6 +142,32 @@ namespace Aino.Tests
 			Assert.Contains("ACME", answer);
 			Assert.DoesNotContain("Initech", answer);
 			Assert.Contains("search.in(object_id, '1', ',')", index.Filters.Single());
+		}
+	
+		[Fact]
+		public async Task InAPropertyFolderOfAViewTheToolSearchesTheFolderValueInTheIndexMetadata()
+		{
+			string user = "u" + vault.SessionInfo.UserID;
+			foreach (var title in new[] { "Service contract", "Cleaning contract" })
+				index.AddDocument("folders", new JObject { ["Id"] = title, ["Title"] = title, ["Content"] = title + " runs until May.", ["acl"] = new JArray(user), ["metadata"] = new JObject { ["t"] = new JObject { ["p0"] = title } } });
+			index.EmbedPending();
+			var view = new View { Name = "By name" };
+			view.Levels.Add(-1, new ExpressionEx());
+			view.Levels[1].Expression.SetPropertyValueExpression(0, MFParentChildBehavior.MFParentChildBehaviorNone);
+			view = vault.ViewOperations.AddView(view);
+			var context = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatTurnContext>(@"{
+				""ContextMode"": ""ViewOrFolder"",
+				""FolderContext"": { ""type"": ""MFFolderDefTypeProperty"", ""PropertyData"": { ""type"": 1, ""data"": { ""text"": ""Cleaning contract"" } },
+					""ParentFolders"": [ { ""type"": ""MFFolderDefTypeView"", ""ViewData"": { ""Id"": " + view.ID + @" } } ] } }");
+
+			using (var folders = Client("folders"))
+			{
+				var answer = (await AskAsync(context, "contract", folders)).Messages.Last().Content;
+
+				Assert.Contains("Cleaning contract runs", answer);
+				Assert.DoesNotContain("Service contract runs", answer);
+				Assert.StartsWith("(metadata/t/p0 eq 'Cleaning contract') and acl/any(", index.Filters.Single());
+			}
 		}
 	}
 }

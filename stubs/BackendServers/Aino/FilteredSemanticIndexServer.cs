@@ -2,6 +2,7 @@
 // sends: "field eq value", "search.in(field, 'a,b', ',')", "field/any(x: search.in(x, 'a,b', ','))",
 // not(...), and/or and parentheses. The documents are searched by the semantic index stand-in
 // unfiltered; the filter is then applied here to what the documents hold, and the hits paged again.
+// The settings list the paths of nested metadata fields too ("metadata/t/p0"), as the index names them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,8 +24,33 @@ namespace BackendServers.SemanticIndex
 		/// <summary>The filters the queries came with, in order.</summary>
 		public List<string> Filters { get; } = new List<string>();
 
+		private readonly Dictionary<string, HashSet<string>> nestedFields = new Dictionary<string, HashSet<string>>();
+
+		/// <summary>Hands a document to an index, noting the paths of its nested fields.</summary>
+		public new void AddDocument(string index, JObject document)
+		{
+			lock (nestedFields)
+			{
+				if (!nestedFields.TryGetValue(index, out var fields))
+					nestedFields[index] = fields = new HashSet<string>();
+				foreach (var value in document.Properties().Where(p => p.Value is JObject).SelectMany(p => ((JObject)p.Value).Descendants().OfType<JProperty>()))
+					if (!(value.Value is JObject))
+						fields.Add(value.Path.Replace('.', '/'));
+			}
+			base.AddDocument(index, document);
+		}
+
 		protected override async Task<StandInReply> HandleAsync(StandInRequest request)
 		{
+			if (request.Path.EndsWith("/settings"))
+			{
+				var settings = await base.HandleAsync(request);
+				var listed = JObject.Parse(settings.Body);
+				lock (nestedFields)
+					if (nestedFields.TryGetValue(request.Path.Trim('/').Split('/')[0], out var fields))
+						listed["Fields"] = new JArray(((JArray)listed["Fields"]).Select(f => (string)f).Concat(fields).OrderBy(f => f));
+				return StandInReply.Json(listed);
+			}
 			if (!request.Path.EndsWith("/documents/query"))
 				return await base.HandleAsync(request);
 			var json = (JObject)request.Json;
