@@ -169,5 +169,33 @@ namespace Aino.Tests
 				Assert.StartsWith("(metadata/t/p0 eq 'Cleaning contract') and acl/any(", index.Filters.Single());
 			}
 		}
+	
+		[Fact]
+		public async Task ToSummarizeTheToolHandsOnTheTextOfTheSelectedDocumentsFiles()
+		{
+			var path = System.IO.Path.GetTempFileName();
+			System.IO.File.WriteAllText(path, "Minutes of the board meeting: the budget was approved.");
+			var files = new SourceObjectFiles();
+			files.Add(-1, new SourceObjectFile { SourceFilePath = path, Title = "Minutes", Extension = "txt" });
+			var values = new PropertyValues();
+			var name = new PropertyValue { PropertyDef = 0 };
+			name.Value.SetValue(MFDataType.MFDatatypeText, "Minutes");
+			values.Add(-1, name);
+			var created = vault.ObjectOperations.CreateNewObjectEx(0, values, files, true, true);
+			System.IO.File.Delete(path);
+			var context = new ChatTurnContext
+			{
+				ContextMode = ClientSideContextMode.SelectedObjects,
+				SelectedObjectContext = new SelectedObjectContextData { SelectedObjectInfo = new List<ObjectData> { new ObjectData { Type = 0, Id = created.ObjVer.ID, Version = -1 } } }
+			};
+
+			var result = JObject.Parse(await new SearchTool(client, context, vault, vault, 10)
+				.InvokeAsync("{\"text\": \"summarize this\"}", new ChatResponseContext { QueryCategory = ChatInputCategory.Summarization }, CancellationToken.None));
+
+			var found = (JObject)result["searchResults"].Single();
+			Assert.Equal("Minutes of the board meeting: the budget was approved.", (string)found["contents"]);
+			Assert.Equal("Minutes", (string)found["title"]);
+			Assert.Empty(index.Filters);
+		}
 	}
 }
