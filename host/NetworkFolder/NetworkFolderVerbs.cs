@@ -42,7 +42,7 @@ namespace CyviRel.Host.NetworkFolder
 			}
 			// The signed-in local user owns the copy, so its own rights apply to it.
 			System.Diagnostics.Process.Start( "chown", $"-R {LocalUser( "-" )} \"{target}\"" ).WaitForExit();
-			var configuration = "{\"declaration\":{\"enabled\":true,\"displayName\":\"Share\",\"authenticationType\":\"UserAccount\"},"
+			var configuration = "{\"declaration\":{\"enabled\":true,\"displayName\":\"" + args[ 0 ] + "\",\"authenticationType\":\"UserAccount\"},"
 				+ "\"customConfiguration\":{\"locationMode\":\"Single\",\"location\":\"" + target + "\",\"deleteBehavior\":\"" + ( args.Length > 2 ? args[ 2 ] : "HiddenFile" ) + "\"}}";
 			var input = "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString( configuration ) + "}";
 			Console.WriteLine( $"connection {args[ 0 ]} serves a copy of {args[ 1 ]}" );
@@ -54,9 +54,8 @@ namespace CyviRel.Host.NetworkFolder
 			}
 			catch( Exception ex )
 			{
-				// The framework's declaration offers no Windows sign-in, which the connector's own
-				// validation asks for, so the save is refused; nf-open then hands the connection
-				// this configuration directly.
+				// A refused save is reported; nf-open then hands the connection this configuration
+				// directly.
 				Console.WriteLine( $"save refused: {ex.Message}" );
 				configurations[ args[ 0 ] ] = configuration;
 			}

@@ -115,11 +115,12 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>Each user signs in; the indexer signs in with an account of its own.</summary>
 		UseUserAuthentication = 2,
 		UsingOtherCredentials = UseUserAuthentication,
+		/// <summary>Each user signs in with a Windows or directory account (the dashboard shows user-specific authentication).</summary>
+		Windows = UseUserAuthentication,
+		ActiveDirectory = UseUserAuthentication,
 
-		Basic,
-		Windows,
-		ActiveDirectory,
-		AppOnlyPrincipal
+		Basic = 3,
+		AppOnlyPrincipal = 6
 	}
 
 	/// <summary>
