@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BackendServers.Predictor;
+using CyviRel.Extensibility.IntelligenceServices;
+using CyviRel.ExternalConnectors.Libs.ServerBackendsUtils;
+using CyviRel.Host.Extensibility;
+using CyviRel.Host.SmartMetadata;
+using CyviRel.SmartMetadata;
+using CyviRel.SmartMetadata.Dashboard.Model;
+using MFilesAPI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SmartMetadata.Tests
+{
+	public class SmartMetadataTests
+	{
+		const string ApiKey = "test-api-key";
+
+		static (MetadataPredictorApplication, HostApplicationContext) Load( Vault vault, Guid guid )
+		{
+			var root = Path.Combine( Path.GetTempPath(), "smartmetadata-tests", Guid.NewGuid().ToString( "N" ) );
+			var context = new HostApplicationContext( vault, guid, "MetadataPredictorApplication", null, root );
+			var application = new MetadataPredictorApplication();
+			application.Initialize( new HostOperationContext( vault ), context );
+			return (application, context);
+		}
+
+		static PropertyValue Value( int propertyDef, MFDataType type, object value )
+		{
+			var pv = new PropertyValue { PropertyDef = propertyDef };
+			pv.Value.SetValue( type, value );
+			return pv;
+		}
+
+		[Fact]
+		public void SavedDocumentGetsSuggestionFromTrainedModel()
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			{
+				predictor.Index( "Order of ACME Ltd for steel pipes", new Dictionary<int, string> { { 1020, "ACME" } } );
+				predictor.Index( "ACME Ltd delivery of steel pipes", new Dictionary<int, string> { { 1020, "ACME" } } );
+				predictor.Index( "Globex Corporation invoice for software licences", new Dictionary<int, string> { { 1020, "Globex" } } );
+				predictor.Index( "Software support agreement with Globex Corporation", new Dictionary<int, string> { { 1020, "Globex" } } );
+				var vault = HostVault.Create();
+				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
+				var (application, context) = Load( vault, Guid.NewGuid() );
+				var operation = new HostOperationContext( vault );
+				var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
+
+				var endpoint = new Uri( predictor.Endpoint );
+				var configuration = new JObject
+				{
+					{ "declaration", new JObject { { "enabled", true }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
+					{ "customConfiguration", new JObject { { "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", endpoint.Port }, { "apiKey", ApiKey }, { "classProperty", 100 } } }
+				};
+				service.ExecuteExtensionMethod( operation, "main", "SaveConfiguration", new JObject { { "text", configuration.ToString() } }.ToString() );
+				var provider = (MetadataPredictorIntelligenceProvider)service.CreateProvider( operation, "main" );
+				for( var i = 0; i < 300 && provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success; i++ )
+					Thread.Sleep( 100 );
+				service.ExecuteExtensionMethod( operation, "main", "ActionTrainNowCmd__p1020_c0", "{}" );
+
+				var props = new PropertyValues();
+				props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, 0 ) );
+				props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, MFDataType.MFDatatypeText, "Order" ) );
+				var saved = vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, null, true, true );
+				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( saved, "new steel pipes from ACME" ) );
+
+				var suggestion = Assert.Single( result.Suggestions );
+				Assert.Equal( "ACME", ( (TextValueMetadataSuggestion)suggestion ).DisplayValue );
+				application.Uninitialize( operation, context );
+			}
+		}
+
+		[Fact]
+		public void LoadingFillsInTheDefaultClassPropertyOfTheStoredConfiguration()
+		{
+			var vault = HostVault.Create();
+			var guid = Guid.NewGuid();
+			var id = "bb76c88f5d114eaeb51df7fad3aa8b4e";
+			var storageName = guid.ToString( "N" ) + "." + id + "." + id;
+			var stored = new NamedValues();
+			stored[ "active" ] = "{\"customConfiguration\":{\"endpoint\":\"http://127.0.0.1:1\"}}";
+			vault.NamedValueStorageOperations.SetNamedValues( MFNamedValueType.MFSystemAdminConfiguration, storageName, stored );
+
+			var (application, context) = Load( vault, guid );
+
+			var active = JObject.Parse( (string)vault.NamedValueStorageOperations.GetNamedValues( MFNamedValueType.MFSystemAdminConfiguration, storageName )[ "active" ] );
+			Assert.Equal( "{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}", (string)active[ "customConfiguration" ][ "classProperty" ] );
+			Assert.Equal( "http://127.0.0.1:1", (string)active[ "customConfiguration" ][ "endpoint" ] );
+			application.Uninitialize( new HostOperationContext( vault ), context );
+		}
+
+		[Theory]
+		[InlineData( MFDataType.MFDatatypeText, CyviRel.Grpc.Datatype.Text, CyviRel.ServerBackends.Common.Model.PropertyDataType.Text )]
+		[InlineData( MFDataType.MFDatatypeFloating, CyviRel.Grpc.Datatype.RealNumber, CyviRel.ServerBackends.Common.Model.PropertyDataType.Floating )]
+		[InlineData( MFDataType.MFDatatypeInteger64, CyviRel.Grpc.Datatype.Integer64, CyviRel.ServerBackends.Common.Model.PropertyDataType.Integer )]
+		[InlineData( MFDataType.MFDatatypeMultiLineText, CyviRel.Grpc.Datatype.MultiLineText, CyviRel.ServerBackends.Common.Model.PropertyDataType.MultiLineText )]
+		public void VaultDataTypesMapToTheBackendTypes( MFDataType vaultType, CyviRel.Grpc.Datatype wireType, CyviRel.ServerBackends.Common.Model.PropertyDataType modelType )
+		{
+			Assert.Equal( wireType, GrpcConversionUtils.MapPropertyDataType( vaultType ) );
+			Assert.Equal( modelType, TypeConversionUtils.MapPropertyDataType( vaultType ) );
+		}
+
+		[Fact]
+		public void UnsupportedDataTypesAreDroppedFromTheModelButSentAsText()
+		{
+			Assert.Null( TypeConversionUtils.MapPropertyDataType( MFDataType.MFDatatypeACL ) );
+			Assert.Equal( CyviRel.Grpc.Datatype.Text, GrpcConversionUtils.MapPropertyDataType( MFDataType.MFDatatypeACL ) );
+		}
+	}
+}
