@@ -27,6 +27,8 @@ namespace CyviRel.Host.SmartMetadata
 		const int UnclassifiedClass = 0;
 		static PredictorServer predictor;
 		static MatcherServer matcher;
+		/// <summary>The provider the server constructed for each saved instance; it answers every request of that instance.</summary>
+		static readonly Dictionary<string, IIntelligenceProvider> providers = new Dictionary<string, IIntelligenceProvider>();
 
 		[Verb( "sm-start", "start the metadata predictor and matcher stand-ins on 127.0.0.1 (and make the application's type known to ext-load)" )]
 		static void Start( string[] args )
@@ -63,18 +65,18 @@ namespace CyviRel.Host.SmartMetadata
 			Console.WriteLine( $"property {admin.PropertyDef.ID}: {admin.PropertyDef.Name}" );
 		}
 
-		[Verb( "sm-configure", "save an enabled configuration of the loaded service that calls the stand-in: INSTANCE http|grpc PROPERTY..." )]
+		[Verb( "sm-configure", "save an enabled configuration of the loaded service that calls the stand-in over HTTP: INSTANCE PROPERTY..." )]
 		static void Configure( string[] args )
 		{
 			var endpoint = new Uri( predictor.Endpoint );
-			var suggestions = new JArray( args.Skip( 2 ).Select( p => new JObject { { "term", "Property " + p }, { "mode", "SpecificPropertyMode" }, { "property", int.Parse( p ) } } ) );
+			var suggestions = new JArray( args.Skip( 1 ).Select( p => new JObject { { "term", "Property " + p }, { "mode", "SpecificPropertyMode" }, { "property", int.Parse( p ) } } ) );
 			var configuration = new JObject
 			{
 				{ "declaration", new JObject { { "enabled", true }, { "suggestions", suggestions } } },
 				{ "customConfiguration", new JObject
 					{
 						{ "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) },
-						{ "port", args[ 1 ] == "grpc" ? predictor.Grpc.Port : endpoint.Port },
+						{ "port", endpoint.Port },
 						{ "apiKey", ApiKey },
 						{ "classProperty", (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass },
 						{ "valueListSyncConfig", new JObject { { "matcherEndpoint", new Uri( matcher.Endpoint ).GetLeftPart( UriPartial.Authority ) } } }
@@ -85,7 +87,7 @@ namespace CyviRel.Host.SmartMetadata
 			Console.WriteLine( "validation: " + service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, args[ 0 ], "ValidateConfiguration", input.ToString() ) );
 			Console.WriteLine( service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, args[ 0 ], "SaveConfiguration", input.ToString() ) );
 			// As the server does after a save, the provider of the instance is constructed.
-			var provider = ( (IIntelligenceService)service ).CreateProvider( ExtensibilityVerbs.Operation, args[ 0 ] );
+			var provider = providers[ args[ 0 ] ] = ( (IIntelligenceService)service ).CreateProvider( ExtensibilityVerbs.Operation, args[ 0 ] );
 			// The provider configures its service in the background; the dashboard shows when that succeeded.
 			var data = ( provider as MetadataPredictorIntelligenceProvider )?.DashboardData;
 			for( var i = 0; i < 300 && data?.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success && data?.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Error; i++ )
@@ -106,8 +108,7 @@ namespace CyviRel.Host.SmartMetadata
 			files.Add( -1, new SourceObjectFile { SourceFilePath = path, Title = "Document", Extension = "txt" } );
 			var saved = vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, files, true, true );
 			File.Delete( path );
-			var service = (IIntelligenceService)ExtensibilityVerbs.FindService( "MetadataPredictorIntelligenceService" );
-			var provider = service.CreateProvider( ExtensibilityVerbs.Operation, args[ 0 ] );
+			var provider = providers[ args[ 0 ] ];
 			var result = provider.ExtractMetadata( ExtensibilityVerbs.Operation, new HostTextMetadataRequest( saved, string.Join( " ", args.Skip( 1 ) ) ) );
 			foreach( var suggestion in result.Suggestions )
 				Console.WriteLine( $"suggestion {suggestion.Type}: {( suggestion as TextValueMetadataSuggestion )?.DisplayValue ?? suggestion.ToString()} ({suggestion.Confidence:0.00})" );
