@@ -36,6 +36,37 @@ namespace SmartMetadata.Tests
 			return pv;
 		}
 
+		static MetadataPredictorIntelligenceProvider Configure( MetadataPredictorIntelligenceService service, HostOperationContext operation, PredictorServer predictor, string apiKey, bool enabled )
+		{
+			var endpoint = new Uri( predictor.Endpoint );
+			var configuration = new JObject
+			{
+				{ "declaration", new JObject { { "enabled", enabled }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
+				{ "customConfiguration", new JObject { { "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", endpoint.Port }, { "apiKey", apiKey }, { "classProperty", 100 } } }
+			};
+			service.ExecuteExtensionMethod( operation, "main", "SaveConfiguration", new JObject { { "text", configuration.ToString() } }.ToString() );
+			var provider = (MetadataPredictorIntelligenceProvider)service.CreateProvider( operation, "main" );
+			for( var i = 0; enabled && i < 300 && provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success
+				&& provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Error; i++ )
+				Thread.Sleep( 100 );
+			return provider;
+		}
+
+		static ObjectVersionAndProperties Save( Vault vault )
+		{
+			var props = new PropertyValues();
+			props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, 0 ) );
+			props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, MFDataType.MFDatatypeText, "Order" ) );
+			return vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, null, true, true );
+		}
+
+		static Vault VaultWithSupplier()
+		{
+			var vault = HostVault.Create();
+			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
+			return vault;
+		}
+
 		[Fact]
 		public void SavedDocumentGetsSuggestionFromTrainedModel()
 		{
@@ -45,32 +76,36 @@ namespace SmartMetadata.Tests
 				predictor.Index( "ACME Ltd delivery of steel pipes", new Dictionary<int, string> { { 1020, "ACME" } } );
 				predictor.Index( "Globex Corporation invoice for software licences", new Dictionary<int, string> { { 1020, "Globex" } } );
 				predictor.Index( "Software support agreement with Globex Corporation", new Dictionary<int, string> { { 1020, "Globex" } } );
-				var vault = HostVault.Create();
-				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
+				var vault = VaultWithSupplier();
 				var (application, context) = Load( vault, Guid.NewGuid() );
 				var operation = new HostOperationContext( vault );
 				var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
-
-				var endpoint = new Uri( predictor.Endpoint );
-				var configuration = new JObject
-				{
-					{ "declaration", new JObject { { "enabled", true }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
-					{ "customConfiguration", new JObject { { "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", endpoint.Port }, { "apiKey", ApiKey }, { "classProperty", 100 } } }
-				};
-				service.ExecuteExtensionMethod( operation, "main", "SaveConfiguration", new JObject { { "text", configuration.ToString() } }.ToString() );
-				var provider = (MetadataPredictorIntelligenceProvider)service.CreateProvider( operation, "main" );
-				for( var i = 0; i < 300 && provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success; i++ )
-					Thread.Sleep( 100 );
+				var provider = Configure( service, operation, predictor, ApiKey, true );
 				service.ExecuteExtensionMethod( operation, "main", "ActionTrainNowCmd__p1020_c0", "{}" );
 
-				var props = new PropertyValues();
-				props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, 0 ) );
-				props.Add( -1, Value( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, MFDataType.MFDatatypeText, "Order" ) );
-				var saved = vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, null, true, true );
-				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( saved, "new steel pipes from ACME" ) );
+				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( Save( vault ), "new steel pipes from ACME" ) );
 
 				var suggestion = Assert.Single( result.Suggestions );
 				Assert.Equal( "ACME", ( (TextValueMetadataSuggestion)suggestion ).DisplayValue );
+				application.Uninitialize( operation, context );
+			}
+		}
+
+		[Theory]
+		[InlineData( "wrong-api-key", true, "could not be reached" )]
+		[InlineData( ApiKey, false, "disabled or has an invalid configuration" )]
+		public void SuggestionsAreRefusedWithAWrongKeyOrADisabledConfiguration( string apiKey, bool enabled, string reason )
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			{
+				var vault = VaultWithSupplier();
+				var (application, context) = Load( vault, Guid.NewGuid() );
+				var operation = new HostOperationContext( vault );
+				var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
+				var provider = Configure( service, operation, predictor, apiKey, enabled );
+
+				var e = Assert.Throws<ApplicationException>( () => provider.ExtractMetadata( operation, new HostTextMetadataRequest( Save( vault ), "new steel pipes from ACME" ) ) );
+				Assert.Contains( reason, e.Message );
 				application.Uninitialize( operation, context );
 			}
 		}
