@@ -91,6 +91,29 @@ namespace SmartMetadata.Tests
 			}
 		}
 
+		[Fact]
+		public void RefreshedDashboardShowsTheTrainedModelsDetails()
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			{
+				predictor.Index( "Order of ACME Ltd for steel pipes", new Dictionary<int, string> { { 1020, "ACME" } } );
+				predictor.Index( "Globex Corporation invoice for software licences", new Dictionary<int, string> { { 1020, "Globex" } } );
+				var vault = VaultWithSupplier();
+				var (application, context) = Load( vault, Guid.NewGuid() );
+				var operation = new HostOperationContext( vault );
+				var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
+				Configure( service, operation, predictor, ApiKey, true );
+				service.ExecuteExtensionMethod( operation, "main", "ActionTrainNowCmd__p1020_c0", "{}" );
+
+				var dashboard = service.ExecuteExtensionMethod( operation, "main", "ActionRefreshDashboardCmd", "{}" );
+				var details = service.ExecuteExtensionMethod( operation, "main", "ActionShowStatusDetailsCmd_universal_p1020_c0_cp100", "{}" );
+
+				Assert.Contains( "ActionShowStatusDetailsCmd_universal_p1020_c0_cp100", dashboard );
+				Assert.Contains( "was able to successfully train a model", details );
+				application.Uninitialize( operation, context );
+			}
+		}
+
 		[Theory]
 		[InlineData( "wrong-api-key", true, "could not be reached" )]
 		[InlineData( ApiKey, false, "disabled or has an invalid configuration" )]
