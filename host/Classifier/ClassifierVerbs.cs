@@ -27,6 +27,8 @@ namespace CyviRel.Host.Classifier
 		{
 			server?.Dispose();
 			server = new ClassifierServer( ApiKey, "/classifier" );
+			// The server hands the applications its users' client culture.
+			ExtensibilityVerbs.Vault.SessionInfo.ClientCulture = ExtensibilityVerbs.Vault.SessionInfo.ClientCulture ?? "en-US";
 			Console.WriteLine( $"classifier stand-in listening for {typeof( ClassifierApplication ).FullName}" );
 		}
 

@@ -29,6 +29,9 @@ namespace Classifier.Tests
 		public const string ApiKey = "classifier-test-key";
 		public const string Term = "Classification";
 
+		/// <summary>The server names configurations it adds with a GUID.</summary>
+		public const string TrainerInstance = "5a8f3c217b4e4d199c2a1e6f0b7d3a54";
+
 		private readonly string root = Path.Combine( Path.GetTempPath(), "classifier-tests-" + Guid.NewGuid().ToString( "N" ) );
 
 		public Vault Vault { get; } = HostVault.Create();
@@ -42,6 +45,7 @@ namespace Classifier.Tests
 		public TrainedVault()
 		{
 			Directory.CreateDirectory( this.root );
+			this.Vault.SessionInfo.ClientCulture = "en-US";
 			this.Context = new HostApplicationContext( this.Vault, Guid.NewGuid(), "SmartClassifier", null, this.root );
 			Record.Exception( () => this.Application.Initialize( this.Operation, this.Context ) );
 			// Behind the licence check: the services its Initialize creates once the licence passes.
@@ -86,13 +90,13 @@ namespace Classifier.Tests
 		public ModelStatus Train( string excludedClasses = "" )
 		{
 			var service = this.Service<ClassifierMultiIndexerService>();
-			this.Method( service, "trainer", "AddConfiguration", new { } );
+			this.Method( service, TrainerInstance, "AddConfiguration", new { } );
 			var text = JsonConvert.SerializeObject( new Dictionary<string, object>
 			{
 				{ "enabled", true }, { "displayName", Term }, { "property", 100 }, { "endpoint", this.Server.Endpoint },
 				{ "port", this.Server.Port }, { "apiKey", ApiKey }, { "classesToBeExcluded", excludedClasses }
 			} );
-			this.Method( service, "trainer", "SaveConfiguration", new { text } );
+			this.Method( service, TrainerInstance, "SaveConfiguration", new { text } );
 			var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
 			foreach( ObjectVersion found in this.Vault.ObjectSearchOperations.SearchForObjectsByConditions( new SearchConditions(), MFSearchFlags.MFSearchFlagNone, false ) )
 				batch.Add( -1, this.Vault.ObjectOperations.GetObjectVersionAndProperties( found.ObjVer ) );
@@ -193,6 +197,22 @@ namespace Classifier.Tests
 			var provider = service.CreateProvider( this.vault.Operation, "off" );
 
 			Assert.Throws<ApplicationException>( () => this.SuggestedClasses( provider, "Invoice total due" ) );
+		}
+
+		[Fact]
+		public void TheAdminDashboardsShowTheInstancesTheTrainedClassesAndTheActiveProvider()
+		{
+			this.Provider();
+			var indexer = this.vault.Service<ClassifierMultiIndexerService>();
+
+			var summary = indexer.GetDashboardContent( this.vault.Operation, null );
+			var instance = indexer.GetDashboardContent( this.vault.Operation, TrainedVault.TrainerInstance );
+			var service = this.vault.Service<IntelligenceService>().GetDashboardContent( this.vault.Operation, "main" );
+
+			Assert.Contains( TrainedVault.Term, summary );
+			Assert.Contains( "Invoice", instance );
+			Assert.Contains( "Contract", instance );
+			Assert.Contains( "classification suggestions", service );
 		}
 
 		[Fact]

@@ -237,6 +237,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
                 }
                 
                 htmlWriter.RenderEndTag();
+                htmlWriter.RenderEndTag();
             }
 
             listing.InnerContent = new DashboardCustomContent(codeStringBuilder.ToString());
