@@ -216,6 +216,38 @@ namespace Classifier.Tests
 		}
 
 		[Fact]
+		public void OtherApplicationsGetTheClassificationServiceAsAnExtension()
+		{
+			this.Provider();
+			var service = this.vault.Service<IntelligenceService>();
+			var type = typeof( IMetadataExtractorComponent ).Name;
+
+			var info = service.GetExtensionInfos( type ).Single();
+			var extension = (IMetadataExtractorComponent)service.GetExtension( type, info.InstanceId, info.InstanceId );
+			var path = Path.Combine( Path.GetTempPath(), "classifier-" + Guid.NewGuid().ToString( "N" ) + ".txt" );
+			File.WriteAllText( path, "Invoice 2045: the total amount due for payment to our bank account, reference 7781." );
+			var result = extension.ExtractMetadata( this.vault.Operation, new HostTextFilesRequest( path ), new OperationOptions() );
+			File.Delete( path );
+
+			Assert.Equal( "Document Classification Service", info.Description );
+			Assert.Equal( this.vault.Invoice, result.Suggestions.OfType<VaultReferenceMetadataSuggestion>().Single().ObjId.ID );
+			Assert.Empty( service.GetExtensionInfos( "IDisposable" ) );
+		}
+
+		[Fact]
+		public void TrainNowRetrainsTheModelOnTheAdminsCommand()
+		{
+			var before = this.vault.Server.GetStatus( "en-US", TrainedVault.Term ).TrainingStarted;
+
+			this.vault.Method( this.vault.Service<ClassifierMultiIndexerService>(), TrainedVault.TrainerInstance, "TrainNow", new { } );
+
+			var until = DateTime.UtcNow.AddSeconds( 60 );
+			while( this.vault.Server.GetStatus( "en-US", TrainedVault.Term ).TrainingStarted == before && DateTime.UtcNow < until )
+				System.Threading.Thread.Sleep( 100 );
+			Assert.NotEqual( before, this.vault.Server.GetStatus( "en-US", TrainedVault.Term ).TrainingStarted );
+		}
+
+		[Fact]
 		public void BothServicesStartFromTheirEmbeddedDefaultConfigurations()
 		{
 			var classifier = JObject.Parse( this.vault.Service<IntelligenceService>().GetDefaultConfigurationString( this.vault.Operation, null ) );
