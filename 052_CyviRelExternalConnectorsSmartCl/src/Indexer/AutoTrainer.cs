@@ -63,7 +63,11 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 		private readonly AnalyticsService analyticsService;
 		private readonly ILogger logger;
 
-		private HashSet<string> extensionsSupported;
+		// The same supported extensions as the HTTPS trainer.
+		private HashSet<string> extensionsSupported = new HashSet<string>
+		{
+			"doc","docx","odt","txt","htm","html","xml","pdf","ppt","pptx","xps","rtf","wps","xlsm","xlsx","csv","xltx","xltm"
+		};
 		private bool disposed;
 
 		// Constructor
