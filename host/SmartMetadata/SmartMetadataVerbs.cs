@@ -65,6 +65,33 @@ namespace CyviRel.Host.SmartMetadata
 			Console.WriteLine( $"property {admin.PropertyDef.ID}: {admin.PropertyDef.Name}" );
 		}
 
+		[Verb( "sm-lookup", "add a value list with items and a lookup property definition based on it: ID NAME ITEM..." )]
+		static void Lookup( string[] args )
+		{
+			var vault = ExtensibilityVerbs.Vault;
+			var valueList = vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = args[ 1 ], NamePlural = args[ 1 ], RealObjectType = false } } ).ObjectType.ID;
+			foreach( var item in args.Skip( 2 ) )
+				vault.ValueListItemOperations.AddValueListItem( valueList, new ValueListItem { Name = item } );
+			var admin = vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin
+			{
+				PropertyDef = new PropertyDef { ID = int.Parse( args[ 0 ] ), Name = args[ 1 ], DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = valueList }
+			} );
+			Console.WriteLine( $"property {admin.PropertyDef.ID}: {args[ 1 ]}, value list {valueList} with {args.Length - 2} items" );
+		}
+
+		[Verb( "sm-match", "wait until the application's value-list sync has trained the matcher stand-in (the first run is due two minutes after the configuration is saved), then match a text: SECONDS TEXT" )]
+		static void Match( string[] args )
+		{
+			for( var i = 0; i < int.Parse( args[ 0 ] ) * 10 && matcher.ValueListGuids == null; i++ )
+				System.Threading.Thread.Sleep( 100 );
+			Console.WriteLine( "matcher trained: " + ( matcher.ValueListGuids != null ) );
+			var operations = ExtensibilityVerbs.Vault.ApplicationTaskOperations;
+			foreach( ApplicationTaskInfo task in operations.GetTasks( operations.GetTaskIDsFromQueue( MetadataPredictorApplication.taskQueueId, null ) ) )
+				Console.WriteLine( $"task {task.TaskID} {task.TaskType}: {task.State} {task.Progress}" );
+			foreach( var match in matcher.Match( "", string.Join( " ", args.Skip( 1 ) ), false ) )
+				Console.WriteLine( "match: " + Newtonsoft.Json.JsonConvert.SerializeObject( match ) );
+		}
+
 		[Verb( "sm-configure", "save an enabled configuration of the loaded service that calls the stand-in over HTTP: INSTANCE PROPERTY..." )]
 		static void Configure( string[] args )
 		{
