@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using CyviRel.Extensibility.Applications;
+using CyviRel.ExternalConnectors.SmartMigration;
+using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
+using CyviRel.Host.Extensibility;
+using MFilesAPI;
+using Xunit;
+
+namespace Migration.Tests
+{
+	/// <summary>
+	/// The smart migration application (053): a licensed application, and the duplicate check its
+	/// evaluation and migration rest on.
+	/// </summary>
+	public class SmartMigrationTests : IDisposable
+	{
+		readonly string root = Path.Combine( Path.GetTempPath(), "migration-tests-" + Guid.NewGuid().ToString( "N" ) );
+		readonly Vault vault = HostVault.Create();
+
+		public void Dispose()
+		{
+			if( Directory.Exists( this.root ) )
+				Directory.Delete( this.root, true );
+		}
+
+		[Theory]
+		[InlineData( null )]
+		[InlineData( "" )]
+		[InlineData( "{\"LicenseStatus\":2,\"IsValid\":true,\"Application\":\"00000000-0000-0000-0000-000000000000\"}" )]
+		public void TheApplicationCreatesNoMigrationServiceWithoutAValidLicence( string licence )
+		{
+			var app = new Application();
+			var context = new HostApplicationContext( this.vault, Guid.NewGuid(), "SmartMigration", licence, Path.Combine( this.root, "Server", "Vaults", "Sample", "Apps" ) );
+			app.Initialize( new HostOperationContext( this.vault ), context );
+
+			Assert.Null( app.SmartMigrationBatchProcessor );
+			var status = app.GetApplicationLicenseStatus();
+			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusValid, status );
+			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusTrial, status );
+			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusGracePeriod, status );
+		}
+
+		[Fact]
+		public void AnItemPassesTheDuplicateCheckOnlyWhenNoOtherItemAndNoVaultFileHasItsContent()
+		{
+			Directory.CreateDirectory( this.root );
+			var path = Path.Combine( this.root, "contract.txt" );
+			File.WriteAllText( path, "Signed contract" );
+			var files = new SourceObjectFiles();
+			files.Add( -1, new SourceObjectFile { SourceFilePath = path, Title = "contract", Extension = "txt" } );
+			var title = new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle };
+			title.Value.SetValue( MFDataType.MFDatatypeText, "contract" );
+			var props = new PropertyValues();
+			props.Add( -1, title );
+			var inVault = this.vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, files, true, true );
+			var state = new MigrationInstanceStateFactory().Create( this.vault, "instance" );
+
+			// The first item with new content passes, a second item with the same content does not.
+			Assert.True( DuplicateUtilities.DelegateDuplicateCheck( "Draft offer", state, new ObjID { Type = 0, ID = 101 }, true ) );
+			Assert.False( DuplicateUtilities.DelegateDuplicateCheck( "Draft offer", state, new ObjID { Type = 0, ID = 102 }, true ) );
+			Assert.Single( state.CheckSums );
+
+			// An item whose content a vault file already has does not pass; both are recorded.
+			var item = new ObjID { Type = 0, ID = 103 };
+			Assert.False( DuplicateUtilities.DelegateDuplicateCheck( "Signed contract", state, item, true ) );
+			var group = Assert.Single( state.VaultCheckSums ).Value;
+			Assert.Contains( item, group );
+			Assert.Contains( group, x => x.ID == inVault.ObjVer.ID );
+		}
+	}
+}
