@@ -112,7 +112,7 @@ namespace CyviRel.Host.Extensibility
 
 		static void PrintServices()
 		{
-			var services = Application.Services?.ToList() ?? new List<IService>();
+			var services = Application.Services?.Where( s => s != null ).ToList() ?? new List<IService>();
 			if( services.Count == 0 )
 				Console.WriteLine( "no services are running" );
 			foreach( var s in services )
