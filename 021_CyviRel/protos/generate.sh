@@ -30,4 +30,8 @@ $S $W/o/Classifier.cs 045_CyviRelServerBackendsClassifierC/src/Classifier.g.cs -
 $S $W/o/ClassifierGrpc.cs 045_CyviRelServerBackendsClassifierC/src/ClassifierGrpc.g.cs
 $S $W/o/Metadatapredictor.cs 057_CyviRelServerBackendsMetadataPre/src/Grpc/Metadatapredictor.g.cs -MetadatapredictorReflection -ClassReply
 $S $W/o/MetadatapredictorGrpc.cs 057_CyviRelServerBackendsMetadataPre/src/Grpc/MetadatapredictorGrpc.g.cs -MetadataPredictorService
+$P --descriptor_set_in=$W/common.pb -I$R/Indexer -I$I --plugin=protoc-gen-grpc=$G --csharp_out=$W/o --grpc_out=$W/o \
+  indexer.proto
+$S $W/o/Indexer.cs libs/CyviRel.ServerBackends.Indexer.Client/Indexer.g.cs
+$S $W/o/IndexerGrpc.cs libs/CyviRel.ServerBackends.Indexer.Client/IndexerGrpc.g.cs
 rm -rf $W
