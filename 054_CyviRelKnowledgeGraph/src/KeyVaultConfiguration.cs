@@ -11,49 +11,49 @@ namespace CyviRel.KnowledgeGraph
 {
     [Serializable]
     [DataContract]
-    [VAF.Configuration.JsonConfEditor]
+    [SolviVio.Configuration.JsonConfEditor]
     public class KeyVaultConfiguration
     {
         [DataMember(Name = "enabled")]
-        [VAF.Configuration.JsonConfEditor(
+        [SolviVio.Configuration.JsonConfEditor(
             Label = "Enable External KeyVault",
             DefaultValue = false,
             IsRequired = true
-        ), VAF.Configuration.Security(ChangeBy = UserLevel.Administrators)]
+        ), SolviVio.Configuration.Security(ChangeBy = UserLevel.VaultAdmin)]
         [Feature("V69710_CustomerKeyVaultInKnowledgeGraph")]
         public bool Enabled { get; set; }
 
 
         [DataMember(Name = "name")]
-        [VAF.Configuration.JsonConfEditor(
+        [SolviVio.Configuration.JsonConfEditor(
             Label = "Key Vault Name",
             HelpText = "The name of the Key Vault."
-        ), VAF.Configuration.Security(ChangeBy = UserLevel.Administrators)]
+        ), SolviVio.Configuration.Security(ChangeBy = UserLevel.VaultAdmin)]
         [Feature("V69710_CustomerKeyVaultInKnowledgeGraph")]
         public string KeyName { get; set; }
 
         [DataMember(Name = "clientId")]
-        [VAF.Configuration.JsonConfEditor(
+        [SolviVio.Configuration.JsonConfEditor(
             Label = "Client ID",
             HelpText = "The Client Id for Keys."
-        ), VAF.Configuration.Security(ChangeBy = UserLevel.Administrators)]
+        ), SolviVio.Configuration.Security(ChangeBy = UserLevel.VaultAdmin)]
         [Feature("V69710_CustomerKeyVaultInKnowledgeGraph")]
         public string KeyClientId { get; set; }
 
         [DataMember(Name = "clientSecret")]
-        [VAF.Configuration.JsonConfEditor(
+        [SolviVio.Configuration.JsonConfEditor(
             Label = "Client Secret",
             HelpText = "The Secret for accessing the Keys."
-        ), VAF.Configuration.Security(ChangeBy = UserLevel.Administrators, IsPassword = true)]
+        ), SolviVio.Configuration.Security(ChangeBy = UserLevel.VaultAdmin, IsPassword = true)]
         [Feature("V69710_CustomerKeyVaultInKnowledgeGraph")]
         public string KeyClientSecret { get; set; }
 
 
         [DataMember(Name = "clientTenantId")]
-        [VAF.Configuration.JsonConfEditor(
+        [SolviVio.Configuration.JsonConfEditor(
             Label = "Client Tenant ID",
             HelpText = "The Tenant Id for accessing the Keys."
-        ), VAF.Configuration.Security(ChangeBy = UserLevel.Administrators)]
+        ), SolviVio.Configuration.Security(ChangeBy = UserLevel.VaultAdmin)]
         [Feature("V69710_CustomerKeyVaultInKnowledgeGraph")]
         public string KeyTenantId { get; set; }
 
@@ -175,7 +175,7 @@ namespace CyviRel.KnowledgeGraph
 
                 // This value names the subkey holding the settings of the key vault used for new
                 // encryption keys.
-                var valueExternalKeyVaultForNewEncryptionKeys = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.Read, path, "ExternalKeyVaultForNewEncryptionKeys");
+                var valueExternalKeyVaultForNewEncryptionKeys = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.SystemNative, path, "ExternalKeyVaultForNewEncryptionKeys");
 
                 if (valueExternalKeyVaultForNewEncryptionKeys == null)
                 {
@@ -184,7 +184,7 @@ namespace CyviRel.KnowledgeGraph
 
                 var completePath = path + @"\" + valueExternalKeyVaultForNewEncryptionKeys.GetValue();
 
-                var value = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.Read, completePath, regKeyName);
+                var value = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.SystemNative, completePath, regKeyName);
 
                 if (value == null)
                 {

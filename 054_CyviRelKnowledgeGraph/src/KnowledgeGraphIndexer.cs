@@ -25,6 +25,7 @@ using ObjVer = CyviRel.ServerBackends.Common.Model.ObjVer;
 using CyviRel.ServerBackends.Indexer.Client;
 using CyviRel.ServerBackends.Common.Grpc;
 using CyviRel.ServerBackends.Common.Http;
+using CyviRel.ServerBackends.Client.Http;
 using CyviRel.ServerBackends.Common.Model;
 using CyviRelGrpc = CyviRel.Grpc;
 using CyviRel.ExternalConnectors.Libs.ServerBackendsUtils;

@@ -110,7 +110,7 @@ namespace CyviRel.KnowledgeGraph
             // The state is loaded before the analytics service is created. The transfer may add
             // dashboard messages.
             LoadKnowledgeGraphState();
-            analyticsService = new AnalyticsService(vaultApplication.ApplicationContext);
+            analyticsService = new AnalyticsService(vaultApplication.ApplicationContext, null);
         }
 
         public override List<IConfigurationDomainCommand> GetServiceCommands(IOperationContext operationContext)
@@ -325,7 +325,7 @@ namespace CyviRel.KnowledgeGraph
             {
                 // Only Error and Critical findings block the save. Warnings and lower let it
                 // continue.
-                if (validation.Type == ValidationFindingType.Error || validation.Type == ValidationFindingType.Critical)
+                if (validation.Type == ValidationFindingType.Error || validation.Type == ValidationFindingType.Exception)
                 {
                     // throwing here to indicate to M-Files admin web that the save failed.
                     throw new System.ApplicationException("Configuration error.");
@@ -467,17 +467,17 @@ namespace CyviRel.KnowledgeGraph
         public override void RegisterToConfigurationsEditor(IOperationContext operationContext)
         {
             var capabilities =
-                ConfigurationDomain.Capabilities.ExposeDomain
-                | ConfigurationDomain.Capabilities.HasStatus
-                | ConfigurationDomain.Capabilities.HasDescription
-                | ConfigurationDomain.Capabilities.HasDashboard
-                | ConfigurationDomain.Capabilities.CanChangeName
-                | ConfigurationDomain.Capabilities.HasCommands
+                ConfigurationDomain.Capabilities.Configuration
+                | ConfigurationDomain.Capabilities.StatusSummary
+                | ConfigurationDomain.Capabilities.StatusDashboard
+                | ConfigurationDomain.Capabilities.Commands
             ;
 
             RegisterServiceConfigurationDomain(capabilities, ConfigurationDomain.DefaultNamespaces.ProviderDomains);
 
         }
+
+        protected override string ConfigurationEditorNamespace => ConfigurationDomain.DefaultNamespaces.ProviderDomains;
 
         public override void UnregisterFromConfigurationsEditor(IOperationContext operationContext)
         {
@@ -504,7 +504,7 @@ namespace CyviRel.KnowledgeGraph
         /// </summary>
         private string TryGettingSerializedKnowledgeGraphStateFromNvs()
         {
-            var namedValues = ApplicationContext.PermanentVault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemConfiguration, nvsStorageName);
+            var namedValues = ApplicationContext.PermanentVault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemAdminConfiguration, nvsStorageName);
             // Returns null when the old storage has no named values.
             return namedValues is null ? null : Convert.ToString(namedValues[storedName]);
         }
@@ -538,7 +538,7 @@ namespace CyviRel.KnowledgeGraph
                     var namesToRemove = new Strings();
                     namesToRemove.Add(0, storedName);
                     // The old entry is removed after copying so it is not imported a second time.
-                    ApplicationContext.PermanentVault.NamedValueStorageOperations.RemoveNamedValues(MFNamedValueType.MFSystemConfiguration, nvsStorageName, namesToRemove);
+                    ApplicationContext.PermanentVault.NamedValueStorageOperations.RemoveNamedValues(MFNamedValueType.MFSystemAdminConfiguration, nvsStorageName, namesToRemove);
                 }
                 // This is reached only if reading and copying didn't throw. A failure leaves the
                 // flag unset, so the next load tries again.

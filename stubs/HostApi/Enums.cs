@@ -56,7 +56,8 @@ namespace MFilesAPI
 		MFBuiltInPropertyDefClass = 100,
 		MFBuiltInPropertyDefIsTemplate = 37,
 		MFBuiltInPropertyDefOriginalPath = 75,
-		MFBuiltInPropertyDefStateTransition = 99
+		MFBuiltInPropertyDefStateTransition = 99,
+		MFBuiltInPropertyDefDeleted = 27
 	}
 
 	public enum MFBuiltInValueList

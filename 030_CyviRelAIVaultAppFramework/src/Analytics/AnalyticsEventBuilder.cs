@@ -25,6 +25,11 @@ namespace CyviRel.AIVaultAppFramework.Analytics
             return new AnalyticsEventBuilder(analyticsService, eventName, category, exceptionCallback);
         }
 
+        public static AnalyticsEventBuilder CreateBuilder(CyviRel.Extensibility.Applications.IApplicationContext applicationContext, string eventName, string category, Action<string, Exception> exceptionCallback = null)
+        {
+            return CreateBuilder(ApplicationInsights.ApplicationAnalyticsServices.For(applicationContext), eventName, category, exceptionCallback);
+        }
+
         public AnalyticsEventBuilder WithMetric(string metricName, double metricValue)
         {
             analyticsEvent.AddMetric(metricName, metricValue);

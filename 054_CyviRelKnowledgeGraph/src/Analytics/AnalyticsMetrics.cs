@@ -17,7 +17,7 @@ namespace CyviRel.KnowledgeGraph.Analytics
 		/// This and the protocol values come from the shared framework so they match other
 		/// applications' events.
 		/// </summary>
-		public static readonly string CommunicationProtocol = AIAnalyticsMetrics.CommunicationProtocol;
+		public static readonly string CommunicationProtocol = AIAnalyticsProperties.CommunicationProtocol;
 		public static readonly string RequestSize = nameof(RequestSize);
 		public static readonly string OperationName = nameof(OperationName);
 		public static readonly string DeleteFailedCount = nameof(DeleteFailedCount);
@@ -35,8 +35,8 @@ namespace CyviRel.KnowledgeGraph.Analytics
 
 		public static class CommunicationProtocols
 		{
-			public static readonly string Grpc = AIAnalyticsMetrics.CommunicationProtocols.Grpc;
-			public static readonly string Http = AIAnalyticsMetrics.CommunicationProtocols.Http;
+			public static readonly string Grpc = AIAnalyticsProperties.CommunicationProtocols.Grpc;
+			public static readonly string Http = AIAnalyticsProperties.CommunicationProtocols.Http;
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using CyviRel.Extensibility.Applications;
 using MFilesAPI;
+using SolviVio.MultiserverMode;
 using System;
 
 namespace CyviRel.KnowledgeGraph.Model

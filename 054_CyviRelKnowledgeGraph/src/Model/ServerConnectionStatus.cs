@@ -11,6 +11,7 @@ namespace CyviRel.KnowledgeGraph.Model
 		Unknown,
 		Online,
 		Offline,
-		OnlineNotAuthenticated
+		OnlineNotAuthenticated,
+		NotStarted
 	}
 }
