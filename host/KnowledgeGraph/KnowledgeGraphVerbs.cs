@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using BackendServers.Indexer;
-using CyviRel.Extensibility.Applications;
 using CyviRel.Host.Extensibility;
 using Newtonsoft.Json.Linq;
 
@@ -45,8 +44,9 @@ namespace CyviRel.Host.KnowledgeGraph
 				{ "httpTimeout", 30 }
 			};
 			var input = new JObject { { "text", configuration.ToString() } };
-			var service = (IExtensionMethodTarget)ExtensibilityVerbs.FindService( args[ 0 ] );
-			Console.WriteLine( service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, null, "SaveConfiguration", input.ToString() ) );
+			var service = (CyviRel.KnowledgeGraph.KnowledgeGraphService)ExtensibilityVerbs.FindService( args[ 0 ] );
+			// The single configuration of the service is saved under its own id, as the admin editor does.
+			Console.WriteLine( service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, service.GetServiceConfigurationId(), "SaveConfiguration", input.ToString() ) );
 		}
 
 		[Verb( "kg-objects", "print the objects the indexer stand-in holds (type/id, version, file text)" )]
