@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using BackendServers.Indexer;
+using CyviRel.Host.Extensibility;
+using CyviRel.KnowledgeGraph;
+using MFilesAPI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace KnowledgeGraph.Tests
+{
+	/// <summary>
+	/// The knowledge graph application (054) as the server runs it: loaded, configured through its
+	/// admin extension method, and handed saved and destroyed documents by the server's indexing.
+	/// </summary>
+	public class KnowledgeGraphApplicationTests : IDisposable
+	{
+		const string Key = "indexer-key";
+		readonly string root = Path.Combine( Path.GetTempPath(), "kg-tests-" + Guid.NewGuid().ToString( "N" ) );
+		readonly Vault vault = HostVault.Create();
+		readonly IndexerServer server = new IndexerServer( Key );
+		readonly HostOperationContext operation;
+		readonly KnowledgeGraphService service;
+
+		public KnowledgeGraphApplicationTests()
+		{
+			this.operation = new HostOperationContext( this.vault );
+			var app = new KnowledgeGraphApplication();
+			app.Initialize( this.operation, new HostApplicationContext( this.vault, Guid.NewGuid(), "KnowledgeGraph", null, Path.Combine( this.root, "Vaults", "Sample", "Apps" ) ) );
+			this.service = (KnowledgeGraphService)app.Services.Single();
+		}
+
+		public void Dispose()
+		{
+			this.server.Dispose();
+			if( Directory.Exists( this.root ) )
+				Directory.Delete( this.root, true );
+		}
+
+		void Configure( string apiKey )
+		{
+			var configuration = new JObject
+			{
+				{ "enabled", true },
+				{ "apiKey", apiKey },
+				{ "endpoint", new Uri( this.server.Endpoint ).GetLeftPart( UriPartial.Authority ) },
+				{ "port", this.server.Grpc.Port },
+				{ "httpTimeout", 30 }
+			};
+			this.service.ExecuteExtensionMethod( this.operation, this.service.GetServiceConfigurationId(), "SaveConfiguration", new JObject { { "text", configuration.ToString() } }.ToString() );
+		}
+
+		ObjectVersionAndProperties CreateDocument( string title, string text )
+		{
+			Directory.CreateDirectory( this.root );
+			var path = Path.Combine( this.root, title + ".txt" );
+			File.WriteAllText( path, text );
+			var files = new SourceObjectFiles();
+			files.Add( -1, new SourceObjectFile { SourceFilePath = path, Title = title, Extension = "txt" } );
+			var name = new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle };
+			name.Value.SetValue( MFDataType.MFDatatypeText, title );
+			var props = new PropertyValues();
+			props.Add( -1, name );
+			return this.vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, files, true, true );
+		}
+
+		[Fact]
+		public void SavedDocumentsReachTheIndexWithTheirFileTextAndDestroyedOnesLeaveIt()
+		{
+			Configure( Key );
+			var contract = CreateDocument( "contract", "Signed contract with ACME" );
+			var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
+			batch.Add( -1, contract );
+			batch.Add( -1, CreateDocument( "invoice", "Invoice 2026-12" ) );
+
+			var indexer = Assert.Single( this.service.ObjectIndexers.Cast<CyviRel.Extensibility.ObjectIndexer.IObjectIndexer>() );
+			indexer.IndexObjects( this.operation, batch );
+			Assert.Equal( new[] { "Signed contract with ACME" }, this.server.Objects[ "0/" + contract.ObjVer.ID ].Texts );
+			Assert.Equal( 2, this.server.Objects.Count );
+
+			var destroyed = new ObjIDs();
+			destroyed.Add( -1, contract.ObjVer.ObjID );
+			indexer.IndexDestroyedObjects( this.operation, destroyed );
+			Assert.False( this.server.Objects.ContainsKey( "0/" + contract.ObjVer.ID ) );
+			Assert.Single( this.server.Objects );
+		}
+	}
+}
