@@ -85,5 +85,34 @@ namespace KnowledgeGraph.Tests
 			Assert.False( this.server.Objects.ContainsKey( "0/" + contract.ObjVer.ID ) );
 			Assert.Single( this.server.Objects );
 		}
+
+		[Fact]
+		public void APausedIndexerIsNotHandedToTheServerUntilItContinues()
+		{
+			Configure( Key );
+			var indexer = Assert.Single( this.service.ObjectIndexers.Cast<CyviRel.Extensibility.ObjectIndexer.IObjectIndexer>() );
+
+			this.service.ExecuteExtensionMethod( this.operation, indexer.Id, "ActionPauseCmd", "{}" );
+			Assert.Empty( this.service.ObjectIndexers.Cast<CyviRel.Extensibility.ObjectIndexer.IObjectIndexer>() );
+
+			this.service.ExecuteExtensionMethod( this.operation, indexer.Id, "ActionPlayCmd", "{}" );
+			Assert.Single( this.service.ObjectIndexers.Cast<CyviRel.Extensibility.ObjectIndexer.IObjectIndexer>() );
+		}
+
+		[Fact]
+		public void WithAWrongApiKeyNothingIsIndexedAndTheDashboardSaysWhy()
+		{
+			Configure( "wrong-key" );
+			var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
+			batch.Add( -1, CreateDocument( "contract", "Signed contract with ACME" ) );
+
+			var indexer = Assert.Single( this.service.ObjectIndexers.Cast<CyviRel.Extensibility.ObjectIndexer.IObjectIndexer>() );
+			indexer.IndexObjects( this.operation, batch );
+
+			Assert.Empty( this.server.Objects );
+			var dashboard = this.service.ExecuteExtensionMethod( this.operation, this.service.GetServiceConfigurationId(), "GetDashboard", "{}" );
+			Assert.Contains( "Invalid API key", dashboard );
+			Assert.Contains( "<span>1</span> failed", dashboard );
+		}
 	}
 }
