@@ -66,7 +66,7 @@ namespace KnowledgeGraph.Tests
 		}
 
 		[Fact]
-		public void SavedDocumentsReachTheIndexWithTheirFileTextAndDestroyedOnesLeaveIt()
+		public void SavedDocumentsReachTheIndexWithTheirFileTextAndDeletedAndDestroyedOnesLeaveIt()
 		{
 			Configure( Key );
 			var contract = CreateDocument( "contract", "Signed contract with ACME" );
@@ -79,11 +79,20 @@ namespace KnowledgeGraph.Tests
 			Assert.Equal( new[] { "Signed contract with ACME" }, this.server.Objects[ "0/" + contract.ObjVer.ID ].Texts );
 			Assert.Equal( 2, this.server.Objects.Count );
 
+			// A version the server reports as deleted is taken out of the index rather than indexed.
+			var invoice = batch[ 2 ];
+			var deleted = new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefDeleted };
+			deleted.Value.SetValue( MFDataType.MFDatatypeTimestamp, DateTime.UtcNow );
+			invoice.Properties.Add( -1, deleted );
+			var deletions = new ObjectVersionAndPropertiesOfMultipleObjects();
+			deletions.Add( -1, invoice );
+			indexer.IndexObjects( this.operation, deletions );
+			Assert.False( this.server.Objects.ContainsKey( "0/" + invoice.ObjVer.ID ) );
+
 			var destroyed = new ObjIDs();
 			destroyed.Add( -1, contract.ObjVer.ObjID );
 			indexer.IndexDestroyedObjects( this.operation, destroyed );
-			Assert.False( this.server.Objects.ContainsKey( "0/" + contract.ObjVer.ID ) );
-			Assert.Single( this.server.Objects );
+			Assert.Empty( this.server.Objects );
 		}
 
 		[Fact]
