@@ -87,7 +87,7 @@ namespace CyviRel.Host.Mail
 			Console.WriteLine( $"account {args[ 0 ]}: IMAP on 127.0.0.1:{dovecot.Port}, 2 messages in INBOX" );
 		}
 
-		[Verb( "mail-source", "exchange USER/FOLDER [sign-in] | imap EMAIL FOLDER [expired] | basic: the mail source JSON the importer keeps, with the token the last sign-in left in its cache; with sign-in (an empty cache) or expired, the sign-in services are reached through the proxy setting" )]
+		[Verb( "mail-source", "exchange USER/FOLDER [sign-in] | imap EMAIL FOLDER [expired|sign-in] | basic: the mail source JSON the importer keeps, with the token the last sign-in left in its cache; with sign-in (an empty cache; for Google, EMAIL signs in at the browser) or expired, the sign-in services are reached through the proxy setting" )]
 		static void Source( string[] args )
 		{
 			var mailSource = new JObject { [ "mailServer" ] = "", [ "mailSourceAuthType" ] = 2 };
@@ -113,9 +113,12 @@ namespace CyviRel.Host.Mail
 					oauth2[ "type" ] = 2;
 					oauth2[ "configuration" ] = new JObject { [ "client_id" ] = GoogleClientId, [ "client_secret" ] = GoogleClientSecret }.ToString( Formatting.None );
 					var expired = args.Length > 3 && args[ 3 ] == "expired";
-					oauth2[ "proxyAddress" ] = expired ? StartSignInProxy() : "";
+					var googleSignIn = args.Length > 3 && args[ 3 ] == "sign-in";
+					oauth2[ "proxyAddress" ] = expired || googleSignIn ? StartSignInProxy() : "";
+					if( googleSignIn )
+						signInProxy.GoogleSignInAccount = args[ 1 ];
 					var cached = new JObject { [ "access_token" ] = issued.AccessToken, [ "refresh_token" ] = issued.RefreshToken, [ "token_type" ] = "Bearer", [ "expires_in" ] = 3600, [ "IssuedUtc" ] = expired ? DateTime.UtcNow.AddHours( -2 ) : DateTime.UtcNow };
-					oauth2[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( Encoding.UTF8.GetBytes( cached.ToString( Formatting.None ) ) ) };
+					oauth2[ "tokenCache" ] = new JObject { [ "base64" ] = Convert.ToBase64String( googleSignIn ? new byte[ 0 ] : Encoding.UTF8.GetBytes( cached.ToString( Formatting.None ) ) ) };
 					break;
 				default:
 					mailSource[ "mailProtocol" ] = 5;
@@ -132,6 +135,11 @@ namespace CyviRel.Host.Mail
 			if( signInProxy == null )
 			{
 				signInProxy = SignInProxy.Start();
+				// The browser the interactive Google sign-in opens (through xdg-open) is the host's
+				// own script playing the person at it, at the sign-in stand-in.
+				Environment.SetEnvironmentVariable( "BROWSER", "sh " + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "Mail", "browser.sh" ) );
+				Environment.SetEnvironmentVariable( "MAIL_SIGN_IN_PROXY", signInProxy.Address );
+				Environment.SetEnvironmentVariable( "MAIL_SIGN_IN_CERTIFICATE", signInProxy.CertificateFile );
 				AppDomain.CurrentDomain.ProcessExit += ( s, e ) => signInProxy?.Dispose();
 			}
 			return signInProxy.Address;

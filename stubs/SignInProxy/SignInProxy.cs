@@ -3,7 +3,9 @@
 // service, Microsoft's sign-in service and Microsoft Graph itself, over TLS with a certificate it
 // makes with openssl for this run (trusted, on Mono, in the user's certificate folder until it
 // stops), and tunnels every other CONNECT to 127.0.0.1 unchanged (the mail server).
-// Google's token endpoint grants refresh_token requests for the tokens GoogleAccounts issued;
+// Google's sign-in page signs the account set as GoogleSignInAccount in (as the person at the
+// browser would) and redirects to the client's loopback redirect URI with a code; Google's token
+// endpoint grants that code once, and refresh_token requests for the tokens GoogleAccounts issued;
 // Microsoft's grants client_credentials requests of the applications ExchangeOnline knows; Graph
 // requests go to the in-memory Exchange Online.
 using System;
@@ -29,12 +31,15 @@ namespace SignInStandIn
 	public sealed class SignInProxy : IDisposable
 	{
 		private const string GoogleTokenHost = "oauth2.googleapis.com";
+		private const string GoogleAccountsHost = "accounts.google.com";
 		private const string MicrosoftLoginHost = "login.microsoftonline.com";
 		private const string GraphHost = "graph.microsoft.com";
 		private readonly TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
 		private readonly X509Certificate2 certificate;
 		private readonly string folder = Path.Combine( Path.GetTempPath(), "sign-in-proxy-" + Guid.NewGuid().ToString( "N" ) );
 		private readonly string trustFile;
+		private readonly string pem;
+		private readonly Dictionary<string, Tuple<string, string, string>> codes = new Dictionary<string, Tuple<string, string, string>>();
 		private readonly HttpMessageInvoker graph = new HttpMessageInvoker( new ExchangeOnlineHandler() );
 		private int tokenRequests;
 
@@ -42,9 +47,9 @@ namespace SignInStandIn
 		{
 			Directory.CreateDirectory( folder );
 			var key = Path.Combine( folder, "key.pem" );
-			var pem = Path.Combine( folder, "cert.pem" );
+			pem = Path.Combine( folder, "cert.pem" );
 			var pfx = Path.Combine( folder, "cert.pfx" );
-			OpenSsl( $"req -x509 -newkey rsa:2048 -nodes -days 2 -keyout \"{key}\" -out \"{pem}\" -subj /CN=sign-in-stand-in-{Guid.NewGuid():N} -addext subjectAltName=DNS:{GoogleTokenHost},DNS:{MicrosoftLoginHost},DNS:{GraphHost} -addext basicConstraints=critical,CA:FALSE -addext extendedKeyUsage=serverAuth" );
+			OpenSsl( $"req -x509 -newkey rsa:2048 -nodes -days 2 -keyout \"{key}\" -out \"{pem}\" -subj /CN=sign-in-stand-in-{Guid.NewGuid():N} -addext subjectAltName=DNS:{GoogleTokenHost},DNS:{GoogleAccountsHost},DNS:{MicrosoftLoginHost},DNS:{GraphHost} -addext basicConstraints=critical,CA:FALSE -addext extendedKeyUsage=serverAuth" );
 			OpenSsl( $"pkcs12 -export -inkey \"{key}\" -in \"{pem}\" -out \"{pfx}\" -passout pass:stand-in -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1" );
 			certificate = new X509Certificate2( pfx, "stand-in" );
 			if( Type.GetType( "Mono.Runtime" ) != null )
@@ -63,6 +68,12 @@ namespace SignInStandIn
 
 		/// <summary>The proxy address, as a mail source's proxy setting takes it.</summary>
 		public string Address => "127.0.0.1:" + ( (IPEndPoint)listener.LocalEndpoint ).Port;
+
+		/// <summary>The certificate (PEM) the proxy answers the services with, for a browser to trust.</summary>
+		public string CertificateFile => pem;
+
+		/// <summary>The Google account the person at the browser signs in with.</summary>
+		public string GoogleSignInAccount { get; set; }
 
 		/// <summary>How many token requests the sign-in services answered.</summary>
 		public int TokenRequests => tokenRequests;
@@ -104,7 +115,7 @@ namespace SignInStandIn
 						return;
 					var host = target[ 1 ].Split( ':' )[ 0 ];
 					var port = int.Parse( target[ 1 ].Split( ':' )[ 1 ] );
-					if( host == GoogleTokenHost || host == MicrosoftLoginHost || host == GraphHost )
+					if( host == GoogleTokenHost || host == GoogleAccountsHost || host == MicrosoftLoginHost || host == GraphHost )
 					{
 						Write( stream, "HTTP/1.1 200 Connection established\r\n\r\n" );
 						using( var ssl = new SslStream( stream ) )
@@ -159,6 +170,10 @@ namespace SignInStandIn
 						request.Content.Headers.TryAddWithoutValidation( h.Key, h.Value );
 				response = graph.SendAsync( request, CancellationToken.None ).Result;
 			}
+			else if( host == GoogleAccountsHost )
+			{
+				response = GoogleSignIn( method, path );
+			}
 			else
 			{
 				var form = Encoding.UTF8.GetString( body ).Split( '&' ).Where( p => p.Contains( "=" ) )
@@ -168,7 +183,7 @@ namespace SignInStandIn
 			}
 			var content = response.Content == null ? new byte[ 0 ] : response.Content.ReadAsByteArrayAsync().Result;
 			var contentType = response.Content?.Headers.ContentType?.ToString();
-			Write( stream, $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}\r\n" + ( contentType == null ? "" : $"Content-Type: {contentType}\r\n" ) + $"Content-Length: {content.Length}\r\n\r\n" );
+			Write( stream, $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}\r\n" + ( contentType == null ? "" : $"Content-Type: {contentType}\r\n" ) + ( response.Headers.Location == null ? "" : $"Location: {response.Headers.Location.AbsoluteUri}\r\n" ) + $"Content-Length: {content.Length}\r\n\r\n" );
 			stream.Write( content, 0, content.Length );
 			stream.Flush();
 			return true;
@@ -176,7 +191,27 @@ namespace SignInStandIn
 
 		private static string Decode( string value ) => Uri.UnescapeDataString( value.Replace( '+', ' ' ) );
 
-		/// <summary>POST /token with a refresh token of a registered client.</summary>
+		/// <summary>GET /o/oauth2/(v2/)auth of a registered client: signs GoogleSignInAccount in and redirects to the loopback redirect URI with a code.</summary>
+		private HttpResponseMessage GoogleSignIn( string method, string path )
+		{
+			var query = path.Contains( "?" ) ? path.Substring( path.IndexOf( '?' ) + 1 ).Split( '&' ).Where( p => p.Contains( "=" ) )
+				.ToDictionary( p => Decode( p.Split( '=' )[ 0 ] ), p => Decode( p.Substring( p.IndexOf( '=' ) + 1 ) ) ) : new Dictionary<string, string>();
+			string Get( string name ) => query.TryGetValue( name, out var v ) ? v : null;
+			var redirect = Get( "redirect_uri" );
+			if( method != "GET" || !path.StartsWith( "/o/oauth2/", StringComparison.Ordinal ) || Get( "client_id" ) == null || GoogleSignInAccount == null
+				|| !Uri.TryCreate( redirect ?? "", UriKind.Absolute, out var redirectUri ) || !redirectUri.IsLoopback )
+				return new HttpResponseMessage( HttpStatusCode.BadRequest ) { Content = new StringContent( "Error 400: invalid_request", Encoding.UTF8, "text/plain" ) };
+			var code = "4/" + Guid.NewGuid().ToString( "N" );
+			lock( codes )
+				codes[ code ] = Tuple.Create( GoogleSignInAccount, Get( "client_id" ), redirect );
+			var location = redirect + ( redirect.Contains( "?" ) ? "&" : "?" ) + "code=" + Uri.EscapeDataString( code ) + "&scope=" + Uri.EscapeDataString( Get( "scope" ) ?? "" )
+				+ ( Get( "state" ) == null ? "" : "&state=" + Uri.EscapeDataString( Get( "state" ) ) );
+			var response = new HttpResponseMessage( HttpStatusCode.Found ) { Content = new StringContent( "", Encoding.UTF8, "text/html" ) };
+			response.Headers.Location = new Uri( location );
+			return response;
+		}
+
+		/// <summary>POST /token with an authorization code or a refresh token of a registered client.</summary>
 		private Tuple<HttpStatusCode, object> GoogleToken( string method, string path, Dictionary<string, string> form )
 		{
 			string Get( string name ) => form.TryGetValue( name, out var v ) ? v : null;
@@ -184,6 +219,18 @@ namespace SignInStandIn
 				return Tuple.Create( HttpStatusCode.NotFound, (object)new { error = "not_found" } );
 			if( !GoogleAccounts.IsClient( Get( "client_id" ), Get( "client_secret" ) ) )
 				return Tuple.Create( HttpStatusCode.Unauthorized, (object)new { error = "invalid_client", error_description = "The OAuth client was not found." } );
+			if( Get( "grant_type" ) == "authorization_code" )
+			{
+				Tuple<string, string, string> granted;
+				lock( codes )
+					if( codes.TryGetValue( Get( "code" ) ?? "", out granted ) )
+						codes.Remove( Get( "code" ) );
+				if( granted == null || granted.Item2 != Get( "client_id" ) || granted.Item3 != Get( "redirect_uri" ) )
+					return Tuple.Create( HttpStatusCode.BadRequest, (object)new { error = "invalid_grant", error_description = "Malformed auth code." } );
+				Interlocked.Increment( ref tokenRequests );
+				var issued = GoogleAccounts.Issue( granted.Item1, granted.Item2 );
+				return Tuple.Create( HttpStatusCode.OK, (object)new { access_token = issued.AccessToken, expires_in = 3599, refresh_token = issued.RefreshToken, scope = "https://mail.google.com/", token_type = "Bearer" } );
+			}
 			if( Get( "grant_type" ) != "refresh_token" )
 				return Tuple.Create( HttpStatusCode.BadRequest, (object)new { error = "unsupported_grant_type" } );
 			Interlocked.Increment( ref tokenRequests );

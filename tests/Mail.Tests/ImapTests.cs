@@ -207,6 +207,33 @@ namespace Mail.Tests
 		}
 
 		[Fact]
+		public void InteractiveSignInAtTheBrowserYieldsATokenAndTheAccount()
+		{
+			using( var proxy = SignInProxy.Start() )
+			{
+				// The browser (xdg-open runs $BROWSER) is the host's script playing the person at it.
+				proxy.GoogleSignInAccount = email;
+				Environment.SetEnvironmentVariable( "BROWSER", "sh " + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "browser.sh" ) );
+				Environment.SetEnvironmentVariable( "MAIL_SIGN_IN_PROXY", proxy.Address );
+				Environment.SetEnvironmentVariable( "MAIL_SIGN_IN_CERTIFICATE", proxy.CertificateFile );
+				var json = Json( CachedToken( DateTime.UtcNow ), proxy.Address );
+				var auth = ( (IExternalMailSourceAuthFactoryJson)new ExternalMailSourceAuthFactory() ).CreateMailSourceAuth( json );
+				auth.Init( Configuration );
+				var token = auth.AuthenticateInterActive( ref json );
+
+				// The cached token is not reused: the code from the browser was exchanged for a new one.
+				Assert.Equal( 1, proxy.TokenRequests );
+				Assert.NotEqual( issued.AccessToken, token );
+				Assert.Equal( email, GoogleAccounts.EmailOf( token ) );
+				var oauth2 = JObject.Parse( json )[ "mailSourceOauth2" ];
+				Assert.Equal( email, (string)oauth2[ "userInfo" ] );
+				var cached = JObject.Parse( Encoding.UTF8.GetString( Convert.FromBase64String( (string)oauth2[ "tokenCache" ][ "base64" ] ) ) );
+				Assert.Equal( token, (string)cached[ "access_token" ] );
+				Assert.False( string.IsNullOrEmpty( (string)cached[ "refresh_token" ] ) );
+			}
+		}
+
+		[Fact]
 		public void SignInFailsAsTheCodeSays()
 		{
 			var json = Json( new byte[ 0 ] );
