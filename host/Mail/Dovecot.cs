@@ -12,8 +12,9 @@ namespace CyviRel.Host.Mail
 	/// The mail server of the IMAP jobs: Dovecot (Debian package dovecot-imapd) on 127.0.0.1 and a
 	/// free port, with the configuration in dovecot/, checking tokens at the Google token-information
 	/// stand-in. Run as root, its login and mail processes take the package's own users.
+	/// The mail tests start the same server.
 	/// </summary>
-	sealed class Dovecot : IDisposable
+	public sealed class Dovecot : IDisposable
 	{
 		readonly Process process;
 		readonly GoogleTokenInfoServer tokenInfo;

@@ -18,7 +18,7 @@ using Xunit;
 namespace Mail.Tests
 {
 	[CollectionDefinition( "mail sources" )]
-	public class MailSourcesCollection : ICollectionFixture<DovecotServer>
+	public class MailSourcesCollection : ICollectionFixture<CyviRel.Host.Mail.Dovecot>
 	{
 	}
 
@@ -27,11 +27,11 @@ namespace Mail.Tests
 	{
 		const string ClientId = "1234-test.apps.googleusercontent.com";
 		const string ClientSecret = "google-secret";
-		readonly DovecotServer dovecot;
+		readonly CyviRel.Host.Mail.Dovecot dovecot;
 		readonly string email = "ann" + Guid.NewGuid().ToString( "N" ).Substring( 0, 8 ) + "@gmail.test";
 		readonly IssuedToken issued;
 
-		public ImapTests( DovecotServer dovecot )
+		public ImapTests( CyviRel.Host.Mail.Dovecot dovecot )
 		{
 			this.dovecot = dovecot;
 			GoogleAccounts.AddClient( ClientId, ClientSecret );
