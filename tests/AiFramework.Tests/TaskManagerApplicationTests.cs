@@ -62,6 +62,8 @@ namespace CyviRel.Tests.AiFramework
 		[Fact]
 		public void CancelledTasksAreNotProcessed()
 		{
+			// The processing loop's first poll is taken here, so that the next comes only after the queue's interval.
+			app.TaskManager.Poll();
 			app.Queue();
 			Assert.True( app.CancelPending() );
 
