@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.SessionState;
@@ -50,6 +52,9 @@ namespace CyviRel.Host.Auth
 		public HttpContext CreateContext()
 		{
 			var context = new HttpContext( this );
+			// The web server runs handlers in IIS's integrated pipeline, where they may change the request's
+			// headers; Mono's request headers stay read-only unless the collection is opened as there.
+			typeof( NameObjectCollectionBase ).GetProperty( "IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( context.Request.Headers, false );
 			if( Session != null )
 				SessionStateUtility.AddHttpSessionStateToContext( context, Session );
 			HttpContext.Current = context;

@@ -156,6 +156,23 @@ namespace Auth.Tests
 		}
 
 		[Fact]
+		public void TheWebHandlerSignsInWithTheBearerTokenOfReadTokenAndVerifyTokenRequests()
+		{
+			var bridge = Support.Load(Plugin);
+			var configuration = Configuration();
+			var token = bridge.ClientRole.Authenticate(Support.Dict(), configuration, out var cancelled)["Token"];
+			var server = new RecordingServer(bridge.ServerRole, configuration);
+			var web = new CyviRel.AuthenticationProviders.OAuth.WebAuthenticationOAuth();
+			var bearer = new System.Collections.Generic.Dictionary<string, string> { { "Authorization", "Bearer " + token } };
+
+			new HostWorkerRequest("GET", Endpoint + "/readtoken", null, bearer).Process(web.CreateHandler("vault", configuration, Endpoint, server));
+			bearer["X-Action"] = "verifytoken";
+			new HostWorkerRequest("POST", Endpoint + "/token", "", bearer).Process(web.CreateHandler("vault", configuration, Endpoint, server));
+
+			Assert.Equal(new[] { "example.test\\carol", "example.test\\carol" }, server.Results.Select(r => r.Data["upn"]));
+		}
+
+		[Fact]
 		public void TheWebHandlerRefusesAnAnswerWithAnotherState()
 		{
 			var configuration = Configuration();
