@@ -33,6 +33,9 @@ namespace CyviRel.Host
 				.Where( v => v.Verb != null )
 				.ToDictionary( v => v.Verb.Name, StringComparer.OrdinalIgnoreCase );
 			var errors = 0;
+			// The document server's machine has the .NET Framework 4.8, whose setup keeps its release number in the registry.
+			using( var key = Microsoft.Win32.RegistryKey.OpenBaseKey( Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32 ).CreateSubKey( @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full" ) )
+				key.SetValue( "Release", 528040 );
 			using( var input = args.Length > 0 ? File.OpenText( args[ 0 ] ) : Console.In )
 			{
 				string line;

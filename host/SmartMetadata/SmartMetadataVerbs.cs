@@ -35,7 +35,8 @@ namespace CyviRel.Host.SmartMetadata
 		{
 			Stop( args );
 			predictor = new PredictorServer( ApiKey );
-			matcher = new MatcherServer( ApiKey );
+			// The application addresses the matcher's HTTP service under /matcher of its endpoint.
+			matcher = new MatcherServer( ApiKey, "/matcher" );
 			Console.WriteLine( $"{typeof( MetadataPredictorApplication ).FullName}: predictor {predictor.Endpoint} grpc {predictor.Grpc.Port}, matcher {matcher.Endpoint}" );
 		}
 

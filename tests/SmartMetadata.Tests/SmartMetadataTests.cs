@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using BackendServers.Matcher;
 using BackendServers.Predictor;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.ExternalConnectors.Libs.ServerBackendsUtils;
@@ -36,7 +37,7 @@ namespace SmartMetadata.Tests
 			return pv;
 		}
 
-		static MetadataPredictorIntelligenceProvider Configure( MetadataPredictorIntelligenceService service, HostOperationContext operation, PredictorServer predictor, string apiKey, bool enabled )
+		static MetadataPredictorIntelligenceProvider Configure( MetadataPredictorIntelligenceService service, HostOperationContext operation, PredictorServer predictor, string apiKey, bool enabled, MatcherServer matcher = null )
 		{
 			var endpoint = new Uri( predictor.Endpoint );
 			var configuration = new JObject
@@ -44,6 +45,11 @@ namespace SmartMetadata.Tests
 				{ "declaration", new JObject { { "enabled", enabled }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
 				{ "customConfiguration", new JObject { { "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", endpoint.Port }, { "apiKey", apiKey }, { "classProperty", 100 } } }
 			};
+			if( matcher != null )
+			{
+				( (JArray)configuration[ "declaration" ][ "suggestions" ] ).Add( new JObject { { "term", "Customer" }, { "mode", "SpecificPropertyMode" }, { "property", 1021 } } );
+				configuration[ "customConfiguration" ][ "valueListSyncConfig" ] = new JObject { { "matcherEndpoint", new Uri( matcher.Endpoint ).GetLeftPart( UriPartial.Authority ) } };
+			}
 			service.ExecuteExtensionMethod( operation, "main", "SaveConfiguration", new JObject { { "text", configuration.ToString() } }.ToString() );
 			var provider = (MetadataPredictorIntelligenceProvider)service.CreateProvider( operation, "main" );
 			for( var i = 0; enabled && i < 300 && provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success
@@ -87,6 +93,32 @@ namespace SmartMetadata.Tests
 
 				var suggestion = Assert.Single( result.Suggestions );
 				Assert.Equal( "ACME", ( (TextValueMetadataSuggestion)suggestion ).DisplayValue );
+				application.Uninitialize( operation, context );
+			}
+		}
+
+		[Fact]
+		public void TheValueListSyncTaskTrainsTheMatcherWithTheItemsOfMappedLookupProperties()
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			using( var matcher = new MatcherServer( ApiKey, "/matcher" ) )
+			{
+				var vault = VaultWithSupplier();
+				var valueList = vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = "Customer", NamePlural = "Customers", RealObjectType = false } } ).ObjectType.ID;
+				foreach( var item in new[] { "Acme", "Globex" } )
+					vault.ValueListItemOperations.AddValueListItem( valueList, new ValueListItem { Name = item } );
+				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1021, Name = "Customer", DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = valueList } } );
+				var (application, context) = Load( vault, Guid.NewGuid() );
+				var operation = new HostOperationContext( vault );
+				Configure( application.Services.OfType<MetadataPredictorIntelligenceService>().Single(), operation, predictor, ApiKey, true, matcher );
+
+				// The application's first sync is due two minutes after the save.
+				for( var i = 0; i < 1800 && matcher.ValueListGuids == null; i++ )
+					Thread.Sleep( 100 );
+
+				var match = Assert.Single( matcher.Match( "", "Order from Globex", false ) );
+				Assert.Equal( "Globex", match.Term );
+				Assert.Equal( valueList, match.Origins.Single().ValueListId );
 				application.Uninitialize( operation, context );
 			}
 		}

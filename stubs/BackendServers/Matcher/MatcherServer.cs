@@ -25,7 +25,7 @@ namespace BackendServers.Matcher
 	{
 		private TrainingData training;
 
-		public MatcherServer(string apiKey) : base(apiKey)
+		public MatcherServer(string apiKey, string basePath = "") : base(apiKey, basePath)
 		{
 			Grpc = new StandInGrpcHost(apiKey);
 			Grpc.Start(MatcherGrpc.Authentication.BindService(new AuthenticationService(Grpc)), MatcherGrpc.MatcherService.BindService(new MatcherService(this)));
