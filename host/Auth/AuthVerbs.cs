@@ -226,7 +226,7 @@ namespace CyviRel.Host.Auth
 		[Verb( "auth-web", "GET|POST url [key=value form] [X-Action=... Authorization=...]: one request to the provider's web handler" )]
 		static void Web( string[] args )
 		{
-			var request = WebRequest( args[ 0 ], args[ 1 ], Pairs( args.Skip( 2 ) ).ToDictionary( p => p.Key, p => p.Value ) );
+			var request = WebRequest( args[ 0 ], Pairs( new[] { "url=" + args[ 1 ] } ).Single().Value, Pairs( args.Skip( 2 ) ).ToDictionary( p => p.Key, p => p.Value ) );
 			Console.WriteLine( $"  status {request.Status}" + ( request.ResponseHeaders.TryGetValue( "Location", out var location ) ? " location " + Shorten( location ) : "" ) );
 		}
 
