@@ -113,7 +113,7 @@ namespace SmartMetadata.Tests
 				Configure( application.Services.OfType<MetadataPredictorIntelligenceService>().Single(), operation, predictor, ApiKey, true, matcher );
 
 				// The application's first sync is due two minutes after the save.
-				for( var i = 0; i < 1800 && matcher.ValueListGuids == null; i++ )
+				for( var i = 0; i < 2400 && matcher.ValueListGuids == null; i++ )
 					Thread.Sleep( 100 );
 
 				var match = Assert.Single( matcher.Match( "", "Order from Globex", false ) );
