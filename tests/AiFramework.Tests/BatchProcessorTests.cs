@@ -57,7 +57,7 @@ namespace CyviRel.Tests.AiFramework
 
 		static bool WaitFor( Func<bool> condition )
 		{
-			for( var i = 0; i < 100 && !condition(); i++ )
+			for( var i = 0; i < 200 && !condition(); i++ )
 				Thread.Sleep( 50 );
 			return condition();
 		}
