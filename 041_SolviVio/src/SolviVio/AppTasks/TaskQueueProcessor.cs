@@ -329,19 +329,18 @@ namespace SolviVio.AppTasks
 			// The continuation is attached before Start so a job that finishes at once still
 			// reaches JobDone.
 			job.AsyncTask.ContinueWith(t => this.JobDone(t, job));
-			job.Start();
 
 			this.EnterWriteLock();
 			try
 			{
-				// Added after Start, so JobDone can run first; Remove then finds nothing and this
-				// line re-adds a finished job.
+				// Added before Start, so JobDone always finds the job it removes.
 				this.activeJobs[taskInfo.TaskID] = job;
 			}
 			finally
 			{
 				this.ExitWriteLock();
 			}
+			job.Start();
 		}
 
 		/// <summary>
