@@ -21,7 +21,7 @@ namespace Sync.Tests
 		{
 			get
 			{
-				var dir = new DirectoryInfo( AppDomain.CurrentDomain.BaseDirectory );
+				var dir = new DirectoryInfo( Path.GetDirectoryName( typeof( Server ).Assembly.Location ) );
 				while( !File.Exists( Path.Combine( dir.FullName, "CyviRel.sln" ) ) )
 					dir = dir.Parent;
 				return dir.FullName;
@@ -37,7 +37,7 @@ namespace Sync.Tests
 				var installDir = Path.Combine( Path.GetTempPath(), "cyvirel-sync-tests-" + Process.GetCurrentProcess().Id );
 				var target = Path.Combine( installDir, @"Bin\anycpu" );
 				Directory.CreateDirectory( target );
-				var output = new DirectoryInfo( AppDomain.CurrentDomain.BaseDirectory.TrimEnd( Path.DirectorySeparatorChar ) );
+				var output = new DirectoryInfo( Path.GetDirectoryName( typeof( Server ).Assembly.Location ) );
 				foreach( var part in new[] { "015_CyviRelSynchronizationLDAP", "023_CyviRelSynchronizationAzureAD", "031_CyviRelSynchronizationOkta" } )
 					foreach( var file in Directory.GetFiles( Path.Combine( Root, part, "bin", output.Parent.Name, output.Name ), "*.dll" ) )
 						File.Copy( file, Path.Combine( target, Path.GetFileName( file ) ), true );
