@@ -6,6 +6,7 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.SemanticIndexing;
 using CyviRel.ServerBackends.Client.Http;
 using CyviRel.ServerBackends.Llm.Client;
+using System.Collections.Generic;
 
 namespace CyviRel.Aino
 {
@@ -25,6 +26,14 @@ namespace CyviRel.Aino
 
         public ServiceMonitor ServiceMonitor { get; private set; }
 
+        /// <summary>
+        /// The vault extension methods the assistant's client calls.
+        /// </summary>
+        public AinoVaultExtensionMethods ExtensionMethods { get; private set; }
+
+        /// <inheritdoc />
+        public override IEnumerable<IService> Services => this.ExtensionMethods == null ? null : new IService[] { this.ExtensionMethods };
+
         protected override void CreateServices(IOperationContext operationContext)
         {
             var vault = this.ApplicationContext.PermanentVault;
@@ -42,6 +51,13 @@ namespace CyviRel.Aino
             // The Insights checks run only under the Insights licence feature, which is not held here.
             this.ServiceMonitor = new ServiceMonitor(this.LlmClient, vault, this.DashboardData, resolved, false);
             this.ServiceMonitor.Start(this.StopToken);
+
+            // The subscription service's client library is not at hand, so no quota client is
+            // given: the quota gate lets every request through and the statistics come from the
+            // language-model service.
+            var quotaGate = new QuotaGate(this.Configuration.UseNewRateLimiting, null, null, vaultGuid);
+            var rateLimitRouter = new RateLimitRouter(this.Configuration.UseNewRateLimiting, null, this.LlmClient, null, vaultGuid);
+            this.ExtensionMethods = new AinoVaultExtensionMethods(this.LlmClient, this.Configuration, this.DashboardData, quotaGate, rateLimitRouter, vault);
         }
     }
 }
