@@ -7,6 +7,7 @@ using CyviRel.Aino;
 using CyviRel.Aino.Chat;
 using CyviRel.Aino.Helpers;
 using CyviRel.Aino.Model.VaultExtensions;
+using CyviRel.Extensibility.Applications;
 using CyviRel.Host.Extensibility;
 using CyviRel.ServerBackends.Llm.Client.Chat;
 using MFilesAPI;
@@ -71,6 +72,27 @@ namespace CyviRel.Host.Aino
 			VaultConversationOperations.UpsertConversation( vault, new ConversationData { Title = Program.Rest } );
 			foreach( var conversation in VaultConversationOperations.GetConversationHistory( vault, 0, out var more ) )
 				Console.WriteLine( $"{conversation.Id}: {conversation.Title}" );
+		}
+
+		[Verb( "aino-call", "call a vault extension method of the assistant as its client does: METHOD [JSON input with the arguments \"0\", \"1\", ...]" )]
+		static void Call( string[] args )
+		{
+			// The server hands the client's call to the application's service that takes extension
+			// methods; an application that did not start has none.
+			var method = args.Length > 0 ? args[ 0 ] : "";
+			var target = application?.Services?.OfType<IExtensionMethodTarget>().FirstOrDefault();
+			if( target == null )
+			{
+				Refused( method );
+				return;
+			}
+			var operation = new HostOperationContext( vault );
+			if( !target.CheckExtensionMethodAccess( operation, "", method ) )
+			{
+				Console.WriteLine( method + " refused: access denied" );
+				return;
+			}
+			Console.WriteLine( target.ExecuteExtensionMethod( operation, "", method, Program.Rest.Substring( method.Length ).Trim() ) );
 		}
 	}
 }

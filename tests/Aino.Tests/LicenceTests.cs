@@ -24,6 +24,7 @@ namespace Aino.Tests
 			Assert.NotEqual(MFApplicationLicenseStatus.MFApplicationLicenseStatusValid, application.GetApplicationLicenseStatus());
 			Assert.Null(application.LlmClient);
 			Assert.Null(application.ServiceMonitor);
+			Assert.Null(application.Services);
 		}
 	}
 }
