@@ -40,7 +40,7 @@ namespace Microsoft.Graph
 		Task<HttpResponseMessage> SendAsync( HttpRequestMessage request );
 	}
 
-	/// <summary>Authenticates each request with the provider its builder attached, then sends it.</summary>
+	/// <summary>Authenticates each request with the provider its builder attached, then sends it; an unsuccessful status throws ServiceException.</summary>
 	public class HttpProvider : IHttpProvider
 	{
 		internal const string AuthenticationProperty = "Microsoft.Graph.AuthenticationProvider";
@@ -56,7 +56,13 @@ namespace Microsoft.Graph
 		{
 			if( request.Properties.TryGetValue( AuthenticationProperty, out var provider ) && provider is IAuthenticationProvider authentication )
 				await authentication.AuthenticateRequestAsync( request ).ConfigureAwait( false );
-			return await client.SendAsync( request ).ConfigureAwait( false );
+			var response = await client.SendAsync( request ).ConfigureAwait( false );
+			if( !response.IsSuccessStatusCode )
+			{
+				var text = response.Content == null ? "" : await response.Content.ReadAsStringAsync().ConfigureAwait( false );
+				throw new ServiceException( response.StatusCode, $"{request.Method} {request.RequestUri}: {(int)response.StatusCode} {text}" );
+			}
+			return response;
 		}
 	}
 

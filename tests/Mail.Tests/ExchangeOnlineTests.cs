@@ -182,6 +182,14 @@ namespace Mail.Tests
 		}
 
 		[Fact]
+		public void AMissingMessageIsReportedAsNotFound()
+		{
+			var source = Open( "Inbox", out _ );
+			var error = Assert.Throws<MailSourceException>( () => source.DownloadMessage( "test", "AAMkmsg999999", out _, out _, out _, out _ ) );
+			Assert.Contains( "Message not found", error.Message );
+		}
+
+		[Fact]
 		public void CallsFailAsTheCodeSaysWithoutASessionOrWithAWrongToken()
 		{
 			var json = MailSourceJson.Exchange( user + "/Inbox", ClientId, TenantId, null );
