@@ -302,7 +302,8 @@ namespace CyviRel.NewOutlook.VaultApplication
         /// <param name="job">The background job details.</param>
         [TaskProcessor(
             queueId: "NewOutlook.VaultApplication.SubscriptionValidation",
-            type: "ValidateSubscription"
+            type: "ValidateSubscription",
+            TransactionMode = TransactionMode.Unsafe
         )]
         public void ProcessSubscriptionsValidationTask(ITaskProcessingJob<TaskDirective> job)
         {
@@ -362,7 +363,8 @@ namespace CyviRel.NewOutlook.VaultApplication
 
         [TaskProcessor(
            queueId: "NewOutlook.VaultApplication.LifeCycleNotifications",
-           type: "LifeCycleNotifications"
+           type: "LifeCycleNotifications",
+           TransactionMode = TransactionMode.Unsafe
          )]
         public void ProcessLifeCycleNotificationsTask(ITaskProcessingJob<GenericTaskDirective<List<CustomLifeCycleNotification>>> job)
         {
@@ -408,7 +410,8 @@ namespace CyviRel.NewOutlook.VaultApplication
 
         [TaskProcessor(
             queueId: NotificationHandlingQueueId,
-            type: NotificationHandlingTaskType
+            type: NotificationHandlingTaskType,
+            TransactionMode = TransactionMode.Unsafe
         )]
         public void ProcessLifeCycleNotificationTask(ITaskProcessingJob<GenericTaskDirective<TaskProcessorNotification>> job)
         {
@@ -445,7 +448,8 @@ namespace CyviRel.NewOutlook.VaultApplication
 
         [TaskProcessor(
            queueId: "NewOutlook.VaultApplication.MessageNotifications",
-           type: "MessageNotifications"
+           type: "MessageNotifications",
+           TransactionMode = TransactionMode.Unsafe
          )]
         public void ProcessMessageNotificationsTask(ITaskProcessingJob<GenericTaskDirective<List<CustomMessageNotification>>> job)
         {
@@ -560,7 +564,8 @@ namespace CyviRel.NewOutlook.VaultApplication
 
         [TaskProcessor(
             queueId: MessageSavingQueueId,
-            type: MessageSavingTaskType
+            type: MessageSavingTaskType,
+            TransactionMode = TransactionMode.Unsafe
         )]
         private void ProcessMessageSavingTask(ITaskProcessingJob<GenericTaskDirective<NewMessage>> job)
         {

@@ -189,7 +189,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return propertyValueBuilder;
         }
 
-        [TaskProcessor(ConversationHandlingQueueId, ConversationHandlingTaskType)]
+        [TaskProcessor(ConversationHandlingQueueId, ConversationHandlingTaskType, TransactionMode = TransactionMode.Unsafe)]
         public void ConversationHandlingBackgroundOperation(ITaskProcessingJob<TaskDirective> job)
         {
             Logger.Info($"Start conversation saving handling task.");
@@ -218,7 +218,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [TaskProcessor(ConversationSavingQueueId, ConversationSavingTaskType)]
+        [TaskProcessor(ConversationSavingQueueId, ConversationSavingTaskType, TransactionMode = TransactionMode.Unsafe)]
         public async void ConversationSavingTask (ITaskProcessingJob<GenericTaskDirective<ConversationMessage>> job)
         {
             try
