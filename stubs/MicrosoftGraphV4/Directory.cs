@@ -1,7 +1,7 @@
 // Stand-in for the version 4 Microsoft Graph client library: the directory part the SharePoint
 // connector calls (directory objects, group members and owners, directory role members, the HTTP
 // client factory with its authentication handler, service errors), and behind it an in-memory
-// Azure AD directory (AzureADDirectory) that answers the REST calls.
+// Azure AD directory (AzureADDirectory) that answers the REST calls, groups found by mail too.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,6 +34,9 @@ namespace Microsoft.Graph
 	{
 		[JsonPropertyName( "mail" )]
 		public string Mail { get; set; }
+
+		[JsonPropertyName( "groupTypes" )]
+		public List<string> GroupTypes { get; set; } = new List<string>();
 	}
 
 	public class DirectoryRole : DirectoryObject
@@ -207,6 +210,11 @@ namespace Microsoft.Graph
 			var parts = request.RequestUri.AbsolutePath.Split( new[] { '/' }, StringSplitOptions.RemoveEmptyEntries ).Skip( 1 ).Select( Uri.UnescapeDataString ).ToArray();
 			lock( AzureADDirectory.Objects )
 			{
+				// groups?$filter=mail eq '...': the groups with that address.
+				var filter = System.Text.RegularExpressions.Regex.Match( Uri.UnescapeDataString( request.RequestUri.Query ), @"\$filter=mail eq '((?:[^']|'')*)'(&|$)" );
+				if( parts.Length == 1 && parts[ 0 ] == "groups" && filter.Success )
+					return Task.FromResult( Answer( HttpStatusCode.OK, new Dictionary<string, object> { { "value", AzureADDirectory.Objects.Values.OfType<Group>()
+						.Where( g => string.Equals( g.Mail, filter.Groups[ 1 ].Value.Replace( "''", "'" ), StringComparison.OrdinalIgnoreCase ) ).Select( Describe ).ToList() } } ) );
 				if( parts.Length >= 2 && AzureADDirectory.Objects.TryGetValue( parts[ 1 ], out var found ) )
 				{
 					if( parts.Length == 2 )
@@ -219,11 +227,21 @@ namespace Microsoft.Graph
 			return Task.FromResult( Answer( HttpStatusCode.NotFound, new { error = new { code = "Request_ResourceNotFound", message = "Resource does not exist." } } ) );
 		}
 
-		static Dictionary<string, object> Describe( DirectoryObject o ) => new Dictionary<string, object>
+		static Dictionary<string, object> Describe( DirectoryObject o )
 		{
-			{ "@odata.type", o is User ? "#microsoft.graph.user" : o is Group ? "#microsoft.graph.group" : "#microsoft.graph.directoryRole" },
-			{ "id", o.Id }, { "displayName", o.DisplayName }, { "mail", ( o as User )?.Mail ?? ( o as Group )?.Mail }
-		};
+			var described = new Dictionary<string, object>
+			{
+				{ "@odata.type", o is User ? "#microsoft.graph.user" : o is Group ? "#microsoft.graph.group" : "#microsoft.graph.directoryRole" },
+				{ "id", o.Id }, { "displayName", o.DisplayName }, { "mail", ( o as User )?.Mail ?? ( o as Group )?.Mail }
+			};
+			// A group with an address is mail-enabled.
+			if( o is Group group )
+			{
+				described[ "mailEnabled" ] = group.Mail != null;
+				described[ "groupTypes" ] = group.GroupTypes;
+			}
+			return described;
+		}
 
 		static HttpResponseMessage Answer( HttpStatusCode status, object body ) =>
 			new HttpResponseMessage( status ) { Content = new StringContent( JsonSerializer.Serialize( body ), Encoding.UTF8, "application/json" ) };

@@ -1,5 +1,7 @@
 // Stand-in for Exchange Online behind Microsoft Graph: in-memory mailboxes (folders, messages kept
-// as MIME, open extensions, attachments) served as Graph REST calls by an HttpMessageHandler.
+// as MIME, open extensions, attachments, categories and single-value extended properties) and
+// change-notification subscriptions, served as Graph REST calls by an HttpMessageHandler; the
+// directory calls (groups and their members) go on to the in-memory directory of Directory.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +25,46 @@ namespace GraphMailStandIn
 		public DateTimeOffset Received { get; internal set; }
 		public MimeMessage Mime { get; internal set; }
 		public Dictionary<string, string> Extensions { get; } = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
+		public List<string> Categories { get; } = new List<string>();
+		public Dictionary<string, string> ExtendedProperties { get; } = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
+
+		private byte[] conversationIndex;
+
+		/// <summary>The Outlook conversation index: the message's Thread-Index, else a new one (6 bytes of time, the conversation GUID), as Exchange gives every message one.</summary>
+		public byte[] ConversationIndex
+		{
+			get
+			{
+				if( conversationIndex == null )
+				{
+					try
+					{
+						conversationIndex = Convert.FromBase64String( Mime.Headers[ "Thread-Index" ]?.Trim() ?? "" );
+					}
+					catch( FormatException )
+					{
+					}
+					if( conversationIndex == null || conversationIndex.Length < 22 )
+						conversationIndex = BitConverter.GetBytes( Received.UtcTicks ).Take( 6 ).Concat( Guid.NewGuid().ToByteArray() ).ToArray();
+				}
+				return conversationIndex;
+			}
+		}
+
+		/// <summary>The conversation of the message: the same for every message whose index has the same root (its first 22 bytes).</summary>
+		public string ConversationId => "AAQk" + Convert.ToBase64String( ConversationIndex.Take( 22 ).ToArray() );
+	}
+
+	/// <summary>A change-notification subscription.</summary>
+	public class StoredSubscription
+	{
+		public string Id { get; internal set; }
+		public string Resource { get; internal set; }
+		public string ChangeType { get; internal set; }
+		public string NotificationUrl { get; internal set; }
+		public string LifecycleNotificationUrl { get; internal set; }
+		public string ClientState { get; internal set; }
+		public DateTimeOffset ExpirationDateTime { get; internal set; }
 	}
 
 	public class Mailbox
@@ -135,6 +177,22 @@ namespace GraphMailStandIn
 			lock( Mailboxes )
 				return Mailboxes.TryGetValue( user, out var m ) ? m : null;
 		}
+
+		internal static readonly Dictionary<string, StoredSubscription> Subscriptions = new Dictionary<string, StoredSubscription>( StringComparer.OrdinalIgnoreCase );
+
+		/// <summary>The subscription with the id, or null when there is none (it expired or was removed).</summary>
+		public static StoredSubscription Subscription( string id )
+		{
+			lock( Subscriptions )
+				return Subscriptions.TryGetValue( id, out var s ) ? s : null;
+		}
+
+		/// <summary>Ends a subscription, as Exchange does when it expires or is removed.</summary>
+		public static void RemoveSubscription( string id )
+		{
+			lock( Subscriptions )
+				Subscriptions.Remove( id );
+		}
 	}
 
 	/// <summary>Serves the Graph REST calls of the mail-source plug-in from the in-memory mailboxes.</summary>
@@ -150,11 +208,14 @@ namespace GraphMailStandIn
 				return Error( HttpStatusCode.Unauthorized, "InvalidAuthenticationToken" );
 			var body = request.Content == null ? null : await request.Content.ReadAsStringAsync().ConfigureAwait( false );
 			var path = request.RequestUri.AbsolutePath;
+			var query = ParseQuery( request.RequestUri.Query );
+			var subscriptions = path.IndexOf( "/subscriptions", StringComparison.Ordinal );
+			if( subscriptions >= 0 )
+				return Subscriptions( request.Method, path.Substring( subscriptions + 14 ).Trim( '/' ), body );
 			var marker = path.IndexOf( "/users/", StringComparison.Ordinal );
 			if( marker < 0 )
-				return Error( HttpStatusCode.BadRequest, "BadRequest" );
+				return await new HttpMessageInvoker( new AzureADDirectoryHandler() ).SendAsync( request, cancellationToken ).ConfigureAwait( false );
 			var segments = path.Substring( marker + 7 ).Split( '/' ).Select( Uri.UnescapeDataString ).ToArray();
-			var query = ParseQuery( request.RequestUri.Query );
 			var mailbox = ExchangeOnline.Find( segments[ 0 ] );
 			if( mailbox == null )
 				return Error( HttpStatusCode.NotFound, "ErrorInvalidUser" );
@@ -180,10 +241,11 @@ namespace GraphMailStandIn
 					return Page( mailbox.Folders.Where( f => f.ParentFolderId == folder.Id ).Select( f => FolderJson( mailbox, f ) ), query, "id" );
 				if( s.Length == 3 && s[ 2 ] == "messages" )
 				{
-					var messages = mailbox.Messages.Where( m => m.FolderId == folder.Id ).OrderBy( m => m.Received ).Select( m => MessageJson( m ) );
-					return Page( messages, query, "id" );
+					return Messages( mailbox.Messages.Where( m => m.FolderId == folder.Id ), query );
 				}
 			}
+			if( s.Length == 1 && s[ 0 ] == "messages" && method == HttpMethod.Get )
+				return Messages( mailbox.Messages, query );
 			if( s.Length >= 2 && s[ 0 ] == "messages" )
 			{
 				var message = mailbox.Messages.FirstOrDefault( m => m.Id == s[ 1 ] );
@@ -194,8 +256,10 @@ namespace GraphMailStandIn
 					mailbox.Messages.Remove( message );
 					return new HttpResponseMessage( HttpStatusCode.NoContent );
 				}
+				if( s.Length == 2 && method.Method == "PATCH" )
+					return Patch( message, body, query );
 				if( s.Length == 2 )
-					return Json( MessageJson( message ) );
+					return Json( MessageJson( message, query ) );
 				if( s.Length == 3 && s[ 2 ] == "$value" )
 				{
 					var mime = new MemoryStream();
@@ -301,14 +365,118 @@ namespace GraphMailStandIn
 			};
 		}
 
-		private static Dictionary<string, object> MessageJson( StoredMessage m )
+		private static Dictionary<string, object> MessageJson( StoredMessage m, Dictionary<string, string> query = null )
 		{
-			return new Dictionary<string, object>
+			object Address( MailboxAddress a ) => new Dictionary<string, object> { { "emailAddress", new Dictionary<string, string> { { "name", a.Name }, { "address", a.Address } } } };
+			var json = new Dictionary<string, object>
 			{
 				{ "id", m.Id }, { "subject", m.Mime.Subject }, { "receivedDateTime", m.Received.ToString( "o" ) },
-				{ "hasAttachments", m.Mime.Attachments.Any() }
+				{ "hasAttachments", m.Mime.Attachments.Any() }, { "internetMessageId", "<" + m.Mime.MessageId + ">" },
+				{ "conversationId", m.ConversationId }, { "conversationIndex", Convert.ToBase64String( m.ConversationIndex ) },
+				{ "from", m.Mime.From.Mailboxes.Select( Address ).FirstOrDefault() }, { "toRecipients", m.Mime.To.Mailboxes.Select( Address ).ToList() },
+				{ "ccRecipients", m.Mime.Cc.Mailboxes.Select( Address ).ToList() }, { "bccRecipients", m.Mime.Bcc.Mailboxes.Select( Address ).ToList() },
+				{ "categories", m.Categories.ToList() }
 			};
+			// $expand=singleValueExtendedProperties($filter=id eq '...') adds the extended properties the filter names.
+			var expand = query != null && query.TryGetValue( "$expand", out var e ) ? System.Text.RegularExpressions.Regex.Match( e, @"singleValueExtendedProperties\(\$filter=id eq '((?:[^']|'')*)'\)" ) : null;
+			if( expand != null && expand.Success )
+				json[ "singleValueExtendedProperties" ] = m.ExtendedProperties.Where( p => string.Equals( p.Key, expand.Groups[ 1 ].Value.Replace( "''", "'" ), StringComparison.OrdinalIgnoreCase ) )
+					.Select( p => new Dictionary<string, string> { { "id", p.Key }, { "value", p.Value } } ).ToList();
+			return json;
 		}
+
+		/// <summary>The messages a $filter selects: by internet message id, or by a single-value extended property and its value.</summary>
+		private static HttpResponseMessage Messages( IEnumerable<StoredMessage> messages, Dictionary<string, string> query )
+		{
+			if( query.TryGetValue( "$filter", out var filter ) )
+			{
+				var byId = System.Text.RegularExpressions.Regex.Match( filter, @"^internetMessageId eq '((?:[^']|'')*)'$" );
+				var byProperty = System.Text.RegularExpressions.Regex.Match( filter, @"^singleValueExtendedProperties/Any\((\w+): \1/id eq '((?:[^']|'')*)' and \1/value eq '((?:[^']|'')*)'\)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase );
+				if( byId.Success )
+					messages = messages.Where( m => "<" + m.Mime.MessageId + ">" == byId.Groups[ 1 ].Value.Replace( "''", "'" ) );
+				else if( byProperty.Success )
+					messages = messages.Where( m => m.ExtendedProperties.TryGetValue( byProperty.Groups[ 2 ].Value.Replace( "''", "'" ), out var v ) && v == byProperty.Groups[ 3 ].Value.Replace( "''", "'" ) );
+				else
+					return Error( HttpStatusCode.BadRequest, "ErrorInvalidUrlQueryFilter" );
+			}
+			return Page( messages.OrderBy( m => m.Received ).Select( m => MessageJson( m, query ) ), query, "id" );
+		}
+
+		/// <summary>Sets the categories and single-value extended properties the body names (a null value removes one); answers the message.</summary>
+		private static HttpResponseMessage Patch( StoredMessage message, string body, Dictionary<string, string> query )
+		{
+			using( var document = JsonDocument.Parse( body ) )
+			{
+				if( document.RootElement.TryGetProperty( "categories", out var categories ) )
+				{
+					message.Categories.Clear();
+					message.Categories.AddRange( categories.EnumerateArray().Select( c => c.GetString() ) );
+				}
+				if( document.RootElement.TryGetProperty( "singleValueExtendedProperties", out var properties ) )
+				{
+					foreach( var p in properties.EnumerateArray() )
+					{
+						var id = p.GetProperty( "id" ).GetString();
+						if( p.TryGetProperty( "value", out var v ) && v.ValueKind == JsonValueKind.String )
+							message.ExtendedProperties[ id ] = v.GetString();
+						else
+							message.ExtendedProperties.Remove( id );
+					}
+				}
+			}
+			return Json( MessageJson( message, query ) );
+		}
+
+		/// <summary>Creates (for a resource of an existing mailbox and an expiration in the future), reads, renews and deletes subscriptions.</summary>
+		private static HttpResponseMessage Subscriptions( HttpMethod method, string id, string body )
+		{
+			lock( ExchangeOnline.Subscriptions )
+			{
+				if( id.Length == 0 && method == HttpMethod.Post )
+				{
+					using( var document = JsonDocument.Parse( body ) )
+					{
+						var root = document.RootElement;
+						string Text( string name ) => root.TryGetProperty( name, out var v ) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+						var resource = System.Text.RegularExpressions.Regex.Match( Text( "resource" ) ?? "", @"^/?users/([^/]+)/", System.Text.RegularExpressions.RegexOptions.IgnoreCase );
+						if( Text( "changeType" ) == null || Text( "notificationUrl" ) == null || !DateTimeOffset.TryParse( Text( "expirationDateTime" ), out var expires ) || expires <= DateTimeOffset.UtcNow )
+							return Error( HttpStatusCode.BadRequest, "InvalidRequest" );
+						if( !resource.Success || ExchangeOnline.Find( resource.Groups[ 1 ].Value ) == null )
+							return Error( HttpStatusCode.NotFound, "ResourceNotFound" );
+						var created = new StoredSubscription
+						{
+							Id = Guid.NewGuid().ToString(), Resource = Text( "resource" ), ChangeType = Text( "changeType" ), NotificationUrl = Text( "notificationUrl" ),
+							LifecycleNotificationUrl = Text( "lifecycleNotificationUrl" ), ClientState = Text( "clientState" ), ExpirationDateTime = expires
+						};
+						ExchangeOnline.Subscriptions[ created.Id ] = created;
+						return Json( SubscriptionJson( created ), HttpStatusCode.Created );
+					}
+				}
+				if( !ExchangeOnline.Subscriptions.TryGetValue( id, out var subscription ) )
+					return Error( HttpStatusCode.NotFound, "ResourceNotFound" );
+				if( method == HttpMethod.Delete )
+				{
+					ExchangeOnline.Subscriptions.Remove( id );
+					return new HttpResponseMessage( HttpStatusCode.NoContent );
+				}
+				if( method.Method == "PATCH" )
+				{
+					using( var document = JsonDocument.Parse( body ) )
+					{
+						if( !DateTimeOffset.TryParse( document.RootElement.GetProperty( "expirationDateTime" ).GetString(), out var expires ) || expires <= DateTimeOffset.UtcNow )
+							return Error( HttpStatusCode.BadRequest, "InvalidRequest" );
+						subscription.ExpirationDateTime = expires;
+					}
+				}
+				return Json( SubscriptionJson( subscription ) );
+			}
+		}
+
+		private static Dictionary<string, object> SubscriptionJson( StoredSubscription s ) => new Dictionary<string, object>
+		{
+			{ "id", s.Id }, { "resource", s.Resource }, { "changeType", s.ChangeType }, { "notificationUrl", s.NotificationUrl },
+			{ "lifecycleNotificationUrl", s.LifecycleNotificationUrl }, { "clientState", s.ClientState }, { "expirationDateTime", s.ExpirationDateTime.ToString( "o" ) }
+		};
 
 		/// <summary>One page of a collection ($skip, $top, $select as asked), with a next link when more remain.</summary>
 		private static HttpResponseMessage Page( IEnumerable<object> items, Dictionary<string, string> query, string always )

@@ -66,6 +66,19 @@ namespace Outlook.Tests
 		}
 
 		[Fact]
+		public void AddInSettingsCommand_WritesTheAddInSettingsOfTheOutlookAddInAgain()
+		{
+			AvsHelper.RemoveAddInSettings( Vault.NamedValueStorageOperations );
+			Assert.Empty( AddInSettings() );
+
+			Admin( "cmdAddAvsAddInSettings" );
+
+			var setting = AddInSettings().Single();
+			Assert.Equal( AvsHelper.OutlookCorsUrl, (string)setting[ "CrossOriginAccess" ] );
+			Assert.Equal( AvsHelper.OutlookCorsUrl, (string)setting[ "AllowedCrossFrameSites" ] );
+		}
+
+		[Fact]
 		public void WithoutLicence_TheRequestsOfTheOutlookAddInAreRefused()
 		{
 			Assert.Equal( 0u, Vault.DoesLicenseHaveFeature( 1024 ) );
@@ -117,9 +130,11 @@ namespace Outlook.Tests
 		[Fact]
 		public void Validation_ReportsAConfigurationWithoutTenant()
 		{
-			var findings = Admin( "Validate", @"{""tenantId"":"" ""}" );
+			Admin( "SaveConfiguration", @"{""tenantId"":"" ""}" );
+			Assert.Contains( "Tenant id is invalid.", Admin( "Validate" ) );
 
-			Assert.Contains( "Tenant id is invalid.", findings );
+			Admin( "SaveConfiguration", @"{""tenantId"":""contoso-tenant""}" );
+			Assert.DoesNotContain( "Tenant id is invalid.", Admin( "Validate" ) );
 		}
 
 		[Fact]
