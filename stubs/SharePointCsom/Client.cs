@@ -54,6 +54,7 @@ namespace Microsoft.SharePoint.Client
 			this.ExecutingWebRequest?.Invoke( this, new WebRequestEventArgs( executor ) );
 			var batch = this.Pending.ToList();
 			this.Pending.Clear();
+			( this as ClientContext )?.SignIn();
 			executor.StatusCode = HttpStatusCode.OK;
 			foreach( var change in batch )
 				change();
@@ -78,6 +79,17 @@ namespace Microsoft.SharePoint.Client
 
 		public Web Web { get; }
 		public Site Site { get; }
+
+		/// <summary>Signs the query's sender in: the credentials must name a user of the site with the right password, who then becomes the current user.</summary>
+		internal void SignIn()
+		{
+			var credentials = this.Credentials as SharePointOnlineCredentials
+				?? throw new WebException( "The remote server returned an error: (401) Unauthorized.", WebExceptionStatus.ProtocolError );
+			var user = this.Site.Principals.OfType<User>().FirstOrDefault( u => u.LoginName.Split( '|' ).Last().Equals( credentials.UserName, StringComparison.OrdinalIgnoreCase ) );
+			if( user?.Password == null || user.Password != credentials.GetCredential( null, null ).Password )
+				throw new IdcrlException( "The sign-in name or password does not match one in the Microsoft account system." );
+			this.Site.CurrentLogin = user.LoginName;
+		}
 	}
 
 	public enum ClientAuthenticationMode { Default, FormsAuthentication, Anonymous }

@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 
 namespace Microsoft.SharePoint.Client
 {
@@ -12,6 +15,45 @@ namespace Microsoft.SharePoint.Client
 	public static class Tenant
 	{
 		static readonly List<Site> sites = new List<Site>();
+
+		/// <summary>The tenant's realm (its directory's ID), which its sites name when a request brings no token.</summary>
+		public static Guid Realm { get; } = Guid.NewGuid();
+
+		/// <summary>
+		/// Answers for the tenant's sites on 127.0.0.1 (a free port) until disposed: a site's client service, asked
+		/// with an empty bearer token, refuses with 401 and names the realm; anything else is not found.
+		/// </summary>
+		public static IDisposable Listen( out string baseUrl )
+		{
+			var probe = new TcpListener( IPAddress.Loopback, 0 );
+			probe.Start();
+			var port = ( (IPEndPoint)probe.LocalEndpoint ).Port;
+			probe.Stop();
+			baseUrl = $"http://127.0.0.1:{port}";
+			var listener = new HttpListener();
+			listener.Prefixes.Add( baseUrl + "/" );
+			listener.Start();
+			var root = baseUrl;
+			Task.Run( async () =>
+			{
+				while( listener.IsListening )
+				{
+					HttpListenerContext context;
+					try { context = await listener.GetContextAsync(); }
+					catch { return; }
+					var url = root + context.Request.Url.AbsolutePath;
+					if( url.EndsWith( "/_vti_bin/client.svc" ) && FindSite( url.Substring( 0, url.Length - "/_vti_bin/client.svc".Length ) ) != null )
+					{
+						context.Response.AddHeader( "WWW-Authenticate", $"Bearer realm=\"{Realm}\",client_id=\"00000003-0000-0ff1-ce00-000000000000\"" );
+						context.Response.StatusCode = 401;
+					}
+					else
+						context.Response.StatusCode = 404;
+					context.Response.Close();
+				}
+			} );
+			return listener;
+		}
 
 		public static Site AddSite( string url, string title, User owner )
 		{
@@ -393,7 +435,7 @@ namespace Microsoft.SharePoint.Client
 		public Dictionary<string, object> FieldValues => new Dictionary<string, object>
 		{
 			{ "ID", this.Id }, { "Title", this.DisplayName }, { "FileLeafRef", this.File?.Name ?? this.Folder?.Name },
-			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
+			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "FileDirRef", ( this.File?.Folder ?? this.Folder?.ParentFolder )?.ServerRelativeUrl }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
 			{ "Created", this.File?.TimeCreated ?? this.Folder?.TimeCreated }, { "UniqueId", this.File?.UniqueId ?? this.Folder?.UniqueId }
 		};
 		public object this[ string fieldName ]
@@ -722,6 +764,8 @@ namespace Microsoft.SharePoint.Client
 
 		internal readonly List<Group> GroupsList = new List<Group>();
 		public string Email { get; }
+		/// <summary>The password the user signs in with (none: the user cannot sign in).</summary>
+		public string Password { get; set; }
 		public bool IsSiteAdmin { get; set; }
 		public UserIdInfo AadObjectId { get; set; }
 		public GroupCollection Groups => new GroupCollection( this.GroupsList );

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using CyviRel.Extensibility.Applications;
+using CyviRel.Extensibility.Authentication;
+using CyviRel.Extensibility.ExternalRepositories;
+using CyviRel.Extensibility.ExternalRepositories.Exceptions;
+using CyviRel.Extensibility.Hosting.ExternalRepositories;
+using CyviRel.Host.Extensibility;
+using MFilesAPI;
+using Mfiles.SharePoint.Connector.Online;
+using Mfiles.SharePoint.Connector.Online.ExceptionHandling;
+using Microsoft.SharePoint.Client;
+using Xunit;
+using File = System.IO.File;
+
+namespace SharePoint.Tests
+{
+	/// <summary>
+	/// The connector application (060) behind its licence check: its connector service, created as
+	/// its CreateServices creates it, saves a connection to a team site of the in-memory tenant; the
+	/// connection opens sessions as the signed-in site user and crawls the site.
+	/// </summary>
+	public class ConnectorTests : IDisposable
+	{
+		const string Readme = "__ROOT__/Shared Documents/readme.txt|__ROOT__|O";
+
+		readonly string root = Path.Combine( Path.GetTempPath(), "sp-conn-" + Guid.NewGuid().ToString( "N" ) );
+		readonly Vault vault = HostVault.Create();
+		readonly IDisposable tenant;
+		readonly string siteUrl;
+		readonly Site site;
+		readonly RepositoryConnectionFactory service;
+
+		IOperationContext Operation => new HostOperationContext( this.vault );
+
+		public ConnectorTests()
+		{
+			this.tenant = Tenant.Listen( out var baseUrl );
+			this.siteUrl = baseUrl + "/sites/team";
+			var alice = new User( "i:0#.f|membership|alice@contoso.com", "Alice", "alice@contoso.com" ) { Password = "Alice-pw1" };
+			this.site = Tenant.AddSite( this.siteUrl, "Team Site", alice );
+			var bob = this.site.AddUser( new User( "i:0#.f|membership|bob@contoso.com", "Bob", "bob@contoso.com" ) { Password = "Bob-pw1" } );
+			var members = this.site.AddGroup( "Team Members", alice, bob );
+			this.site.RootWeb.RoleAssignments.Add( members, this.site.RootWeb.RoleDefinitions.GetByName( "Contribute" ) );
+			var documents = this.site.RootWeb.AddLibrary( "Shared Documents", "Documents" ).RootFolder;
+			documents.AddFile( "readme.txt", Encoding.UTF8.GetBytes( "Welcome to the team site." ) );
+			documents.AddFolder( "Reports" ).AddFile( "q1.txt", Encoding.UTF8.GetBytes( "First quarter: 42 units." ) );
+			this.site.RootWeb.AddWeb( "projects", "Projects" ).AddLibrary( "Documents", "Project Documents" ).RootFolder.AddFile( "plan.txt", Encoding.UTF8.GetBytes( "Plan" ) );
+
+			// The application refuses to run without a licence; its service is created behind the check.
+			var app = new Application();
+			app.Initialize( this.Operation, new HostApplicationContext( this.vault, Guid.NewGuid(), "SharePoint", null, Path.Combine( this.root, "Server", "Vaults", "Sample", "Apps" ) ) );
+			this.service = new RepositoryConnectionFactory( this.Operation, app );
+			this.service.RegisterToConfigurationsEditor( this.Operation );
+		}
+
+		public void Dispose()
+		{
+			this.tenant.Dispose();
+			if( Directory.Exists( this.root ) )
+				Directory.Delete( this.root, true );
+		}
+
+		string Method( string method, string instance, string input = "{}" ) => this.service.ExecuteExtensionMethod( this.Operation, instance, method, input );
+
+		/// <summary>Saves a connection to the team site as the administrator does: add it, load the default configuration, set the location.</summary>
+		void Save( string instance = "team" )
+		{
+			this.Method( "AddConfiguration", instance );
+			var configuration = this.service.GetDefaultConfigurationString( this.Operation, null ).Replace( "\"customConfiguration\": {", "\"customConfiguration\": {\"Location\": \"" + this.siteUrl + "\"," );
+			this.Method( "SaveConfiguration", instance, Newtonsoft.Json.JsonConvert.SerializeObject( new { text = configuration } ) );
+		}
+
+		ExceptionHandlingRepositorySession Open( string user = "alice@contoso.com", string password = "Alice-pw1" )
+		{
+			this.Save();
+			var connection = this.service.CreateRepositoryConnection( this.Operation, "team" );
+			return (ExceptionHandlingRepositorySession)connection.Open( SignIn( user, password ) );
+		}
+
+		static RepositorySessionInformation SignIn( string user, string password ) =>
+			new HostSessionInformation( new AuthenticationData( "SharePoint Basic",
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ), AuthenticationReason.Default, 1 );
+
+		static HostObjectVersionDataRequest ObjectRequest()
+		{
+			var request = new HostObjectVersionDataRequest( null, new List<string>(), new List<string>() );
+			request.SetLocationRequest( RequestPartUsage.Required );
+			return request;
+		}
+
+		static ObjectVersionIdentity Latest( string id ) => CyviRel.Extensibility.ExternalRepositories.Latest.ObjectVersionIdentity( "Document", id );
+
+		static string Download( IRepositorySession session, string id ) =>
+			new StreamReader( session.DownloadFile( Latest( id ), new FileVersionIdentity( id ), null ).Content ).ReadToEnd();
+
+		[Fact]
+		public void ANewConnectionIsSavedWithItsLocation()
+		{
+			this.Save();
+			Assert.Contains( "team", this.service.GetRepositoryConnectionIds( this.Operation, true ) );
+			Assert.Contains( this.siteUrl, this.Method( "GetConfiguration", "team" ) );
+		}
+
+		[Fact]
+		public void AWrongPasswordIsRefused()
+		{
+			Assert.ThrowsAny<AuthenticationFailedException>( () => this.Open( password: "wrong" ).Ping() );
+		}
+
+		[Fact]
+		public void BrowsingListsSubsitesLibrariesFoldersAndFiles()
+		{
+			var session = this.Open();
+			var rootFolder = session.GetFolderContents( new FolderIdentity( "__ROOT__|__ROOT__|F" ), null, ObjectRequest(), new HostFolderDataRequest( null ) );
+			Assert.Equal( new[] { "Projects", "Documents" }, rootFolder.Folders.Select( f => f.FolderInfo.Name ) );
+			var library = session.GetFolderContents( new FolderIdentity( "__ROOT__/Shared Documents|__ROOT__|F" ), null, ObjectRequest(), new HostFolderDataRequest( null ) );
+			Assert.Equal( "Reports", library.Folders.Single().FolderInfo.Name );
+			Assert.Equal( Readme, library.Objects.Single().Identity.Id );
+			Assert.Equal( "Documents", library.Objects.Single().Location.Name );
+		}
+
+		[Fact]
+		public void ReadingGivesTheObjectDataAndTheFile()
+		{
+			var session = this.Open( "bob@contoso.com", "Bob-pw1" );
+			var responses = session.GetObjectData( new[] { Latest( Readme ), Latest( "__ROOT__/Shared Documents/gone.txt|__ROOT__|O" ) }, ObjectRequest() ).ToList();
+			Assert.Equal( "readme.txt", responses[ 0 ].Result.ObjectVersionInfo.Files.Single().Name );
+			Assert.False( responses[ 1 ].Successful );
+			Assert.Equal( "Welcome to the team site.", Download( session, Readme ) );
+		}
+
+		[Fact]
+		public void WritingANewFileAddsItToTheLibrary()
+		{
+			var session = this.Open();
+			var notes = "__ROOT__/Shared Documents/notes.txt|__ROOT__|O";
+			session.UploadFile( Latest( notes ), new FileVersionIdentity( notes ), new MemoryStream( Encoding.UTF8.GetBytes( "New notes." ) ) );
+			Assert.Equal( "New notes.", Download( session, notes ) );
+		}
+
+		[Fact]
+		public void CheckOutUploadAndCheckInMakeANewVersionAsTheSignedInUser()
+		{
+			var session = this.Open( "bob@contoso.com", "Bob-pw1" );
+			Assert.Null( session.CheckOut( new[] { Latest( Readme ) }, true, null ).Exception );
+			Assert.Equal( "Bob", this.site.RootWeb.GetFileByServerRelativeUrl( "/sites/team/Shared Documents/readme.txt" ).CheckedOutByUser.Title );
+			session.UploadFile( Latest( Readme ), new FileVersionIdentity( Readme ), new MemoryStream( Encoding.UTF8.GetBytes( "Edited." ) ) );
+			Assert.Null( session.CheckIn( new[] { Latest( Readme ) }, true, null ).Exception );
+			Assert.Equal( "Edited.", Download( session, Readme ) );
+		}
+
+		ICustomCrawling Crawling()
+		{
+			this.Save();
+			return (ICustomCrawling)this.service.CreateRepositoryConnection( this.Operation, "team" );
+		}
+
+		static List<string> Crawl( ICrawler crawler )
+		{
+			var found = new List<string>();
+			do
+				found.AddRange( crawler.GetNextBatch( 100 ).NewAndModifiedObjects.Select( o => o.Id ) );
+			while( crawler.HasMoreObjects );
+			return found;
+		}
+
+		[Fact]
+		public void AFullCrawlFindsEveryFileOfTheSite()
+		{
+			var crawler = this.Crawling().CreateFullCrawler( SignIn( "alice@contoso.com", "Alice-pw1" ) );
+			crawler.MoveToFirstPosition();
+			Assert.Equal( new[] { "__ROOT__/Shared Documents/Reports/q1.txt|__ROOT__|O", Readme, "__ROOT__/projects/Documents/plan.txt|__ROOT__/projects|O" },
+				Crawl( crawler ).OrderBy( id => id ) );
+		}
+
+		[Fact]
+		public void ADeltaCrawlFindsWhatChangedSinceItsPosition()
+		{
+			var crawler = this.Crawling().CreateDeltaCrawler( SignIn( "alice@contoso.com", "Alice-pw1" ) );
+			crawler.MoveToLatestPosition();
+			this.site.RootWeb.GetFolderByServerRelativeUrl( "/sites/team/Shared Documents/Reports" ).AddFile( "q2.txt", Encoding.UTF8.GetBytes( "Second quarter." ) );
+			Assert.Equal( new[] { "__ROOT__/Shared Documents/Reports/q2.txt|__ROOT__|O" }, Crawl( crawler ) );
+		}
+	}
+}
