@@ -20,40 +20,10 @@ namespace Microsoft.SharePoint.Client
 		public static Guid Realm { get; } = Guid.NewGuid();
 
 		/// <summary>
-		/// Answers for the tenant's sites on 127.0.0.1 (a free port) until disposed: a site's client service, asked
-		/// with an empty bearer token, refuses with 401 and names the realm; anything else is not found.
+		/// Starts the tenant's web front on 127.0.0.1 (a free port): requests for hosts of the tenant's domain reach it
+		/// through the returned proxy, which the caller makes the process's default.
 		/// </summary>
-		public static IDisposable Listen( out string baseUrl )
-		{
-			var probe = new TcpListener( IPAddress.Loopback, 0 );
-			probe.Start();
-			var port = ( (IPEndPoint)probe.LocalEndpoint ).Port;
-			probe.Stop();
-			baseUrl = $"http://127.0.0.1:{port}";
-			var listener = new HttpListener();
-			listener.Prefixes.Add( baseUrl + "/" );
-			listener.Start();
-			var root = baseUrl;
-			Task.Run( async () =>
-			{
-				while( listener.IsListening )
-				{
-					HttpListenerContext context;
-					try { context = await listener.GetContextAsync(); }
-					catch { return; }
-					var url = root + context.Request.Url.AbsolutePath;
-					if( url.EndsWith( "/_vti_bin/client.svc" ) && FindSite( url.Substring( 0, url.Length - "/_vti_bin/client.svc".Length ) ) != null )
-					{
-						context.Response.AddHeader( "WWW-Authenticate", $"Bearer realm=\"{Realm}\",client_id=\"00000003-0000-0ff1-ce00-000000000000\"" );
-						context.Response.StatusCode = 401;
-					}
-					else
-						context.Response.StatusCode = 404;
-					context.Response.Close();
-				}
-			} );
-			return listener;
-		}
+		public static TenantEndpoint Listen() => new TenantEndpoint();
 
 		public static Site AddSite( string url, string title, User owner )
 		{
@@ -67,6 +37,52 @@ namespace Microsoft.SharePoint.Client
 		{
 			lock( sites )
 				return sites.Where( s => url.TrimEnd( '/' ).StartsWith( s.Url, StringComparison.OrdinalIgnoreCase ) ).OrderByDescending( s => s.Url.Length ).FirstOrDefault();
+		}
+	}
+
+	/// <summary>
+	/// The tenant's web front: a site's client service, asked with an empty bearer token, refuses with 401 and names
+	/// the realm; anything else is not found. It is reached as a proxy for the hosts of the tenant's domain
+	/// (*.sharepoint.com); other hosts bypass it.
+	/// </summary>
+	public sealed class TenantEndpoint : IWebProxy, IDisposable
+	{
+		readonly TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
+		readonly Uri address;
+
+		internal TenantEndpoint()
+		{
+			this.listener.Start();
+			this.address = new Uri( "http://127.0.0.1:" + ( (IPEndPoint)this.listener.LocalEndpoint ).Port );
+			Task.Run( this.Serve );
+		}
+
+		public ICredentials Credentials { get; set; }
+		public Uri GetProxy( Uri destination ) => this.IsBypassed( destination ) ? destination : this.address;
+		public bool IsBypassed( Uri host ) => !host.Host.EndsWith( ".sharepoint.com", StringComparison.OrdinalIgnoreCase );
+		public void Dispose() => this.listener.Stop();
+
+		async Task Serve()
+		{
+			while( true )
+			{
+				TcpClient client;
+				try { client = await this.listener.AcceptTcpClientAsync(); }
+				catch { return; }
+				using( client )
+				using( var stream = client.GetStream() )
+				{
+					var reader = new StreamReader( stream );
+					var url = ( reader.ReadLine() ?? "" ).Split( ' ' ).Skip( 1 ).FirstOrDefault() ?? "";
+					while( !string.IsNullOrEmpty( reader.ReadLine() ) ) { }
+					const string service = "/_vti_bin/client.svc";
+					var response = url.EndsWith( service ) && Tenant.FindSite( url.Substring( 0, url.Length - service.Length ) ) != null
+						? $"HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Bearer realm=\"{Tenant.Realm}\",client_id=\"00000003-0000-0ff1-ce00-000000000000\"\r\n"
+						: "HTTP/1.1 404 Not Found\r\n";
+					var bytes = System.Text.Encoding.ASCII.GetBytes( response + "Content-Length: 0\r\nConnection: close\r\n\r\n" );
+					await stream.WriteAsync( bytes, 0, bytes.Length );
+				}
+			}
 		}
 	}
 

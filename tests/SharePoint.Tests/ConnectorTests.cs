@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Authentication;
@@ -10,6 +11,7 @@ using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Extensibility.Hosting.ExternalRepositories;
 using CyviRel.Host.Extensibility;
 using MFilesAPI;
+using Newtonsoft.Json.Linq;
 using Mfiles.SharePoint.Connector.Online;
 using Mfiles.SharePoint.Connector.Online.ExceptionHandling;
 using Microsoft.SharePoint.Client;
@@ -25,11 +27,14 @@ namespace SharePoint.Tests
 	/// </summary>
 	public class ConnectorTests : IDisposable
 	{
+		/// <summary>The connection's instance: the server names instances by GUID.</summary>
+		readonly string team = Guid.NewGuid().ToString( "N" );
 		const string Readme = "__ROOT__/Shared Documents/readme.txt|__ROOT__|O";
 
 		readonly string root = Path.Combine( Path.GetTempPath(), "sp-conn-" + Guid.NewGuid().ToString( "N" ) );
 		readonly Vault vault = HostVault.Create();
-		readonly IDisposable tenant;
+		readonly TenantEndpoint tenant = Tenant.Listen();
+		readonly IWebProxy proxy = WebRequest.DefaultWebProxy;
 		readonly string siteUrl;
 		readonly Site site;
 		readonly RepositoryConnectionFactory service;
@@ -38,8 +43,9 @@ namespace SharePoint.Tests
 
 		public ConnectorTests()
 		{
-			this.tenant = Tenant.Listen( out var baseUrl );
-			this.siteUrl = baseUrl + "/sites/team";
+			// The tenant's hosts are reached through its web front on this machine.
+			WebRequest.DefaultWebProxy = this.tenant;
+			this.siteUrl = "http://t" + this.team.Substring( 0, 8 ) + ".sharepoint.com/sites/team";
 			var alice = new User( "i:0#.f|membership|alice@contoso.com", "Alice", "alice@contoso.com" ) { Password = "Alice-pw1" };
 			this.site = Tenant.AddSite( this.siteUrl, "Team Site", alice );
 			var bob = this.site.AddUser( new User( "i:0#.f|membership|bob@contoso.com", "Bob", "bob@contoso.com" ) { Password = "Bob-pw1" } );
@@ -52,13 +58,18 @@ namespace SharePoint.Tests
 
 			// The application refuses to run without a licence; its service is created behind the check.
 			var app = new Application();
-			app.Initialize( this.Operation, new HostApplicationContext( this.vault, Guid.NewGuid(), "SharePoint", null, Path.Combine( this.root, "Server", "Vaults", "Sample", "Apps" ) ) );
+			var context = new HostApplicationContext( this.vault, Guid.NewGuid(), "SharePoint", null, Path.Combine( this.root, "Server", "Vaults", "Sample", "Apps" ) );
+			app.Initialize( this.Operation, context );
+			// The administrator has signed the permissions account in on the connection's dashboard.
+			context.Authentications[ Tuple.Create( this.team, ExtensionAuthenticationSpecialUserType.PermissionsAccount ) ] =
+				new AuthenticationData( "SharePoint Basic", new AuthenticationProperties( new Dictionary<string, string> { { "username", "alice@contoso.com" }, { "password", "Alice-pw1" } } ) );
 			this.service = new RepositoryConnectionFactory( this.Operation, app );
 			this.service.RegisterToConfigurationsEditor( this.Operation );
 		}
 
 		public void Dispose()
 		{
+			WebRequest.DefaultWebProxy = this.proxy;
 			this.tenant.Dispose();
 			if( Directory.Exists( this.root ) )
 				Directory.Delete( this.root, true );
@@ -66,24 +77,26 @@ namespace SharePoint.Tests
 
 		string Method( string method, string instance, string input = "{}" ) => this.service.ExecuteExtensionMethod( this.Operation, instance, method, input );
 
-		/// <summary>Saves a connection to the team site as the administrator does: add it, load the default configuration, set the location.</summary>
-		void Save( string instance = "team" )
+		/// <summary>Saves a connection to the team site as the administrator does: add it, load the default configuration, set the location and sign-in.</summary>
+		void Save()
 		{
-			this.Method( "AddConfiguration", instance );
-			var configuration = this.service.GetDefaultConfigurationString( this.Operation, null ).Replace( "\"customConfiguration\": {", "\"customConfiguration\": {\"Location\": \"" + this.siteUrl + "\"," );
-			this.Method( "SaveConfiguration", instance, Newtonsoft.Json.JsonConvert.SerializeObject( new { text = configuration } ) );
+			this.Method( "AddConfiguration", this.team );
+			var configuration = JObject.Parse( this.service.GetDefaultConfigurationString( this.Operation, null ) );
+			configuration[ "declaration" ][ "authenticationType" ] = "UserAccount";
+			configuration[ "customConfiguration" ][ "Location" ] = this.siteUrl;
+			this.Method( "SaveConfiguration", this.team, new JObject { { "text", configuration.ToString() } }.ToString() );
 		}
 
 		ExceptionHandlingRepositorySession Open( string user = "alice@contoso.com", string password = "Alice-pw1" )
 		{
 			this.Save();
-			var connection = this.service.CreateRepositoryConnection( this.Operation, "team" );
+			var connection = this.service.CreateRepositoryConnection( this.Operation, this.team );
 			return (ExceptionHandlingRepositorySession)connection.Open( SignIn( user, password ) );
 		}
 
 		static RepositorySessionInformation SignIn( string user, string password ) =>
-			new HostSessionInformation( new AuthenticationData( "SharePoint Basic",
-				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ), AuthenticationReason.Default, 1 );
+			new SessionInformation( new AuthenticationData( "SharePoint Basic",
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ) );
 
 		static HostObjectVersionDataRequest ObjectRequest()
 		{
@@ -101,8 +114,8 @@ namespace SharePoint.Tests
 		public void ANewConnectionIsSavedWithItsLocation()
 		{
 			this.Save();
-			Assert.Contains( "team", this.service.GetRepositoryConnectionIds( this.Operation, true ) );
-			Assert.Contains( this.siteUrl, this.Method( "GetConfiguration", "team" ) );
+			Assert.Contains( this.team, this.service.GetRepositoryConnectionIds( this.Operation, true ) );
+			Assert.Contains( this.siteUrl, this.Method( "GetConfiguration", this.team ) );
 		}
 
 		[Fact]
@@ -156,7 +169,7 @@ namespace SharePoint.Tests
 		ICustomCrawling Crawling()
 		{
 			this.Save();
-			return (ICustomCrawling)this.service.CreateRepositoryConnection( this.Operation, "team" );
+			return (ICustomCrawling)this.service.CreateRepositoryConnection( this.Operation, this.team );
 		}
 
 		static List<string> Crawl( ICrawler crawler )
@@ -184,6 +197,24 @@ namespace SharePoint.Tests
 			crawler.MoveToLatestPosition();
 			this.site.RootWeb.GetFolderByServerRelativeUrl( "/sites/team/Shared Documents/Reports" ).AddFile( "q2.txt", Encoding.UTF8.GetBytes( "Second quarter." ) );
 			Assert.Equal( new[] { "__ROOT__/Shared Documents/Reports/q2.txt|__ROOT__|O" }, Crawl( crawler ) );
+		}
+	
+		/// <summary>The server's session information: the user's sign-in, kept in the server's store of authentication data.</summary>
+		class SessionInformation : RepositorySessionInformation
+		{
+			public SessionInformation( AuthenticationData data ) : base( data, AuthenticationReason.Default, new Store { Data = data }, new User() ) { }
+
+			class User : CyviRelUserInfo
+			{
+				public User() : base( MFilesUserType.NormalUser, 1 ) { }
+			}
+
+			class Store : IAuthenticationDataStore
+			{
+				public AuthenticationData Data;
+				public AuthenticationData RetrieveAuthenticationData( AuthenticationInfoCollection supportedAuthentications ) => this.Data;
+				public void UpdateAuthenticationData( AuthenticationData authenticationData, string loginName ) => this.Data = authenticationData;
+			}
 		}
 	}
 }
