@@ -448,7 +448,7 @@ namespace Microsoft.SharePoint.Client
 		public Folder Folder { get; }
 		public FileSystemObjectType FileSystemObjectType => this.File != null ? FileSystemObjectType.File : FileSystemObjectType.Folder;
 		public string DisplayName => this.File != null ? this.File.Title : this.Folder?.Name;
-		public Dictionary<string, object> FieldValues => new Dictionary<string, object>
+		public Dictionary<string, object> FieldValues => this.File == null && this.Folder == null ? new Dictionary<string, object>() : new Dictionary<string, object>
 		{
 			{ "ID", this.Id }, { "Title", this.DisplayName }, { "FileLeafRef", this.File?.Name ?? this.Folder?.Name },
 			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "FileDirRef", ( this.File?.Folder ?? this.Folder?.ParentFolder )?.ServerRelativeUrl }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
@@ -486,6 +486,8 @@ namespace Microsoft.SharePoint.Client
 			this.Files.Owner = this;
 			if( list != null && parent != null )
 				this.ListItemAllFields = new ListItem( list, list.NextItemId++, null, this );
+			else if( list != null )
+				this.ListItemAllFields = new ListItem( list, 0, null, null ) { ServerObjectIsNull = true };
 		}
 
 		internal List List { get; }
@@ -598,13 +600,13 @@ namespace Microsoft.SharePoint.Client
 
 		Site Site => this.Folder.List.ParentWeb.Site;
 
+		/// <summary>Logs a change of the file: as a list item, since the file is in a library (the change log keeps file changes for files outside lists).</summary>
 		internal void Touch( ChangeType type )
 		{
 			if( this.Folder?.List == null )
 				return;
 			this.TimeLastModified = this.Site.Now();
 			this.Folder.List.LastItemModifiedDate = this.TimeLastModified;
-			this.Site.Log( new ChangeFile { ChangeType = type, UniqueId = this.UniqueId }, this.Folder.List.ParentWeb );
 			this.Site.Log( new ChangeItem { ChangeType = type, ListId = this.Folder.List.Id, ItemId = this.ListItemAllFields.Id, UniqueId = this.UniqueId }, this.Folder.List.ParentWeb );
 		}
 

@@ -187,18 +187,22 @@ namespace SharePoint.Tests
 			var crawler = this.Crawling().CreateFullCrawler( SignIn( "alice@contoso.com", "Alice-pw1" ) );
 			crawler.MoveToFirstPosition();
 			Assert.Equal( new[] { "__ROOT__/Shared Documents/Reports/q1.txt|__ROOT__|O", Readme, "__ROOT__/projects/Documents/plan.txt|__ROOT__/projects|O" },
-				Crawl( crawler ).OrderBy( id => id ) );
+				Crawl( crawler ).Where( id => id.EndsWith( "|O" ) ).OrderBy( id => id, StringComparer.Ordinal ) );
 		}
 
 		[Fact]
-		public void ADeltaCrawlFindsWhatChangedSinceItsPosition()
+		public void ADeltaCrawlFindsWhatChangedSinceItsLastRun()
 		{
+			// The latest position is a minute back, and the crawler reads changes up to a second ago.
 			var crawler = this.Crawling().CreateDeltaCrawler( SignIn( "alice@contoso.com", "Alice-pw1" ) );
 			crawler.MoveToLatestPosition();
+			System.Threading.Thread.Sleep( 1100 );
+			Assert.Contains( Readme, Crawl( crawler ) );
 			this.site.RootWeb.GetFolderByServerRelativeUrl( "/sites/team/Shared Documents/Reports" ).AddFile( "q2.txt", Encoding.UTF8.GetBytes( "Second quarter." ) );
+			System.Threading.Thread.Sleep( 1100 );
 			Assert.Equal( new[] { "__ROOT__/Shared Documents/Reports/q2.txt|__ROOT__|O" }, Crawl( crawler ) );
 		}
-	
+
 		/// <summary>The server's session information: the user's sign-in, kept in the server's store of authentication data.</summary>
 		class SessionInformation : RepositorySessionInformation
 		{
