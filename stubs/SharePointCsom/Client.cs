@@ -2,7 +2,8 @@
 // context with Load/ExecuteQuery, sites, webs, lists, folders, files with versions and check-outs,
 // list items, users, groups, role assignments and definitions, the recycle bin and the change log.
 // The objects are the in-memory tenant's own (Tenant.cs): a context opened on a site URL works on
-// that site; changes are queued and carried out by ExecuteQuery, as on the server.
+// that site; changes are queued and carried out by ExecuteQuery, as on the server, which first signs
+// the sender in with the context's credentials (a user of the site and the user's password).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 // Stands in for SharePoint Online itself (behind the client object model): an in-memory tenant of
 // site collections, each with webs, document libraries, folders, files with versions, list items,
-// users, groups, role assignments, a recycle bin and a change log with change tokens.
+// users with their passwords, groups, role assignments, a recycle bin and a change log with change
+// tokens; and its web front on 127.0.0.1, where a site names the tenant's realm.
 using System;
 using System.Collections.Generic;
 using System.IO;

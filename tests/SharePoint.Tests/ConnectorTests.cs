@@ -16,7 +16,6 @@ using Mfiles.SharePoint.Connector.Online;
 using Mfiles.SharePoint.Connector.Online.ExceptionHandling;
 using Microsoft.SharePoint.Client;
 using Xunit;
-using File = System.IO.File;
 
 namespace SharePoint.Tests
 {
