@@ -452,7 +452,8 @@ namespace Microsoft.SharePoint.Client
 		public Dictionary<string, object> FieldValues => this.File == null && this.Folder == null ? new Dictionary<string, object>() : new Dictionary<string, object>
 		{
 			{ "ID", this.Id }, { "Title", this.DisplayName }, { "FileLeafRef", this.File?.Name ?? this.Folder?.Name },
-			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "FileDirRef", ( this.File?.Folder ?? this.Folder?.ParentFolder )?.ServerRelativeUrl }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
+			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "FileDirRef", ( this.File?.Folder ?? this.Folder?.ParentFolder )?.ServerRelativeUrl },
+			{ "File_x0020_Type", this.File != null ? Path.GetExtension( this.File.Name ).TrimStart( '.' ) : null }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
 			{ "Created", this.File?.TimeCreated ?? this.Folder?.TimeCreated }, { "UniqueId", this.File?.UniqueId ?? this.Folder?.UniqueId }
 		};
 		public object this[ string fieldName ]

@@ -146,12 +146,14 @@ namespace SharePoint.Tests
 		}
 
 		[Fact]
-		public void WritingANewFileAddsItToTheLibrary()
+		public void WritingANewFileAddsItToTheLibraryWhereItCanBeRenamed()
 		{
 			var session = this.Open();
 			var notes = "__ROOT__/Shared Documents/notes.txt|__ROOT__|O";
 			session.UploadFile( Latest( notes ), new FileVersionIdentity( notes ), new MemoryStream( Encoding.UTF8.GetBytes( "New notes." ) ) );
-			Assert.Equal( "New notes.", Download( session, notes ) );
+			var minutes = session.RenameObject( Latest( notes ), "minutes", null ).Identity.Id;
+			Assert.Equal( "__ROOT__/Shared Documents/minutes.txt|__ROOT__|O", minutes );
+			Assert.Equal( "New notes.", Download( session, minutes ) );
 		}
 
 		[Fact]
