@@ -2,7 +2,8 @@
 // context with Load/ExecuteQuery, sites, webs, lists, folders, files with versions and check-outs,
 // list items, users, groups, role assignments and definitions, the recycle bin and the change log.
 // The objects are the in-memory tenant's own (Tenant.cs): a context opened on a site URL works on
-// that site; changes are queued and carried out by ExecuteQuery, as on the server.
+// that site; changes are queued and carried out by ExecuteQuery, as on the server, which first signs
+// the sender in with the context's credentials (a user of the site and the user's password).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -54,6 +55,7 @@ namespace Microsoft.SharePoint.Client
 			this.ExecutingWebRequest?.Invoke( this, new WebRequestEventArgs( executor ) );
 			var batch = this.Pending.ToList();
 			this.Pending.Clear();
+			( this as ClientContext )?.SignIn();
 			executor.StatusCode = HttpStatusCode.OK;
 			foreach( var change in batch )
 				change();
@@ -78,6 +80,17 @@ namespace Microsoft.SharePoint.Client
 
 		public Web Web { get; }
 		public Site Site { get; }
+
+		/// <summary>Signs the query's sender in: the credentials must name a user of the site with the right password, who then becomes the current user.</summary>
+		internal void SignIn()
+		{
+			var credentials = this.Credentials as SharePointOnlineCredentials
+				?? throw new WebException( "The remote server returned an error: (401) Unauthorized.", WebExceptionStatus.ProtocolError );
+			var user = this.Site.Principals.OfType<User>().FirstOrDefault( u => u.LoginName.Split( '|' ).Last().Equals( credentials.UserName, StringComparison.OrdinalIgnoreCase ) );
+			if( user?.Password == null || user.Password != credentials.GetCredential( null, null ).Password )
+				throw new IdcrlException( "The sign-in name or password does not match one in the Microsoft account system." );
+			this.Site.CurrentLogin = user.LoginName;
+		}
 	}
 
 	public enum ClientAuthenticationMode { Default, FormsAuthentication, Anonymous }

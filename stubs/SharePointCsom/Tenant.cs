@@ -1,10 +1,14 @@
 // Stands in for SharePoint Online itself (behind the client object model): an in-memory tenant of
 // site collections, each with webs, document libraries, folders, files with versions, list items,
-// users, groups, role assignments, a recycle bin and a change log with change tokens.
+// users with their passwords, groups, role assignments, a recycle bin and a change log with change
+// tokens; and its web front on 127.0.0.1, where a site names the tenant's realm.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 
 namespace Microsoft.SharePoint.Client
 {
@@ -12,6 +16,15 @@ namespace Microsoft.SharePoint.Client
 	public static class Tenant
 	{
 		static readonly List<Site> sites = new List<Site>();
+
+		/// <summary>The tenant's realm (its directory's ID), which its sites name when a request brings no token.</summary>
+		public static Guid Realm { get; } = Guid.NewGuid();
+
+		/// <summary>
+		/// Starts the tenant's web front on 127.0.0.1 (a free port): requests for hosts of the tenant's domain reach it
+		/// through the returned proxy, which the caller makes the process's default.
+		/// </summary>
+		public static TenantEndpoint Listen() => new TenantEndpoint();
 
 		public static Site AddSite( string url, string title, User owner )
 		{
@@ -25,6 +38,52 @@ namespace Microsoft.SharePoint.Client
 		{
 			lock( sites )
 				return sites.Where( s => url.TrimEnd( '/' ).StartsWith( s.Url, StringComparison.OrdinalIgnoreCase ) ).OrderByDescending( s => s.Url.Length ).FirstOrDefault();
+		}
+	}
+
+	/// <summary>
+	/// The tenant's web front: a site's client service, asked with an empty bearer token, refuses with 401 and names
+	/// the realm; anything else is not found. It is reached as a proxy for the hosts of the tenant's domain
+	/// (*.sharepoint.com); other hosts bypass it.
+	/// </summary>
+	public sealed class TenantEndpoint : IWebProxy, IDisposable
+	{
+		readonly TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
+		readonly Uri address;
+
+		internal TenantEndpoint()
+		{
+			this.listener.Start();
+			this.address = new Uri( "http://127.0.0.1:" + ( (IPEndPoint)this.listener.LocalEndpoint ).Port );
+			Task.Run( this.Serve );
+		}
+
+		public ICredentials Credentials { get; set; }
+		public Uri GetProxy( Uri destination ) => this.IsBypassed( destination ) ? destination : this.address;
+		public bool IsBypassed( Uri host ) => !host.Host.EndsWith( ".sharepoint.com", StringComparison.OrdinalIgnoreCase );
+		public void Dispose() => this.listener.Stop();
+
+		async Task Serve()
+		{
+			while( true )
+			{
+				TcpClient client;
+				try { client = await this.listener.AcceptTcpClientAsync(); }
+				catch { return; }
+				using( client )
+				using( var stream = client.GetStream() )
+				{
+					var reader = new StreamReader( stream );
+					var url = ( reader.ReadLine() ?? "" ).Split( ' ' ).Skip( 1 ).FirstOrDefault() ?? "";
+					while( !string.IsNullOrEmpty( reader.ReadLine() ) ) { }
+					const string service = "/_vti_bin/client.svc";
+					var response = url.EndsWith( service ) && Tenant.FindSite( url.Substring( 0, url.Length - service.Length ) ) != null
+						? $"HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Bearer realm=\"{Tenant.Realm}\",client_id=\"00000003-0000-0ff1-ce00-000000000000\"\r\n"
+						: "HTTP/1.1 404 Not Found\r\n";
+					var bytes = System.Text.Encoding.ASCII.GetBytes( response + "Content-Length: 0\r\nConnection: close\r\n\r\n" );
+					await stream.WriteAsync( bytes, 0, bytes.Length );
+				}
+			}
 		}
 	}
 
@@ -390,10 +449,11 @@ namespace Microsoft.SharePoint.Client
 		public Folder Folder { get; }
 		public FileSystemObjectType FileSystemObjectType => this.File != null ? FileSystemObjectType.File : FileSystemObjectType.Folder;
 		public string DisplayName => this.File != null ? this.File.Title : this.Folder?.Name;
-		public Dictionary<string, object> FieldValues => new Dictionary<string, object>
+		public Dictionary<string, object> FieldValues => this.File == null && this.Folder == null ? new Dictionary<string, object>() : new Dictionary<string, object>
 		{
 			{ "ID", this.Id }, { "Title", this.DisplayName }, { "FileLeafRef", this.File?.Name ?? this.Folder?.Name },
-			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
+			{ "FileRef", this.File?.ServerRelativeUrl ?? this.Folder?.ServerRelativeUrl }, { "FileDirRef", ( this.File?.Folder ?? this.Folder?.ParentFolder )?.ServerRelativeUrl },
+			{ "File_x0020_Type", this.File != null ? Path.GetExtension( this.File.Name ).TrimStart( '.' ) : null }, { "Modified", this.File?.TimeLastModified ?? this.Folder?.TimeLastModified },
 			{ "Created", this.File?.TimeCreated ?? this.Folder?.TimeCreated }, { "UniqueId", this.File?.UniqueId ?? this.Folder?.UniqueId }
 		};
 		public object this[ string fieldName ]
@@ -428,6 +488,8 @@ namespace Microsoft.SharePoint.Client
 			this.Files.Owner = this;
 			if( list != null && parent != null )
 				this.ListItemAllFields = new ListItem( list, list.NextItemId++, null, this );
+			else if( list != null )
+				this.ListItemAllFields = new ListItem( list, 0, null, null ) { ServerObjectIsNull = true };
 		}
 
 		internal List List { get; }
@@ -540,13 +602,13 @@ namespace Microsoft.SharePoint.Client
 
 		Site Site => this.Folder.List.ParentWeb.Site;
 
+		/// <summary>Logs a change of the file: as a list item, since the file is in a library (the change log keeps file changes for files outside lists).</summary>
 		internal void Touch( ChangeType type )
 		{
 			if( this.Folder?.List == null )
 				return;
 			this.TimeLastModified = this.Site.Now();
 			this.Folder.List.LastItemModifiedDate = this.TimeLastModified;
-			this.Site.Log( new ChangeFile { ChangeType = type, UniqueId = this.UniqueId }, this.Folder.List.ParentWeb );
 			this.Site.Log( new ChangeItem { ChangeType = type, ListId = this.Folder.List.Id, ItemId = this.ListItemAllFields.Id, UniqueId = this.UniqueId }, this.Folder.List.ParentWeb );
 		}
 
@@ -722,6 +784,8 @@ namespace Microsoft.SharePoint.Client
 
 		internal readonly List<Group> GroupsList = new List<Group>();
 		public string Email { get; }
+		/// <summary>The password the user signs in with (none: the user cannot sign in).</summary>
+		public string Password { get; set; }
 		public bool IsSiteAdmin { get; set; }
 		public UserIdInfo AadObjectId { get; set; }
 		public GroupCollection Groups => new GroupCollection( this.GroupsList );
