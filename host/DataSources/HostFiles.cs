@@ -41,19 +41,3 @@ namespace CyviRel.Host.DataSources
 		}
 	}
 }
-
-namespace CyviRel.Host.DataSources
-{
-	/// <summary>The server's store of the credentials a user entered for a connection's special user.</summary>
-	public class HostAuthenticationDataStore : MarshalByRefObject, CyviRel.Extensibility.ExternalRepositories.IAuthenticationDataStore
-	{
-		private CyviRel.Extensibility.Authentication.AuthenticationData data;
-
-		public HostAuthenticationDataStore( CyviRel.Extensibility.Authentication.AuthenticationData data ) { this.data = data; }
-
-		public CyviRel.Extensibility.Authentication.AuthenticationData RetrieveAuthenticationData( CyviRel.Extensibility.Authentication.AuthenticationInfoCollection supportedAuthentications ) =>
-			supportedAuthentications.Any( a => a.Name == this.data.AuthenticationProvider || a.ProviderName == this.data.AuthenticationProvider ) ? this.data : null;
-
-		public void UpdateAuthenticationData( CyviRel.Extensibility.Authentication.AuthenticationData authenticationData, string loginName ) => this.data = authenticationData;
-	}
-}
