@@ -213,7 +213,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             var user = this.Users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase)
                 && (u.Password + (u.Token ?? "")) == password);
             if (user == null)
-                throw Fault(ExceptionCode.INVALID_LOGIN, "Invalid username, password, security token; or user locked out.");
+                throw Fault("INVALID_LOGIN", "Invalid username, password, security token; or user locked out.");
             var session = Guid.NewGuid().ToString("N");
             lock (this.sync)
                 this.sessions.Add(session);
@@ -225,7 +225,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             lock (this.sync)
             {
                 if (sessionId == null || !this.sessions.Contains(sessionId))
-                    throw Fault(ExceptionCode.INVALID_SESSION_ID, "Invalid Session ID found in SessionHeader: Illegal Session");
+                    throw Fault("INVALID_SESSION_ID", "Invalid Session ID found in SessionHeader: Illegal Session");
             }
         }
 
@@ -235,7 +235,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             var match = Regex.Match(query, @"^\s*SELECT\s+(?<fields>.+?)\s+FROM\s+(?<type>\w+)(?:\s+WHERE\s+(?<where>.+?))?(?:\s+LIMIT\s+(?<limit>\d+))?\s*$",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!match.Success)
-                throw Fault(ExceptionCode.MALFORMED_QUERY, "unexpected token in query: " + query);
+                throw Fault("MALFORMED_QUERY", "unexpected token in query: " + query);
             lock (this.sync)
             {
                 var definition = Type(match.Groups["type"].Value);
@@ -259,7 +259,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             {
                 Cursor cursor;
                 if (queryLocator == null || !this.cursors.TryGetValue(queryLocator, out cursor))
-                    throw Fault(ExceptionCode.INVALID_QUERY_LOCATOR, "invalid query locator");
+                    throw Fault("INVALID_QUERY_LOCATOR", "invalid query locator");
                 this.cursors.Remove(queryLocator);
                 return NextBatch(cursor);
             }
@@ -300,7 +300,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
                     .Where(r => InRange(ParseDateTime(r.Values["SystemModstamp"]), start, end))
                     .Select(r => r.Id).ToArray();
                 if (ids.Length > this.IdLimit)
-                    throw Fault(ExceptionCode.EXCEEDED_ID_LIMIT, "record limit reached. cannot submit more than " + this.IdLimit + " records in this operation");
+                    throw Fault("EXCEEDED_ID_LIMIT", "record limit reached. cannot submit more than " + this.IdLimit + " records in this operation");
                 return new GetUpdatedResult { ids = ids, latestDateCovered = end };
             }
         }
@@ -328,7 +328,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
                     var error = ReadValues(definition, o, values, null);
                     var missing = definition.Fields.Where(f => f.Required && !f.ReadOnly && (!values.ContainsKey(f.Name) || values[f.Name] == null)).Select(f => f.Name).ToList();
                     if (error == null && missing.Count > 0)
-                        error = new Error { statusCode = StatusCode.REQUIRED_FIELD_MISSING, message = "Required fields are missing: [" + string.Join(", ", missing) + "]", fields = missing.ToArray() };
+                        error = new Error { statusCode = new StatusCodeName("REQUIRED_FIELD_MISSING"), message = "Required fields are missing: [" + string.Join(", ", missing) + "]", fields = missing.ToArray() };
                     if (error != null)
                         return new SaveResult { success = false, errors = new[] { error } };
                     return new SaveResult { success = true, id = Insert(definition.Name, values.Where(v => v.Value != null).ToDictionary(v => v.Key, v => v.Value)), errors = new Error[0] };
@@ -355,7 +355,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
                     {
                         var cleared = values.Where(v => v.Value == null && Field(definition, v.Key).Required).Select(v => v.Key).ToList();
                         if (cleared.Count > 0)
-                            error = new Error { statusCode = StatusCode.REQUIRED_FIELD_MISSING, message = "Required fields are missing: [" + string.Join(", ", cleared) + "]", fields = cleared.ToArray() };
+                            error = new Error { statusCode = new StatusCodeName("REQUIRED_FIELD_MISSING"), message = "Required fields are missing: [" + string.Join(", ", cleared) + "]", fields = cleared.ToArray() };
                     }
                     if (error != null)
                         return new SaveResult { success = false, id = id, errors = new[] { error } };
@@ -422,10 +422,10 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             {
                 var field = Field(definition, element.LocalName);
                 if (field.ReadOnly)
-                    return new Error { statusCode = StatusCode.INVALID_FIELD_FOR_INSERT_UPDATE, message = "Unable to create/update fields: " + field.Name + ". Please check the security settings of this field.", fields = new[] { field.Name } };
+                    return new Error { statusCode = new StatusCodeName("INVALID_FIELD_FOR_INSERT_UPDATE"), message = "Unable to create/update fields: " + field.Name + ". Please check the security settings of this field.", fields = new[] { field.Name } };
                 string value;
                 if (!TryNormalize(field, element.InnerText, out value))
-                    return new Error { statusCode = StatusCode.INVALID_TYPE_ON_FIELD_IN_RECORD, message = field.Name + ": value not of required type: " + element.InnerText, fields = new[] { field.Name } };
+                    return new Error { statusCode = new StatusCodeName("INVALID_TYPE_ON_FIELD_IN_RECORD"), message = field.Name + ": value not of required type: " + element.InnerText, fields = new[] { field.Name } };
                 values[field.Name] = value;
             }
             foreach (var name in (o.fieldsToNull ?? new string[0]).Where(n => n != null))
@@ -437,13 +437,13 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
         {
             record = null;
             if (id == null || !Regex.IsMatch(id, "^[a-zA-Z0-9]{15}([a-zA-Z0-9]{3})?$"))
-                return new Error { statusCode = StatusCode.MALFORMED_ID, message = "malformed id " + id };
+                return new Error { statusCode = new StatusCodeName("MALFORMED_ID"), message = "malformed id " + id };
             record = this.records.Values.SelectMany(r => r).FirstOrDefault(r => r.Id == id);
             if (record != null)
                 return null;
             if (this.deleted.Any(d => d.id == id))
-                return new Error { statusCode = StatusCode.ENTITY_IS_DELETED, message = "entity is deleted" };
-            return new Error { statusCode = StatusCode.INVALID_CROSS_REFERENCE_KEY, message = "invalid cross reference id" };
+                return new Error { statusCode = new StatusCodeName("ENTITY_IS_DELETED"), message = "entity is deleted" };
+            return new Error { statusCode = new StatusCodeName("INVALID_CROSS_REFERENCE_KEY"), message = "invalid cross reference id" };
         }
 
         static bool TryNormalize(CrmField field, string text, out string value)
@@ -485,11 +485,11 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
         {
             var definition = Type(type);
             if (!definition.Replicateable)
-                throw Fault(ExceptionCode.INVALID_TYPE, "Replication is not supported for object " + definition.Name);
+                throw Fault("INVALID_TYPE", "Replication is not supported for object " + definition.Name);
             if (start.ToUniversalTime() < DateTime.UtcNow.AddDays(-days))
-                throw Fault(ExceptionCode.INVALID_REPLICATION_DATE, "startDate cannot be more than " + days + " days ago");
+                throw Fault("INVALID_REPLICATION_DATE", "startDate cannot be more than " + days + " days ago");
             if (end <= start)
-                throw Fault(ExceptionCode.INVALID_REPLICATION_DATE, "endDate must chronologically follow the startDate");
+                throw Fault("INVALID_REPLICATION_DATE", "endDate must chronologically follow the startDate");
             return definition;
         }
 
@@ -524,7 +524,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             {
                 var match = condition.Match(where, position);
                 if (!match.Success)
-                    throw Fault(ExceptionCode.MALFORMED_QUERY, "unexpected token: '" + where.Substring(position).Trim() + "'");
+                    throw Fault("MALFORMED_QUERY", "unexpected token: '" + where.Substring(position).Trim() + "'");
                 conditions.Add(Condition(Field(definition, match.Groups["field"].Value), match.Groups["op"].Value, match.Groups["value"].Value));
                 position = match.Index + match.Length;
                 if (match.Groups["and"].Value.Length == 0)
@@ -540,21 +540,21 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             if (literal.Equals("null", StringComparison.OrdinalIgnoreCase))
             {
                 if (op != "=" && op != "!=")
-                    throw Fault(ExceptionCode.MALFORMED_QUERY, "invalid operator on null: " + op);
+                    throw Fault("MALFORMED_QUERY", "invalid operator on null: " + op);
                 return r => (Raw(r, field) == null) == (op == "=");
             }
             IComparable expected;
             if (isString)
             {
                 if (!literal.StartsWith("'"))
-                    throw Fault(ExceptionCode.MALFORMED_QUERY, "value of filter criterion for field '" + field.Name + "' must be of type string and should be enclosed in quotes");
+                    throw Fault("MALFORMED_QUERY", "value of filter criterion for field '" + field.Name + "' must be of type string and should be enclosed in quotes");
                 expected = Regex.Replace(literal.Substring(1, literal.Length - 2), @"\\(.)", "$1");
             }
             else
             {
                 expected = Typed(field, literal);
                 if (expected == null || literal.StartsWith("'"))
-                    throw Fault(ExceptionCode.MALFORMED_QUERY, "value of filter criterion for field '" + field.Name + "' must be of type " + field.Type + " and should not be enclosed in quotes");
+                    throw Fault("MALFORMED_QUERY", "value of filter criterion for field '" + field.Name + "' must be of type " + field.Type + " and should not be enclosed in quotes");
             }
             return r =>
             {
@@ -608,7 +608,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
         {
             CrmObjectType definition;
             if (name == null || !this.types.TryGetValue(name, out definition))
-                throw Fault(ExceptionCode.INVALID_TYPE, "sObject type '" + name + "' is not supported.");
+                throw Fault("INVALID_TYPE", "sObject type '" + name + "' is not supported.");
             return definition;
         }
 
@@ -616,7 +616,7 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
         {
             var field = definition.Fields.FirstOrDefault(f => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (field == null)
-                throw Fault(ExceptionCode.INVALID_FIELD, "No such column '" + name + "' on entity '" + definition.Name + "'.");
+                throw Fault("INVALID_FIELD", "No such column '" + name + "' on entity '" + definition.Name + "'.");
             return field;
         }
 
@@ -633,9 +633,9 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
             this.Calls.AddOrUpdate(call, 1, (k, n) => n + 1);
         }
 
-        static SoapException Fault(ExceptionCode code, string message)
+        static SoapException Fault(string code, string message)
         {
-            return new SoapException(code + ": " + message, new XmlQualifiedName(code.ToString(), FaultNamespace));
+            return new SoapException(code + ": " + message, new XmlQualifiedName(code, FaultNamespace));
         }
     }
 }

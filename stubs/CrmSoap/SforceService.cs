@@ -1,8 +1,9 @@
 // Stands in for the CRM's SOAP Partner API proxy (the WSDL-generated SforceService client and its
 // message types, API v61.0) with the members the data source calls. Instead of sending SOAP
 // requests it answers from the in-memory organisation (CrmOrganization) registered under the host
-// of the binding's URL, and raises the same SOAP faults the service sends. Compiled into the data
-// source's project beside the generated enums (StatusCode, ExceptionCode) it shares with them.
+// of the binding's URL, and raises the same SOAP faults the service sends. Status and fault codes
+// are carried by name, as the SOAP messages carry them; the data source compares a status code with
+// its own generated StatusCode enum.
 using System;
 using System.Net;
 using System.Xml;
@@ -150,7 +151,28 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
     {
         public string[] fields { get; set; }
         public string message { get; set; }
-        public StatusCode statusCode { get; set; }
+        public StatusCodeName statusCode { get; set; }
+    }
+
+    /// <summary>A status code by its name, equal to the value of a generated enum of the same name.</summary>
+    public struct StatusCodeName
+    {
+        readonly string name;
+
+        public StatusCodeName(string name)
+        {
+            this.name = name;
+        }
+
+        public static bool operator ==(StatusCodeName code, Enum value) => value != null && code.name == value.ToString();
+
+        public static bool operator !=(StatusCodeName code, Enum value) => !(code == value);
+
+        public override bool Equals(object obj) => obj is Enum value && this == value;
+
+        public override int GetHashCode() => this.name?.GetHashCode() ?? 0;
+
+        public override string ToString() => this.name;
     }
 
     public class SaveResult
