@@ -129,8 +129,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
                 {
                     foreach (string configuredInstance in intelligenceService.GetConfiguredInstances())
                     {
-                        // The extensibility part's intelligence service access has no cache invalidation member yet.
-                        // serverAccess.IntelligenceServices.InvalidateMetadataCacheForProvider(configuredInstance);
+                        serverAccess.IntelligenceServices.InvalidateMetadataCacheForProvider(configuredInstance);
                     }
                 }
             }

@@ -205,7 +205,8 @@ namespace CyviRel.SmartMetadata
             // lowercase.
             string storageName = (ApplicationContext.Guid.ToString("N").ToLower() + "." + configurationIdentifier + "." + configurationIdentifier);
 
-            var savedConfigs = operationContext.TransactionVault.NamedValueStorageOperations.GetNamedValues(MFilesAPI.MFNamedValueType.MFSystemAdminConfiguration, storageName);
+            // Read where the framework's configuration manager stores service configurations.
+            var savedConfigs = operationContext.TransactionVault.NamedValueStorageOperations.GetNamedValues(MFilesAPI.MFNamedValueType.MFConfigurationValue, storageName);
 
             // A missing or non-string "active" value means no configuration has been saved yet, so
             // there is nothing to fill in. Without this check, JObject.Parse below would be handed
@@ -225,7 +226,7 @@ namespace CyviRel.SmartMetadata
                 savedConfigs["active"] = activeConfiguration.ToString();
                 // Writing only happens when a default was applied, so an existing non-empty class
                 // property is never overwritten.
-                operationContext.TransactionVault.NamedValueStorageOperations.SetNamedValues(MFilesAPI.MFNamedValueType.MFSystemAdminConfiguration, storageName, savedConfigs);
+                operationContext.TransactionVault.NamedValueStorageOperations.SetNamedValues(MFilesAPI.MFNamedValueType.MFConfigurationValue, storageName, savedConfigs);
             }
         }
 

@@ -128,12 +128,22 @@ namespace CyviRel.Host.Extensibility
 			finally { File.Delete( path ); }
 		}
 		public LanguageDetectionResult DetectTextLanguage( string text ) => new LanguageDetectionResult( "", 0 );
+		public void InvalidateMetadataCacheForProvider( string providerId ) => this.Messages.Add( "metadata cache invalidated: " + providerId );
 
-		// Application extensions and terms: none are installed beside the loaded application.
+		// Application extensions and terms: only those of ExtensionServices are installed beside the loaded application.
 		public IEnumerable<ApplicationExtensionInfo> GetApplicationExtensionInfos( string integrationPoint ) => new ApplicationExtensionInfo[ 0 ];
 		public IEnumerable<ApplicationInfo> GetInstalledApplicationInfo() => new[] { this.ApplicationInfo };
-		public void InstallApplicationExtensionSetterByAlias<T>( string alias, string configuration, Action<T> setter ) where T : class =>
+		public void InstallApplicationExtensionSetterByAlias<T>( string alias, string configuration, Action<T> setter ) where T : class
+		{
 			this.Messages.Add( "extension setter installed: " + alias );
+			// The server hands the setter the extension installed under the alias, if any.
+			foreach( var service in this.ExtensionServices )
+				foreach( var info in service.GetExtensionInfos( typeof( T ).Name ).Where( i => i.Alias == alias ) )
+					setter( service.GetExtension( typeof( T ).Name, info.InstanceId, configuration ) as T );
+		}
+
+		/// <summary>The services of other installed applications that offer application extensions.</summary>
+		public List<IApplicationExtensionService> ExtensionServices { get; } = new List<IApplicationExtensionService>();
 		public IEnumerable<Term> GetTerms( IOperationContext operationContext, IService service, string instance, string baseTerm, TermRelationFlags relationFlags ) =>
 			new Term[ 0 ];
 	}

@@ -4,15 +4,20 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BackendServers.Classifier;
+using BackendServers.Predictor;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.ObjectIndexer;
 using CyviRel.ExternalConnectors.SmartClassifier;
 using CyviRel.ServerBackends.ClassifierClient;
 using CyviRel.ExternalConnectors.SmartClassifier.Indexer;
+using CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard;
 using CyviRel.ExternalConnectors.SmartClassifier.Interactive;
 using CyviRel.Host.Classifier;
 using CyviRel.Host.Extensibility;
+using CyviRel.Host.SmartMetadata;
+using CyviRel.SmartMetadata;
+using CyviRel.SmartMetadata.Dashboard.Model;
 using MFilesAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -256,6 +261,86 @@ namespace Classifier.Tests
 			Assert.Equal( 0.85, (double)classifier[ "customConfiguration" ][ "suggestionThreshold" ] );
 			Assert.False( (bool)indexer[ "enabled" ] );
 			Assert.Equal( TrainedVault.ApiKey, (string)indexer[ "apiKey" ] );
+		}
+
+		[Fact]
+		public void TheGrpcTrainerTrainsAModel()
+		{
+			// A training configuration the framework resolved, for a trainer that speaks gRPC to the stand-in.
+			const string instance = "0c2d7e4f9a1b4c3d8e5f6a7b8c9d0e1f";
+			var service = this.vault.Service<ClassifierMultiIndexerService>();
+			this.vault.Method( service, instance, "AddConfiguration", new { } );
+			var text = JsonConvert.SerializeObject( new Dictionary<string, object>
+			{
+				{ "enabled", false }, { "displayName", "GrpcClassification" }, { "property", 100 }, { "endpoint", "127.0.0.1" },
+				{ "port", this.vault.Server.Grpc.Port }, { "apiKey", TrainedVault.ApiKey }
+			} );
+			this.vault.Method( service, instance, "SaveConfiguration", new { text } );
+			var configuration = service.Components.Single( c => c.InstanceId == instance ).Configuration;
+
+			using( var trainer = new AutoTrainer( instance, configuration, this.vault.Application, new ClassifierIndexerServiceDashboardData( this.vault.Vault, instance ) ) )
+			{
+				trainer.RequestTraining( this.vault.Operation );
+
+				var until = DateTime.UtcNow.AddSeconds( 60 );
+				while( this.vault.Server.GetStatus( "en-US", "GrpcClassification" ) == null && DateTime.UtcNow < until )
+					System.Threading.Thread.Sleep( 100 );
+				Assert.Equal( 2, this.vault.Server.GetStatus( "en-US", "GrpcClassification" )?.Classes.Count );
+			}
+		}
+
+		[Fact]
+		public void ATrainerWhoseClientFailedToStartIsDisposedWithoutError()
+		{
+			// No class property: the trainer's health check fails to start its client at once.
+			var configuration = new ClassifierMultiIndexerConfiguration { Enabled = true, Endpoint = this.vault.Server.Endpoint, ApiKey = TrainedVault.ApiKey };
+			var trainer = new PropertyBasedAutoTrainer( "unstarted", configuration, this.vault.Application, new ClassifierIndexerServiceDashboardData( this.vault.Vault, "unstarted" ) );
+			System.Threading.Thread.Sleep( 1000 );
+
+			trainer.Dispose();
+		}
+
+		[Fact]
+		public void SmartMetadataSuggestsTheClassifiersClassForAnUnclassifiedDocument()
+		{
+			this.Provider();
+			var vault = this.vault.Vault;
+			var operation = new HostOperationContext( vault );
+			if( !vault.PropertyDefOperations.GetPropertyDefs().Cast<PropertyDef>().Any( p => p.ID == 1020 ) )
+				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
+			using( var predictor = new PredictorServer( "predictor-key" ) )
+			{
+				// Smart metadata is installed beside the classifier, whose classification service is an installed extension.
+				var context = new HostApplicationContext( vault, Guid.NewGuid(), "MetadataPredictorApplication", null, Path.Combine( Path.GetTempPath(), "classifier-sm-" + Guid.NewGuid().ToString( "N" ) ) );
+				context.ExtensionServices.Add( this.vault.Service<IntelligenceService>() );
+				var application = new MetadataPredictorApplication();
+				application.Initialize( operation, context );
+				var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
+				var endpoint = new Uri( predictor.Endpoint );
+				var configuration = new JObject
+				{
+					{ "declaration", new JObject { { "enabled", true }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
+					{ "customConfiguration", new JObject { { "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", endpoint.Port }, { "apiKey", "predictor-key" }, { "classProperty", 100 } } }
+				};
+				service.ExecuteExtensionMethod( operation, "main", "SaveConfiguration", new JObject { { "text", configuration.ToString() } }.ToString() );
+				var provider = (MetadataPredictorIntelligenceProvider)service.CreateProvider( operation, "main" );
+				for( var i = 0; i < 300 && provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Success
+					&& provider.DashboardData.ConfigState.Status != AsyncRequestState.AsyncRequestStatus.Error; i++ )
+					System.Threading.Thread.Sleep( 100 );
+				var props = new PropertyValues();
+				var unclassified = new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass };
+				unclassified.Value.SetValue( MFDataType.MFDatatypeLookup, 0 );
+				props.Add( -1, unclassified );
+				var title = new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle };
+				title.Value.SetValue( MFDataType.MFDatatypeText, "Scanned letter" );
+				props.Add( -1, title );
+				var document = vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, null, true, true );
+
+				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( document, "Invoice 2045: the total amount due for payment to our bank account, reference 7781." ) );
+
+				Assert.Contains( result.Suggestions.OfType<VaultReferenceMetadataSuggestion>(), s => s.ObjId.Type == (int)MFBuiltInValueList.MFBuiltInValueListClasses && s.ObjId.ID == this.vault.Invoice );
+				application.Uninitialize( operation, context );
+			}
 		}
 	}
 }

@@ -170,18 +170,20 @@ namespace SmartMetadata.Tests
 		{
 			var vault = HostVault.Create();
 			var guid = Guid.NewGuid();
-			var id = "bb76c88f5d114eaeb51df7fad3aa8b4e";
-			var storageName = guid.ToString( "N" ) + "." + id + "." + id;
-			var stored = new NamedValues();
-			stored[ "active" ] = "{\"customConfiguration\":{\"endpoint\":\"http://127.0.0.1:1\"}}";
-			vault.NamedValueStorageOperations.SetNamedValues( MFNamedValueType.MFSystemAdminConfiguration, storageName, stored );
+			var operation = new HostOperationContext( vault );
+			// The configuration the framework stored for the service's own instance, without a class property.
+			var instance = "bb76c88f5d114eaeb51df7fad3aa8b4e";
+			var (saving, savingContext) = Load( vault, guid );
+			saving.ConfigurationManager.SaveConfigurationData( operation, saving.Services.OfType<MetadataPredictorIntelligenceService>().Single(), instance,
+				"{\"customConfiguration\":{\"endpoint\":\"http://127.0.0.1:1\"}}" );
+			saving.Uninitialize( operation, savingContext );
 
 			var (application, context) = Load( vault, guid );
 
-			var active = JObject.Parse( (string)vault.NamedValueStorageOperations.GetNamedValues( MFNamedValueType.MFSystemAdminConfiguration, storageName )[ "active" ] );
+			var active = JObject.Parse( application.ConfigurationManager.LoadConfigurationData<object>( operation, application.Services.OfType<MetadataPredictorIntelligenceService>().Single(), instance ) );
 			Assert.Equal( "{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}", (string)active[ "customConfiguration" ][ "classProperty" ] );
 			Assert.Equal( "http://127.0.0.1:1", (string)active[ "customConfiguration" ][ "endpoint" ] );
-			application.Uninitialize( new HostOperationContext( vault ), context );
+			application.Uninitialize( operation, context );
 		}
 
 		[Theory]

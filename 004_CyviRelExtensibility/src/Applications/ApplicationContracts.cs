@@ -167,6 +167,8 @@ namespace CyviRel.Extensibility.Applications
 		string GetTextContent(ObjID objId, FileVer fileVer, ContentExtractionOptions options);
 
 		LanguageDetectionResult DetectTextLanguage(string text);
+
+		void InvalidateMetadataCacheForProvider(string providerId);
 	}
 
 	public interface IApplicationExtensionAccess

@@ -56,7 +56,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 
 		private readonly Task healthCheckTask;
 		private readonly int healthCheckIntervalMs;
-		private readonly Random rnd;
+		private readonly Random rnd = new Random();
 		private readonly Task trainingStatusTask;
 		private readonly int trainingStatusIntervalMs;
 		private readonly int waitAfterCancellationTimeoutMs;
@@ -965,9 +965,9 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 				{
 					this.CancelTokenSource.Cancel();
 					this.CancelTokenSource.Dispose();
-					// The client is disposed only if it was created, so disposing never opens a
-					// connection.
-					if (this.classifierServiceLazy.IsValueCreated)
+					// The client is disposed only if it finished starting, so disposing never opens a
+					// connection nor waits for a start-up the cancellation has stopped.
+					if (this.classifierServiceLazy.IsValueCreated && this.classifierServiceLazy.Value.Status == TaskStatus.RanToCompletion)
 					{
 						(this.classifierServiceLazy.GetAwaiter().GetResult() as IDisposable)?.Dispose();
 					}

@@ -1250,8 +1250,9 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
                     CancelTokenSource.Dispose();
                     CancelTokenSource = null;
 
-                    // Call the Dispose method on the underlying task if utilized and supported
-                    if (classifierServiceLazy.IsValueCreated)
+                    // Call the Dispose method on the underlying client if it finished starting; a
+                    // start-up the cancellation above stopped has no client to dispose
+                    if (classifierServiceLazy.IsValueCreated && classifierServiceLazy.Value.Status == TaskStatus.RanToCompletion)
                         (classifierServiceLazy.GetAwaiter().GetResult() as IDisposable)?.Dispose();
                 }
 

@@ -173,7 +173,8 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 				// first assignment can run.
 				if (ClassClassifierInstanceId.Equals(configuration))
 				{
-					classProvider.FilterTerm = IntelligenceService.ClassProviderProviderName;
+					// The class-only provider keeps the term the class trainer's model is trained under.
+					classProvider.FilterTerm = provider.FindOrCreateClassTrainerAsync().GetAwaiter().GetResult().DisplayName;
 				}
 				else if (configuration is string)
 				{
