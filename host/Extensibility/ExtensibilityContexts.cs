@@ -130,7 +130,7 @@ namespace CyviRel.Host.Extensibility
 		public LanguageDetectionResult DetectTextLanguage( string text ) => new LanguageDetectionResult( "", 0 );
 		public void InvalidateMetadataCacheForProvider( string providerId ) => this.Messages.Add( "metadata cache invalidated: " + providerId );
 
-		// Application extensions and terms: only those of ExtensionServices are installed beside the loaded application.
+		// Application extensions and terms: the extensions of ExtensionServices go to setters installed by alias; none are listed.
 		public IEnumerable<ApplicationExtensionInfo> GetApplicationExtensionInfos( string integrationPoint ) => new ApplicationExtensionInfo[ 0 ];
 		public IEnumerable<ApplicationInfo> GetInstalledApplicationInfo() => new[] { this.ApplicationInfo };
 		public void InstallApplicationExtensionSetterByAlias<T>( string alias, string configuration, Action<T> setter ) where T : class

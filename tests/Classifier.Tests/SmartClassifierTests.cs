@@ -306,8 +306,7 @@ namespace Classifier.Tests
 			this.Provider();
 			var vault = this.vault.Vault;
 			var operation = new HostOperationContext( vault );
-			if( !vault.PropertyDefOperations.GetPropertyDefs().Cast<PropertyDef>().Any( p => p.ID == 1020 ) )
-				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
+			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
 			using( var predictor = new PredictorServer( "predictor-key" ) )
 			{
 				// Smart metadata is installed beside the classifier, whose classification service is an installed extension.
