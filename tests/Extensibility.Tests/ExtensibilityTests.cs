@@ -226,7 +226,9 @@ namespace Extensibility.Tests
 			File.WriteAllText( Path.Combine( this.context.LogPath, "app.log" ), "started" );
 			File.WriteAllText( Path.Combine( this.context.LogPath, "other.log" ), "other" );
 			File.WriteAllText( Path.Combine( this.context.LogPath, "settings.txt" ), "settings" );
-			File.WriteAllText( Path.Combine( this.root, "outside.log" ), "outside" );
+			// A folder beside the log root whose name begins with the root's name.
+			var sibling = Directory.CreateDirectory( Path.Combine( this.context.LogPathRoot, this.context.Guid.ToString( "D" ).ToUpper() + "-private" ) );
+			File.WriteAllText( Path.Combine( sibling.FullName, "secret.log" ), "secret" );
 			// The dashboard's paths are relative to Applogs/<application>/: <server>/<n>/<file>.
 			var folders = this.context.LogPath.Split( new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries ).Reverse().Take( 2 ).Reverse();
 			var relative = string.Join( "/", folders ) + "/";
@@ -243,23 +245,32 @@ namespace Extensibility.Tests
 				using( var reader = new StreamReader( zip.Entries[ 0 ].Open() ) )
 					Assert.Equal( "started", reader.ReadToEnd() );
 			}
-			Assert.Throws<FileNotFoundException>( () => Call( service, this.Operation, "__DownloadSelectedLogs", logs, new { files = new[] { "../../outside.log" } } ) );
+			Assert.Throws<FileNotFoundException>( () => Call( service, this.Operation, "__DownloadSelectedLogs", logs, new { files = new[] { "../" + sibling.Name + "/secret.log" } } ) );
 			Assert.Throws<FileNotFoundException>( () => Call( service, this.Operation, "__DownloadSelectedLogs", logs, new { files = new[] { relative + "settings.txt" } } ) );
 		}
 
+		[Fact]
+		public void TheLoggingConfigurationIsSavedThroughTheDiagnostics()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+			var logging = this.context.Guid.ToString( "N" ) + ".Diagnostics.Logging";
+
+			Call( service, this.Operation, "SaveConfiguration", logging, Text( new { Enabled = true } ) );
+
+			Assert.True( (bool)JObject.Parse( Call( service, this.Operation, "GetConfiguration", logging ) )[ "Enabled" ] );
+		}
+
 		[Theory]
-		[InlineData( null )]
-		[InlineData( "" )]
-		[InlineData( "{\"LicenseStatus\":2,\"IsValid\":true,\"Application\":\"00000000-0000-0000-0000-000000000000\"}" )]
-		public void ALicensedApplicationRunsNoServicesWithoutAValidLicence( string licence )
+		[InlineData( null, MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled )]
+		[InlineData( "", MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled )]
+		[InlineData( "{\"LicenseStatus\":2,\"IsValid\":true,\"Application\":\"00000000-0000-0000-0000-000000000000\"}", MFApplicationLicenseStatus.MFApplicationLicenseStatusInvalid )]
+		public void ALicensedApplicationRunsNoServicesWithoutAValidLicence( string licence, MFApplicationLicenseStatus expected )
 		{
 			var app = Load<SampleLicensedApplication>( licence );
 
 			Assert.Empty( app.Services );
-			var status = app.GetApplicationLicenseStatus();
-			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusValid, status );
-			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusTrial, status );
-			Assert.NotEqual( MFApplicationLicenseStatus.MFApplicationLicenseStatusGracePeriod, status );
+			Assert.Equal( expected, app.GetApplicationLicenseStatus() );
 			// The same application without a licence check runs its services.
 			Assert.NotEmpty( Load<SampleApplication>().Services );
 		}

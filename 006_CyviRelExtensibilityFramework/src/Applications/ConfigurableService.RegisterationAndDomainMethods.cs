@@ -364,7 +364,7 @@ namespace CyviRel.Extensibility.Framework.Applications
 
             // If the application is configured to support diagnostics, add the option to view the details
             // in an expanded modal
-            if(VaultApplication.Diagnostics?.IsRegistedToUiNamespace != true)
+            if(VaultApplication.Diagnostics?.IsRegistedToUiNamespace == false)
             {
                 commands.Add(new ConfigurationDomainCommand
                 {

@@ -208,9 +208,9 @@ namespace CyviRel.Extensibility.Framework.Applications
                         }
                         catch ( Exception ex )
                         {
-                            // Any decode, parse or format failure yields a fresh license object
-                            // with the exception message as info.
-                            licenseObject = new LicenseType();
+                            // Any decode, parse or format failure yields a fresh license object,
+                            // not empty (it reports invalid), with the exception message as info.
+                            licenseObject = new LicenseType { IsEmpty = false };
                             info.Add( ex.Message );
                             errors = true;
                         }

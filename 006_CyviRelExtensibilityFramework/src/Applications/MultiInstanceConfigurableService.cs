@@ -206,7 +206,7 @@ namespace CyviRel.Extensibility.Framework.Applications
 				ConfigurationDomain.Capabilities.Commands |
 				ConfigurationDomain.Capabilities.StatusDashboard |
 				ConfigurationDomain.Capabilities.Configuration | ConfigurationDomain.Capabilities.Schema | ConfigurationDomain.Capabilities.Validation |
-				ConfigurationDomain.Capabilities.None |
+				ConfigurationDomain.Capabilities.IsCacheable |
 				ConfigurationDomain.Capabilities.StatusSummary;
 		}
 

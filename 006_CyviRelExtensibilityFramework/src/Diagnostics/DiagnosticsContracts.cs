@@ -66,7 +66,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             var inputs = string.IsNullOrEmpty(input) ? new Dictionary<string, object>()
                 : JsonConvert.DeserializeObject<Dictionary<string, object>>(input) ?? new Dictionary<string, object>();
             var context = new ExtensionMethodExConfigurationRequestContext(operationContext, this.Application.ApplicationContext, inputs);
-            return this.ProcessRequest(context, instance, method);
+            return this.ProcessRequest(context, instance, method, inputs.TryGetValue("text", out var text) ? text as string : input);
         }
     }
 }

@@ -102,7 +102,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                     {
                         var path = Path.GetFullPath(Path.Combine(rootPath, logFile));
 
-                        if (!path.StartsWith(rootPath) ||
+                        if (!path.StartsWith(rootPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar) ||
                             Path.GetExtension(path).ToLower() != ".log" ||
                             !File.Exists(path))
                         {

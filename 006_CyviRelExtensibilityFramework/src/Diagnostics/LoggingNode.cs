@@ -77,6 +77,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             return
                 ConfigurationDomain.Capabilities.Configuration |
                 ConfigurationDomain.Capabilities.StatusDashboard |
+                ConfigurationDomain.Capabilities.StatusSummary |
                 ConfigurationDomain.Capabilities.Commands;
         }
 

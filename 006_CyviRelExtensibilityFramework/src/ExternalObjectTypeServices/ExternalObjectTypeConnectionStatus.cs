@@ -68,7 +68,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
             get
             {
                 var status = Status;
-                if (status == DomainStatus.Enabled || status == DomainStatus.Enabled)
+                if (status == DomainStatus.Enabled || status == DomainStatus.Running)
                     return true;
                 return false;
             }

@@ -109,7 +109,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypeServices
             };
 
             string text;
-            if (instanceStatus.Status == DomainStatus.Enabled || instanceStatus.Status == DomainStatus.Enabled)
+            if (instanceStatus.Status == DomainStatus.Enabled || instanceStatus.Status == DomainStatus.Running)
                 text = "This connection is <span class='status-ok'>active</span>.";
             else if (instanceStatus.Status == DomainStatus.Disabled)
                 text = "This connection is <span class='status-disabled'>disabled</span>.";

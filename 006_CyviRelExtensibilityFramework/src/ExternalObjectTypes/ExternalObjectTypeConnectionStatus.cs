@@ -117,10 +117,8 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             get
             {
                 var status = this.Status;
-                // True for every enabled configuration; it does not check whether anything is
-                // executing.
                 if(status == DomainStatus.Enabled
-                    || status == DomainStatus.Enabled)
+                    || status == DomainStatus.Running)
                 {
                     return true;
                 }

@@ -50,10 +50,10 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 		protected override string ConfigurationEditorNamespace => ConfigurationDomain.DefaultNamespaces.ConnectorDomains;
 
 		protected override ConfigurationDomain.Capabilities ServiceDomainCapabilities =>
-			base.ServiceDomainCapabilities | ConfigurationDomain.Capabilities.None;
+			base.ServiceDomainCapabilities | ConfigurationDomain.Capabilities.ConnectorDomain;
 
 		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities() =>
-			base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.None;
+			base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Connection;
 
 		public override string AddConfigurationLabel => "Add Connection";
 		public override string RemoveConfigurationLabel => "Remove";
@@ -1352,7 +1352,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 				}
 
 				var finding = ValidateConfiguration(operationContext, instanceId, config)
-					.Find(f => f.Type == ValidationFindingType.Error || f.Type == ValidationFindingType.Error);
+					.Find(f => f.Type == ValidationFindingType.WouldFailToRun || f.Type == ValidationFindingType.Error);
 				failureReason = finding?.Description ?? "the configuration has validation errors";
 				return false;
 			}

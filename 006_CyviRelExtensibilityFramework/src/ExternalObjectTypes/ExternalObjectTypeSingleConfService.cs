@@ -180,7 +180,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
                 {
                     // Only Error and Fatal findings block the save; warnings and lower are allowed
                     // through.
-                    if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Error)
+                    if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Fatal)
                         throw new System.ApplicationException(ErrorStrings.ConfigurationErrorsForObjectTypePlugin);
                 }
             }
@@ -216,7 +216,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             var findings = ValidateConfiguration(operationContext, pluginId, configuration);
             foreach (var finding in findings)
             {
-                if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Error)
+                if (finding.Type == ValidationFindingType.Error || finding.Type == ValidationFindingType.Fatal)
                 {
                     // Every finding is scanned; one Error or Fatal is enough to flag the
                     // configuration.

@@ -724,7 +724,7 @@ namespace CyviRel.Discovery.BatchProcessor
         // Run the internal validations
         foreach (var finding in this.ValidateConfiguration(operationContext, instanceId, ConfigurationNew))
         {
-          if (finding.Type == SolviVio.Configuration.ValidationFindingType.Error || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
+          if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
             throw new ApplicationException($"Configuration has errors: {finding.Description}");
         }
 
@@ -788,7 +788,7 @@ namespace CyviRel.Discovery.BatchProcessor
       this.ValidateBusinessScenarioConfiguration(model2, configuration);
       foreach (var finding in this.GetValidationFindings(operationContext, instanceId, configuration))
       {
-        if (finding.Type == SolviVio.Configuration.ValidationFindingType.Error || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
+        if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
           throw new ApplicationException($"Configuration error: {finding.Description}");
       }
       // State is reset only after every validation has passed, so a rejected configuration leaves

@@ -11,6 +11,18 @@ namespace SolviVio.Configuration
 		Warning = 3,
 		Ok = 4,
 		Skipped = 5,
-		Info = 6
+		Info = 6,
+		/// <summary>
+		/// An error that stops the configuration from being used at all.
+		/// </summary>
+		Fatal = 7,
+		/// <summary>
+		/// The configuration can be saved but would fail when it runs.
+		/// </summary>
+		WouldFailToRun = 8,
+		/// <summary>
+		/// The configuration must not be saved as it is.
+		/// </summary>
+		ProhibitConfigurationToBeSaved = 9
 	}
 }

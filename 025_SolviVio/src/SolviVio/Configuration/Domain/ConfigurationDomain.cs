@@ -126,7 +126,19 @@ namespace SolviVio.Configuration.Domain
 			/// <summary>
 			/// Dashboard that can be used in all cases when a user needs a status summary for an item of interest.
 			/// </summary>
-			StatusSummary = 64
+			StatusSummary = 64,
+			/// <summary>
+			/// The domain's content may be cached by the user interface.
+			/// </summary>
+			IsCacheable = 128,
+			/// <summary>
+			/// The service domain of a connector.
+			/// </summary>
+			ConnectorDomain = 256,
+			/// <summary>
+			/// A connection (an instance) of a connector.
+			/// </summary>
+			Connection = 512
 		}
 
 		/// <summary>

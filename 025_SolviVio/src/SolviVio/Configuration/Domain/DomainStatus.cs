@@ -11,6 +11,10 @@ namespace SolviVio.Configuration.Domain
 		Disabled,
 		Enabled,
 		Error,
-		Warning
+		Warning,
+		/// <summary>
+		/// Enabled and running.
+		/// </summary>
+		Running
     }
 }
