@@ -5,7 +5,8 @@ namespace CyviRel.Analytics
 {
     /// <summary>
     /// Reads the JSON that callers hand in: {"properties":[{"Name": "value"}, ...], "metrics":[{"Name": 1.5}, ...]}
-    /// (the form BuildInitializedEventJson and the applications' event builders write).
+    /// (the form BuildInitializedEventJson and the applications' event builders write), and the
+    /// advanced settings and global properties as one object of pairs.
     /// </summary>
     public partial class Analytics
     {
@@ -15,7 +16,9 @@ namespace CyviRel.Analytics
         private IDictionary<string, string> ParseJsonProperties(string json)
         {
             var properties = new Dictionary<string, string>();
-            foreach (var pair in ReadJsonPairs(json, "properties"))
+            // Settings and global properties come in the documented form {"Property":"Val1", ...}.
+            var pairs = string.IsNullOrWhiteSpace(json) || JObject.Parse(json)["properties"] is JArray ? ReadJsonPairs(json, "properties") : JObject.Parse(json).Properties();
+            foreach (var pair in pairs)
             {
                 properties[pair.Name] = pair.Value.Type == JTokenType.Null ? null : pair.Value.ToString();
             }

@@ -11,14 +11,14 @@ namespace CyviRel.Host.Libs
 		static IngestionEndpoint endpoint;
 		static CyviRel.Analytics.Analytics analytics;
 
-		[Verb( "telemetry-init", "start the stand-in ingestion endpoint on 127.0.0.1 and initialize telemetry: [edition] [version]" )]
+		[Verb( "telemetry-init", "start the stand-in ingestion endpoint on 127.0.0.1 and initialize telemetry: [edition] [version] [advanced settings JSON] [global properties JSON]" )]
 		static void Init( string[] args )
 		{
 			endpoint?.Dispose();
 			endpoint = new IngestionEndpoint();
 			analytics = new CyviRel.Analytics.Analytics();
 			analytics.Initialize( TelemetryChannelMode.InMemory, DebugLogMode.Off, false, endpoint.ConnectionString( Guid.NewGuid().ToString() ),
-				args.Length > 0 ? args[ 0 ] : "Host", args.Length > 1 ? args[ 1 ] : "1.0", null, null );
+				args.Length > 0 ? args[ 0 ] : "Host", args.Length > 1 ? args[ 1 ] : "1.0", args.Length > 2 ? args[ 2 ] : null, args.Length > 3 ? args[ 3 ] : null );
 			Console.WriteLine( "endpoint " + endpoint.Url + ", connection established: " + analytics.ConnectionEstablished() );
 		}
 
@@ -47,7 +47,7 @@ namespace CyviRel.Host.Libs
 			{
 				var data = item.SelectToken( "data.baseData" );
 				var name = (string)data[ "name" ] ?? (string)data.SelectToken( "metrics[0].name" ) + " = " + (double?)data.SelectToken( "metrics[0].value" );
-				Console.WriteLine( "received " + item.SelectToken( "data.baseType" ) + ": " + name );
+				Console.WriteLine( "received " + item.SelectToken( "data.baseType" ) + ": " + name + " " + data[ "properties" ]?.ToString( Newtonsoft.Json.Formatting.None ) );
 			}
 			endpoint.Dispose();
 			endpoint = null;

@@ -86,10 +86,10 @@ namespace CyviRel.AIVaultAppFramework.Logging
         /// <inheritdoc/>
         protected override void RenderFormattedMessage(LogEventInfo logEvent, StringBuilder target)
         {
-            // Renders the layout directly and strips the prefix again, because the logger name or
-            // other layout parts may still contain it.
+            // Renders the layout directly and strips the prefix the message begins with.
             Layout.Render(logEvent, target);
-            target.Replace(FilterString, string.Empty);
+            var at = target.ToString().IndexOf(logEvent.FormattedMessage, StringComparison.Ordinal);
+            if (at >= 0) target.Remove(at, FilterString.Length);
         }
     }
 }

@@ -89,7 +89,9 @@ namespace CyviRel.AIVaultAppFramework.Logging
 
             string log = Layout.Render(logEvent);
 
-            if (_removeFilterString) log = log.Replace(FilterString, "");
+            // Only the prefix the message begins with is removed.
+            var at = log.IndexOf(logEvent.FormattedMessage, StringComparison.Ordinal);
+            if (_removeFilterString && at >= 0) log = log.Remove(at, FilterString.Length);
 
             // A limit of 0 means unlimited. At the limit the oldest entry is dropped, e.g. with 50
             // stored the 51st write removes the first.

@@ -9,8 +9,8 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Icons
         public static string GetIconAsDataUri(string iconFileName)
         {
             // Icon file names, such as those in Icons, are resolved relative to
-            // Dashboards/Resources/Images.
-            return SolviVio.Configuration.Domain.Dashboards.DashboardHelper.ImageFileToDataUri($"Dashboards/Resources/Images/{iconFileName}");
+            // Dashboards/Resources/Images in the application's folder.
+            return SolviVio.Configuration.Domain.Dashboards.DashboardHelper.ImageFileToDataUri(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(IconHelper).Assembly.Location), $"Dashboards/Resources/Images/{iconFileName}"));
         }
 
         public static HtmlString GetIconAsHtml(string iconFileName)

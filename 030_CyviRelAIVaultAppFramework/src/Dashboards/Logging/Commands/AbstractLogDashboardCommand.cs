@@ -55,7 +55,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Logging.Commands
         {
             var rootPath = Path.GetFullPath(applicationContext.LogPathRoot);
             var path = Path.GetFullPath(Path.Combine(rootPath, relativePath));
-            if (!path.StartsWith(rootPath) ||
+            if (!path.StartsWith(rootPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar) ||
                 Path.GetExtension(path).ToLower() != ".log" ||
                 !File.Exists(path))
             {

@@ -114,7 +114,7 @@ namespace CyviRel.AIVaultAppFramework.Dashboards.Logging.Commands
             var downloadMethodJson = Newtonsoft.Json.JsonConvert.SerializeObject(DownloadMethod);
             // Both placeholders must appear verbatim in the resource. Replace leaves the HTML
             // unchanged wherever one is missing.
-            var html = logDashboardHtml.Replace("%RETRIEVELOGENTRIES_METHOD%", downloadMethodJson).Replace("%IMG_WARNING_DATAURI%", SolviVio.Configuration.Domain.Dashboards.DashboardHelper.ImageFileToDataUri("Resources/Images/circle-yellow.png"));
+            var html = logDashboardHtml.Replace("%RETRIEVELOGENTRIES_METHOD%", downloadMethodJson).Replace("%IMG_WARNING_DATAURI%", SolviVio.Configuration.Domain.Dashboards.DashboardHelper.ImageFileToDataUri(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(ShowLatestLogEntriesDashboardCommand).Assembly.Location), "Resources/Images/circle-yellow.png")));
 
             yield return new ShowModalDashboard()
             {
