@@ -53,6 +53,7 @@ namespace CyviRel.Host.Backends
 		static readonly Dictionary<string, List<string>> classifierSamples = new Dictionary<string, List<string>>();
 		static readonly Dictionary<string, List<TermId>> matcherTerms = new Dictionary<string, List<TermId>>();
 		static readonly Dictionary<int, PropertyDataType> predictorProperties = new Dictionary<int, PropertyDataType>();
+		static readonly Dictionary<int, string> predictorPatterns = new Dictionary<int, string>();
 
 		static HttpClientConfiguration Configuration( string endpoint ) => new HttpClientConfiguration
 		{
@@ -347,15 +348,17 @@ namespace CyviRel.Host.Backends
 		[Verb( "predictor-index", "hand an object to the predictor for training: PROPERTY VALUE TEXT" )]
 		static void PredictorIndex( string[] args ) => predictorServer.Index( Text( args, 2 ), new Dictionary<int, string> { [ int.Parse( args[ 0 ] ) ] = args[ 1 ] } );
 
-		[Verb( "predictor-configure", "configure a property to predict (over HTTP): PROPERTY lookup|text" )]
+		[Verb( "predictor-configure", "configure a property to predict (over HTTP): PROPERTY lookup|text [CANDIDATE-PATTERN]" )]
 		static void PredictorConfigure( string[] args )
 		{
 			predictorProperties[ int.Parse( args[ 0 ] ) ] = args[ 1 ] == "lookup" ? PropertyDataType.Lookup : PropertyDataType.Text;
+			if( args.Length > 2 )
+				predictorPatterns[ int.Parse( args[ 0 ] ) ] = args[ 2 ];
 			using( var client = (MetadataPredictorClient)Predictor( new string[ 0 ] ) )
 				client.ConfigureAsync( new MetadataPredictorConfiguration
 				{
 					Enabled = true,
-					Properties = predictorProperties.Select( p => new TrainingPropertyConfiguration { Id = p.Key, DataType = p.Value, ContentTypes = new PropertyContentType[ 0 ] } ).ToList()
+					Properties = predictorProperties.Select( p => new TrainingPropertyConfiguration { Id = p.Key, DataType = p.Value, ContentTypes = new PropertyContentType[ 0 ], CandidatePatterns = predictorPatterns.TryGetValue( p.Key, out var pattern ) ? new[] { pattern } : new string[ 0 ] } ).ToList()
 				}, CancellationToken.None ).Wait();
 			Console.WriteLine( "configured " + string.Join( ", ", predictorProperties.Keys ) );
 		}
@@ -376,6 +379,9 @@ namespace CyviRel.Host.Backends
 			var status = service.GetStatusAsync( new ModelIdentifier(), true, CancellationToken.None ).Result;
 			( service as IDisposable )?.Dispose();
 			Console.WriteLine( status.ModelStatuses.Any() ? string.Join( "; ", status.ModelStatuses.Select( s => $"property {s.PropertyId}: {s.Status}, {s.DocumentCount} documents, accuracy {s.Accuracy:0.00}" ) ) : "no models" );
+			foreach( var pattern in status.PatternStatuses )
+				Console.WriteLine( $"  pattern {pattern.Pattern}: {pattern.ValidationStatus}, {pattern.Matches} matches in {pattern.FilesContainingMatches} of {pattern.FilesValidated} files" );
+			Console.WriteLine( $"  queued for indexing: [{string.Join( ", ", status.PropertiesQueuedForIndexing )}], class model: {status.ClassifierModelRetrievalStatus}" );
 		}
 
 		[Verb( "predictor-predict", "suggest property values for a text (over HTTP): TEXT" )]

@@ -58,7 +58,7 @@ namespace Backends.Tests
 				var prediction = await client.PredictAsync(new PredictionRequest { VaultObject = Document("new pipes from ACME"), PropertyDefIds = new[] { Customer } }, CancellationToken.None);
 				var suggestion = prediction.Suggestions.Single();
 				Assert.Equal(Customer, suggestion.PropertyDef);
-				Assert.Equal(5, (int)((JObject)suggestion.Value)["ValueListItemId"]);
+				Assert.Equal(5L, suggestion.Value);
 				Assert.True(suggestion.Confidence > 0.5);
 
 				await client.DeleteAsync(new ModelIdentifier(null, Customer, null), CancellationToken.None);
@@ -82,7 +82,7 @@ namespace Backends.Tests
 				request.VaultObj.Files.Add(new CyviRel.ServerBackends.Common.ObjectFile { PlainText = "Globex software order" });
 				request.PropertyDefIds.Add(Customer);
 				var reply = await client.PredictAsync(request, new Grpc.Core.CallOptions(deadline: DateTime.UtcNow.AddSeconds(30)));
-				Assert.Equal(6, reply.Suggestions.Single().PropertyValue.Value.Data.Lookup.ItemInfo.ObjId.ItemId.InternalId);
+				Assert.Equal("6", reply.Suggestions.Single().PropertyValue.Value.Data.Lookup.ItemInfo.Name);
 
 				await client.DeleteAsync(new ModelIdentifier(null, Customer, null), CancellationToken.None);
 				Assert.Empty((await client.GetStatusAsync(new ModelIdentifier(null, Customer, null), true, CancellationToken.None)).ModelStatuses);

@@ -2,12 +2,15 @@
 // /status, /delete) and gRPC (metadatapredictor.MetadataPredictorService): it keeps the objects
 // handed to it for indexing, learns per configured property a text model from the files of the
 // objects that have a value for it (the value being the label), and suggests values for new
-// objects with the models it has trained.
+// objects with the models it has trained. Its status lists the models, each configured candidate
+// pattern checked against the texts it holds, the properties with objects not yet trained on, and
+// whether the model of the class property is trained.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Grpc.Core;
 using Google.Protobuf.WellKnownTypes;
@@ -41,6 +44,9 @@ namespace BackendServers.Predictor
 		private readonly List<Sample> samples = new List<Sample>();
 		private readonly Dictionary<int, DataType> properties = new Dictionary<int, DataType>();
 		private readonly Dictionary<int, Tuple<TextModel, ModelStatus>> models = new Dictionary<int, Tuple<TextModel, ModelStatus>>();
+		private readonly Dictionary<int, List<string>> patterns = new Dictionary<int, List<string>>();
+		private readonly HashSet<int> queued = new HashSet<int>();
+		private int classPropertyId = 100;
 
 		public PredictorServer(string apiKey) : base(apiKey, "/metadatapredictor")
 		{
@@ -57,16 +63,29 @@ namespace BackendServers.Predictor
 		public void Index(string text, IDictionary<int, string> labels)
 		{
 			lock (this)
+			{
 				samples.Add(new Sample { Text = text, Labels = new Dictionary<int, string>(labels) });
+				queued.UnionWith(labels.Keys.Where(properties.ContainsKey));
+			}
 		}
 
-		public void Configure(IEnumerable<Tuple<int, DataType>> configured)
+		/// <summary>
+		/// Takes the properties to learn (id, data type, candidate patterns) and the class property.
+		/// </summary>
+		public void Configure(IEnumerable<Tuple<int, DataType, IEnumerable<string>>> configured, int? classProperty)
 		{
 			lock (this)
 			{
 				properties.Clear();
+				patterns.Clear();
 				foreach (var property in configured)
+				{
 					properties[property.Item1] = property.Item2;
+					patterns[property.Item1] = (property.Item3 ?? Enumerable.Empty<string>()).ToList();
+				}
+				classPropertyId = classProperty ?? 100;
+				queued.Clear();
+				queued.UnionWith(properties.Keys.Where(p => samples.Any(s => s.Labels.ContainsKey(p))));
 			}
 		}
 
@@ -79,6 +98,7 @@ namespace BackendServers.Predictor
 			{
 				foreach (var property in properties.Keys.Where(p => propertyId == null || p == propertyId).ToList())
 				{
+					queued.Remove(property);
 					var watch = Stopwatch.StartNew();
 					var labelled = samples.Where(s => s.Labels.ContainsKey(property)).Select(s => Tuple.Create(s.Labels[property], s.Text)).ToList();
 					var status = new ModelStatus
@@ -127,10 +147,51 @@ namespace BackendServers.Predictor
 			return suggestions;
 		}
 
-		public List<ModelStatus> GetStatuses(int? propertyId, bool all)
+		public StatusResponse GetStatus(int? propertyId, bool all)
 		{
 			lock (this)
-				return models.Values.Select(m => m.Item2).Where(s => all || propertyId == null || s.PropertyId == propertyId).ToList();
+				return new StatusResponse
+				{
+					ModelStatuses = models.Values.Select(m => m.Item2).Where(s => all || propertyId == null || s.PropertyId == propertyId).ToList(),
+					PatternStatuses = patterns.Where(p => all || propertyId == null || p.Key == propertyId).SelectMany(p => p.Value).Select(Validate).ToList(),
+					PropertiesQueuedForIndexing = queued.OrderBy(p => p).ToList(),
+					ClassifierModelRetrievalStatus = !properties.ContainsKey(classPropertyId) ? ModelRetrievalStatus.CannotBeResolved
+						: models.TryGetValue(classPropertyId, out var model) && model.Item1 != null ? ModelRetrievalStatus.Success : ModelRetrievalStatus.NoModelAvailable
+				};
+		}
+
+		/// <summary>
+		/// Checks a candidate pattern against the texts held: how often and how much of them it matches.
+		/// </summary>
+		private PatternValidation Validate(string pattern)
+		{
+			var result = new PatternValidation { Pattern = pattern, LanguageId = ModelIdentifier.UniversalLanguageId, ClassPropertyId = classPropertyId, LastValidated = DateTime.UtcNow, FilesValidated = samples.Count };
+			Regex regex;
+			try
+			{
+				regex = new Regex(pattern);
+			}
+			catch (ArgumentException)
+			{
+				result.ValidationStatus = ValidationStatusType.InvalidSyntax;
+				return result;
+			}
+			var lengths = samples.SelectMany(s => regex.Matches(s.Text).Cast<Match>().Select(m => m.Length)).OrderBy(l => l).ToList();
+			result.FilesContainingMatches = samples.Count(s => regex.IsMatch(s.Text));
+			result.Matches = lengths.Count;
+			if (lengths.Count > 0)
+			{
+				result.MinMatchLength = lengths.First();
+				result.MaxMatchLength = lengths.Last();
+				result.MeanMatchLength = lengths.Average();
+				result.MedianMatchLength = (lengths[(lengths.Count - 1) / 2] + lengths[lengths.Count / 2]) / 2.0;
+				result.ContentCoverageRate = lengths.Sum() / (double)Math.Max(1, samples.Sum(s => s.Text.Length));
+			}
+			result.ValidationStatus = samples.Count == 0 ? ValidationStatusType.NotEnoughDataForValidation
+				: lengths.Count == 0 ? ValidationStatusType.TooSpecific
+				: result.ContentCoverageRate > 0.5 ? ValidationStatusType.TooGeneric
+				: ValidationStatusType.Valid;
+			return result;
 		}
 
 		public void Delete(int? propertyId)
@@ -142,7 +203,7 @@ namespace BackendServers.Predictor
 
 		private static object Value(DataType dataType, string label) =>
 			dataType == DataType.Lookup || dataType == DataType.MultiSelectLookup
-				? (object)new CyviRel.ServerBackends.Common.Model.Lookup { ValueListItemId = int.Parse(label) }
+				? (object)long.Parse(label)
 				: label;
 
 		protected override Task<StandInReply> HandleAsync(StandInRequest request)
@@ -150,7 +211,7 @@ namespace BackendServers.Predictor
 			switch (request.Path)
 			{
 				case "/configure":
-					Configure(request.Json["Properties"].Select(p => Tuple.Create((int)p["Id"], (DataType)(int)p["DataType"])));
+					Configure(request.Json["Properties"].Select(p => Tuple.Create((int)p["Id"], (DataType)(int)p["DataType"], p["CandidatePatterns"]?.ToObject<IEnumerable<string>>())), (int?)request.Json["ClassPropertyId"]);
 					return Task.FromResult(StandInReply.Json(true));
 				case "/train":
 				{
@@ -171,14 +232,7 @@ namespace BackendServers.Predictor
 				}
 				case "/status":
 				{
-					var json = request.Json;
-					return Task.FromResult(StandInReply.Json(new StatusResponse
-					{
-						ModelStatuses = GetStatuses((int?)json["PropertyId"], string.Equals(request.Query["all"], "true", StringComparison.OrdinalIgnoreCase)),
-						PatternStatuses = new List<PatternValidation>(),
-						PropertiesQueuedForIndexing = new List<int>(),
-						ClassifierModelRetrievalStatus = ModelRetrievalStatus.CannotBeResolved
-					}));
+					return Task.FromResult(StandInReply.Json(GetStatus((int?)request.Json["PropertyId"], string.Equals(request.Query["all"], "true", StringComparison.OrdinalIgnoreCase))));
 				}
 				case "/delete":
 					Delete((int?)request.Json["PropertyId"]);
@@ -211,7 +265,7 @@ namespace BackendServers.Predictor
 			public override Task<Empty> Configure(PredictorGrpc.ConfigureRequest request, ServerCallContext context)
 			{
 				server.Grpc.Authorize(context);
-				server.Configure(request.Configuration.Properties.Select(p => Tuple.Create(p.Id, p.DataType.Convert())));
+				server.Configure(request.Configuration.Properties.Select(p => Tuple.Create(p.Id, p.DataType.Convert(), (IEnumerable<string>)p.CandidatePatterns)), request.Configuration.ClassPropertyId);
 				return Task.FromResult(new Empty());
 			}
 
@@ -238,7 +292,7 @@ namespace BackendServers.Predictor
 						{
 							PropertyDef = s.Item1,
 							Value = new CyviRel.Grpc.TypedValue { Type = GrpcUtil.MapPropertyDataType(s.Item2), Data = s.Item2 == DataType.Lookup
-								? new CyviRel.Grpc.TypedValueUnion { Lookup = new CyviRel.Grpc.Lookup { ItemInfo = new CyviRel.Grpc.ItemInfo { ObjId = new CyviRel.Grpc.ObjID { ItemId = new CyviRel.Grpc.ItemID { InternalId = int.Parse(s.Item3) } } } } }
+								? new CyviRel.Grpc.TypedValueUnion { Lookup = new CyviRel.Grpc.Lookup { ItemInfo = new CyviRel.Grpc.ItemInfo { Name = s.Item3 } } }
 								: new CyviRel.Grpc.TypedValueUnion { Text = s.Item3 } }
 						}
 					});
@@ -249,8 +303,11 @@ namespace BackendServers.Predictor
 			public override Task<PredictorGrpc.GetStatusReply> GetStatus(PredictorGrpc.GetStatusRequest request, ServerCallContext context)
 			{
 				server.Grpc.Authorize(context);
-				var reply = new PredictorGrpc.GetStatusReply { ClassifierModelRetrievalStatus = ModelRetrievalStatus.CannotBeResolved.Convert() };
-				reply.ModelStatuses.AddRange(server.GetStatuses(request.ModelId?.PropertyId, request.IncludeAllStatuses).ToModelStatus());
+				var status = server.GetStatus(request.ModelId?.PropertyId, request.IncludeAllStatuses);
+				var reply = new PredictorGrpc.GetStatusReply { ClassifierModelRetrievalStatus = status.ClassifierModelRetrievalStatus.Convert() };
+				reply.ModelStatuses.AddRange(status.ModelStatuses.ToModelStatus());
+				reply.PatternStatuses.AddRange(status.PatternStatuses.ToPatternStatus());
+				reply.PropertiesQueuedForIndexing.AddRange(status.PropertiesQueuedForIndexing);
 				return Task.FromResult(reply);
 			}
 
