@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -95,20 +96,26 @@ namespace Backends.Tests
 		}
 
 		[Fact]
-		public async Task KeyVerificationRefusesATokenFromAnotherIssuer()
+		public async Task KeyVerificationAcceptsATokenSignedWithTheKeyVaultsKeyAndRefusesAForgedOne()
 		{
+			var keys = new BackendServers.KeyServer.KeyServer();
+			keys.AddKey("signing-key", "tenant", "kv-client", "kv-secret");
+			using (var vault = new BackendServers.KeyServer.KeyVaultServer(keys))
 			using (var server = new PredictorServer("key"))
 			{
 				var configuration = new MetadataPredictorConfiguration { Properties = new TrainingPropertyConfiguration[0] };
-				using (var trusting = new MetadataPredictorClient(server.Endpoint, "{vault}", 30, "client", "secret", "key", new Dictionary<string, string>()))
+				using (var client = new MetadataPredictorClient(server.Endpoint, "{vault}", 30, "client", "secret", "key", new Dictionary<string, string>()))
 				{
-					trusting.EnableKeyVerification("signing-key", "https://127.0.0.1/vault", "tenant", "id", "secret", BackendServers.Http.Tokens.Issuer);
-					await trusting.ConfigureAsync(configuration, CancellationToken.None);
+					client.EnableKeyVerification("signing-key", vault.Uri, "tenant", "kv-client", "kv-secret", BackendServers.Http.Tokens.Issuer);
+					await client.ConfigureAsync(configuration, CancellationToken.None);
 				}
-				using (var strict = new MetadataPredictorClient(server.Endpoint, "{vault}", 30, "client", "secret", "key", new Dictionary<string, string>()))
+				// Unsigned (alg none) or claiming RS256, with the right issuer and a junk signature.
+				var verification = new KeyVerification("signing-key", vault.Uri, "tenant", "kv-client", "kv-secret", BackendServers.Http.Tokens.Issuer);
+				foreach (var alg in new[] { "none", "RS256" })
 				{
-					strict.EnableKeyVerification("signing-key", "https://127.0.0.1/vault", "tenant", "id", "secret", "another-issuer");
-					await Assert.ThrowsAsync<UnauthorizedAccessException>(() => strict.ConfigureAsync(configuration, CancellationToken.None));
+					string forged = BackendServers.Http.Tokens.Encode(Encoding.UTF8.GetBytes("{\"alg\":\"" + alg + "\"}")) + "."
+						+ BackendServers.Http.Tokens.Encode(Encoding.UTF8.GetBytes("{\"iss\":\"" + BackendServers.Http.Tokens.Issuer + "\"}")) + ".junk";
+					await Assert.ThrowsAsync<UnauthorizedAccessException>(() => verification.VerifyAsync(forged));
 				}
 			}
 		}

@@ -1,5 +1,6 @@
-// Stands in for the token service of the cloud AI backends: issues JSON web tokens (HMAC-signed
-// with a key made for this process) naming the stand-in as issuer and the client and vault.
+// Stands in for the token service of the cloud AI backends: issues JSON web tokens (RS256-signed
+// with a key made for this process, the key the key vault stand-in publishes) naming the stand-in
+// as issuer and the client and vault.
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -11,16 +12,20 @@ namespace BackendServers.Http
 	{
 		public const string Issuer = "backend-stand-in";
 
-		private static readonly byte[] Key = Guid.NewGuid().ToByteArray();
+		private static readonly RSA Key = RSA.Create(2048);
+
+		/// <summary>
+		/// The public part of the signing key.
+		/// </summary>
+		public static RSAParameters PublicKey => Key.ExportParameters(false);
 
 		public static string Issue(string clientId, string vaultGuid)
 		{
-			string header = Encode(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
+			string header = Encode(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\"}"));
 			string payload = Encode(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { iss = Issuer, sub = clientId, vault = vaultGuid, jti = Guid.NewGuid().ToString("N") })));
-			using (var hmac = new HMACSHA256(Key))
-				return header + "." + payload + "." + Encode(hmac.ComputeHash(Encoding.ASCII.GetBytes(header + "." + payload)));
+			return header + "." + payload + "." + Encode(Key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 		}
 
-		private static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+		public static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 	}
 }

@@ -1,7 +1,9 @@
 // Stands in for the key server behind the customer key vault of the knowledge-graph indexer: it
 // holds the keys it was given (name, tenant, client id and secret), verifies a key vault
-// configuration against them and keeps the configuration it was told to use.
+// configuration against them and keeps the configuration it was told to use. KeyVaultServer serves
+// its keys over HTTP.
 using System.Collections.Generic;
+using System.Linq;
 using CyviRel.ServerBackends.Indexer.Client;
 
 namespace BackendServers.KeyServer
@@ -19,6 +21,24 @@ namespace BackendServers.KeyServer
 		{
 			lock (keys)
 				keys[name] = new KeyVaultConfigureRequest { Name = name, AzTenant = tenant, ClientId = clientId, ClientSecret = clientSecret, Enabled = true };
+		}
+
+		/// <summary>
+		/// The name of a key held for these client credentials, or null.
+		/// </summary>
+		public string NameOf(string tenant, string clientId, string clientSecret)
+		{
+			lock (keys)
+				return keys.Values.FirstOrDefault(k => k.AzTenant == tenant && k.ClientId == clientId && k.ClientSecret == clientSecret)?.Name;
+		}
+
+		/// <summary>
+		/// The tenant and client ("tenant|client") allowed the key, or null when no such key is held.
+		/// </summary>
+		public string ClientOf(string name)
+		{
+			lock (keys)
+				return keys.TryGetValue(name, out var key) ? key.AzTenant + "|" + key.ClientId : null;
 		}
 
 		public KeyVaultVerificationResponse Verify(KeyVaultConfigureRequest request)
