@@ -156,7 +156,8 @@ namespace CyviRel.Host.Extensibility
 	{
 		public string Id => "sample-index";
 
-		public ObjectIndexerConfiguration Configuration { get; } = new ObjectIndexerConfiguration();
+		/// <summary>It indexes titles, so objects without files too.</summary>
+		public ObjectIndexerConfiguration Configuration { get; } = new ObjectIndexerConfiguration { IndexObjectsWithNoFiles = true };
 
 		/// <summary>The titles indexed, by object.</summary>
 		public SortedDictionary<string, string> Index { get; } = new SortedDictionary<string, string>();

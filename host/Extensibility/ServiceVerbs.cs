@@ -88,16 +88,26 @@ namespace CyviRel.Host.Extensibility
 		static ColumnValue Value( int ordinal, string value ) =>
 			new ColumnValue { Definition = connection.GetAvailableColumns().First( c => c.Ordinal == ordinal ), Value = value };
 
-		[Verb( "ext-create", "create a document in the vault with a title (for suggestions and indexing): TITLE" )]
+		[Verb( "ext-create", "create a document in the vault with a title (for suggestions and indexing), and a file with this text if given: TITLE [-- FILE.EXT TEXT]" )]
 		static void Create( string[] args )
 		{
+			var split = Array.IndexOf( args, "--" );
+			var name = split < 0 ? args : args.Take( split ).ToArray();
 			var title = new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle };
-			title.Value.SetValue( MFDataType.MFDatatypeText, string.Join( " ", args ) );
+			title.Value.SetValue( MFDataType.MFDatatypeText, string.Join( " ", name ) );
 			var props = new PropertyValues();
 			props.Add( -1, title );
-			var o = ExtensibilityVerbs.Vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, null, true, true );
+			SourceObjectFiles files = null;
+			if( split >= 0 && args.Length > split + 1 )
+			{
+				var path = System.IO.Path.GetTempFileName();
+				System.IO.File.WriteAllText( path, string.Join( " ", args.Skip( split + 2 ) ) );
+				files = new SourceObjectFiles();
+				files.Add( -1, new SourceObjectFile { SourceFilePath = path, Title = System.IO.Path.GetFileNameWithoutExtension( args[ split + 1 ] ), Extension = System.IO.Path.GetExtension( args[ split + 1 ] ).TrimStart( '.' ) } );
+			}
+			var o = ExtensibilityVerbs.Vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, files, true, true );
 			created.Add( o );
-			Console.WriteLine( $"created {o.ObjVer.Type}-{o.ObjVer.ID}: {string.Join( " ", args )}" );
+			Console.WriteLine( $"created {o.ObjVer.Type}-{o.ObjVer.ID}: {string.Join( " ", name )}" + ( files == null ? "" : $" with file {args[ split + 1 ]}" ) );
 		}
 
 		[Verb( "ext-suggest", "ask a provider of an intelligence service for metadata suggestions for the last created document: SERVICE PROVIDER" )]
@@ -117,12 +127,25 @@ namespace CyviRel.Host.Extensibility
 		static void Index( string[] args )
 		{
 			var service = (IObjectIndexerService)ExtensibilityVerbs.FindService( args[ 0 ] );
-			var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
-			foreach( var o in created )
-				batch.Add( -1, o );
 			foreach( var indexer in service.ObjectIndexers )
 			{
-				indexer.IndexObjects( ExtensibilityVerbs.Operation, batch );
+				// The server hands an indexer only the objects its configuration asks for, in batches of its size.
+				var configuration = indexer.Configuration;
+				var wanted = created.Where( o => configuration.ObjectTypeFilter.Count == 0 || configuration.ObjectTypeFilter.Contains( o.ObjVer.Type ) ).Where( o =>
+				{
+					var extensions = o.VersionData.Files.Cast<ObjectFile>().Select( f => f.Extension.ToLowerInvariant() )
+						.Where( e => !configuration.IgnoredFileExtensions.Contains( e, StringComparer.OrdinalIgnoreCase ) ).ToList();
+					return extensions.Count == 0 ? configuration.IndexObjectsWithNoFiles
+						: configuration.RequiredFileExtensions.Count == 0 || extensions.Any( e => configuration.RequiredFileExtensions.Contains( e, StringComparer.OrdinalIgnoreCase ) );
+				} ).ToList();
+				Console.WriteLine( $"indexer {indexer.Id}: {wanted.Count} of {created.Count} object(s) handed in" );
+				for( var i = 0; i < wanted.Count; i += (int)Math.Max( 1, configuration.MaxObjectsInBatch ) )
+				{
+					var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
+					foreach( var o in wanted.Skip( i ).Take( (int)Math.Max( 1, configuration.MaxObjectsInBatch ) ) )
+						batch.Add( -1, o );
+					indexer.IndexObjects( ExtensibilityVerbs.Operation, batch );
+				}
 				PrintIndex( indexer );
 			}
 		}

@@ -35,7 +35,7 @@ namespace CyviRel.ExternalConnectors.Libs.FlaggedFeatures
         /// <summary>
         /// Whether the named feature is on for the server of the application's vault.
         /// </summary>
-        public bool IsEnabled(string feature)
+        private bool IsEnabled(string feature)
         {
             return FlaggedFeatureAttribute.IsFeatureEnabled(this.applicationContext?.PermanentVault, feature);
         }

@@ -100,7 +100,7 @@ namespace CyviRel.ServerBackends.Indexer.Client
             return new IndexerServiceClient(this.channel);
         }
 
-        public async Task LoginAsync(CancellationToken cancellationToken)
+        private async Task LoginAsync(CancellationToken cancellationToken)
         {
             if (this.InvalidCredentials)
             {

@@ -12,7 +12,7 @@ namespace CyviRel.SimpleLog
     public class Log : ILog
     {
         /// <summary>The size above which a rolling log moves its file aside and starts a new one.</summary>
-        public const long MaxLogFileSize = 10 * 1024 * 1024;
+        private const long MaxLogFileSize = 10 * 1024 * 1024;
 
         private readonly object sync = new object();
 

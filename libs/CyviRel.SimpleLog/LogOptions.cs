@@ -6,7 +6,6 @@ namespace CyviRel.SimpleLog
     [Flags]
     public enum LogOptions
     {
-        None = 0,
         /// <summary>Keep what the file already holds and write after it.</summary>
         Append = 1,
         /// <summary>Several threads write to the log; each message is written whole.</summary>

@@ -158,7 +158,7 @@ namespace SolviVio.MultiserverMode
 		/// <summary>
 		/// Writes the progress of the running jobs back to their tasks.
 		/// </summary>
-		public void UpdateProgressForActiveTasks()
+		private void UpdateProgressForActiveTasks()
 		{
 			lock (this.activeJobsLock)
 			{

@@ -23,6 +23,11 @@ namespace KnowledgeGraph.Tests
 		readonly HostOperationContext operation;
 		readonly KnowledgeGraphService service;
 
+		// The feature flags are read from the registry; the run keeps its own (Mono reads the path
+		// when the registry is first used, and none of these tests set a flag for good).
+		static KnowledgeGraphApplicationTests() => Environment.SetEnvironmentVariable( "MONO_REGISTRY_PATH",
+			Path.Combine( Path.GetTempPath(), "kg-tests-registry-" + Guid.NewGuid().ToString( "N" ) ) );
+
 		public KnowledgeGraphApplicationTests()
 		{
 			this.operation = new HostOperationContext( this.vault );
@@ -38,10 +43,11 @@ namespace KnowledgeGraph.Tests
 				Directory.Delete( this.root, true );
 		}
 
-		void Configure( string apiKey )
+		void Configure( string apiKey, JObject keyVault = null )
 		{
 			var configuration = new JObject
 			{
+				{ "externalKeyVaultConfig", keyVault },
 				{ "enabled", true },
 				{ "apiKey", apiKey },
 				{ "endpoint", new Uri( this.server.Endpoint ).GetLeftPart( UriPartial.Authority ) },
@@ -93,6 +99,40 @@ namespace KnowledgeGraph.Tests
 			destroyed.Add( -1, contract.ObjVer.ObjID );
 			indexer.IndexDestroyedObjects( this.operation, destroyed );
 			Assert.Empty( this.server.Objects );
+		}
+
+		[Fact]
+		public void WithTheFeatureFlagsSetDocumentsGoOverGrpcAndTheCustomerKeyIsConfigured()
+		{
+			var flags = Microsoft.Win32.Registry.LocalMachine.CreateSubKey( $@"Software\Motive\M-Files\{this.vault.GetServerVersionOfVault().Display}\Server\FeatureFlags" );
+			try
+			{
+				flags.SetValue( "_BinaryExecutionMode", "PROD" );
+				flags.SetValue( "V39168_Knowledge_Graph_gRPC", "PROD" );
+				flags.SetValue( "V69710_CustomerKeyVaultInKnowledgeGraph", "PROD" );
+				flags.Flush();
+				Assert.True( Directory.Exists( Path.Combine( Environment.GetEnvironmentVariable( "MONO_REGISTRY_PATH" ), "LocalMachine" ) ) );
+				this.server.KeyServer.AddKey( "customer-key", "tenant", "kv-client", "kv-secret" );
+				Configure( Key, new JObject { { "enabled", true }, { "name", "customer-key" }, { "clientId", "kv-client" }, { "clientSecret", "kv-secret" }, { "clientTenantId", "tenant" } } );
+				var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
+				var contract = CreateDocument( "contract", "Signed contract with ACME" );
+				batch.Add( -1, contract );
+
+				var indexer = Assert.Single( this.service.ObjectIndexers.Cast<CyviRel.Extensibility.ObjectIndexer.IObjectIndexer>() );
+				indexer.IndexObjects( this.operation, batch );
+
+				Assert.Equal( new[] { "Signed contract with ACME" }, this.server.Objects[ "0/" + contract.ObjVer.ID ].Texts );
+				Assert.Empty( this.server.Logins );
+				for( var i = 0; i < 100 && this.server.KeyServer.Configured == null; i++ )
+					System.Threading.Thread.Sleep( 100 );
+				Assert.Equal( "customer-key", this.server.KeyServer.Configured?.Name );
+			}
+			finally
+			{
+				flags.Close();
+				Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree( @"Software\Motive" );
+				Directory.Delete( Environment.GetEnvironmentVariable( "MONO_REGISTRY_PATH" ), true );
+			}
 		}
 
 		[Fact]
