@@ -17,13 +17,18 @@ namespace BackendServers.Http
 		/// <summary>
 		/// The public part of the signing key.
 		/// </summary>
-		public static RSAParameters PublicKey => Key.ExportParameters(false);
+		public static RSAParameters PublicKey
+		{
+			get { lock (Key) return Key.ExportParameters(false); }
+		}
 
 		public static string Issue(string clientId, string vaultGuid)
 		{
 			string header = Encode(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\"}"));
 			string payload = Encode(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { iss = Issuer, sub = clientId, vault = vaultGuid, jti = Guid.NewGuid().ToString("N") })));
-			return header + "." + payload + "." + Encode(Key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+			// The key is not safe to use from several threads at once.
+			lock (Key)
+				return header + "." + payload + "." + Encode(Key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 		}
 
 		public static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
