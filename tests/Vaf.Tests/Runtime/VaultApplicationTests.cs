@@ -179,6 +179,26 @@ namespace Vaf.Tests.Runtime
 		}
 
 		[Fact]
+		public void TheSchemaDescribesTheLoggingCategories()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				var schema = app.Admin( "GetSchema" );
+				Assert.Contains( "Loggers:\\n- SolviVio.AppTasks.*", schema );
+			}
+		}
+
+		[Fact]
+		public void TheStatusSummaryReportsAnInvalidConfiguration()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				app.Admin( "SaveConfiguration", "{\"StampProperty\":\"PD.Nowhere\"}" );
+				Assert.Equal( "Error", (string)JObject.Parse( app.Admin( "GetStatus" ) )[ "status" ] );
+			}
+		}
+
+		[Fact]
 		public void StateConditionsAndActionsRunForTheirState()
 		{
 			using( var app = new LoadedApplication() )

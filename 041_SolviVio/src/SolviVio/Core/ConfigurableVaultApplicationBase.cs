@@ -318,7 +318,7 @@ namespace SolviVio.Core
 				| ConfigurationDomain.Capabilities.Configuration
 				| ConfigurationDomain.Capabilities.Validation
 				| ConfigurationDomain.Capabilities.Schema
-				| ConfigurationDomain.Capabilities.StatusDashboard
+				| ConfigurationDomain.Capabilities.StatusSummary
 				| ConfigurationDomain.Capabilities.Commands
 				;
 		}

@@ -56,25 +56,25 @@ namespace SolviVio.Configuration.Logging.ExtensionMethods
 			switch (logLevel)
 			{
 				case LogLevel.Trace:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Trace_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Trace_Label";
 					break;
 				case LogLevel.Debug:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Debug_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Debug_Label";
 					break;
 				case LogLevel.Info:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Info_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Info_Label";
 					break;
 				case LogLevel.Warn:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Warn_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Warn_Label";
 					break;
 				case LogLevel.Error:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Error_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Error_Label";
 					break;
 				case LogLevel.Fatal:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Fatal_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Fatal_Label";
 					break;
 				case LogLevel.Off:
-					label = @"MFiles_VaultApplications_Logging_LogLevel_Off_Label";
+					label = @"CyviRel_VaultApplications_Logging_LogLevel_Off_Label";
 					break;
 				default:
 					throw new NotImplementedException(string.Format(Exceptions.LogLevelNotHandled, logLevel));
