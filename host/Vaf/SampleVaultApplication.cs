@@ -53,14 +53,15 @@ namespace CyviRel.Host.Vaf
 		/// <summary>The task type that writes the journal.</summary>
 		public const string TaskType = "Sample.Journal";
 
-		/// <summary>The admin tool's command on the application: tells how many objects it stamped.</summary>
+		/// <summary>The admin tool's command on the application: tells how many objects in the vault carry the stamp.</summary>
 		public override IEnumerable<SolviVio.Configuration.AdminConfigurations.CustomDomainCommand> GetCommands( SolviVio.Configuration.AdminConfigurations.IConfigurationRequestContext context )
 		{
 			yield return new SolviVio.Configuration.AdminConfigurations.CustomDomainCommand
 			{
 				ID = "Sample.CountStamped",
 				DisplayName = "Count stamped objects",
-				Execute = ( requestContext, client ) => client.ShowMessage( $"{Journal.Count( l => l.StartsWith( "created " ) )} objects stamped" )
+				Execute = ( requestContext, client ) => client.ShowMessage(
+					$"{new MFSearchBuilder( requestContext.Vault ).PropertyNotMissing( this.Configuration.StampProperty ).FindEx().Count} objects stamped" )
 			};
 		}
 
@@ -94,6 +95,9 @@ namespace CyviRel.Host.Vaf
 			LogManager.GetLogger( this.GetType() ).Info( $"Stamping {env.ObjVerEx.Title}" );
 			if( !stamp.IsResolved )
 				return;
+			// An error here cancels the creation, as the server does.
+			if( string.IsNullOrEmpty( this.Configuration.StampText ) )
+				throw new InvalidOperationException( "The stamp cannot be empty." );
 			var value = new PropertyValue { PropertyDef = stamp.ID };
 			value.Value.SetValue( MFDataType.MFDatatypeText, this.Configuration.StampText );
 			env.Vault.ObjectPropertyOperations.SetProperty( env.ObjVer, value );
@@ -138,6 +142,12 @@ namespace CyviRel.Host.Vaf
 		public string Echo( EventHandlerEnvironment env )
 		{
 			return "echo: " + env.Input;
+		}
+
+		[VaultAnonymousExtensionMethod( "Sample.Hook" )]
+		public AnonymousExtensionMethodResult Hook( EventHandlerEnvironment env )
+		{
+			return new AnonymousExtensionMethodResult { OutputBytesValue = System.Text.Encoding.UTF8.GetBytes( "hook: " + env.Input ) };
 		}
 
 		[VaultExtensionMethod( "Sample.Queue", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone )]

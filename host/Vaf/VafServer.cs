@@ -63,9 +63,20 @@ namespace CyviRel.Host.Vaf
 		public void Load( VaultApplicationBase application )
 		{
 			this.Application = application;
-			application.Install( this.Vault );
-			application.Initialize( this.Vault );
-			application.StartOperations( this.Vault );
+			// The server runs an application in the folder it loads it from, where the module
+			// loader looks for the framework.
+			var folder = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			try
+			{
+				application.Install( this.Vault );
+				application.Initialize( this.Vault );
+				application.StartOperations( this.Vault );
+			}
+			finally
+			{
+				Environment.CurrentDirectory = folder;
+			}
 		}
 
 		/// <summary>Uninitializes the application.</summary>
@@ -100,6 +111,9 @@ namespace CyviRel.Host.Vaf
 				return null;
 			if( result.Error )
 				throw result.Exception;
+			// An anonymous method answers with bytes, as the server sends them over HTTP.
+			if( result.VaultAnonymousExtensionMethodOutput != null )
+				return System.Text.Encoding.UTF8.GetString( result.VaultAnonymousExtensionMethodOutput.GetOutputBytes() );
 			return result.VaultExtensionMethodOutput;
 		}
 

@@ -17,13 +17,15 @@ namespace CyviRel.Host.Vaf
 	{
 		private static VafServer server = new VafServer( VafServer.CreateVault() );
 
-		[Verb( "vaf-load", "load a vault application by class name (sample: the host's sample application): install, initialize, start operations" )]
+		[Verb( "vaf-load", "load a vault application into a new vault by class name (sample: the host's sample application; modular: the sample modular application): install, initialize, start operations" )]
 		static void Load( string[] args )
 		{
 			var name = args.Length > 0 ? args[ 0 ] : "sample";
 			var type = name == "sample" ? typeof( SampleVaultApplication )
+				: name == "modular" ? typeof( Modular.SampleModularApplication )
 				: AppDomain.CurrentDomain.GetAssemblies().Select( a => a.GetType( name ) ).FirstOrDefault( t => t != null )
 				?? throw new InvalidOperationException( "no application type " + name );
+			server = new VafServer( VafServer.CreateVault() );
 			server.Load( (VaultApplicationBase)Activator.CreateInstance( type ) );
 			var handlers = server.Vault.ManagementOperations.GetEventHandlers().Cast<MFilesAPI.EventHandler>().ToList();
 			Console.WriteLine( $"loaded {type.Name}: status {server.Application.ApplicationRunningStatus}, {handlers.Count} event handlers installed" );
@@ -42,11 +44,13 @@ namespace CyviRel.Host.Vaf
 			Print( created.ObjVer );
 		}
 
-		[Verb( "vaf-show", "print an object's properties: ID" )]
+		[Verb( "vaf-show", "print a document's latest version as the framework opens it: ID" )]
 		static void Show( string[] args )
 		{
-			var objId = new ObjID { Type = 0, ID = int.Parse( args[ 0 ] ) };
-			Print( server.Vault.ObjectOperations.GetLatestObjVer( objId, true ) );
+			var latest = new SolviVio.Common.ObjVerEx( server.Vault, 0, int.Parse( args[ 0 ] ), -1 );
+			var objVer = new ObjVer();
+			objVer.SetIDs( latest.Type, latest.ID, latest.Version );
+			Print( objVer );
 		}
 
 		[Verb( "vaf-method", "call a vault extension method: NAME [input]" )]

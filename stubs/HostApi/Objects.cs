@@ -181,7 +181,16 @@ namespace MFilesAPI
 				stored.CheckedOutTo = vault.SessionInfo.UserID;
 			ovap.VersionData.ObjectCheckedOut = !checkIn;
 			vault.objects.Add( stored );
-			vault.Raise( MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, ovap );
+			try
+			{
+				vault.Raise( MFEventHandlerType.MFEventHandlerAfterCreateNewObjectFinalize, ovap );
+			}
+			catch
+			{
+				// A handler's error cancels the creation.
+				vault.objects.Remove( stored );
+				throw;
+			}
 			return ovap;
 		}
 
@@ -490,6 +499,16 @@ namespace MFilesAPI
 			if( actual == null )
 				return type == MFConditionType.MFConditionTypeNotEqual;
 
+			// Bitwise: the bits of a number or a boolean; other values have none, and an empty
+			// value matches neither condition.
+			if( type == MFConditionType.MFConditionTypeContainsAnyBitwise || type == MFConditionType.MFConditionTypeDoesNotContainAnyBitwise )
+			{
+				if( missing )
+					return false;
+				var common = Bits( actual ) & Bits( expected );
+				return type == MFConditionType.MFConditionTypeContainsAnyBitwise ? common != 0 : common == 0;
+			}
+
 			// Lookups: equal when any of the object's items is among the asked items.
 			if( actual.DataType == MFDataType.MFDatatypeLookup || actual.DataType == MFDataType.MFDatatypeMultiSelectLookup )
 			{
@@ -520,6 +539,19 @@ namespace MFilesAPI
 				case MFConditionType.MFConditionTypeMatchesWildcardPattern: return Wildcard( a, b );
 				case MFConditionType.MFConditionTypeDoesNotMatchWildcardPattern: return !Wildcard( a, b );
 				default: return false;
+			}
+		}
+
+		private static long Bits( TypedValue value )
+		{
+			switch( value.DataType )
+			{
+				case MFDataType.MFDatatypeInteger:
+				case MFDataType.MFDatatypeInteger64:
+				case MFDataType.MFDatatypeBoolean:
+					return value.IsNULL() ? 0 : Convert.ToInt64( value.Value, CultureInfo.InvariantCulture );
+				default:
+					return 0;
 			}
 		}
 

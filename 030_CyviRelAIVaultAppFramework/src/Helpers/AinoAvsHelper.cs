@@ -28,7 +28,7 @@ namespace CyviRel.AIVaultAppFramework.Helpers
             {
                 // The settings are expected to sit under the "configuration" value of this named
                 // value set.
-                var namedValue = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemConfigurationCustomNamedValueType, "M-Files.Settings");
+                var namedValue = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFNamedValueTypeNone, "M-Files.Settings");
                 if (namedValue.Contains("configuration"))
                 {
                     logger?.Trace($"Start Configuration Resolver.");

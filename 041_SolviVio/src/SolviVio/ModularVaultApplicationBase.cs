@@ -136,7 +136,6 @@ namespace SolviVio
 		/// Installs the vault application.
 		/// </summary>
 		/// <param name="vault">The vault on which the vault application is being installed.</param>
-		[VaultExtensionMethod("VAF_Install", ExecutionPermission = Core.MFExtensionPermission.MFPermissionNone, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
 		public override void Install(Vault vault)
 		{
 			// Base first
@@ -144,6 +143,19 @@ namespace SolviVio
 
 			// Resolve the module loader before we try to load them (in initialize).
 			this.ModuleLoader = CreateModuleLoader();
+		}
+
+		/// <summary>
+		/// Installs the vault application when called as a vault extension method.
+		/// </summary>
+		/// <param name="env">The calling environment, whose vault the application is installed on.</param>
+		/// <returns>An empty output.</returns>
+		[VaultExtensionMethod("VAF_Install", ExecutionPermission = Core.MFExtensionPermission.MFPermissionNone, RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone)]
+		public virtual string Install(EventHandlerEnvironment env)
+		{
+			// The environment's vault is the application's cache wrapper; Install wraps the vault itself.
+			this.Install((env.Vault as MetadataCache.MetadataCacheVault)?.InnerVault ?? env.Vault);
+			return "";
 		}
 
 		/// <summary>

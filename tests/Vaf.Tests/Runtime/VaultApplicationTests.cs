@@ -330,6 +330,20 @@ namespace Vaf.Tests.Runtime
 		}
 
 		[Fact]
+		public void PropertyNotMissingFindsTheObjectsHavingTheProperty()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				app.Create( "Stamped" );
+				var unstamped = app.Create( "Unstamped" );
+				app.Vault.ObjectPropertyOperations.RemoveProperty( unstamped.ObjVer, app.Id( typeof( PropertyDef ), "PD.Stamp" ) );
+
+				var found = new MFSearchBuilder( app.Vault ).PropertyNotMissing( "PD.Stamp" ).FindEx();
+				Assert.Equal( new[] { "Stamped" }, found.Select( o => o.Title ).ToArray() );
+			}
+		}
+
+		[Fact]
 		public void PlaceholderTextIsExpandedFromTheObjectsProperties()
 		{
 			using( var app = new LoadedApplication() )

@@ -142,6 +142,38 @@ namespace SolviVio.Common
 			{
 				return e.Types.Where(t => t != null);
 			}
+			catch (TypeLoadException)
+			{
+				// Mono can refuse the whole list for one type it cannot load (the Windows event
+				// tracing types); the types are then read one by one.
+				return assembly.GetModules().SelectMany(GetLoadableTypes).ToList();
+			}
+		}
+
+		/// <summary>
+		/// The types the module defines that can be loaded, read by their metadata tokens.
+		/// </summary>
+		private static IEnumerable<Type> GetLoadableTypes(System.Reflection.Module module)
+		{
+			// The first type definition is the module's own "<Module>" type, which GetTypes leaves out.
+			for (var row = 2; ; row++)
+			{
+				Type type = null;
+				try
+				{
+					type = module.ResolveType(0x02000000 | row);
+				}
+				catch (ArgumentOutOfRangeException)
+				{
+					// Past the last type definition.
+					break;
+				}
+				catch (TypeLoadException)
+				{
+				}
+				if (type != null)
+					yield return type;
+			}
 		}
 
 		/// <summary>

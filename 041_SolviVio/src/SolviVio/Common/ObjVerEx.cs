@@ -109,8 +109,8 @@ namespace SolviVio.Common
 		/// <summary> The object's ID number. </summary>
 		public int ID => this.ObjVer.ID;
 
-		/// <summary> The version number; the loaded version's when the latest is meant. </summary>
-		public int Version => this.IsLoaded ? this.info.ObjVer.Version : this.ObjVer.Version;
+		/// <summary> The version number; when the latest is meant, the latest version's, loaded on first read. </summary>
+		public int Version => this.SpecificVersion ? this.ObjVer.Version : this.Info.ObjVer.Version;
 
 		/// <summary> True when the information and properties are loaded. </summary>
 		public bool IsLoaded => this.info != null && this.properties != null;

@@ -180,7 +180,7 @@ namespace SolviVio.Configuration.Logging.NLog
                 // By default, we hide any messages related to our normal internal messages.
                 exclusionRules.Add( new NLogLoggingExclusionRule()
                 {
-                    LoggerName = $"{nameof( CyviRel )}.{nameof( SolviVio )}.{nameof( SolviVio.Configuration )}.{nameof( SolviVio.Configuration.Logging )}.*",
+                    LoggerName = $"{nameof( SolviVio )}.{nameof( SolviVio.Configuration )}.{nameof( SolviVio.Configuration.Logging )}.*",
                     MinimumLogLevelOverride = LogLevel.Off
                 } );
             }
