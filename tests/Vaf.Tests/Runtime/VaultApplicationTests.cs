@@ -179,6 +179,26 @@ namespace Vaf.Tests.Runtime
 		}
 
 		[Fact]
+		public void TheSchemaDescribesTheLoggingCategories()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				var schema = app.Admin( "GetSchema" );
+				Assert.Contains( "Loggers:\\n- SolviVio.AppTasks.*", schema );
+			}
+		}
+
+		[Fact]
+		public void TheStatusSummaryReportsAnInvalidConfiguration()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				app.Admin( "SaveConfiguration", "{\"StampProperty\":\"PD.Nowhere\"}" );
+				Assert.Equal( "Error", (string)JObject.Parse( app.Admin( "GetStatus" ) )[ "status" ] );
+			}
+		}
+
+		[Fact]
 		public void StateConditionsAndActionsRunForTheirState()
 		{
 			using( var app = new LoadedApplication() )
@@ -306,6 +326,20 @@ namespace Vaf.Tests.Runtime
 
 				var found = new MFSearchBuilder( app.Vault ).Property( "PD.Number", MFDataType.MFDatatypeInteger, 7 ).FindEx();
 				Assert.Equal( new[] { "Built" }, found.Select( o => o.Title ).ToArray() );
+			}
+		}
+
+		[Fact]
+		public void PropertyNotMissingFindsTheObjectsHavingTheProperty()
+		{
+			using( var app = new LoadedApplication() )
+			{
+				app.Create( "Stamped" );
+				var unstamped = app.Create( "Unstamped" );
+				app.Vault.ObjectPropertyOperations.RemoveProperty( unstamped.ObjVer, app.Id( typeof( PropertyDef ), "PD.Stamp" ) );
+
+				var found = new MFSearchBuilder( app.Vault ).PropertyNotMissing( "PD.Stamp" ).FindEx();
+				Assert.Equal( new[] { "Stamped" }, found.Select( o => o.Title ).ToArray() );
 			}
 		}
 
