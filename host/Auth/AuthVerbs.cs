@@ -46,7 +46,7 @@ namespace CyviRel.Host.Auth
 			Console.WriteLine( "closed" );
 		}
 
-		[Verb( "auth-config", "key=value ...: set configuration values ({idp} is the identity provider's address, {idp-cert} its certificate, {client:KEY} a value the last auth-client returned)" )]
+		[Verb( "auth-config", "key=value ...: set configuration values ({idp} is the identity provider's address, {idp-cert} its certificate, {idp-key} its certificate with the key, {client:KEY} a value the last auth-client returned)" )]
 		static void Config( string[] args )
 		{
 			foreach( var pair in Pairs( args ) )
@@ -264,7 +264,8 @@ namespace CyviRel.Host.Auth
 					throw new ArgumentException( "expected key=value: " + arg );
 				var value = arg.Substring( i + 1 ).Replace( "\\n", "\n" );
 				if( idp != null )
-					value = value.Replace( "{idp-cert}", idp.CertificateBase64 ).Replace( "{idp}", idp.BaseUrl );
+					value = value.Replace( "{idp-cert}", idp.CertificateBase64 ).Replace( "{idp}", idp.BaseUrl )
+						.Replace( "{idp-key}", Convert.ToBase64String( idp.Certificate.Export( System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, "" ) ) );
 				value = Regex.Replace( value, @"\{client:([^}]*)\}", m => lastClientResult?.GetValueOrDefault( m.Groups[ 1 ].Value, "" ) ?? "" );
 				yield return new KeyValuePair<string, string>( arg.Substring( 0, i ), value );
 			}

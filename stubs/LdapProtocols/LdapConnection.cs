@@ -73,6 +73,9 @@ namespace System.DirectoryServices.Protocols
 			string dn, password;
 			if (AuthType == AuthType.Anonymous)
 			{
+				// As the real class: an anonymous bind takes no credential.
+				if (!string.IsNullOrEmpty(Credential?.UserName) || !string.IsNullOrEmpty(Credential?.Password))
+					throw new InvalidOperationException("An anonymous bind takes no credential.");
 				dn = ""; password = "";
 			}
 			else if (AuthType == AuthType.Basic)

@@ -44,6 +44,13 @@ namespace Auth.Tests
 		}
 
 		[Fact]
+		public void AnAnonymousBindWithTheUsersCredentialIsRefused()
+		{
+			var server = Support.Load("CyviRel.AuthenticationProviders.LDAP").ServerRole;
+			Assert.Throws<InvalidOperationException>(() => server.Validate(Support.Dict("UserName", "carol", "Password", "not-her-password"), Configuration("LDAPServerAuthenticationType", "0")));
+		}
+
+		[Fact]
 		public void TheUserNameIsEscapedSoItCannotNameAnotherEntry()
 		{
 			var server = Support.Load("CyviRel.AuthenticationProviders.LDAP").ServerRole;

@@ -142,7 +142,7 @@ namespace Auth.Tests
 		public void TheWebHandlerSignsInThroughTheIdentityProvider()
 		{
 			var bridge = Support.Load("");
-			var configuration = Configuration("DomainMapping", "example.test:EXAMPLE");
+			var configuration = Configuration("DomainMapping", "example.test:EXAMPLE", "SingleSignOnServiceBinding", "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect");
 			var server = new RecordingServer(bridge.ServerRole, configuration);
 			var endpoint = "https://vault.example.test/auth";
 
@@ -167,6 +167,22 @@ namespace Auth.Tests
 			var result = server.Results.Single();
 			Assert.Equal("a1", result.Attempt);
 			Assert.Equal("EXAMPLE\\carol", result.Data[Upn]);
+		}
+
+		[Fact]
+		public void TheWebHandlerPostsASignedRequestAndRefusesToSignWithoutACertificate()
+		{
+			var endpoint = "https://vault.example.test/auth";
+			var refused = new HostWorkerRequest("GET", endpoint + "/sso?attempt=a1");
+			Assert.Throws<ApplicationException>(() => refused.Process(WebRole().CreateHandler("vault", Configuration("SignAuthnRequest", "true"), endpoint, null)));
+
+			var key = Convert.ToBase64String(IdentityProviderServer.LoadCertificate().Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, ""));
+			var start = new HostWorkerRequest("GET", endpoint + "/sso?attempt=a1");
+			start.Process(WebRole().CreateHandler("vault", Configuration("SignAuthnRequest", "true", "ServiceProviderCertificate", key), endpoint, null));
+			Assert.Contains("action=\"" + idp.SamlSsoUrl + "\"", start.ResponseBody);
+			var request = new System.Xml.XmlDocument();
+			request.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(HttpUtility.HtmlDecode(Regex.Match(start.ResponseBody, "name=\"SAMLRequest\" value=\"([^\"]*)\"").Groups[1].Value))));
+			Assert.True(ComponentSpace.SAML2.Protocols.SAMLMessageSignature.Verify(request.DocumentElement, idp.Certificate));
 		}
 
 		[Fact]

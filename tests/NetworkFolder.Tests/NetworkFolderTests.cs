@@ -55,9 +55,12 @@ namespace NetworkFolder.Tests
 				CancellationToken.None );
 		}
 
-		private static RepositorySessionInformation SignIn( string user ) =>
+		/// <summary>daemon's password in the account list of stubs/WindowsAccounts.</summary>
+		private const string Password = "daemon-pass";
+
+		private static RepositorySessionInformation SignIn( string user, string password = Password ) =>
 			new SessionInformation( new AuthenticationData( ConfigurationRoot.AuthenticationProviderName,
-				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", "" } } ) ) );
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ) );
 
 		private NetworkFolderSession Open( string customConfiguration = null ) => (NetworkFolderSession)this.Connection( customConfiguration ).Open( SignIn( LocalUser ) );
 
@@ -80,9 +83,10 @@ namespace NetworkFolder.Tests
 		}
 
 		[Fact]
-		public void SignInOpensASessionForALocalAccountAndRefusesAnUnknownOne()
+		public void SignInOpensASessionForALocalAccountAndRefusesAnUnknownOneAndAWrongPassword()
 		{
 			Assert.Throws<AuthenticationFailedException>( () => this.Connection().Open( SignIn( "no-such-user" ) ) );
+			Assert.Throws<AuthenticationFailedException>( () => this.Connection().Open( SignIn( LocalUser, "not-the-password" ) ) );
 			using( var session = this.Open() )
 				Assert.Equal( "S-1-22-1", session.GetCurrentUserData( new HostUserDataRequest() ).Identity.Id.Substring( 0, 8 ) );
 		}

@@ -2,10 +2,13 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
+using System.Xml;
 using ComponentSpace.SAML2.Assertions;
 using ComponentSpace.SAML2.Protocols;
+using CyviRel.AuthenticationProviders.Common;
 using CyviRel.SamlLoginHelper;
 
 namespace CyviRel.AuthenticationProviders.Core
@@ -91,12 +94,16 @@ namespace CyviRel.AuthenticationProviders.Core
 		}
 
 		/// <summary>
-		/// Sends an SP-initiated authentication request with the HTTP-Redirect binding; the
-		/// identity provider posts the response to this endpoint.
+		/// Sends an SP-initiated authentication request with the configured binding (POST unless
+		/// Redirect is set), signed when SignAuthnRequest is set, with the same checks as the
+		/// client's dialog; the identity provider posts the response to this endpoint.
 		/// </summary>
 		private void SendAuthnRequest(HttpContext context)
 		{
 			var singleSignOnServiceUrl = Configuration.GetValue("SingleSignOnServiceUrl");
+			var singleSignOnServiceBinding = Configuration.GetValueOrDefault("SingleSignOnServiceBinding", "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST");
+			if (singleSignOnServiceBinding != "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST" && singleSignOnServiceBinding != "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect")
+				throw new NotImplementedException(string.Format("The single sign-on service binding \"{0}\" is not supported.", singleSignOnServiceBinding));
 			var authenticationRequest = new AuthnRequest
 			{
 				Issuer = new Issuer(Configuration.GetValue("ServiceProviderEntityID")),
@@ -107,8 +114,43 @@ namespace CyviRel.AuthenticationProviders.Core
 				AssertionConsumerServiceURL = Configuration.GetValueOrDefault("AssertionConsumerServiceUrl", Endpoint + "/sso"),
 				ProtocolBinding = "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST"
 			};
+			string requestXml = authenticationRequest.ToString();
 
-			byte[] inputBytes = Encoding.UTF8.GetBytes(authenticationRequest.ToString());
+			if (bool.Parse(Configuration.GetValueOrDefault("SignAuthnRequest", "false").ToLowerInvariant()))
+			{
+				X509Certificate2 serviceProviderCertificate = null;
+				try
+				{
+					serviceProviderCertificate = Helper.GetCertificate(Configuration.GetValue("ServiceProviderEntityID"),
+						Configuration.GetValueOrDefault("ServiceProviderCertificate", null),
+						Configuration.GetValueOrDefault("ServiceProviderCertificateFile", null),
+						Configuration.GetValueOrDefault("ServiceProviderCertificateSerialNumber", null),
+						Configuration.GetValueOrDefault("ServiceProviderCertificateThumbprint", null),
+						Configuration.GetValueOrDefault("ServiceProviderCertificateSubject", null));
+				}
+				catch { }
+				if (serviceProviderCertificate == null)
+					throw new ApplicationException("The authentication request is set to be digitally signed, but the service provider certificate is not valid or available.");
+				if (!serviceProviderCertificate.HasPrivateKey)
+					throw new ApplicationException("The authentication request is set to be digitally signed, but the service provider certificate does not contain a private key.");
+				XmlElement authenticationRequestNode = authenticationRequest.ToXml();
+				SAMLMessageSignature.Generate(authenticationRequestNode, serviceProviderCertificate.PrivateKey, serviceProviderCertificate);
+				requestXml = authenticationRequestNode.OuterXml;
+			}
+
+			var relayState = context.Request["attempt"] ?? "";
+			if (singleSignOnServiceBinding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST")
+			{
+				// A page that posts the request to the identity provider by itself.
+				context.Response.Write("<!DOCTYPE html><html><head></head><body onload=\"document.forms[0].submit()\">" +
+					"<form name=\"samlAuthnRequestForm\" method=\"POST\" action=\"" + HttpUtility.HtmlEncode(singleSignOnServiceUrl) + "\">" +
+					"<input type=\"hidden\" name=\"SAMLRequest\" value=\"" + HttpUtility.HtmlEncode(Convert.ToBase64String(Encoding.UTF8.GetBytes(requestXml))) + "\">" +
+					"<input type=\"hidden\" name=\"RelayState\" value=\"" + HttpUtility.HtmlEncode(relayState) + "\">" +
+					"</form></body></html>");
+				return;
+			}
+
+			byte[] inputBytes = Encoding.UTF8.GetBytes(requestXml);
 			string encodedRequestXml;
 			using (var outputStream = new MemoryStream())
 			{
@@ -121,7 +163,7 @@ namespace CyviRel.AuthenticationProviders.Core
 
 			var separator = singleSignOnServiceUrl.Contains("?") ? "&" : "?";
 			var redirectUrl = singleSignOnServiceUrl + separator + "SAMLRequest=" + HttpUtility.UrlEncode(encodedRequestXml) +
-				"&RelayState=" + HttpUtility.UrlEncode(context.Request["attempt"] ?? "");
+				"&RelayState=" + HttpUtility.UrlEncode(relayState);
 			context.Response.Redirect(redirectUrl, false);
 		}
 	}
