@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32.SafeHandles;
 
 namespace CyviRel.Win32Api.IO
@@ -20,9 +21,31 @@ namespace CyviRel.Win32Api.IO
 
         static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
+        static bool IsMono => Type.GetType("Mono.Runtime") != null;
+
         public static string GetFullPathName(string path)
         {
-            return Path.GetFullPath(path);
+            return MatchCase(Path.GetFullPath(path));
+        }
+
+        /// <summary>
+        /// Off Windows, gives each part of the full path the letter case of the existing entry it
+        /// names without regard to case, as the Windows file system finds it; parts that name no
+        /// entry stay as given.
+        /// </summary>
+        static string MatchCase(string fullPath)
+        {
+            if (IsWindows)
+                return fullPath;
+            var matched = Path.GetPathRoot(fullPath);
+            foreach (var part in fullPath.Substring(matched.Length).Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var next = Path.Combine(matched, part);
+                if (!File.Exists(next) && !Directory.Exists(next) && Directory.Exists(matched))
+                    next = Directory.EnumerateFileSystemEntries(matched).FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), part, StringComparison.OrdinalIgnoreCase)) ?? next;
+                matched = next;
+            }
+            return fullPath.EndsWith(Path.DirectorySeparatorChar.ToString()) && !matched.EndsWith(Path.DirectorySeparatorChar.ToString()) ? matched + Path.DirectorySeparatorChar : matched;
         }
 
         /// <summary>
@@ -38,7 +61,7 @@ namespace CyviRel.Win32Api.IO
                 return path;
             }
 
-            var fullPath = Path.GetFullPath(path);
+            var fullPath = MatchCase(Path.GetFullPath(path));
             fileName = Path.GetFileName(fullPath);
             directoryNameWithBackslash = Path.GetDirectoryName(fullPath) == null ? null : fullPath.Substring(0, fullPath.Length - fileName.Length);
             return fullPath;
@@ -134,9 +157,31 @@ namespace CyviRel.Win32Api.IO
         {
             var stream = new FileStream(path, mode, access, share);
 
-            // The caller owns the handle from here on; the stream must not close it.
+            // The caller owns the handle from here on; the stream must not close it. Mono's
+            // stream handle does not own its descriptor, so there the caller gets one that does.
             GC.SuppressFinalize(stream);
-            return stream.SafeFileHandle;
+            return IsMono ? new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), true) : stream.SafeFileHandle;
+        }
+
+        /// <summary>
+        /// A stream over a handle from GetFileHandle that closes the handle when it is closed, as a
+        /// stream over a handle does on .NET (Mono's leaves the handle open).
+        /// </summary>
+        public sealed class HandleFileStream : FileStream
+        {
+            readonly SafeFileHandle handle;
+
+            public HandleFileStream(SafeFileHandle handle, FileAccess access) : base(handle, access)
+            {
+                this.handle = handle;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                base.Dispose(disposing);
+                if (disposing)
+                    handle.Dispose();
+            }
         }
 
         /// <summary>

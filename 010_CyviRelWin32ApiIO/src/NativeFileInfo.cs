@@ -205,7 +205,7 @@ namespace CyviRel.Win32Api.IO
             var handle = FileApiWrapper.GetFileHandle(fullPath, mode, access, System.IO.FileShare.Read, System.IO.FileAttributes.Normal);
             try
             {
-                return new FileStream(handle, access);
+                return new FileApiWrapper.HandleFileStream(handle, access);
             }
             catch (Exception)
             {

@@ -158,6 +158,32 @@ namespace NetworkFolder.Tests
 		}
 
 		[Fact]
+		public void NamesWithCapitalLettersAreFoundWithoutRegardToCase()
+		{
+			Directory.CreateDirectory( Path.Combine( this.root, "Reports" ) );
+			File.WriteAllText( Path.Combine( this.root, "Reports", "Q1.txt" ), "first quarter" );
+			using( var session = this.Open() )
+			{
+				var reports = session.GetFolderContents( new FolderIdentity( "D:reports" ), new FolderContentsRequest(), Request( session ), new HostFolderDataRequest( null ) );
+				Assert.Equal( "F:reports\\q1.txt", reports.Objects.Single().Identity.Id );
+				Assert.Equal( "first quarter", Download( session, "F:reports\\q1.txt" ) );
+			}
+		}
+
+		[Fact]
+		public void AFileReadAndThenSavedInTheSameSessionKeepsTheSavedContent()
+		{
+			using( var session = this.Open() )
+			{
+				Assert.Equal( "original text", Download( session, "F:readme.txt" ) );
+				var original = Read( session, "F:readme.txt" ).Identity;
+				Assert.Null( session.CheckOut( new[] { original }, true, Request( session ) ).Exception );
+				session.UploadFile( original, new FileVersionIdentity( "F:readme.txt" ), new MemoryStream( Encoding.UTF8.GetBytes( "saved" ) ) );
+				Assert.Equal( "saved", File.ReadAllText( Path.Combine( this.root, "readme.txt" ) ) );
+			}
+		}
+
+		[Fact]
 		public void AccessChecksShowTheLatestVersionAndAMissingObjectAsNotVisible()
 		{
 			using( var session = this.Open() )
