@@ -23,7 +23,7 @@ namespace CyviRel.Host.Extensibility
 
 		internal static IOperationContext Operation => new HostOperationContext( Vault );
 
-		[Verb( "ext-load", "load and initialize an extension application: TYPE (sample, data-source-sample, licensed-sample or a full type name) [licence code]" )]
+		[Verb( "ext-load", "load and initialize an extension application: TYPE (sample, data-source-sample, licensed-sample, a full type name, or one with its assembly: TYPE, ASSEMBLY) [licence code]" )]
 		static void Load( string[] args )
 		{
 			var type = ResolveType( args[ 0 ] );
@@ -133,7 +133,7 @@ namespace CyviRel.Host.Extensibility
 				case "licensed-sample": return typeof( SampleLicensedApplication );
 				case "data-source-sample": return typeof( SampleDataSourceApplication );
 			}
-			return AppDomain.CurrentDomain.GetAssemblies().Select( a => a.GetType( name ) ).FirstOrDefault( t => t != null )
+			return Type.GetType( name ) ?? AppDomain.CurrentDomain.GetAssemblies().Select( a => a.GetType( name ) ).FirstOrDefault( t => t != null )
 				?? throw new InvalidOperationException( "no application type " + name );
 		}
 

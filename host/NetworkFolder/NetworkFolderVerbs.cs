@@ -19,15 +19,13 @@ namespace CyviRel.Host.NetworkFolder
 	/// Network folder connector (058): the server opens a connection with a user's sign-in, browses
 	/// the folders, reads objects with their permissions, downloads, checks out, uploads, checks in,
 	/// renames and deletes files, and reads the user and the groups. Load the application with
-	/// ext-load CyviRel.Host.NetworkFolder.NetworkFolderApplication and configure it with ext-method.
+	/// ext-load "CyviRel.ExternalConnectors.NetworkFolderConnector.NetworkFolderApplication, CyviRel.ExternalConnectors.NetworkFolderConnector" and configure it with ext-method.
 	/// </summary>
 	static class NetworkFolderVerbs
 	{
 		static NetworkFolderSession session;
 
 		static RepositoryConnectorDeclaration declaration;
-
-		static readonly Dictionary<string, string> configurations = new Dictionary<string, string>();
 
 		[Verb( "nf-share", "copy a folder to a new temporary location and save it as a connection's single location: CONNECTION FOLDER [None|HiddenFile|Destructive]" )]
 		static void Share( string[] args )
@@ -50,14 +48,11 @@ namespace CyviRel.Host.NetworkFolder
 			try
 			{
 				Console.WriteLine( service.ExecuteExtensionMethod( ExtensibilityVerbs.Operation, args[ 0 ], "SaveConfiguration", input ) );
-				configurations.Remove( args[ 0 ] );
 			}
 			catch( Exception ex )
 			{
-				// A refused save is reported; nf-open then hands the connection this configuration
-				// directly.
+				// A refused configuration is not kept: the connection keeps what it had.
 				Console.WriteLine( $"save refused: {ex.Message}" );
-				configurations[ args[ 0 ] ] = configuration;
 			}
 		}
 
@@ -67,14 +62,8 @@ namespace CyviRel.Host.NetworkFolder
 		[Verb( "nf-open", "open a connection of the network folder connector and a session as a local user (- for this process's user, daemon for the superuser): CONNECTION USER [PASSWORD]" )]
 		static void Open( string[] args )
 		{
-			// A saved connection comes from the service; one whose save was refused gets the
-			// configuration nf-share made, as the server hands a connection a loaded one.
-			var connection = configurations.TryGetValue( args[ 0 ], out var json )
-				? new NetworkFolderConnection( ExtensibilityVerbs.Context,
-					new RepositoryConnectionParameters<RepositoryConnectorConfiguration<ConfigurationRoot>>(
-						Newtonsoft.Json.JsonConvert.DeserializeObject<RepositoryConnectorConfiguration<ConfigurationRoot>>( json ), false, ExtensibilityVerbs.Context.TempPath, args[ 0 ] ),
-					System.Threading.CancellationToken.None )
-				: (NetworkFolderConnection)( (IRepositoryConnectorService)ExtensibilityVerbs.FindService( "Network Folder" ) ).CreateRepositoryConnection( ExtensibilityVerbs.Operation, args[ 0 ] );
+			// The connection comes from the service, with the configuration it saved.
+			var connection = (NetworkFolderConnection)( (IRepositoryConnectorService)ExtensibilityVerbs.FindService( "Network Folder" ) ).CreateRepositoryConnection( ExtensibilityVerbs.Operation, args[ 0 ] );
 			Console.WriteLine( $"connection {args[ 0 ]}: can open sessions: {connection.CanOpenSessions}" );
 			Console.WriteLine( "supported authentication: " + string.Join( ", ", connection.GetSupportedAuthentications( AuthenticationReason.Default ).Select( a => a.Name ) ) );
 			declaration = connection.Configuration.Declaration;

@@ -5,7 +5,6 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
 using CyviRel.ExternalConnectors.NetworkFolderConnector;
 using CyviRel.Host.Extensibility;
-using CyviRel.Host.NetworkFolder;
 using Newtonsoft.Json.Linq;
 using Xunit;
 

@@ -8,19 +8,63 @@ using System.Security.Principal;
 namespace CyviRel.Win32Api.Security.AccessControl
 {
     /// <summary>
-    /// Access rules of a file or folder. The file system here keeps no access control lists, so
-    /// the rules are read from what it does show: everyone may read, and also write unless the
-    /// entry is read-only.
+    /// Access rules, owner and group of a file or folder: on Windows those the file system keeps;
+    /// elsewhere those its mode tells, for the owner (S-1-22-1-uid), the group (S-1-22-2-gid)
+    /// and others (everyone), as Unix accounts are named in Windows networks.
     /// </summary>
     public abstract class NativeFileSystemSecurity : CommonObjectSecurity
     {
         protected NativeFileSystemSecurity(bool isContainer, SafeHandle handle, string path, AccessControlSections includeSections)
             : base(isContainer)
         {
-            var readOnly = (File.GetAttributes(path) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly;
-            AddAccessRule(new NativeFileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                readOnly ? FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize : FileSystemRights.Modify | FileSystemRights.Synchronize,
-                AccessControlType.Allow));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                FileSystemSecurity security = isContainer ? (FileSystemSecurity)Directory.GetAccessControl(path, includeSections) : File.GetAccessControl(path, includeSections);
+                SetSecurityDescriptorBinaryForm(security.GetSecurityDescriptorBinaryForm(), includeSections);
+                return;
+            }
+
+            if (UnixStat.Get(path, out var stat) != 0)
+                throw new FileNotFoundException(null, path);
+            var owner = new SecurityIdentifier("S-1-22-1-" + stat.UserId);
+            var group = new SecurityIdentifier("S-1-22-2-" + stat.GroupId);
+            SetOwner(owner);
+            SetGroup(group);
+            // The owner may also change the mode.
+            AddModeRule(owner, stat.Mode >> 6, FileSystemRights.ChangePermissions);
+            AddModeRule(group, stat.Mode >> 3, 0);
+            AddModeRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), stat.Mode, 0);
+        }
+
+        /// <summary>
+        /// An allow rule for the read (4), write (2) and execute (1) bits of a mode's three lowest
+        /// bits; writing lets the entry be changed and deleted, as Windows' Modify does.
+        /// </summary>
+        void AddModeRule(SecurityIdentifier identity, uint bits, FileSystemRights rights)
+        {
+            if ((bits & 4) != 0)
+                rights |= FileSystemRights.Read | FileSystemRights.Synchronize;
+            if ((bits & 2) != 0)
+                rights |= FileSystemRights.Write | FileSystemRights.Delete | FileSystemRights.Synchronize;
+            if ((bits & 1) != 0)
+                rights |= FileSystemRights.ExecuteFile | FileSystemRights.Synchronize;
+            if (rights != 0)
+                AddAccessRule(new NativeFileSystemAccessRule(identity, rights, AccessControlType.Allow));
+        }
+
+        /// <summary>The owner, group and mode of a file (Mono's POSIX helper, which fixes the layout on every platform).</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        struct UnixStat
+        {
+            public ulong Device, Inode;
+            public uint Mode, Padding;
+            public ulong Links;
+            public uint UserId, GroupId;
+            public ulong RawDevice;
+            public long Size, BlockSize, Blocks, AccessTime, ModifyTime, ChangeTime, AccessTimeNanoseconds, ModifyTimeNanoseconds, ChangeTimeNanoseconds;
+
+            [DllImport("MonoPosixHelper", EntryPoint = "Mono_Posix_Syscall_stat", SetLastError = true)]
+            public static extern int Get(string path, out UnixStat stat);
         }
 
         /// <summary>

@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Framework.Applications;
-using CyviRel.ExternalConnectors.NetworkFolderConnector;
 
-namespace CyviRel.Host.NetworkFolder
+namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 {
 	/// <summary>
-	/// The vault application the server installs the network folder connector with: the part has no
-	/// application of its own, so the host's runs the connector as its one service.
+	/// The vault application the server installs the network folder connector with: it runs the
+	/// connector as its one service.
 	/// </summary>
 	public class NetworkFolderApplication : VaultApplication
 	{
