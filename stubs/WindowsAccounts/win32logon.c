@@ -16,14 +16,16 @@
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 
 /* Whether the account list beside this library holds the user with this password's hash. */
 static int PasswordMatches(const char *user, const char *password)
 {
 	Dl_info library;
-	char library_path[PATH_MAX], path[PATH_MAX];
-	struct spwd *entry;
+	char library_path[PATH_MAX], path[PATH_MAX], line[1024];
+	struct spwd entry, *found;
+	struct crypt_data *data;
 	const char *hash;
 	int matches = 0;
 	FILE *accounts;
@@ -33,8 +35,11 @@ static int PasswordMatches(const char *user, const char *password)
 	snprintf(path, sizeof path, "%s/win32logon.accounts", dirname(library_path));
 	if ((accounts = fopen(path, "r")) == NULL)
 		return 0;
-	while (!matches && (entry = fgetspent(accounts)) != NULL)
-		matches = strcmp(entry->sp_namp, user) == 0 && (hash = crypt(password, entry->sp_pwdp)) != NULL && strcmp(hash, entry->sp_pwdp) == 0;
+	/* Reentrant calls: sessions may sign in on several threads at once. */
+	data = calloc(1, sizeof *data);
+	while (data != NULL && !matches && fgetspent_r(accounts, &entry, line, sizeof line, &found) == 0)
+		matches = strcmp(found->sp_namp, user) == 0 && (hash = crypt_r(password, found->sp_pwdp, data)) != NULL && strcmp(hash, found->sp_pwdp) == 0;
+	free(data);
 	fclose(accounts);
 	return matches;
 }
