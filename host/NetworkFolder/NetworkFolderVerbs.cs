@@ -59,7 +59,7 @@ namespace CyviRel.Host.NetworkFolder
 		/// <summary>A local account other than the superuser: the user this process runs as, or daemon for the superuser.</summary>
 		static string LocalUser( string name ) => name != "-" ? name : Environment.UserName == "root" ? "daemon" : Environment.UserName;
 
-		[Verb( "nf-open", "open a connection of the network folder connector and a session as a local user (- for this process's user, daemon for the superuser): CONNECTION USER [PASSWORD]" )]
+		[Verb( "nf-open", "open a connection of the network folder connector and a session as a local user (- for this process's user, daemon for the superuser): CONNECTION USER [PASSWORD] (passwords are in stubs/WindowsAccounts/win32logon.accounts: daemon-pass for daemon)" )]
 		static void Open( string[] args )
 		{
 			// The connection comes from the service, with the configuration it saved.
