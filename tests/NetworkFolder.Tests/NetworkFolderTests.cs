@@ -55,9 +55,12 @@ namespace NetworkFolder.Tests
 				CancellationToken.None );
 		}
 
-		private static RepositorySessionInformation SignIn( string user ) =>
+		/// <summary>daemon's password in the account list of stubs/WindowsAccounts.</summary>
+		private const string Password = "daemon-pass";
+
+		private static RepositorySessionInformation SignIn( string user, string password = Password ) =>
 			new SessionInformation( new AuthenticationData( ConfigurationRoot.AuthenticationProviderName,
-				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", "" } } ) ) );
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ) );
 
 		private NetworkFolderSession Open( string customConfiguration = null ) => (NetworkFolderSession)this.Connection( customConfiguration ).Open( SignIn( LocalUser ) );
 
@@ -80,9 +83,10 @@ namespace NetworkFolder.Tests
 		}
 
 		[Fact]
-		public void SignInOpensASessionForALocalAccountAndRefusesAnUnknownOne()
+		public void SignInOpensASessionForALocalAccountAndRefusesAnUnknownOneAndAWrongPassword()
 		{
 			Assert.Throws<AuthenticationFailedException>( () => this.Connection().Open( SignIn( "no-such-user" ) ) );
+			Assert.Throws<AuthenticationFailedException>( () => this.Connection().Open( SignIn( LocalUser, "not-the-password" ) ) );
 			using( var session = this.Open() )
 				Assert.Equal( "S-1-22-1", session.GetCurrentUserData( new HostUserDataRequest() ).Identity.Id.Substring( 0, 8 ) );
 		}
@@ -150,6 +154,32 @@ namespace NetworkFolder.Tests
 			{
 				Assert.Equal( "original text", Download( session, "F:readme.txt" ) );
 				Assert.Equal( "plan", Download( session, "F:docs\\plan.txt" ) );
+			}
+		}
+
+		[Fact]
+		public void NamesWithCapitalLettersAreFoundWithoutRegardToCase()
+		{
+			Directory.CreateDirectory( Path.Combine( this.root, "Reports" ) );
+			File.WriteAllText( Path.Combine( this.root, "Reports", "Q1.txt" ), "first quarter" );
+			using( var session = this.Open() )
+			{
+				var reports = session.GetFolderContents( new FolderIdentity( "D:reports" ), new FolderContentsRequest(), Request( session ), new HostFolderDataRequest( null ) );
+				Assert.Equal( "F:reports\\q1.txt", reports.Objects.Single().Identity.Id );
+				Assert.Equal( "first quarter", Download( session, "F:reports\\q1.txt" ) );
+			}
+		}
+
+		[Fact]
+		public void AFileReadAndThenSavedInTheSameSessionKeepsTheSavedContent()
+		{
+			using( var session = this.Open() )
+			{
+				Assert.Equal( "original text", Download( session, "F:readme.txt" ) );
+				var original = Read( session, "F:readme.txt" ).Identity;
+				Assert.Null( session.CheckOut( new[] { original }, true, Request( session ) ).Exception );
+				session.UploadFile( original, new FileVersionIdentity( "F:readme.txt" ), new MemoryStream( Encoding.UTF8.GetBytes( "saved" ) ) );
+				Assert.Equal( "saved", File.ReadAllText( Path.Combine( this.root, "readme.txt" ) ) );
 			}
 		}
 
