@@ -55,10 +55,10 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 		private readonly AsyncLazy<ITrainableClassifierService> classifierServiceLazy;
 
 		private readonly Task healthCheckTask;
-		private readonly int healthCheckIntervalMs;
+		private readonly int healthCheckIntervalMs = 10000; // as often as the dashboards refresh
 		private readonly Random rnd = new Random();
 		private readonly Task trainingStatusTask;
-		private readonly int trainingStatusIntervalMs;
+		private readonly int trainingStatusIntervalMs = 10000;
 		private readonly int waitAfterCancellationTimeoutMs;
 		private readonly AnalyticsService analyticsService;
 		private readonly ILogger logger;

@@ -69,7 +69,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         private MFilesAPI.Vault Vault => (application).ApplicationContext.PermanentVault;
         private CancellationTokenSource CancelTokenSource { get; set; }
         private readonly Task healthCheckTask;
-        private readonly int healthCheckIntervalMs;
+        private readonly int healthCheckIntervalMs = 10000; // as often as the dashboards refresh
         /// <summary>
         /// The limit is 50 * 1024^3 = 53,687,091,200. It is compared against the summed string
         /// lengths of the extracted text in DownloadVaultFiles, which counts characters and not
@@ -88,7 +88,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 
         // Smart classifier task update
         private readonly Task trainingStatusTask;
-        private readonly int trainingStatusIntervalMs;
+        private readonly int trainingStatusIntervalMs = 10000;
 
         // Application-level classifier service
         private readonly AsyncLazy<ITrainableClassifierService> classifierServiceLazy;
