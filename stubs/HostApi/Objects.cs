@@ -224,6 +224,8 @@ namespace MFilesAPI
 			return next.VersionData;
 		}
 
+		public virtual bool IsObjectCheckedOut( ObjID objID, bool updateFromServer = false ) => vault.FindObject( objID.Type, objID.ID ).CheckedOutTo != 0;
+
 		public virtual ObjectVersion UndoCheckout( ObjVer objVer )
 		{
 			var o = vault.FindObject( objVer.Type, objVer.ID );

@@ -91,7 +91,6 @@ namespace MFilesAPI
 		public virtual byte[] GetThumbnailAsBytes( ObjVer objVer, FileVer fileVer, int width, int height, bool getFileIconThumbnailIfRealThumbnailNotAvailable ) => throw new NotSupportedException( "VaultObjectOperations.GetThumbnailAsBytes is not kept by the in-memory vault." );
 		public virtual byte[] GetThumbnailOfTypeAsBytes( ObjVer ObjVer, FileVer FileVer, MFThumbnailType ThumbnailType, int MaxWidth, int MaxHeight ) => throw new NotSupportedException( "VaultObjectOperations.GetThumbnailOfTypeAsBytes is not kept by the in-memory vault." );
 		public virtual bool IsCheckedOut( ObjID objID, bool updateFromServer = false ) => throw new NotSupportedException( "VaultObjectOperations.IsCheckedOut is not kept by the in-memory vault." );
-		public virtual bool IsObjectCheckedOut( ObjID objID, bool updateFromServer = false ) => throw new NotSupportedException( "VaultObjectOperations.IsObjectCheckedOut is not kept by the in-memory vault." );
 		public virtual bool IsObjectCheckedOutToThisUserOnThisComputer( ObjID objID, bool updateFromServer = false ) => throw new NotSupportedException( "VaultObjectOperations.IsObjectCheckedOutToThisUserOnThisComputer is not kept by the in-memory vault." );
 		public virtual bool IsObjectFollowed( ObjID objID ) => throw new NotSupportedException( "VaultObjectOperations.IsObjectFollowed is not kept by the in-memory vault." );
 		public virtual bool IsSingleFileObject( ObjVer objVer ) => throw new NotSupportedException( "VaultObjectOperations.IsSingleFileObject is not kept by the in-memory vault." );

@@ -39,10 +39,16 @@ namespace CyviRel.BatchProcessor.Components
             public string[] GetActiveTaskIds() => taskManager.GetQueues().SelectMany(q => q.GetActiveTaskIds()).ToArray();
 
             /// <summary>
-            /// Stops processing the queue on this server; its tasks stay in the vault.
+            /// Stops processing the queue on this server and takes it out of the manager, so it can be
+            /// registered again; its tasks stay in the vault.
             /// </summary>
-            public Task DetachQueueAsync(string queueId) =>
-                taskManager.IsQueueRegistered(queueId) ? ((Stoppable)taskManager.GetQueue(queueId)).ShutdownAsync() : Task.CompletedTask;
+            public async Task DetachQueueAsync(string queueId)
+            {
+                if (!taskManager.IsQueueRegistered(queueId))
+                    return;
+                await ((Stoppable)taskManager.GetQueue(queueId)).ShutdownAsync();
+                taskManager.UnregisterQueue(queueId);
+            }
         }
     }
 }

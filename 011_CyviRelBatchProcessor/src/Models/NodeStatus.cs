@@ -10,7 +10,7 @@ namespace CyviRel.BatchProcessor.Models
 	{
 		public string ServerGuid { get; set; }
 		public DateTime OnlineSince { get; set; }
-		public Dictionary<string, bool> InstanceQueueState { get; set; }
+		public Dictionary<string, bool> InstanceQueueState { get; set; } = new Dictionary<string, bool>();
 		public bool IsMainNode { get; set; }
 	}
 }

@@ -139,6 +139,21 @@ namespace SolviVio.AppTasks
 		}
 
 		/// <summary>
+		/// Takes a queue out of the manager, so it is no longer polled here and can be registered
+		/// again; its tasks stay in the vault. False when it was not registered.
+		/// </summary>
+		public bool UnregisterQueue(string queueId)
+		{
+			lock (this.queues)
+			{
+				if (!this.queues.Remove(queueId))
+					return false;
+			}
+			this.TriggerQueueEvent(TaskManagerEventType.QueueDetached, queueId);
+			return true;
+		}
+
+		/// <summary>
 		/// The queue that broadcast processors use when they name none.
 		/// </summary>
 		public string GetDefaultBroadcastQueueId()
