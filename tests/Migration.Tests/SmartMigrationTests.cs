@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
+using CyviRel.BatchProcessor.Components;
+using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor;
 using CyviRel.Extensibility.Applications;
 using CyviRel.ExternalConnectors.SmartMigration;
 using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components;
@@ -67,6 +70,32 @@ namespace Migration.Tests
 			var group = Assert.Single( state.VaultCheckSums ).Value;
 			Assert.Contains( item, group );
 			Assert.Contains( group, x => x.ID == inVault.ObjVer.ID );
+		}
+
+		/// <summary>The application behind its licence check: the service its Initialize creates once the licence passes.</summary>
+		SmartMigrationMultiService BehindTheCheck()
+		{
+			var app = new Application();
+			var operation = new HostOperationContext( this.vault );
+			app.Initialize( operation, new HostApplicationContext( this.vault, Guid.NewGuid(), "SmartMigration", null, Path.Combine( this.root, "Apps" ) ) );
+			typeof( Application ).GetMethod( "CreateServices", BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( app, new object[] { operation } );
+			return app.SmartMigrationBatchProcessor;
+		}
+
+		[Fact]
+		public void EvaluatingANewConfigurationWithNothingToEvaluateLeavesItEditable()
+		{
+			var service = this.BehindTheCheck();
+			var operation = new HostOperationContext( this.vault );
+			service.ExecuteExtensionMethod( operation, "new", "AddConfiguration", "{}" );
+
+			service.ExecuteExtensionMethod( operation, "new", "EvaluateNowCommandId", "{}" );
+
+			Assert.NotEqual( RunStateEnum.DryRun, service.InstanceModelManager.GetInstanceModel( "new" ).State.RunState );
+			var text = Newtonsoft.Json.JsonConvert.SerializeObject( new { migrationConfiguration = new { objectType = "Unmanaged" } } );
+			var refusal = Record.Exception( () => service.ExecuteExtensionMethod( operation, "new", "SaveConfiguration", Newtonsoft.Json.JsonConvert.SerializeObject( new { text } ) ) );
+			// The save gets as far as checking the configuration, which still lacks its connection.
+			Assert.StartsWith( "Configuration error", refusal.Message );
 		}
 	}
 }

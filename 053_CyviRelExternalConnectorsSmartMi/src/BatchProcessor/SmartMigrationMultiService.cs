@@ -1397,6 +1397,18 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 				notifyEmptyObjectSets,
 				( uint ) currentInstanceModel.Configuration.BatchSize );
 
+			// Without an indexer over a repository connection (none configured yet) there is
+			// nothing to index, so the run ends here instead of staying active for good.
+			var repository = ( ( MigrationConfiguration ) currentInstanceModel.Configuration.TargetConfiguration ).ExternalRepository;
+			if ( indexerIds.Count == 0 || string.IsNullOrEmpty( repository?.RepositoryConnectionId ) )
+			{
+				lock ( InstanceModelManager.InstanceModels )
+				{
+					currentInstanceModel.State.RunState = RunStateEnum.Stop;
+				}
+				return;
+			}
+
 			//Reset Indexer's status to prevent immediate termination of the indexer.
 			lock ( InstanceModelManager.InstanceModels )
 			{
