@@ -3,6 +3,7 @@
 // search, task IDs of a queue, session language, capabilities and licence type (the stand-in has no
 // licence).
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -178,6 +179,10 @@ namespace MFilesAPI
 		/// <summary>The text of the file (read as UTF-8).</summary>
 		public virtual string GetTextContentForFile( ObjVer objVer, FileVer fileVer )
 		{
+			// An external object's file is read through its repository connection.
+			if( !string.IsNullOrEmpty( objVer.ExternalRepositoryName ) )
+				return File.ReadAllText( vault.ExternalObjectOperations.ReadFiles( objVer.ObjID ).Cast<SourceObjectFile>().ElementAtOrDefault( fileVer.ID - 1 )?.SourceFilePath
+					?? throw Errors.NotFound( "File " + fileVer.ID ) );
 			var file = vault.FindVersion( objVer ).VersionData.Files.FirstOrDefault( f => f.ID == fileVer.ID ) ?? throw Errors.NotFound( "File " + fileVer.ID );
 			return Encoding.UTF8.GetString( file.Content );
 		}

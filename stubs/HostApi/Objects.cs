@@ -277,8 +277,11 @@ namespace MFilesAPI
 			return r;
 		}
 
+		/// <summary>An object, or a class as an item of the classes list, by its GUID.</summary>
 		public virtual ObjID GetObjIDByGUID( string objectGUID ) =>
 			vault.objects.FirstOrDefault( o => string.Equals( o.GUID, objectGUID, StringComparison.OrdinalIgnoreCase ) )?.ObjID.Clone()
+			?? vault.classes.Where( c => string.Equals( c.GUID, objectGUID, StringComparison.OrdinalIgnoreCase ) )
+				.Select( c => new ObjID { Type = (int)MFBuiltInValueList.MFBuiltInValueListClasses, ID = c.ID } ).FirstOrDefault()
 			?? throw Errors.NotFound( "Object " + objectGUID );
 
 		public virtual string GetObjectGUID( ObjID objID ) => vault.FindObject( objID.Type, objID.ID ).GUID;

@@ -24,7 +24,6 @@ namespace MFilesAPI
 		public virtual bool EntityVersionChecksEnabled { get; set; }
 		public virtual VaultEventLogOperations EventLogOperations => throw new NotSupportedException( "Vault.EventLogOperations is not kept by the in-memory vault." );
 		public virtual VaultExtensionAuthenticationOperations ExtensionAuthenticationOperations => throw new NotSupportedException( "Vault.ExtensionAuthenticationOperations is not kept by the in-memory vault." );
-		public virtual VaultExternalObjectOperations ExternalObjectOperations => throw new NotSupportedException( "Vault.ExternalObjectOperations is not kept by the in-memory vault." );
 		public virtual string GetAllTranslations(  ) => throw new NotSupportedException( "Vault.GetAllTranslations is not kept by the in-memory vault." );
 		public virtual string GetMFilesURLForVaultRoot(  ) => throw new NotSupportedException( "Vault.GetMFilesURLForVaultRoot is not kept by the in-memory vault." );
 		public virtual MetadataStructureAliases GetMetadataStructureItemIDsByAliases( MFMetadataStructureItem MetadataStructureItemType, bool bUnambiguousAliasesOnly ) => throw new NotSupportedException( "Vault.GetMetadataStructureItemIDsByAliases is not kept by the in-memory vault." );
@@ -248,7 +247,6 @@ namespace MFilesAPI
 	public partial class VaultElectronicSignatureOperations { }
 	public partial class VaultEventLogOperations { }
 	public partial class VaultExtensionAuthenticationOperations { }
-	public partial class VaultExternalObjectOperations { }
 	public partial class VaultManagementOperationsAccess { }
 	public partial class VaultNotificationOperations { }
 	public partial class VaultScheduledJobManagementOperations { }

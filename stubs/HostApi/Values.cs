@@ -109,7 +109,7 @@ namespace MFilesAPI
 		public int ID { get; set; }
 		public int Version { get; set; } = -1;
 
-		public ObjID ObjID => new ObjID { Type = Type, ID = ID };
+		public ObjID ObjID => new ObjID { Type = Type, ID = ID, ExternalRepositoryName = ExternalRepositoryName, ExternalRepositoryObjectID = ExternalRepositoryObjectID };
 
 		public void SetIDs( int objType, int id, int version ) { Type = objType; ID = id; Version = version; }
 

@@ -222,7 +222,12 @@ namespace MFilesAPI
 		private ObjTypeAdmin Find( int id ) =>
 			vault.objTypes.FirstOrDefault( o => o.ObjectType.ID == id ) ?? throw Errors.NotFound( "Object type " + id );
 
-		public virtual ObjType GetObjectType( int objectType ) => Find( objectType ).ObjectType;
+		/// <summary>An object type or value list; the built-in lists the structure keeps (classes, workflows...) too.</summary>
+		public virtual ObjType GetObjectType( int objectType ) =>
+			vault.objTypes.FirstOrDefault( o => o.ObjectType.ID == objectType )?.ObjectType
+			?? ( Enum.IsDefined( typeof( MFBuiltInValueList ), objectType )
+				? new ObjType { ID = objectType, NameSingular = ( (MFBuiltInValueList)objectType ).ToString().Substring( "MFBuiltInValueList".Length ), RealObjectType = false }
+				: Find( objectType ).ObjectType );
 
 		public virtual ObjTypeAdmin GetObjectTypeAdmin( int objectType ) => Find( objectType );
 

@@ -30,12 +30,14 @@ namespace CyviRel.BatchProcessor.Components
         PauseError,
         Error,
         InvalidState,
-        Evaluating,
         RunningDryRun,
         RunningTest,
-        Migrating,
         RunningMigration,
-        RunningMigrationDeletion
+        RunningMigrationDeletion,
+        // The smart migration's object indexer names the evaluation and migration runs by these
+        // names; they are the DryRun and Run states the service sets.
+        Evaluating = DryRun,
+        Migrating = Run
     }
     /// <summary>
     /// Persisted state of one batch job instance, keyed by vault and instance id, holding run
