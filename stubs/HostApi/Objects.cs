@@ -87,6 +87,7 @@ namespace MFilesAPI
 		public string GUID = Guid.NewGuid().ToString( "B" ).ToUpperInvariant();
 		public bool Deleted;
 		public int CheckedOutTo;
+		public int NamedACL = -1;
 		public readonly List<ObjectVersionAndProperties> Versions = new List<ObjectVersionAndProperties>();
 		public ObjectVersionAndProperties Latest => Versions[ Versions.Count - 1 ];
 	}
@@ -222,6 +223,16 @@ namespace MFilesAPI
 			o.Versions.Add( next );
 			o.CheckedOutTo = vault.SessionInfo.UserID;
 			return next.VersionData;
+		}
+
+		/// <summary>Gives the object the permissions of a named access control list the vault has.</summary>
+		public virtual ObjectVersion ChangePermissionsToNamedACL( ObjVer objVer, int namedACL, bool changeAllVersions )
+		{
+			if( namedACL != -1 && !vault.namedACLs.Any( n => n.NamedACL.ID == namedACL ) )
+				throw Errors.NotFound( "Named access control list " + namedACL );
+			var o = vault.FindObject( objVer.Type, objVer.ID );
+			o.NamedACL = namedACL;
+			return o.Latest.VersionData;
 		}
 
 		public virtual bool IsObjectCheckedOut( ObjID objID, bool updateFromServer = false ) => vault.FindObject( objID.Type, objID.ID ).CheckedOutTo != 0;

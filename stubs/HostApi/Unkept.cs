@@ -50,7 +50,6 @@ namespace MFilesAPI
 		public virtual ObjectVersionAndProperties AddFavorite( ObjID objID ) => throw new NotSupportedException( "VaultObjectOperations.AddFavorite is not kept by the in-memory vault." );
 		public virtual ObjectVersionAndPropertiesOfMultipleObjects AddFavorites( ObjIDs objIDs ) => throw new NotSupportedException( "VaultObjectOperations.AddFavorites is not kept by the in-memory vault." );
 		public virtual ObjectVersion ChangePermissionsToACL( ObjVer objVer, AccessControlList accessControlList, bool changeAllVersions ) => throw new NotSupportedException( "VaultObjectOperations.ChangePermissionsToACL is not kept by the in-memory vault." );
-		public virtual ObjectVersion ChangePermissionsToNamedACL( ObjVer objVer, int namedACL, bool changeAllVersions ) => throw new NotSupportedException( "VaultObjectOperations.ChangePermissionsToNamedACL is not kept by the in-memory vault." );
 		public virtual ObjectVersions CheckInMultipleObjects( ObjVers objVers ) => throw new NotSupportedException( "VaultObjectOperations.CheckInMultipleObjects is not kept by the in-memory vault." );
 		public virtual ObjectVersions CheckOutMultipleObjects( ObjIDs objIDs ) => throw new NotSupportedException( "VaultObjectOperations.CheckOutMultipleObjects is not kept by the in-memory vault." );
 		public virtual void CompareWithAnotherDocument( IntPtr ParentWindow, ObjVer ObjVer, string FileTitleAndExtension ) => throw new NotSupportedException( "VaultObjectOperations.CompareWithAnotherDocument is not kept by the in-memory vault." );

@@ -232,11 +232,12 @@ namespace Migration.Tests
 			this.Command( "EvaluateNowCommandId" );
 			this.server.Index();
 			// The service's status check (every ten seconds) finishes the indexing and writes the report.
-			for( var i = 0; i < 60 && !this.Documents().Any( d => d.Class == this.reportClass ); i++ )
+			for( var i = 0; i < 60 && !this.Documents().Any( d => d.Class == this.reportClass && !d.ObjectCheckedOut ); i++ )
 				Thread.Sleep( 500 );
 
 			var report = Assert.Single( this.Documents(), d => d.Class == this.reportClass );
-			Assert.Contains( "contract", this.vault.ObjectFileOperations.GetTextContentForFile( report.ObjVer, report.Files.Cast<ObjectFile>().First().FileVer ) );
+			var files = this.vault.ObjectFileOperations.GetFiles( report.ObjVer ).Cast<ObjectFile>().ToList();
+			Assert.Contains( "contract", this.vault.ObjectFileOperations.GetTextContentForFile( report.ObjVer, files.First().FileVer ) );
 			Assert.NotEqual( DateTime.MinValue, this.State.DryRunCompletionTime );
 		}
 	}
