@@ -201,6 +201,7 @@ namespace CyviRel.Tests.Batch
 			v.Document( "permit", "This permit is granted." );
 			var instance = v.Configure( "Pause", ( "Permits", "permit" ) );
 			v.Command( instance, CommandHelper.Commands.Start );
+			Until( () => Model( instance ).State.ScenarioState.ManagedRetrievalCompletionTime != DateTime.MinValue );
 
 			v.Command( instance, CommandHelper.Commands.Pause );
 			Until( () => !Model( instance ).AreConcurrentProcessorsRegistered );
@@ -234,7 +235,7 @@ namespace CyviRel.Tests.Batch
 			var policy = v.Document( "policy", "The policy applies." );
 			var instance = v.Configure( "Restart", ( "Policies", "policy" ), ( "Quotes", "quote" ) );
 			v.Command( instance, CommandHelper.Commands.Start );
-			Until( () => v.TopicOf( policy ) != null );
+			Until( () => v.TopicOf( policy ) != null && Model( instance ).AreConcurrentProcessorsRegistered );
 
 			var quote = v.Document( "quote", "Our quote for you." );
 			v.Command( instance, CommandHelper.Commands.Restart );

@@ -586,8 +586,8 @@ namespace CyviRel.Discovery.BatchProcessor
 
     /// <summary>
     /// JobComplete and StartTime are cleared so that the next Start begins a fresh scenario.
-    /// Processors are unregistered with true, and the unregister is not awaited before the cancel
-    /// and the broadcasts.
+    /// Processors are unregistered with true; the unregister is awaited after the cancel and the
+    /// broadcasts, so a Restart registers its processors only once the old ones are gone.
     /// </summary>
     internal void StopScenario(IInstanceModel instanceModel, string msg)
     {
@@ -599,10 +599,11 @@ namespace CyviRel.Discovery.BatchProcessor
         instanceModel.ResetInstanceState();
         instanceModel.State.RunState = RunStateEnum.Stopped;
       }
-      var _ = instanceModel.UnregisterProcessorsAsync(true);
+      var unregistering = instanceModel.UnregisterProcessorsAsync(true);
       instanceModel.CancellationTokenSource?.Cancel();
       this.Application.BroadcastCancelToken(instanceModel.InstanceId);
       this.Application.BroadcastUnregisterProcessors(instanceModel.InstanceId);
+      unregistering.Wait();
     }
 
     #endregion CyviRel Discovery v1.x Lifecycle Methods
