@@ -9,6 +9,7 @@ using Xunit;
 namespace CyviRel.Tests.Batch
 {
 	/// <summary>The Discovery application loaded as the server loads it.</summary>
+	[Collection( "Discovery application" )]
 	public class DiscoveryApplicationTests : IDisposable
 	{
 		readonly Vault vault = HostVault.Create();

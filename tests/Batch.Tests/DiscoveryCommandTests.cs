@@ -148,9 +148,11 @@ namespace CyviRel.Tests.Batch
 
 	/// <summary>
 	/// The commands the Discovery dashboard offers. The application keeps one instance model manager
-	/// per process, as the server runs one per vault, so the tests share the vault; each test has a
-	/// configuration of its own and phrases no other test's documents hold.
+	/// and identifier caches per process, as the server runs one per vault, so the tests share the
+	/// vault and run apart from the other Discovery application tests; each test has a configuration
+	/// of its own and phrases no other test's documents hold.
 	/// </summary>
+	[Collection( "Discovery application" )]
 	public class DiscoveryCommandTests : IClassFixture<DiscoveryVault>
 	{
 		readonly DiscoveryVault v;
