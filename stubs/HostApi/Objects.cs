@@ -87,6 +87,7 @@ namespace MFilesAPI
 		public string GUID = Guid.NewGuid().ToString( "B" ).ToUpperInvariant();
 		public bool Deleted;
 		public int CheckedOutTo;
+		public int NamedACL = -1;
 		public readonly List<ObjectVersionAndProperties> Versions = new List<ObjectVersionAndProperties>();
 		public ObjectVersionAndProperties Latest => Versions[ Versions.Count - 1 ];
 	}
@@ -233,6 +234,18 @@ namespace MFilesAPI
 			return next.VersionData;
 		}
 
+		/// <summary>Gives the object the permissions of a named access control list the vault has.</summary>
+		public virtual ObjectVersion ChangePermissionsToNamedACL( ObjVer objVer, int namedACL, bool changeAllVersions )
+		{
+			if( namedACL != -1 && !vault.namedACLs.Any( n => n.NamedACL.ID == namedACL ) )
+				throw Errors.NotFound( "Named access control list " + namedACL );
+			var o = vault.FindObject( objVer.Type, objVer.ID );
+			o.NamedACL = namedACL;
+			return o.Latest.VersionData;
+		}
+
+		public virtual bool IsObjectCheckedOut( ObjID objID, bool updateFromServer = false ) => vault.FindObject( objID.Type, objID.ID ).CheckedOutTo != 0;
+
 		public virtual ObjectVersion UndoCheckout( ObjVer objVer )
 		{
 			var o = vault.FindObject( objVer.Type, objVer.ID );
@@ -284,8 +297,11 @@ namespace MFilesAPI
 			return r;
 		}
 
+		/// <summary>An object, or a class as an item of the classes list, by its GUID.</summary>
 		public virtual ObjID GetObjIDByGUID( string objectGUID ) =>
 			vault.objects.FirstOrDefault( o => string.Equals( o.GUID, objectGUID, StringComparison.OrdinalIgnoreCase ) )?.ObjID.Clone()
+			?? vault.classes.Where( c => string.Equals( c.GUID, objectGUID, StringComparison.OrdinalIgnoreCase ) )
+				.Select( c => new ObjID { Type = (int)MFBuiltInValueList.MFBuiltInValueListClasses, ID = c.ID } ).FirstOrDefault()
 			?? throw Errors.NotFound( "Object " + objectGUID );
 
 		public virtual string GetObjectGUID( ObjID objID ) => vault.FindObject( objID.Type, objID.ID ).GUID;

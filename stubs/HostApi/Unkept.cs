@@ -24,7 +24,6 @@ namespace MFilesAPI
 		public virtual bool EntityVersionChecksEnabled { get; set; }
 		public virtual VaultEventLogOperations EventLogOperations => throw new NotSupportedException( "Vault.EventLogOperations is not kept by the in-memory vault." );
 		public virtual VaultExtensionAuthenticationOperations ExtensionAuthenticationOperations => throw new NotSupportedException( "Vault.ExtensionAuthenticationOperations is not kept by the in-memory vault." );
-		public virtual VaultExternalObjectOperations ExternalObjectOperations => throw new NotSupportedException( "Vault.ExternalObjectOperations is not kept by the in-memory vault." );
 		public virtual string GetAllTranslations(  ) => throw new NotSupportedException( "Vault.GetAllTranslations is not kept by the in-memory vault." );
 		public virtual string GetMFilesURLForVaultRoot(  ) => throw new NotSupportedException( "Vault.GetMFilesURLForVaultRoot is not kept by the in-memory vault." );
 		public virtual MetadataStructureAliases GetMetadataStructureItemIDsByAliases( MFMetadataStructureItem MetadataStructureItemType, bool bUnambiguousAliasesOnly ) => throw new NotSupportedException( "Vault.GetMetadataStructureItemIDsByAliases is not kept by the in-memory vault." );
@@ -51,7 +50,6 @@ namespace MFilesAPI
 		public virtual ObjectVersionAndProperties AddFavorite( ObjID objID ) => throw new NotSupportedException( "VaultObjectOperations.AddFavorite is not kept by the in-memory vault." );
 		public virtual ObjectVersionAndPropertiesOfMultipleObjects AddFavorites( ObjIDs objIDs ) => throw new NotSupportedException( "VaultObjectOperations.AddFavorites is not kept by the in-memory vault." );
 		public virtual ObjectVersion ChangePermissionsToACL( ObjVer objVer, AccessControlList accessControlList, bool changeAllVersions ) => throw new NotSupportedException( "VaultObjectOperations.ChangePermissionsToACL is not kept by the in-memory vault." );
-		public virtual ObjectVersion ChangePermissionsToNamedACL( ObjVer objVer, int namedACL, bool changeAllVersions ) => throw new NotSupportedException( "VaultObjectOperations.ChangePermissionsToNamedACL is not kept by the in-memory vault." );
 		public virtual ObjectVersions CheckInMultipleObjects( ObjVers objVers ) => throw new NotSupportedException( "VaultObjectOperations.CheckInMultipleObjects is not kept by the in-memory vault." );
 		public virtual ObjectVersions CheckOutMultipleObjects( ObjIDs objIDs ) => throw new NotSupportedException( "VaultObjectOperations.CheckOutMultipleObjects is not kept by the in-memory vault." );
 		public virtual void CompareWithAnotherDocument( IntPtr ParentWindow, ObjVer ObjVer, string FileTitleAndExtension ) => throw new NotSupportedException( "VaultObjectOperations.CompareWithAnotherDocument is not kept by the in-memory vault." );
@@ -91,7 +89,6 @@ namespace MFilesAPI
 		public virtual byte[] GetThumbnailAsBytes( ObjVer objVer, FileVer fileVer, int width, int height, bool getFileIconThumbnailIfRealThumbnailNotAvailable ) => throw new NotSupportedException( "VaultObjectOperations.GetThumbnailAsBytes is not kept by the in-memory vault." );
 		public virtual byte[] GetThumbnailOfTypeAsBytes( ObjVer ObjVer, FileVer FileVer, MFThumbnailType ThumbnailType, int MaxWidth, int MaxHeight ) => throw new NotSupportedException( "VaultObjectOperations.GetThumbnailOfTypeAsBytes is not kept by the in-memory vault." );
 		public virtual bool IsCheckedOut( ObjID objID, bool updateFromServer = false ) => throw new NotSupportedException( "VaultObjectOperations.IsCheckedOut is not kept by the in-memory vault." );
-		public virtual bool IsObjectCheckedOut( ObjID objID, bool updateFromServer = false ) => throw new NotSupportedException( "VaultObjectOperations.IsObjectCheckedOut is not kept by the in-memory vault." );
 		public virtual bool IsObjectCheckedOutToThisUserOnThisComputer( ObjID objID, bool updateFromServer = false ) => throw new NotSupportedException( "VaultObjectOperations.IsObjectCheckedOutToThisUserOnThisComputer is not kept by the in-memory vault." );
 		public virtual bool IsObjectFollowed( ObjID objID ) => throw new NotSupportedException( "VaultObjectOperations.IsObjectFollowed is not kept by the in-memory vault." );
 		public virtual bool IsSingleFileObject( ObjVer objVer ) => throw new NotSupportedException( "VaultObjectOperations.IsSingleFileObject is not kept by the in-memory vault." );
@@ -249,7 +246,6 @@ namespace MFilesAPI
 	public partial class VaultElectronicSignatureOperations { }
 	public partial class VaultEventLogOperations { }
 	public partial class VaultExtensionAuthenticationOperations { }
-	public partial class VaultExternalObjectOperations { }
 	public partial class VaultManagementOperationsAccess { }
 	public partial class VaultNotificationOperations { }
 	public partial class VaultScheduledJobManagementOperations { }
