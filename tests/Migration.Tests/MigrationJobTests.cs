@@ -55,7 +55,7 @@ namespace Migration.Tests
 			var connection = new NetworkFolderConnection( null,
 				new RepositoryConnectionParameters<RepositoryConnectorConfiguration<ConfigurationRoot>>( configuration, false, Path.GetTempPath(), Connection ), CancellationToken.None );
 			return (NetworkFolderSession)connection.Open( new SessionInformation( new AuthenticationData( ConfigurationRoot.AuthenticationProviderName,
-				new AuthenticationProperties( new Dictionary<string, string> { { "username", LocalUser }, { "password", "" } } ) ) ) );
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", LocalUser }, { "password", "daemon-pass" } } ) ) ) );
 		}
 
 		/// <summary>The files in the share's top folder as the server hands external objects to indexers.</summary>
