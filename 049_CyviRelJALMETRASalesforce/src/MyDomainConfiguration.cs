@@ -17,7 +17,7 @@ namespace CyviRel.JALMETRA.Salesforce
                        "\n" +
                        "When this is set, the connection uses this login URL instead of the default Salesforce URL https://login.salesforce.com.",
             IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public string MyDomainUrl { get; set; } = "";
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace CyviRel.JALMETRA.Salesforce
                 "\n" +
                 "When this is set, the connection uses this login URL instead of the default Salesforce URL https://test.salesforce.com.",
             IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public string MyDomainSandboxUrl { get; set; } = "";
     }
 }

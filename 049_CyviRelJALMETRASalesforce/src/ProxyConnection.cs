@@ -12,7 +12,7 @@ namespace CyviRel.JALMETRA.Salesforce
     {
         [DataMember(Name = "host", IsRequired = false, EmitDefaultValue = false)]
         [JsonConfEditor(Label = "Host", HelpText = "The proxy host connection address.", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public string Host { get; set; }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace CyviRel.JALMETRA.Salesforce
         /// </summary>
         [DataMember(Name = "port", IsRequired = false, EmitDefaultValue = false)]
         [JsonConfEditor(Label = "Port", HelpText = "The proxy host connection port number.", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public int Port { get; set; }
 
         /// <summary>
@@ -30,12 +30,12 @@ namespace CyviRel.JALMETRA.Salesforce
         /// </summary>
         [DataMember(Name = "userName", IsRequired = false, EmitDefaultValue = false)]
         [JsonConfEditor(Label = "User Name", HelpText = "The user name.", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public string UserName { get; set; }
 
         [DataMember(Name = "password", IsRequired = false, EmitDefaultValue = false)]
         [JsonConfEditor(Label = "Password", HelpText = "The password.", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public string Password { get; set; }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace CyviRel.JALMETRA.Salesforce
         /// </summary>
         [DataMember(Name = "domain", IsRequired = false, EmitDefaultValue = false)]
         [JsonConfEditor(Label = "Domain", HelpText = "The domain.", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ConfigurationChanger)]
         public string Domain { get; set; }
     }
 }

@@ -467,8 +467,8 @@ namespace CyviRel.KnowledgeGraph
         public override void RegisterToConfigurationsEditor(IOperationContext operationContext)
         {
             var capabilities =
-                ConfigurationDomain.Capabilities.Configuration
-                | ConfigurationDomain.Capabilities.StatusSummary
+                ConfigurationDomain.Capabilities.ExposeDomain
+                | ConfigurationDomain.Capabilities.HasStatus
                 | ConfigurationDomain.Capabilities.StatusDashboard
                 | ConfigurationDomain.Capabilities.Commands
             ;

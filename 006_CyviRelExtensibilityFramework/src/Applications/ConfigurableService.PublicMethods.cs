@@ -283,7 +283,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 }
 
                 // Only system administrators get the unparsable configuration as is.
-                if (ResolveUserLevel(operationContext) != UserLevel.SystemAdmin)
+                if (ResolveUserLevel(operationContext) != UserLevel.UserLevelSysAdmin)
                 {
                     // Non-administrators get this message instead of raw text that may contain
                     // unmasked passwords.
@@ -387,7 +387,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                     
                     // Both checks run independently, so one property can be both restricted and a
                     // password.
-                    if (security.ChangeBy == UserLevel.SystemAdmin)
+                    if (security.ChangeBy == UserLevel.UserLevelSysAdmin)
                     {
                         pathContainer.SysAdminPaths.Add(currentPath);
                     }
@@ -671,7 +671,7 @@ namespace CyviRel.Extensibility.Framework.Applications
 
             // Sys admins skip this check entirely; advanced and normal users may not change
             // restricted values.
-            if ((int)userLevel < (int)UserLevel.SystemAdmin)
+            if ((int)userLevel < (int)UserLevel.UserLevelSysAdmin)
             {
                 // Restricted settings check.
                 var restrictedPaths = ArrayToUniquePaths(pathContainer.SysAdminPaths, oldJson, newJson);
@@ -726,13 +726,13 @@ namespace CyviRel.Extensibility.Framework.Applications
             {
                 // These built-in identities have no login account to inspect, so they are treated
                 // as system administrators.
-                return UserLevel.SystemAdmin;
+                return UserLevel.UserLevelSysAdmin;
             }
 
             var loginAccount = vault.UserOperations.GetLoginAccountOfUser(vault.CurrentLoggedInUserID);
             if (loginAccount.ServerRoles.HasFlag(MFLoginServerRole.MFLoginServerRoleSystemAdministrator))
             {
-                return UserLevel.SystemAdmin;
+                return UserLevel.UserLevelSysAdmin;
             }
 
             var userAccount = vault.UserOperations.GetUserAccount(vault.CurrentLoggedInUserID);
@@ -740,11 +740,11 @@ namespace CyviRel.Extensibility.Framework.Applications
             {
                 // Full control of the vault maps to the advanced level, which is still below
                 // system administrator.
-                return UserLevel.VaultAdmin;
+                return UserLevel.UserLevelAdvanced;
             }
 
             // All other roles go to normal level.
-            return UserLevel.User;
+            return UserLevel.UserLevelNormal;
         }
 
         /// <summary>

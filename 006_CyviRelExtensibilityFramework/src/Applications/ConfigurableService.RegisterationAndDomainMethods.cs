@@ -75,7 +75,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 };
             }
 
-            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.Configuration))
+            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.MetadataManagement))
             {
                 var ventMethodGetConfiguration = new ExtendedVaultExtensionMethodSource();
                 ventMethodGetConfiguration.Read = this.GetExtendedVaultExtensionMethodCall(
@@ -97,7 +97,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 configurationDomain.Configuration = new SourceDefinition(ventMethodGetConfiguration);
             }
 
-            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.Commands))
+            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.DomainLevelCommands))
             {
                 var ventExtension = new ExtendedVaultExtensionMethodSource();
                 // The empty instance makes GetCommands return the service-level commands.
@@ -127,7 +127,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 configurationDomain.Validation = new SourceDefinition(ventMethodValidateConfiguration);
             }
 
-            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.StatusDashboard))
+            if (IsFeatureSupported(serviceCapabilities, ConfigurationDomain.Capabilities.Dashboard))
             {
                 var ventMethodDashboard = new ExtendedVaultExtensionMethodSource();
                 ventMethodDashboard.Read =
@@ -250,7 +250,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 subDomain.DisplayName = subDomainName;
             }
 
-            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.Configuration))
+            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.MetadataManagement))
             {
                 var ventMethodGetConfiguration = new ExtendedVaultExtensionMethodSource();
                 ventMethodGetConfiguration.Read = GetExtendedVaultExtensionMethodCall(
@@ -291,14 +291,14 @@ namespace CyviRel.Extensibility.Framework.Applications
                 subDomain.Validation = new SourceDefinition(ventMethodValidateConfiguration);
             }
 
-            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.Commands))
+            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.SubDomainCommands))
             {
                 var ventExtension = new ExtendedVaultExtensionMethodSource();
                 ventExtension.Read = GetExtendedVaultExtensionMethodCall(subDomainName, ConfigurationMethods.GetCommands, null);
                 subDomain.Commands = new SourceDefinition(ventExtension);
             }
 
-            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.StatusDashboard))
+            if (IsFeatureSupported(subDomainCapabilities, ConfigurationDomain.Capabilities.Dashboard))
             {
                 var ventMethodDashboard = new ExtendedVaultExtensionMethodSource();
                 ventMethodDashboard.Read =

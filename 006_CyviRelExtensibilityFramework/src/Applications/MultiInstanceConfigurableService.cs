@@ -164,9 +164,9 @@ namespace CyviRel.Extensibility.Framework.Applications
         /// Defines the capabilities of the service domain.
         /// </summary>
         protected virtual ConfigurationDomain.Capabilities ServiceDomainCapabilities
-            => ConfigurationDomain.Capabilities.SubDomains |
-               ConfigurationDomain.Capabilities.StatusDashboard |
-               ConfigurationDomain.Capabilities.StatusSummary;
+            => ConfigurationDomain.Capabilities.HasEnabledState |
+               ConfigurationDomain.Capabilities.HasStatusDashboard |
+               ConfigurationDomain.Capabilities.HasStatusSummary;
 
         /// <summary>
 		/// Registers the service domain.
@@ -203,11 +203,11 @@ namespace CyviRel.Extensibility.Framework.Applications
         public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities()
 		{
 			return
-				ConfigurationDomain.Capabilities.Commands |
-				ConfigurationDomain.Capabilities.StatusDashboard |
+				ConfigurationDomain.Capabilities.CanRefreshService |
+				ConfigurationDomain.Capabilities.HasStatusDashboard |
 				ConfigurationDomain.Capabilities.Configuration | ConfigurationDomain.Capabilities.Schema | ConfigurationDomain.Capabilities.Validation |
 				ConfigurationDomain.Capabilities.IsCacheable |
-				ConfigurationDomain.Capabilities.StatusSummary;
+				ConfigurationDomain.Capabilities.HasStatusSummary;
 		}
 
         /// <summary>

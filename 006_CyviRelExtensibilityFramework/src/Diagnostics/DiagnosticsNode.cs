@@ -88,7 +88,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                 t_Item.InnerContent = new DashboardText(t_SubDomainDescription);
             // The select command is offered only for children that can render their own dashboard,
             // so a click never lands on an empty page.
-            if (subDomain.IsCapable(ConfigurationDomain.Capabilities.StatusDashboard))
+            if (subDomain.IsCapable(ConfigurationDomain.Capabilities.GetDashboardContent))
             {
                 t_Item.Commands.Add(DashboardHelper.CreateSelectConfigurationNodeCommand(t_Item.TreePath));
             }

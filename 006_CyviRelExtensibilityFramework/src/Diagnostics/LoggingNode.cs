@@ -75,10 +75,10 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
         public override ConfigurationDomain.Capabilities GetCapabilities()
         {
             return
-                ConfigurationDomain.Capabilities.Configuration |
-                ConfigurationDomain.Capabilities.StatusDashboard |
+                ConfigurationDomain.Capabilities.OffersConfiguration |
+                ConfigurationDomain.Capabilities.HasDashboard |
                 ConfigurationDomain.Capabilities.StatusSummary |
-                ConfigurationDomain.Capabilities.Commands;
+                ConfigurationDomain.Capabilities.HasCommands;
         }
 
         public override string GetID()

@@ -72,7 +72,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
         {
             // Dashboards are enabled per connection sub-domain so each configured connection can
             // show its own status.
-            return base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.StatusDashboard;
+            return base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Dashboards;
         }
         public override string AddConfigurationLabel
         {

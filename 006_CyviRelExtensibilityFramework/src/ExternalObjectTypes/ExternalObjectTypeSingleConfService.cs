@@ -105,7 +105,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             get
             {
                 // The capability set is listed in full here rather than extending a base value.
-                return ConfigurationDomain.Capabilities.Load | ConfigurationDomain.Capabilities.Configuration | ConfigurationDomain.Capabilities.Autocreate | ConfigurationDomain.Capabilities.Remove | ConfigurationDomain.Capabilities.StatusDashboard;
+                return ConfigurationDomain.Capabilities.Load | ConfigurationDomain.Capabilities.Save | ConfigurationDomain.Capabilities.Autocreate | ConfigurationDomain.Capabilities.Remove | ConfigurationDomain.Capabilities.Dashboards;
             }
         }
         public override void RegisterToConfigurationsEditor(IOperationContext operationContext)

@@ -27,7 +27,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "objectTypes", Order = 5)]
         [JsonConfEditor(Label = "Object Types", ChildName = "Object Type")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal List<ObjectTypeDeclarationData> ObjectTypes {get; set;} = new List<ObjectTypeDeclarationData>();
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "commonProperties", Order = 6)]
         [JsonConfEditor(Label = "Property Definitions", ChildName = "Property")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal List<PropertyDeclarationData> CommonProperties { get; set; } = new List<PropertyDeclarationData>();
 		
 	}

@@ -27,7 +27,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "enabled", IsRequired = false, Order = 1)]
         [JsonConfEditor(Label = "Enabled", DefaultValue = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal bool EnabledData { get; set; } = true;
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "folderCrawlerOptions", IsRequired = false, Order = 2)]
         [JsonConfEditor(Label = "Folder Indexing Options", HelpText = "Options for defining how often indexing is carried out and whether folders that are represented in M-Files as objects are indexed. These options apply only if the connector does not carry out indexing independently of M-Files.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal FolderCrawlerOptionsData FolderCrawlerOptionsData { get; set; } = new FolderCrawlerOptionsData();
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "notifyServerAboutChangesInIndexing", IsRequired = false, Order = 3)]
         [JsonConfEditor(Label = "Update Managed Objects with External Changes", HelpText = "If this is set to \"Yes\", indexing the external repository allows M-Files Server to update managed objects in the vault with any changes to their corresponding objects in the external repository. Otherwise, the changes are taken into account only after the corresponding M-Files objects have been accessed at least once.", DefaultValue = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal bool NotifyServerAboutChangesDuringIndexingData { get; set; } = true;
     }
 }

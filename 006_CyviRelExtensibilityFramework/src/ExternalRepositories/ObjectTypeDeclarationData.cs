@@ -61,7 +61,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         [DataMember(Name = "objectType", IsRequired = false, Order = 1)]
         [MFObjType(Required = true)]
         [JsonConfEditor(Label = "M-Files Object Type", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal MFIdentifier ObjectTypeData { get; set; }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "externalType", IsRequired = false, Order = 2)]
         [JsonConfEditor(Label = "External Type", DefaultValue = "*")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal string ExternalTypeData { get; set; } = "*";
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "properties", Order = 3)]
         [JsonConfEditor(Label = "Properties", ChildName = "Property")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal List<PropertyDeclarationData> PropertiesData { get; set; } = new List<PropertyDeclarationData>();
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "filteringWhitelist", Order = 3, IsRequired = false)]
         [JsonConfEditor(Label = "Extensions of External Objects to Show", HelpText = "Specify the file extensions of the external objects that should be listed in the vault. Do not specify any extensions to list all objects regardless of their file extension. You can use the \"Extensions of External Objects to Hide\" setting to specify individual extensions of external objects that should not be shown in the vault. \n\nObjects excluded from the listing based on this setting are not indexed, either.", ChildName = "Extension")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal List<ObjectFilteringOptionData> WhitelistData { get; set; } = new List<ObjectFilteringOptionData>();
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "filteringOptions", Order = 3)]
         [JsonConfEditor(Label = "Extensions of External Objects to Hide", HelpText = "Specify the file extensions of the external repository objects that should not be listed in the vault. This setting overrides any inclusions set via the \"Extensions of External Objects to Show\" setting. \n\nObjects excluded from the listing based on this setting are not indexed, either.", ChildName = "Extension")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal List<ObjectFilteringOptionData> FilteringOptionsData { get; set; } = new List<ObjectFilteringOptionData>();
 
         /// <summary>

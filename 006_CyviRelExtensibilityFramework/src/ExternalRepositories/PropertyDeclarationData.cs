@@ -24,7 +24,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "externalProperty", IsRequired = false, Order = 2)]
         [JsonConfEditor(Label = "External Property", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal string ExternalPropertyData { get; set; } = "";
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         [DataMember(Name = "propertyDefinition", IsRequired = false, Order = 1)]
         [MFPropertyDef(Required = true)]
         [JsonConfEditor(Label = "M-Files Property", IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal MFIdentifier PropertyDefData { get; set; }
         
         /// <summary>
@@ -84,7 +84,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "metadataSynchronizationMode", IsRequired = false, Order = 3)]
         [JsonConfEditor(Label = "Managed Metadata Synchronization", DefaultValue = MetadataSynchronizationModeData.MigrateForManagedObjects, Hidden = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal MetadataSynchronizationModeData MetadataSynchronizationModeData { get; set; }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "declaration", Order = 1)]
         [JsonConfEditor(Label = "General Settings")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal RepositoryConnectorDeclarationData DeclarationData { get; set; } = new RepositoryConnectorDeclarationData();
     }
 
@@ -63,7 +63,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         [DataMember(Name = "customConfiguration", Order = 2)]
         [JsonConfEditor(Label = "Connector-Specific Settings")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public TConfig CustomConfiguration { get; set; } = new TConfig();
     }
 }

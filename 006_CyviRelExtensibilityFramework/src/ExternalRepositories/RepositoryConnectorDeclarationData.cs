@@ -31,7 +31,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Enabled",
 			DefaultValue = false
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal bool EnabledData { get; set; } = false;
 
 		public override string DisplayName => DisplayNameData;
@@ -42,7 +42,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			DefaultValue = "",
 			MaxLength = 100
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal string DisplayNameData { get; set; } = "";
 
 		public override ExtensionAuthenticationMode AuthenticationMode => (ExtensionAuthenticationMode)AuthenticationModeData;
@@ -52,7 +52,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Authentication",
 			DefaultValue = ExtensionAuthenticationModeData.Anonymous
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal ExtensionAuthenticationModeData AuthenticationModeData { get; set; } = ExtensionAuthenticationModeData.Anonymous;
 
 		public override AclOptions AclOptions => AclOptionsData;
@@ -61,7 +61,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Permissions"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         internal AclOptionsData AclOptionsData { get; set; } = new AclOptionsData();
 
 		public override AssociationOptions AssociationOptions => AssociationOptionsData;
@@ -70,14 +70,14 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Automatic Association"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal AssociationOptionsData AssociationOptionsData { get; set; } = new AssociationOptionsData();
 
 		[DataMember(Name = "mappingOptions", Order = 6)]
 		[JsonConfEditor(
 			Label = "Mapping"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         internal MappingOptionsData MappingOptions { get; set; } = new MappingOptionsData();
         public override IEnumerable<ObjectTypeDeclaration> ObjectTypes => new List<ObjectTypeDeclaration>(MappingOptions.ObjectTypes);
 
@@ -85,7 +85,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[JsonConfEditor(
 			Label = "Search Indexing"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         internal SearchIndexOptionsData SearchIndexOptionsData { get; set; } = new SearchIndexOptionsData();
 
 		public override SearchIndexOptions SearchIndexOptions => SearchIndexOptionsData;
@@ -95,7 +95,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Debug Options",
 			Hidden = true
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal DebugOptionsDeclarationData DebugOptionsData { get; set; } = new DebugOptionsDeclarationData();
 
 		public override DebugOptionsDeclaration DebugOptions => DebugOptionsData;
@@ -106,7 +106,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = true
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal bool RemoveInvalidCredentialsData { get; set; } = true;
 
         public override bool RemoveInvalidCredentials => RemoveInvalidCredentialsData;
@@ -116,7 +116,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = false
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal bool TruncateTooLongTextsData { get; set; } = false;
 
 		public override bool TruncateTooLongTexts => TruncateTooLongTextsData;
@@ -126,7 +126,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Hidden = true,
 			DefaultValue = 0
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
 		internal int MaxCachedSessionAgeInMinutesData { get; set; } = 0;
 
 		public override int MaxCachedSessionAgeInMinutes => MaxCachedSessionAgeInMinutesData;

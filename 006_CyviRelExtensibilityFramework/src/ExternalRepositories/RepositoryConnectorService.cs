@@ -59,7 +59,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         /// </summary>
         protected override ConfigurationDomain.Capabilities ServiceDomainCapabilities =>
 			base.ServiceDomainCapabilities |
-			ConfigurationDomain.Capabilities.StatusDashboard;
+			ConfigurationDomain.Capabilities.Dashboard;
     
         #endregion Overridden From ConfigurableService<TConfig>
 
@@ -96,7 +96,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// Controls the general capabilities of the service subdomain.
 		/// </summary>
 		/// <remarks>This is defined to control the general capabilities of the connector instances, for example if they have dashboards.</remarks>
-		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities() => base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Commands;
+		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities() => base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Custom;
 
         public override string AddConfigurationLabel => "Add Connection";
 

@@ -24,7 +24,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Enabled",
 			DefaultValue = true
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal bool EnabledData { get; set; } = true;
 
 		/// <summary>
@@ -41,7 +41,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Timeout in Seconds",
 			DefaultValue = 60
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 TimeoutInSecondsData { get; set; } = 60;
 
 		public override UInt32 CheckPeriodInSeconds => CheckPeriodInSecondsData;
@@ -51,7 +51,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Check Period in Seconds",
 			DefaultValue = 300
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 CheckPeriodInSecondsData { get; set; } = 300;
 
 		public override bool ReportErrorsToEventLog => ReportErrorsToEventLogData;
@@ -61,7 +61,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			Label = "Report Errors to Event Log",
 			DefaultValue = true
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal bool ReportErrorsToEventLogData { get; set; } = true;
 	}
 }

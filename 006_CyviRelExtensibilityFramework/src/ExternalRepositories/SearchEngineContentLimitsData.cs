@@ -25,7 +25,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "Defines the maximum amount of file content for a single file in kilobytes.",
 			DefaultValue = 100
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 MaxFieldLengthKbData { get; set; } = 100;
 
 		/// <summary>
@@ -40,7 +40,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "For files exceeding the file content limit, defines the amount of file content (in kilobytes) to use for searching and indexing.",
 			DefaultValue = 32
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 SamplingFieldLengthKbData { get; set; } = 32;
 
 		/// <summary>
@@ -54,7 +54,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "The maximum allowed number of sub-files for a single top-level file. Use zero (0) as the value to disable this limitation.",
 			DefaultValue = 1000
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 MaxSubFileCountData { get; set; } = 1000;
 
 		public override UInt32 MaxTotalSubFileLengthKb => MaxTotalSubFileLengthKbData;
@@ -65,7 +65,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "The maximum amount of file content for a sub-file of a single top-level file in kilobytes. Use zero (0) as the value to disable this limitation.",
 			DefaultValue = 1000
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 MaxTotalSubFileLengthKbData { get; set; } = 1000;
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "The maximum total amount of file content for a single object in kilobytes. Use zero (0) as the value to disable this limitation.",
 			DefaultValue = 1000
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.Administrator)]
 		internal UInt32 MaxTotalFileDataLengthKbData { get; set; } = 1000;
 	}
 }

@@ -26,7 +26,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "The search engine to be used for indexing and searching the repository.",
 			DefaultValue = SearchEngine.DtSearch
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdministrator)]
 		internal SearchEngineData EngineData { get; set; } = default;
 
 		public override IdolOptions Idol => IdolData;
@@ -40,7 +40,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 			HelpText = "Settings for the IDOL search engine.",
 			ShowWhen = ".parent._children{.key == 'engine' && .value == 'Idol' && .value != 0 }"
 		)]
-		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdmin)]
+		[SolviVio.Configuration.Security(ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.SystemAdministrator)]
 		internal IdolOptionsData IdolData { get; set; } = new IdolOptionsData();
 	}
 }

@@ -22,7 +22,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "cfsPort", Order = 1)]
 		[JsonConfEditor(Label = "CFS Port", HelpText = "Port for Connector Framework Service (CFS). CFS, hosted on the M-Files application server, extracts the text content from files for indexing.", DefaultValue = 7000)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.System)]
         internal ushort CfsPortData { get; set; } = 7000;
 		public override ushort CfsPort
 		{
@@ -36,7 +36,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "importOriginalEncodingAnsi", Order = 1)]
 		[JsonConfEditor(Label = "Encoding for Non-Unicode Files", HelpText = "The encoding to be used for text files that are not encoded in Unicode.", DefaultValue = IdolAnsiEncoding.WesternEuropean)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
 		internal IdolAnsiEncoding ImportOriginalEncodingForAnsiData { get; set; } = IdolAnsiEncoding.WesternEuropean;
 		public override IdolAnsiEncoding ImportOriginalEncodingForAnsi
 		{
@@ -49,7 +49,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "importOriginalEncodingAnsiOverride", Order = 1)]
 		[JsonConfEditor(Label = "Other Encoding for Non-Unicode Files", HelpText = "Enter a custom string value to set the encoding for text files that are not encoded in Unicode if the list of values for the \"Encoding for Non-Unicode Files\" setting does not contain a suitable value.", DefaultValue = null, Hidden = true)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
         internal string ImportOriginalEncodingForAnsiDataOverride { get; set; }
 		public override string ImportOriginalEncodingForAnsiOverride
 		{
@@ -58,7 +58,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 
 		[DataMember(Name = "userLanguageAnalyzer", Order = 1)]
 		[JsonConfEditor(Label = "Use Language Analyzer", HelpText = "The language analyzer allows objects to be identified based on individual words in compound words and inflected word forms.", DefaultValue = true)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
         internal bool UseLanguageAnalyzerData { get; set; } = true;
 		public override bool UseLanguageAnalyzer
 		{
@@ -71,7 +71,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "contentLimits", Order = 2)]
 		[JsonConfEditor(Label = "Content Indexing Limits", HelpText = "These options can be used for improving performance by limiting the content to be indexed.")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
         internal SearchEngineContentLimitsData ContentLimitsData { get; set; } = new SearchEngineContentLimitsData();
 		public override SearchEngineContentLimits ContentLimits
 		{
@@ -84,7 +84,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "distributedIndexPropagationThreshold", Order = 1)]
 		[JsonConfEditor(Label = "Distributed Index Propagation Threshold", HelpText = "Defines the maximum number of items in the change index before its content is propagated to the main index.", DefaultValue = 1000)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
         internal uint DistributedIndexPropagationThresholdData { get; set; } = 1000;
 		public override uint DistributedIndexPropagationThreshold
 		{
@@ -98,7 +98,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[DataMember(Name = "objectTypesSearchedSeparately", IsRequired = false, Order = 1)]
 		[MFObjType(Required = true, AllowEmpty = true)]
 		[JsonConfEditor(Label = "Object Types Searched Separately", HelpText = "Defines the object types for which search results are returned after the user performs a search. For object types not listed here, the search only returns the number of found objects, and the rest of the search operation is executed when the user expands the object type category in the search results. For optimal performance, list only a couple of the most common object types in the vault.")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
         internal List<MFIdentifier> ObjectTypesSearchedSeparatelyData { get; set; }
 		/// <summary>
 		/// Builds a fresh list on every read, so changes made to the result do not persist.
@@ -135,7 +135,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "useCfs", IsRequired = false, Order = 100)]
 		[JsonConfEditor(Label = "Use CFS as Text Extractor", Hidden = true, DefaultValue = false)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
 		internal bool UseCfsData { get; set; } = false;
 
 		public override bool UseCfs
@@ -149,7 +149,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "metadataIndexingBatchSize", IsRequired = false, Order = 101)]
 		[JsonConfEditor(Label = "Batch Size for Metadata Indexing", HelpText = "The batch size for the metadata indexing. 0 to use the default value.", DefaultValue = 0)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
 		internal uint MetadataIndexingBatchSizeData { get; set; } = 0;
 
 		public override uint MetadataIndexingBatchSize
@@ -162,7 +162,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "filedataIndexingBatchSize", IsRequired = false, Order = 102)]
 		[JsonConfEditor(Label = "Batch Size for File Data Indexing", HelpText = "The batch size for the file data indexing. 0 to use the default value.", DefaultValue = 0)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
 		internal uint FiledataIndexingBatchSizeData { get; set; } = 0;
 
 		public override uint FiledataIndexingBatchSize

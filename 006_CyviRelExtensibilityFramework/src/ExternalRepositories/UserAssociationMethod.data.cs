@@ -20,7 +20,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		/// </summary>
 		[DataMember(Name = "name", Order = 1)]
 		[JsonConfEditor(Label = "Name")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
 		internal string NameData { get; set; } = "";
 
 		public override string Name 
@@ -30,7 +30,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 
 		[DataMember(Name = "enabled", Order = 2)]
 		[JsonConfEditor(Label = "Enabled")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.RepoManager)]
 		internal bool EnabledData { get; set; }
 		public override bool Enabled
 		{

@@ -92,9 +92,9 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices
         {
             // Register with the configuration editor.
             ConfigurationDomain.Capabilities capabilities = 
-                ConfigurationDomain.Capabilities.Validation
-                | ConfigurationDomain.Capabilities.Configuration
-                | ConfigurationDomain.Capabilities.StatusSummary
+                ConfigurationDomain.Capabilities.Validate
+                | ConfigurationDomain.Capabilities.Save
+                | ConfigurationDomain.Capabilities.Status
                 | ConfigurationDomain.Capabilities.Schema;
 
             // Validate and Save make the editor call the validation and save methods below; Status

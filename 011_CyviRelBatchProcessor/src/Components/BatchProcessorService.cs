@@ -138,7 +138,7 @@ namespace CyviRel.BatchProcessor.Components
         public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities()
         {
             return base.GetServiceSubDomainCapabilities()
-                   | ConfigurationDomain.Capabilities.StatusSummary;
+                   | ConfigurationDomain.Capabilities.SupportsStatusSummaryRequestProcessing;
         }
 
         #endregion Configuration

@@ -73,8 +73,8 @@ namespace CyviRel.AIVaultAppFramework.Logging
         ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }",
         DefaultValue = "(not configured, not enabled)")]
         [Security(
-        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin,
-        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions,
+        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions)]
         new public InstanceDefaultTargetConfiguration DefaultTargetConfiguration
         {
             get; set;
@@ -88,8 +88,8 @@ namespace CyviRel.AIVaultAppFramework.Logging
         ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }",
         DefaultValue = "(not configured, not enabled)")]
         [Security(
-        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin,
-        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.VaultAdmin)]
+        ChangeBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions,
+        ViewBy = SolviVio.Configuration.SecurityAttribute.UserLevel.UserWithValidPermissions)]
         new public FilteredMemoryTargetConfiguration DashboardTargetConfiguration
         {
             get; set;

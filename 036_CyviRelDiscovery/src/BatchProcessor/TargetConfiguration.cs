@@ -24,7 +24,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
         [DataMember(Name = "objectType")]
         [JsonConfEditor(Label = "Objects to Be Processed", HelpText = "Specify the types of objects to process. \r\nManaged: The service processes only managed objects (objects with M-Files metadata). \r\nUnmanaged: The service processes only unmanaged objects. \r\nBoth: The service processes managed and unmanaged objects.", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public CyviRel.BatchProcessor.Configuration.ObjectType ObjectType
         {
             get { return objectType; }
@@ -39,7 +39,7 @@ namespace CyviRel.Discovery.BatchProcessor
         
         [DataMember(Name = "vaultIndexingConfiguration")]
         [JsonConfEditor(Label = "This Vault", ShowWhen = ".parent._children{ .key == 'objectType' && .value != 'Unmanaged' && .value != 'Unspecified' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public CyviRel.BatchProcessor.Configuration.VaultIndexingConfiguration VaultIndexingConfiguration { get; set; }
         
 
@@ -66,7 +66,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
         [DataMember(Name = "externalRepositoryIndexingConfigurations")]
         [JsonConfEditor(Label = "External Repositories", ChildName = "Connection", ShowWhen = ".parent._children{ .key == 'objectType' && .value != 'Unspecified' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public List<CyviRel.BatchProcessor.Configuration.ExternalRepositoryIndexingConfiguration> ExternalRepositoryIndexingConfigurations { get; set; } = new List<CyviRel.BatchProcessor.Configuration.ExternalRepositoryIndexingConfiguration>();
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         /// following the rule stated above for property order.
         /// </summary>
         [DataMember(Name = "strategy", IsRequired = false, Order = 5)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         [JsonConfEditorAttribute(
             Label = "Multiple suggestions strategy",
             DefaultValue = BatchProcessor.ObjectAnalyzer.Configuration.MultipleSuggestionsStrategy.ChooseSingle,
@@ -32,7 +32,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         public BatchProcessor.ObjectAnalyzer.Configuration.MultipleSuggestionsStrategy Strategy { get; set; }
 
         [DataMember(Name = "defaultTextValue", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         [JsonConfEditorAttribute(
             Label = "Default Value (Text)",
             IsRequired = false,
@@ -55,7 +55,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         /// is configured.
         /// </summary>
         [DataMember(Name = "defaultValue", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         [JsonConfEditorAttribute(
             Label = "Default Value (Identifier)",
             IsRequired = false,
@@ -75,7 +75,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         [DataMember(Name = "valueList", IsRequired = false)]
         [MFValueList(AllowEmpty = true)]
         [JsonConfEditorAttribute(Label = "Value List", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public MFIdentifier ValueList { get; set; } = new MFIdentifier();
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         [DataMember(Name = "valueListItems", IsRequired = false)]
         [MFValueListItem(AllowEmpty = true)]
         [JsonConfEditorAttribute(Label = "Values", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public List<MFIdentifier> ValueListItems { get; set; } = new List<MFIdentifier>();
     }
 
@@ -207,7 +207,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
             Label = "Date Value",
             TypeEditor = "date",
             ShowWhen = ".parent._children{ .key == 'type' && .value == 'StaticDateValue' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public DateTime? FixedDateValue { get; set; }
 
         /// <summary>
@@ -218,21 +218,21 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         [JsonConfEditorAttribute(
             Label = "Boolean Value",
             ShowWhen = ".parent._children{ .key == 'type' && .value == 'StaticBooleanValue' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public bool FixedBoolValue { get; set; }
 
         [DataMember(Name = "fixedRealValue", IsRequired = false)]
         [JsonConfEditorAttribute(
             Label = "Real Value",
             ShowWhen = ".parent._children{ .key == 'type' && .value == 'StaticRealValue' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public double FixedRealValue { get; set; }
 
         [DataMember(Name = "fixedIntegerValue", IsRequired = false)]
         [JsonConfEditorAttribute(
             Label = "Integer Value",
             ShowWhen = ".parent._children{ .key == 'type' && .value == 'StaticIntegerValue' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public int FixedIntegerValue { get; set; }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         [JsonConfEditorAttribute(
             Label = "Values",
             ShowWhen = ".parent._children{ .key == 'type' && .value == 'StaticValueListValues' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Operator)]
         public ValueListSelection ValueList { get; set; } = new ValueListSelection();
     }
 }

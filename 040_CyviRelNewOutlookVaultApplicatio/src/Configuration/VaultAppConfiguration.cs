@@ -26,9 +26,9 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "tenantId", Order = 1)]
         [JsonConfEditor(IsRequired = true, HelpText = "$$TenantId_HelpText", Label = "$$TenantId_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
             IsPassword = false,              
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string TenantId { get; set; }
 
         /// <summary>
@@ -36,8 +36,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "onBehalfOfFlowEnabled", Order = 8)]
         [JsonConfEditor(IsRequired = false, DefaultValue = false, HelpText = "$$EnableOboFlow_HelpText", Label = "$$EnableOboFlow_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public bool OnBehalfOfFlowEnabled { get; set; }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "enforceTls12", Order = 22)]
         [JsonConfEditor(Label = "$$EnforceTls12_Label", HelpText = "$$EnforceTls12_HelpText", DefaultValue = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public bool EnforceTls12 { get; set; }
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "showKeyGenerationDashboard")]
         [JsonConfEditor(IsRequired = false, Hidden = true)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public bool ShowKeyGenerationDashboard { get; set; }
 
         /// <summary>
@@ -62,8 +62,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "enableTitleDatePrefix", Order = 2)]
         [JsonConfEditor(HelpText = "$$EnableTitleDatePrefix_HelpText", Label = "$$EnableTitleDatePrefix_Label", DefaultValue = true)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public bool TitleDatePrefixEnabled { get; set; } = true;
 
         /// <summary>
@@ -74,8 +74,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
             ChildName = "$$EmailClasses_ChildName",
             HelpText = "$$EmailClasses_HelpText",
             IsRequired = false)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public List<EmailClassSettings> EmailClasses { get; set; } = new List<EmailClassSettings>();
         
         /// <summary>
@@ -84,8 +84,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         [DataMember(Name = "emailPropertyMappings", Order = 4)]
         [JsonConfEditor(Label = "$$EmailPropertyMappings_Label",
             HelpText = "$$EmailPropertyMappings_HelpText")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin, 
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator, 
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public EmailPropertyMapping EmailPropertyMappings { get; set; } = new EmailPropertyMapping();
 
         /// <summary>
@@ -93,8 +93,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "organizationEmailHosts", Order = 5)]
         [JsonConfEditor(HelpText = "$$OrganizationEmailHosts_HelpText", Label = "$$OrganizationEmailHosts_Label", IsRequired = true)]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public List<string> OrganizationEmailHosts { get; set; } = new List<string>();
 
         /// <summary>
@@ -102,8 +102,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "graphAuthorization", Order = 6)]
         [JsonConfEditor(IsRequired = true, HelpText = "$$Authorization_HelpText", Label = "$$Authorization_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public AuthorizationConfiguration Authorization { get; set; } = new AuthorizationConfiguration();
 
         /// <summary>
@@ -114,8 +114,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
             HelpText = "The identity provider configurations are used in federated authentication.",
             Label = "Identity Provider Configurations",
             ChildName = "Identity Provider Configuration")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public List<Configuration.FederatedAuthenticationConfigurations.FederatedAuthenticationConfiguration> FederatedAuthenticationConfigurations { get; set; } = new List<Configuration.FederatedAuthenticationConfigurations.FederatedAuthenticationConfiguration>();
 
         /// <summary>
@@ -123,8 +123,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "defaultUserSettings", Order = 9)]
         [JsonConfEditor(IsRequired = false, HelpText = "$$DefaultUserSettings_HelpText", Label = "$$DefaultUserSettings_Label")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public DefaultUserSettings DefaultUserSettings { get; set; } = new DefaultUserSettings();
 
         /// <summary>
@@ -132,8 +132,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "requestTimeout")]
         [JsonConfEditor(IsRequired = false, Hidden = true, HelpText = "$$RequestTimeout_HelpText")]
-        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ViewBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public int RequestTimeout { get; set; } = 60;
 
         /// <summary>
@@ -141,8 +141,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(EmitDefaultValue = false, Order = 20)]
         [JsonConfEditor(HelpText = "$$LogConfiguration_HelpText", Label = "$$LogConfiguration_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public DefaultTargetConfiguration LogConfiguration { get; set; } = new DefaultTargetConfiguration();
         
         /// <summary>
@@ -152,8 +152,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         [JsonConfEditor(HelpText = "$$ClientLogLevel_HelpText",
             Label = "$$ClientLogLevel_Label",
             DefaultValue = ClientLogLevel.Error)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
-            ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator,
+            ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public ClientLogLevel ClientLogLevel { get; set; } = ClientLogLevel.Error;
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration
         /// </summary>
         [DataMember(Name = "conversationSavingInterval")]
         [JsonConfEditor(Label = "$$ConversationSaving_Lable", HelpText = "$$ConversationSaving_HelpText", Hidden = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public double ConversationInterval { get; set; } = 60F;
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_EntraIdConfig_ClientId_Helptext",
             Label = "$$Fa_EntraIdConfig_ClientId_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string ClientId { get; set; }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_OpenAm_RealmName_Helptext",
             Label = "$$Fa_OpenAm_RealmName_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string RealmName { get; set; }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_OpenAm_ClientName_Helptext",
             Label = "$$Fa_OpenAm_ClientName_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string OpenIdClientName { get; set; }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Configuration.FederatedAuthenticat
         [JsonConfEditor(IsRequired = true,
             HelpText = "$$Fa_OpenAm_Domain_Helptext",
             Label = "$$Fa_OpenAm_Domain_Label")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string Domain { get; set; }
 
         /// <summary>

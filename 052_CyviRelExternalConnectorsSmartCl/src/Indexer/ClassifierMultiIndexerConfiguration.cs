@@ -40,7 +40,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// Classification approach related setting
         /// </summary>
         [JsonConfEditor(Label = "Enabled", DefaultValue = false, IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         [DataMember(Name = "enabled")]
         public bool Enabled { set; get; }
 
@@ -50,7 +50,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         [JsonConfEditor(Label = "Classification Property", TypeEditor = "MFPropertyDefReference", IsRequired = true, HelpText = "The single-select value list based property for which to provide the classification suggestions. In most cases, the \"Class\" property should be used. If any other property is used, it should be based on a value list with relatively few items.")]
         [MFPropertyDef(Datatypes = new MFDataType[] { MFDataType.MFDatatypeLookup }, ObjectType = MFBuiltInObjectType.MFBuiltInObjectTypeDocument, AllowEmpty = false)]
         [DataMember(Name = "property", Order = 3)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         internal MFIdentifier PropertyData { get; set; }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// The API key for the classifier service (currently for the MFiles Cloud service as we support only that).
         /// </summary>
         [JsonConfEditor(Label = "API Key", IsRequired = false, HelpText = "The API key for the M-Files Cloud Service.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, IsPassword = true)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, IsPassword = true)]
         [DataMember(Name = "apiKey", Order = 6)]
         public string ApiKey { get; set; }
 
@@ -81,7 +81,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// Logging configuration.
         /// </summary>
         [JsonConfEditor(Label = "Logging", HelpText = "The configuration to use for logging.", IsRequired = false, Hidden = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         [DataMember(Name = "logConfig", IsRequired = false, Order =  7)]
         public ClassifierInstanceLoggingConfiguration LogConfig { get; set; }
 
@@ -89,7 +89,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// Debug logging.
         /// </summary>
         [JsonConfEditor(DefaultValue = false, Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         [MFDeprecated( Message = "Use the logConfig property instead.") ]
         [DataMember(Name = "debugLog")]
         public bool DebugLog { get; set; }
@@ -99,7 +99,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "displayName", IsRequired = false, Order = 2)]
         [TextEditor(Label = "Display Name", DefaultValue = "<New Configuration>", MaxLength = 100, IsRequired = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string DisplayName { get; set; } = "<New Configuration>";
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [JsonConfEditor(Label = "Classifier Service Host", DefaultValue = "westeurope.ai.m-files.com", HelpText = "The Hostname of the server running the classifier service.", IsRequired = true)]
         [DataMember(Name = "endpoint", Order = 4)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string Endpoint { get; set; } = "westeurope.ai.m-files.com";
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [JsonConfEditor(Label = "Classes to be Excluded from Training", DefaultValue = "", IsRequired = false, HelpText = "The names of the document classes that should not be used for training the classification models. Separate the classes with semicolons.")]
         [DataMember(Name = "classesToBeExcluded", Order = 5)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string ClassesToBeExcluded { get; set; } = "";
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [TextEditor(Label = "Description", DefaultValue = "", Hidden = true)]
         [DataMember(Name = "description", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string Description { get; set; } = "";
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [TextEditor(Label = "Alias Name", DefaultValue = "", Hidden = true)]
         [DataMember(Name = "alias", IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string Alias { get; set; } = "";
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "serviceProvider")]
         [JsonConfEditor(DefaultValue = "MFilesCloud", IsRequired = false, Hidden = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public string ServiceProvider { get; set; } = "MFilesCloud";
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "port")]
         [JsonConfEditor(Label = "Classifier Service port", DefaultValue = "443", HelpText = "The port of the classifier service.", Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public int Port { get; set; } = 443;
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "retrainIntervalInDays")]
         [JsonConfIntegerEditor(Label = "Dynamic Retrain Interval in Days", DefaultValue = 14, Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public uint RetrainIntervalInDays { get; set; } = 14;
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [DataMember(Name = "httpTimeout")]
         [JsonConfIntegerEditor(Label = "HTTP Timeout for calls to the cloud service.", DefaultValue = 2400, Min = 0, Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public uint HttpTimeout { get; set; } = 2400;
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         /// </summary>
         [JsonConfFloatEditor(Min = 0.0, Max = 1.0, Hidden = true, IsRequired = false)]
         [DataMember(Name = "fMeasure")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public double FMeasure { get; set; } = 0.7;
     }
 }

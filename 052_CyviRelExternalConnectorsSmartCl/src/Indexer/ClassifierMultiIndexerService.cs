@@ -142,7 +142,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
         {
             // Adding the refresh capability lets the client show a refresh action for each
             // instance.
-            return base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.Commands;
+            return base.GetServiceSubDomainCapabilities() | ConfigurationDomain.Capabilities.CommandRefresh;
         }
 
         public override string GetDashboardContent(CyviRel.Extensibility.Applications.IOperationContext operationContext, string instanceId)

@@ -22,26 +22,26 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
         [JsonConfEditor(Label = "Classifier Service Host", DefaultValue = "westeurope.ai.example",
             HelpText = "The Hostname of the server running the classifier service."
             , IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultSetup)]
         public string EndPoint { get; set; } = "westeurope.ai.example";
 
         [DataMember(Name = "port")]
         [JsonConfEditor(Label = "Classifier Service port", DefaultValue = "443"
         , HelpText = "The port of the classifier service.", Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultSetup)]
         public int Port { get; set; } = 443;
 
         [DataMember(Name = "categoriesNotRecommended")]
         [JsonConfEditor(Label = "Classes Ignored", DefaultValue = "", IsRequired = false
             , HelpText = "The names of the document classes to be excluded from the list of suggestions. Separate the classes with semicolons.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultSetup)]
         public string ClassesNotRecommended { get; set; } = "";
 
         [DataMember(Name = "suggestionThreshold")]
         [JsonConfFloatEditor(Min = 0.0, Max = 1.0, Label = "Suggestion Threshold", DefaultValue = 0.85,
             IsRequired = false, HelpText = "The minimum confidence score for suggesting a class." +
             " The value must be between 0.00 and 1.00. The recommended value is 0.85.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultSetup)]
         public double SuggestionThreshold { get; set; } = 0.85;
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
             IsRequired = false,
             HelpText = "The API key for the M-Files Cloud Service.")]
         [Security(IsPassword = true,
-            ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+            ChangeBy = SecurityAttribute.UserLevel.VaultSetup)]
         public string ApiKey
         {
            get;
@@ -87,7 +87,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
             HelpText = "The configuration to use for logging.",
             IsRequired = false,
             Hidden = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultSetup)]
         public ClassifierInstanceLoggingConfiguration LogConfig
         {
             get;

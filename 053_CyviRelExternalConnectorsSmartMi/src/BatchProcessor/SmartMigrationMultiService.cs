@@ -288,7 +288,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 		public override ConfigurationDomain.Capabilities GetServiceSubDomainCapabilities()
 		{
 			return base.GetServiceSubDomainCapabilities()
-								| ConfigurationDomain.Capabilities.StatusDashboard;
+								| ConfigurationDomain.Capabilities.Dashboard;
 		}
 
 

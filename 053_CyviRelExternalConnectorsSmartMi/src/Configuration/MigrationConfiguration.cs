@@ -21,7 +21,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// <inheritdoc />
 		[DataMember(Name = "intelligenceServicesConfiguration"),
 		 JsonConfEditor(Label = "Intelligence Services Settings"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public ExtractMetadataScenarioConfiguration IntelligenceServicesConfiguration { get; set; } =
 			new ExtractMetadataScenarioConfiguration();
 
@@ -33,7 +33,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			HelpText = $"Define which types of objects are migrated from the repository.",
 			DefaultValue = default(ObjectType),
 			IsRequired = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public ObjectType ObjectType { get; set; }
 
 		/// <summary>
@@ -46,7 +46,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			DefaultValue = false,
 			ShowWhen = ".parent._children{ (.key == 'objectType' && .value == 'Managed') || (.key == 'objectType' && .value == 'Both')}",
 			HelpText = "This setting has an effect only on managed objects (external repository objects that have M-Files metadata). If this is set to \"Yes\", Smart Migration overwrites existing property values of objects in the vault, unless the new and existing value are identical."),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool OverwriteValues { get; set; }
 
 		/// <summary>
@@ -58,7 +58,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			HelpText = "If no value is discovered, the default value that you specify here is used.",
 			ShowWhen = ".parent._children{ (.key == 'objectType' && .value == 'Unmanaged') || (.key == 'objectType' && .value == 'Both')}"),
 		 MFValueListItem(ValueList = MFilesAPI.MFBuiltInValueList.MFBuiltInValueListClasses, Required = false, AllowEmpty = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public MFIdentifier DefaultClass { get; set; } = new MFIdentifier();
 
 		/// <summary>
@@ -66,7 +66,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// </summary>
 		[DataMember(Name = "externalRepository"),
 		 JsonConfEditor(Label = "Repository Source", ChildName = "Connection"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public SmartMigrationExternalRepositoryIndexingConfiguration ExternalRepository { get; set; } = new SmartMigrationExternalRepositoryIndexingConfiguration();
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 						+ "\r\nDelete: The connector delete operation is done to the objects in the external repository. The actual operation depends on the connector and its configuration settings. With the settings, you can set, for example, the delete operation to do nothing, to hide the file, or to destroy the file. Note that this step cannot be undone!" 
 						+ "\r\nDestroy: The connector destroy operation is done to the objects in the external repository. Note that this step cannot be undone!",
 			DefaultValue = ExistingItemHandle.Keep),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public ExistingItemHandle ExistingItems { get; set; } = ExistingItemHandle.Keep;
 
 		/// <summary>
@@ -90,7 +90,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(Label = "Property for Source Path",
 			HelpText = "Specifies the property to which M-Files Smart Migration adds the source path of migrated external repository objects.", 
 			ShowWhen = ".parent._children{( .key == 'setPathProperty' && .value != false )}"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin),
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator),
 		 Feature("us54510_SmartMigrationOriginalPathInfo"),
 		 MFPropertyDef(Required = false, AllowEmpty = true)]
 		public MFIdentifier PathProperty { get; set; } = new MFIdentifier();
@@ -101,7 +101,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		[DataMember(Name = "setPathProperty", IsRequired = false),
 		 JsonConfEditor(Label = "Add Source Path to Metadata", DefaultValue = false,
 			HelpText = "If this is set to Yes, M-Files Smart Migration adds the source path of migrated external repository objects to the metadata of the corresponding M-Files objects. Remember to also specify a value for the Property for Source Path setting."),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin),
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator),
 		 Feature("us54510_SmartMigrationOriginalPathInfo")]
 		public bool SetPathProperty { get; set; }
 
@@ -113,7 +113,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(Label = "Skip Duplicates",
 			HelpText = "Select what Smart Migration will do for duplicate items.",
 			DefaultValue = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool SkipDuplicates { get; set; } = true;
 
         /// <inheritdoc />

@@ -36,7 +36,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// Indicates if the vault is set to do a periodic content indexing.
 		/// </summary>
 		[DataMember(Name = "scanEnabled"), JsonConfEditor(Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool ScanEnabled { get; set; } = true;
 
 		/// <summary>
@@ -45,7 +45,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// (<see cref="FullReEvaluationIntervalInHours"/> defines how often the indexing of external content list is refreshed)
 		/// </summary>
 		[DataMember(Name = "changeCheckIntervalInHours"), JsonConfEditor(Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin), Obsolete("This property is obsolete. Use SmartMigrationMultiConfiguration.ChangeCheckIntervalInHours instead.", true)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator), Obsolete("This property is obsolete. Use SmartMigrationMultiConfiguration.ChangeCheckIntervalInHours instead.", true)]
 		public uint ChangeCheckIntervalInHours { get; set; } = 22u;
 
 		/// <summary>
@@ -54,7 +54,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// (specifying this to 0 will make the indexing always wake up at the same time as the 'changeCheckIntervalInHours')
 		/// </summary>
 		[DataMember(Name = "fullReEvaluationIntervalInHours"), JsonConfEditor(Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin), Obsolete("This property is obsolete. Use SmartMigrationMultiConfiguration.FullReEvaluationIntervalInHours instead.", true)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator), Obsolete("This property is obsolete. Use SmartMigrationMultiConfiguration.FullReEvaluationIntervalInHours instead.", true)]
 		public uint FullReEvaluationIntervalInHours { get; set; } = 300u;
 
 		/// <summary>
@@ -62,21 +62,21 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// </summary>
 		[DataMember(Name = "repositoryConnectionId"),
 			JsonConfEditor(Label = "External Repository", TypeEditor = "options", IsRequired = true),
-			Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+			Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public string RepositoryConnectionId { get; set; } = "";
 
 		/// <summary>
 		/// Criteria for content to be moved.
 		/// </summary>
 		[DataMember(Name = "repositoryFilterCriteria"), JsonConfEditor(Label = "Filtering Criteria"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public FilterCriteria RepositoryFilterCriteria { get; set; } = new FilterCriteria();
 
         /// <summary>
         /// Whether or not file versions created by the server should be skipped.
         /// </summary>
         [DataMember(Name = "skipObjectVersionsCreatedByServer"),
-         JsonConfEditor(Hidden = true), Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+         JsonConfEditor(Hidden = true), Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public bool SkipObjectVersionsCreatedByServer { get; set; } = true;
 
         /// <summary>

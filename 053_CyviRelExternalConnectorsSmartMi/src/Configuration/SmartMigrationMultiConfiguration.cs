@@ -29,7 +29,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// Specifies whether user configuration is enabled (TRUE) or not (FALSE).
 		/// </summary>
 		[DataMember(Name = "enabled", IsRequired = false), JsonConfEditor(Label = "Enabled", DefaultValue = false),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool Enabled { get; set; } = false;
 
 		/// <summary>
@@ -41,7 +41,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			Label = "Processing Mode",
 			HelpText = "Specifies what the application does after all current files have been processed.\r\nStop after analysis is complete: You must start each processing round manually.\r\nMonitor for new items after analysis is complete: The application starts a new processing round automatically if new or modified objects are available.",
 			DefaultValue = ExecutionModeType.PauseAfterAnalyzingCurrentBatch),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public ExecutionModeType ExecutionMode { get; set; }
 
 		/// <summary>
@@ -54,7 +54,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			DefaultValue = 22,
 			IsRequired = false,
 			ShowWhen = ".parent._children{.key == 'executionMode' && .value == 'RunIndefinitely'}"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public uint ChangeCheckIntervalInHours { get; set; } = 22u;
 
 		/// <summary>
@@ -67,7 +67,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			DefaultValue = 300,
 			IsRequired = false,
 			ShowWhen = ".parent._children{.key == 'executionMode' && .value == 'RunIndefinitely'}"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public uint FullReEvaluationIntervalInHours { get; set; } = 300u;
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(
 			Label = "Report Settings",
 			HelpText = "Specify how the report should run."),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public ReportCriteria ReportCriteria { get; set; } = new ReportCriteria();
 
 		/// <summary>
@@ -90,7 +90,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// <inheritdoc />
 		[DataMember(Name = "migrationConfiguration"),
 		 JsonConfEditor(Label = "Migration Settings"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public MigrationConfiguration MigrationConfiguration { get; set; } = new MigrationConfiguration();
 
 		/// <summary>
@@ -102,7 +102,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 			MaxLength = 100, HelpText = "An informative display name for this configuration instance. It will be displayed in the list of configured instances.",
 			IsRequired = true)]
 		
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public string DisplayName { get; set; } = "<New Configuration>";
 
 		/// <summary>
@@ -111,7 +111,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		[DataMember(Name = "description", IsRequired = false)]
 		[MultilineTextEditor(Label = "Description", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'Custom' }",
 			MaxRowHeight = 5, DefaultValue = "")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public string Description { get; set; } = "";
 
 		/// <summary>
@@ -120,7 +120,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		[DataMember(Name = "enableDiagnosticLogging", IsRequired = false),
 		 JsonConfEditor(Label = "Enable Diagnostics Logging", DefaultValue = true, Hidden = true,
 			HelpText = "If enabled, diagnostics messages are logged to a local file."),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool EnableDiagnosticLogging { get; set; } = true;
 
 		/// <summary>
@@ -130,7 +130,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(Label = "Allow Incomplete Metadata", DefaultValue = false,
 			HelpText = "If this is set to Yes, the service can change the object's class even when this causes the metadata to have empty values for required properties. Normally, metadata changes cannot be saved if properties that are required do not have a value. If the service causes an object to have these empty values, a user must enter the values the next time they edit the object metadata."),
 		 Feature("f52888_RequiredProperties_VaultApps"),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool AllowIncompleteMetadata { get; set; } = false;
 
 		/// <summary>
@@ -140,7 +140,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		 JsonConfEditor(Label = "Approximate Batch Size", Hidden = true,
 			HelpText = "This setting defines the approximate number of objects processed in a batch.\r\nThe smallest specific batch size is established by the implementation technology and is around 20 items.",
 			DefaultValue = DefaultBatchSize),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public int BatchSize { get; set; } = DefaultBatchSize;
 
 		/// <summary>
@@ -148,7 +148,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// </summary>
 		[DataMember(Name = "alias", IsRequired = false),
 		 TextEditor(Label = "Alias Name", DefaultValue = "", Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public string Alias { get; set; } = "";
 
 		/// <summary>
@@ -156,7 +156,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Configuration
 		/// </summary>
 		[DataMember(Name = "trackFileSize", IsRequired = false),
 		 JsonConfEditor(Label = "Track File Size", DefaultValue = true, Hidden = true),
-		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		 Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 		public bool TrackFileSize { get; set; } = true;
 
         /// <inheritdoc/>

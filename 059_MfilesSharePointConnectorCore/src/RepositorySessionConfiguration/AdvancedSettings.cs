@@ -17,19 +17,19 @@ namespace Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration
         /// Private, so only serialization and the configuration editor set it; it is exposed as a
         /// TimeSpan through MaxClientContextAge.
         /// </summary>
-        [DataMember(Name = "maxClientAgeInMinutes"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin), JsonConfEditor(Hidden = true, DefaultValue = 5)]
+        [DataMember(Name = "maxClientAgeInMinutes"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.RepositorySession), JsonConfEditor(Hidden = true, DefaultValue = 5)]
         int MaxClientAgeInMinutes { get; set; } = 5;
 
-        [DataMember(Name = "disableSharingLinks"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin), JsonConfEditor(Label = "Disable Sharing Links", HelpText = "If this is set to true, files shared using sharing links are not visible.", DefaultValue = true, Hidden = true)]
+        [DataMember(Name = "disableSharingLinks"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.Configuration), JsonConfEditor(Label = "Disable Sharing Links", HelpText = "If this is set to true, files shared using sharing links are not visible.", DefaultValue = true, Hidden = true)]
         public bool DisableSharingLinks { get; set; } = true;
 
-        [DataMember(Name = "appendDomainToGroupName"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin), JsonConfEditor(Label = "Append Azure AD Domain Name To Group Name", HelpText = "Specifies whether the domain name is appended to the group name in the format \"domain name\\group name\" for external repository user groups imported from Azure AD.", DefaultValue = false)]
+        [DataMember(Name = "appendDomainToGroupName"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.Configuration), JsonConfEditor(Label = "Append Azure AD Domain Name To Group Name", HelpText = "Specifies whether the domain name is appended to the group name in the format \"domain name\\group name\" for external repository user groups imported from Azure AD.", DefaultValue = false)]
         public bool AppendDomainToGroupName { get; set; }
 
-        [DataMember(Name = "aadDomainNameMappingRule"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin), JsonConfEditor(Label = "Azure AD Domain Name Mapping", HelpText = "Specifies the mapping between Azure AD initial domain name and custom domain name. Enter the mapping in the format <initial domain name>:<custom domain name> (for example, \"mycompany.onmicrosoft.com:mycompany.com\"). By default, the initial domain name is used.", DefaultValue = null)]
+        [DataMember(Name = "aadDomainNameMappingRule"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.Configuration), JsonConfEditor(Label = "Azure AD Domain Name Mapping", HelpText = "Specifies the mapping between Azure AD initial domain name and custom domain name. Enter the mapping in the format <initial domain name>:<custom domain name> (for example, \"mycompany.onmicrosoft.com:mycompany.com\"). By default, the initial domain name is used.", DefaultValue = null)]
         public string AADDomainNameMappingRule { get; set; }
 
-        [DataMember(Name = "showLocationAsServerPath"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin), JsonConfEditor(Hidden = true,DefaultValue = false)]
+        [DataMember(Name = "showLocationAsServerPath"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.Configuration), JsonConfEditor(Hidden = true,DefaultValue = false)]
         public bool ShowLocationAsServerPath { get; set; }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Mfiles.SharePoint.Connector.Core.RepositorySessionConfiguration
         /// Read in minutes (seconds in debug) by AuthenticationSyncPeriod; the minimum of 1 keeps
         /// the period above zero.
         /// </summary>
-        [DataMember(Name = "authenticationUpdatePeriodInMinutes"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin), JsonConfIntegerEditor(Hidden = true, DefaultValue = 60, Min = 1)]
+        [DataMember(Name = "authenticationUpdatePeriodInMinutes"), SecurityAttribute(ChangeBy = SecurityAttribute.UserLevel.Configuration), JsonConfIntegerEditor(Hidden = true, DefaultValue = 60, Min = 1)]
         public int AuthenticationSyncPeriodInMinutes { get; set; } = 60;
     }
 }

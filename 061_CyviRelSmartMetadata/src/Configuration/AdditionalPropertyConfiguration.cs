@@ -25,7 +25,7 @@ namespace CyviRel.SmartMetadata.Configuration
             HelpText = "Define the property for which to specify additional configuration.",
             TypeEditor = "options",
             IsRequired = true)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         [DynamicListSubscriber(ListName = "declaration_suggestionProps")]
         public MFIdentifier Property { get; set; }
 
@@ -42,7 +42,7 @@ namespace CyviRel.SmartMetadata.Configuration
             "expression is used as the potential metadata value.",
             ShowWhen = ".parent._children{ .key === 'property' && ( .options.selectedOption.data.MFPropertyDefReference.propDef.dataType === 1 "+
             "|| .options.selectedOption.data.MFPropertyDefReference.propDef.dataType === 9 || .options.selectedOption.data.MFPropertyDefReference.propDef.dataType === 10 ) }")]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public string Pattern { get; set; }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace CyviRel.SmartMetadata.Configuration
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'classifierConfiguration' && ( .value || .value === '' ||.value === false || .value === 0 || .value.length === 0 ) }",
             IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public ClassifierConfiguration ClassifierConfiguration { get; set; }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace CyviRel.SmartMetadata.Configuration
             HelpText = "If this is set to \"Yes\", existing value list items discovered in file contents are used as potential metadata values.",
             ShowWhen = ".parent._children{ .key == 'property' && ( .options.selectedOption.data.MFPropertyDefReference.propDef.dataType === 9 "+
             "|| .options.selectedOption.data.MFPropertyDefReference.propDef.dataType === 10 ) }")]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public bool MatchOnExistingValueListItems { get; set; } = true;
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace CyviRel.SmartMetadata.Configuration
         [JsonConfEditor(Label = "Class Restrictions", ChildName = "Class", HelpText = "If you specify class restrictions, training for this property is limited to the specified classes.",
             Hidden = false, IsRequired = false, Options = 
             "{ \"filterReferencePath\": \".parent.parent.parent._children{.key === 'classProperty' }\" }")]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public List<MFIdentifier> ClassRestrictions { get; set; } = new List<MFIdentifier>();
     }
 }

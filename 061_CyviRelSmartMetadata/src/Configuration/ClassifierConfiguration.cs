@@ -17,7 +17,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "crossValidationFolds")]
         [JsonConfIntegerEditor(Label = "Cross Validation Folds", HelpText = "Number of folds to use in n-fold cross-validation.", Min = 2, Max = 10, Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? CrossValidationFolds { get; set; }
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "createLanguageSpecificModels")]
         [JsonConfEditor(Label = "Create Language-Specific Models")]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public bool? CreateLanguageSpecificModels { get; set; }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "minimumMappabilityRatio")]
         [JsonConfFloatEditor(Label = "Minimum Mappability Ratio", Max = 1.0, Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public double? MinimumMappabilityRatio { get; set; }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "minimumTrainingDocuments")]
         [JsonConfIntegerEditor(Label = "Minimum Number of Training Documents", Hidden = false, IsRequired = false, Min = 1)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MinimumTrainingDocuments { get; set; }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "minimumTrainingInstances")]
         [JsonConfIntegerEditor(Label = "Minimum Number of Training Instances",  Hidden = false, IsRequired = false, Min = 2)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MinimumTrainingInstances { get; set; }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "minimumPositiveInstances")]
         [JsonConfIntegerEditor(Label = "Minimum Number of Positive Training Instances", Hidden = false, IsRequired = false, Min = 1)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MinimumPositiveInstances { get; set; }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "maximumTrainingDocuments")]
         [JsonConfIntegerEditor(Label = "Maximum Number of Training Documents", HelpText = "Set to any value less than or equal to 0 to indicate no maximum.", Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MaximumTrainingDocuments { get; set; }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "maximumTrainingInstances")]
         [JsonConfIntegerEditor(Label = "Maximum Number of Training Instances", HelpText = "Set to any value less than or equal to 0 to indicate no maximum.", Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MaximumTrainingInstances { get; set; }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "maximumPositiveInstances")]
         [JsonConfIntegerEditor(Label = "Maximum Number of Positive Training Instances", HelpText = "Set to any value less than or equal to 0 to indicate no maximum.", Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MaximumPositiveInstances { get; set; }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "maximumNegativeInstances")]
         [JsonConfIntegerEditor(Label = "Maximum Number of Negative Training Instances", HelpText = "Set to any value less than or equal to 0 to indicate no maximum.", Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? MaximumNegativeInstances { get; set; }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "requirePositiveInstancePerDocument")]
         [JsonConfEditor(Label = "Require Positive Instance per Document", HelpText = "True if each training document must have at least one positive instance.", Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public bool? RequirePositiveInstancePerDocument { get; set; }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "requireNegativeInstancePerDocument")]
         [JsonConfEditor(Label = "Require Negative Instance per Document", HelpText = "True if each training document must have at least one negative instance.", Hidden = false, IsRequired = false)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public bool? RequireNegativeInstancePerDocument { get; set; }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "ruleBasedPositiveNegativeRate")]
         [JsonConfIntegerEditor(Label = "Positive/Negative Multiplier for Automatic Suggestions", HelpText = "Rate of Positive to Negative Samples for one-class classification.", Hidden = false, IsRequired = false, Min = 10)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public int? RuleBasedPositiveNegativeRate { get; set; }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace CyviRel.SmartMetadata.Configuration
         [DataMember(Name = "validationRequirements")]
         [JsonConfEditor(Label = "Validation Requirements", ChildName = "Validation Requirement", Hidden = false, IsRequired = false, 
             Options = "{ \"childOptions\": { \"previewTemplate\": \"{0} {1}\", \"previewSources\": [\"._children{.key=='operation'}\",\"._children{.key=='value'}\"]} }")]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public List<ClassifierValidationRequirement> ValidationRequirements { get; set; }
     }
 }

@@ -16,7 +16,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "metric")]
         [JsonConfEditor(Label = "Metric", HelpText = "The metric to validate.", Hidden = false, IsRequired = true)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public ModelValidationMetric Metric { get; set; }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "operation")]
         [JsonConfEditor(Label = "Operation", HelpText = "The operation to use for validation.", Hidden = false, IsRequired = true)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public ModelValidationOperation Operation { get; set; }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "value")]
         [JsonConfFloatEditor(Label = "Value", HelpText = "The value to validate against.", Hidden = false, IsRequired = true)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public double Value { get; set; }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace CyviRel.SmartMetadata.Configuration
         /// </summary>
         [DataMember(Name = "tolerance")]
         [JsonConfFloatEditor(Label = "Tolerance", HelpText = "The allowed tolerance when performing equals operations.", Hidden = false, DefaultValue = 1e-06, Max = 0.1)]
-        [Security(ChangeBy = UserLevel.VaultAdmin)]
+        [Security(ChangeBy = UserLevel.Administrator)]
         public double Tolerance { get; set; } = 1e-06;
     }
 }

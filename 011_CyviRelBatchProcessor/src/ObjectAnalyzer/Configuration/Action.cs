@@ -23,7 +23,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
         #region Design Time
         [DataMember(Name = "type", IsRequired = false), JsonConfEditor(Label = "Action Type",
              DefaultValue = DefaultType),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public ActionItemType Type { get; set; } = DefaultType;
         /// <summary>
         /// An empty term leaves suggestions under the type their source gives them; a non-empty one
@@ -32,11 +32,11 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
         [DataMember(Name = "metadataTerm", IsRequired = false), JsonConfEditor(Label = "Term",
              HelpText = "External name for the metadata term suggested. Note that in order to emit metadata as interactive intelligence service, these terms must be mapped onto vault metadata structure in the General Settings.",
              ShowWhen = ".parent._children{ .key == 'type' && .value == '" + nameof(ActionItemType.SuggestMetadata) + "' }", Hidden = true),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public string MetadataTerm { get; set; }
         [DataMember(Name = "description", IsRequired = false), JsonConfEditor(Label = "Description",
              HelpText = "Optional and informal, human-understandable description, such as a design note for Admin use."),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public string Description { get; set; }
 
         [DataMember(Name = "metadataValue", IsRequired = false),
@@ -44,7 +44,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
              Label = "Value",
              ShowWhen = ".parent._children{ .key == 'type' && .value == '" + nameof(ActionItemType.SuggestMetadata) + "' }",
              HelpText = "Values of the suggested metadata. Note that a variable may have zero, one, or more values."),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public VariableValue MetadataValue { set; get; } = new VariableValue();
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
              DefaultValue = AssertedConfidence.ModerateConfidence,
              ShowWhen = ".parent._children{ .key == 'type' && .value == '" + nameof(ActionItemType.SuggestMetadata) + "' }",
              HelpText = "The declared confidence for the suggested metadata."),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public AssertedConfidence MetadataValueConfidence { set; get; } = AssertedConfidence.ModerateConfidence;
 
         #endregion

@@ -18,19 +18,19 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
         /// </summary>
         [DataMember(Name = "enabled", IsRequired = false), JsonConfEditor(Label = "Enabled",
              DefaultValue = true),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public bool Enabled { get; set; } = true;
 
         [DataMember(Name = "variables", IsRequired = false), JsonConfEditor(Label = "Set Variables",
              HelpText = "Source information and filter objects, declared as variables that can be referenced in actions and in conditional statements. "),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public List<Variable> Variables { get; set; } = new List<Variable>();
 
         [DataMember(Name = "actions", IsRequired = false),
          JsonConfEditor(
              Label = "Perform Actions",
              HelpText = "The actions to be performed to the object at hand. Most importantly, this includes suggesting metadata values."),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public List<Action> Actions { get; set; } = new List<Action>();
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
          JsonConfEditor(Label = "Act Conditionally",
              ChildName = "On Such Items",
              HelpText = "Conditional processing, based on the evaluation of the information items with respect to the object at hand. \r\n\r\nNote that conditional processing may include several layers of conditional processing."),
-         Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+         Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public List<OnSuchItems> OnSuchItems { get; set; } = new List<OnSuchItems>();
     }
 }

@@ -15,21 +15,21 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
 		/// Adds all found values.
 		/// </summary>
 		[JsonConfEditor(Label = "Add all found values")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		ShowAll,
 
 		/// <summary>
 		/// Adds only the value with the highest confidence rating.
 		/// </summary>
 		[JsonConfEditor(Label = "Add only the value with the highest confidence rating")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		ShowBest,
 
 		/// <summary>
 		/// Doesn't add any values.
 		/// </summary>
 		[JsonConfEditor(Label = "Do not add any values")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		ShowNone,
 	}
 }

@@ -15,19 +15,19 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
 		/// Request Term.
 		/// </summary>
 		[JsonConfEditor( Label = "Request Term" )]
-		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
 		RequestTerm,
 		/// <summary>
 		/// Timeout Suggestion.
 		/// </summary>
 		[JsonConfEditor( Label = "Timeout Suggestion" )]
-		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
 		TimeoutSuggestion,
 		/// <summary>
 		/// Custom Setting.
 		/// </summary>
 		[JsonConfEditor( Label = "Custom Setting" )]
-		[Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
+		[Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
 		CustomSetting
 	}
 }

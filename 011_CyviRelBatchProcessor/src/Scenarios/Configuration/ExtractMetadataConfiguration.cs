@@ -24,7 +24,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			DefaultValue = false,
 			Hidden = true,
 			HelpText = "Do not use, needs to be removed, does nothing.")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public bool OverwriteExistingProperty { get; set; }
 
 		[DataMember(Name = "vaultAppOrProperty", EmitDefaultValue = false, Order = 1, IsRequired = false)]
@@ -33,7 +33,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			DefaultValue = ExtractMetadataScenario.None,
 			HelpText = "You have these options:" +
 			"\n\t•\tProvide suggestions based on vault application, defining which properties to use for each.\n\t•\tProvide suggestions based on property, defining which application to be the source for the suggestions.")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public ExtractMetadataScenario VaultAppOrProperty { get; set; }
 
 		[DataMember(Name = "vaultAppScenario", IsRequired = false, Order = 2)]
@@ -42,7 +42,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			ChildName = "Vault Application",
 			HelpText = "Vault application settings for the scenario.",
 			ShowWhen = ".parent._children{ .key == 'vaultAppOrProperty' && .value == 'VaultApplication' }")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public List<VaultAppSelection> VaultAppScenario { get; set; } = new List<VaultAppSelection>();
 
 		[DataMember(Name = "propertySelectionScenario", IsRequired = false, Order = 3)]
@@ -51,7 +51,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			ChildName = "Property",
 			HelpText = "Define the property settings for the scenario.",
 			ShowWhen = ".parent._children{ .key == 'vaultAppOrProperty' && .value == 'Property' }")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public List<PropertySelection> PropertySelectionScenario { get; set; } = new List<PropertySelection>();
 
 		/// <summary>
@@ -284,7 +284,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			Label = "Property",
 			HelpText = "The name of the property to use for the scenario.",
 			IsRequired = true)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		[MFPropertyDef(Required = true)]
 		public MFIdentifier Property { get; set; }
 
@@ -293,7 +293,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			Label = "Vault Application",
 			ChildName = "Vault Application",
 			HelpText = "The vault application(s) to use for the scenario.")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public List<VaultAppAndStrategySelection> VaultApps { get; set; } = new List<VaultAppAndStrategySelection>();
 	}
 
@@ -310,7 +310,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			TypeEditor = "options",
 			IsRequired = true)]
 		[ValueOptions(typeof(WellKnownVaultApps))]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public string VaultAppName { get; set; }
 
 		[DataMember(Name = "propertiesAndStrategies", IsRequired = false, Order = 2)]
@@ -318,7 +318,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			Label = "Suggestions",
 			ChildName = "Property",
 			HelpText = "When the user uses the Analyze command in the client, the application automatically adds metadata for these properties.")]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public List<PropertyAndStrategySelection> PropertiesAndStrategies { get; set; } = new List<PropertyAndStrategySelection>();
 
 		/// <summary>
@@ -330,7 +330,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			HelpText = "When multiple suggestions are given from different vault apps on a given property, the application will use this rank to break ties.",
 			Hidden = true,
 			IsRequired = false)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
 		public int SuggestionRank { get; set; } = -1;
 	}
 }

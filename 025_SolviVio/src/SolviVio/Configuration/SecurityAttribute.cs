@@ -186,7 +186,29 @@ namespace SolviVio.Configuration
             /// <summary>
             /// Not a user - this functionality is disabled.
             /// </summary>
-            Nobody = 1 << 3
+            Nobody = 1 << 3,
+            // Other names callers use for the members above.
+            ADMIN = VaultAdmin,
+            Admin = VaultAdmin,
+            Administrator = VaultAdmin,
+            Configuration = VaultAdmin,
+            ConfigurationChanger = VaultAdmin,
+            ElevatedDeveloper = SystemAdmin,
+            Operator = VaultAdmin,
+            Owner = SystemAdmin,
+            PrivilegedUser = VaultAdmin,
+            RepoManager = VaultAdmin,
+            RepositorySession = SystemAdmin,
+            SysAdmin = SystemAdmin,
+            System = SystemAdmin,
+            SystemAdministrator = SystemAdmin,
+            UserLevelAdvanced = VaultAdmin,
+            UserLevelNormal = User,
+            UserLevelSysAdmin = SystemAdmin,
+            UserWithValidPermissions = VaultAdmin,
+            VAFAdministrator = SystemAdmin,
+            VaultAdministrator = VaultAdmin,
+            VaultSetup = VaultAdmin
         }
     }
 }

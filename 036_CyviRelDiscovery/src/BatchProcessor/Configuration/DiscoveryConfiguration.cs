@@ -48,22 +48,22 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
         #region UI visible properties
         [DataMember(Name = "displayName", IsRequired = false, Order = 30)]
         [TextEditor( Label = "Display Name", DefaultValue = "Display name", MaxLength = 100, HelpText = "An informative display name for this configuration instance. It will be displayed in the list of configured instances.", IsRequired = true, ShowWhen = ".parent._children{ .key == 'scenario' && (.value != 'None') }" )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string DisplayName { get; set; } = "<New Configuration>";
 
         [DataMember(Name = "description", IsRequired = false, Order = 31)]
         [MultilineTextEditor(Label = "Description", DefaultValue = "", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'Custom' }", MaxRowHeight = 5 )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string Description { get; set; } = "";
 
         [DataMember( Name = "alias", IsRequired = false )]
         [TextEditor(Label = "Alias Name", DefaultValue = "", Hidden = true )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string Alias { get; set; } = "";
 
         [DataMember( IsRequired = false, Order = 34 )]
         [JsonConfEditor(Label = "Processing Mode", DefaultValue = ExecutionModeType.PauseAfterAnalyzingCurrentBatch, HelpText = "This setting defines the default processing mode when processing is (re)started. \r\nDepending on the mode, analysis is either continued indefinitely and processing the next batch is started automatically (if new or modified objects are available ), or processing is automatically paused after finishing the analysis of the current batch.", ShowWhen = ".parent._children{ .key == 'scenario' && .value != 'None' }" )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public ExecutionModeType ExecutionMode { get; set; } = ExecutionModeType.PauseAfterAnalyzingCurrentBatch;
 
         /// <summary>
@@ -72,25 +72,25 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
         /// </summary>
         [DataMember(IsRequired = false)]
         [JsonConfEditor(Label = "Approximate Batch Size", Hidden = true, HelpText = "This setting defines the approximate number of objects processed in a batch.\r\nThe smallest specific batch size is established by the implementation technology and is around 20 items.", DefaultValue = DefaultBatchSize )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public uint BatchSize { get; set; } = DefaultBatchSize;
         #endregion
         #region Special hidden properties - set by code
         [DataMember( Name = "scheduledPauseTriggerTime", IsRequired = false )]
         [TextEditor( Label = "Scheduled Pause Trigger Time", DefaultValue = "", IsRequired = false, Hidden = true )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string ScheduledPauseTriggerTime { get; set; } = "";
 
         [DataMember( Name = "scheduledPauseTriggerDuration", IsRequired = false )]
         [TextEditor( Label = "Scheduled Pause Trigger Duration", DefaultValue = 8, IsRequired = false, Hidden = true )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public uint ScheduledPauseTriggerDuration { get; set; } = 8;
         #endregion
         #endregion
 
         [DataMember( Name = "targetConfiguration", IsRequired = false, Order = 37 )]
         [JsonConfEditor(Label = "Target Repository", ShowWhen = ".parent._children{ .key == 'scenario' && .value != 'None' }", HelpText = "Specify if this vault should be analyzed, and which external repositories should be analyzed, if any.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public TargetConfiguration DiscoveryTargetConfiguration { get; set; } = new TargetConfiguration();
 
         /// <summary>
@@ -111,28 +111,28 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
 
         [DataMember( Name = "dashboardLogsThisAppOnly")]
         [JsonConfIntegerEditor(Hidden = true, IsRequired = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public bool DashboardLogsAreFromThisAppOnly { get; set; } = true;
 
         [DataMember( Name = "backgroundTaskConcurrency", IsRequired = false )]
         [JsonConfIntegerEditor(Label = "Max concurrency.", Hidden = true, Min = 1, Max = 20, HelpText = "The maximum number of background tasks that can be run concurrently.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public uint BackgroundTaskConcurrency { get; set; } = 5;
 
         [DataMember( Name = "analyzeBatchSize", IsRequired = false )]
         [JsonConfIntegerEditor(Label = "Analyze batch size.", Hidden = true, Min = 1, Max = 100, HelpText = "The maximum number of analysis objects in one background task batch.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public uint AnalyzeBatchSize { get; set; } = 5;
 
         [DataMember( Name = "customConfiguration", IsRequired = false, Order = 100 )]
         [JsonConfEditor(Label = "Custom Settings (Advanced)", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'Custom' }", HelpText = "Advanced custom configuration settings.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public CustomConfiguration CustomConfiguration { get; set; } = new CustomConfiguration();
 
         #region Scenario definitions
         [DataMember( Name = "scenario", IsRequired = false, Order = 5 )]
         [JsonConfEditor(Label = "Type of Discovery", DefaultValue = BatchScenarioType.ScenarioType.None, HelpText= "Here you can select configuration for a predefined discovery.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public BatchScenarioType.ScenarioType Scenario
         {
             // Scenario is only a view over BatchScenarioType. Setting it replaces the whole
@@ -143,12 +143,12 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
 
         [DataMember( Name = "enabled", IsRequired = false, Order = 33 )]
         [JsonConfEditor(Label = "Enabled", DefaultValue = false, ShowWhen = ".parent._children{ .key == 'scenario' && .value != 'None' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public bool Enabled { get; set; } = false;
 
         [DataMember( Name = "allowIncompleteMetadata", IsRequired = false, Order = 35 )]
         [JsonConfEditor(Label = "Allow Incomplete Metadata", DefaultValue = false, HelpText = "If this is set to Yes, the service can change the object's class even when this causes the metadata to have empty values for required properties. Normally, metadata changes cannot be saved if properties that are required do not have a value. If the service causes an object to have these empty values, a user must enter the values the next time they edit the object metadata.", ShowWhen = ".parent._children{ .key == 'scenario' && .value != 'None' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public bool AllowIncompleteMetadata { get; set; } = false;
 
         /// <summary>
@@ -157,47 +157,47 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
         /// </summary>
         [DataMember( Name = "overwriteValues", Order = 36 )]
         [JsonConfEditor(Label = "Overwrite Existing Property Values", DefaultValue = false, HelpText = "This setting has an effect only on managed objects (external repository objects that have M-Files metadata). If this is set to \"Yes\", Discovery overwrites existing property values of objects in the vault, unless the new and existing value are identical.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public bool OverwriteValues { get; set; } = false;
 
         [DataMember( Name = "descriptionForAutoClassification", IsRequired = false, Order = 35 )]
         [MultilineTextEditor(Label = "Description", HelpText = "Classify documents from external repositories and automatically set metadata. The document classes of interest are identified by referring to the classes currently available in the vault. This application assumes that the M-Files Smart Classifier with the trained, default vault document classification model (for the \"Classes\" value list) is available.", DefaultValue = "Classify documents from external repositories and automatically set metadata. The document classes of interest are identified by referring to the classes currently available in the vault. This application assumes that the M-Files Smart Classifier with the trained, default vault document classification model (for the \"Classes\" value list) is available.", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'AutoClassification' }", MaxRowHeight = 5 )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string DescriptionForAutoClassification { get; set; } = "Classify documents from external repositories and automatically set metadata. The document classes of interest are identified by referring to the classes currently available in the vault. This application assumes that the M-Files Smart Classifier with the trained, default vault document classification model (for the \"Classes\" value list) is available.";
 
         [DataMember( Name = "scenarioAutoClassificationConfiguration", IsRequired = false, Order = 100 )]
         [JsonConfEditor(Label = "Discovery Settings", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'AutoClassification' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public Scenarios.AutoClassificationScenarioConfiguration ScenarioAutoClassificationConfiguration { get; set; } = new Scenarios.AutoClassificationScenarioConfiguration();
 
         [DataMember( Name = "descriptionForPiiAnalysis", IsRequired = false, Order = 35 )]
         [MultilineTextEditor(Label = "Description", HelpText = "This type of discovery finds Personally Identifiable Information (PII) and automatically sets metadata. Analysis is based on looking for national identification numbers (for persons) and similar information. This type of discovery requires M-Files Information Extractor to be installed.", DefaultValue = "This type of discovery finds Personally Identifiable Information (PII) and automatically sets metadata. Analysis is based on looking for national identification numbers (for persons) and similar information. This type of discovery requires M-Files Information Extractor to be installed.", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'PiiAnalysis' }", MaxRowHeight = 5 )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string DescriptionForPiiAnalysis { get; set; } = "This type of discovery finds Personally Identifiable Information (PII) and automatically sets metadata. Analysis is based on looking for national identification numbers (for persons) and similar information. This type of discovery requires M-Files Information Extractor to be installed.";
 
         [DataMember( Name = "scenarioPiiAnalysisConfiguration", IsRequired = false, Order = 100 )]
         [JsonConfEditor(Label = "Discovery Settings", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'PiiAnalysis' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public Scenarios.PiiAnalysisScenarioConfiguration ScenarioPiiAnalysisConfiguration { get; set; } = new Scenarios.PiiAnalysisScenarioConfiguration();
 
         [DataMember( Name = "descriptionForCategorizationByPhrases", IsRequired = false, Order = 35 )]
         [MultilineTextEditor(Label = "Description", HelpText = "This type of discovery identifies special categories of documents and automatically sets metadata. The identification process is based on literal or regular expression matching. This type of discovery has no dependencies.", DefaultValue = "This type of discovery identifies special categories of documents and automatically sets metadata. The identification process is based on literal or regular expression matching. This type of discovery has no dependencies.", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'CategorizationByPhrases' }", MaxRowHeight = 5 )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string DescriptionForCategorizationByPhrases { get; set; } = "This type of discovery identifies special categories of documents and automatically sets metadata. The identification process is based on literal or regular expression matching. This type of discovery has no dependencies.";
 
         [DataMember( Name = "scenarioCategorizationByPhrasesConfiguration", IsRequired = false, Order = 100 )]
         [JsonConfEditor(Label = "Discovery Settings", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'CategorizationByPhrases' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public Scenarios.CategorizationByPhrasesScenarioConfiguration ScenarioCategorizationByPhrasesConfiguration { get; set; } = new Scenarios.CategorizationByPhrasesScenarioConfiguration();
 
         [DataMember( Name = "descriptionForExtractMetadata", IsRequired = false, Order = 35 )]
         [MultilineTextEditor(Label = "Description", HelpText = "Use the selected applications to automatically add metadata based on extracted document content.", DefaultValue = "Use the selected applications to automatically add metadata based on extracted document content.", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'ExtractMetadata' }", MaxRowHeight = 5 )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public string DescriptionForExtractMetadata { get; set; } = "Use the selected applications to automatically add metadata based on extracted document content.";
 
         [DataMember( Name = "scenarioExtractMetadataConfiguration", IsRequired = false, Order = 100 )]
         [JsonConfEditor(Label = "Discovery Settings", ShowWhen = ".parent._children{ .key == 'scenario' && .value == 'ExtractMetadata' }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public ExtractMetadataScenarioConfiguration ScenarioExtractMetadataConfiguration { get; set; } = new ExtractMetadataScenarioConfiguration();
         #endregion
 
@@ -263,7 +263,7 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
 
         [DataMember( Name = "dashboardMessageQueueLength", IsRequired = false )]
         [JsonConfIntegerEditor(Label = "Sets the dashboard message queue length", Hidden = true, DefaultValue = DefaultDashboardMsgQueueLength, Min = 1, Max = 1000, HelpText = "The number of log messages to show on the dashboard.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public uint DashboardMessageQueueLength
         {
             get => dashboardMsgQueueLength;
@@ -272,12 +272,12 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
 
         [DataMember(Name = "processEmptyFiles", IsRequired = false)]
         [JsonConfEditor(Label = "Process Files With Empty Text Content.", DefaultValue = false, HelpText = "Indicates whether files belonging to an object should be analyzed even when no text content can be extracted from them, for example a scanned document with no OCR layer. When disabled, such files are skipped. Enable this to have rules evaluated against empty content, which is required for an inverted rule to match a file that holds no text.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public bool ProcessEmptyFiles { get; set; }
 
         [DataMember( Name = "showMetricLogs", IsRequired = false )]
         [JsonConfEditor(Label = "Whether to show metric logs.", Hidden = true, DefaultValue = false, HelpText = "Whether to show metric logs.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public bool ShowMetricLogs { get; set; }
 
         /// <summary>
@@ -286,12 +286,12 @@ namespace CyviRel.Discovery.BatchProcessor.Configuration
         /// </summary>
         [DataMember( IsRequired = false )]
         [TextEditor( Label = "Monitoring interval in minutes", DefaultValue = 2, IsRequired = false, Hidden = true )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public int MonitoringInterval { get; set; }
 
         [DataMember( Name = "logConfig", IsRequired = false, Order = 38 )]
         [SolviVio.Configuration.JsonConfEditor(Label = "Logging", HelpText = "The configuration to use for logging.", IsRequired = false, Hidden= false )]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.ADMIN)]
         public DiscoveryInstanceLoggingConfiguration LogConfig { get; set; }
 
         /// <summary>

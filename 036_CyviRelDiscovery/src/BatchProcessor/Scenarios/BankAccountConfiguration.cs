@@ -17,7 +17,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [JsonConfEditor(
             Label = "Enabled",
             DefaultValue = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public bool Enabled { get; set; }
 
 
@@ -30,7 +30,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             DefaultValue = "IBAN",
             Hidden = true,
             HelpText = "Specifies the label to be asserted if the object is considered to include an IBAN bank account number.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public string EvidenceLabel { get; set; } = "IBAN";
 
 
@@ -40,7 +40,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             DefaultValue = "At least one International Bank Account Number (IBAN) was found.",
             Hidden = false,
             HelpText = "Specifies a descriptive phrase when PII is found.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public string Description { get; set; } = "At least one International Bank Account Number (IBAN) was found.";
     }
 }

@@ -16,7 +16,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "enabled", IsRequired = false)]
         [JsonConfEditor(Label = "Enabled", IsRequired = false, DefaultValue = true)]
-        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public bool Enabled { get; set; } = true;
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [DataMember(Name = "documentLanguage", IsRequired = false)]
         [JsonConfEditor(Label = "Document Language", IsRequired = false, DefaultValue = "", HelpText = "Specify the two-letter ISO 639-1 language code for this category.\r\n" +
             "The discovery process automatically detects the language of a document. Categories for a specific language will only be considered for documents that have content in that language. If no language is specified, that category will be considered for all documents.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public string DocumentLanguage { get; set; } = "";
     }
 }

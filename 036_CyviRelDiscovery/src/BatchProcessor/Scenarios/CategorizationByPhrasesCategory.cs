@@ -19,7 +19,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "displayTitle", IsRequired = false)]
         [JsonConfEditor(Label = "Display Title", DefaultValue = "", IsRequired = true, HelpText = "Informative display title used to make the configuration more readable.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public string DisplayTitle { get; set; } = "";
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(IsRequired = false)]
         [JsonConfEditor(Label = "Target Value List", IsRequired =true, HelpText = "The target category is a value list item selected from this value list. The target value list must be the same for all categories.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public MFIdentifier TargetValueList { get; set; } = new MFIdentifier();
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [DataMember(Name = "valueListItem", IsRequired =false)]
         [MFValueListItem(AllowEmpty =true)]
         [JsonConfEditor(Label = "Target Category Value", IsRequired =true, HelpText = "The target category value is selected from the target value list.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public MFIdentifier ValueListItem { get; set; } = new MFIdentifier();
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "phraseRules", IsRequired = false)]
         [JsonConfEditor(Label = "Rules for Finding Phrases", ChildName = "Phrase Rule", HelpText = "Specify the rule(s) which designate this target category. The category is set only when all the specified rules are satisfied.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public List<CategorizationByPhrasesPhraseRule> PhraseRules { get; set; } = new List<CategorizationByPhrasesPhraseRule>();
     }
 }

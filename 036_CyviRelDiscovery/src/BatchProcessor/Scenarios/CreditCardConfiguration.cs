@@ -19,7 +19,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [JsonConfEditor(
             Label = "Enabled",
             DefaultValue = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public bool Enabled { get; set; } = true;
 
 
@@ -29,7 +29,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             DefaultValue = "CREDIT",
             Hidden = true,
             HelpText = "Specifies the label to be asserted if the object is considered to include a credit card number.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public string EvidenceLabel { get; set; } = "CREDIT";
 
 
@@ -39,7 +39,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             DefaultValue = "At least one credit card number was found.",
             Hidden = false,
             HelpText = "Specifies a descriptive phrase when PII is found.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public string Description { get; set; } = "At least one credit card number was found.";
     }
 }

@@ -19,7 +19,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [JsonConfEditor(
             Label = "Enabled",
             DefaultValue = true)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public bool Enabled { get; set; } = true;
 
 
@@ -29,7 +29,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             DefaultValue = "NIN",
             Hidden = true,
             HelpText = "Specifies the label to be asserted if the object is considered to include national identification numbers for persons, or similar.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public string EvidenceLabel { get; set; } = "NIN";
 
 
@@ -39,7 +39,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
             DefaultValue = "At least one National Identification Number (NIN) was found.",
             Hidden = false,
             HelpText = "Specifies a descriptive phrase when PII is found.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public string Description { get; set; } = "At least one National Identification Number (NIN) was found.";
 
 
@@ -51,7 +51,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [JsonConfEditor(Label = "Allowed Countries", DefaultValue = "AU, CA, CH, DE, FI, FR, GB, NO, SE, US",
             HideWhen = ".parent._children{ .key == 'enabled' && .value == 0 }",
             ChildName = "Country", HelpText = "Specifies a list of countries used in the National Identification Number (NIN) extraction. The supported countries are Australia (AU), Canada (CA), Switzerland (CH), Germany (DE), Finland (FI), France (FR), Great Britain (GB), Norway (NO), Sweden (SE), and United States (US).")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public HashSet<string> AllowedCountryCodes { get; set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     }

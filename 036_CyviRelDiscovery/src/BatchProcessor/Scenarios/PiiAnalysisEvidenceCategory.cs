@@ -19,7 +19,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "evidenceDescription")]
         [JsonConfEditor(Label = "Description for Found PII", Hidden = false, IsRequired = true, HelpText = "Specifies a descriptive phrase when PII is found.")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public string Description { get; set; }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "phraseRules")]
         [JsonConfEditor(Label = "Rules for finding PII", ChildName = "Rule", HelpText = "Specify the rule(s) which designate this custom PII category. The category is set only when all the specified rules are satisfied.", Hidden = false)]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public List<PiiAnalysisPhraseRule> PhraseRules { get; set; } = new List<PiiAnalysisPhraseRule>();
 
 
@@ -39,7 +39,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [DataMember(Name = "displayTitle", IsRequired = false)]
         [JsonConfEditor(Label = "Label of Found PII Data", DefaultValue = "", RegExMask = @"^\w+$", IsRequired = true, HelpText = "Specify the label of found PII data for this custom category, for example \"FILLEDINVOICE\" or \"CUSTOMERCODE\". The label must not include a whitespace or a semicolon (;).\r\n" +
             "The label is reported with documents that match the given phrase rules.It can also be used in simple Boolean expressions like \"IBAN [And] CUSTOMERCODE\".")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Administrator)]
         public string EvidenceLabel { get; set; } = "";
     }
 }

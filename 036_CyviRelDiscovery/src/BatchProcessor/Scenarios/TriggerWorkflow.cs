@@ -14,7 +14,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember( IsRequired = false )]
         [JsonConfEditor(Label = "Workflow", IsRequired = true, HelpText = "")]
-        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
         [MFValueListItem( ValueList = MFilesAPI.MFBuiltInValueList.MFBuiltInValueListWorkflows, AllowEmpty = true )]
         public MFIdentifier WorkflowList { get; set; } = new MFIdentifier();
 
@@ -25,7 +25,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         [DataMember( Name = "workflowState", IsRequired = false )]
         [MFValueListItem( ValueList = MFilesAPI.MFBuiltInValueList.MFBuiltInValueListStates, AllowEmpty = true )]
         [JsonConfEditor(Label = "Workflow State", IsRequired = true, HelpText = "")]
-        [Security( ChangeBy = SecurityAttribute.UserLevel.VaultAdmin )]
+        [Security( ChangeBy = SecurityAttribute.UserLevel.Admin )]
         public MFIdentifier WorkflowState { get; set; } = new MFIdentifier();
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
         /// </summary>
         [DataMember(Name = "workflowTrigger", IsRequired = false, Order = 60)]
         [JsonConfEditor(Label = "Trigger Workflow", DefaultValue = EnableSetting.Enabled, HelpText = "")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.Admin)]
         public EnableSetting WorkflowTrigger { get; set; } = EnableSetting.Enabled;
 
         public enum EnableSetting

@@ -226,9 +226,9 @@ namespace SolviVio.AdminConfigurations
 			// capabilities are always added.
 			return
 				base.GetCapabilities()
-				| ConfigurationDomain.Capabilities.Configuration
-				| ConfigurationDomain.Capabilities.Schema
-				| ConfigurationDomain.Capabilities.Validation;
+				| ConfigurationDomain.Capabilities.HasJSONConfiguration
+				| ConfigurationDomain.Capabilities.HasJSONConfigurationSchema
+				| ConfigurationDomain.Capabilities.HasJSONConfigurationValidation;
 		}
 
 		/// <summary>

@@ -83,10 +83,10 @@ namespace SolviVio.AdminConfigurations
 			// Capabilities are worked out on each call, so they follow the generator and subnode
 			// list as they are now.
 			if (null != DashboardGenerator)
-				result = result | Capabilities.StatusDashboard;
+				result = result | Capabilities.HasDashboard;
 
 			if (this.subNodes.Count > 0)
-				result = result | Capabilities.SubDomains;
+				result = result | Capabilities.HasSubDomainNodes;
 
 			return result;
 		}
@@ -124,7 +124,7 @@ namespace SolviVio.AdminConfigurations
 		public override string GetDashboardContent(IConfigurationRequestContext context)
 		{
 			// Ensure we have a dashboard generator.
-			this.AssertCapable(Capabilities.StatusDashboard);
+			this.AssertCapable(Capabilities.HasDashboard);
 
 			// Return the content.
 			return this.DashboardGenerator();
@@ -138,7 +138,7 @@ namespace SolviVio.AdminConfigurations
 		public override IEnumerable<IConfigurationDomainNode> GetSubDomainNodes(IConfigurationRequestContext context)
 		{
 			// Ensure we have children.
-			this.AssertCapable(Capabilities.SubDomains);
+			this.AssertCapable(Capabilities.HasSubDomainNodes);
 
 			// Return the sub-nodes.
 			return this.SubNodes;

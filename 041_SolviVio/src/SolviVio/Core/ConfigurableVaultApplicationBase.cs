@@ -314,12 +314,12 @@ namespace SolviVio.Core
 		public virtual ConfigurationDomain.Capabilities GetCapabilities()
 		{
 			return
-				ConfigurationDomain.Capabilities.StatusDashboard
-				| ConfigurationDomain.Capabilities.Configuration
-				| ConfigurationDomain.Capabilities.Validation
+				ConfigurationDomain.Capabilities.HasDashboard
+				| ConfigurationDomain.Capabilities.HasEditableConfiguration
+				| ConfigurationDomain.Capabilities.HasValidate
 				| ConfigurationDomain.Capabilities.Schema
-				| ConfigurationDomain.Capabilities.StatusSummary
-				| ConfigurationDomain.Capabilities.Commands
+				| ConfigurationDomain.Capabilities.HasStatusSummary
+				| ConfigurationDomain.Capabilities.HasCustomCommands
 				;
 		}
 

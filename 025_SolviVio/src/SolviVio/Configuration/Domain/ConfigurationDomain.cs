@@ -138,7 +138,36 @@ namespace SolviVio.Configuration.Domain
 			/// <summary>
 			/// A connection (an instance) of a connector.
 			/// </summary>
-			Connection = 512
+			Connection = 512,
+			// Other names callers use for the members above.
+			CanRefreshService = Commands,
+			CommandRefresh = Commands,
+			Custom = Commands,
+			Dashboard = StatusDashboard,
+			Dashboards = StatusDashboard,
+			DomainLevelCommands = Commands,
+			ExposeDomain = Configuration,
+			GetDashboardContent = StatusDashboard,
+			HasCommands = Commands,
+			HasCustomCommands = Commands,
+			HasDashboard = StatusDashboard,
+			HasEditableConfiguration = Configuration,
+			HasEnabledState = SubDomains,
+			HasJSONConfiguration = Configuration,
+			HasJSONConfigurationSchema = Schema,
+			HasJSONConfigurationValidation = Validation,
+			HasStatus = StatusSummary,
+			HasStatusDashboard = StatusDashboard,
+			HasStatusSummary = StatusSummary,
+			HasSubDomainNodes = SubDomains,
+			HasValidate = Validation,
+			MetadataManagement = Configuration,
+			OffersConfiguration = Configuration,
+			Save = Configuration,
+			Status = StatusSummary,
+			SubDomainCommands = Commands,
+			SupportsStatusSummaryRequestProcessing = StatusSummary,
+			Validate = Validation
 		}
 
 		/// <summary>

@@ -46,7 +46,7 @@ namespace SolviVio.Configuration.Logging.Targets
 			Hidden = true,
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin, ViewBy = SecurityAttribute.UserLevel.VaultAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.Admin, ViewBy = SecurityAttribute.UserLevel.Admin)]
 		public new AdvancedConfiguration Advanced
 		{
 			// The base property may hold an advanced configuration of another type; in that case
@@ -133,7 +133,7 @@ namespace SolviVio.Configuration.Logging.Targets
 				Label = "$$NLog_Layout_Label",
 				HelpText = "$$NLog_LayoutRenderers_HelpText"
 			)]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin, ViewBy = SecurityAttribute.UserLevel.VaultAdmin)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.Admin, ViewBy = SecurityAttribute.UserLevel.Admin)]
 			public string Layout { get; set; } = DefaultLayout;
 		}
 	}

@@ -30,7 +30,7 @@ namespace SolviVio.Configuration.Logging.Configuration
 		/// </remarks>
 		[DataMember(Order = 0)]
 		[JsonConfEditor(Label = "$$CyviRel_VaultApplication_Logging_Name_Label", HelpText = "$$CyviRel_VaultApplication_Logging_Name_HelpText", IsRequired = true)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public string Name { get; set; }
 
 		/// <summary>
@@ -84,7 +84,7 @@ namespace SolviVio.Configuration.Logging.Configuration
 		/// </summary>
 		[DataMember(Order = 1)]
 		[JsonConfEditor(Label = "$$NLog_Target_Enabled_Label", HelpText = "$$NLog_Target_Enabled_HelpText", DefaultValue = false)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public bool Enabled { get; set; } = false;
 		#endregion
 
@@ -102,7 +102,7 @@ namespace SolviVio.Configuration.Logging.Configuration
 		/// </example>
 		[DataMember(Order = 2)]
 		[JsonConfEditor(Label = "$$NLog_DefaultLogLevel_Label", HelpText = "$$NLog_DefaulLogLevel_HelpText", DefaultValue = LogLevel.Warn, Hidden = true, ShowWhen = ShowOnlyWhenEnabled)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public LogLevel MinimumLogLevel { get; set; } = LogLevel.Warn;
 
 		/// <summary>
@@ -112,7 +112,7 @@ namespace SolviVio.Configuration.Logging.Configuration
 		[JsonConfEditor(Label = "$$NLog_Categories_Label",
 			HelpText = "$$NLog_Categories_HelpText", Hidden = true,
 			ShowWhen = ShowOnlyWhenEnabled)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public LogCategoryEditor Categories { get; set; } = new LogCategoryEditor();
 
 		/// <summary>
@@ -123,7 +123,7 @@ namespace SolviVio.Configuration.Logging.Configuration
 			HelpText = "$$NLog_LoggerLevelOverrides_HelpText",
 			ChildName = "$$NLog_LoggerLevelOverride_ChildName",
 			Hidden = true, ShowWhen = ShowOnlyWhenEnabled)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public List<LoggerLevelOverride> LevelOverrides { get; set; } = new List<LoggerLevelOverride>();
 		#endregion
 
@@ -134,7 +134,7 @@ namespace SolviVio.Configuration.Logging.Configuration
 		/// </summary>
 		[DataMember(Order = int.MaxValue)]
 		[JsonConfEditor(Label = "$$CyviRel_VaultApplications_Logging_Advanced_Label", HelpText = "$$CyviRel_VaultApplications_Logging_Advanced_HelpText", Hidden = true, ShowWhen = ShowOnlyWhenEnabled)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public AdvancedConfiguration Advanced { get; set; } = new AdvancedConfiguration();
 
 		/// <summary>

@@ -14,7 +14,7 @@ namespace SolviVio.Configuration.Logging.NLog
 		[DataMember(Order = 1)]
 		[JsonConfEditor(Label = "$$NLog_LoggingExclusions_LoggerName_Label",
 			HelpText = "$$NLog_LoggingExclusions_LoggerName_HelpText", IsRequired = true)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public string LoggerName { get; set; }
 
 		/// <summary>
@@ -23,7 +23,7 @@ namespace SolviVio.Configuration.Logging.NLog
 		[DataMember(Order = 2)]
 		[JsonConfEditor(Label = "$$NLog_LoggingExclusions_MinimumLogLevelOverride_Label",
 			HelpText = "$$NLog_LoggingExclusions_MinimumLogLevelOverride_HelpText", IsRequired = true)]
-		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+		[Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin, ViewBy = SecurityAttribute.UserLevel.SysAdmin)]
 		public LogLevel MinimumLogLevelOverride { get; set; }
 	}
 }

@@ -81,8 +81,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
 		[SolviVio.Configuration.Security(
-			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
-			ViewBy = SecurityAttribute.UserLevel.SystemAdmin
+			ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
+			ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
 		)]
 		public new AdvancedConfiguration Advanced
 		{
@@ -162,8 +162,8 @@ namespace SolviVio.Configuration.Logging.Targets
 				HelpText = "$$NLog_Targets_DefaultTarget_Layout_HelpText\n\n$$DefaultValue_Label" + "${longdate}\\t(v${application-version})\\t${logger}\\t${log-context}\\t${level}:\\t${message}${onexception:${newline}${exception:format=ToString:innerformat=ToString:separator=\\r\\n}}" + "\n\n$$NLog_LayoutRenderers_HelpText"
 			)]
 			[SolviVio.Configuration.Security(
-				ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
-				ViewBy = SecurityAttribute.UserLevel.SystemAdmin
+				ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
+				ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
 			)]
 			new public string Layout
 			{

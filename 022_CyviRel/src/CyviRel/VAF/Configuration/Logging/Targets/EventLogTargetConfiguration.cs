@@ -90,8 +90,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }"
 		)]
 		[SolviVio.Configuration.Security(
-			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin,
-			ViewBy = SecurityAttribute.UserLevel.SystemAdmin
+			ChangeBy = SecurityAttribute.UserLevel.ElevatedDeveloper,
+			ViewBy = SecurityAttribute.UserLevel.ElevatedDeveloper
 		)]
 		new public AdvancedConfiguration Advanced
 		{

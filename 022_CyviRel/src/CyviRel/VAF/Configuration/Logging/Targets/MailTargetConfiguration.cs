@@ -285,8 +285,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			[JsonConfEditor(Label = "$$NLog_Targets_Mail_Smtp_LocalPickupFolder_Label"
 				, HelpText = "$$NLog_Targets_Mail_Smtp_LocalPickupFolder_HelpText")]
 			[Validation.RequireWhen(true, typeof(RequireWhenMailDeliveredByPickupFolder))]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
-				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 			public string LocalPickupFolder { get; set; }
 
 			/// <summary>
@@ -335,8 +335,8 @@ namespace SolviVio.Configuration.Logging.Targets
 			[JsonConfEditor(DefaultValue = false
 				, Label = "$$NLog_Targets_Mail_Smtp_UseLocalPickupFolder_Label"
 				, HelpText = "$$NLog_Targets_Mail_Smtp_UseLocalPickupFolder_HelpText")]
-			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin
-				, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+			[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator
+				, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
 			public bool UseLocalPickupFolder { get; set; } = false;
 
 			/// <summary>

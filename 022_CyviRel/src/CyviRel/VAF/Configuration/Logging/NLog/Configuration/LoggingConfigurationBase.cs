@@ -39,8 +39,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 			ShowWhen = ShowOnlyWhenEnabled
 			)]
 		[Security(
-			ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+			ViewBy = SecurityAttribute.UserLevel.Owner,
+			ChangeBy = SecurityAttribute.UserLevel.Owner)]
 		public LoggingConfigurationBase.AdvancedConfiguration Advanced { get; set; }
 
 		/// <inheritdoc />
@@ -109,8 +109,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 			DefaultValue = false
 			)]
 		[Security(
-			ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-			ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+			ViewBy = SecurityAttribute.UserLevel.Owner,
+			ChangeBy = SecurityAttribute.UserLevel.Owner)]
 		public bool Enabled { get; set; } = false;
 		#endregion
 
@@ -150,8 +150,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 				DefaultValue = false
 				)]
 			[Security(
-				ViewBy = SecurityAttribute.UserLevel.SystemAdmin,
-				ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
+				ViewBy = SecurityAttribute.UserLevel.Owner,
+				ChangeBy = SecurityAttribute.UserLevel.Owner)]
 			public bool RenderInternalLogMessages { get; set; } = false;
 
 			/// <summary>

@@ -27,7 +27,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             HelpText = "$$CyviRel_VaultApplications_Logging_Advanced_HelpText",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public new NLogLoggingConfiguration.AdvancedConfiguration Advanced
         {
             // The base property stores the value; when it holds an advanced configuration that is
@@ -50,7 +50,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }",
             DefaultValue = "(not configured, not enabled)")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public Logging.Targets.DefaultTargetConfiguration DefaultTargetConfiguration { get; set; } = new Logging.Targets.DefaultTargetConfiguration()
         {
             Enabled = false,
@@ -68,7 +68,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_FileTargetConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin, ViewBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdministrator, ViewBy = SecurityAttribute.UserLevel.VaultAdministrator)]
         public List<Logging.Targets.FileTargetConfiguration> FileTargetConfigurations { get; set; } = new List<Logging.Targets.FileTargetConfiguration>();
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_EventLogConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin, ViewBy = SecurityAttribute.UserLevel.VaultAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdministrator, ViewBy = SecurityAttribute.UserLevel.VaultAdministrator)]
         public List<Logging.Targets.EventLogTargetConfiguration> EventLogTargetConfigurations { get; set; } = new List<Logging.Targets.EventLogTargetConfiguration>();
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_DatabaseTargetConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public List<Logging.Targets.DatabaseTargetConfiguration> DatabaseTargetConfigurations { get; set; } = new List<Logging.Targets.DatabaseTargetConfiguration>();
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
             ChildName = "$$NLog_MailTargetConfiguration_ChildName",
             Hidden = true,
             ShowWhen = ".parent._children{.key == 'Enabled' && .value == true }")]
-        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+        [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
         public List<Logging.Targets.MailTargetConfiguration> MailTargetConfiguration { get; set; } = new List<Logging.Targets.MailTargetConfiguration>();
 
         /// <inheritdoc />
@@ -197,7 +197,7 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
                 Label = "$$NLog_LoggingExclusions_Label",
                 HelpText = "$$NLog_LoggingExclusions_HelpText",
                 ChildName = "$$NLog_LoggingExclusions_ChildName")]
-            [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin, ViewBy = SecurityAttribute.UserLevel.SystemAdmin)]
+            [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdministrator, ViewBy = SecurityAttribute.UserLevel.SystemAdministrator)]
             public List<NLogLoggingExclusionRule> LoggingExclusions { get; set; } = new List<NLogLoggingExclusionRule>();
         }
     }
