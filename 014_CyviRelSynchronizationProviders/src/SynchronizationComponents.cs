@@ -19,7 +19,13 @@ namespace CyviRel.SynchronizationProviders
         /// <summary>
         /// Also includes users reached through groups nested inside the group.
         /// </summary>
-        ExternalGroupImportModeDirectAndNestedUsers
+        ExternalGroupImportModeDirectAndNestedUsers,
+        // Other names callers use for the members above.
+        Children = ExternalGroupImportModeDirectUsersOnly,
+        ImportGroupsRecursively = ExternalGroupImportModeDirectAndNestedUsers,
+        IncludeNestedGroups = ExternalGroupImportModeDirectAndNestedUsers,
+        PreserveGroupHierarchy = ExternalGroupImportModeDirectAndNestedUsers,
+        Recursive = ExternalGroupImportModeDirectAndNestedUsers
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ namespace CyviRel.Synchronization.LDAP
 			List<string> ous = new List<string>();
 			using (var rootEntry = settingHelper.LDAPOUFilter(this.domain))
 			{
-				ous = LdapProperties(rootEntry, GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers);
+				ous = LdapProperties(rootEntry, GroupImportMode.Recursive);
 			}
 
 			return ous;
@@ -63,7 +63,7 @@ namespace CyviRel.Synchronization.LDAP
 
 			using (DirectoryEntry rootEntry = settingHelper.SetLDAPUserFilter(this.domain, accountName))
 			{
-				using (SearchResultCollection resultProperties = searchResultCollection(rootEntry, GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers))
+				using (SearchResultCollection resultProperties = searchResultCollection(rootEntry, GroupImportMode.Recursive))
 				{
 					// The search returns null only when every attempt failed with one of the
 					// errors that allow a retry.
@@ -152,7 +152,7 @@ namespace CyviRel.Synchronization.LDAP
 
 			using (DirectoryEntry rootEntry = settingHelper.SetLDAPGetAllGroupFilter(this.domain))
 			{
-				ldapGroups = LdapProperties(rootEntry, GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers);
+				ldapGroups = LdapProperties(rootEntry, GroupImportMode.Recursive);
 				// The result is still returned when the limit is exceeded; only the out flag
 				// signals it.
 				if (ldapGroups.Count > maxCount)
@@ -176,9 +176,9 @@ namespace CyviRel.Synchronization.LDAP
 					DirectorySearcher dirSearcher = new DirectorySearcher(rootEntry);
 					dirSearcher.Filter = this.settingHelper.LDAPFilter;
 					dirSearcher.PropertiesToLoad.AddRange(this.settingHelper.LDAPProperties);
-					if (importMode.Equals(GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers))
+					if (importMode.Equals(GroupImportMode.Recursive))
 						dirSearcher.SearchScope = SearchScope.Subtree;
-					else if (importMode.Equals(GroupImportMode.ExternalGroupImportModeDirectUsersOnly))
+					else if (importMode.Equals(GroupImportMode.Children))
 						dirSearcher.SearchScope = SearchScope.OneLevel;
 					dirSearcher.SizeLimit = this.settingHelper.MaximumSizeLimit;
 					dirSearcher.PageSize = this.settingHelper.MaximumPageSize;

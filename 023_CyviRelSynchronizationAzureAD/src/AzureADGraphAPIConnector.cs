@@ -169,7 +169,7 @@ namespace CyviRel.Synchronization.AzureAD
             Dictionary<string, AzureAD.Group> dictionaryOfGroupsVisited = null;
             // The visited map exists only in recursive mode; when it is null, nested groups are
             // skipped and only direct user members are collected.
-            if (importMode == GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers)
+            if (importMode == GroupImportMode.ImportGroupsRecursively)
             {
                 dictionaryOfGroupsVisited = new Dictionary<string, AzureAD.Group>();
                 // Seeding the start group as visited keeps a group cycle that leads back to it

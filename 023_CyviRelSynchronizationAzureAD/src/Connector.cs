@@ -183,7 +183,7 @@ namespace CyviRel.Synchronization.AzureAD
 			Dictionary<string, Group> allGroups = null;
 
 			// If preserving the group hierarchy, we need dictionary and include the first group.
-			if (importMode == GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers)
+			if (importMode == GroupImportMode.PreserveGroupHierarchy)
 			{
 				allGroups = new Dictionary<string, Group>();
 				allGroups.Add(group.ObjectId, group);

@@ -154,7 +154,7 @@ namespace CyviRel.Synchronization.AzureAD
 			Dictionary<string, User> collectedUsersById = new Dictionary<string, User>();
 			Dictionary<string, Group> handledGroupsById = new Dictionary<string, Group>();
 
-			bool includeNestedGroups = importMode == CyviRel.SynchronizationProviders.GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers;
+			bool includeNestedGroups = importMode == CyviRel.SynchronizationProviders.GroupImportMode.IncludeNestedGroups;
 
 			// Starts counting at 0. CollectUsersAndGroupsFromPage throws once the number of
 			// distinct users would go past maxCount.

@@ -31,28 +31,28 @@ namespace CyviRel.Discovery
 		/// request; the sending node handles its own queues directly.
 		/// </summary>
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.RegisterTaskQueues,
-			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
+			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
 		internal void RegisterTaskQueues( IBroadcastProcessingJob<InstanceDirective> job )
 		{
 			BatchProcessor.RegisterTaskQueuesTask( job );
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.UnregisterTaskQueues,
-			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
+			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
 		internal void UnregisterTaskQueues( IBroadcastProcessingJob<InstanceDirective> job )
 		{
 			BatchProcessor.UnregisterTaskQueuesTask( job );
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.CancelInstanceToken,
-			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
+			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
 		internal void CancelInstanceTokenTask( IBroadcastProcessingJob<InstanceDirective> job )
 		{
 			BatchProcessor.CancelInstanceTokenTask( job );
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.StatusReport,
-			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
+			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
 		internal void HandleStatusReportBroadcast( IBroadcastProcessingJob<StatusBroadcastDirective> job )
 		{
 			// A status report only refreshes the stored view of other nodes; it never triggers a
@@ -61,7 +61,7 @@ namespace CyviRel.Discovery
 		}
 
 		[BroadcastProcessor( BroadcastQueueId, CyviRel.BatchProcessor.Helpers.BroadcastTypes.TaskType.StatusRequest,
-			FilterMode = BroadcastFilterMode.FromOtherServersOnly )]
+			FilterMode = BroadcastFilterMode.SkipBroadcastsFromThisNode )]
 		internal void HandleStatusRequestBroadcast( IBroadcastProcessingJob<StatusBroadcastDirective> job )
 		{
 			// A request is answered with this node's own report, after recording the latest SentAt

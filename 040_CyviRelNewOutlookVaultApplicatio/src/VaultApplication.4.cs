@@ -259,7 +259,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [VaultExtensionMethod("create_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
+        [VaultExtensionMethod("create_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.ApplicationIdentityIfAvailable)]
         private string CreateFolderRule (EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: create_folder_rule");

@@ -28,7 +28,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 {
     public partial class VaultApplication : ConfigurableVaultApplicationBase<VaultAppConfiguration>
     {
-        [VaultExtensionMethod("create_folder_rule_with_subscription", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
+        [VaultExtensionMethod("create_folder_rule_with_subscription", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
         private string CreateFolderRuleWithSubscription(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: create_folder_rule_with_subscription");
@@ -201,7 +201,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [VaultExtensionMethod("update_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
+        [VaultExtensionMethod("update_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
         private string UpdateFolderRule(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: update_folder_rule");
@@ -333,7 +333,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
         }
 
-        [VaultExtensionMethod("get_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
+        [VaultExtensionMethod("get_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
         private string GetFolderRule(EventHandlerEnvironment env)
         {
             if (!ValidLicense)
@@ -378,7 +378,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             });
         }
 
-        [VaultExtensionMethod("get_folder_rules", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Server)]
+        [VaultExtensionMethod("get_folder_rules", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.PermanentUserIdentity)]
         private string GetFolderRules(EventHandlerEnvironment env)
         {
             if (!ValidLicense)

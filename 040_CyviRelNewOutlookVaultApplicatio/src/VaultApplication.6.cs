@@ -33,7 +33,7 @@ namespace CyviRel.NewOutlook.VaultApplication
     {
         private AnalyticsService analyticsService = new AnalyticsService(null);
 
-        [VaultExtensionMethod("delete_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
+        [VaultExtensionMethod("delete_folder_rule", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
         private string DeleteFolderRule(EventHandlerEnvironment env)
         {
             if (!ValidLicense)
@@ -185,7 +185,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return JsonSerializer.Deserialize<T>(env.Input);
         }
 
-        [VaultExtensionMethod("start_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
+        [VaultExtensionMethod("start_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
         private string StartConversationSaving(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: start_conversation_saving");
@@ -225,7 +225,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return response;
         }
 
-        [VaultExtensionMethod("stop_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
+        [VaultExtensionMethod("stop_conversation_saving", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
         private string StopConversationSaving(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: stop_conversation_saving");
@@ -273,7 +273,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return response;
         }
 
-        [VaultExtensionMethod("get_conversation_saving_status", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
+        [VaultExtensionMethod("get_conversation_saving_status", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
         private string GetConversationSavingStatus(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: get_conversation_saving");
@@ -300,7 +300,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             return JsonSerializer.Serialize(new GetConversationSavingStatusResponse() { SavingEnabled = false });
         }
 
-        [VaultExtensionMethod("get_expired_user_conversations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.User)]
+        [VaultExtensionMethod("get_expired_user_conversations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.NamedVaultUser)]
         private string GetExpiredUserConversations(EventHandlerEnvironment env)
         {
             Logger.Info($"Processing VEM: get_expired_user_conversations.");

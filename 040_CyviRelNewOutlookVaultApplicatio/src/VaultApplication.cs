@@ -458,7 +458,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 		/// The method needs no vault access and runs as the vault identity, so any caller can reach
 		/// it. The license and configuration checks below are what gate the response.
 		/// </summary>
-		[VaultExtensionMethod("get_client_configurations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Default)]
+		[VaultExtensionMethod("get_client_configurations", RequiredVaultAccess = MFVaultAccess.MFVaultAccessNone, VaultUserIdentity = EventHandlerVaultUserIdentity.Vault)]
 		private string GetClientConfigurations(EventHandlerEnvironment env)
 		{
 			// This relies on the cached flag from initialization or the last background check, not

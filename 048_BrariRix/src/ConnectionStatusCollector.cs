@@ -86,8 +86,8 @@ namespace BrariRix
         private AuthenticationStatus ResolveAuthenticationStatus(string instanceId)
         {
             var commonUserAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.Common);
-            var permissionsRetrieverAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.PermissionsAccount);
-            var indexerUserAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.IndexAccount);
+            var permissionsRetrieverAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.PermissionsRetriever);
+            var indexerUserAuthenticated = isExtensionAuthenticationSet(instanceId, ExtensionAuthenticationSpecialUserType.Indexer);
 
             return new AuthenticationStatus(commonUserAuthenticated, permissionsRetrieverAuthenticated, indexerUserAuthenticated);
         }

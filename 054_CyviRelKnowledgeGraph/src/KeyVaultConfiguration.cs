@@ -175,7 +175,7 @@ namespace CyviRel.KnowledgeGraph
 
                 // This value names the subkey holding the settings of the key vault used for new
                 // encryption keys.
-                var valueExternalKeyVaultForNewEncryptionKeys = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.SystemNative, path, "ExternalKeyVaultForNewEncryptionKeys");
+                var valueExternalKeyVaultForNewEncryptionKeys = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.Read, path, "ExternalKeyVaultForNewEncryptionKeys");
 
                 if (valueExternalKeyVaultForNewEncryptionKeys == null)
                 {
@@ -184,7 +184,7 @@ namespace CyviRel.KnowledgeGraph
 
                 var completePath = path + @"\" + valueExternalKeyVaultForNewEncryptionKeys.GetValue();
 
-                var value = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.SystemNative, completePath, regKeyName);
+                var value = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryAccessFlags.Read, completePath, regKeyName);
 
                 if (value == null)
                 {

@@ -214,7 +214,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				if (this.LocationSettings.LocationMode == LocationMode.Multiple && FolderItemUtilities.DoesIdentityRepresentRoot(providedIdentity.Id))
 				{
 					var commonLocationData = new Dictionary<FolderIdentity, Location>();
-					if (objectDataRequest.Location.Usage != RequestPartUsage.Ignored)
+					if (objectDataRequest.Location.Usage != RequestPartUsage.None)
 					{
 						commonLocationData.Add(providedIdentity, this.GetFolderAsLocation(providedIdentity));
 					}
@@ -289,11 +289,11 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					if (FolderItemUtilities.DoesIdentityRepresentRoot(folderIdentity.Id))
 					{
 						var data = new FolderData(folderIdentity);
-						if (request.FolderInfo.Usage == RequestPartUsage.Required)
+						if (request.FolderInfo.Usage == RequestPartUsage.Read)
 						{
 							data.FolderInfo = FolderInfo.CreateRootFolder(new FolderIdentity("D:"), "network-folder");
 						}
-						if (request.Permissions.Usage == RequestPartUsage.Required)
+						if (request.Permissions.Usage == RequestPartUsage.Read)
 						{
 							// The virtual root grants every permission to all internal and
 							// external users, as there are no access rules to read.
@@ -319,17 +319,17 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		internal FolderDataResponse GetFolderData(FolderIdentity identity, FolderItem folderItem, FolderDataRequest request, Dictionary<FolderIdentity, Location> commonLocationData)
 		{
 			var folderContents = new FolderData(identity);
-			if (request.FolderInfo.Usage == RequestPartUsage.Required)
+			if (request.FolderInfo.Usage == RequestPartUsage.Read)
 			{
 				folderContents.FolderInfo = folderItem.GetAsFolderInfo();
 			}
 
-			if (request.Permissions.Usage == RequestPartUsage.Required)
+			if (request.Permissions.Usage == RequestPartUsage.Read)
 			{
 				folderContents.Permissions = new FolderPermissionsCollection(this.GetItemPermissions(folderItem, request.Permissions));
 			}
 
-			if (request.ObjectData.Usage == RequestPartUsage.Required && !folderItem.IsLocationRoot())
+			if (request.ObjectData.Usage == RequestPartUsage.Read && !folderItem.IsLocationRoot())
 			{
 				var objectDataResponse = GetObjectDataResponse(folderItem.GetObjectVersionIdentity(), folderItem, request.ObjectData.Request, commonLocationData);
 				if (objectDataResponse.Error != null)
@@ -395,12 +395,12 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		{
 			ObjectVersionData data = new ObjectVersionData(item.GetObjectVersionIdentity());
 
-			if (request.ObjectVersionInfo.Usage == RequestPartUsage.Required)
+			if (request.ObjectVersionInfo.Usage == RequestPartUsage.Read)
 			{
 				data.ObjectVersionInfo = this.GetObjectInfo(item, request.ObjectVersionInfo);
 			}
 
-			if (request.Location.Usage != RequestPartUsage.Ignored)
+			if (request.Location.Usage != RequestPartUsage.None)
 			{
 				var parentFolder = item.GetParentFolderIdentity();
 				Location commonLocationForFolder;
@@ -410,7 +410,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				{
 					data.Location = commonLocationForFolder;
 				}
-				else if (request.Location.Usage == RequestPartUsage.Required)
+				else if (request.Location.Usage == RequestPartUsage.Read)
 				{
 					data.Location = GetFolderAsLocation(parentFolder);
 					commonLocationData.Add(parentFolder, data.Location);
@@ -419,21 +419,21 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 
 			// With OptimizeForHighLatency, properties and indexing info are read only when
 			// explicitly requested for Read, not for weaker usages.
-			if (request.Properties.Usage == RequestPartUsage.Required ||
+			if (request.Properties.Usage == RequestPartUsage.Read ||
 				(!this.CustomConfiguration.OptimizeForHighLatency &&
-				request.Properties.Usage != RequestPartUsage.Ignored))
+				request.Properties.Usage != RequestPartUsage.None))
 			{
 				data.Properties = GetObjectProperties(item);
 			}
 
-			if (request.Permissions.Usage == RequestPartUsage.Required)
+			if (request.Permissions.Usage == RequestPartUsage.Read)
 			{
 				data.Permissions = this.GetItemPermissions(item, request.Permissions);
 			}
 
-			if (request.IndexingInfo.Usage == RequestPartUsage.Required ||
+			if (request.IndexingInfo.Usage == RequestPartUsage.Read ||
 				(!this.CustomConfiguration.OptimizeForHighLatency &&
-				request.IndexingInfo.Usage != RequestPartUsage.Ignored))
+				request.IndexingInfo.Usage != RequestPartUsage.None))
 			{
 				data.IndexingInfo = this.GetIndexingInfo(item, request.IndexingInfo);
 			}
@@ -1549,7 +1549,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 					(ex.HResult == SystemErrorCodes.MakeHRFromErrorCode(1938)))
 				{
 					// Unlikely that the retry could help in this case:
-					throw new AuthenticationFailedException(ex, AuthenticationFailureKind.Fatal);
+					throw new AuthenticationFailedException(ex, AuthenticationFailureKind.AccountLocked);
 				}
 				// Any other IOException, such as a sharing violation, passes through unchanged.
 				throw;
@@ -1632,12 +1632,12 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 
 				var result = new UserData(new UserIdentity(identity.Sid.Value));
 
-				if (request.UserInfo.Usage != RequestPartUsage.Ignored)
+				if (request.UserInfo.Usage != RequestPartUsage.None)
 				{
 					result.UserInfo = new UserInfo(result.Identity, identity.Name ?? identity.Sid.Value);
 				}
 
-				if (request.Memberships.Usage != RequestPartUsage.Ignored)
+				if (request.Memberships.Usage != RequestPartUsage.None)
 				{
 					// A specific domain controller is used only when configured and the context is
 					// not the local machine; it must then be named.
@@ -1736,7 +1736,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				{
 					var data = new UserData(identity);
 
-					if (request.AssociationProperties.Usage != RequestPartUsage.Ignored)
+					if (request.AssociationProperties.Usage != RequestPartUsage.None)
 					{
 						data.AssociationProperties = new SubjectAssociationPropertyCollection();
 
@@ -1861,7 +1861,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			foreach (var group in groups)
 			{
 				var data = new UserGroupData(group);
-				if (request.AssociationProperties.Usage != RequestPartUsage.Ignored)
+				if (request.AssociationProperties.Usage != RequestPartUsage.None)
 				{
 					data.AssociationProperties = new SubjectAssociationPropertyCollection();
 					try
@@ -1895,7 +1895,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			var children = dirInfo.EnumerateFileSystemInfos();
 			var folderContents = new FolderContents();
 			var commonLocationData = new Dictionary<FolderIdentity, Location>();
-			if (objectDataRequest.Location.Usage != RequestPartUsage.Ignored)
+			if (objectDataRequest.Location.Usage != RequestPartUsage.None)
 			{
 				var folderID = requestedFolder.GetFolderIdentity();
 				commonLocationData.Add(folderID, GetFolderAsLocation(folderID));

@@ -8,6 +8,9 @@ namespace CyviRel.Extensibility.Authentication
 		CommonAccount,
 		Common = CommonAccount,
 		IndexAccount,
-		PermissionsAccount
+		PermissionsAccount,
+		// Other names callers use for the members above.
+		Indexer = IndexAccount,
+		PermissionsRetriever = PermissionsAccount
 	}
 }

@@ -59,7 +59,9 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		public enum CrawlerIteration
 		{
 			Iteration = 0,
-			ContinuationToken
+			ContinuationToken,
+			// Other names callers use for the members above.
+			Iteration1 = Iteration
 		}
 
 		/// <summary>

@@ -46,6 +46,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>
 		/// A permissions retriever user.
 		/// </summary>
-		PermissionsRetrieverUser
+		PermissionsRetrieverUser,
+		// Other names callers use for the members above.
+		MFiles = NormalUser
 	}
 }

@@ -18,6 +18,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>
 		/// A permission type that denies some user or group some permission.
 		/// </summary>
-		Deny
+		Deny,
+		// Other names callers use for the members above.
+		Granted = Allow
 	}
 }

@@ -18,6 +18,11 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>
 		/// The request part is used but optional to complete the authentication method.
 		/// </summary>
-		Optional
+		Optional,
+		// Other names callers use for the members above.
+		Mandatory = Required,
+		Needed = Required,
+		None = Ignored,
+		Read = Required
 	}
 }

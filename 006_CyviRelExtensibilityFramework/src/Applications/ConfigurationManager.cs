@@ -386,7 +386,7 @@ namespace CyviRel.Extensibility.Framework.Applications
             // Switching to an alternate vault changes storage to object values with dot joined
             // namespaces, so data saved before the switch is not read afterwards.
             this.storageType = MFNamedValueType.MFConfigurationValue;
-            this.storage = new ConfigurationStorageInVault(this.storageType, null, ConfigurationStorageInVault.ConfigurationIDCombiningMode.ConfigNamespaceAndConfigKeyCombinedAsID);
+            this.storage = new ConfigurationStorageInVault(this.storageType, null, ConfigurationStorageInVault.ConfigurationIDCombiningMode.NamespaceWithDots);
             this.ConfigurationVault = vault;
         }
 

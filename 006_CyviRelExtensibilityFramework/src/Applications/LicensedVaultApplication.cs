@@ -55,7 +55,7 @@ namespace CyviRel.Extensibility.Framework.Applications
                 // values.
                 if ( this.licenseDecoder == null )
                 {
-                    this.licenseDecoder = new LicenseDecoder( LicenseDecoder.EncMode.TwoKey );
+                    this.licenseDecoder = new LicenseDecoder( LicenseDecoder.EncMode.RsaDualKeyWithFingerprint );
 
                     this.DecryptionKeys( out string mainKey, out string altKey );
                     this.licenseDecoder.MainKey = mainKey;

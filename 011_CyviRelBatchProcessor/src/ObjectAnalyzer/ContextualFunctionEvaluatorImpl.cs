@@ -102,7 +102,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			if (args[1].Type == LiteralSpecialOrMdsValueType.MetadataSuggestion && args[1].MetadataSuggestionValue.GetType() == typeof(TextValueMetadataSuggestion)) {
 				pattern = ((TextValueMetadataSuggestion)args[1].MetadataSuggestionValue).DisplayValue;
 			}
-			else if (args[1].Type == LiteralSpecialOrMdsValueType.StringLiteral) {
+			else if (args[1].Type == LiteralSpecialOrMdsValueType.LiteralString) {
 				pattern = args[1].StringLiteralValue;
 			}
 			else {
@@ -111,7 +111,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			// The optional third argument must be a literal integer string such as "500", and any
 			// conversion failure is reported as a parser error.
 			if (args.Count == 3) {
-				if (args[2].Type == LiteralSpecialOrMdsValueType.StringLiteral) {
+				if (args[2].Type == LiteralSpecialOrMdsValueType.LiteralString) {
 					try {
 						timeoutInMs = Convert.ToInt32(args[2].StringLiteralValue);
 					}
@@ -134,7 +134,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			if (args[0].Type == LiteralSpecialOrMdsValueType.MetadataSuggestion && args[0].MetadataSuggestionValue.GetType() == typeof(TextValueMetadataSuggestion)) {
 				languageCode = ((TextValueMetadataSuggestion)args[0].MetadataSuggestionValue).DisplayValue;
 			}
-			else if (args[0].Type  == LiteralSpecialOrMdsValueType.StringLiteral) {
+			else if (args[0].Type  == LiteralSpecialOrMdsValueType.LiteralString) {
 				languageCode = args[0].StringLiteralValue;
 			}
 			else {
@@ -191,7 +191,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 			if (args[0].Type == LiteralSpecialOrMdsValueType.MetadataSuggestion && args[0].MetadataSuggestionValue.GetType() == typeof(TextValueMetadataSuggestion)) {
 				propertyDefAsString = ((TextValueMetadataSuggestion)args[0].MetadataSuggestionValue).DisplayValue;
 			}
-			else if (args[0].Type == LiteralSpecialOrMdsValueType.StringLiteral) {
+			else if (args[0].Type == LiteralSpecialOrMdsValueType.LiteralString) {
 				propertyDefAsString = args[0].StringLiteralValue;
 			}
 			else {

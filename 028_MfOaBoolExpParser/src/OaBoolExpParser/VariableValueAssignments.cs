@@ -14,7 +14,9 @@ namespace OaBoolExpParser
 
         ContextualVariable = 1,
 
-        MetadataSuggestion = 2
+        MetadataSuggestion = 2,
+        // Other names callers use for the members above.
+        LiteralString = StringLiteral
     }
 }
 

@@ -2880,8 +2880,8 @@ namespace SolviVio
 					// fetches data when it is called instead of relying on events.
 					if (cache is MetadataStructureCache mscCache)
 						mscCache.SetOptions(vault, this.cacheEventSink == null
-							? MetadataStructureCache.OptionFlags.DisableEventDrivenCaches
-							: MetadataStructureCache.OptionFlags.None);
+							? MetadataStructureCache.OptionFlags.RetrieveDataWhenCalled
+							: MetadataStructureCache.OptionFlags.Default);
 				}
 			} // if
 			if (cacheEventSink != null)
@@ -3390,7 +3390,7 @@ namespace SolviVio
 			return new SolviVio.Configuration.ConfigurationStorageInVault(
 				MFilesAPI.MFNamedValueType.MFAdminConfiguration,
 				null,
-				SolviVio.Configuration.ConfigurationStorageInVault.ConfigurationIDCombiningMode.ConfigNamespaceAndConfigKeyCombinedAsID); 
+				SolviVio.Configuration.ConfigurationStorageInVault.ConfigurationIDCombiningMode.Combine); 
 		} // CreateConfigurationStorage
 
 		/// <summary>
@@ -3556,8 +3556,8 @@ namespace SolviVio
 		{
 			// Get the flags, which depend on whether or not we are user the event sink.
 			var options = (this.cacheEventSink == null 
-				? MetadataStructureCache.OptionFlags.DisableEventDrivenCaches 
-				: MetadataStructureCache.OptionFlags.None);
+				? MetadataStructureCache.OptionFlags.RetrieveDataWhenCalled 
+				: MetadataStructureCache.OptionFlags.Default);
 
 			// Return the vault cache.
 			return MetadataStructureCache.GetVaultCache(vault, refresh, options);

@@ -289,7 +289,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
                     HostObjectVersionDataRequest request = new HostObjectVersionDataRequest(new RepositoryConnectorConfiguration<Configuration>().Declaration, new List<string>().AsReadOnly(), new List<string>().AsReadOnly());
                     // Only the location part is requested, because the path, name and icon are all
                     // this method reads from the container.
-                    request.SetLocationRequest(RequestPartUsage.Required);
+                    request.SetLocationRequest(RequestPartUsage.Needed);
                     
                     IContainer containerWithLocation = GetContainer(identity, request, null, false, CancellationTokenSource.Token);
 
@@ -349,7 +349,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
             HostFolderDataRequest hostFolderDataRequest = new HostFolderDataRequest(repConncfg.Declaration);
             hostFolderDataRequest.SetPermissionsRequest(request.Permissions.Usage);
 
-            hostFolderDataRequest.SetObjectDataRequest(RequestPartUsage.Required, (HostObjectVersionDataRequest)request);
+            hostFolderDataRequest.SetObjectDataRequest(RequestPartUsage.Needed, (HostObjectVersionDataRequest)request);
 
             FolderDataResponse folderDataResponse = GetFolderData(IdentityConversion.AsFolderIdentity(connectorIdentity), hostFolderDataRequest);
 

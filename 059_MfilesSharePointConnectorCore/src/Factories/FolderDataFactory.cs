@@ -36,7 +36,7 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
 
             // Object data is skipped with no request, when it isn't wanted, or for the root,
             // because version info can't be built for the root.
-            if (folderDataRequest == null || folderDataRequest.ObjectData.Usage == RequestPartUsage.Ignored || identity.IsRoot)
+            if (folderDataRequest == null || folderDataRequest.ObjectData.Usage == RequestPartUsage.None || identity.IsRoot)
                 return folderData;
 
             ObjectVersionData data = _objectDataFactory.CreateObjectData(objectInfoCarrier, identity, folderDataRequest.ObjectData.Request);

@@ -29,7 +29,7 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
             // A null request means neither permissions nor location; location counts as requested
             // unless its usage is None, but permissions only when Required.
             bool permissionsAreRequested = request != null ? request.Permissions.Usage.Equals(RequestPartUsage.Required) : false;
-            bool locationIsRequested = request != null ? !request.Location.Usage.Equals(RequestPartUsage.Ignored) : false;
+            bool locationIsRequested = request != null ? !request.Location.Usage.Equals(RequestPartUsage.None) : false;
 
             return CreateObjectData(objectInfoCarrier, connectorIdentity, permissionsAreRequested, locationIsRequested);
         }

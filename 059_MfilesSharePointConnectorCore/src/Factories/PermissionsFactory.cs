@@ -22,7 +22,7 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
             // changed by callers.
             UserGroupSubject siteAdministrationGroup = Subject.Group(SiteAdminGroupId, SiteAdminGroupTitle);
             _siteAdminGroupObjectPermissions = new ObjectPermissions(siteAdministrationGroup);
-            _siteAdminGroupObjectPermissions.SetAllPermissions(PermissionType.Allow);
+            _siteAdminGroupObjectPermissions.SetAllPermissions(PermissionType.Granted);
             _siteAdminGroupFolderPermissions = new FolderPermissions(_siteAdminGroupObjectPermissions);
             _disableSharingLink = disableSharingLink;
             _getAadObjectIdByPrincipalIdOnSite = getAadObjectIdByPrincipalIdOnSite;
@@ -102,11 +102,11 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
                 // objects only.
                 if (basePermissions.Has(PermissionKind.ViewListItems))
                 {
-                    permissions.See = PermissionType.Allow;
+                    permissions.See = PermissionType.Granted;
                 }
                 if (basePermissions.Has(PermissionKind.OpenItems))
                 {
-                    permissions.Read = PermissionType.Allow;
+                    permissions.Read = PermissionType.Granted;
                 }
             }
 
@@ -127,23 +127,23 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
                 var basePermissions = roleDefinition.BasePermissions;
                 if (basePermissions.Has(PermissionKind.ViewListItems))
                 {
-                    permissions.See = PermissionType.Allow;
+                    permissions.See = PermissionType.Granted;
                 }
                 if (basePermissions.Has(PermissionKind.OpenItems))
                 {
-                    permissions.Read = PermissionType.Allow;
+                    permissions.Read = PermissionType.Granted;
                 }
                 if (basePermissions.Has(PermissionKind.EditListItems))
                 {
-                    permissions.Edit = PermissionType.Allow;
+                    permissions.Edit = PermissionType.Granted;
                 }
                 if (basePermissions.Has(PermissionKind.DeleteListItems))
                 {
-                    permissions.Delete = PermissionType.Allow;
+                    permissions.Delete = PermissionType.Granted;
                 }
                 if (basePermissions.Has(PermissionKind.ManagePermissions))
                 {
-                    permissions.ChangePermissions = PermissionType.Allow;
+                    permissions.ChangePermissions = PermissionType.Granted;
                 }
             }
 

@@ -26,7 +26,7 @@ namespace Mfiles.SharePoint.Connector.Core.HelperClasses
 
             // Permissions are loaded only when the request marks them mandatory; a null request or
             // any other usage loads everything else.
-            if (request.Permissions.Usage != RequestPartUsage.Required)
+            if (request.Permissions.Usage != RequestPartUsage.Mandatory)
             {
                 return new PropertyRequest(PropertyRequestLevel.AllWithoutPermissions);
             }

@@ -8,6 +8,9 @@ namespace Mfiles.SharePoint.Connector.Core.HelperClasses
         None,
         OnlyDisplayName,
         AllWithoutPermissions,
-        AllIncludingPermissions
+        AllIncludingPermissions,
+        // Other names callers use for the members above.
+        Minimum = OnlyDisplayName,
+        Permissions = AllIncludingPermissions
     }
 }

@@ -15,6 +15,8 @@ namespace CyviRel.Extensibility.ExternalRepositories.Exceptions
 		/// <summary>
 		/// The system cannot proceeds as-is without human intervention.
 		/// </summary>
-		Fatal
+		Fatal,
+		// Other names callers use for the members above.
+		AccountLocked = Fatal
 	}
 }

@@ -32,7 +32,10 @@ namespace SolviVio.Configuration
             /// <summary>
             /// Namespace and key are combined.
             /// </summary>
-            ConfigNamespaceAndConfigKeyCombinedAsID
+            ConfigNamespaceAndConfigKeyCombinedAsID,
+            // Other names callers use for the members above.
+            Combine = ConfigNamespaceAndConfigKeyCombinedAsID,
+            NamespaceWithDots = ConfigNamespaceAndConfigKeyCombinedAsID
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace SolviVio.Configuration
 { 
     public class LicenseDecoder : ILicenseDecoder 
     {
-        public enum EncMode { SharedSecret, TwoKey } 
+        public enum EncMode { SharedSecret, TwoKey, RsaDualKeyWithFingerprint = TwoKey } 
         /// <summary>
         /// The parameterless constructor leaves this at its default, SharedSecret.
         /// </summary>

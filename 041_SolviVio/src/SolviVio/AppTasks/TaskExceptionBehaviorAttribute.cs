@@ -51,7 +51,7 @@ namespace SolviVio.AppTasks
 		/// <param name="settings">The exception settings to update.</param>
 		public void CopyToSettings( TaskExceptionSettings settings ) {
 			// None means no override, so nothing is registered.
-			if ( this.Behavior == TaskProcessingJobResult.Undefined ) {
+			if ( this.Behavior == TaskProcessingJobResult.None ) {
 				return;
 			}
 			if ( null != this.ExceptionTypes )

@@ -170,7 +170,7 @@ namespace SolviVio.AppTasks
                 // The event goes out before the handler runs, so listeners see TaskRunning or
                 // TaskRetrying even if the run then throws.
                 this.QueueProcessor.Manager.TriggerTaskEvent(new TaskManagerEventArgs(
-                    lastTryException == null ? TaskManagerEventType.TaskJobStarted : TaskManagerEventType.TaskJobRestarted,
+                    lastTryException == null ? TaskManagerEventType.TaskRunning : TaskManagerEventType.TaskRetrying,
                     new[] { this.TaskInfo.QueueID },
                     this.TaskInfo.TaskType,
                     new[] { this.TaskInfo },

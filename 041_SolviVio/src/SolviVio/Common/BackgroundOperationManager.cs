@@ -230,7 +230,7 @@ namespace SolviVio.Common
         {
             // Stopped removes the operation and any other state adds it; TryRemove and TryAdd make
             // sure each event fires only once per operation.
-            if (operation.State == BackgroundOperationState.Idle)
+            if (operation.State == BackgroundOperationState.Stopped)
             {
                 string temp;
                 if (this.backgroundOperations.TryRemove(operation, out temp))

@@ -175,7 +175,7 @@ namespace SolviVio.Common
             get
             {
                 // Unchanged entries stay in allProps but are filtered out here.
-                return allProps.Where(p => p.ChangeType != PropertyValueChangeType.None).ToArray();
+                return allProps.Where(p => p.ChangeType != PropertyValueChangeType.Unchanged).ToArray();
             }
         }
 

@@ -23,7 +23,9 @@ namespace SolviVio.Common
 			/// <summary> The 32-bit view. </summary>
 			Registry32Bit,
 			/// <summary> The 64-bit view. </summary>
-			Registry64Bit
+			Registry64Bit,
+			// Other names callers use for the members above.
+			Read = SystemNative
 		}
 
 		/// <summary>

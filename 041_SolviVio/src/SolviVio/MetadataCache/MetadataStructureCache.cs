@@ -31,6 +31,9 @@ namespace SolviVio.MetadataCache
 		{
 			None = 0,
 			DisableEventDrivenCaches = 1,
+			// Other names callers use for the members above.
+			Default = None,
+			RetrieveDataWhenCalled = DisableEventDrivenCaches,
 		}
 
 		public bool IsAutoUpdating { get; protected set; }

@@ -16,6 +16,8 @@ namespace SolviVio.AppTasks
         /// <summary>
         /// Only broadcasts sent by this server.
         /// </summary>
-        FromThisServerOnly = 2
+        FromThisServerOnly = 2,
+        // Other names callers use for the members above.
+        SkipBroadcastsFromThisNode = FromOtherServersOnly
     }
 }

@@ -116,6 +116,9 @@ namespace SolviVio.AppTasks
         /// <summary>
         /// Waiting task cancel operation triggered from task processing thread.
         /// </summary>
-        WaitingTasksCanceled
+        WaitingTasksCanceled,
+        // Other names callers use for the members above.
+        TaskRetrying = TaskJobRestarted,
+        TaskRunning = TaskJobStarted
     }
 }

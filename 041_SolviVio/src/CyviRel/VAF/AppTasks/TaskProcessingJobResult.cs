@@ -36,6 +36,8 @@ namespace SolviVio.AppTasks
         /// <summary>
         /// Task is complete.
         /// </summary>
-        Complete
+        Complete,
+        // Other names callers use for the members above.
+        None = Undefined
     }
 }

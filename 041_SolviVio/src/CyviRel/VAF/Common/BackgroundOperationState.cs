@@ -16,6 +16,8 @@ namespace SolviVio.Common
         /// <summary>
         /// Running.
         /// </summary>
-        Running = 2
+        Running = 2,
+        // Other names callers use for the members above.
+        Stopped = Idle
     }
 }

@@ -20,6 +20,8 @@ namespace SolviVio.Common
         /// <summary>
         /// Removed.
         /// </summary>
-        Removed
+        Removed,
+        // Other names callers use for the members above.
+        Unchanged = None
     }
 }

@@ -20,6 +20,11 @@ namespace SolviVio.Core
         /// <summary>
         /// Identity of the user where available.
         /// </summary>
-        PreferUser = 3
+        PreferUser = 3,
+        // Other names callers use for the members above.
+        ApplicationIdentityIfAvailable = Server,
+        NamedVaultUser = User,
+        PermanentUserIdentity = Server,
+        Vault = Default
     }
 }

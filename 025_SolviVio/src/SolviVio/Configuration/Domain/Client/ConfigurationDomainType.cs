@@ -11,6 +11,8 @@ namespace SolviVio.Configuration.Domain.Client
 		Undefined,
 		Provider,
 		Connector,
-		Other
+		Other,
+		// Other names callers use for the members above.
+		None = Undefined
     }
 }

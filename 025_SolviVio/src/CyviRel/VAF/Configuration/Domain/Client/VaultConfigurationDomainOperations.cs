@@ -372,7 +372,7 @@ namespace SolviVio.Configuration.Domain.Client
         {
             // Undefined is rejected here, while every other domain type uses the same named value type.
             // Which namespace applies is decided separately in GetNvsRegistrationNamespace.
-            if (type == ConfigurationDomainType.Undefined)
+            if (type == ConfigurationDomainType.None)
                 throw new ArgumentException($"{type}", "type");
             return MFNamedValueType.MFConfigurationValue;
         }

@@ -482,7 +482,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 
             // Only MFiles users are told apart by id; every other user type maps to one key per
             // type.
-            if (mfilesUserInfo.UserType == MFilesUserType.NormalUser)
+            if (mfilesUserInfo.UserType == MFilesUserType.MFiles)
             {
                 sb.Append('|');
                 sb.Append(mfilesUserInfo.UserId.ToString());

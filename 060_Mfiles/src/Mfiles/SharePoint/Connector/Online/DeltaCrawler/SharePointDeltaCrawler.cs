@@ -529,7 +529,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 
             response.NewAndModifiedObjects = response.NewAndModifiedObjects.Concat(newAndModified).ToList();
             response.NewAndModifiedObjectsData = response.NewAndModifiedObjectsData.Concat(newAndModifiedObjectsData).ToList();
-            response.Iteration = CrawlerResponse.CrawlerIteration.Iteration;
+            response.Iteration = CrawlerResponse.CrawlerIteration.Iteration1;
         }
 
         private void ReportFailedCollectionResults(IEnumerable<Exception> exceptionsFromFailedCollections, string collectionPosition)

@@ -46,7 +46,7 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
 
             // Minimum level loads only the title; other levels load the full set, with permissions
             // only at Permissions level.
-            if (request.RequestLevel == PropertyRequestLevel.OnlyDisplayName)
+            if (request.RequestLevel == PropertyRequestLevel.Minimum)
             {
                 _client.Load<List>(sharePointList.List, p => p.Title);
             }
@@ -65,7 +65,7 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
 
             // Minimum level loads only the name, and the children and parent-name flags are then
             // ignored.
-            if (folderPropertiesRequest.RequestLevel == PropertyRequestLevel.OnlyDisplayName)
+            if (folderPropertiesRequest.RequestLevel == PropertyRequestLevel.Minimum)
             {
                 _client.Load<Folder>(sharePointFolder.Folder, f => f.Name);
             }
@@ -95,7 +95,7 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
 
         private bool PermissionsNeeded(PropertyRequest request)
         {
-            return request.RequestLevel == PropertyRequestLevel.AllIncludingPermissions;
+            return request.RequestLevel == PropertyRequestLevel.Permissions;
         }
     }
 }
