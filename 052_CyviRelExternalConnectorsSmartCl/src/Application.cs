@@ -50,7 +50,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier
 
         internal DotNetFrameworkDetection.DotNetVersion InstalledDotNetFrameworkVersion { get; private set; }
         internal static DotNetFrameworkDetection.DotNetVersion MinimumRequiredDotNetFrameworkVersion { get; } =
-            DotNetFrameworkDetection.DotNetVersion.V46;
+            DotNetFrameworkDetection.DotNetVersion.Win81UpdateOrWin10Original;
 
         /// <summary>
         /// Assigned in CreateServices; Initialize calls StartAsync on it and would throw if

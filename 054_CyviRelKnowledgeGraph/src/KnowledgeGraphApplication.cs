@@ -20,7 +20,7 @@ namespace CyviRel.KnowledgeGraph
         internal static readonly string clientSecret = "<client-secret>";
         internal static readonly string serverId = "INDEXER";
 
-        internal static DotNetVersion MinimumRequiredDotNetFrameworkVersion { get; } = DotNetVersion.V472;
+        internal static DotNetVersion MinimumRequiredDotNetFrameworkVersion { get; } = DotNetVersion.NET472;
         internal DotNetVersion InstalledDotNetFrameworkVersion { get; private set; }
 
         public override IEnumerable<IService> Services => services;

@@ -44,7 +44,7 @@ namespace CyviRel.KnowledgeGraph
             if (installedDotNetFrameworkVersion < requiredDotNetFrameworkVersion)
             {
                 dashboard.Contents.Add(IntelligenceServiceDashboardGenerator.CreateWarningPanel(
-                    $"{service.Name} requires Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredDotNetFrameworkVersion)} or later. The newest version found on this computer is {(installedDotNetFrameworkVersion == DotNetFrameworkDetection.DotNetVersion.Unknown ? "older than Microsoft .NET Framework 4.5. " : "Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetFrameworkVersion) + ". ")}Please refer to the \"{service.Name} - Getting Started\" document on how to upgrade."));
+                    $"{service.Name} requires Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredDotNetFrameworkVersion)} or later. The newest version found on this computer is {(installedDotNetFrameworkVersion == DotNetFrameworkDetection.DotNetVersion.FrameworkNetOlder4_5 ? "older than Microsoft .NET Framework 4.5. " : "Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetFrameworkVersion) + ". ")}Please refer to the \"{service.Name} - Getting Started\" document on how to upgrade."));
             }
 
             // The description.

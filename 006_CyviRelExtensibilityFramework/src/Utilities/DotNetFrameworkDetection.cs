@@ -30,6 +30,14 @@ namespace CyviRel.Extensibility.Framework.Utilities
             V471 = 461308,
             V472 = 461808,
             V48 = 528040,
+            // Other names callers use for the members above.
+            FrameworkNetOlder4_5 = Unknown,
+            NET472 = V472,
+            Net472 = V472,
+            None = Unknown,
+            NotFound = Unknown,
+            NotFoundRequired = Unknown,
+            Win81UpdateOrWin10Original = V46,
         }
 
         /// <summary>

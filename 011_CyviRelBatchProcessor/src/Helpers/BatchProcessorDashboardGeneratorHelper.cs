@@ -22,7 +22,7 @@ namespace CyviRel.BatchProcessor.Helpers
         /// Installed versions are compared against this with the enum's ordering, so a lower enum
         /// member always counts as older and raises the runtime warning.
         /// </summary>
-        internal static DotNetFrameworkDetection.DotNetVersion MinimumRequiredDotNetFrameworkVersion { get; } = DotNetFrameworkDetection.DotNetVersion.V472;
+        internal static DotNetFrameworkDetection.DotNetVersion MinimumRequiredDotNetFrameworkVersion { get; } = DotNetFrameworkDetection.DotNetVersion.Net472;
 
         /// <summary>
         /// Builds one dashboard panel: a warning icon, the title, a right-floated Refresh link and
@@ -155,7 +155,7 @@ namespace CyviRel.BatchProcessor.Helpers
                     $"{serviceName} requires Microsoft .NET Framework "
                     + $"{DotNetFrameworkDetection.GetDotNetFrameworkAsString(minimumVersion)} "
                     + $"or later. The newest version found on this computer is "
-                    + $"{(installedVersion == DotNetFrameworkDetection.DotNetVersion.Unknown ? "older than Microsoft .NET Framework 4.5. " : ("Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedVersion) + ". "))}"
+                    + $"{(installedVersion == DotNetFrameworkDetection.DotNetVersion.NotFound ? "older than Microsoft .NET Framework 4.5. " : ("Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedVersion) + ". "))}"
                     + $"Please refer to the \"{serviceName} - Getting Started\" document on how to upgrade."));
             }
         }

@@ -121,7 +121,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
                 }
                 
                 // Create variable object.
-                var metadataInput = new VariableAssignment(variableName, OaBoolExpParser.VariableType.RegularValueRefVariable);
+                var metadataInput = new VariableAssignment(variableName, OaBoolExpParser.VariableType.UnknownType);
                 
                 // Add values.
                 foreach (var variableValue in pair.Value.Suggestions)

@@ -13,7 +13,9 @@ namespace OaBoolExpParser
     {
         RegularValueRefVariable = 0,
 
-        ContextualFunctionRefVariable = 1
+        ContextualFunctionRefVariable = 1,
+        // Other names callers use for the members above.
+        UnknownType = RegularValueRefVariable
     }
 }
 

@@ -63,7 +63,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 			{
 				s_AdditionalContent = Name + " requires Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredVersion) +
 					" or later. The newest version found on this computer is " +
-					(foundVersion == DotNetFrameworkDetection.DotNetVersion.Unknown ?
+					(foundVersion == DotNetFrameworkDetection.DotNetVersion.None ?
 					"older than Microsoft .NET Framework 4.5. " : "Microsoft .NET Framework " + DotNetFrameworkDetection.GetDotNetFrameworkAsString(foundVersion) + ". ") +
 					"Please refer to the \"" + Name + " - Getting Started\" document on how to upgrade.";
 			}

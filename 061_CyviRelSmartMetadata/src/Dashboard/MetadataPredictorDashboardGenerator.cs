@@ -50,7 +50,7 @@ namespace CyviRel.SmartMetadata.Dashboard
 				statusDashboard.Contents.Add(
 					IntelligenceServiceDashboardGenerator.CreateWarningPanel(
 						$"{friendlyName} requires Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(requiredDotNetVersion)} or later. The newest version found on this computer is "
-						+ (installedDotNetVersion == DotNetFrameworkDetection.DotNetVersion.Unknown ? "older than Microsoft .NET Framework 4.5. " : $"Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetVersion)}. ")
+						+ (installedDotNetVersion == DotNetFrameworkDetection.DotNetVersion.NotFoundRequired ? "older than Microsoft .NET Framework 4.5. " : $"Microsoft .NET Framework {DotNetFrameworkDetection.GetDotNetFrameworkAsString(installedDotNetVersion)}. ")
 						+ "Please refer to the \"" + friendlyName + " - Getting Started\" document on how to upgrade."));
 			}
 
