@@ -22,6 +22,7 @@ namespace SolviVio.Configuration.AdminConfigurations
                 // that are present, not only the missing ones.
                 var capNames = Enum.GetValues(typeof(Capabilities))
                     .Cast<Capabilities>()
+                    .Distinct() // a capability with several names is listed once
                     .Where(c => capability.HasFlag(c))
                     .Select(c => Enum.GetName(typeof(Capabilities), c));
 
