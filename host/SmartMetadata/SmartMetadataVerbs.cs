@@ -71,13 +71,12 @@ namespace CyviRel.Host.SmartMetadata
 		{
 			var vault = ExtensibilityVerbs.Vault;
 			var valueList = vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = args[ 1 ], NamePlural = args[ 1 ], RealObjectType = false } } ).ObjectType.ID;
-			foreach( var item in args.Skip( 2 ) )
-				vault.ValueListItemOperations.AddValueListItem( valueList, new ValueListItem { Name = item } );
+			var items = args.Skip( 2 ).Select( item => vault.ValueListItemOperations.AddValueListItem( valueList, new ValueListItem { Name = item } ) ).ToList();
 			var admin = vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin
 			{
 				PropertyDef = new PropertyDef { ID = int.Parse( args[ 0 ] ), Name = args[ 1 ], DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = valueList }
 			} );
-			Console.WriteLine( $"property {admin.PropertyDef.ID}: {args[ 1 ]}, value list {valueList} with {args.Length - 2} items" );
+			Console.WriteLine( $"property {admin.PropertyDef.ID}: {args[ 1 ]}, value list {valueList} with items {string.Join( ", ", items.Select( i => i.ID + " " + i.Name ) )}" );
 		}
 
 		[Verb( "sm-match", "wait until the application's value-list sync has trained the matcher stand-in (the first run is due two minutes after the configuration is saved), then match a text: SECONDS TEXT" )]
@@ -139,7 +138,13 @@ namespace CyviRel.Host.SmartMetadata
 			var provider = providers[ args[ 0 ] ];
 			var result = provider.ExtractMetadata( ExtensibilityVerbs.Operation, new HostTextMetadataRequest( saved, string.Join( " ", args.Skip( 1 ) ) ) );
 			foreach( var suggestion in result.Suggestions )
-				Console.WriteLine( $"suggestion {suggestion.Type}: {( suggestion as TextValueMetadataSuggestion )?.DisplayValue ?? suggestion.ToString()} ({suggestion.Confidence:0.00})" );
+			{
+				// An item reference is shown as the value list item it points at.
+				var reference = ( suggestion as VaultReferenceMetadataSuggestion )?.ObjId;
+				var shown = reference == null ? ( suggestion as TextValueMetadataSuggestion )?.DisplayValue ?? suggestion.ToString()
+					: $"item {reference.Type}/{reference.ID} {vault.ValueListItemOperations.GetValueListItemByID( reference.Type, reference.ID ).Name}";
+				Console.WriteLine( $"suggestion {suggestion.Type}: {shown} ({suggestion.Confidence:0.00})" );
+			}
 			Console.WriteLine( $"{result.Suggestions.Count} suggestions" );
 		}
 

@@ -73,6 +73,14 @@ namespace SmartMetadata.Tests
 			return vault;
 		}
 
+		/// <summary>Adds the lookup property 1021 Customer on a new value list with the items.</summary>
+		static ValueListItem[] AddCustomers( Vault vault, params string[] names )
+		{
+			var valueList = vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = "Customer", NamePlural = "Customers", RealObjectType = false } } ).ObjectType.ID;
+			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1021, Name = "Customer", DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = valueList } } );
+			return names.Select( name => vault.ValueListItemOperations.AddValueListItem( valueList, new ValueListItem { Name = name } ) ).ToArray();
+		}
+
 		[Fact]
 		public void SavedDocumentGetsSuggestionFromTrainedModel()
 		{
@@ -98,16 +106,39 @@ namespace SmartMetadata.Tests
 		}
 
 		[Fact]
+		public void SavedDocumentGetsLookupSuggestionAsTheValueListItem()
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			using( var matcher = new MatcherServer( ApiKey, "/matcher" ) )
+			{
+				var vault = VaultWithSupplier();
+				var items = AddCustomers( vault, "Acme", "Globex" );
+				// The backend labels a lookup property's objects with the item's id.
+				predictor.Index( "Order of ACME Ltd for steel pipes", new Dictionary<int, string> { { 1021, items[ 0 ].ID.ToString() } } );
+				predictor.Index( "Globex Corporation invoice for software licences", new Dictionary<int, string> { { 1021, items[ 1 ].ID.ToString() } } );
+				var (application, context) = Load( vault, Guid.NewGuid() );
+				var operation = new HostOperationContext( vault );
+				var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
+				var provider = Configure( service, operation, predictor, ApiKey, true, matcher );
+				service.ExecuteExtensionMethod( operation, "main", "ActionTrainNowCmd__p1021_c0", "{}" );
+
+				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( Save( vault ), "software licences for Globex" ) );
+
+				var suggestion = Assert.IsType<VaultReferenceMetadataSuggestion>( Assert.Single( result.Suggestions ) );
+				Assert.Equal( items[ 1 ].ValueListID, suggestion.ObjId.Type );
+				Assert.Equal( items[ 1 ].ID, suggestion.ObjId.ID );
+				application.Uninitialize( operation, context );
+			}
+		}
+
+		[Fact]
 		public void TheValueListSyncTaskTrainsTheMatcherWithTheItemsOfMappedLookupProperties()
 		{
 			using( var predictor = new PredictorServer( ApiKey ) )
 			using( var matcher = new MatcherServer( ApiKey, "/matcher" ) )
 			{
 				var vault = VaultWithSupplier();
-				var valueList = vault.ValueListOperations.AddValueListAdmin( new ObjTypeAdmin { ObjectType = new ObjType { NameSingular = "Customer", NamePlural = "Customers", RealObjectType = false } } ).ObjectType.ID;
-				foreach( var item in new[] { "Acme", "Globex" } )
-					vault.ValueListItemOperations.AddValueListItem( valueList, new ValueListItem { Name = item } );
-				vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1021, Name = "Customer", DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = valueList } } );
+				var valueList = AddCustomers( vault, "Acme", "Globex" )[ 0 ].ValueListID;
 				var (application, context) = Load( vault, Guid.NewGuid() );
 				var operation = new HostOperationContext( vault );
 				Configure( application.Services.OfType<MetadataPredictorIntelligenceService>().Single(), operation, predictor, ApiKey, true, matcher );
