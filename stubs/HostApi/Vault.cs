@@ -711,27 +711,36 @@ namespace MFilesAPI
 
 		public virtual NamedValues GetNamedValues( MFNamedValueType namedValueType, string @namespace )
 		{
-			if( vault.namedValues.TryGetValue( Tuple.Create( namedValueType, @namespace ?? "" ), out var values ) )
-				return values.Clone();
-			return new NamedValues();
+			lock( vault.namedValues )  // the server's storage takes calls from several threads at once
+			{
+				if( vault.namedValues.TryGetValue( Tuple.Create( namedValueType, @namespace ?? "" ), out var values ) )
+					return values.Clone();
+				return new NamedValues();
+			}
 		}
 
 		/// <summary>Merges the given values into the namespace; other names there stay.</summary>
 		public virtual void SetNamedValues( MFNamedValueType namedValueType, string @namespace, NamedValues namedValues )
 		{
 			var key = Tuple.Create( namedValueType, @namespace ?? "" );
-			if( !vault.namedValues.TryGetValue( key, out var stored ) )
-				vault.namedValues[ key ] = stored = new NamedValues();
-			foreach( string name in namedValues.Names )
-				stored.set_Value( name, namedValues.get_Value( name ) );
+			lock( vault.namedValues )
+			{
+				if( !vault.namedValues.TryGetValue( key, out var stored ) )
+					vault.namedValues[ key ] = stored = new NamedValues();
+				foreach( string name in namedValues.Names )
+					stored.set_Value( name, namedValues.get_Value( name ) );
+			}
 		}
 
 		public virtual void RemoveNamedValues( MFNamedValueType namedValueType, string @namespace, Strings namedValueNames )
 		{
-			if( !vault.namedValues.TryGetValue( Tuple.Create( namedValueType, @namespace ?? "" ), out var stored ) )
-				return;
-			foreach( var name in namedValueNames )
-				stored.Remove( name );
+			lock( vault.namedValues )
+			{
+				if( !vault.namedValues.TryGetValue( Tuple.Create( namedValueType, @namespace ?? "" ), out var stored ) )
+					return;
+				foreach( var name in namedValueNames )
+					stored.Remove( name );
+			}
 		}
 	}
 
