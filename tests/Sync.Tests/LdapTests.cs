@@ -22,12 +22,13 @@ namespace Sync.Tests
 		const string Groups = "example.test\\ou=groups,ou=sync,dc=example,dc=test";
 		readonly ISynchronization provider = Server.Load( "CyviRel.Synchronization.LDAP" );
 
+		// Binds anonymously: after a bind with a password, Mono's LDAP client sends an unbind on Dispose, and its
+		// reader thread, ended by the server closing the connection, can null the thread that Dispose then aborts.
 		static SynchronizationStringDictionary Settings( params string[] more )
 		{
 			var settings = Server.Settings(
 				"LdapHost", "127.0.0.1", "LdapPort", Environment.GetEnvironmentVariable( "LDAP_PORT" ) ?? "3389",
-				"LdapDC", "dc=example,dc=test", "LdapAuthType", "1",
-				"LdapUserID", "cn=admin,dc=example,dc=test", "LdapPassword", EncryptorLib.Encryptor.Encrypt( "secret" ),
+				"LdapDC", "dc=example,dc=test", "LdapAuthType", "0",
 				"LdapGroupPropertyValue", "groupOfNames", "MaxLoginAttempts", "1" );
 			for( int i = 0; i < more.Length; i += 2 )
 				settings[ more[ i ] ] = more[ i + 1 ];
