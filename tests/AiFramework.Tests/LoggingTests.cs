@@ -50,23 +50,29 @@ namespace CyviRel.Tests.AiFramework
 			InstanceLoggerFactory.CreateLogger<LoggingTests>( "alpha" ).Info( $"indexed 3 objects" );
 			InstanceLoggerFactory.CreateLogger<LoggingTests>( "beta" ).Info( $"beta is not shown" );
 			InstanceLoggerFactory.CreateLogger<LoggingTests>( "alpha" ).Debug( $"below the minimum level" );
+			// The prefixed message also stands in the logger's name.
+			InstanceLoggerFactory.CreateLogger<alphaReport>( "alpha" ).Info( $"Report" );
 			NLog.LogManager.Flush();
 
 			// The targets are written from a background writer.
 			var dashboard = (FilteredMemoryTarget)configuration.DashboardTargetConfiguration.AsNLogTarget();
 			var file = Path.Combine( folder, "alpha", "current.log" );
-			for( var i = 0; i < 50 && ( !dashboard.Logs.Any() || !File.Exists( file ) ); i++ )
+			for( var i = 0; i < 50 && ( dashboard.Logs.Count() < 2 || !File.Exists( file ) ); i++ )
 				System.Threading.Thread.Sleep( 100 );
 			NLog.LogManager.Flush();
-			var entry = Assert.Single( dashboard.GetDashboardLogs() );
-			Assert.Equal( "indexed 3 objects", entry.Message );
-			Assert.Equal( NLog.LogLevel.Info, entry.Level );
+			var entries = dashboard.GetDashboardLogs();
+			Assert.Equal( new[] { "Report", "indexed 3 objects" }, entries.Select( e => e.Message ) );
+			Assert.Equal( typeof( alphaReport ).FullName, entries[ 0 ].Class );
+			Assert.Equal( NLog.LogLevel.Info, entries[ 1 ].Level );
 
 			Assert.True( File.Exists( file ), string.Join( ", ", Directory.GetFiles( folder, "*", SearchOption.AllDirectories ) ) );
 			var text = File.ReadAllText( file );
 			Assert.Contains( "indexed 3 objects", text );
 			Assert.DoesNotContain( "beta", text );
 			Assert.DoesNotContain( "alphaindexed", text );
+			Assert.Contains( typeof( alphaReport ).FullName + "\t\tInfo:\tReport", text );
 		}
+
+		class alphaReport { }
 	}
 }

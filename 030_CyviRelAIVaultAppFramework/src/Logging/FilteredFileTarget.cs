@@ -86,10 +86,8 @@ namespace CyviRel.AIVaultAppFramework.Logging
         /// <inheritdoc/>
         protected override void RenderFormattedMessage(LogEventInfo logEvent, StringBuilder target)
         {
-            // Renders the layout directly and strips the prefix the message begins with.
-            Layout.Render(logEvent, target);
-            var at = target.ToString().IndexOf(logEvent.FormattedMessage, StringComparison.Ordinal);
-            if (at >= 0) target.Remove(at, FilterString.Length);
+            // Renders the layout directly, from a message without the prefix it begins with.
+            Layout.Render(logEvent.WithoutPrefix(FilterString), target);
         }
     }
 }

@@ -87,11 +87,8 @@ namespace CyviRel.AIVaultAppFramework.Logging
         {
             if (string.IsNullOrEmpty(FilterString) || !logEvent.Message.StartsWith(FilterString)) return;
 
-            string log = Layout.Render(logEvent);
-
             // Only the prefix the message begins with is removed.
-            var at = log.IndexOf(logEvent.FormattedMessage, StringComparison.Ordinal);
-            if (_removeFilterString && at >= 0) log = log.Remove(at, FilterString.Length);
+            string log = Layout.Render(_removeFilterString ? logEvent.WithoutPrefix(FilterString) : logEvent);
 
             // A limit of 0 means unlimited. At the limit the oldest entry is dropped, e.g. with 50
             // stored the 51st write removes the first.

@@ -48,5 +48,19 @@ namespace CyviRel.AIVaultAppFramework.Logging
                 messages[i] = FormattableStringFactory.Create("{0}", newMessage);
             }
         }
+
+        /// <summary>
+        /// A copy of the event whose message lacks the leading prefix, for a layout to render; the
+        /// event itself is shared with the other targets and stays as it is.
+        /// </summary>
+        internal static NLog.LogEventInfo WithoutPrefix(this NLog.LogEventInfo logEvent, string prefix)
+        {
+            var copy = new NLog.LogEventInfo(logEvent.Level, logEvent.LoggerName, logEvent.FormatProvider,
+                logEvent.FormattedMessage.Substring(prefix.Length), null, logEvent.Exception) { TimeStamp = logEvent.TimeStamp };
+            if (logEvent.HasProperties) foreach (var p in logEvent.Properties) copy.Properties[p.Key] = p.Value;
+            if (logEvent.HasStackTrace) copy.SetStackTrace(logEvent.StackTrace, logEvent.UserStackFrameNumber);
+            copy.SetCallerInfo(logEvent.CallerClassName, logEvent.CallerMemberName, logEvent.CallerFilePath, logEvent.CallerLineNumber);
+            return copy;
+        }
     }
 }
