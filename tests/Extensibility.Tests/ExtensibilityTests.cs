@@ -257,6 +257,8 @@ namespace Extensibility.Tests
 			var logging = this.context.Guid.ToString( "N" ) + ".Diagnostics.Logging";
 
 			Call( service, this.Operation, "SaveConfiguration", logging, Text( new { Enabled = true } ) );
+			// A save without "text" is refused and leaves the settings as they are.
+			Assert.Throws<KeyNotFoundException>( () => Call( service, this.Operation, "SaveConfiguration", logging, new { txt = "{\"Enabled\":false}" } ) );
 
 			Assert.True( (bool)JObject.Parse( Call( service, this.Operation, "GetConfiguration", logging ) )[ "Enabled" ] );
 		}

@@ -66,7 +66,10 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
             var inputs = string.IsNullOrEmpty(input) ? new Dictionary<string, object>()
                 : JsonConvert.DeserializeObject<Dictionary<string, object>>(input) ?? new Dictionary<string, object>();
             var context = new ExtensionMethodExConfigurationRequestContext(operationContext, this.Application.ApplicationContext, inputs);
-            return this.ProcessRequest(context, instance, method, inputs.TryGetValue("text", out var text) ? text as string : input);
+            // Only the request's "text" is passed on; a save without it throws KeyNotFoundException,
+            // as the service instances' save does.
+            var text = method == nameof(BuiltInDomainCommand.SaveConfiguration) ? inputs["text"] : inputs.TryGetValue("text", out var value) ? value : null;
+            return this.ProcessRequest(context, instance, method, text as string);
         }
     }
 }
