@@ -292,7 +292,7 @@ namespace GraphMailStandIn
 		private static HttpResponseMessage Attachments( StoredMessage message, HttpMethod method, string[] s, Dictionary<string, string> query )
 		{
 			var parts = message.Mime.Attachments.ToList();
-			string IdOf( MimeEntity part ) => message.Id + "-att-" + ( part.ContentId ?? ( part.ContentId = MimeUtils.GenerateMessageId() ) );
+			string IdOf( MimeEntity part ) => AttachmentId( message, part );
 			if( s.Length == 3 && method == HttpMethod.Get )
 				return Page( parts.Select( p => new Dictionary<string, object> { { "id", IdOf( p ) }, { "name", ( p as MimePart )?.FileName } } ), query, "id" );
 			if( s.Length == 4 && method == HttpMethod.Delete )
@@ -303,7 +303,30 @@ namespace GraphMailStandIn
 				Remove( message.Mime.Body, part );
 				return new HttpResponseMessage( HttpStatusCode.NoContent );
 			}
+			if( s.Length == 4 && method == HttpMethod.Get )
+			{
+				var file = FileAttachments( message ).FirstOrDefault( a => (string)a[ "id" ] == s[ 3 ] );
+				return file == null ? Error( HttpStatusCode.NotFound, "ErrorItemNotFound" ) : Json( file );
+			}
 			return Error( HttpStatusCode.BadRequest, "BadRequest" );
+		}
+
+		private static string AttachmentId( StoredMessage message, MimeEntity part ) => message.Id + "-att-" + ( part.ContentId ?? ( part.ContentId = MimeUtils.GenerateMessageId() ) );
+
+		/// <summary>The file attachments of a message (its MIME attachments that are not mails), with their decoded content, as Graph's fileAttachment.</summary>
+		private static List<Dictionary<string, object>> FileAttachments( StoredMessage message )
+		{
+			return message.Mime.Attachments.OfType<MimePart>().Select( p =>
+			{
+				var content = new MemoryStream();
+				p.Content.DecodeTo( content );
+				return new Dictionary<string, object>
+				{
+					{ "@odata.type", "#microsoft.graph.fileAttachment" }, { "id", AttachmentId( message, p ) },
+					{ "name", p.FileName }, { "contentType", p.ContentType.MimeType }, { "size", content.Length },
+					{ "isInline", p.ContentDisposition?.Disposition == ContentDisposition.Inline }, { "contentBytes", Convert.ToBase64String( content.ToArray() ) }
+				};
+			} ).ToList();
 		}
 
 		private static bool Remove( MimeEntity entity, MimeEntity part )
@@ -377,11 +400,13 @@ namespace GraphMailStandIn
 				{ "ccRecipients", m.Mime.Cc.Mailboxes.Select( Address ).ToList() }, { "bccRecipients", m.Mime.Bcc.Mailboxes.Select( Address ).ToList() },
 				{ "categories", m.Categories.ToList() }
 			};
-			// $expand=singleValueExtendedProperties($filter=id eq '...') adds the extended properties the filter names.
+			// $expand=singleValueExtendedProperties($filter=id eq '...') adds the extended properties the filter names; $expand=attachments adds the file attachments.
 			var expand = query != null && query.TryGetValue( "$expand", out var e ) ? System.Text.RegularExpressions.Regex.Match( e, @"singleValueExtendedProperties\(\$filter=id eq '((?:[^']|'')*)'\)" ) : null;
 			if( expand != null && expand.Success )
 				json[ "singleValueExtendedProperties" ] = m.ExtendedProperties.Where( p => string.Equals( p.Key, expand.Groups[ 1 ].Value.Replace( "''", "'" ), StringComparison.OrdinalIgnoreCase ) )
 					.Select( p => new Dictionary<string, string> { { "id", p.Key }, { "value", p.Value } } ).ToList();
+			if( query != null && query.TryGetValue( "$expand", out var expanded ) && System.Text.RegularExpressions.Regex.IsMatch( expanded, @"(^|,)attachments\b" ) )
+				json[ "attachments" ] = FileAttachments( m );
 			return json;
 		}
 
