@@ -2,7 +2,6 @@ extern alias graphv4;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using Azure.Core;
@@ -56,8 +55,9 @@ namespace Outlook.Tests
 			server = new VafServer( vault );
 			server.Load( HostedOutlookApplication.Create() );
 			Admin( "SaveConfiguration", @"{""tenantId"":""contoso-tenant"",""organizationEmailHosts"":[""contoso.example""]}" );
-			// The application's Graph client, as its client factory makes it, on the in-memory Graph.
-			graph = new GraphServiceClient( new HttpClient( new ExchangeOnlineHandler() ),
+			// The application's Graph client as its client factory makes it, with the Graph middleware the
+			// factory sets up; only the final handler differs: the in-memory Graph instead of the Windows one.
+			graph = new GraphServiceClient( GraphClientFactory.Create( finalHandler: new ExchangeOnlineHandler() ),
 				DelegatedTokenCredential.Create( ( context, cancel ) => new AccessToken( "app-token", DateTimeOffset.UtcNow.AddHours( 1 ) ) ), new[] { "https://graph.microsoft.com/.default" } );
 			typeof( OutlookApplication ).GetField( "graphClient", BindingFlags.NonPublic | BindingFlags.Instance ).SetValue( server.Application, graph );
 			mailbox = ExchangeOnline.AddMailbox( user );
@@ -72,9 +72,11 @@ namespace Outlook.Tests
 		[Fact]
 		public void MessageSaving_SavesTheMessageOfAFolderRuleAsAnEmailDocument()
 		{
-			var message = mailbox.Deliver( "Inbox", Mail( "m1@contoso.example", "Quarterly report" ) );
+			var mail = Mail( "m1@contoso.example", "Quarterly report" );
+			mail.Body = new MimeKit.BodyBuilder { TextBody = "See the offer.", Attachments = { { "angebot-7.pdf", System.Text.Encoding.ASCII.GetBytes( "%PDF-1.4 offer 7" ) } } }.ToMessageBody();
+			var message = mailbox.Deliver( "Inbox", mail );
 			var ruleId = Guid.NewGuid().ToString();
-			NamedValueStorageHelper.AddNewFolderRule( new StoredRuleDefinition( new JsonPropertyValue[ 0 ], emailClass, false, Guid.NewGuid().ToString(), Vault.SessionInfo.UserID ),
+			NamedValueStorageHelper.AddNewFolderRule( new StoredRuleDefinition( new JsonPropertyValue[ 0 ], emailClass, true, Guid.NewGuid().ToString(), Vault.SessionInfo.UserID ),
 				ruleId, user, Vault.NamedValueStorageOperations );
 
 			Assert.Equal( MFTaskState.MFTaskStateCompleted, Process( OutlookApplication.MessageSavingQueueId, OutlookApplication.MessageSavingTaskType,
@@ -85,6 +87,10 @@ namespace Outlook.Tests
 			Assert.Equal( emailClass, saved.Properties.SearchForProperty( 100 ).Value.GetLookupID() );
 			Assert.Equal( "anna@contoso.example", saved.Properties.SearchForProperty( 114 ).Value.DisplayValue );
 			Assert.Equal( "eml", saved.VersionData.Files[ 1 ].Extension );
+			Assert.Equal( ( "angebot-7", "pdf" ), ( saved.VersionData.Files[ 2 ].Title, saved.VersionData.Files[ 2 ].Extension ) );
+			var path = System.IO.Path.GetTempFileName();
+			Vault.ObjectFileOperations.DownloadFile( saved.VersionData.Files[ 2 ].ID, saved.VersionData.Files[ 2 ].Version, path );
+			Assert.Equal( "%PDF-1.4 offer 7", System.IO.File.ReadAllText( path ) );
 		}
 
 		[Fact]
