@@ -25,10 +25,10 @@ namespace CyviRel.Host.SmartMetadata
 		public LanguageDetectionResult DetectLanguage() => new LanguageDetectionResult( "en", 1 );
 	}
 
-	/// <summary>The metadata request the server hands to a provider for a saved object with its text file.</summary>
+	/// <summary>The metadata request the server hands to a provider for a saved object with its text file, with a copy of its properties.</summary>
 	public class HostTextMetadataRequest : MetadataRequest
 	{
 		public HostTextMetadataRequest( ObjectVersionAndProperties target, string text )
-			: base( target.Properties, new FileContentSourceCollection { new HostTextFileContent( text ) }, target.ObjVer.Type, target.ObjVer, "" ) { }
+			: base( target.Properties.Clone(), new FileContentSourceCollection { new HostTextFileContent( text ) }, target.ObjVer.Type, target.ObjVer, "" ) { }
 	}
 }
