@@ -136,10 +136,29 @@ namespace CyviRel.Host.Extensibility
 		public void InstallApplicationExtensionSetterByAlias<T>( string alias, string configuration, Action<T> setter ) where T : class
 		{
 			this.Messages.Add( "extension setter installed: " + alias );
-			// The server hands the setter the extension installed under the alias, if any.
-			foreach( var service in this.ExtensionServices )
-				foreach( var info in service.GetExtensionInfos( typeof( T ).Name ).Where( i => i.Alias == alias ) )
-					setter( service.GetExtension( typeof( T ).Name, info.InstanceId, configuration ) as T );
+			// The server keeps the setter and hands it the extension installed under the alias, if any, now and whenever that changes.
+			Action hand = () =>
+			{
+				foreach( var service in this.ExtensionServices )
+					foreach( var info in service.GetExtensionInfos( typeof( T ).Name ).Where( i => i.Alias == alias ) )
+						setter( service.GetExtension( typeof( T ).Name, info.InstanceId, configuration ) as T );
+			};
+			lock( this.setters )
+				this.setters.Add( hand );
+			hand();
+		}
+
+		/// <summary>The setters installed by alias.</summary>
+		private readonly List<Action> setters = new List<Action>();
+
+		/// <summary>An extension service saved a configuration and its provider was constructed: the server hands each setter its current extension again.</summary>
+		public void ExtensionConfigurationSaved()
+		{
+			Action[] hands;
+			lock( this.setters )
+				hands = this.setters.ToArray();
+			foreach( var hand in hands )
+				hand();
 		}
 
 		/// <summary>The services of other installed applications that offer application extensions.</summary>

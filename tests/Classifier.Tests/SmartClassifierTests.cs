@@ -303,7 +303,8 @@ namespace Classifier.Tests
 		[Fact]
 		public void SmartMetadataSuggestsTheClassifiersClassForAnUnclassifiedDocument()
 		{
-			this.Provider();
+			// The classifier leaves invoices out until it is configured again below.
+			this.Provider( ignored: "Invoice" );
 			var vault = this.vault.Vault;
 			var operation = new HostOperationContext( vault );
 			vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { ID = 1020, Name = "Supplier", DataType = MFDataType.MFDatatypeText } } );
@@ -335,9 +336,16 @@ namespace Classifier.Tests
 				props.Add( -1, title );
 				var document = vault.ObjectOperations.CreateNewObjectEx( (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, props, null, true, true );
 
-				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( document, "Invoice 2045: the total amount due for payment to our bank account, reference 7781." ) );
+				const string invoice = "Invoice 2045: the total amount due for payment to our bank account, reference 7781.";
+				var before = provider.ExtractMetadata( operation, new HostTextMetadataRequest( document, invoice ) );
+				this.Provider();
+				context.ExtensionConfigurationSaved();
+				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( document, invoice ) );
 
+				Assert.DoesNotContain( before.Suggestions.OfType<VaultReferenceMetadataSuggestion>(), s => s.ObjId.Type == (int)MFBuiltInValueList.MFBuiltInValueListClasses );
 				Assert.Contains( result.Suggestions.OfType<VaultReferenceMetadataSuggestion>(), s => s.ObjId.Type == (int)MFBuiltInValueList.MFBuiltInValueListClasses && s.ObjId.ID == this.vault.Invoice );
+				// The suggestion leaves the stored document its class.
+				Assert.NotNull( vault.ObjectOperations.GetObjectVersionAndProperties( document.ObjVer ).Properties.SearchForPropertyEx( (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, true ) );
 				application.Uninitialize( operation, context );
 			}
 		}
