@@ -135,7 +135,8 @@ namespace CyviRel.Host.NetworkFolder
 		[Verb( "nf-upload", "write new text to a checked-out file: ID TEXT" )]
 		static void Upload( string[] args )
 		{
-			var text = Program.Rest.Substring( Program.Rest.IndexOf( args[ 0 ], StringComparison.Ordinal ) + args[ 0 ].Length ).Trim();
+			// The text follows the identity as typed, quoted or not.
+			var text = System.Text.RegularExpressions.Regex.Replace( Program.Rest, "^(\"[^\"]*\"|[^\\s\"])+", "" ).Trim();
 			var version = session.UploadFile( Current( args[ 0 ] ), new FileVersionIdentity( args[ 0 ] ), new MemoryStream( Encoding.UTF8.GetBytes( text ) ) );
 			Console.WriteLine( $"uploaded {args[ 0 ]}: new version {version.VersionId}" );
 		}
