@@ -6,6 +6,7 @@ using CyviRel.Extensibility.Applications;
 using CyviRel.SemanticIndexing;
 using CyviRel.ServerBackends.Client.Http;
 using CyviRel.ServerBackends.Llm.Client;
+using SubscriptionClient;
 using System.Collections.Generic;
 
 namespace CyviRel.Aino
@@ -52,11 +53,12 @@ namespace CyviRel.Aino
             this.ServiceMonitor = new ServiceMonitor(this.LlmClient, vault, this.DashboardData, resolved, false);
             this.ServiceMonitor.Start(this.StopToken);
 
-            // The subscription service's client library is not at hand, so no quota client is
-            // given: the quota gate lets every request through and the statistics come from the
-            // language-model service.
-            var quotaGate = new QuotaGate(this.Configuration.UseNewRateLimiting, null, null, vaultGuid);
-            var rateLimitRouter = new RateLimitRouter(this.Configuration.UseNewRateLimiting, null, this.LlmClient, null, vaultGuid);
+            // The quota gate and the statistics ask the subscription service about the subscription
+            // of the server's licence and this vault.
+            var quotaClient = new QuotaClient();
+            var subscriptionId = SubscriptionResolution.Resolve(new SubscriptionResolver(), this.ServerLicense?.SerialNumber, vaultGuid, this.StopToken);
+            var quotaGate = new QuotaGate(this.Configuration.UseNewRateLimiting, quotaClient, subscriptionId, vaultGuid);
+            var rateLimitRouter = new RateLimitRouter(this.Configuration.UseNewRateLimiting, quotaClient, this.LlmClient, subscriptionId, vaultGuid);
             this.ExtensionMethods = new AinoVaultExtensionMethods(this.LlmClient, this.Configuration, this.DashboardData, quotaGate, rateLimitRouter, vault);
         }
     }

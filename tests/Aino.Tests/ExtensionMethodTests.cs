@@ -19,7 +19,7 @@ using MFilesAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolviVio.Configuration;
-using SubscriptionService.Contracts.Enums;
+using SubscriptionClient;
 using Xunit;
 using VaultConversationOperations = CyviRel.Aino.Helpers.VaultConversationOperations;
 
@@ -35,11 +35,13 @@ namespace Aino.Tests
 		private readonly ToolArgumentLlmServer llm = new ToolArgumentLlmServer(Key);
 		private readonly FilteredSemanticIndexServer index = new FilteredSemanticIndexServer(Key);
 		private readonly Vault vault = HostVault.Create();
-		private readonly QuotaTests.QuotaService quota = new QuotaTests.QuotaService();
+		private readonly SubscriptionResolver subscriptions = new SubscriptionResolver();
+		private readonly QuotaClient quota = new QuotaClient();
+		private readonly string vaultGuid = Guid.NewGuid().ToString();
 		private readonly AinoConfiguration configuration = new AinoConfiguration();
 		private readonly AinoLlmClient client;
 		private readonly AinoDashboardData dashboard;
-		private readonly AinoVaultExtensionMethods methods;
+		private AinoVaultExtensionMethods methods;
 
 		public ExtensionMethodTests()
 		{
@@ -49,9 +51,25 @@ namespace Aino.Tests
 				"vault",
 				configuration);
 			dashboard = new AinoDashboardData(vault, "CyviRel.Aino");
-			string vaultGuid = Guid.NewGuid().ToString();
-			methods = new AinoVaultExtensionMethods(client, configuration, dashboard,
-				new QuotaGate(true, quota, "sub-1", vaultGuid), new RateLimitRouter(false, null, client, "sub-1", vaultGuid), vault);
+		}
+
+		/// <summary>The methods, made on first use as CreateServices makes them: the vault's subscription is resolved then.</summary>
+		private AinoVaultExtensionMethods Methods()
+		{
+			if (methods == null)
+			{
+				string subscriptionId = SubscriptionResolution.Resolve(subscriptions, vault.GetServerLicenseStatus().SerialNumber, vaultGuid, CancellationToken.None);
+				methods = new AinoVaultExtensionMethods(client, configuration, dashboard,
+					new QuotaGate(configuration.UseNewRateLimiting, quota, subscriptionId, vaultGuid), new RateLimitRouter(configuration.UseNewRateLimiting, quota, client, subscriptionId, vaultGuid), vault);
+			}
+			return methods;
+		}
+
+		/// <summary>The test's own call: the vault's subscription includes the assistant (the stand-ins answer unpaid otherwise).</summary>
+		private void Entitle()
+		{
+			subscriptions.Add(vault.GetServerLicenseStatus().SerialNumber, vaultGuid, "sub-1");
+			quota.Entitle("sub-1", QuotaGate.AinoFeatureId, 1000);
 		}
 
 		public void Dispose()
@@ -65,11 +83,11 @@ namespace Aino.Tests
 		private JToken Call(string method, params object[] arguments)
 		{
 			var operation = new HostOperationContext(vault);
-			Assert.True(methods.CheckExtensionMethodAccess(operation, "", method));
+			Assert.True(Methods().CheckExtensionMethodAccess(operation, "", method));
 			var input = new JObject();
 			for (int i = 0; i < arguments.Length; i++)
 				input[i.ToString()] = arguments[i] == null ? null : JToken.FromObject(arguments[i]);
-			string output = methods.ExecuteExtensionMethod(operation, "", method, input.ToString());
+			string output = Methods().ExecuteExtensionMethod(operation, "", method, input.ToString());
 			return output == "" ? null : JToken.Parse(output);
 		}
 
@@ -100,18 +118,20 @@ namespace Aino.Tests
 		[Fact]
 		public void SummarizeAnswersWithTheSummaryOfTheObjectsFileCountsTheRequestAndReportsTheUsage()
 		{
+			Entitle();
 			var document = Document("Minutes", "The budget was approved. The roof will be repaired. Lunch was served.");
 
 			var response = Call(AinoVaultExtensionMethods.Summarize, document, new SummarizeData { SummaryLength = "Short" });
 
 			Assert.Equal("The budget was approved.", (string)response["summary"]);
 			Assert.Equal(AinoRequestType.Summarize, dashboard.EventsToDisplay.Single().RequestType);
-			Assert.True(SpinWait.SpinUntil(() => quota.Reports.Count == 1, 5000));
+			Assert.True((long)Call(AinoVaultExtensionMethods.GetStats)["used"] > 0);
 		}
 
 		[Fact]
 		public void TranslateAnswersWithTheTranslationOfTheTextTheClientSends()
 		{
+			Entitle();
 			var document = Document("Letter", "Dear customer.");
 
 			var response = Call(AinoVaultExtensionMethods.Translate, document, new TranslateData { SourceText = "Payment is due in May.", TargetLanguage = "fi" });
@@ -123,6 +143,7 @@ namespace Aino.Tests
 		[Fact]
 		public void AskAnswersAQuestionAboutTheObjectAndRefusesAnEmptyQuestion()
 		{
+			Entitle();
 			var document = Document("Invoice", "The total is 500 euros. Payment is due in May.");
 
 			Assert.Equal("Payment is due in May.", (string)Call(AinoVaultExtensionMethods.Ask, document, new AskData { Query = "When is payment due?" })["answer"]);
@@ -132,6 +153,7 @@ namespace Aino.Tests
 		[Fact]
 		public void ExtractSuggestsValuesOnlyForThePropertiesTheClientMarks()
 		{
+			Entitle();
 			int customer = Property("Customer", MFDataType.MFDatatypeText);
 			int amount = Property("Amount", MFDataType.MFDatatypeText);
 			var document = Document("Invoice", "Customer: Globex\nAmount: 500");
@@ -146,6 +168,7 @@ namespace Aino.Tests
 		[Fact]
 		public void RankOrdersThePropertiesTheUserMayEditByTheTextOfTheObject()
 		{
+			Entitle();
 			Property("Project", MFDataType.MFDatatypeText);
 			int customer = Property("Customer", MFDataType.MFDatatypeText);
 			var document = Document("Invoice", "Invoice to the customer Globex.");
@@ -190,6 +213,7 @@ namespace Aino.Tests
 		[Fact]
 		public void ChatAnswersTheTurnFromTheVaultSearchInTheTurnsContext()
 		{
+			Entitle();
 			string user = "u" + vault.SessionInfo.UserID;
 			index.AddDocument("vault", new JObject { ["Id"] = "0-1", ["object_id"] = "1", ["object_type"] = "0", ["Title"] = "Service contract", ["Content"] = "The service contract with ACME runs until May.", ["acl"] = new JArray(user) });
 			index.AddDocument("vault", new JObject { ["Id"] = "0-3", ["object_id"] = "3", ["object_type"] = "0", ["Title"] = "Cleaning contract", ["Content"] = "The cleaning contract with Initech runs until July.", ["acl"] = new JArray(user) });
@@ -265,25 +289,26 @@ namespace Aino.Tests
 		}
 
 		[Fact]
-		public void GetStatsAnswersWithTheUsageOfTheLanguageModelService()
+		public void GetStatsAnswersWithTheUsageTheSubscriptionServiceCounted()
 		{
-			Call(AinoVaultExtensionMethods.Ask, Document("Invoice", "Payment is due in May."), new AskData { Query = "When is payment due?" });
+			Entitle();
+			var answer = Call(AinoVaultExtensionMethods.Ask, Document("Invoice", "Payment is due in May."), new AskData { Query = "When is payment due?" });
 
 			var stats = Call(AinoVaultExtensionMethods.GetStats);
 
-			Assert.Equal(1, (int)stats["CurrentInquiryCount"]);
-			Assert.Equal(1000, (int)stats["MaxInquiryCount"]);
+			Assert.Equal((long)answer["PromptTokens"] + (long)answer["CompletionTokens"], (long)stats["used"]);
+			Assert.Equal(1000, (long)stats["limit"]);
+			Assert.Equal("Allowed", (string)stats["status"]);
 		}
 
 		[Fact]
-		public void AVaultWhoseSubscriptionLacksTheAssistantGetsNoAnswer()
+		public void AVaultWithNoSubscriptionThatIncludesTheAssistantGetsNoAnswer()
 		{
-			quota.Status = QuotaStatus.NotEntitled;
-
 			var response = Call(AinoVaultExtensionMethods.Ask, Document("Invoice", "Payment is due in May."), new AskData { Query = "When is payment due?" });
 
 			Assert.Equal(ErrorCode.RateLimit, (ErrorCode)(int)response["ErrorCode"]);
 			Assert.Equal(0, (int)JObject.Parse(JsonConvert.SerializeObject(client.GetStatsAsync("1", default).Result))["CurrentInquiryCount"]);
+			Assert.Equal("NotEntitled", (string)Call(AinoVaultExtensionMethods.GetStats)["status"]);
 		}
 
 		[Fact]
@@ -292,7 +317,7 @@ namespace Aino.Tests
 			var group = vault.UserGroupOperations.AddUserGroupAdmin(new UserGroupAdmin { UserGroup = new UserGroup { Name = "Assistant users" } }).UserGroup;
 			configuration.UserGroupData = new MFIdentifier(group.ID);
 
-			Assert.False(methods.CheckExtensionMethodAccess(new HostOperationContext(vault), "", AinoVaultExtensionMethods.Ask));
+			Assert.False(Methods().CheckExtensionMethodAccess(new HostOperationContext(vault), "", AinoVaultExtensionMethods.Ask));
 		}
 	}
 }
