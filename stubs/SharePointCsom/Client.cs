@@ -70,16 +70,25 @@ namespace Microsoft.SharePoint.Client
 
 	public class ClientContext : ClientRuntimeContext
 	{
+		readonly Web web;
+		readonly Site site;
+
 		public ClientContext( string webFullUrl ) : base( webFullUrl )
 		{
-			this.Site = Tenant.FindSite( webFullUrl ) ?? throw new WebException( "The remote name could not be resolved: " + webFullUrl );
-			this.Web = this.Site.FindWeb( new Uri( webFullUrl ).AbsolutePath ) ?? this.Site.RootWeb;
+			this.site = Tenant.FindSite( webFullUrl ) ?? throw new WebException( "The remote name could not be resolved: " + webFullUrl );
+			this.web = this.site.FindWeb( new Uri( webFullUrl ).AbsolutePath ) ?? this.site.RootWeb;
 		}
 
 		public ClientContext( Uri webFullUrl ) : this( webFullUrl.AbsoluteUri ) { }
 
-		public Web Web { get; }
-		public Site Site { get; }
+		/// <summary>The context that this thread's calls go through: the one whose web or site it took last, or whose query it runs.</summary>
+		[ThreadStatic] internal static ClientContext Current;
+
+		/// <summary>Whom the server takes this context's calls to come from: the user its last query signed in.</summary>
+		internal string Login { get; private set; }
+
+		public Web Web { get { Current = this; return this.web; } }
+		public Site Site { get { Current = this; return this.site; } }
 
 		/// <summary>Signs the query's sender in: the credentials must name a user of the site with the right password, who then becomes the current user.</summary>
 		internal void SignIn()
@@ -89,7 +98,7 @@ namespace Microsoft.SharePoint.Client
 			var user = this.Site.Principals.OfType<User>().FirstOrDefault( u => u.LoginName.Split( '|' ).Last().Equals( credentials.UserName, StringComparison.OrdinalIgnoreCase ) );
 			if( user?.Password == null || user.Password != credentials.GetCredential( null, null ).Password )
 				throw new IdcrlException( "The sign-in name or password does not match one in the Microsoft account system." );
-			this.Site.CurrentLogin = user.LoginName;
+			this.Login = user.LoginName;
 		}
 	}
 
@@ -287,6 +296,6 @@ namespace Microsoft.SharePoint.Client
 		}
 
 		public BasePermissions EffectiveBasePermissions =>
-			this.GetUserEffectivePermissions( ( this.Context as ClientContext )?.Site.CurrentLogin ?? "" ).Value;
+			this.GetUserEffectivePermissions( ClientContext.Current?.Login ?? "" ).Value;
 	}
 }

@@ -200,7 +200,6 @@ namespace Microsoft.SharePoint.Client
 				this.ServerRelativeUrl = "/";
 			this.RootWeb = new Web( this, null, this.ServerRelativeUrl, title );
 			this.Owner = owner;
-			this.CurrentLogin = owner.LoginName;
 			this.AddUser( owner );
 			owner.IsSiteAdmin = true;
 			var full = new RoleDefinition( "Full Control", RoleType.Administrator, PermissionKind.FullMask );
@@ -218,9 +217,6 @@ namespace Microsoft.SharePoint.Client
 		public User Owner { get; }
 		public RecycleBinItemCollection RecycleBin { get; } = new RecycleBinItemCollection();
 		internal List<Principal> Principals { get; } = new List<Principal>();
-
-		/// <summary>Whom the server takes the calls of the site's contexts to come from.</summary>
-		public string CurrentLogin { get; set; }
 
 		public User AddUser( User user )
 		{
@@ -328,7 +324,7 @@ namespace Microsoft.SharePoint.Client
 			var granted = this.EffectiveBasePermissions;
 			return new ClientResult<bool>( Enum.GetValues( typeof( PermissionKind ) ).Cast<PermissionKind>().Where( k => permissionMask.Has( k ) && k != PermissionKind.FullMask ).All( granted.Has ) );
 		}
-		public User CurrentUser => this.Site.Principals.OfType<User>().First( u => u.LoginName == this.Site.CurrentLogin );
+		public User CurrentUser => this.Site.Principals.OfType<User>().FirstOrDefault( u => u.LoginName == ClientContext.Current?.Login );
 		public GroupCollection SiteGroups => new GroupCollection( this.Site.Principals.OfType<Group>() );
 		public UserCollection SiteUsers => new UserCollection( this.Site.Principals.OfType<User>() );
 
@@ -513,9 +509,10 @@ namespace Microsoft.SharePoint.Client
 		}
 
 		/// <summary>Adds a file with its first version.</summary>
-		public File AddFile( string name, byte[] content )
+		public File AddFile( string name, byte[] content ) => this.AddFile( new File( this, name ), content );
+
+		internal File AddFile( File file, byte[] content )
 		{
-			var file = new File( this, name );
 			this.Files.Items.Add( file );
 			file.Versions.Add( content );
 			file.Touch( ChangeType.Add );
@@ -539,18 +536,24 @@ namespace Microsoft.SharePoint.Client
 	{
 		internal Folder Owner;
 
+		/// <summary>Queues the file's creation, or its overwrite, until the context's ExecuteQuery.</summary>
 		public File Add( FileCreationInformation parameters )
 		{
 			var name = parameters.Url.Substring( parameters.Url.LastIndexOf( '/' ) + 1 );
 			var file = this.Items.FirstOrDefault( f => f.Name.Equals( name, StringComparison.OrdinalIgnoreCase ) );
 			var bytes = parameters.Content ?? ReadAll( parameters.ContentStream );
 			var folder = this.Owner;
-			if( file == null )
-				return folder.AddFile( name, bytes );
-			if( !parameters.Overwrite )
-				throw new ServerException( "A file with the name " + parameters.Url + " already exists.", "Microsoft.SharePoint.SPException" );
-			file.Write( bytes );
-			return file;
+			var added = file ?? new File( folder, name );
+			( ClientContext.Current ?? throw new InvalidOperationException( "The object is not associated with a client context." ) ).Queue( () =>
+			{
+				if( file == null )
+					folder.AddFile( added, bytes );
+				else if( !parameters.Overwrite )
+					throw new ServerException( "A file with the name " + parameters.Url + " already exists.", "Microsoft.SharePoint.SPException" );
+				else
+					file.Write( bytes );
+			} );
+			return added;
 		}
 
 		internal static byte[] ReadAll( Stream stream )
@@ -616,7 +619,7 @@ namespace Microsoft.SharePoint.Client
 		{
 			if( this.CheckedOutByUser != null )
 			{
-				if( this.CheckedOutByUser.LoginName != this.Site.CurrentLogin )
+				if( this.CheckedOutByUser.LoginName != ClientContext.Current?.Login )
 					throw new ServerException( $"The file \"{this.ServerRelativeUrl}\" is checked out for editing by {this.CheckedOutByUser.LoginName}.", "Microsoft.SharePoint.SPFileCheckOutException" );
 				this.Draft = content;
 			}
@@ -638,13 +641,13 @@ namespace Microsoft.SharePoint.Client
 		{
 			if( this.CheckedOutByUser != null )
 				throw new ServerException( $"The file \"{this.ServerRelativeUrl}\" is checked out for editing by {this.CheckedOutByUser.LoginName}.", "Microsoft.SharePoint.SPFileCheckOutException" );
-			this.CheckedOutByUser = this.Site.Principals.OfType<User>().First( u => u.LoginName == this.Site.CurrentLogin );
+			this.CheckedOutByUser = this.Site.Principals.OfType<User>().First( u => u.LoginName == ClientContext.Current?.Login );
 			this.Touch( ChangeType.Update );
 		} );
 
 		public void CheckIn( string comment, CheckinType checkInType ) => this.Queue( () =>
 		{
-			if( this.CheckedOutByUser?.LoginName != this.Site.CurrentLogin )
+			if( this.CheckedOutByUser?.LoginName != ClientContext.Current?.Login )
 				throw new ServerException( $"The file \"{this.ServerRelativeUrl}\" is not checked out.", "Microsoft.SharePoint.SPException" );
 			if( this.Draft != null )
 				this.Versions.Add( this.Draft );

@@ -93,9 +93,10 @@ namespace SharePoint.Tests
 			return (ExceptionHandlingRepositorySession)connection.Open( SignIn( user, password ) );
 		}
 
-		static RepositorySessionInformation SignIn( string user, string password ) =>
+		/// <summary>The sign-in of the vault user with the given ID.</summary>
+		static RepositorySessionInformation SignIn( string user, string password, int userId = 1 ) =>
 			new SessionInformation( new AuthenticationData( "SharePoint Basic",
-				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ) );
+				new AuthenticationProperties( new Dictionary<string, string> { { "username", user }, { "password", password } } ) ), userId );
 
 		static HostObjectVersionDataRequest ObjectRequest()
 		{
@@ -167,6 +168,20 @@ namespace SharePoint.Tests
 			Assert.Equal( "Edited.", Download( session, Readme ) );
 		}
 
+		[Fact]
+		public void AFileCheckedOutByOneUserIsRefusedToAnotherUntilTheFirstChecksItIn()
+		{
+			var bob = this.Open( "bob@contoso.com", "Bob-pw1" );
+			Assert.Null( bob.CheckOut( new[] { Latest( Readme ) }, true, null ).Exception );
+			var alice = (ExceptionHandlingRepositorySession)this.service.CreateRepositoryConnection( this.Operation, this.team ).Open( SignIn( "alice@contoso.com", "Alice-pw1", 2 ) );
+			Assert.Contains( "checked out for editing by i:0#.f|membership|bob@contoso.com", Assert.ThrowsAny<Exception>( () =>
+				alice.UploadFile( Latest( Readme ), new FileVersionIdentity( Readme ), new MemoryStream( Encoding.UTF8.GetBytes( "Alice's." ) ) ) ).Message );
+			Assert.NotNull( alice.CheckIn( new[] { Latest( Readme ) }, true, null ).Exception );
+			bob.UploadFile( Latest( Readme ), new FileVersionIdentity( Readme ), new MemoryStream( Encoding.UTF8.GetBytes( "Bob's." ) ) );
+			Assert.Null( bob.CheckIn( new[] { Latest( Readme ) }, true, null ).Exception );
+			Assert.Equal( "Bob's.", Download( alice, Readme ) );
+		}
+
 		ICustomCrawling Crawling()
 		{
 			this.Save();
@@ -207,11 +222,11 @@ namespace SharePoint.Tests
 		/// <summary>The server's session information: the user's sign-in, kept in the server's store of authentication data.</summary>
 		class SessionInformation : RepositorySessionInformation
 		{
-			public SessionInformation( AuthenticationData data ) : base( data, AuthenticationReason.Default, new Store { Data = data }, new User() ) { }
+			public SessionInformation( AuthenticationData data, int userId ) : base( data, AuthenticationReason.Default, new Store { Data = data }, new User( userId ) ) { }
 
 			class User : CyviRelUserInfo
 			{
-				public User() : base( MFilesUserType.NormalUser, 1 ) { }
+				public User( int userId ) : base( MFilesUserType.NormalUser, userId ) { }
 			}
 
 			class Store : IAuthenticationDataStore
