@@ -354,13 +354,13 @@ namespace MFilesAPI
 	{
 		MFTaskStateUnknown = 0,
 		MFTaskStateWaiting = 1,
-		MFTaskStatePending = 1,
 		MFTaskStateInProgress = 2,
 		MFTaskStateCompleted = 3,
 		MFTaskStateFailed = 4,
 		MFTaskStateCanceled = 5,
 		MFTaskStateCancelled = 5,
-		MFTaskStatePaused = 6
+		MFTaskStatePaused = 6,
+		MFTaskStatePending = 7
 	}
 
 	public enum MFUserAccountVaultRole { MFUserAccountVaultRoleNone = 0, MFUserAccountVaultRoleAdministrator = 1, MFUserAccountVaultRoleFullControl = 1 }

@@ -123,13 +123,14 @@ namespace MFilesAPI
 		/// <summary>
 		/// Reserves the next due waiting task of the queue for processing (state in progress) and returns
 		/// a copy of it, or null when none is due. A sequential queue hands out nothing while a task is in progress.
+		/// A task its job saves as pending (reporting progress) stays reserved: it counts as in progress.
 		/// </summary>
 		public virtual ApplicationTaskInfo ReserveNextTask( string queueId )
 		{
 			lock( sync )
 			{
 				var q = Get( queueId );
-				if( q.Behavior == MFTaskQueueProcessingBehavior.MFProcessingBehaviorSequential && q.Tasks.Any( t => t.State == MFTaskState.MFTaskStateInProgress ) )
+				if( q.Behavior == MFTaskQueueProcessingBehavior.MFProcessingBehaviorSequential && q.Tasks.Any( t => t.State == MFTaskState.MFTaskStateInProgress || t.State == MFTaskState.MFTaskStatePending ) )
 					return null;
 				var now = DateTime.UtcNow;
 				var task = q.Tasks
@@ -160,7 +161,8 @@ namespace MFilesAPI
 			lock( sync )
 			{
 				var r = new Strings();
-				foreach( var t in Get( queueId ).Tasks.Where( t => states == null || states.Count == 0 || states.Contains( (int)t.State ) ) )
+				foreach( var t in Get( queueId ).Tasks.Where( t => states == null || states.Count == 0 || states.Contains( (int)t.State )
+					|| t.State == MFTaskState.MFTaskStatePending && states.Contains( (int)MFTaskState.MFTaskStateInProgress ) ) )
 					r.Add( -1, t.TaskID );
 				return r;
 			}

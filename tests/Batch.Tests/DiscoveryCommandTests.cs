@@ -176,7 +176,11 @@ namespace CyviRel.Tests.Batch
 
 			v.Command( instance, CommandHelper.Commands.Start );
 			Until( () => v.TopicOf( lease ) != null && v.TopicOf( receipt ) != null );
+			Until( () => SolviVio.AppTasks.TaskHelper.GetTaskIDs( v.Vault, Model( instance ).ConcurrentQueueId ).Count == 0 );
 
+			// The analysis task runs once: one new version for each document that names a topic.
+			Assert.Equal( new[] { lease.Version + 1, receipt.Version + 1, memo.Version },
+				new[] { lease, receipt, memo }.Select( d => v.Vault.ObjectOperations.GetLatestObjVer( d.ObjID, false, true ).Version ) );
 			Assert.Equal( v.Item( "Leases" ), v.TopicOf( lease ) );
 			Assert.Equal( v.Item( "Receipts" ), v.TopicOf( receipt ) );
 			Assert.Null( v.TopicOf( memo ) );
