@@ -516,11 +516,12 @@ namespace MFilesAPI
 				return type == MFConditionType.MFConditionTypeNotEqual;
 
 			// Bitwise: the bits of a number or a boolean; other values have none, and an empty
-			// value matches neither condition.
+			// value matches neither condition. A boolean condition value asks whether the value is
+			// there at all ("property not missing"), whatever its bits.
 			if( type == MFConditionType.MFConditionTypeContainsAnyBitwise || type == MFConditionType.MFConditionTypeDoesNotContainAnyBitwise )
 			{
-				if( missing )
-					return false;
+				if( missing || expected.DataType == MFDataType.MFDatatypeBoolean )
+					return !missing;
 				var common = Bits( actual ) & Bits( expected );
 				return type == MFConditionType.MFConditionTypeContainsAnyBitwise ? common != 0 : common == 0;
 			}

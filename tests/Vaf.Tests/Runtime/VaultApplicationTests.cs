@@ -340,6 +340,12 @@ namespace Vaf.Tests.Runtime
 
 				var found = new MFSearchBuilder( app.Vault ).PropertyNotMissing( "PD.Stamp" ).FindEx();
 				Assert.Equal( new[] { "Stamped" }, found.Select( o => o.Title ).ToArray() );
+
+				// An integer property: every value counts, odd ones and zero included.
+				foreach( var n in new[] { 0, 1, 2, 3 } )
+					app.Vault.ObjectOperations.CreateNewObjectEx( 0, new MFPropertyValuesBuilder( app.Vault ).SetTitle( "n" + n ).Add( "PD.Number", MFDataType.MFDatatypeInteger, n ).Values, null, false, true );
+				var numbered = new MFSearchBuilder( app.Vault ).PropertyNotMissing( "PD.Number" ).FindEx();
+				Assert.Equal( new[] { "n0", "n1", "n2", "n3" }, numbered.Select( o => o.Title ).OrderBy( t => t ).ToArray() );
 			}
 		}
 
