@@ -293,6 +293,8 @@ namespace BackendServers.Predictor
 							PropertyDef = s.Item1,
 							Value = new CyviRel.Grpc.TypedValue { Type = GrpcUtil.MapPropertyDataType(s.Item2), Data = s.Item2 == DataType.Lookup
 								? new CyviRel.Grpc.TypedValueUnion { Lookup = new CyviRel.Grpc.Lookup { ItemInfo = new CyviRel.Grpc.ItemInfo { Name = s.Item3 } } }
+								: s.Item2 == DataType.MultiSelectLookup
+								? new CyviRel.Grpc.TypedValueUnion { MultiSelectLookup = new CyviRel.Grpc.MultiSelectLookup { Values = { new CyviRel.Grpc.Lookup { ItemInfo = new CyviRel.Grpc.ItemInfo { Name = s.Item3 } } } } }
 								: new CyviRel.Grpc.TypedValueUnion { Text = s.Item3 } }
 						}
 					});
