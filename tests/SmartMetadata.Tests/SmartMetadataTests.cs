@@ -21,6 +21,11 @@ namespace SmartMetadata.Tests
 	{
 		const string ApiKey = "test-api-key";
 
+		// The gRPC feature flag is read from the registry; the run keeps its own (Mono reads the path
+		// when the registry is first used).
+		static SmartMetadataTests() => Environment.SetEnvironmentVariable( "MONO_REGISTRY_PATH",
+			Path.Combine( Path.GetTempPath(), "smartmetadata-tests-registry-" + Guid.NewGuid().ToString( "N" ) ) );
+
 		static (MetadataPredictorApplication, HostApplicationContext) Load( Vault vault, Guid guid )
 		{
 			var root = Path.Combine( Path.GetTempPath(), "smartmetadata-tests", Guid.NewGuid().ToString( "N" ) );
@@ -37,13 +42,14 @@ namespace SmartMetadata.Tests
 			return pv;
 		}
 
-		static MetadataPredictorIntelligenceProvider Configure( MetadataPredictorIntelligenceService service, HostOperationContext operation, PredictorServer predictor, string apiKey, bool enabled, MatcherServer matcher = null )
+		static MetadataPredictorIntelligenceProvider Configure( MetadataPredictorIntelligenceService service, HostOperationContext operation, PredictorServer predictor, string apiKey, bool enabled, MatcherServer matcher = null, bool grpc = false )
 		{
 			var endpoint = new Uri( predictor.Endpoint );
+			// The gRPC client takes the endpoint as the bare host; a fall back to HTTP would find no predictor there.
 			var configuration = new JObject
 			{
 				{ "declaration", new JObject { { "enabled", enabled }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
-				{ "customConfiguration", new JObject { { "endpoint", endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", endpoint.Port }, { "apiKey", apiKey }, { "classProperty", 100 } } }
+				{ "customConfiguration", new JObject { { "endpoint", grpc ? endpoint.Host : endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", grpc ? predictor.Grpc.Port : endpoint.Port }, { "apiKey", apiKey }, { "classProperty", 100 } } }
 			};
 			if( matcher != null )
 			{
@@ -128,6 +134,48 @@ namespace SmartMetadata.Tests
 				Assert.Equal( items[ 1 ].ValueListID, suggestion.ObjId.Type );
 				Assert.Equal( items[ 1 ].ID, suggestion.ObjId.ID );
 				application.Uninitialize( operation, context );
+			}
+		}
+
+		[Theory]
+		[InlineData( false )]
+		[InlineData( true )]
+		public void AMultiSelectLookupIsSuggestedOverHttpAndGrpcAlike( bool grpc )
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			using( var matcher = new MatcherServer( ApiKey, "/matcher" ) )
+			{
+				var vault = VaultWithSupplier();
+				var items = AddCustomers( vault, "Acme", "Globex" );
+				var customer = vault.PropertyDefOperations.GetPropertyDefAdmin( 1021 );
+				customer.PropertyDef.DataType = MFDataType.MFDatatypeMultiSelectLookup;
+				vault.PropertyDefOperations.UpdatePropertyDefAdmin( customer );
+				predictor.Index( "Order of ACME Ltd for steel pipes", new Dictionary<int, string> { { 1020, "ACME" }, { 1021, items[ 0 ].ID.ToString() } } );
+				predictor.Index( "Globex Corporation invoice for software licences", new Dictionary<int, string> { { 1020, "Globex" }, { 1021, items[ 1 ].ID.ToString() } } );
+				var flags = Microsoft.Win32.Registry.LocalMachine.CreateSubKey( $@"Software\Motive\M-Files\{vault.GetServerVersionOfVault().Display}\Server\FeatureFlags" );
+				flags.SetValue( "V39169_Smart_Metadata_gRPC", grpc ? "PROD" : "OFF" );
+				flags.Flush();
+				try
+				{
+					var (application, context) = Load( vault, Guid.NewGuid() );
+					var operation = new HostOperationContext( vault );
+					var service = application.Services.OfType<MetadataPredictorIntelligenceService>().Single();
+					var provider = Configure( service, operation, predictor, ApiKey, true, matcher, grpc );
+					service.ExecuteExtensionMethod( operation, "main", "ActionTrainNowCmd__p1020_c0", "{}" );
+					service.ExecuteExtensionMethod( operation, "main", "ActionTrainNowCmd__p1021_c0", "{}" );
+
+					var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( Save( vault ), "software licences for Globex" ) );
+
+					Assert.Equal( "Globex", result.Suggestions.OfType<TextValueMetadataSuggestion>().Single().DisplayValue );
+					Assert.Equal( items[ 1 ].ID, result.Suggestions.OfType<VaultReferenceMetadataSuggestion>().Single().ObjId.ID );
+					Assert.Equal( 2, result.Suggestions.Count() );
+					application.Uninitialize( operation, context );
+				}
+				finally
+				{
+					flags.Close();
+					Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree( @"Software\Motive" );
+				}
 			}
 		}
 
