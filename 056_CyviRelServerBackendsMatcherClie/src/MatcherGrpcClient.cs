@@ -35,7 +35,7 @@ namespace CyviRel.ServerBackends.MatcherClient
 			this.vaultGuid = vaultGuid;
 			// Only port 443 gets TLS; any other port opens an unencrypted channel.
 			this.channelCredentials = this.port == 443 ? new SslCredentials() : ChannelCredentials.Insecure;
-			this.channel = new Channel(this.host, this.port, this.channelCredentials);
+			this.channel = new Channel(GetHost(this.host), this.port, this.channelCredentials);
 			this.InvalidCredentials = false;
 		}
 

@@ -462,7 +462,7 @@ namespace Microsoft.SharePoint.Client
 
 		public void DeleteObject() => this.File?.DeleteObject();
 
-		public void Update() => this.Context?.Queue( () =>
+		public void Update() => ( ClientContext.Current ?? this.Context )?.Queue( () =>
 		{
 			if( this.File?.PendingTitle != null )
 			{
@@ -630,7 +630,7 @@ namespace Microsoft.SharePoint.Client
 			this.Touch( ChangeType.Update );
 		}
 
-		void Queue( Action change ) => ( this.Context ?? throw new InvalidOperationException( "The object is not associated with a client context." ) ).Queue( () =>
+		void Queue( Action change ) => ( ClientContext.Current ?? this.Context ?? throw new InvalidOperationException( "The object is not associated with a client context." ) ).Queue( () =>
 		{
 			if( this.Folder == null )
 				throw new ServerException( "File Not Found.", "System.IO.FileNotFoundException" );
@@ -742,14 +742,14 @@ namespace Microsoft.SharePoint.Client
 		public string DirName => this.Folder.ServerRelativeUrl.TrimStart( '/' );
 		public DateTime DeletedDate { get; internal set; } = DateTime.UtcNow;
 
-		public void Restore() => ( this.Context ?? this.Bin.Context ).Queue( () =>
+		public void Restore() => ( ClientContext.Current ?? this.Context ?? this.Bin.Context ).Queue( () =>
 		{
 			this.Bin.Items.Remove( this );
 			this.Folder.Files.Items.Add( this.File );
 			this.File.Touch( ChangeType.Restore );
 		} );
 
-		public void DeleteObject() => ( this.Context ?? this.Bin.Context ).Queue( () => this.Bin.Items.Remove( this ) );
+		public void DeleteObject() => ( ClientContext.Current ?? this.Context ?? this.Bin.Context ).Queue( () => this.Bin.Items.Remove( this ) );
 	}
 
 	public class RecycleBinItemCollection : ClientObjectCollection<RecycleBinItem>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BackendServers.Llm;
 using BackendServers.SemanticIndex;
@@ -304,11 +305,24 @@ namespace Aino.Tests
 		[Fact]
 		public void AVaultWithNoSubscriptionThatIncludesTheAssistantGetsNoAnswer()
 		{
+			// The application's own methods, made by its CreateServices behind the licence check: no licence is given.
+			var settings = new NamedValues();
+			settings["configuration"] = new JObject { { "MFServer", new JObject { { "AIServices", new JObject {
+				{ "AinoCustomChatUri", llm.Endpoint }, { "AinoCustomSearchUri", index.Endpoint }, { "AinoApiKey", Key } } } } } }.ToString();
+			vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFNamedValueTypeVaultApplication, "M-Files.Settings", settings);
+			var application = new AinoVaultApplication { Configuration = configuration };
+			var operation = new HostOperationContext(vault);
+			var context = new HostApplicationContext(vault, Guid.NewGuid(), "AI assistant", null, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+			application.Initialize(operation, context);
+			typeof(AinoVaultApplication).GetMethod("CreateServices", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(application, new object[] { operation });
+			methods = application.ExtensionMethods;
+
 			var response = Call(AinoVaultExtensionMethods.Ask, Document("Invoice", "Payment is due in May."), new AskData { Query = "When is payment due?" });
 
 			Assert.Equal(ErrorCode.RateLimit, (ErrorCode)(int)response["ErrorCode"]);
-			Assert.Equal(0, (int)JObject.Parse(JsonConvert.SerializeObject(client.GetStatsAsync("1", default).Result))["CurrentInquiryCount"]);
+			Assert.Equal(0, (int)JObject.Parse(JsonConvert.SerializeObject(application.LlmClient.GetStatsAsync("1", default).Result))["CurrentInquiryCount"]);
 			Assert.Equal("NotEntitled", (string)Call(AinoVaultExtensionMethods.GetStats)["status"]);
+			application.Uninitialize(operation, context);
 		}
 
 		[Fact]

@@ -182,6 +182,37 @@ namespace SharePoint.Tests
 			Assert.Equal( "Bob's.", Download( alice, Readme ) );
 		}
 
+		[Fact]
+		public void TwoUsersWorkingAtOnceEachActAsThemselves()
+		{
+			var bob = this.Open( "bob@contoso.com", "Bob-pw1" );
+			var alice = (ExceptionHandlingRepositorySession)this.service.CreateRepositoryConnection( this.Operation, this.team ).Open( SignIn( "alice@contoso.com", "Alice-pw1", 2 ) );
+			var file = this.site.RootWeb.GetFileByServerRelativeUrl( "/sites/team/Shared Documents/readme.txt" );
+			var owners = new List<string>();
+			var errors = new List<Exception>();
+			var checkingOut = new System.Threading.Thread( () =>
+			{
+				for( var i = 0; i < 40; i++ )
+				{
+					errors.Add( bob.CheckOut( new[] { Latest( Readme ) }, true, null ).Exception );
+					owners.Add( file.CheckedOutByUser?.Title );
+					errors.Add( bob.CheckIn( new[] { Latest( Readme ) }, true, null ).Exception );
+				}
+			} );
+			checkingOut.Start();
+			var reads = 0;
+			while( checkingOut.IsAlive )
+			{
+				Assert.Equal( "Welcome to the team site.", Download( alice, Readme ) );
+				reads++;
+			}
+			checkingOut.Join();
+			Assert.All( errors, Assert.Null );
+			Assert.All( owners, owner => Assert.Equal( "Bob", owner ) );
+			Assert.Null( file.CheckedOutByUser );
+			Assert.True( reads > 0 );
+		}
+
 		ICustomCrawling Crawling()
 		{
 			this.Save();

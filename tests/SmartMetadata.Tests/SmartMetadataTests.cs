@@ -45,11 +45,11 @@ namespace SmartMetadata.Tests
 		static MetadataPredictorIntelligenceProvider Configure( MetadataPredictorIntelligenceService service, HostOperationContext operation, PredictorServer predictor, string apiKey, bool enabled, MatcherServer matcher = null, bool grpc = false )
 		{
 			var endpoint = new Uri( predictor.Endpoint );
-			// The gRPC client takes the endpoint as the bare host; a fall back to HTTP would find no predictor there.
+			// Over gRPC the endpoint is the service URI without the HTTP port; a fall back to HTTP would find no predictor there.
 			var configuration = new JObject
 			{
 				{ "declaration", new JObject { { "enabled", enabled }, { "suggestions", new JArray( new JObject { { "term", "Supplier" }, { "mode", "SpecificPropertyMode" }, { "property", 1020 } } ) } } },
-				{ "customConfiguration", new JObject { { "endpoint", grpc ? endpoint.Host : endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", grpc ? predictor.Grpc.Port : endpoint.Port }, { "apiKey", apiKey }, { "classProperty", 100 } } }
+				{ "customConfiguration", new JObject { { "endpoint", grpc ? endpoint.Scheme + "://" + endpoint.Host : endpoint.GetLeftPart( UriPartial.Authority ) }, { "port", grpc ? predictor.Grpc.Port : endpoint.Port }, { "apiKey", apiKey }, { "classProperty", 100 } } }
 			};
 			if( matcher != null )
 			{

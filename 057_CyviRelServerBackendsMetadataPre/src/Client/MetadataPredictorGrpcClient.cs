@@ -38,7 +38,7 @@ namespace CyviRel.ServerBackends.MetadataPredictor.Client
 			this.clientSecret = clientSecret;
 			this.apiKey = apiKey;
 			this.vaultGuid = vaultGuid;
-			this.channel = new Channel(host, port, port == 443 ? new SslCredentials() : ChannelCredentials.Insecure);
+			this.channel = new Channel(GetHost(host), port, port == 443 ? new SslCredentials() : ChannelCredentials.Insecure);
 		}
 
 		public async Task LoginAsync(CancellationToken cancellationToken)

@@ -140,7 +140,7 @@ namespace CyviRel.ServerBackends.Common.Grpc
             return reply.Length >= 2 && reply[0] == 0x08 && reply[1] == 0x01;
         }
 
-        private static string GetHost(string endpoint)
+        protected static string GetHost(string endpoint)
         {
             return Uri.TryCreate(endpoint, UriKind.Absolute, out Uri uri) && !string.IsNullOrEmpty(uri.Host) ? uri.Host : endpoint;
         }
