@@ -40,13 +40,13 @@ namespace CyviRel.Extensibility.Authentication
         /// <para>Name or identifier of the authentication method.</para>
         /// </summary>
         [DataMember]
-        public string Name { get; }
+        public string Name { get; private set; }
 
         /// <summary>
         /// The provider that we should advertise.
         /// </summary>
         [DataMember]
-        public string ProviderName { get; }
+        public string ProviderName { get; private set; }
 
         /// <summary>
         /// This contains the provider-specific configuration for this authentication.
@@ -65,7 +65,7 @@ namespace CyviRel.Extensibility.Authentication
         /// <param name="authenticationName">A unique authentication name.</param>
         public AuthenticationInfo(string providerName, string authenticationName)
         {
-            // Name and ProviderName are get-only, so they can only be set here; derived types fix
+            // Name and ProviderName have private setters, so they are set here; derived types fix
             // the provider name through this call.
             this.ProviderName = providerName;
             this.Name = authenticationName;
@@ -167,9 +167,9 @@ namespace CyviRel.Extensibility.Authentication
         /// </summary>
         public bool EnableLogging
         {
-            // The ?? fallback only covers a stored null; a missing key still throws, and a value
+            // A missing key or a stored null reads as false, and a value
             // other than true or false throws FormatException.
-            get => bool.Parse(this.Configuration["EnableLogging"] ?? "false");
+            get => this.Configuration.TryGetValue("EnableLogging", out var value) && bool.Parse(value ?? "false");
             // Written with the invariant culture so the stored text is always "True" or "False"
             // and parses back on any machine.
             set => this.Configuration["EnableLogging"] = value.ToString(CultureInfo.InvariantCulture);
@@ -183,9 +183,9 @@ namespace CyviRel.Extensibility.Authentication
         /// </summary>
         public bool AuthorizationOnly
         {
-            // Same parsing rules as EnableLogging: a missing key throws, and a null value reads as
+            // Same parsing rules as EnableLogging: a missing key or a null value reads as
             // false.
-            get => bool.Parse(this.Configuration["AuthorizationOnly"] ?? "false");
+            get => this.Configuration.TryGetValue("AuthorizationOnly", out var value) && bool.Parse(value ?? "false");
             set => this.Configuration["AuthorizationOnly"] = value.ToString(CultureInfo.InvariantCulture);
         }
 
