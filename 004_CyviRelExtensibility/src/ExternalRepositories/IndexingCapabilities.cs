@@ -13,6 +13,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <summary>
 		/// Supports providing information on the repository's own indexing.
 		/// </summary>
+		[DataMember]
 		public bool SupportsIndexingInfo { get; set; }
 	}
 }
