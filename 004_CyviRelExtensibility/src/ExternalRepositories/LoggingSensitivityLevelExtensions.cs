@@ -13,7 +13,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <returns>True if the data with <paramref name="dataSensitivity"/> may be logged and written to the log files.</returns>
 		public static bool CanLogData(this LoggingSensitivityLevel allowedSensitivity, LoggingSensitivityLevel dataSensitivity)
 		{
-			// Lower enum values are stricter here: data may be logged when its level is the same
+			// Lower enum values are more sensitive: data may be logged when its level is the same
 			// as the allowed level or higher. For example, an allowed level of Normal permits any
 			// data at Normal or above.
 			return allowedSensitivity <= dataSensitivity;
@@ -26,9 +26,9 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		/// <returns>True if sensitive data may be logged.</returns>
 		public static bool IsLoggingSensitiveDataAllowed(this LoggingSensitivityLevel sensitivityLevel)
 		{
-			// True for every level ordered below Sensitive; Sensitive itself and all higher values
-			// are not allowed.
-			return LoggingSensitivityLevel.Sensitive > sensitivityLevel;
+			// Same rule as CanLogData for data at Sensitive: true for Sensitive and every level
+			// ordered below it; Normal and Low are not allowed.
+			return sensitivityLevel <= LoggingSensitivityLevel.Sensitive;
 		}
 	}
 }
