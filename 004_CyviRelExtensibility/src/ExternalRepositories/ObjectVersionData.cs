@@ -127,9 +127,10 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public void CopyTo(ObjectVersionData target)
         {
             // Only references are copied, so Properties and Permissions are shared afterwards.
-            // Identity and IndexingInfo are not copied. If the copied info carries a different
+            // Identity is not copied. If the copied info carries a different
             // identity, the target's IsValid returns false.
             target.Location = this.Location;
+            target.IndexingInfo = this.IndexingInfo;
             target.ObjectVersionInfo = this.ObjectVersionInfo;
             target.Permissions = this.Permissions;
             target.Properties = this.Properties;
