@@ -100,9 +100,9 @@ namespace CyviRel.Extensibility.ExternalRepositories
 			// null so the server default stays in effect.
 			ContentLimitsData = local.ContentLimits == null ? null : new SerializableSearchEngineContentLimits(local.ContentLimits);
 			DistributedIndexPropagationThresholdData = local.DistributedIndexPropagationThreshold;
-			// The list is copied so later changes to the source list do not reach this copy. This
-			// throws ArgumentNullException if the source list is null.
-			ObjectTypesSearchedSeparatelyData = new List<int>(local.ObjectTypesSearchedSeparately);
+			// The list is copied so later changes to the source list do not reach this copy. A null
+			// source list stays null.
+			ObjectTypesSearchedSeparatelyData = local.ObjectTypesSearchedSeparately == null ? null : new List<int>(local.ObjectTypesSearchedSeparately);
 			UseCfsData = local.UseCfs;
 			MetadataIndexingBatchSizeData = local.MetadataIndexingBatchSize;
 			FiledataIndexingBatchSizeData = local.FiledataIndexingBatchSize;
