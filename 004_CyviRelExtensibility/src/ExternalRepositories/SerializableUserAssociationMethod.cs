@@ -10,14 +10,14 @@ namespace CyviRel.Extensibility.ExternalRepositories
     public class SerializableUserAssociationMethod : UserAssociationMethod
     {
         /// <summary>
-        /// This property is get-only; the DataContract serializer writes its value out but cannot
-        /// assign it when reading.
+        /// This property has a private setter; the DataContract serializer writes its value out and
+        /// assigns it when reading.
         /// </summary>
         [DataMember(Name = "Name", EmitDefaultValue = false)]
-        public string NameData { get; }
+        public string NameData { get; private set; }
 
         [DataMember(Name = "Enabled", EmitDefaultValue = false)]
-        public bool EnabledData { get; }
+        public bool EnabledData { get; private set; }
 
         public override string Name => NameData;
 
