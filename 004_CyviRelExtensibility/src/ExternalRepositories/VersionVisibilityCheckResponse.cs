@@ -36,9 +36,9 @@ namespace CyviRel.Extensibility.ExternalRepositories
 		public static VersionVisibilityCheckResponse CreateVisibleAsMissingVersion(
 			ObjectVersionIdentity requestedIdentity)
 		{
-			// No latest identity is passed, so the constructor's match check only lets a
-			// latest-version request through. An exact requested version throws here.
-			return new VersionVisibilityCheckResponse(requestedIdentity, null, true, null);
+			// An exact requested version is passed as its own latest identity so that the
+			// constructor's match check succeeds. A latest-version request passes no latest identity.
+			return new VersionVisibilityCheckResponse(requestedIdentity, requestedIdentity.IsLatest ? null : requestedIdentity, true, null);
 		}
 
 		/// <summary>
@@ -227,10 +227,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
 						+ "' instead.");
 			}
 
-			// Only an exact request equal to the info's identity succeeds. A latest request passes
-			// the checks above, but the constructor rejects it because the same identity is reused
-			// as the latest visible one. The info itself is dropped.
-			return new VersionVisibilityCheckResponse(requestedIdentity, requestedIdentity, true, null);
+			// The resolved identity and the info are passed on as the latest visible version.
+			return new VersionVisibilityCheckResponse(requestedIdentity, latestVisibleVersion.Identity, true, latestVisibleVersion);
 		}
 
 		#endregion Compatibility API
