@@ -460,7 +460,7 @@ namespace CyviRel.Aino.Chat
                 {
                     var folder = context.FolderContext.ParentFolders[i];
                     var folderFilter = GetFilterForParentFolder(folder, fieldList, accumulator, ref view, ref levelIndex);
-                    if (!string.IsNullOrEmpty(folderFilter))
+                    if (!string.IsNullOrEmpty(folderFilter) || folder.FolderType == MFFolderDefType.MFFolderDefTypeProperty)
                     {
                         filters.Add(folderFilter);
                     }
@@ -597,7 +597,7 @@ namespace CyviRel.Aino.Chat
             // current folder's level.
             filters.Add(GetFilterForGroupingLevel(parentView.Levels[nextLevel], currentFolder.PropertyData, fieldList, accumulator));
 
-            return FinalizeFolderFilters(accumulator, filters, fieldList, wrapFragments: false);
+            return FinalizeFolderFilters(accumulator, filters, fieldList, wrapFragments: true);
         }
 
         private string FinalizeFolderFilters(
