@@ -359,7 +359,7 @@ namespace CyviRel.Aino.Chat
                 // is passed on as the result list.
                 List<SearchResult> results = response
                     .SearchResults?
-                    .Distinct(new UniqueObjVerSearchResultComparer()) // Filter out duplicate SearchResults
+                    .GroupBy(x => x.ObjVer).Select(g => g.First()) // Filter out duplicate SearchResults
                     .Select(x => textRetriever
                         .GetText(x.ObjVer)
                         .Select((objectFile, i) => new
