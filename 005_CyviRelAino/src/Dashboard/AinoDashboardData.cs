@@ -20,6 +20,7 @@ namespace CyviRel.Aino.Dashboard
     {
         private readonly ILogger logger;
         private readonly Timer writeToNvsTimer;
+        private readonly object eventsLock = new object();
         private bool disposed;
         private static readonly TimeSpan writeToNvsTimerInterval = TimeSpan.FromMinutes(60);
         private static readonly TimeSpan readFromNvsTimerInterval = TimeSpan.FromMinutes(5);
@@ -68,10 +69,13 @@ namespace CyviRel.Aino.Dashboard
             // New events go in at index 0, so both lists are ordered newest first. Later code
             // relies on First() being the latest event.
             AinoEvent ainoEvent = new AinoEvent(requestType, timestamp);
-            // Events to write to NVS will only contain local events
-            EventsToWriteToNvs.Insert(0, ainoEvent);
-            // While Events to display will contain events from NVS as well
-            EventsToDisplay.Insert(0, ainoEvent);
+            lock (eventsLock)
+            {
+                // Events to write to NVS will only contain local events
+                EventsToWriteToNvs.Insert(0, ainoEvent);
+                // While Events to display will contain events from NVS as well
+                EventsToDisplay.Insert(0, ainoEvent);
+            }
         }
 
         public void Refresh()
@@ -169,7 +173,12 @@ namespace CyviRel.Aino.Dashboard
                         }
                         // The stored list is read again on every attempt, so a retry after a
                         // conflict keeps the other server's events.
-                        newList = MergeAndTruncateOldEvents(EventsToWriteToNvs, oldList);
+                        List<AinoEvent> pending;
+                        lock (eventsLock)
+                        {
+                            pending = EventsToWriteToNvs.ToList();
+                        }
+                        newList = MergeAndTruncateOldEvents(pending, oldList);
                         sharedSettingsNvsCopy[nameof(NvsEvents)] = JsonConvert.SerializeObject(newList);
                         logger.Info((FormattableString)
                                     $"Writing Aino events to NVS.");
@@ -180,14 +189,22 @@ namespace CyviRel.Aino.Dashboard
                                     $"Writing Aino events to NVS done.");
                         // Clearing only after the write succeeds keeps events that failed to save
                         // for the next timer tick.
-                        EventsToWriteToNvs.Clear();
-                        EventsToDisplay = newList;
+                        lock (eventsLock)
+                        {
+                            // Events logged meanwhile sit at the front; only the written ones
+                            // at the end are removed.
+                            for (int i = 0; i < pending.Count; i++)
+                            {
+                                EventsToWriteToNvs.RemoveAt(EventsToWriteToNvs.Count - 1);
+                            }
+                            EventsToDisplay = MergeAndTruncateOldEvents(EventsToWriteToNvs, newList);
+                        }
                         logger.Info((FormattableString)
                                     $"Updating last synced timestamp and Event Id.");
                         LastSyncedDate = DateTime.UtcNow;
                         // newList cannot be empty here because EventsToWriteToNvs was non-empty,
                         // unless all those events are older than 8 days.
-                        LastReadEventId = EventsToDisplay.First().Id;
+                        LastReadEventId = newList.First().Id;
                     });
 
                 if (result.FinalException != null)
