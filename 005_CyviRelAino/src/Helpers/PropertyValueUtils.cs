@@ -81,13 +81,13 @@ namespace CyviRel.Aino.Helpers
         }
 
         /// <summary>
-        /// AllowThousands alone means a sign or surrounding spaces fail to parse; "1,200" gives
+        /// A sign and surrounding spaces are accepted; "1,200" gives
         /// 1200 under the invariant culture.
         /// </summary>
         public static MFilesAPI.PropertyValue Integer(string stringValue, int propDefId)
         {
             int intValue;
-            var intValueParsed = int.TryParse(stringValue, NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out intValue);
+            var intValueParsed = int.TryParse(stringValue, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out intValue);
             if (!intValueParsed)
             {
                 throw new FormatException(String.Format(ErrorAssigningValueToPropDef, stringValue, propDefId));
@@ -508,7 +508,7 @@ namespace CyviRel.Aino.Helpers
             }
         }
         /// <summary>
-        /// Parsed with invariant culture. Only timestamps are shifted by the current local offset;
+        /// Parsed with invariant culture. Only timestamps are shifted by the local offset at that date;
         /// dates and times are kept as parsed.
         /// </summary>
         private static PropertyValue Times(string stringValue, int propDefId, MFDataType datatype)
@@ -524,10 +524,9 @@ namespace CyviRel.Aino.Helpers
             // UTC time is stored, so apply the local offset if a timestamp was given (not just a date)
             if (datatype == MFDataType.MFDatatypeTimestamp)
             {
-                // The offset is taken at call time, not at the parsed date, so a value on the
-                // other side of a daylight-saving change shifts by the current offset. At UTC+2,
-                // "2020-01-01 12:00" is stored as 10:00.
-                dateTimeValue = dateTimeValue.Subtract(System.DateTimeOffset.Now.Offset);
+                // The offset is taken at the parsed date, so daylight-saving changes are
+                // respected. At UTC+2, "2020-01-01 12:00" is stored as 10:00.
+                dateTimeValue = dateTimeValue.Subtract(TimeZoneInfo.Local.GetUtcOffset(dateTimeValue));
             }
 
             var propValue = new PropertyValue
