@@ -96,8 +96,8 @@ namespace CyviRel.Aino.Helpers
         }
 
         /// <summary>
-        /// Returns false at the first unsupported condition. A status condition returns its own
-        /// verdict immediately, so the conditions after it are not looked at.
+        /// Returns false at the first unsupported condition. A status condition is accepted only
+        /// for the deleted status, and the conditions after it are still checked.
         /// </summary>
         public static bool CheckSupported(SearchConditions conditions) 
         {
@@ -140,8 +140,9 @@ namespace CyviRel.Aino.Helpers
                 }
 
                 // Only allow deleted items whether is NOT EQUAl to NULL or EQUAL to NULL are false.
-                if (condition.Expression.Type == MFExpressionType.MFExpressionTypeStatus)
-                    return condition.Expression.DataStatusValueType == MFStatusType.MFStatusTypeDeleted;
+                if (condition.Expression.Type == MFExpressionType.MFExpressionTypeStatus &&
+                    condition.Expression.DataStatusValueType != MFStatusType.MFStatusTypeDeleted)
+                    return false;
             }
                            
             return true;
@@ -556,8 +557,8 @@ namespace CyviRel.Aino.Helpers
             else if (condition.TypedValue.DataType == MFDataType.MFDatatypeMultiSelectLookup)
             {
                 var lookups = condition.TypedValue.GetValueAsLookups().Cast<Lookup>();
-                // Multi-select item IDs are joined with ", " into one token after "vl<id>-".
-                valueListItemStringId = string.Join(", ", lookups.Select(x => x.Item));
+                // Multi-select item IDs become separate "vl<id>-<item>" tokens joined with ",".
+                valueListItemStringId = string.Join($",vl{valueListId}-", lookups.Select(x => x.Item));
             }
             else
             {
@@ -663,15 +664,15 @@ namespace CyviRel.Aino.Helpers
         }
 
         /// <summary>
-        /// A single lookup is matched as the token 'p&lt;def&gt;-&lt;itemId&gt;' in "metadata/l".
-        /// NotEqual wraps it in not(...).
+        /// A single lookup is matched as the token 'p&lt;def&gt;-&lt;id&gt;' in "metadata/l", where the id
+        /// is the external object ID when present, else the item ID. NotEqual wraps it in not(...).
         /// </summary>
         internal static string GetODataFilterLookup(SearchCondition condition)
         {
             string oDataFilter;
 
             var dataValuePropertyDef = condition.Expression.DataPropertyValuePropertyDef;
-            var lookup = condition.TypedValue.GetValueAsLookup().Item;
+            var lookup = GetStringIdForLookup(condition.TypedValue.GetValueAsLookup());
 
             var index = "metadata/l";
 
