@@ -66,7 +66,7 @@ namespace CyviRel.Aino.Model.Grpc
                     }
                     else if (inner.FieldType == FieldType.Message)
                     {
-                        if (inner.MessageType == Timestamp.Descriptor)
+                        if (inner.MessageType == Timestamp.Descriptor && (direction == Direction.Write || prop.Value is JObject))
                         {
                             if (direction == Direction.Read)
                             {
@@ -110,7 +110,7 @@ namespace CyviRel.Aino.Model.Grpc
                                 });
                             }
                         }
-                        else
+                        else if (!inner.IsMap && inner.MessageType != Struct.Descriptor)
                         {
                             // Nested messages recurse with their own field list, so timestamps and
                             // unknown keys are handled at every depth; repeated fields are not
