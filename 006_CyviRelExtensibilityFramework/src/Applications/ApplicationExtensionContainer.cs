@@ -23,6 +23,10 @@ namespace CyviRel.Extensibility.Framework.Applications
                 // Replaces any extension with the same ID. The replaced one is decommissioned
                 // after the lock is released.
                 ApplicationExtensions[extensionObject.InstanceId] = extensionObject;
+                if (ReferenceEquals(existingExtension, extensionObject))
+                {
+                    existingExtension = null;
+                }
             }
 
             if (existingExtension != null)
