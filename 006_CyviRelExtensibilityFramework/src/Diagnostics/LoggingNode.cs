@@ -67,7 +67,7 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
                 Execute = RefreshAll
             };
 
-            // The download dashboard supplies the only commands this node returns from
+            // The download dashboard supplies the remaining commands this node returns from
             // GetCommands.
             downloadDashboard = new LogDownloadDashboard(diagnostics.Application);
         }
@@ -97,12 +97,14 @@ namespace CyviRel.Extensibility.Framework.Diagnostics
         }
 
         /// <summary>
-        /// The refresh command is not yielded here; it is reached only through the dashboard's
-        /// UpdateCommand ID.
+        /// The refresh command is yielded here so that the dashboard's UpdateCommand ID can be
+        /// reached.
         /// </summary>
         public override IEnumerable<CustomDomainCommand> GetCommands(IConfigurationRequestContext context)
         {
             logger.Debug($"Providing commands for user {context.CurrentUserID}.");
+
+            yield return RefreshAllCommand;
 
             foreach (var command in downloadDashboard.GetCommands(context))
             {
