@@ -181,7 +181,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 		/// </summary>
 		protected virtual bool CacheFailedReferenceResolutions()
 		{
-			return FailedResolutionKillSwitch.LegacyBehaviorRequested(() => this.owningApplication?.ApplicationContext);
+			return !FailedResolutionKillSwitch.LegacyBehaviorRequested(() => this.owningApplication?.ApplicationContext);
 		}
 
 		
