@@ -143,9 +143,9 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
             // root, gets a summary of all connections.
             if (this.ConfigurationManager.GetAvailableConfigurations(operationContext, this).Contains(instance))
             {
-                // The instance dashboard is built from the id alone, with an empty domain id and
-                // no configuration or findings, so it does no loading or validation.
-                ExternalObjectTypeConnectionStatus cs = new ExternalObjectTypeConnectionStatus(instance, "", null, null);
+                // The instance dashboard is built from the loaded configuration, its domain id and
+                // its validation findings.
+                ExternalObjectTypeConnectionStatus cs = GetConnectionStatus(operationContext, instance);
                 dashboard = DashboardGenerator.CreateInstanceDashboard(cs);
             }
             else
