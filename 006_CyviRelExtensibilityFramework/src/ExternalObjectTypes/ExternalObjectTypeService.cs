@@ -68,7 +68,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 			// The value-list mapping field is hidden only for a known real object type. The
 			// object-type field is hidden unless the type is known to be real, which includes an
 			// unknown type (null).
-			if (name == nameof(member.valueListMappingType) && realObjectType == false ||
+			if (name == nameof(member.valueListMappingType) && realObjectType == true ||
 				name == nameof(member.objectTypeMappingType) && realObjectType != true)
 				member.hidden = true;
 		}
