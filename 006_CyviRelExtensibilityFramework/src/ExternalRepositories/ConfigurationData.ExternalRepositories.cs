@@ -92,7 +92,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 		[DataMember(Name = "logging", Order = 7)]
 		[JsonConfEditor(Label = "Logging Support")]
 		[Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
-		internal LoggingOptions LoggingOptionsData { get; set; }
+		internal LoggingOptionsData LoggingOptionsData { get; set; }
 
         /// <summary>
         /// Initialises a new instance of the <see cref="DebugOptionsDeclarationData"/> class.
@@ -104,8 +104,8 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
             // constructors, so this guarantee holds only for instances created through this
             // constructor.
             this.ResponsivenessCheckData = new ResponsivenessCheckOptionsData();
-            // The property is declared as the base LoggingOptions type, but the concrete
-            // LoggingOptionsData is what the editor and serializer see at run time.
+            // The property is declared as the concrete LoggingOptionsData type, which is what the
+            // editor and serializer see.
             this.LoggingOptionsData = new LoggingOptionsData();
         }
     }
