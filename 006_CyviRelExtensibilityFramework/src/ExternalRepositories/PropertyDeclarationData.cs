@@ -130,11 +130,10 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                 }
 
                 // Make sure no M-Files property is mapped more than once, even if the external property is empty.
-                if (false == MFIdentifier.IsNullOrUnresolved(propertyDecl.PropertyDefData) && mapped.Any(otherPropertyDecl => otherPropertyDecl.PropertyDefData.ID == propertyDecl.PropertyDefData.ID))
+                if (false == MFIdentifier.IsNullOrUnresolved(propertyDecl.PropertyDefData) && mapped.Any(otherPropertyDecl => otherPropertyDecl.PropertyDefId == propertyDecl.PropertyDefData.ID))
                 {
-                    // Earlier entries are read through PropertyDefData.ID without a resolution
-                    // check, so this assumes every earlier entry has a resolved property
-                    // definition.
+                    // Earlier entries are read through PropertyDefId, which is null when their
+                    // property definition is missing or unresolved, so such entries never match.
                     ret.Add(new ValidationFinding(
                         ValidationFindingType.Error,
                         "Declaration",
@@ -143,8 +142,13 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                         string.Format(ErrorStrings.CyviRelPropertyMappedMoreThanOnce, propertyDecl.PropertyDefData.ID)));
                 }
 
-                // This is reached even when PropertyDefData is null or unresolved; the vault
-                // lookup then depends on that value, and whatever it throws is not caught here.
+                // The vault lookup is skipped when PropertyDefData is null or unresolved; the entry
+                // is still recorded so later duplicate names are detected.
+                if (MFIdentifier.IsNullOrUnresolved(propertyDecl.PropertyDefData))
+                {
+                    mapped.Add(propertyDecl);
+                    continue;
+                }
                 var mfPropertyDef = operationContext.TransactionVault.PropertyDefOperations.GetPropertyDef(propertyDecl.PropertyDefData.ID);
 
                 // Lookup properties must be specified as ML lookup for not to break the synchronization logic.
