@@ -55,9 +55,10 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
         public virtual StatusDashboard CreateInstanceDashboard(RepositoryConnectionStatus instanceStatus)
         {
 
-            // The location panel comes before the authentication panel. The status panel is never
-            // added here, so an unsupported status cannot throw from this method.
+            // The status panel comes first, and the location panel comes before the authentication
+            // panel. An unsupported status throws from the status panel.
             StatusDashboard result = new StatusDashboard();
+            result.Contents.Add(CreateStatusPanel(instanceStatus));
             result.Contents.Add(CreateLocationPanel(instanceStatus));
             result.Contents.Add(CreateAuthenticationPanel(instanceStatus));
             return result;
