@@ -53,7 +53,7 @@ namespace CyviRel.Extensibility.Framework.IntelligenceServices.Utilities
             }
 
             // Trimming of the | symbol is required.
-            fullPath = fullPath.Replace("|", "");
+            fullPath = fullPath.Substring(fullPath.LastIndexOf('|') + 1);
 
             var path = new OriginalFilePathInformation();
 
