@@ -204,7 +204,7 @@ namespace CyviRel.Extensibility.Framework.Utilities
             }
 
             if (options.Mode == EncodingOptions.EncodeMode.EncodeSpecifiedCharacters && 
-                !tagParts.Any(ch => options.Characters.Any(unicodeChar => unicodeChar[0] == ch)))
+                !tagParts.All(ch => options.Characters.Any(unicodeChar => unicodeChar[0] == ch)))
             {
                 throw new ArgumentException(
                     "All the characters included in the format property must appear in the blacklist as well.");
