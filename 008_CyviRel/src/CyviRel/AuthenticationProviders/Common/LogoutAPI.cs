@@ -46,12 +46,18 @@ namespace CyviRel.AuthenticationProviders.Common
 		}
 
 		/// <summary>
-		/// async void: exceptions thrown here are not observed by LogOutUser, which only waits on
-		/// the thread.
+		/// Runs the message loop on this thread; exceptions thrown by the browser setup are not
+		/// observed by LogOutUser, which only waits on the thread.
 		/// </summary>
-		private async void LogOutThread()
+		private void LogOutThread()
 		{
-			await LogOutThreadWebView2();
+			// create host that will never be shown (that's ok), but you need something for browser to attach to
+			BrowserHost = new Form();
+			// The browser setup starts once the loop is pumping, so its awaits resume on this STA thread.
+			BrowserHost.Load += async (sender, e) => await LogOutThreadWebView2();
+
+			// Initiates message loop (required for Navigate events to fire) as Navigating and Navigated events do fire in non-visible controls, unlike in Initialize() event.
+			Application.Run(BrowserHost);
 		}
 
 		private async Task LogOutThreadWebView2()
@@ -63,19 +69,13 @@ namespace CyviRel.AuthenticationProviders.Common
 
 			var webView2Environment = await Helper.CreateWebView2EnvironmentAsync();
 			webBrowserForSLO.CoreWebView2InitializationCompleted += webView2_InitializationComplete;
-			// Not awaited. The initialization callback runs only once Application.Run below starts
-			// pumping messages.
+			// Not awaited. The initialization callback runs on the message loop started by
+			// Application.Run in LogOutThread.
 			webBrowserForSLO.EnsureCoreWebView2Async(webView2Environment);
-
-			// create host that will never be shown (that's ok), but you need something for browser to attach to
-			BrowserHost = new Form();
 
 			// The control must be parented to a form, even one that is never shown, so the message
 			// loop can drive it.
 			BrowserHost.Controls.Add(webBrowserForSLO);
-
-			// Initiates message loop (required for Navigate events to fire) as Navigating and Navigated events do fire in non-visible controls, unlike in Initialize() event.
-			Application.Run(BrowserHost);
 		}
 
 		private void webView2_InitializationComplete(object sender, CoreWebView2InitializationCompletedEventArgs e)
