@@ -148,6 +148,10 @@ namespace CyviRel.SamlLoginHelper
                     // This runs on each completed document until AuthnRequestSent becomes true,
                     // which happens only at the end of a successful send.
                     SendSamlAuthnRequest();
+                    if (webBrowser.IsDisposed)
+                    {
+                        return;
+                    }
                 }
 
                 // When the request has been received, set the response to the form.
@@ -184,6 +188,10 @@ namespace CyviRel.SamlLoginHelper
                     // The capture is also attempted when navigation starts, using the document
                     // that is loaded at that moment.
                     SetSAMLResponseAndCloseTheForm(e.Url.AbsoluteUri);
+                    if (!String.IsNullOrEmpty(Base64EncodedSamlResponse))
+                    {
+                        return;
+                    }
                 }
 
                 // If the navigation is to an assertion consumer service URL, we're not done yet,
