@@ -136,7 +136,8 @@ namespace CyviRel.SamlLoginHelper
 
 				// Reaching the return address during Navigating means no response was read from
 				// the current page, so the navigation is cancelled and the form closed.
-				if (e.Url.AbsoluteUri.StartsWith(AssertionConsumerServiceUrl, StringComparison.InvariantCultureIgnoreCase))
+				if (String.IsNullOrEmpty(Base64EncodedSamlResponse) && String.IsNullOrEmpty(ConfigurationErrorText) &&
+					e.Url.AbsoluteUri.StartsWith(AssertionConsumerServiceUrl, StringComparison.InvariantCultureIgnoreCase))
 				{
 					MessageBox.Show(
 						$"The browser is navigating to \"{e.Url.ToString()}\", but the SAML response has not been received.",
