@@ -197,10 +197,10 @@ namespace CyviRel.Common.FileInformationExtractor
                 return default(DateTime);
 
             DateTime date;
-            // The fallback parses the whole raw header with the current culture and throws
-            // FormatException if that fails too.
+            // The fallback parses the whole raw header with the current culture and gives the
+            // default value if that fails too.
             if (!DateTime.TryParse(m.Groups["date_time"].Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
-                date = DateTime.Parse(receivedHeaderStr, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal);
+                DateTime.TryParse(receivedHeaderStr, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal, out date);
 
             return date;
         }
@@ -240,7 +240,7 @@ namespace CyviRel.Common.FileInformationExtractor
         /// name, 2-4 digit year, time with optional seconds, and zone.
         /// </summary>
         private static readonly Regex ReceivedDateParser = new Regex(
-            @"(?<date_time>(?<day>\w{3}\s?[,])?\s(?<date>\d{1,2}\s+\w{3}\s+\d{2,4})\s+(?<time>\d{2}[:]\d{2}([:]\d{2})?)\s+(?<zone>\w{2,3}|1ALPHA|([+]|[-])\d{4}))");
+            @"(?<date_time>(?<day>\w{3}\s?[,])?\s*(?<date>\d{1,2}\s+\w{3}\s+\d{2,4})\s+(?<time>\d{2}[:]\d{2}([:]\d{2})?)\s+(?<zone>\w{2,3}|1ALPHA|([+]|[-])\d{4}))");
 
     }
 }
