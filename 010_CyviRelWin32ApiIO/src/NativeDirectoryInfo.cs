@@ -281,6 +281,8 @@ namespace CyviRel.Win32Api.IO
             // The stored path changes only after the move succeeded, so a failed move leaves this
             // object on the old path.
             fullPath = newFullPath;
+            exactName = parentDirectoryName = rootDirectoryName = null;
+            parent = root = null;
             Refresh();
         }
 
