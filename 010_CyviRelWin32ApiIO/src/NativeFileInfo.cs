@@ -223,6 +223,10 @@ namespace CyviRel.Win32Api.IO
             FileApiWrapper.MoveFile(fullPath, newFullPath);
             // The stored path is replaced only after the move succeeded.
             fullPath = newFullPath;
+            name = null;
+            exactName = null;
+            directoryName = null;
+            directory = null;
             Refresh();
         }
 
