@@ -171,6 +171,8 @@ namespace CyviRel.BatchProcessor.Components
                             // checked out; a failure here is only logged.
                             if (!exceptionOccurredDuringSetMetadata)
                             {
+                                ovap = null;
+                                exceptionOccurredDuringSetMetadata = true;
                                 try
                                 {
                                     vault.ObjectOperations.UndoCheckout(checkedOutObjVer);
@@ -188,8 +190,8 @@ namespace CyviRel.BatchProcessor.Components
 
                 try
                 {
-                    // Unreachable through the catch path, which already returned, but guards the
-                    // lock block below.
+                    // Reached after a failed check-in, whose checkout was undone; the catch path
+                    // already returned.
                     if (exceptionOccurredDuringSetMetadata)
                     {
                         return false;
