@@ -495,9 +495,9 @@ namespace CyviRel.BatchProcessor.Components
                             }
                         default:
                             {
-                                if (resultSuggestion.Confidence != resultSuggestion.Confidence)
+                                if (currentSuggestion.Confidence != resultSuggestion.Confidence)
                                 {
-                                    if (resultSuggestion.Confidence > resultSuggestion.Confidence)
+                                    if (currentSuggestion.Confidence > resultSuggestion.Confidence)
                                     {
                                         suggestionsToRemove.Add(resultSuggestion);
                                         return true;
