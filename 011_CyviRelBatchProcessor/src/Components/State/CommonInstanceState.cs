@@ -116,8 +116,8 @@ namespace CyviRel.BatchProcessor.Components.State
             List<Guid> configuredVaultApps, bool recheck = false)
         {
             var dependentApplications = applicationContext.ApplicationInfo.ApplicationDependencies;
-            // Queries the server only when asked to or when no earlier lookup succeeded.
-            if (recheck || !SuccessfullyRetrievedInstalledVaultApps)
+            // Queries the server only when asked to, when no earlier lookup succeeded, or when nothing is cached.
+            if (recheck || !SuccessfullyRetrievedInstalledVaultApps || !installedApps.Any())
             {
                 installedApps = applicationContext.ServerAccess.ApplicationExtensions.GetInstalledApplicationInfo();
             }
