@@ -25,6 +25,7 @@ namespace CyviRel.BatchProcessor.Components.State
         private string CollectionName { get; } = "TargetStates";
         public ConcurrentBag<TargetState> TargetsLocal { get; set; } = [];
         private readonly object lockObject = new object();
+        private bool lastRefreshFailed;
 
         public TargetStateCollection(Vault vault, string nameSpace, string collectionName)
         {
@@ -42,6 +43,10 @@ namespace CyviRel.BatchProcessor.Components.State
                 // Reloads before adding so entries written elsewhere since the last read are kept,
                 // because the save below overwrites the whole stored set.
                 RefreshTargetsFromServer();
+                if (lastRefreshFailed)
+                {
+                    throw new InvalidOperationException($"Could not read stored targets '{CollectionName}'; the target was not added.");
+                }
                 TargetsLocal.Add(target);
                 UpdateServerWithLocalEntries();
             }
@@ -146,9 +151,11 @@ namespace CyviRel.BatchProcessor.Components.State
                 {
                     TargetsLocal = [];
                 }
+                lastRefreshFailed = false;
             }
             catch (Exception)
             {
+                lastRefreshFailed = true;
             }
         }
         public void UpdateServerWithLocalEntries()
