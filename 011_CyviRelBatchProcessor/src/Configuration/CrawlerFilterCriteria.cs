@@ -338,18 +338,16 @@ namespace CyviRel.BatchProcessor.Configuration
                     var acceptedFloatingValue = float.TryParse(propertyValue.TypedValue.DisplayValue, out float floatValue);
                     var acceptedIntegerValue = int.TryParse(propertyValue.TypedValue.DisplayValue, out int intValue);
 
-                    // The value check below runs over all listed property definitions, not only
-                    // this one. Any definition with an empty value list therefore makes every
-                    // listed property pass.
+                    // The value check below uses only this property definition's value list. An
+                    // empty value list makes any value of this property pass.
+                    var currentValues = AcceptedPropertyDefinitions.ValuesByPropDefID[propertyValue.PropertyDef];
                     if (TextInputsPassFilterCriteria(propertyValue) ||
                        LookupBasedInputsValuesPassFilterCriteria(propertyValue) ||
-                       AcceptedPropertyDefinitions.ValuesByPropDefID.Any(acceptedProperty =>
-                           acceptedProperty.Value.Contains(boolValue) ||
-                           acceptedProperty.Value.Contains(datetimeValue) ||
-                           acceptedProperty.Value.Contains(floatValue) ||
-                           acceptedProperty.Value.Contains(intValue) ||
-                           !acceptedProperty.Value.Any()
-                           ))
+                       currentValues.Contains(boolValue) ||
+                       currentValues.Contains(datetimeValue) ||
+                       currentValues.Contains(floatValue) ||
+                       currentValues.Contains(intValue) ||
+                       !currentValues.Any())
                     {
                         isPassing = true;
                     }
