@@ -178,9 +178,9 @@ namespace CyviRel.BatchProcessor.Configuration
             if (this.AcceptedFileExtensions.Any() && !this.AcceptedFileExtensions.Contains(objectFileAccessor.Extension.ToLower()))
                 return false;
 
-            // The ignore list is checked even when accepted extensions are set, so an extension
-            // listed in both is excluded.
-            if (this.IgnoredFileExtensions.Contains(objectFileAccessor.Extension.ToLower()))
+            // The ignore list is checked only when no accepted extensions are set, so the
+            // accepted extensions override it.
+            if (!this.AcceptedFileExtensions.Any() && this.IgnoredFileExtensions.Contains(objectFileAccessor.Extension.ToLower()))
                 return false;
 
             // The path is looked up only when path filters exist. An object without the
