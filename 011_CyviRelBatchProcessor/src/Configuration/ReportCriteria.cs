@@ -21,21 +21,20 @@ namespace CyviRel.BatchProcessor.Configuration
         public bool HidePii { get; set; } = false;
 
         /// <summary>
-        /// Returns false only when the report class is set and differs, while HidePii and the NACL
-        /// ID are the same. Every other combination, including a change to only HidePii or only the
-        /// NACL, counts as equivalent.
+        /// Returns false when the report class is set and differs, or when HidePii or the NACL
+        /// ID differs. Every other combination counts as equivalent.
         /// </summary>
         public bool IsEquivalent(ReportCriteria compareTo)
         {
             if (!this.ReportClass.IsEmpty && !this.ReportClass.Equals(compareTo.ReportClass))
             {
-                if (this.HidePii == compareTo.HidePii
-                   && this.NamedAclData != null
-                   && compareTo.NamedAclData != null
-                   && this.NamedAclData.ID == compareTo.NamedAclData.ID)
-                {
-                    return false;
-                }
+                return false;
+            }
+
+            if (this.HidePii != compareTo.HidePii
+               || this.NamedAclData?.ID != compareTo.NamedAclData?.ID)
+            {
+                return false;
             }
 
             return true;
