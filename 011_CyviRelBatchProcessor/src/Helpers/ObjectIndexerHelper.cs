@@ -202,12 +202,11 @@ namespace CyviRel.BatchProcessor.Helpers
                 return false;
             }
 
-            // Entries are matched by ObjID and version number, not by object reference. An object
-            // whose latest version also appears among the skipped duplicates is therefore skipped
-            // entirely.
+            // Entries are matched by object reference, so when the latest version appears more
+            // than once, only the copies placed in the skip set are skipped.
             foreach (var item in skipList)
             {
-                if (ovap.ObjVer.ObjID.Equals(item.ObjVer.ObjID) && ovap.ObjVer.Version == item.ObjVer.Version)
+                if (ReferenceEquals(ovap, item))
                 {
                     parentLoggingContext?.Info($"Skipping: Old version {ovap.ObjVer.Version} received.");
                     return false;
