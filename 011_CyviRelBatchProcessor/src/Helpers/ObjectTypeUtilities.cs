@@ -53,8 +53,8 @@ namespace CyviRel.BatchProcessor.Helpers
         }
 
         /// <summary>
-        /// Handles one page. A failure while loading or checking any object in the page drops that
-        /// whole page and only adds a dashboard message.
+        /// Handles one page. A failure while loading the page drops that whole page and only adds a
+        /// dashboard message; a failure while checking one object skips only that object.
         /// </summary>
         private static List<ObjectVersionAndProperties> ProcessObjectIdPairs(ObjIDPairs results, Vault vault, IApplicationContext applicationContext, IInstanceModel instanceModel, FilterCriteria filterCriteria, bool isEvaluation, Func<ObjectVersionAndProperties, ITargetConfiguration, InstanceState, bool, bool> passesDuplicateCheckFunction,
             bool skipAddingAnalyzed)
@@ -83,33 +83,40 @@ namespace CyviRel.BatchProcessor.Helpers
 
                     foreach (ObjectVersionAndProperties ovap in objectsWithVersion)
                     {
-                        if (!WillBeFiltered(ovap, filterCriteria, applicationContext, vault))
+                        try
                         {
-                            // The duplicate check runs only after the filters pass, so filtered
-                            // objects are never marked as seen.
-                            if (passesDuplicateCheckFunction(ovap, targetConfiguration, state, isEvaluation))
+                            if (!WillBeFiltered(ovap, filterCriteria, applicationContext, vault))
                             {
-                                // This is for keeping track of the objects we have analyzed
-                                if (isEvaluation)
+                                // The duplicate check runs only after the filters pass, so filtered
+                                // objects are never marked as seen.
+                                if (passesDuplicateCheckFunction(ovap, targetConfiguration, state, isEvaluation))
                                 {
-                                    // Object IDs are recorded only when shouldStoreObjId was
-                                    // passed as true.
-                                    instanceModel.AddObjID(ovap.ObjVer.ObjID); //Add passing to list for inspector.
-                                }
-                                listOfObjects.Add(ovap); //Add passing to list for iteration.
-                                if (!skipAddingAnalyzed)
-                                {
-                                    // Objects still go into the result when skipAddingAnalyzed is
-                                    // true; they are just not counted for the batch.
-                                    TrackFileSize(globalConfiguration, instanceModel, ovap);
+                                    // This is for keeping track of the objects we have analyzed
+                                    if (isEvaluation)
+                                    {
+                                        // Object IDs are recorded only when shouldStoreObjId was
+                                        // passed as true.
+                                        instanceModel.AddObjID(ovap.ObjVer.ObjID); //Add passing to list for inspector.
+                                    }
+                                    listOfObjects.Add(ovap); //Add passing to list for iteration.
+                                    if (!skipAddingAnalyzed)
+                                    {
+                                        // Objects still go into the result when skipAddingAnalyzed is
+                                        // true; they are just not counted for the batch.
+                                        TrackFileSize(globalConfiguration, instanceModel, ovap);
+                                    }
                                 }
                             }
+                            else
+                            {
+                                // Counts every object that fails a filter, including repeats across
+                                // pages and repositories.
+                                state.FilteredObjectCount++;
+                            }
                         }
-                        else
+                        catch (Exception)
                         {
-                            // Counts every object that fails a filter, including repeats across
-                            // pages and repositories.
-                            state.FilteredObjectCount++;
+                            instanceModel.DashboardData.AddMsg($"{ovap.ObjVer.ObjID}: could not process managed object.");
                         }
                     }
                 }
