@@ -97,7 +97,7 @@ namespace CyviRel.BatchProcessor.Helpers
                 // The count is compared with the limit before a one-shot search. A count at or
                 // above the limit may be capped, so those searches take the segmented path.
                 int searchResultsCount = (int)vault.ObjectSearchOperations.GetObjectCountInSearch(conditions, searchFlags);
-                if (searchResultsCount < firstLimit)
+                if (searchResultsCount < firstLimit && this.startSegment == 0)
                 {
                     // If the count or this search throws, currentResults stays null and the
                     // segmented path runs instead. The search is not failed.
@@ -145,11 +145,12 @@ namespace CyviRel.BatchProcessor.Helpers
                     {
                         currentResults = this.GetResultsForSegment(conditions, vault, (uint)currentSegment);
                     }
-                    catch (Exception)
+                    catch (Exception except)
                     {
-                        // A failed segment query ends the enumeration without a log entry. It
-                        // looks the same as reaching the end of the results.
-                        break;
+                        // A failed segment query is logged and passed on to the caller, so it
+                        // is not mistaken for the end of the results.
+                        instanceModel.Logger?.Warn($"Could not complete the segment search: {except.Message}");
+                        throw;
                     }
 
                     // An empty segment does not mean the end. Object IDs can have gaps, so the
@@ -168,9 +169,13 @@ namespace CyviRel.BatchProcessor.Helpers
                         }
 
                         // The next segment is recorded as current only after every item was
-                        // yielded. On cancellation mid-segment the increment still runs, because
-                        // the inner break falls through to here. A resume would then skip the rest
-                        // of that segment.
+                        // yielded. On cancellation the current segment stays recorded, so a
+                        // resume starts again from the beginning of it.
+                        if (cancellationToken.IsCancellationRequested)
+                        {
+                            break; // while
+                        }
+
                         lock (instanceModel.LockObject)
                         {
                             instanceModel.State.CurrentSegment = currentSegment + 1;
