@@ -255,9 +255,13 @@ namespace CyviRel.BatchProcessor.Helpers
 				List<VaultReferenceMetadataSuggestion> vaultReferenceSuggestions = new List<VaultReferenceMetadataSuggestion>();
 				int propertyDefId = (int)propertyValueMapping.MfProperty;
 				PropertyDef prop = GetPropertyDef(propertyDefId, applicationContext, instanceId);
+				int mappedPropertyDefId = propertyDefId;
+				PropertyDef mappedProp = prop;
 
 				foreach (MetadataSuggestion suggestion in filteredMetadataResult.Suggestions)
 				{
+					propertyDefId = mappedPropertyDefId;
+					prop = mappedProp;
 					bool useMappedProperty = true;
 					int customPropertyDefId = -1;
 					// A suggestion that carries its own PropertyDefId passes the type check below
@@ -279,9 +283,7 @@ namespace CyviRel.BatchProcessor.Helpers
 						{
 							// the suggestion names its own property
 							propertyDefId = customPropertyDefId;
-							// From here on, the overriding property def also applies to the
-							// remaining suggestions of this mapping, because propertyDefId and
-							// prop are not reset.
+							// The overriding property def applies to this suggestion only.
 							prop = GetPropertyDef(propertyDefId, applicationContext, instanceId);
 							useMappedProperty = false;
 						}
@@ -412,8 +414,10 @@ namespace CyviRel.BatchProcessor.Helpers
 					foreach (TextValueMetadataSuggestion item in textSuggestions)
 					{
 						int itemPropertyDefId = -1;
-						// Each text suggestion may name its own property, and that choice stays in
-						// effect for the following items.
+						// Each text suggestion may name its own property; that choice applies to
+						// this item only.
+						propertyDefId = mappedPropertyDefId;
+						prop = mappedProp;
 						if (SuggestionHelper.TryGetPropertyDefId(item, out itemPropertyDefId))
 						{
 							propertyDefId = itemPropertyDefId;
@@ -481,14 +485,14 @@ namespace CyviRel.BatchProcessor.Helpers
 					}
 				}
 
-				// The data type checked is that of the mapping's property, or the last override.
-				// Suggestions are then grouped by their own target property def.
-				if (vaultReferenceSuggestions.Count > 0 && prop.DataType == MFDataType.MFDatatypeMultiSelectLookup)
+				// Only references whose target property is a multi-select lookup were collected.
+				// Suggestions are grouped by their own target property def, or the mapping's.
+				if (vaultReferenceSuggestions.Count > 0)
 				{
 					Dictionary<int, List<Lookup>> lookupsByPropertyDef = new Dictionary<int, List<Lookup>>();
 					foreach (VaultReferenceMetadataSuggestion item in vaultReferenceSuggestions)
 					{
-						int targetPropertyDefId = propertyDefId;
+						int targetPropertyDefId = mappedPropertyDefId;
 						int itemPropertyDefId = -1;
 						if (SuggestionHelper.TryGetPropertyDefId(item, out itemPropertyDefId))
 						{
