@@ -64,7 +64,7 @@ public static class SuggestionFilteringHelper
             // metadata is what gets added.
             var success = ShouldAddProperty(PropertyValueWithMetadataHelper.ToPropertyValue(suggestedProperty), currentPropertyValues, overwriteExistingValues, out var wasFound);
             if (success || !wasFound)
-                propertyValuesWithMetadata.Add(count, suggestedProperty);
+                propertyValuesWithMetadata.Add(-1, suggestedProperty);
             count++;
         }
         changedProperties = propertyValuesWithMetadata.Count;
