@@ -22,7 +22,7 @@ public class VariableHelper
 
         foreach (Parameter paramconfig in parameterConfiguration)
         {
-            
+            if (paramconfig.VariableValue == null) { ValidParamNameAndBaseValue(paramconfig, out validationErrorMsgs); continue; }
             switch (paramconfig.VariableValue.Type)
             {
                 case MfVariableOrDataType.StaticBooleanValue:
@@ -121,8 +121,7 @@ public class VariableHelper
     }
 
     /// <summary>
-    /// A null VariableValue would already have thrown at the caller's switch, so only the name
-    /// check matters there.
+    /// A null VariableValue is sent here by the caller before its switch, so both checks matter.
     /// </summary>
     private static bool ValidParamNameAndBaseValue(Parameter parameter, out string errorMsg) 
     {
