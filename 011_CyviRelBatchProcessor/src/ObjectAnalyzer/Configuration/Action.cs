@@ -31,7 +31,7 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Configuration
         /// </summary>
         [DataMember(Name = "metadataTerm", IsRequired = false), JsonConfEditor(Label = "Term",
              HelpText = "External name for the metadata term suggested. Note that in order to emit metadata as interactive intelligence service, these terms must be mapped onto vault metadata structure in the General Settings.",
-             ShowWhen = ".parent._children{ .key == 'type' && .value == '" + nameof(ActionItemType.SuggestMetadata) + "' }", Hidden = true),
+             ShowWhen = ".parent._children{ .key == 'type' && .value == '" + nameof(ActionItemType.SuggestMetadata) + "' }"),
          Security(ChangeBy = SecurityAttribute.UserLevel.PrivilegedUser)]
         public string MetadataTerm { get; set; }
         [DataMember(Name = "description", IsRequired = false), JsonConfEditor(Label = "Description",
