@@ -267,9 +267,9 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer
 				do {
 					line = sr.ReadLine();
 					if (line != null) {
-						// RemoveEmptyEntries drops empty pieces, so for a line starting with the
-						// marker, such as "(?<value>)X", the piece "X" becomes the prefix.
-						var splitSuggestion = line.Split(new string[] { "(?<value>)" }, StringSplitOptions.RemoveEmptyEntries);
+						// Empty pieces are kept, so for a line starting with the marker, such as
+						// "(?<value>)X", the prefix is empty and the piece "X" becomes the postfix.
+						var splitSuggestion = line.Split(new string[] { "(?<value>)" }, StringSplitOptions.None);
 						var prefix = "";
 						var postfix = "";
 
