@@ -35,22 +35,26 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.Instructions
         }
 
         /// <summary>
-        /// Only the then-branch is visited, so instructions reachable solely through the
-        /// else-branch are not reached by ForEach callers such as Connect and Disconnect.
+        /// Both the then-branch and the else-branch are visited, so ForEach callers such as
+        /// Connect and Disconnect reach every instruction in either branch.
         /// </summary>
         public override void ForEach<TType>(Action<TType> action)
         {
             if (this is TType typed) action(typed);
             thenPart.ForEach(action);
+            elsePart?.ForEach(action);
         }
 
         /// <summary>
-        /// Only the then-branch contributes terms to the thesaurus; terms emitted only by the
-        /// else-branch do not enter the vocabulary.
+        /// Both the then-branch and the else-branch contribute terms to the thesaurus.
         /// </summary>
-        public override Task PopulateThesaurusAsync(IOperationContext operationContext, SimpleThesaurus thesaurus)
+        public override async Task PopulateThesaurusAsync(IOperationContext operationContext, SimpleThesaurus thesaurus)
         {
-            return thenPart.PopulateThesaurusAsync(operationContext, thesaurus);
+            await thenPart.PopulateThesaurusAsync(operationContext, thesaurus);
+            if (elsePart != null)
+            {
+                await elsePart.PopulateThesaurusAsync(operationContext, thesaurus);
+            }
         }
 
         public override MetadataResult Execute(
