@@ -67,6 +67,9 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
 
                     case MFDataType.MFDatatypeInteger:
                     {
+                        if (propertyValue.Value.IsNULL())
+                            return new MetadataResult();
+
                         return new MetadataResult
                         (
                             new IntValueMetadataSuggestion
@@ -80,6 +83,9 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                     
                     case MFDataType.MFDatatypeFloating:
                     {
+                        if (propertyValue.Value.IsNULL())
+                            return new MetadataResult();
+
                         return new MetadataResult
                         (
                             new DoubleValueMetadataSuggestion
@@ -111,6 +117,9 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
 
                     case MFDataType.MFDatatypeBoolean:
                     {
+                        if (propertyValue.Value.IsNULL())
+                            return new MetadataResult();
+
                         return new MetadataResult
                         (
                             new BooleanValueMetadataSuggestion
