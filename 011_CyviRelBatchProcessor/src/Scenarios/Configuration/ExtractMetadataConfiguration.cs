@@ -216,9 +216,8 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 						if (((PropertyDef)MFIdentifierHelper.ResolvePropertyDef(item.Property, vault)).ID == mappingPropertyDef.ID)
 						{
 							// Only the first vault application of the property entry is used; an
-							// empty VaultApps list makes FirstOrDefault return null and this
-							// throws.
-							return ((int)item.VaultApps.FirstOrDefault().Strategy).ToString();
+							// empty VaultApps list falls back to ShowNone.
+							return ((int)(item.VaultApps.FirstOrDefault()?.Strategy ?? MultipleSuggestionsStrategy.ShowNone)).ToString();
 						}
 					}
 					break;
@@ -253,7 +252,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 						{
 							// As with the strategy, only the first vault application supplies the
 							// threshold.
-							return item.VaultApps.FirstOrDefault().Threshold;
+							return item.VaultApps.FirstOrDefault()?.Threshold ?? ConfidenceThreshold.AcceptOnlyFactConfidence;
 						}
 					}
 					break;
