@@ -28,7 +28,7 @@ namespace CyviRel.AuthenticationProviders.Basic
             // even if the dialog throws.
             using (new UICultureScope(uiCulture))
             {
-                return ShowDialog(extensionName, showInTaskbar, out cancelledByUser);
+                return ShowDialog(extensionName, showInTaskbar, hwndParent, out cancelledByUser);
             }
         }
 
@@ -60,11 +60,11 @@ namespace CyviRel.AuthenticationProviders.Basic
         /// Any dialog result other than OK, including closing the window, counts as a cancel and
         /// returns an empty dictionary.
         /// </summary>
-        private StringDictionary ShowDialog(string extensionName, bool showInTaskbar, out bool cancelledByUser)
+        private StringDictionary ShowDialog(string extensionName, bool showInTaskbar, IntPtr hwndParent, out bool cancelledByUser)
         {
             AuthenticationForm form = new AuthenticationForm(extensionName);
             form.ShowInTaskbar = showInTaskbar;
-            DialogResult r = form.ShowDialog();
+            DialogResult r = hwndParent != IntPtr.Zero ? form.ShowDialog(new Win32Window(hwndParent)) : form.ShowDialog();
             StringDictionary sd = new StringDictionary();
             if (r == DialogResult.OK)
             {
