@@ -103,7 +103,7 @@ namespace CyviRel.Synchronization.LDAP
 				// member values are read straight from the group entry.
 				if (settingHelper.LdapGroupsContainMembers)
 				{
-					SearchResultCollection resultProperties = searchResultCollection(rootEntry, importMode);
+					using (SearchResultCollection resultProperties = searchResultCollection(rootEntry, importMode))
 
 					if (resultProperties != null)
 					{
@@ -208,7 +208,7 @@ namespace CyviRel.Synchronization.LDAP
 			List<string> resultProperties = new List<string>();
 			try
 			{
-				var searchResultCollection = this.searchResultCollection(rootEntry, groupImportMode);
+				using (var searchResultCollection = this.searchResultCollection(rootEntry, groupImportMode))
 				if (searchResultCollection != null)
 				{
 					foreach (SearchResult sr in searchResultCollection)
