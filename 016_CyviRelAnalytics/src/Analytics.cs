@@ -297,13 +297,13 @@ namespace CyviRel.Analytics
                 // Cleared first so that Track calls made during the flush below return early.
                 appInsConnectionEstablished = false;
                 // Flushing with task delay to allow flush time for log buffer
-                if (flushWhenLeaving)
+                if (isDisposing && flushWhenLeaving)
                 {
                     if (telemetryClientWrapper?.TelemetryClient != null)
                     {
                         telemetryClientWrapper.TelemetryClient.Flush();
                         // Flush hands data to the channel, and the fixed 5000 ms wait blocks the
-                        // caller to give the buffer time to send. This also happens on the
+                        // caller to give the buffer time to send. This is skipped on the
                         // finalizer thread when Dispose(false) runs.
                         Task.Delay(5000).Wait();
                     }
