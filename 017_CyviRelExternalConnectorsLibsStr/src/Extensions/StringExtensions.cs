@@ -92,7 +92,8 @@ namespace CyviRel.ExternalConnectors.Libs.StringUtilities.Extensions
 
             // The replacement is still parsed for substitutions, so a '$' in it can be read as a
             // group reference.
-            return Regex.Replace(text, searchString, replacement, RegexOptions.IgnoreCase, regexTimeout);
+            return Regex.Replace(text, searchString, replacement, RegexOptions.IgnoreCase,
+                regexTimeout == TimeSpan.Zero ? Regex.InfiniteMatchTimeout : regexTimeout);
         }
 
         /// <summary>
