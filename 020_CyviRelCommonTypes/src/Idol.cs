@@ -254,6 +254,7 @@ namespace CyviRel.Common.Types
 			ControlFlags = source.ControlFlags;
 			IndexName = new IndexName(source.IndexName);
 			Partition = source.Partition;
+			AuxiliaryIndexerId = source.AuxiliaryIndexerId;
 			LastVersion = new LogicalTimestamp(lastVersionOverride);
 		}
 
