@@ -23,7 +23,7 @@ namespace CyviRel.Common.Types
 		/// External repository identification.
 		/// </summary>
 		[DataMember]
-		public ExtIdInfo ExtIdInfo { get; } = new ExtIdInfo();
+		public ExtIdInfo ExtIdInfo { get; private set; } = new ExtIdInfo();
 
 		/// <summary>
 		/// Identifies what the item is, e.g. an item, an object, or an object version.
