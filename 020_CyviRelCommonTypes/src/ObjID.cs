@@ -124,13 +124,11 @@ namespace CyviRel.Common.Types
 
 			public int GetHashCode(ObjID obj)
 			{
-				// Skips null repository ids but hashes empty strings. An id with "" and one with
-				// null can compare equal here and still hash differently, so take care if relying
-				// on hashing with empty ids.
+				// Skips null and empty repository ids, matching how Equals treats them.
 				int result = obj.Type.GetHashCode() + 127 * obj.ID.GetHashCode();
-				if (null != obj.RepositoryConnectionId)
+				if (!string.IsNullOrEmpty(obj.RepositoryConnectionId))
 					result = result * 127 + obj.RepositoryConnectionId.GetHashCode();
-				if (null != obj.RepositoryItemId)
+				if (!string.IsNullOrEmpty(obj.RepositoryItemId))
 					result = result * 127 + obj.RepositoryItemId.GetHashCode();
 				return result;
 			}
