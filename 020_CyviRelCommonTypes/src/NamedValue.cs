@@ -76,7 +76,7 @@ namespace CyviRel.Common.Types
 	}
 
 	[Serializable]
-	[DataContract]
+	[CollectionDataContract]
 	[NativeType("CMF_NamedValueArray", ArrayItemsName = "NamedValues")]
 	public class NamedValueCollection : Collection<NamedValue>
 	{

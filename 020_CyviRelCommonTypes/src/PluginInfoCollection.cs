@@ -9,7 +9,7 @@ namespace CyviRel.Common.Types
 	/// Native array whose items field is named "PluginInfos".
 	/// </summary>
 	[Serializable]
-	[DataContract]
+	[CollectionDataContract]
 	[NativeType("CMF_PluginInfoArray", ArrayItemsName = "PluginInfos")]
 	public class PluginInfoCollection
 		: Collection<PluginInfo>
