@@ -161,6 +161,10 @@ namespace CyviRel.Common.Types
 			
 			protected virtual void Reset()
 			{
+				// Deserialization assigns every member in turn, null ones included, so nothing is
+				// cleared until it has finished.
+				if (_deserializing)
+					return;
 				_boolean = null;
 				_floatingPoint = null;
 				_isNull = null;
@@ -170,6 +174,20 @@ namespace CyviRel.Common.Types
 				_datetime = null;
 			}
 
+			[OnDeserializing]
+			private void OnValueDeserializing(StreamingContext context)
+			{
+				_deserializing = true;
+			}
+
+			[OnDeserialized]
+			private void OnValueDeserialized(StreamingContext context)
+			{
+				_deserializing = false;
+			}
+
+			[NonSerialized]
+			private bool _deserializing;
 			private bool? _boolean;
 			private double? _floatingPoint;
 			private string _text;
@@ -562,9 +580,11 @@ namespace CyviRel.Common.Types
 						return false;
 					break;
 				case DataType.MultiselectLookup:
-					// Order matters: [A, B] differs from [B, A]. A null Lookups array on this side
-					// throws ArgumentNullException.
-					if (!Value.Lookups.SequenceEqual<Lookup>(tval.Value.Lookups))
+					// Order matters: [A, B] differs from [B, A]. A null Lookups array equals only
+					// another null array.
+					if (Value.Lookups == null || tval.Value.Lookups == null
+						? Value.Lookups != tval.Value.Lookups
+						: !Value.Lookups.SequenceEqual<Lookup>(tval.Value.Lookups))
 						return false;
 					break;
 				case DataType.Lookup:
@@ -610,8 +630,8 @@ namespace CyviRel.Common.Types
 			{
 				case DataType.Text:
 					// Cases written with ?. hash a missing value as 0 through GetValueOrDefault.
-					// The later cases use plain member access and throw on a null Value or
-					// payload.
+					// The later cases use plain member access on Value and throw if it is
+					// null.
 					dataHash = Value?.Text?.GetHashCode();
 					break;
 				case DataType.Integer:
@@ -644,10 +664,10 @@ namespace CyviRel.Common.Types
 					dataHash = Value.Lookups?.Aggregate(17, (current, lookup) => current * 23 + (lookup?.GetHashCode() ?? 0));
 					break;
 				case DataType.Lookup:
-					dataHash = Value.Lookup.GetHashCode();
+					dataHash = Value.Lookup?.GetHashCode();
 					break;
 				case DataType.MultilineText:
-					dataHash = Value.Text.GetHashCode();
+					dataHash = Value.Text?.GetHashCode();
 					break;
 				case DataType.Acl:
 					dataHash = Value.Integer.GetHashCode();
@@ -656,7 +676,7 @@ namespace CyviRel.Common.Types
 					dataHash = Value.Boolean.GetHashCode();
 					break;
 				case DataType.Binary:
-					dataHash = Value.Text.GetHashCode();
+					dataHash = Value.Text?.GetHashCode();
 					break;
 				// Uninitialized is hashed here even though Equals throws for an uninitialized
 				// value that has non-null data.
@@ -697,7 +717,7 @@ namespace CyviRel.Common.Types
 					return displayValue;
 				}
 				case DataType.Lookup:
-					return Value.Lookup.Name;
+					return Value.Lookup?.Name;
 				default:
 					return "";
 			}
