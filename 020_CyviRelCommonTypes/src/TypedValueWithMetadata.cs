@@ -223,9 +223,10 @@ namespace CyviRel.Common.Types
 
         public TypedValueWithMetadata()
         {
-            // The parameterless constructor leaves DataType Uninitialized, so Value is null here
-            // unless the base constructor sets a type.
-            this.Value.Metadata = new TypedValueMetadata();
+            // The parameterless constructor leaves DataType Uninitialized, so Value reads as null
+            // here; the data is stored in the field and appears once a type is set.
+            this.value = new ValueDataWithMetadata();
+            this.value.Metadata = new TypedValueMetadata();
         }
 
         public TypedValueWithMetadata(TypedValue source, TypedValueMetadata metadata = null) : base(source)
@@ -254,7 +255,7 @@ namespace CyviRel.Common.Types
             if (this.Value == null && that.Value == null)
                 return true;
 
-            // Metadata is not compared here, although GetHashCode mixes it in.
+            // Metadata is not compared here, and GetHashCode leaves it out as well.
             switch (this.DataType)
             {
                 case DataType.Text:
@@ -295,8 +296,10 @@ namespace CyviRel.Common.Types
                     break;
                 case DataType.MultiselectLookup:
                     // Element-wise comparison using each LookupWithMetadata's Equals; order and
-                    // count must both match.
-                    if (!this.Value.Lookups.SequenceEqual(that.Value.Lookups))
+                    // count must both match. A null Lookups array equals only another null array.
+                    if (this.Value.Lookups == null || that.Value.Lookups == null
+                        ? this.Value.Lookups != that.Value.Lookups
+                        : !this.Value.Lookups.SequenceEqual(that.Value.Lookups))
                         return false;
                     break;
                 case DataType.Lookup:
@@ -331,7 +334,7 @@ namespace CyviRel.Common.Types
         [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "It is an error to use the unsupported type. We want to catch it as fast as possible.")]
         public override int GetHashCode()
         {
-            // Combines value, type and metadata hashes as hash * 23 + part, starting from 17; int
+            // Combines value and type hashes as hash * 23 + part, starting from 17; int
             // overflow wraps silently because the project is not built with checked arithmetic.
             int hash = 17;
             int valueHash;
@@ -365,15 +368,15 @@ namespace CyviRel.Common.Types
                     valueHash = this.Value?.Integer?.GetHashCode() ?? 0;
                     break;
                 case DataType.MultiselectLookup:
-                    // The array hash is by reference, so two arrays with equal contents usually
-                    // give different values.
-                    valueHash = this.Value.Lookups.GetHashCode();
+                    // The hash is built from the elements in order, so arrays with equal contents
+                    // give the same value.
+                    valueHash = this.Value.Lookups?.Aggregate(17, (h, l) => (h * 23) + (l?.GetHashCode() ?? 0)) ?? 0;
                     break;
                 case DataType.Lookup:
-                    valueHash = this.Value.Lookup.GetHashCode();
+                    valueHash = this.Value.Lookup?.GetHashCode() ?? 0;
                     break;
                 case DataType.MultilineText:
-                    valueHash = this.Value.Text.GetHashCode();
+                    valueHash = this.Value.Text?.GetHashCode() ?? 0;
                     break;
                 case DataType.Acl:
                     valueHash = this.Value.Integer.GetHashCode();
@@ -382,7 +385,7 @@ namespace CyviRel.Common.Types
                     valueHash = this.Value.Boolean.GetHashCode();
                     break;
                 case DataType.Binary:
-                    valueHash = this.Value.Text.GetHashCode();
+                    valueHash = this.Value.Text?.GetHashCode() ?? 0;
                     break;
                 // Uninitialized has its own case here because Value is null for it and the cases
                 // from MultiselectLookup down dereference Value without a null check.
@@ -395,7 +398,6 @@ namespace CyviRel.Common.Types
 
             hash = (hash * 23) + valueHash;
             hash = (hash * 23) + this.DataType.GetHashCode();
-            hash = (hash * 23) + (this.Value?.Metadata?.GetHashCode() ?? 0);
 
             return hash;
         }
@@ -423,7 +425,7 @@ namespace CyviRel.Common.Types
                     }
                     return val;
                 case DataType.Lookup:
-                    return this.Value.Lookup.Name;
+                    return this.Value.Lookup?.Name;
                 // Types without a case, such as dates and Boolean, display as an empty string.
                 default:
                     return string.Empty;
@@ -491,8 +493,7 @@ namespace CyviRel.Common.Types
             {
                 get
                 {
-                    // Never returns null: a missing metadata object is created on first read,
-                    // which also makes it non-null for hashing afterwards.
+                    // Never returns null: a missing metadata object is created on first read.
                     if (this.metadata == null)
                         this.metadata = new TypedValueMetadata();
 
