@@ -185,15 +185,15 @@ namespace SolviVio.Configuration.Logging.NLog
                 } );
             }
             // Exclusion rules are added before any target rules and are marked final. Matching
-            // loggers, from Trace up to the override level, stop at the discarding target and
-            // never reach later rules.
+            // loggers, from Trace up to one level below the override level, stop at the
+            // discarding target and never reach later rules.
             if ( exclusionRules.Any() )
             {
                 var target = new NullTarget( "discard-me" );
                 foreach ( var rule in exclusionRules )
                 {
-                    log( LogLevel.Info, $"Adding logging exclusion rule {( global::NLog.LogLevel.Trace )}-{rule.MinimumLogLevelOverride.ToNLogLevel()}, logger name: {rule.LoggerName}." );
-                    config.AddRule( global::NLog.LogLevel.Trace, rule.MinimumLogLevelOverride.ToNLogLevel(), target, rule.LoggerName, true );
+                    log( LogLevel.Info, $"Adding logging exclusion rule {( global::NLog.LogLevel.Trace )}-{rule.MinimumLogLevelOverride.ToNLogLevel().OneLevelLower()}, logger name: {rule.LoggerName}." );
+                    config.AddRule( global::NLog.LogLevel.Trace, rule.MinimumLogLevelOverride.ToNLogLevel().OneLevelLower(), target, rule.LoggerName, true );
                 }
             }
 
