@@ -81,6 +81,16 @@ namespace SolviVio.Configuration.Logging.Targets
 
 			if (logEvent.LogEvent is NLogLogger.FormattableStringLogEventInfo loggingContextWrapper)
 			{
+				// Targets that share the event each work on their own copy, so each keeps its own text.
+				var sharedEvent = logEvent.LogEvent;
+				var ownEvent = new LogEventInfo(sharedEvent.Level, sharedEvent.LoggerName, sharedEvent.FormatProvider, sharedEvent.Message, sharedEvent.Parameters, sharedEvent.Exception) { TimeStamp = sharedEvent.TimeStamp };
+				if (sharedEvent.HasProperties)
+					foreach (var property in sharedEvent.Properties)
+						ownEvent.Properties[property.Key] = property.Value;
+				if (sharedEvent.StackTrace != null)
+					ownEvent.SetStackTrace(sharedEvent.StackTrace, sharedEvent.UserStackFrameNumber);
+				logEvent = new AsyncLogEventInfo(ownEvent, logEvent.Continuation);
+
 				// This rebuilds the message from the formattable string so that sensitive
 				// arguments are masked at this wrapper's level. It overwrites any earlier Message,
 				// and sets it to null when there is no formattable message.
