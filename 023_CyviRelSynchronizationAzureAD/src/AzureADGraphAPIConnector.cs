@@ -231,7 +231,9 @@ namespace CyviRel.Synchronization.AzureAD
         {
             // StartsWith is sent to the directory so the filter runs on the server; the exact-name
             // check below narrows the result.
-            List<AzureAD.IGroup> groups = activeDirectoryClient.Groups.Where(group => group.DisplayName.StartsWith(groupName)).ExecuteAsync().Result.CurrentPage.ToList();
+            IPagedCollection<AzureAD.IGroup> pagedGroups = (IPagedCollection<AzureAD.IGroup>)activeDirectoryClient.Groups.Where(group => group.DisplayName.StartsWith(groupName)).ExecuteAsync().Result;
+            bool maxGroupCountExceeded;
+            List<AzureAD.IGroup> groups = IteratePagedCollectionOfGroups(pagedGroups, 0, out maxGroupCountExceeded).Cast<AzureAD.IGroup>().ToList();
 
             //AAD API returns even the partial match groups e.g. 'test' and 'test1' for group name 'test', therefore remove unnecessary groups
             for (int i = groups.Count - 1; i >= 0; i--)
