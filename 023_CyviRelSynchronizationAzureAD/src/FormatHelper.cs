@@ -191,8 +191,7 @@ namespace CyviRel.Synchronization.AzureAD
         private StringDictionary GetDomainMappings(Constants.DOMAIN_MAPPING_TYPE mappingType)
         {
             // The setting holds one "aadDomain:cyvirelDomain" pair per line. A line without ':'
-            // makes splitLine[1] throw, and a key that appears twice makes Add throw, so one bad
-            // line fails every mapping call.
+            // is skipped, and a key that appears twice keeps its last value.
             StringDictionary mappings = new StringDictionary();
             using (StringReader lineReader = new StringReader(pluginConfiguration["domainmapping"]))
             {
@@ -200,13 +199,17 @@ namespace CyviRel.Synchronization.AzureAD
                 while ((line = lineReader.ReadLine()) != null)
                 {
                     string[] splitLine = line.Split(':');
+                    if (splitLine.Length < 2)
+                    {
+                        continue;
+                    }
                     if (mappingType == Constants.DOMAIN_MAPPING_TYPE.AAD_TO_CYVIREL)
                     {
-                        mappings.Add(splitLine[0], splitLine[1]);
+                        mappings[splitLine[0]] = splitLine[1];
                     }
                     else if (mappingType == Constants.DOMAIN_MAPPING_TYPE.CYVIREL_TO_AAD)
                     {
-                        mappings.Add(splitLine[1], splitLine[0]);
+                        mappings[splitLine[1]] = splitLine[0];
                     }
                 }
             }
