@@ -179,7 +179,7 @@ namespace CyviRel.Synchronization.AzureAD
 			{
 				new QueryOption("$top", PageSize),
 				new QueryOption("$select", GroupSelectParameters),
-				new QueryOption("$filter", String.Format(GroupFilterParameters, groupNameToSearch))
+				new QueryOption("$filter", String.Format(GroupFilterParameters, Uri.EscapeDataString(groupNameToSearch)))
 			};
 				Task<IGraphServiceGroupsCollectionPage> groupsPageTask = GraphServiceClient.Groups.Request(queryOptions).GetAsync(cancellationToken);
 				Task timeoutTask = Task.Delay(RequestTimeout, cancellationToken);
@@ -194,8 +194,7 @@ namespace CyviRel.Synchronization.AzureAD
 				IGraphServiceGroupsCollectionPage groupsPage = await groupsPageTask;
 
 				// Walks backwards so that Remove does not shift entries that are still to be
-				// checked. Only the first page of startswith matches is examined, up to PageSize
-				// results.
+				// checked. Later pages of startswith matches are read after this loop.
 				for (int i = groupsPage.Count - 1; i >= 0; i--)
 				{
 					// startswith returns all that start with the string so strip out the rest
@@ -205,17 +204,46 @@ namespace CyviRel.Synchronization.AzureAD
 					}
 				}
 
-				// The null check comes after the loop above has already dereferenced groupsPage.
-				if (groupsPage == null || groupsPage.Count == 0)
+				List<Group> matchingGroups = new List<Group>(groupsPage);
+				while (groupsPage != null && groupsPage.NextPageRequest != null)
+				{
+					using (CancellationTokenSource pageTokenSource = new CancellationTokenSource())
+					{
+						Task<IGraphServiceGroupsCollectionPage> nextPageTask = groupsPage.NextPageRequest.GetAsync(pageTokenSource.Token);
+						Task nextTimeoutTask = Task.Delay(RequestTimeout, pageTokenSource.Token);
+
+						Task nextCompletedTask = await Task.WhenAny(nextPageTask, nextTimeoutTask);
+						pageTokenSource.Cancel();
+						if (nextCompletedTask != nextPageTask)
+						{
+							throw new TimeoutException(String.Format(RequestTimeoutMessage, RequestTimeout.TotalMinutes));
+						}
+
+						groupsPage = await nextPageTask;
+					}
+					if (groupsPage != null)
+					{
+						foreach (Group pageGroup in groupsPage)
+						{
+							if (groupName.Equals(pageGroup.DisplayName.Trim()))
+							{
+								matchingGroups.Add(pageGroup);
+							}
+						}
+					}
+				}
+
+				// Exact matches from all pages are checked here.
+				if (matchingGroups.Count == 0)
 				{
 					throw new Exception("The group '" + groupName + "' was not found.");
 				}
-				else if (groupsPage.Count > 1)
+				else if (matchingGroups.Count > 1)
 				{
 					throw new Exception("More than one group with the name '" + groupName + "' was returned.");
 				}
 
-				return groupsPage.First();
+				return matchingGroups.First();
 			}
 		}
 
