@@ -449,8 +449,7 @@ namespace SolviVio.Configuration.Domain.Client
         public virtual Capabilities ResolveDomainCapabilities(ConfigurationDomain domain)
         {
             // Each non-null source on the domain sets one flag. StatusSummary is keyed off
-            // Validation rather than the StatusSummary property, so LoadStatusSummary can still
-            // throw for a domain whose flag is set.
+            // the StatusSummary property, matching the check in LoadStatusSummary.
             Capabilities domainCapabilities = Capabilities.None;
 
             if (domain.SubDomains != null)
@@ -465,7 +464,7 @@ namespace SolviVio.Configuration.Domain.Client
                 domainCapabilities |= Capabilities.StatusDashboard;
             if (domain.Commands != null)
                 domainCapabilities |= Capabilities.Commands;
-            if (domain.Validation != null)
+            if (domain.StatusSummary != null)
                 domainCapabilities |= Capabilities.StatusSummary;
 
             return domainCapabilities;
