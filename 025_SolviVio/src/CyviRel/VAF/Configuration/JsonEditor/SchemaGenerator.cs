@@ -886,7 +886,7 @@ namespace SolviVio.Configuration.JsonEditor
 			foreach (var name in Enum.GetNames(underlyingType))
 			{
 				// The zero value means no flags set and is never offered as a checkbox.
-				if ((int)Enum.Parse(underlyingType, name) == 0)
+				if (Enum.Parse(underlyingType, name).Equals(Enum.ToObject(underlyingType, 0)))
 					continue; // Never create a null-flag
 
 				var member = underlyingType.GetMember(name)[0];
