@@ -165,7 +165,7 @@ namespace SolviVio.Configuration.JsonMapping
 				var arrContainerOfArrPropOfArrParent = (JObject)arrPropOfArrParent.Parent;
 
 				var origArr = arrContainerOfArrPropOfArrParent[arrPropOfArrParent.Name + suffix];
-				if (origArr != null && origArr.Type == JTokenType.Array)
+				if (origArr != null && origArr.Type == JTokenType.Array && indexInArrParent < ((JArray)origArr).Count)
 					origValue = origArr[indexInArrParent];
 			}
 
