@@ -43,6 +43,8 @@ namespace SolviVio.Configuration.JsonMapping
 			// starts with "$.".
 			if (path.StartsWith("$."))
 				path = path.Substring(2);
+			else if (path.StartsWith("."))
+				path = path.Substring(1);
 
             return path.Split('.');
         }
@@ -131,7 +133,7 @@ namespace SolviVio.Configuration.JsonMapping
             string[] segments = (string[])Segments.Clone();
 
             foreach(var idx in placeholdersBySegmentIndex.Keys)
-                segments[idx] = "*";
+                segments[idx] = SegmentHasArrayWildCard(segments[idx]) ? "*[*]" : "*";
 
             return string.Join(".", segments);
         }
