@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace SolviVio.Configuration.ResourceEditor
@@ -210,7 +211,7 @@ namespace SolviVio.Configuration.ResourceEditor
             // Stored in UTC with millisecond precision, e.g. 2:05:07.123 PM UTC becomes
             // "...T14:05:07.123Z"; an Unspecified Kind is treated as local time by
             // ToUniversalTime.
-            this[key] = value.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            this[key] = value.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
