@@ -65,10 +65,10 @@ namespace SolviVio.Configuration.Domain.Dashboards
                     format = format.Substring(1);
                 }
 
-                // A null argument makes arg.ToString throw NullReferenceException.
+                // A null argument is formatted as an empty string.
                 var formattedArg = arg is IFormattable formattable
                     ? formattable.ToString(format, formatProvider)
-                    : arg.ToString();
+                    : arg?.ToString() ?? string.Empty;
 
                 if (!encode)
                 {
