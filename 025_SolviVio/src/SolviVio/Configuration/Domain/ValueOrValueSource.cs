@@ -42,9 +42,9 @@ namespace SolviVio.Configuration.Domain
             get => this.value;
             set
             {
-                // Rejects values whose runtime type is not a base of TValueType, so a subclass
-                // instance of TValueType throws here, while TypedValue accepts it.
-                if(value == null || value.GetType().IsAssignableFrom(typeof(TValueType)))
+                // Rejects values whose runtime type cannot be assigned to TValueType, so only
+                // values that TypedValue can return are stored.
+                if(value == null || value is TValueType)
                 {
                     this.value = value;
                 }
