@@ -29,6 +29,7 @@ namespace SolviVio.Configuration.JsonAdaptor
 			new Dictionary<MFMetadataStructureItem, Type>
 			{
 				{ MFMetadataStructureItem.MFMetadataStructureItemObjectType, typeof(ObjType) },
+				{ MFMetadataStructureItem.MFMetadataStructureItemPropertyDef, typeof(PropertyDef) },
 				{ MFMetadataStructureItem.MFMetadataStructureItemClass, typeof(ObjectClass) },
 				{ MFMetadataStructureItem.MFMetadataStructureItemWorkflow, typeof(Workflow) },
 				{ MFMetadataStructureItem.MFMetadataStructureItemState, typeof(State) },
@@ -68,8 +69,8 @@ namespace SolviVio.Configuration.JsonAdaptor
 		[MFPropertyDef(AllowEmpty = true)]
 		public MFIdentifier PropertyDef
 		{
-			// PropertyDef has no entry in the type map, so Type returns null and ResolveID falls
-			// back to guessing the type.
+			// PropertyDef has its own entry in the type map, so ResolveID resolves it as a
+			// property definition.
 			get
 			{ return GetReference(MFMetadataStructureItem.MFMetadataStructureItemPropertyDef); }
 			set
