@@ -42,7 +42,7 @@ namespace SolviVio.Configuration.JsonAdaptor
             {
                 lookups = ((JArray)value).ToObject<LookupsJA>();
             }
-            else if (value.GetType().IsAssignableFrom(typeof(System.Collections.IEnumerable)))
+            else if (!(value is string) && !(value is JToken) && typeof(System.Collections.IEnumerable).IsAssignableFrom(value.GetType()))
             {
                 lookups = new LookupsJA();
                 // Stops at the first item that cannot be adapted and reports failure, leaving the
