@@ -53,9 +53,13 @@ namespace SolviVio.Configuration.JsonAdaptor
 
 			Enum enumValue = (Enum)value;
 			Type enumType = enumValue.GetType();
-			// An enum member that has no entry in the table throws KeyNotFoundException here, so
-			// every new API value needs a short name before it can be written.
-			writer.WriteValue(namesByTypeAndValue[enumType][enumValue]);
+			// A value that has no entry in the table, such as a combination of flags, is written
+			// as its number, which ReadJson accepts.
+			Dictionary<Enum, string> names = namesByTypeAndValue[enumType];
+			if(names.ContainsKey(enumValue))
+				writer.WriteValue(names[enumValue]);
+			else
+				writer.WriteValue(Convert.ToInt64(enumValue));
 		}
 
 		public override object ReadJson(
@@ -71,9 +75,9 @@ namespace SolviVio.Configuration.JsonAdaptor
 
 			if(reader.TokenType == JsonToken.Null)
 			{
-				// As written, a JSON null is rejected for a nullable enum target and returned as
-				// null for a plain enum target.
-				if(underlying != null)
+				// A JSON null is returned as null for a nullable enum target and rejected for a
+				// plain enum target.
+				if(underlying == null)
 				{
 					throw new Exception(string.Format(Resources.TextResources.CannotConvertNull, objectType.Name));
 				}
