@@ -4,6 +4,7 @@ using System.Linq;
 using System.Dynamic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Converters;
 
 namespace SolviVio.Configuration
 {
@@ -225,14 +226,14 @@ namespace SolviVio.Configuration
         /// <summary>
         /// Specify to provide a list of options (children) for a type/value object.
         /// </summary>
-        /// <returns>When HasOptions() returns true, an expando object with the definition of the options.</returns>
+        /// <returns>When HasOptions() returns true, an expando object with the definition of the options, or a list of them when Options holds a JSON array.</returns>
         public virtual dynamic GetOptions()
         {
-            // Options must hold a JSON object; a JSON array or invalid text makes
+            // Options may hold a JSON array or object; invalid text makes
             // DeserializeObject throw here.
             if (false == String.IsNullOrWhiteSpace(Options))
             {
-                return JsonConvert.DeserializeObject<ExpandoObject>(Options);
+                return JsonConvert.DeserializeObject(Options, typeof(ExpandoObject), new ExpandoObjectConverter());
             }
 
             // Callers get an empty object rather than null when no options are set.
