@@ -58,9 +58,8 @@ namespace SolviVio.Configuration
                 // Load and convert
                 JObject jsonObj = JObject.Load(reader);
                 // Starts from the existing value so flags missing from the JSON object keep their
-                // current bits; casting to int assumes an int-based enum and a non-null existing
-                // value.
-                var intValue = this.ConvertFlagObject(objectType, jsonObj, (int)existingValue);
+                // current bits; without an existing value it starts from no flags set.
+                var intValue = this.ConvertFlagObject(objectType, jsonObj, (existingValue == null) ? 0 : Convert.ToInt32(existingValue));
                 return Enum.ToObject(objectType, intValue);
             }
             // Invalid json token
@@ -78,8 +77,9 @@ namespace SolviVio.Configuration
         /// <param name="serializer">JSON.NET serializer.</param>
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            // The int cast assumes an int-based enum; other underlying types throw here.
-            var obj = this.ConvertFlags(value.GetType(), (int)value);
+            // The value is converted to int, so enums of other underlying types work while their
+            // values fit in an int.
+            var obj = this.ConvertFlags(value.GetType(), Convert.ToInt32(value));
             obj.WriteTo(writer);
         }
 
@@ -99,7 +99,7 @@ namespace SolviVio.Configuration
             {
                 // Zero-valued members cannot be tested with a mask, so they never appear in the
                 // output.
-                var value = (int)Enum.Parse(flagType, name);
+                var value = Convert.ToInt32(Enum.Parse(flagType, name));
                 // Skip flags with value of NONE (0)
                 if (value == 0) continue;
 
@@ -139,7 +139,7 @@ namespace SolviVio.Configuration
                 if ((jsonValue == null) || (jsonValue.Type != JTokenType.Boolean)) continue;
 
                 // Convert and set in JObject
-                var flagValue = (int)Enum.Parse(flagType, name);
+                var flagValue = Convert.ToInt32(Enum.Parse(flagType, name));
                 // If true, set bit; otherwise, clear bit
                 if (jsonValue.Value<bool>())
                 {
