@@ -41,7 +41,9 @@ namespace SolviVio.Configuration.Logging
                 // again by a later, lower index.
                 for (int i = formattableString.ArgumentCount - 1; i >= 0; i--)
                 {
-                    format = format.Replace("{" + i + "}", "{" + (arguments.Count + i) + "}");
+                    format = format.Replace("{" + i + "}", "{" + (arguments.Count + i) + "}")
+                                   .Replace("{" + i + ":", "{" + (arguments.Count + i) + ":")
+                                   .Replace("{" + i + ",", "{" + (arguments.Count + i) + ",");
                 }
                 builder.Append(format);
                 arguments.AddRange(formattableString.GetArguments());
