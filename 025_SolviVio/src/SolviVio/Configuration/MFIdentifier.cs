@@ -429,7 +429,7 @@ namespace SolviVio.Configuration
 
 					if (IsGuid) {
 						ObjID = vault.ObjectOperations.GetObjIDByGUID(Guid);
-					} else if (SetAs==SetAsType.ObjID) {
+					} else if (SetAs==SetAsType.ObjID && !IsObjID) {
 						ID = vault.ValueListItemOperations.GetValueListItemByIDEx(ValueList, ObjID.ID, false).ID;
 					} else if (IsObjID) {
 						// The value list is captured before parsing overwrites it. If a list was
@@ -760,9 +760,8 @@ namespace SolviVio.Configuration
 			} else if (anyObject is ObjID) {
 				ObjID = (ObjID)anyObject;
 			} else {
-				// Any other object reaches this string cast, which throws unless the object is a
-				// string.
-				SetStr((string)anyObject);
+				// Any other object is set from its text, as given by ToString.
+				SetStr(anyObject.ToString());
 			}
 			return this;
 		}
@@ -800,6 +799,7 @@ namespace SolviVio.Configuration
 			this.alias = "";
 			this.ID = value;
 			this.originalID = value;
+			this.resolvedOnce = false;
 			this.SetAs = SetAsType.ID;
 			this.ValueList = -1;
 			return;
