@@ -45,9 +45,9 @@ namespace SolviVio.Configuration
         }
         public override string ToString()
         {
-            // The explicit string casts need Workflow, FromState and ToState to be strings or
-            // null. Null ones print as empty.
-            return "MFStateTransition(" + (string)Workflow + ", " + (string)FromState + ", " + (string)ToState + ")";
+            // Workflow, FromState and ToState are printed through their own ToString.
+            // Null ones print as empty.
+            return "MFStateTransition(" + Workflow + ", " + FromState + ", " + ToState + ")";
         }
     }
 }
