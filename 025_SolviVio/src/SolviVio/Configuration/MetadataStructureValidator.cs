@@ -634,11 +634,10 @@ namespace SolviVio.Configuration
 									replacementField.SetValue( item, value );
 								else // Handle list case, we checked before that nothing else can ever be the case
 								{
-									// The array is object[], not an array of the element type.
-									// Setting it onto a typed array member depends on reflection
-									// accepting that conversion.
-									object[] newValue = new object[ 1 ];
-									newValue[ 0 ] = value;
+									// The array is created with the element type of the replacement
+									// member, so it can be set onto a typed array member.
+									Array newValue = Array.CreateInstance( childItemType, 1 );
+									newValue.SetValue( value, 0 );
 									replacementField.SetValue( item, newValue );
 								}
 							}
@@ -648,8 +647,8 @@ namespace SolviVio.Configuration
 									replacementProp.SetValue( item, value );
 								else
 								{
-									object[] newValue = new object[ 1 ];
-									newValue[ 0 ] = value;
+									Array newValue = Array.CreateInstance( childItemType, 1 );
+									newValue.SetValue( value, 0 );
 									replacementProp.SetValue( item, newValue );
 								}
 							}
