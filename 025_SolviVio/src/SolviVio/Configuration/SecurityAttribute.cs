@@ -72,9 +72,9 @@ namespace SolviVio.Configuration
             if (ViewBy == UserLevel.Undefined)
                 ViewBy = ChangeBy;
 
-            // Only a SystemAdmin view requirement hides a member here; VaultAdmin and User view
-            // levels never exclude it at this point.
-            if (ViewBy == UserLevel.SystemAdmin && ResolveUserLevel(configurationRequestContext) != UserLevel.SystemAdmin)
+            // A member is hidden when the user's level is lower than the view requirement;
+            // a Nobody requirement hides it from every user.
+            if (ResolveUserLevel(configurationRequestContext) < ViewBy)
                 return false;
 
             return true;
