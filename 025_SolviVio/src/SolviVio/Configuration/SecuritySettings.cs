@@ -39,6 +39,8 @@ namespace SolviVio.Configuration
 			public List<string> PasswordPaths { get; set; } = new List<string>();
 
 			public List<string> SysAdminPaths { get; set; } = new List<string>();
+
+			public List<string> SysAdminLeafObjectPaths { get; set; } = new List<string>();
 		}
 
 		private const string ArrayMarker = "[*]";
@@ -138,6 +140,12 @@ namespace SolviVio.Configuration
 						else
 						{
 							subType = (info as FieldInfo).FieldType;
+						}
+
+						if (securityAttribute.ChangeBy == SecurityAttribute.UserLevel.SystemAdmin &&
+							(subType == typeof(MFIdentifier) || subType == typeof(TypedValueJA)))
+						{
+							pathContainer.SysAdminLeafObjectPaths.Add(curPath);
 						}
 
 						// If we are an object, we can try to go deeper (unless it's the wrong type)
@@ -347,7 +355,7 @@ namespace SolviVio.Configuration
 
 							//we could use JToken.Value(), but something is unhappy
 							if (newJsonToken.Type == JTokenType.Object &&
-								newJsonToken.GetType() == typeof(TypedValueJA))
+								pathContainer.SysAdminLeafObjectPaths.Contains(Regex.Replace(sysAdminPath, @"\[\?\(@\.arrayElementGuid=='[^']*'\)\]", ArrayMarker)))
 							{
 								validateObjectTypeChange = true;
 							}
