@@ -323,6 +323,10 @@ namespace SolviVio.Configuration
 			{
 				return null;
 			}
+			else if ( reader.TokenType == JsonToken.Undefined )
+			{
+				return new TranslatableContent();
+			}
 			else if ( reader.TokenType == JsonToken.String )
 			{
 				//value is a string and assing it to be default text:
