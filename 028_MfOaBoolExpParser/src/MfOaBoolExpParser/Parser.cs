@@ -98,9 +98,9 @@ namespace MfOaBoolExpParser
 
             String strippedExp = "";
 
-            for (int i = 0; i < exp.Length; i++)
+            for (int i = 0; i <= exp.Length; i++)
             {
-                if (!incomingVariableTerm && exp[i] == '$')
+                if (!incomingVariableTerm && i < exp.Length && exp[i] == '$')
                 {
                     incomingVariableTerm = true;
                     startRef = i;
@@ -109,7 +109,7 @@ namespace MfOaBoolExpParser
 
                 // The char that ends the name is not consumed; i-- lets the next pass copy it or
                 // start a new variable.
-                if (incomingVariableTerm && !(Char.IsLetterOrDigit(exp[i]) || exp[i] == '_')) {
+                if (incomingVariableTerm && (i == exp.Length || !(Char.IsLetterOrDigit(exp[i]) || exp[i] == '_'))) {
                     incomingVariableTerm = false;
                     String variableName = exp.Substring(startRef + 1, i - (startRef + 1));
 
@@ -136,13 +136,13 @@ namespace MfOaBoolExpParser
                     i--; continue;
                 }
 
-                if (!incomingVariableTerm)
+                if (!incomingVariableTerm && i < exp.Length)
                 {
                     strippedExp += exp[i].ToString();
                 }
             }
 
-            // A name that reaches the end of the string, e.g. "$a" alone, is reported as unclosed.
+            // A name that reaches the end of the string, e.g. "$a" alone, is closed by the end of the input.
             if (incomingVariableTerm)
             {
                 throw new MfObjectAnalyzerParserException("Unclosed variable term.");
@@ -459,7 +459,10 @@ namespace MfOaBoolExpParser
                         }
 
                         // Add to remaining combinations.
-                        AddNewVariableAssignmentToCombinations(ref remainingCombinations, newAssignment);
+                        if (remainingCombinations.Count > 0)
+                        {
+                            AddNewVariableAssignmentToCombinations(ref remainingCombinations, newAssignment);
+                        }
                     }
                 }
             }
