@@ -74,7 +74,7 @@ namespace CyviRel.AIVaultAppFramework.Configuration
         /// </summary>
         public static string GetCloudRegionCodeById(int regionId) => CloudRegionList.Where(x => x.Id == regionId).FirstOrDefault()?.RegionCode;
 
-        public static string GetCloudRegionCodeByName(int regionName) => CloudRegionList.Where(x => x.Name.Equals(regionName)).FirstOrDefault().RegionCode;
+        public static string GetCloudRegionCodeByName(int regionName) => CloudRegionList.Where(x => x.Id == regionName).FirstOrDefault().RegionCode;
 
         /// <summary>
         /// Returns the same cached list on every call; context is not used.
