@@ -32,7 +32,7 @@ namespace CyviRel.AIVaultAppFramework.Logging
             var mineMessag = string.Join(" ", Message.Select(m => m.ToString()));
             // Output is the context message, a line break, then prefix plus the joined incoming
             // messages, e.g. "ctx" and "a","b" with prefix "P: " give "ctx\nP: a b".
-            BaseLogger.Log(logLevel, $"{mineMessag}{Environment.NewLine}{Prefix}{incomingMessages}");
+            Logger.Log(logLevel, $"{mineMessag}{Environment.NewLine}{Prefix}{incomingMessages}");
         }
 
         public override ILoggingContext BeginLoggingContext(params FormattableString[] value)
