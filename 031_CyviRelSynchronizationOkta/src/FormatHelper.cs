@@ -216,8 +216,7 @@ namespace CyviRel.Synchronization.Okta
         StringDictionary GetDomainMappings(Constants.DOMAIN_MAPPING_TYPE mappingType, Constants.DOMAIN_MAPPING_LEVEL mappingLevel)
         {
             // StringDictionary stores keys in lower case, so lookups are case-insensitive, and a
-            // duplicate key (e.g. two lines mapping the same domain) throws ArgumentException from
-            // Add.
+            // duplicate key (e.g. two lines mapping the same domain) keeps its last value.
             StringDictionary domainMappings = new StringDictionary();
 
             using (StringReader reader = new StringReader((mappingLevel == Constants.DOMAIN_MAPPING_LEVEL.GROUP) ? pluginConfiguration["OktaGroupDomainMapping"] : pluginConfiguration["OktaUserDomainMapping"]))
@@ -226,19 +225,24 @@ namespace CyviRel.Synchronization.Okta
                 while ((line = reader.ReadLine()) != null)
                 {
                     // Each line must be "okta:cyvirel"; a line without ":" (including an empty
-                    // line) makes mapping[1] throw, and extra colons are ignored beyond the second
+                    // line) is skipped, and extra colons are ignored beyond the second
                     // part.
                     string[] mapping = line.Split(':');
 
+                    if (mapping.Length < 2)
+                    {
+                        continue;
+                    }
+
                     if (mappingType == Constants.DOMAIN_MAPPING_TYPE.OKTA_TO_CYVIREL)
                     {
-                        domainMappings.Add(mapping[0], mapping[1]);
+                        domainMappings[mapping[0]] = mapping[1];
                     }
                     else if (mappingType == Constants.DOMAIN_MAPPING_TYPE.CYVIREL_TO_OKTA)
                     {
-                        // The reverse direction swaps key and value, so two Okta domains mapped to
-                        // one M-Files domain make this Add throw.
-                        domainMappings.Add(mapping[1], mapping[0]);
+                        // The reverse direction swaps key and value, so when two domains are mapped to
+                        // the same target domain, the last line is kept.
+                        domainMappings[mapping[1]] = mapping[0];
                     }
                 }
             }
