@@ -104,8 +104,8 @@ namespace CyviRel.Synchronization.Okta
 
                 Log.WriteToApplicationLog("Retrieving groups from Okta with filter:\n\n" + groupFilter, EventLogEntryType.Information, pluginConfiguration);
 
-                // maxCount is the page size, and only the first page is read below, so at most
-                // maxCount groups are ever returned.
+                // maxCount is the page size; the first page is read below, followed by the
+                // remaining pages.
                 var groupPage = OktaClientHelper.GetClient(pluginConfiguration).Groups.ListGroups(null, groupFilter, null, maxCount, null);
                 var pagedEnum = groupPage.GetPagedEnumerator();
                 // The async enumerator is driven synchronously because the provider interface is
@@ -122,6 +122,18 @@ namespace CyviRel.Synchronization.Okta
                 if (firstPage != null)
                 {
                     oktaGroupList = firstPage.Items.ToList();
+                }
+
+                // Read the remaining pages
+                if (firstPage != null)
+                {
+                    Task.Run(async () =>
+                    {
+                        while (await pagedEnum.MoveNextAsync())
+                        {
+                            oktaGroupList.AddRange(pagedEnum.CurrentPage.Items);
+                        }
+                    }).Wait();
                 }
 
                 Log.WriteToApplicationLog(string.Format("Found {0} groups.", oktaGroupList.Count), EventLogEntryType.Information, pluginConfiguration);
@@ -184,8 +196,13 @@ namespace CyviRel.Synchronization.Okta
 
                 Log.WriteToApplicationLog(string.Format("Retrieved {0} groups before domain mapping.", groupNameList.Count), EventLogEntryType.Information, pluginConfiguration);
 
-                // Since at most maxCount groups are fetched, this count cannot exceed maxCount.
+                // The flag is set when more than maxCount groups were found, and only the first
+                // maxCount groups are returned.
                 maxGroupCountExceeded = groupNameList.Count > maxCount ? true : false;
+                if (maxGroupCountExceeded && maxCount > 0)
+                {
+                    groupNameList = groupNameList.Take(maxCount).ToList();
+                }
 
                 return new SynchronizationStringList(formatHelper.MapGroupDomainsFromOktaToCyviRel(groupNameList));
             }
@@ -290,7 +307,7 @@ namespace CyviRel.Synchronization.Okta
                         else
                         {
                             // Find the group with matching group name attribute
-                            group = foundGroups.Where(x => x.Type == GroupType.AppGroup && x.Profile.GetProperty<string>(ConfigurationHelper.GetGroupNameAttributeName(pluginConfiguration)).Equals(groupNameInOkta)).FirstOrDefault();
+                            group = foundGroups.Where(x => x.Type == GroupType.AppGroup && string.Equals(x.Profile.GetProperty<string>(ConfigurationHelper.GetGroupNameAttributeName(pluginConfiguration)), groupNameInOkta)).FirstOrDefault();
                         }
 
                     }
@@ -311,7 +328,7 @@ namespace CyviRel.Synchronization.Okta
                 }
                 else
                 {
-                    group = foundGroups.FirstOrDefault();
+                    group = nativeOktaGroup ? foundGroups.FirstOrDefault(x => groupName.Equals(x.Profile.Name)) : foundGroups.FirstOrDefault();
 
                     if (group != null)
                     {
