@@ -369,7 +369,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 
 						// Check possible requested additional params
 						AdditionalParameters = new Dictionary<string, string>();
-						ExtractAdditionalParameteresFromUri(finalUri, OAuthClient.AdditionalResponseParams, true, false, out AdditionalParameters);
+						ExtractAdditionalParameteresFromUri(finalUri, OAuthClient.AdditionalResponseParams, true, true, out AdditionalParameters);
 						AdditionalQueryParamValues = JsonConvert.SerializeObject(AdditionalParameters, Formatting.Indented);
 
 						// Make a token request.
@@ -404,7 +404,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 		{
 			if (!string.IsNullOrEmpty(oauthclient.ComposeTokenEndpointFromQueryParam) && string.IsNullOrEmpty(oauthclient.TokenEndpoint))
 			{
-				var ComposeTokenParams = oauthclient.ComposeTokenEndpointFromQueryParam.Split(':').ToList();
+				var ComposeTokenParams = oauthclient.ComposeTokenEndpointFromQueryParam.Split(new char[] { ':' }, 2).ToList();
 				if (ComposeTokenParams != null && ComposeTokenParams.Count == 2)
 				{
 					if (additionalParameters.ContainsKey(ComposeTokenParams[0]))
