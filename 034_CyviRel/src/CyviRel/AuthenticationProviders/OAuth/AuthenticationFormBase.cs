@@ -310,13 +310,13 @@ namespace CyviRel.AuthenticationProviders.OAuth
             else if (OAuthClient.FlowType == "HybridFlow")
             {
                 // In the hybrid flow the tokens and the code come from the fragment. The
-                // additional parameters are still read from the query only.
+                // additional parameters are read from the query and the fragment.
                 GetTokensFromUri(finalUri, false, true, out idToken, out accessToken);
                 GetAuthorizationCodeFromUri(finalUri, false, true, out authorizationCode);
 
                 // Get wanted additional URL parameter values.
                 AdditionalParameters = new Dictionary<string, string>();
-                ExtractAdditionalParameteresFromUri(finalUri, OAuthClient.AdditionalResponseParams, true, false, out AdditionalParameters);
+                ExtractAdditionalParameteresFromUri(finalUri, OAuthClient.AdditionalResponseParams, true, true, out AdditionalParameters);
                 AdditionalQueryParamValues = JsonConvert.SerializeObject(AdditionalParameters, Formatting.Indented);
 
                 // Only request tokens if doing regular logon - the settings client doesn't want tokens.
@@ -396,7 +396,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
             {
                 // Build token endpoint from additional parameter.
                 // Format Parameter:TokenEndpoint.  e.g. TenantID:https://login.windows.net/{0}/oauth2/token    -where "{0}" of TokenEndpoint will be replaced with value of Parameter "TenantID".
-                List<string> tempTokenEndpoint = (oauthclient.ComposeTokenEndpointFromQueryParam.Split(':')).ToList();
+                List<string> tempTokenEndpoint = (oauthclient.ComposeTokenEndpointFromQueryParam.Split(new char[] { ':' }, 2)).ToList();
 
                 // Split never returns null, so only the Count check matters here.
                 if (tempTokenEndpoint != null && tempTokenEndpoint.Count == 2)
