@@ -507,11 +507,11 @@ namespace CyviRel.AuthenticationProviders.OAuth
         /// Runs on the STA thread; the awaits continue on this thread's message loop, and the
         /// results are copied into the shared params object before the thread ends.
         /// </summary>
-        private async void AuthenticationThread(object obj)
+        private void AuthenticationThread(object obj)
         {
             AuthenticationThreadParams threadParams = obj as AuthenticationThreadParams;
 
-            var authenticationWindow = await HandleAuthenticationWindow(threadParams.ParentHwnd);
+            var authenticationWindow = RunAuthenticationWindow(threadParams.ParentHwnd);
 
             threadParams.ErrorMessage = authenticationWindow.ErrorMessage;
             threadParams.RefreshToken = authenticationWindow.RefreshToken;
@@ -522,11 +522,48 @@ namespace CyviRel.AuthenticationProviders.OAuth
             threadParams.AdditionalQueryParamValues = authenticationWindow.AdditionalQueryParamValues;
         }
 
-        private async void AdminConsentThread(object obj)
+        /// <summary>
+        /// Runs the authentication window on this thread and pumps the thread's messages until
+        /// the window task completes, so that its continuations run here.
+        /// </summary>
+        private AuthenticationFormBase RunAuthenticationWindow(IntPtr parentHwnd)
+        {
+            var authenticationTask = HandleAuthenticationWindow(parentHwnd);
+            NativeMessage message;
+            while (!authenticationTask.IsCompleted && GetMessage(out message, IntPtr.Zero, 0, 0) > 0)
+            {
+                TranslateMessage(ref message);
+                DispatchMessage(ref message);
+            }
+            return authenticationTask.GetAwaiter().GetResult();
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct NativeMessage
+        {
+            public IntPtr hwnd;
+            public uint message;
+            public IntPtr wParam;
+            public IntPtr lParam;
+            public uint time;
+            public int ptX;
+            public int ptY;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern int GetMessage(out NativeMessage msg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+
+        [DllImport("user32.dll")]
+        private static extern bool TranslateMessage(ref NativeMessage msg);
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr DispatchMessage(ref NativeMessage msg);
+
+        private void AdminConsentThread(object obj)
         {
             AdminConsentThreadParams threadParams = obj as AdminConsentThreadParams;
 
-            var authenticationWindow = await HandleAuthenticationWindow(threadParams.ParentHwnd);
+            var authenticationWindow = RunAuthenticationWindow(threadParams.ParentHwnd);
 
             threadParams.ErrorMessage = authenticationWindow.ErrorMessage;
             threadParams.CancelledByUser = authenticationWindow.CancelledByUser;
