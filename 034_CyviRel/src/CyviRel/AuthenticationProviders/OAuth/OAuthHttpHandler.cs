@@ -137,6 +137,8 @@ namespace CyviRel.AuthenticationProviders.OAuth
 			var forceUserSelection = Configuration.GetValueOrDefault( "AuthenticationPurpose", "" ).Equals( "LogInAs" );
 			var adminConsent = Configuration.GetValueOrDefault( "AuthenticationPurpose", "" ).Equals( "AdminConsent" );
 			var silentLogin = Configuration.GetValueOrDefault( "AuthenticationPurpose", "" ).Equals( "SilentLogin" );
+			var promptLoginRetry = context.Session[ "OAuth::promptlogin" ] != null;
+			context.Session[ "OAuth::promptlogin" ] = null;
 
 			if ( electronicSignature )
 			{
@@ -161,6 +163,11 @@ namespace CyviRel.AuthenticationProviders.OAuth
 					authEndpoint += separator;
 					authEndpoint += string.Format( "login_hint={0}", Uri.EscapeDataString( loginHintFromUrl ) );
 				}
+			}
+			else if ( promptLoginRetry )
+			{
+				authEndpoint += separator;
+				authEndpoint += "prompt=login";
 			}
 			else if ( adminConsent )
 			{
@@ -243,7 +250,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 				// If clients do need authorization code only, no access token.
 				// Then serverCommunication class checks login information based on authorization code.
 				var authData = new StringDictionary();
-				var code = codeMatch.Groups[ 1 ].Value;
+				var code = Uri.UnescapeDataString( codeMatch.Groups[ 1 ].Value );
 				authData.Add( "AuthorizationToken", code );
 
 				// No need to request token, authorization code is there.
@@ -336,10 +343,9 @@ namespace CyviRel.AuthenticationProviders.OAuth
 					var redirectUrl = context.Request.Url.Scheme + "://" + context.Request.Url.Host
 						+ "/authentication/CyviRel.AuthenticationProviders.OAuth/login";
 
-					// Force a fresh login on the subsequent attempt by using the LogInAs purpose
+					// Force a fresh login on the subsequent attempt
 					// with the prompt=login parameter.
-					Configuration[ "AuthenticationPurpose" ] = "LogInAs";
-					Configuration[ "PromptLogInAsParameter" ] ="prompt=login";
+					context.Session[ "OAuth::promptlogin" ] = "true";
 
 					context.Response.Redirect( redirectUrl );
 				}
@@ -422,7 +428,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 
 				Helper.WriteToApplicationLog( string.Format( "OAuth\n\nLogout request URI:\n\n{0}", logoutUrl ), System.Diagnostics.EventLogEntryType.Information, FullLogging );
 
-				context.Response.Redirect( logoutUrl );
+				context.Response.Redirect( logoutUrl, false );
 			}
 
 			// Abandon HTTP Session
