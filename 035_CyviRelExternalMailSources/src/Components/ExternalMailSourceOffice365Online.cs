@@ -158,12 +158,12 @@ namespace CyviRel.ExternalMailSources.Components
                     throw new MailSourceException(MailSourceError.DownloadMessage, "Downloading message: " + messageUid + " timed out.");
                 }
 
-                var eml = downloadTask.Result.Content.ReadAsStringAsync();
+                var eml = downloadTask.Result.Content.ReadAsByteArrayAsync();
                 eml.Wait(TimeSpan.FromMilliseconds(ExternalMailSourcesModule.Configuration.MailServiceTimeout));
 
-                // The MIME text is re-encoded as UTF-8 bytes so that it can be parsed from a
+                // The raw MIME bytes are kept as they are so that they can be parsed from a
                 // stream.
-                MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(eml.Result));
+                MemoryStream stream = new MemoryStream(eml.Result);
                 Aspose.Email.MailMessage message = Aspose.Email.MailMessage.Load(stream);
                 logEntry = new EmailLogEntry(message, messageUid);
 
@@ -212,6 +212,8 @@ namespace CyviRel.ExternalMailSources.Components
 
             try
             {
+                RenewTokenIfNeeded();
+
                 // Only IDs are fetched, ordered oldest first by receivedDateTime, so callers see
                 // messages in arrival order.
                 var getMessageUidsPageRequest = this.graphClient.Users[this.userId].MailFolders[this.selectedFolderUid].Messages.Request()
@@ -473,6 +475,8 @@ namespace CyviRel.ExternalMailSources.Components
 
             try
             {
+                RenewTokenIfNeeded();
+
                 var listAttachmentsRequest = this.graphClient.Users[this.userId].Messages[messageUid].Attachments.Request().GetHttpRequestMessage();
                 // Only attachment IDs are requested, because the IDs are all that the delete calls
                 // need.
