@@ -382,7 +382,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
 				if (configuredInstance.DomainStatusSummary.Status == DomainStatus.Error)
 				{
-					writer.Write($"Check configuration and/or log messages for errors. Reported error: {configuredInstance.DomainStatusSummary.Description}");
+					writer.WriteEncodedText($"Check configuration and/or log messages for errors. Reported error: {configuredInstance.DomainStatusSummary.Description}");
 				}
 				else if (configuredInstance.DomainStatusSummary.Status == DomainStatus.Loaded || configuredInstance.DomainStatusSummary.Status == DomainStatus.Enabled)
 				{
