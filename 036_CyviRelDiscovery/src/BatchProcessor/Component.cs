@@ -257,6 +257,11 @@ namespace CyviRel.Discovery.BatchProcessor
         /// </summary>
         protected override void Decommission()
         {
+            lock (this.instanceModel)
+            {
+                this.ScheduledPauseTimer?.Stop();
+                this.ScheduledPauseTimer?.Dispose();
+            }
             base.Decommission();
         }
 
