@@ -71,7 +71,7 @@ namespace CyviRel.Discovery.BatchProcessor
                 {
                     ObjID objID = objectId.Item1;
                     // Unmanaged IDs are resolved to a managed ID when the object was promoted.
-                    // Details are read only for objects that were managed to begin with.
+                    // Details are read from the vault for managed and promoted objects.
                     ObjID managedObjID = objID.IsManaged() ? objID : vault.ExternalObjectOperations.ResolveManagedIDOfPromotedObject(objID);
 
                     string fileLocation = "";
@@ -87,7 +87,7 @@ namespace CyviRel.Discovery.BatchProcessor
 
                     // An ID of 0 is treated as unresolved, so the row falls back to the unmanaged
                     // branch.
-                    if (objID.IsManaged() && managedObjID.ID != 0)
+                    if (managedObjID.ID != 0)
                     {
                         ObjectVersionAndProperties objs = vault.ObjectOperations.GetLatestObjectVersionAndProperties(managedObjID, false);
                         
@@ -100,9 +100,8 @@ namespace CyviRel.Discovery.BatchProcessor
                         fileName = objs.VersionData.Title;
                         }
                         // Strips "Title." from the file-system name to leave the extension. For
-                        // example, "Plan.docx" with title "Plan" gives "docx". With HidePii the
-                        // title is the ID string, so the whole name may be left unchanged.
-                        fileNameExt = objs.VersionData.GetNameForFileSystem(false).Replace(fileName + ".", "");
+                        // example, "Plan.docx" with title "Plan" gives "docx".
+                        fileNameExt = objs.VersionData.GetNameForFileSystem(false).Replace(objs.VersionData.Title + ".", "");
                         genericFileType = GenericFileType.Lookup(fileNameExt).ToString();
                         // Size is the sum of all files of the latest version.
                         fileSize = GetFileSize(objs.VersionData).ToString();
@@ -112,8 +111,8 @@ namespace CyviRel.Discovery.BatchProcessor
                         }
                         else
                         {
-                            // Removes the "file!F:" prefix and keeps only the last path segment.
-                            string filePath = System.IO.Path.GetFileName(objID.ExternalRepositoryObjectID.Replace("file!F:", ""));
+                            // Removes the "file!F:" prefix.
+                            string filePath = objID.ExternalRepositoryObjectID.Replace("file!F:", "");
 
                             fileNameExt = System.IO.Path.GetExtension(objID.ExternalRepositoryObjectID);
                             if (!string.IsNullOrEmpty(fileNameExt))
@@ -121,11 +120,10 @@ namespace CyviRel.Discovery.BatchProcessor
                                 // Drops the leading dot, so ".pdf" becomes "pdf".
                                 fileNameExt = fileNameExt.Substring(1);
                             }
-                            fileName = filePath.Replace("." + fileNameExt, "");
-                            // Whatever remains after removing the name and extension becomes the
-                            // location. For a plain file name this is empty, and "-" is written
-                            // instead.
-                            fileLocation = filePath.Replace(fileName, "").Replace("." + fileNameExt, "");
+                            fileName = System.IO.Path.GetFileName(filePath).Replace("." + fileNameExt, "");
+                            // The directory part of the path becomes the location. For a plain
+                            // file name this is empty, and "-" is written instead.
+                            fileLocation = System.IO.Path.GetDirectoryName(filePath) ?? "";
                             if (fileLocation == "")
                             {
                                 fileLocation = "-";
