@@ -1016,9 +1016,8 @@ namespace CyviRel.Discovery.BatchProcessor
       foreach (var configId in configIds)
       {
         var config = this.LoadAndValidateConfiguration(operationContext, configId, out var validationFindings);
-        // A configuration that fails to load stops the whole startup loop, so later configurations
-        // are not loaded either.
-        if (config == null) return;
+        // A configuration that fails to load is skipped, and later configurations are still loaded.
+        if (config == null) continue;
 
         var discoveryComponent = new DiscoveryComponent(this.Application, configId, this.InstanceModelManager, config, this);
 
@@ -1291,8 +1290,8 @@ namespace CyviRel.Discovery.BatchProcessor
               continue;
             }
 
-            // This stays 0 for evaluations and whenever the query fails. A failed query on a
-            // scenario can therefore count as nothing remaining.
+            // This stays 0 for evaluations. A failed query on a scenario skips the check for this
+            // interval.
             var tasksRemaining = 0u;
             if (!isEvaluation)
             {
@@ -1315,6 +1314,7 @@ namespace CyviRel.Discovery.BatchProcessor
               catch (Exception x)
               {
                 instanceModel.Logger?.Warn(x, $"Failed to get task states.");
+                continue;
               }
             }
             var state = isEvaluation ? instanceModelProperties.EvaluationState : instanceModelProperties.ScenarioState;
@@ -2703,8 +2703,9 @@ namespace CyviRel.Discovery.BatchProcessor
           }
         }
       }
-      catch (Exception)
+      catch (Exception e)
       {
+        instanceModel.Logger?.Error(e, $"Failed to set metadata.");
       }
     }
 
