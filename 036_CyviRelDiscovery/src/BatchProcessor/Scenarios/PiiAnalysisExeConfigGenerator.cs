@@ -326,7 +326,7 @@ namespace CyviRel.Discovery.BatchProcessor.Scenarios
 
 
             // Custom evidence descriptions
-            foreach (var category in configuration.CustomCategories)
+            foreach (var category in configuration.CustomCategories ?? Enumerable.Empty<PiiAnalysisEvidenceCategory>())
             {
                 // Categories with a blank label are skipped entirely, since the label is both term
                 // name and expression fact.
