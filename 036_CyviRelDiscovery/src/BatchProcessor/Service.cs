@@ -261,13 +261,12 @@ namespace CyviRel.Discovery.BatchProcessor
             // Values list
             var objectTypes = Application.ApplicationContext.PermanentVault.ValueListItemOperations.GetValueListItemsEx2((int)MFBuiltInValueList.MFBuiltInValueListObjTypes).Cast<ValueListItem>();
             // Identifiers of all types in vault
-            var objectTypeIdsInVault = Application.ApplicationContext.PermanentVault.ClassOperations.GetObjectClasses().Cast<ObjectClass>().Select(x => x.ID);
+            var objectTypeIdsInVault = Application.ApplicationContext.PermanentVault.ClassOperations.GetObjectClasses().Cast<ObjectClass>().Select(x => x.ObjectType);
 
             List<FriendlyDisplayInConfigEditor> result = new List<FriendlyDisplayInConfigEditor>();
             foreach (var item in objectTypes)
             {
-                // Only object types listed among the vault's class IDs are offered, comparing
-                // value list item IDs with class IDs.
+                // Only object types that have at least one class in the vault are offered.
                 if (objectTypeIdsInVault.Contains(item.ID))
                 {
                     result.Add(new FriendlyDisplayInConfigEditor()
@@ -595,7 +594,12 @@ namespace CyviRel.Discovery.BatchProcessor
         /// <param name="operationContext"></param>
         private void IndexerStatusCheck(IOperationContext operationContext)
         {
-            foreach (var component in ComponentsByInstance.Values)
+            List<Component> components;
+            lock (this.ComponentsByInstance)
+            {
+                components = ComponentsByInstance.Values.ToList();
+            }
+            foreach (var component in components)
             {
                 // Components whose instance model is missing, not a DiscoveryInstanceModel, or
                 // without state are skipped on this tick.
