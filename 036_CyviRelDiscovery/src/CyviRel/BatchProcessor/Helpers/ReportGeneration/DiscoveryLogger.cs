@@ -103,8 +103,17 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
             }
             catch (Exception exception)
             {
-                // On failure the object stays checked out; the check-in below still runs.
+                // On failure the checkout is undone so the earlier report content is kept.
                 instanceModel.DashboardData.AddMsg(exception.ToString());
+                try
+                {
+                    vault.ObjectOperations.UndoCheckout(obj.ObjVer);
+                }
+                catch (Exception undoException)
+                {
+                    instanceModel.DashboardData.AddMsg($"Error undoing checkout of log report. {undoException}");
+                }
+                return;
             }
 
             if (new ApplicationFlaggedFeatures(applicationContext).V54770_Log_Retry_Mechanism)
@@ -208,9 +217,9 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
                 string lastAccessed = "";
                 string file_status = "";
 
-                // Only objects that are already managed and resolve to a nonzero ID are read from
+                // Objects that are managed or promoted and resolve to a nonzero ID are read from
                 // the vault; everything else is parsed from its external path.
-                if (id.IsManaged() && resolvedObjId.ID != 0) // Managed files only
+                if (resolvedObjId.ID != 0) // Managed or promoted files only
                 {
                     ObjectVersionAndProperties ovp = vault.ObjectOperations.GetLatestObjectVersionAndProperties(resolvedObjId, false, false);
                     string title = ovp.VersionData.Title;
