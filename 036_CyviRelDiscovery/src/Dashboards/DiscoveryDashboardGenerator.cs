@@ -55,7 +55,7 @@ namespace CyviRel.Discovery.Dashboards
 			ret.Contents.Add(CreateSummaryHeader());
 
 			// Summarize each instance.
-			foreach (var configurationInstance in configInstances.OrderBy(x => x.Configuration.DisplayName))
+			foreach (var configurationInstance in configInstances.OrderBy(x => x.Configuration?.DisplayName))
 			{
 				// Select instance model for instance.
 				var instanceModel = instanceModelManager.GetInstanceModel(configurationInstance.InstanceId);
@@ -284,7 +284,14 @@ namespace CyviRel.Discovery.Dashboards
 			var thisNodeIsMain = application.NodeStatus.IsMainNode;
 			// The main node may be this node or any peer, so the crawler warning is raised only
 			// when no node in the set claims main.
-			var containsMainNode = thisNodeIsMain || application.OtherInstancesStatus.Any(x => x.Value.NodeStatus.IsMainNode);
+			var containsMainNode = thisNodeIsMain;
+			if (!containsMainNode && application.OtherInstancesStatus != null)
+			{
+				lock (application.OtherInstancesStatus)
+				{
+					containsMainNode = application.OtherInstancesStatus.Any(x => x.Value?.NodeStatus?.IsMainNode == true);
+				}
+			}
 
 
 			// Show a warning if the instance will use the crawler but no node is main.
