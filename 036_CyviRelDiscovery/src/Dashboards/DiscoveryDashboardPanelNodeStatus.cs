@@ -39,8 +39,8 @@ namespace CyviRel.Discovery.Dashboards
 					composite = true;
 				}
 			}
-			// This first colour is appended before the final colour further down, so the class
-			// ends up holding two colour names.
+			// This first colour is replaced by the final colour further down, so the class
+			// ends up holding one colour name.
 			if (!composite)
 				{
 					if (nodeStatus.InstanceQueueState.Any(x => !x.Value) ||
@@ -143,6 +143,7 @@ namespace CyviRel.Discovery.Dashboards
 			}
 
 			// which type of circle based on all queues status
+			circleClass = "ui-icon ";
 			if (allQueueStatuses.All(x => !x))
 				circleClass += "circle-red";
 			else if (allQueueStatuses.Any(x => !x))
