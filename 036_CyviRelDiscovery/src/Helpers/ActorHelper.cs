@@ -55,7 +55,7 @@ namespace CyviRel.Discovery.Helpers
 			{
 				// On failure, the latest version is read back so the caller can retry against the
 				// current state. A null return means success.
-				return vault.ObjectOperations.GetObjectVersionAndProperties(objVer, false);
+				return vault.ObjectOperations.GetLatestObjectVersionAndProperties(objVer.ObjID, true, true);
 			}
 
 			return null;
