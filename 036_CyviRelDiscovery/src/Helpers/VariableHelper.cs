@@ -34,6 +34,11 @@ namespace CyviRel.Discovery.Helpers
 
 			foreach (var parameter in parameterConfiguration)
 			{
+				if (parameter.VariableValue == null)
+				{
+					ValidParamNameAndBaseValue(parameter, out validationErrorMsgs);
+					continue;
+				}
 				switch (parameter.VariableValue.Type)
 				{
 					case MfVariableOrDataType.StaticBooleanValue:
