@@ -16,14 +16,20 @@ namespace CyviRel.Discovery.Logging
 	{
 		public Dictionary<string, DiscoveryInstanceLoggingConfiguration> Configs { get; set; } = new Dictionary<string, DiscoveryInstanceLoggingConfiguration>();
 		/// <summary>
-		/// Yields only the first target of each instance; a null entry in Configs would throw here,
-		/// unlike in GetEnabledLoggingTargets.
+		/// Yields every target of each instance; null entries in Configs are skipped,
+		/// as in GetEnabledLoggingTargets.
 		/// </summary>
 		public override IEnumerable<ILogTargetConfiguration> GetAllLogTargetConfigurations()
 		{
 			foreach( var configuration in this.Configs )
 			{
-				yield return configuration.Value.GetAllLogTargetConfigurations().FirstOrDefault();
+				if( configuration.Value != null )
+				{
+					foreach( var target in configuration.Value.GetAllLogTargetConfigurations() )
+					{
+						yield return target;
+					}
+				}
 			}
 		}
 
