@@ -24,8 +24,8 @@ namespace CyviRel.Discovery.ObjectAnalyzer
         }
 
         /// <summary>
-        /// The else part is not visited, so a ForEach search, for example one that finds extractor
-        /// calls to connect, does not see instructions that sit only in the else branch.
+        /// The else part is visited too, so a ForEach search, for example one that finds extractor
+        /// calls to connect, also sees instructions that sit only in the else branch.
         /// </summary>
         public override void ForEach<TType>(Action<TType> action)
         {
@@ -35,12 +35,17 @@ namespace CyviRel.Discovery.ObjectAnalyzer
                 action.Invoke(ActionMode);
             }
             thenPart.ForEach(action);
+            elsePart?.ForEach(action);
         }
 
-        public override Task PopulateThesaurusAsync(Extensibility.Applications.IOperationContext operationContext, Extensibility.Framework.Terminologies.SimpleThesaurus thesaurus)
+        public override async Task PopulateThesaurusAsync(Extensibility.Applications.IOperationContext operationContext, Extensibility.Framework.Terminologies.SimpleThesaurus thesaurus)
         {
-            // Only the then branch contributes terms to the thesaurus.
-            return thenPart.PopulateThesaurusAsync(operationContext, thesaurus);
+            // Both the then branch and the else branch contribute terms to the thesaurus.
+            await thenPart.PopulateThesaurusAsync(operationContext, thesaurus);
+            if (elsePart != null)
+            {
+                await elsePart.PopulateThesaurusAsync(operationContext, thesaurus);
+            }
         }
 
         public override MetadataResult Execute(RuntimeEnvironment runtimeEnvironment, System.Collections.Generic.List<VariableValueList> parentValueSet)
