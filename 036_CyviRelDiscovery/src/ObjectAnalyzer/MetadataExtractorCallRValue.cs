@@ -324,7 +324,7 @@ Please consult the Discovery installation and configuring instructions.
             {
                 // A default is added only when the term got no suggestion at all. A term whose
                 // suggestions were all filtered out by confidence or strategy gets no default.
-                if (!termCounts.ContainsKey(requestTermName))
+                if (!termCounts.ContainsKey(requestTermName) && !results.Suggestions.Any(x => x.Type == requestTermName))
                 {
                     var requestTermSetting = this.GetSettingsForRequestTerm(requestTermName);
 
