@@ -32,9 +32,9 @@ namespace CyviRel.Discovery.ObjectAnalyzerService
         public virtual ITerminology GetTerminology(IOperationContext operationContext)
         {
             ITerminology terminology = new TerminologyRaw();
-            // The result of the procedure's terminology call is not used; an empty TerminologyRaw
-            // is always returned.
-            procedureInstruction?.GetTerminology(operationContext);
+            // An empty TerminologyRaw is returned when the component is disabled.
+            if (procedureInstruction != null)
+                terminology = procedureInstruction.GetTerminology(operationContext);
             return terminology;
         }
 	
