@@ -206,7 +206,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Date
 			Dictionary<string, int> localizedMonths = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 			Dictionary<string, int> localizedShortMonths = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 			// An unknown or missing language falls back to the English entries.
-			var languageField = dateFormatJObject[documentLanguage] != null ? documentLanguage : "en";
+			var languageField = documentLanguage != null && dateFormatJObject[documentLanguage] != null ? documentLanguage : "en";
 
 			pattern = dateFormatJObject.SelectTokens($"{languageField}.pattern").Children().Values<string>().ToList();
 			localizedMonths = dateFormatJObject.SelectTokens($"{languageField}.months").Children().Values<JProperty>().ToDictionary(x => x.Name, x => (int)x.Value, StringComparer.OrdinalIgnoreCase);
