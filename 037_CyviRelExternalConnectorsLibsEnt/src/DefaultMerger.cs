@@ -33,6 +33,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
 
             foreach (T annotation in input)
             {
+                HashSet<string> addedKeys = new HashSet<string>();
                 foreach (var occurrence in annotation.Occurrences)
                 {
                     string normalized = Normalizer(occurrence);
@@ -42,8 +43,9 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
                     if (!temp.ContainsKey(normalized))
                     {
                         temp.Add(normalized, (T)annotation.Clone());
+                        addedKeys.Add(normalized);
                     }
-                    else
+                    else if (!addedKeys.Contains(normalized))
                     {
                         List<EntityAnnotationOccurrence> occurrences = temp[normalized].Occurrences;
                         bool foundMatch = false;
