@@ -36,7 +36,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Normalization
                 if (normalizationCode.StartsWith(NormalizationCode.Date))
                 {
                     retVal = this.NormalizeAsDate(source, normalizationCode, cultureInfo, @"Date\((?<value>[^)]*)\)");
-                    return retVal;
+                    return string.IsNullOrEmpty(retVal) ? source : retVal;
                 }
                 else if (normalizationCode.StartsWith(NormalizationCode.BooleanAsTrueIfNotEmpty))
                 {
