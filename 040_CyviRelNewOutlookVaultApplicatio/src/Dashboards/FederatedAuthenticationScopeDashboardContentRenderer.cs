@@ -92,7 +92,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Dashboards
             var infoString = $"<p style =\"color: #808080; font-size: 12px; margin-left: 14px; margin-top: 10px; font-weight: 400;\">";
 
             // A section and its heading are added only when that section has at least one entry.
-            // They appear in a fixed order: in sync, not in sync, stale, then unmanaged.
+            // They appear in a fixed order: in sync, not in sync, stale, unmanaged, then invalid.
             if (inSyncText != "")
             {
                 bodyString += infoString + DashboardTexts.Fa_InSync_InfoText + "</p>";
@@ -115,9 +115,12 @@ namespace CyviRel.NewOutlook.VaultApplication.Dashboards
                 bodyString += infoString + DashboardTexts.Fa_NotManaged_Infotext + "</p>";
                 bodyString += notManagedText;
             }
-            // The no-configurations text depends only on these four sections. A list holding only
-            // Invalid entries still shows this message.
-            if (inSyncText == "" && notInSyncText == "" && staleText == "" && notManagedText == "")
+            if (invalidText != "")
+            {
+                bodyString += invalidText;
+            }
+            // The no-configurations text depends on these five sections.
+            if (inSyncText == "" && notInSyncText == "" && staleText == "" && notManagedText == "" && invalidText == "")
             {
                 bodyString += infoString + DashboardTexts.Fa_NoConfigs_InfoText + "</p>";
             }
