@@ -397,6 +397,11 @@ namespace CyviRel.NewOutlook.VaultApplication
                         Logger.Warn($"Invalid email format. Exception: {ex}");
                         return false;
                     }
+                    catch (ArgumentException ex)
+                    {
+                        Logger.Warn($"Invalid email format. Exception: {ex}");
+                        return false;
+                    }
 
                 })
                 .ToArray();
@@ -553,9 +558,9 @@ namespace CyviRel.NewOutlook.VaultApplication
             }
 
             // Blocks on the async group resolution; any AppTaskException thrown inside
-            // CollectEmailsAsync surfaces wrapped in an AggregateException, so the Retry or Fail
-            // result it carries reaches the task framework only as an inner exception.
-            var emailSet = CollectEmailsAsync(taggingInfo.Mailboxes).Result;
+            // CollectEmailsAsync surfaces unwrapped, so the Retry or Fail result it carries
+            // reaches the task framework directly.
+            var emailSet = CollectEmailsAsync(taggingInfo.Mailboxes).GetAwaiter().GetResult();
             var mailboxes = new List<string>();
 
             // Recipients are batched ten at a time into separate tagging tasks, so one failing or
