@@ -618,10 +618,28 @@ namespace CyviRel.NewOutlook.VaultApplication
                     Logger.Warn($"Duplicate message found. Failed to save message.");
                 }
             }
+            catch (AppTaskException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
-                // Errors are logged and not thrown again, so the saving task is never retried.
+                // Throttling, server errors and passing network failures (also when wrapped by a
+                // blocking wait) requeue the task; other errors are only logged.
                 Logger.Error(ex, $"Fail so save message");
+                var cause = (ex as AggregateException)?.GetBaseException() ?? ex;
+                if (cause is AppTaskException appTaskEx)
+                {
+                    throw appTaskEx;
+                }
+                if ((cause is ODataError odataEx &&
+                     (odataEx.ResponseStatusCode == 429 || odataEx.ResponseStatusCode >= 500)) ||
+                    cause is HttpRequestException ||
+                    cause is TaskCanceledException)
+                {
+                    throw new AppTaskException(TaskProcessingJobResult.Retry,
+                      "Failed to save message.", ex);
+                }
             }
         }
     }
