@@ -313,6 +313,30 @@ namespace CyviRel.NewOutlook.VaultApplication
             return "String " + vaultGuid.ToUpper() + " Name RuleId";
         }
 
+        private static void AddFolderIds(GraphServiceClient client, string userId, string parentFolderId, MailFolderCollectionResponse page, ICollection<string> ids)
+        {
+            while (page != null)
+            {
+                foreach (var folder in page.Value ?? new List<MailFolder>())
+                {
+                    ids.Add(folder.Id);
+                    if (folder.ChildFolderCount > 0)
+                    {
+                        var children = client.Users[userId].MailFolders[folder.Id].ChildFolders
+                            .GetAsync().GetAwaiter().GetResult();
+                        AddFolderIds(client, userId, folder.Id, children, ids);
+                    }
+                }
+                if (string.IsNullOrEmpty(page.OdataNextLink))
+                {
+                    break;
+                }
+                page = parentFolderId == null
+                    ? client.Users[userId].MailFolders.WithUrl(page.OdataNextLink).GetAsync().GetAwaiter().GetResult()
+                    : client.Users[userId].MailFolders[parentFolderId].ChildFolders.WithUrl(page.OdataNextLink).GetAsync().GetAwaiter().GetResult();
+            }
+        }
+
         private Microsoft.Graph.Models.MailFolder GetMailFolder(GraphServiceClient graphClientToUse, FolderDefinition folderDefinition, string vaultGuid)
         {
             string propertyKey = BuildPropertyKeyFromVaultGuid(vaultGuid);
@@ -416,6 +440,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                     // id.
                     request.UserId = newUserId;
                     MailFolderCollectionResponse mailFolders = null;
+                    var folderIds = new List<string>();
                     try
                     {
                         mailFolders = userGraphClient
@@ -424,6 +449,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                             .GetAsync()
                             .GetAwaiter()
                             .GetResult();
+                        AddFolderIds(userGraphClient, newUserId, null, mailFolders, folderIds);
                     }
                     catch (Exception ex)
                     {
@@ -433,7 +459,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 
                     // Only folders the caller can list in the owner's mailbox are used to filter
                     // the delegate's view of the rules.
-                    sharedFolders = new HashSet<string>(mailFolders?.Value.Select(f => f.Id), StringComparer.OrdinalIgnoreCase);
+                    sharedFolders = new HashSet<string>(folderIds, StringComparer.OrdinalIgnoreCase);
                 }
                 else
                 {
