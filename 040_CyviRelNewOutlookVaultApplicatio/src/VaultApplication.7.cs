@@ -104,6 +104,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                             if (message.ReceivedDateTime > latestReceivedMessageTime)
                             {
                                 rule.LastReceivedMessage = ((DateTimeOffset)message.ReceivedDateTime).ToString("o");
+                                latestReceivedMessageTime = ((DateTimeOffset)message.ReceivedDateTime).UtcDateTime;
                                 shouldUpdateRule = true;
                             }
 
