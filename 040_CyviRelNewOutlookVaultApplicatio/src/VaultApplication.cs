@@ -267,7 +267,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 
 			var namedValues = NamedValueStorageHelper.GetAllConversations(PermanentVault.NamedValueStorageOperations);
 
-			Logger.Info($"Active conversation saving count: {namedValues.Names.Count}");
+			Logger.Info($"Active conversation saving count: {namedValues?.Names.Count ?? 0}");
 
 			if (namedValues != null)
 			{
@@ -316,7 +316,7 @@ namespace CyviRel.NewOutlook.VaultApplication
 			{
 				// The Graph client is rebuilt only when the timeout, the authorization settings or
 				// the tenant changed. Other configuration edits keep the existing client.
-				if (oldConfiguration.RequestTimeout != Configuration.RequestTimeout || !oldConfiguration.Authorization.Equals(Configuration.Authorization) || (!Configuration.TenantId.Equals(oldConfiguration?.TenantId)))
+				if (oldConfiguration.RequestTimeout != Configuration.RequestTimeout || !oldConfiguration.Authorization.Equals(Configuration.Authorization) || (!string.Equals(Configuration.TenantId, oldConfiguration?.TenantId)))
 				{
 					graphClient?.Dispose();
 					graphClient = null;
