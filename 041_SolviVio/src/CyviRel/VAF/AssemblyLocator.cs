@@ -46,9 +46,9 @@ namespace SolviVio
 
             }
 
-            // The fallback path is built from the process's current directory, not from the folder
-            // of the requesting assembly.
-            string dllPath = Environment.CurrentDirectory;
+            // The fallback path is built from the folder this module was loaded from, not from the
+            // process's current directory.
+            string dllPath = Path.GetDirectoryName(typeof(AssemblyLocator).Assembly.Location);
 
             dllPath = Path.Combine(dllPath, assemblyName.Name + ".dll");
 
