@@ -24,10 +24,10 @@ namespace SolviVio
             // class answers for its own assembly.
             Version thisVersion= typeof(AssemblyVersionCompatibilityResolver).Assembly.GetName().Version;
 
-            // Compatible only when this assembly's version is at least the requested one and the
-            // requested minor version is 85 or higher. For example, 2.90 loaded against a request
-            // for 2.86 passes, while a request for 2.84 fails.
-            if (thisVersion.CompareTo(other.Version) >= 0 && other.Version.Minor >= 85)
+            // Compatible only when this assembly's version is at least the requested one.
+            // For example, 2.90 loaded against a request
+            // for 2.86 passes, while a request for 2.91 fails.
+            if (thisVersion.CompareTo(other.Version) >= 0)
             {
                 return true;
             }
