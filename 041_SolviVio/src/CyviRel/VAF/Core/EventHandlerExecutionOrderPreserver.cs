@@ -367,7 +367,7 @@ namespace SolviVio.Core
                 };
 
                 // Add to weighted collection.
-                ohs[handler.Description] = wh;
+                ohs[i.ToString()] = wh;
 
                 // Find our handler and the bounds set by the higher and lower priority handlers.
                 if (ourWh == null &&
