@@ -254,9 +254,9 @@ namespace SolviVio
 
                 Type proxyType = typeof(AssemblyProxy);            
 
-                // The proxy assembly is found by file name relative to the current directory set
-                // as the domain's base, so the framework dll must sit there.
-                AssemblyProxy assemblyProxy = assemblyProbingDomain.CreateInstanceFromAndUnwrap(proxyType.Assembly.GetName().Name + ".dll", proxyType.FullName) as AssemblyProxy;
+                // The proxy assembly is found by the full location of the framework dll, so it
+                // does not depend on the current directory.
+                AssemblyProxy assemblyProxy = assemblyProbingDomain.CreateInstanceFromAndUnwrap(proxyType.Assembly.Location, proxyType.FullName) as AssemblyProxy;
 
                 // Subfolders are searched too, so the same assembly can be found twice; the
                 // full-name set below keeps only the first copy.
@@ -332,7 +332,7 @@ namespace SolviVio
 
                 Type proxyType = typeof(AssemblyProxy);
 
-                AssemblyProxy assemblyProxy = assemblyProbingDomain.CreateInstanceFromAndUnwrap(proxyType.Assembly.GetName().Name + ".dll", proxyType.FullName) as AssemblyProxy;
+                AssemblyProxy assemblyProxy = assemblyProbingDomain.CreateInstanceFromAndUnwrap(proxyType.Assembly.Location, proxyType.FullName) as AssemblyProxy;
 
                 IEnumerable<string> files = Directory.EnumerateFiles(assemblyDirectory, "*.dll", SearchOption.AllDirectories);
 
