@@ -173,7 +173,7 @@ namespace SolviVio.MultiserverMode
 
 
 		/// <summary>
-		/// A null source gives empty queues. The source's dictionaries are read here without taking
+		/// A null source gives empty queues. The source's dictionaries are read here while holding
 		/// their locks.
 		/// </summary>
 		public PendingTasks(PendingTasks pendingTasks)
@@ -185,8 +185,14 @@ namespace SolviVio.MultiserverMode
 			}
 			else
 			{
-				BroadcastMessages = CloneDictionary(pendingTasks.BroadcastMessages);
-				ApplicationTasks = CloneDictionary(pendingTasks.ApplicationTasks);
+				lock (pendingTasks.BroadcastMessages)
+				{
+					BroadcastMessages = CloneDictionary(pendingTasks.BroadcastMessages);
+				}
+				lock (pendingTasks.ApplicationTasks)
+				{
+					ApplicationTasks = CloneDictionary(pendingTasks.ApplicationTasks);
+				}
 			}
 		}
 	}
