@@ -222,7 +222,16 @@ namespace SolviVio.AppTasks
             try
 			{
 				// If we have exception from the task, we need to consider that to be a failure.
-				if (task.Exception == null)
+				if (task.IsCanceled)
+				{
+					// Cancelled through the abort token, mostly before the run started: like an abort,
+					// this reports Abort and leaves the task pending.
+					if (!this.TryToCompleteJobWithExternallyCompletedTask())
+					{
+						this.taskSource.SetResult(TaskProcessingJobResult.Abort);
+					}
+				}
+				else if (task.Exception == null)
 				{
 					// Set the task to complete.
 					var result = TaskProcessingJobResult.Undefined;
