@@ -155,7 +155,7 @@ namespace SolviVio.AppTasks
 		public TaskQueueAttribute GetQueueSettings( string queueId )
         {
             // This is null when processors named the queue but no field declared it.
-            return queues[queueId].Declaration.Attribute;
+            return queues[queueId].Declaration?.Attribute;
         }
 
 		/// <summary>
