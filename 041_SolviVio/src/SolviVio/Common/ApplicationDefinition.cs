@@ -82,7 +82,22 @@ namespace SolviVio.Common
 		/// <summary>
 		/// Holds the instance for static usage.
 		/// </summary>
-		private static ApplicationDefinition instance = new ApplicationDefinition();
+		private static ApplicationDefinition instance = TryLoadDefault();
+
+		/// <summary>
+		/// Loads the default application definition, or returns NULL when the default file is absent.
+		/// </summary>
+		private static ApplicationDefinition TryLoadDefault()
+		{
+			try
+			{
+				return new ApplicationDefinition();
+			}
+			catch (FileNotFoundException)
+			{
+				return null;
+			}
+		}
 
 		/// <summary>
 		/// GUID of the application.
