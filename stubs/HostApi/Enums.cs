@@ -25,6 +25,7 @@ namespace MFilesAPI
 	public enum MFBuiltInObjectType
 	{
 		MFBuiltInObjectTypeSysAnyObjectType = -1,
+		MFBuiltInObjectTypeDocumentOrDocumentCollection = -102,
 		MFBuiltInObjectTypeDocument = 0,
 		MFBuiltInObjectTypeDocumentCollection = 9,
 		MFBuiltInObjectTypeReport = 15

@@ -45,14 +45,14 @@ namespace SolviVio.Common
 					return false;
 
 				// Equal to the object type?
-				if (this.objectTypeIdentifier.ID == (int)MFBuiltInObjectType.MFBuiltInObjectTypeSysAnyObjectType)
+				if (this.objectTypeIdentifier.ID == (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocumentOrDocumentCollection)
 				{
 					// This identifier matches both documents and document collections.
 					if (context.ObjVer.Type != (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument
 						&& context.ObjVer.Type != (int)MFBuiltInObjectType.MFBuiltInObjectTypeDocumentCollection)
 					{
-						// The any-object-type identifier matches only documents and document
-						// collections here, not every object type.
+						// The document-or-document-collection identifier matches only documents
+						// and document collections here, not every object type.
 						return false;
 					}
 				}
