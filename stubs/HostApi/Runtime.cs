@@ -255,6 +255,7 @@ namespace MFilesAPI
 	public partial class LoginAccountClass { public void CloneFrom( LoginAccount source ) => Copier.Copy( this, source ); }
 	public partial class ObjVerClass { public void CloneFrom( ObjVer source ) => Copier.Copy( this, source ); }
 	public partial class ObjIDClass { public void CloneFrom( ObjID source ) => Copier.Copy( this, source ); }
+	public partial class PropertyDefClass { public void CloneFrom( PropertyDef source ) => Copier.Copy( this, source ); }
 	public partial class PropertyValueClass { public void CloneFrom( PropertyValue source ) { PropertyDef = source.PropertyDef; Value = source.Value.Clone(); } }
 	public partial class SessionInfoClass { public void CloneFrom( SessionInfo source ) => Copier.Copy( this, source ); }
 	public partial class UserAccountClass { public void CloneFrom( UserAccount source ) => Copier.Copy( this, source ); }

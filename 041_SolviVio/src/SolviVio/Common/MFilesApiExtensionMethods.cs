@@ -165,20 +165,19 @@ namespace SolviVio.Common
 			return result;
 		}
 		/// <summary>
-		/// Returns the given property definition as is; no local clone is created.
+		/// Creates a local clone of the given property definition.
 		/// </summary>
 		/// <param name="source">The property definition.</param>
-		/// <returns>The same property definition.</returns>
+		/// <returns>The cloned object.</returns>
 		public static PropertyDef ToLocal(this PropertyDef source)
 		{
-			// A property definition is not copied. The caller gets the same instance, so changes
-			// are shared with the source.
 			if (source == null)
 			{
 				return null;
 			}
-			// Unlike the other overloads, this returns the source itself rather than a copy.
-			return source;
+			var result = new PropertyDefClass();
+			result.CloneFrom(source);
+			return result;
 		}
 		/// <summary>
 		/// Creates a local clone of the property value.

@@ -19,8 +19,8 @@ namespace SolviVio.Common
 				if (this.propertyDefinitionLocalClone == null
 					&& this.PropertyDefinitionExternal != null)
 				{
-					// ToLocal returns the same instance for a property definition, so this shares
-					// the external object.
+					// ToLocal clones the property definition, so this does not share the
+					// external object.
 					this.propertyDefinitionLocalClone = ((MFilesAPI.PropertyDef)this.PropertyDefinitionExternal).ToLocal();
 				}
 				return this.propertyDefinitionLocalClone;
