@@ -78,9 +78,10 @@ namespace SolviVio.Common
 			var result = new ReferenceTrees(vault, targetObjVer.ToString(true), propertyValues, format, ReferenceTree.ResolutionType.DisplayValue, hideMissingValues)
 				.Aggregate(format, (current, tree) => current.Replace(tree.Map.PlaceholderString, tree.ToString()));
 
+			format = result;
 			resolver();
 
-			return result;
+			return format;
 		}
 
 		/// <summary>
