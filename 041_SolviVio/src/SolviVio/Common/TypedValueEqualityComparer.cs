@@ -47,10 +47,10 @@ namespace SolviVio.Common
 			else if ( tv.DataType == MFDataType.MFDatatypeMultiSelectLookup )
 			{
 				var lookups = tv.GetValueAsLookups();
-				// Builds an array of tuples for the lookups; this hash follows the array's own
-				// GetHashCode.
+				// Builds an array of tuples for the lookups; this hash combines the tuples' hash
+				// codes regardless of their order.
 				var expressions = lookups.Cast<Lookup>().Select( l => new Tuple<int, int, int>( l.ObjectType, l.Item, l.Version ) ).ToArray();
-				return new Tuple<int, object>( (int)tv.DataType, expressions ).GetHashCode();
+				return new Tuple<int, object>( (int)tv.DataType, expressions.Aggregate( 0, ( h, e ) => unchecked( h + e.GetHashCode() ) ) ).GetHashCode();
 			}
 			else
 				// Just generate an ID using the data type and the string value
