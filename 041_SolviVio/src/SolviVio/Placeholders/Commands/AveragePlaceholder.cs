@@ -23,8 +23,8 @@ namespace SolviVio.Placeholders.Commands
         /// <inheritdoc />
         public override ExpandedLevel Expand(IExpansionContext input, ObjVerExReadCache cache)
         {
-            // Enumerable.Average throws on an empty sequence, so an empty collection fails here
-            // instead of yielding no value.
+            // Enumerable.Average throws on an empty sequence, so an empty collection is skipped
+            // and yields no value.
             FloatContext output = new FloatContext();
             List<PlaceholderExpansionIssue> issues = null;
 
@@ -34,7 +34,8 @@ namespace SolviVio.Placeholders.Commands
             if (asFloat != null)
             {
                 // Calculate average.
-                output.Add(asFloat.SafeCast<double>().Average());
+                if (asFloat.SafeCast<double>().Any())
+                    output.Add(asFloat.SafeCast<double>().Average());
             }
             else
             {
@@ -42,7 +43,8 @@ namespace SolviVio.Placeholders.Commands
                 if (asInteger != null)
                 {
                     // Calculate average.
-                    output.Add(asInteger.SafeCast<int>().Average());
+                    if (asInteger.SafeCast<int>().Any())
+                        output.Add(asInteger.SafeCast<int>().Average());
                 }
                 else
                 {
