@@ -13,7 +13,7 @@ namespace SolviVio.Placeholders.Commands
         public override ExpansionContextType ContextType => ExpansionContextType.Object;
 
         /// <inheritdoc />
-        public override ExpansionContextType[] AcceptsContextTypes => new[] { ExpansionContextType.Text};
+        public override ExpansionContextType[] AcceptsContextTypes => new[] { ExpansionContextType.Object};
 
         /// <inheritdoc />
         protected override PlaceholderLevelType[] SupportedTypes => new[] { PlaceholderLevelType.Simple };
