@@ -76,10 +76,17 @@ namespace SolviVio.Placeholders.Commands
             }
 
             // Prepare an map of property definitions by vault and obj type.
-            IndexPropertyDefsByObjType();
-            // Both lookups throw if the object type has no value-list-based property definitions,
+            // An object type with no value-list-based property definitions has no index entry,
             // because the index only creates entries for types that have at least one.
-            var objTypePropDefs = propDefIdsByVaultGuidAndObjTypeId[Vault.GetGUID()][ObjType.ID];
+            List<PropertyDef> objTypePropDefs = null;
+            lock (indexLock)
+            {
+                IndexPropertyDefsByObjType();
+                if (propDefIdsByVaultGuidAndObjTypeId.TryGetValue(Vault.GetGUID(), out var vaultPropDefs))
+                    vaultPropDefs.TryGetValue(ObjType.ID, out objTypePropDefs);
+            }
+            if (objTypePropDefs == null)
+                return new ExpandedLevel(Level, context, ExpansionContext.None);
 
             // For each expanded object..
             foreach (var expandedObject in cache.Resolve(context as ObjectContext, Settings.UserSession, true))
@@ -156,6 +163,7 @@ namespace SolviVio.Placeholders.Commands
         // ONLY value list based property definitions as we're only enumerating those.
         // List of property def will be indexed by value list id (as objecttypes equal value list ids).
         static Dictionary<string, int> vaultStructureVersionByGuid = new Dictionary<string, int>();
+        static readonly object indexLock = new object();
         /// <summary>
         /// This cache is static and shared by all handler instances. It is rebuilt per vault GUID
         /// whenever the metadata structure version changes.
@@ -188,7 +196,7 @@ namespace SolviVio.Placeholders.Commands
                 propDefList.Add(pd);
             }
             // The index is stored before its version number. Both dictionaries are plain
-            // Dictionary instances with no locking.
+            // Dictionary instances guarded by indexLock, which the caller holds.
             propDefIdsByVaultGuidAndObjTypeId[vaultGuid] = ret;
             vaultStructureVersionByGuid[vaultGuid] = structureVersionID;
         }
