@@ -26,16 +26,18 @@ namespace SolviVio.Placeholders.Commands
         {
             // Build our output context.
             var output = new IntegerContext();
-            // Maps each object without a specific version to its output slot. If the same object
-            // appears twice unversioned, only its last slot is mapped and the earlier one stays
-            // -1.
-            var notSpecificOutputIndexByObjId = new Dictionary<ObjID, int>(new ObjIDEqualityComparer());
+            // Maps each object without a specific version to its output slots. If the same object
+            // appears more than once unversioned, every one of its slots is mapped.
+            var notSpecificOutputIndexByObjId = new Dictionary<ObjID, List<int>>(new ObjIDEqualityComparer());
             foreach (var o in context as ObjectContext)
             {
                 if (o.SpecificVersion == false)
                 {
                     // Need to fetch the current version as the input is unspecified.
-                    notSpecificOutputIndexByObjId[o.ObjID] = output.Count;
+                    List<int> indices;
+                    if (!notSpecificOutputIndexByObjId.TryGetValue(o.ObjID, out indices))
+                        notSpecificOutputIndexByObjId[o.ObjID] = indices = new List<int>();
+                    indices.Add(output.Count);
                     // -1 is a placeholder until the current version is fetched below. Objects the
                     // cache does not return keep -1.
                     output.Add(-1);
@@ -46,7 +48,8 @@ namespace SolviVio.Placeholders.Commands
 
             // Fetch the current versions of any unspecified objects.
             foreach (var o in cache.Resolve(notSpecificOutputIndexByObjId.Keys))
-                output[notSpecificOutputIndexByObjId[o.ObjID]].SetValue(MFDataType.MFDatatypeInteger, o.Version);
+                foreach (var i in notSpecificOutputIndexByObjId[o.ObjID])
+                    output[i].SetValue(MFDataType.MFDatatypeInteger, o.Version);
 
             return new ExpandedLevel(Level, context, output);
         }
