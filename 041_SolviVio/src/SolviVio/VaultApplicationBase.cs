@@ -2049,7 +2049,7 @@ namespace SolviVio
 						MethodInfo method = tempInterface.GetMethod("Load").MakeGenericMethod(info.PropertyType);
 						// Static properties are read with a null instance; the getter decides
 						// whether the property is static.
-						object tempValue = info.GetValue(info.GetGetMethod().IsStatic ? null : hostObject);
+						object tempValue = info.GetValue(info.GetGetMethod(true).IsStatic ? null : hostObject);
 
 						// Load configuration
 						object res = method.Invoke(attr, new object[] { (object)vault, tempValue, this.ConfigurationStorage });
