@@ -102,7 +102,8 @@ namespace CyviRel.ServerBackends.ClassifierClient
                     TruePositives = cls.TruePositives,
                     FalsePositives = cls.FalsePositives,
                     TrueNegatives = cls.TrueNegatives,
-                    FalseNegatives = cls.FalseNegatives
+                    FalseNegatives = cls.FalseNegatives,
+                    IsJunk = cls.IsJunk
                 };
 
                 // DocumentCountsByLanguage is iterated without a null check, so a class whose
