@@ -28,7 +28,8 @@ namespace CyviRel.JALMETRA.Salesforce
         }
 
         /// <summary>
-        /// Every kept condition is joined with " AND "; excludes are negated unless forDeletion is
+        /// Every kept condition is joined with " AND ", except that for deletion the excludes are
+        /// joined with " OR " inside parentheses; excludes are negated unless forDeletion is
         /// set, so "Amount &gt; 100" excluded becomes "Amount &lt;= 100". Returns an empty string
         /// when no condition survives.
         /// </summary>
@@ -61,6 +62,7 @@ namespace CyviRel.JALMETRA.Salesforce
 
             if (this.excludeFilters != null)
             {
+                bool hasExclude = false;
                 foreach (var statement in this.excludeFilters)
                 {
                     if (!String.IsNullOrEmpty(statement.FieldName) &&
@@ -69,7 +71,12 @@ namespace CyviRel.JALMETRA.Salesforce
                     {
                         if (hasQuery)
                         {
-                            query += " AND ";
+                            query += (forDeletion && hasExclude) ? " OR " : " AND ";
+                        }
+
+                        if (forDeletion && !hasExclude)
+                        {
+                            query += "(";
                         }
 
                         // For deletion the exclude condition is kept as written, selecting the
@@ -85,7 +92,13 @@ namespace CyviRel.JALMETRA.Salesforce
                         }
 
                         hasQuery = true;
+                        hasExclude = true;
                     }
+                }
+
+                if (forDeletion && hasExclude)
+                {
+                    query += ")";
                 }
             }
 

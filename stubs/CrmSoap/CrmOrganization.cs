@@ -519,9 +519,22 @@ namespace CyviRel.JALMETRA.Salesforce.SalesforcePartner
         {
             var conditions = new List<Func<Record, bool>>();
             var condition = new Regex(@"\G\s*(?<field>[\w\.]+)\s*(?<op>>=|<=|!=|=|<|>)\s*(?<value>'(?:[^'\\]|\\.)*'|[^\s']+)\s*(?<and>AND\b|$)", RegexOptions.IgnoreCase);
+            // A parenthesised group of conditions joined by OR counts as one condition of the AND.
+            var group = new Regex(@"\G\s*\((?<inner>(?:'(?:[^'\\]|\\.)*'|[^'()])*)\)\s*(?<and>AND\b|$)", RegexOptions.IgnoreCase);
             var position = 0;
             while (position < where.Length)
             {
+                var grouped = group.Match(where, position);
+                if (grouped.Success)
+                {
+                    var alternatives = Regex.Split(grouped.Groups["inner"].Value, @"\s+OR\s+(?=(?:[^']*'[^']*')*[^']*$)", RegexOptions.IgnoreCase)
+                        .Select(part => ParseConditions(definition, part)).ToList();
+                    conditions.Add(r => alternatives.Any(all => all.All(c => c(r))));
+                    position = grouped.Index + grouped.Length;
+                    if (grouped.Groups["and"].Value.Length == 0)
+                        break;
+                    continue;
+                }
                 var match = condition.Match(where, position);
                 if (!match.Success)
                     throw Fault("MALFORMED_QUERY", "unexpected token: '" + where.Substring(position).Trim() + "'");
