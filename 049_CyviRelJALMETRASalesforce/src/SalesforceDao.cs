@@ -359,9 +359,10 @@ namespace CyviRel.JALMETRA.Salesforce
             catch (System.Web.Services.Protocols.SoapException ex) {
                 // The given range is outside the period available for replication.
                 if (ex.Code.Name == "INVALID_REPLICATION_DATE") {
-                    // Any other SOAP error is swallowed here and leaves result null.
                     yield break;
                 }
+                // Any other SOAP error is passed on to the caller.
+                throw;
             }
 
             // A null deletedRecords array means nothing was deleted, which gives the same empty
@@ -766,7 +767,7 @@ namespace CyviRel.JALMETRA.Salesforce
             if (MFFieldValue == null)
                 return "";
 
-            return ((DateTime)MFFieldValue).ToString(m_SFDateFormat);
+            return ((DateTime)MFFieldValue).ToString(m_SFDateFormat, CultureInfo.InvariantCulture);
         }
 
         // Converts M-Files time format to a date format in Salesforce. Modifies time based on time zone if supplied for usage.
@@ -777,7 +778,7 @@ namespace CyviRel.JALMETRA.Salesforce
 
             // Use UTC-based time if no custom time zone has been specified for usage.
             if (string.IsNullOrEmpty(myCustomTimeZone)) {
-                return ((DateTime)MFFieldValue).ToString(m_SFDatetimeFormat);
+                return ((DateTime)MFFieldValue).ToString(m_SFDatetimeFormat, CultureInfo.InvariantCulture);
             }
             else {
                 // The incoming value is assumed as UTC-based so needs to be converted to local time.
@@ -785,10 +786,10 @@ namespace CyviRel.JALMETRA.Salesforce
                 try {
                     TimeZoneInfo tzo = TimeZoneInfo.FindSystemTimeZoneById(myCustomTimeZone);
                     dt = TimeZoneInfo.ConvertTimeFromUtc(dt, tzo);
-                    return dt.ToString(m_SFDatetimeFormat);
+                    return dt.ToString(m_SFDatetimeFormat, CultureInfo.InvariantCulture);
                 }
                 catch {    // Do not attempt to catch a specific exception here because any one can occur. Expected one is TimeZoneNotFoundException.
-                    return dt.ToString(m_SFDatetimeFormat); }
+                    return dt.ToString(m_SFDatetimeFormat, CultureInfo.InvariantCulture); }
             }
         }
 
