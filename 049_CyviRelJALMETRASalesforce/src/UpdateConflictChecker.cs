@@ -95,7 +95,7 @@ namespace CyviRel.JALMETRA.Salesforce
                     {
                         // Stored text has its bare line feeds widened, e.g. "a\nb" becomes
                         // "a\r\nb", before comparing.
-                        leftValue= ((string)leftValue).Replace("\n", "\r\n");
+                        leftValue= ((string)leftValue).Replace("\r\n", "\n").Replace("\n", "\r\n");
                     }
                 }
             }
