@@ -582,6 +582,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 
                     // Prepare and register a new class model component for the hidden instance.
                     var newClassTrainer = new TrainingComponent(ApplicationContext, ClassifierApplication, "dynamic_instance", configuration);
+                    Components.Add(newClassTrainer);
                     await newClassTrainer.SyncIndexerAsync("dynamic_instance", configuration);
                     // A null operation context is passed because no request context exists for the
                     // hidden instance.
