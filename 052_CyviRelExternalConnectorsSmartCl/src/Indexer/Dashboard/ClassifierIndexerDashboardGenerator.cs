@@ -147,6 +147,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
                 htmlWriter.RenderBeginTag(HtmlTextWriterTag.A);
                 htmlWriter.Write("Remove this instance...");
                 htmlWriter.RenderEndTag();
+                htmlWriter.RenderEndTag();
                 
                 htmlWriter.RenderEndTag();
 
@@ -236,7 +237,6 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer.Dashboard
                     
                 }
                 
-                htmlWriter.RenderEndTag();
                 htmlWriter.RenderEndTag();
             }
 
