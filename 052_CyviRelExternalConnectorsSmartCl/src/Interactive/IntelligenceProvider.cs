@@ -71,7 +71,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
             logger = InstanceLoggerFactory.CreateLogger<IntelligenceProvider>(this.Name);
             this.structureConfig = structureConfig;
             // When no configuration is supplied, the provider cannot extract metadata. The logging
-            // below still dereferences structureConfig, though.
+            // below tolerates a missing configuration.
             if (!(this.structureConfig is null))
             {
                 this.CanExtractMetadata = this.structureConfig.Declaration.Enabled && !hasConfigurationErrors;
@@ -96,8 +96,8 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 
             //Print in logger parameters
             string info = "MPF: " + "Suggestion threshold: " +
-                                this.CustomConfiguration.SuggestionThreshold + ", classification timeout: " +
-                                (this.structureConfig.Declaration.TimeoutInSeconds) * 1000 + " ms.";
+                                this.structureConfig?.CustomConfiguration?.SuggestionThreshold + ", classification timeout: " +
+                                (this.structureConfig?.Declaration?.TimeoutInSeconds) * 1000 + " ms.";
             logger?.Info($"{info}");
 
             // List of values that should not suggested
@@ -105,7 +105,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
             // ClassesNotRecommended is a semicolon-separated list, and empty entries are dropped.
             // For example, "Draft;;Spam;" yields {"Draft", "Spam"}. Entries are not trimmed, so "
             // Spam" stays distinct from "Spam".
-            if (!string.IsNullOrEmpty(CustomConfiguration.ClassesNotRecommended))
+            if (!string.IsNullOrEmpty(structureConfig?.CustomConfiguration?.ClassesNotRecommended))
             {
                 notRecommendedClassLabels.UnionWith(CustomConfiguration.ClassesNotRecommended
                     .Split(new char[] {';'})
@@ -272,13 +272,13 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
                         targetObjectIdentifier = targetObjectIdentifier ?? $"[{fileInfo}]";
 
                         // Content that is empty or whitespace-only is never sent. The result is
-                        // marked cacheable so the same content is not retried. The return ends the
-                        // loop, so any remaining files in the request are also skipped.
+                        // marked cacheable so the same content is not retried. Processing then
+                        // moves on to any remaining files in the request.
                         if (string.IsNullOrWhiteSpace(fileContents.GetAsText(Int32.MaxValue)))
                         {
                             loggingContext?.Info($"Skipped classifying {existingClassName} because it has no plain text content.");
                             result.Cacheable = true;
-                            return result;
+                            continue;
                         }
 
                         string filePath = null;
