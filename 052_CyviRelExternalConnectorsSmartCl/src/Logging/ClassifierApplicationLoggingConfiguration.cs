@@ -21,15 +21,20 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
 		public Dictionary<string, ClassifierInstanceLoggingConfiguration> Configs { get; set; } = new Dictionary<string, ClassifierInstanceLoggingConfiguration>();
 
 		/// <summary>
-		/// Returns the first target of each instance configuration
+		/// Returns all targets of each instance configuration
 		/// </summary>
 		public override IEnumerable<ILogTargetConfiguration> GetAllLogTargetConfigurations()
 		{
-			// Yields one entry per instance, which is null for an instance whose configuration has
-			// no targets.
+			// Yields every target of each instance; null instance entries are skipped.
 			foreach (var configPair in Configs)
 			{
-				yield return configPair.Value.GetAllLogTargetConfigurations().FirstOrDefault();
+				if (configPair.Value != null)
+				{
+					foreach (var configValue in configPair.Value.GetAllLogTargetConfigurations())
+					{
+						yield return configValue;
+					}
+				}
 			}
 		}
 
@@ -40,7 +45,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Logging
 		{
 			foreach (var configPair in Configs)
 			{
-				// Null instance entries are skipped here, unlike in the method above.
+				// Null instance entries are skipped here, as in the method above.
 				if (configPair.Value != null)
 				{
 					foreach (var configValue in configPair.Value.GetEnabledLoggingTargets())
