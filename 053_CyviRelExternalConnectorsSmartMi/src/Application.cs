@@ -72,17 +72,19 @@ namespace CyviRel.ExternalConnectors.SmartMigration
         /// A mapping of "vaultGuid -> SetOfScheduledJobIds".
         /// </summary>
         /// <remarks>
-        /// Returns a new dictionary with vault guids and a set of job ids.
+        /// Returns the same dictionary with vault guids and a set of job ids on every call.
         /// </remarks>
         public Dictionary<string, HashSet<string>> JobsAlreadyScheduled
         {
             get
             {
-                // Each get returns a new empty dictionary. Entries added through this property are
-                // not kept between calls.
-                return new Dictionary<string, HashSet<string>>();
+                // Each get returns the same dictionary. Entries added through this property are
+                // kept between calls.
+                return this.jobsAlreadyScheduled;
             }
         }
+
+        private readonly Dictionary<string, HashSet<string>> jobsAlreadyScheduled = new Dictionary<string, HashSet<string>>();
 
         internal Dictionary<string, HashSet<string>> EvaluatedObjects { get; } = new Dictionary<string, HashSet<string>>();
 
