@@ -358,7 +358,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
         {
             lock (State.InstanceId)
             {
-                InstanceState.EvaluationCount = 0;
+                InstanceState.EvaluationCount = InstanceState.ObjectIDs.Count;
                 InstanceState.ObjectIDs.Clear();
                 // The duplicate count must be stored before the checksum maps are cleared, since
                 // it is derived from them.
@@ -371,7 +371,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
         {
             lock (State.InstanceId)
             {
-                InstanceState.MigratedCount = 0;
+                InstanceState.MigratedCount = InstanceState.MigratedObjectIDs.Count;
                 InstanceState.MigratedObjectIDs.Clear();
                 // Like the evaluation cleanup, the count is saved before its source maps are
                 // cleared.
