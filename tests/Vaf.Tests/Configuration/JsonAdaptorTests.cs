@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using MFilesAPI;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SolviVio.Configuration.JsonAdaptor;
 using Xunit;
 
@@ -37,6 +39,16 @@ namespace Vaf.Tests.Configuration
 
 			var found = sample.Vault.ObjectSearchOperations.SearchForObjectsByConditionsEx( conditions, MFSearchFlags.MFSearchFlagNone, false );
 			Assert.Equal( new[] { "Harbour" }, found.Select( o => o.Title ).ToArray() );
+		}
+
+		[Fact]
+		public void LookupsTakeAListOfIDsOrASingleLookupObject()
+		{
+			var list = new JsonValueAdaptor { Lookups = new List<int> { 3, 4 } };
+			Assert.Equal( new[] { 3, 4 }, ( (LookupsJA)list.Lookups ).Select( l => l.Item.ResolveID( null ) ).ToArray() );
+
+			var single = new JsonValueAdaptor { Lookups = JObject.Parse( "{\"item\":7}" ) };
+			Assert.Equal( 7, ( (LookupsJA)single.Lookups ).Single().Item.ResolveID( null ) );
 		}
 
 		[Fact]

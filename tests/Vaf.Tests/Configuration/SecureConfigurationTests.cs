@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using MFilesAPI;
 using Newtonsoft.Json.Linq;
 using SolviVio.Configuration;
+using SolviVio.Configuration.JsonAdaptor;
 using Xunit;
 using Level = SolviVio.Configuration.SecurityAttribute.UserLevel;
 
@@ -22,6 +23,14 @@ namespace Vaf.Tests.Configuration
 		[DataMember]
 		[Security( ChangeBy = Level.SystemAdmin )]
 		public string LicenceServer { get; set; }
+	}
+
+	[DataContract]
+	public class ThresholdSettings
+	{
+		[DataMember]
+		[Security( ChangeBy = Level.SystemAdmin )]
+		public TypedValueJA Threshold { get; set; }
 	}
 
 	public class SecureConfigurationTests
@@ -77,6 +86,24 @@ namespace Vaf.Tests.Configuration
 
 			manager.SaveRedactedText( vault, Level.SystemAdmin, "{\"Server\":\"host1\",\"Password\":\"****\",\"LicenceServer\":\"other\"}" );
 			Assert.Equal( "other", manager.Load( vault ).LicenceServer );
+		}
+
+		[Fact]
+		public void OnlyASystemAdministratorChangesASystemAdministratorTypedValue()
+		{
+			var vault = new Vault();
+			var manager = new SecureConfigurationManager<ThresholdSettings>( "Sample.Threshold" );
+			manager.Save( vault, "{\"Threshold\":{\"dataType\":\"integer\",\"value\":{\"integer\":5}}}" );
+			var text = manager.LoadRedactedText( vault, Level.VaultAdmin );
+			manager.SaveRedactedText( vault, Level.VaultAdmin, text );
+
+			var changed = JObject.Parse( text );
+			changed[ "Threshold" ][ "value" ][ "integer" ] = 6;
+			Assert.ThrowsAny<Exception>( () => manager.SaveRedactedText( vault, Level.VaultAdmin, changed.ToString() ) );
+			Assert.Equal( 5, (int)JObject.Parse( manager.LoadText( vault ) )[ "Threshold" ][ "value" ][ "integer" ] );
+
+			manager.SaveRedactedText( vault, Level.SystemAdmin, changed.ToString() );
+			Assert.Equal( 6, (int)JObject.Parse( manager.LoadText( vault ) )[ "Threshold" ][ "value" ][ "integer" ] );
 		}
 
 		[Fact]
