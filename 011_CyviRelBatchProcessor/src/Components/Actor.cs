@@ -233,6 +233,8 @@ namespace CyviRel.BatchProcessor.Components
                             // SetAllProperties or SetProperties are then discarded.
                             if (!setPropFailed)
                             {
+                                ovap = null;
+                                setPropFailed = true;
                                 try
                                 {
                                     vault.ObjectOperations.UndoCheckout(checkedOutObjVer);
@@ -253,8 +255,8 @@ namespace CyviRel.BatchProcessor.Components
                 // Neither the finally nor here should THROW exceptions, so it shouldn't be an issue that this is outside now.
                 try
                 {
-                    // The catch block has already returned false on failure, so this only matters
-                    // if setPropFailed is set on some other path.
+                    // Reached after a failed check-in, whose checkout was undone; the catch block
+                    // has already returned false on a failed set.
                     if (setPropFailed)
                     {
                         return false;

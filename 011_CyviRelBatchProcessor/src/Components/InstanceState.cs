@@ -600,9 +600,9 @@ namespace CyviRel.BatchProcessor.Components
             {
                 var dependencies = applicationContext.ApplicationInfo.ApplicationDependencies; // This is the list of app dependencies defined in our .manifest.json
 
-                // The installed-app list is fetched again only on an explicit recheck or while no
-                // earlier lookup has returned any apps.
-                if (recheck || !SuccessfullyRetrievedInstalledVaultApps)
+                // The installed-app list is fetched again on an explicit recheck, while no earlier
+                // lookup has returned any apps, or while nothing is cached.
+                if (recheck || !SuccessfullyRetrievedInstalledVaultApps || !InstalledApps.Any())
                 {
                     InstalledApps = applicationContext.ServerAccess.ApplicationExtensions.GetInstalledApplicationInfo();
                 }
