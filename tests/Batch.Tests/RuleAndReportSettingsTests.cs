@@ -1,0 +1,39 @@
+using System.Linq;
+using CyviRel.BatchProcessor.Configuration;
+using CyviRel.BatchProcessor.ObjectAnalyzer.Instructions;
+using CyviRel.Extensibility.Framework.Terminologies;
+using SolviVio.Configuration;
+using Xunit;
+
+namespace CyviRel.Tests.Batch
+{
+	/// <summary>
+	/// The vocabulary a rule set offers for mapping, and whether a changed report setting counts as
+	/// a change of the configuration.
+	/// </summary>
+	public class RuleAndReportSettingsTests
+	{
+		[Fact]
+		public void TermsSuggestedOnlyInTheElseBranchEnterTheVocabulary()
+		{
+			var condition = new ConditionStatement( "$a == \"x\"", new SuggestMetadataAction( "Found", null ), new SuggestMetadataAction( "Missing", null ) );
+			var thesaurus = new SimpleThesaurus();
+
+			condition.PopulateThesaurusAsync( null, thesaurus ).Wait();
+
+			var terms = thesaurus.AllTermRelations.SelectMany( r => new[] { r.Item1.QualifiedName, r.Item3.QualifiedName } ).ToList();
+			Assert.Contains( terms, t => t.EndsWith( "Found" ) );
+			Assert.Contains( terms, t => t.EndsWith( "Missing" ) );
+		}
+
+		[Fact]
+		public void AChangeOfOnlyTheHidePiiOrTheAccessListIsAChange()
+		{
+			ReportCriteria Report( bool hidePii, int acl ) => new ReportCriteria { HidePii = hidePii, NamedAclData = new MFIdentifier( acl ) };
+
+			Assert.True( Report( false, 1 ).IsEquivalent( Report( false, 1 ) ) );
+			Assert.False( Report( false, 1 ).IsEquivalent( Report( true, 1 ) ) );
+			Assert.False( Report( false, 1 ).IsEquivalent( Report( false, 2 ) ) );
+		}
+	}
+}
