@@ -13,6 +13,8 @@ using MFilesAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolviVio.Configuration;
+using SolviVio.Configuration.Logging.NLog;
+using SolviVio.Configuration.Logging.NLog.Configuration;
 using Xunit;
 
 namespace Extensibility.Tests
@@ -167,6 +169,7 @@ namespace Extensibility.Tests
 			var dashboard = Call( connector, this.Operation, "GetDashboard", "repo" );
 			Assert.Contains( "The common user is <span class=\"status-ok\">authenticated", dashboard );
 			Assert.Contains( "The indexer user is <span class=\"status-error\">not authenticated", dashboard );
+			Assert.Contains( "This connection is <span class=\"status-ok\">active</span>.", dashboard );
 		}
 
 		[Fact]
@@ -187,6 +190,11 @@ namespace Extensibility.Tests
 			Call( service, this.Operation, "AddConfiguration", "customers", Text( configuration ) );
 			Call( service, this.Operation, "SaveConfiguration", "customers", Text( configuration ) );
 
+			// A value list is mapped by its value-list mapping type; the object type's mapping type is hidden.
+			var schema = JObject.Parse( Call( service, this.Operation, "GetSchema", "customers" ) );
+			Assert.NotEqual( true, (bool?)schema.SelectTokens( "$..valueListMappingType" ).OfType<JObject>().Single( m => m[ "type" ] != null )[ "hidden" ] );
+			Assert.Equal( true, (bool?)schema.SelectTokens( "$..objectTypeMappingType" ).OfType<JObject>().Single( m => m[ "type" ] != null )[ "hidden" ] );
+
 			// Saving writes the column mappings to the vault's object type.
 			list = this.vault.ObjectTypeOperations.GetObjectTypeAdmin( list.ObjectType.ID );
 			Assert.Equal( new[] { "Id", "Name" }, list.ColumnMappings.Select( m => m.SourceField ) );
@@ -200,6 +208,45 @@ namespace Extensibility.Tests
 				var rows = connection.GetFirstItems( 10, out var more ).Select( i => string.Join( "|", i.GetValues( new[] { 0, 1 } ) ) ).ToList();
 				Assert.Contains( id + "|Gamma Oy", rows );
 				Assert.False( more );
+			}
+		}
+
+		[Fact]
+		public void TheLoggingDashboardRefreshesThroughItsUpdateCommand()
+		{
+			var app = Load<SampleApplication>();
+			var service = app.Services.OfType<SampleService>().Single();
+			var logging = this.context.Guid.ToString( "N" ) + ".Diagnostics.Logging";
+
+			// The dashboard names the command it calls to refresh itself.
+			Assert.Contains( "RefreshAll", Call( service, this.Operation, "GetDashboard", logging ) );
+			Assert.NotEmpty( JObject.Parse( Call( service, this.Operation, "RefreshAll", logging ) )[ "directives" ] );
+		}
+
+		[Fact]
+		public void AnExclusionRuleStillLogsItsMinimumLevel()
+		{
+			var configuration = new NLogLoggingConfiguration { Enabled = true, Advanced = new NLogLoggingConfiguration.AdvancedConfiguration() };
+			configuration.Advanced.LoggingExclusions.Add( new NLogLoggingExclusionRule { LoggerName = "Noisy.*", MinimumLogLevelOverride = SolviVio.Configuration.Logging.LogLevel.Warn } );
+			try
+			{
+				new NLogLogManager().UpdateConfiguration( configuration );
+
+				// A target behind the exclusion rules receives what they let through.
+				var memory = new NLog.Targets.MemoryTarget( "seen" ) { Layout = "${level}|${message}" };
+				var config = NLog.LogManager.Configuration;
+				config.AddRuleForAllLevels( memory, "Noisy.*" );
+				NLog.LogManager.Configuration = config;
+
+				var logger = NLog.LogManager.GetLogger( "Noisy.Component" );
+				logger.Info( "chatter" );
+				logger.Warn( "a warning" );
+				logger.Error( "an error" );
+				Assert.Equal( new[] { "Warn|a warning", "Error|an error" }, memory.Logs );
+			}
+			finally
+			{
+				NLog.LogManager.Configuration = null;
 			}
 		}
 
