@@ -57,5 +57,31 @@ namespace Aino.Tests
 				Property(1200, MFConditionType.MFConditionTypeEqual, MFDataType.MFDatatypeText, "not indexed")), Fields, vault, out filter));
 			Assert.Equal("", filter);
 		}
+
+		[Fact]
+		public void AConditionAfterADeletedStatusIsStillChecked()
+		{
+			var deleted = new SearchCondition();
+			deleted.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeDeleted);
+			deleted.TypedValue.SetValue(MFDataType.MFDatatypeBoolean, false);
+			var anyField = new SearchCondition();
+			anyField.Expression.SetAnyFieldExpression(MFFullTextSearchFlags.MFFullTextSearchFlagsLookInMetaData);
+			anyField.TypedValue.SetValue(MFDataType.MFDatatypeText, "ACME");
+
+			Assert.False(SearchConditionsUtils.TryGetAzureAiFilterString(Conditions(deleted, anyField), Fields, vault, out string filter));
+			Assert.Equal("", filter);
+		}
+
+		[Fact]
+		public void LookupConditionsMatchTheTokensOfEachItem()
+		{
+			var several = new SearchCondition { ConditionType = MFConditionType.MFConditionTypeEqual };
+			several.Expression.SetTypedValueExpression(MFDataType.MFDatatypeMultiSelectLookup, 5, MFParentChildBehavior.MFParentChildBehaviorNone);
+			several.TypedValue.SetValue(MFDataType.MFDatatypeMultiSelectLookup, new[] { 1, 2 });
+			var external = Property(1300, MFConditionType.MFConditionTypeEqual, MFDataType.MFDatatypeLookup, new Lookup { Item = 7, ExternalRepositoryObjectID = "EXT-7" });
+
+			Assert.True(SearchConditionsUtils.TryGetAzureAiFilterString(Conditions(several, external), new[] { "metadata/vl", "metadata/l" }, vault, out string filter));
+			Assert.Equal("metadata/vl/any(p: search.in(p, 'vl5-1,vl5-2', ',')) and metadata/l/any(p: search.in(p, 'p1300-EXT-7', ',' ))", filter);
+		}
 	}
 }

@@ -52,6 +52,14 @@ namespace Aino.Tests
 		}
 
 		[Fact]
+		public void AnAnswerSavedAsAnIntegerMayBeNegative()
+		{
+			int count = vault.PropertyDefOperations.AddPropertyDefAdmin(new PropertyDefAdmin { PropertyDef = new PropertyDef { Name = "Count", DataType = MFDataType.MFDatatypeInteger } }).PropertyDef.ID;
+
+			Assert.Equal(-12, PropertyValueUtils.GetPropertyValue(vault, "-12", count, PropertyValueUtils.ValueListItemMode.FullName, false).TypedValue.Value);
+		}
+
+		[Fact]
 		public void AnUnknownNameBecomesANewItemOnlyWhenAskedTo()
 		{
 			int customer = ValueList("ACME Corp");

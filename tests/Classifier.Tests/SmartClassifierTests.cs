@@ -181,6 +181,26 @@ namespace Classifier.Tests
 		}
 
 		[Fact]
+		public void AFileWithoutTextDoesNotKeepTheNextFilesOfTheDocumentFromBeingClassified()
+		{
+			var provider = this.Provider();
+			var empty = Path.Combine( Path.GetTempPath(), "classifier-" + Guid.NewGuid().ToString( "N" ) + ".txt" );
+			var invoice = Path.Combine( Path.GetTempPath(), "classifier-" + Guid.NewGuid().ToString( "N" ) + ".txt" );
+			File.WriteAllText( empty, "" );
+			File.WriteAllText( invoice, "Invoice 2045: the total amount due for payment to our bank account, reference 7781." );
+			try
+			{
+				var result = provider.ExtractMetadata( this.vault.Operation, new HostTextFilesRequest( empty, invoice ) );
+				Assert.Equal( new[] { this.vault.Invoice }, result.Suggestions.OfType<VaultReferenceMetadataSuggestion>().Select( s => s.ObjId.ID ) );
+			}
+			finally
+			{
+				File.Delete( empty );
+				File.Delete( invoice );
+			}
+		}
+
+		[Fact]
 		public void IgnoredClassesAndSuggestionsBelowTheThresholdAreLeftOut()
 		{
 			const string contract = "This agreement between the parties sets the terms; signed, with a termination clause.";

@@ -211,6 +211,19 @@ namespace DataSources.Tests
 		}
 
 		[Fact]
+		public void ARecordMatchingAnyOneOfSeveralExcludesIsReportedAsDeleted()
+		{
+			this.crm.Change( this.beta, new Dictionary<string, string>() );
+			using( var connection = Open( new { objectType = "Account", columnsToFetch = new[] { "Id", "Name" }, token = "TOKEN42", excludeFilter = "Industry = 'Retail', Name = 'Beta Bank'",
+				myDomain = new { myDomainUrl = "https://" + this.host } } ) )
+			{
+				connection.SetTimestampRangeToRetrieve( true, DateTime.UtcNow.AddHours( -1 ), false, DateTime.MinValue );
+				Assert.Empty( Items( connection ) );
+				Assert.Equal( new[] { this.beta, this.gamma }.OrderBy( id => id ), connection.GetDeletedItems( out var more ).OrderBy( id => id ) );
+			}
+		}
+
+		[Fact]
 		public void VaultChangesAreInsertedUpdatedAndDeletedInTheCrm()
 		{
 			using( var connection = Open( insert: true ) )

@@ -97,5 +97,23 @@ namespace Migration.Tests
 			// The save gets as far as checking the configuration, which still lacks its connection.
 			Assert.StartsWith( "Configuration error", refusal.Message );
 		}
+
+		[Fact]
+		public void TheEvaluatedAndMigratedCountsOutlastTheCleanUpOfTheirLists()
+		{
+			var service = this.BehindTheCheck();
+			service.ExecuteExtensionMethod( new HostOperationContext( this.vault ), "new", "AddConfiguration", "{}" );
+			var model = (MigrationInstanceModel)service.InstanceModelManager.GetInstanceModel( "new" );
+			model.InstanceState.ObjectIDs.Add( Tuple.Create( new ObjID { Type = 0, ID = 1 }, true ) );
+			model.InstanceState.ObjectIDs.Add( Tuple.Create( new ObjID { Type = 0, ID = 2 }, true ) );
+			model.InstanceState.MigratedObjectIDs.Add( Tuple.Create( new ObjID { Type = 0, ID = 1 }, true ) );
+
+			Func<string, object> call = name => typeof( MigrationInstanceModel ).GetMethod( name, BindingFlags.Instance | BindingFlags.NonPublic ).Invoke( model, null );
+			model.CleanUpEvaluation();
+			call( "CleanUpMigration" );
+
+			Assert.Equal( 2, model.GetObjectCount() );
+			Assert.Equal( 50, call( "MigrationPercent" ) );
+		}
 	}
 }
