@@ -63,6 +63,18 @@ namespace Auth.Tests
 		}
 
 		[Fact]
+		public void TheClientComposesTheTokenEndpointFromAParameterOfTheAnswer()
+		{
+			// The setting is a parameter name followed by a URL template, and the template holds the colon of its scheme.
+			// A silent sign-in reports a failure instead of showing it in a message box.
+			var configuration = Configuration("TokenEndpoint", "", "RedirectURI", "http://localhost/oauth-redirect?endpoint=token", "AuthenticationPurpose", "SilentLogin",
+				"AdditionalResponseParameters", "endpoint", "ComposeTokenEndpointFromQueryParam", "endpoint:" + idp.BaseUrl + "/oauth/{0}");
+			var result = Support.Load(Plugin).ClientRole.Authenticate(Support.Dict(), configuration, out var cancelled);
+			Assert.False(cancelled);
+			Assert.Equal("example.test\\carol", Validate(result["Token"], configuration)["upn"]);
+		}
+
+		[Fact]
 		public void TheClientGetsAdminConsentAndLogsOut()
 		{
 			var client = Support.Load(Plugin).ClientRole;

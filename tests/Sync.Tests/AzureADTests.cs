@@ -50,6 +50,12 @@ namespace Sync.Tests
 		}
 
 		[Fact]
+		public void ABlankLineInTheDomainMappingIsSkipped()
+		{
+			Assert.Equal( new[] { "contoso.onmicrosoft.com", "CONTOSO" }, Server.ToList( provider.GetAllDomains( Settings( "domainmapping", "contoso.com:CONTOSO\n\n" ) ) ) );
+		}
+
+		[Fact]
 		public void ListsGroupsUpToTheMaximumCountAndFlagsTheRest()
 		{
 			var some = Server.ToList( provider.GetGroups( Settings( "MicrosoftGraphAPIPageSize", "2" ), "CONTOSO", 3, out var exceeded ) );
@@ -111,6 +117,15 @@ namespace Sync.Tests
 			Assert.Equal( "More than one group with the name 'Twins' was returned.",
 				Unwrapped( Assert.ThrowsAny<Exception>( () => provider.GetGroupMembers( Settings(), "CONTOSO\\Twins", 0, GroupImportMode.ExternalGroupImportModeDirectUsersOnly ) ) ).Message );
 			Assert.Throws<ArgumentException>( () => provider.GetGroupMembers( Settings(), "Engineering", 0, GroupImportMode.ExternalGroupImportModeDirectUsersOnly ) );
+		}
+
+		[Fact]
+		public void AGroupIsLookedUpOnEveryPageOfTheNameSearch()
+		{
+			var settings = Settings( "MicrosoftGraphAPIPageSize", "1" );
+			Assert.Equal( "More than one group with the name 'Twins' was returned.",
+				Unwrapped( Assert.ThrowsAny<Exception>( () => provider.GetGroupMembers( settings, "CONTOSO\\Twins", 0, GroupImportMode.ExternalGroupImportModeDirectUsersOnly ) ) ).Message );
+			Assert.Equal( new[] { "CONTOSO\\alice" }, Server.ToList( provider.GetGroupMembers( settings, "CONTOSO\\Engineering Leads", 0, GroupImportMode.ExternalGroupImportModeDirectUsersOnly ) ) );
 		}
 
 		[Fact]

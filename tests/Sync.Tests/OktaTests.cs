@@ -44,6 +44,26 @@ namespace Sync.Tests
 		}
 
 		[Fact]
+		public void FlagsATenantWithMoreGroupsThanTheMaximumCount()
+		{
+			Assert.Equal( new[] { "acme.okta.test\\Everyone" }, Server.ToList( provider.GetGroups( Settings(), "acme.okta.test", 1, out var exceeded ) ) );
+			Assert.True( exceeded );
+		}
+
+		[Fact]
+		public void ABlankLineInTheDomainMappingIsSkipped()
+		{
+			Assert.Equal( new[] { "CORP\\Finance", "CORP\\Sales" }, Server.ToList( provider.GetGroups( Settings( "OktaGroupDomainMapping", "\nCORP:ACME" ), "ACME", 10, out var exceeded ) ) );
+		}
+
+		[Fact]
+		public void ANativeGroupNameIsMatchedWholeNotByItsBeginning()
+		{
+			var e = Assert.Throws<ApplicationException>( () => provider.GetGroupMembers( Settings(), "acme.okta.test\\Engineer", 10, GroupImportMode.ExternalGroupImportModeDirectAndNestedUsers ) );
+			Assert.Equal( "Group 'Engineer' (Engineer) was not found.", e.Message );
+		}
+
+		[Fact]
 		public void ListsTheMembersOfAGroupWithUserDomainsMapped()
 		{
 			Assert.Equal( new[] { "acme.com\\alice", "ACME\\carol" },
