@@ -50,6 +50,17 @@ namespace CyviRel.Tests.Batch
 		}
 
 		[Fact]
+		public void AScenarioWithoutCustomCategoriesAsksForTheBuiltInEvidence()
+		{
+			var scenario = new PiiAnalysisScenarioConfiguration { IsSignificantBooleanPropertyId = new MFIdentifier( Property( "Has PII", MFDataType.MFDatatypeBoolean ) ), CustomCategories = null };
+
+			var executable = PiiAnalysisExeConfigGenerator.CreateExecutableConfiguration( scenario, vault, null );
+
+			var extractor = executable.ParametrizedAnalysisItem.AnalysisItem.Variables.Single( v => v.VariableName == "$Extractor" );
+			Assert.Contains( "Number/CreditCard", extractor.ProviderInvokeConfigurationItems.Select( r => r.TermName ) );
+		}
+
+		[Fact]
 		public void TheScenarioNeedsATargetPropertyAndTheInformationExtractor()
 		{
 			var context = new HostApplicationContext( vault, CyviRel.Discovery.Application.AppGuid, "Discovery", null, System.IO.Path.GetTempPath() );

@@ -35,6 +35,17 @@ namespace ConnectorLibs.Tests
 		}
 
 		[Fact]
+		public void MergingKeepsOneSourcePerOccurrenceOfARepeatedEntity()
+		{
+			var acme = new EntityAnnotation("Acme", "Organization", "rules", 0, 4, 0.8);
+			acme.Occurrences.Add(new EntityAnnotationOccurrence { Text = "Acme", Begin = 10, End = 14, Confidence = 0.8, Sources = new List<EntityAnnotationOccurrenceSource> { new EntityAnnotationOccurrenceSource { Source = "rules", Confidence = 0.8 } } });
+
+			var merged = new DefaultMerger<EntityAnnotation>().Merge(new List<EntityAnnotation> { acme });
+
+			Assert.Equal(new[] { 1, 1 }, merged.Single().Occurrences.Select(o => o.Sources.Count));
+		}
+
+		[Fact]
 		public void OrganizationRulesRejectBareTermsAndKeepMatchLimit()
 		{
 			var text = "The Board and the Holding Ltd met. Acme Widgets Ltd signed.";
@@ -96,6 +107,7 @@ namespace ConnectorLibs.Tests
 		[InlineData("anything", "BooleanAsTrueIfNotEmpty", "Yes")]
 		[InlineData("12.5", "Real", "12.5")]
 		[InlineData("x", "Unknown", "x")]
+		[InlineData("1.3.2020", "Date(en-US)", "1.3.2020")]
 		[InlineData("not a date", "Date(fi)", null)]
 		public void ValuesAreNormalized(string source, string code, string expected)
 		{

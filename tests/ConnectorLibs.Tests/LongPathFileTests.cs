@@ -59,6 +59,22 @@ namespace ConnectorLibs.Tests
 		}
 
 		[Fact]
+		public void MovedFilesAndFoldersReportTheirNewNameAndPlace()
+		{
+			var file = new NativeFileInfo(Path.Combine(deep, "report.txt"));
+			Assert.Equal("report.txt", file.Name);
+			Assert.Equal(deep, file.DirectoryName);
+			file.MoveTo(Path.Combine(deep, "sub", "moved.txt"));
+			Assert.Equal("moved.txt", file.Name);
+			Assert.Equal(Path.Combine(deep, "sub"), file.DirectoryName);
+
+			var folder = new NativeDirectoryInfo(Path.Combine(deep, "sub"));
+			Assert.Equal(new string('d', 80), folder.Parent.Name);
+			folder.MoveTo(Path.Combine(root, "sub"));
+			Assert.Equal(Path.GetFileName(root), folder.Parent.Name);
+		}
+
+		[Fact]
 		public void MissingEntriesAndWrongKindsFail()
 		{
 			var missing = new NativeFileInfo(Path.Combine(deep, "missing.txt"));

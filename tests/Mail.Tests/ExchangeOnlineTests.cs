@@ -182,6 +182,23 @@ namespace Mail.Tests
 		}
 
 		[Fact]
+		public void A8BitMessageInALatin1CharsetIsSavedUnchanged()
+		{
+			var mail = new MimeMessage { Subject = "latin" };
+			mail.From.Add( new MailboxAddress( "Ann", "ann@example.org" ) );
+			var text = new TextPart( "plain" ) { ContentTransferEncoding = ContentEncoding.EightBit };
+			text.SetText( "iso-8859-1", "Grüße aus Köln" );
+			mail.Body = text;
+			var message = mailbox.Deliver( "Inbox", mail );
+
+			var source = Open( "Inbox", out _ );
+			source.DownloadMessage( "test", message.Id, out var succeeded, out var file, out _, out _ );
+			Assert.True( succeeded );
+			Assert.Equal( "Grüße aus Köln", MimeMessage.Load( file ).TextBody.Trim() );
+			File.Delete( file );
+		}
+
+		[Fact]
 		public void AMissingMessageIsReportedAsNotFound()
 		{
 			var source = Open( "Inbox", out _ );

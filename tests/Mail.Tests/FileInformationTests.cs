@@ -88,6 +88,15 @@ namespace Mail.Tests
 			Assert.Equal( default( DateTime ), info.GetValueOfField( FieldType.Received ) );
 		}
 
+		[Fact]
+		public void AReceivedDateWithoutAWeekdayIsRead()
+		{
+			var path = Path.Combine( folder, "noweekday.eml" );
+			File.WriteAllText( path, Eml.Replace( "; Tue, 3 Mar", "; 3 Mar" ) );
+			var info = new CoFileInformationExtractor().ExtractFromFile( path );
+			Assert.Equal( new DateTime( 2026, 3, 3, 10, 20, 30 ), info.GetValueOfField( FieldType.Received ) );
+		}
+
 		/// <summary>Writes an Outlook message: string properties as streams, fixed ones in the property stream.</summary>
 		static void WriteMsg( string path )
 		{

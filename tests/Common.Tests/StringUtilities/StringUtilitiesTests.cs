@@ -47,5 +47,11 @@ namespace CyviRel.Tests.Common.StringUtilities
 
             Assert.Equal("STRASSE", DictionaryMatcher.NormalizeText("Stra ße", new DictionaryMatcherOptions { EnableCaseSensitiveMatch = false }));
         }
+
+        [Fact]
+        public void ReplaceIgnoreCaseRunsWithoutLimitForAZeroTimeout()
+        {
+            Assert.Equal("a x b x", "a Foo b foo".ReplaceIgnoreCase("foo", "x", System.TimeSpan.Zero));
+        }
     }
 }
