@@ -360,9 +360,9 @@ namespace CyviRel.Discovery.ObjectAnalyzer
                     if (line != null)
                     {
                         string[] sep = new[] { "(?<value>)" };
-                        // Empty parts are dropped, so a line starting with the placeholder puts
-                        // its trailing pattern into patternBefore.
-                        var parts = line.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+                        // Empty parts are kept, so a line starting with the placeholder has an
+                        // empty patternBefore and its trailing pattern goes into patternAfter.
+                        var parts = line.Split(sep, StringSplitOptions.None);
                         string patternBefore = "";
                         string patternAfter = "";
                         if (parts.Length >= 1)

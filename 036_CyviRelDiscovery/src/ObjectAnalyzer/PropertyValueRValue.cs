@@ -37,9 +37,13 @@ namespace CyviRel.Discovery.ObjectAnalyzer
                         return new MetadataResult(new TextValueMetadataSuggestion("", (string)prop.Value.Value));
 
                     case MFDataType.MFDatatypeInteger:
+                        if (prop.Value.IsNULL())
+                            return new MetadataResult();
                         return new MetadataResult(new IntValueMetadataSuggestion("", (int)prop.Value.Value));
 
                     case MFDataType.MFDatatypeFloating:
+                        if (prop.Value.IsNULL())
+                            return new MetadataResult();
                         return new MetadataResult(new DoubleValueMetadataSuggestion("", (double)prop.Value.Value));
 
                     case MFDataType.MFDatatypeDate:
@@ -48,6 +52,8 @@ namespace CyviRel.Discovery.ObjectAnalyzer
                         return new MetadataResult(new DateValueMetadataSuggestion("", (ushort)ts.Year, (ushort)ts.Month, (ushort)ts.Day));
 
                     case MFDataType.MFDatatypeBoolean:
+                        if (prop.Value.IsNULL())
+                            return new MetadataResult();
                         return new MetadataResult(new BooleanValueMetadataSuggestion("", (bool)prop.Value.Value));
 
                     // Each selected item becomes its own suggestion, so a multi-select with three
