@@ -24,7 +24,6 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 			if(ovaps.Count > 0)
 			{
 				Dictionary<int, MFilesAPI.PropertyValue> oldPaths = new Dictionary<int, MFilesAPI.PropertyValue>();
-				bool addOldPath = false;
 				MFilesAPI.MFDataType pathDataType = MFilesAPI.MFDataType.MFDatatypeText;
 				// The path value is converted to the configured property's data type once per
 				// batch rather than once per object.
@@ -59,7 +58,6 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 						// Property 103 is read from the source object; when it is absent no path
 						// is carried over for that object.
 						MFilesAPI.PropertyValue pv = ovap.Properties.SearchForPropertyEx(103, true);
-						addOldPath = false;
 						if(pv != null)
 						{
 							MFilesAPI.PropertyValue clone = new MFilesAPI.PropertyValue();
@@ -73,7 +71,6 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 							// by the same index as the migration results. IndexOf returns the
 							// first match, so the same ovap listed twice would throw on Add.
 							oldPaths.Add(ovaps.IndexOf(ovap), clone);
-							addOldPath = true;
 						}
 					}
 
@@ -167,10 +164,9 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 
 							objectPromoted |= CyviRel.BatchProcessor.Helpers.WorkflowHelper.AddWorkflowPropertyIfNecessary(vault, migrationResult.ObjVer, null, ref propsToUpdate);
 
-							// addOldPath holds whatever the last object of the loop above set, not
-							// this object's value. oldPaths[i] throws when this object had no
-							// path, and that exception is caught below.
-							if(addOldPath)
+							// Only objects that had a path value have an entry in oldPaths,
+							// keyed by their position in the batch.
+							if(oldPaths.ContainsKey(i))
 							{
 								// The path property is removed first so that the object ends up
 								// with a single value for it.
@@ -202,14 +198,11 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 					}
 					catch(System.Exception e)
 					{
-						foreach(MFilesAPI.ObjectVersionAndProperties ovap in ovaps)
-						{
-							instanceModel.AddError(ovap.ObjVer.ObjID, e);
-						}
+						instanceModel.AddError(ovaps[i].ObjVer.ObjID, e);
 
 						component.ReportDiagnosticsMessage(
 							e,
-							$"Unhandled exception is thrown during the object update." + $" {ovaps.Count} objects failed" + $" in this batch.");
+							$"Unhandled exception is thrown during the object update." + $" 1 object failed" + $" in this batch.");
 					}
 					// Increased even after an exception, so later results stay matched to their
 					// inputs.
