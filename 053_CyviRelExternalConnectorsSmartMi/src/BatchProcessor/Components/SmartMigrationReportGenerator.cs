@@ -121,7 +121,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
                         // Replace removes every occurrence of ".ext", not just the last one. For
                         // "report.pdf" this gives fileName "report" and fileExt "pdf".
                         fileName = fileNameWithExt.Replace("." + fileExt, "");
-                        fileLocation = fileNameWithExt.Replace(fileName, "").Replace("." + fileExt, "");
+                        fileLocation = Path.GetDirectoryName(objId.Item1.ExternalRepositoryObjectID.Replace("file!F:", "")) ?? "";
                         genericFileType = GenericFileType.Lookup(fileExt).ToString();
 
                         managedOrUnmanaged = objId.Item2 ? "MANAGED" : "UNMANAGED";
@@ -160,17 +160,17 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
                                     dupeCout += state.CheckSums[md5.Key].Count;
                                 if (state.VaultCheckSums.ContainsKey(md5.Key))
                                     dupeCout += state.VaultCheckSums[md5.Key].Count;
-                                isDuplicate = dupeCout > 0 ? "true" : "false";
+                                isDuplicate = dupeCout > 1 ? "true" : "false";
                             }
                         }
                         else
                         {
                             int dupeCout = 0;
                             if (state.MigrationCheckSums.ContainsKey(md5.Key))
-                                dupeCout += state.CheckSums[md5.Key].Count;
+                                dupeCout += state.MigrationCheckSums[md5.Key].Count;
                             if (state.VaultMigrationCheckSums.ContainsKey(md5.Key))
-                                dupeCout += state.VaultCheckSums[md5.Key].Count;
-                            isDuplicate = dupeCout > 0 ? "true" : "false";
+                                dupeCout += state.VaultMigrationCheckSums[md5.Key].Count;
+                            isDuplicate = dupeCout > 1 ? "true" : "false";
                         }
                     }   
                     
