@@ -262,10 +262,11 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                     else
                         state.ResumeJob = true;
 
-                    // Stopping the timer after a resume means a later pause needs a new start of
-                    // RetryTimer before further retries happen.
+                    // The timer is restarted after a resume, so a later pause is retried on a
+                    // fresh interval.
                     state.RetryCount = 0;
                     this.RetryTimer.Stop();
+                    this.RetryTimer.Start();
                 }
             }
             else
