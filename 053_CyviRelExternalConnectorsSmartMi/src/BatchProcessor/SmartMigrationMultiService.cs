@@ -248,8 +248,14 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 		void IndexerStatusCheck( IOperationContext operationContext )
 		{
 			// This runs on a timer thread every checkIntervalMs (10 000 ms) while commands may add
-			// or remove components. Dictionary enumeration is not locked here.
-			foreach ( SmartMigrationComponent component in ComponentsByInstance.Values )
+			// or remove components. The components are copied under the dictionary lock first.
+			List<SmartMigrationComponent> components;
+			lock ( ComponentsByInstance )
+			{
+				components = ComponentsByInstance.Values.ToList();
+			}
+
+			foreach ( SmartMigrationComponent component in components )
 			{
 				if ( InstanceModelManager.GetInstanceModel( component.InstanceId )
 					is not MigrationInstanceModel instanceModel )
@@ -274,10 +280,17 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 				// the next 10-second tick, and ResumeMigration clears it under the model lock.
 				if ( state.ResumeJob )
 				{
-					ResumeMigration(
-						instanceModel,
-						state,
-						operationContext );
+					try
+					{
+						ResumeMigration(
+							instanceModel,
+							state,
+							operationContext );
+					}
+					catch ( Exception )
+					{
+						// RunMigration has already logged the exception for this instance.
+					}
 				}
 			}
 		}
@@ -980,7 +993,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 						state.GenerateOutdatedVaultAppList(
 							this.ApplicationContext,
 							GetConfiguredApplicationGuids(
-								instanceModel.Configuration as
+								instanceModel.Configuration.TargetConfiguration as
 									MigrationConfiguration ), false );
 
 						// There could be an outdated app
