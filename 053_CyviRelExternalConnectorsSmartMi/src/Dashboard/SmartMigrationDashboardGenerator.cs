@@ -208,9 +208,9 @@ namespace CyviRel.ExternalConnectors.SmartMigration.Dashboard
                             // same domain ID GetDomainId builds elsewhere.
                             html.AddAttribute("data-selecttreenode", GetDomainId(applicationGuid, serviceGuid, instanceData.InstanceId));
                             html.RenderBeginTag(HtmlTextWriterTag.A);
-                            // DisplayName is read without a null check on Configuration, although
+                            // DisplayName is read with a null check on Configuration, because
                             // instanceConfigurationPresent allows Configuration to be null.
-                            html.WriteEncodedText(instanceData.Configuration.DisplayName);
+                            html.WriteEncodedText(instanceData.Configuration?.DisplayName ?? string.Empty);
                             html.RenderEndTag();
                         }
                         html.RenderEndTag();
