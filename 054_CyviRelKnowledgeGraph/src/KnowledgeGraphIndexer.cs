@@ -80,7 +80,7 @@ namespace CyviRel.KnowledgeGraph
         private readonly KnowledgeGraphApplication application;
         private readonly KnowledgeGraphService parentService;
         private readonly KnowledgeGraphServiceDashboardData dashboardData;
-        private readonly KnowledgeGraphConfiguration knowledgeGraphConfiguration;
+        private KnowledgeGraphConfiguration knowledgeGraphConfiguration;
         private Log log;
 
         private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
@@ -384,6 +384,7 @@ namespace CyviRel.KnowledgeGraph
         public async Task UpdateConfigurableOptionsAsync(KnowledgeGraphConfiguration configuration)
         {
             this.log = this.ConfigureLogging(configuration.LoggingConfiguration);
+            this.knowledgeGraphConfiguration = configuration;
 
             // Dispose of the existing client if it has been initialized
             if (this.indexerServiceLazy.IsValueCreated && await this.indexerServiceLazy is IDisposable disposableIndexerService)
