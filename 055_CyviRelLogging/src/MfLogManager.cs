@@ -266,7 +266,7 @@ namespace CyviRel.Logging
             logTarget = ConfigureFileTarget(logFolderPath, logTargetPath, MfLogLayouts.ErrorInfoLayout);
 
             // Keeps Error and above for this connection only, including meta events.
-            ConditionExpression condition = ConditionParser.ParseExpression($"equals('${{mdc:item=connectionId}}', '{connectionId}')");
+            ConditionExpression condition = ConditionParser.ParseExpression($"equals('${{mdc:item=connectionId}}', '{connectionId.Replace("'", "''")}')");
 
             logTarget = new FilteringTargetWrapper(logTargetPath, logTarget, condition);
 
@@ -280,7 +280,7 @@ namespace CyviRel.Logging
         /// </summary>
         private static ConditionExpression CreateConditionForActivityLogging(string connectionId, ActivityType activity)
         {
-            var conditionForConnectionId = $"equals('${{mdc:item=connectionId}}', '{connectionId}')";
+            var conditionForConnectionId = $"equals('${{mdc:item=connectionId}}', '{connectionId.Replace("'", "''")}')";
 
             // Despite the name, this checks for equality with Default; the negation for usage is
             // added below.
