@@ -178,7 +178,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				var locationUri = new Uri( location.Path );
 				return
 					string.IsNullOrEmpty( locationUri.Authority ) ||
-					locationUri.Authority == Environment.MachineName;
+					string.Equals( locationUri.Authority, Environment.MachineName, StringComparison.OrdinalIgnoreCase );
 			} );
 		}
 	}
