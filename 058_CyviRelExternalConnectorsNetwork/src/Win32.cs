@@ -127,7 +127,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 		/// </summary>
 		public static SubjectType GetPrincipalType(IdentityReference identity)
 		{
-			// The buffers keep their default capacity, and those capacities are passed in as the
+			// The buffers start with their default capacity, and those capacities are passed in as the
 			// name lengths the lookup may fill.
 			var name = new System.Text.StringBuilder();
 			uint cchName = (uint)name.Capacity;
@@ -142,7 +142,15 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 			id.GetBinaryForm(sidBytes, 0);
 
 			// A null system name looks the SID up on the local computer.
-			if (LookupAccountSid(null, sidBytes, name, ref cchName, referencedDomainName, ref cchReferencedDomainName, out sidUse))
+			bool found = LookupAccountSid(null, sidBytes, name, ref cchName, referencedDomainName, ref cchReferencedDomainName, out sidUse);
+			// ERROR_INSUFFICIENT_BUFFER (122): the lengths now hold the sizes needed, so grow and retry.
+			if (!found && Marshal.GetLastWin32Error() == 122)
+			{
+				name.EnsureCapacity((int)cchName);
+				referencedDomainName.EnsureCapacity((int)cchReferencedDomainName);
+				found = LookupAccountSid(null, sidBytes, name, ref cchName, referencedDomainName, ref cchReferencedDomainName, out sidUse);
+			}
+			if (found)
 			{
 				switch (sidUse) 
 				{
