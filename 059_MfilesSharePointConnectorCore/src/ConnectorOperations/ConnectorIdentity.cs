@@ -109,9 +109,11 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 
 		public bool IsListFolder()
 		{
-			// Removing the web part of the URL leaves "/List" or "/Lists/Name/...". Every
-			// occurrence is removed, not just the leading one.
-			string urlWithoutListIdentifier = ConnectorUrl.Value.ReplaceCaseInsensitive(ConnectorNearestWebUrl.Value, "");
+			// Removing the web part of the URL leaves "/List" or "/Lists/Name/...". Only the
+			// leading occurrence is removed when the URL starts with it.
+			string urlWithoutListIdentifier = ConnectorUrl.Value.StartsWith(ConnectorNearestWebUrl.Value, StringComparison.OrdinalIgnoreCase)
+				? ConnectorUrl.Value.Substring(ConnectorNearestWebUrl.Value.Length)
+				: ConnectorUrl.Value.ReplaceCaseInsensitive(ConnectorNearestWebUrl.Value, "");
 			if (string.IsNullOrEmpty(urlWithoutListIdentifier))
 			{
 				// Then it's a Web
