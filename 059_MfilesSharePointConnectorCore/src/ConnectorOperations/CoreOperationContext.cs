@@ -506,28 +506,18 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
         public IEnumerable<FileAccessCheckResponse> GetFileReadAccessForUser(IReadOnlyList<ObjectFileVersionIdentity> fileVersions)
         {
             var idsToCheck = ConvertFileIdentitiesToObjectIdentities(fileVersions);
-            // ToDictionary throws on duplicate ids, so two file versions of the same object in one
-            // request make the whole call fail.
-            var checkedVersionsDictionary = GetVisibilityOfVersions(idsToCheck).ToDictionary(r => r.RequestedIdentity.Id);
+            // One visibility result comes back per requested version, in request order, so two
+            // file versions of the same object each get the result of their own version.
+            var checkedVersions = GetVisibilityOfVersions(idsToCheck);
 
             var returnData = new List<FileAccessCheckResponse>();
 
-            foreach (var file in fileVersions)
+            foreach (var (file, checkedVersionVisibility) in fileVersions.Zip(checkedVersions, (f, c) => (f, c)))
             {
-                FileAccessCheckResponse response;
-                if (checkedVersionsDictionary.TryGetValue(file.Id, out var checkedVersionVisibility))
-                {
-                    response = checkedVersionVisibility.Visible
-                        ? FileAccessCheckResponse.CreateReadAllowed(file)
-                        : FileAccessCheckResponse.CreateReadDenied(file);
-                    response.Error = checkedVersionVisibility.Error;
-                }
-                else
-                {
-                    // A file with no visibility result is treated as read-denied and no error is
-                    // reported for it.
-                    response = FileAccessCheckResponse.CreateReadDenied(file);
-                }
+                FileAccessCheckResponse response = checkedVersionVisibility.Visible
+                    ? FileAccessCheckResponse.CreateReadAllowed(file)
+                    : FileAccessCheckResponse.CreateReadDenied(file);
+                response.Error = checkedVersionVisibility.Error;
 
                 returnData.Add(response);
             }
