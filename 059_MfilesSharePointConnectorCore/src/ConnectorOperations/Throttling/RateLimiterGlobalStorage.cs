@@ -63,7 +63,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
 
                     // A tenant is accepted only when Validate returns no Error findings. Warnings
                     // are logged but do not reject it.
-                    if (!findings?.Where(f => f.Type == SolviVio.Configuration.ValidationFindingType.Error).Any() ?? false)
+                    if (!(findings?.Where(f => f.Type == SolviVio.Configuration.ValidationFindingType.Error).Any() ?? false))
                     {
                         validSettings.GlobalRateLimitSettings.Add(tenantSettingsPair.Key, tenantSettingsPair.Value);
                     }
