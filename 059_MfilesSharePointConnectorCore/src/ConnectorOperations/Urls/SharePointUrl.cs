@@ -55,7 +55,8 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls
 
             // Only the first occurrence is replaced, so a later segment equal to the root text
             // stays unchanged.
-            return new ConnectorUrl(Value.ReplaceCaseInsensitive(rootPart, "__ROOT__", 1));
+            var marker = rootPart.EndsWith("/") && Value.Length > rootPart.Length ? "__ROOT__/" : "__ROOT__";
+            return new ConnectorUrl(Value.ReplaceCaseInsensitive(rootPart, marker, 1));
         }
 
         public override bool Equals(object obj)
