@@ -110,8 +110,8 @@ namespace Mfiles.SharePoint.Connector.Core.Pools
         }
 
         /// <summary>
-        /// Clears every principal pool before removing it from the map, so their clients are
-        /// released.
+        /// Clears and disposes every principal pool before removing it from the map, so their
+        /// clients are released and their authentication sync loops stop.
         /// </summary>
         public void ClearAll()
         {
@@ -120,6 +120,7 @@ namespace Mfiles.SharePoint.Connector.Core.Pools
                 foreach (var principalPool in pool.Values)
                 {
                     principalPool.ClearAll();
+                    principalPool.Dispose();
                 }
 
                 pool.Clear();
