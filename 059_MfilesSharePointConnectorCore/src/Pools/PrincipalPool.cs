@@ -278,7 +278,11 @@ namespace Mfiles.SharePoint.Connector.Core.Pools
                             }
                             // _authorizedUser can still be null here if resolving the user failed
                             // above.
-                            if (!_authenticationDataUpdater.UpdateAuthenticationDataToVault(_authorizedUser.UserName, tokenFromTokenStorage))
+                            if (_authorizedUser == null)
+                            {
+                                MfLog.Warn("Authorized user is unknown, update to vault skipped.");
+                            }
+                            else if (!_authenticationDataUpdater.UpdateAuthenticationDataToVault(_authorizedUser.UserName, tokenFromTokenStorage))
                             {
                                 MfLog.Warn("Update to vault failed.");
                             }
