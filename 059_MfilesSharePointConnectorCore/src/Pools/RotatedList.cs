@@ -79,9 +79,10 @@ namespace Mfiles.SharePoint.Connector.Core.Pools
                     MfLog.Debug($"Added new item to pool");
                 }
 
-                // Runs on both the reuse and create paths, so the pool keeps one spare ahead. A
-                // failed build leaves nextItem null, and the next call builds inline.
-                if (this.nextItem == null)
+                // Runs on both the reuse and create paths, so the pool keeps one spare ahead; no
+                // second build starts while one runs. A failed build leaves nextItem null, and the
+                // next call builds inline.
+                if (this.nextItem == null && (this.task == null || this.task.IsCompleted))
                 {
                     this.task = Task.Run(createListItemDelegate).ContinueWith(previoseTask =>
                     {
