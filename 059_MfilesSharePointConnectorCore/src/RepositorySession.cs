@@ -168,9 +168,10 @@ namespace Mfiles.SharePoint.Connector.Core
         {
             // Cancelling happens before taking the lock, so a new call asks a running one to stop
             // instead of waiting behind it until it finishes.
-            if (this._context != null)
+            IOperationContext running = this._context;
+            if (running != null)
             {
-                this._context.Cancel();
+                running.Cancel();
             }
             lock (sync)
             {
