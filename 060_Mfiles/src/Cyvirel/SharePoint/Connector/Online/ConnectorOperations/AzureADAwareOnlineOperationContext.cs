@@ -343,7 +343,9 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 {
                     // Nested groups are always loaded as member groups, never as owners groups,
                     // with their members.
-                    var directoryObjectData = _graphClient.SearchDirectoryObjectFromAzureAD(member.Id, false, true, false);
+                    var directoryObjectData = _directoryObjectGetter(member.Id, false, true);
+                    if (directoryObjectData == null)
+                        continue;
                     var nestedDomainGroup = new AzureADObjectAdaptor(directoryObjectData.DirectoryObject, false, directoryObjectData.Members);
                     domainGroups.Add(nestedDomainGroup);
                     CollectNestedDomainGroups(nestedDomainGroup, domainGroups);
