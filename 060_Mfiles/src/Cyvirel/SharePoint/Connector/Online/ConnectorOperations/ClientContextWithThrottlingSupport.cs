@@ -41,7 +41,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             .ToArray();
 
         /// <summary>
-        /// Taken from the pending request when the context is built; the status and header checks
+        /// Taken from the pending request before each query is sent; the status and header checks
         /// after each query read through this executor.
         /// </summary>
         public WebRequestExecutor RequestExecutor { get; set; }
@@ -55,8 +55,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
         /// <param name="rateLimiter"></param>
         public ClientContextWithThrottlingSupport(string webFullUrl, IRateLimiter rateLimiter) : base(webFullUrl)
         {
-            // Read before any query is queued, so it may be null; ExecuteQuery dereferences it
-            // after a successful call.
+            // ExecuteQuery takes each query's own executor again before sending it.
             RequestExecutor = PendingRequest?.RequestExecutor;
             RateLimiter = rateLimiter ?? throw new ArgumentNullException(nameof(rateLimiter));
         }
@@ -137,6 +136,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 RateLimiter.ConsumeServiceQuota(Core.ConnectorOperations.Throttling.Limits.Service.SharePointService);
 
                 /// Execute the request
+                RequestExecutor = PendingRequest?.RequestExecutor;
                 base.ExecuteQuery();
 
                 /// Update cooldown period if one exists
