@@ -78,9 +78,9 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                                     Overwrite = true
                                 };
                                 var file = parentSPFolder.Files.Add(fileInfo);
-                                // The full buffer is wrapped, so every non-final block must fill
-                                // all 3 MB for the offsets to stay contiguous.
-                                using (var bufferStream = new MemoryStream(buffer))
+                                // Only the bytes actually read are wrapped, so the offsets stay
+                                // contiguous.
+                                using (var bufferStream = new MemoryStream(buffer, 0, bytesRead))
                                 {
                                     var result = file.StartUpload(uploadId, bufferStream);
 
@@ -111,7 +111,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                         else //Continue commands
                         {
                             var uploadedFile = ( connectorFile.File as OnlineFileAdaptor ).File;
-                            using (var bufferStream = new MemoryStream(buffer))
+                            using (var bufferStream = new MemoryStream(buffer, 0, bytesRead))
                             {
                                 var result = uploadedFile.ContinueUpload(uploadId, position, bufferStream);
                                 client.ExecuteQuery();
