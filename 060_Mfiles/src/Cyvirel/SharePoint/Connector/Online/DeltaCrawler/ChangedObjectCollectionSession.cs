@@ -326,8 +326,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 
 			List list;
 
-			// Without allProperties any cached list is returned, even one holding only Title and
-			// Hidden.
+			// Without allProperties a cached list is returned once Hidden is loaded, even one
+			// holding only Title and Hidden.
 			if (_listsByIdentityString.TryGetValue(listIdentityString, out list))
 			{
 				if (allProperties)
@@ -337,7 +337,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 				}
 				else
 				{
-					return list;
+					if (list.IsPropertyAvailable("Hidden"))
+						return list;
 				}
 			}
 
