@@ -326,10 +326,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 // DetachClientContext later sees nothing attached.
                 _sharePointClient = _clientContextPool.GetOrCreatePoolItem();
 
-                if (_sharePointClient != null)
-                {
-                    HasClientContextAttached = true;
-                }
+                HasClientContextAttached = _sharePointClient != null;
             }
             catch (Exception error)
             {
@@ -363,9 +360,9 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             {
                 _clientContextPool.MarkAsAttached(_sharePointClient);
             }
-            // Does not reset HasClientContextAttached, so a second detach reaches
-            // _sharePointClient.Item while it is null.
+            // Resets HasClientContextAttached, so a second detach returns early.
             _sharePointClient = null;
+            HasClientContextAttached = false;
         }
 
         /// <summary>
