@@ -88,10 +88,9 @@ namespace Mfiles.SharePoint.Connector.Online.DashboardGeneration
             }
 
             // Runs in the background so the dashboard request returns at once. EvaluationOngoing
-            // is set after the task is queued, so a very fast evaluation could finish before it
-            // and leave the flag true.
-            Task.Run(() => this.EvaluateImpl(instance));
+            // is set before the task is queued, so the evaluation always clears it last.
             EvaluationOngoing = true;
+            Task.Run(() => this.EvaluateImpl(instance));
         }
 
         private void EvaluateImpl(string instance)
@@ -167,6 +166,10 @@ namespace Mfiles.SharePoint.Connector.Online.DashboardGeneration
                         Task.WaitAll(siteSizeTask);
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                this.Failure = ex;
             }
             finally
             {
