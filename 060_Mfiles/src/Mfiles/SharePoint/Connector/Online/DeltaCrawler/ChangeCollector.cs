@@ -29,9 +29,9 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
         {
             var changesByIdentity = new Dictionary<string, Change>();
             var changeQuery = this.CreateQuery(startPosition, endPosition, preferredBatchSize, changesToCollect);
-            // If the first fetch returns nothing, the end position is reported back as the latest
-            // token.
-            var latestChangeToken = endPosition;
+            // If the first fetch returns nothing, the end position (or the start position when no
+            // end is given) is reported back as the latest token.
+            var latestChangeToken = string.IsNullOrEmpty(endPosition) ? startPosition : endPosition;
             var hasMoreChanges = false;
 
             // The batch size counts distinct surviving objects, not raw changes. Duplicates and
