@@ -204,8 +204,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
         }
 
         /// <summary>
-        /// Only the path is filled in here, and Folders and Objects stay null. Equals and
-        /// GetHashCode read Folders.Length, so they need Folders to be set.
+        /// Only the path is filled in here, and Folders and Objects stay null; Equals and
+        /// GetHashCode count a missing Folders as empty.
         /// </summary>
         internal CrawlerPosition(int structureVersion, Stack<CrawlerFolder> folders, Queue<CrawlerObject> objects)
         {
@@ -225,8 +225,11 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
             if (asThisType == null) return false;
             if (object.ReferenceEquals(this, asThisType)) return true;
 
-            if (Folders.Length != asThisType.Folders.Length) return false;
-            if (!Folders.SequenceEqual(asThisType.Folders)) return false;
+            var theseFolders = Folders ?? new FolderIdentity[0];
+            var thoseFolders = asThisType.Folders ?? new FolderIdentity[0];
+            if (theseFolders.Length != thoseFolders.Length) return false;
+            if (!theseFolders.SequenceEqual(thoseFolders)) return false;
+            if (!object.Equals(Path, asThisType.Path)) return false;
 
             // A missing object list counts as empty, so null and an empty array are equal.
             var theseObjects = Objects ?? new ObjectVersionIdentity[0];
@@ -241,7 +244,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
         public override int GetHashCode()
         {
             // Not really very good hash value here but about all that is practical...
-            return (Folders.Length * 127) + ((Objects != null) ? Objects.Length : 0);
+            return ((Folders?.Length ?? 0) * 127) + ((Objects != null) ? Objects.Length : 0);
         }
 #pragma warning restore RS1024
 
