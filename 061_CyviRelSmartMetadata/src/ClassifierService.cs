@@ -180,7 +180,8 @@ namespace CyviRel.SmartMetadata
 								}
 								this.logger.AddMsg($"Value list item {vrsuggestion.ObjId.ID} from value list " +
 									$"{vrsuggestion.ObjId.Type} suggested with confidence = {vrsuggestion.Confidence}");
-								if (metadataSuggestion.Confidence >= currentMaxConfidence)
+								if (metadataSuggestion.Confidence >= this.smartClassifierConfidence &&
+									metadataSuggestion.Confidence >= currentMaxConfidence)
 								{
 									suggestionWithMaxConfidence = vrsuggestion;
 									currentMaxConfidence = (double)vrsuggestion.Confidence;
