@@ -220,6 +220,11 @@ namespace CyviRel.SmartMetadata
             var classProperty = activeConfiguration.SelectToken("$.customConfiguration.classProperty");
             if (classProperty == null || string.IsNullOrEmpty(classProperty.Value<string>())) 
             {
+                if (!(activeConfiguration["customConfiguration"] is JObject))
+                {
+                    activeConfiguration["customConfiguration"] = new JObject();
+                }
+
                 activeConfiguration["customConfiguration"]["classProperty"] = "{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}";
                 // The whole active configuration is serialized back, so any other settings in it
                 // are kept unchanged.
