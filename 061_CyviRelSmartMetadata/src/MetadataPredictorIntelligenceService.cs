@@ -518,7 +518,12 @@ namespace CyviRel.SmartMetadata
 		{
 			// While any application instance is reported as outdated, no training is started. The
 			// client is only told to reload the dashboard.
-			var outdatedInstances = this.activeProviderCanBeNull.DashboardData.OutdatedApplications;
+			var provider = this.activeProviderCanBeNull;
+			if (provider == null)
+			{
+				return CreateRefreshDashboardDirective(instance);
+			}
+			var outdatedInstances = provider.DashboardData.OutdatedApplications;
 			if (outdatedInstances.Any())
 			{
 				return CreateRefreshDashboardDirective(instance);
@@ -526,7 +531,7 @@ namespace CyviRel.SmartMetadata
 
 			var modelId = ParseModelIdentifierFromCommand(method);
 			// The command's model identifier selects which model is retrained.
-			await this.activeProviderCanBeNull?.TrainNowAsync(modelId);
+			await provider.TrainNowAsync(modelId);
 			return CreateRefreshDashboardDirective(instance);
 		}
 
