@@ -506,7 +506,7 @@ namespace Fenleno.RestDataProvider
             if (queryParamsLst == null) queryParamsLst = new List<KeyValuePair<string, string>>();
 
             // Construct a query string from the query parameters
-            var queryStr = queryParamsLst.Any() ? "?" + string.Join("&", queryParamsLst.Select(param => Uri.EscapeUriString(param.Key) + "=" + Uri.EscapeUriString(param.Value))) : string.Empty;
+            var queryStr = queryParamsLst.Any() ? "?" + string.Join("&", queryParamsLst.Select(param => Uri.EscapeDataString(param.Key) + "=" + Uri.EscapeDataString(param.Value))) : string.Empty;
 
             // Construct and return the URL
             if (!removeTrailingSlash)
