@@ -197,27 +197,27 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
                                 checkSumCount += state.VaultCheckSums[duplicateEntry.Key].Count;
                             }
 
-                            // The count includes this object's own entry, so any found checksum
-                            // entry gives a count above zero and "true".
-                            duplicatesHashed = checkSumCount > 0 ? "true" : "false";
+                            // The count includes this object's own entry, so only a count above
+                            // one means another object has the same checksum.
+                            duplicatesHashed = checkSumCount > 1 ? "true" : "false";
                         }
                     }
                     else
                     {
                         var checkSumCount = 0;
-                        // The Migration dictionaries decide whether a key counts, but the sizes
-                        // are read from CheckSums and VaultCheckSums.
+                        // The sizes are read from the Migration dictionaries, whose sets also
+                        // hold this object's own entry.
                         if (state.MigrationCheckSums.ContainsKey(duplicateEntry.Key))
                         {
-                            checkSumCount += state.CheckSums[duplicateEntry.Key].Count;
+                            checkSumCount += state.MigrationCheckSums[duplicateEntry.Key].Count;
                         }
 
                         if (state.VaultMigrationCheckSums.ContainsKey(duplicateEntry.Key))
                         {
-                            checkSumCount += state.VaultCheckSums[duplicateEntry.Key].Count;
+                            checkSumCount += state.VaultMigrationCheckSums[duplicateEntry.Key].Count;
                         }
 
-                        duplicatesHashed = checkSumCount > 0 ? "true" : "false";
+                        duplicatesHashed = checkSumCount > 1 ? "true" : "false";
                     }
                 }
 
