@@ -45,7 +45,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
             // The outdated vault app list is built once, at construction, from the application
             // guids configured for this instance.
             instanceModel.State.GenerateOutdatedVaultAppList(
-            application.ApplicationContext, hostService.GetConfiguredApplicationGuids(instanceModel.Configuration as MigrationConfiguration), false);
+            application.ApplicationContext, hostService.GetConfiguredApplicationGuids(instanceModel.Configuration?.TargetConfiguration as MigrationConfiguration), false);
 
             if (this.EnableDiagnosticLogging)
             {

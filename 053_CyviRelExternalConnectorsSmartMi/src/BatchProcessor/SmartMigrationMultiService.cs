@@ -942,7 +942,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					instanceId );
 
 				// We need this later on
-				var configuration = instanceModel.Configuration as MigrationConfiguration;
+				var configuration = instanceModel.Configuration?.TargetConfiguration as MigrationConfiguration;
 
 				// Populate the outdated vault app list if it has not been retrieved yet.
 				if ( !state.SuccessfullyRetrievedInstalledVaultApps )
