@@ -106,14 +106,16 @@ namespace Migration.Tests
 			return files;
 		}
 
-		/// <summary>One indexing round of the server: every active indexer gets the share's files, then an empty set.</summary>
-		public void Index()
+		/// <summary>One indexing round of the server: every active indexer gets the share's files (changed by edit, if given), then an empty set.</summary>
+		public void Index( Action<List<ObjectVersionAndProperties>> edit = null )
 		{
 			var operation = new HostOperationContext( this.PermanentVault );
 			foreach( var indexer in this.Indexers().ObjectIndexers )
 			{
 				var batch = new ObjectVersionAndPropertiesOfMultipleObjects();
-				foreach( var o in this.Read() )
+				var objects = this.Read();
+				edit?.Invoke( objects );
+				foreach( var o in objects )
 					batch.Add( -1, o );
 				indexer.IndexObjects( operation, batch );
 				indexer.IndexObjects( operation, new ObjectVersionAndPropertiesOfMultipleObjects() );
@@ -142,6 +144,7 @@ namespace Migration.Tests
 		const string Instance = "share";
 		readonly int migratedClass;
 		readonly int reportClass;
+		readonly int readers;
 
 		public MigrationJobTests()
 		{
@@ -159,13 +162,18 @@ namespace Migration.Tests
 			this.server.Indexers = () => this.service;
 			this.migratedClass = this.vault.ClassOperations.AddObjectClassAdmin( new ObjectClassAdmin { Name = "Migrated document" } ).ID;
 			this.reportClass = this.vault.ClassOperations.AddObjectClassAdmin( new ObjectClassAdmin { Name = "Migration report" } ).ID;
-			var readers = this.vault.NamedACLOperations.AddNamedACLAdmin( new NamedACLAdmin { NamedACL = new NamedACL { Name = "Report readers" } } );
+			this.readers = this.vault.NamedACLOperations.AddNamedACLAdmin( new NamedACLAdmin { NamedACL = new NamedACL { Name = "Report readers" } } ).NamedACL.ID;
 			this.service.ExecuteExtensionMethod( this.operation, Instance, "AddConfiguration", "{}" );
+			this.Configure( new { objectType = "Unmanaged", defaultClass = this.vault.ClassOperations.GetObjectClass( this.migratedClass ).GUID, externalRepository = new { repositoryConnectionId = ShareServer.Connection } } );
+		}
+
+		void Configure( object migrationConfiguration )
+		{
 			var text = JsonConvert.SerializeObject( new
 			{
 				enabled = true,
-				migrationConfiguration = new { objectType = "Unmanaged", defaultClass = this.vault.ClassOperations.GetObjectClass( this.migratedClass ).GUID, externalRepository = new { repositoryConnectionId = ShareServer.Connection } },
-				reportConfiguration = new { reportClass = this.reportClass, nacl = readers.NamedACL.ID }
+				migrationConfiguration,
+				reportConfiguration = new { reportClass = this.reportClass, nacl = this.readers }
 			} );
 			this.service.ExecuteExtensionMethod( this.operation, Instance, "SaveConfiguration", JsonConvert.SerializeObject( new { text } ) );
 		}
@@ -239,6 +247,29 @@ namespace Migration.Tests
 			var files = this.vault.ObjectFileOperations.GetFiles( report.ObjVer ).Cast<ObjectFile>().ToList();
 			Assert.Contains( "contract", this.vault.ObjectFileOperations.GetTextContentForFile( report.ObjVer, files.First().FileVer ) );
 			Assert.NotEqual( DateTime.MinValue, this.State.DryRunCompletionTime );
+		}
+
+		[Fact]
+		public void TheSourcePathGoesToTheObjectsThatHaveOneAndTheOthersMigrateWithoutError()
+		{
+			var pathDef = this.vault.PropertyDefOperations.AddPropertyDefAdmin( new PropertyDefAdmin { PropertyDef = new PropertyDef { Name = "Source path", DataType = MFDataType.MFDatatypeText } } ).PropertyDef.ID;
+			this.Configure( new { objectType = "Unmanaged", defaultClass = this.vault.ClassOperations.GetObjectClass( this.migratedClass ).GUID,
+				externalRepository = new { repositoryConnectionId = ShareServer.Connection }, setPathProperty = true, pathProperty = pathDef } );
+
+			this.Command( "MigrateNowCommandId" );
+			// Of the two files migrated (contract, offer copy), only the second carries its source path.
+			this.server.Index( objects =>
+			{
+				var path = new MFilesAPI.PropertyValue { PropertyDef = 103 };
+				path.Value.SetValue( MFDataType.MFDatatypeText, @"\\files\share\offer copy.txt" );
+				objects.Single( o => o.VersionData.Title == "offer copy" ).Properties.Add( -1, path );
+			} );
+
+			Assert.Empty( this.State.ErrorsDuringScenario );
+			var paths = this.Documents().Where( d => d.Class == this.migratedClass ).ToDictionary( d => d.Title,
+				d => this.vault.ObjectOperations.GetLatestObjectVersionAndProperties( d.ObjVer.ObjID, false, false ).Properties.SearchForPropertyEx( pathDef, true )?.Value.DisplayValue );
+			Assert.Equal( @"\\files\share\offer copy.txt", paths[ "offer copy" ] );
+			Assert.True( string.IsNullOrEmpty( paths[ "contract" ] ) );
 		}
 	}
 }

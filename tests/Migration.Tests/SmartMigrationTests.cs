@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using CyviRel.BatchProcessor.Components;
 using CyviRel.ExternalConnectors.SmartMigration.BatchProcessor;
@@ -114,6 +115,25 @@ namespace Migration.Tests
 
 			Assert.Equal( 2, model.GetObjectCount() );
 			Assert.Equal( 50, call( "MigrationPercent" ) );
+		}
+
+		[Fact]
+		public void TheEvaluationReportFlagsAsDuplicatesOnlyTheFilesWhoseContentAnotherHas()
+		{
+			var service = this.BehindTheCheck();
+			service.ExecuteExtensionMethod( new HostOperationContext( this.vault ), "new", "AddConfiguration", "{}" );
+			var model = (MigrationInstanceModel)service.InstanceModelManager.GetInstanceModel( "new" );
+			foreach( var (name, text) in new[] { ( "contract.txt", "Signed contract" ), ( "offer.txt", "Draft offer" ), ( "offer copy.txt", "Draft offer" ) } )
+			{
+				var id = new ObjID { Type = 0, ID = model.InstanceState.ObjectIDs.Count + 1, ExternalRepositoryName = "share", ExternalRepositoryObjectID = "F:" + name };
+				if( DuplicateUtilities.DelegateDuplicateCheck( text, model.InstanceState, id, true ) )
+					model.AddObjID( id );
+			}
+
+			var rows = new SmartMigrationMainReport( false, true, n => n ).GenerateReportContent( model, true )
+				.Split( new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries ).Skip( 1 ).Select( r => r.Split( ',' ) );
+
+			Assert.Equal( new[] { "F:contract false", "F:offer true" }, rows.Select( r => r[ 1 ] + " " + r[ 6 ] ) );
 		}
 	}
 }
