@@ -95,6 +95,17 @@ namespace CyviRel.Tests.Common.RestDataProvider
         }
 
         [Fact]
+        public void QueryParameterValuesWithReservedCharactersReachTheServerWhole()
+        {
+            using (var server = new LocalHttpServer(r => (200, new JObject { ["q"] = Uri.UnescapeDataString(Query(r, "q")) }.ToString(), null)))
+            using (var provider = new ItemsProvider(new Vault(), DataFormat.Json, new DataProviderEndpoints("GET", null, new[] { server.Url + "/search" },
+                new Dictionary<string, string>[0], new[] { new KeyValuePair<string, string>("q", "R&D = 1+1") }, null, null)))
+            {
+                Assert.Equal("R&D = 1+1", (string)provider.GetAll().Single().Body["q"]);
+            }
+        }
+
+        [Fact]
         public void InsertsUpdatesAndDeletesItems()
         {
             using (var server = new LocalHttpServer(r => r.Method == "POST" ? (201, "{\"result\":{\"id\":\"17\"}}", null) : (204, "", null)))
