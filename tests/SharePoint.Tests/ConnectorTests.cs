@@ -147,6 +147,19 @@ namespace SharePoint.Tests
 		}
 
 		[Fact]
+		public void EachFileVersionOfOneObjectGetsItsOwnReadAccess()
+		{
+			var session = this.Open();
+			var first = session.GetObjectData( new[] { Latest( Readme ) }, ObjectRequest() ).Single().Result.Identity;
+			session.UploadFile( Latest( Readme ), new FileVersionIdentity( Readme ), new MemoryStream( Encoding.UTF8.GetBytes( "Edited." ) ) );
+			// The latest version is readable; the replaced one is not, another version being visible instead.
+			var access = session.GetFileReadAccessForUser( new[] {
+				new ObjectFileVersionIdentity( Latest( Readme ), new FileVersionIdentity( Readme ) ),
+				new ObjectFileVersionIdentity( first, new FileVersionIdentity( Readme, first.VersionId, first.SortKey ) ) } );
+			Assert.Equal( new[] { true, false }, access.Select( a => a.ReadAccessAllowed ) );
+		}
+
+		[Fact]
 		public void WritingANewFileAddsItToTheLibraryWhereItCanBeRenamed()
 		{
 			var session = this.Open();
