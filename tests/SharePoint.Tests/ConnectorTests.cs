@@ -181,6 +181,26 @@ namespace SharePoint.Tests
 			Assert.Equal( "Edited.", Download( session, Readme ) );
 		}
 
+		/// <summary>A stream that, like a network share's, gives at most a megabyte a read.</summary>
+		class Pieces : MemoryStream
+		{
+			public Pieces( byte[] content ) : base( content ) { }
+			public override int Read( byte[] buffer, int offset, int count ) => base.Read( buffer, offset, Math.Min( count, 1 << 20 ) );
+		}
+
+		[Fact]
+		public void ALargeFileReadInPiecesIsStoredWhole()
+		{
+			var session = this.Open();
+			var content = new byte[ 10 << 20 ];
+			new Random( 7 ).NextBytes( content );
+			session.UploadFile( Latest( Readme ), new FileVersionIdentity( Readme ), new Pieces( content ) );
+			var stored = new MemoryStream();
+			session.DownloadFile( Latest( Readme ), new FileVersionIdentity( Readme ), null ).Content.CopyTo( stored );
+			Assert.Equal( content.Length, stored.Length );
+			Assert.True( content.SequenceEqual( stored.ToArray() ) );
+		}
+
 		[Fact]
 		public void AFileCheckedOutByOneUserIsRefusedToAnotherUntilTheFirstChecksItIn()
 		{
