@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using BackendServers.Matcher;
 using BackendServers.Predictor;
+using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.ExternalConnectors.Libs.ServerBackendsUtils;
 using CyviRel.Host.Extensibility;
@@ -225,6 +226,43 @@ namespace SmartMetadata.Tests
 			}
 		}
 
+		/// <summary>The classifier application's extension as the server hands it over, suggesting the given classes.</summary>
+		class Classifier : ApplicationExtension, IMetadataExtractorComponent, IApplicationExtensionService
+		{
+			readonly MetadataSuggestion[] suggestions;
+			public Classifier( params (int Class, double Confidence)[] classes ) => this.suggestions = classes.Select( c =>
+			{
+				var id = new ObjID();
+				id.SetIDs( (int)MFBuiltInValueList.MFBuiltInValueListClasses, c.Class );
+				return (MetadataSuggestion)new VaultReferenceMetadataSuggestion( "Class", id, c.Confidence );
+			} ).ToArray();
+			public override void RegisterTracker( IApplicationExtensionTracker tracker ) { }
+			public override void UnregisterTracker( IApplicationExtensionTracker tracker ) { }
+			public CyviRel.Extensibility.Terminologies.ITerminology GetTerminology( IOperationContext operationContext ) => null;
+			public MetadataResult ExtractMetadata( IOperationContext operationContext, MetadataRequest request, OperationOptions operationOptions ) => new MetadataResult( this.suggestions );
+			public IEnumerable<ExtensionInfo> GetExtensionInfos( string extensionType ) => new[] { new ExtensionInfo( extensionType, "all", "", "", "MF_SMART_CLASSIFIER" ) };
+			public ApplicationExtension GetExtension( string extensionType, string instanceId, object configuration ) => this;
+		}
+
+		[Fact]
+		public void AClassBelowTheClassifiersThresholdIsNotTakenAfterALowConfidenceUnclassified()
+		{
+			using( var predictor = new PredictorServer( ApiKey ) )
+			{
+				var vault = VaultWithSupplier();
+				var (application, context) = Load( vault, Guid.NewGuid() );
+				context.ExtensionServices.Add( new Classifier( (0, 0.3), (5, 0.5) ) );
+				var operation = new HostOperationContext( vault );
+				var provider = Configure( application.Services.OfType<MetadataPredictorIntelligenceService>().Single(), operation, predictor, ApiKey, true );
+
+				var result = provider.ExtractMetadata( operation, new HostTextMetadataRequest( Save( vault ), "new steel pipes from ACME" ) );
+
+				Assert.Equal( new[] { 0 }, result.Suggestions.OfType<VaultReferenceMetadataSuggestion>()
+					.Where( s => s.ObjId.Type == (int)MFBuiltInValueList.MFBuiltInValueListClasses ).Select( s => s.ObjId.ID ) );
+				application.Uninitialize( operation, context );
+			}
+		}
+
 		[Theory]
 		[InlineData( "wrong-api-key", true, "could not be reached" )]
 		[InlineData( ApiKey, false, "disabled or has an invalid configuration" )]
@@ -244,8 +282,10 @@ namespace SmartMetadata.Tests
 			}
 		}
 
-		[Fact]
-		public void LoadingFillsInTheDefaultClassPropertyOfTheStoredConfiguration()
+		[Theory]
+		[InlineData( "{\"customConfiguration\":{\"endpoint\":\"http://127.0.0.1:1\"}}" )]
+		[InlineData( "{\"declaration\":{\"enabled\":false}}" )]
+		public void LoadingFillsInTheDefaultClassPropertyOfTheStoredConfiguration( string stored )
 		{
 			var vault = HostVault.Create();
 			var guid = Guid.NewGuid();
@@ -254,14 +294,14 @@ namespace SmartMetadata.Tests
 			var instance = "bb76c88f5d114eaeb51df7fad3aa8b4e";
 			var (saving, savingContext) = Load( vault, guid );
 			saving.ConfigurationManager.SaveConfigurationData( operation, saving.Services.OfType<MetadataPredictorIntelligenceService>().Single(), instance,
-				"{\"customConfiguration\":{\"endpoint\":\"http://127.0.0.1:1\"}}" );
+				stored );
 			saving.Uninitialize( operation, savingContext );
 
 			var (application, context) = Load( vault, guid );
 
 			var active = JObject.Parse( application.ConfigurationManager.LoadConfigurationData<object>( operation, application.Services.OfType<MetadataPredictorIntelligenceService>().Single(), instance ) );
 			Assert.Equal( "{CEBF9AC9-C60C-4240-9F50-723DBF3A5CA7}", (string)active[ "customConfiguration" ][ "classProperty" ] );
-			Assert.Equal( "http://127.0.0.1:1", (string)active[ "customConfiguration" ][ "endpoint" ] );
+			Assert.Equal( (string)JObject.Parse( stored ).SelectToken( "customConfiguration.endpoint" ), (string)active[ "customConfiguration" ][ "endpoint" ] );
 			application.Uninitialize( operation, context );
 		}
 

@@ -154,6 +154,18 @@ namespace CyviRel.Tests.Common.Logging
         }
 
         [Fact]
+        public void AConnectionNamedWithAnApostropheGetsItsUsageAndErrorLogs()
+        {
+            var info = new ConnectionLoggingInfo("Ann's site");
+            MfLogManager.InitializeLoggingForNewConnection(info);
+            using (new LoggingScope(info))
+                MfLog.Error(new TimeoutException(), "upload failed");
+
+            Assert.Contains("upload failed", Read("Ann's site/Ann's site_Usage.log"));
+            Assert.Contains("upload failed", Read("Ann's site/Ann's site_Errors.log"));
+        }
+
+        [Fact]
         public void ExceptionLoggingCrawlerForwardsCallsAndLogsFailures()
         {
             var crawler = new Crawler();
