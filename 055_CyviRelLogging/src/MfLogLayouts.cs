@@ -63,8 +63,8 @@ namespace CyviRel.Logging
         {
             get
             {
-                // Gives e.g. "[SessionInfo: Default - provider - user]". The second part becomes
-                // the client id when the user part renders empty.
+                // Gives e.g. "[SessionInfo: Default - provider - user]". The second part is the
+                // client id instead in an app-only session.
                 return "[SessionInfo: " + AuthenticationReason + " - " + Condition + "]";
             }
         }
@@ -73,8 +73,8 @@ namespace CyviRel.Logging
         {
             get
             {
-                // NLog whenEmpty renders the client id when the user info is empty. Since UserInfo
-                // always contains " - ", this fallback may never apply.
+                // NLog whenEmpty renders the client id, and the user info when there is no client
+                // id.
                 return "${whenEmpty:" + "whenEmpty=" + UserInfo + ":" + "inner=" + ClientId + "}";
             }
         }

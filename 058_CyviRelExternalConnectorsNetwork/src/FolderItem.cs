@@ -571,8 +571,8 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
         /// <returns>Relative path.</returns>
         private string GetRelativePath()
         {
-            // FullPath is lower-cased, but the location path is compared as configured. This
-            // prefix match therefore only succeeds when the configured path is also lower case.
+            // FullPath and the location path (lower-cased when the location is built) are both
+            // lower case, so this prefix match is case-sensitive.
             string folderRootDir = RootInfo.LocationInfo.Path;
             folderRootDir = folderRootDir + Path.DirectorySeparatorChar;
             string folderItemFullPath = FullPath;
@@ -693,7 +693,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
             if (this.Type == ItemType.Folder)
             {
                 // Trailing separators are trimmed on both sides so that "c:\data\" and "c:\data"
-                // match. The comparison is case-sensitive, and FullPath is lower case.
+                // match. The comparison is case-sensitive; both paths are lower case.
                 string folderPath = FullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 string rootPath = RootInfo.LocationInfo.Path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
