@@ -113,9 +113,9 @@ namespace CyviRel.Extensibility.IntelligenceServices
                 // Each field is folded in as hash = hash * 127 + field, so order matters. For
                 // example Type hash 0, ID 5, Type 2 gives (0 * 127 + 5) * 127 + 2 = 637 before the
                 // repository fields.
-                hashCode += ((ObjID)ObjId).ID;
+                hashCode += ObjId.ID;
                 hashCode = hashCode * 127;
-                hashCode += ((ObjID)ObjId).Type;
+                hashCode += ObjId.Type;
                 hashCode = hashCode * 127;
                 // A null repository name adds nothing but the multiply still happens, keeping
                 // later fields at the same positional weight.
