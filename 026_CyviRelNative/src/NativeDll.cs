@@ -138,8 +138,7 @@ namespace CyviRel.Native
             // IntPtr.Size is 8 only in a 64-bit process, so bitness picks the folder.
             var nativeDirName = System.IntPtr.Size == 8 ? "x64" : "x86";
             
-            var binPath = Path.Combine(NativeDll.GetInstallationDir(), "bin", nativeDirName);
-            return binPath;
+            return Path.Combine(NativeDll.GetInstallationDir(), "bin", nativeDirName);
         }
         
         private static string GetInstallationDir()

@@ -844,8 +844,7 @@ namespace CyviRel.Extensibility.Framework.Applications
             var dashboardContent = this.ConfigurableServiceDashboardGenerator.GetDashboard(operationContext, instanceId);
             if (dashboardContent != null)
             {
-                var output = dashboardContent.ToString();
-                return output;
+                return dashboardContent.ToString();
             }
             return base.GetDashboardContent(operationContext, instanceId);
         }
