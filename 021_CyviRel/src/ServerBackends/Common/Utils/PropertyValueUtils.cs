@@ -28,7 +28,7 @@ namespace CyviRel.ServerBackends.Common.Utils
         /// <returns>
         /// The class identifier for <paramref name="baseObj"/>.
         /// </returns>
-        public static int GetClassId<TPropertyValue, TObjectFile>(IVaultObject<TPropertyValue, TObjectFile> baseObj, int? defaultValue = null, int classPropertyId = 100) 
+        public static int GetClassId<TPropertyValue, TObjectFile>(IVaultObject<TPropertyValue, TObjectFile> baseObj, int? defaultValue = null, int classPropertyId = MFConstants.MFBuiltInPropertyDefClass) 
             where TPropertyValue : IPropertyValue, new() where TObjectFile : IObjectFile, new()
         {
             // Only the first property whose PropertyDef equals classPropertyId is used, and later
@@ -66,7 +66,7 @@ namespace CyviRel.ServerBackends.Common.Utils
         /// <returns>
         /// True if class ID was found, false otherwise.
         /// </returns>
-        public static bool TryGetClassId<TPropertyValue, TObjectFile>(IVaultObject<TPropertyValue, TObjectFile> baseObj, out int classId, int classPropertyId = 100) where TPropertyValue : IPropertyValue, new() where TObjectFile : IObjectFile, new()
+        public static bool TryGetClassId<TPropertyValue, TObjectFile>(IVaultObject<TPropertyValue, TObjectFile> baseObj, out int classId, int classPropertyId = MFConstants.MFBuiltInPropertyDefClass) where TPropertyValue : IPropertyValue, new() where TObjectFile : IObjectFile, new()
         {
             try
             {
