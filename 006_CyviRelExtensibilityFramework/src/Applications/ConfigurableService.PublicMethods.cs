@@ -869,12 +869,12 @@ namespace CyviRel.Extensibility.Framework.Applications
         public virtual string GetTermsExtensionMethodImpl(IOperationContext operationContext, string instance, Dictionary<string, object> inputs)
         {
             // Both keys must be present; the flags arrive as a serialized string.
-            var input = inputs["baseTerm"] as string;
-            var input2 = inputs["termRelationFlags"] as string;
-            var termRelationFlags = ConfigurationManager.DeserializeObject<TermRelationFlags>(this, input2);
+            var baseTerm = inputs["baseTerm"] as string;
+            var serializedTermRelationFlags = inputs["termRelationFlags"] as string;
+            var termRelationFlags = ConfigurationManager.DeserializeObject<TermRelationFlags>(this, serializedTermRelationFlags);
 
             // A null result from an override is returned as an empty list.
-            var supportedList = GetSupportedTerms(operationContext, instance, input, termRelationFlags) ?? new List<Term>();
+            var supportedList = GetSupportedTerms(operationContext, instance, baseTerm, termRelationFlags) ?? new List<Term>();
 
             return ConfigurationManager.SerializeObject(this, supportedList);
         }
