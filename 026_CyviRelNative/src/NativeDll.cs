@@ -145,8 +145,8 @@ namespace CyviRel.Native
         {
             // If the key is absent, OpenCyviRelRootKey returns null and GetValue throws. A missing
             // InstallDir value yields null, which makes Path.Combine throw.
-            using (var localMachineRoot = OpenCyviRelRootKey())
-                return (string)localMachineRoot.GetValue("InstallDir");
+            using (var productKey = OpenCyviRelRootKey())
+                return (string)productKey.GetValue("InstallDir");
         }
 
         /// <summary>
