@@ -231,9 +231,9 @@ namespace CyviRel.Logging
 
         private static void ConfigureActivityLogging(string logFolderPath, string connectionId, ActivityType activity, LoggingConfiguration loggingConfig)
         {
-            string logTargetPath = $"{connectionId}_{activity}";
+            string logTargetName = $"{connectionId}_{activity}";
 
-            Target logTarget = loggingConfig.FindTargetByName(logTargetPath);
+            Target logTarget = loggingConfig.FindTargetByName(logTargetName);
 
             // Repeat calls for the same connection do nothing, so duplicate files and rules are
             // not added.
@@ -242,11 +242,11 @@ namespace CyviRel.Logging
                 return;
             }
 
-            logTarget = ConfigureFileTarget(logFolderPath, logTargetPath, MfLogLayouts.DetailedInfoLayout);
+            logTarget = ConfigureFileTarget(logFolderPath, logTargetName, MfLogLayouts.DetailedInfoLayout);
 
             ConditionExpression condition = CreateConditionForActivityLogging(connectionId, activity);
 
-            logTarget = new FilteringTargetWrapper(logTargetPath, logTarget, condition);
+            logTarget = new FilteringTargetWrapper(logTargetName, logTarget, condition);
 
             loggingConfig.AddTarget(logTarget);
             loggingConfig.LoggingRules.Add(new LoggingRule("*", LogLevel.Trace, logTarget));
@@ -254,21 +254,21 @@ namespace CyviRel.Logging
 
         private static void ConfigureErrorLogging(string logFolderPath, string connectionId, LoggingConfiguration loggingConfig)
         {
-            string logTargetPath = $"{connectionId}_Errors";
+            string logTargetName = $"{connectionId}_Errors";
 
-            Target logTarget = loggingConfig.FindTargetByName(logTargetPath);
+            Target logTarget = loggingConfig.FindTargetByName(logTargetName);
 
             if (logTarget != null)
             {
                 return;
             }
 
-            logTarget = ConfigureFileTarget(logFolderPath, logTargetPath, MfLogLayouts.ErrorInfoLayout);
+            logTarget = ConfigureFileTarget(logFolderPath, logTargetName, MfLogLayouts.ErrorInfoLayout);
 
             // Keeps Error and above for this connection only, including meta events.
             ConditionExpression condition = ConditionParser.ParseExpression($"equals('${{mdc:item=connectionId}}', '{connectionId.Replace("'", "''")}')");
 
-            logTarget = new FilteringTargetWrapper(logTargetPath, logTarget, condition);
+            logTarget = new FilteringTargetWrapper(logTargetName, logTarget, condition);
 
             loggingConfig.AddTarget(logTarget);
             loggingConfig.LoggingRules.Add(new LoggingRule("*", LogLevel.Error, logTarget));
@@ -284,16 +284,16 @@ namespace CyviRel.Logging
 
             // Despite the name, this checks for equality with Default; the negation for usage is
             // added below.
-            var conditionForAuthenticationReasonNotEqualToDefault = $"equals('${{mdc:item=authenticationReason}}', '{AuthenticationReason.Default}')";
+            var conditionForAuthenticationReason = $"equals('${{mdc:item=authenticationReason}}', '{AuthenticationReason.Default}')";
             var conditionForNotLoggingMeta = "not contains('${event-properties:item=meta}', 'True')";
 
             if (activity != ActivityType.Indexing)
             {
-                conditionForAuthenticationReasonNotEqualToDefault = $"not {conditionForAuthenticationReasonNotEqualToDefault}";
+                conditionForAuthenticationReason = $"not {conditionForAuthenticationReason}";
             }
 
             var activityLoggingConditions = conditionForConnectionId + " and " +
-                conditionForAuthenticationReasonNotEqualToDefault + " and " +
+                conditionForAuthenticationReason + " and " +
                 conditionForNotLoggingMeta;
 
             return ConditionParser.ParseExpression(activityLoggingConditions);
