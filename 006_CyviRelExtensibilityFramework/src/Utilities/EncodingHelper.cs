@@ -374,11 +374,11 @@ namespace CyviRel.Extensibility.Framework.Utilities
             var utf8 = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, unicode);
 
             string hex = null;
-            foreach (var word in utf8)
+            foreach (var utf8Byte in utf8)
             {
                 // Each byte is written as two upper-case digits, matching the [A-Z0-9] class the
                 // decoder expects.
-                hex += string.Format("{0:X2}", word);
+                hex += string.Format("{0:X2}", utf8Byte);
             }
             return string.Format(options.Format, hex);
         }
@@ -412,16 +412,16 @@ namespace CyviRel.Extensibility.Framework.Utilities
         private static bool TryGetCodePoint(string token, EncodingOptions options, out int codePoint)
         {
             var pattern = options.RegexPatternForRetrievingHex;
-            var regex = Regex.Match(token, pattern);
+            var match = Regex.Match(token, pattern);
             // Only a match with exactly one hex capture group is parsed.
-            if (regex.Captures.Count == 1 &&
-                regex.Groups.Count == 2)
+            if (match.Captures.Count == 1 &&
+                match.Groups.Count == 2)
             {
                 try
                 {
                     // Eight hex digits above 7FFFFFFF overflow Int32 and are caught here, giving
                     // false.
-                    codePoint = Convert.ToInt32(regex.Groups[1].Value, 16);
+                    codePoint = Convert.ToInt32(match.Groups[1].Value, 16);
                     return true;
                 }
                 catch (Exception)
