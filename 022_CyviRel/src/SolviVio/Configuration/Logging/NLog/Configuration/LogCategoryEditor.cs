@@ -141,8 +141,8 @@ namespace SolviVio.Configuration.Logging.NLog.Configuration
 				else
 				{
 					var defaultLevelString = category.DefaultLogLevel.Value.ToDisplayString(resourceManager);
-					var foramtString = resourceManager.GetString("LogCategory_DefaultValue_CustomFormat");
-					helpText += string.Format(foramtString, defaultLevelString);
+					var defaultLevelFormat = resourceManager.GetString("LogCategory_DefaultValue_CustomFormat");
+					helpText += string.Format(defaultLevelFormat, defaultLevelString);
 				}
 
 				// Loggers list
