@@ -67,7 +67,7 @@ namespace CyviRel.SamlLoginHelper
             if (AuthenticateForElectronicSignature)
             {
                 // -- MFWA may return 401 Unauthorized response without showing the General Authentication tool if the AssertionConsumerServiceUrl is as in MFWA.
-                //    This, however, seems to be a result of Vanguard session expiration and "what happens after that" is yet to be determined [DAVID-78678].
+                //    This, however, seems to be a result of Vanguard session expiration and "what happens after that" is yet to be determined.
                 //    Current workaround is to change the AssertionConsumerServiceUrl so that a new session can be created.
                 // -- The ESignService does not accept authentication keys that were generated with the Vault.Read AssertionConsumerServiceUrl.
                 string esignConsumerUrl = AssertionConsumerServiceUrl;
@@ -197,7 +197,7 @@ namespace CyviRel.SamlLoginHelper
                 // If the navigation is to an assertion consumer service URL, we're not done yet,
                 // since we don't have any response available. This should not normally happen.
                 // It can be, however, when the user has logged in to the Identity Provider in the wrong way.
-                // In any case, cancel the navigation and show an error message, if needed. (DAVID-194078)
+                // In any case, cancel the navigation and show an error message, if needed.
                 // (Remember to specify HTTP/HTTPS correctly in the SAML response configuration.)
                 if (e.Url.AbsoluteUri.StartsWith(AssertionConsumerServiceUrl, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -236,7 +236,7 @@ namespace CyviRel.SamlLoginHelper
                 }
 
                 // If the login failed with HTTP error 500, try IdP-initiated logout
-                // and repeat SP-initiated SSO sequence. (DAVID-59052)
+                // and repeat SP-initiated SSO sequence.
                 if (LoggedOutByError &&
                     !e.Url.AbsoluteUri.StartsWith(IdPInitiatedSloUrl, StringComparison.InvariantCultureIgnoreCase))
                 {
