@@ -63,14 +63,14 @@ namespace CyviRel.SynchronizationBridges
                     string rel = @"Bin\anycpu";
                     // For example, an install folder C:\App and a name Sync give
                     // C:\App\Bin\anycpu\Sync.dll.
-                    string dir1 = Path.Combine((string)dir, rel, string.Concat(assemblyName, ".dll"));
+                    string dllPath = Path.Combine((string)dir, rel, string.Concat(assemblyName, ".dll"));
 
                     // Single throws unless exactly one type in the plugin implements
                     // ISynchronization, and GetTypes throws if any type fails to load.
-                    Type type1 = Assembly.LoadFrom(dir1).GetTypes().Where(t => typeof(ISynchronization).IsAssignableFrom(t)).Single();
+                    Type pluginType = Assembly.LoadFrom(dllPath).GetTypes().Where(t => typeof(ISynchronization).IsAssignableFrom(t)).Single();
                     // The type needs a public parameterless constructor; otherwise GetConstructor
                     // returns null and the Invoke call fails.
-                    ISynchronization synchronization = (ISynchronization)type1.GetConstructor(Type.EmptyTypes).Invoke(null);
+                    ISynchronization synchronization = (ISynchronization)pluginType.GetConstructor(Type.EmptyTypes).Invoke(null);
 
                     // Set only after construction succeeds, so a failed load leaves any earlier
                     // instance in place.
