@@ -64,20 +64,20 @@ namespace CyviRel.AuthenticationProviders.Basic
         {
             AuthenticationForm form = new AuthenticationForm(extensionName);
             form.ShowInTaskbar = showInTaskbar;
-            DialogResult r = hwndParent != IntPtr.Zero ? form.ShowDialog(new Win32Window(hwndParent)) : form.ShowDialog();
-            StringDictionary sd = new StringDictionary();
-            if (r == DialogResult.OK)
+            DialogResult dialogResult = hwndParent != IntPtr.Zero ? form.ShowDialog(new Win32Window(hwndParent)) : form.ShowDialog();
+            StringDictionary credentials = new StringDictionary();
+            if (dialogResult == DialogResult.OK)
             {
                 // Credentials are added only on OK, under the keys "username" and "password".
-                sd.Add("username", form.Username);
-                sd.Add("password", form.Password);
+                credentials.Add("username", form.Username);
+                credentials.Add("password", form.Password);
                 cancelledByUser = false;
             }
             else
             {
                 cancelledByUser = true;
             }
-            return sd;
+            return credentials;
         }
     }
 }
