@@ -153,9 +153,9 @@ namespace CyviRel.Synchronization.LDAP
                 msg += "LdapUserID -> " + this.LdapUserID + Environment.NewLine;
                 // The stored password is decrypted only when it is non-empty. The log message
                 // shows asterisks so the secret is not written to the event log.
-                string unencrypted = pluginSettings.Contains("LdapPassword") ? pluginSettings["LdapPassword"] : "";
-                this.LdapPassword = string.IsNullOrEmpty(unencrypted) ? "" : EncryptorLib.Encryptor.Decrypt(pluginSettings["LdapPassword"]);
-                msg += "LdapPassword -> " + (string.IsNullOrEmpty(unencrypted) ? "" : "********") + Environment.NewLine;
+                string encryptedPassword = pluginSettings.Contains("LdapPassword") ? pluginSettings["LdapPassword"] : "";
+                this.LdapPassword = string.IsNullOrEmpty(encryptedPassword) ? "" : EncryptorLib.Encryptor.Decrypt(pluginSettings["LdapPassword"]);
+                msg += "LdapPassword -> " + (string.IsNullOrEmpty(encryptedPassword) ? "" : "********") + Environment.NewLine;
                 // With no setting, "0" selects anonymous binding.
                 this.LdapAuthType = pluginSettings.Contains("LdapAuthType") ? pluginSettings["LdapAuthType"] : "0";
                 msg += "LdapAuthType -> " + this.LdapAuthType + Environment.NewLine;

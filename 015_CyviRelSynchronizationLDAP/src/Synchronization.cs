@@ -45,8 +45,8 @@ namespace CyviRel.Synchronization.LDAP
 			try
 			{
 				var connector = new Connector();
-				var LDAPFilter = FormatHelper.DownLevelToCN(domain);
-				connector.Initialize(LDAPFilter, pluginConfiguration);
+				var baseDN = FormatHelper.DownLevelToCN(domain);
+				connector.Initialize(baseDN, pluginConfiguration);
 				// Each unit is returned as "domain\dn", the form that GetGroups splits on the
 				// backslash.
 				return new SynchronizationStringList(connector.GetAllOU().Select(ou => FormatHelper.CNToDownLevel(ou) + "\\" + ou).ToList());
@@ -68,20 +68,20 @@ namespace CyviRel.Synchronization.LDAP
 					throw new ArgumentException("Domain name must not be empty.");
 				}
 
-				string LDAPFilter;
+				string baseDN;
 				// A value with a backslash is taken as "domain\dn" and the DN part is used.
 				// Without a backslash it is a dotted domain that gets converted.
 				if (ouWithDomain.Contains("\\"))
 				{
-					LDAPFilter = ouWithDomain.Split('\\')[1];
+					baseDN = ouWithDomain.Split('\\')[1];
 				}
 				else
 				{
-					LDAPFilter = FormatHelper.DownLevelToCN(ouWithDomain);
+					baseDN = FormatHelper.DownLevelToCN(ouWithDomain);
 				}
 
 				var connector = new Connector();
-				connector.Initialize(LDAPFilter, pluginConfiguration);
+				connector.Initialize(baseDN, pluginConfiguration);
 
 				var groups = connector.GetAllGroups(maxCount, out maxGroupCountExceeded);
 				var groupsWithDomainList = new List<string>();
