@@ -114,9 +114,9 @@ namespace CyviRel.Synchronization.AzureAD
             List<VerifiedDomain> verifiedDomainList = new List<VerifiedDomain>();
             foreach (ITenantDetail tenantDetail in tenantDetailCollection)
             {
-                foreach (var domainName in tenantDetail.VerifiedDomains)
+                foreach (var verifiedDomain in tenantDetail.VerifiedDomains)
                 {
-                    verifiedDomainList.Add(domainName);
+                    verifiedDomainList.Add(verifiedDomain);
                 }
             }
             return verifiedDomainList;
@@ -199,14 +199,14 @@ namespace CyviRel.Synchronization.AzureAD
                             // If this is nested group, we need to check its members
                             if (iDirectoryObject is AzureAD.Group)
                             {
-                                AzureAD.Group parentGroup = (AzureAD.Group)(iDirectoryObject);
+                                AzureAD.Group nestedGroup = (AzureAD.Group)(iDirectoryObject);
                                 // Each nested group is pushed at most once by its object id, so
                                 // cycles and diamonds in the group graph cannot loop or repeat
                                 // work.
-                                if (!dictionaryOfGroupsVisited.ContainsKey(parentGroup.ObjectId))
+                                if (!dictionaryOfGroupsVisited.ContainsKey(nestedGroup.ObjectId))
                                 {
-                                    dictionaryOfGroupsVisited.Add(parentGroup.ObjectId, parentGroup);
-                                    groupsStack.Push(parentGroup);
+                                    dictionaryOfGroupsVisited.Add(nestedGroup.ObjectId, nestedGroup);
+                                    groupsStack.Push(nestedGroup);
                                 }
                             }
                         }
