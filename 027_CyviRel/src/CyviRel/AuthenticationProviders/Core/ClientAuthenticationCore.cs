@@ -243,10 +243,10 @@ namespace CyviRel.AuthenticationProviders.Core
 				// True when CurrentWindowsUser is false or missing: then the user-name endpoint
 				// and the credentials dictionary are used. Otherwise the Windows endpoint is used
 				// with the process's own Windows identity.
-				bool useCurrentWindowsUser = !Boolean.Parse(configuration.GetValueOrDefault("CurrentWindowsUser", "false").ToLowerInvariant());
+				bool useUserNameCredentials = !Boolean.Parse(configuration.GetValueOrDefault("CurrentWindowsUser", "false").ToLowerInvariant());
 				string endpoint = "";
 				ADFSEndpointMode adfsEndpointMode = ADFSEndpointMode.Windows;
-				if (useCurrentWindowsUser)
+				if (useUserNameCredentials)
 					adfsEndpointMode = ADFSEndpointMode.UserName;
 
 				switch (adfsEndpointMode)
@@ -270,7 +270,7 @@ namespace CyviRel.AuthenticationProviders.Core
 				string username = "";
 				string password = "";
 
-				if (useCurrentWindowsUser)
+				if (useUserNameCredentials)
 				{
 					domain = credentials.GetValue(CREDDATAKEY_DOMAIN);
 					username = credentials.GetValue(CREDDATAKEY_USERNAME);
@@ -304,7 +304,7 @@ namespace CyviRel.AuthenticationProviders.Core
 				// Filter for non-interactive case.
 				if (!allowInteractive)
 					factory.Credentials.SupportInteractive = false;
-				if (useCurrentWindowsUser)
+				if (useUserNameCredentials)
 				{
 					// With Domain "corp" and UserName "user" this sends "user@corp"; an empty
 					// domain sends the bare user name.
