@@ -118,7 +118,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
                 string cookieDomainClearingList = configuration.GetValueOrDefault("ClearCookiesOfDomainsBeforeElectronicSignature", "");
 
                 // Parameters for Sigin type enforcement.
-                bool forLogin = configuration.GetValueOrDefault("AuthenticationPurpose", "").Equals("ElectronicSignature");
+                bool forElectronicSignature = configuration.GetValueOrDefault("AuthenticationPurpose", "").Equals("ElectronicSignature");
                 string promptLoginParameter = configuration.GetValueOrDefault("PromptLoginParameter", "prompt=login");
 
                 bool forLogInAs = configuration.GetValueOrDefault("AuthenticationPurpose", "").Equals("LogInAs");
@@ -167,7 +167,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
                 }
 
                 // Return the configured OAuth client.
-                return new OAuthClient(configuration, FullLogging, flowType, authorizationEndpoint, tokenEndpoint, clientID, clientSecret, redirectUri, scope, resource, cookieDomainClearingList, credentials, forLogin, promptLoginParameter, forLogInAs, promptLogInAsParameter,  forAdminConsent, promptAdminConsentParameter, adminConsentV2, adminConsentEndpoint, forSilentLogin, promptNoneParameter, siteRealm, grantType, authorizationOnly, responseType, supportsCurrentWindowsUserAuthentication, currentWindowsUser, initialAuthenticationBeforeElectronicSignature, domainHint, additionalResponseParameters, composeTokenEndpointFromQueryParam, usePkceWithAuthorizationCode, additionalAuthorizationParameters);              
+                return new OAuthClient(configuration, FullLogging, flowType, authorizationEndpoint, tokenEndpoint, clientID, clientSecret, redirectUri, scope, resource, cookieDomainClearingList, credentials, forElectronicSignature, promptLoginParameter, forLogInAs, promptLogInAsParameter,  forAdminConsent, promptAdminConsentParameter, adminConsentV2, adminConsentEndpoint, forSilentLogin, promptNoneParameter, siteRealm, grantType, authorizationOnly, responseType, supportsCurrentWindowsUserAuthentication, currentWindowsUser, initialAuthenticationBeforeElectronicSignature, domainHint, additionalResponseParameters, composeTokenEndpointFromQueryParam, usePkceWithAuthorizationCode, additionalAuthorizationParameters);              
             }
         }
 

@@ -418,12 +418,12 @@ namespace CyviRel.AuthenticationProviders.OAuth
 				if ( ! string.IsNullOrEmpty(logoutRedirectUri) )
 				{
 					var postLogoutRedirectIdpHint = "post_logout_redirect_uri=" + HttpUtility.UrlEncode( logoutRedirectUri );
-					var uirB = new UriBuilder( logoutUrl );
-					if ( uirB.Query != null && uirB.Query.Length > 1 )
-						uirB.Query = uirB.Query.Substring( 1 ) + "&" + postLogoutRedirectIdpHint;
+					var uriB = new UriBuilder( logoutUrl );
+					if ( uriB.Query != null && uriB.Query.Length > 1 )
+						uriB.Query = uriB.Query.Substring( 1 ) + "&" + postLogoutRedirectIdpHint;
 					else
-						uirB.Query = postLogoutRedirectIdpHint;
-					logoutUrl = uirB.Uri.ToString();
+						uriB.Query = postLogoutRedirectIdpHint;
+					logoutUrl = uriB.Uri.ToString();
 				}
 
 				Helper.WriteToApplicationLog( string.Format( "OAuth\n\nLogout request URI:\n\n{0}", logoutUrl ), System.Diagnostics.EventLogEntryType.Information, FullLogging );
@@ -460,7 +460,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 			{
 				// read token
 				var tokenJs = string.Empty;
-				var back = "window.opener.refreshToken ='";
+				var refreshTokenJs = "window.opener.refreshToken ='";
 				if ( lastSegment.Equals( "esign", System.StringComparison.InvariantCultureIgnoreCase ) )
 				{
 					var eSigParams = ( string ) context.Session[ "m-files_electronic_signature_params" ];
@@ -483,7 +483,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 									try {
 
 										" + tokenJs + authData[ "Token" ] + @"';
-										" + back + authData[ "RefreshToken" ] + @"';
+										" + refreshTokenJs + authData[ "RefreshToken" ] + @"';
 										window.opener.closeDialog();
 
 									} catch( err ) { window.close(); }
