@@ -183,7 +183,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 			if (e.Url.Host.Equals(redirectUri.Host, StringComparison.InvariantCultureIgnoreCase))
 			{
 			
-				var logoutFormClosed = true;
+				var closeForm = true;
 
 				try
 				{
@@ -209,7 +209,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 
 						Helper.WriteToApplicationLog(string.Format("OAuth\n\nRe-authentication to \"{0}\" with prompt OAuthClient.LogInAs value \"{1}\".", e.Url.AbsoluteUri, OAuthClient.LogInAs), System.Diagnostics.EventLogEntryType.Information, this.OAuthClient.FullLogging);
 
-						logoutFormClosed = false;
+						closeForm = false;
 
 						SendAuthenticationRequest();
 					}
@@ -227,7 +227,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 				{
 
 					// Close the form.
-					if (logoutFormClosed)
+					if (closeForm)
 					{
 						webBrowser.Stop();
 						this.Close();
@@ -252,7 +252,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 			if (e.Url.Host.Equals(redirectUri.Host, StringComparison.InvariantCultureIgnoreCase))
 			{
 
-				var logoutFormClosed = true;
+				var closeForm = true;
 
 				try
 				{
@@ -283,7 +283,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 
 						Helper.WriteToApplicationLog(string.Format("OAuth\n\nRe-authentication to \"{0}\" with prompt OAuthClient.LogInAs value \"{1}\".", e.Url.AbsoluteUri, OAuthClient.LogInAs), System.Diagnostics.EventLogEntryType.Information, this.OAuthClient.FullLogging);
 
-						logoutFormClosed = false;
+						closeForm = false;
 
 						SendAuthenticationRequest();
 					}
@@ -301,7 +301,7 @@ namespace CyviRel.AuthenticationProviders.OAuth
 				{
 
 					// Close the form.
-					if (logoutFormClosed)
+					if (closeForm)
 					{
 						e.Cancel = true;
 						webBrowser.Stop();
