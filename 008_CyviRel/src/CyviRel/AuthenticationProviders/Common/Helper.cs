@@ -85,18 +85,18 @@ namespace CyviRel.AuthenticationProviders.Common
 		/// <returns>Username in form of y\\z</returns>
 		public static string UPNToDownLevel(string userPrincipalName)
 		{
-			string accountUPN = "";
+			string downLevelAccountName = "";
 			if(userPrincipalName.Contains("@"))
 			{
 				// Split('@')[1] takes only the text between the first and second '@'. Input
 				// without '@' is returned unchanged, and null input throws.
-				accountUPN = userPrincipalName.Split('@')[1] + "\\" + userPrincipalName.Split('@')[0];
+				downLevelAccountName = userPrincipalName.Split('@')[1] + "\\" + userPrincipalName.Split('@')[0];
 			} 
 			else
 			{
-				accountUPN = userPrincipalName;
+				downLevelAccountName = userPrincipalName;
 			}
-			return accountUPN;
+			return downLevelAccountName;
 		}
 
 		/// <summary>
