@@ -69,9 +69,9 @@ namespace CyviRel.AuthenticationProviders.OAuth
 
 		public static IDictionary<string, string> NamedValueCollectionToDictionary( NameValueCollection namedValueCollection )
 		{
-			var d = new Dictionary<string, string>();
-			foreach ( var key in namedValueCollection.AllKeys ) d.Add( key, namedValueCollection[ key ] );
-			return d;
+			var dictionary = new Dictionary<string, string>();
+			foreach ( var key in namedValueCollection.AllKeys ) dictionary.Add( key, namedValueCollection[ key ] );
+			return dictionary;
 		}
 
 		/// <summary>
@@ -80,10 +80,10 @@ namespace CyviRel.AuthenticationProviders.OAuth
 		/// </summary>
 		public static IDictionary<string, string> DeserializeObject( string json )
 		{
-			var d = new Dictionary<string, string>();
+			var dictionary = new Dictionary<string, string>();
 			foreach ( var property in Newtonsoft.Json.Linq.JObject.Parse( json ).Properties() )
-				d.Add( property.Name, property.Value.Type == Newtonsoft.Json.Linq.JTokenType.String ? ( string ) property.Value : property.Value.ToString( Newtonsoft.Json.Formatting.None ) );
-			return d;
+				dictionary.Add( property.Name, property.Value.Type == Newtonsoft.Json.Linq.JTokenType.String ? ( string ) property.Value : property.Value.ToString( Newtonsoft.Json.Formatting.None ) );
+			return dictionary;
 		}
 
 		private static string B64UrlEncode( byte[] bytes )
