@@ -131,7 +131,7 @@ namespace CyviRel.Synchronization.AzureAD
         {
             List<IUser> users;
             // Exact match on the principal name, and only the first page of results is inspected.
-            users = users = activeDirectoryClient.Users.Where(user => user.UserPrincipalName.Equals
+            users = activeDirectoryClient.Users.Where(user => user.UserPrincipalName.Equals
                 (userPrincipalName)).ExecuteAsync().Result.CurrentPage.ToList();
             // No match and several matches both throw ObjectNotFoundException, so callers get one
             // exception type for "not exactly one user".
@@ -148,9 +148,7 @@ namespace CyviRel.Synchronization.AzureAD
             }
 
             // The cast returns null if the object is not the concrete User type.
-            AzureAD.User u = users.First() as AzureAD.User;
-
-            return u;
+            return users.First() as AzureAD.User;
         }
 
         /// <summary>
@@ -231,7 +229,7 @@ namespace CyviRel.Synchronization.AzureAD
         {
             // StartsWith is sent to the directory so the filter runs on the server; the exact-name
             // check below narrows the result.
-            IPagedCollection<AzureAD.IGroup> pagedGroups = (IPagedCollection<AzureAD.IGroup>)activeDirectoryClient.Groups.Where(group => group.DisplayName.StartsWith(groupName)).ExecuteAsync().Result;
+            IPagedCollection<AzureAD.IGroup> pagedGroups = activeDirectoryClient.Groups.Where(group => group.DisplayName.StartsWith(groupName)).ExecuteAsync().Result;
             bool maxGroupCountExceeded;
             List<AzureAD.IGroup> groups = IteratePagedCollectionOfGroups(pagedGroups, 0, out maxGroupCountExceeded).Cast<AzureAD.IGroup>().ToList();
 
@@ -261,9 +259,7 @@ namespace CyviRel.Synchronization.AzureAD
                     + groupName + "' was returned.");
             }
 
-            AzureAD.Group gr = groups.First() as AzureAD.Group;
-
-            return gr;
+            return groups.First() as AzureAD.Group;
         }
 
         /// <summary>
@@ -276,7 +272,7 @@ namespace CyviRel.Synchronization.AzureAD
         {
             // Sorted by display name, so when maxCount cuts the list the groups returned are the
             // first ones alphabetically.
-            IPagedCollection<AzureAD.IGroup> groups = (IPagedCollection<AzureAD.IGroup>)activeDirectoryClient.Groups.OrderBy(group => group.DisplayName).ExecuteAsync().Result;
+            IPagedCollection<AzureAD.IGroup> groups = activeDirectoryClient.Groups.OrderBy(group => group.DisplayName).ExecuteAsync().Result;
             return IteratePagedCollectionOfGroups(groups, maxCount, out maxGroupCountExceeded);
         }
     }

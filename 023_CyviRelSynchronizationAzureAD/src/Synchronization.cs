@@ -134,13 +134,7 @@ namespace CyviRel.Synchronization.AzureAD
 				AzureActiveDirectoryHelper azureActiveDirectoryHelper = new AzureActiveDirectoryHelper(formatHelper.MapDomainFromCyviRelToAAD(domain), pluginConfiguration);
 				string AADUserName = formatHelper.MapUserAccountDomainFromCyviRelToAAD(accountName);
 
-				string localEmail = "";
-				string localFullName = "";
-
-				azureActiveDirectoryHelper.GetFullNameAndEmailFromDomain(AADUserName, out localEmail, out localFullName);
-
-				email = localEmail;
-				fullName = localFullName;
+				azureActiveDirectoryHelper.GetFullNameAndEmailFromDomain(AADUserName, out email, out fullName);
 			}
 			catch (Exception e)
 			{
