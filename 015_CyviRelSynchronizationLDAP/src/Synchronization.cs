@@ -153,9 +153,6 @@ namespace CyviRel.Synchronization.LDAP
 					throw new ArgumentException("Domain must not be empty.");
 				}
 
-				string mail = "";
-				string FullName = "";
-
 				// Only dotted names are converted; anything else is passed on as the base path
 				// unchanged.
 				if (domain.Contains("."))
@@ -167,10 +164,7 @@ namespace CyviRel.Synchronization.LDAP
 				connector.Initialize(domain, pluginConfiguration);
 				// A "domain\account" name is reduced to the account part.
 				if (accountName.Contains("\\")) accountName = accountName.Split('\\')[1];
-				connector.GetUser(accountName, out mail, out FullName);
-
-				email = mail;
-				fullName = FullName;
+				connector.GetUser(accountName, out email, out fullName);
 			}
 			catch (Exception ex)
 			{
