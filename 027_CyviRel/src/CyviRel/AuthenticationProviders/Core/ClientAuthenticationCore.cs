@@ -164,8 +164,7 @@ namespace CyviRel.AuthenticationProviders.Core
           // check repeats that rule.
           if (FlaggedFeatures.Server.DisableSAMLAuthentication)
           {
-            var exception = new ApplicationException("SAML2 authentication has been deprecated.");
-            throw exception;
+            throw new ApplicationException("SAML2 authentication has been deprecated.");
           }
 
           if (!allowInteractive)
@@ -285,14 +284,13 @@ namespace CyviRel.AuthenticationProviders.Core
 
 				// Create RST channel factory.
 				var securityMode = SecurityMode.TransportWithMessageCredential;
-				var adfsUri = endpoint;
 				Binding binding;
 				if (adfsEndpointMode == ADFSEndpointMode.Windows)
 					binding = new WindowsWSTrustBinding(securityMode);
 				else
 					binding = new UserNameWSTrustBinding(securityMode);
 
-				var address = new EndpointAddress(adfsUri);
+				var address = new EndpointAddress(endpoint);
 				factory = new WSTrustChannelFactory(binding, address);
 				factory.TrustVersion = TrustVersion.WSTrust13;
 
@@ -385,8 +383,7 @@ namespace CyviRel.AuthenticationProviders.Core
 
       if (FlaggedFeatures.Server.DisableSAMLAuthentication)
       {
-        var exception = new ApplicationException("SAML2 authentication has been deprecated.");
-        throw exception;
+        throw new ApplicationException("SAML2 authentication has been deprecated.");
       }
       IdPInitiatedSloUrl = configuration.GetValueOrDefault("IdPInitiatedSloUrl", "");
       if (IdPInitiatedSloUrl == "")
@@ -478,8 +475,7 @@ namespace CyviRel.AuthenticationProviders.Core
 
 				if (FlaggedFeatures.Server.DisableSAMLAuthentication)
 				{
-					var exception = new ApplicationException("SAML2 authentication has been deprecated.");
-					throw exception;
+					throw new ApplicationException("SAML2 authentication has been deprecated.");
 				}
 
 			}
