@@ -165,8 +165,7 @@ namespace CyviRel.AuthenticationProviders.LDAP
             catch (Exception e)
             {
                 // Write error message to application log.
-                Exception ex = e;
-                string logMessage = "Validating the authentication data failed:\n\n" + ex;
+                string logMessage = "Validating the authentication data failed:\n\n" + e;
                 Helper.WriteToApplicationLog(logMessage, EventLogEntryType.Warning, fullLogging: true);
                 // The original exception is rethrown after logging, so a failed bind or bad
                 // configuration surfaces to the caller instead of returning an empty result.
