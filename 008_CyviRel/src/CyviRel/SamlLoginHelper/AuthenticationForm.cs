@@ -419,7 +419,7 @@ namespace CyviRel.SamlLoginHelper
                     // The signature is embedded in the request XML. The unsigned string from
                     // ToString is replaced by the signed element's XML.
                     SAMLMessageSignature.Generate(authenticationRequestNode, serviceProviderCertificate.PrivateKey, serviceProviderCertificate);
-                    requestXml = authenticationRequestNode.OuterXml.ToString();
+                    requestXml = authenticationRequestNode.OuterXml;
                 }
 
                 // Send the authentication request.

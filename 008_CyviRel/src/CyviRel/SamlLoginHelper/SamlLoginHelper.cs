@@ -28,8 +28,7 @@ namespace CyviRel.SamlLoginHelper
         {
             var api = new SamlAPI();
 
-            string relayState = api.AuthenticateUser(parentHwnd, configuration, out cancelledByUser);
-            return relayState;
+            return api.AuthenticateUser(parentHwnd, configuration, out cancelledByUser);
         }
 
         public static XmlDocument LoadSamlResponse(string samlResponseXmlData)
