@@ -19,8 +19,6 @@ namespace CyviRel.Synchronization.Okta
         /// <returns>OktaClient</returns>
         public static OktaClient GetClient(ISynchronizationStringDictionary pluginConfiguration)
         {
-            DateTime utcNow = DateTime.UtcNow;
-
             // Missing settings become empty strings, so a misconfigured client only fails when the
             // client is constructed or first used.
             string oktaOrgUrl = pluginConfiguration.Contains("OktaTenant") ? pluginConfiguration["OktaTenant"] : "";
@@ -28,7 +26,7 @@ namespace CyviRel.Synchronization.Okta
             string oktaPrivateKey = pluginConfiguration.Contains("OktaPrivateKey") ? pluginConfiguration["OktaPrivateKey"] : "";
 
             // Create an ApiClient instance
-            var client = new OktaClient(new OktaClientConfiguration()
+            return new OktaClient(new OktaClientConfiguration()
             {
                 OktaDomain = oktaOrgUrl,
                 AuthorizationMode = AuthorizationMode.PrivateKey,
@@ -39,8 +37,6 @@ namespace CyviRel.Synchronization.Okta
                     },
                 PrivateKey = new JsonWebKeyConfiguration(oktaPrivateKey)
             });
-
-            return client;
         }
     }
 }

@@ -400,8 +400,6 @@ namespace CyviRel.Synchronization.Okta
         {
             try
             {
-                DateTime utcNow = DateTime.UtcNow;
-
                 // Set security protocol to TLS 1.2
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
