@@ -85,7 +85,7 @@ namespace CyviRel.Synchronization.Okta
             string oktaDomain = pluginConfiguration.Contains("OktaTenant") ? pluginConfiguration["OktaTenant"] : "";
             // The tenant name as a domain selects native Okta and built-in groups; any other
             // domain selects application groups.
-            bool oktatenantProvidedAsDomain = oktaDomain.Replace("https://", "").Equals(domain) ? true : false;
+            bool oktatenantProvidedAsDomain = oktaDomain.Replace("https://", "").Equals(domain);
 
             // Set security protocol to TLS 1.2
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -140,7 +140,7 @@ namespace CyviRel.Synchronization.Okta
 
                 // Equal only to the exact constant "M-Files.Profile.Name"; other values name a
                 // profile attribute.
-                bool groupNameIsProfileAttribute = ConfigurationHelper.GetGroupNameAttributeName(pluginConfiguration).Equals(Constants.GROUP_NAME_ATTRIBUTE) ? true : false;
+                bool groupNameIsProfileAttribute = ConfigurationHelper.GetGroupNameAttributeName(pluginConfiguration).Equals(Constants.GROUP_NAME_ATTRIBUTE);
 
                 // Save group names into list
                 List<string> groupNameList = new List<string>();
@@ -198,7 +198,7 @@ namespace CyviRel.Synchronization.Okta
 
                 // The flag is set when more than maxCount groups were found, and only the first
                 // maxCount groups are returned.
-                maxGroupCountExceeded = groupNameList.Count > maxCount ? true : false;
+                maxGroupCountExceeded = groupNameList.Count > maxCount;
                 if (maxGroupCountExceeded && maxCount > 0)
                 {
                     groupNameList = groupNameList.Take(maxCount).ToList();
@@ -255,7 +255,7 @@ namespace CyviRel.Synchronization.Okta
                 string oktaDomain = pluginConfiguration.Contains("OktaTenant") ? pluginConfiguration["OktaTenant"] : "";
                 // Native groups are searched by plain name, app groups by "domain\name" after
                 // domain mapping.
-                bool nativeOktaGroup = domain.Equals(oktaDomain.Replace("https://", "")) ? true : false;
+                bool nativeOktaGroup = domain.Equals(oktaDomain.Replace("https://", ""));
 
                 if (nativeOktaGroup)
                 {
@@ -292,7 +292,7 @@ namespace CyviRel.Synchronization.Okta
 
                 Log.WriteToApplicationLog("Found group '" + groupNameInOkta + "' with given search criteria.", EventLogEntryType.Information, pluginConfiguration);
 
-                bool groupNameIsProfileAttribute = ConfigurationHelper.GetGroupNameAttributeName(pluginConfiguration).Equals(Constants.GROUP_NAME_ATTRIBUTE) ? true : false;
+                bool groupNameIsProfileAttribute = ConfigurationHelper.GetGroupNameAttributeName(pluginConfiguration).Equals(Constants.GROUP_NAME_ATTRIBUTE);
 
                 // If more than one group was found, filter the app groups by group name
                 if (foundGroups.Count > 1 && !nativeOktaGroup)
