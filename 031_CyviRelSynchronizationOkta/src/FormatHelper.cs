@@ -75,7 +75,7 @@ namespace CyviRel.Synchronization.Okta
         {
             List<string> domainsInCyviRel = new List<string>();
 
-            // With no user-level mapping text, the input list is returned itself rather than
+            // With no group-level mapping text, the input list is returned itself rather than
             // copied.
             if (pluginConfiguration.Contains("OktaGroupDomainMapping") && !string.IsNullOrEmpty(pluginConfiguration["OktaGroupDomainMapping"]))
             {

@@ -21,8 +21,8 @@ namespace CyviRel.SamlLoginHelper
     public class SamlHelper
     {
         /// <summary>
-        /// Returns the relay state from the sign-in, and cancelledByUser tells the caller whether
-        /// the user dismissed it.
+        /// Returns the Base64 SAML response captured by the sign-in, and cancelledByUser tells the
+        /// caller whether the user dismissed it.
         /// </summary>
         public static string AuthenticateUser(IntPtr parentHwnd, IStringDictionary configuration, out bool cancelledByUser)
         {

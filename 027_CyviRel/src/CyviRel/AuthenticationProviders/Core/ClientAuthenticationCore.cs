@@ -171,7 +171,7 @@ namespace CyviRel.AuthenticationProviders.Core
             throw new ApplicationException("The SAML plugin does not support non-interactive authentication.");
 
           // ParentHWND must be present and parse as a 32-bit integer, or int.Parse throws.
-          // cancelledByUser is passed by ref so the dialog can report a closed login.
+          // cancelledByUser is passed as an out parameter so the dialog can report a closed login.
           string identifierToken = CyviRel.SamlLoginHelper.SamlHelper.AuthenticateUser(new IntPtr(int.Parse(configuration.GetValue("ParentHWND"))),configuration, out cancelledByUser);
 
           // A null or empty token, for example after cancellation, returns an empty dictionary
