@@ -425,8 +425,7 @@ namespace CyviRel.Analytics
                 initializedEventProductString = ",{\"Product\": " + JsonConvert.ToString(initializedEventProduct) + "}";
             }
 
-            string jsonMessage = "{\"properties\":[{\"NewTelemetryClientInstance\": \"" + newTelemetryClientInitializationString + "\"}" + initializedEventProductString + "], \"metrics\":[]}";
-            return jsonMessage;
+            return "{\"properties\":[{\"NewTelemetryClientInstance\": \"" + newTelemetryClientInitializationString + "\"}" + initializedEventProductString + "], \"metrics\":[]}";
         }
 
         public void Initialize(TelemetryChannelMode telemetryChannelModeToUse, DebugLogMode debugLogMode, bool enableDeveloperMode, string connectionString, string productEdition, string productVersion, string jsonAdvancedConfig, string jsonGlobalProperties)

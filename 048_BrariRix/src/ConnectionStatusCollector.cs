@@ -74,9 +74,7 @@ namespace BrariRix
 
             // The subclass hook receives conf even when it is null and may return a different
             // instance than the one passed in.
-            newConnection = addCustomProperties(newConnection, conf);
-
-            return newConnection;
+            return addCustomProperties(newConnection, conf);
         }
 
         /// <summary>

@@ -95,8 +95,7 @@ namespace CyviRel.Discovery.InteractiveProcessor
 			ParametrizedAnalysisItem pai = configuration.CustomConfiguration;
 			StaticEnvironment sEnv = new StaticEnvironment(((VaultApplication)this.Application).ApplicationContext);
 			// The whole procedure is compiled on each call just to read its terminology.
-			ITerminology tl = InstructionCompiler.BuildFromParametrizedAnalysisItem(sEnv, pai, null).GetTerminology(operationContext);
-			return tl;
+			return InstructionCompiler.BuildFromParametrizedAnalysisItem(sEnv, pai, null).GetTerminology(operationContext);
 		}
 
 		/// <summary>

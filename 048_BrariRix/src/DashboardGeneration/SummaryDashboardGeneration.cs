@@ -98,13 +98,11 @@ namespace BrariRix.DashboardGeneration
         private static DomainStatusSummary GetGraphicalConnectionStatusSummary(ConnectionStatus connection)
         {
             // Status is evaluated twice here; each read recomputes it.
-            var graphicalStatusSummary = new DomainStatusSummary
+            return new DomainStatusSummary
             {
                 Status = connection.Status,
                 Label = GetStatusText(connection.Status)
             };
-
-            return graphicalStatusSummary;
         }
 
         private static string GetStatusText(SolviVio.Configuration.Domain.DomainStatus status)

@@ -702,13 +702,12 @@ namespace CyviRel.BatchProcessor.Components.ExecutionMode
             {
                 return ""; // should hopefully never happen.
             }
-            var msg = $"Content discovery completed." +
+            return $"Content discovery completed." +
                 $" In total, " +
                 string.Format("{0} ", instanceModel.State.ScenarioState.Count) +
                 string.Format("({0} - managed,", instanceModel.State.ScenarioState.ManagedCount) +
                 string.Format(" {0} - unmanaged) ", instanceModel.State.ScenarioState.UnmanagedCount) +
                 $" {(instanceModel.State.ScenarioState.Count == 1 ? "item " : "items ")} in the vault have been processed."; 
-            return msg;
         }
     }
 }

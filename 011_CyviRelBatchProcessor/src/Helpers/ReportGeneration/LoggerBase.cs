@@ -198,8 +198,7 @@ namespace CyviRel.BatchProcessor.Helpers.ReportGeneration
 			// Unlike GetFileVerByName, this throws when no file title matches.
 			var filever = vault.ObjectFileOperations.GetFiles(objectVerion).Cast<ObjectFile>().First(x =>
 				x.Title.Equals(fileName, StringComparison.OrdinalIgnoreCase)).FileVer;
-			var textContent = vault.ObjectFileOperations.GetTextContentForFile(objectVerion, filever);
-			return textContent;
+			return vault.ObjectFileOperations.GetTextContentForFile(objectVerion, filever);
 		}
 
 		protected bool IsReportConfigValid()

@@ -234,14 +234,12 @@ namespace CyviRel.BatchProcessor.ObjectAnalyzer.RValues
                 );
             }
 
-            var metadataExtractorResults = GetResults
+            return GetResults
             (
                 runtimeEnvironment,
                 metadataRequest,
                 parentLoggingContext
             );
-
-            return metadataExtractorResults;
         }
     }
 }

@@ -438,9 +438,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
 				// user on this computer. Otherwise null is returned and nothing is recorded.
 				if (!vault.ObjectOperations.IsObjectCheckedOut(objId, true) || vault.ObjectOperations.IsObjectCheckedOutToThisUserOnThisComputer(objId, false))
 				{
-					var obj = vault.ObjectOperations.CheckOut(objId);
-
-					return obj;
+					return vault.ObjectOperations.CheckOut(objId);
 				}
 
 				return null;
@@ -462,8 +460,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
 		{
 			try
 			{
-				var version = vault.ObjectOperations.CheckIn(objVer);
-				return version;
+				return vault.ObjectOperations.CheckIn(objVer);
 			}
 			catch (Exception e)
 			{
