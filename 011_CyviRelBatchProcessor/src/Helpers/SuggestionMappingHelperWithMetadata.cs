@@ -262,7 +262,7 @@ namespace CyviRel.BatchProcessor.Helpers
 								// check, and only line-separated existing text is matched item by
 								// item.
 								var textPropertyValueList = textPropertyValue?.GetValueAsUnlocalizedText().Split(new string[] { Environment.NewLine }, StringSplitOptions.None).Select(x => x.TrimStart().TrimEnd()).ToList();
-								var sugVal = ((TextValueMetadataSuggestion)suggestion).DisplayValue.TrimStart().TrimEnd();
+								var sugVal = suggestion.DisplayValue.TrimStart().TrimEnd();
 								if (!textPropertyValueList.Contains(sugVal))
 								{
 									int indexOfExistingProperty = propertyValues.IndexOf(mappingProperty.ID);
@@ -273,7 +273,7 @@ namespace CyviRel.BatchProcessor.Helpers
 										propertyValues.Remove(indexOfExistingProperty);
 										// Append new value.
 										string existingValue = existingProperty.GetValueAsUnlocalizedText();
-										existingValue += ", " + ((TextValueMetadataSuggestion)suggestion).DisplayValue;
+										existingValue += ", " + suggestion.DisplayValue;
 										existingProperty.Value.SetValue(mappingProperty.DataType, existingValue);
 										existingProperty = AddMetametadata(suggestion, existingProperty, batchId);
 										propertyValues.Add(propertyValues.Count, existingProperty);
@@ -284,7 +284,7 @@ namespace CyviRel.BatchProcessor.Helpers
 							{
 								PropertyValueWithMetadata propertyValue = new PropertyValueWithMetadata();
 								propertyValue.PropertyDef = mappingProperty.ID;
-								propertyValue.Value.SetValue(mappingProperty.DataType, ((TextValueMetadataSuggestion)suggestion).DisplayValue);
+								propertyValue.Value.SetValue(mappingProperty.DataType, suggestion.DisplayValue);
 								propertyValue = AddMetametadata(suggestion, propertyValue, batchId);
 								// Adding at index -1 appends the value to the end of the
 								// collection.
@@ -298,7 +298,7 @@ namespace CyviRel.BatchProcessor.Helpers
 							ObjID propertyObjVersionId = null;
 							foreach (ValueListItem result in results)
 							{
-								if (result.Name.ToLower() == ((TextValueMetadataSuggestion)suggestion).DisplayValue.ToLower())
+								if (result.Name.ToLower() == suggestion.DisplayValue.ToLower())
 								{
 									// Existing value in the value list.
 									propertyObjVersionId = result.ObjID;
@@ -327,13 +327,13 @@ namespace CyviRel.BatchProcessor.Helpers
 								// object is created here.
 								if (objType.RealObjectType)
 								{
-									string errorMessage = "Cannot add suggested property as there is no existing \"" + ((TextValueMetadataSuggestion)suggestion).DisplayValue + "\" object for object type \"" + objType.NameSingular + "\" (ID: " + mappingProperty.ValueList.ToString() + ")";
+									string errorMessage = "Cannot add suggested property as there is no existing \"" + suggestion.DisplayValue + "\" object for object type \"" + objType.NameSingular + "\" (ID: " + mappingProperty.ValueList.ToString() + ")";
 									parentLoggingContext?.Warn($"{errorMessage}");
 								}
 								else
 								{
 									ValueListItem newObject = new ValueListItem();
-									newObject.Name = ((TextValueMetadataSuggestion)suggestion).DisplayValue;
+									newObject.Name = suggestion.DisplayValue;
 									// Note that this will fail silently if you try and add an existing object while ignoring the output -- this is why we do the search above.
 									newObject = applicationContext.PermanentVault.ValueListItemOperations.AddValueListItem(mappingProperty.ValueList, newObject);
 									var lookups = new LookupsWithMetadata();

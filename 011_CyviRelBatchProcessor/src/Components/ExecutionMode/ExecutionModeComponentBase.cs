@@ -282,7 +282,7 @@ namespace CyviRel.BatchProcessor.Components.ExecutionMode
 
                 // The IDs collection selects both the global and local task queues, so the count
                 // covers tasks from both.
-                var ids = new MFilesAPI.IDs() as IDs;
+                var ids = new MFilesAPI.IDs();
                 (ids).Add(-1, (int)MFApplicationTaskQueueID.MFTaskQueueGlobal);
                 (ids).Add(-1, (int)MFApplicationTaskQueueID.MFTaskQueueLocal);
 

@@ -108,7 +108,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 			{
 				if (SuggestionFilteringHelper.TryGetPropertyDefId(suggestion, out int suggestionPropDefId))
 				{
-					PropertyDef mappingPropertyDef = (PropertyDef)MFIdentifierHelper
+					PropertyDef mappingPropertyDef = MFIdentifierHelper
 						.ResolvePropertyDef(suggestionPropDefId, vault);
 
 					if (suggestion.CustomData == null)
@@ -213,7 +213,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 				case ExtractMetadataScenario.Property:
 					foreach (var item in extractMetadataConfig.PropertySelectionScenario)
 					{
-						if (((PropertyDef)MFIdentifierHelper.ResolvePropertyDef(item.Property, vault)).ID == mappingPropertyDef.ID)
+						if (MFIdentifierHelper.ResolvePropertyDef(item.Property, vault).ID == mappingPropertyDef.ID)
 						{
 							// Only the first vault application of the property entry is used; an
 							// empty VaultApps list falls back to ShowNone.
@@ -226,7 +226,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 					{
 						foreach (var propetyAndStrategy in item.PropertiesAndStrategies)
 						{
-							if (((PropertyDef)MFIdentifierHelper.ResolvePropertyDef(propetyAndStrategy.Property, vault)).ID == mappingPropertyDef.ID)
+							if (MFIdentifierHelper.ResolvePropertyDef(propetyAndStrategy.Property, vault).ID == mappingPropertyDef.ID)
 							{
 								return ((int)propetyAndStrategy.Strategy).ToString();
 							}
@@ -248,7 +248,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 				case ExtractMetadataScenario.Property:
 					foreach (var item in extractMetadataConfig.PropertySelectionScenario)
 					{
-						if (((PropertyDef)MFIdentifierHelper.ResolvePropertyDef(item.Property, vault)).ID == mappingPropertyDef.ID)
+						if (MFIdentifierHelper.ResolvePropertyDef(item.Property, vault).ID == mappingPropertyDef.ID)
 						{
 							// As with the strategy, only the first vault application supplies the
 							// threshold.
@@ -261,7 +261,7 @@ namespace CyviRel.BatchProcessor.Scenarios.Configuration
 					{
 						foreach (var propetyAndStrategy in item.PropertiesAndStrategies)
 						{
-							if (((PropertyDef)MFIdentifierHelper.ResolvePropertyDef(propetyAndStrategy.Property, vault)).ID == mappingPropertyDef.ID)
+							if (MFIdentifierHelper.ResolvePropertyDef(propetyAndStrategy.Property, vault).ID == mappingPropertyDef.ID)
 							{
 								return propetyAndStrategy.Threshold;
 							}

@@ -157,7 +157,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                 // re-entrant.
                 lock (instanceModel.LockObject)
                 {
-                    (instanceModel as DiscoveryInstanceModel).State.RunState = RunStateEnum.NODE_INACTIVE;
+                    instanceModel.State.RunState = RunStateEnum.NODE_INACTIVE;
                 }
                 // After the state change, the server re-reads the indexers so indexing reflects
                 // the inactive state.
@@ -191,7 +191,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
                 ScheduledPauseTimer.Elapsed += ScheduledPause;
                 ScheduledPauseTimer.Interval = ScheduledPauseHelper.TimeInMsUntilNextTrigger((ScheduledPauseHelper.ScheduledPauseInfoStruct)ScheduledPauseInfo, true);
                 ScheduledPauseTimer.Start();
-                (instanceModel as DiscoveryInstanceModel).State.RunState = RunStateEnum.NODE_ACTIVE;
+                instanceModel.State.RunState = RunStateEnum.NODE_ACTIVE;
                 application.ApplicationContext.ServerAccess.ObjectIndexes.RefreshObjectIndexers();
 
             }
