@@ -115,8 +115,8 @@ namespace CyviRel.Discovery
 		{
 			// The result is null when taskManager is null; both null and false mean the broadcast
 			// queue is unavailable, and the method returns false without sending.
-			var flag = taskManager?.IsQueueRegistered( BroadcastQueueId );
-			if( !flag.HasValue || !( flag.Value ) )
+			var queueRegistered = taskManager?.IsQueueRegistered( BroadcastQueueId );
+			if( !queueRegistered.HasValue || !( queueRegistered.Value ) )
 			{
 				return false;
 			}
@@ -129,8 +129,8 @@ namespace CyviRel.Discovery
 
 		public override bool BroadcastUnregisterProcessors( string instanceId )
 		{
-			var flag = taskManager?.IsQueueRegistered( BroadcastQueueId );
-			if( !flag.HasValue || !( flag.Value ) )
+			var queueRegistered = taskManager?.IsQueueRegistered( BroadcastQueueId );
+			if( !queueRegistered.HasValue || !( queueRegistered.Value ) )
 			{
 				return false;
 			}
@@ -143,8 +143,8 @@ namespace CyviRel.Discovery
 
 		public override bool BroadcastCancelToken( string instanceId )
 		{
-			var flag = taskManager?.IsQueueRegistered( BroadcastQueueId );
-			if( !flag.HasValue || !( flag.Value ) )
+			var queueRegistered = taskManager?.IsQueueRegistered( BroadcastQueueId );
+			if( !queueRegistered.HasValue || !( queueRegistered.Value ) )
 			{
 				return false;
 			}

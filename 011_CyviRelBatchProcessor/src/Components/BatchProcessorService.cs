@@ -267,11 +267,11 @@ namespace CyviRel.BatchProcessor.Components
         public void CancelInstanceTokenTask(IBroadcastProcessingJob<InstanceDirective> job)
         {
             var directive = job.Messages.FirstOrDefault().Directive;
-            var originference = job.CurrentServerGuid.ToString();
+            var serverGuid = job.CurrentServerGuid.ToString();
             
             var im = InstanceModelManager.GetInstanceModel(directive.InstanceId);
 
-            im.Logger?.Trace($"Received CancelInstanceTokenTask call on server {originference}.");
+            im.Logger?.Trace($"Received CancelInstanceTokenTask call on server {serverGuid}.");
             
             im.CancellationTokenSource?.Cancel();
         }
@@ -279,11 +279,11 @@ namespace CyviRel.BatchProcessor.Components
         public void UnregisterTaskQueuesTask(IBroadcastProcessingJob<InstanceDirective> job)
         {
             var directive = job.Messages.FirstOrDefault().Directive;
-            var originference = job.CurrentServerGuid.ToString();
+            var serverGuid = job.CurrentServerGuid.ToString();
 
             var im = InstanceModelManager.GetInstanceModel(directive.InstanceId);
 
-            im.Logger?.Trace($"Received UnregisterTaskQueuesTask call on server {originference}.");
+            im.Logger?.Trace($"Received UnregisterTaskQueuesTask call on server {serverGuid}.");
             
             // The returned task is not awaited, so the broadcast handler returns before
             // unregistering finishes.
@@ -293,11 +293,11 @@ namespace CyviRel.BatchProcessor.Components
         public virtual void RegisterTaskQueuesTask(IBroadcastProcessingJob<InstanceDirective> job)
         {
             var directive = job.Messages.FirstOrDefault().Directive;
-            var originference = job.CurrentServerGuid.ToString();
+            var serverGuid = job.CurrentServerGuid.ToString();
 
             var im = InstanceModelManager.GetInstanceModel(directive.InstanceId);
 
-            im.Logger?.Trace($"Received RegisterTaskQueuesTask call on server {originference}.");
+            im.Logger?.Trace($"Received RegisterTaskQueuesTask call on server {serverGuid}.");
 
             // A new token source replaces the previous one, which a cancel broadcast may have
             // cancelled, so the new processors are not born cancelled.

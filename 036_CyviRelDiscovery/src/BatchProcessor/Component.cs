@@ -281,7 +281,7 @@ namespace CyviRel.Discovery.BatchProcessor
                     indexer.Dispose();
                 });
                 this.indexers.Clear();
-                int num1 = 0;
+                int indexerCounter = 0;
 
                 var targetConfig = (TargetConfiguration)base.Configuration.TargetConfiguration;
 
@@ -290,12 +290,12 @@ namespace CyviRel.Discovery.BatchProcessor
                     // The ID suffix is the service-wide indexer count plus a local counter; for
                     // example, with 4 indexers already present, this instance gets
                     // "<InstanceId>_4", then "<InstanceId>_5" for the first external repository.
-                    string str = this.InstanceId + "_" + (hostService.InstanceModelManager.NumberOfServicesComponentIndexers() + num1++).ToString();
+                    string indexerId = this.InstanceId + "_" + (hostService.InstanceModelManager.NumberOfServicesComponentIndexers() + indexerCounter++).ToString();
                     // Indexers run continuously unless the execution mode is OneTime. The final
                     // argument marks this as the vault indexer.
-                    this.indexers.Add(new ObjectIndexer(str, targetConfig.VaultIndexingConfiguration, application, instanceModel, this, base.Configuration.ExecutionMode != CyviRel.BatchProcessor.Configuration.ExecutionModeType.OneTime, true));
+                    this.indexers.Add(new ObjectIndexer(indexerId, targetConfig.VaultIndexingConfiguration, application, instanceModel, this, base.Configuration.ExecutionMode != CyviRel.BatchProcessor.Configuration.ExecutionModeType.OneTime, true));
 
-                    this.IndexerIds.Add(str);
+                    this.IndexerIds.Add(indexerId);
                 }
                 if (targetConfig.ObjectType != CyviRel.BatchProcessor.Configuration.ObjectType.CyviRelObjectsOnly)
                 {
@@ -305,10 +305,10 @@ namespace CyviRel.Discovery.BatchProcessor
                         // up no ID number.
                         if ((configuration != null) && configuration.ScanEnabled)
                         {
-                            string str2 = this.InstanceId + "_" + (hostService.InstanceModelManager.NumberOfServicesComponentIndexers() + num1++).ToString();
-                            this.indexers.Add(new ObjectIndexer(str2, configuration, application, instanceModel, this, base.Configuration.ExecutionMode != CyviRel.BatchProcessor.Configuration.ExecutionModeType.OneTime, false));
+                            string indexerId = this.InstanceId + "_" + (hostService.InstanceModelManager.NumberOfServicesComponentIndexers() + indexerCounter++).ToString();
+                            this.indexers.Add(new ObjectIndexer(indexerId, configuration, application, instanceModel, this, base.Configuration.ExecutionMode != CyviRel.BatchProcessor.Configuration.ExecutionModeType.OneTime, false));
 
-                            this.IndexerIds.Add(str2);
+                            this.IndexerIds.Add(indexerId);
                         }
                     }
                 }
