@@ -58,13 +58,13 @@ namespace CyviRel.Discovery.BatchProcessor
             StringWriter sw = new StringWriter();
             // Evaluation reports list the evaluated objects, and scenario reports list the
             // scenario's objects.
-            List<Tuple<ObjID, bool>> objectsList1 = isEvaluation ? instanceState.ObjectIDs : instanceState.ScenarioObjectIDs;
+            List<Tuple<ObjID, bool>> reportedObjectIds = isEvaluation ? instanceState.ObjectIDs : instanceState.ScenarioObjectIDs;
 
             // There are twelve columns. MD5, Duplicate and Last Accessed are always written empty,
             // and Action stays empty because itemaction is never set.
             sw.WriteLine("File Location,File Name,File Extension,Generic File Type,File Size,MD5,Duplicate,Created,Last Updated,Last Accessed,Action,Managed or Unmanaged");
 
-            foreach (var objectId in objectsList1)
+            foreach (var objectId in reportedObjectIds)
             {
                 
                 try

@@ -781,12 +781,12 @@ namespace CyviRel.Discovery.BatchProcessor
       }
       // The old model supplies the state object. Requesting the model with the new configuration
       // attaches that configuration before validation.
-      var model1 = this.InstanceModelManager.GetInstanceModel(instanceId) as DiscoveryInstanceModel;
-      var states = model1.InstanceState;
+      var storedModel = this.InstanceModelManager.GetInstanceModel(instanceId) as DiscoveryInstanceModel;
+      var states = storedModel.InstanceState;
 
-      var model2 = this.InstanceModelManager.GetInstanceModel(instanceId, configuration) as DiscoveryInstanceModel;
+      var configuredModel = this.InstanceModelManager.GetInstanceModel(instanceId, configuration) as DiscoveryInstanceModel;
       states.GenerateOutdatedVaultAppList(this.ApplicationContext, this.GetConfiguredApplicationGuids(configuration), false);
-      this.ValidateBusinessScenarioConfiguration(model2, configuration);
+      this.ValidateBusinessScenarioConfiguration(configuredModel, configuration);
       foreach (var finding in this.GetValidationFindings(operationContext, instanceId, configuration))
       {
         if (finding.Type == SolviVio.Configuration.ValidationFindingType.ProhibitConfigurationToBeSaved || finding.Type == SolviVio.Configuration.ValidationFindingType.Error)
@@ -795,7 +795,7 @@ namespace CyviRel.Discovery.BatchProcessor
       // State is reset only after every validation has passed, so a rejected configuration leaves
       // the state untouched.
       states.Reset();
-      model2.ConfigureInstanceLogging();
+      configuredModel.ConfigureInstanceLogging();
       base.OnConfigurationChange(operationContext, instanceId, configuration);
     }
 
@@ -2673,8 +2673,8 @@ namespace CyviRel.Discovery.BatchProcessor
       {
         var metric = Stopwatch.StartNew();
 
-        var objRef1 = new ObjectReference(objectVersion.ObjID);
-        using (var loggingContext = instanceModel.Logger?.BeginLoggingContext($"{objRef1}"))
+        var objectReference = new ObjectReference(objectVersion.ObjID);
+        using (var loggingContext = instanceModel.Logger?.BeginLoggingContext($"{objectReference}"))
         {
           var changedOvap = DiscoveryActorHelper.SetMetadata(this.ApplicationContext.PermanentVault, instanceModel, loggingContext,
                               payload.IsPromotion, objectVersion, valuesToAdd, actor, payload.IsOverwrite);
