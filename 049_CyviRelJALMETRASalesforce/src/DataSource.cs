@@ -49,8 +49,7 @@ namespace CyviRel.JALMETRA.Salesforce
             {
             };
 
-            var authenticationInfoCollection = new CyviRel.Extensibility.Authentication.AuthenticationInfoCollection() { authenticationInfo };
-            return authenticationInfoCollection;
+            return new CyviRel.Extensibility.Authentication.AuthenticationInfoCollection() { authenticationInfo };
         }
 
         /// <summary>

@@ -997,7 +997,6 @@ namespace CyviRel.JALMETRA.Salesforce
                 throw new Exception(Resources.UpdateConflict);
             }
 
-            UpdateConflictChecker ucc = new UpdateConflictChecker();
             if (UpdateConflictChecker.CheckUpdateConflicts(tempCurrentSavedValues, values, previousValues)) {
                 throw new Exception(Resources.UpdateConflict);
             }

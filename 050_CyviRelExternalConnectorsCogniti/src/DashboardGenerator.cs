@@ -32,12 +32,11 @@ namespace CyviRel.ExternalConnectors.CognitiveServices
         internal static DashboardPanel CreateStatusPanel()
         {
             string content = @"This intelligence service generates metadata suggestions based on image analysis. The suggestions include captions (such as ""A person posing for a picture""), categories (such as ""picture_group"", ""outdoor_""), tags (such as ""person"", ""suit"", ""smiling""), results of facial analysis (for instance ""Male(38)"", suggesting that the image contains a male person whose age is around 38), image file formats (such as PNG), and image pixel widths and heights.<br/><br/> You can also use CyviRel Image Analysis to extract text from an image using the optical character recognition (OCR) capabilities of the service. Note that enabling the OCR feature generates additional Microsoft Cognitive Services transactions.<br/><br/> <div><b>Input requirements</b><ul><li>Supported image formats are JPEG, PNG, GIF, BMP.</li><li>The file size of the image must be less than 4MB.</li><li>The image dimensions must be at least 50 x 50 pixels.</li></ul></div>Configuring the service involves providing a valid Microsoft Cognitive Services Computer Vision API key and a related Cloud service URI Base via the service-specific settings, as well as using the common settings for defining how suggestions, such as the ""person"" tag, are mapped to vault properties, such as ""Keywords"".";
-            var querySection = new DashboardPanel()
+            return new DashboardPanel()
             {
                 Title = "Description",
                 InnerContent = new DashboardCustomContent(content)
             };
-            return querySection;
         }
 
 
@@ -93,12 +92,11 @@ namespace CyviRel.ExternalConnectors.CognitiveServices
         internal static DashboardPanel CreateNoProviderPanel()
         {
             string content = "The service is not started because it is not enabled or the configuration is invalid.";
-            var querySection = new DashboardPanel()
+            return new DashboardPanel()
             {
                 Title = "Service Not Available",
                 InnerContent = new DashboardCustomContent(content)
             };
-            return querySection;
         }
     }
 }

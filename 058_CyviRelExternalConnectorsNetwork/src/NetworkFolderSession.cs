@@ -1040,8 +1040,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				}
 			});
 
-			var result = new ObjectOperationResult(objectUpdateInfos, exception);
-			return result;
+			return new ObjectOperationResult(objectUpdateInfos, exception);
 		}
 
 		public ObjectOperationResult UndeleteObjects(
@@ -1133,8 +1132,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				}
 			});
 
-			var result = new ObjectOperationResult(objectUpdateInfos, exception);
-			return result;
+			return new ObjectOperationResult(objectUpdateInfos, exception);
 		}
 
 		public ObjectOperationResult DestroyObjects(
@@ -1203,8 +1201,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				}
 			});
 
-			var result = new ObjectOperationResult(objectUpdateInfos, exception);
-			return result;
+			return new ObjectOperationResult(objectUpdateInfos, exception);
 		}
 
 		public ObjectVersionData RenameObject(ObjectVersionIdentity identity, string newName, ObjectVersionDataRequest request)
@@ -1482,9 +1479,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector
 				}
 			});
 
-			var result = new ObjectOperationResult(resultDataLocal, localError);
-
-			return result;
+			return new ObjectOperationResult(resultDataLocal, localError);
 		}
 
 		private void UserIdentityScope(Action action)

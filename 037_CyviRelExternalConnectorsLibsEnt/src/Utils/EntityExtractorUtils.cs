@@ -59,8 +59,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Utils
             var str_trim = str.Trim();
             // Splits on commas, pipes and whitespace runs; trimming first avoids empty tokens at
             // the ends, though a leading comma still produces one.
-            var tokenized = new Regex(@"[,|\s]+", RegexOptions.None, DefaultRegexTimeout).Split(str_trim);
-            return tokenized;
+            return new Regex(@"[,|\s]+", RegexOptions.None, DefaultRegexTimeout).Split(str_trim);
         }
 
         /// <summary>

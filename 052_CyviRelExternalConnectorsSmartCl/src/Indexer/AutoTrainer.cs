@@ -354,8 +354,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Indexer
 
 		private string GetNvsNamespace()
 		{
-			var nameSpace = typeof(PropertyBasedAutoTrainer).ToString();
-			return nameSpace;
+			return typeof(PropertyBasedAutoTrainer).ToString();
 		}
 
 		private async Task TrainAsync(ILoggingContext parentLoggingContext)
