@@ -55,7 +55,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 			string s_AdditionalContent = "";
 
 			DotNetFrameworkDetection.DotNetVersion requiredVersion = Application.MinimumRequiredDotNetFrameworkVersion;
-			DotNetFrameworkDetection.DotNetVersion foundVersion = ((Application)(object)VaultApplication).InstalledDotNetFrameworkVersion;
+			DotNetFrameworkDetection.DotNetVersion foundVersion = ((Application)VaultApplication).InstalledDotNetFrameworkVersion;
 
 			// The warning text is built only when the installed runtime is older than the minimum;
 			// otherwise the dashboard gets no extra content.
@@ -79,7 +79,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 			// The new provider replaces the previous one before the class-only cache is dropped,
 			// so a later GetExtension call rebuilds the class-only provider against this
 			// configuration.
-			activeProviderCanBeNull = new IntelligenceProvider(this, instanceName, config, hasConfigurationErrors, (Application)(object)VaultApplication);
+			activeProviderCanBeNull = new IntelligenceProvider(this, instanceName, config, hasConfigurationErrors, (Application)VaultApplication);
 
 			if (ClassProvider != null)
 				ClassProvider = null;
@@ -110,8 +110,8 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 				// which this configuration is stored below.
 				customConfiguration.LogConfig.DefaultTargetConfiguration.InstanceId = activeProviderCanBeNull.Name;
 				customConfiguration.LogConfig.DashboardTargetConfiguration.FilterString = activeProviderCanBeNull.Name;
-				((object)VaultApplication as Application).CurrentLoggingConfig.Configs[activeProviderCanBeNull.Name] = customConfiguration.LogConfig;
-				((object)VaultApplication as Application).CurrentLoggingConfig.UpdateLogConfiguration();
+				(VaultApplication as Application).CurrentLoggingConfig.Configs[activeProviderCanBeNull.Name] = customConfiguration.LogConfig;
+				(VaultApplication as Application).CurrentLoggingConfig.UpdateLogConfiguration();
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace CyviRel.ExternalConnectors.SmartClassifier.Interactive
 				if (ExtensionComponentConfig == null)
 					return null;
 
-				var classProvider = new IntelligenceProvider(this, IntelligenceService.ClassClassifierInstanceId, ExtensionComponentConfig, false, (Application)(object)VaultApplication);
+				var classProvider = new IntelligenceProvider(this, IntelligenceService.ClassClassifierInstanceId, ExtensionComponentConfig, false, (Application)VaultApplication);
 				// Inside this branch configuration always equals the instance id, so only the
 				// first assignment can run.
 				if (ClassClassifierInstanceId.Equals(configuration))
