@@ -389,7 +389,7 @@ namespace CyviRel.ExternalConnectors.CognitiveServices
         }
         public override string GetDefaultConfigurationString(IOperationContext operationContext, string instance)
         {
-            return Configuration.GetDefaultConfiguration(); ;
+            return Configuration.GetDefaultConfiguration();
         }
 
         public override string GetDashboardContent(IOperationContext operationContext, string instance)

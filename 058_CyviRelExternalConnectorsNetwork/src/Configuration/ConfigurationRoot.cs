@@ -240,7 +240,7 @@ namespace CyviRel.ExternalConnectors.NetworkFolderConnector.Configuration
 					Password = password,
 					UserDomain = domain,
 					UserToken = new SafeLoginHandle(token)
-				}; ;
+				};
 			}
 			catch
 			{
