@@ -29,7 +29,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
         public virtual List<T> Merge(List<T> input)
         {
             List<T> result = new List<T>();
-            Dictionary<string, T> temp = new Dictionary<string, T>();
+            Dictionary<string, T> mergedByKey = new Dictionary<string, T>();
 
             foreach (T annotation in input)
             {
@@ -40,14 +40,14 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
 
                     // The first annotation to yield a key is cloned and becomes the holder for
                     // that key; later annotations only add occurrences to it.
-                    if (!temp.ContainsKey(normalized))
+                    if (!mergedByKey.ContainsKey(normalized))
                     {
-                        temp.Add(normalized, (T)annotation.Clone());
+                        mergedByKey.Add(normalized, (T)annotation.Clone());
                         addedKeys.Add(normalized);
                     }
                     else if (!addedKeys.Contains(normalized))
                     {
-                        List<EntityAnnotationOccurrence> occurrences = temp[normalized].Occurrences;
+                        List<EntityAnnotationOccurrence> occurrences = mergedByKey[normalized].Occurrences;
                         bool foundMatch = false;
                         foreach (var existing in occurrences)
                         {
@@ -74,7 +74,7 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
                 }
             }
 
-            result.AddRange(temp.Values);
+            result.AddRange(mergedByKey.Values);
 
             foreach (T annotation in result)
             {
@@ -82,8 +82,8 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors
                 try
                 {
                     // remove unnecessary whitespaces (newlines etc.)
-                    var stringBuilder = new Regex("\\s+", RegexOptions.None, TimeSpan.FromSeconds(2));
-                    annotation.Text = stringBuilder.Replace(annotation.Text, " ");
+                    var whitespaceRegex = new Regex("\\s+", RegexOptions.None, TimeSpan.FromSeconds(2));
+                    annotation.Text = whitespaceRegex.Replace(annotation.Text, " ");
                 }
                 catch (RegexMatchTimeoutException) { }
 

@@ -88,9 +88,9 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Organization
         /// </summary>
         private ISet<EntityAnnotation> MatchAliases(IList<EntityAnnotation> companies, string text, int matchLimit)
         {
-            var psm1 = new PhraseStateMachine();
-            psm1.SetBulkLoad();
-            psm1.ReturnAfterAddition = false;
+            var aliasMatcher = new PhraseStateMachine();
+            aliasMatcher.SetBulkLoad();
+            aliasMatcher.ReturnAfterAddition = false;
             foreach (var company in companies)
             {
                 var aliasNoSuffix = OrganizationKeywordUtils.RemoveSuffix(company.Text);
@@ -100,21 +100,21 @@ namespace CyviRel.ExternalConnectors.Libs.EntityExtractors.Organization
                 if (!company.Text.Equals(aliasNoSuffix)
                     && !OrganizationKeywordUtils.StopWords.Contains(aliasTokens[aliasTokens.Length - 1]))
                 {
-                    psm1.AddPhrase("1", aliasNoSuffix, "", 1.0);
+                    aliasMatcher.AddPhrase("1", aliasNoSuffix, "", 1.0);
                 }
 
                 var acronym = OrganizationKeywordUtils.GenerateAcronym(company.Text);
                 if (!string.IsNullOrWhiteSpace(acronym)
                     && !OrganizationKeywordUtils.StopWords.Contains(acronym))
                 {
-                    psm1.AddPhrase("1", acronym, "", 1.0);
+                    aliasMatcher.AddPhrase("1", acronym, "", 1.0);
                 }
             }
             // Failure links must be calculated after the bulk load and before matching, or the
             // machine would find no matches or wrong ones.
-            psm1.CalcFailureAfterBulkLoad();
+            aliasMatcher.CalcFailureAfterBulkLoad();
 
-            var aliasMatches = MatchList(psm1, text, "Organization");
+            var aliasMatches = MatchList(aliasMatcher, text, "Organization");
 
             var results = new HashSet<EntityAnnotation>();
             foreach (var aliasMatch in aliasMatches)
