@@ -117,11 +117,11 @@ namespace CyviRel.ExternalConnectors.Libs.StringUtilities.Extensions
                 return 0;
             }
             int _;
-            var v = char1.ReplaceDiacritic(diacriticMap, diacriticMapBase, diacriticMapTop, out _);
-            var s = char2.ReplaceDiacritic(diacriticMap, diacriticMapBase, diacriticMapTop, out _); 
+            var replacement1 = char1.ReplaceDiacritic(diacriticMap, diacriticMapBase, diacriticMapTop, out _);
+            var replacement2 = char2.ReplaceDiacritic(diacriticMap, diacriticMapBase, diacriticMapTop, out _); 
             // Matching is case-sensitive: 'a' and 'A' have the same table replacement only if both
             // are unchanged, and they differ, so the pair costs the full 1.
-            return (v == s) ? DiacriticCost : DifferenceCost;
+            return (replacement1 == replacement2) ? DiacriticCost : DifferenceCost;
         }
     }
 }
