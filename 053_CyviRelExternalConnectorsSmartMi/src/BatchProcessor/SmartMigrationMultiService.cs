@@ -588,7 +588,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					instanceId,
 					newConfig );
 
-				string result2 =
+				string baseResult =
 					base.SaveConfigurationExtensionMethodImpl(
 						operationContext,
 						instanceId,
@@ -601,7 +601,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 						newConfig
 							.MigrationConfiguration ), false );
 
-				return result2;
+				return baseResult;
 			}
 			catch ( Exception ex )
 			{
@@ -631,13 +631,13 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					.GenerateSchema( typeof( SmartMigrationMultiConfiguration ) )
 					.ToJson();
 
-				JObject json2 = JObject.Parse( json );
+				JObject schema = JObject.Parse( json );
 
 				// The JSON path must match the configuration type's full name and member name.
 				// Renaming either makes SelectToken return null, and the assignment below then
 				// throws.
 				JToken externalRepositoryId_keys_selectOptionProvider =
-					json2.SelectToken(
+					schema.SelectToken(
 						"editors['CyviRel.ExternalConnectors.SmartMigration.Configuration.SmartMigrationExternalRepositoryIndexingConfiguration'].members.repositoryConnectionId" );
 
 				List<FriendlyDisplayInConfigEditor> externalRepositoryIds = new List<FriendlyDisplayInConfigEditor>();
@@ -673,14 +673,14 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 
 
 				JToken reportClassSelector =
-					json2.SelectToken(
+					schema.SelectToken(
 						"editors['CyviRel.BatchProcessor.Configuration.ReportCriteria'].members.reportClass" );
 
 				// Only classes that belong to the Document object type are offered. Their GUID is
 				// stored, not their ID.
 				reportClassSelector[ "options" ] = GetDocumentClasses();
 
-				return json2.ToString();
+				return schema.ToString();
 			}
 			catch ( Exception ex )
 			{
@@ -1638,14 +1638,14 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					instanceState.IsIndexingComplete = false;
 				}
 
-				string instanceId1 = instanceModel.InstanceId;
+				string instanceId = instanceModel.InstanceId;
 				uint maxObjectInBatch = ( uint ) instanceModel.Configuration.BatchSize;
 
 				// The returned ids are discarded. The call only pushes the batch size and
 				// NotifyEmptyObjectSets = true onto the instance's active indexers before they are
 				// finished.
 				GetIndexerIdsByInstanceId(
-					instanceId1,
+					instanceId,
 					notifyEmptyObjectSets: true,
 					maxObjectInBatch );
 
@@ -1654,7 +1654,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 					// Indexer ids are matched on the text before the first underscore, so an
 					// indexer named "abc_1" belongs to instance "abc". An instance id that itself
 					// contains an underscore would never match here.
-					if ( indexer.Id.Split( '_' )[ 0 ] == instanceId1 )
+					if ( indexer.Id.Split( '_' )[ 0 ] == instanceId )
 					{
 						indexer.FinishIndexingWork();
 					}
@@ -1899,11 +1899,11 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor
 			Exception exception,
 			string message )
 		{
-			string instanceId1 = currentInstanceModel.InstanceId;
+			string instanceId = currentInstanceModel.InstanceId;
 
 			// The lookup throws if the instance has no component, which would replace the original
 			// exception being logged.
-			SmartMigrationComponent component = ComponentsByInstance[ instanceId1 ];
+			SmartMigrationComponent component = ComponentsByInstance[ instanceId ];
 			LogException(
 				component,
 				exception,
