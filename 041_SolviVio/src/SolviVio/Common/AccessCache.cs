@@ -106,9 +106,7 @@ namespace SolviVio.Common
 				UserOrGroupType = MFUserOrUserGroupType.MFUserOrUserGroupTypeUserGroup
 			}));
 
-			// The value lists are cast with "as", so a result that is not an ObjTypes gives null,
-			// and the first foreach over it then throws.
-			ObjTypes valueLists = serverVault.ValueListOperations.GetValueLists() as ObjTypes;
+			ObjTypes valueLists = serverVault.ValueListOperations.GetValueLists();
 			ObjectClasses classes = serverVault.ClassOperations.GetAllObjectClasses();
 			PropertyDefs propertyDefs = serverVault.PropertyDefOperations.GetPropertyDefs();
 			NamedACLs nacls = serverVault.NamedACLOperations.GetNamedACLs();

@@ -274,7 +274,7 @@ namespace SolviVio.Configuration.JsonAdaptor
 			nSct.AppendFromExportedSearchString(modified);
 			// Index 1 is used because the API collection is 1-based, and the new collection holds
 			// just the one parsed condition.
-			return ((SearchCondition)nSct[1]).TypedValue;
+			return nSct[1].TypedValue;
 		}
 	}
 }

@@ -35,7 +35,7 @@ namespace SolviVio.Placeholders.Commands
             // first version, keeping type and ID.
             foreach (ObjVerEx value in context as ObjectContext)
             {
-                versions.Add(new ObjVerEx(Vault as MFilesAPI.Vault, value.Type, value.ID, firstVersion));
+                versions.Add(new ObjVerEx(Vault, value.Type, value.ID, firstVersion));
             }
 
             // Ensure all are loaded
