@@ -29,8 +29,7 @@ namespace SolviVio.Placeholders
         /// <returns></returns>
         public TPlaceholderEnvironment GetEnvironment()
         {
-            var env = new TPlaceholderEnvironment();
-            return env;
+            return new TPlaceholderEnvironment();
         }
 
         /// <summary>

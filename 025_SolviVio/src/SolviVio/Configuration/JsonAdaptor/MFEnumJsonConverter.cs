@@ -91,8 +91,7 @@ namespace SolviVio.Configuration.JsonAdaptor
 					string shortName = reader.Value.ToString();
 					// The short-name match is exact and case-sensitive; an unknown name throws,
 					// and the catch below rewraps it with the value and the type name.
-					Enum value = valuesByTypeAndName[enumType][shortName];
-					return value;
+					return valuesByTypeAndName[enumType][shortName];
 				}
 				else if(reader.TokenType == JsonToken.Integer)
 				{

@@ -75,8 +75,7 @@ namespace SolviVio.Placeholders.Commands
 			// One template instance is built here and handed to the cloning provider, which relies
 			// on Clone to make a handler per use.
 			var instance = new RelationshipPlaceholder(mode, filterType );
-			var provider = new CloningCommandHandlerProvider( command, displayName, instance );
-			return provider;
+			return new CloningCommandHandlerProvider( command, displayName, instance );
 		}
 
 		/// <summary>

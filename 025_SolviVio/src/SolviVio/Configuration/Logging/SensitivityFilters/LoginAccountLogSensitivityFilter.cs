@@ -24,8 +24,7 @@ namespace SolviVio.Configuration.Logging.SensitivityFilters
             // redacted.
             var prefixFormat = (format != null && format.Contains('l')) ? "Login:" : "";
             var loginFormat = CanLog(level, flags, SensitivityFlag.AccountName) ? account.AccountName : RedactedValue;
-            var formattedString = prefixFormat + loginFormat;
-            return formattedString;
+            return prefixFormat + loginFormat;
         }
     }
 }

@@ -161,11 +161,9 @@ namespace SolviVio.Configuration.Domain.Client
 
             var json = JsonConvert.SerializeObject(stringParams);
 
-            var result = this.Vault
+            return this.Vault
                 .ExtensionMethodOperations
                 .ExecuteVaultExtensionMethod(call.Method, json);
-
-            return result;
         }
 
         /// <summary>
@@ -212,7 +210,7 @@ namespace SolviVio.Configuration.Domain.Client
         {
             var mergedInput = this.MergeExtensionMethodArgs(call, args);
 
-            var result = this.Vault
+            return this.Vault
                         .ExtensionMethodOperations
                         .ExecuteVaultExtensionMethodEx(
                             call.ApplicationGuid,
@@ -220,8 +218,6 @@ namespace SolviVio.Configuration.Domain.Client
                             call.Instance,
                             call.Method,
                             JsonConvert.SerializeObject(mergedInput));
-
-            return result;
         }
 
         /// <summary>
@@ -257,7 +253,7 @@ namespace SolviVio.Configuration.Domain.Client
             var input = JObject.FromObject(source.Write.Input);
             input["text"] = value;
 
-            var result = (string)this.Vault
+            return (string)this.Vault
                 .ExtensionMethodOperations
                 .ExecuteVaultExtensionMethodEx(
                             source.Write.ApplicationGuid,
@@ -265,8 +261,6 @@ namespace SolviVio.Configuration.Domain.Client
                             source.Write.Instance,
                             source.Write.Method,
                             input.ToString());
-
-            return result;
         }
 
         /// <summary>
@@ -322,9 +316,7 @@ namespace SolviVio.Configuration.Domain.Client
             if (string.IsNullOrWhiteSpace(responseJson) || !responseJson.StartsWith("{"))
                 return new ConfigurationDomainCommandResponse();
 
-            var response = JsonConvert.DeserializeObject<ConfigurationDomainCommandResponse>(responseJson, this.SerializerSettings);
-
-            return response;
+            return JsonConvert.DeserializeObject<ConfigurationDomainCommandResponse>(responseJson, this.SerializerSettings);
         }
 
         /// <summary>
