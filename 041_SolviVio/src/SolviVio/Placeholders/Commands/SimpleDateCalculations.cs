@@ -41,7 +41,7 @@ namespace SolviVio.Placeholders.Commands
 			// Ignore "time" - only return an integer.
 			foreach ( TypedValue typedValue in context as TypedValueContext )
 			{
-				// #5523: MFDatatypeTimeStamp.
+				// Timestamp values are read as well as dates.
 				DateTime dateTime;
 				// Timestamps are converted to local time so they compare against the local
 				// DateTime.Today.
@@ -104,7 +104,7 @@ namespace SolviVio.Placeholders.Commands
 			// Ignore "time" - only return an integer.
 			foreach ( TypedValue typedValue in context as TypedValueContext )
 			{
-				// #5523: MFDatatypeTimeStamp.
+				// Timestamp values are read as well as dates.
 				DateTime dateTime;
 				if ( typedValue.DataType == MFDataType.MFDatatypeTimestamp )
 					dateTime = typedValue.GetValueAsTimestamp().ToDateTime( DateTimeKind.Local );
