@@ -189,12 +189,10 @@ namespace SolviVio.Placeholders
             // Differentiate between real object types and object types representing value lists
             if (propDef.DataType == MFDataType.MFDatatypeLookup || propDef.DataType == MFDataType.MFDatatypeMultiSelectLookup)
             {
-                // 6 = Asset types
-                if (propDef.ValueList == 6)
+                if (propDef.ValueList == (int)MFBuiltInValueList.MFBuiltInValueListUsers)
                     return ExpansionContextType.ValueListItem;
 
-                // 16 = Language settings(?)
-                if (propDef.ValueList == 16)
+                if (propDef.ValueList == (int)MFBuiltInValueList.MFBuiltInValueListUserGroups)
                     return ExpansionContextType.ValueListItem;
 
                 // Asks the vault, so this can throw if the value list does not exist.

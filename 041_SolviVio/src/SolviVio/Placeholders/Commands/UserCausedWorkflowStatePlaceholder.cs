@@ -17,9 +17,9 @@ namespace SolviVio.Placeholders.Commands
         public MFIdentifier State { get; private set; }
 
         /// <summary>
-        /// Value list 6 is exposed as the object type for this command.
+        /// The users value list is exposed as the object type for this command.
         /// </summary>
-        public ObjType ObjType => Vault.ValueListOperations.GetValueList(6);
+        public ObjType ObjType => Vault.ValueListOperations.GetValueList((int)MFBuiltInValueList.MFBuiltInValueListUsers);
 
         public override ExpansionContextType ContextType => ExpansionContextType.UserReference;
 

@@ -94,9 +94,9 @@ namespace SolviVio.Configuration.Logging.SensitivityFilters
 
 			var displayText = "";
 			var flagsToCheck = new List<SensitivityFlag>() { SensitivityFlag.Title };
-			// Type 6 adds UserName, and the default All behaviour then requires both Title and
+			// A user adds UserName, and the default All behaviour then requires both Title and
 			// UserName under Custom.
-			if (lookup.ObjectType == 6)
+			if (lookup.ObjectType == (int)MFBuiltInValueList.MFBuiltInValueListUsers)
 			{
 				flagsToCheck.Add(SensitivityFlag.UserName);
 			}
