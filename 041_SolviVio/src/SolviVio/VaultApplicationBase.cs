@@ -2016,15 +2016,15 @@ namespace SolviVio
 					foreach (MFConfigurationAttribute attr in info.GetCustomAttributes(typeof(MFConfigurationAttribute)))
 					{
 						// Get members
-						Type tempInterface = attr.GetType();
+						Type attributeType = attr.GetType();
 						// Load is called generically with the field's declared type. Its result
 						// replaces the field value, and static fields are read with a null
 						// instance.
-						MethodInfo method = tempInterface.GetMethod("Load").MakeGenericMethod(info.FieldType);
-						object tempValue = info.GetValue(info.IsStatic ? null : hostObject);
+						MethodInfo method = attributeType.GetMethod("Load").MakeGenericMethod(info.FieldType);
+						object currentValue = info.GetValue(info.IsStatic ? null : hostObject);
 
 						// Load configuration
-						object res = method.Invoke(attr, new object[] { (object)vault, tempValue, this.ConfigurationStorage });
+						object res = method.Invoke(attr, new object[] { (object)vault, currentValue, this.ConfigurationStorage });
 
 						// Set the result
 						info.SetValue(hostObject, res);
@@ -2045,14 +2045,14 @@ namespace SolviVio
 					foreach (MFConfigurationAttribute attr in info.GetCustomAttributes(typeof(MFConfigurationAttribute)))
 					{
 						// Get members
-						Type tempInterface = attr.GetType();
-						MethodInfo method = tempInterface.GetMethod("Load").MakeGenericMethod(info.PropertyType);
+						Type attributeType = attr.GetType();
+						MethodInfo method = attributeType.GetMethod("Load").MakeGenericMethod(info.PropertyType);
 						// Static properties are read with a null instance; the getter decides
 						// whether the property is static.
-						object tempValue = info.GetValue(info.GetGetMethod(true).IsStatic ? null : hostObject);
+						object currentValue = info.GetValue(info.GetGetMethod(true).IsStatic ? null : hostObject);
 
 						// Load configuration
-						object res = method.Invoke(attr, new object[] { (object)vault, tempValue, this.ConfigurationStorage });
+						object res = method.Invoke(attr, new object[] { (object)vault, currentValue, this.ConfigurationStorage });
 
 						// Set the result
 						info.SetValue(hostObject, res);

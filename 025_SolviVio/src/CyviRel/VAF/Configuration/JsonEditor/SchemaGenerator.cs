@@ -816,14 +816,14 @@ namespace SolviVio.Configuration.JsonEditor
 			else
 			{
 				// Check for interface resolution.
-				var gInterface = type
+				var elementType = type
 					.GetInterfaces()
 					.Where(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IEnumerable<>))
 					.Select(t => t.GenericTypeArguments[0])
 					.FirstOrDefault();
-				if (gInterface != null)
+				if (elementType != null)
 				{
-					childType = gInterface;
+					childType = elementType;
 					return true;
 				}
 			}
