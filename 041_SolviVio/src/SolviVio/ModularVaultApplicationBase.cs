@@ -322,19 +322,19 @@ namespace SolviVio
 			}
 
 			// Prepare our validation result.
-			ValidationResultForValidation result2 = new ValidationResultForValidation();
+			ValidationResultForValidation moduleValidationResult = new ValidationResultForValidation();
 			// The finally block runs even if ValidateModules throws. Any errors found then raise a
 			// ModuleValidationException, which replaces the original exception.
 			try
 			{
 				// Validate the modules.
 				((IModuleConfigurationValidation)this.MetadataStructureValidator)
-					.ValidateModules(vault, new List<IModule>(this.modules), result2);
+					.ValidateModules(vault, new List<IModule>(this.modules), moduleValidationResult);
 			}
 			finally
 			{
 				// If module validation has errors, log and throw.
-				if (result2.SearchResults.ErrorModules.Any())
+				if (moduleValidationResult.SearchResults.ErrorModules.Any())
 				{
 					// Set before throwing so the Error health status holds even though
 					// initialization aborts.
@@ -342,14 +342,14 @@ namespace SolviVio
 
 					// The names of the failing modules are listed comma-separated in the startup
 					// failure message.
-					var s = string.Join(", ", result2.SearchResults.ErrorModules);
+					var s = string.Join(", ", moduleValidationResult.SearchResults.ErrorModules);
 					// Modules were already initialized above; throwing here does not undo that.
 					throw new Common.ModuleValidationException(
 						string.Format(
 							Resources.TextResources.ModuleStartupFailed,
 							s
 							),
-						result2.SearchResults.ErrorModules);
+						moduleValidationResult.SearchResults.ErrorModules);
 				}
 			}
 		}

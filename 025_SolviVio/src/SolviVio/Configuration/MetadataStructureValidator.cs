@@ -611,7 +611,7 @@ namespace SolviVio.Configuration
 
 					if ( replacementMember != null )
 					{
-						string message2;
+						string conflictMessage;
 						// If both keys are present, the replacement's value is kept and the
 						// deprecated one is ignored, so the result is deterministic and the
 						// conflict is reported as a failure.
@@ -619,8 +619,8 @@ namespace SolviVio.Configuration
 						{
 							// Ambiguous member, report error. Replaced value takes priority here, because we can't know what the user
 							// was thinking and we must get deterministic results when values are ambiguous.
-							message2 = string.Format( TextResources.ConfigurationKeyDeprecatedWithReplacementUnambiguousValue, childMember.Name, replacementMember.Name );
-							validationResult.ReportCustomFailure( configuration, TextResources.CustomFailureTypeKey, childMember.Name, message2 );
+							conflictMessage = string.Format( TextResources.ConfigurationKeyDeprecatedWithReplacementUnambiguousValue, childMember.Name, replacementMember.Name );
+							validationResult.ReportCustomFailure( configuration, TextResources.CustomFailureTypeKey, childMember.Name, conflictMessage );
 							failed = true;
 						}
 						else
@@ -1794,8 +1794,8 @@ namespace SolviVio.Configuration
 					return !attribute.Required;
 				}
 
-				var objType2 = vault.ObjectTypeOperations.GetObjectType( objType );
-				if ( false == objType2.RealObjectType )
+				var objTypeInfo = vault.ObjectTypeOperations.GetObjectType( objType );
+				if ( false == objTypeInfo.RealObjectType )
 				{
 					validationResult.ObjTypeMissing( configuration, objType, attribute.Required, attribute.Validate );
 

@@ -256,14 +256,14 @@ namespace SolviVio.Configuration.ResourceEditor
             context.Vault.NamedValueStorageOperations.SetNamedValues(this.NvsType, this.NvsNamespace, quickList);
 
             // Update the resource's own storage
-            var resourceData2 = new NamedValues();
-            resourceData2[MetaKey] = metaAsString;
+            var storedValues = new NamedValues();
+            storedValues[MetaKey] = metaAsString;
             // Empty content leaves any previously stored content in place, so metadata-only saves
             // do not erase it.
             if (!string.IsNullOrEmpty(resourceData.Content))
-                resourceData2[ContentKey] = resourceData.Content;
+                storedValues[ContentKey] = resourceData.Content;
 
-            context.Vault.NamedValueStorageOperations.SetNamedValues(this.NvsType, GetResourceNs(metadata.Id), resourceData2);
+            context.Vault.NamedValueStorageOperations.SetNamedValues(this.NvsType, GetResourceNs(metadata.Id), storedValues);
 
             return metadata;
         }

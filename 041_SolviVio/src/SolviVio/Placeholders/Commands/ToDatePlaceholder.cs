@@ -25,9 +25,9 @@ namespace SolviVio.Placeholders.Commands
                 // The timestamp is read as local time before it is stored as a date, so the date
                 // part follows the server's local clock.
                 var asDateTime = tv.GetValueAsTimestamp().ToDateTime(DateTimeKind.Local);
-                var tv2 = new TypedValue();
-                tv2.SetValue(MFDataType.MFDatatypeDate, asDateTime);
-                newContext.Add(tv2);
+                var dateValue = new TypedValue();
+                dateValue.SetValue(MFDataType.MFDatatypeDate, asDateTime);
+                newContext.Add(dateValue);
             }
             return new ExpandedLevel(Level, context, newContext);
         }

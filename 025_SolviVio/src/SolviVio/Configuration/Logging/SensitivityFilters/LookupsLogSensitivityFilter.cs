@@ -34,10 +34,10 @@ namespace SolviVio.Configuration.Logging.SensitivityFilters
 			var lookupFilter = GetLookupFilter();
 			// The "l" is stripped so only the collection gets a prefix, not every item; other
 			// format letters still pass down.
-			var format2 = format?.Replace("l", "");
+			var itemFormat = format?.Replace("l", "");
 			// The projection is lazy; each lookup is formatted only when string.Join enumerates
 			// it.
-			var refs = input.Cast<ILookup>().Select(l => lookupFilter.FilterValueForLogging(l, level, flags, format2, formatProvider));
+			var refs = input.Cast<ILookup>().Select(l => lookupFilter.FilterValueForLogging(l, level, flags, itemFormat, formatProvider));
 
 			return typePrefix + string.Join(", ", refs);
 		}
