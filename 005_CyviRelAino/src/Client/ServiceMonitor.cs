@@ -47,7 +47,7 @@ namespace CyviRel.Aino.Client
         {
             if (this.started || this.disposed)
                 return;
-            this.logger?.Info((FormattableString)$"Starting service monitor.");
+            this.logger?.Info($"Starting service monitor.");
             this.started = true;
             // The linked source lets Dispose stop the loops without cancelling the caller's token,
             // while the caller's token still stops them too.
@@ -67,16 +67,16 @@ namespace CyviRel.Aino.Client
                     // "OK" is logged as an error.
                     NetworkTestResults networkTestResults = await this.llmService.NetworkCheckAsync(cancellationToken);
                     if (networkTestResults != null && networkTestResults.RequestStatus != "OK")
-                        this.logger?.Error((FormattableString)$"{(object)networkTestResults.RequestStatus}");
+                        this.logger?.Error($"{networkTestResults.RequestStatus}");
                 }
                 else
-                    this.logger?.Info((FormattableString)$"Network check could not be completed as Aino is not yet configured.");
+                    this.logger?.Info($"Network check could not be completed as Aino is not yet configured.");
             }
             catch (Exception ex)
             {
                 // This uses logger directly rather than logger?, so a null logger would throw from
                 // inside the catch.
-                this.logger.Error(ex, (FormattableString)$"Network check request threw an exception: {ex.Message}");
+                this.logger.Error(ex, $"Network check request threw an exception: {ex.Message}");
             }
         }
 
@@ -85,13 +85,13 @@ namespace CyviRel.Aino.Client
             // The first round waits only 5 seconds, so status appears soon after start. Later
             // rounds use healthCheckIntervalMs, which is 600000 ms (10 minutes).
             var interval = 5000;
-            await Task.WhenAll((IEnumerable<Task>)this.GetHealthCheckTasks(interval, cancellationToken));
+            await Task.WhenAll(this.GetHealthCheckTasks(interval, cancellationToken));
 
             // The loop ends for good once ApiKey is null and never restarts. The first round above
             // always runs whatever the key.
             while (!cancellationToken.IsCancellationRequested && configuration.ApiKey != null)
             {
-                await Task.WhenAll((IEnumerable<Task>)this.GetHealthCheckTasks(this.healthCheckIntervalMs, cancellationToken));
+                await Task.WhenAll(this.GetHealthCheckTasks(this.healthCheckIntervalMs, cancellationToken));
             }
 
         }
@@ -127,29 +127,29 @@ namespace CyviRel.Aino.Client
                     Tuple<bool, string> healthCheckResponse = await this.llmService.HealthCheckAsync(cancellationToken);
                     if (!healthCheckResponse.Item1)
                     {
-                        this.logger?.Warn((FormattableString)$"We couldn't connect to Aino Cloud Service. ", (FormattableString)$"Please review your configuration. {healthCheckResponse.Item2}");
+                        this.logger?.Warn($"We couldn't connect to Aino Cloud Service. ", $"Please review your configuration. {healthCheckResponse.Item2}");
                         this.dashboardData.ConnectionStatus = ServerConnectionStatus.Offline;
                         return false;
                     }
 
-                    this.logger?.Trace((FormattableString)$"Service is healthy.");
+                    this.logger?.Trace($"Service is healthy.");
 
                     // An OnlineNotAuthenticated status set by the other checks is kept, so a
                     // healthy ping does not hide an authentication failure.
                     if (this.dashboardData.ConnectionStatus != ServerConnectionStatus.Online && this.dashboardData.ConnectionStatus != ServerConnectionStatus.OnlineNotAuthenticated)
                     {
-                        this.logger?.Info((FormattableString)$"Connection established to Aino Cloud Service successfully.");
+                        this.logger?.Info($"Connection established to Aino Cloud Service successfully.");
                         this.dashboardData.ConnectionStatus = ServerConnectionStatus.Online;
                     }
                     return true;
                 }
 
-                this.logger?.Info((FormattableString)$"Health check could not be completed as Aino is not yet configured.");
+                this.logger?.Info($"Health check could not be completed as Aino is not yet configured.");
                 return false;
             }
             catch (Exception ex)
             {
-                this.logger.Error(ex, (FormattableString)$"Health-check request threw an exception: {ex.Message}");
+                this.logger.Error(ex, $"Health-check request threw an exception: {ex.Message}");
                 this.dashboardData.ConnectionStatus = ServerConnectionStatus.Offline;
                 return false;
             }
@@ -160,21 +160,21 @@ namespace CyviRel.Aino.Client
         {
             try
             {
-                this.logger?.Trace((FormattableString)$"embedding status-check.");
+                this.logger?.Trace($"embedding status-check.");
                 // The check is skipped unless the status is Online, so once it is
                 // OnlineNotAuthenticated, HealthCheckAsync keeps it and this check no longer runs.
                 // Other status paths can still set it back to Online.
                 if (this.llmService != null && this.dashboardData.ConnectionStatus == ServerConnectionStatus.Online)
                 {
                     this.dashboardData.EmbeddingStatus = await this.llmService.GetEmbeddingInfoAsync(cancellationToken);
-                    this.logger?.Trace((FormattableString)$"There are {this.dashboardData.EmbeddingStatus} ", (FormattableString)$"chunks awaiting for embedding.");
+                    this.logger?.Trace($"There are {this.dashboardData.EmbeddingStatus} ", $"chunks awaiting for embedding.");
                 }
                 else
-                    this.logger?.Info((FormattableString)$"Embedding status check could not be completed as Aino is not yet configured.");
+                    this.logger?.Info($"Embedding status check could not be completed as Aino is not yet configured.");
             }
             catch (Exception ex)
             {
-                this.logger.Error(ex, (FormattableString)$"Embedding status-check request threw an exception: {ex.Message}");
+                this.logger.Error(ex, $"Embedding status-check request threw an exception: {ex.Message}");
                 // Only a 401 changes the status. Other failures leave the status as it was.
                 if (ex is HttpClientException exception && exception.StatusCode == HttpStatusCode.Unauthorized)
                     this.dashboardData.ConnectionStatus = ServerConnectionStatus.OnlineNotAuthenticated;
@@ -199,7 +199,7 @@ namespace CyviRel.Aino.Client
                         this.dashboardData.ConnectionStatus = ServerConnectionStatus.Online;
                     }
                     else
-                        this.logger?.Info((FormattableString)$"Vault info update could not be completed as Aino is not yet configured.");
+                        this.logger?.Info($"Vault info update could not be completed as Aino is not yet configured.");
                 }
                 catch (Exception ex) 
                 {
@@ -214,7 +214,7 @@ namespace CyviRel.Aino.Client
         {
             if (this.disposed)
                 return;
-            this.logger?.Info((FormattableString)$"Stopping service monitor.");
+            this.logger?.Info($"Stopping service monitor.");
             if (disposing)
             {
                 // Cancelling stops the loops. backgroundTask is not awaited, so checks already
@@ -228,7 +228,7 @@ namespace CyviRel.Aino.Client
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
     }

@@ -64,7 +64,7 @@ namespace CyviRel.Aino.Dashboard
 
         public void LogEvent(AinoRequestType requestType, DateTime timestamp)
         {
-            logger.Info((FormattableString)
+            logger.Info(
                 $"Adding Aino event to the events.");
             // New events go in at index 0, so both lists are ordered newest first. Later code
             // relies on First() being the latest event.
@@ -80,12 +80,12 @@ namespace CyviRel.Aino.Dashboard
 
         public void Refresh()
         {
-            logger.Info((FormattableString)
+            logger.Info(
                 $"Checking if read refresh interval has passed.");
             // Reads are throttled. A call within 5 minutes of the last sync is a no-op.
             if (DateTime.UtcNow - LastSyncedDate > readFromNvsTimerInterval)
             {
-                logger.Info((FormattableString)
+                logger.Info(
                     $"Refreshing the dashboard data from NVS.");
                 RefreshEventsForDisplay();
             }
@@ -97,23 +97,23 @@ namespace CyviRel.Aino.Dashboard
             // An empty store gives the ID string.Empty. The null check below is what makes the
             // first refresh always merge.
             var latestEventId = nvsEvents.Any() ? nvsEvents.First().Id : string.Empty;
-            logger.Trace((FormattableString) $"Last event from the NVS has Id: {latestEventId}");
+            logger.Trace($"Last event from the NVS has Id: {latestEventId}");
             // If the newest stored event is unchanged, the display list is kept as it is. It
             // already holds the local events inserted by LogEvent.
             if (LastReadEventId != null && latestEventId == LastReadEventId)
             {
-                logger.Info((FormattableString)
+                logger.Info(
                     $"No new events found in NVS.");
                 LastSyncedDate = DateTime.UtcNow;
                 return;
             }
             EventsToDisplay = nvsEvents;
-            logger.Info((FormattableString)
+            logger.Info(
                 $"Combining local events with NVS events for display.");
             // Local events not yet written are placed in front of the stored ones so that the
             // display shows them before the flush.
             EventsToDisplay = MergeAndTruncateOldEvents(EventsToWriteToNvs, EventsToDisplay);
-            logger.Info((FormattableString)
+            logger.Info(
                 $"Updating last synced timestamp and Event Id.");
             LastSyncedDate = DateTime.UtcNow;
             LastReadEventId = latestEventId;
@@ -135,7 +135,7 @@ namespace CyviRel.Aino.Dashboard
 
         public void WriteEventsToNvs()
         {
-            logger.Info((FormattableString)
+            logger.Info(
                 $"Checking if there is any events to write to NVS.");
             if (EventsToWriteToNvs.Any())
             {
@@ -151,9 +151,7 @@ namespace CyviRel.Aino.Dashboard
                                   (exception, timeSpan, retryCount, context) =>
                                   {
                                       logger.Warn(exception,
-                                          (FormattableString)
                                           $"Error: {exception.Message} while writing ",
-                                          (FormattableString)
                                           $"{nameof(NvsEvents)} to the NVS, attempt {retryCount}.");
                                   }
                                  )
@@ -180,12 +178,12 @@ namespace CyviRel.Aino.Dashboard
                         }
                         newList = MergeAndTruncateOldEvents(pending, oldList);
                         sharedSettingsNvsCopy[nameof(NvsEvents)] = JsonConvert.SerializeObject(newList);
-                        logger.Info((FormattableString)
+                        logger.Info(
                                     $"Writing Aino events to NVS.");
                         Vault.NamedValueStorageOperations.SetNamedValuesIfUnmodified(
                             MFNamedValueType.MFSharedSettingsNamedValues, $"{Namespace}.SharedSettings",
                             sharedSettingsNvsCopy, sharedSettingsNvsRevision);
-                        logger.Info((FormattableString)
+                        logger.Info(
                                     $"Writing Aino events to NVS done.");
                         // Clearing only after the write succeeds keeps events that failed to save
                         // for the next timer tick.
@@ -199,7 +197,7 @@ namespace CyviRel.Aino.Dashboard
                             }
                             EventsToDisplay = MergeAndTruncateOldEvents(EventsToWriteToNvs, newList);
                         }
-                        logger.Info((FormattableString)
+                        logger.Info(
                                     $"Updating last synced timestamp and Event Id.");
                         LastSyncedDate = DateTime.UtcNow;
                         // newList cannot be empty here because EventsToWriteToNvs was non-empty,
@@ -209,9 +207,8 @@ namespace CyviRel.Aino.Dashboard
 
                 if (result.FinalException != null)
                 {
-                    logger.Error((FormattableString)
+                    logger.Error(
                         $"Saving the current events in NVS has failed {retryLimit} times. ",
-                        (FormattableString)
                         $"Trying after {writeToNvsTimerInterval.TotalMinutes} minutes.");
                 }
             }
@@ -223,7 +220,7 @@ namespace CyviRel.Aino.Dashboard
         /// </summary>
         private IList<AinoEvent> MergeAndTruncateOldEvents(IList<AinoEvent> list1, IList<AinoEvent> list2)
         {
-            logger.Info((FormattableString)
+            logger.Info(
                 $"Started merging and truncating events lists.");
             var mergedList = list1.Concat(list2).ToList();
             // Example: with a window of 7 days, anything stamped more than 8 days before UtcNow is
@@ -232,7 +229,7 @@ namespace CyviRel.Aino.Dashboard
                 mergedList.RemoveAll(ainoEvent => ainoEvent.TimeStamp <
                                            DateTime.UtcNow.AddDays(
                                                -1 * (RequestPerDayQueueLength + 1)));
-            logger.Info((FormattableString)
+            logger.Info(
                 $"{numberOfDeletedEntries} events deleted from the events list after merge.");
             return mergedList;
         }
@@ -257,7 +254,7 @@ namespace CyviRel.Aino.Dashboard
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
     }
