@@ -945,7 +945,7 @@ namespace CyviRel.Aino.Chat
 
             // The three groups are OR-ed together and empty groups are skipped. If every group is
             // empty, the result is an empty string.
-            var filters = string.Join(
+            return string.Join(
                     $" {OrOperator} ",
             new[]
             {
@@ -954,8 +954,6 @@ namespace CyviRel.Aino.Chat
                 unmanagedFilter
             }
             .Where(x => !string.IsNullOrEmpty(x)));
-
-            return filters;
         }
 
         // Used to ease the process of modifying objects after they arrive from the endpoint.

@@ -580,11 +580,9 @@ namespace CyviRel.Aino.Helpers
                 throw new ArgumentException($"Field metadata/vl not available on the index.");
             }
 
-            var valueSearchFilter = string.Join(
+            return string.Join(
                 $" {ODataFiltersUtils.OrOperator} ",
                 new string[] { $@"metadata/vl/{ODataFiltersUtils.AnyOperator}(p: {ODataFiltersUtils.SearchInOperator}(p, {string.Join(",", new string[] { $@"'vl{valueListId}-{valueListItemStringId}'" })}, ','))" });
-
-            return valueSearchFilter;
         }
 
         /// <summary>

@@ -160,7 +160,7 @@ namespace CyviRel.Aino.Model.VaultExtensions
         {
             var objVer = objectVersion.ObjVer;
 
-            var objectData = new ObjectData
+            return new ObjectData
             {
                 Type = objVer.Type,
                 Id = objVer.ObjID.ID,
@@ -168,8 +168,6 @@ namespace CyviRel.Aino.Model.VaultExtensions
                 ExternalRepositoryName = objVer.ExternalRepositoryName,
                 ExternalRepositoryObjectId = objVer.ExternalRepositoryObjectID,
             };
-
-            return objectData;
         }
     }
 
