@@ -90,7 +90,7 @@ namespace CyviRel.Aino.Model.Grpc
                                     // Fractional ticks: ticks minus whole seconds in ticks, times
                                     // 100 gives nanos, e.g. 0.25 s = 2,500,000 ticks gives
                                     // 250,000,000 nanos.
-                                    var s = Math.Floor(interval.TotalSeconds) * 10000000;
+                                    var s = Math.Floor(interval.TotalSeconds) * TimeSpan.TicksPerSecond;
                                     nanos = (Int64)((interval.Ticks - s) * 100);
                                 }
                                 else
