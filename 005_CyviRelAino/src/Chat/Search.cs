@@ -385,7 +385,7 @@ namespace CyviRel.Aino.Chat
                     // The conditions are recorded in the accumulator whether or not translation
                     // succeeds, so a later fallback search can combine this view with its grouping
                     // levels.
-                    var conditionsAsString = CyviRel.Aino.Helpers.SearchConditionsUtils.TryGetAzureAiFilterString(searchConditions, fieldList, vault, out string filter);
+                    var translated = CyviRel.Aino.Helpers.SearchConditionsUtils.TryGetAzureAiFilterString(searchConditions, fieldList, vault, out string filter);
 
                     foreach (var searchCondition in searchConditions.Cast<SearchCondition>().ToList())
                     {
@@ -393,7 +393,7 @@ namespace CyviRel.Aino.Chat
                         accumulator.CombinedConditions.Add(-1, searchCondition);
                     }
 
-                    if (conditionsAsString)
+                    if (translated)
                     {
                         return filter;
                     }
@@ -917,17 +917,17 @@ namespace CyviRel.Aino.Chat
                         + $"{SearchInOperator}({nameof(Fields.object_id)}, {SearchFilter.Create($"{string.Join(",", grouping.Select(x => x.Id.ToString("0")))}")}, ','))"));
 
             var pathAndPrefix = "metadata/vl"; // Always use this for traditional folders. 
-            var view_idAndFragments = new Dictionary<int, List<string>>();
+            var fragmentsByObjectType = new Dictionary<int, List<string>>();
 
             foreach (var pathFilterObject in pathFilterObjectDatas)
             {
-                if (view_idAndFragments.ContainsKey(pathFilterObject.Type))
+                if (fragmentsByObjectType.ContainsKey(pathFilterObject.Type))
                 {
-                    view_idAndFragments[pathFilterObject.Type].Add($"vl{pathFilterObject.Type}-{pathFilterObject.Id}");
+                    fragmentsByObjectType[pathFilterObject.Type].Add($"vl{pathFilterObject.Type}-{pathFilterObject.Id}");
                 }
                 else
                 {
-                    view_idAndFragments.Add(pathFilterObject.Type, new List<string>()
+                    fragmentsByObjectType.Add(pathFilterObject.Type, new List<string>()
                     {
                         $"vl{pathFilterObject.Type}-{pathFilterObject.Id}"
                     });
@@ -938,7 +938,7 @@ namespace CyviRel.Aino.Chat
             // otherwise those objects are left out of the filter.
             var unmanagedFilter = string.Join(
                 $" {OrOperator} ",
-                view_idAndFragments
+                fragmentsByObjectType
                 .Where(x => fieldList.Contains(pathAndPrefix??""))
                 .Select(x => $"({pathAndPrefix}/{CyviRel.Aino.Helpers.ODataFiltersUtils.AnyOperator}(p: {CyviRel.Aino.Helpers.ODataFiltersUtils.SearchInOperator}(p, '{string.Join(",", x.Value)}', ',')))")
             );

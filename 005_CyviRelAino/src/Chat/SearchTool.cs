@@ -353,7 +353,7 @@ namespace CyviRel.Aino.Chat
                     cancellationToken);
 
                 logger.Debug($"Retrieving text of objects returned from the search using M-Files API.");
-                Stopwatch sw3 = Stopwatch.StartNew();
+                Stopwatch swTextRetrieval = Stopwatch.StartNew();
 
                 // A null SearchResults yields null here because of the ?. operator, and that null
                 // is passed on as the result list.
@@ -390,7 +390,7 @@ namespace CyviRel.Aino.Chat
                 {
                     ResultType = SearchToolResponse.SearchResultType.FullText,
                     SearchResults = results,
-                    SearchTime = response.SearchTime + sw3.ElapsedMilliseconds
+                    SearchTime = response.SearchTime + swTextRetrieval.ElapsedMilliseconds
                 };
                 sw.Stop();
                 logger.Info($"SummarizationQueryAsync Runtime (ms): {sw.ElapsedMilliseconds}");

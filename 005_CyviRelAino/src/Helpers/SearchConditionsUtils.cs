@@ -20,7 +20,7 @@ namespace CyviRel.Aino.Helpers
         /// Operators accepted for non-lookup property conditions. Lookups are limited further, to
         /// Equal and NotEqual, in CheckSupported.
         /// </summary>
-        private static readonly IEnumerable<MFilesAPI.MFConditionType> supportededOperators = new HashSet<MFConditionType>
+        private static readonly IEnumerable<MFilesAPI.MFConditionType> supportedOperators = new HashSet<MFConditionType>
         {
             MFConditionType.MFConditionTypeEqual,
             MFConditionType.MFConditionTypeNotEqual,
@@ -129,7 +129,7 @@ namespace CyviRel.Aino.Helpers
                         return false;
                     }
                     else if (supportedMFDatatypes.Contains(condition.TypedValue.DataType) &&
-                        supportededOperators.Contains(condition.ConditionType))                  
+                        supportedOperators.Contains(condition.ConditionType))                  
                     {
                         continue;
                     }
@@ -337,12 +337,12 @@ namespace CyviRel.Aino.Helpers
             // quoting of SearchFilter.Create, because the index takes date literals unquoted.
             if (condition.TypedValue.DataType == MFDataType.MFDatatypeTimestamp)
             {
-                var nowDateTime = DateTime.Parse(condition.TypedValue.GetValueAsUnlocalizedText());
+                var timestamp = DateTime.Parse(condition.TypedValue.GetValueAsUnlocalizedText());
 
                 // Convert to Zulu time.
-                nowDateTime = nowDateTime.ToUniversalTime();
+                timestamp = timestamp.ToUniversalTime();
 
-                propertyValue = nowDateTime.ToString("o");
+                propertyValue = timestamp.ToString("o");
             }
 
             string oDataOperator = "";

@@ -40,8 +40,8 @@ namespace CyviRel.Aino.Model.Grpc
             }
             // Properties with no matching field are removed before parsing, so unknown keys are
             // dropped instead of failing the parser.
-            var obj = ConvertTimestamps(token, descriptors, Direction.Read).ToString();
-            return parser.ParseJson(obj);
+            var json = ConvertTimestamps(token, descriptors, Direction.Read).ToString();
+            return parser.ParseJson(json);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
@@ -90,8 +90,8 @@ namespace CyviRel.Aino.Model.Grpc
                                     // Fractional ticks: ticks minus whole seconds in ticks, times
                                     // 100 gives nanos, e.g. 0.25 s = 2,500,000 ticks gives
                                     // 250,000,000 nanos.
-                                    var s = Math.Floor(interval.TotalSeconds) * TimeSpan.TicksPerSecond;
-                                    nanos = (Int64)((interval.Ticks - s) * 100);
+                                    var wholeSecondTicks = Math.Floor(interval.TotalSeconds) * TimeSpan.TicksPerSecond;
+                                    nanos = (Int64)((interval.Ticks - wholeSecondTicks) * 100);
                                 }
                                 else
                                 {
