@@ -170,7 +170,7 @@ namespace CyviRel.ServerBackends.Llm.Client
 			where T : OpenAiResponse, new()
 		{
 			System.Net.HttpStatusCode c = (e is HttpClientException f)
-				? (System.Net.HttpStatusCode)(int)f.StatusCode
+				? f.StatusCode
 				: System.Net.HttpStatusCode.InternalServerError;
 			return CreateErrorResponse<T>(defaultCompletion, (int)c, e.Message, errorCode);
 		}
