@@ -43,8 +43,7 @@ namespace CyviRel.ServerBackends.ClassifierClient
             var classificationResults = ApproximatelyEquivalent(result1.Classifications, result2.Classifications);
             var modelClassifications = DictionaryApproximatelyEquivalent(result1.ModelClassifications, result2.ModelClassifications);
 
-            var isApproximatelyEquivalent = hasSameErrors && classificationResults && modelClassifications;
-            return isApproximatelyEquivalent;
+            return hasSameErrors && classificationResults && modelClassifications;
         }
 
         /// <summary>
