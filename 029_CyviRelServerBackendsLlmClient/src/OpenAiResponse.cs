@@ -169,10 +169,10 @@ namespace CyviRel.ServerBackends.Llm.Client
 		internal static T CreateErrorResponse<T>(string defaultCompletion, ErrorCode errorCode, Exception e)
 			where T : OpenAiResponse, new()
 		{
-			System.Net.HttpStatusCode c = (e is HttpClientException f)
-				? f.StatusCode
+			System.Net.HttpStatusCode statusCode = (e is HttpClientException httpException)
+				? httpException.StatusCode
 				: System.Net.HttpStatusCode.InternalServerError;
-			return CreateErrorResponse<T>(defaultCompletion, (int)c, e.Message, errorCode);
+			return CreateErrorResponse<T>(defaultCompletion, (int)statusCode, e.Message, errorCode);
 		}
 
 		/// <summary>
