@@ -77,18 +77,18 @@ namespace CyviRel.ServerBackends.MatcherClient.Utils
 
         public static MatcherMatchReply.Types.Match ToMatch(this Match match)
         {
-            var sRpcMatch = new MatcherMatchReply.Types.Match
+            var grpcMatch = new MatcherMatchReply.Types.Match
             {
                 Index = match.Index,
                 QualityOfMatch = match.QualityOfMatch,
                 Term = match.Term,
             };
-            sRpcMatch.Origins.AddRange(match.Origins.Select(m => new ServerBackends.Matcher.Grpc.TermId
+            grpcMatch.Origins.AddRange(match.Origins.Select(m => new ServerBackends.Matcher.Grpc.TermId
             {
                 ValueListId = m.ValueListId,
                 ValueListItemId = m.ValueListItemId
             }));
-            return sRpcMatch;
+            return grpcMatch;
         }
 
         public static Match ToMatch(this MatcherMatchReply.Types.Match match)
