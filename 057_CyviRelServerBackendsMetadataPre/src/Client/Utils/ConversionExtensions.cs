@@ -344,7 +344,7 @@ namespace CyviRel.ServerBackends.MetadataPredictor.Client.Utils
                 return new GetStatusReply.Types.ClassifierModelStatus();
             }
 
-            GetStatusReply.Types.ClassifierModelStatus clientModelStatus = new GetStatusReply.Types.ClassifierModelStatus
+            GetStatusReply.Types.ClassifierModelStatus grpcModelStatus = new GetStatusReply.Types.ClassifierModelStatus
             {
                 WasDeployed = modelStatus.WasDeployed,
                 FMeasure = modelStatus.FMeasure,
@@ -373,10 +373,10 @@ namespace CyviRel.ServerBackends.MetadataPredictor.Client.Utils
                     FalseNegatives = status.FalseNegatives
                 };
 
-                clientModelStatus.Classes.Add(classReply);
+                grpcModelStatus.Classes.Add(classReply);
             }
 
-            return clientModelStatus;
+            return grpcModelStatus;
         }
 
         public static ClassifierClient.ModelStatus ToClassifierModelStatus(this GetStatusReply.Types.ClassifierModelStatus modelStatus)
@@ -405,7 +405,7 @@ namespace CyviRel.ServerBackends.MetadataPredictor.Client.Utils
             // needed before the loop.
             foreach (Grpc.ClassReply status in modelStatus.Classes)
             {
-                ClassifierClient.ClassStatus classReply = new ClassifierClient.ClassStatus
+                ClassifierClient.ClassStatus classStatus = new ClassifierClient.ClassStatus
                 {
                     ClassLabel = status.Label,
                     FMeasure = status.FMeasure,
@@ -417,7 +417,7 @@ namespace CyviRel.ServerBackends.MetadataPredictor.Client.Utils
                     FalseNegatives = status.FalseNegatives
                 };
 
-                clientModelStatus.Classes.Add(classReply);
+                clientModelStatus.Classes.Add(classStatus);
             }
 
             return clientModelStatus;
