@@ -50,14 +50,14 @@ namespace CyviRel.AIVaultAppFramework
         {
             try
             {
-                NamedValues co = new NamedValuesClass
+                NamedValues namedValues = new NamedValuesClass
                 {
                     [property] = JsonConvert.SerializeObject(value)
                 };
 
                 string queueAffix = includeQueueAffix ? ".SharedSettings" : string.Empty;
 
-                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}{queueAffix}", co);
+                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}{queueAffix}", namedValues);
 
                 return true;
             }
@@ -75,14 +75,14 @@ namespace CyviRel.AIVaultAppFramework
         {
             try
             {
-                NamedValues co = new NamedValuesClass
+                NamedValues namedValues = new NamedValuesClass
                 {
                     [property] = JsonConvert.SerializeObject(value, MinimalJsonSerializerSettings)
                 };
 
                 string queueAffix = includeQueueAffix ? ".SharedSettings" : string.Empty;
 
-                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}{queueAffix}", co);
+                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSharedNamedValues, $"{queueId}{queueAffix}", namedValues);
 
                 return true;
             }

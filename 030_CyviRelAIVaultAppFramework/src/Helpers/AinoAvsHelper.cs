@@ -86,13 +86,13 @@ namespace CyviRel.AIVaultAppFramework.Helpers
             }
 
             bool extractUriIsMissing = string.IsNullOrWhiteSpace(results.ExtractUri);
-            bool metadataBulkUriUriIsMissing = string.IsNullOrWhiteSpace(results.MetadataBulkUri);
+            bool metadataBulkUriIsMissing = string.IsNullOrWhiteSpace(results.MetadataBulkUri);
             bool apiKeyIsMissing = string.IsNullOrWhiteSpace(results.ApiKey);
             // Whitespace-only values count as missing. Each flag in the message is true when that
             // part is absent.
-            if (extractUriIsMissing || apiKeyIsMissing || metadataBulkUriUriIsMissing)
+            if (extractUriIsMissing || apiKeyIsMissing || metadataBulkUriIsMissing)
             {
-                logger?.Error($"One or more required parts are missing: ExtractUri found: {extractUriIsMissing}, MetadataApiUri: {metadataBulkUriUriIsMissing}, ApiKey found: {apiKeyIsMissing}");
+                logger?.Error($"One or more required parts are missing: ExtractUri found: {extractUriIsMissing}, MetadataApiUri: {metadataBulkUriIsMissing}, ApiKey found: {apiKeyIsMissing}");
                 return false;
             }
 

@@ -29,10 +29,10 @@ namespace CyviRel.AIVaultAppFramework.Logging
         public override void Log(LogLevel logLevel, params FormattableString[] message)
         {
             var incomingMessages = string.Join(" ", message.Select(m => m.ToString()));
-            var mineMessag = string.Join(" ", Message.Select(m => m.ToString()));
+            var contextMessage = string.Join(" ", Message.Select(m => m.ToString()));
             // Output is the context message, a line break, then prefix plus the joined incoming
             // messages, e.g. "ctx" and "a","b" with prefix "P: " give "ctx\nP: a b".
-            Logger.Log(logLevel, $"{mineMessag}{Environment.NewLine}{Prefix}{incomingMessages}");
+            Logger.Log(logLevel, $"{contextMessage}{Environment.NewLine}{Prefix}{incomingMessages}");
         }
 
         public override ILoggingContext BeginLoggingContext(params FormattableString[] value)
