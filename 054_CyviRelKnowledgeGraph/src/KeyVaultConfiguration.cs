@@ -146,7 +146,7 @@ namespace CyviRel.KnowledgeGraph
                 secret = source.KeyClientSecret;
             }
 
-            var keyvaultconf = new KeyVaultConfiguration()
+            return new KeyVaultConfiguration()
             {
                 Enabled = source.Enabled,
                 KeyName = name,
@@ -154,8 +154,6 @@ namespace CyviRel.KnowledgeGraph
                 KeyClientSecret = secret,
                 KeyTenantId = source.KeyTenantId ?? ""
             };
-
-            return keyvaultconf;
         }
 
         /// <summary>

@@ -31,8 +31,7 @@ namespace CyviRel.KnowledgeGraph
                 // The resource is stored as bytes, so it has to be decoded before it can be used
                 // as JSON text.
                 var defaultConfigBytes = Properties.Resources.knowledge_graph_default_config;
-                string luisSkillConfigContent = Encoding.UTF8.GetString(defaultConfigBytes);
-                return luisSkillConfigContent;
+                return Encoding.UTF8.GetString(defaultConfigBytes);
             }
             catch (Exception ex)
             {
