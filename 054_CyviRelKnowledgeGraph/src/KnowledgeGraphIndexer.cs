@@ -157,7 +157,7 @@ namespace CyviRel.KnowledgeGraph
 
         private async Task<IIndexerService> InitializeIndexerServiceAsync()
         {
-            IIndexerService archiveConnectorService;
+            IIndexerService indexerService;
 
             var applicationFlaggedFeatures = new ApplicationFlaggedFeatures(this.application.ApplicationContext);
 
@@ -178,7 +178,7 @@ namespace CyviRel.KnowledgeGraph
             if (this.useGrpc)
             {
                 this.AddMsg($"Connecting to {this.knowledgeGraphConfiguration.Endpoint} using gRPC.");
-                archiveConnectorService = new IndexerGrpcClient(
+                indexerService = new IndexerGrpcClient(
                     this.knowledgeGraphConfiguration.Endpoint,
                     this.application.ApplicationContext.PermanentVault.GetGUID(),
                     KnowledgeGraphApplication.clientId,
@@ -196,7 +196,7 @@ namespace CyviRel.KnowledgeGraph
                 // Only the HTTP client takes HttpTimeout; the gRPC client takes Port instead.
                 var url = this.knowledgeGraphConfiguration.Endpoint + "/indexer";
                 this.AddMsg($"Connecting to {url} using HTTP.");
-                archiveConnectorService = new IndexerClient(
+                indexerService = new IndexerClient(
                     url,
                     this.application.ApplicationContext.PermanentVault.GetGUID(),
                     this.knowledgeGraphConfiguration.HttpTimeout,
@@ -209,7 +209,7 @@ namespace CyviRel.KnowledgeGraph
                         { "MF-Vault-App-Version", KnowledgeGraphApplication.VaultAppVersion },
                     });
             }
-            return archiveConnectorService;
+            return indexerService;
         }
 
         /// <summary>
@@ -310,30 +310,30 @@ namespace CyviRel.KnowledgeGraph
             // to the server so that it records the disabled state.
             if (configuration.KeyVaultConfiguration.Enabled)
             {
-                var keyVerificationRequest = await this.VerifyKeyVaultSettingsAsync(newKeyVaultConfiguration, cancellationToken);
+                var verificationResponse = await this.VerifyKeyVaultSettingsAsync(newKeyVaultConfiguration, cancellationToken);
 
                 // On a failed verification the method stops before ConfigureKeyVaultAsync, so the
                 // server is never given a key vault it could not verify.
-                if (keyVerificationRequest == null || !keyVerificationRequest.Success)
+                if (verificationResponse == null || !verificationResponse.Success)
                 {
                     this.dashboardData.AddMsg("Service can not verify the provided key vault.");
                     KnowledgeGraphState.KeyVaultStatus = Model.KeyVaultStatus.FailedVerification;
-                    if (keyVerificationRequest != null)
+                    if (verificationResponse != null)
                     {
-                        this.dashboardData.AddMsg(keyVerificationRequest.Message);
+                        this.dashboardData.AddMsg(verificationResponse.Message);
                     }
                     return;
                 }
             }
 
-            var keyVaultConfigurationRequest = await this.ConfigureKeyVaultAsync(newKeyVaultConfiguration, cancellationToken);
-            if (keyVaultConfigurationRequest == null || !keyVaultConfigurationRequest.Success)
+            var configurationResponse = await this.ConfigureKeyVaultAsync(newKeyVaultConfiguration, cancellationToken);
+            if (configurationResponse == null || !configurationResponse.Success)
             {
                 this.dashboardData.AddMsg("Service can not configure the provided key vault.");
                 KnowledgeGraphState.KeyVaultStatus = Model.KeyVaultStatus.NotConfigured;
-                if (keyVaultConfigurationRequest != null)
+                if (configurationResponse != null)
                 {
-                    this.dashboardData.AddMsg(keyVaultConfigurationRequest.Message);
+                    this.dashboardData.AddMsg(configurationResponse.Message);
                 }
             }
             else
@@ -346,7 +346,7 @@ namespace CyviRel.KnowledgeGraph
                 {
                     KnowledgeGraphState.KeyVaultStatus = Model.KeyVaultStatus.Disabled;
                 }
-                this.dashboardData.AddMsg(keyVaultConfigurationRequest.Message);
+                this.dashboardData.AddMsg(configurationResponse.Message);
             }
         }
 

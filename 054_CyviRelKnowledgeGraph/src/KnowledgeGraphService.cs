@@ -122,8 +122,8 @@ namespace CyviRel.KnowledgeGraph
 
         public override string ExecuteCustomExtensionMethod(IOperationContext operationContext, string instance, string method, Dictionary<string, object> inputs)
         {
-            var r = new ConfigurationDomainCommandResponse();
-            r.Directives.Add(new RefreshDashboard
+            var commandResponse = new ConfigurationDomainCommandResponse();
+            commandResponse.Directives.Add(new RefreshDashboard
             {
                 DomainId = GetDomainId(instance),
             });
@@ -132,7 +132,7 @@ namespace CyviRel.KnowledgeGraph
             var res =
                 ConfigurationManager.SerializeObject(
                     this,
-                    r
+                    commandResponse
                 );
 
 
@@ -345,17 +345,17 @@ namespace CyviRel.KnowledgeGraph
             if (!canIndexersBeUpdated)
                 ResetKnowledgeGraphState();
 
-            var r = new ConfigurationDomainCommandResponse();
+            var commandResponse = new ConfigurationDomainCommandResponse();
             // The editor rebuilds its commands because each command is bound to the current
             // indexer Id.
-            r.Directives.Add(new UpdateCommands
+            commandResponse.Directives.Add(new UpdateCommands
             {
                 DomainId = GetDomainId(instance),
                 Commands = GetServiceCommands(operationContext),
             });
             return ConfigurationManager.SerializeObject(
                 this,
-                r
+                commandResponse
             );
         }
 
@@ -366,15 +366,15 @@ namespace CyviRel.KnowledgeGraph
             SyncIndexersToConfigurationAsync(operationContext, instance, false).GetAwaiter().GetResult();
             ResetKnowledgeGraphState();
 
-            var r = new ConfigurationDomainCommandResponse();
-            r.Directives.Add(new UpdateCommands
+            var commandResponse = new ConfigurationDomainCommandResponse();
+            commandResponse.Directives.Add(new UpdateCommands
             {
                 DomainId = GetDomainId(instance),
                 Commands = GetServiceCommands(operationContext),
             });
             return ConfigurationManager.SerializeObject(
                 this,
-                r
+                commandResponse
             );
         }
 
@@ -393,27 +393,27 @@ namespace CyviRel.KnowledgeGraph
                 var oldConfiguration = ConfigurationManager.LoadConfiguration<KnowledgeGraphConfiguration>(operationContext, this, instance);
                 // Defaults from the registry are applied before comparing, so values supplied
                 // there count as set.
-                var abstractResult = KeyVaultConfiguration.SetDefaultsFromRegistry(ApplicationContext, newConfiguration.KeyVaultConfiguration);
+                var keyVaultSettings = KeyVaultConfiguration.SetDefaultsFromRegistry(ApplicationContext, newConfiguration.KeyVaultConfiguration);
                 // Findings are raised only when the key settings differ from the saved ones.
                 // Unchanged settings are not checked again.
-                if (!abstractResult.KeyEquals(oldConfiguration?.KeyVaultConfiguration))
+                if (!keyVaultSettings.KeyEquals(oldConfiguration?.KeyVaultConfiguration))
                 {
-                    if (string.IsNullOrWhiteSpace(abstractResult.KeyName))
+                    if (string.IsNullOrWhiteSpace(keyVaultSettings.KeyName))
                     {
                         yield return new ValidationFinding(ValidationFindingType.Error, instance, "Key Vault Name", "External Key Vault", "Key Vault Name is required when Enable External Key Vault is enabled.", null);
                     }
 
-                    if (string.IsNullOrWhiteSpace(abstractResult.KeyClientId))
+                    if (string.IsNullOrWhiteSpace(keyVaultSettings.KeyClientId))
                     {
                         yield return new ValidationFinding(ValidationFindingType.Error, instance, "Client ID", "External Key Vault", "Client ID is required when Enable External Key Vault is enabled.", null);
                     }
 
-                    if (string.IsNullOrWhiteSpace(abstractResult.KeyTenantId))
+                    if (string.IsNullOrWhiteSpace(keyVaultSettings.KeyTenantId))
                     {
                         yield return new ValidationFinding(ValidationFindingType.Error, instance, "Client Tenant ID", "External Key Vault", "Client Tenant Id is required when Enable External Key Vault is enabled.", null);
                     }
 
-                    if (string.IsNullOrWhiteSpace(abstractResult.KeyClientSecret))
+                    if (string.IsNullOrWhiteSpace(keyVaultSettings.KeyClientSecret))
                     {
                         yield return new ValidationFinding(ValidationFindingType.Error, instance, "Client Secret", "External Key Vault", "Client Secret is required when Enable External Key Vault is enabled.", null);
                     }
