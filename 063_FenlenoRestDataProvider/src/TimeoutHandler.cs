@@ -60,8 +60,7 @@ namespace Fenleno.RestDataProvider
       if (request.Properties != null && request.Properties.TryGetValue("RequestTimeout", out value)
         && value is TimeSpan)
       {
-        var timeout = (TimeSpan)value;
-        return timeout;
+        return (TimeSpan)value;
       }
       else
       {

@@ -163,8 +163,7 @@ namespace Fenleno.RestDataProvider.Credentials
 
         public NvsTokens GetTokensFromStorage(Vault vault)
         {
-            string key = NvsKey;
-            var value = NamedValueStorageOperations.GetValueFromNVS(vault, key, NvsNamespace, NvsValueType);
+            var value = NamedValueStorageOperations.GetValueFromNVS(vault, NvsKey, NvsNamespace, NvsValueType);
             // An empty value and an unreadable value both give null, which callers treat as no
             // stored tokens.
             if (!string.IsNullOrWhiteSpace(value)) return TryDeserializeNvsValue(value);
@@ -252,8 +251,7 @@ namespace Fenleno.RestDataProvider.Credentials
                     return null;
                 }
 
-                var str = value;
-                return JsonConvert.DeserializeObject<NvsTokens>(str);
+                return JsonConvert.DeserializeObject<NvsTokens>(value);
             }
             catch (Exception)
             {

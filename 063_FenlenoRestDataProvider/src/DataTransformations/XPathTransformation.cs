@@ -33,7 +33,7 @@ namespace Fenleno.RestDataProvider.DataTransformations
             var elements = xmlDoc.DocumentElement?.SelectNodes(XPathExpression, xmlnsManager);
             // Each matching node comes back as its full outer XML; no root or no matches gives an
             // empty list.
-            return (IEnumerable<string>)elements?.Cast<XmlNode>().Select(i => i?.OuterXml) ?? new List<string>();
+            return elements?.Cast<XmlNode>().Select(i => i?.OuterXml) ?? new List<string>();
         }
     }
 }
