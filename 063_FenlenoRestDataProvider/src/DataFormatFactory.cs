@@ -12,14 +12,14 @@ namespace Fenleno.RestDataProvider
     /// <summary>
     /// With transform off, the reply always passes through unchanged, whatever the format.
     /// </summary>
-    public static IDataTransformation GetDataTransformation(this DataFormat bodyType, bool transform, string expression )
+    public static IDataTransformation GetDataTransformation(this DataFormat dataFormat, bool transform, string expression )
     {
       if( !transform )
       {
         return new PassThroughTransformation();
       }
 
-      switch( bodyType )
+      switch( dataFormat )
       {
         case DataFormat.Json:
           return new JsonPathTransformation(expression);

@@ -327,8 +327,8 @@ namespace Fenleno.RestDataProvider
 
                 Log?.Information("Got {ItemsCnt} items from {ReadEndpoint}", items.Count, readEndpointKvp.Key);
 
-                foreach (var jObject in items.Select(item => new ResponseData(item, readEndpointKvp.Value)))
-                    readList.Add(jObject);
+                foreach (var responseData in items.Select(item => new ResponseData(item, readEndpointKvp.Value)))
+                    readList.Add(responseData);
             });
 
             return readList;

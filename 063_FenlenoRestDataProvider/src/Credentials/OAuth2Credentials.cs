@@ -143,12 +143,12 @@ namespace Fenleno.RestDataProvider.Credentials
         /// Refresh use is switched on whenever the stored entry holds a refresh token, overriding
         /// the configured setting. A null entry clears all tokens.
         /// </summary>
-        public void SetTokensFromStorage(NvsTokens json)
+        public void SetTokensFromStorage(NvsTokens tokens)
         {
-            AccessToken = json?.AccessToken;
-            AccessTokenExpiration = json?.Expiration;
-            UseRefreshTokens = !string.IsNullOrWhiteSpace(json?.RefreshToken);
-            RefreshToken = json?.RefreshToken;
+            AccessToken = tokens?.AccessToken;
+            AccessTokenExpiration = tokens?.Expiration;
+            UseRefreshTokens = !string.IsNullOrWhiteSpace(tokens?.RefreshToken);
+            RefreshToken = tokens?.RefreshToken;
         }
 
         public void ClearTokens(Vault vault)
@@ -218,12 +218,12 @@ namespace Fenleno.RestDataProvider.Credentials
         {
             try
             {
-                var values = TryDeserializeNvsValue(item.Value);
-                if (values == null)
+                var tokens = TryDeserializeNvsValue(item.Value);
+                if (tokens == null)
                 {
                     Log.Debug("NVS value with key {OAuthNvsKey} is not valid.", item.Key);
                 }
-                else if (values.Expiration != null && values.Expiration.Value < DateTime.Now)
+                else if (tokens.Expiration != null && tokens.Expiration.Value < DateTime.Now)
                 {
                     Log.Debug("Access key stored under key {OAuthNvsKey} has expired.", item.Key);
                 }
