@@ -64,8 +64,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 			// The identity has the form "itemUrl|nearestWebUrl|O" or "...|F". It splits correctly
 			// only if neither URL contains the delimiter.
 			string[] parts = {ConnectorUrl.Value, ConnectorNearestWebUrl.Value, ItemTypeIdentifier};
-			string identityString = string.Join($"{Delimiter}", parts);
-			return identityString;
+			return string.Join($"{Delimiter}", parts);
 		}
 		
 		public ConnectorIdentity GetParentIdentity()

@@ -52,9 +52,7 @@ using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls;
 				itemTypeIdentifier = "F";
 			}
 
-			string backwardsCompatibleIdentity = $"{mfilesIdentity.Id}{ConnectorIdentity.Delimiter}{itemTypeIdentifier}";
-
-			return backwardsCompatibleIdentity;
+			return $"{mfilesIdentity.Id}{ConnectorIdentity.Delimiter}{itemTypeIdentifier}";
 		}
 
 		public static FolderIdentity AsFolderIdentity(this ConnectorIdentity connectorIdentity)

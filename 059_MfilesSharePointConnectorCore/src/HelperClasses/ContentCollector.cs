@@ -86,8 +86,7 @@ namespace Mfiles.SharePoint.Connector.Core.HelperClasses
                 // data can use it.
                 file.ParentFolderDisplayNameAsPath = parentFolderDisplayNameAsPath;
 
-                var fileData = _objectVersionDataFactory.CreateObjectData(file, childIdentity, objectDataRequest);
-                return fileData;
+                return _objectVersionDataFactory.CreateObjectData(file, childIdentity, objectDataRequest);
             });
         }
 

@@ -77,9 +77,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers
 		public bool VerifyCheckOut(CyviRel.Extensibility.ExternalRepositories.ObjectVersionIdentity identity)
 		{
 			var connectorFile = GetFile.Invoke(identity, null);
-			bool isCheckOut = connectorFile.File.IsCheckedOut;
-
-			return isCheckOut;
+			return connectorFile.File.IsCheckedOut;
 		}
 
 		/// <summary>

@@ -89,9 +89,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers
                 var privateRsaKey = RSA.Create();
                 privateRsaKey.ImportParameters(rsaParameters);
 
-                var certificateWithKeys = publicKey.CopyWithPrivateKey(privateRsaKey);
-
-                return certificateWithKeys;
+                return publicKey.CopyWithPrivateKey(privateRsaKey);
             }
             catch (Exception)
             {

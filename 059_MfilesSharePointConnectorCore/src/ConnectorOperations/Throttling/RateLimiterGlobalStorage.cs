@@ -127,9 +127,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
             }
 
             // Called outside the global lock; the tenant storage does its own locking.
-            var rateLimiter = tenantStorage.GetRateLimiter(authenticatedPrincipalId);
-
-            return rateLimiter;
+            return tenantStorage.GetRateLimiter(authenticatedPrincipalId);
         }
     }
 }

@@ -339,8 +339,7 @@ namespace Mfiles.SharePoint.Connector.Online
             // from the app-only storage created for the same realm and client id.
             var tokenStorage = new TokenStorage(this._siteRealm, dictionary["client_id"], false);
 
-            var userAccessTokenCollector = new UserAccessTokenCollector(tokenCollector, tokenStorage, dictionary);
-            return userAccessTokenCollector;
+            return new UserAccessTokenCollector(tokenCollector, tokenStorage, dictionary);
         }
 
         private IAccessTokenCollector CreateAppOnlyTokenCollector(ApplicationAuthorizationSettings appPrincipalSettings, string domain, string connectionName)

@@ -205,8 +205,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 // neither unless includeMembers is set.
                 var directoryObjectData = _graphClient.SearchDirectoryObjectFromAzureAD(groupId, includeMembers && ownersGroup, includeMembers && !ownersGroup, false);
                 var members = ownersGroup ? directoryObjectData.Owners : directoryObjectData.Members;
-                IPrincipalAdaptor domainGroup = new AzureADObjectAdaptor(directoryObjectData.DirectoryObject, ownersGroup, members);
-                return domainGroup;
+                return new AzureADObjectAdaptor(directoryObjectData.DirectoryObject, ownersGroup, members);
             }
             catch (GraphException ex)
             {
@@ -252,9 +251,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 }
             }
 
-            var principalAdaptor = new AzureADAwareOnlinePrincipalAdaptor(principal, this._sharePointOnlineClient.SiteId.ToString(), this._directoryObjectGetter);
-
-            return principalAdaptor;
+            return new AzureADAwareOnlinePrincipalAdaptor(principal, this._sharePointOnlineClient.SiteId.ToString(), this._directoryObjectGetter);
         }
 
         protected override IPrincipalAdaptor GetUser(string userId, bool includeGroupMemberships)
@@ -320,13 +317,11 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 var users = includeMembers
                     ? isOwnerGroup ? directoryObjectData.Owners : directoryObjectData.Members
                     : null;
-                IPrincipalAdaptor domainGroup = new AzureADObjectAdaptor(directoryObjectData.DirectoryObject, isOwnerGroup, users);
-                return domainGroup;
+                return new AzureADObjectAdaptor(directoryObjectData.DirectoryObject, isOwnerGroup, users);
             }
             else
             {
-                IPrincipalAdaptor principalAdaptor = new AzureADAwareOnlinePrincipalAdaptor(principal, this._sharePointOnlineClient.SiteId.ToString(), null);
-                return principalAdaptor;
+                return new AzureADAwareOnlinePrincipalAdaptor(principal, this._sharePointOnlineClient.SiteId.ToString(), null);
             }
         }
 

@@ -342,9 +342,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             var web = _sharePointOnlineClient.OpenWebUsingPath(webResourcePath);
 
             var resourcePath = ResourcePath.FromDecodedUrl(identity.SharePointUrl.Value);
-            var folder = web.GetFolderByServerRelativePath(resourcePath);
-
-            return folder;
+            return web.GetFolderByServerRelativePath(resourcePath);
         }
 
         private List GetList(ConnectorIdentity identity)
@@ -353,9 +351,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
             var web = _sharePointOnlineClient.OpenWebUsingPath(webResourcePath);
 
             var resourcePath = ResourcePath.FromDecodedUrl(identity.SharePointUrl.Value);
-            var list = web.GetListUsingPath(resourcePath);
-
-            return list;
+            return web.GetListUsingPath(resourcePath);
         }
 
         private FolderContainer GetFolderContainer(ConnectorIdentity identity, ObjectVersionDataRequest objectDataRequest, FolderDataRequest folderDataRequest, bool includeChildren)

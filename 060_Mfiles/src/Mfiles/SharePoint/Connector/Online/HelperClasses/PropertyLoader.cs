@@ -26,9 +26,7 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
 
         public string CollectParentDisplayNameAsPathForFile(ConnectorIdentity identity)
         {
-            var path = _client.GetDisplayNameAsPath(identity.GetParentIdentity());
-
-            return path;
+            return _client.GetDisplayNameAsPath(identity.GetParentIdentity());
         }
 
         public void SetFilePropertiesUpToBeLoaded(IFileAdaptor file, PropertyRequest request)
