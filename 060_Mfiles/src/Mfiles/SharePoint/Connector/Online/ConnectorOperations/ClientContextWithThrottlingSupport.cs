@@ -36,9 +36,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
         /// <summary>
         /// I.e. essentially, HTTP 429 and HTTP 503.
         /// </summary>
-        private readonly HttpStatusCode[] ThrottlingErrorCodes = new[] { (HttpStatusCode)429, HttpStatusCode.ServiceUnavailable }
-            .Select(statusCode => (HttpStatusCode)statusCode)
-            .ToArray();
+        private readonly HttpStatusCode[] ThrottlingErrorCodes = new[] { (HttpStatusCode)429, HttpStatusCode.ServiceUnavailable };
 
         /// <summary>
         /// Taken from the pending request before each query is sent; the status and header checks

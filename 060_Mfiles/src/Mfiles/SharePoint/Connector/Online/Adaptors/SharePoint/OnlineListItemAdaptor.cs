@@ -31,7 +31,7 @@ namespace Mfiles.SharePoint.Connector.Online.Adaptors.SharePoint
                     if (fieldValue.Value != null)
                     {
                         string key = fieldValue.Key;
-                        var value = (object)fieldValue.Value;
+                        var value = fieldValue.Value;
                         var mfilesFieldValue = new OnlineFieldValueAdaptor(key, value);
                         result[key] = mfilesFieldValue;
                     }
