@@ -252,14 +252,14 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 
             // The stream can only be read after SetupForStreaming has been queued and ExecuteQuery
             // has run, so these three steps must keep this order.
-            Stream fileContentSteam = file.GetStream();
+            Stream fileContentStream = file.GetStream();
 
             ObjectVersionInfo objectVersionInfo = connectorFile.ObjectVersionInfo;
             // Only the first file of the version is returned; documents here are treated as
             // single-file objects, and an empty Files list would throw.
             ObjectFileInfo objectFileInfo = objectVersionInfo.Files[0];
 
-            return new FileContent(objectVersionInfo, objectFileInfo.Identity, fileContentSteam);
+            return new FileContent(objectVersionInfo, objectFileInfo.Identity, fileContentStream);
         }
 
         public FolderContents GetFolderContents(FolderIdentity identity, ObjectVersionDataRequest objectDataRequest, FolderDataRequest folderDataRequest)
@@ -345,8 +345,8 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations
 
         private ObjectVersionData CollectObjectVersionDataFromFolder(ObjectVersionDataRequest request, ConnectorIdentity connectorIdentity)
         {
-            var repConncfg = new RepositoryConnectorConfiguration<Configuration>();
-            HostFolderDataRequest hostFolderDataRequest = new HostFolderDataRequest(repConncfg.Declaration);
+            var repositoryConnectorConfiguration = new RepositoryConnectorConfiguration<Configuration>();
+            HostFolderDataRequest hostFolderDataRequest = new HostFolderDataRequest(repositoryConnectorConfiguration.Declaration);
             hostFolderDataRequest.SetPermissionsRequest(request.Permissions.Usage);
 
             hostFolderDataRequest.SetObjectDataRequest(RequestPartUsage.Needed, (HostObjectVersionDataRequest)request);

@@ -84,7 +84,7 @@ namespace Mfiles.SharePoint.Connector.Core.Pools
             // The continuation releases the token source once the loop ends, whether it ended
             // normally or was cancelled.
             task = Task.Run(() => { SynchronizeAuthenticationDataOnBackground(connectionName, tokenSource.Token); }, tokenSource.Token)
-                .ContinueWith(previoseTask =>
+                .ContinueWith(previousTask =>
                 {
                     if (!string.IsNullOrEmpty(connectionName))
                     {

@@ -84,17 +84,17 @@ namespace Mfiles.SharePoint.Connector.Core.Pools
                 // next call builds inline.
                 if (this.nextItem == null && (this.task == null || this.task.IsCompleted))
                 {
-                    this.task = Task.Run(createListItemDelegate).ContinueWith(previoseTask =>
+                    this.task = Task.Run(createListItemDelegate).ContinueWith(previousTask =>
                     {
-                        if (previoseTask.IsFaulted || previoseTask.IsCanceled)
+                        if (previousTask.IsFaulted || previousTask.IsCanceled)
                         {
                             this.nextItem = null;
                             return;
                         }
 
-                        if (previoseTask.Result != null)
+                        if (previousTask.Result != null)
                         {
-                            this.nextItem = previoseTask.Result;
+                            this.nextItem = previousTask.Result;
                         }
                     });
                 }

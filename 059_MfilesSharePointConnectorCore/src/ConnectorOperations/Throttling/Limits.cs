@@ -139,7 +139,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
 
             lock (sync)
             {
-                // May go below zero. CalculateUsedQuota clamps negative values to 0%.
+                // May go below zero. CalculateRemainingQuotaInPercentage clamps negative values to 0%.
                 this.InternalRateLimitRemaining -= quotaToEat;
             }
         }
@@ -188,7 +188,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
                     {
                         // Returns the remaining share, not the used share. For example, 150
                         // remaining of 600 gives 25.
-                        availableRateLimitQuota = CalculateUsedQuota(sharePointRateLimitRemaining, sharePointRateLimitLimit);
+                        availableRateLimitQuota = CalculateRemainingQuotaInPercentage(sharePointRateLimitRemaining, sharePointRateLimitLimit);
                         MfLog.Debug($"SharePoint (Combined) RateLimit {availableRateLimitQuota}% " +
                                     $"({sharePointRateLimitRemaining}/{sharePointRateLimitLimit}) " +
                                     "of quota available.");
@@ -196,7 +196,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
                     //Internal quota based
                     else
                     {
-                        availableRateLimitQuota = CalculateUsedQuota(this.InternalRateLimitRemaining, this.RateLimitSettings.RateLimitLimit);
+                        availableRateLimitQuota = CalculateRemainingQuotaInPercentage(this.InternalRateLimitRemaining, this.RateLimitSettings.RateLimitLimit);
                         MfLog.Debug($"Internal (Combined) RateLimit " +
                                     $"{availableRateLimitQuota}% ({this.InternalRateLimitRemaining}/{this.RateLimitSettings.RateLimitLimit}) " +
                                     "of quota available.");
@@ -204,7 +204,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
                     break;
 
                 case RateLimitType.Internal:
-                    availableRateLimitQuota = CalculateUsedQuota(this.InternalRateLimitRemaining, this.RateLimitSettings.RateLimitLimit);
+                    availableRateLimitQuota = CalculateRemainingQuotaInPercentage(this.InternalRateLimitRemaining, this.RateLimitSettings.RateLimitLimit);
                     MfLog.Debug($"Internal RateLimit {availableRateLimitQuota}% of quota available.");
                     break;
 
@@ -213,7 +213,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
                     // applied.
                     if (sharePointRateLimitLimit > 0 && sharePointRateLimitRemaining >= 0 && sharePointRateLimitReset > 0)
                     {
-                        availableRateLimitQuota = CalculateUsedQuota(sharePointRateLimitRemaining, sharePointRateLimitLimit);
+                        availableRateLimitQuota = CalculateRemainingQuotaInPercentage(sharePointRateLimitRemaining, sharePointRateLimitLimit);
                         MfLog.Debug($"SharePoint RateLimit {availableRateLimitQuota}% of quota available.");
                     }
                     break;
@@ -293,21 +293,21 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
         /// <summary>
         /// Calculates cool down period based on configuration
         /// </summary>
-        /// <param name="availableRateLimitQuotaInPercentaces"></param>
-        /// <param name="rateLimitThersholds"></param>
+        /// <param name="availableRateLimitQuotaInPercentage"></param>
+        /// <param name="rateLimitThresholds"></param>
         /// <returns></returns>
-        private static int ResolveCooldownFromConfiguration(double availableRateLimitQuotaInPercentaces, List<RateLimitThreshold> rateLimitThersholds)
+        private static int ResolveCooldownFromConfiguration(double availableRateLimitQuotaInPercentage, List<RateLimitThreshold> rateLimitThresholds)
         {
             int calculatedCoolDown = 0;
 
-            foreach (var item in rateLimitThersholds)
+            foreach (var item in rateLimitThresholds)
             {
                 // The first matching threshold wins, so overlapping configured ranges resolve in
                 // list order. A value outside every range yields 0.
-                if (item.Percentage.End <= availableRateLimitQuotaInPercentaces && availableRateLimitQuotaInPercentaces < item.Percentage.Start)
+                if (item.Percentage.End <= availableRateLimitQuotaInPercentage && availableRateLimitQuotaInPercentage < item.Percentage.Start)
                 {
                     MfLog.Debug("Internal RateLimit: Found matching threshold from configuration. " +
-                                $"{item.Percentage.End} <= {availableRateLimitQuotaInPercentaces}% < {item.Percentage.Start}." +
+                                $"{item.Percentage.End} <= {availableRateLimitQuotaInPercentage}% < {item.Percentage.Start}." +
                                 $" Setting cooldown to {item.Cooldown}.");
                     calculatedCoolDown = item.Cooldown;
                     break;
@@ -323,7 +323,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
         /// <param name="quota"></param>
         /// <param name="limit"></param>
         /// <returns></returns>
-        private static double CalculateUsedQuota(int quota, int limit)
+        private static double CalculateRemainingQuotaInPercentage(int quota, int limit)
         {
             // A zero limit throws, and the exception propagates out of SetCooldownPeriod.
             if (limit == 0)
@@ -332,15 +332,15 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
             }
 
             double percentageRemaining;
-            int quotaUsed = quota;
+            int quotaRemaining = quota;
             // Negative remaining quota is treated as 0%, which the caller maps to a full
             // reset-time cooldown.
             if (quota < 0)
             {
-                quotaUsed = 0;
+                quotaRemaining = 0;
             }
 
-            percentageRemaining = ((double)quotaUsed / (double)limit) * 100;
+            percentageRemaining = ((double)quotaRemaining / (double)limit) * 100;
 
             return percentageRemaining;
         }

@@ -46,9 +46,9 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling
                 tenantSettings = rateLimitSettingsToUpdate;
                 foreach(var rateLimiter in storage.Values)
                 {
-                    var limites = rateLimiter.TenantScope ? rateLimitSettingsToUpdate.TenantRateLimiting : rateLimitSettingsToUpdate.UserRateLimiting;
+                    var rateLimitSettings = rateLimiter.TenantScope ? rateLimitSettingsToUpdate.TenantRateLimiting : rateLimitSettingsToUpdate.UserRateLimiting;
 
-                    rateLimiter.UpdateSettings(limites);
+                    rateLimiter.UpdateSettings(rateLimitSettings);
                 }
             }
         }

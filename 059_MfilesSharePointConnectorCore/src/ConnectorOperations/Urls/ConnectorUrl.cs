@@ -49,9 +49,9 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls
         /// </summary>
         public override bool Equals(object obj)
         {
-            var x = obj as ConnectorUrl;
+            var other = obj as ConnectorUrl;
 
-            return Value.EqualsCaseInsensitive(x?.Value);
+            return Value.EqualsCaseInsensitive(other?.Value);
         }
 
         public override int GetHashCode()

@@ -61,8 +61,8 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Urls
 
         public override bool Equals(object obj)
         {
-            var x = obj as SharePointUrl;
-            return Value.EqualsCaseInsensitive(x?.Value);
+            var other = obj as SharePointUrl;
+            return Value.EqualsCaseInsensitive(other?.Value);
         }
 
         public override int GetHashCode()
