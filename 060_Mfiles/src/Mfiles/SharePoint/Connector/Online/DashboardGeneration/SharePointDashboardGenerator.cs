@@ -23,7 +23,7 @@ namespace Mfiles.SharePoint.Connector.Online.DashboardGeneration
     /// </summary>
     public class SharePointDashboardGenerator : DashboardGenerator<RepositoryConnectorConfiguration<Configuration>>
     {
-        private IDataCollectorFromNvs dataCollectdor;
+        private IDataCollectorFromNvs dataCollector;
         
         /// <summary>
         /// Needs to be set before dashboard creation
@@ -40,10 +40,10 @@ namespace Mfiles.SharePoint.Connector.Online.DashboardGeneration
             Func<string, ExtensionAuthenticationSpecialUserType, bool> isExtensionAuthenticationSet, 
             bool connectorSupportsPermissionsRetrieval, 
             AuthenticationRequirementList authenticationRequirementList,
-            IDataCollectorFromNvs dataCollectdor)
+            IDataCollectorFromNvs dataCollector)
             : base(configurationManager, connectorService, getDomainId, validateConfiguration, isExtensionAuthenticationSet, connectorSupportsPermissionsRetrieval, authenticationRequirementList)
         {
-            this.dataCollectdor = dataCollectdor ?? throw new ArgumentNullException(nameof(dataCollectdor));
+            this.dataCollector = dataCollector ?? throw new ArgumentNullException(nameof(dataCollector));
         }
  
         /// <summary>
@@ -58,7 +58,7 @@ namespace Mfiles.SharePoint.Connector.Online.DashboardGeneration
         {
             // The InstanceState is built even when the key already exists; GetOrAdd then discards
             // it, which is harmless because the constructor only stores the collector.
-            InstanceState instanceState = this.InstanceStateCollection.GetOrAdd(connectionStatus.InstanceId, new InstanceState(this.dataCollectdor));
+            InstanceState instanceState = this.InstanceStateCollection.GetOrAdd(connectionStatus.InstanceId, new InstanceState(this.dataCollector));
 
             DashboardList infoList = new DashboardList();
             infoList.Title = "Site information";

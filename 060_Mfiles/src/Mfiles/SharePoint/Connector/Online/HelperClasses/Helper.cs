@@ -27,12 +27,12 @@ namespace Mfiles.SharePoint.Connector.Online.HelperClasses
             var genericMethods = typeof(Queryable).GetMethods().Where(m => m.Name == "Where");
             foreach (var method in genericMethods)
             {
-                var p = method.GetParameters();
+                var parameters = method.GetParameters();
                 // Matching on parameter type strings tells apart the two overloads that share the
                 // name and arity.
-                if (p.Count() == 2 &&
-                    p[0].ToString().Contains("System.Linq.IQueryable`1[TSource]") &&
-                    p[1].ToString().Contains("System.Linq.Expressions.Expression`1[System.Func`2[TSource,System.Boolean]]"))
+                if (parameters.Count() == 2 &&
+                    parameters[0].ToString().Contains("System.Linq.IQueryable`1[TSource]") &&
+                    parameters[1].ToString().Contains("System.Linq.Expressions.Expression`1[System.Func`2[TSource,System.Boolean]]"))
                 {
                     whereMethod = method;
                     break;

@@ -114,9 +114,9 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
         /// </summary>
         public double GetWeigth(Dictionary<FolderIdentity, double> knownWeigths)
         {
-            if (knownWeigths != null && knownWeigths.TryGetValue(Identity, out double theValue))
+            if (knownWeigths != null && knownWeigths.TryGetValue(Identity, out double knownWeight))
             {
-                return theValue;
+                return knownWeight;
             }
             if (Parent != null)
             {
