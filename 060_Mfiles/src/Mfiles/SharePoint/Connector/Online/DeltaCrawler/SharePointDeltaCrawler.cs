@@ -666,9 +666,9 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
 
         private static long GetCurrentMemoryUsageInMegabytes()
         {
-            const int GB = 1024;
-            const int MB = 1024;
-            return GC.GetTotalMemory(false) / GB / MB;
+            const int BytesPerKilobyte = 1024;
+            const int KilobytesPerMegabyte = 1024;
+            return GC.GetTotalMemory(false) / BytesPerKilobyte / KilobytesPerMegabyte;
         }
 
         #endregion Helpers

@@ -65,8 +65,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
         /// Orders folders by identity only, so that folder lists stay in the same order between
         /// reads and a saved path can be followed again.
         /// </summary>
-        public static readonly IComparer<CrawlerFolder> ConsistentOrderComparer = new ConsistenComparerImpl();
-        class ConsistenComparerImpl : IComparer<CrawlerFolder>
+        public static readonly IComparer<CrawlerFolder> ConsistentOrderComparer = new ConsistentComparerImpl();
+        class ConsistentComparerImpl : IComparer<CrawlerFolder>
         {
             public int Compare(CrawlerFolder x, CrawlerFolder y)
                 => FolderIdentity.Comparer.Compare(x.Identity, y.Identity);
