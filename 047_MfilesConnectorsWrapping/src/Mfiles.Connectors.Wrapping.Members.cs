@@ -53,9 +53,9 @@ namespace Mfiles.Connectors.Wrapping
 	{
 		public void Dispose() => Invoke(instance.Dispose);
 
-		public void MoveToFirstPosition() => Invoke(() => ((IFullCrawler)instance).MoveToFirstPosition());
+		public void MoveToFirstPosition() => Invoke(() => instance.MoveToFirstPosition());
 
-		public void MoveToLatestPosition() => Invoke(() => ((IDeltaCrawler)instance).MoveToLatestPosition());
+		public void MoveToLatestPosition() => Invoke(() => instance.MoveToLatestPosition());
 	}
 
 	/// <summary>

@@ -29,7 +29,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers
                 _accessCoordinator = value;
                 // Earlier values are not removed on reassignment, so a replaced helper still
                 // receives the delegates.
-                _helperClasses.Add((IHelperClass)value);
+                _helperClasses.Add(value);
 			}
         }
 
@@ -39,7 +39,7 @@ namespace Mfiles.SharePoint.Connector.Core.ConnectorOperations.Helpers
             set
             {
                 _objectDeleter = value;
-                _helperClasses.Add((IHelperClass)value);
+                _helperClasses.Add(value);
             }
         }
 

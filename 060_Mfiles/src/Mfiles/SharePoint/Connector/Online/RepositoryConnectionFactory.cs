@@ -462,7 +462,7 @@ namespace Mfiles.SharePoint.Connector.Online
                 // Must match the namespace in WriteAzureADAwarenessToNVS, or a stored value will
                 // never be found. The key string below must match too.
                 string nameSpace = "M-Files.SharePointOnline.Connection." + connectionId;
-                NamedValues nvs = (NamedValues)VaultApplication.ApplicationContext.PermanentVault.NamedValueStorageOperations
+                NamedValues nvs = VaultApplication.ApplicationContext.PermanentVault.NamedValueStorageOperations
                     .GetNamedValues(MFNamedValueType.MFSystemTemporaryForVault, nameSpace);
                 string key = "hasAzureAdAwareness";
                 string hasAzureADAppPrincipalS = null;

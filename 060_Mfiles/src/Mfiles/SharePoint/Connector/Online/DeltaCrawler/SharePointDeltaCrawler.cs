@@ -31,7 +31,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
         /// <summary>
         /// Used to inform the user about the authorization process if needed.
         /// </summary>
-        public AuthorizationInformation AuthorizationInformation => ((IAuthorizationInfoSource)_client).AuthorizationInformation;
+        public AuthorizationInformation AuthorizationInformation => _client.AuthorizationInformation;
 
         /// <summary>
         /// Fixed value which states that the crawler cannot return

@@ -15,7 +15,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
 {
 	public sealed class SharePointFolderCrawler : MarshalByRefObject, IConnectorCrawler, IAuthorizationInfoSource
 	{
-		public AuthorizationInformation AuthorizationInformation => ((IAuthorizationInfoSource)_client).AuthorizationInformation;
+		public AuthorizationInformation AuthorizationInformation => _client.AuthorizationInformation;
 
 		private const int MaximumBatchProcessingTimeInMilliseconds = 15000;
 		private ProcessingQueue processingQueue;
