@@ -56,7 +56,7 @@ namespace Mfiles.SharePoint.Connector.Core.Factories
             // If the host lacks ".sharepoint.com", IndexOf returns -1 and Substring throws, so
             // group domains need a site under that suffix.
             int sufixPosition = siteUrl.IndexOf(sharePointSufix, StringComparison.OrdinalIgnoreCase);
-            // For the example above this yields "contoso.onmicrosoft.com".
+            // For "contoso.sharepoint.com" this yields "contoso.onmicrosoft.com".
             string domainFromSite = siteUrl.Substring(0, sufixPosition) + ".onmicrosoft.com";
             string domain = domainFromSite;
 
