@@ -162,7 +162,7 @@ namespace CyviRel.NewOutlook.VaultApplication
     /// <summary>
     /// Ids of the built-in email property definitions the application saves with; they are the
     /// properties its event handler for new emails reads back (recipients 114, internet message id
-    /// 115, conversation 112, see VaultApplication.2.cs).
+    /// 115, conversation 112, see VaultApplication.NotificationsAndTagging.cs).
     /// </summary>
     public static class PropertyDef
     {
