@@ -130,7 +130,7 @@ namespace CyviRel.SmartMetadata
             // changes take effect on the next scheduling.
             job.ProcessingCompleted += (s, op)=>
             {
-                batchProcessor.CreateApplicationTaskSafe(true, MetadataPredictorApplication.taskQueueId, MetadataPredictorApplication.taskTypeValueListSync, null, DateTime.UtcNow.AddMinutes((double)ValueListSyncConfig.UpdateTimeInterval));
+                batchProcessor.CreateApplicationTaskSafe(true, MetadataPredictorApplication.taskQueueId, MetadataPredictorApplication.taskTypeValueListSync, null, DateTime.UtcNow.AddMinutes(ValueListSyncConfig.UpdateTimeInterval));
             };
             this.addMsg.Invoke($"Queuing next job for {ValueListSyncConfig.UpdateTimeInterval} minutes before next " +
                                "value list data transmission.", VerbosityOptions.Info);
@@ -161,8 +161,8 @@ namespace CyviRel.SmartMetadata
             // Suggestions with no term are ignored. Term texts become the keys for property
             // matching.
             List<MetadataSuggestionDeclaration> list =
-                this.structureConfig.Declaration.Suggestions.Where<MetadataSuggestionDeclaration>((
-                    Func<MetadataSuggestionDeclaration, bool>)(i => !string.IsNullOrEmpty(i.Term))).ToList<MetadataSuggestionDeclaration>();
+                this.structureConfig.Declaration.Suggestions.Where<MetadataSuggestionDeclaration>(
+                    i => !string.IsNullOrEmpty(i.Term)).ToList<MetadataSuggestionDeclaration>();
             Dictionary<string, IEnumerable<TermId>> termIdsByTermsToSend =
                 new Dictionary<string, IEnumerable<TermId>>();
             Dictionary<string, HashSet<TermId>> termIdsByTerms =
@@ -266,9 +266,9 @@ namespace CyviRel.SmartMetadata
                         var termData = new TrainingData
                         {
                             TermIdsByTerms =
-                                (IDictionary<string, IEnumerable<TermId>>) termIdsByTermsToSend,
+                                termIdsByTermsToSend,
                             ValueListGUIDsByValueListIDs =
-                                (IDictionary<int, string>) valueListGuidsById,
+                                valueListGuidsById,
                             Configuration = this.CreateConfiguration()
                         };
                         await matcherService.TrainAsync(termData, cancellationToken);
@@ -289,11 +289,11 @@ namespace CyviRel.SmartMetadata
         {
             return new CyviRel.ServerBackends.MatcherClient.Configuration()
             {
-                CharacterWhiteList = (IEnumerable<char>)this.ValueListSyncConfig.CharacterWhiteList,
+                CharacterWhiteList = this.ValueListSyncConfig.CharacterWhiteList,
                 EnableCaseSensitiveMatch = this.ValueListSyncConfig.EnableCaseSensitiveMatch,
                 MinPatternLength = (ushort) this.ValueListSyncConfig.MinPatternLength,
-                LeftBoundaryWhiteList = (IEnumerable<char>)this.ValueListSyncConfig.LeftBoundaryWhiteList,
-                RightBoundaryWhiteList = (IEnumerable<char>)this.ValueListSyncConfig.RightBoundaryWhiteList
+                LeftBoundaryWhiteList = this.ValueListSyncConfig.LeftBoundaryWhiteList,
+                RightBoundaryWhiteList = this.ValueListSyncConfig.RightBoundaryWhiteList
             };
         }
 
@@ -320,7 +320,7 @@ namespace CyviRel.SmartMetadata
             List<string> stringList = new List<string>();
             // A name shorter than MinPatternLength is not used as a pattern itself. Its configured
             // property texts can still produce patterns for the same item.
-            if (((IEnumerable<char>) str).Count<char>() >= this.ValueListSyncConfig.MinPatternLength)
+            if (str.Count<char>() >= this.ValueListSyncConfig.MinPatternLength)
                 stringList.Add(str);
 
             if (isRealObject)
@@ -329,7 +329,7 @@ namespace CyviRel.SmartMetadata
                 // The latest object version is read only when property matching is configured.
                 // objVer stays null when the list is empty, but in that case the loop below does
                 // not run.
-                ObjVer objVer = propertyMatchingList.Count > 0 & isRealObject ? vault.ObjectOperations.GetLatestObjVer(valueListItem.ObjID, false, false) : (ObjVer) null;
+                ObjVer objVer = propertyMatchingList.Count > 0 & isRealObject ? vault.ObjectOperations.GetLatestObjVer(valueListItem.ObjID, false, false) : null;
                 foreach (ValueListSyncConfiguration.PropertyMatching propertyMatching in propertyMatchingList)
                 {
                     // Only property matchings declared for this mapping's term are applied to the
@@ -339,7 +339,7 @@ namespace CyviRel.SmartMetadata
                         foreach (ValueListSyncConfiguration.PropertyItem propertyItem in propertyMatching.PropertyData)
                         {
                             PropertyValue property = vault.ObjectPropertyOperations.GetProperty(objVer, propertyItem.Property.ID);
-                            stringList.AddRange((IEnumerable<string>) this.AddToList(property));
+                            stringList.AddRange(this.AddToList(property));
                         }
                     }
                 }
@@ -358,7 +358,7 @@ namespace CyviRel.SmartMetadata
                     HashSet<TermId> existingTermIds = termIdsByTerms[key];
                     // The HashSet already deduplicates if TermId defines equality. This explicit
                     // ID check keeps duplicates out regardless.
-                    if (!existingTermIds.Any<TermId>((Func<TermId, bool>) (item => item.ValueListItemId == valueListItem.ID && item.ValueListId == valueListItem.ValueListID)))
+                    if (!existingTermIds.Any<TermId>(item => item.ValueListItemId == valueListItem.ID && item.ValueListId == valueListItem.ValueListID))
                         existingTermIds.Add(new TermId(valueListItem.ID, valueListItem.ValueListID));
                 }
             }
@@ -423,22 +423,22 @@ namespace CyviRel.SmartMetadata
             {
                 flag2 = false;
             }
-            MFilesAPI.SearchConditions searchConditions = (MFilesAPI.SearchConditions) null;
+            MFilesAPI.SearchConditions searchConditions = null;
             if (flag2)
             {
-                searchConditions = (MFilesAPI.SearchConditions)new SearchConditionsClass();
-                MFilesAPI.SearchCondition searchCondition1 = (MFilesAPI.SearchCondition)new SearchConditionClass();
+                searchConditions = new SearchConditionsClass();
+                MFilesAPI.SearchCondition searchCondition1 = new SearchConditionClass();
                 searchCondition1.ConditionType = MFConditionType.MFConditionTypeEqual;
-                searchCondition1.Expression.SetStatusValueExpression(MFilesAPI.MFStatusType.MFStatusTypeDeleted, (DataFunctionCall) null);
-                searchCondition1.TypedValue.SetValue(MFDataType.MFDatatypeBoolean, (object) false);
+                searchCondition1.Expression.SetStatusValueExpression(MFilesAPI.MFStatusType.MFStatusTypeDeleted, null);
+                searchCondition1.TypedValue.SetValue(MFDataType.MFDatatypeBoolean, false);
                 searchConditions.Add(-1, searchCondition1);
-                MFilesAPI.SearchCondition searchCondition2 = (MFilesAPI.SearchCondition)new SearchConditionClass();
+                MFilesAPI.SearchCondition searchCondition2 = new SearchConditionClass();
                 searchCondition2.ConditionType = MFConditionType.MFConditionTypeGreaterThanOrEqual;
                 // Property 24 is compared against now minus MinDaysSinceUsage days. Example: with
                 // 30 days, only objects at or after that timestamp are counted as referencing.
                 // Deleted objects are excluded by the first condition.
-                searchCondition2.Expression.SetPropertyValueExpression(24, MFParentChildBehavior.MFParentChildBehaviorNone, (DataFunctionCall) null);
-                searchCondition2.TypedValue.SetValue(MFDataType.MFDatatypeTimestamp, (object) DateTime.Now.AddDays((double) (-1 * this.ValueListSyncConfig.MinDaysSinceUsage)));
+                searchCondition2.Expression.SetPropertyValueExpression(24, MFParentChildBehavior.MFParentChildBehaviorNone, null);
+                searchCondition2.TypedValue.SetValue(MFDataType.MFDatatypeTimestamp, DateTime.Now.AddDays(-1 * this.ValueListSyncConfig.MinDaysSinceUsage));
                 searchConditions.Add(-1, searchCondition2);
             }
             do
@@ -447,21 +447,21 @@ namespace CyviRel.SmartMetadata
                 // Clamps the final batch so the total never exceeds the limit. Example: limit
                 // 2500, 2000 already collected, batch 1000 gives 2000+1000 > 2500, so the batch
                 // shrinks to 500. The sum is done in long so it cannot wrap around in uint.
-                if ((long) (uint) ((IEnumerable<MFilesAPI.ValueListItem>) source).Count<MFilesAPI.ValueListItem>() + (long) batchSize > (long) maxNumberOfItemsToRetrieve)
-                    batchSize = maxNumberOfItemsToRetrieve - (uint) ((IEnumerable<MFilesAPI.ValueListItem>) source).Count<MFilesAPI.ValueListItem>();
+                if ((long) source.Count<MFilesAPI.ValueListItem>() + batchSize > maxNumberOfItemsToRetrieve)
+                    batchSize = maxNumberOfItemsToRetrieve - (uint) source.Count<MFilesAPI.ValueListItem>();
                 if (batchSize > 0U)
                 {
                     MFilesAPI.ValueListItems valueListItems = flag2 ? this.GetValueListItemsBatchUsingConditions(vault, valueList, num1, batchSize, searchConditions) : this.GetValueListItemsBatch(vault, valueList, num1, batchSize);
                     foreach (MFilesAPI.ValueListItem valueListItem in valueListItems)
                         source.Add(valueListItem);
                     if (source.Any<MFilesAPI.ValueListItem>())
-                        num2 = uint.Parse(((IEnumerable<MFilesAPI.ValueListItem>) source).Last<MFilesAPI.ValueListItem>().ID.ToString());
+                        num2 = uint.Parse(source.Last<MFilesAPI.ValueListItem>().ID.ToString());
                 }
                 // Paging stops when a batch moves the last seen ID no further, which also covers
                 // an empty first batch, since num1 and num2 both stay 0. It also stops once the
                 // limit is reached. Otherwise the next call starts after the largest ID returned
                 // so far.
-                if ((int) num1 == (int) num2 || (uint) ((IEnumerable<MFilesAPI.ValueListItem>) source).Count<MFilesAPI.ValueListItem>() >= maxNumberOfItemsToRetrieve)
+                if (num1 == num2 || (uint) source.Count<MFilesAPI.ValueListItem>() >= maxNumberOfItemsToRetrieve)
                     flag = true;
                 else
                     num1 = num2;
@@ -492,7 +492,7 @@ namespace CyviRel.SmartMetadata
         {
             bool flag1 = vault.SessionInfo.ServerVaultCapabilities.SearchReferencedValueListItemsSupported;
             bool flag2 = this.ValueListSyncConfig.MinDaysSinceUsage > 0;
-            HashSet<int> source = (HashSet<int>) null;
+            HashSet<int> source = null;
             // The usage filter requires both server support and a positive MinDaysSinceUsage. A
             // focused mapping searches only its own property, provided that property is
             // searchable. Any other mode searches all searchable properties that use the value
@@ -561,7 +561,7 @@ namespace CyviRel.SmartMetadata
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object) this);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
