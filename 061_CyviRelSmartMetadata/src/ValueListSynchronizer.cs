@@ -389,11 +389,11 @@ namespace CyviRel.SmartMetadata
           "\r\n"
                 }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string itemToAdd1 = str;
+                    string pattern = str;
                     if (!this.ValueListSyncConfig.EnableCaseSensitiveMatch)
-                        itemToAdd1 = itemToAdd1.ToUpperInvariant();
-                    if (itemToAdd1.Length >= this.ValueListSyncConfig.MinPatternLength)
-                        stringList.Add(itemToAdd1);
+                        pattern = pattern.ToUpperInvariant();
+                    if (pattern.Length >= this.ValueListSyncConfig.MinPatternLength)
+                        stringList.Add(pattern);
                 }
             }
             return stringList;
@@ -406,40 +406,40 @@ namespace CyviRel.SmartMetadata
             if (maxNumberOfItemsToRetrieve == 0U)
                 return new List<MFilesAPI.ValueListItem>();
             int valueList = vault.PropertyDefOperations.GetPropertyDef(mapping.PropertyDefId.Value).ValueList;
-            List<MFilesAPI.ValueListItem> source = new List<MFilesAPI.ValueListItem>();
-            uint num1 = 0;
-            uint num2 = 0;
-            bool flag = false;
+            List<MFilesAPI.ValueListItem> items = new List<MFilesAPI.ValueListItem>();
+            uint biggestIdInPreviousBatch = 0;
+            uint biggestIdInBatch = 0;
+            bool lastBatchReached = false;
             if (valueList == -1)
-                return source;
-            bool flag2;
+                return items;
+            bool useSearchConditions;
             // If the capability or helper check throws, items are fetched without the usage filter
             // rather than aborting the sync.
             try
             {
-                flag2 = this.ShouldSearchConditionsBeUsed(mapping, vault, valueList);
+                useSearchConditions = this.ShouldSearchConditionsBeUsed(mapping, vault, valueList);
             }
             catch (Exception)
             {
-                flag2 = false;
+                useSearchConditions = false;
             }
             MFilesAPI.SearchConditions searchConditions = null;
-            if (flag2)
+            if (useSearchConditions)
             {
                 searchConditions = new SearchConditionsClass();
-                MFilesAPI.SearchCondition searchCondition1 = new SearchConditionClass();
-                searchCondition1.ConditionType = MFConditionType.MFConditionTypeEqual;
-                searchCondition1.Expression.SetStatusValueExpression(MFilesAPI.MFStatusType.MFStatusTypeDeleted, null);
-                searchCondition1.TypedValue.SetValue(MFDataType.MFDatatypeBoolean, false);
-                searchConditions.Add(-1, searchCondition1);
-                MFilesAPI.SearchCondition searchCondition2 = new SearchConditionClass();
-                searchCondition2.ConditionType = MFConditionType.MFConditionTypeGreaterThanOrEqual;
+                MFilesAPI.SearchCondition notDeletedCondition = new SearchConditionClass();
+                notDeletedCondition.ConditionType = MFConditionType.MFConditionTypeEqual;
+                notDeletedCondition.Expression.SetStatusValueExpression(MFilesAPI.MFStatusType.MFStatusTypeDeleted, null);
+                notDeletedCondition.TypedValue.SetValue(MFDataType.MFDatatypeBoolean, false);
+                searchConditions.Add(-1, notDeletedCondition);
+                MFilesAPI.SearchCondition recentlyReferencedCondition = new SearchConditionClass();
+                recentlyReferencedCondition.ConditionType = MFConditionType.MFConditionTypeGreaterThanOrEqual;
                 // Property 24 is compared against now minus MinDaysSinceUsage days. Example: with
                 // 30 days, only objects at or after that timestamp are counted as referencing.
                 // Deleted objects are excluded by the first condition.
-                searchCondition2.Expression.SetPropertyValueExpression(24, MFParentChildBehavior.MFParentChildBehaviorNone, null);
-                searchCondition2.TypedValue.SetValue(MFDataType.MFDatatypeTimestamp, DateTime.Now.AddDays(-1 * this.ValueListSyncConfig.MinDaysSinceUsage));
-                searchConditions.Add(-1, searchCondition2);
+                recentlyReferencedCondition.Expression.SetPropertyValueExpression(24, MFParentChildBehavior.MFParentChildBehaviorNone, null);
+                recentlyReferencedCondition.TypedValue.SetValue(MFDataType.MFDatatypeTimestamp, DateTime.Now.AddDays(-1 * this.ValueListSyncConfig.MinDaysSinceUsage));
+                searchConditions.Add(-1, recentlyReferencedCondition);
             }
             do
             {
@@ -447,27 +447,27 @@ namespace CyviRel.SmartMetadata
                 // Clamps the final batch so the total never exceeds the limit. Example: limit
                 // 2500, 2000 already collected, batch 1000 gives 2000+1000 > 2500, so the batch
                 // shrinks to 500. The sum is done in long so it cannot wrap around in uint.
-                if ((long) source.Count<MFilesAPI.ValueListItem>() + batchSize > maxNumberOfItemsToRetrieve)
-                    batchSize = maxNumberOfItemsToRetrieve - (uint) source.Count<MFilesAPI.ValueListItem>();
+                if ((long) items.Count<MFilesAPI.ValueListItem>() + batchSize > maxNumberOfItemsToRetrieve)
+                    batchSize = maxNumberOfItemsToRetrieve - (uint) items.Count<MFilesAPI.ValueListItem>();
                 if (batchSize > 0U)
                 {
-                    MFilesAPI.ValueListItems valueListItems = flag2 ? this.GetValueListItemsBatchUsingConditions(vault, valueList, num1, batchSize, searchConditions) : this.GetValueListItemsBatch(vault, valueList, num1, batchSize);
+                    MFilesAPI.ValueListItems valueListItems = useSearchConditions ? this.GetValueListItemsBatchUsingConditions(vault, valueList, biggestIdInPreviousBatch, batchSize, searchConditions) : this.GetValueListItemsBatch(vault, valueList, biggestIdInPreviousBatch, batchSize);
                     foreach (MFilesAPI.ValueListItem valueListItem in valueListItems)
-                        source.Add(valueListItem);
-                    if (source.Any<MFilesAPI.ValueListItem>())
-                        num2 = uint.Parse(source.Last<MFilesAPI.ValueListItem>().ID.ToString());
+                        items.Add(valueListItem);
+                    if (items.Any<MFilesAPI.ValueListItem>())
+                        biggestIdInBatch = uint.Parse(items.Last<MFilesAPI.ValueListItem>().ID.ToString());
                 }
                 // Paging stops when a batch moves the last seen ID no further, which also covers
-                // an empty first batch, since num1 and num2 both stay 0. It also stops once the
+                // an empty first batch, since both IDs stay 0. It also stops once the
                 // limit is reached. Otherwise the next call starts after the largest ID returned
                 // so far.
-                if (num1 == num2 || (uint) source.Count<MFilesAPI.ValueListItem>() >= maxNumberOfItemsToRetrieve)
-                    flag = true;
+                if (biggestIdInPreviousBatch == biggestIdInBatch || (uint) items.Count<MFilesAPI.ValueListItem>() >= maxNumberOfItemsToRetrieve)
+                    lastBatchReached = true;
                 else
-                    num1 = num2;
+                    biggestIdInPreviousBatch = biggestIdInBatch;
             }
-            while (!flag);
-            return source;
+            while (!lastBatchReached);
+            return items;
         }
 
         private MFilesAPI.ValueListItems GetValueListItemsBatch(MFilesAPI.Vault vault, int valueListId, uint biggestIdInPreviousBatch, uint batchSize)
@@ -490,27 +490,27 @@ namespace CyviRel.SmartMetadata
           MFilesAPI.Vault vault,
           int valueListId)
         {
-            bool flag1 = vault.SessionInfo.ServerVaultCapabilities.SearchReferencedValueListItemsSupported;
-            bool flag2 = this.ValueListSyncConfig.MinDaysSinceUsage > 0;
-            HashSet<int> source = null;
+            bool referencedItemSearchSupported = vault.SessionInfo.ServerVaultCapabilities.SearchReferencedValueListItemsSupported;
+            bool usageFilterConfigured = this.ValueListSyncConfig.MinDaysSinceUsage > 0;
+            HashSet<int> searchablePropertyDefIds = null;
             // The usage filter requires both server support and a positive MinDaysSinceUsage. A
             // focused mapping searches only its own property, provided that property is
             // searchable. Any other mode searches all searchable properties that use the value
             // list. An empty or null set disables the filter.
-            if (flag1 && flag2)
+            if (referencedItemSearchSupported && usageFilterConfigured)
             {
                 if (mapping.Mode == CyviRel.Extensibility.Terminologies.TermMode.SpecificPropertyMode)
                 {
                     if (mapping.PropertyDefId.HasValue && this.helper.IsPropertyDefSearchable(mapping.PropertyDefId.Value))
-                        source = new HashSet<int>()
+                        searchablePropertyDefIds = new HashSet<int>()
             {
               mapping.PropertyDefId.Value
             };
                 }
                 else
-                    source = this.helper.GetSearchablePropertyDefIds(valueListId);
+                    searchablePropertyDefIds = this.helper.GetSearchablePropertyDefIds(valueListId);
             }
-            return source != null && source.Count > 0;
+            return searchablePropertyDefIds != null && searchablePropertyDefIds.Count > 0;
         }
 
         private void DisplayNetworkErrors(NetworkTestResults result)
