@@ -437,7 +437,7 @@ namespace CyviRel.SmartMetadata
                 // Property 24 is compared against now minus MinDaysSinceUsage days. Example: with
                 // 30 days, only objects at or after that timestamp are counted as referencing.
                 // Deleted objects are excluded by the first condition.
-                recentlyReferencedCondition.Expression.SetPropertyValueExpression(24, MFParentChildBehavior.MFParentChildBehaviorNone, null);
+                recentlyReferencedCondition.Expression.SetPropertyValueExpression((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStatusChanged, MFParentChildBehavior.MFParentChildBehaviorNone, null);
                 recentlyReferencedCondition.TypedValue.SetValue(MFDataType.MFDatatypeTimestamp, DateTime.Now.AddDays(-1 * this.ValueListSyncConfig.MinDaysSinceUsage));
                 searchConditions.Add(-1, recentlyReferencedCondition);
             }
