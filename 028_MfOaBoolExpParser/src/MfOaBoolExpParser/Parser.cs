@@ -177,9 +177,7 @@ namespace MfOaBoolExpParser
                 from = j;
             }
 
-            var name = exp.Substring(from, i - from).Trim();
-
-            return name;
+            return exp.Substring(from, i - from).Trim();
         }
 
         List<FunctionTerm> functionTerms = new List<FunctionTerm>();
@@ -312,12 +310,11 @@ namespace MfOaBoolExpParser
                 }
             }
 
-            var strippedExpFinal = strippedExp3;
-            parentLoggingContext?.Trace($"Result Precompiled expression string: {strippedExpFinal}");
+            parentLoggingContext?.Trace($"Result Precompiled expression string: {strippedExp3}");
 
-            this.PreCompiledExpressionString = strippedExpFinal;
+            this.PreCompiledExpressionString = strippedExp3;
 
-            return strippedExpFinal;
+            return strippedExp3;
         }
 
         /// <summary>
