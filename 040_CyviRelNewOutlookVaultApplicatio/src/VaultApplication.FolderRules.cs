@@ -101,7 +101,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                 ChangeType = "created",
                 Resource = $"/users/{request.FolderDefinition.UserId}/mailFolders/{request.FolderDefinition.FolderId}/messages",
                 NotificationUrl = baseURL + "webhook/" + NotificationUrl,
-                ExpirationDateTime = DateTime.UtcNow.AddMinutes(4230),
+                ExpirationDateTime = DateTime.UtcNow.AddMinutes(SubscriptionLifeTime),
                 ClientState = secureToken,
                 LifecycleNotificationUrl = baseURL + "webhook/subscription_lifecycle_management"
             };

@@ -514,7 +514,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                                      $"{namedValueStorageSubscription.FolderId}" +
                                      $"/messages",
                             NotificationUrl = baseUrl + "webhook/new_message_notification",
-                            ExpirationDateTime = DateTime.UtcNow.AddMinutes(4230),
+                            ExpirationDateTime = DateTime.UtcNow.AddMinutes(SubscriptionLifeTime),
                             ClientState = namedValueStorageSubscription.ClientStateSecret,
                             LifecycleNotificationUrl = baseUrl + "webhook/subscription_lifecycle_management"
                         };
@@ -538,7 +538,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             VaultNamedValueStorageOperations valueStorageOperations)
         {
             // The same 4230-minute period as when a subscription is created.
-            var subscription = new Subscription { ExpirationDateTime = DateTime.UtcNow.AddMinutes(4230) };
+            var subscription = new Subscription { ExpirationDateTime = DateTime.UtcNow.AddMinutes(SubscriptionLifeTime) };
             var updatedSubscription = graphClient.Subscriptions[subscriptionId].PatchAsync(subscription).GetAwaiter().GetResult();
 
             // The stored record is only rewritten when the id returned by PATCH differs from the
