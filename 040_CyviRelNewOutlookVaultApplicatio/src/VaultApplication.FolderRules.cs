@@ -343,12 +343,11 @@ namespace CyviRel.NewOutlook.VaultApplication
             try
             {
                 // apparently there is no 'real' way to set the name for a legacy extended property when expanding the response, so THIS is the only way
-                var mailFolder =
+                return
                     graphClientToUse.Users[folderDefinition.UserId].MailFolders[folderDefinition.FolderId]
                     .GetAsync(builder => builder.QueryParameters.Expand = new string[] { $"singleValueExtendedProperties($filter=id eq '{propertyKey}')" })
                     .GetAwaiter()
                     .GetResult();
-                return mailFolder;
             }
             catch (Exception ex)
             {

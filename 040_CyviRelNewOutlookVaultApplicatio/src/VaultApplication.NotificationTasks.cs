@@ -240,13 +240,12 @@ namespace CyviRel.NewOutlook.VaultApplication
 
                 // New lists are built so the message that was read is not changed when the
                 // category is added.
-                var newMessage = new Message
+                var msgCopy = new Message
                 {
                     Categories = new List<string>(categories),
                     SingleValueExtendedProperties = new List<SingleValueLegacyExtendedProperty>(extendedProperties)
                 };
 
-                var msgCopy = newMessage;
                 var needsPatch = false;
 
                 if (!msgCopy.ContainsCyvirelCategory())

@@ -284,14 +284,12 @@ namespace CyviRel.NewOutlook.VaultApplication
         {
             // Keeps the commands provided by the base class and adds this application's commands
             // after them.
-            var commands = new List<CustomDomainCommand>(base.GetCommands(context))
+            return new List<CustomDomainCommand>(base.GetCommands(context))
             {
                 AddAvsAddInSettingsCommand.Create(),
                 GenerateFederatedAuthenticationConfigurationsCommand.Create(), 
                 RemoveOutlookScopeDashboardCommand.Create()
             };
-            
-            return commands;
         }
         
         /// <summary>
