@@ -243,7 +243,7 @@ namespace CyviRel.NewOutlook.VaultApplication
                 while(messages?.OdataNextLink != null)
                 {
                     var nextLink = messages.OdataNextLink;
-                    messages = await ((BaseGraphServiceClient)graphClient).Users[userId].MailFolders["sentitems"].Messages.WithUrl(nextLink).GetAsync();
+                    messages = await graphClient.Users[userId].MailFolders["sentitems"].Messages.WithUrl(nextLink).GetAsync();
 
                     await ProcessMessages(messages, userId);
 
