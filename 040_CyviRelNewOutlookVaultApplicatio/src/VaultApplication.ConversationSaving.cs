@@ -286,9 +286,9 @@ namespace CyviRel.NewOutlook.VaultApplication
             {
 
                 var userConversations = NamedValueStorageHelper.GetUserConversations(conversationsDict.get_Value(input.ConversationGuid) as string, PermanentVault.NamedValueStorageOperations);
-                var conversations = JsonSerializer.Deserialize<StoredConversationRuleDefinition>(userConversations.get_Value(input.ConversationGuid) as string);
+                var conversationRule = JsonSerializer.Deserialize<StoredConversationRuleDefinition>(userConversations.get_Value(input.ConversationGuid) as string);
 
-                if (!conversations.Disabled)
+                if (!conversationRule.Disabled)
                 {
                     Logger.Info($"Processing VEM: get_conversation_saving, conversation active.");
                     return JsonSerializer.Serialize(new GetConversationSavingStatusResponse() { SavingEnabled = true });

@@ -271,7 +271,7 @@ namespace CyviRel.NewOutlook.VaultApplication
         /// <returns> List of dashboards </returns>
         public virtual IEnumerable<IDashboardContent> GetStatusDashboardRootItems(IConfigurationRequestContext context)
         {
-            yield return GetFederatedAuthenticationScopeDashboardContext(context);
+            yield return GetFederatedAuthenticationScopeDashboardContent(context);
             yield return GetAddInSettingsDashboardContent(context);
         }
         
@@ -297,7 +297,7 @@ namespace CyviRel.NewOutlook.VaultApplication
         /// </summary>
         /// <param name="context"> request context </param>
         /// <returns> The dashboard </returns>
-        private IDashboardContent GetFederatedAuthenticationScopeDashboardContext(IConfigurationRequestContext context)
+        private IDashboardContent GetFederatedAuthenticationScopeDashboardContent(IConfigurationRequestContext context)
         {
             return FederatedAuthenticationScopeDashboardContentRenderer.GetDashboardContent();
         }

@@ -180,7 +180,7 @@ namespace CyviRel.NewOutlook.VaultApplication
             var dashboardContents = new List<Func<IConfigurationRequestContext, IDashboardContent>>
             {
                 this.GetApplicationOverviewDashboardContent,
-                this.GetFederatedAuthenticationScopeDashboardContext,
+                this.GetFederatedAuthenticationScopeDashboardContent,
                 this.GetAddInSettingsDashboardContent,
                 this.GetLoggingDashboardContent
             };
