@@ -110,12 +110,11 @@ namespace CyviRel.SmartMetadata
                     var propertyid = x.PropertyId;
                     var classId = x.ClassId;
                     UpdatePropertyAndClassNames(propertyid, classId, ValueListId);
-                    var result = new DashboardModelStatus(x)
+                    return new DashboardModelStatus(x)
                     {
                         PropertyName = DashboardData.PropertyNameById[propertyid],
                         ClassName = DashboardData.ClassNameById[classId]
                     };
-                    return result;
                 });
             }
 
