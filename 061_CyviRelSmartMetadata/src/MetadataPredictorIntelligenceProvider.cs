@@ -389,7 +389,7 @@ namespace CyviRel.SmartMetadata
             // an early class-not-found return skips it.
             stopwatch.Stop();
             // Milliseconds are converted to seconds; for example 1500 ms is recorded as 1.5.
-            DashboardData.UpdateAvgDuration(((double)stopwatch.ElapsedMilliseconds) / 1000.0);
+            DashboardData.UpdateAvgDuration(stopwatch.ElapsedMilliseconds / 1000.0);
             AddMsg($"ExtractMetadata took {stopwatch.ElapsedMilliseconds}ms", VerbosityOptions.Debug);
 
             return result;
