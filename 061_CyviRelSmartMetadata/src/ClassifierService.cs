@@ -184,7 +184,7 @@ namespace CyviRel.SmartMetadata
 									metadataSuggestion.Confidence >= currentMaxConfidence)
 								{
 									suggestionWithMaxConfidence = vrsuggestion;
-									currentMaxConfidence = (double)vrsuggestion.Confidence;
+									currentMaxConfidence = vrsuggestion.Confidence;
 								}
 								else if (suggestionWithMaxConfidence == null &&
 									vrsuggestion.ObjId.Type == (int)MFBuiltInValueList.MFBuiltInValueListClasses &&
