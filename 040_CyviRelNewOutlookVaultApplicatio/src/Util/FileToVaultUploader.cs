@@ -29,11 +29,8 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
                                           string fileExtension,
                                           FileVer fileVer = null)      // 'fileVer' can be null.
         {
-            // Upconvert from byte array.
-            var fileContents = bytes;
-
             // Length of the contents in bytes.
-            var fileContentLength                        = fileContents.LongLength;
+            var fileContentLength                        = bytes.LongLength;
 
             // Plausibly-unique binding between this end (VAF) and the MFServer.
             var fileUploadMultiPart                      = vault.ObjectFileOperations.UploadFileBlockBegin();
@@ -47,7 +44,7 @@ namespace CyviRel.NewOutlook.VaultApplication.Util
                 // the chunks are 4, 4 and 2.
                 var fileContentCurrentChunkSize          = (int) Math.Min(batchSize, fileContentLength - fileContentOffset);
                 var fileContentCurrentChunkBytes         = new byte[fileContentCurrentChunkSize];
-                Array.Copy(fileContents,
+                Array.Copy(bytes,
                             sourceIndex:     fileContentOffset,
                             destinationArray:fileContentCurrentChunkBytes,
                             destinationIndex:0,
