@@ -546,7 +546,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 
 				try
 				{
-					// BC-469: validate() has to resolve everything before getAvailableColumns() is called.
+					// validate() has to resolve everything before getAvailableColumns() is called.
 					// Collect unverified columns in the save response so the user learns about them.
 					columnUpdateRequired = unverifiedTargetPropertyColumns.Count == 0 && UpdateColumnMapping(ref updatedConfig);
 				}
@@ -678,7 +678,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 
 		private List<string> GetUnverifiedTargetPropertyColumns(TConfig configuration)
 		{
-			// BC-3178 kill switch: when set, the save behaves exactly like the
+			// Kill switch: when set, the save behaves exactly like the
 			// pre-mitigation release: no unverified-column warning, column mapping
 			// update and write-back proceed as before.
 			if (FailedResolutionKillSwitch.LegacyBehaviorRequested(() => ApplicationContext))
@@ -688,7 +688,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 		}
 
 		internal static List<string> FindUnverifiedTargetPropertyColumns(IEnumerable<ColumnMappingData> mappings)
-			// BC-317: property mappings whose display name wasn't resolved on save must not
+			// Property mappings whose display name wasn't resolved on save must not
 			// be silently corrected by UpdateColumnMapping(); the save has to leave them unmodified.
 			=> (mappings ?? Enumerable.Empty<ColumnMappingData>())
 				.Where(m => m != null
@@ -1243,7 +1243,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 
 			// Gather every candidate for this object type first (instead of returning the
 			// first match) so duplicates can be detected and resolved in a deterministic
-			// order -- BC-1021 / BC-1026.
+			// order.
 			var candidates = GetOrderedConfigurationCandidates(objectTypeId);
 
 			if (candidates.Count == 0)
@@ -1300,7 +1300,7 @@ namespace CyviRel.Extensibility.Framework.ExternalObjectTypes
 
 		/// <summary>
 		/// Whether the non-breaking mitigation for duplicate configuration instances
-		/// (BC-1021 / BC-1026) is enabled. When it is not, object type resolution keeps
+		/// is enabled. When it is not, object type resolution keeps
 		/// the legacy first-match behavior.
 		/// </summary>
 		protected virtual bool PreferValidConfigurationInstanceEnabled()

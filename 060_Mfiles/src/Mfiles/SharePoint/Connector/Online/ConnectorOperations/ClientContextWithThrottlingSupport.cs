@@ -185,7 +185,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                     throw ExceptionConverter.ConvertException(webException);
                 }
             }
-            // [ MF-5354 ] If the sharepoint authentication fails, 
+            // If the sharepoint authentication fails, 
             // a "AuthenticationFailedException" exception will be received.
             // In such cases we should display the full message in the dialog,
             // so we need to re-throw the caught exception as is,

@@ -170,7 +170,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
             }
 
             // There is a possibility of hang for a some reason using "-1" as a argument, while it is normal for other batch sizes that are higher than 0
-            // and come from user. Although the use of "-1" can be a bug, the fix of LMA-2870 expects it to behave, like before
+            // and come from user. Although the use of "-1" can be a bug, callers expect it to behave like before
             query.FetchLimit = preferredBatchSize == -1 ? 1000 : preferredBatchSize;
 
             return query;
