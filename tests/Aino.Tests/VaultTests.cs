@@ -48,6 +48,7 @@ namespace Aino.Tests
 
 			Assert.Equal(globex, PropertyValueUtils.GetPropertyValue(vault, "\"Globex\"", customer, PropertyValueUtils.ValueListItemMode.FullName, false).TypedValue.Value);
 			Assert.Equal(globex, PropertyValueUtils.GetPropertyValue(vault, "Glo", customer, PropertyValueUtils.ValueListItemMode.NameStarts, false).TypedValue.Value);
+			Assert.Equal(globex, PropertyValueUtils.GetPropertyValue(vault, "bex", customer, PropertyValueUtils.ValueListItemMode.NameEnds, false).TypedValue.Value);
 			Assert.Throws<FormatException>(() => PropertyValueUtils.GetPropertyValue(vault, "Initech", customer, PropertyValueUtils.ValueListItemMode.FullName, false));
 		}
 
@@ -67,6 +68,11 @@ namespace Aino.Tests
 
 			var items = vault.ValueListItemOperations.GetValueListItems(vault.PropertyDefOperations.GetPropertyDef(customer).ValueList).Cast<ValueListItem>();
 			Assert.Equal(items.Single(i => i.Name == "Initech").ID, value.TypedValue.Value);
+
+			// By name ending, the new item takes the name as given.
+			value = PropertyValueUtils.GetPropertyValue(vault, "Umbrella", customer, PropertyValueUtils.ValueListItemMode.NameEnds, true);
+			items = vault.ValueListItemOperations.GetValueListItems(vault.PropertyDefOperations.GetPropertyDef(customer).ValueList).Cast<ValueListItem>();
+			Assert.Equal(items.Single(i => i.Name == "Umbrella").ID, value.TypedValue.Value);
 		}
 
 		[Fact]

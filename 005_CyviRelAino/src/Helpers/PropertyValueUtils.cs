@@ -553,9 +553,6 @@ namespace CyviRel.Aino.Helpers
                     break;
                 case ValueListItemMode.NameEnds:
                     condition.ConditionType = MFConditionType.MFConditionTypeEndsWith;
-                    // The leading "*" is prepended only for ends-with, and it is also the name
-                    // given to a new item if none is found.
-                    stringValue = "*" + stringValue;
                     break;
                 default:
                     condition.ConditionType = MFConditionType.MFConditionTypeEqual;
