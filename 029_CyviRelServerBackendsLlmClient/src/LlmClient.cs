@@ -210,12 +210,11 @@ namespace CyviRel.ServerBackends.Llm.Client
         }
 
         /// <summary>
-        /// userId is not sent with the request; the usage endpoint is called the same way for every
-        /// caller.
+        /// A userId asks for that user's statistics; without one the subscription's are returned.
         /// </summary>
         public async Task<StatsResponse> GetStatsAsync(string userId, CancellationToken cancellationToken)
         {
-            return await GetAsync("/usage", async (response) => JsonConvert.DeserializeObject<StatsResponse>(await response.Content.ReadAsStringAsync()), cancellationToken: cancellationToken);
+            return await GetAsync(string.IsNullOrEmpty(userId) ? "/usage" : "/usage?userId=" + Uri.EscapeDataString(userId), async (response) => JsonConvert.DeserializeObject<StatsResponse>(await response.Content.ReadAsStringAsync()), cancellationToken: cancellationToken);
         }
 
         public async Task<ChatResponse> ChatAsync(ChatRequest request, CancellationToken cancellationToken)

@@ -155,12 +155,15 @@ namespace Backends.Tests
 		[Fact]
 		public async Task UsageStatisticsCountTheInquiries()
 		{
-			await client.AskAsync(new AskRequest { Question = "total amount", Files = Files(Text) });
-			await client.SummarizeAsync(new SummarizeRequest { Files = Files(Text) });
-			var stats = await client.GetStatsAsync("1", CancellationToken.None);
+			await client.AskAsync(new AskRequest { Question = "total amount", Files = Files(Text), UserId = 1 });
+			await client.SummarizeAsync(new SummarizeRequest { Files = Files(Text), UserId = 2 });
+			var stats = await client.GetStatsAsync(null, CancellationToken.None);
 			Assert.Equal(2, stats.CurrentInquiryCount);
 			Assert.Equal(1000, stats.MaxInquiryCount);
 			Assert.Equal(stats.BillingPeriodStartDate.AddMonths(1), stats.NextBillingPeriodStartDate);
+			// A user's statistics count only that user's inquiries.
+			Assert.Equal(1, (await client.GetStatsAsync("2", CancellationToken.None)).CurrentInquiryCount);
+			Assert.Equal(0, (await client.GetStatsAsync("3", CancellationToken.None)).CurrentInquiryCount);
 		}
 
 		[Fact]

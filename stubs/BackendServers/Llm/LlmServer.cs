@@ -3,7 +3,8 @@
 // it answers plainly from its input: the leading sentences as a summary, the sentence that shares
 // most words with a question as the answer, "Name: value" lines as extracted properties, word
 // overlap for ranking, and in chat it calls the first tool it is offered before answering from the
-// tool's result. It counts the requests it serves for the usage statistics.
+// tool's result. It counts the requests it serves for the usage statistics, in all and by the
+// request's user id.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +21,7 @@ namespace BackendServers.Llm
 	{
 		private readonly DateTime started = DateTime.UtcNow.Date;
 		private int inquiries;
+		private readonly Dictionary<string, int> userInquiries = new Dictionary<string, int>();
 		private int valueListOperations;
 
 		public LlmServer(string apiKey, long maxInquiryCount = 1000) : base(apiKey)
@@ -48,10 +50,14 @@ namespace BackendServers.Llm
 		private static List<string> Texts(JToken request) =>
 			(request["Files"] as JArray ?? new JArray()).Select(f => (string)f["PlainText"]).Where(t => !string.IsNullOrEmpty(t)).ToList();
 
-		private JObject Completed(string completionName, string completion, string prompt)
+		private JObject Completed(JToken request, string completionName, string completion, string prompt)
 		{
 			lock (this)
+			{
 				inquiries++;
+				string user = (string)request["UserId"] ?? "";
+				userInquiries[user] = (userInquiries.TryGetValue(user, out int count) ? count : 0) + 1;
+			}
 			return new JObject
 			{
 				[completionName] = completion,
@@ -71,7 +77,7 @@ namespace BackendServers.Llm
 				{
 					var texts = Texts(request.Json);
 					int count = new[] { 1, 3, 5 }[Math.Min(2, (int?)request.Json["SummaryLength"] ?? 1)];
-					return Json(Completed("summary", string.Join(" ", texts.SelectMany(t => Sentences(t).Take(count))), string.Join(" ", texts)));
+					return Json(Completed(request.Json, "summary", string.Join(" ", texts.SelectMany(t => Sentences(t).Take(count))), string.Join(" ", texts)));
 				}
 				case "/ask":
 				{
@@ -80,12 +86,12 @@ namespace BackendServers.Llm
 					var best = Texts(json).SelectMany(Sentences).OrderByDescending(s => Words(s).Count(question.Contains)).FirstOrDefault();
 					if (best == null || Words(best).Count(question.Contains) == 0)
 						return Json(Error("answer", "The answer was not found in the text.", 10));
-					return Json(Completed("answer", best, string.Join(" ", Texts(json))));
+					return Json(Completed(json, "answer", best, string.Join(" ", Texts(json))));
 				}
 				case "/translate":
 				{
 					var json = request.Json;
-					var reply = Completed("translation", string.Join("\n", Texts(json)), string.Join(" ", Texts(json)));
+					var reply = Completed(json, "translation", string.Join("\n", Texts(json)), string.Join(" ", Texts(json)));
 					reply["ParsedTargetLanguage"] = (string)json["Language"];
 					reply["TranslationSucceeded"] = false;
 					reply["TranslationFailedReason"] = "No language model is available; the text is returned as it is.";
@@ -108,7 +114,7 @@ namespace BackendServers.Llm
 						suggestion["Reasoning"] = "The text says: " + match.Value.Trim();
 						suggestions.Add(suggestion);
 					}
-					var reply = Completed("extractions", $"{suggestions.Count} properties found.", string.Join(" ", texts));
+					var reply = Completed(json, "extractions", $"{suggestions.Count} properties found.", string.Join(" ", texts));
 					reply["Suggestions"] = suggestions;
 					return Json(reply);
 				}
@@ -117,7 +123,7 @@ namespace BackendServers.Llm
 					var json = request.Json;
 					var context = Words((string)json["Context"]);
 					var ranked = new JArray((json["Properties"] ?? new JArray()).OrderByDescending(p => Words((string)p["Name"]).Count(context.Contains)));
-					var reply = Completed("Completion", string.Join(", ", ranked.Select(p => (string)p["Name"])), (string)json["Context"]);
+					var reply = Completed(json, "Completion", string.Join(", ", ranked.Select(p => (string)p["Name"])), (string)json["Context"]);
 					reply["Properties"] = ranked;
 					return Json(reply);
 				}
@@ -135,10 +141,11 @@ namespace BackendServers.Llm
 				{
 					var now = DateTime.UtcNow;
 					var periodStart = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+					string user = request.Query["userId"];
 					return StandInReply.Json(new JObject
 					{
 						["subscriptionId"] = "stand-in",
-						["currentInquiryCount"] = inquiries,
+						["currentInquiryCount"] = user == null ? inquiries : userInquiries.TryGetValue(user, out int count) ? count : 0,
 						["maxInquiryCount"] = MaxInquiryCount,
 						["subscriptionStartDate"] = started,
 						["billingPeriodStartDate"] = periodStart,
@@ -183,7 +190,7 @@ namespace BackendServers.Llm
 			JObject answer;
 			if (Role(last) == 1 && tools != null && tools.Count > 0)
 			{
-				answer = Completed("response", null, content);
+				answer = Completed(json, "response", null, content);
 				reply.Add(new JObject
 				{
 					["Role"] = 2,
@@ -199,7 +206,7 @@ namespace BackendServers.Llm
 			{
 				var results = messages.Reverse().TakeWhile(m => Role(m) == 3).Select(m => (string)m["Content"]).Reverse().ToList();
 				string text = results.Count > 0 ? "From the search: " + string.Join(" ", results) : "You wrote: " + content;
-				answer = Completed("response", text, content);
+				answer = Completed(json, "response", text, content);
 				reply.Add(new JObject { ["Role"] = 2, ["Content"] = text });
 			}
 			answer["Messages"] = reply;
