@@ -103,7 +103,10 @@ namespace Extensibility.Tests
 			Assert.Equal( new[] { "one", "two" }, app.ConfigurationManager.GetAvailableConfigurations( this.Operation, service ).OrderBy( i => i ) );
 			Assert.Throws<ArgumentException>( () => Call( service, this.Operation, "AddConfiguration", "one" ) );
 
-			Call( service, this.Operation, "RemoveConfiguration", "one" );
+			// The commands sent back with the removal no longer offer to remove the removed instance.
+			var commands = JObject.Parse( Call( service, this.Operation, "RemoveConfiguration", "one" ) ).SelectTokens( "directives[?(@.type=='UpdateCommands')].commands[*].id" ).Select( t => (string)t ).ToList();
+			Assert.Contains( "RemoveConfiguration_two", commands );
+			Assert.DoesNotContain( "RemoveConfiguration_one", commands );
 
 			Assert.Equal( new[] { "two" }, app.ConfigurationManager.GetAvailableConfigurations( this.Operation, service ) );
 			Assert.Equal( new[] { "two" }, service.GetConfigurationInstanceIds( this.Operation, true ) );

@@ -464,11 +464,17 @@ namespace CyviRel.Extensibility.Framework.Applications
                 throw new ArgumentException($"Configuration instance '{instanceId}' does not exist.");
             }
 
-			// The configuration is removed from storage before the client directives are built.
-			// The cache entry is removed last.
+			// The configuration is removed from storage and from the cache before the client
+			// directives are built, so the updated commands no longer offer to remove it.
 			this.ConfigurationManager.RemoveConfiguration(operationContext, this, instanceId);
 
 			OnConfigurationRemove(operationContext, instanceId);
+
+            // Remove our configuration from the cache.
+            if (!this.configurationIds.TryRemove(instanceId, out var displayName))
+            {
+                throw new ArgumentException($"Configuration instance '{instanceId}' does not exist.");
+            }
 
 			// "Refresh" the service
             var response = new ConfigurationDomainCommandResponse();
@@ -491,12 +497,6 @@ namespace CyviRel.Extensibility.Framework.Applications
             response.Directives.Add(
                 new RefreshDashboard()
             );
-
-            // Remove our new configuration from the cache.
-            if (!this.configurationIds.TryRemove(instanceId, out var displayName))
-            {
-                throw new ArgumentException($"Configuration instance '{instanceId}' does not exist.");
-            }
             return this.ConfigurationManager.SerializeObject(this, response);
         }
 
