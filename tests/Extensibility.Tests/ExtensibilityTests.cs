@@ -173,6 +173,10 @@ namespace Extensibility.Tests
 			Assert.Contains( "The common user is <span class=\"status-ok\">authenticated", dashboard );
 			Assert.Contains( "The indexer user is <span class=\"status-error\">not authenticated", dashboard );
 			Assert.Contains( "This connection is <span class=\"status-ok\">active</span>.", dashboard );
+			// An indexer that is not signed in is a warning in the status list.
+			var list = Call( connector, this.Operation, "GetDashboard", "" );
+			Assert.Contains( "ui-icon-warning", list );
+			Assert.DoesNotContain( "ui-icon-ok", list );
 		}
 
 		[Fact]

@@ -118,8 +118,8 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
 					}
 				}
 				
-				// Otherwise the connection is likewise reported as running
-				return DomainStatus.Enabled;
+				// WARNING - Warnings in findings, or indexer or permissions user not authenticated
+				return DomainStatus.Warning;
 			}
 		}
 
