@@ -131,11 +131,8 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                 null != p
 				&& false == MFIdentifier.IsNullOrUnresolved(p.PropertyDefData));
 
-            // The filtered list replaces the original only when at least one entry survives; if
-            // every entry is null or unresolved, the original list, with those entries, is kept as
-            // it was.
-            if (propertiesSetUnderCurrentType.Any())
-                this.PropertiesData = propertiesSetUnderCurrentType.ToList();
+            // The filtered list replaces the original, even when no entry survives.
+            this.PropertiesData = propertiesSetUnderCurrentType.ToList();
 
             // A null common list is allowed and simply adds nothing.
             if (null != commonProperties)
@@ -144,9 +141,7 @@ namespace CyviRel.Extensibility.Framework.ExternalRepositories
                 foreach (var commonProperty in commonProperties)
                 {
                     // This reads p.PropertyDefData.ID without a resolution check, so it relies on
-                    // the earlier filter having removed unresolved entries; if that filter was
-                    // skipped because nothing survived, an entry with a null property definition
-                    // reaches this read.
+                    // the earlier filter having removed null and unresolved entries.
                     if (!this.PropertiesData.Any(p =>
                         p.ExternalProperty == commonProperty.ExternalProperty
                         || p.PropertyDefData.ID == commonProperty.PropertyDefData.ID))
