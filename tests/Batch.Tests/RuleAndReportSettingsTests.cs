@@ -1,5 +1,8 @@
 using System.Linq;
 using CyviRel.BatchProcessor.Configuration;
+using CyviRel.BatchProcessor.Helpers;
+using CyviRel.BatchProcessor.ObjectAnalyzer.Configuration;
+using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.BatchProcessor.ObjectAnalyzer.Instructions;
 using CyviRel.Extensibility.Framework.Terminologies;
 using SolviVio.Configuration;
@@ -34,6 +37,23 @@ namespace CyviRel.Tests.Batch
 			Assert.True( Report( false, 1 ).IsEquivalent( Report( false, 1 ) ) );
 			Assert.False( Report( false, 1 ).IsEquivalent( Report( true, 1 ) ) );
 			Assert.False( Report( false, 1 ).IsEquivalent( Report( false, 2 ) ) );
+		}
+
+		[Fact]
+		public void InputParametersKeepTheirConfiguredValues()
+		{
+			Parameter Param( string name, VariableValue value ) => new Parameter { VariableName = name, VariableValue = value };
+			var parameters = new System.Collections.Generic.List<Parameter>
+			{
+				Param( "$count", new VariableValue { Type = MfVariableOrDataType.StaticIntegerValue, FixedIntegerValue = 3 } ),
+				Param( "$rate", new VariableValue { Type = MfVariableOrDataType.StaticRealValue, FixedRealValue = 2.5 } ),
+			};
+
+			var values = VariableHelper.ParseParameters( parameters, out var messages );
+
+			Assert.Equal( "", messages );
+			Assert.Equal( 3, ( (IntValueMetadataSuggestion)values.FindAssingmentByName( "count" ).ValueOrNull ).IntegerValue );
+			Assert.Equal( 2.5, ( (DoubleValueMetadataSuggestion)values.FindAssingmentByName( "rate" ).ValueOrNull ).DoubleValue );
 		}
 	}
 }

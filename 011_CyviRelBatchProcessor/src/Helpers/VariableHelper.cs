@@ -54,9 +54,7 @@ public class VariableHelper
                     if (ValidParamNameAndBaseValue(paramconfig, out validationErrorMsgs))
                     {
                         double confidenceValue = CalculateConfidenceFromEnum(paramconfig.VariableValue.MetadataValueConfidence);
-                        // A real-value parameter is read from FixedIntegerValue and stored as an
-                        // integer suggestion.
-                        variableValuePairs.assignments.Add(new VariableValueAssignment(paramconfig.VariableName.Substring(1, paramconfig.VariableName.Length - 1), new IntValueMetadataSuggestion("", paramconfig.VariableValue.FixedIntegerValue, confidenceValue)));
+                        variableValuePairs.assignments.Add(new VariableValueAssignment(paramconfig.VariableName.Substring(1, paramconfig.VariableName.Length - 1), new DoubleValueMetadataSuggestion("", paramconfig.VariableValue.FixedRealValue, confidenceValue)));
                     }
                     break;
                 case MfVariableOrDataType.StaticTextValue:

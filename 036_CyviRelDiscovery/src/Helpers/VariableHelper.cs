@@ -66,7 +66,7 @@ namespace CyviRel.Discovery.Helpers
 						if (ValidParamNameAndBaseValue(parameter, out validationErrorMsgs))
 						{
 							confidence = CalculateConfidenceFromEnum(parameter.VariableValue.MetadataValueConfidence);
-							variableAssignments.assignments.Add(new MfOaBoolExpParser.VariableValueAssignment(parameter.VariableName.Substring(1, parameter.VariableName.Length - 1), new IntValueMetadataSuggestion("", parameter.VariableValue.FixedIntegerValue, confidence)));
+							variableAssignments.assignments.Add(new MfOaBoolExpParser.VariableValueAssignment(parameter.VariableName.Substring(1, parameter.VariableName.Length - 1), new DoubleValueMetadataSuggestion("", parameter.VariableValue.FixedRealValue, confidence)));
 						}
 						break;
 					case MfVariableOrDataType.StaticTextValue:
