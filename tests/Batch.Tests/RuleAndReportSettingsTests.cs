@@ -47,6 +47,7 @@ namespace CyviRel.Tests.Batch
 			{
 				Param( "$count", new VariableValue { Type = MfVariableOrDataType.StaticIntegerValue, FixedIntegerValue = 3 } ),
 				Param( "$rate", new VariableValue { Type = MfVariableOrDataType.StaticRealValue, FixedRealValue = 2.5 } ),
+				Param( "$copy", new VariableValue { Type = MfVariableOrDataType.ValuesOfExistingVariable, SettingReferenceValue = "$rate" } ),
 			};
 
 			var values = VariableHelper.ParseParameters( parameters, out var messages );
@@ -54,6 +55,7 @@ namespace CyviRel.Tests.Batch
 			Assert.Equal( "", messages );
 			Assert.Equal( 3, ( (IntValueMetadataSuggestion)values.FindAssingmentByName( "count" ).ValueOrNull ).IntegerValue );
 			Assert.Equal( 2.5, ( (DoubleValueMetadataSuggestion)values.FindAssingmentByName( "rate" ).ValueOrNull ).DoubleValue );
+			Assert.Equal( 2.5, ( (DoubleValueMetadataSuggestion)values.FindAssingmentByName( "copy" ).ValueOrNull ).DoubleValue );
 		}
 	}
 }

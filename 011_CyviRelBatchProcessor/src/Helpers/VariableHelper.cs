@@ -91,9 +91,9 @@ public class VariableHelper
                         var referencingAssignments = new List<VariableValueAssignment>();
                         foreach (VariableValueAssignment assignment in variableValuePairs.assignments)
                         {
-                            // The referenced name is compared as written, prefix included, while
-                            // stored names have their first character removed.
-                            if (assignment.Name.Equals(referencedVariableName))
+                            // The referenced name is written with its "$", which stored names
+                            // have dropped.
+                            if (("$" + assignment.Name).Equals(referencedVariableName))
                             {
                                 // and create new assignments (that references the variable of the matching variable) out of all found values.
                                 referencingAssignments.Add(new VariableValueAssignment(paramconfig.VariableName.Substring(1, paramconfig.VariableName.Length - 1), assignment.ValueOrNull));

@@ -100,7 +100,7 @@ namespace CyviRel.Discovery.Helpers
 							var appendList = new List<MfOaBoolExpParser.VariableValueAssignment>();
 							foreach (var variableAssignment in variableAssignments.assignments)
 							{
-								if (variableAssignment.Name.Equals(existingVariableName))
+								if (("$" + variableAssignment.Name).Equals(existingVariableName))
 								{
 									appendList.Add(new MfOaBoolExpParser.VariableValueAssignment(parameter.VariableName.Substring(1, parameter.VariableName.Length - 1), variableAssignment.ValueOrNull));
 								}
