@@ -230,7 +230,21 @@ namespace Mail.Tests
 				var cached = JObject.Parse( Encoding.UTF8.GetString( Convert.FromBase64String( (string)oauth2[ "tokenCache" ][ "base64" ] ) ) );
 				Assert.Equal( token, (string)cached[ "access_token" ] );
 				Assert.False( string.IsNullOrEmpty( (string)cached[ "refresh_token" ] ) );
+				// The cancel dialog has closed with the sign-in.
+				Assert.DoesNotContain( System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList(), f => f.Visible );
 			}
+		}
+
+		[Fact]
+		public void AnInteractiveSignInLeavesNoCancelDialogOpen()
+		{
+			// A proxy address that does not parse fails the sign-in at once, before the dialog is shown.
+			var json = Json( new byte[ 0 ], "bad proxy" );
+			var auth = ( (IExternalMailSourceAuthFactoryJson)new ExternalMailSourceAuthFactory() ).CreateMailSourceAuth( json );
+			auth.Init( Configuration );
+			Assert.Equal( MailSourceError.AuthenticationFailed, Assert.Throws<MailSourceException>( () => auth.AuthenticateInterActive( ref json ) ).ErrorType );
+			System.Threading.Thread.Sleep( 2000 );
+			Assert.DoesNotContain( System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList(), f => f.Visible );
 		}
 
 		[Fact]

@@ -88,8 +88,12 @@ namespace CyviRel.ExternalMailSources.Components
 			using (var cancellationTokenSource = new CancellationTokenSource())
 			{
 				// The dialog is created before the try block so that the finally block can always
-				// close it.
+				// close it. It is closed on the thread that shows it, once it is shown and the wait
+				// has ended.
 				var cancelDialog = GetCancelDialog(cancellationTokenSource);
+				var waitEnded = new TaskCompletionSource<bool>();
+				cancelDialog.Shown += (sender, e) => waitEnded.Task.ContinueWith(t => cancelDialog.BeginInvoke(new Action(cancelDialog.Close)));
+				var dialogTask = Task.CompletedTask;
 				try
 				{
 					var configuration = JsonConvert.DeserializeObject<ExternalMailSourceConfiguration>(mailSource.Oauth2.Oauth2Configuration);
@@ -115,7 +119,7 @@ namespace CyviRel.ExternalMailSources.Components
 					var authTask = AuthorizeAsync(true, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache);
 					// ShowDialog runs its own message loop on a thread-pool thread, so the wait
 					// below is not blocked by it. Closing the dialog cancels the wait.
-					Task.Run(() => { cancelDialog.ShowDialog(); });
+					dialogTask = Task.Run(() => { cancelDialog.ShowDialog(); });
 
 					// Task completed successfully.
 					if (!authTask.Wait(ExternalMailSourcesModule.Configuration.AuthenticationTimeout, cancellationTokenSource.Token))
@@ -138,8 +142,10 @@ namespace CyviRel.ExternalMailSources.Components
 				finally
 				{
 					// Closing the dialog raises FormClosing, which cancels the token source. This
-					// happens after the wait has already finished, so it has no further effect.
-					cancelDialog.Close();
+					// happens after the wait has already finished, so it has no further effect; the
+					// dialog is waited for so that it has closed before the token source is disposed.
+					waitEnded.SetResult(true);
+					Task.WaitAny(dialogTask);
 				}
 			}
 			return accessToken;
