@@ -302,6 +302,8 @@ namespace Microsoft.Graph
 		public ExtensionRequest( string url, GraphServiceClient client ) : base( url, client ) { }
 
 		public Task<Extension> GetAsync() => SendAsync<Extension>( HttpMethod.Get, null );
+
+		public Task UpdateAsync( Extension extension ) => SendAsync( new HttpMethod( "PATCH" ), extension );
 	}
 
 	public class MessageExtensionsCollectionRequest : BaseRequest

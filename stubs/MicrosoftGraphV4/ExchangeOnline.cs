@@ -280,8 +280,20 @@ namespace GraphMailStandIn
 			{
 				var extension = JsonSerializer.Deserialize<OpenTypeExtension>( body );
 				extension.Id = extension.ExtensionName;
+				// As Graph does, an extension of a name the message already has is not created again.
+				if( message.Extensions.ContainsKey( extension.ExtensionName ) )
+					return Error( HttpStatusCode.Conflict, "NameAlreadyExists" );
 				message.Extensions[ extension.ExtensionName ] = JsonSerializer.Serialize( extension );
 				return Json( message.Extensions[ extension.ExtensionName ], HttpStatusCode.Created );
+			}
+			if( s.Length == 4 && method.Method == "PATCH" )
+			{
+				if( !message.Extensions.ContainsKey( s[ 3 ] ) )
+					return Error( HttpStatusCode.NotFound, "ErrorItemNotFound" );
+				var extension = JsonSerializer.Deserialize<OpenTypeExtension>( body );
+				extension.Id = extension.ExtensionName = s[ 3 ];
+				message.Extensions[ s[ 3 ] ] = JsonSerializer.Serialize( extension );
+				return new HttpResponseMessage( HttpStatusCode.NoContent );
 			}
 			if( s.Length == 4 && method == HttpMethod.Get )
 				return message.Extensions.TryGetValue( s[ 3 ], out var json ) ? Json( json ) : Error( HttpStatusCode.NotFound, "ErrorItemNotFound" );

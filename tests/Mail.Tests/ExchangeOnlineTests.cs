@@ -80,6 +80,8 @@ namespace Mail.Tests
 			source.MarkMessageImported( first.Id, "{vault-2}" );
 			source.IsMessageImported( first.Id, "{vault-1}", out imported );
 			Assert.True( imported );
+			source.IsMessageImported( first.Id, "{vault-2}", out imported );
+			Assert.True( imported );
 			source.IsMessageImported( second.Id, "{vault-1}", out imported );
 			Assert.False( imported );
 

@@ -527,6 +527,8 @@ namespace CyviRel.ExternalMailSources.Components
 
                 // Get previous values from Graph so we don't overwrite them but add the new value.
                 List<string> oldValues = GetMessageImportMarks(messageUid);
+                // A message with marks already has the extension, which is then updated, not created.
+                bool extensionExists = oldValues.Count > 0;
                 // The new mark is appended to the existing marks and the whole list is written
                 // back. Duplicates are not filtered, so marking twice stores the mark twice.
                 oldValues.Add(vaultSpecificMark);
@@ -541,9 +543,19 @@ namespace CyviRel.ExternalMailSources.Components
                 // back.
                 mftExtension.AdditionalData.Add("Imported", oldValues);
 
-                var addMarkRequest = this.graphClient.Users[this.userId].Messages[messageUid].Extensions.Request();
-                addMarkRequest.Headers.Add(new MsGraph.HeaderOption("Prefer", "IdType=\"ImmutableId\""));
-                Task addExtTask = addMarkRequest.AddAsync(mftExtension);
+                Task addExtTask;
+                if (extensionExists)
+                {
+                    var updateMarkRequest = this.graphClient.Users[this.userId].Messages[messageUid].Extensions[mftExtension.ExtensionName].Request();
+                    updateMarkRequest.Headers.Add(new MsGraph.HeaderOption("Prefer", "IdType=\"ImmutableId\""));
+                    addExtTask = updateMarkRequest.UpdateAsync(mftExtension);
+                }
+                else
+                {
+                    var addMarkRequest = this.graphClient.Users[this.userId].Messages[messageUid].Extensions.Request();
+                    addMarkRequest.Headers.Add(new MsGraph.HeaderOption("Prefer", "IdType=\"ImmutableId\""));
+                    addExtTask = addMarkRequest.AddAsync(mftExtension);
+                }
                 if (!addExtTask.Wait(TimeSpan.FromMilliseconds(ExternalMailSourcesModule.Configuration.MailServiceTimeout)))
                 {
                     throw new MailSourceException("Marking message: " + messageUid + " as imported timed out.");
