@@ -9,7 +9,7 @@ namespace CyviRel.ExternalMailSources.Components
 	public struct ExternalMailSourcesCommonConf
     {
 		//
-		// This is meant for Oauth2 authentication. This denotes the timeout how long (in seconds)
+		// This is meant for Oauth2 authentication. This denotes the timeout how long (in milliseconds)
 		// the user has time to opena the authentication page and sign on there. If this time passes
 		// authentication will fail.
 		//
@@ -35,9 +35,9 @@ namespace CyviRel.ExternalMailSources.Components
 		public string GoogleImap4Server;
 
 		/// <summary>
-		/// Values are in seconds.
+		/// Values are in milliseconds.
 		/// </summary>
-		public int MailServiceTimeout; // This is a timeout in seconds for the communications done with the mail service.
+		public int MailServiceTimeout; // This is a timeout in milliseconds for the communications done with the mail service.
 		public int MailServiceDownloadTimeout; // similar timeout this time for downloads.
 
 		/// <summary>
