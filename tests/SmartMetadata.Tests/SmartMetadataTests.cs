@@ -305,6 +305,15 @@ namespace SmartMetadata.Tests
 			application.Uninitialize( operation, context );
 		}
 
+		[Fact]
+		public void NoSyncIsAskedForWithoutANewConfiguration()
+		{
+			var monitor = Activator.CreateInstance( typeof( MetadataPredictorApplication ).Assembly.GetType( "CyviRel.SmartMetadata.Configuration.ConfigurationMonitor" ), true );
+			var shouldSync = monitor.GetType().GetMethod( "ShouldSync" );
+			Assert.False( (bool)shouldSync.Invoke( monitor, new object[] { null, null } ) );
+			Assert.False( (bool)shouldSync.Invoke( monitor, new object[] { null, null } ) );
+		}
+
 		[Theory]
 		[InlineData( MFDataType.MFDatatypeText, CyviRel.Grpc.Datatype.Text, CyviRel.ServerBackends.Common.Model.PropertyDataType.Text )]
 		[InlineData( MFDataType.MFDatatypeFloating, CyviRel.Grpc.Datatype.RealNumber, CyviRel.ServerBackends.Common.Model.PropertyDataType.Floating )]

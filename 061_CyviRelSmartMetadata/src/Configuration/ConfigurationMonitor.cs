@@ -41,10 +41,10 @@ namespace CyviRel.SmartMetadata.Configuration
             // true through the null check on the old configuration.
             ActiveConfiguration = newServiceConfiguration;
             ActiveRemoteConfiguration = newClientConfiguration;
-            // If the old configurations are null, assume a reload is needed.
-            if (currentServiceConfiguration == null || currentClientConfiguration == null) { return true; }
             // If the new configurations are null, do not sync.
             if (newServiceConfiguration is null || newClientConfiguration is null) { return false; }
+            // If the old configurations are null, assume a reload is needed.
+            if (currentServiceConfiguration == null || currentClientConfiguration == null) { return true; }
             // If the extension does not think it is configured, a sync is needed.
             if (!ServerConfigured) { return true; };
             // If the endpoint changed, require a reload.
