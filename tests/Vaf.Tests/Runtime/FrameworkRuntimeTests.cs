@@ -61,6 +61,47 @@ namespace Vaf.Tests.Runtime
 			Assert.True( attribute.MatchesEnvironment( env ) );
 		}
 
+		/// <summary>A vault whose objects all carry the given list, with an empty access cache.</summary>
+#pragma warning disable CS0618
+		private class AccessVault : Vault, IAccessCache
+		{
+			private readonly Operations operations;
+			public AccessVault( AccessControlList acl ) { this.operations = new Operations { Acl = acl }; }
+			public override VaultObjectOperations ObjectOperations => this.operations;
+			public AccessCache GetCache( Vault vault ) => new AccessCache( new UserOrUserGroupIDs(), new UserOrUserGroupIDs(), new ObjTypes(), new ObjectClasses(), new PropertyDefs(), new NamedACLs() );
+			public ObjVerExPermissions GetObjVerExPermissions( Vault vault, ObjVerEx objVerEx, int userOrGroupID, bool isGroup ) => throw new NotSupportedException();
+			public ObjectAccess GetObjectAccess( Vault vault, int objTypeId ) => throw new NotSupportedException();
+			public ClassAccess GetClassAccess( Vault vault, int classId ) => throw new NotSupportedException();
+			public PropertyAccess GetPropertyAccess( Vault vault, int propId ) => throw new NotSupportedException();
+			public NamedACLAccess GetNamedACLAccess( Vault vault, int naclId ) => throw new NotSupportedException();
+
+			private class Operations : VaultObjectOperations
+			{
+				public AccessControlList Acl;
+				public override ObjectVersionPermissions GetObjectPermissions( ObjVer objVer ) => new ObjectVersionPermissions { AccessControlList = this.Acl };
+			}
+		}
+
+		[Fact]
+		public void EachPermissionFlagReadsItsOwnPermissionOfTheEntry()
+		{
+			// User 5 sets attach-objects and edit; user 6 denies edit only.
+			var component = new AccessControlListComponent();
+			component.Entries.Add( new AccessControlEntry { UserOrGroupID = 5, AttachObjectsPermission = MFPermission.MFPermissionAllow, EditPermission = MFPermission.MFPermissionAllow } );
+			var acl = new AccessControlList();
+			acl.AutomaticComponents.Add( 1, component );
+			acl.Entries.Add( new AccessControlEntry { UserOrGroupID = 6, EditPermission = MFPermission.MFPermissionDeny } );
+
+			var objVerEx = new ObjVerEx( new AccessVault( acl ), new ObjectVersion { ObjVer = new ObjVer { Type = 0, ID = 1, Version = 1 } }, new PropertyValues() );
+			var permissions = new ObjVerExPermissions( objVerEx, 5, false );
+			Assert.Equal( new[] { true, true, false, false, false },
+				new[] { permissions.CanAttachObject, permissions.CanEdit, permissions.CanRead, permissions.CanDelete, permissions.CanChangePermissions } );
+
+			var access = new ObjectAccess( new ObjType { ID = 0, AccessControlList = acl }, new UserOrUserGroupID { UserOrGroupID = 6 } );
+			Assert.False( access.CanChangePermissions( new UserOrUserGroupID { UserOrGroupID = 6 } ) );
+		}
+#pragma warning restore CS0618
+
 		[Fact]
 		public void TheFolderModuleIsFoundWhileTheWorkingDirectoryIsElsewhere()
 		{

@@ -32,7 +32,7 @@ namespace SolviVio.Common
                                       accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionDeny;
                             CanChangePermissions =
                                       accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                      accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionDeny;
+                                      accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionDeny;
                         }
 
                         break;
@@ -44,7 +44,7 @@ namespace SolviVio.Common
                             CanEdit =   accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
                                         accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionDeny;
                             CanChangePermissions = accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                        accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionDeny;
+                                        accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionDeny;
                         }
 
                         break;
@@ -347,28 +347,28 @@ namespace SolviVio.Common
                     if (this.CanChangePermissions)
                     {
                         this.CanChangePermissions = accessControlEntryData.ChangePermissionsPermission ==
-                                                    MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.AttachObjectsPermission ==
+                                                    MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.ChangePermissionsPermission ==
                                                     MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanDelete)
                     {
                         this.CanDelete = accessControlEntryData.DeletePermission ==
-                                         MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.AttachObjectsPermission ==
+                                         MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.DeletePermission ==
                                          MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanEdit)
                     {
                         this.CanEdit = accessControlEntryData.EditPermission ==
-                                       MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.AttachObjectsPermission ==
+                                       MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.EditPermission ==
                                        MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanRead)
                     {
                         this.CanRead = accessControlEntryData.ReadPermission ==
-                                       MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.AttachObjectsPermission ==
+                                       MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.ReadPermission ==
                                        MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                 }
