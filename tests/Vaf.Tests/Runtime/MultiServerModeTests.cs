@@ -38,5 +38,25 @@ namespace Vaf.Tests.Runtime
 				Assert.Equal( new[] { "hello" }, handled );
 			}
 		}
+
+		[Fact]
+		public void OneDisableStopsTheProcessorAcceptingNewTasks()
+		{
+			var vault = VafServer.CreateVault();
+			using( var manager = new TaskQueueManager( vault, 30, false ) )
+			{
+				var settings = new AppTaskProcessorSettings
+				{
+					PermanentVault = vault,
+					TaskQueueManager = manager,
+					QueueDef = new TaskQueueDef { Id = "Legacy.Queue", ProcessingBehavior = MFTaskQueueProcessingBehavior.MFProcessingBehaviorSequential, TaskType = TaskQueueManager.TaskType.ApplicationTasks, MaximumPollingIntervalInSeconds = 10 },
+				};
+				var processor = new SequentialTaskProcessor( settings, CancellationToken.None );
+				Assert.True( processor.CanAcceptNewTasks() );
+
+				processor.AllowNewTaskRequests( false );
+				Assert.False( processor.CanAcceptNewTasks() );
+			}
+		}
 	}
 }

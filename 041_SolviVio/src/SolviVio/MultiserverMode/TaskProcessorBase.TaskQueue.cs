@@ -39,10 +39,10 @@ namespace SolviVio.MultiserverMode
 		}
 
 		/// <summary>
-		/// A counter, not a flag: each true adds one and each false takes one away. It starts at 1,
-		/// and the constructor raises it to 2, so two false calls are needed before new tasks stop.
+		/// A counter, not a flag: each true adds one and each false takes one away. It starts at 0,
+		/// and the constructor raises it to 1, so one false call stops new tasks.
 		/// </summary>
-		private int allowNewTaskRequestsCount = 1; //Ensure that by default, this is true.
+		private int allowNewTaskRequestsCount = 0; //The constructor makes this true by default.
 		protected TaskProcessorBase(TSettings settings, CancellationToken token)
 			: base(token)
 		{
