@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling;
 using Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling.Settings;
+using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
 using MFilesAPI;
 using Xunit;
 
@@ -34,6 +41,28 @@ namespace SharePoint.Tests
 			var adaptive = LimitsOf( RateLimitType.Adaptive );
 			adaptive.SetCooldownPeriod( 0 , -1, -1, -1 );
 			Assert.Equal( 0, adaptive.CoolDownPeriod );
+		}
+
+		/// <summary>A directory service that throttles its first request for a second.</summary>
+		class ThrottlingOnce : HttpMessageHandler
+		{
+			int sent;
+			protected override Task<HttpResponseMessage> SendAsync( HttpRequestMessage request, CancellationToken cancellationToken )
+			{
+				var response = new HttpResponseMessage( this.sent++ == 0 ? (HttpStatusCode)429 : HttpStatusCode.OK ) { RequestMessage = request };
+				if( this.sent == 1 )
+					response.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue( TimeSpan.FromSeconds( 1 ) );
+				return Task.FromResult( response );
+			}
+		}
+
+		[Fact]
+		public void AThrottledDirectoryRequestIsRetriedAfterTheWaitItAsksFor()
+		{
+			var client = new HttpClient( new RateLimitHandler( new RateLimiter( new TenantRateLimitSettings(), null ), new ThrottlingOnce() ) );
+			var watch = Stopwatch.StartNew();
+			Assert.Equal( HttpStatusCode.OK, client.GetAsync( "http://graph.example/v1.0/users" ).Result.StatusCode );
+			Assert.True( watch.Elapsed >= TimeSpan.FromSeconds( 0.9 ), $"retried after {watch.Elapsed}" );
 		}
 
 		[Fact]

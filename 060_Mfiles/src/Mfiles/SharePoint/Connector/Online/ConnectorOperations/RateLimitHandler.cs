@@ -76,8 +76,8 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 
                 if (httpResponseMessage.StatusCode == HttpStatusCode.OK || httpResponseMessage.IsThrottling())
                 {
-                    //after a success or a throttling response, clear the cooldown
-                    RateLimiter.SetCooldownPeriod(-1, -1, -1, -1);
+                    //after a success or a throttling response, set the cooldown the response's Retry-After asks for
+                    RateLimiter.SetCooldownPeriod((int?)httpResponseMessage.Headers.RetryAfter?.Delta?.TotalSeconds ?? -1, -1, -1, -1);
                 }
 
                 return httpResponseMessage;
