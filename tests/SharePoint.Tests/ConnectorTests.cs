@@ -12,7 +12,11 @@ using CyviRel.Extensibility.Hosting.ExternalRepositories;
 using CyviRel.Host.Extensibility;
 using MFilesAPI;
 using Newtonsoft.Json.Linq;
+using Mfiles.Connectors.Wrapping;
+using Mfiles.SharePoint.Connector.Core.Factories;
 using Mfiles.SharePoint.Connector.Online;
+using Mfiles.SharePoint.Connector.Online.ConnectorOperations;
+using Mfiles.SharePoint.Connector.Online.DeltaCrawler;
 using Mfiles.SharePoint.Connector.Online.ExceptionHandling;
 using Microsoft.SharePoint.Client;
 using Xunit;
@@ -281,6 +285,41 @@ namespace SharePoint.Tests
 			this.site.RootWeb.GetFolderByServerRelativeUrl( "/sites/team/Shared Documents/Reports" ).AddFile( "q2.txt", Encoding.UTF8.GetBytes( "Second quarter." ) );
 			System.Threading.Thread.Sleep( 1100 );
 			Assert.Equal( new[] { "__ROOT__/Shared Documents/Reports/q2.txt|__ROOT__|O" }, Crawl( crawler ) );
+		}
+
+		/// <summary>Queues one folder for crawling again, as a permission change on it does, at the first collection only.</summary>
+		class OneFolderToCrawl : INodesToCrawlCollector
+		{
+			readonly string folder;
+			bool collected;
+			public OneFolderToCrawl( string folder ) { this.folder = folder; }
+			public IEnumerable<FolderIdentityWrapper> CollectNodesToCrawl( string startPosition, string endPosition )
+			{
+				var nodes = this.collected ? new FolderIdentityWrapper[ 0 ] : new[] { new FolderIdentityWrapper( new FolderIdentity( this.folder ) ) };
+				this.collected = true;
+				return nodes;
+			}
+			public void ClearState() { }
+			public List<string> FilteredOutItemRoleChangesForFiles { get; } = new List<string>();
+			public bool HasRoleDefinitionChanges => false;
+			public bool HasRoleAssignmentChangesInRoot => false;
+			public bool HasFileItemRoleAssignmentChanges => false;
+			public bool HasFileRoleAssignmentChanges => false;
+		}
+
+		[Fact]
+		public void ADeltaCrawlerGivenNoFolderContentSourceCrawlsQueuedFoldersWithItsOwn()
+		{
+			// The connection's delta crawler lends its client and collectors to one made without a folder content source.
+			var made = (SharePointDeltaCrawler)typeof( ConnectorCrawlerWrapper ).GetField( "instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance )
+				.GetValue( this.Crawling().CreateDeltaCrawler( SignIn( "alice@contoso.com", "Alice-pw1" ) ) );
+			T Field<T>( string name ) => (T)typeof( SharePointDeltaCrawler ).GetField( name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance ).GetValue( made );
+			var crawler = new SharePointDeltaCrawler( Field<ISharePointClientOnline>( "_client" ), Field<IGraphClient>( "_graphClient" ), TimeSpan.FromDays( 30 ),
+				Field<IObjectVersionDataCollector>( "_objectVersionDataCollector" ), Field<IChangeCollector>( "_changeCollector" ), TimeSpan.FromHours( 1 ),
+				NamedAclUsage.Never, Field<IFactoryComplex>( "_factoryComplex" ), new OneFolderToCrawl( "__ROOT__/Shared Documents/Reports|__ROOT__|F" ) );
+			crawler.MoveToLatestPosition();
+			System.Threading.Thread.Sleep( 1100 );
+			Assert.Contains( "__ROOT__/Shared Documents/Reports/q1.txt|__ROOT__|O", Crawl( crawler ) );
 		}
 
 		/// <summary>The server's session information: the user's sign-in, kept in the server's store of authentication data.</summary>

@@ -137,7 +137,7 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler
                 nodeFilterPositionGetter,
                 _nodesToCrawlCollector,
                 initialChangeTokenLimit);
-            _createFolderContentSource = createFolderContentSource;
+            _createFolderContentSource = createFolderContentSource ?? (onlineClient => new FolderContentSource(onlineClient.GetNewOperationContext(_graphClient, _factoryComplex), _namedAclUsage));
         }
 
         #endregion
