@@ -95,8 +95,8 @@ namespace Mfiles.SharePoint.Connector.Online.DeltaCrawler.FolderCrawler
 			);
 
 			objectVersionDataRequest.SetPropertiesRequest(RequestPartUsage.Required);
-			// Permissions are not asked for on each object when named ACLs are required together
-			// with the permission request.
+			// Permissions are not asked for on each object when the named ACL is always applied,
+			// because it is then used instead of the connector's permissions.
 			objectVersionDataRequest.SetPermissionsRequest(_namedAclUsage == NamedAclUsage.Always ? RequestPartUsage.Ignored : RequestPartUsage.Required);
 			objectVersionDataRequest.SetIndexingInfoRequest(RequestPartUsage.Required);
 			objectVersionDataRequest.SetObjectInfoRequest(RequestPartUsage.Required);
