@@ -162,7 +162,7 @@ namespace CyviRel.Host.Backends
 		[Verb( "llm-usage", "the usage statistics of the subscription" )]
 		static void Usage( string[] args )
 		{
-			var stats = llm.GetStatsAsync( "1", CancellationToken.None ).Result;
+			var stats = llm.GetStatsAsync( null, CancellationToken.None ).Result;
 			Console.WriteLine( $"subscription {stats.SubscriptionId}: {stats.CurrentInquiryCount} of {stats.MaxInquiryCount} inquiries, billing period from {stats.BillingPeriodStartDate:yyyy-MM-dd} to {stats.NextBillingPeriodStartDate:yyyy-MM-dd}" );
 		}
 
