@@ -6,6 +6,7 @@
 // tool's result. It counts the requests it serves for the usage statistics, in all and by the
 // request's user id.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -21,7 +22,7 @@ namespace BackendServers.Llm
 	{
 		private readonly DateTime started = DateTime.UtcNow.Date;
 		private int inquiries;
-		private readonly Dictionary<string, int> userInquiries = new Dictionary<string, int>();
+		private readonly ConcurrentDictionary<string, int> userInquiries = new ConcurrentDictionary<string, int>();
 		private int valueListOperations;
 
 		public LlmServer(string apiKey, long maxInquiryCount = 1000) : base(apiKey)
@@ -53,11 +54,8 @@ namespace BackendServers.Llm
 		private JObject Completed(JToken request, string completionName, string completion, string prompt)
 		{
 			lock (this)
-			{
 				inquiries++;
-				string user = (string)request["UserId"] ?? "";
-				userInquiries[user] = (userInquiries.TryGetValue(user, out int count) ? count : 0) + 1;
-			}
+			userInquiries.AddOrUpdate((string)request["UserId"] ?? "", 1, (user, count) => count + 1);
 			return new JObject
 			{
 				[completionName] = completion,
