@@ -210,7 +210,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
         /// </summary>
         public bool IsValid() 
         {
-            // An instance carrying only an identity, with no files, name, type or parent folder,
+            // An instance carrying only an identity, with no files, name or parent folder,
             // counts as a reference and needs only a valid identity.
             if (ContainsOnlyIdentity())
             {
@@ -238,11 +238,9 @@ namespace CyviRel.Extensibility.ExternalRepositories
                 return false;
             }
 
-            // Type comes from Identity.Type, which is safe to read here only because Identity was
-            // checked for null above.
+            // Type comes from Identity.Type, so it is part of the identity and not checked here.
             if (Files.Count != 0 ||
                 Name != null ||
-                Type != null ||
                 ParentFolderId != null)
             {
                 return false;
