@@ -3,7 +3,8 @@
 // list items, users, groups, role assignments and definitions, the recycle bin and the change log.
 // The objects are the in-memory tenant's own (Tenant.cs): a context opened on a site URL works on
 // that site; changes are queued and carried out by ExecuteQuery, as on the server, which first signs
-// the sender in with the context's credentials (a user of the site and the user's password).
+// the sender in with the context's credentials (a user of the site and the user's password); a site set to
+// throttle has its web front (Tenant.cs) refuse its coming queries.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,17 +19,15 @@ namespace Microsoft.SharePoint.Client
 {
 	public class ClientRuntimeContext : IDisposable
 	{
-		internal readonly List<Action> Pending = new List<Action>();
-
 		public ClientRuntimeContext( string url )
 		{
 			this.Url = url;
 			this.PendingRequest = new ClientRequest( new WebRequestExecutor( (HttpWebRequest)WebRequest.Create( url ) ) );
 		}
 
-		/// <summary>The request that the next ExecuteQuery sends.</summary>
-		public ClientRequest PendingRequest { get; }
-		public bool HasPendingRequest => this.Pending.Count > 0;
+		/// <summary>The request that the next ExecuteQuery sends; sending it puts a new, empty one in its place.</summary>
+		public ClientRequest PendingRequest { get; private set; }
+		public bool HasPendingRequest => this.PendingRequest.Changes.Count > 0;
 
 		public string Url { get; }
 		public ICredentials Credentials { get; set; }
@@ -48,22 +47,33 @@ namespace Microsoft.SharePoint.Client
 
 		public IEnumerable<T> LoadQuery<T>( ClientObjectCollection<T> clientObjects ) where T : ClientObject => clientObjects.ToList();
 
-		/// <summary>Sends the queued changes: the request is announced to listeners, then carried out in order.</summary>
+		/// <summary>Sends the queued changes: the pending request is taken off the context and sent.</summary>
 		public virtual void ExecuteQuery()
 		{
-			var executor = this.PendingRequest.RequestExecutor;
+			var request = this.PendingRequest;
+			this.PendingRequest = new ClientRequest( new WebRequestExecutor( (HttpWebRequest)WebRequest.Create( this.Url ) ) );
+			this.RetryQuery( request );
+		}
+
+		/// <summary>
+		/// Sends a request (again, after the site refused it as throttled): it is announced to listeners, its sender
+		/// signed in, then its changes carried out in order.
+		/// </summary>
+		public void RetryQuery( ClientRequest request )
+		{
+			var executor = request.RequestExecutor;
 			this.ExecutingWebRequest?.Invoke( this, new WebRequestEventArgs( executor ) );
-			var batch = this.Pending.ToList();
-			this.Pending.Clear();
 			( this as ClientContext )?.SignIn();
+			if( this is ClientContext context && context.Site.ThrottledQueries > 0 && System.Threading.Interlocked.Decrement( ref context.Site.ThrottledQueries ) >= 0 )
+				WebRequest.Create( this.Url + "/_vti_bin/client.svc/ProcessQuery" ).GetResponse();
 			executor.StatusCode = HttpStatusCode.OK;
-			foreach( var change in batch )
+			foreach( var change in request.Changes )
 				change();
 		}
 
 		public Task ExecuteQueryAsync() => Task.Run( () => this.ExecuteQuery() );
 
-		internal void Queue( Action change ) => this.Pending.Add( change );
+		internal void Queue( Action change ) => this.PendingRequest.Changes.Add( change );
 
 		public void Dispose() { }
 	}
@@ -114,6 +124,7 @@ namespace Microsoft.SharePoint.Client
 	{
 		public ClientRequest( WebRequestExecutor executor ) { this.RequestExecutor = executor; }
 		public WebRequestExecutor RequestExecutor { get; }
+		internal readonly List<Action> Changes = new List<Action>();
 	}
 
 	/// <summary>The HTTP exchange of a query; the in-memory tenant answers it without a network round trip.</summary>

@@ -43,7 +43,8 @@ namespace Microsoft.SharePoint.Client
 
 	/// <summary>
 	/// The tenant's web front: a site's client service, asked with an empty bearer token, refuses with 401 and names
-	/// the realm; anything else is not found. It is reached as a proxy for the hosts of the tenant's domain
+	/// the realm; its query service is asked only while the site throttles, and refuses with 429, to be retried after
+	/// a second; anything else is not found. It is reached as a proxy for the hosts of the tenant's domain
 	/// (*.sharepoint.com); other hosts bypass it.
 	/// </summary>
 	public sealed class TenantEndpoint : IWebProxy, IDisposable
@@ -79,6 +80,7 @@ namespace Microsoft.SharePoint.Client
 					const string service = "/_vti_bin/client.svc";
 					var response = url.EndsWith( service ) && Tenant.FindSite( url.Substring( 0, url.Length - service.Length ) ) != null
 						? $"HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Bearer realm=\"{Tenant.Realm}\",client_id=\"00000003-0000-0ff1-ce00-000000000000\"\r\n"
+						: url.EndsWith( service + "/ProcessQuery" ) ? "HTTP/1.1 429 Too Many Requests\r\nRetry-After: 1\r\n"
 						: "HTTP/1.1 404 Not Found\r\n";
 					var bytes = System.Text.Encoding.ASCII.GetBytes( response + "Content-Length: 0\r\nConnection: close\r\n\r\n" );
 					await stream.WriteAsync( bytes, 0, bytes.Length );
@@ -209,6 +211,9 @@ namespace Microsoft.SharePoint.Client
 			this.RootWeb.HasUniqueRoleAssignments = true;
 			this.RootWeb.RoleAssignments.Add( owner, full );
 		}
+
+		/// <summary>How many of the coming queries the site refuses as throttled.</summary>
+		public int ThrottledQueries;
 
 		public Guid Id { get; } = Guid.NewGuid();
 		public string Url { get; }

@@ -183,6 +183,14 @@ namespace SharePoint.Tests
 			session.UploadFile( Latest( Readme ), new FileVersionIdentity( Readme ), new MemoryStream( Encoding.UTF8.GetBytes( "Edited." ) ) );
 			Assert.Null( session.CheckIn( new[] { Latest( Readme ) }, true, null ).Exception );
 			Assert.Equal( "Edited.", Download( session, Readme ) );
+			// A check-out the site throttles once is sent again after the wait it asks for.
+			var context = new ClientContextWithThrottlingSupport( this.siteUrl, new Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling.RateLimiter(
+				new Mfiles.SharePoint.Connector.Core.ConnectorOperations.Throttling.Settings.TenantRateLimitSettings(), null ) ) { Credentials = new SharePointOnlineCredentials( "bob@contoso.com", new NetworkCredential( "", "Bob-pw1" ).SecurePassword ) };
+			var file = context.Web.GetFileByServerRelativeUrl( "/sites/team/Shared Documents/readme.txt" );
+			file.CheckOut();
+			this.site.ThrottledQueries = 1;
+			context.ExecuteQuery();
+			Assert.Equal( "Bob", file.CheckedOutByUser?.Title );
 		}
 
 		/// <summary>A stream that, like a network share's, gives at most a megabyte a read.</summary>

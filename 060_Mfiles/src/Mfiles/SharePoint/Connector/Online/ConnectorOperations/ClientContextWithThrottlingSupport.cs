@@ -124,9 +124,10 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
 
         /// <summary>
         /// Retries by recursion; retryCount grows by one per call, so the depth stays bounded by
-        /// MaxRetries.
+        /// MaxRetries. A retry sends the throttled request again, as the context's pending request
+        /// is a new, empty one once the first attempt is sent.
         /// </summary>
-        private void ExecuteQuery(int retryCount = 0)
+        private void ExecuteQuery(int retryCount = 0, ClientRequest request = null)
         {
             try
             {
@@ -134,8 +135,9 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                 RateLimiter.ConsumeServiceQuota(Core.ConnectorOperations.Throttling.Limits.Service.SharePointService);
 
                 /// Execute the request
-                RequestExecutor = PendingRequest?.RequestExecutor;
-                base.ExecuteQuery();
+                request = request ?? PendingRequest;
+                RequestExecutor = request?.RequestExecutor;
+                if (retryCount == 0) base.ExecuteQuery(); else RetryQuery(request);
 
                 /// Update cooldown period if one exists
                 if (RequestExecutor.StatusCode == HttpStatusCode.OK && RequestExecutor.WebRequest.HaveResponse)
@@ -178,7 +180,7 @@ namespace Mfiles.SharePoint.Connector.Online.ConnectorOperations
                     retryCount++;
                     // An exception from the nested attempt is already a converted
                     // ConnectorException; the outer catch-all converts it once more.
-                    ExecuteQuery(retryCount);
+                    ExecuteQuery(retryCount, request);
                 }
                 else
                 {
