@@ -232,6 +232,18 @@ namespace Mail.Tests
 				Assert.False( string.IsNullOrEmpty( (string)cached[ "refresh_token" ] ) );
 				// The cancel dialog has closed with the sign-in.
 				Assert.DoesNotContain( System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList(), f => f.Visible );
+
+				// A person who reaches the browser after the timeout finds no receiver: no code is exchanged then.
+				var late = Path.Combine( Path.GetTempPath(), "late-browser-" + Guid.NewGuid().ToString( "N" ) + ".sh" );
+				File.WriteAllText( late, "sleep 3; exec sh " + Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "browser.sh" ) + " \"$1\"\n" );
+				Environment.SetEnvironmentVariable( "BROWSER", "sh " + late );
+				var shortWait = Configuration;
+				shortWait.AuthenticationTimeout = 1000;
+				auth.Init( shortWait );
+				Assert.Equal( MailSourceError.AuthenticationTimeout, Assert.Throws<MailSourceException>( () => auth.AuthenticateInterActive( ref json ) ).ErrorType );
+				System.Threading.Thread.Sleep( 6000 );
+				File.Delete( late );
+				Assert.Equal( 1, proxy.TokenRequests );
 			}
 		}
 

@@ -116,9 +116,9 @@ namespace CyviRel.ExternalMailSources.Components
 
 					ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Authenticate.", null);
 
-					var authTask = AuthorizeAsync(true, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache);
+					var authTask = AuthorizeAsync(true, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache, cancellationTokenSource.Token);
 					// ShowDialog runs its own message loop on a thread-pool thread, so the wait
-					// below is not blocked by it. Closing the dialog cancels the wait.
+					// below is not blocked by it. Closing the dialog cancels the wait and the sign-in.
 					dialogTask = Task.Run(() => { cancelDialog.ShowDialog(); });
 
 					// Task completed successfully.
@@ -141,9 +141,9 @@ namespace CyviRel.ExternalMailSources.Components
 				}
 				finally
 				{
-					// Closing the dialog raises FormClosing, which cancels the token source. This
-					// happens after the wait has already finished, so it has no further effect; the
-					// dialog is waited for so that it has closed before the token source is disposed.
+					// Closing the dialog raises FormClosing, which cancels the token source. After a
+					// timeout this stops the sign-in and closes its loopback receiver; the dialog is
+					// waited for so that it has closed before the token source is disposed.
 					waitEnded.SetResult(true);
 					Task.WaitAny(dialogTask);
 				}
@@ -186,7 +186,7 @@ namespace CyviRel.ExternalMailSources.Components
 				var tokenCache = new TokenCacheGoogle(mailSource);
 
 				ExternalMailSourceLogger.Log(mailSource, LoggingHelper.VerbosityLevel.Higher, "Authenticate.", null);
-				var authTask = AuthorizeAsync(false, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache);
+				var authTask = AuthorizeAsync(false, configuration.ClientId, configuration.ClientSecret, mailSource.Oauth2.ProxyAddress, tokenCache, CancellationToken.None);
 
 				// Task completed successfully.
 				if (!authTask.Wait(ExternalMailSourcesModule.Configuration.AuthenticationTimeout))
@@ -217,7 +217,7 @@ namespace CyviRel.ExternalMailSources.Components
 		#endregion
 
 		#region Google specific methods
-		private async Task<UserCredential> AuthorizeAsync(bool isInteractive, string clientId, string clientSecret, string proxyAddress, TokenCacheGoogle tokenCache)
+		private async Task<UserCredential> AuthorizeAsync(bool isInteractive, string clientId, string clientSecret, string proxyAddress, TokenCacheGoogle tokenCache, CancellationToken cancellationToken)
 		{
 			// Need to add this in order to make this work with gmail.
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -261,7 +261,7 @@ namespace CyviRel.ExternalMailSources.Components
 			var authorizationCodeInstalledApp = new AuthorizationCodeInstalledApp(flow, receiver);
 			// The installed-app flow returns a token from the cache when one is still valid.
 			// Otherwise it opens the browser and waits on a local loopback receiver for the code.
-			return await authorizationCodeInstalledApp.AuthorizeAsync(tokenCache.TokenCacheKey, CancellationToken.None).ConfigureAwait(false);
+			return await authorizationCodeInstalledApp.AuthorizeAsync(tokenCache.TokenCacheKey, cancellationToken).ConfigureAwait(false);
 		}
 
 		private string ProcessAuthenticationResult(UserCredential credential, ref MailSource mailSource )
