@@ -85,9 +85,9 @@ namespace Vaf.Tests.Runtime
 		[Fact]
 		public void EachPermissionFlagReadsItsOwnPermissionOfTheEntry()
 		{
-			// User 5 sets attach-objects and edit; user 6 denies edit only.
+			// User 5 sets attach-objects and edit and denies delete; user 6 denies edit only.
 			var component = new AccessControlListComponent();
-			component.Entries.Add( new AccessControlEntry { UserOrGroupID = 5, AttachObjectsPermission = MFPermission.MFPermissionAllow, EditPermission = MFPermission.MFPermissionAllow } );
+			component.Entries.Add( new AccessControlEntry { UserOrGroupID = 5, AttachObjectsPermission = MFPermission.MFPermissionAllow, EditPermission = MFPermission.MFPermissionAllow, DeletePermission = MFPermission.MFPermissionDeny } );
 			var acl = new AccessControlList();
 			acl.AutomaticComponents.Add( 1, component );
 			acl.Entries.Add( new AccessControlEntry { UserOrGroupID = 6, EditPermission = MFPermission.MFPermissionDeny } );
@@ -99,6 +99,7 @@ namespace Vaf.Tests.Runtime
 
 			var access = new ObjectAccess( new ObjType { ID = 0, AccessControlList = acl }, new UserOrUserGroupID { UserOrGroupID = 6 } );
 			Assert.False( access.CanChangePermissions( new UserOrUserGroupID { UserOrGroupID = 6 } ) );
+			Assert.False( access.CanEdit( new UserOrUserGroupID { UserOrGroupID = 6 } ) );
 		}
 #pragma warning restore CS0618
 

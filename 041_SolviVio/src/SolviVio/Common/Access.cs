@@ -26,25 +26,19 @@ namespace SolviVio.Common
                     case MFilesAPI.MFUserOrUserGroupType.MFUserOrUserGroupTypeRoleMember:
                         if (accessControlEntry.IsGroup == false && accessControlEntry.UserOrGroupID == userOrGroup.UserOrGroupID)
                         {
-                            CanRead = accessControlEntry.ReadPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                      accessControlEntry.ReadPermission == MFilesAPI.MFPermission.MFPermissionDeny;
-                            CanEdit = accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                      accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionDeny;
+                            CanRead = accessControlEntry.ReadPermission == MFilesAPI.MFPermission.MFPermissionAllow;
+                            CanEdit = accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionAllow;
                             CanChangePermissions =
-                                      accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                      accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionDeny;
+                                      accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionAllow;
                         }
 
                         break;
                     case MFilesAPI.MFUserOrUserGroupType.MFUserOrUserGroupTypeUserGroup:
                         if (accessControlEntry.IsGroup && accessControlEntry.UserOrGroupID == userOrGroup.UserOrGroupID)
                         {
-                            CanRead = accessControlEntry.ReadPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                      accessControlEntry.ReadPermission == MFilesAPI.MFPermission.MFPermissionDeny;
-                            CanEdit =   accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                        accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionDeny;
-                            CanChangePermissions = accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionAllow ||
-                                        accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionDeny;
+                            CanRead = accessControlEntry.ReadPermission == MFilesAPI.MFPermission.MFPermissionAllow;
+                            CanEdit =   accessControlEntry.EditPermission == MFilesAPI.MFPermission.MFPermissionAllow;
+                            CanChangePermissions = accessControlEntry.ChangePermissionsPermission == MFilesAPI.MFPermission.MFPermissionAllow;
                         }
 
                         break;
@@ -340,35 +334,30 @@ namespace SolviVio.Common
                     if (this.CanAttachObject)
                     {
                         this.CanAttachObject = accessControlEntryData.AttachObjectsPermission ==
-                                               MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.AttachObjectsPermission ==
                                                MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanChangePermissions)
                     {
                         this.CanChangePermissions = accessControlEntryData.ChangePermissionsPermission ==
-                                                    MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.ChangePermissionsPermission ==
                                                     MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanDelete)
                     {
                         this.CanDelete = accessControlEntryData.DeletePermission ==
-                                         MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.DeletePermission ==
                                          MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanEdit)
                     {
                         this.CanEdit = accessControlEntryData.EditPermission ==
-                                       MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.EditPermission ==
                                        MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                     
                     if (this.CanRead)
                     {
                         this.CanRead = accessControlEntryData.ReadPermission ==
-                                       MFilesAPI.MFPermission.MFPermissionDeny || accessControlEntryData.ReadPermission ==
                                        MFilesAPI.MFPermission.MFPermissionAllow;
                     }
                 }
