@@ -68,7 +68,7 @@ namespace Vaf.Tests.Runtime
 			private readonly Operations operations;
 			public AccessVault( AccessControlList acl ) { this.operations = new Operations { Acl = acl }; }
 			public override VaultObjectOperations ObjectOperations => this.operations;
-			public AccessCache GetCache( Vault vault ) => new AccessCache( new UserOrUserGroupIDs(), new UserOrUserGroupIDs(), new ObjTypes(), new ObjectClasses(), new PropertyDefs(), new NamedACLs() );
+			public AccessCache GetCache( Vault vault ) => vault != this ? null : new AccessCache( new UserOrUserGroupIDs(), new UserOrUserGroupIDs(), new ObjTypes(), new ObjectClasses(), new PropertyDefs(), new NamedACLs() );
 			public ObjVerExPermissions GetObjVerExPermissions( Vault vault, ObjVerEx objVerEx, int userOrGroupID, bool isGroup ) => throw new NotSupportedException();
 			public ObjectAccess GetObjectAccess( Vault vault, int objTypeId ) => throw new NotSupportedException();
 			public ClassAccess GetClassAccess( Vault vault, int classId ) => throw new NotSupportedException();

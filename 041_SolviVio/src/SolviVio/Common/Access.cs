@@ -264,7 +264,7 @@ namespace SolviVio.Common
 
         public ObjVerExPermissions(ObjVerEx objVerEx, int userOrGroupID, bool isGroup)
         {
-            var details = ((IAccessCache)objVerEx.Vault).GetCache(null);
+            var details = ((IAccessCache)objVerEx.Vault).GetCache(objVerEx.Vault);
             this.CanEdit = this.CanRead = this.CanDelete = this.CanAttachObject = this.CanChangePermissions = true;
 
             this.ObjVerEx = objVerEx;
