@@ -71,6 +71,11 @@ namespace CyviRel.Tests.AiFramework
 			Assert.DoesNotContain( "beta", text );
 			Assert.DoesNotContain( "alphaindexed", text );
 			Assert.Contains( typeof( alphaReport ).FullName + "\t\tInfo:\tReport", text );
+
+			// An entry with an exception, written through a context, carries the context's message too.
+			InstanceLoggerFactory.CreateLogger<LoggingTests>( "alpha" ).BeginLoggingContext( $"batch 7" ).Error( new Exception( "boom" ), $"failed" );
+			NLog.LogManager.Flush();
+			Assert.Contains( "batch 7", File.ReadAllText( file ) );
 		}
 
 		class alphaReport { }

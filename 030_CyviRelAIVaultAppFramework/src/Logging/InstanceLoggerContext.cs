@@ -35,6 +35,13 @@ namespace CyviRel.AIVaultAppFramework.Logging
             Logger.Log(logLevel, $"{contextMessage}{Environment.NewLine}{Prefix}{incomingMessages}");
         }
 
+        public override void Log(Exception exception, LogLevel logLevel, params FormattableString[] message)
+        {
+            var incomingMessages = string.Join(" ", message.Select(m => m.ToString()));
+            var contextMessage = string.Join(" ", Message.Select(m => m.ToString()));
+            Logger.Log(exception, logLevel, $"{contextMessage}{Environment.NewLine}{Prefix}{incomingMessages}");
+        }
+
         public override ILoggingContext BeginLoggingContext(params FormattableString[] value)
         {
             // The new context wraps this one, so nested contexts print every outer context message
