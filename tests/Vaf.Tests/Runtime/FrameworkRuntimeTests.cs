@@ -100,6 +100,8 @@ namespace Vaf.Tests.Runtime
 			var access = new ObjectAccess( new ObjType { ID = 0, AccessControlList = acl }, new UserOrUserGroupID { UserOrGroupID = 6 } );
 			Assert.False( access.CanChangePermissions( new UserOrUserGroupID { UserOrGroupID = 6 } ) );
 			Assert.False( access.CanEdit( new UserOrUserGroupID { UserOrGroupID = 6 } ) );
+			// With no cache entry for the type or class, the report marks them as not permitted.
+			Assert.Contains( "- OT = 0 : X-X-X", permissions.ToString() );
 		}
 #pragma warning restore CS0618
 

@@ -425,8 +425,8 @@ namespace SolviVio.Common
 {(this.IsGroup ? "Group" : "User")}: ID = {this.UserOrGroupID}
 Object: {this.ObjVerEx.ToString(true)}
 
-- OT = {this.ObjVerEx.Type} : {(this.Object.CanRead ? "✔" : "X")}-{(this.Object.CanEdit ? "✔" : "X")}-{(this.Object.CanChangePermissions ? "✔" : "X")}
-- OC = {this.ObjVerEx.Class} : {(this.Class.CanRead ? "✔" : "X")}-{(this.Class.CanEdit ? "✔" : "X")}-{(this.Class.CanChangePermissions ? "✔" : "X")}{propertyString}".Trim();
+- OT = {this.ObjVerEx.Type} : {(this.Object?.CanRead == true ? "✔" : "X")}-{(this.Object?.CanEdit == true ? "✔" : "X")}-{(this.Object?.CanChangePermissions == true ? "✔" : "X")}
+- OC = {this.ObjVerEx.Class} : {(this.Class?.CanRead == true ? "✔" : "X")}-{(this.Class?.CanEdit == true ? "✔" : "X")}-{(this.Class?.CanChangePermissions == true ? "✔" : "X")}{propertyString}".Trim();
             }
 
             return this.ToString();
@@ -443,8 +443,8 @@ Type : Read-Edit-ChangePermissions
 {(this.IsGroup ? "Group" : "User")}: ID = {this.UserOrGroupID}
 Object: {this.ObjVerEx.ToString(true)}
 
-- OT = {this.ObjVerEx.Type} : {(this.Object.CanRead ? "✔" : "X")}-{(this.Object.CanEdit ? "✔" : "X")}-{(this.Object.CanChangePermissions ? "✔" : "X")}
-- OC = {this.ObjVerEx.Class} : {(this.Class.CanRead ? "✔" : "X")}-{(this.Class.CanEdit ? "✔" : "X")}-{(this.Class.CanChangePermissions ? "✔" : "X")}{propertyString}".Trim();
+- OT = {this.ObjVerEx.Type} : {(this.Object?.CanRead == true ? "✔" : "X")}-{(this.Object?.CanEdit == true ? "✔" : "X")}-{(this.Object?.CanChangePermissions == true ? "✔" : "X")}
+- OC = {this.ObjVerEx.Class} : {(this.Class?.CanRead == true ? "✔" : "X")}-{(this.Class?.CanEdit == true ? "✔" : "X")}-{(this.Class?.CanChangePermissions == true ? "✔" : "X")}{propertyString}".Trim();
         }
     }
 }
