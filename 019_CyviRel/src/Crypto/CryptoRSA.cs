@@ -23,7 +23,14 @@ namespace CyviRel.Crypto {
 		{
 			var csp = new System.Security.Cryptography.RSACryptoServiceProvider();
 			// can be both public and private key
-			csp.FromXmlString( keyXml );
+			try
+			{
+				csp.FromXmlString( keyXml );
+			}
+			catch ( Exception )
+			{
+				return false;
+			}
 			return true;
 		}
 

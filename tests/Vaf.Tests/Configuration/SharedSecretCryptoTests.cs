@@ -17,6 +17,7 @@ namespace Vaf.Tests.Configuration
 			catch( Exception ) { }
 			Assert.NotEqual( "{\"licensedTo\":\"Sample Ltd\"}", opened );
 			Assert.ThrowsAny<Exception>( () => CryptoAES.EncryptString( "", "shared secret", out salt ) );
+			Assert.False( CryptoRSA.TestKey( "<RSAKeyValue><Modulus>" ) );
 		}
 	}
 }
