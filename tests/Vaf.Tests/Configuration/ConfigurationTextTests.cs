@@ -14,7 +14,8 @@ namespace Vaf.Tests.Configuration
 	{
 		None = 0,
 		Read = 1,
-		Write = 2
+		Write = 2,
+		All = 3
 	}
 
 	[DataContract]
@@ -46,6 +47,8 @@ namespace Vaf.Tests.Configuration
 			var rights = JsonConvert.DeserializeObject<SampleRights>( "{\"Read\":true,\"Write\":true}", new JsonConfFlagConverter() );
 
 			Assert.Equal( SampleRights.Read | SampleRights.Write, rights );
+			var written = JsonConvert.SerializeObject( SampleRights.Read, new JsonConfFlagConverter() );
+			Assert.Equal( SampleRights.Read, JsonConvert.DeserializeObject<SampleRights>( written, new JsonConfFlagConverter() ) );
 		}
 
 		[Fact]

@@ -105,9 +105,9 @@ namespace SolviVio.Configuration
 
                 // Convert and set in JObject
                 var propertyName = this.GetFlagPropertyName(flagType, name);
-                // A combined member such as All = A|B shows true when any of its bits is set, e.g.
-                // flags 1 with All=3 gives All true.
-                var flagValue = ((flags & value) != 0);
+                // A combined member such as All = A|B shows true only when all of its bits are set,
+                // e.g. flags 1 with All=3 gives All false.
+                var flagValue = ((flags & value) == value);
                 outObj[propertyName] = new JValue(flagValue);
             }
 
@@ -145,10 +145,10 @@ namespace SolviVio.Configuration
                 {
                     outValue |= flagValue;
                 }
-                else
+                else if ((outValue & flagValue) == flagValue)
                 {
-                    // False on a combined member clears all of its bits, e.g. 7 with false for a
-                    // member of value 3 gives 4.
+                    // False on a combined member clears its bits only when all of them are set,
+                    // e.g. 7 with false for a member of value 3 gives 4, while 1 stays 1.
                     outValue &= ~flagValue;
                 }
             }
