@@ -19,15 +19,16 @@ namespace CyviRel.Common.Types
         new public ValueDataWithMetadata Value
         {
             // Returns null only while DataType is Uninitialized; otherwise a missing value is
-            // created on first read, so the object initializers below ("Value = { ... }") always
-            // fill a live instance once DataType has been set.
+            // created on first read from what a base constructor stored in the base Value, so the
+            // object initializers below ("Value = { ... }") always fill a live instance once
+            // DataType has been set.
             get
             {
                 if (this.DataType == DataType.Uninitialized)
                     return null;
                 
                 if (this.value == null)
-                    this.value = new ValueDataWithMetadata();
+                    this.value = new ValueDataWithMetadata(base.Value);
 
                 return this.value;
             }
@@ -231,6 +232,11 @@ namespace CyviRel.Common.Types
 
         public TypedValueWithMetadata(TypedValue source, TypedValueMetadata metadata = null) : base(source)
         {
+            // A source with metadata keeps its values in its own Value, which the base constructor
+            // does not read.
+            var sourceWithMetadata = source as TypedValueWithMetadata;
+            if (sourceWithMetadata?.value != null)
+                this.value = new ValueDataWithMetadata(sourceWithMetadata.value);
             this.Value.Metadata = metadata;
         }
 
@@ -468,6 +474,17 @@ namespace CyviRel.Common.Types
             /// Constructs an empty instance.
             /// </summary>
             public ValueDataWithMetadata() { }
+
+            /// <summary>
+            /// Copies a value without metadata; its lookups become lookups without metadata.
+            /// </summary>
+            public ValueDataWithMetadata(ValueData source)
+                : base(source)
+            {
+                this.lookupsWithMetadata = source.Lookups?.Select(
+                    (Lookup lookup) => lookup == null ? null : new LookupWithMetadata(lookup, new ObjVerVersion(lookup.Version))
+                ).ToArray();
+            }
 
             public ValueDataWithMetadata(ValueDataWithMetadata source)
                 : base(source)
