@@ -59,6 +59,7 @@ namespace Vaf.Tests.Configuration
 			Assert.DoesNotContain( result.SearchResults.Details, d => d.Error );
 			Assert.Equal( sample.Customer.PropertyDef.ID, references.ByAlias.ID );
 			Assert.Equal( sample.Customer.PropertyDef.ID, references.ByGuid.ID );
+			Assert.Single( new System.Collections.Generic.HashSet<MFIdentifier> { references.ByAlias, references.ByGuid } );
 			Assert.Equal( sample.Contract.ID, references.Class.ID );
 			Assert.Equal( sample.Review.Workflow.ID, references.Workflow.ID );
 		}

@@ -194,12 +194,12 @@ namespace SolviVio.Configuration
 		}
 
 		/// <summary>
-		/// The hash comes from the display string, while Equals may match resolved items by ID
-		/// alone. So two resolved identifiers, one given by alias and one by number, can be equal
-		/// yet hash differently.
+		/// Equals matches resolved identifiers on their ID and others on a shared alias or original
+		/// ID, so one given by alias can equal one given by number: no single field can feed the
+		/// hash, every identifier hashes alike and Equals decides.
 		/// </summary>
 		public override int GetHashCode() {
-			return this.ToString().GetHashCode();
+			return 0;
 		}
 
 		#endregion
