@@ -245,7 +245,7 @@ namespace CyviRel.ExternalConnectors.SmartMigration.BatchProcessor.Components
 			}
 
 			// Prepare the propertyvalues for Object Update.
-			foreach(PropertyValue property in newPropertyValues)
+			foreach(PropertyValue property in changedProperties)
 			{
 				int oldPropIndex = initialPropertyValues.IndexOf(property.PropertyDef);
 				if(oldPropIndex >= 0)
