@@ -14,7 +14,7 @@ namespace CyviRel.Discovery.BatchProcessor.Components
    /// Keeps one process-wide manager so every caller shares the same instance models, queues and
    /// logging configuration.
    /// </summary>
-   public class DiscoveryInstanceModelManager : InstanceModelManager
+   public class DiscoveryInstanceModelManager : CyviRel.BatchProcessor.Components.InstanceModelManager
    {
       //Singleton instance manager
       private static DiscoveryInstanceModelManager instanceModelManager;
